@@ -1,0 +1,31 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using RenriRio.Core.UseCases;
+using RenriRio.Wpf.Services;
+namespace RenriRio.Wpf;
+public sealed class QuantitySurveyLocationDialog : Window
+{
+    public QuantitySurveyLocationDialog(QuantitySurveyRow item, bool arabic)
+    {
+        string L(string en,string ar)=>arabic?ar:en; var trace = QuantitySurveyLocations.Create(item); Title=L("Quantity sources","مصادر الكمية"); Width=980; Height=600; MinWidth=720; MinHeight=430; MaxWidth=System.Windows.SystemParameters.WorkArea.Width; MaxHeight=System.Windows.SystemParameters.WorkArea.Height; WindowStartupLocation=WindowStartupLocation.CenterOwner; WindowStyle=WindowStyle.None; AllowsTransparency=true; Background=Brushes.Transparent; ShowInTaskbar=false; ResizeMode=ResizeMode.CanResize; FlowDirection=arabic?FlowDirection.RightToLeft:FlowDirection.LeftToRight; FontFamily=new System.Windows.Media.FontFamily("Segoe UI");
+        var layout=new Grid{Margin=new Thickness(24)}; layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto}); layout.RowDefinitions.Add(new RowDefinition()); layout.RowDefinitions.Add(new RowDefinition{Height=GridLength.Auto});
+        var header=new StackPanel{Margin=new Thickness(0,0,0,18)}; header.Children.Add(ArabicHeaderTypography.Apply(new TextBlock{Text=Title,FontSize=22,FontWeight=FontWeights.SemiBold,Foreground=Brush("#152E49")},arabic)); header.Children.Add(new TextBlock{Text=item.PackageName,FontSize=13,Foreground=Brush("#176BE8"),Margin=new Thickness(0,6,0,0),TextWrapping=TextWrapping.Wrap});
+        header.Children.Add(new ScrollViewer{MaxHeight=90,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Content=new TextBlock{Text=item.Description,FontSize=15,Foreground=Brush("#17395C"),Margin=new Thickness(0,8,0,0),TextWrapping=TextWrapping.Wrap}});
+        header.Children.Add(new TextBlock{Text=L($"Total: {item.Quantity:N2} {item.Unit}  ·  {item.Sources.Count:N0} source occurrences",$"الإجمالي: {item.Quantity:N2} {item.Unit}  ·  {item.Sources.Count:N0} مصدر"),FontWeight=FontWeights.SemiBold,FontSize=14,Foreground=Brush("#17395C"),Margin=new Thickness(0,10,0,0)});
+        layout.Children.Add(header);
+        var grid=new DataGrid{IsReadOnly=true,AutoGenerateColumns=false,CanUserAddRows=false,CanUserDeleteRows=false,CanUserReorderColumns=false,HeadersVisibility=DataGridHeadersVisibility.Column,GridLinesVisibility=DataGridGridLinesVisibility.Horizontal,HorizontalGridLinesBrush=Brush("#DFEAF5"),Background=Brushes.White,BorderThickness=new Thickness(0),RowBackground=Brushes.White,AlternatingRowBackground=Brush("#F5F9FE"),RowHeaderWidth=0,MinRowHeight=42,FontSize=13,Foreground=Brush("#17395C"),ItemsSource=trace.Entries,EnableRowVirtualization=true};
+        var cellStyle=new Style(typeof(TextBlock)); cellStyle.Setters.Add(new Setter(TextBlock.TextWrappingProperty,TextWrapping.Wrap)); cellStyle.Setters.Add(new Setter(FrameworkElement.MarginProperty,new Thickness(10,8,10,8))); cellStyle.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty,VerticalAlignment.Center));
+        var headerStyle=new Style(typeof(DataGridColumnHeader)); headerStyle.Setters.Add(new Setter(Control.BackgroundProperty,Brush("#EAF3FE"))); headerStyle.Setters.Add(new Setter(Control.ForegroundProperty,Brush("#164C88"))); headerStyle.Setters.Add(new Setter(Control.PaddingProperty,new Thickness(10,12,10,12))); headerStyle.Setters.Add(new Setter(Control.FontWeightProperty,FontWeights.SemiBold)); headerStyle.Setters.Add(new Setter(Control.BorderThicknessProperty,new Thickness(0))); grid.ColumnHeaderStyle=headerStyle;
+        Column(L("Location","الموقع"),"Location",2.0,null,grid,cellStyle);Column(L("BOQ file","ملف المقايسة"),"File",2.0,null,grid,cellStyle);Column(L("Worksheet","ورقة العمل"),"Sheet",1.4,null,grid,cellStyle);Column(L("Contribution","مساهمة الكمية"),"Quantity",1.0,"N2",grid,cellStyle);Column(L("Occurrences","عدد المصادر"),"Occurrences",.8,null,grid,cellStyle);
+        var gridBorder=new Border{Child=grid,CornerRadius=new CornerRadius(12),BorderBrush=Brush("#D7E6F7"),BorderThickness=new Thickness(1),ClipToBounds=true}; Grid.SetRow(gridBorder,1); layout.Children.Add(gridBorder);
+        var footer=new Grid{Margin=new Thickness(0,18,0,0)}; footer.ColumnDefinitions.Add(new ColumnDefinition()); footer.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});
+        string status=item.Sources.Count==0?L("Manual QS entry · no BOQ source contributions.","بند حصر يدوي · لا توجد مساهمات من المقايسات."):trace.Difference==0m?L($"Source contributions reconcile: {trace.SourceQuantity:N2} {item.Unit}",$"مساهمات المصادر مطابقة للإجمالي: {trace.SourceQuantity:N2} {item.Unit}"):L($"Sources: {trace.SourceQuantity:N2} · Difference: {trace.Difference:N2} {item.Unit}",$"المصادر: {trace.SourceQuantity:N2} · الفرق: {trace.Difference:N2} {item.Unit}");
+        footer.Children.Add(new TextBlock{Text=status,Foreground=Brush(trace.Difference==0m||item.Sources.Count==0?"#27674E":"#9B5B00"),VerticalAlignment=VerticalAlignment.Center,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,0,14,0)}); 
+        var close=new Button{Content=L("Close","إغلاق"),MinWidth=105,IsCancel=true,IsDefault=true}; close.SetResourceReference(FrameworkElement.StyleProperty,"ModalPrimaryButton"); close.Click+=(_,_)=>Close(); Grid.SetColumn(close,1); footer.Children.Add(close); Grid.SetRow(footer,2); layout.Children.Add(footer);
+        Content=new Border{Child=layout,Background=Brush("#FBFDFF"),CornerRadius=new CornerRadius(18),BorderBrush=Brush("#9DC3ED"),BorderThickness=new Thickness(1)}; PreviewKeyDown+=(_,e)=>{if(e.Key==System.Windows.Input.Key.Escape){Close();e.Handled=true;}};
+    }
+    private static SolidColorBrush Brush(string value)=>new((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(value)!);
+    private static void Column(string title,string property,double width,string? format,DataGrid grid,Style style){grid.Columns.Add(new DataGridTextColumn{Header=title,Binding=new System.Windows.Data.Binding(property){StringFormat=format},Width=new DataGridLength(width,DataGridLengthUnitType.Star),ElementStyle=style});}
+}

@@ -1,0 +1,843 @@
+using RenriRio.Core.Diagnostics;
+using RenriRio.Core.Domain;
+using RenriRio.Core.UseCases;
+using RenriRio.Infrastructure.Export;
+using RenriRio.Infrastructure.Export.IndustrialQs;
+using RenriRio.LocalBridge;
+using RenriRio.Wpf.Services;
+using System.ComponentModel;
+using System.IO;
+using System.IO.Compression;
+using System.Windows.Threading;
+
+namespace RenriRio.Wpf.ViewModels;
+
+public sealed partial class MainViewModel : INotifyPropertyChanged
+{
+    private bool _exportOperationActive;
+    private async Task ExportCustomBreakdownAsync(string path)
+    {
+        RequireCommercialFeature(CommercialAccess.CommercialFeature.CompanyTemplate);
+        await RunExportAsync("Preparing company template", async token =>
+        {
+            Guid templateId;
+            SyncState(true, true);
+            templateId = State.CustomBreakdownTemplate?.TemplateId ?? throw new InvalidOperationException(
+                "Select a company template before exporting.");
+            var exportProject = await QsExportPlan.SnapshotAsync(State, token);
+            if (exportProject.MechanicalItems.Count + exportProject.ElectricalItems.Count == 0)
+                throw new InvalidOperationException(
+                    "Include at least one Breakdown scope package before export.");
+            var result = await Task.Run(() =>
+                _customTemplates.ExportAsync(templateId, exportProject, path, token), token);
+            string? linkingWarning = null;
+            try
+            {
+                var outputRoot = Path.GetDirectoryName(result.WorkbookPath)!;
+                var files = new[]
+                {
+                    result.WorkbookPath,
+                    BreakdownWorkbookArtifacts.PricingBasisPath(exportProject, result.WorkbookPath)
+                }.Where(File.Exists);
+                await Task.Run(() => LinkedExportEngine.CreateDefault().Register(
+                    exportProject, outputRoot, "CompanyBreakdown",
+                    files.ToDictionary(file => Path.GetRelativePath(outputRoot, file),
+                        _ => ""),
+                    Path.GetFileName(result.WorkbookPath)));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                linkingWarning = $"Linked export registration requires retry: {ex.Message}";
+            }
+            State.LastExportFolder = Path.GetDirectoryName(path);
+            await SaveStateAsync();
+            ExportWorkspaceCompletedFolder = State.LastExportFolder;
+            ExportWorkspaceWarnings = linkingWarning is null ? result.Warnings
+                : result.Warnings.Append(linkingWarning).ToArray();
+            ExportWorkspaceOperationCompleted = true;
+            Status = "Company template export complete";
+            ProgressDetail = $"{result.Validation.MappedItems:N0} project items mapped · {result.Validation.FinalRateLinks:N0} final-rate links validated";
+        });
+    }
+
+    public Task TransferBreakdownItemsAsync(MepDiscipline from,
+        IReadOnlyList<BoqItem> selection)
+    {
+        var requested = selection.ToArray();
+        return RunBreakdownEditAsync(
+            L("Moving selected BOQ items…", "جارٍ نقل بنود المقايسة المحددة…"), async () =>
+            {
+                var result = await Task.Run(() => DisciplineTransferService
+                    .Transfer(State, from, requested));
+                result.SelectionAfter.NormalizePriceAuthority(State.PriceBook.ActiveProfile);
+                RefreshDisciplineTransfer(result.SelectionAfter, undo: false);
+                _importSourceStops.ForgetProject(State.ProjectId);
+                await SaveStateAsync();
+            });
+    }
+
+    private void RefreshDisciplineTransfer(DisciplineTransferSelection? selections, bool undo)
+    {
+        using (MechanicalView.DeferRefresh()) MechanicalItems.ReplaceWith(State.MechanicalItems);
+        using (ElectricalView.DeferRefresh()) ElectricalItems.ReplaceWith(State.ElectricalItems);
+        _engineeringDependencyProject = Guid.Empty;
+        if (selections is not null)
+        {
+            _mechanicalSelectedIds.Clear();
+            _electricalSelectedIds.Clear();
+            _mechanicalSelectedIds.UnionWith(undo ? selections.MechanicalBefore
+                : selections.MechanicalAfter);
+            _electricalSelectedIds.UnionWith(undo ? selections.ElectricalBefore
+                : selections.ElectricalAfter);
+        }
+        MechanicalView.Refresh();
+        ElectricalView.Refresh();
+        RaiseSummary();
+        RefreshSourcePartitionPresentation();
+        WorkspaceChanged?.Invoke(this, EventArgs.Empty);
+        RaiseCommandStates();
+    }
+
+    internal bool HasEarnedOutput => _commercialAccess.HasEarnedOutput(State);
+    internal async Task DeliverEarnedOutputAsync()
+    {
+        if (IsBusy || _earnedOutputInProgress || !HasEarnedOutput)
+            return;
+        _earnedOutputInProgress = true;
+        try
+        {
+            if (!_ui.Confirm(L(
+                "Export the saved result of your last completed run? This one-time delivery uses the unchanged saved result; it does not unlock editing or start another run.",
+                "هل تريد تصدير النتيجة المحفوظة لآخر عملية مكتملة؟ هذا التسليم لمرة واحدة يستخدم النتيجة المحفوظة دون تغيير، ولا يفتح التعديل أو يبدأ عملية جديدة."), L("Export authorized result", "تصدير النتيجة المعتمدة")))
+                return;
+            var destination = _ui.SelectFolder(L("Choose the final result folder",
+                "اختر مجلد النتيجة النهائية"), State.LastExportFolder);
+            if (destination is null) return;
+            var delivery = await _commercialAccess.BeginEarnedOutputAsync(State,
+                CancellationToken.None);
+            if (delivery is null)
+            {
+                _ui.Info(L("This saved result was already delivered.",
+                    "تم تسليم هذه النتيجة المحفوظة بالفعل."), "MEP RalviNo");
+                return;
+            }
+            if (IsBusy)
+            {
+                await delivery.Lease.AbortAsync(true, CancellationToken.None);
+                return;
+            }
+            await RunBusyAsync(L("Exporting authorized result", "جارٍ تصدير النتيجة المعتمدة"),
+                async token =>
+                {
+                    try { await ExportFromWorkspaceAsync(0, destination); }
+                    catch (OperationCanceledException) { throw; }
+                    finally { await delivery.Lease.WaitCompletionAsync(token); }
+                }, false, delivery.Lease, false);
+        }
+        catch (Exception ex) when (ex is CommercialAccess.CommercialAccessException or IOException
+            or System.Security.Cryptography.CryptographicException)
+        {
+            _ui.Info(L("The saved result could not be delivered. The account service must confirm the original completed run and unchanged sources before export. No new run was used.",
+                "تعذر تسليم النتيجة المحفوظة. يجب أن تؤكد خدمة الحساب العملية الأصلية المكتملة والمصادر غير المتغيرة قبل التصدير. لم تُستهلك عملية جديدة."),
+                "MEP RalviNo");
+        }
+        finally { _earnedOutputInProgress = false; }
+    }
+    private bool _earnedOutputInProgress;
+    public void RefreshExportEligibility() => RaiseCommandStates();
+    internal Func<QuantitySurveyWorkspace?>? QuantitySurveyExportSelection { get; set; }
+    private QuantitySurveyWorkspace? CaptureQuantitySurveyExport()
+        => ExportWorkspaceInventory.CaptureQuantitySurvey(
+            (QuantitySurveyExportSelection?.Invoke() ?? State.QuantitySurvey));
+
+    private string ExportMemoryMessage => L(
+        "Windows could not allocate enough memory to finish the export. Close unused applications, check the destination folder, then retry there to reuse verified files.",
+        "تعذّر على Windows تخصيص ذاكرة كافية لإكمال التصدير. أغلق التطبيقات غير المستخدمة، وراجع مجلد الوجهة، ثم أعد المحاولة في المجلد نفسه للاستفادة من الملفات التي تم التحقق منها.");
+    private static bool IsExportMemoryFailure(Exception? error)
+        => error is OutOfMemoryException
+            || (error is AggregateException aggregate
+                && aggregate.InnerExceptions.Any(IsExportMemoryFailure))
+            || error?.InnerException is { } inner && IsExportMemoryFailure(inner);
+    private string ExportRuleTimeoutMessage => L(
+        "An export check exceeded its time limit. Retry when the computer is less busy. If this repeats, review the source descriptions and export a smaller scope.",
+        "تجاوز أحد فحوص التصدير الوقت المسموح. أعد المحاولة عندما يقل الضغط على الجهاز. إذا تكرر ذلك، فراجع أوصاف البنود وصدّر نطاقًا أصغر.");
+    public bool IsExportOperationActive => _exportOperationActive;
+    internal event Action<bool>? ExportFinished;
+    internal async Task RunExportAsync(string title, Func<CancellationToken, Task> action)
+    {
+        if (_exportOperationActive) return;
+        if (IsBusy || PackageEditActive)
+        {
+            ExportWorkspaceFailure = L(
+                "Another operation is updating the project. Finish or cancel it, then retry export. Your export remains available.",
+                "هناك عملية تحدّث المشروع. أكملها أو ألغها ثم أعد التصدير. التصدير يظل متاحًا.");
+            ProgressDetail = ExportWorkspaceFailure;
+            _ui.Info(ExportWorkspaceFailure, "MEP RalviNo"); return;
+        }
+        ExportWorkspaceOperationCompleted = false;
+        ExportWorkspaceFailure = null;
+        _exportOperationActive = true; OnPropertyChanged(nameof(IsExportOperationActive));
+        RaiseCommandStates();
+        try { await RunBusyAsync(title, action, false, null, false); }
+        finally
+        {
+            _exportOperationActive = false; OnPropertyChanged(nameof(IsExportOperationActive));
+            RaiseCommandStates();
+            if (ExportWorkspaceOperationCompleted || Status == "Needs attention")
+                foreach (Delegate subscriber in ExportFinished?.GetInvocationList() ?? [])
+                {
+                    try { ((Action<bool>)subscriber).Invoke(
+                        ExportWorkspaceOperationCompleted); }
+                    catch (Exception) { }
+                }
+        }
+    }
+    public string? ExportWorkspaceCompletedFolder { get; private set; }
+    public bool ExportWorkspaceOperationCompleted { get; private set; }
+    public string? ExportWorkspaceFailure { get; private set; }
+    private IReadOnlyList<string> _exportWorkspaceWarnings = [];
+    private Guid? _exportWarningsProject;
+    public IReadOnlyList<string> ExportWorkspaceWarnings
+    {
+        get => _exportWarningsProject == State.ProjectId
+            ? _exportWorkspaceWarnings : [];
+        private set
+        {
+            _exportWorkspaceWarnings = value;
+            _exportWarningsProject = State.ProjectId;
+        }
+    }
+    public ProjectState CaptureExportWorkspace()
+    {
+        SyncState(false, false);
+        var project = ExportWorkspaceInventory.Capture(State, false);
+        project.QuantitySurvey = CaptureQuantitySurveyExport();
+        return project;
+    }
+    internal async Task<ProjectState> CaptureInventoryAsync(CancellationToken token)
+    {
+        SyncState(false, false);
+        var project = State;
+        var revision = qsEditRevision;
+        var quantitySurvey = CaptureQuantitySurveyExport();
+        var captured = await ExportWorkspaceInventory.CaptureInventoryAsync(
+            project,
+            async () => {
+                await Dispatcher.Yield(DispatcherPriority.Background);
+                token.ThrowIfCancellationRequested();
+                if (!ReferenceEquals(project, State) || revision != qsEditRevision)
+                    throw new OperationCanceledException(
+                        "Project changed during inventory capture.", token);
+            }, token);
+        captured.QuantitySurvey = quantitySurvey;
+        return captured;
+    }
+    public string BrowseExportWorkspaceDestination(string current)
+        => _ui.SelectFolder(ExportLabel("Destination"), current);
+    public string ExportLabel(string key)
+        => LocalizationService.ExportText(key, _ui.Language == AppLanguage.Arabic);
+    public async Task ExportFromWorkspaceAsync(int mode, string destination)
+    {
+        var path = string.Empty;
+        if (mode == 0)
+        {
+            RequireCommercialFeature(CommercialAccess.CommercialFeature.QsExport);
+            RequireQsScopeAccess();
+            var exportRoot = CaptureExportWorkspace();
+            path = Path.Combine(destination, BoqExportService.FileName(exportRoot));
+            await RunExportAsync("Preparing site BOQ", async token =>
+            {
+                // Preview the same immutable project snapshot that is validated and exported.
+                var exportProject = await QsExportPlan.SnapshotAsync(exportRoot, token);
+                var rowTimer = PipelineTiming.Measure(
+                    $"ExportRows QuantitySurveySheet items={exportProject.QuantitySurvey?.Items.Count ?? 0}");
+                try
+                {
+                    exportProject.ExportSummaryRows =
+                        ExportSummaryService.Rows(exportProject);
+                }
+                finally { rowTimer.Dispose(); }
+                var plan = new ExportPlanBuilder().Build(exportProject);
+                if (plan.Sheets.Count == 0)
+                    throw new InvalidOperationException(
+                        "No positive site BOQ rows were found to export.");
+                var outputPath = await Task.Run(() =>
+                {
+                    // Filter the immutable snapshot without dropping included package
+                    // rows that the grouped preview may currently hide.
+                    var sheetNames = plan.Sheets.Select(
+                        sheet => sheet.QsSheetName).ToHashSet(
+                        StringComparer.OrdinalIgnoreCase);
+                    QuantitySurveyWorkspace? filteredQs = null;
+                    if (exportRoot.QuantitySurvey is { } sourceQs)
+                    {
+                        var includedIds = ResolveDeterministicItems(sourceQs)
+                            .Select(item => item.Id).ToHashSet();
+                        var indirectPackage = ResolveDisciplineIndirectPackage(
+                            sourceQs, includedIds);
+                        filteredQs = new QuantitySurveyWorkspace {
+                            SourceFileName = ConstructionDisciplineParser
+                                .FilterSheetName(sourceQs.SourceFileName, "QS_"),
+                            SourceWorkbookHash = sourceQs.SourceWorkbookHash,
+                            ImportBatches = CloneImportBatches(
+                                sourceQs.ImportBatches),
+                            ImportedSheets = ConstructionDisciplineParser
+                                .GetSheetNames(sourceQs.SourceFileName)
+                                .Intersect(sheetNames,
+                                    StringComparer.OrdinalIgnoreCase).Select(
+                                    name => ConstructionDisciplineParser
+                                        .FilterSheetName(name, "QS_"))
+                                .ToList(),
+                            Summary = sourceQs.Summary,
+                            ReadResult = sourceQs.ReadResult,
+                            CurrencyNotice = sourceQs.CurrencyNotice,
+                            Items = sourceQs.Items.Where(item =>
+                                includedIds.Contains(item.Id) && item.Code !=
+                                    SourcePartitionRegistry.DisciplineIndirectCode &&
+                                    sheetNames.Contains(item.SourceSheet))
+                                .Select(item => new BoqItem
+                                {
+                                    Id = item.Id, Code = item.Code,
+                                    CodeColumn = item.CodeColumn,
+                                    Description = item.Description,
+                                    DescriptionColumn = item.DescriptionColumn,
+                                    Unit = item.Unit, Quantity = item.Quantity,
+                                    QuantityColumn = item.QuantityColumn,
+                                    QuantityValueText = item.QuantityValueText,
+                                    UnitKind = item.UnitKind,
+                                    UnitColumn = item.UnitColumn,
+                                    UnitRate = item.UnitRate,
+                                    RateColumn = item.RateColumn,
+                                    HasSourceUnitRate = item.HasSourceUnitRate,
+                                    Product = item.Product, Category = item.Category,
+                                    Material = item.Material,
+                                    PreserveMaterialCase =
+                                        item.PreserveMaterialCase,
+                                    SystemType = item.SystemType,
+                                    AreaPackage = item.AreaPackage,
+                                    InstallationMethod = item.InstallationMethod,
+                                    Diameter = item.Diameter,
+                                    SizeReference = item.SizeReference,
+                                    Watts = item.Watts,
+                                    Unknown = item.Unknown, Source = item.Source,
+                                    Sheet = item.Sheet,
+                                    SourceDiscipline = item.SourceDiscipline,
+                                    SourceSheet = item.SourceSheet,
+                                    SourceRow = item.SourceRow,
+                                    Confidence = item.Confidence,
+                                    Audit = item.Audit, ImportBatchId = item.ImportBatchId
+                                }).Concat(indirectPackage.Select(item => new BoqItem
+                                {
+                                    Id = item.Id, Code = item.Code,
+                                    CodeColumn = item.CodeColumn,
+                                    Description = item.Description,
+                                    DescriptionColumn = item.DescriptionColumn,
+                                    Unit = item.Unit, Quantity = item.Quantity,
+                                    QuantityColumn = item.QuantityColumn,
+                                    QuantityValueText = item.QuantityValueText,
+                                    UnitKind = item.UnitKind,
+                                    UnitColumn = item.UnitColumn,
+                                    UnitRate = item.UnitRate,
+                                    RateColumn = item.RateColumn,
+                                    HasSourceUnitRate = item.HasSourceUnitRate,
+                                    Product = item.Product, Category = item.Category,
+                                    Material = item.Material,
+                                    PreserveMaterialCase =
+                                        item.PreserveMaterialCase,
+                                    SystemType = item.SystemType,
+                                    AreaPackage = item.AreaPackage,
+                                    InstallationMethod = item.InstallationMethod,
+                                    Diameter = item.Diameter,
+                                    SizeReference = item.SizeReference,
+                                    Watts = item.Watts,
+                                    Unknown = item.Unknown, Source = item.Source,
+                                    Sheet = item.Sheet,
+                                    SourceDiscipline = item.SourceDiscipline,
+                                    SourceSheet = item.SourceSheet,
+                                    SourceRow = item.SourceRow,
+                                    Confidence = item.Confidence,
+                                    Audit = BoqParserService
+                                        .CurrentProjectAuditVersion(),
+                                    ImportBatchId = item.ImportBatchId
+                                }))
+                                .OrderBy(item => item.SourceRow)
+                                .ThenBy(item => item.SourceSheet,
+                                    StringComparer.OrdinalIgnoreCase)
+                                .ToList()
+                        };
+                    }
+                    return _qsExports.ExportSite(new ProjectState {
+                        ProjectName = exportProject.ProjectName,
+                        Scope = exportProject.Scope,
+                        QuantitySurvey = filteredQs, ExportQsMode = true,
+                        CustomBreakdownTemplate = exportProject.CustomBreakdownTemplate,
+                        BreakdownPricingAuthority =
+                            exportProject.BreakdownPricingAuthority,
+                        MechanicalItems = exportProject.MechanicalItems,
+                        ElectricalItems = exportProject.ElectricalItems,
+                        ImportBatches = CloneImportBatches(
+                            exportRoot.ImportBatches)
+                    }, path);
+                }, token);
+                State.LastExportFolder = destination;
+                await SaveStateAsync();
+                ExportWorkspaceCompletedFolder = destination;
+                ExportWorkspaceWarnings = _qsExports.LastExportWarnings;
+                ExportWorkspaceOperationCompleted = true;
+                Status = "Site BOQ export complete";
+            });
+        }
+        else if (mode == 1)
+        {
+            RequireCommercialFeature(CommercialAccess.CommercialFeature.BreakdownExport);
+            RequireBreakdownScopeAccess();
+            var breakdownPath = ChooseBreakdownDestination();
+            if (breakdownPath is null) return;
+            var exportRoot = CaptureExportWorkspace();
+            await RunExportAsync("Preparing Breakdown BOQ", async token =>
+            {
+                var exportProject = await QsExportPlan.SnapshotAsync(exportRoot, token);
+                var mechanical = exportProject.MechanicalItems;
+                var electrical = exportProject.ElectricalItems;
+                if (mechanical.Count + electrical.Count == 0)
+                    throw new InvalidOperationException(
+                        "Include at least one Breakdown scope package before export.");
+                var approvedPackageIds = exportProject
+                    .PriceReview.ExportQuoteSelections
+                    .Select(selection => selection.ItemId).ToHashSet();
+                if (exportProject.BreakdownPricingAuthority ==
+                        BreakdownPricingAuthority.CompanyWorkbook &&
+                    mechanical.Concat(electrical).Any(item =>
+                        item.CountsForProject && !approvedPackageIds.Contains(item.Id)))
+                    throw new InvalidOperationException(
+                        "Approve final prices for every included package before company-template export.");
+                var format = Path.GetExtension(breakdownPath);
+                // The WPF save dialog owns overwrite confirmation for the
+                // user-selected path.
+                var result = await Task.Run(() => _breakdownExports.ExportProject(
+                    exportProject with { ProjectName = Path.GetFileNameWithoutExtension(breakdownPath) },
+                    Path.GetDirectoryName(breakdownPath)!,
+                    format, overwrite: true, token));
+                State.LastExportFolder = Path.GetDirectoryName(breakdownPath);
+                await SaveStateAsync();
+                ExportWorkspaceCompletedFolder = State.LastExportFolder;
+                ExportWorkspaceWarnings = result.Warnings;
+                ExportWorkspaceOperationCompleted = true;
+                Status = "Breakdown BOQ export complete";
+            });
+        }
+        else if (mode == 2)
+        {
+            RequireCommercialFeature(CommercialAccess.CommercialFeature.FullExport);
+            RequireQsScopeAccess();
+            RequireBreakdownScopeAccess();
+            var exportRoot = CaptureExportWorkspace();
+            var summaryPath = Path.Combine(destination,
+                BoqExportService.FileName(exportRoot));
+            var breakdownPath = Path.Combine(destination,
+                BoqExportService.FullBreakdownFileName(exportRoot));
+            await RunExportAsync("Preparing matching BOQ package", async token =>
+            {
+                var result = await Task.Run(() =>
+                {
+                    var paths = _qsExports.ExportMatchedPair(
+                        exportRoot, summaryPath, breakdownPath, token);
+                    return paths;
+                }, token);
+                State.LastExportFolder = destination;
+                await SaveStateAsync();
+                ExportWorkspaceCompletedFolder = destination;
+                ExportWorkspaceWarnings = _qsExports.LastExportWarnings;
+                ExportWorkspaceOperationCompleted = true;
+                Status = "Matching BOQ package export complete";
+            });
+        }
+    }
+    public bool TryOpenExportWorkspaceFolder()
+    {
+        var path = ExportWorkspaceOperationCompleted ? ExportWorkspaceCompletedFolder : null;
+        if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path)) return false;
+        _ui.OpenFolder(path);
+        return true;
+    }
+
+    private string? ChooseExportDestination(string title)
+        => _exportDockRequestedFolder ?? _ui.SelectFolder(title, State.LastExportFolder);
+    private string? ChooseBreakdownDestination()
+    {
+        var extension = AllowsCommercialFeature(CommercialAccess.CommercialFeature.CompanyTemplate)
+            && BreakdownAuthority == BreakdownPricingAuthority.CompanyWorkbook
+            && SelectedCustomBreakdownTemplate?.Mapping.WorkbookFormat is ".xlsm" or ".xltm"
+                ? ".xlsm" : ".xlsx";
+        var defaultName = SafeName(State.ProjectName) + " - MEP Breakdown" + extension;
+        if (_exportDockRequestedFolder is null)
+            return _ui.SaveXlsx("Export Your Breakdown", defaultName, State.LastExportFolder);
+        var candidate = Path.Combine(_exportDockRequestedFolder, defaultName);
+        for (var n = 2; File.Exists(candidate); n++)
+            candidate = Path.Combine(_exportDockRequestedFolder,
+                $"{Path.GetFileNameWithoutExtension(defaultName)} ({n}){extension}");
+        return candidate;
+    }
+
+    private static async Task<PreparedImportedCollections> PrepareImportedCollectionsAsync(
+        ProjectState owner, CancellationToken token)
+    {
+        var mechanical = owner.MechanicalItems;
+        var electrical = owner.ElectricalItems;
+        using var timing = PipelineTiming.Measure("Imported collections preparation");
+        return await Task.Run(() =>
+        {
+            var projectedMechanical = UniquePackagePricing.Project(mechanical);
+            token.ThrowIfCancellationRequested();
+            var projectedElectrical = UniquePackagePricing.Project(electrical);
+            token.ThrowIfCancellationRequested();
+            return new PreparedImportedCollections(owner, mechanical, electrical,
+                projectedMechanical, projectedElectrical);
+        }, token);
+    }
+    private bool ImportPresentationIsQs
+        => _quantityPresentationProject == State.ProjectId && State.QuantitySurvey is not null;
+    private void RefreshImportSession()
+        => ImportSession.Synchronize(State.ProjectId, ImportedFiles);
+    private void StartImportPresentationSession(bool quantitySurvey = false)
+    {
+        var changedPresentation = quantitySurvey != ImportPresentationIsQs;
+        _quantityPresentationProject = quantitySurvey ? State.ProjectId : null;
+        if (changedPresentation) ImportSession.Start(State.ProjectId, ImportedFiles);
+        else ImportSession.CompleteImport(State.ProjectId, ImportedFiles);
+        OnPropertyChanged(nameof(ImportedFiles));
+        RaiseCommandStates();
+    }
+    internal long ImportGeneration => _importGeneration;
+    public bool CanChangeImportSession => !_changingImportSession && (!IsBusy || _importCompletion is not null);
+    public async Task ChangeImportSessionAsync(Guid? undoBatch = null)
+    {
+        if (!CanChangeImportSession) return;
+        var projectId = State.ProjectId;
+        _changingImportSession = true;
+        _importGeneration++; // Cooperative import stop is followed by an exclusive data gate.
+        OnPropertyChanged(nameof(IsBusy)); OnPropertyChanged(nameof(CanChangeImportSession)); RaiseCommandStates();
+        try
+        {
+            var completion = _importCompletion;
+            if (completion is not null) { _operationCts?.Cancel(); await completion.Task; }
+            await _knowledgeGate.WaitAsync();
+            try
+            {
+                if (State.ProjectId != projectId) return;
+                SyncState(true, false);
+                var staged = ExportWorkspaceInventory.Capture(State, true);
+                if (undoBatch is not null)
+                {
+                    if (!staged.ImportBatches
+                        .Concat(staged.QuantitySurvey?.ImportBatches ?? [])
+                        .Any(b => b.Id == undoBatch && !b.Undone)) return;
+                    ImportBatch batch;
+                    // Undo removes newer batches in reverse order
+                    // until the requested entry is restored.
+                    do
+                    {
+                        batch = ImportSessionRollback.Latest(staged)
+                            ?? throw new InvalidOperationException("Import history changed.");
+                        ImportSessionRollback.Undo(staged, batch.Id);
+                    } while (batch.Id != undoBatch.Value);
+                }
+                else ImportSessionRollback.Clear(staged);
+                await _store.SaveAsync(staged);
+                State = staged;
+                var latestRemaining = ImportSessionRollback.Latest(staged);
+                _quantityPresentationProject = latestRemaining is not null
+                    && !staged.ImportBatches.Any(b => !b.Undone && b.Id == latestRemaining.Id)
+                    ? staged.ProjectId : null;
+                ReloadCollections();
+                RefreshAutomationPresentation();
+                ImportSession.Start(staged.ProjectId, ImportedFiles);
+                QuantitySurveyChanged?.Invoke(this, EventArgs.Empty);
+                Status = undoBatch is null ? L("Ready", "جاهز") : L("Last BOQ import undone", "تم التراجع عن آخر استيراد للمقايسات");
+                ProgressDetail = string.Empty;
+            }
+            finally { _knowledgeGate.Release(); }
+        }
+        catch (Exception ex) { _ui.Info(ex.Message, L("Import session could not be changed", "تعذر تعديل جلسة الاستيراد")); }
+        finally
+        {
+            _changingImportSession = false;
+            OnPropertyChanged(nameof(IsBusy)); OnPropertyChanged(nameof(CanChangeImportSession)); RaiseCommandStates();
+        }
+    }
+
+    private async Task CommitImportAsync(ProjectState owner,
+        ProjectState staged, PreparedImportedCollections? collections,
+        CommercialAccess.CommercialUsageLease? lease, CancellationToken token)
+    {
+        if (!ReferenceEquals(State, owner))
+            throw new InvalidOperationException(
+                "The active project changed during import.");
+        await _execution.WaitAsync();
+        token.ThrowIfCancellationRequested();
+
+        var finalizingStage = L("Finalizing import", "جارٍ تثبيت الاستيراد");
+        _operationSubtitle = finalizingStage;
+        OnPropertyChanged(nameof(OperationSubtitle));
+        ReportOperationProgress(finalizingStage,
+            L("Verifying the processed project", "جارٍ التحقق من المشروع المعالج"), 98, true);
+        collections?.Apply(staged);
+        if (collections is not null)
+            SourcePartitionRegistry.Reconcile(staged);
+        if (lease is not null)
+        {
+            await lease.ArmProjectCompletionAsync(staged, token);
+        }
+
+        // Re-check immediately before the disk commit in case another project
+        // load slipped in between the UI check and acquiring the gate.
+        await _execution.WaitAsync();
+        token.ThrowIfCancellationRequested();
+        if (!ReferenceEquals(State, owner))
+            throw new InvalidOperationException(
+                "The active project changed before saving.");
+        ReportOperationProgress(finalizingStage,
+            L("Saving the verified workspace", "جارٍ حفظ مساحة العمل بعد التحقق منها"), 99, true);
+        using (PipelineTiming.Measure("FinalCommit"))
+            await Task.Run(() => _store.SaveAsync(staged));
+    }
+    public event EventHandler? QuantitySurveyReady;
+    public event EventHandler? QuantitySurveyChanged;
+    public Task RunInstantDropAsync(string[] paths, bool qs, bool arabic)
+        => RunInstantDropAsync(paths, qs ? ImportWorkflowMode.QuantitySurvey : ImportWorkflowMode.Breakdown, arabic);
+    public async Task RunInstantDropAsync(string[] paths, ImportWorkflowMode mode,
+        bool arabic, bool quickDrop = false)
+    {
+        if (IsBusy || paths.Length == 0) return;
+        if (!RequestCommercialFeature(CommercialAccess.CommercialFeature.NewProcessing)) return;
+        var qs = mode != ImportWorkflowMode.Breakdown;
+        var pricing = mode != ImportWorkflowMode.QuantitySurvey;
+        var generation = _importGeneration;
+        // A partially failed batch may already have changed state. Close it
+        // without creating a duplicate quick-drop success notification.
+        var completed = false;
+        await RunBusyAsync(qs ? "Importing Quantity Survey BOQs" : "Importing Breakdown BOQs", async token =>
+        {
+            token.ThrowIfCancellationRequested();
+            _modelGate.Reset();
+            var owner = State;
+            // Keep the workspace query path available during the heavy pass.
+            StartImportPresentationSession();
+            OnQueryCatalogAvailable(BuildLocalQueryCatalog(paths, owner.LastExportFolder));
+            var result = await Task.Run(() =>
+            {
+                StopPerformanceMonitoring();
+                StartPerformanceMonitoring();
+                return _performanceMonitor.Measure(qs ? PerformanceWorkflow.QuantitySurvey : PerformanceWorkflow.Breakdown, () =>
+                {
+                var workingState = owner.Clone();
+                workingState.ProjectId = owner.ProjectId;
+                workingState.ProjectName = owner.ProjectName;
+                workingState.ProjectCode = owner.ProjectCode;
+                workingState.ClientName = owner.ClientName;
+                workingState.Notes = owner.Notes;
+                workingState.SelectedLanguage = owner.SelectedLanguage;
+                workingState.Scope = owner.Scope;
+                workingState.ExportQsMode = qs;
+                var discipline = MapDiscipline(_mechanicalImportLane ?? DisciplineLane);
+                return _importCoordinator.Import(workingState, qs, paths,
+                    discipline, _importCoordinator.NextBatchId(owner),
+                    auditFile: item => item with
+                    { Sheet = DisplaySheetName(discipline ?? MepDiscipline.Mechanical, item.Sheet) });
+                });
+            }, token);
+            _blockRead.ApplyImports(state => result);
+
+            var preparedCollections = pricing
+                ? await PrepareImportedCollectionsAsync(owner, token)
+                : null;
+            var preparedProject = State;
+            await CommitImportAsync(owner, preparedProject, preparedCollections,
+                lease: null, token);
+            // Mark the handoff before publishing UI events.  A post-commit
+            // navigation failure must not mislabel a completed, persisted import
+            // as destroyed project data.
+            _importHandoffCommitted = true;
+
+            if (preparedCollections is not null)
+                ReloadCollections(preparedCollections);
+            if (pricing)
+            {
+                OnPropertyChanged(nameof(ImportedFiles));
+                RecalculateChangedSheetPricing(result.PricingChangedSheets
+                    .Select(name => DisplaySheetName(MepDiscipline.Mechanical, name))
+                    .Concat(result.PricingChangedSheets
+                        .Select(name => DisplaySheetName(MepDiscipline.Electrical, name))));
+                RaiseSummary();
+            }
+
+            if (qs)
+            {
+                OnQueryCatalogAvailable(BuildLocalQueryCatalog(paths, owner.LastExportFolder));
+                QuantitySurveyChanged?.Invoke(this, EventArgs.Empty);
+                StartImportPresentationSession(true);
+            }
+            RecalculateExportEligibility();
+
+            foreach (var warning in result.Warnings)
+                Append(result.Warnings, warning);
+            completed = true;
+            Status = qs ? L("QS BOQ Ready for Report", "مقايسة الكميات جاهزة للتقرير") : L("Priced BOQ Ready", "المقايسة المسعرة جاهزة");
+        }, false, null, true);
+        // Attach deferred work only after the serialized import commit above.
+        // A persistence failure must leave the previous verified edits untouched.
+        if (qs && completed && generation == _importGeneration)
+            QuantitySurveyReady?.Invoke(this, EventArgs.Empty);
+    }
+    public Task<ManualSourceIndex> BuildManualSourceIndexAsync(CancellationToken token = default)
+    {
+        SyncState(false, true);
+        var snapshot = new ProjectState {
+            ProjectId = State.ProjectId,
+            MechanicalItems = State.MechanicalItems.ToList(),
+            ElectricalItems = State.ElectricalItems.ToList(),
+            QuantitySurvey = State.QuantitySurvey,
+            ImportAudits = State.ImportAudits.ToList(),
+            UnclassifiedItems = State.UnclassifiedItems.ToList(),
+            MepRelevanceReview = State.MepRelevanceReview.ToList()
+        };
+        return Task.Run(() => new ManualSourceIndex(snapshot, token), token);
+    }
+    public async Task<bool> ApplyManualItemBatchAsync(
+        ManualSourceIndex index, ManualItemBatch batch, CancellationToken token = default)
+    {
+        var applied = false;
+        await RunBreakdownEditAsync(
+            L("Applying reviewed BOQ items…", "جارٍ تطبيق بنود المقايسة المعتمدة…"),
+            async () =>
+            {
+                token.ThrowIfCancellationRequested();
+                if (batch.Items.Count == 0) return;
+                var itemIds = new HashSet<Guid>();
+                // Every selected item must use a supported pricing authority.
+                // Checking them before staging prevents partial manual batches.
+                foreach (var item in batch.Items.Concat(batch.ResidualItems))
+                {
+                    if (!itemIds.Add(item.Item.Id))
+                        throw new InvalidOperationException(
+                            L("A manual BOQ item cannot be added twice.",
+                                "لا يمكن إضافة بند مقايسة يدوي أكثر من مرة."));
+                    await RejectApprovedSourcePriceItemAsync(item.Item);
+                }
+                var existingIds = new HashSet<Guid>(
+                    State.MechanicalItems.Concat(State.ElectricalItems)
+                        .Select(item => item.Id));
+                var conflictingIds = itemIds.Where(existingIds.Contains).ToList();
+                if (conflictingIds.Count > 0)
+                {
+                    var result = await _mediator.Send(
+                        new ApproveResidualSourcePriceProposalCommand(
+                            State.ProjectId, conflictingIds));
+                    if (result.Status != ResidualSourcePriceResolutionStatus.Approved)
+                        throw new InvalidOperationException(
+                            L("The price approval no longer matches the selected source items. No BOQ item was added.",
+                                "لم تعد الموافقة السعرية متطابقة مع بنود المصدر المحددة. لم تتم إضافة أي بند من المقايسة."));
+                }
+                SyncState(true, true);
+                var mechanicalBefore = State.MechanicalItems.Count;
+                var electricalBefore = State.ElectricalItems.Count;
+                foreach (var item in batch.Items)
+                {
+                    var destination = item.SourceFileName.StartsWith(
+                        SourcePriceApprovalStore.MechanicalSourceFileName,
+                        StringComparison.OrdinalIgnoreCase)
+                        ? MepDiscipline.Mechanical : MepDiscipline.Electrical;
+                    item.Item.Audit = string.Join(" ",
+                        new[] { item.Item.Audit, "LocalManualAuthorized", "SourcePartitionReducedToEntryDiscriminators" }
+                            .Where(value => !string.IsNullOrWhiteSpace(value)));
+                    AddBreakdownItems(destination, [item.Item], "Manual");
+                }
+                foreach (var item in batch.ResidualItems)
+                {
+                    item.Item.Audit = string.Join(" ",
+                        new[] { item.Item.Audit, "LocalManualAuthorized", "SourcePartitionReducedToEntryDiscriminators",
+                            "ResidualSourcePriceApproved" }
+                            .Where(value => !string.IsNullOrWhiteSpace(value)));
+                    AddBreakdownItems(item.Discipline, [item.Item], "Manual");
+                }
+                State.ExportQsMode = false;
+                // Commit the reviewed source visibility change in the same save
+                // as the manual items: either the persisted batch and metadata appear
+                // together, or the previous project remains unchanged.
+                using var registry = new FileStream(index.RegistryPath,
+                    FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(batch.MetadataJson);
+                await registry.WriteAsync(bytes, token);
+                await registry.FlushAsync(token);
+                registry.Close();
+                try
+                {
+                    await SaveStateAsync();
+                    var metadataHash = System.Security.Cryptography.SHA256.HashData(bytes);
+                    var allowed = batch.ResidualItems.Select(item => item.SourceRowKey)
+                        .OrderBy(value => value, StringComparer.Ordinal).ToArray();
+                    if (State.ManualSourceRegistries.Any(registry
+                        => registry.File.SequenceEqual(metadataHash)
+                            && registry.AllowedRows.SequenceEqual(allowed)))
+                        PublishManualSourceRevision(batch.File.Select(file => file.RelativePath ?? file.Path),
+                            batch.CustomPartitionKeys);
+                }
+                catch (Exception ex)
+                {
+                    // Remove the rows added by this batch before reporting the failure.
+                    State.MechanicalItems.RemoveRange(mechanicalBefore,
+                        State.MechanicalItems.Count - mechanicalBefore);
+                    State.ElectricalItems.RemoveRange(electricalBefore,
+                        State.ElectricalItems.Count - electricalBefore);
+                    State.ManualSourceRegistries.RemoveAll(record
+                        => record.File.SequenceEqual(System.Security.Cryptography.SHA256.HashData(bytes))
+                            && record.AllowedRows.SequenceEqual(batch.ResidualItems.Select(item => item.SourceRowKey)
+                                .OrderBy(value => value, StringComparer.Ordinal)));
+                    State.ImportAudits.RemoveAll(report => report.FileRecords.Any(record
+                        => record.AccountingRole == SourceAccountingRole.ReviewedMepPartition.ToString()
+                            && record.RelativePath == ManualSourceIndex.PartitionFile));
+                    foreach (var file in batch.File) try { File.Delete(file.Path); } catch
+                    { }
+                    ReloadCollections();
+                    _engineeringDependencyProject = Guid.Empty;
+                    _costVersionKey = string.Empty;
+                    RecalculateExportEligibility();
+                    PriceReview.ItemsChanged();
+                    throw new InvalidOperationException(
+                        L("The reviewed source could not be saved. Manual items and source-partition metadata were not added.",
+                            "تعذر حفظ المصدر المعتمد. لم تتم إضافة البنود اليدوية أو بيانات تقسيم المصدر."), ex);
+                }
+                TrimOperationLogs();
+                ReloadCollections();
+                _engineeringDependencyProject = Guid.Empty;
+                _costVersionKey = string.Empty;
+                RecalculateExportEligibility();
+                PriceReview.ItemsChanged();
+                await _partitions.DisposeAsync();
+                _partitions = await _partitionRegistries.CloseAndClaimAsync(
+                    State.ManualSourceRegistries);
+                RefreshSourcePartitionPresentation();
+                // Revalidate against an independent current snapshot, not the
+                // registry-close validator itself.
+                index.EnsureCurrent(CaptureSourcePartitionSnapshot());
+                Status = L("Reviewed BOQ items added as a separate batch",
+                    "تمت إضافة البنود المعتمدة من المقايسة كدُفعة منفصلة");
+                ProgressDetail = $"{batch.Items.Count + batch.ResidualItems.Count} rows added · local registry saved";
+                applied = true;
+            });
+        return applied;
+    }
+
+    public string OperationTitle => _operationTitle;
+    public string OperationSubtitle => _paused
+        ? L("Paused safely", "متوقف مؤقتًا بأمان")
+        : _pauseRequested
+            ? L("Pausing after current step…", "جارٍ الإيقاف بعد الخطوة الحالية…")
+            : _operationSubtitle;
+    public string OperationHelperText => _paused
+        ? L("Paused. Resume to continue, or cancel safely.", "متوقف مؤقتًا. يمكنك المتابعة أو الإلغاء بأمان.")
+        : L("You can continue working. This job will keep running.", "يمكنك مواصلة العمل. ستستمر العملية في الخلفية.");
+    public string ProgressCountText => _progressCountText;
+    public string PauseGlyph => _pauseRequested ? "▶" : "Ⅱ";
+
+}

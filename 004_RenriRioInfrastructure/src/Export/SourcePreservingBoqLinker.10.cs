@@ -1,0 +1,5 @@
+namespace RenriRio.Infrastructure.Export;
+
+internal static partial class SourcePreservingBoqLinker
+{
+}

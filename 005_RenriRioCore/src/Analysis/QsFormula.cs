@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace RenriRio.Core.Analysis;
+
+public sealed class QsFormula
+{
+   private static readonly ConcurrentDictionary<string, QsFormula> Cache = new(StringComparer.Ordinal);
+   private readonly Node root;
+   private QsFormula(string expression) { root = new Parser(expression.TrimStart('=')).Parse(); }
+   public static QsFormula Compile(string expression) { if (expression.Length > 32_768 || expression.Length == 0) throw new InvalidDataException("Formula length is outside the safe limit."); if (Cache.TryGetValue(expression, out var f)) return f; var compiled = new QsFormula(expression); if (Cache.Count < 4096) Cache.TryAdd(expression, compiled); return compiled; }
+   public decimal Evaluate(Func<string,decimal> cell) => root.Value(cell);
+   public static IEnumerable<string> References(string expression) => Regex.Matches(expression, @"\$?[A-Z]{1,3}\$?[0-9]+", RegexOptions.CultureInvariant).Select(m => m.Value.Replace("$", ""));
+   public static string Translate(string expression, int rowOffset, int columnOffset = 0, bool moveAbsolute = false) => Regex.Replace(expression, @"(\$?)([A-Z]{1,3})(\$?)([0-9]+)", m => { var parsed = ParseAddress(m.Value); var col = parsed.Column + (moveAbsolute || m.Groups[1].Value.Length == 0 ? columnOffset : 0); var row = parsed.Row + (moveAbsolute || m.Groups[3].Value.Length == 0 ? rowOffset : 0); if (col < 1 || row < 1) throw new InvalidDataException("Formula translation moved outside the worksheet."); return m.Groups[1].Value + ColumnName(col) + m.Groups[3].Value + row.ToString(CultureInfo.InvariantCulture); }, RegexOptions.CultureInvariant);
+   public static (int Column, int Row) ParseAddress(string address) { var s = address.AsSpan(); int i = s.StartsWith("$") ? 1 : 0, start = i, col = 0; while (i < s.Length && s[i] is >= 'A' and <= 'Z') { checked { col = col * 26 + s[i++] - 'A' + 1; } } if (i == start) throw new InvalidDataException("Invalid analysis cell address: " + address); if (i < s.Length && s[i] == '$') i++; if (i == s.Length || !int.TryParse(s[i..], NumberStyles.None, CultureInfo.InvariantCulture, out var row)) throw new InvalidDataException("Invalid analysis cell address: " + address); return (col, row); }
+   public static string ColumnName(int column) { string name = ""; while (column > 0) { column--; name = (char)('A' + column % 26) + name; column /= 26; } return name; }
+   private abstract record Node { public abstract decimal Value(Func<string,decimal> cell); public virtual IEnumerable<decimal> Values(Func<string,decimal> cell) { yield return Value(cell); } }
+   private sealed record Number(decimal NumberValue) : Node { public override decimal Value(Func<string,decimal> cell) => NumberValue; }
+   private sealed record Reference(string Address) : Node { public override decimal Value(Func<string,decimal> cell) => cell(Address.Replace("$", "")); }
+   private sealed record Range(string Start,string End) : Node { public override decimal Value(Func<string,decimal> cell) => throw new InvalidDataException("A range requires an aggregate function."); public override IEnumerable<decimal> Values(Func<string,decimal> cell) { var (c1,r1) = ParseAddress(Start); var (c2,r2) = ParseAddress(End); if (c2 < c1 || r2 < r1 || (long)(c2-c1+1)*(r2-r1+1) > 10000) throw new InvalidDataException("Invalid analysis formula range."); for (var row=r1; row<=r2; row++) for (var col=c1; col<=c2; col++) yield return cell(ColumnName(col) + row.ToString(CultureInfo.InvariantCulture)); } }
+   private sealed record Binary(string Op,Node Left,Node Right) : Node { public override decimal Value(Func<string,decimal> cell) { var left=Left.Value(cell); var right=Right.Value(cell); return Op switch { "+" => left+right, "-" => left-right, "*" => left*right, "/" => right==0 ? throw new DivideByZeroException("Analysis divisor is zero.") : left/right, "^" => (decimal)Math.Pow((double)left,(double)right), "=" => left==right ? 1 : 0, "<>" => left!=right ? 1 : 0, ">" => left>right ? 1 : 0, "<" => left<right ? 1 : 0, ">=" => left>=right ? 1 : 0, "<=" => left<=right ? 1 : 0, _ => throw new InvalidDataException("Unsupported operator.") }; } }
+   private sealed record Call(string Name,Node[] Arguments) : Node { public override decimal Value(Func<string,decimal> cell) { if (Name == "IF" && Arguments.Length == 3) return Arguments[0].Value(cell) != 0 ? Arguments[1].Value(cell) : Arguments[2].Value(cell); if (Name == "AND") return Arguments.All(a => a.Value(cell) != 0) ? 1 : 0; if (Name == "PI" && Arguments.Length == 0) return 3.14159265358979m; if ((Name == "ROUNDUP" || Name == "ROUNDDOWN") && Arguments.Length == 2) { var n = Arguments[0].Value(cell); var p = Arguments[1].Value(cell); if (p != decimal.Truncate(p) || p < -12 || p > 12) throw new InvalidDataException("Invalid ROUNDUP precision."); var scale = (decimal)Math.Pow(10, (double)p); return Math.Sign(n) * (Name == "ROUNDUP" ? decimal.Ceiling(Math.Abs(n) * scale) : decimal.Floor(Math.Abs(n) * scale)) / scale; } var values = Arguments.SelectMany(a => a.Values(cell)).ToArray(); return Name switch { "SUM" => values.Sum(), "COUNT" => values.Length, "MAX" => values.Max(), "MIN" => values.Min(), "AVERAGE" => values.Length == 0 ? throw new DivideByZeroException("AVERAGE requires a value.") : values.Average(), "ABS" => Math.Abs(values.Single()), "ROUND" => Round(values), _ => throw new InvalidDataException("Unsupported Excel analysis function: " + Name) }; } private static decimal Round(decimal[] values) { var places = values[1]; if (places != decimal.Truncate(places) || places < -12 || places > 12) throw new InvalidDataException("Invalid ROUND precision."); if (places >= 0) return decimal.Round(values[0], (int)places, MidpointRounding.AwayFromZero); var scale = (decimal)Math.Pow(10, (double)(-places)); return decimal.Round(values[0] / scale, 0, MidpointRounding.AwayFromZero) * scale; } }
+   private sealed class Parser
+   {
+      private readonly string[] tokens;
+      private int position;
+      private int depth;
+      public Parser(string expression) => tokens = Tokenize(expression);
+      private string Peek => position < tokens.Length ? tokens[position] : "";
+      private string Take() => position < tokens.Length ? tokens[position++] : throw new InvalidDataException("Incomplete analysis formula.");
+      public Node Parse() { var node = Comparison(); if (position != tokens.Length) throw new InvalidDataException("Unexpected formula token: " + Peek); return node; }
+      private Node Comparison() { var node = Add(); while (Peek is "=" or "<>" or "<" or ">" or "<=" or ">=") node = new Binary(Take(), node, Add()); return node; }
+      private Node Add() { var node = Multiply(); while (Peek is "+" or "-") node = new Binary(Take(), node, Multiply()); return node; }
+      private Node Multiply() { var node = Power(); while (Peek is "*" or "/") node = new Binary(Take(), node, Power()); return node; }
+      private Node Power() { var node = Atom(); while (Peek == "%") { Take(); node = new Binary("/", node, new Number(100)); } if (Peek == "^") { Take(); checked { depth++; } if (depth > 64) throw new InvalidDataException("Formula nesting exceeds the safe limit."); node = new Binary("^", node, Power()); depth--; } return node; }
+      private Node Atom() { checked { depth++; } if (depth > 64) throw new InvalidDataException("Formula nesting exceeds the safe limit."); try { return AtomCore(); } finally { depth--; } }
+      private Node AtomCore() { if (Peek is "+" or "-") return new Binary(Take(), new Number(0), Atom()); var t = Take(); if (t == "(") { var n = Comparison(); Require(")"); return n; } if (decimal.TryParse(t,NumberStyles.Float,CultureInfo.InvariantCulture,out var number)) return new Number(number); if (Peek == "(") { Take(); var args = new List<Node>(); if (Peek != ")") { args.Add(Comparison()); while (Peek == ",") { Take(); args.Add(Comparison()); } } Require(")"); bool validArity = t switch { "IF" => args.Count == 3, "ROUND" or "ROUNDUP" or "ROUNDDOWN" => args.Count == 2, "ABS" => args.Count == 1, "PI" => args.Count == 0, "COUNT" or "SUM" => args.Count >= 0, "AVERAGE" or "MIN" or "MAX" or "AND" => args.Count > 0, _ => false }; if (!validArity) throw new InvalidDataException("Unsupported function or argument count: " + t); return new Call(t, args.ToArray()); } QsFormula.ParseAddress(t); if (Peek == ":") { Take(); var end = Take(); QsFormula.ParseAddress(end); return new Range(t, end); } return new Reference(t); }
+      private void Require(string value) { if (Take() != value) throw new InvalidDataException("Expected formula token " + value); }
+      private static string[] Tokenize(string value) { var matches = Regex.Matches(value, @"\s+|(?:\d+(?:\.\d*)?|\.\d+)(?:[Ee][+-]?\d+)?|\$?[A-Z]+\$?\d*|<>|<=|>=|[+\-*/^%=<>(),:]", RegexOptions.CultureInvariant); if (string.Concat(matches.Select(m=>m.Value)) != value) throw new InvalidDataException("Unsupported formula syntax: " + value); if (matches.Count > 4096) throw new InvalidDataException("Formula token count exceeds the safe limit."); return matches.Select(m => m.Value).Where(v => !string.IsNullOrWhiteSpace(v)).ToArray(); }
+   }
+}

@@ -1,0 +1,8 @@
+namespace RenriRio.Core.Classification;
+
+public enum MepRelevance { ConfirmedMep, ConfirmedNonMep, Ambiguous }
+/// <summary>
+/// Levels run from 1 upward, from Workbook to Item.
+/// </summary>
+public enum PricingDetectionLevel { Workbook = 1, Sheet, Section, Package, Item }
+public enum CostReadingStatus { Ready, NeedReview, Rejected, ManuallyCorrected }

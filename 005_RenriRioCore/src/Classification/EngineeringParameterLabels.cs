@@ -1,0 +1,88 @@
+using RenriRio.Core.Domain;
+
+namespace RenriRio.Core.Classification;
+
+/// <summary>Bilingual captions for structured equipment and cable data.</summary>
+public static class EngineeringParameterLabels
+{
+    private static readonly IReadOnlyDictionary<string, LocalizedText> Labels =
+        new Dictionary<string, LocalizedText>
+        {
+            ["nominal.dn"] = new("Nominal size (DN)", "المقاس الاسمي (DN)"),
+            ["outside-diameter.mm"] = new("Outside diameter (mm)", "القطر الخارجي (مم)"),
+            ["size.mm"] = new("Stated size (mm)", "المقاس المذكور (مم)"),
+            ["size.in"] = new("Stated size (inch)", "المقاس المذكور (بوصة)"),
+            ["wall.mm"] = new("Wall thickness (mm)", "سمك الجدار (مم)"),
+            ["pn"] = new("Nominal pressure class (PN)", "فئة الضغط الاسمي (PN)"),
+            ["thickness.mm"] = new("Stated thickness (mm)", "السمك المذكور (مم)"),
+            ["sdr"] = new("Diameter/wall ratio (SDR)", "نسبة القطر إلى السمك (SDR)"),
+            ["schedule"] = new("Pipe schedule", "تصنيف سمك المواسير"),
+            ["material"] = new("Material", "الخامة"),
+            ["material.conductor"] = new("Conductor material", "خامة الموصل"),
+            ["capacity.l"] = new("Capacity (L)", "السعة (لتر)"),
+            ["capacity.m3"] = new("Capacity (m³)", "السعة (م³)"),
+            ["capacity.tr"] = new("Cooling duty (TR)", "سعة التبريد (طن تبريد)"),
+            ["cooling.kw"] = new("Cooling duty (kW)", "قدرة التبريد (كيلووات)"),
+            ["heating.kw"] = new("Heating duty (kW)", "قدرة التسخين (كيلووات)"),
+            ["power.kw"] = new("Stated power (kW)", "القدرة المذكورة (كيلووات)"),
+            ["power.w"] = new("Power (W)", "القدرة (وات)"),
+            ["power.hp"] = new("Power (HP)", "القدرة (حصان)"),
+            ["power.kva"] = new("Apparent power (kVA)", "القدرة الظاهرية (كيلوفولت أمبير)"),
+            ["power.kvar"] = new("Reactive power (kvar)", "القدرة غير الفعالة (كيلوفار)"),
+            ["flow.m3h"] = new("Flow (m³/h)", "التدفق (م³/ساعة)"),
+            ["flow.ls"] = new("Flow (L/s)", "التدفق (لتر/ثانية)"),
+            ["flow.cfm"] = new("Airflow (CFM)", "تدفق الهواء (قدم³/دقيقة)"),
+            ["flow.lmin"] = new("Flow (L/min)", "التدفق (لتر/دقيقة)"),
+            ["flow.m3day"] = new("Flow (m³/day)", "التدفق (م³/يوم)"),
+            ["flow.gpm"] = new("Flow (GPM; gallon basis requires confirmation)",
+                "التدفق (جالون/دقيقة؛ يلزم تأكيد نوع الجالون)"),
+            ["head.m"] = new("Pump head (m)", "رفع المضخة (م)"),
+            ["pressure.bar"] = new("Stated pressure (bar)", "الضغط المذكور (بار)"),
+            ["pressure.pa"] = new("Pressure (Pa)", "الضغط (باسكال)"),
+            ["pressure.kpa"] = new("Pressure (kPa)", "الضغط (كيلوباسكال)"),
+            ["pressure.mpa"] = new("Pressure (MPa)", "الضغط (ميجاباسكال)"),
+            ["pressure.psi"] = new("Pressure (psi)", "الضغط (psi)"),
+            ["voltage.v"] = new("Voltage (V)", "الجهد (فولت)"),
+            ["voltage.kv"] = new("Voltage (kV)", "الجهد (كيلوفولت)"),
+            ["current.a"] = new("Current (A)", "التيار (أمبير)"),
+            ["breaking.ka"] = new("Breaking rating (kA)", "قدرة القطع (كيلوأمبير)"),
+            ["phases"] = new("Phases", "عدد الأوجه"),
+            ["poles"] = new("Poles", "عدد الأقطاب"),
+            ["cores"] = new("Cable cores", "عدد قلوب الكابل"),
+            ["crosssection.mm2"] = new("Conductor area (mm²)", "مساحة مقطع الموصل (مم²)"),
+            ["insulation"] = new("Insulation", "العزل"),
+            ["armour"] = new("Armour", "التدريع"),
+            ["sheath"] = new("Sheath", "الغلاف"),
+            ["ip"] = new("IP rating", "درجة الحماية IP"),
+            ["ik"] = new("IK rating", "مقاومة الصدمات IK"),
+            ["width.mm"] = new("Width (mm)", "العرض (مم)"),
+            ["height.mm"] = new("Height (mm)", "الارتفاع (مم)"),
+            ["depth.m"] = new("Depth (m)", "العمق (م)"),
+            ["length.m"] = new("Length (m)", "الطول (م)"),
+            ["insulation.mm"] = new("Insulation thickness (mm)", "سمك العزل (مم)"),
+            ["load.class"] = new("Load class", "فئة التحميل"),
+            ["fire.minutes"] = new("Fire rating (min)", "تصنيف الحريق (دقيقة)"),
+            ["fire.hours"] = new("Fire rating (h)", "تصنيف الحريق (ساعة)"),
+            ["protocol"] = new("Communication protocol", "بروتوكول الاتصال"),
+            ["configuration"] = new("Configuration", "التكوين"),
+            ["joining"] = new("Jointing method", "طريقة الوصل"),
+            ["refrigerant"] = new("Refrigerant", "وسيط التبريد"),
+            ["frequency.hz"] = new("Frequency (Hz)", "التردد (هرتز)"),
+            ["capacity.ah"] = new("Battery capacity (Ah)", "سعة البطارية (أمبير ساعة)"),
+            ["energy.kwh"] = new("Energy (kWh)", "الطاقة (كيلووات ساعة)"),
+            ["runtime.min"] = new("Runtime (min)", "زمن التشغيل (دقيقة)"),
+            ["temperature.c"] = new("Temperature (°C)", "درجة الحرارة (°م)"),
+            ["temperature.k"] = new("Colour temperature (K)", "حرارة اللون (كلفن)"),
+            ["lumens"] = new("Luminous flux (lm)", "التدفق الضوئي (لومن)"),
+            ["efficiency.cop"] = new("COP", "معامل الأداء COP"),
+            ["power.wm"] = new("Linear power (W/m)", "القدرة لكل متر (وات/م)"),
+            ["recovery.lh"] = new("Recovery rate (L/h)", "معدل استعادة المياه الساخنة (لتر/ساعة)"),
+            ["gas.type"] = new("Detected gas", "الغاز المقاس"),
+            ["range.ppm"] = new("Concentration (ppm)", "التركيز (جزء في المليون)"),
+            ["battery.chemistry"] = new("Battery chemistry", "نوع كيمياء البطارية"),
+            ["filter.class"] = new("Filter class", "فئة المرشح")
+        };
+
+    public static string? Get(string key, AppLanguage language)
+        => Labels.GetValueOrDefault(key)?.Get(language);
+}

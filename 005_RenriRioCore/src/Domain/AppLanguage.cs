@@ -1,0 +1,6 @@
+namespace RenriRio.Core.Domain;
+
+/// <summary>
+/// English is the default value.
+/// </summary>
+public enum AppLanguage { English, Arabic }

@@ -1,0 +1,31 @@
+namespace RenriRio.Core.Domain;
+
+/// <summary>
+/// Starts at 1, so a zeroed value is not a valid source type.
+/// </summary>
+public enum CostSourceType
+{
+    PreviousProject = 1,
+    MaterialPriceList,
+    PaymentOrder,
+    PreviousTenderBreakdown,
+    Quotation,
+    SupplierOffer,
+    Invoice,
+    PurchaseOrder,
+    TenderStudy,
+    Boq,
+    Specification,
+    TechnicalSubmittal,
+    ProductCatalogue,
+    Other
+}
+
+/// <summary>
+/// Starts at 1, so zero is not a named status.
+/// </summary>
+public enum CostDataStatus { Imported = 1, NeedsReview, Verified, Rejected, Archived }
+/// <summary>
+/// NotStated is the default.
+/// </summary>
+public enum CostVatStatus { NotStated, Included, Excluded, OtherRate }

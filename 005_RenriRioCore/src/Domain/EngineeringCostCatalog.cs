@@ -1,0 +1,124 @@
+namespace RenriRio.Core.Domain;
+
+/// <summary>
+/// Material is the default kind.
+/// </summary>
+public enum EngineeringCostKind
+{
+    Material,
+    Labour,
+    Plant,
+    Accessories,
+    Fittings,
+    Supports,
+    Insulation,
+    Consumables,
+    Tools,
+    Testing,
+    Commissioning
+}
+
+/// <summary>
+/// Low is the default confidence.
+/// </summary>
+public enum EngineeringConfidenceLevel { Low, Medium, High }
+
+/// <summary>
+/// Draft is the default participation.
+/// </summary>
+public enum EngineeringCostParticipation
+{
+    Draft,
+    Additional,
+    IncludedInBoq,
+    CoveredElsewhere,
+    Excluded,
+    ByOthers
+}
+
+/// <summary>
+/// Starts at 1, so zero is not a named evidence level.
+/// </summary>
+public enum EngineeringEvidenceLevel
+{
+    DirectProject = 1,
+    DerivedProject,
+    ProjectEstimate,
+    Benchmark,
+    EngineerInput
+}
+
+/// <summary>
+/// Unknown is the default document kind.
+/// </summary>
+public enum EngineeringDocumentKind
+{
+    Unknown,
+    Boq,
+    Layout,
+    Schedule,
+    Riser,
+    SingleLineDiagram,
+    Specification,
+    ArchitecturalGeometry
+}
+
+/// <summary>
+/// BuildingOutline is the default role.
+/// </summary>
+public enum EngineeringGeometryRole
+{
+    BuildingOutline,
+    RoomOutline,
+    Corridor,
+    Shaft,
+    Riser,
+    Route,
+    Equipment,
+    Panel,
+    DrainPoint,
+    ServiceZone
+}
+
+/// <summary>
+/// Unknown is the default system role.
+/// </summary>
+public enum EngineeringSystemRole
+{
+    Unknown,
+    Main,
+    Branch,
+    Header,
+    Riser,
+    Drop,
+    Stack,
+    FinalConnection,
+    Distribution,
+    Backbone,
+    Terminal,
+    Loop,
+    Return,
+    Supply,
+    Exhaust,
+    Intake
+}
+
+/// <summary>
+/// Measure kinds, with DN and NB kept as separate members.
+/// </summary>
+public enum EngineeringMeasureKind
+{
+    NominalDN,
+    NominalNB,
+    OutsideDiameter,
+    MetricSize,
+    InchSize,
+    ConductorArea,
+    Dimensions,
+    Power,
+    CoolingCapacity,
+    Airflow,
+    Flow,
+    Head,
+    Voltage
+}

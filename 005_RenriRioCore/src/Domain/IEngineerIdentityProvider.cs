@@ -1,0 +1,6 @@
+namespace RenriRio.Core.Domain;
+
+/// <summary>
+/// Supplies the current engineer identity.
+/// </summary>
+public interface IEngineerIdentityProvider { EngineerIdentity Current { get; } }

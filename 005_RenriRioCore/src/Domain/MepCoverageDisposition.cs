@@ -1,0 +1,6 @@
+namespace RenriRio.Core.Domain;
+
+/// <summary>
+/// ExistingDetector is the default disposition.
+/// </summary>
+public enum MepCoverageDisposition { ExistingDetector, RecoveredByFallback, Rejected, HiddenExcluded }

@@ -1,0 +1,7 @@
+namespace RenriRio.Core.Domain;
+
+/// <summary>
+/// Draft is the default status.
+/// </summary>
+public enum VariationStatus { Draft, Submitted, Pending, Approved, Rejected, Certified, Archived }
+public enum VariationType { Addition = 1, Omission, Substitution, Rework, ScopeChange }

@@ -1,0 +1,39 @@
+namespace RenriRio.Core.Intelligence;
+
+/// <summary>
+/// Canonical MEP product identity used for safe estimate aggregation.
+/// </summary>
+public sealed record MepCanonicalIdentity(
+    string CanonicalKey,
+    GeneralMepDiscipline Discipline,
+    string System,
+    string Family,
+    string Subfamily,
+    string ProductType,
+    string PrimaryObject,
+    string Material,
+    string Size,
+    string Diameter,
+    string Pn,
+    string Sdr,
+    string Schedule,
+    string Pressure,
+    string Capacity,
+    string Voltage,
+    string CableSize,
+    string CoreCount,
+    string Unit,
+    string SupplyScope,
+    string InstallationScope,
+    string WorkStage,
+    string Phase,
+    string Frequency,
+    string Amperage,
+    string BreakerRating,
+    string CableInsulation,
+    string CableArmour,
+    string IpRating,
+    string FireRating,
+    bool IsValid,
+    bool CanAggregate,
+    string Reason);

@@ -1,0 +1,16 @@
+namespace RenriRio.Core.PricingIntelligence;
+
+/// <summary>
+/// Members span unknown through verified and override states; order here is not numbered, so do not
+/// rely on it for ranking.
+/// </summary>
+public enum KnowledgeStatus { Unknown, Suggested, Known, ProjectSpecificationRequired, GeneralDefault, CountryDefault, ProjectSpecified, Verified, EngineerOverride, RequiresReview }
+public enum StandardAdoptionRole { IdentityOnly, InternationalReference, NationalReference, NationallyAdopted, LocallyRequired, CommonlyReferenced, ProjectSpecified }
+public enum ReferenceEvidenceKind { UnverifiedRecommendation, VerifiedOfficialMetadata, VerifiedTechnicalRequirement, ProjectSpecificationRequirement, GeneralEngineeringGuidance, ExpertReviewRequired }
+public enum ResponsibleParty { Contractor, Client, MainContractor, MepSubcontractor, SpecialistVendor, ByOthers, Shared, NotApplicable, Unknown, EngineerReviewRequired }
+public enum Applicability { Applicable, NotApplicable, ByClient, ByOthers, IncludedElsewhere, ReviewRequired }
+/// <summary>
+/// Unknown comes first, so it is the default value.
+/// </summary>
+public enum ProjectDocumentKind
+{ Unknown, Boq, Specification, ScopeMatrix, Contract, Subcontract, Clarification, Addendum, DesignCriteria, Drawing, Schedule, ManufacturerList, VendorList, PriceList, Quotation, PurchaseOrder, TechnicalSubmittal, CommercialOffer, Instruction, Variation, Catalogue }

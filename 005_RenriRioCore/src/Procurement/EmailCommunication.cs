@@ -1,0 +1,5 @@
+namespace RenriRio.Core.Procurement;
+
+public enum EmailProviderKind { Microsoft, Google }
+public enum EmailConnectionStatus { NotConfigured, Disconnected, Connected, NeedsReconnect }
+public enum ContactVerification { ImportedUnverified, VerifiedOfficial, VerifiedProjectSource, VerifiedPreviousQuotation, UserConfirmed, Stale, NeedsVerification }

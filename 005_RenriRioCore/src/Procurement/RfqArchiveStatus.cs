@@ -1,0 +1,2 @@
+namespace RenriRio.Core.Procurement;
+public enum RfqArchiveStatus { Draft, Attached, Sent, Revised }

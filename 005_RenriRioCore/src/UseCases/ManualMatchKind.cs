@@ -1,0 +1,3 @@
+namespace RenriRio.Core.UseCases;
+
+public enum ManualMatchKind { Exact, Normalized, TechnicalSuggestion }

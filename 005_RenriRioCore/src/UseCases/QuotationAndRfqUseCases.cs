@@ -1,0 +1,29 @@
+using System.Net.Mail;
+using RenriRio.Core.Domain;
+using RenriRio.Core.Ports;
+using RenriRio.Core.Procurement;
+
+namespace RenriRio.Core.UseCases
+{
+    public enum RfqSelectionAction { SelectVisible, SelectAll, InvertVisible, Clear }
+}
+
+namespace RenriRio.Core.Procurement
+{
+    public enum RfqPreparationStatus { Empty, Preparing, GeneratingAttachment, Ready, Failed }
+    public enum RfqSendMode { SupplierBatch, ManualDirect, TestToSelf }
+    public enum RfqRecipientEntryMode { Supplier, Manual }
+    public enum RfqClassificationSource { MANUAL_OVERRIDE, CANONICAL_RULES, EXISTING_VALID_MAPPING, CONTROLLED_FALLBACK }
+    public enum RfqClassificationConfidence { LOW, MEDIUM, HIGH }
+    public enum RfqVendorFallbackLevel
+    {
+        /// <summary>
+        /// Explicit numbers rank the levels from narrowest match at one to broadest at five.
+        /// </summary>
+        EXACT_FAMILY = 1,
+        SUBFAMILY = 2,
+        PARENT_CATEGORY = 3,
+        SYSTEM_SPECIALIST = 4,
+        PACKAGE_SUPPLIER = 5,
+    }
+}

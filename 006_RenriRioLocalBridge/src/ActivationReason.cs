@@ -1,0 +1,15 @@
+namespace RenriRio.LocalBridge;
+
+/// <summary>
+/// Tells the main app why it is being activated; authorization requests send RestoreFromQuickDrop.
+/// </summary>
+public enum ActivationReason
+{
+    NormalColdStart,
+    RestoreFromQuickDrop,
+    QuickDropClosed,
+    OpenFromQuickDrop,
+    TrayRestore,
+    ExternalActivation,
+    CrashRecovery
+}
