@@ -9,12 +9,8 @@ using System.Windows.Media;
 using RenriRio.Core;
 using RenriRio.Core.Analysis;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Models;
-using RenriRio.Infrastructure.Local;
 using System.Windows.Data;
-using RenriRio.Infrastructure.Network;
 using RenriRio.Infrastructure.Persistence;
-using RenriRio.Infrastructure.Tenders;
 using RenriRio.Wpf.ViewModels;
 
 namespace RenriRio.Wpf;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Data;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Interfaces;
 using RenriRio.Core.UseCases;
 using RenriRio.Wpf.Services;
 using Microsoft.Win32;

@@ -15,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Interfaces;
 using RenriRio.Core.UseCases;
 using RenriRio.Wpf.ViewModels;
 

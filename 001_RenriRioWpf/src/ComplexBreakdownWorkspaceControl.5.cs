@@ -1,6 +1,4 @@
 using RenriRio.Core.Domain;
-using RenriRio.Core.Services;
-using RenriRio.Wpf.Converters;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.ViewModels;
 using System.Data;

@@ -11,7 +11,6 @@ using System.Windows.Media;
 using RenriRio.Core.Analysis;
 using RenriRio.Core.Diagnostics;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Takeoff;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Wpf.Controls;

@@ -12,8 +12,6 @@ using System.Windows.Media;
 using RenriRio.Core.Domain;
 using RenriRio.Core.PricingIntelligence;
 using RenriRio.Core.UseCases;
-using RenriRio.Infrastructure.Rates;
-using RenriRio.Infrastructure.Storage;
 using RenriRio.Wpf.Controls;
 
 namespace RenriRio.Wpf;

@@ -14,8 +14,6 @@ using RenriRio.Infrastructure;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.Services;
-using RenriRio.Wpf.Support;
-using RenriRio.Wpf.Windows;
 namespace RenriRio.Wpf;
 
 public partial class ExportPackageControl

@@ -13,7 +13,6 @@ using RenriRio.Infrastructure.Import;
 using RenriRio.Infrastructure.Persistence;
 using RenriRio.LocalBridge;
 using RenriRio.Wpf.Controls;
-using RenriRio.Wpf.Presentation;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.ViewModels;
 using System.IO;

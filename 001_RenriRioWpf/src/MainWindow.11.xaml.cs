@@ -12,7 +12,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using WpfPoint = System.Windows.Point;
-using RenriRio.Core.Application;
 using RenriRio.Core.Domain;
 using RenriRio.Wpf.ViewModels;
 using RenriRio.Wpf.Controls;

@@ -1,9 +1,7 @@
 using RenriRio.Core.Abstractions;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Extraction;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Data;
-using RenriRio.Infrastructure.Licensing;
 using RenriRio.Infrastructure.Persistence;
 using System.Collections.Concurrent;
 using System.ComponentModel;

@@ -13,7 +13,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Exports;
 using RenriRio.Wpf.CommercialAccess;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.ViewModels;

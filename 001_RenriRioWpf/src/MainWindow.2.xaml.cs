@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Services;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.ViewModels;

@@ -8,7 +8,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using RenriRio.Core.Configuration;
 using RenriRio.Core.Domain;
 using RenriRio.Infrastructure.Persistence;
 using RenriRio.Wpf.CommercialAccess;

@@ -11,7 +11,6 @@ using System.Windows.Interop;
 using System.Windows.Shell;
 using System.Windows.Threading;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Services;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.Authentication;
 

@@ -10,10 +10,8 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using RenriRio.Core.Abstractions;
-using RenriRio.Infrastructure.ProjectIntegration;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.CommercialAccess;
-using RenriRio.Wpf.Models;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.ViewModels;
 using WebView2Control = Microsoft.Web.WebView2.Wpf.WebView2;
@@ -22,7 +20,6 @@ using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using RenriRio.LocalBridge;
 using RenriRio.Core.Domain;
-using RenriRio.Wpf.Companion;
 using WpfClipboard = System.Windows.Clipboard;
 
 namespace RenriRio.Wpf;

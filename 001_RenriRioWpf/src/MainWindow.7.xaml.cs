@@ -7,7 +7,6 @@ using RenriRio.Core.Domain;
 using RenriRio.Core.UseCases;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.Services;
-using RenriRio.Wpf.Services.Licensing;
 using RenriRio.Wpf.ViewModels;
 
 namespace RenriRio.Wpf;

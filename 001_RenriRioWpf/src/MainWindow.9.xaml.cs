@@ -1,9 +1,6 @@
 using RenriRio.Core.Domain;
 using RenriRio.Core.Classification;
 using RenriRio.Core.UseCases;
-using RenriRio.Infrastructure.Adobe;
-using RenriRio.Infrastructure.Desktop;
-using RenriRio.Infrastructure.Excel;
 using RenriRio.Infrastructure.Email;
 using RenriRio.Infrastructure.Persistence;
 using RenriRio.Wpf.Authentication;

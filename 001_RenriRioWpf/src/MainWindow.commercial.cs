@@ -8,7 +8,6 @@ using RenriRio.Core.Diagnostics;
 using RenriRio.Core.Domain;
 using RenriRio.Wpf.CommercialAccess;
 using RenriRio.Wpf.Controls;
-using RenriRio.Wpf.Localization;
 
 namespace RenriRio.Wpf;
 

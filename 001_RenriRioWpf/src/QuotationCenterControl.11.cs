@@ -1,9 +1,6 @@
 using Microsoft.Win32;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
-using RenriRio.Core.Projects;
-using RenriRio.Core.Pricing.Baseline;
-using RenriRio.Core.Services;
 using RenriRio.Infrastructure;
 using RenriRio.Infrastructure.Persistence;
 using RenriRio.LocalBridge;

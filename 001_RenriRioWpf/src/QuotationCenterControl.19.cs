@@ -6,7 +6,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
-using RenriRio.Core.Services;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Import;

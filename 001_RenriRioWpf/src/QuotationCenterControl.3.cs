@@ -14,9 +14,6 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using System.Threading;
 using System.Threading.Tasks;
 using RenriRio.Core.Procurement;
-using RenriRio.Infrastructure.Localization;
-using RenriRio.Infrastructure.Connectivity;
-using RenriRio.Infrastructure.Mapping;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Email;
 

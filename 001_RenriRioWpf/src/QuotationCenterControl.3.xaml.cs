@@ -22,8 +22,6 @@ using Microsoft.Win32;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Analysis;
 using RenriRio.Core.Procurement;
-using RenriRio.Core.Valuation;
-using RenriRio.Core.Imports;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Persistence;
 

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using RenriRio.Wpf.Infrastructure;
 using RenriRio.Wpf.ViewModels;
 using RenriRio.Wpf.Controls;
 using RenriRio.Core.Domain;

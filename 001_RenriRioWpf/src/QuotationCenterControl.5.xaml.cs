@@ -8,7 +8,6 @@ using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Export;
-using RenriRio.Infrastructure.Excel;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.CommercialAccess;
 

@@ -14,11 +14,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using RenriRio.Core.Analysis;
-using RenriRio.Core.Calculations;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
 using RenriRio.Infrastructure.Organization;
-using RenriRio.Infrastructure.Procurement;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.ViewModels;
 

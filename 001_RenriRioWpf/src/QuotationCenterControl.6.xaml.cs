@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using RenriRio.Core.Application;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
 using RenriRio.Infrastructure.Export;

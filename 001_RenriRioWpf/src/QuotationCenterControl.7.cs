@@ -1,9 +1,6 @@
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using RenriRio.Core.Catalog;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Engineering;
-using RenriRio.Core.Pricing;
 using RenriRio.Core.Procurement;
 using System.Buffers.Text;
 using System.Xml.Linq;

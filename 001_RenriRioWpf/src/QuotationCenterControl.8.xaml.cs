@@ -5,7 +5,6 @@ using System.Windows.Markup;
 using System.Windows.Media.Effects;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
-using RenriRio.Core.Tendering;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Organization;
 using RenriRio.Infrastructure.Persistence;

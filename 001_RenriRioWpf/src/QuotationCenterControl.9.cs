@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using RenriRio.Core.Procurement;
 using RenriRio.Core;
-using RenriRio.Wpf.Icons;
-using RenriRio.Wpf.Ribbon;
 using AppClipboard = System.Windows.Clipboard;
 using AppOrientation = System.Windows.Controls.Orientation;
 using static RenriRio.Core.Procurement.QuotationComparisonPolicy;

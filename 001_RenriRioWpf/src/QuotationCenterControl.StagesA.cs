@@ -1,8 +1,5 @@
-using RenriRio.Core.Ai;
-using RenriRio.Core.Comparison;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
-using RenriRio.Core.Vendors;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.ViewModels;
 using Microsoft.Win32;

@@ -13,7 +13,6 @@ using RenriRio.Core;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
 using RenriRio.Infrastructure.Email;
-using RenriRio.Infrastructure.Excel;
 using RenriRio.Infrastructure.Persistence;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;

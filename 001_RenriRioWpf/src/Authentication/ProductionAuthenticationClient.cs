@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Net.Http.Headers;
 using System.Security.Principal;
 using System.Text.Json;
-using RenriRio.Core.Licenses;
 
 namespace RenriRio.Wpf.Authentication;
 

@@ -1,4 +1,3 @@
-using RenriRio.Infrastructure.DesktopAuthentication;
 
 namespace RenriRio.Wpf.Authentication;
 

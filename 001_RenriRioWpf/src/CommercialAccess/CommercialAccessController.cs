@@ -1,7 +1,6 @@
 using System.Net.Mail;
 using RenriRio.Wpf.Authentication;
 using RenriRio.Wpf.Controls;
-using RenriRio.Wpf.ProjectData;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.ViewModels;
 

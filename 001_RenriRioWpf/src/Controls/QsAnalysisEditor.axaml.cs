@@ -1,12 +1,7 @@
-using RenriRio.Application.Analysis;
-using RenriRio.Application.Viewer;
 using RenriRio.Core.Analysis;
 using RenriRio.Core.Analysis.Dynamic;
-using RenriRio.Core.BuildingBlocks;
 using RenriRio.Core.Domain;
-using RenriRio.Core.FormulaEngine;
 using RenriRio.Core.PricingIntelligence;
-using RenriRio.Core.Services;
 using RenriRio.Wpf.ViewModels;
 using System;
 using System.Collections.Generic;

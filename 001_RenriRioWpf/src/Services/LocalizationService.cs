@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Markup;
 using RenriRio.Core.Domain;
-using RenriRio.Wpf.Infrastructure;
 
 namespace RenriRio.Wpf.Services;
 

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Services;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;

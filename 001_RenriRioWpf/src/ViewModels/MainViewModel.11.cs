@@ -1,16 +1,9 @@
-using RenriRio.App;
 using RenriRio.Core.Abstractions;
 using RenriRio.Core.Domain;
 using RenriRio.Core.UseCases;
-using RenriRio.Infrastructure.Education;
 using RenriRio.Infrastructure.Export;
-using RenriRio.Infrastructure.ExcelDataModel;
-using RenriRio.Infrastructure.Knowledge;
-using RenriRio.Infrastructure.LocalWorkspace;
 using RenriRio.LocalBridge;
 using RenriRio.Infrastructure.Organization;
-using RenriRio.Infrastructure.Performance;
-using RenriRio.Wpf.Integration;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.Views;
 using Microsoft.Win32;
@@ -26,16 +19,7 @@ using RenriRio.Core.Analysis;
 using RenriRio.Infrastructure.Analysis;
 using RenriRio.Core;
 using RenriRio.Core.Diagnostics;
-using RenriRio.Core.Knowledge;
-using RenriRio.Core.Pricing;
-using RenriRio.Core.Domain.Planning;
-using RenriRio.Core.UseCases.Analytics;
-using RenriRio.Core.UseCases.OpportunityMatching;
-using RenriRio.Core.VendorQuotes;
-using RenriRio.Infrastructure.Analytics;
-using RenriRio.Infrastructure.OpportunityMatching;
 using RenriRio.Infrastructure;
-using RenriRio.Infrastructure.Desktop;
 
 namespace RenriRio.Wpf.ViewModels;
 

@@ -5,7 +5,6 @@ using RenriRio.Core.Abstractions;
 using RenriRio.Core.Analysis;
 using RenriRio.Core.Domain;
 using RenriRio.Core.PricingIntelligence;
-using RenriRio.Core.QuantitySurvey;
 using RenriRio.Core.UseCases;
 using RenriRio.Wpf.CommercialAccess;
 using RenriRio.Wpf.Services;

@@ -24,7 +24,6 @@ using RenriRio.Core.Analysis;
 using RenriRio.Core.Analysis.Dynamic;
 using RenriRio.Core.Domain;
 using RenriRio.Core.PricingIntelligence;
-using RenriRio.Infrastructure.CamfilNative;
 using RenriRio.Infrastructure.Persistence;
 using RenriRio.LocalBridge;
 using RenriRio.Wpf.CommercialAccess;

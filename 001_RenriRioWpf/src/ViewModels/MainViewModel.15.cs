@@ -13,11 +13,8 @@ using RenriRio.Core.Abstractions;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Classification;
 using RenriRio.Core.UseCases;
-using RenriRio.Infrastructure.Excel;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Import;
-using RenriRio.Wpf.Import;
-using RenriRio.Wpf.Commands;
 namespace RenriRio.Wpf.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged

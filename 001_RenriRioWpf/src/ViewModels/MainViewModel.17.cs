@@ -1,27 +1,14 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.IO;
-using RenriRio.Adapters.LocalBridge;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Analysis.Dynamic;
-using RenriRio.Core.QuantitySurvey.Audit;
-using RenriRio.Core.QuantitySurvey.Measurement;
-using RenriRio.Core.Security;
-using RenriRio.Core.Templates;
-using RenriRio.Core.Tendering;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Export.IndustrialQs;
-using RenriRio.Infrastructure.Files;
-using RenriRio.Infrastructure.Identity;
 using RenriRio.Infrastructure.Persistence;
-using RenriRio.Infrastructure.Pricing;
-using RenriRio.Infrastructure.Templates;
-using RenriRio.Infrastructure.Updates;
-using RenriRio.Wpf.Commands;
 using RenriRio.Wpf.CommercialAccess;
 using System.Runtime.InteropServices;
-using RenriRio.Wpf.Security;
 using System.Runtime.ExceptionServices;
 
 namespace RenriRio.Wpf.ViewModels;

@@ -17,18 +17,8 @@ using RenriRio.Core.Analysis;
 using RenriRio.Core.Analysis.Dynamic;
 using RenriRio.Core.Domain;
 using RenriRio.Core.UseCases;
-using RenriRio.Core.Materials;
-using RenriRio.Core.Rates;
-using RenriRio.Core.SourceParsing;
-using RenriRio.Infrastructure.Auditing;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Export.IndustrialQs;
-using RenriRio.Infrastructure.History;
-using RenriRio.Wpf.Composition;
-using RenriRio.Infrastructure.Mapping;
-using RenriRio.Infrastructure.RateBooks;
-using RenriRio.Infrastructure.SourceParsing;
-using RenriRio.Infrastructure.Status;
 namespace RenriRio.Wpf.ViewModels;
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {

@@ -6,19 +6,9 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
-using RenriRio.Core.Calibration;
-using RenriRio.Core.Branding;
-using RenriRio.Core.Contracts;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Estimating;
-using RenriRio.Core.Exports;
-using RenriRio.Core.Notifications;
-using RenriRio.Core.Reporting;
-using RenriRio.Core.Security;
 using RenriRio.Core.UseCases;
 using Microsoft.Win32;
-using RenriRio.Infrastructure.Parsing;
-using RenriRio.Infrastructure.Privacy;
 #if WINDOWS
 using Microsoft.Toolkit.Uwp.Notifications;
 #endif

@@ -1,9 +1,7 @@
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using RenriRio.Core.Bom;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Filters;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Services;
 using RenriRio.Wpf.Services;

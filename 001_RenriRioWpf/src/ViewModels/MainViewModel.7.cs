@@ -1,16 +1,9 @@
 using RenriRio.Core.Abstractions;
 using RenriRio.Core.Classification;
-using RenriRio.Core.ChargeFilters;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Licensing;
 using RenriRio.Core.UseCases;
-using RenriRio.Infrastructure.Ai;
-using RenriRio.Infrastructure.CostDatabase;
 using RenriRio.Infrastructure.Engineering;
-using RenriRio.Infrastructure.Excel;
 using RenriRio.Infrastructure.Persistence;
-using RenriRio.Infrastructure.OperationalMemory;
-using RenriRio.LocalBridge.Infrastructure;
 using RenriRio.Wpf.Services;
 using Microsoft.Win32;
 using System.Collections.Concurrent;

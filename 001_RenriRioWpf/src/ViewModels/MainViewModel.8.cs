@@ -15,14 +15,9 @@ using RenriRio.Core.Abstractions;
 using RenriRio.Core.Analysis;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
-using RenriRio.Core.Security;
 using RenriRio.Core.UseCases;
-using RenriRio.Core.Workspaces;
-using RenriRio.Infrastructure.Boq;
 using RenriRio.Infrastructure.Export;
-using RenriRio.Wpf.Application;
 using RenriRio.Wpf.CommercialAccess;
-using RenriRio.Wpf.Presentation;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.Views;
 

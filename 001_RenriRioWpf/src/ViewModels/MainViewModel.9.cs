@@ -4,8 +4,6 @@ using RenriRio.Core.Classification;
 using RenriRio.Core.Diagnostics;
 using RenriRio.Core.Domain;
 using RenriRio.Core.UseCases;
-using RenriRio.Core.Utilities;
-using RenriRio.Wpf.Projects;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.ComponentModel;

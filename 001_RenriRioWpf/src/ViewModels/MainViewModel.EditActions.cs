@@ -1,9 +1,7 @@
 using System.Text.Json;
 using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Pricing;
 using RenriRio.Core.UseCases;
-using RenriRio.Core.Validation;
 using RenriRio.Infrastructure.Persistence;
 using RenriRio.Wpf.Services;
 

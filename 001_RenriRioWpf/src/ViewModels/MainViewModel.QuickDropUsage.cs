@@ -1,14 +1,10 @@
 using System.Diagnostics;
 using System.IO;
 using RenriRio.Core.Abstractions;
-using RenriRio.Core.CostRefinement;
 using RenriRio.Core.Diagnostics;
-using RenriRio.Core.Cashflow;
 using RenriRio.Core.Domain;
-using RenriRio.Core.RateAnalysis;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure;
-using RenriRio.Infrastructure.AI;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Export.IndustrialQs;
 using RenriRio.Infrastructure.Packaging;

@@ -2,18 +2,12 @@ using System.ComponentModel;
 using System.IO;
 using RenriRio.Core.Abstractions;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Validation;
 using RenriRio.Infrastructure.Import;
 using RenriRio.Core.Classification;
-using RenriRio.Infrastructure.Security;
-using RenriRio.Infrastructure.Bim;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Persistence;
-using RenriRio.Infrastructure.Runtime;
 using RenriRio.Core.UseCases;
-using RenriRio.Infrastructure.Taxonomy;
 using RenriRio.Wpf.Services;
-using RenriRio.Wpf.Model;
 using RenriRio.Wpf.CommercialAccess;
 using RenriRio.Wpf.Views;
 using Microsoft.Win32;
@@ -21,7 +15,6 @@ using System.Windows;
 using System.Runtime.ExceptionServices;
 using RenriRio.Core.Diagnostics;
 using RenriRio.Infrastructure.Intelligence;
-using RenriRio.Infrastructure.Resources;
 
 namespace RenriRio.Wpf.ViewModels;
 

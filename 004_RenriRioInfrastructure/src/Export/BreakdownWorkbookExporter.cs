@@ -4,8 +4,6 @@ using System.Xml.Linq;
 using ExcelDataReader;
 using RenriRio.Core.Analysis;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Estimation;
-using RenriRio.Core.Export;
 using RenriRio.Infrastructure.Export.IndustrialQs;
 namespace RenriRio.Infrastructure.Export
 {

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Xml.Linq;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Interfaces;
 
 namespace RenriRio.Infrastructure.Export;
 

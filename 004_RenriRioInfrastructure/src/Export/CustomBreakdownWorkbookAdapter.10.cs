@@ -9,7 +9,6 @@ using ExcelDataReader;
 using RenriRio.Core.Analysis.Dynamic;
 using RenriRio.Core.Analysis;
 using RenriRio.Core.Domain;
-using RenriRio.Infrastructure.Parsing;
 namespace RenriRio.Infrastructure.Export;
 internal static partial class CustomBreakdownWorkbookAdapter
 {

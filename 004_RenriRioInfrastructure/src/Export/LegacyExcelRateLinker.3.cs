@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
-using RenriRio.Core.Models;
 
 namespace RenriRio.Infrastructure.Export;
 

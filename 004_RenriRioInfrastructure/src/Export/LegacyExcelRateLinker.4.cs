@@ -1,9 +1,5 @@
 using System.Globalization;
 using RenriRio.Core.Diagnostics;
-using RenriRio.Core.Engine;
-using RenriRio.Core.Labor;
-using RenriRio.Core.Models;
-using RenriRio.Core.MaterialCost;
 using Microsoft.CSharp.RuntimeBinder;
 using System.IO.Compression;
 using System.Xml.Linq;

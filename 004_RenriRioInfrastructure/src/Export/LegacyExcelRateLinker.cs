@@ -1,4 +1,3 @@
-using RenriRio.Core.Models;
 
 namespace RenriRio.Infrastructure.Export;
 

@@ -1,6 +1,5 @@
 using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Validation;
 using System.IO.Compression; using System.Xml.Linq; using UglyToad.PdfPig;
 using RenriRio.Core.Diagnostics;
 using RenriRio.Infrastructure.Import;

@@ -3,7 +3,6 @@ using System.Xml.Linq;
 using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Diagnostics;
-using RenriRio.Core.Utilities;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Persistence;
 using RenriRio.Infrastructure.Workbooks;

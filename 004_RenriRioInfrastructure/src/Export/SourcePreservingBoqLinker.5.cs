@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Pricing;
 using RenriRio.Infrastructure.Workbooks;
 
 namespace RenriRio.Infrastructure.Export;

@@ -4,7 +4,6 @@ using System.Numerics;
 using System.Xml.Linq;
 using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Parsing;
 using RenriRio.Infrastructure.Workbooks;
 
 namespace RenriRio.Infrastructure.Export;

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
-using RenriRio.Infrastructure.Procurement;
 using RenriRio.Infrastructure.Workbooks;
 
 namespace RenriRio.Infrastructure.Export;

@@ -6,7 +6,6 @@ using Microsoft.Data.Sqlite;
 using RenriRio.Core.Abstractions;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Classification;
-using RenriRio.Core.Validation;
 
 namespace RenriRio.Infrastructure.Persistence;
 public sealed partial class SqliteCostDatabase:ICostDatabase{

@@ -1,4 +1,3 @@
-using RenriRio.Core.Boq;
 
 namespace RenriRio.Core.Analysis;
 

@@ -1,4 +1,3 @@
-using RenriRio.Core.Parsing;
 
 namespace RenriRio.Core.Domain;
 

@@ -2,11 +2,6 @@ using System.Linq;
 
 namespace RenriRio.Core.Intelligence;
 
-public interface IUniversalBoqTableDetector
-{
-    IReadOnlyList<UniversalBoqTable> Detect(UniversalBoqSheet sheet);
-}
-
 /// <summary>
 /// Detects one or more BOQ tables per sheet by locating header bands whose cells match known
 /// English or Arabic column labels.

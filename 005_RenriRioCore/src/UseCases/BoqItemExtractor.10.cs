@@ -1,6 +1,5 @@
 using RenriRio.Core.Analysis;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Ports;
 
 namespace RenriRio.Core.UseCases;
 

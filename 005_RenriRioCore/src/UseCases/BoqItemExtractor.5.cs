@@ -1,7 +1,5 @@
 using RenriRio.Core.Abstractions;
-using RenriRio.Core.Catalog;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Pricing;
 
 namespace RenriRio.Core.UseCases;
 

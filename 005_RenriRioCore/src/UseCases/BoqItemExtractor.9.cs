@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
-using RenriRio.Application.Abstractions;
 using RenriRio.Core.Domain;
 
 namespace RenriRio.Core.UseCases;

@@ -4,14 +4,6 @@ using RenriRio.Core.Intelligence;
 
 namespace RenriRio.Core.UseCases;
 
-public sealed record MepProductionIntegrationResult(
-    IReadOnlyList<BoqItem> ValidatedItems,
-    IReadOnlyList<UnclassifiedSourceItem> ReviewItems,
-    MepCanonicalizationReport Canonicalization,
-    int MechanicalSourceRows,
-    int ElectricalSourceRows,
-    int RejectedSourceRows);
-
 public sealed record ImportedMepRows(
     IReadOnlyList<BoqItem> ValidatedItems,
     IReadOnlyList<UnclassifiedSourceItem> ReviewItems,

@@ -1,6 +1,5 @@
 using System.Net.Mail;
 using RenriRio.Core.Domain;
-using RenriRio.Core.Ports;
 using RenriRio.Core.Procurement;
 
 namespace RenriRio.Core.UseCases

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Media.Animation;
-using RenriRio.Branding;
 using Microsoft.Win32;
 
 namespace RenriRio.Updates.Presentation;

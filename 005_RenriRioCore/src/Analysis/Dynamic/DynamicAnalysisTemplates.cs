@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using RenriRio.Core.UseCases;
 using RenriRio.Core.PricingIntelligence;
-using RenriRio.Core.Versioning;
 
 namespace RenriRio.Core.Analysis.Dynamic;
 

@@ -1,4 +1,3 @@
-using RenriRio.Core.Export;
 
 namespace RenriRio.Core.Analysis.Dynamic;
 
