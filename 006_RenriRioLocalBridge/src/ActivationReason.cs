@@ -11,5 +11,17 @@ public enum ActivationReason
     OpenFromQuickDrop,
     TrayRestore,
     ExternalActivation,
-    CrashRecovery
+    CrashRecovery,
+    Startup,
+    PrimaryClick,
+    UserRequested,
+    OpenProducts,
+    OpenMain,
+    ExportReady,
+    Focus,
+    QuickDrop,
+    ShortcutRestore,
+    SynchronizedRevocation,
+    UnexpectedExitRecovery,
+    WindowSameProcess
 }

@@ -61,14 +61,18 @@ public static partial class BridgePaths
 
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = false };
     /// <summary>
-    /// The key is the first 24 hex characters of a SHA-256 over the user SID and Windows session
-    /// id; an isolated session also mixes in its upper-cased data root so two roots never share
+    /// The key is the first 24 hex characters of a SHA-256 over the user SID (off Windows the user
+    /// name) and session id; an isolated session also mixes in its upper-cased data root so two roots never share
     /// pipes.
     /// </summary>
     public static string SessionKey =>
         Convert.ToHexString(SHA256.HashData(
-            Encoding.UTF8.GetBytes($"{WindowsIdentity.GetCurrent().User?.Value}:{Process.GetCurrentProcess().SessionId}" +
+            Encoding.UTF8.GetBytes($"{UserId}:{Process.GetCurrentProcess().SessionId}" +
                                     (IsIsolatedSession ? $":{Path.GetFullPath(DataRoot).ToUpperInvariant()}" : "")))).Substring(0, 24);
+
+    // The Windows user SID; elsewhere (the tests on Linux) the user name.
+    private static string? UserId =>
+        OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User?.Value : Environment.UserName;
 
     // One companion belongs to one user, user-session and deployed release. An override session is
     // isolated and still has a per-release command pipe inside that isolated session.
@@ -270,6 +274,26 @@ public static class LocalPipe
 public static class QuickDropCommandTrace
 {
     private static readonly object Gate = new();
+
+    // One JSON line per companion or main-app command step, so a stalled hand-off can be traced.
+    public static void Write(string evt, int pid = 0, string detail = "")
+    {
+        var line = JsonSerializer.Serialize(new Dictionary<string, object?>
+        {
+            ["at_utc"] = DateTimeOffset.UtcNow.ToString("O"),
+            ["event"] = evt,
+            ["process"] = Environment.ProcessId,
+            ["pid"] = pid,
+            ["detail"] = detail
+        }) + Environment.NewLine;
+        try
+        {
+            Directory.CreateDirectory(BridgePaths.Root);
+            lock (Gate)
+                File.AppendAllText(Path.Combine(BridgePaths.Root, "command-trace.jsonl"), line);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+    }
 
     public static void Record(string script, string project, string output, string root, string workbook)
     {

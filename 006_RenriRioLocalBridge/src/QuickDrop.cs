@@ -81,7 +81,17 @@ public enum QuickDropUiState
     NeedsRepair,
     Completed,
     RestoringMainApp,
-    Error
+    Error,
+    Preparing,
+    Dormant,
+    Waiting,
+    Ready,
+    Hover,
+    ProcessingExtract,
+    ProcessingValidation,
+    OutputResult,
+    FailedResult,
+    PausedResume
 }
 
 public sealed record QuickDropStatePolicy(
