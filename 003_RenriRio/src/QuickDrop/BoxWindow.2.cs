@@ -18,7 +18,7 @@ public sealed partial class BoxWindow : Window{
  /// either an open-job or a restore command. Commands are serialised through shellCommands, so a
  /// second click waits rather than racing the first.
  /// </summary>
- async Task RestoreMainAsync(bool openProject,ActivationReason reason=ActivationReason.Startup,BridgeMessage? request=null){
+ async Task RestoreMainAsync(bool openProject=false,ActivationReason reason=ActivationReason.Startup,BridgeMessage? request=null){
   QuickDropCommandTrace.Write("restore-selected",0,transitionPending?"transition-pending":"ready");
   await shellCommands.WaitAsync(lifetime.Token);
   // Shutdown may have begun while this call waited for the semaphore; the slot must still be
@@ -26,7 +26,7 @@ public sealed partial class BoxWindow : Window{
   if(allowShutdown){shellCommands.Release();return;}
   var previousState=uiState;restoringMain=true;uiState=QuickDropUiState.Waiting;SetArrowMotion();
   try{
-   AnimateBoxAsync(opening:true);
+   AnimateBoxAsync(restoring:true);
    var point=Opening();
    // An explicit request wins. Otherwise open-job is sent only when a job with a non-empty project
    // path exists, and a plain restore carries the box opening point so the main window can appear

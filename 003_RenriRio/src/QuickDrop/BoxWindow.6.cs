@@ -27,7 +27,7 @@ public sealed partial class BoxWindow : Window
     /// Polls the bridge for this job until it leaves Processing or Queued. If another job replaced
     /// it meanwhile, the loop returns early so it never overwrites the newer job's state.
     /// </summary>
-    private async Task MonitorAsync(string pipe, Guid id)
+    private async Task PollBrokerJobAsync(string pipe, Guid id)
     {
         busy = true;
         try

@@ -276,7 +276,7 @@ public sealed partial class BoxWindow : Window
         return RestoreMainAsync(
             false,
             ActivationReason.UserRequested,
-            new BridgeMessage("open-full-package-export", UiArabic: Arabic));
+            new BridgeMessage("open-full-package-export", Arabic: Arabic));
     }
 
     async Task RunWorkerAsync(string command)
@@ -295,11 +295,11 @@ public sealed partial class BoxWindow : Window
         PackageWorkerExecutionPolicy.Reject(job);
         await Task.Run(() => BridgePaths.Save(job));
         var command2 = job.Action == "export"
-            ? new BridgeMessage("open-full-package-export", UiArabic: Arabic)
+            ? new BridgeMessage("open-full-package-export", Arabic: Arabic)
             : new BridgeMessage(
                 job.Action == "quantity-survey" ? "import-qs" : "import-breakdown",
                 JsonSerializer.Serialize(job.Sources.Count > 0 ? job.Sources : [job.Source]),
-                UiArabic: Arabic);
+                Arabic: Arabic);
         await RestoreMainAsync(false, ActivationReason.UserRequested, command2);
     }
 
@@ -370,7 +370,7 @@ public sealed partial class BoxWindow : Window
                 Margin=new(0,2,0,4)
             });
             Link(L("Cancel", "إلغاء"), CancelAsync);
-            Link(L("View Details", "عرض التفاصيل"), ReviewAsync);
+            Link(L("View Details", "عرض التفاصيل"), () => { ShowReview(); return Task.CompletedTask; });
             Link(L("Open Full App", "فتح البرنامج"), () => RestoreMainAsync(false));
         }
         else if (job.Status == "QuickReview")
@@ -380,7 +380,7 @@ public sealed partial class BoxWindow : Window
                 OperationalTone.Success);
             panel.Children.Add(Floating(Text($"{job.TotalRows:N0} {L("files", "ملف")} · {L("metadata only", "بيانات أولية")}", 11.5, "#35587C")));
             AddButton(L("Continue detailed validation", "استكمال التحقق التفصيلي"), () => RunWorkerAsync("deep-review"), true);
-            AddButton(L("Review files", "مراجعة الملفات"), ReviewAsync, false);
+            AddButton(L("Review files", "مراجعة الملفات"), () => { ShowReview(); return Task.CompletedTask; }, false);
             Link(L("Cancel", "إلغاء"), DiscardPreviewAsync);
         }
         else if (job.Status == "Preview")
@@ -390,7 +390,7 @@ public sealed partial class BoxWindow : Window
                 OperationalTone.Information);
             panel.Children.Add(Floating(Text($"M {job.Mechanical} · E {job.Electrical} · {L("Review", "مراجعة")} {job.Uncertain} · {L("Conflicts", "تعارض")} {job.Conflicts}", 11, "#35587C")));
             AddButton(L("Choose output & Export", "اختيار المكان والتصدير"), ApproveAsync, true);
-            AddButton(L("Review Plan", "مراجعة الخطة"), ReviewAsync, false);
+            AddButton(L("Review Plan", "مراجعة الخطة"), () => { ShowReview(); return Task.CompletedTask; }, false);
             Link(L("Cancel", "إلغاء"), DiscardPreviewAsync);
         }
         else if (job.Status is "ExportComplete" or "BreakdownComplete")
@@ -429,7 +429,7 @@ public sealed partial class BoxWindow : Window
         BeginPanel(title, completed.Detail,
             completed.Warnings.Count > 0 ? OperationalTone.Warning : OperationalTone.Success);
         uiState = QuickDropUiState.OutputResult;
-        AddButton(L("Open Folder Location","فتح مجلد المخرجات"),()=>openOutputFolder(folder!),true);
+        AddButton(L("Open Folder Location","فتح مجلد المخرجات"),()=>OpenFolderAsync(folder!),true);
         AddButton(L("Next Drop", "عملية إسقاط جديدة"), () => ResetDropAsync(completed.Id), false);
         // Opening the output in the main app is offered only for exports, not for finished
         // breakdowns.
@@ -483,7 +483,7 @@ public sealed partial class BoxWindow : Window
                 return;
             }
             BeginPanel(job.Status == "Cancelled" ? L("Cancelled safely", "تم الإلغاء بأمان") : L("Operation failed", "فشل التنفيذ"), detail,
-                job.Status == "Cancelled" ? OperationalTone.Warning : OperationalTone.Failed);
+                job.Status == "Cancelled" ? OperationalTone.Warning : OperationalTone.Error);
             uiState = QuickDropUiState.FailedResult;
             Link(L("View Details", "عرض التفاصيل"), () => { ShowDetails(detail); return Task.CompletedTask; });
             Link(L("Open Full App", "فتح البرنامج"), () => RestoreMainAsync(false));
@@ -495,7 +495,7 @@ public sealed partial class BoxWindow : Window
         // the output folder still exist.
         var partialCanResume = job?.Action == "export" && (File.Exists(job.ExportCheckpoint) || (File.Exists(job.ProjectPath) && Directory.Exists(job.OutputParent)));
         BeginPanel(partialCanResume ? L("Export paused — work retained", "التصدير متوقف — العمل محفوظ") : L("Operation failed", "فشل التنفيذ"), detail,
-            job?.Status == "Cancelled" ? OperationalTone.Warning : OperationalTone.Failed);
+            job?.Status == "Cancelled" ? OperationalTone.Warning : OperationalTone.Error);
         uiState = partialCanResume ? QuickDropUiState.PausedResume : QuickDropUiState.FailedResult;
         Link(L("View Details", "عرض التفاصيل"), () => { ShowDetails(detail); return Task.CompletedTask; });
         if (job is not null)
