@@ -213,11 +213,16 @@ public sealed partial class BoxWindow : Window
     async Task ExitCompletelyAsync()
     {
         // The main app refuses while its work runs; the box then stays and says why.
-        var session = await Task.Run(() => MainSessionDiscovery.Find(saved.Context?.MainPipe));
-        if (session is not null)
+        try
         {
-            var reply = await LocalPipe.SendAsync(session.Pipe, new BridgeMessage("exit", null, 0, 0, Arabic, null, null, null, ActivationReason.QuickDrop), 20000);
+            var session = await Task.Run(() => MainSessionDiscovery.Find(saved.Context?.MainPipe));
+            var reply = session is null ? new BridgeReply(true) : await LocalPipe.SendAsync(session.Pipe, new BridgeMessage("exit"), 20000);
             if (!reply.Ok) { ShowError(reply.Detail ?? L("MEP RalviNo could not exit.", "تعذر إغلاق البرنامج.")); return; }
+        }
+        catch (Exception error) when (error is IOException or OperationCanceledException or TimeoutException)
+        {
+            ShowError(error.Message);
+            return;
         }
         allowShutdown = true;
         Close();
