@@ -5,10 +5,10 @@ using ACadSharp;
 using ACadSharp.Entities;
 using ACadSharp.IO;
 using RenriRio.Core.Domain;
-using Core=RenriRio.Core.Abstractions;
+using CoreAbstractions=RenriRio.Core.Abstractions;
 namespace RenriRio.Infrastructure.Engineering;
 /// <summary>Defensive CAD layout reader. Path vertices and curves are measured in drawing units; scale comes from the drawing's INSUNITS or from an engineer calibration for this revision.</summary>
-public abstract class CadEngineeringProvider:Core.IEngineeringDrawingProvider
+public abstract class CadEngineeringProvider:CoreAbstractions.IEngineeringDrawingProvider
 {
  public abstract string Name{get;} public abstract bool Supports(string extension);
  public async Task<EngineeringDrawingSnapshot> ReadAsync(EngineeringDrawingReadRequest request,CancellationToken cancellationToken=default)
