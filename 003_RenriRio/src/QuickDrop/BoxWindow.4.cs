@@ -98,7 +98,7 @@ public sealed partial class BoxWindow : Window
         previous.Click += async (_, _) => { if (page == 0) return; SaveReviewSelection(); page--; await LoadPageAsync(); };
         // Stop on the last page. With 200 rows, page index 1 is last because (1+1)*100 >= 200.
         next.Click += async (_, _) => { if ((page + 1) * 100 >= job.TotalRows) return; SaveReviewSelection(); page++; await LoadPageAsync(); };
-        var cancel = Button(L("Cancel", "イ"), () =>
+        var cancel = Button(L("Cancel", "إلغاء"), () =>
         {
             dialog?.Close();
             return Task.CompletedTask;
