@@ -657,7 +657,7 @@ public partial class VariationOrdersControl : UserControl
             _ => false
         };
 
-    private static string LocalStatus(VariationStatus status, bool arabic)
+    internal static string LocalStatus(VariationStatus status, bool arabic)
         => arabic
             ? status switch
             {
@@ -672,7 +672,7 @@ public partial class VariationOrdersControl : UserControl
             }
             : status.ToString();
 
-    private static string LocalType(VariationType type, bool arabic)
+    internal static string LocalType(VariationType type, bool arabic)
         => arabic
             ? type switch
             {
