@@ -23,7 +23,7 @@ public partial class ExportPackageControl : System.Windows.Controls.UserControl
 
     public ExportPackageControl()
     {
-        InitializeComponent();
+        InitializeLayout();
         for (int category = 0; category < 6; category++)
         {
             // The loop variable is copied, so that each folder's click handler captures its own

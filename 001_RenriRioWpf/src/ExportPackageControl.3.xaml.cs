@@ -153,6 +153,141 @@ public partial class ExportPackageControl
         ExportAction.Click += ExportAction_Click;
         OpenExportFolderAction.Click += OpenExportFolder_Click;
         ValidationDetailsButton.Click += ValidationDetails_Click;
+
+        // The element tree (this control has no .xaml): header, folder row, then the file review
+        // panel beside (or above) the export dock.
+        var fileText = new Style(typeof(TextBlock));
+        fileText.Setters.Add(new Setter(TextBlock.VerticalAlignmentProperty, VerticalAlignment.Center));
+        fileText.Setters.Add(new Setter(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis));
+        Resources["FileText"] = fileText;
+        Background = new SolidColorBrush(Color.FromRgb(239, 246, 255));
+        Content = PageScroll;
+        PageScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+        PageBody.Margin = new Thickness(27, 22, 27, 22);
+        PageTitle.FontSize = 28; PageTitle.FontWeight = FontWeights.SemiBold;
+        PageSubtitle.Margin = new Thickness(0, 4, 0, 0);
+        TopStateIcon.Width = TopStateIcon.Height = 18;
+        TopStateText.Margin = new Thickness(6, 0, 0, 0); TopStateText.VerticalAlignment = VerticalAlignment.Center;
+        var topState = Horizontal(TopStateIcon, TopStateText);
+        topState.HorizontalAlignment = HorizontalAlignment.Right;
+        var header = new Grid { Margin = new Thickness(0, 0, 0, 14) };
+        header.Children.Add(Vertical(PageTitle, PageSubtitle));
+        header.Children.Add(topState);
+        FolderScroll.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
+        FolderScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
+        FolderRow.Rows = 1;
+        IssueCaption.Margin = AssembleCaption.Margin = new Thickness(0, 0, 0, 6);
+        var top = Vertical(header, AssembleCaption, FolderScroll, IssueCaption);
+        top.Margin = new Thickness(0, 0, 0, 12);
+        PageBody.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        PageBody.RowDefinitions.Add(new RowDefinition());
+        PageBody.Children.Add(top);
+        Grid.SetRow(MainPanels, 1);
+        PageBody.Children.Add(MainPanels);
+
+        foreach (var panel in new[] { ReviewPanel, DockPanel })
+        {
+            panel.Background = Brushes.White;
+            panel.BorderBrush = new SolidColorBrush(Color.FromRgb(212, 226, 240));
+            panel.BorderThickness = new Thickness(1);
+            panel.Padding = new Thickness(14);
+        }
+        MainPanels.Children.Add(ReviewPanel);
+        MainPanels.Children.Add(DockPanel);
+        SelectedIcon.Width = SelectedIcon.Height = 22;
+        SelectedTitle.FontSize = 16; SelectedTitle.FontWeight = FontWeights.SemiBold;
+        CollapseIcon.Kind = EngineeringIconKind.ChevronUp; CollapseIcon.Width = CollapseIcon.Height = 16;
+        CollapseFiles.HorizontalAlignment = HorizontalAlignment.Right;
+        CollapseFiles.VerticalAlignment = VerticalAlignment.Top;
+        var selectedHeader = new Grid { Margin = new Thickness(0, 0, 0, 10) };
+        selectedHeader.Children.Add(Horizontal(SelectedIcon, Vertical(Horizontal(SelectedTitle, SelectedCount, SelectedState), SelectedDescription)));
+        selectedHeader.Children.Add(CollapseFiles);
+        SelectedCount.Margin = SelectedState.Margin = new Thickness(10, 0, 0, 0);
+        PackageToolbarHost.Margin = new Thickness(0, 0, 0, 8);
+        FilesGrid.AutoGenerateColumns = false;
+        FilesGrid.CanUserAddRows = false;
+        FilesGrid.HeadersVisibility = DataGridHeadersVisibility.Column;
+        EmptyTitle.FontSize = 15; EmptyTitle.FontWeight = FontWeights.SemiBold;
+        EmptyDetail.TextWrapping = TextWrapping.Wrap;
+        BackToFilesButton.Margin = new Thickness(0, 10, 0, 0);
+        BackToFilesButton.HorizontalAlignment = HorizontalAlignment.Center;
+        EmptyMessage.Children.Add(EmptyTitle);
+        EmptyMessage.Children.Add(EmptyDetail);
+        EmptyMessage.Children.Add(BackToFilesButton);
+        EmptyMessage.HorizontalAlignment = HorizontalAlignment.Center;
+        EmptyMessage.VerticalAlignment = VerticalAlignment.Center;
+        FileWorkspace.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        FileWorkspace.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        FileWorkspace.RowDefinitions.Add(new RowDefinition());
+        FileWorkspace.Children.Add(selectedHeader);
+        Grid.SetRow(PackageToolbarHost, 1); FileWorkspace.Children.Add(PackageToolbarHost);
+        Grid.SetRow(FilesGrid, 2); FileWorkspace.Children.Add(FilesGrid);
+        Grid.SetRow(EmptyMessage, 2); FileWorkspace.Children.Add(EmptyMessage);
+        ReviewPanel.Child = FileWorkspace;
+
+        DockTitle.FontSize = 16; DockTitle.FontWeight = FontWeights.SemiBold;
+        DockSyncHost.HorizontalAlignment = HorizontalAlignment.Right;
+        DockHeader.Children.Add(DockTitle);
+        DockHeader.Children.Add(DockSyncHost);
+        FullMode.Content = Vertical(FullTitle, FullDescription);
+        BreakdownMode.Content = Vertical(BreakdownTitle, BreakdownDescription);
+        PricedMode.Content = Vertical(PricedTitle, PricedDescription);
+        FullMode.IsChecked = true;
+        foreach (var mode in new[] { FullMode, BreakdownMode, PricedMode })
+        {
+            mode.GroupName = "ExportMode";
+            mode.Margin = new Thickness(0, 0, 0, 8);
+        }
+        foreach (var title in new[] { FullTitle, BreakdownTitle, PricedTitle }) title.FontWeight = FontWeights.SemiBold;
+        foreach (var description in new[] { FullDescription, BreakdownDescription, PricedDescription, DockSubtitle, TemplateStatus, ExportBlockingReason, ExportSuccessPath, ExportFolderError, ValidationFeedback })
+            description.TextWrapping = TextWrapping.Wrap;
+        TemplateMappingAssist.Content = Vertical(TemplateSheetSelector, TemplateSheetSurface, TemplateDisciplineSelector, ConfirmInlineTemplateSampleButton);
+        TemplateInlinePreviewGrid.AutoGenerateColumns = false;
+        TemplateInlinePreviewGrid.IsReadOnly = true;
+        TemplateInlinePreviewPanel.Child = TemplateInlinePreviewGrid;
+        TemplateConfidenceBar.Height = 6;
+        TemplateConfidenceBar.Maximum = 1;
+        CustomTemplatePanel.Children.Add(CompanyTemplateLabel);
+        CustomTemplatePanel.Children.Add(CompanyTemplate);
+        CustomTemplatePanel.Children.Add(UploadedTemplateName);
+        CustomTemplatePanel.Children.Add(Horizontal(ImportTemplateButton, ReplaceTemplateButton, RemoveTemplateButton));
+        CustomTemplatePanel.Children.Add(TemplateConfidenceBar);
+        CustomTemplatePanel.Children.Add(TemplateConfidenceText);
+        CustomTemplatePanel.Children.Add(TemplateStatus);
+        CustomTemplatePanel.Children.Add(TemplateMappingAssist);
+        CustomTemplatePanel.Children.Add(TemplateInlinePreviewPanel);
+        CustomTemplatePanel.Children.Add(Horizontal(PreviewTemplateButton, SetupTemplateButton, MyTemplatesButton));
+        BreakdownFormatPanel.Child = Vertical(BreakdownFormatLabel, BreakdownFormat, CustomTemplatePanel);
+        BreakdownFormatPanel.Margin = new Thickness(0, 0, 0, 10);
+        ExportAction.MinHeight = 40;
+        ExportAction.Margin = new Thickness(0, 10, 0, 6);
+        ExportAction.Style = TryFindResource("PrimaryActionButton") as Style;
+        ExportProgress.Height = 4;
+        ExportProgress.IsIndeterminate = true;
+        ExportSuccessPanel.Children.Add(ExportSuccessPath);
+        ExportSuccessPanel.Children.Add(OpenExportFolderAction);
+        var dock = Vertical(DockHeader, DockSubtitle, ExportTypeLabel, FullMode, BreakdownMode, PricedMode, BreakdownFormatPanel,
+            OptionsLabel, PreserveNames, PreserveHierarchy, PreserveSources, ExportAction, ExportProgress, ExportBlockingReason,
+            ExportSuccessPanel, ExportFolderError, ValidationFeedback, ValidationDetailsButton);
+        foreach (UIElement child in dock.Children)
+            if (child is FrameworkElement element && element.Margin == default) element.Margin = new Thickness(0, 0, 0, 6);
+        DockContentScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+        DockContentScroll.Content = dock;
+        DockPanel.Child = DockContentScroll;
+    }
+
+    private static StackPanel Vertical(params UIElement[] children)
+    {
+        var panel = new StackPanel();
+        foreach (var child in children) panel.Children.Add(child);
+        return panel;
+    }
+
+    private static StackPanel Horizontal(params UIElement[] children)
+    {
+        var panel = Vertical(children);
+        panel.Orientation = Orientation.Horizontal;
+        return panel;
     }
 
     /// <summary>

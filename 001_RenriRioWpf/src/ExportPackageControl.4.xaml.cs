@@ -11,7 +11,7 @@ public partial class ExportPackageControl : Addon
     /// Export handler for the package; async void because it is a WPF event handler, so exceptions
     /// outside the filtered catch reach the dispatcher.
     /// </summary>
-    private async void Export(object sender, RoutedEventArgs e)
+    private async void ExportAction_Click(object sender, RoutedEventArgs e)
     {
         // Guards against re-entry while an export is running.
         if (_vm == null || _exporting || !ExportAction.IsEnabled) return;
