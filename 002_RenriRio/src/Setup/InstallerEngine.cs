@@ -49,7 +49,7 @@ internal static class InstallerEngine
         return DefaultDirectory;
     }
 
-    internal static Task InstallAsync(InstallOptions options, IProgress<int>? progress, CancellationToken token)
+    internal static Task InstallAsync(InstallOptions options, IProgress<int>? progress = null, CancellationToken token = default)
     {
         return InstallAsync(options, progress, token, new InstallationPlatform(
             Path.Combine(Path.GetTempPath(), ".mepx-setup-" + Guid.NewGuid().ToString("N")),
@@ -282,7 +282,7 @@ internal static class InstallerEngine
         }
     }
 
-    internal static async Task UninstallAsync(InstallOptions options, CancellationToken token)
+    internal static async Task UninstallAsync(InstallOptions options, CancellationToken token = default)
     {
         string installRoot = ValidateInstallRoot(options.InstallDirectory);
         using var transactionLock = UpdateRecovery.AcquireInstallationLock(installRoot);

@@ -30,20 +30,3 @@ internal sealed record ProductManifest(
     string Version,
     List<ProductFile> Files,
     string? Channel = null);
-
-/// <summary>
-/// Every install step reaches the system through these delegates, so the steps can run against
-/// substitutes.
-/// </summary>
-internal sealed record InstallationPlatform(
-    string TemporaryRoot,
-    Func<string, CancellationToken, Task> ExtractPayload,
-    Action<string> DemandStopped,
-    string StartMenuShortcut,
-    string DesktopShortcut,
-    string CachedInstaller,
-    Action<string, string, string> WriteShortcut,
-    Func<Action> SnapshotRegistration,
-    Action<string, ProductManifest> RegisterProduct,
-    Action<string> LaunchApplication,
-    Action<string>? PersistRegistration = null);

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
@@ -11,7 +13,28 @@ public sealed class UpdateSession(UpdateTrust trust,Version installed,string cac
  public string? InstallerPath{get;private set;}public string? MetadataPath{get;private set;}
  readonly UpdateTransfer _transfer=new(client);
  string History=>Path.Combine(cacheRoot,"highest-accepted.json");
- public async Task<VerifiedRelease?> CheckAsync(DateTimeOffset now,CancellationToken token)
+ /// <summary>A session for the customer channel of the running program, with its trust configuration.</summary>
+ public static Task<UpdateSession> OpenDefaultAsync(CancellationToken token)
+ {
+  token.ThrowIfCancellationRequested();
+  var trust=CustomerUpdateTrust.Read();UpdateProtocol.ValidateTrust(trust);
+  var installed=typeof(UpdateSession).Assembly.GetName().Version??throw new UpdateRejectedException("installed_version_missing");
+  return Task.FromResult(new UpdateSession(trust,installed,UpdateHistory.CacheRoot(trust.Channel),UpdateTransfer.CreateClient(),new WindowsInstallerAuthenticity()));
+ }
+ /// <summary>
+ /// True when the installer and metadata of the offered release are already staged in the cache;
+ /// they are then selected for LockReadyInstallerAsync, which verifies them in full.
+ /// </summary>
+ public bool InstallerAvailable(UpdateCheckResult check)
+ {
+  if(check.AlreadyCurrent||Available?.Release!=check.Release)return false;
+  var dir=Path.Combine(cacheRoot,check.Release.Sha256.ToLowerInvariant());var target=Path.Combine(dir,"MEP RalviNo Update.exe");var metadata=Path.Combine(dir,"release.json");
+  UpdateFiles.NoReparse(target);UpdateFiles.NoReparse(metadata);
+  if(!File.Exists(target)||new FileInfo(target).Length!=check.Release.Bytes||!File.Exists(metadata)||new FileInfo(metadata).Length>UpdateProtocol.MaximumMetadataBytes
+   ||!File.ReadAllBytes(metadata).AsSpan().SequenceEqual(check.Verified.Envelope))return false;
+  InstallerPath=target;MetadataPath=metadata;return true;
+ }
+ public async Task<UpdateCheckResult> CheckAsync(DateTimeOffset now,CancellationToken token)
  {
   // Clearing the results first means a failed check never leaves a release from an earlier call
   // marked as available.
@@ -23,7 +46,7 @@ public sealed class UpdateSession(UpdateTrust trust,Version installed,string cac
   if(highVersion!=null&&nextVersion<highVersion)throw new UpdateRejectedException("metadata_rollback_rejected");
   // History is only written after the release proves newer than the installed version, so it never
   // records a version that was not offered.
-  LastVerified=next;if(nextVersion<=installed)return null;UpdateProtocol.RequireNewer(next,installed,highVersion);await UpdateFiles.SaveAtomicAsync(History,bytes,token).ConfigureAwait(false);Available=next;return next;
+  LastVerified=next;if(nextVersion<=installed)return new(next,true);UpdateProtocol.RequireNewer(next,installed,highVersion);await UpdateFiles.SaveAtomicAsync(History,bytes,token).ConfigureAwait(false);Available=next;return new(next,false);
  }
  public async Task DownloadAsync(IProgress<double>? progress,CancellationToken token)
  {
@@ -74,6 +97,12 @@ public sealed class UpdateSession(UpdateTrust trust,Version installed,string cac
    return new VerifiedInstallerLease(await UpdateFiles.OpenVerifiedAsync(InstallerPath,fresh,trust,authenticity,token).ConfigureAwait(false),history);
   }catch{await history.DisposeAsync().ConfigureAwait(false);throw;}
  }
+}
+
+/// <summary>A verified feed release and whether it is no newer than the installed version.</summary>
+public sealed record UpdateCheckResult(VerifiedRelease Verified,bool AlreadyCurrent)
+{
+ public UpdateRelease Release=>Verified.Release;
 }
 
 public sealed class WindowsInstallerAuthenticity:IInstallerAuthenticity

@@ -21,7 +21,7 @@ public sealed class UpdateTransfer
         AutomaticDecompression = DecompressionMethods.None
     }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
-    public async Task<byte[]> MetadataAsync(Uri url, CancellationToken token)
+    public async Task<byte[]> MetadataAsync(Uri url, CancellationToken token = default)
     {
         // The URL is checked again here because callers may pass any Uri.
         UpdateProtocol.TrustedUrl(url.AbsoluteUri, true);

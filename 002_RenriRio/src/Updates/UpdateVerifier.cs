@@ -10,7 +10,10 @@ public sealed record UpdateRelease(
     string Url, long Bytes, string Sha256, string NotesEn, string NotesAr);
 public sealed record VerifiedRelease(UpdateRelease Release, byte[] Envelope);
 
-public sealed class UpdateRejectedException(string code) : Exception(code) { }
+public sealed class UpdateRejectedException(string code) : Exception(code)
+{
+    public string Code => Message;
+}
 
 public static class UpdateProtocol
 {
@@ -128,7 +131,7 @@ public static class UpdateProtocol
         return new VerifiedRelease(release, envelopeBytes.ToArray());
     }
 
-    public static void RequireNewer(VerifiedRelease release, Version installed, Version? highest)
+    public static void RequireNewer(VerifiedRelease release, Version installed, Version? highest = null)
     {
         var offered = TechnicalVersion(release.Release.Version);
         // An equal version counts as a downgrade, and an offer below the highest version seen
