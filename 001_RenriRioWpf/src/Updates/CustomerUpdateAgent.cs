@@ -250,6 +250,40 @@ public sealed partial class CustomerUpdateAgent : IDisposable
         finally { _gate.Release(); }
     }
     private static string FailurePath => Path.Combine(UpdateHistory.CacheRoot("customer-stable"), "last-start-failure.txt");
+    /// <summary>
+    /// Reports, once, a failure saved by an earlier step: an installer that could not be started
+    /// at exit, or an installer that was locked when the update was scheduled. Each file is deleted
+    /// when read; true means a message was shown, so this round does not check again.
+    /// </summary>
+    private bool ShowDeferredFailure()
+    {
+        foreach (var path in new[] { FailurePath, Path.Combine(Path.GetDirectoryName(FailurePath)!, "last-schedule-locked.txt") })
+        {
+            string saved;
+            try
+            {
+                UpdateFiles.NoReparse(path);
+                if (!File.Exists(path) || new FileInfo(path).Length > 64) continue;
+                saved = File.ReadAllText(path, Encoding.ASCII);
+                File.Delete(path);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or UpdateRejectedException) { continue; }
+            var arabic = saved.EndsWith("ar", StringComparison.Ordinal);
+            var startFailed = path == FailurePath;
+            if (startFailed) Set(UpdatePhase.InstallationFailed);
+            string T(string english, string translation) => arabic ? translation : english;
+            Application.Current.Dispatcher.BeginInvoke(() => RenriRio.Updates.Presentation.UpdateMessageWindow.Show(null,
+                startFailed ? T("The update did not start", "لم يبدأ التحديث") : T("Update not scheduled", "لم تتم جدولة التحديث"),
+                startFailed
+                    ? T("The installer could not be started when MEP RalviNo closed. Your current version is unchanged. Open the updates window to try again.",
+                        "تعذر تشغيل برنامج التثبيت عند إغلاق MEP RalviNo. لم يتغير إصدارك الحالي. افتح نافذة التحديثات للمحاولة مجددًا.")
+                    : T("The downloaded installer was in use, so the update was not scheduled. Try again from the updates window.",
+                        "كان برنامج التثبيت الذي تم تنزيله قيد الاستخدام، لذلك لم تتم جدولة التحديث. حاول مجددًا من نافذة التحديثات."),
+                arabic, RenriRio.Updates.Presentation.UpdateMessageTone.Warning));
+            return true;
+        }
+        return false;
+    }
     public void Show(Window? owner = null)
     {
         if (owner is MainWindow main) Arabic = main.UpdateArabic;
