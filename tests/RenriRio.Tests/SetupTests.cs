@@ -156,10 +156,13 @@ public sealed class SetupTests
         finally { Directory.Delete(root, true); }
     }
 
-    private sealed class FeedHandler(byte[] body) : HttpMessageHandler
+    private sealed class FeedHandler(byte[] metadata, byte[]? installer = null) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new ByteArrayContent(request.RequestUri!.AbsolutePath.EndsWith(".exe") ? installer! : metadata)
+            });
     }
 
     [Fact]
@@ -187,6 +190,42 @@ public sealed class SetupTests
 
             var rollback = await Assert.ThrowsAsync<UpdateRejectedException>(() => Check("1.0.8.5", "1.0.8.0"));
             Assert.Equal("metadata_rollback_rejected", rollback.Code);
+        }
+        finally { Directory.Delete(cache, true); }
+    }
+
+    [Fact]
+    public async Task UpdateSession_stages_only_an_installer_matching_the_signed_release()
+    {
+        var cache = Directory.CreateTempSubdirectory("renririo-update-").FullName;
+        try
+        {
+            var now = DateTimeOffset.UtcNow;
+            var (trust, key) = MakeTrust();
+            var installer = Encoding.UTF8.GetBytes("installer");
+            var release = Release("1.0.9.0", now) with { Bytes = installer.Length, Sha256 = Convert.ToHexString(SHA256.HashData(installer)) };
+            var feed = Envelope(key, JsonSerializer.SerializeToUtf8Bytes(release, UpdateProtocol.Json));
+            async Task<(UpdateSession, UpdateCheckResult)> Check(byte[] served)
+            {
+                var session = new UpdateSession(trust, Version.Parse("1.0.8.0"), cache, new HttpClient(new FeedHandler(feed, served)), new WindowsInstallerAuthenticity());
+                return (session, await session.CheckAsync(now, CancellationToken.None));
+            }
+
+            var (bad, _) = await Check(Encoding.UTF8.GetBytes("tampered!"));
+            var error = await Assert.ThrowsAsync<UpdateRejectedException>(() => bad.DownloadAsync(null, CancellationToken.None));
+            Assert.Equal("installer_hash_invalid", error.Code);
+            Assert.Null(bad.InstallerPath);
+
+            var (good, offered) = await Check(installer);
+            Assert.False(good.InstallerAvailable(offered));
+            await good.DownloadAsync(null, CancellationToken.None);
+            Assert.Equal(installer, File.ReadAllBytes(good.InstallerPath!));
+            using (await good.LockReadyInstallerAsync(CancellationToken.None)) { }
+
+            // A later session finds the staged installer without downloading it again.
+            var (later, again) = await Check([]);
+            Assert.True(later.InstallerAvailable(again));
+            Assert.Equal(good.InstallerPath, later.InstallerPath);
         }
         finally { Directory.Delete(cache, true); }
     }

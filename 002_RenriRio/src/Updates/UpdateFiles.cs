@@ -12,11 +12,10 @@ public static class UpdateFiles
         {
             for (var current = Path.GetFullPath(path); !string.IsNullOrEmpty(current); current = Path.GetDirectoryName(current))
             {
-                var info = new FileInfo(current);
-                if (info.Exists || Directory.Exists(current))
-                {
-                    if ((info.Attributes & FileAttributes.ReparsePoint) != 0) throw new UpdateRejectedException("path_link_rejected");
-                }
+                // Missing parts are skipped: the file or its folder may not exist yet.
+                try { if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new UpdateRejectedException("path_link_rejected"); }
+                catch (FileNotFoundException) { }
+                catch (DirectoryNotFoundException) { }
             }
         }
         catch (UnauthorizedAccessException) { throw new UpdateRejectedException("localappdata_access_denied"); }
