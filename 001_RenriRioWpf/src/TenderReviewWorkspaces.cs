@@ -143,9 +143,10 @@ public sealed class TenderAnalysisWorkspaceControl : UserControl
 /// <summary>Keeps the pasted worksheet equation as the editable value instead of
 /// overwriting it with formatted source rows such as 2.4+3+(4.6+9.9)×2.2.
 /// Blank imported quantities remain visibly unresolved and are not converted to zero.</summary>
-internal sealed class TenderNumericColumn : DataGridTextColumn
+internal sealed class TenderNumericColumn : TenderEditableTextColumn
 {
     private DataGridLength? restingWidth;
+    internal WorksheetNumberRole WorksheetRole { get; set; }
     public string DisplayFormat { get; set; } = "N2";
     public string? DisplayPath { get; set; }
     public bool IsPercentage { get; set; }
