@@ -1,0 +1,46 @@
+using System.Text.Json.Nodes;
+using RenriRio.Core.Domain;
+using RenriRio.Wpf.Services;
+using Xunit;
+
+namespace RenriRio.Tests;
+
+public sealed class WpfControlsTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "renririo-wpf-controls-" + Guid.NewGuid().ToString("N"));
+    private string PreferencesFile => Path.Combine(_folder, "user-preferences.json");
+
+    public WpfControlsTests() => Directory.CreateDirectory(_folder);
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    [Fact]
+    public void Preferences_drop_the_retired_audio_setting_and_keep_the_rest()
+    {
+        File.WriteAllText(PreferencesFile, """{"Language":1,"UndoSendSeconds":30,"AudioCuesEnabled":true,"SoundVolume":4}""");
+
+        var store = new UserPreferencesStore(PreferencesFile);
+
+        var saved = JsonNode.Parse(File.ReadAllText(PreferencesFile))!.AsObject();
+        Assert.Equal(["Language", "UndoSendSeconds"], saved.Select(p => p.Key).Order());
+        Assert.Equal(AppLanguage.Arabic, store.Load());
+        Assert.Equal(30, store.LoadUndoSendSeconds());
+    }
+
+    [Fact]
+    public void Undo_send_delay_accepts_only_its_three_choices()
+    {
+        var store = new UserPreferencesStore(PreferencesFile);
+        Assert.Equal(20, store.LoadUndoSendSeconds());
+
+        store.SaveUndoSendSeconds(10);
+        store.Save(AppLanguage.Arabic);
+        Assert.Equal(10, store.LoadUndoSendSeconds());
+        Assert.Equal(AppLanguage.Arabic, store.Load());
+        Assert.Throws<ArgumentOutOfRangeException>(() => store.SaveUndoSendSeconds(15));
+
+        // A hand-edited value outside the choices reads back as the default.
+        File.WriteAllText(PreferencesFile, """{"Language":0,"UndoSendSeconds":45}""");
+        Assert.Equal(20, store.LoadUndoSendSeconds());
+    }
+}
