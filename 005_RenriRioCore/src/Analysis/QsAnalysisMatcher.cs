@@ -74,7 +74,7 @@ public sealed class QsAnalysisMatcher
    ["conductor"]=profile.ConductorMaterial,["armour"]=profile.CableArmour,["insulation"]=profile.CableInsulation,
    ["phase"]=Regex.Match(text,@"(?:[123]\s*(?:phase|ph)\b|ثلاثي\s*الأوجه)",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant).Value.ToUpperInvariant().Replace(" ",""),
    ["installation"]=Regex.Match(text,@"\b(?:buried|underground|surface mounted|concealed|embedded)\b",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant).Value.ToUpperInvariant(),
-   ["scope"]=profile.CommercialScope==SemanticCommercialScope.Unknown?"":profile.CommercialScope.ToString(),
+   ["scope"]=profile.CommercialScope==CommercialScope.Unknown?"":profile.CommercialScope.ToString(),
    ["stage"]=item.WorkStage==WorkStage.Unknown?"":item.WorkStage.ToString(),["description"]=NormalizeAlias(text)};
  }
  public static string NormalizeAlias(string value)=>TextNormalizer.Normalize(value.Normalize(NormalizationForm.FormKC));

@@ -14,7 +14,7 @@ public static class VendorIdentityFactory
         // Website needs official, current evidence and an https absolute URL; otherwise the
         // manufacturer site is tried, then the empty string.
         var website = VerifiedWebsite(vendor, now) ? vendor.Website : manufacturer is not null && VerifiedWebsite(manufacturer, now) ? manufacturer.OfficialWebsite : "";
-        var logo = vendor.LogoVerificationStatus == VendorVerificationStatus.VERIFIED && ValidLogo(vendor.LogoPath, vendor.LogoSourceUrl)
+        (string Path, string SourceUrl, VendorVerificationStatus Status) logo = vendor.LogoVerificationStatus == VendorVerificationStatus.VERIFIED && ValidLogo(vendor.LogoPath, vendor.LogoSourceUrl)
             ? (vendor.LogoPath, vendor.LogoSourceUrl, vendor.LogoVerificationStatus)
             : manufacturer?.LogoVerificationStatus == VendorVerificationStatus.VERIFIED && ValidLogo(manufacturer.LogoPath, manufacturer.LogoSourceUrl)
                 ? (manufacturer.LogoPath, manufacturer.LogoSourceUrl, manufacturer.LogoVerificationStatus)
