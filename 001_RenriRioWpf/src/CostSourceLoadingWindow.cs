@@ -51,13 +51,13 @@ internal sealed class CostSourceLoadingWindow : Window
     private bool reading;
     internal IReadOnlyList<CommercialFileReport> Reports { get; private set; }
     internal bool WasCancelled { get; private set; }
-    private string L(string en, string ar) => language == AppLanguage.Ar ? ar : en;
+    private string L(string en, string ar) => language == AppLanguage.Arabic ? ar : en;
     internal CostSourceLoadingWindow(IReadOnlyList<string> paths, CostImportPreviewService previews, AppLanguage language, string cache, CancellationToken token)
     {
         this.paths = paths; this.language = language; reader = new(previews, Path.Combine(cache, "BatchCache"));
         cancellation = CancellationTokenSource.CreateLinkedTokenSource(token);
         Title = L("Reading cost source…", "قراءة مصدر التكلفة…"); Width = 520; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize; WindowStyle = WindowStyle.None; ShowInTaskbar = false; WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        Background = Brushes.White; Foreground = new SolidColorBrush(Color.FromRgb(12, 46, 84)); FontFamily = new("Segoe UI"); FlowDirection = language == AppLanguage.Ar ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        Background = Brushes.White; Foreground = new SolidColorBrush(Color.FromRgb(12, 46, 84)); FontFamily = new("Segoe UI"); FlowDirection = language == AppLanguage.Arabic ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
         var root = new StackPanel { Margin = new(27) };
         root.Children.Add(new TextBlock { Text = Title, FontSize = 20, FontWeight = FontWeights.SemiBold });
         root.Children.Add(file); root.Children.Add(count); root.Children.Add(progress); root.Children.Add(actions);

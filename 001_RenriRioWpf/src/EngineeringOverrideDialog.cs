@@ -247,7 +247,7 @@ public sealed class EngineeringOverrideDialog : Window
             EngineeringOverrideField.Specification => "المواصفات",
             EngineeringOverrideField.Discipline => "التخصص",
             EngineeringOverrideField.System => "النظام",
-            EngineeringOverrideField.SubSystem => "النظام الفرعي",
+            EngineeringOverrideField.Subsystem => "النظام الفرعي",
             EngineeringOverrideField.Family => "عائلة البند",
             EngineeringOverrideField.WorkStage => "مرحلة التنفيذ",
             EngineeringOverrideField.CommercialScope => "نطاق الأعمال",

@@ -115,7 +115,7 @@ namespace RenriRio.Wpf
 
         public void ApplyLanguage(RenriRio.Core.Domain.AppLanguage language)
         {
-            bool arabic = language == RenriRio.Core.Domain.AppLanguage.AR;
+            bool arabic = language == RenriRio.Core.Domain.AppLanguage.Arabic;
             _arabic = arabic;
             FlowDirection = arabic ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight;
             PageTitleText.Text = arabic ? "استيراد المقايسات" : "Import BOQs";
@@ -380,7 +380,7 @@ namespace RenriRio.Wpf
         private async void StartFresh_Click(object sender, RoutedEventArgs e)
         {
             if (!(DataContext is MainViewModel vm && vm.CanChangeImportSession)) return;
-            var language = _arabic ? RenriRio.Core.Domain.AppLanguage.AR : RenriRio.Core.Domain.AppLanguage.EN;
+            var language = _arabic ? RenriRio.Core.Domain.AppLanguage.Arabic : RenriRio.Core.Domain.AppLanguage.English;
             string actionLabel = FreshText.Text;
             if (!ModernDialogWindow.ShowConfirmation(
                 Window.GetWindow(this),

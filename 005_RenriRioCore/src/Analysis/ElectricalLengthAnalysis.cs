@@ -51,7 +51,7 @@ public static class ElectricalLengthAnalysis
         var runIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // The run key includes the route list in its given order, so the same segments listed in a
         // different order are not treated as a duplicate.
-        foreach (var run in network.Resources.Where(r => r.Kind is ElectricalResourceKind.MultiCoreCable or ElectricalResourceKind.SingleCoreConductor)) Need(runIds.Add($"{run.CircuitId}|{run.Kind}|{run.Material.Trim()}|{run.Role.Trim()}|{string.Join(",", run.RouteIds)}"), "Duplicate cable / conductor run. Use the explicit parallel count for identical runs.");
+        foreach (var run in network.Resources.Where(r => r.Kind is ElectricalResourceKind.MulticoreCable or ElectricalResourceKind.SingleCoreConductor)) Need(runIds.Add($"{run.CircuitId}|{run.Kind}|{run.Material.Trim()}|{run.Role.Trim()}|{string.Join(",", run.RouteIds)}"), "Duplicate cable / conductor run. Use the explicit parallel count for identical runs.");
         var quantities = new List<ElectricalLengthQuantity>();
         foreach (var resource in network.Resources)
         {
@@ -68,7 +68,7 @@ public static class ElectricalLengthAnalysis
             if ((resource.SlackM > 0 || resource.PullingAllowanceM > 0 || resource.WasteFraction > 0 || resource.Kind == ElectricalResourceKind.Accessory) && resource.AllowanceReference.Length == 0) reviews.Add($"{resource.Id}: record allowance / actual count evidence.");
             if (resource.Kind == ElectricalResourceKind.Accessory) Need(resource.ActualCount > 0 && resource.RouteIds.Length == 0 && resource.SlackM == 0 && resource.PullingAllowanceM == 0 && resource.WasteFraction == 0, "Accessories require a positive explicit count, without route-length allowances.");
             else Need(resource.RouteIds.Length > 0 && resource.ActualCount == 0, "Linear resources require explicit route segments; do not also enter an accessory count.");
-            if (resource.Kind is ElectricalResourceKind.MultiCoreCable or ElectricalResourceKind.SingleCoreConductor)
+            if (resource.Kind is ElectricalResourceKind.MulticoreCable or ElectricalResourceKind.SingleCoreConductor)
             {
                 Need(circuits.ContainsKey(resource.CircuitId), $"Resource {resource.Id}: select a circuit.");
                 var circuit = circuits[resource.CircuitId];

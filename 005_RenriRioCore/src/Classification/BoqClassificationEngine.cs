@@ -1,5 +1,6 @@
 using System.IO;
 using RenriRio.Core.Domain;
+using RenriRio.Core.UseCases;
 
 namespace RenriRio.Core.Classification;
 

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Linq;
+using RenriRio.Core.UseCases;
 
 namespace RenriRio.Core.Classification;
 

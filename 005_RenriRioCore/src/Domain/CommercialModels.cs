@@ -24,7 +24,13 @@ public enum CommercialDocumentType
     TenderStudy,
     Boq,
     Specification,
-    TechnicalSubmittal
+    TechnicalSubmittal,
+    Other,
+    SpecificationPricingRequest,
+    SupplierQuotation,
+    TechnicalRequirement,
+    TechnicalSpecification,
+    UnknownCommercialDocument
 }
 
 /// <summary>
@@ -43,7 +49,8 @@ public enum CommercialScope
     /// <summary>
     /// MaterialOnly sits after CompleteScope, so the members are not ordered by breadth of scope.
     /// </summary>
-    MaterialOnly
+    MaterialOnly,
+    DirectInstallation
 }
 
 /// <summary>
@@ -59,5 +66,13 @@ public enum CommercialStatus
     ByOthers,
     Excluded,
     ClientSupply,
-    ContractorSupply
+    ContractorSupply,
+    EquivalentOrAlternate,
+    ForInformationOnly,
+    InternalOnly,
+    OwnerSupplied,
+    Rejected,
+    RemovedAddOn,
+    Scrapped,
+    WrongTrade
 }

@@ -4,13 +4,13 @@ namespace RenriRio.Core.Domain;
 /// Unknown is the default role.
 /// </summary>
 public enum CostItemRole
-{ Unknown, CoreItem, Accessory, Fitting, Component, Consumable, SparePart, Equipment, Assembly, Service, Labor, Installation, Testing }
+{ Unknown, CoreItem, Accessory, Fitting, Component, Consumable, SparePart, Equipment, Assembly, Service, Labor, Installation, Testing, Bolt, Coating, FittingOrAccessory, Flange, Gasket, LabourOnly, Other, SpecialLiner, TransportOrLaborAccessory }
 
 public enum CostRelationshipType
-{ Unknown, Core, AccessoryOf, FittingFor, ComponentOf, PartOf, UsedWith, SpareFor, CompatibleWith, Standalone }
+{ Unknown, Core, AccessoryOf, FittingFor, ComponentOf, PartOf, UsedWith, SpareFor, CompatibleWith, Standalone, Accessory, Bolt, Coating, Flange, Gasket, LaborOrTest, SpecialLiner }
 
 /// <summary>
 /// Starts at 1, so zero is not a named confidence.
 /// </summary>
-public enum CostMatchConfidence { Low = 1, Possible, High, Exact }
-public enum CostSortOrder { BestMatch, Newest, Oldest, LowestRate, HighestRate }
+public enum CostMatchConfidence { Low = 1, Possible, High, Exact, Likely, NoMeaningfulMatch, Rejected }
+public enum CostSortOrder { BestMatch, Newest, Oldest, LowestRate, HighestRate, OldestFirst, PriceDate, PriceDateAscending, UnitRateAscending, UnitRateDescending }

@@ -18,14 +18,32 @@ public enum CostSourceType
     Specification,
     TechnicalSubmittal,
     ProductCatalogue,
-    Other
+    Other,
+    AiExtraction,
+    BoqSchedule,
+    ContractScheduleOfRates,
+    Custom,
+    ExcelPriceList,
+    HistoricalProject,
+    PaymentCertificateMeasurement,
+    PaymentReceipt,
+    Pdf,
+    PreviousTender,
+    PreviousTenderDocument,
+    PriceList,
+    Project,
+    ProjectActualCost,
+    TechnicalTender,
+    TechnicalWorkbook,
+    TenderingStudy,
+    Untyped
 }
 
 /// <summary>
 /// Starts at 1, so zero is not a named status.
 /// </summary>
-public enum CostDataStatus { Imported = 1, NeedsReview, Verified, Rejected, Archived }
+public enum CostDataStatus { Imported = 1, NeedsReview, Verified, Rejected, Archived, Accepted, DoNotUse, VerifiedByEngineer }
 /// <summary>
 /// NotStated is the default.
 /// </summary>
-public enum CostVatStatus { NotStated, Included, Excluded, OtherRate }
+public enum CostVatStatus { NotStated, Included, Excluded, OtherRate, NotSpecified, Unknown }

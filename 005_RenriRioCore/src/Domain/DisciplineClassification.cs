@@ -7,5 +7,5 @@ public enum DisciplineTheme { Neutral, HvacMechanical, Plumbing, Electrical, Mix
 /// <summary>
 /// Starts at 1, so zero is not a named decision.
 /// </summary>
-public enum DisciplineClassificationDecision { Accepted = 1, SecondaryValidation, NeedsReview }
-public enum DocumentExtractionConfidence { NeedsReview = 1, Medium, High }
+public enum DisciplineClassificationDecision { Accepted = 1, SecondaryValidation, NeedsReview, PrimaryAccepted }
+public enum DocumentExtractionConfidence { NeedsReview = 1, Medium, High, HighConfidenceNative, Low, MediumNeedsReview, Unreadable }

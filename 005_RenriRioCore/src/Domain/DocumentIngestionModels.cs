@@ -13,13 +13,22 @@ public enum DocumentIngestionPurpose
     PreviousTenderBreakdown,
     ProjectExportClassification,
     ProjectFileOrganization,
-    CommercialCostSource
+    CommercialCostSource,
+    CommercialPriceBatch,
+    GraphicClassificationExport,
+    GraphicClassificationVerification,
+    GraphicFindingCommentMirror,
+    OfferPriceList,
+    OrganizationDocumentInterpretation,
+    PriceImport,
+    PricingExtraction,
+    QuotationEvidence
 }
 
 /// <summary>
 /// Starts at 1, so zero is not a valid document type.
 /// </summary>
-public enum PriceListDocumentType { DigitalPdf = 1, ScannedPdf, HybridPdf, Image }
+public enum PriceListDocumentType { DigitalPdf = 1, ScannedPdf, HybridPdf, Image, Digital, Mixed, Scanned }
 
 /// <summary>
 /// Unknown is the default region kind.

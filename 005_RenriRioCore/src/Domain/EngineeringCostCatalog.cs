@@ -15,13 +15,27 @@ public enum EngineeringCostKind
     Consumables,
     Tools,
     Testing,
-    Commissioning
+    Commissioning,
+    Accessory,
+    BaseSupply,
+    EngineerFieldLabour,
+    Equipment,
+    HseQaQcBimSurvey,
+    InspectionTestingCommissioning,
+    Installation,
+    MaterialWaste,
+    Other,
+    PpmProgram,
+    ServiceLabour,
+    TestCommission,
+    TestingCommissioning,
+    Testing_and_commissioning
 }
 
 /// <summary>
 /// Low is the default confidence.
 /// </summary>
-public enum EngineeringConfidenceLevel { Low, Medium, High }
+public enum EngineeringConfidenceLevel { Low, Medium, High, Benchmark, Calculated, Confirmed, VeryHigh }
 
 /// <summary>
 /// Draft is the default participation.
@@ -33,7 +47,12 @@ public enum EngineeringCostParticipation
     IncludedInBoq,
     CoveredElsewhere,
     Excluded,
-    ByOthers
+    ByOthers,
+    Add,
+    Included,
+    IndirectIncluded,
+    Provisional,
+    Replace
 }
 
 /// <summary>
@@ -45,7 +64,13 @@ public enum EngineeringEvidenceLevel
     DerivedProject,
     ProjectEstimate,
     Benchmark,
-    EngineerInput
+    EngineerInput,
+    Deterministic,
+    EngineerConfirmed,
+    InferredNeedsReview,
+    Manual,
+    UserOverride,
+    Verified
 }
 
 /// <summary>
@@ -60,7 +85,12 @@ public enum EngineeringDocumentKind
     Riser,
     SingleLineDiagram,
     Specification,
-    ArchitecturalGeometry
+    ArchitecturalGeometry,
+    ArchitecturalCad,
+    Cad,
+    RiserDiagram,
+    SourceWorkbook,
+    SpecificationText
 }
 
 /// <summary>
@@ -77,7 +107,10 @@ public enum EngineeringGeometryRole
     Equipment,
     Panel,
     DrainPoint,
-    ServiceZone
+    ServiceZone,
+    DimensionedRoute,
+    LineOfMeasure,
+    ScaledRoute
 }
 
 /// <summary>
@@ -120,5 +153,11 @@ public enum EngineeringMeasureKind
     Airflow,
     Flow,
     Head,
-    Voltage
+    Voltage,
+    Area,
+    AreaUpperBound,
+    Count,
+    Length,
+    Perimeter,
+    Volume
 }

@@ -1,19 +1,5 @@
 namespace RenriRio.Core.Domain;
 
-public enum EngineeringDocumentKind
-{
-    EngineeringSet,
-    Schedule,
-    Commissioning,
-    CoordinationModel,
-    Specification,
-    RoomData,
-    EquipmentData,
-    Export,
-    Image,
-    Other,
-}
-
 public sealed record EngineeringEvidenceDocument
 {
     /// <summary>

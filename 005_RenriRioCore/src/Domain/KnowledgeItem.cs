@@ -1,32 +1,5 @@
 namespace RenriRio.Core.Domain;
 
-public enum KnowledgeSourceLevel
-{
-    CuratedEngineering,
-    ReferenceCatalog
-}
-
-public enum KnowledgeVerificationStatus
-{
-    Curated,
-    NeedsVerification,
-    Unverified
-}
-
-public enum KnowledgeApplicability
-{
-    Included,
-    Optional,
-    Excluded
-}
-
-public enum KnowledgeRiskLevel
-{
-    Low,
-    Medium,
-    High
-}
-
 public sealed record KnowledgeInstallationStep(
     int Order,
     LocalizedText Text);

@@ -7,11 +7,17 @@ public enum BreakdownRowRole { Discipline, Package, System, Family, Variant, Gen
 /// <summary>
 /// RalviNoStandard is the default authority.
 /// </summary>
-public enum BreakdownPricingAuthority { RalviNoStandard, TemplateAuthoritativePricing }
+public enum BreakdownPricingAuthority { RalviNoStandard, TemplateAuthoritativePricing, Assigned, ChildrenSum, CompanyTemplate, CompanyWorkbook, CompanyWorkbookCell, Custom, EstimateRates, ReconstructedPublic, SourcePreserving, WorkingPriceLibraryOnly }
 public enum CalculationDriver
 {
     DirectBOQQuantity, DrawingMeasuredLength, EquipmentCount, PointCount, EquipmentCountTimesAverageRun,
     PointCountTimesAverageRun, FloorArea, BuildingArea, RouteGeometry, FloorCount, FixtureCount, TerminalCount,
     PanelToLoadDistance, IndoorToOutdoorUnitDistance, RiserHeight, NetworkTopology, DrawingCount, ScheduleCount,
-    EngineeringBenchmark, ManualEngineerInput
+    EngineeringBenchmark, ManualEngineerInput,
+    ActualPipeLength,
+    FeederLength,
+    FloorLength,
+    NetworkInputRequired,
+    RefrigerantLinks,
+    RequiresClassification
 }

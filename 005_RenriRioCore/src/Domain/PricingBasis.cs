@@ -7,7 +7,8 @@ public enum PricingBasis
 {
     Unknown, UnitRate, LumpSum, Mixed, EquipmentBased, PointBased, LengthBased,
     AreaBased, NetworkBased, FloorBased, BuildingBased, SystemBased, PackageBased,
-    QuantityProvidedButAnalysisRequired
+    QuantityProvidedButAnalysisRequired,
+    NotIdentified
 }
 
-public enum ScopeQuantityBasis { PerUnit, PerSet, PerMetre, PerSquareMetre, PerPanel, PerPoint, PerSystem, ProjectSpecific }
+public enum ScopeQuantityBasis { PerUnit, PerSet, PerMetre, PerSquareMetre, PerPanel, PerPoint, PerSystem, ProjectSpecific, PerMeter, PerSquareMeter }

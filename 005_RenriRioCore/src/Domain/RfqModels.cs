@@ -7,7 +7,15 @@ public enum RfqStatus
 {
     Draft, Ready, Exported, Sent, Pending, Received, UnderReview, Accepted, Rejected,
     Expired, Closed, Prepared, Acknowledged, ClarificationRequired, Compared, Selected,
-    Cancelled, WaitingForQuotation, PartiallyReceived, QuotationReceived, Completed
+    Cancelled, WaitingForQuotation, PartiallyReceived, QuotationReceived, Completed,
+    Approved,
+    CancelledByUser,
+    InReview,
+    PendingReview,
+    Responded,
+    ReviewRequired,
+    SentToVendors,
+    Void
 }
 
 /// <summary>

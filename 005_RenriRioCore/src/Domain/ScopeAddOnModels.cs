@@ -8,7 +8,17 @@ public enum ScopeAddOnCategory
     Accessory, Connection, Support, Fitting, Valve, Control, Wiring, Cable, Conduit,
     DrainConnection, Insulation, Testing, Commissioning, Programming, Termination, Sleeve,
     Hanger, FlexibleConnection, AntiVibration, BuildersWork, Interface, Protection,
-    Labeling, EarthingBonding, Lifting, Consumables, AssociatedWork, Other
+    Labeling, EarthingBonding, Lifting, Consumables, AssociatedWork, Other,
+    Civil,
+    Consumable,
+    Drain,
+    Earthing,
+    Flexible,
+    Relationship,
+    SpecialPart,
+    Test,
+    Vibration,
+    Wire
 }
 
 /// <summary>
@@ -22,7 +32,32 @@ public enum ScopeAddOnStatus
     Excluded,
     ByOthers,
     CoveredElsewhere,
-    Rejected
+    Rejected,
+    AlternateDeclined,
+    Confirmed,
+    Covered,
+    CoveredByCurrentItem,
+    CoveredByOtherLine,
+    Detected,
+    EvidenceRequired,
+    ExcludedByArchitect,
+    ExcludedByScope,
+    Ignored,
+    IncludedByBoq,
+    IncludedElsewhere,
+    Manual,
+    MergedIntoBaseScope,
+    NameOnly,
+    NotApplicable,
+    OutsideCurrentPackage,
+    PossiblyCoveredByCurrentItem,
+    PricingRequired,
+    Questioned,
+    ReportedOnly,
+    RequestedDeductNotFullyCounted,
+    RequiresEngineerReview,
+    SourceEvidenceChanged,
+    TemporaryDeferred
 }
 
 /// <summary>
@@ -32,7 +67,18 @@ public enum ScopeEvidenceSourceType
 {
     BoqDescription, BoqNotes, Specification, Drawing, Detail, EquipmentSchedule, PanelSchedule,
     SingleLineDiagram, RiserDiagram, ManufacturerRequirement, ProjectDocument, EngineeringRule,
-    EngineerAdded, OtherBoqItem, CostFactor
+    EngineerAdded, OtherBoqItem, CostFactor,
+    Boq,
+    BoqNote,
+    CostAssumption,
+    EngineerInput,
+    Imported,
+    Inferred,
+    Manufacturer,
+    Sld,
+    SystemRule,
+    Template,
+    UserDefined
 }
 
 public enum ScopeViewKind { All, AddOns, ScopeGaps, Exclusions }

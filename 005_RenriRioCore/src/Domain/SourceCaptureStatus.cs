@@ -14,5 +14,18 @@ public enum SourceCaptureStatus
     SUBTOTAL,
     TOTAL,
     NON_ITEM,
-    AMBIGUOUS_CANDIDATE
+    AMBIGUOUS_CANDIDATE,
+    ACCEPTED_ITEM,
+    ANNOTATION,
+    BLOCK_START,
+    CANDIDATE,
+    Classified,
+    EXCLUDED,
+    EXPLAINED_CONTINUATION,
+    GRAND_TOTAL,
+    HEADER,
+    OUT_OF_SCOPE_SOURCE,
+    ROUTED,
+    SYSTEM_HEADING,
+    UnsafeMissing
 }

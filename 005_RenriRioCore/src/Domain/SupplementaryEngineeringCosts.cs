@@ -7,35 +7,6 @@ using System.Text.Json.Serialization;
 namespace RenriRio.Core.Domain;
 
 /// <summary>
-/// Factual cost character of an engineering cost line.
-/// </summary>
-public enum EngineeringCostKind
-{
-    Material,
-    Labour,
-    ThirdPartyContractor,
-    Overhead,
-    Contingency,
-    OwnerRisk,
-    OwnerSupplied,
-    LongLeadStorage,
-    Startup
-}
-
-/// <summary>
-/// How an engineering cost contributes to pricing; this is not an accounting ledger ID.
-/// </summary>
-public enum EngineeringCostParticipation
-{
-    AdjustBaseDirect,
-    AdditionalDirect,
-    ReplaceBaseDirect,
-    AggregateDirect,
-    Exclusion,
-    ParityAllowance
-}
-
-/// <summary>
 /// Engineer-approved supplementary cost scaled with fixed points or exact BOQ feeds.
 /// </summary>
 public sealed record EngineeringCostComponent

@@ -3,7 +3,7 @@ namespace RenriRio.Core.Intelligence;
 /// <summary>
 /// Mechanical is the first member and so the default, not Uncertain.
 /// </summary>
-public enum GeneralMepDiscipline { Mechanical, Electrical, MixedMep, NonMep, Uncertain }
+public enum GeneralMepDiscipline { Mechanical, Electrical, MixedMep, NonMep, Uncertain, Conflicting, Plumbing }
 public enum DisciplineDetectionLevel { Workbook, Sheet, Item }
 
 /// <summary>

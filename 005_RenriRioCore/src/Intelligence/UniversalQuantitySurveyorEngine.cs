@@ -26,5 +26,7 @@ public enum BoqRowRejectionKind
     NotMeasurable,
     OutsideTable,
     TenderExcluded,
-    TenderReview
+    TenderReview,
+    CompletedStatus,
+    ExcludedStatus
 }

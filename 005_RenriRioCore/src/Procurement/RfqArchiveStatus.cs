@@ -1,2 +1,2 @@
 namespace RenriRio.Core.Procurement;
-public enum RfqArchiveStatus { Draft, Attached, Sent, Revised }
+public enum RfqArchiveStatus { Draft, Attached, Sent, Revised, Superseded }

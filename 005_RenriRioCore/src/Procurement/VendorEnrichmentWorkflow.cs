@@ -25,6 +25,10 @@ public enum VendorContactClassification
     BUSINESS_CONTACT,
     NAMED_CORPORATE_CONTACT,
     PERSONAL_CONTACT,
+    Decisive,
+    General,
+    UNKNOWN_CLASSIFICATION,
+    Unknown,
 }
 
 public enum VendorSourceKind
@@ -40,6 +44,11 @@ public enum VendorSourceKind
     ENGINEER_MANUAL_ENTRY,
     PUBLIC_BUSINESS_DIRECTORY,
     UNVERIFIED_PUBLIC_SOURCE,
+    EngineeringEvidence,
+    ExplicitPublicWebBusinessEmail,
+    OfficialBusinessRegistry,
+    OfficialWebsite,
+    Unknown,
 }
 
 public enum VendorVerificationStatus
@@ -49,4 +58,6 @@ public enum VendorVerificationStatus
     LIKELY_VERIFIED,
     OUTDATED,
     REMOVED,
+    NeedsReview,
+    OfficialEvidence,
 }

@@ -2,16 +2,6 @@ using RenriRio.Core.Domain;
 
 namespace RenriRio.Core.Procurement;
 
-public enum VendorSourceKind
-{
-    UNKNOWN,
-    OFFICIAL_VENDOR_WEBSITE,
-    OFFICIAL_CONTACT_PAGE,
-    DATASHEET_WITH_VENDOR_CONTACT,
-    USER_PROVIDED,
-    VERIFIED_BUSINESS_FACT,
-}
-
 public sealed record VerificationEvidence
 {
     public VendorSourceKind SourceKind { get; set; }

@@ -2,10 +2,6 @@ using RenriRio.Core.Domain;
 
 namespace RenriRio.Core.UseCases;
 
-/// <summary>
-/// Normal keeps a row in automated scope; SourceRowOutOfScope routes it out.
-/// </summary>
-public enum AutomationScopeDisposition { Normal, SourceRowOutOfScope }
 public sealed record AutomationScopeDecision(AutomationScopeDisposition Disposition, string DetectedSystem, string Reason);
 /// <summary>
 /// Routed items and source rows are counted apart, because one item can come from several rows.

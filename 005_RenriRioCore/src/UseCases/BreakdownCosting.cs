@@ -1,7 +1,7 @@
 namespace RenriRio.Core.UseCases;
 
-public enum BreakdownCostFactor { FreightDelivery, StorageHandling, Wastage, SmallTools, PlantEquipment, TestingCommissioning, SiteIndirectsPreliminaries, RiskContingency, CorporateOverhead, TargetProfitMargin }
+public enum BreakdownCostFactor { FreightDelivery, StorageHandling, Wastage, SmallTools, PlantEquipment, TestingCommissioning, SiteIndirectsPreliminaries, RiskContingency, CorporateOverhead, TargetProfitMargin, SiteIndirects }
 /// <summary>
 /// Selected applies a factor to chosen items only.
 /// </summary>
-public enum CostFactorApplyScope { All, BySystem, Selected }
+public enum CostFactorApplyScope { All, BySystem, Selected, Page, SelectedItem, SelectedRows }

@@ -4,18 +4,6 @@ using RenriRio.Core.Intelligence;
 
 namespace RenriRio.Core.UseCases;
 
-public sealed record ImportedMepRows(
-    IReadOnlyList<BoqItem> ValidatedItems,
-    IReadOnlyList<UnclassifiedSourceItem> ReviewItems,
-    int MechanicalSourceRows,
-    int ElectricalSourceRows,
-    int RejectedSourceRows,
-    int SourceRows,
-    int DuplicatesPrevented,
-    int CanonicalRows,
-    int Aggregations,
-    int BlockedRows);
-
 /// <summary>
 /// Converts source-pipeline candidates into canonical engine outputs. Source rows
 /// are never publication authority; accepted rows require every engine invariant.

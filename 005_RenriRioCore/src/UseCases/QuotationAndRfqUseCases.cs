@@ -4,16 +4,16 @@ using RenriRio.Core.Procurement;
 
 namespace RenriRio.Core.UseCases
 {
-    public enum RfqSelectionAction { SelectVisible, SelectAll, InvertVisible, Clear }
+    public enum RfqSelectionAction { SelectVisible, SelectAll, InvertVisible, Clear, ClearDiscipline }
 }
 
 namespace RenriRio.Core.Procurement
 {
-    public enum RfqPreparationStatus { Empty, Preparing, GeneratingAttachment, Ready, Failed }
-    public enum RfqSendMode { SupplierBatch, ManualDirect, TestToSelf }
+    public enum RfqPreparationStatus { Empty, Preparing, GeneratingAttachment, Ready, Failed, BuildingAttachment, Current, Idle, Stale, TooLarge }
+    public enum RfqSendMode { SupplierBatch, ManualDirect, TestToSelf, AutomaticDirect, Manual, Supplier, Test, TestEmail }
     public enum RfqRecipientEntryMode { Supplier, Manual }
     public enum RfqClassificationSource { MANUAL_OVERRIDE, CANONICAL_RULES, EXISTING_VALID_MAPPING, CONTROLLED_FALLBACK }
-    public enum RfqClassificationConfidence { LOW, MEDIUM, HIGH }
+    public enum RfqClassificationConfidence { LOW, MEDIUM, HIGH, INSUFFICIENT }
     public enum RfqVendorFallbackLevel
     {
         /// <summary>

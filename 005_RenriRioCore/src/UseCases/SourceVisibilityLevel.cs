@@ -3,4 +3,4 @@ namespace RenriRio.Core.UseCases;
 /// <summary>
 /// Levels run from widest to narrowest source.
 /// </summary>
-public enum SourceVisibilityLevel { Folder, Workbook, Sheet }
+public enum SourceVisibilityLevel { Folder, Workbook, Sheet, File }

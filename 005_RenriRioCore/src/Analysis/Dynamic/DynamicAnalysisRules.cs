@@ -28,7 +28,15 @@ public enum DynamicResponsibility
     CivilIncludedByContract,
     ArchitecturalIncludedByContract,
     ExcludedMep,
-    CompositeShared
+    CompositeShared,
+    BuildersByThisPackage,
+    ContractorIncluded,
+    ExplicitScope,
+    Included,
+    InstallOnly,
+    New,
+    SupplyOnly,
+    UserConfirmed
 }
 
 /// <summary>
@@ -58,7 +66,10 @@ public enum EngineeringReadinessState
     EngineeringReviewRequired,
     InputsIncomplete,
     PricingEvidenceRequired,
-    EngineerApproved
+    EngineerApproved,
+    Certified,
+    NeedsClassification,
+    NeedsEngineeringReview
 }
 
 /// <summary>
@@ -72,5 +83,14 @@ public enum FamilyResolutionState
     InsufficientEvidence,
     ConflictingEvidence,
     Unsupported,
-    EngineerConfirmed
+    EngineerConfirmed,
+    AutoResolved,
+    GenericWrapRequired,
+    MultiScope,
+    Probable,
+    SectionDerived,
+    StaleOverride,
+    Unclassified,
+    UnitConflict,
+    UnsupportedFamily
 }
