@@ -124,9 +124,13 @@ public sealed partial class DynamicTechnicalParser
             foreach (Match match in pattern.Matches(remaining))
                 Add(key, value.Length > 0 ? value : match.Groups[1].Value.ToUpperInvariant());
         if (!found.ContainsKey("material") && !string.IsNullOrWhiteSpace(item.Material)) Add("material", MepDescriptionNormalizer.Normalize(item.Material));
-        // Conductors of a cable are named by the same words as pipe materials.
-        if (found.ContainsKey("crosssection.mm2") && found.TryGetValue("material", out var material) && material.Overlaps(["copper", "aluminium"]))
+        // In a cable, copper or aluminium is the conductor and PVC the sheath ("xlpe/swa/pvc"),
+        // not a second material.
+        if (found.ContainsKey("crosssection.mm2") && found.TryGetValue("material", out var material))
+        {
             foreach (var conductor in material.Where(static m => m is "copper" or "aluminium").ToArray()) Add("material.conductor", conductor);
+            if (material.Count > 1 && material.Remove("pvc")) Add("sheath", "pvc");
+        }
         return new(found.ToDictionary(static pair => pair.Key, static pair => string.Join('+', pair.Value)), StringComparer.Ordinal);
     }
 
