@@ -52,7 +52,7 @@ public sealed class OpenXmlWorkbookProbeService : IWorkbookDataService, IWorkboo
             }).ToArray(),
             null);
         // The inspection counts as complete only when the list of capture issues is null or empty.
-        result.IsCompleteInspection = read.CaptureIssues is not { Count: > 0 };
+        result = result with { IsCompleteInspection = read.CaptureIssues is not { Count: > 0 } };
         return result;
     }
 
