@@ -302,7 +302,7 @@ internal static class ProjectSaveSnapshot
             // sub-objects.
             Dictionary<object, object?> seen = forSave
                 ? new SaveCopies()
-                : new(ReferenceEqualityComparer.Instance);
+                : new Dictionary<object, object?>(ReferenceEqualityComparer.Instance);
             // Splits the rows into contiguous ranges. For example, 10 rows over 4 workers give the
             // ranges 0-2, 2-5, 5-7 and 7-10.
             var start = items.Count * worker / workers;
