@@ -168,12 +168,12 @@ public sealed class LocalDocumentContentReader(string cacheRoot, IDocumentOcrPro
             method="MIME subject/addresses/date/body/attachment names";
             string emailText = await ReadTextAsync(input,token,65_536);
             var email=OrganizationEmailProbe.ReadMime(emailText);
-            text=email.Text;attachments=email.Attachments;break;
+            text=email.Joined;attachments=email.Attachments;break;
         case ".msg":
         case ".doc":
             method="OLE structured storage document/message streams";
             var structured=OrganizationEmailProbe.ReadCompound(input,file.Extension==".msg");
-            text=structured.Text;attachments=structured.Attachments;break;
+            text=structured.Joined;attachments=structured.Logical;break;
         case ".zip":
             method="ZIP internal listing (no extraction)";
             using(var z=new ZipArchive(input,ZipArchiveMode.Read,true))
@@ -238,8 +238,8 @@ public sealed class LocalDocumentContentReader(string cacheRoot, IDocumentOcrPro
                     // OCR starts with page 1 only, and further pages are added only if the purpose
                     // stays unknown.
                     var request=new DocumentOcrRequest(file.Path,DocumentIngestionPurpose.OfferPriceList,hash,new[]{1},180);
-                    var first=file.Extension==".pdf"?await _ocr.ProcessAsync(request,token:token):
-                        _ocr is WindowsPriceListOcrProvider windows?await windows.ProcessImageAsync(request,token):await _ocr.ProcessAsync(request,token:token);
+                    var first=file.Extension==".pdf"?await _ocr.ProcessAsync(request,cancellationToken:token):
+                        _ocr is WindowsPriceListOcrProvider windows?await windows.ProcessImageAsync(request,token):await _ocr.ProcessAsync(request,cancellationToken:token);
                     text=Limit(string.Join('\n',first.Select(p=>p.RawText)));
                     if(!pagesRead.Contains(1))pagesRead.Add(1);
                     if(file.Extension==".pdf"&&!PurposeKnown(text))
@@ -253,7 +253,7 @@ public sealed class LocalDocumentContentReader(string cacheRoot, IDocumentOcrPro
                         {
                             token.ThrowIfCancellationRequested();
                             var selected=await _ocr.ProcessAsync(request with{PageNumbers=new[]{p}},
-                                token:token);
+                                cancellationToken:token);
                             text=Limit(text+"\n"+string.Join('\n',selected.Select(r=>r.RawText)));
                             if(!pagesRead.Contains(p))pagesRead.Add(p);
                             if(PurposeKnown(text))break;
