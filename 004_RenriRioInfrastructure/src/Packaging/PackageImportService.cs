@@ -69,8 +69,8 @@ public sealed class PackageImportService {
             var batch = state.ImportBatches.Last();
             qsState!.ImportContributionCheckpoints.Add(ProjectEligibilityReevaluation.Checkpoint(qsState, batch.Id, replaced!,
                 result.Candidates.Select(candidate => candidate.File.FullPath).ToHashSet(StringComparer.OrdinalIgnoreCase)));
-            qsState.MechanicalItems = CanonicalItemConsolidator.ReconcileSourceRows(MepDiscipline.Mechanical, qsState.MechanicalItems, shared.Where(i => i.Discipline == MepDiscipline.Mechanical).ToList(), replaced, qsReplaceAll, defaultPackageId: null, rulePackage: null);
-            qsState.ElectricalItems = CanonicalItemConsolidator.ReconcileSourceRows(MepDiscipline.Electrical, qsState.ElectricalItems, shared.Where(i => i.Discipline == MepDiscipline.Electrical).ToList(), replaced, qsReplaceAll, defaultPackageId: null, rulePackage: null);
+            qsState.MechanicalItems = CanonicalItemConsolidator.ReconcileSourceRows(MepDiscipline.Mechanical, qsState.MechanicalItems, shared.Where(i => i.Discipline == MepDiscipline.Mechanical).ToList(), replaced, qsReplaceAll);
+            qsState.ElectricalItems = CanonicalItemConsolidator.ReconcileSourceRows(MepDiscipline.Electrical, qsState.ElectricalItems, shared.Where(i => i.Discipline == MepDiscipline.Electrical).ToList(), replaced, qsReplaceAll);
             ExactDocumentCopyReconciler.Apply(qsState.MechanicalItems.Concat(qsState.ElectricalItems));
             SourcePartitionRegistry.Reconcile(qsState);
             qsState.Candidates = qsState.Candidates.Concat(result.Candidates).GroupBy(c => c.File.FullPath, StringComparer.OrdinalIgnoreCase).Select(g => g.Last()).ToList();

@@ -116,8 +116,8 @@ public sealed class PackageJobService
         BreakdownScopeClassifier.Assign(state.MechanicalItems.Concat(state.ElectricalItems),true);
         CanonicalBreakdownOrganization.Prepare(state,token);
         Report(job,"Writing Breakdown workbook","Preserving scope sections and consolidated item variants",78,true);
-        var plan=QsExportPlan.CreateWithRates(await QsExportPlan.SnapshotAsync(state,token),DynamicRateSnapshot.Empty,cancellationToken:token);
-        new WorkbookReportExporter().ExportQsBreakdown(plan,job.OutputPath,cancellationToken:token);
+        var plan=QsExportPlan.CreateWithRates(await QsExportPlan.SnapshotAsync(state,token),DynamicRateSnapshot.Empty,token:token);
+        new WorkbookReportExporter().ExportQsBreakdown(plan,job.OutputPath,token:token);
         job.TotalRows=candidates.Count;job.Mechanical=state.MechanicalItems.Count;job.Electrical=state.ElectricalItems.Count;job.Uncertain=state.UnclassifiedItems.Count;
         job.Status="BreakdownComplete";job.Stage="Breakdown ready";job.Percent=100;
         int scopeCount=state.MechanicalItems.Concat(state.ElectricalItems).Select(item=>item.ScopePackageDisplay).Distinct(StringComparer.OrdinalIgnoreCase).Count();
@@ -291,7 +291,7 @@ public sealed class PackageJobService
         // Only folders whose name starts with ".mepx-extract-" are cleaned, so a prepared root
         // that is the user's own source folder is never touched.
         if(!Directory.Exists(job.PreparedRoot)||!Path.GetFileName(job.PreparedRoot).StartsWith(".mepx-extract-",StringComparison.Ordinal))return;
-        job.Warnings.AddRange(PackageStagingCleanup.Clean(Path.Combine(BridgePaths.JobFolder(job.Id),"extraction.jsonl"),job.PreparedRoot,default,verifyAgainstRoots:false));
+        job.Warnings.AddRange(PackageStagingCleanup.Clean(Path.Combine(BridgePaths.JobFolder(job.Id),"extraction.jsonl"),job.PreparedRoot,default));
     }
     /// <summary>
     /// Paths compare equal only when both are non-empty; an empty string never matches, even
