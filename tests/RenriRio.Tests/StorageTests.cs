@@ -1,0 +1,169 @@
+using System.IO.Compression;
+using System.Text;
+using Microsoft.Data.Sqlite;
+using RenriRio.Core.Classification;
+using RenriRio.Core.Domain;
+using RenriRio.Infrastructure;
+using RenriRio.Infrastructure.Data.Knowledge;
+using RenriRio.Infrastructure.Persistence;
+using RenriRio.Infrastructure.Tools;
+using RenriRio.Infrastructure.Workbooks;
+using Xunit;
+
+namespace RenriRio.Tests;
+
+public sealed class StorageTests : IDisposable
+{
+    private readonly string root = Path.Combine(Path.GetTempPath(), "renririo-storage-" + Guid.NewGuid().ToString("N"));
+
+    public StorageTests() => Directory.CreateDirectory(root);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(root, true);
+    }
+
+    private AppStorageOptions Storage() =>
+        new(root, Path.Combine(root, "Data", "mep-ralvino.db"), Path.Combine(root, "Seed"), Path.Combine(root, "Templates"));
+
+    [Fact]
+    public async Task ProjectStateIsSavedAndReadBack()
+    {
+        var projectId = Guid.NewGuid();
+        var repository = new SqliteProjectRepository(Storage());
+        repository.UseProject(projectId);
+        await repository.InitializeAsync();
+        var state = new ProjectState { ProjectId = projectId, ProjectName = "Tower A", PricingCurrency = "SAR" };
+        state.MechanicalItems.Add(new BoqItem { Description = "PPR pipe 20 mm", Unit = "m", Quantity = 12.5m, Discipline = MepDiscipline.Mechanical });
+        await repository.SaveAsync(state);
+        state.ProjectName = "Tower A - rev 2";
+        await repository.SaveProjectDisplayNameAsync(state);
+
+        var reopened = new SqliteProjectRepository(Storage());
+        reopened.UseProject(projectId);
+        var loaded = await reopened.LoadAsync();
+        Assert.Equal("Tower A - rev 2", loaded.ProjectName);
+        Assert.Equal("SAR", loaded.PricingCurrency);
+        var item = Assert.Single(loaded.MechanicalItems);
+        Assert.Equal(("PPR pipe 20 mm", 12.5m), (item.Description, item.Quantity));
+        // The project file is what QuickDrop copies and reads back as a snapshot.
+        var copy = await SqliteProjectRepository.ReadSnapshotAsync(reopened.CurrentStatePath);
+        Assert.Equal(projectId, copy.ProjectId);
+    }
+
+    [Fact]
+    public async Task SnapshotFromAnOlderVersionGetsItsMissingListsBack()
+    {
+        var path = Path.Combine(root, "job", "project.mepx.json");
+        await SqliteProjectRepository.WriteSnapshotAsync(new ProjectState { ProjectName = "Legacy" }, path);
+        var json = (await File.ReadAllTextAsync(path)).Replace("\"Logs\":[]", "\"Logs\":null", StringComparison.Ordinal);
+        await File.WriteAllTextAsync(path, json);
+
+        var state = await SqliteProjectRepository.ReadSnapshotAsync(path);
+        Assert.Equal("Legacy", state.ProjectName);
+        Assert.NotNull(state.Logs);
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(path)!, "*.tmp"));
+    }
+
+    [Fact]
+    public async Task PriceListIsFoundDeletedAndBroughtBack()
+    {
+        var storage = Storage();
+        var knowledge = new SqliteKnowledgeRepository(storage.KnowledgeDatabasePath);
+        await knowledge.InitializeAsync();
+        var database = new SqliteCostDatabase(storage.DatabasePath, new KnowledgeMatcher(knowledge));
+        await database.InitializeAsync();
+        var rows = new[]
+        {
+            new CostImportPreviewRow(2, new Dictionary<string, string> { ["Item"] = "PPR pipe PN20 25 mm", ["Unit"] = "m", ["Price"] = "85.50" }),
+            new CostImportPreviewRow(3, new Dictionary<string, string> { ["Item"] = "Gate valve brass 1 inch", ["Unit"] = "no", ["Price"] = "410" })
+        };
+        var preview = new CostImportPreview(Path.Combine(root, "supplier-prices.xlsx"), CostSourceType.MaterialPriceList, "Prices",
+            ["Item", "Unit", "Price"], rows, [], []);
+        var request = new CostImportRequest(preview,
+            [new CostColumnMapping("Description", "Item"), new CostColumnMapping("Unit", "Unit"), new CostColumnMapping("Rate", "Price")],
+            "Supplier price list 2026", "", "Nile Pipes", "", "", "EGP", new DateTimeOffset(2026, 3, 1, 0, 0, 0, TimeSpan.Zero), "Cairo", "",
+            new Dictionary<string, string> { ["CommercialDocumentType"] = "PriceList" }, EngineerApproved: true);
+
+        var imported = await database.ImportAsync(request);
+        Assert.Equal(2, imported.Imported);
+        var found = await database.SearchAsync(new CostSearchQuery("PPR pipe 25"));
+        Assert.Contains(found.Records, evidence => evidence.Rate == 85.50m && evidence.Supplier == "Nile Pipes");
+
+        var priceList = Assert.Single(await database.GetPriceListsAsync());
+        Assert.Equal(2, priceList.ActiveRecords);
+        var deleted = await database.DeletePriceListAsync(priceList.Id, "Wrong supplier");
+        Assert.Equal(2, deleted.Deleted);
+        Assert.Empty((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records);
+
+        Assert.True(await database.UndoDeleteAsync(deleted.BatchId));
+        Assert.False(await database.UndoDeleteAsync(deleted.BatchId));
+        Assert.Contains((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records, evidence => evidence.Rate == 85.50m);
+        Assert.True(Assert.Single(await database.GetRecentDeletionBatchesAsync()).Undone);
+    }
+
+    [Fact]
+    public async Task WorkbookCellsAreReadFromTheXlsxPackage()
+    {
+        var path = Path.Combine(root, "boq.xlsx");
+        WriteWorkbook(path);
+        var service = new OpenXmlWorkbookProbeService();
+
+        var workbook = await service.ReadAsync(path);
+        Assert.True(workbook.Succeeded);
+        var sheet = Assert.Single(workbook.Sheets);
+        Assert.Equal("BOQ", sheet.Name);
+        Assert.Equal(["Description", "Qty", "PPR pipe 20 mm", "12", "TRUE"],
+            sheet.Rows.SelectMany(row => row.Cells.Values.Select(cell => cell.Value)));
+        Assert.True(sheet.Rows.Single(row => row.RowIndex == 3).IsHidden);
+        Assert.Equal("A4:B4", Assert.Single(sheet.MergedRanges!).Reference);
+
+        // A value past the row limit is reported rather than dropped silently.
+        var limited = await service.ReadAsync(path, maximumRows: 2);
+        Assert.Contains(limited.CaptureIssues!, issue => issue.Contains("row capture limit 2", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task CrossRateComesFromTheSharedSnapshotAndTurnsStaleWhenTheProviderFails()
+    {
+        var at = new DateTimeOffset(2026, 5, 1, 12, 0, 0, TimeSpan.Zero);
+        var fail = false;
+        var exchange = new ExchangeRateService(root, _ => fail
+            ? throw new HttpRequestException("offline")
+            : Task.FromResult(new FxSnapshot("s1", "USD", new Dictionary<string, FxObservation>
+            {
+                ["SAR"] = new(3.75m, at, "daily", false),
+                ["EGP"] = new(48.75m, at, "daily", false)
+            }, at, at, at, "closed", 900)));
+        await exchange.Rates.RefreshAsync();
+
+        var quote = exchange.Rates.Quote("SAR", "EGP")!;
+        Assert.Equal((13m, "daily", false), (quote.Rate, quote.Source, quote.Stale));
+        fail = true;
+        await exchange.Rates.RefreshAsync();
+        Assert.True(exchange.Rates.Quote("SAR", "EGP")!.Stale);
+        Assert.Equal(13m, exchange.Cached("SAR", "EGP")!.Rate);
+    }
+
+    private static void WriteWorkbook(string path)
+    {
+        const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+        using var archive = ZipFile.Open(path, ZipArchiveMode.Create);
+        void Entry(string name, string xml)
+        {
+            using var writer = new StreamWriter(archive.CreateEntry(name).Open(), new UTF8Encoding(false));
+            writer.Write(xml);
+        }
+        Entry("xl/workbook.xml", $"""<workbook xmlns="{main}" xmlns:r="http://schemas.openxmlformats.org/officeDocument/2006/relationships"><sheets><sheet name="BOQ" sheetId="1" r:id="rId1"/></sheets></workbook>""");
+        Entry("xl/_rels/workbook.xml.rels", """<Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships"><Relationship Id="rId1" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet" Target="worksheets/sheet1.xml"/></Relationships>""");
+        Entry("xl/sharedStrings.xml", $"""<sst xmlns="{main}"><si><t>Description</t></si><si><r><t>PPR pipe </t></r><r><t>20 mm</t></r></si></sst>""");
+        Entry("xl/worksheets/sheet1.xml", $"""
+            <worksheet xmlns="{main}"><sheetData>
+            <row r="1"><c r="A1" t="s"><v>0</v></c><c r="B1" t="inlineStr"><is><t>Qty</t></is></c></row>
+            <row r="2"><c r="A2" t="s"><v>1</v></c><c r="B2"><v>12</v></c></row>
+            <row r="3" hidden="1"><c r="C3" t="b"><v>1</v></c></row>
+            </sheetData><mergeCells count="1"><mergeCell ref="A4:B4"/></mergeCells></worksheet>
+            """);
+    }
+}
