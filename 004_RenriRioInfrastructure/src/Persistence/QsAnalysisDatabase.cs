@@ -59,7 +59,7 @@ PRAGMA user_version=1;";
         command.ExecuteNonQuery();
         foreach (var country in QsProfileResolver.Countries)
         {
-            var profile = new CountryProfile(country.Code, "unverified", new BilingualText(country.English, country.Arabic), []);
+            var profile = new CountryProfile(country.Code, "unverified", new BilingualText(country.En, country.Ar), []);
             // ON CONFLICT DO NOTHING keeps any country profile already stored. Only missing
             // countries get the "unverified" default.
             Execute(connection, tx, "INSERT INTO qs_country VALUES($a,$b,$c) ON CONFLICT DO NOTHING", country.Code, profile.Version, JsonSerializer.Serialize(profile));

@@ -125,7 +125,7 @@ public sealed partial class SqliteCostDatabase : ICostDatabase
             string description = correction.Description ?? reader.GetString(0); decimal rate = correction.Rate ?? reader.GetDecimal(1); string supplier = correction.Supplier ?? reader.GetString(2); string productCode = correction.ProductCode ?? reader.GetString(3); await reader.DisposeAsync();
             // Validates using the correction's own unit, currency, quantity and amount, not the
             // stored values. A failing correction throws and nothing is written.
-            var revalidation = CommercialPriceIntelligenceEngine.ValidateCommercialRow(description, correction.Unit, correction.Currency, correction.Quantity, rate, correction.LineAmount, correction.VatPercentage);
+            var revalidation = CommercialPriceIntelligenceEngine.ValidateCommercialRow(description, correction.Unit, correction.Currency, correction.Quantity, rate, correction.LineAmount, correction.VatPercentage, 1m);
             if (revalidation.RequiresReview) throw new ArgumentException(string.Join(" ", revalidation.Issues));
             await using var update = connection.CreateCommand(); update.Transaction = transaction;
             update.CommandText = @"UPDATE cost_evidence SET original_description=$description,normalized_description=$description,rate=$rate,supplier=$supplier,product_code=$productCode,canonical_family_id=$family,knowledge_item_id=$family,material=$material,size=$size,capacity=$capacity,

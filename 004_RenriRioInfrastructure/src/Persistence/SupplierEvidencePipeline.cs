@@ -69,7 +69,7 @@ public static class SupplierEvidencePipeline
         using var reader = new StreamReader(stream);
         // Approved families combine the RFQ families with every FamilyIds value in the vendor
         // directory pack.
-        var approved = new SelectedItemProcurementEngine().AvailableRfqFamilies.Select(f => f.FamilyId).ToHashSet(StringComparer.Ordinal);
+        var approved = new SelectedItemProcurementEngine().AvailableRfqFamilies.Select(f => f.Id).ToHashSet(StringComparer.Ordinal);
         using var directory = typeof(SupplierEvidencePipeline).Assembly.GetManifestResourceStream("RenriRio.Infrastructure.Data.Seed.vendor-directory.v1.json")!;
         using var directoryDocument = JsonDocument.Parse(directory);
         approved.UnionWith(directoryDocument.RootElement.GetProperty("Entries").EnumerateArray().SelectMany(e => e.GetProperty("FamilyIds").EnumerateArray().Select(f => f.GetString()!)));
