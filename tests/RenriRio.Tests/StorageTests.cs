@@ -67,6 +67,24 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
+    public async Task JsonProjectFileOfAnEarlierVersionIsReadAndMovedIntoTheDatabase()
+    {
+        var projectId = Guid.NewGuid();
+        var repository = new SqliteProjectRepository(Storage());
+        repository.UseProject(projectId);
+        await SqliteProjectRepository.WriteSnapshotAsync(new ProjectState { ProjectId = projectId, ProjectName = "Old tower" }, repository.CurrentStatePath);
+        await repository.InitializeAsync();
+
+        var state = await repository.LoadAsync();
+        Assert.Equal("Old tower", state.ProjectName);
+        state.ProjectName = "Old tower, saved again";
+        await repository.SaveAsync(state);
+
+        Assert.True(File.Exists(repository.CurrentStatePath + ".legacy.json"));
+        Assert.Equal("Old tower, saved again", (await repository.LoadAsync()).ProjectName);
+    }
+
+    [Fact]
     public async Task PriceListIsFoundDeletedAndBroughtBack()
     {
         var storage = Storage();

@@ -34,9 +34,16 @@ public sealed class SqliteProjectRepository : IProjectStateStore, IProjectReposi
 
     public void UseProject(Guid? projectId) => ActiveProjectId = projectId;
 
+    /// <summary>
+    /// Creates the projects folder and brings an existing project file to the current schema; the
+    /// file itself is created by the first save, so its presence means a state was saved.
+    /// </summary>
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
-        await using var connection = await OpenAsync(CurrentStatePath, cancellationToken);
+        var path = CurrentStatePath;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        if (File.Exists(path))
+            await using (await OpenAsync(path, cancellationToken)) { }
     }
 
     public async Task<ProjectState> LoadAsync(CancellationToken cancellationToken = default)
@@ -136,11 +143,7 @@ public sealed class SqliteProjectRepository : IProjectStateStore, IProjectReposi
 
     private static async Task<ProjectState?> ReadAnyAsync(string path, CancellationToken cancellationToken)
     {
-        var header = new byte[SqliteHeader.Length];
-        int read;
-        await using (var probe = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            read = await probe.ReadAtLeastAsync(header, header.Length, throwOnEndOfStream: false, cancellationToken);
-        if (read == header.Length && header.AsSpan().SequenceEqual(SqliteHeader))
+        if (await IsDatabaseAsync(path, cancellationToken))
             return await ReadDatabaseAsync(path, cancellationToken);
         await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         return await JsonSerializer.DeserializeAsync<ProjectState>(stream, Json, cancellationToken);
@@ -182,6 +185,14 @@ public sealed class SqliteProjectRepository : IProjectStateStore, IProjectReposi
             && !property.IsDefined(typeof(JsonIgnoreAttribute)))
         .ToArray();
 
+    private static async Task<bool> IsDatabaseAsync(string path, CancellationToken cancellationToken)
+    {
+        var header = new byte[SqliteHeader.Length];
+        await using var probe = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        return await probe.ReadAtLeastAsync(header, header.Length, throwOnEndOfStream: false, cancellationToken) == header.Length
+            && header.AsSpan().SequenceEqual(SqliteHeader);
+    }
+
     private static async Task<ProjectState?> ReadDatabaseAsync(string path, CancellationToken cancellationToken)
     {
         var builder = new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = false };
@@ -195,9 +206,19 @@ public sealed class SqliteProjectRepository : IProjectStateStore, IProjectReposi
             : null;
     }
 
+    /// <summary>
+    /// A project file written by an earlier version is plain JSON: it is kept beside as
+    /// .legacy.json and its state becomes the stored state of the new database.
+    /// </summary>
     private static async Task<SqliteConnection> OpenAsync(string path, CancellationToken cancellationToken)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        string? legacy = null;
+        if (File.Exists(path) && new FileInfo(path).Length > 0 && !await IsDatabaseAsync(path, cancellationToken))
+        {
+            legacy = await File.ReadAllTextAsync(path, cancellationToken);
+            File.Move(path, path + ".legacy.json", true);
+        }
         var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
         try
         {
@@ -205,6 +226,16 @@ public sealed class SqliteProjectRepository : IProjectStateStore, IProjectReposi
             await using var command = connection.CreateCommand();
             command.CommandText = Schema;
             await command.ExecuteNonQueryAsync(cancellationToken);
+            if (legacy is not null)
+            {
+                command.CommandText = """
+                    INSERT OR IGNORE INTO project_state(id,project_id,project_name,state_json,saved_utc)
+                    VALUES(1,COALESCE(json_extract($json,'$.ProjectId'),''),COALESCE(json_extract($json,'$.ProjectName'),''),$json,$saved);
+                    """;
+                command.Parameters.AddWithValue("$json", legacy);
+                command.Parameters.AddWithValue("$saved", DateTimeOffset.UtcNow.ToString("O"));
+                await command.ExecuteNonQueryAsync(cancellationToken);
+            }
             return connection;
         }
         catch
