@@ -62,7 +62,7 @@ public static class PricingBasisExternalReferences
             return Sheet("[" + externalIndex + "]" + raw) + "!";
         });
         foreach (var sheet in basis.Sheets)
-            foreach (var f in basis.Xml(sheet.Path).Descendants().Where(e => e.Name.LocalName is "f" or "formula" or "formula1" or "formula2")) f.Value = Convert(f.Value);
+            foreach (var f in basis.Xml(sheet.XmlPath).Descendants().Where(e => e.Name.LocalName is "f" or "formula" or "formula1" or "formula2")) f.Value = Convert(f.Value);
         var workbook = basis.Xml("xl/workbook.xml").Root!;
         var defined = workbook.Element(S + "definedNames");
         if (defined == null) { defined = new XElement(S + "definedNames"); workbook.Element(S + "sheets")!.AddAfterSelf(defined); }

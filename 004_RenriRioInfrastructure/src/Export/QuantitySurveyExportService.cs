@@ -89,7 +89,7 @@ public static class QuantitySurveyExportService
                     throw new InvalidDataException("Generated QS workbook did not retain the four expected worksheets.");
                 if (verified.Sheets.Any(sheet =>
                 {
-                    var dimension = verified.Xml(sheet.Path).Root?.Element(RenriRio.Infrastructure.Export.IndustrialQs.QsWorkbookPackage.S + "dimension")?.Attribute("ref")?.Value;
+                    var dimension = verified.Xml(sheet.XmlPath).Root?.Element(RenriRio.Infrastructure.Export.IndustrialQs.QsWorkbookPackage.S + "dimension")?.Attribute("ref")?.Value;
                     // Every sheet must declare a non-empty dimension starting at A1 with column C
                     // as its last column; anything else rejects the workbook before it replaces
                     // the target.

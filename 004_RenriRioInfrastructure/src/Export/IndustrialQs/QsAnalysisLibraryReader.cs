@@ -28,7 +28,7 @@ public static class QsAnalysisLibraryReader
         foreach(var sheet in book.Sheets.Where(s=>s.Name.EndsWith("Item Analysis",StringComparison.Ordinal)))
         {
             token.ThrowIfCancellationRequested();
-            var rows=book.Xml(sheet.Part).Root!.Element(ns+"sheetData")!.Elements().ToArray();
+            var rows=book.Xml(sheet.XmlPath).Root!.Element(ns+"sheetData")!.Elements().ToArray();
             var cells=rows.SelectMany(r=>r.Elements(ns+"c")).ToDictionary(c=>(string)c.Attribute("r")!);
             // Maps each shared-formula group id to its anchor cell and text; cells later in the
             // group carry an empty formula and are rebuilt from this.
