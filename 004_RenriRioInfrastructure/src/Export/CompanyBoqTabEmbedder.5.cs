@@ -47,7 +47,7 @@ internal static partial class CompanyBoqTabEmbedder
         public int RemovedExternalRateLinks { get; set; }
     }
 
-    private sealed partial record CompanyCleanupReport(
+    private sealed partial record CompanyPrintCleanupReport(
         int PermanentSheetsPreserved,
         int OldProjectTabsDetected,
         int OldProjectTabsRemoved,

@@ -296,7 +296,4 @@ internal static partial class CustomBreakdownWorkbookAdapter
     private sealed record Placement(DynamicGeneratedItem Item,CompanyItemLayout Layout);
     private sealed record AssignmentResult(
         Dictionary<CustomBreakdownItemRegion,List<BoqItem>> ByRegion,List<BoqItem> Unmapped);
-    private sealed partial record ManualPricingResetPlan(
-        HashSet<string> Zero,HashSet<string> PerItem,Dictionary<string,int> DetachedPrices,
-        Dictionary<int,string> DetachedStyles);
 }
