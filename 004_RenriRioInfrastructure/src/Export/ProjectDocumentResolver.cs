@@ -147,7 +147,7 @@ public sealed class ProjectDocumentResolver
         // limit issues are recorded while this array is built.
         string[] filePaths = scanWholeFolder
             ? EnumerateFilesSafe(root, cancellationToken, issues).Where(file => Supported.Contains(Path.GetExtension(file))
-                && !IsGeneratedOrTemporary(file) && !file.EndsWith(Domain.ExportPackageLayout.ManifestFileName, StringComparison.OrdinalIgnoreCase))
+                && !IsGeneratedOrTemporary(file) && !file.EndsWith(ExportPackageLayout.ManifestFileName, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(file => Path.GetFileName(file), StringComparer.OrdinalIgnoreCase).Take(10000).ToArray()
             : state.ProjectDocumentClassifications.Select(entry => entry.CanonicalPath).Where(File.Exists)
                 .Where(file => Supported.Contains(Path.GetExtension(file))).ToArray();
