@@ -49,7 +49,7 @@ public static class BreakdownWorkbookArtifacts
         // Fails if formulas use an indexed external book like "[1]" but no link targets exist, or
         // if any link points anywhere other than the bare breakdown filename; an absolute or
         // directory-qualified target is rejected.
-        if (book.Sheets.SelectMany(sheet => book.Xml(sheet.Part)
+        if (book.Sheets.SelectMany(sheet => book.Xml(sheet.XmlPath)
                     .Descendants(QsWorkbookPackage.S + "f"))
                 .Any(formula => Regex.IsMatch(formula.Value, @"\[\d+\]")) && links.Length == 0
             || links.Any(link => link != Path.GetFileName(breakdown)))
@@ -68,7 +68,7 @@ public static class BreakdownWorkbookArtifacts
         }
         // At least one formula must exist on some basis sheet; a workbook of plain values fails
         // here.
-        if (!book.Sheets.Any(sheet => book.Xml(sheet.Part).Descendants(QsWorkbookPackage.S + "f").Any()))
+        if (!book.Sheets.Any(sheet => book.Xml(sheet.XmlPath).Descendants(QsWorkbookPackage.S + "f").Any()))
             throw new InvalidDataException("Pricing Basis formulas are missing: " + basis);
     }
 }
