@@ -131,7 +131,7 @@ public sealed class WorkbookReportExporter
         if (template2)
             Template2PricingBasisExporter.Export(path, plan.Project, basisPath, !preserveExistingFiles, token);
         else
-            PricingBasisWorkbookIntegrator.Apply(path, plan.Project, discipline, workStage, token, basisPath: basisPath, temporaryOutput: !preserveExistingFiles);
+            PricingBasisWorkbookIntegrator.Apply(path, plan.Project, discipline, workStage, token, basisPath: basisPath, overwrite: !preserveExistingFiles);
         BreakdownWorkbookArtifacts.Validate(path, basisPath);
         // An explicit folder, which the transaction passes as a staging path, takes priority over
         // choosing a new unique folder.

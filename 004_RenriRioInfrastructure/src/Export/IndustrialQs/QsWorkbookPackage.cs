@@ -89,7 +89,7 @@ public sealed class QsWorkbookPackage : IDisposable
     static string Resolve(string target) =>
         Uri.UnescapeDataString(new Uri(new Uri("https://package.invalid/" + WorkbookPart), target).AbsolutePath.TrimStart('/'));
 
-    static string RelsPath(string part) =>
+    internal static string RelsPath(string part) =>
         (Path.GetDirectoryName(part) ?? "").Replace('\\', '/') + "/_rels/" + Path.GetFileName(part) + ".rels";
 
     public bool HasPart(string part) => xml.ContainsKey(part) || raw.ContainsKey(part);
