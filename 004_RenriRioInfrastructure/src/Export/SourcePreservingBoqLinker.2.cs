@@ -190,12 +190,12 @@ internal static partial class SourcePreservingBoqLinker
                     // 'O''Brien'!$D$12. FinalUnitRate is passed as well, presumably as the cached
                     // value until recalculation.
                     SetFormula(sheet, rowGroup.Key, targetColumn,
-                        $"'{rateLink.Sheet.Replace("'", "''", StringComparison.Ordinal)}'!$D${rateLink.Row}",
+                        $"'{rateLink.SheetName.Replace("'", "''", StringComparison.Ordinal)}'!$D${rateLink.Row}",
                         item.FinalUnitRate);
                     SetSourceLineTotal(sheet, rowGroup.Key, targetColumn, mappedRows[0].Occurrence, item.FinalUnitRate);
                     foreach (var row in mappedRows)
                         validations.Add(Row(row, "Exact occurrence", "Formula linked",
-                            $"{row.Occurrence.SourceSheet}!{targetCell} → '{rateLink.Sheet}'!$D${rateLink.Row}"));
+                            $"{row.Occurrence.SourceSheet}!{targetCell} → '{rateLink.SheetName}'!$D${rateLink.Row}"));
                     processed++;
                 }
                 // Subtotals are finalized once per sheet, after all its rows are written, so they
@@ -208,7 +208,7 @@ internal static partial class SourcePreservingBoqLinker
             // reuses this file's breakdown rate rows, and the item set limits it to items that
             // occur in this source.
             processed += ApplyManualOverlay(archive, workbook, workbookRelationships, state,
-                source, destination, item => AdditionRateResolver(item, breakdownRates, destination), message: null, validations,
+                source, destination, item => AdditionRateResolver(item, breakdownRates, destination), managed: null, validations,
                 new HashSet<Guid>(bySource.Select(row => row.Item.Id)));
             // Recalculation is forced so that no stale cached values remain in cells that now hold
             // formulas. The package parts are saved only after it, because it may change all three

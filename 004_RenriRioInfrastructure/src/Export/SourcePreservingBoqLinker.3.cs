@@ -322,7 +322,13 @@ internal static partial class SourcePreservingBoqLinker
             // The manual overlay uses the stored rate targets directly. It is limited to items
             // occurring in this file.
             totalLinkedRows += ApplyManualOverlay(archive, workbookXml, workbookRelationships, state, sourcePath, destination,
-                item => { var target = rateTargets[item.Id]; return new AdditionRate(target.SheetName, target.CellReference, target.CachedRate); },
+                item =>
+                {
+                    var target = rateTargets[item.Id];
+                    if (!externalBookIndexes.TryGetValue(breakdownPath, out var index))
+                        externalBookIndexes.Add(breakdownPath, index = EnsureExternalWorkbookLink(archive, workbookXml, workbookRelationships, contentTypes, destination, breakdownPath, [target]));
+                    return new AdditionRate(ExternalFormula(index, target), target.CachedRate ?? item.FinalUnitRate, target.SheetName, target.CellReference, breakdownPath, target.CachedRateIsBlank);
+                },
                 managed, validation, sourceRows.Select(p => p.Item.Id).ToHashSet());
             // Cached values in patched cells may no longer match their formulas, so the copy is
             // marked for recalculation on open.

@@ -214,7 +214,7 @@ internal static partial class SourcePreservingBoqLinker
         var relationshipIds = relationships.Root!.Elements(PackageRelationships + "Relationship").Select(node => (string?)node.Attribute("Id") ?? string.Empty).ToHashSet(StringComparer.Ordinal);
         var entries = archive.Entries.Select(entry => entry.FullName).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // New sheetIds continue from the highest existing one. An empty workbook starts at 1.
-        var sheetId = workbook.Descendants(Main + "sheet").Select(sheet => (uint?)sheet.Attribute("sheetId") ?? 0).DefaultIfEmpty(0).Max() + 1;
+        var sheetId = workbook.Descendants(Main + "sheet").Select(sheet => (uint?)sheet.Attribute("sheetId") ?? 0).DefaultIfEmpty(0u).Max() + 1;
         var sheets = workbook.Root!.Element(Main + "sheets") ?? throw new InvalidDataException("Workbook has no sheets collection.");
         // Only Mechanical and Electrical items get rate sheets, in enum order. Other disciplines
         // are not added to the map, so their lines stay unlinked unless linked elsewhere.

@@ -47,7 +47,7 @@ internal static partial class SourcePreservingBoqLinker
             var end = match.Groups["end"].Value.Replace("$", "", StringComparison.Ordinal);
             foreach (var interval in string.IsNullOrEmpty(end)
                 ? new[] { start }
-                : intervals.Where(address => IsWithin(address, start, end)))
+                : intervals.Where(address => RangeContains(address, start, end)))
             {
                 if (!dependencies.TryGetValue(interval, out var consumers))
                     dependencies[interval] = consumers = [];
