@@ -209,7 +209,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
                     // above in the same column. For C5 that means A5, B5, C3 and C4.
                     return a.Item2==coordinate.Item2 && a.Item1<coordinate.Item1 && a.Item1>=coordinate.Item1-2 || a.Item1==coordinate.Item1 && a.Item2<coordinate.Item2 && a.Item2>=coordinate.Item2-2;
                 }).Select(Text);
-                if(!labels.Any(IsFactorLabel))
+                if(!labels.Any(Lambdas.Instance.IsOverheadTerm))
                     throw new InvalidDataException("Unidentified company factor at "+sheet+"!"+address+". Confirm its label in Advanced Setup.");
             }
             visiting.Remove(key);

@@ -307,8 +307,8 @@ internal static partial class CustomBreakdownWorkbookAdapter {
         // Titles belonging to another table on the sheet keep their rows.
         foreach (var definedName in workbook.Descendants(Main + "definedName")
                      .Where(element => (string?)element.Attribute("name") == "_xlnm.Print_Titles" &&
-                                       element.Value.Contains(ExcelColumn(layout.Block.FirstColumn), StringComparison.OrdinalIgnoreCase) &&
-                                       element.Value.Contains(ExcelColumn(layout.Block.LastColumn), StringComparison.OrdinalIgnoreCase)))
+                                       element.Value.Contains(RenriRio.Core.Analysis.QsFormula.ColumnName(layout.Block.FirstColumn), StringComparison.OrdinalIgnoreCase) &&
+                                       element.Value.Contains(RenriRio.Core.Analysis.QsFormula.ColumnName(layout.Block.LastColumn), StringComparison.OrdinalIgnoreCase)))
             definedName.Value = RewriteFormula(definedName.Value, (value, column, absoluteRow, absoluteColumn) =>
                 Address(value > @dynamic.LastRow ? value + delta : value, column, absoluteRow, absoluteColumn));
         var breaks = worksheet.Root.Element(Main + "rowBreaks");

@@ -212,6 +212,28 @@ internal static partial class CustomBreakdownWorkbookAdapter
         // Returns the number of rows used, the block height plus every inserted row, so the caller
         // can place the next block.
         return l.Block.Height + expansions.Values.Sum();
+
+        // A template row moves to the block's destination, below the rows inserted above it.
+        int SourceRow(int row) => destination + row - l.Block.FirstRow + expansions.Where(p => p.Key < row).Sum(p => p.Value);
+        // References into the block's rows follow it; references outside keep their row.
+        string RewriteSource(string formula) => RewriteFormula(formula, (column, row, absoluteColumn, absoluteRow) =>
+            Address(row >= l.Block.FirstRow && row <= l.Block.LastRow ? SourceRow(row) : row, column, absoluteColumn, absoluteRow));
+        void WriteText(XElement sheetData, CompanyCell? position, string text) { if (position is not null) SetText(sheetData, SourceRow(position.Row), position.Column, text); }
+        void WriteNumber(XElement sheetData, CompanyCell? position, decimal value) { if (position is not null) SetNumber(sheetData, SourceRow(position.Row), position.Column, value); }
+        // Block cells are read from the rebuilt rows, other cells from the template's cached
+        // values; text counts as zero.
+        decimal Evaluate(string address)
+        {
+            XElement? cell = values.GetValueOrDefault(address)
+                ?? original.Descendants(Main + "c").FirstOrDefault(c => (string?)c.Attribute("r") == address);
+            if (cell is null || (string?)cell.Attribute("t") is "s" or "inlineStr" or "str" or "b" or "e") return 0m;
+            if (cell.Element(Main + "f") is not { } formula)
+                return decimal.TryParse(cell.Element(Main + "v")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal number) ? number : 0m;
+            if (!visiting.Add(address)) throw new InvalidDataException("The company block has a circular formula at " + address + ".");
+            decimal result = CompanyFormulaEvaluator.Evaluate(formula.Value, reference => Evaluate(reference.Replace("$", "", StringComparison.Ordinal)));
+            visiting.Remove(address);
+            return result;
+        }
     }
 
     /// <summary>
