@@ -41,7 +41,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
                 // Maps relationship id to worksheet part path; sheet names are resolved through
                 // this because workbook.xml only holds the relationship id.
                 var parts = rels.Root!.Elements(Package + "Relationship").ToDictionary(e => (string)e.Attribute("Id")!, e => NormalizeWorksheetTarget((string)e.Attribute("Target")!));
-                var names = workbook.Descendants(Main + "sheet").ToDictionary(e => (string)e.Attribute("name")!, e => parts[(string)e.Attribute(Relationship + "id")!]);
+                var names = workbook.Descendants(Main + "sheet").ToDictionary(e => (string)e.Attribute("name")!, e => parts[(string)e.Attribute(Office + "id")!]);
                 var sourceParts = names.ToDictionary(p => p.Key, p => Load(zip, p.Value));
                 var strings = zip.GetEntry("xl/sharedStrings.xml") is null ? Array.Empty<string>()
                     : Load(zip, "xl/sharedStrings.xml").Descendants(Main + "si").Select(e => string.Concat(e.Descendants(Main + "t").Select(t => t.Value))).ToArray();
@@ -150,6 +150,19 @@ internal static partial class CustomBreakdownWorkbookAdapter
                         }
                         var generatedCells = rows.Descendants(Main + "c").Where(c => { var address = (string)c.Attribute("r")!; var n = ColumnIndex(address); return n <= 5 || l.CostColumns.Values.Contains(n); }).ToDictionary(c => (string)c.Attribute("r")!);
                         var active = new HashSet<string>(); var calculated = new HashSet<string>();
+                        // Generated cells first, then the rest of the rebuilt sheet; text and empty cells count as zero.
+                        decimal CalculateDependencyValue(string address)
+                        {
+                            address = address.Replace("$", "", StringComparison.Ordinal);
+                            var cell = generatedCells.GetValueOrDefault(address) ?? rows.Descendants(Main + "c").FirstOrDefault(c => (string?)c.Attribute("r") == address);
+                            if (cell is null || (string?)cell.Attribute("t") is "s" or "inlineStr" or "str" or "b" or "e") return 0m;
+                            if (cell.Element(Main + "f") is not { } formula)
+                                return decimal.TryParse(cell.Element(Main + "v")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : 0m;
+                            if (!active.Add(address)) throw new InvalidDataException("Company formulas refer to each other in a circle at " + address + ".");
+                            var value = CompanyFormulaEvaluator.Evaluate(formula.Value, CalculateDependencyValue);
+                            active.Remove(address); calculated.Add(address);
+                            return value;
+                        }
                         var rateAddress = Address(position, l.FinalRate.Column);
                         var rateCell = EnsureCell(rows, position, l.FinalRate.Column);
                         // The header's final rate has to be a formula copied from the template; a

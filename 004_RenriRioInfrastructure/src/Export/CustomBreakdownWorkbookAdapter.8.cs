@@ -458,6 +458,8 @@ internal static partial class CustomBreakdownWorkbookAdapter
         XDocument contentTypes = Load(zip, "[Content_Types].xml");
         XNamespace contentNs = "http://schemas.openxmlformats.org/package/2006/content-types";
         XElement[] relationshipNodes = relationships.Root!.Elements(Package + "Relationship").ToArray();
+        string SheetPart(XElement sheet) => NormalizeWorksheetTarget((string?)relationshipNodes
+            .Single(node => (string?)node.Attribute("Id") == (string?)sheet.Attribute(Office + "id")).Attribute("Target"));
         // Every added sheet copies the first original layout's worksheet, not one chosen per
         // target. Without finalize, only auto layouts get a sheet.
         foreach (CompanyItemLayout target in effectiveLayouts.Where(layout => finalize || layout.Auto))

@@ -336,6 +336,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
         // The reset plan runs before item details are written, so the values set below are not
         // cleared by it.
         resetPlan.Apply(data, offset);
+        void Set(CompanyCell? position, string text) { if (position is not null) SetText(data, position.Row + offset, position.Column, text); }
 
         Set(layout.Description, item.Description);
         Set(layout.Unit, item.Unit);
