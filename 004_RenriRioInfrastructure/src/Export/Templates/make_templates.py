@@ -1,0 +1,118 @@
+# Writes the two master workbooks QuotationTemplateExporter copies and fills:
+# "RFQ Template.xlsx" (sheets RFQ and Quantity Breakdown) and "Vendors List Template.xlsx" (sheet Vendor List).
+# Run from this folder: python3 make_templates.py
+import zipfile
+from xml.sax.saxutils import escape
+
+MAIN = "http://schemas.openxmlformats.org/spreadsheetml/2006/main"
+REL = "http://schemas.openxmlformats.org/officeDocument/2006/relationships"
+PKG = "http://schemas.openxmlformats.org/package/2006/relationships"
+
+# style ids: 0 plain, 1 bold title, 2 bold label, 3 bordered wrapped cell, 4 bordered bold header on grey
+STYLES = f"""<?xml version="1.0" encoding="UTF-8" standalone="yes"?>
+<styleSheet xmlns="{MAIN}">
+<fonts count="3"><font><sz val="10"/><name val="Arial"/></font><font><b/><sz val="14"/><name val="Arial"/></font><font><b/><sz val="10"/><name val="Arial"/></font></fonts>
+<fills count="3"><fill><patternFill patternType="none"/></fill><fill><patternFill patternType="gray125"/></fill><fill><patternFill patternType="solid"><fgColor rgb="FFD9D9D9"/><bgColor indexed="64"/></patternFill></fill></fills>
+<borders count="2"><border><left/><right/><top/><bottom/><diagonal/></border><border><left style="thin"/><right style="thin"/><top style="thin"/><bottom style="thin"/><diagonal/></border></borders>
+<cellStyleXfs count="1"><xf numFmtId="0" fontId="0" fillId="0" borderId="0"/></cellStyleXfs>
+<cellXfs count="5">
+<xf numFmtId="0" fontId="0" fillId="0" borderId="0" xfId="0"/>
+<xf numFmtId="0" fontId="1" fillId="0" borderId="0" xfId="0" applyFont="1"/>
+<xf numFmtId="0" fontId="2" fillId="0" borderId="0" xfId="0" applyFont="1"/>
+<xf numFmtId="0" fontId="0" fillId="0" borderId="1" xfId="0" applyBorder="1" applyAlignment="1"><alignment vertical="top" wrapText="1"/></xf>
+<xf numFmtId="0" fontId="2" fillId="2" borderId="1" xfId="0" applyFont="1" applyFill="1" applyBorder="1" applyAlignment="1"><alignment horizontal="center" vertical="center" wrapText="1"/></xf>
+</cellXfs>
+<cellStyles count="1"><cellStyle name="Normal" xfId="0" builtinId="0"/></cellStyles>
+</styleSheet>"""
+
+
+def sheet(rows, widths, merges, last, setup="", sheet_pr=""):
+    """rows: {row: {column: (text or None, style)}}"""
+    out = [f'<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<worksheet xmlns="{MAIN}" xmlns:r="{REL}">', sheet_pr,
+           f'<dimension ref="A1:{last}"/><cols>']
+    out += [f'<col min="{i}" max="{i}" width="{w}" customWidth="1"/>' for i, w in enumerate(widths, 1)]
+    out.append("</cols><sheetData>")
+    for r in sorted(rows):
+        out.append(f'<row r="{r}">')
+        for col in sorted(rows[r], key=lambda c: (len(c), c)):
+            text, style = rows[r][col]
+            value = f' t="inlineStr"><is><t xml:space="preserve">{escape(text)}</t></is></c>' if text else "/>"
+            out.append(f'<c r="{col}{r}" s="{style}"{value}')
+        out.append("</row>")
+    out.append("</sheetData>")
+    if merges:
+        out.append(f'<mergeCells count="{len(merges)}">' + "".join(f'<mergeCell ref="{m}"/>' for m in merges) + "</mergeCells>")
+    out.append('<pageMargins left="0.5" right="0.5" top="0.6" bottom="0.6" header="0.3" footer="0.3"/>')
+    out.append(setup or '<pageSetup paperSize="9" orientation="portrait"/>')
+    out.append("</worksheet>")
+    return "".join(out)
+
+
+def cells(columns, style, texts=None):
+    texts = texts or {}
+    return {c: (texts.get(c), style) for c in columns}
+
+
+def workbook(path, sheets):
+    names = [n for n, _ in sheets]
+    with zipfile.ZipFile(path, "w", zipfile.ZIP_DEFLATED) as z:
+        z.writestr("[Content_Types].xml", '<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n'
+                   '<Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types">'
+                   '<Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/>'
+                   '<Default Extension="xml" ContentType="application/xml"/>'
+                   '<Override PartName="/xl/workbook.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"/>'
+                   '<Override PartName="/xl/styles.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml"/>'
+                   + "".join(f'<Override PartName="/xl/worksheets/sheet{i}.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"/>'
+                             for i in range(1, len(sheets) + 1)) + "</Types>")
+        z.writestr("_rels/.rels", f'<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<Relationships xmlns="{PKG}">'
+                   f'<Relationship Id="rId1" Type="{REL}/officeDocument" Target="xl/workbook.xml"/></Relationships>')
+        z.writestr("xl/workbook.xml", f'<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<workbook xmlns="{MAIN}" xmlns:r="{REL}"><sheets>'
+                   + "".join(f'<sheet name="{escape(n)}" sheetId="{i}" r:id="rId{i}"/>' for i, n in enumerate(names, 1))
+                   + '</sheets><calcPr calcId="191029"/></workbook>')
+        z.writestr("xl/_rels/workbook.xml.rels", f'<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<Relationships xmlns="{PKG}">'
+                   + "".join(f'<Relationship Id="rId{i}" Type="{REL}/worksheet" Target="worksheets/sheet{i}.xml"/>' for i in range(1, len(sheets) + 1))
+                   + f'<Relationship Id="rId{len(sheets) + 1}" Type="{REL}/styles" Target="styles.xml"/></Relationships>')
+        z.writestr("xl/styles.xml", STYLES)
+        for i, (_, xml) in enumerate(sheets, 1):
+            z.writestr(f"xl/worksheets/sheet{i}.xml", xml)
+
+
+# RFQ: header block rows 5-10, item table header row 13, general-description row 14 (items are inserted from row 15),
+# totals rows 17-20, terms rows 22-26, signature row 31.
+rfq = {1: {"A": ("REQUEST FOR QUOTATION", 1)}, 3: {"A": (None, 2)}}
+for r, (left, right) in zip(range(5, 11), [("Company", "Supplier"), ("Project", "Attention"), ("Package", "Telephone"),
+                                            ("RFQ Reference", "Email"), ("Date", "Currency"), ("Closing Date", "Quotation Validity")]):
+    rfq[r] = {"A": (left, 2), "B": (None, 0), "E": (right, 2), "F": (None, 0)}
+rfq[13] = cells("ABCDEFGHI", 4, dict(zip("ABCDEFGHI", ["No.", "Description", "Unit", "Quantity", "Variant / Brand / Model",
+                                                       "Unit Rate", "Total Price", "Delivery Period", "Remarks"])))
+rfq[14] = cells("ABCDEFGHI", 3)
+for r, label in zip(range(17, 21), ["Subtotal", "VAT %", "VAT Amount", "Grand Total"]):
+    rfq[r] = {"G": (label, 2), "H": (None, 0), "I": (None, 3)}
+rfq[22] = {"A": ("Terms and Conditions", 2)}
+for r, text in zip(range(23, 27), ["1. Quote for the quantities and descriptions above; state any deviation from the specification.",
+                                   "2. State the delivery period, payment terms and country of origin.",
+                                   "3. Attach technical datasheets for the offered items.",
+                                   "4. State the validity period of the quotation."]):
+    rfq[r] = {"A": (text, 0)}
+rfq[31] = {"A": ("Prepared By:", 2)}
+rfq_sheet = sheet(rfq, [6, 50, 8, 10, 22, 14, 16, 14, 24], ["A1:I1", "A3:I3", "B14:I14"] + [f"A{r}:I{r}" for r in range(23, 27)], "I31")
+
+qty = {1: {"A": ("QUANTITY BREAKDOWN", 1)}, 3: {"A": (None, 2)},
+       5: cells("ABCDEF", 4, dict(zip("ABCDEF", ["No.", "Location", "BOQ Item", "Unit", "Quantity", "Description / Remarks"])))}
+for r in range(6, 18):
+    qty[r] = cells("ABCDEF", 3)
+qty[19] = {"D": ("Total", 2), "E": (None, 3), "F": (None, 0)}
+qty[22] = {"A": (None, 0)}
+qty_sheet = sheet(qty, [6, 28, 12, 8, 12, 60], ["A1:F1", "A3:F3"], "F22",
+                  '<pageSetup paperSize="9" orientation="landscape" fitToWidth="1" fitToHeight="0"/>',
+                  '<sheetPr><pageSetUpPr fitToPage="1"/></sheetPr>')
+workbook("RFQ Template.xlsx", [("RFQ", rfq_sheet), ("Quantity Breakdown", qty_sheet)])
+
+# Vendor List: row 4 category title, row 5 column headers, rows 6-10 vendor rows, row 11 spacer.
+vendors = {1: {"A": ("List of Manufacturers / Vendors", 1)}, 2: {"A": (None, 2)},
+           4: cells("ABCD", 2, {"A": "CATEGORY"}),
+           5: cells("ABCD", 4, dict(zip("ABCD", ["No.", "Item Category", "Recommended Manufacturers / Vendors", "Remarks"])))}
+for r in range(6, 11):
+    vendors[r] = cells("ABCD", 3)
+vendors[11] = cells("ABCD", 0)
+workbook("Vendors List Template.xlsx", [("Vendor List", sheet(vendors, [6, 30, 45, 45], ["A1:D1", "A2:D2", "A4:D4"], "D11"))])
