@@ -1,5 +1,6 @@
-# Writes the two master workbooks QuotationTemplateExporter copies and fills:
-# "RFQ Template.xlsx" (sheets RFQ and Quantity Breakdown) and "Vendors List Template.xlsx" (sheet Vendor List).
+# Writes the master workbooks the exporters copy and fill: for QuotationTemplateExporter "RFQ Template.xlsx"
+# (sheets RFQ and Quantity Breakdown) and "Vendors List Template.xlsx" (sheet Vendor List); for
+# QuantitySurveyTemplateExporter "QS_Template_EN.xlsx" / "QS_Template_AR.xlsx" (summary sheet, source-trace sheet).
 # Run from this folder: python3 make_templates.py
 import zipfile
 from xml.sax.saxutils import escape
@@ -26,17 +27,18 @@ STYLES = f"""<?xml version="1.0" encoding="UTF-8" standalone="yes"?>
 </styleSheet>"""
 
 
-def sheet(rows, widths, merges, last, setup="", sheet_pr=""):
-    """rows: {row: {column: (text or None, style)}}"""
+def sheet(rows, widths, merges, last, setup="", sheet_pr="", rtl=False):
+    """rows: {row: {column: (text or None, style) or ("=FORMULA", style)}}"""
     out = [f'<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<worksheet xmlns="{MAIN}" xmlns:r="{REL}">', sheet_pr,
-           f'<dimension ref="A1:{last}"/><cols>']
+           f'<dimension ref="A1:{last}"/>', '<sheetViews><sheetView workbookViewId="0"' + (' rightToLeft="1"' if rtl else '') + '/></sheetViews>', '<cols>']
     out += [f'<col min="{i}" max="{i}" width="{w}" customWidth="1"/>' for i, w in enumerate(widths, 1)]
     out.append("</cols><sheetData>")
     for r in sorted(rows):
         out.append(f'<row r="{r}">')
         for col in sorted(rows[r], key=lambda c: (len(c), c)):
             text, style = rows[r][col]
-            value = f' t="inlineStr"><is><t xml:space="preserve">{escape(text)}</t></is></c>' if text else "/>"
+            value = (f'><f>{escape(text[1:])}</f></c>' if text.startswith("=") else
+                     f' t="inlineStr"><is><t xml:space="preserve">{escape(text)}</t></is></c>') if text else "/>"
             out.append(f'<c r="{col}{r}" s="{style}"{value}')
         out.append("</row>")
     out.append("</sheetData>")
@@ -53,9 +55,14 @@ def cells(columns, style, texts=None):
     return {c: (texts.get(c), style) for c in columns}
 
 
+class Package(zipfile.ZipFile):
+    def writestr(self, name, data):  # fixed entry dates keep the committed files byte-stable
+        super().writestr(zipfile.ZipInfo(name, (2026, 1, 1, 0, 0, 0)), data, zipfile.ZIP_DEFLATED)
+
+
 def workbook(path, sheets):
     names = [n for n, _ in sheets]
-    with zipfile.ZipFile(path, "w", zipfile.ZIP_DEFLATED) as z:
+    with Package(path, "w") as z:
         z.writestr("[Content_Types].xml", '<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n'
                    '<Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types">'
                    '<Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/>'
@@ -116,3 +123,21 @@ for r in range(6, 11):
     vendors[r] = cells("ABCD", 3)
 vendors[11] = cells("ABCD", 0)
 workbook("Vendors List Template.xlsx", [("Vendor List", sheet(vendors, [6, 30, 45, 45], ["A1:D1", "A2:D2", "A4:D4"], "D11"))])
+
+# Quantity Survey: project/package/country cells B4, F4, F5; header row 9; 30 item rows 10-39; item count G41.
+# Second sheet: header row 1, style row 2 for the source-trace rows.
+for suffix, rtl, words in [("EN", False, ["Quantity Survey", "Sources", "QUANTITY SURVEY", "Project", "Package", "Country", "Number of items",
+                                          ["Item Code", "Description", "Unit", "Package", "Quantity", "Source Trace", "Remarks"],
+                                          ["Item Id", "Package Id", "Package", "Folder", "Source File", "Sheet", "Row", "Item No.", "Original Description", "Quantity", "Unit"]]),
+                           ("AR", True, ["حصر الكميات", "المصادر", "حصر الكميات", "المشروع", "الأعمال", "الدولة", "عدد البنود",
+                                         ["كود البند", "التوصيف", "الوحدة", "الأعمال", "الكمية", "مصدر البند", "ملاحظات"],
+                                         ["معرف البند", "معرف الحزمة", "الحزمة", "المجلد", "ملف المصدر", "الورقة", "الصف", "رقم البند", "التوصيف الأصلي", "الكمية", "الوحدة"]])]:
+    qs = {1: {"A": (words[2], 1)}, 4: {"A": (words[3], 2), "B": (None, 0), "E": (words[4], 2), "F": (None, 0)},
+          5: {"E": (words[5], 2), "F": (None, 0)}, 9: cells("ABCDEFG", 4, dict(zip("ABCDEFG", words[7])))}
+    for r in range(10, 40):
+        qs[r] = cells("ABCDEFG", 3)
+    qs[41] = {"A": (words[6], 2), "G": ("=COUNTA(B10:B39)", 3)}
+    trace = {1: cells("ABCDEFGHIJK", 4, dict(zip("ABCDEFGHIJK", words[8]))), 2: cells("ABCDEFGHIJK", 3)}
+    workbook(f"QS_Template_{suffix}.xlsx", [
+        (words[0], sheet(qs, [14, 60, 8, 18, 12, 16, 24], ["A1:G1", "A41:E41"], "G41", '<pageSetup paperSize="9" orientation="portrait" fitToHeight="0"/>', rtl=rtl)),
+        (words[1], sheet(trace, [34, 20, 18, 30, 30, 16, 8, 10, 60, 12, 8], [], "K2", '<pageSetup paperSize="9" orientation="landscape"/>', rtl=rtl))])
