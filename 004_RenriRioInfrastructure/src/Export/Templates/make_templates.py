@@ -1,6 +1,7 @@
 # Writes the master workbooks the exporters copy and fill: for QuotationTemplateExporter "RFQ Template.xlsx"
 # (sheets RFQ and Quantity Breakdown) and "Vendors List Template.xlsx" (sheet Vendor List); for
-# QuantitySurveyTemplateExporter "QS_Template_EN.xlsx" / "QS_Template_AR.xlsx" (summary sheet, source-trace sheet).
+# QuantitySurveyTemplateExporter "QS_Template_EN.xlsx" / "QS_Template_AR.xlsx" (summary sheet, source-trace sheet);
+# for PricingBasisWorkbookIntegrator "ApprovedPricingBasis.xlsx" (one sheet: printed basis A1:L23, inputs N3:U14).
 # Run from this folder: python3 make_templates.py
 import zipfile
 from xml.sax.saxutils import escape
@@ -9,19 +10,21 @@ MAIN = "http://schemas.openxmlformats.org/spreadsheetml/2006/main"
 REL = "http://schemas.openxmlformats.org/officeDocument/2006/relationships"
 PKG = "http://schemas.openxmlformats.org/package/2006/relationships"
 
-# style ids: 0 plain, 1 bold title, 2 bold label, 3 bordered wrapped cell, 4 bordered bold header on grey
+# style ids: 0 plain, 1 bold title, 2 bold label, 3 bordered wrapped cell, 4 bordered bold header on grey, 5 bordered date
 STYLES = f"""<?xml version="1.0" encoding="UTF-8" standalone="yes"?>
 <styleSheet xmlns="{MAIN}">
+<numFmts count="1"><numFmt numFmtId="164" formatCode="dd-mmm-yyyy"/></numFmts>
 <fonts count="3"><font><sz val="10"/><name val="Arial"/></font><font><b/><sz val="14"/><name val="Arial"/></font><font><b/><sz val="10"/><name val="Arial"/></font></fonts>
 <fills count="3"><fill><patternFill patternType="none"/></fill><fill><patternFill patternType="gray125"/></fill><fill><patternFill patternType="solid"><fgColor rgb="FFD9D9D9"/><bgColor indexed="64"/></patternFill></fill></fills>
 <borders count="2"><border><left/><right/><top/><bottom/><diagonal/></border><border><left style="thin"/><right style="thin"/><top style="thin"/><bottom style="thin"/><diagonal/></border></borders>
 <cellStyleXfs count="1"><xf numFmtId="0" fontId="0" fillId="0" borderId="0"/></cellStyleXfs>
-<cellXfs count="5">
+<cellXfs count="6">
 <xf numFmtId="0" fontId="0" fillId="0" borderId="0" xfId="0"/>
 <xf numFmtId="0" fontId="1" fillId="0" borderId="0" xfId="0" applyFont="1"/>
 <xf numFmtId="0" fontId="2" fillId="0" borderId="0" xfId="0" applyFont="1"/>
 <xf numFmtId="0" fontId="0" fillId="0" borderId="1" xfId="0" applyBorder="1" applyAlignment="1"><alignment vertical="top" wrapText="1"/></xf>
 <xf numFmtId="0" fontId="2" fillId="2" borderId="1" xfId="0" applyFont="1" applyFill="1" applyBorder="1" applyAlignment="1"><alignment horizontal="center" vertical="center" wrapText="1"/></xf>
+<xf numFmtId="164" fontId="0" fillId="0" borderId="1" xfId="0" applyNumberFormat="1" applyBorder="1"/>
 </cellXfs>
 <cellStyles count="1"><cellStyle name="Normal" xfId="0" builtinId="0"/></cellStyles>
 </styleSheet>"""
@@ -60,7 +63,7 @@ class Package(zipfile.ZipFile):
         super().writestr(zipfile.ZipInfo(name, (2026, 1, 1, 0, 0, 0)), data, zipfile.ZIP_DEFLATED)
 
 
-def workbook(path, sheets):
+def workbook(path, sheets, defined=""):
     names = [n for n, _ in sheets]
     with Package(path, "w") as z:
         z.writestr("[Content_Types].xml", '<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n'
@@ -75,7 +78,7 @@ def workbook(path, sheets):
                    f'<Relationship Id="rId1" Type="{REL}/officeDocument" Target="xl/workbook.xml"/></Relationships>')
         z.writestr("xl/workbook.xml", f'<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<workbook xmlns="{MAIN}" xmlns:r="{REL}"><sheets>'
                    + "".join(f'<sheet name="{escape(n)}" sheetId="{i}" r:id="rId{i}"/>' for i, n in enumerate(names, 1))
-                   + '</sheets><calcPr calcId="191029"/></workbook>')
+                   + '</sheets>' + defined + '<calcPr calcId="191029"/></workbook>')
         z.writestr("xl/_rels/workbook.xml.rels", f'<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<Relationships xmlns="{PKG}">'
                    + "".join(f'<Relationship Id="rId{i}" Type="{REL}/worksheet" Target="worksheets/sheet{i}.xml"/>' for i in range(1, len(sheets) + 1))
                    + f'<Relationship Id="rId{len(sheets) + 1}" Type="{REL}/styles" Target="styles.xml"/></Relationships>')
@@ -141,3 +144,47 @@ for suffix, rtl, words in [("EN", False, ["Quantity Survey", "Sources", "QUANTIT
     workbook(f"QS_Template_{suffix}.xlsx", [
         (words[0], sheet(qs, [14, 60, 8, 18, 12, 16, 24], ["A1:G1", "A41:E41"], "G41", '<pageSetup paperSize="9" orientation="portrait" fitToHeight="0"/>', rtl=rtl)),
         (words[1], sheet(trace, [34, 20, 18, 30, 30, 16, 8, 10, 60, 12, 8], [], "K2", '<pageSetup paperSize="9" orientation="landscape"/>', rtl=rtl))])
+
+# Pricing Basis: the printed block A1:L23 shows the inputs N3:U14 through formulas; the integrator fills the inputs,
+# rewrites the cached values of A5:K5, A8:L11 and B14, and translates the labels for Arabic.
+basis = {1: {"A": ("TENDER PRICING BASIS", 1)}, 4: {}, 5: {}, 7: {}}
+for col, label, formula in [("A", "Pricing Date", '=IF(O3="","",O3)'), ("C", "Base Currency", '=IF(O4="","—",O4)'),
+                            ("E", "USD Exchange Rate", '=IF(O5="","—",O5)'), ("G", "VAT Treatment", '=IF(O6="","—",O6)'),
+                            ("I", "Quotation Validity", '=IF(O7="","—",O7)'), ("K", "Fuel / Diesel Basis", '=IF(U4="","—",U4&IF(U5="",""," "&U5))')]:
+    basis[4][col] = (label, 4)
+    basis[5][col] = (formula, 5 if col == "A" else 3)
+for col, label in zip("ACGIKL", ["Package", "Pricing Source", "Currency", "Exchange Rate\n(to base currency)", "Overheads\n(%)", "Profit\n(%)"]):
+    basis[7][col] = (label, 4)
+for r in range(8, 12):
+    i = r + 3
+    basis[r] = {"A": (f'=IF(N{i}="","",N{i})', 3), "C": (f'=IF(O{i}="","",O{i})', 3), "G": (f'=IF(P{i}="","",P{i})', 3),
+                "I": (f'=IF(P{i}="","",IF(P{i}=$O$4,1,IF(P{i}="USD",$O$5,Q{i})))', 3),
+                "K": (f'=IF(R{i}="","",R{i})', 3), "L": (f'=IF(S{i}="","",S{i})', 3)}
+general = [("B", 13, "General Basis", 2), ("H", 13, "Mechanical Basis", 2), ("B", 18, "Electrical Basis", 2), ("H", 18, "Assumptions and Exclusions", 2),
+           ("B", 14, '=IF($O$8="","Prices are based on the detailed price analysis sheet and latest available quotations.","Prices are based on "&$O$8&" and latest available quotations.")', 0),
+           ("B", 15, "Prices include supply, delivery to site and installation; transport and local plant allowances follow the fuel / diesel basis stated above.", 0),
+           ("B", 16, "Foreign-currency items are converted to the base currency at the exchange rate recorded above; freight is based on current quotations.", 0),
+           ("H", 14, "Pricing follows the material and equipment type, class, rating and technical requirements selected in the price analysis and specifications.", 0),
+           ("H", 15, "Prices include the standard accessories, supports and installation requirements applicable to each item.", 0),
+           ("H", 16, "The price analysis is the primary reference for quantities, sizes, ratings and pricing criteria.", 0),
+           ("B", 19, "Pricing follows the selected manufacturer and brand requirements, material and equipment specifications and approved technical standards.", 0),
+           ("B", 20, "Prices include standard accessories, supports, connection and installation requirements where applicable.", 0),
+           ("B", 21, "The price analysis is the primary reference for quantities, sizes, ratings and pricing criteria.", 0),
+           ("H", 19, "Scope not included in the price analysis is excluded unless stated otherwise.", 0),
+           ("H", 20, "VAT or sales tax depends on the project country. Price escalation is excluded unless stated.", 0),
+           ("H", 21, "Customs, import duties, authority fees, permits and special third-party requirements are excluded unless explicitly included.", 0),
+           ("G", 23, "Page 1 of 1", 0)]
+for col, r, text, style in general:
+    basis.setdefault(r, {})[col] = (text, style)
+for r, (left, right) in zip(range(3, 9), [("Pricing Date", "Country Pack"), ("Base Currency", "Fuel / Diesel Basis"), ("USD Exchange Rate", "Fuel Unit"),
+                                          ("Tax Treatment", "Tax Reference"), ("Quotation Validity", "Escalation"), ("Linked Price Analysis Sheet", "Customs / Import Duties")]):
+    basis.setdefault(r, {}).update({"N": (left, 2), "O": (None, 5 if r == 3 else 3), "T": (right, 2), "U": (None, 3)})
+basis[10] = cells("NOPQRS", 4, dict(zip("NOPQRS", ["Package", "Pricing Source", "Currency", "Exchange Rate Override", "Overheads", "Profit"])))
+for r in range(11, 15):
+    basis[r] = cells("NOPQRS", 3)
+merges = ["A1:L1"] + [f"{a}{r}:{b}{r}" for r in (4, 5) for a, b in ("AB", "CD", "EF", "GH", "IJ", "KL")]
+merges += [f"{a}{r}:{b}{r}" for r in range(7, 12) for a, b in ("AB", "CF", "GH", "IJ")]
+merges += [f"{a}{r}:{b}{r}" for r in (13, 14, 15, 16, 18, 19, 20, 21) for a, b in (("B", "F"), ("H", "L"))]
+workbook("ApprovedPricingBasis.xlsx", [("Pricing Basis", sheet(basis, [12, 12, 12, 12, 12, 12, 12, 12, 12, 12, 12, 12, 3, 26, 30, 10, 14, 12, 12, 22, 40],
+                                                               merges, "U23", '<pageSetup paperSize="9" orientation="landscape" fitToHeight="0"/>'))],
+         """<definedNames><definedName name="_xlnm.Print_Area" localSheetId="0">'Pricing Basis'!$A$1:$L$23</definedName></definedNames>""")
