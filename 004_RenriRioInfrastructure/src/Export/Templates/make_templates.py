@@ -1,7 +1,8 @@
 # Writes the master workbooks the exporters copy and fill: for QuotationTemplateExporter "RFQ Template.xlsx"
 # (sheets RFQ and Quantity Breakdown) and "Vendors List Template.xlsx" (sheet Vendor List); for
 # QuantitySurveyTemplateExporter "QS_Template_EN.xlsx" / "QS_Template_AR.xlsx" (summary sheet, source-trace sheet);
-# for PricingBasisWorkbookIntegrator "ApprovedPricingBasis.xlsx" (one sheet: printed basis A1:L23, inputs N3:U14).
+# for PricingBasisWorkbookIntegrator "ApprovedPricingBasis.xlsx" (one sheet: printed basis A1:L23, inputs N3:U14);
+# for QsAnalysisLibraryReader "../IndustrialQs/Templates/IndustrialQs.AnalysisLibrary.xlsx" (one analysis block per Item Analysis sheet).
 # Run from this folder: python3 make_templates.py
 import zipfile
 from xml.sax.saxutils import escape
@@ -31,7 +32,7 @@ STYLES = f"""<?xml version="1.0" encoding="UTF-8" standalone="yes"?>
 
 
 def sheet(rows, widths, merges, last, setup="", sheet_pr="", rtl=False):
-    """rows: {row: {column: (text or None, style) or ("=FORMULA", style)}}"""
+    """rows: {row: {column: (text, number, "=FORMULA" or None, style)}}"""
     out = [f'<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<worksheet xmlns="{MAIN}" xmlns:r="{REL}">', sheet_pr,
            f'<dimension ref="A1:{last}"/>', '<sheetViews><sheetView workbookViewId="0"' + (' rightToLeft="1"' if rtl else '') + '/></sheetViews>', '<cols>']
     out += [f'<col min="{i}" max="{i}" width="{w}" customWidth="1"/>' for i, w in enumerate(widths, 1)]
@@ -40,8 +41,9 @@ def sheet(rows, widths, merges, last, setup="", sheet_pr="", rtl=False):
         out.append(f'<row r="{r}">')
         for col in sorted(rows[r], key=lambda c: (len(c), c)):
             text, style = rows[r][col]
-            value = (f'><f>{escape(text[1:])}</f></c>' if text.startswith("=") else
-                     f' t="inlineStr"><is><t xml:space="preserve">{escape(text)}</t></is></c>') if text else "/>"
+            value = (f"><v>{text}</v></c>" if isinstance(text, (int, float)) else "/>" if not text else
+                     f'><f>{escape(text[1:])}</f></c>' if text.startswith("=") else
+                     f' t="inlineStr"><is><t xml:space="preserve">{escape(text)}</t></is></c>')
             out.append(f'<c r="{col}{r}" s="{style}"{value}')
         out.append("</row>")
     out.append("</sheetData>")
@@ -63,7 +65,7 @@ class Package(zipfile.ZipFile):
         super().writestr(zipfile.ZipInfo(name, (2026, 1, 1, 0, 0, 0)), data, zipfile.ZIP_DEFLATED)
 
 
-def workbook(path, sheets, defined=""):
+def workbook(path, sheets, defined="", styles=STYLES):
     names = [n for n, _ in sheets]
     with Package(path, "w") as z:
         z.writestr("[Content_Types].xml", '<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n'
@@ -82,7 +84,7 @@ def workbook(path, sheets, defined=""):
         z.writestr("xl/_rels/workbook.xml.rels", f'<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<Relationships xmlns="{PKG}">'
                    + "".join(f'<Relationship Id="rId{i}" Type="{REL}/worksheet" Target="worksheets/sheet{i}.xml"/>' for i in range(1, len(sheets) + 1))
                    + f'<Relationship Id="rId{len(sheets) + 1}" Type="{REL}/styles" Target="styles.xml"/></Relationships>')
-        z.writestr("xl/styles.xml", STYLES)
+        z.writestr("xl/styles.xml", styles)
         for i, (_, xml) in enumerate(sheets, 1):
             z.writestr(f"xl/worksheets/sheet{i}.xml", xml)
 
@@ -179,12 +181,58 @@ for col, r, text, style in general:
 for r, (left, right) in zip(range(3, 9), [("Pricing Date", "Country Pack"), ("Base Currency", "Fuel / Diesel Basis"), ("USD Exchange Rate", "Fuel Unit"),
                                           ("Tax Treatment", "Tax Reference"), ("Quotation Validity", "Escalation"), ("Linked Price Analysis Sheet", "Customs / Import Duties")]):
     basis.setdefault(r, {}).update({"N": (left, 2), "O": (None, 5 if r == 3 else 3), "T": (right, 2), "U": (None, 3)})
-basis[10] = cells("NOPQRS", 4, dict(zip("NOPQRS", ["Package", "Pricing Source", "Currency", "Exchange Rate Override", "Overheads", "Profit"])))
+basis.setdefault(10, {}).update(cells("NOPQRS", 4, dict(zip("NOPQRS", ["Package", "Pricing Source", "Currency", "Exchange Rate Override", "Overheads", "Profit"]))))
 for r in range(11, 15):
-    basis[r] = cells("NOPQRS", 3)
+    basis.setdefault(r, {}).update(cells("NOPQRS", 3))
 merges = ["A1:L1"] + [f"{a}{r}:{b}{r}" for r in (4, 5) for a, b in ("AB", "CD", "EF", "GH", "IJ", "KL")]
 merges += [f"{a}{r}:{b}{r}" for r in range(7, 12) for a, b in ("AB", "CF", "GH", "IJ")]
 merges += [f"{a}{r}:{b}{r}" for r in (13, 14, 15, 16, 18, 19, 20, 21) for a, b in (("B", "F"), ("H", "L"))]
 workbook("ApprovedPricingBasis.xlsx", [("Pricing Basis", sheet(basis, [12, 12, 12, 12, 12, 12, 12, 12, 12, 12, 12, 12, 3, 26, 30, 10, 14, 12, 12, 22, 40],
                                                                merges, "U23", '<pageSetup paperSize="9" orientation="landscape" fitToHeight="0"/>'))],
          """<definedNames><definedName name="_xlnm.Print_Area" localSheetId="0">'Pricing Basis'!$A$1:$L$23</definedName></definedNames>""")
+
+# Analysis library: a block is a header "ID | name | system | BOQ UNIT: u", a description row, a column-header row,
+# component rows (B type, C component, D unit, E quantity, F rate, G cost, H driver input) and a DIRECT ANALYSIS TOTAL
+# row. A driver is a number in H whose format carries its name (and unit); 0 means "enter the project value".
+DRIVERS = {"fittings": (6,), "spacing": (7,), "route": (8,)}
+library_styles = STYLES.replace('<numFmts count="1"><numFmt numFmtId="164" formatCode="dd-mmm-yyyy"/></numFmts>',
+                                '<numFmts count="4"><numFmt numFmtId="164" formatCode="dd-mmm-yyyy"/>'
+                                '<numFmt numFmtId="165" formatCode="&quot;Fittings Factor: &quot;0.00"/>'
+                                '<numFmt numFmtId="166" formatCode="&quot;Support Spacing: &quot;0.00&quot; m&quot;"/>'
+                                '<numFmt numFmtId="167" formatCode="&quot;Average Route Length: &quot;0.0&quot; m&quot;"/></numFmts>')
+library_styles = library_styles.replace('<cellXfs count="6">', '<cellXfs count="9">').replace('</cellXfs>', "".join(
+    f'<xf numFmtId="{f}" fontId="0" fillId="0" borderId="1" xfId="0" applyNumberFormat="1" applyBorder="1"/>' for f in (165, 166, 167)) + '</cellXfs>')
+
+
+def analysis_sheet(title, header, description, components, note):
+    rows = {1: {"A": (title, 1)}, 5: {"A": (header, 2)}, 6: {"A": (description, 0)},
+            7: cells("ABCDEFGH", 4, dict(zip("ABCDEFGH", ["No.", "Component Type", "Analysis Component", "UOM", "Qty / Factor", "Unit Rate",
+                                                          "Component Cost", "Driver Inputs / Add-ons"])))}
+    r = 8
+    for n, (kind, name, unit, quantity, driver) in enumerate(components, 1):
+        rows[r] = {"A": (n, 3), "B": (kind, 3), "C": (name, 3), "D": (unit, 3), "E": (quantity.replace("#", str(r)) if isinstance(quantity, str) else quantity, 3), "F": (None, 3),
+                   "G": (f"=E{r}*F{r}", 3), "H": (None, 3)}
+        if driver:
+            rows[r]["H"] = (0, DRIVERS[driver][0])
+        r += 1
+    rows[r] = {"A": ("DIRECT ANALYSIS TOTAL", 2), "G": (f"=SUM(G8:G{r - 1})", 3), "H": (note, 0)}
+    return sheet(rows, [6, 24, 44, 8, 12, 12, 14, 30], ["A1:H1", "A5:H5", "A6:H6"], f"H{r}")
+
+
+workbook("../IndustrialQs/Templates/IndustrialQs.AnalysisLibrary.xlsx", [
+    ("Mechanical Item Analysis", analysis_sheet("MECHANICAL ITEM ANALYSIS", "M-PLB-001 | PPR PN16 Cold Water Pipe | Plumbing | BOQ UNIT: m",
+        "Supply and install PPR PN16 cold water pipe, including fittings, supports, pressure test and flushing.",
+        [("Material", "PPR PN16 Cold Water Pipe", "m", 1, None),
+         ("Accessory", "Fittings / joints / transition allowance", "m", "=H#", "fittings"),
+         ("Accessory", "Supports / hangers / clamps", "no.", "=IF(H#=0,0,1/H#)", "spacing"),
+         ("Installation/Labour", "Installation labour", "m", 1, None),
+         ("Testing & Commissioning", "Pressure test / flushing", "m", 1, None)],
+        "Enter the fittings factor and support spacing from the project specification.")),
+    ("Electrical Item Analysis", analysis_sheet("ELECTRICAL ITEM ANALYSIS", "E-LVC-001 | LV Cu XLPE/PVC Cable | Power | BOQ UNIT: m",
+        "Supply and install LV copper XLPE/PVC insulated cable on tray or in conduit, including glands, lugs, terminations and testing.",
+        [("Material", "LV Cu XLPE/PVC Cable", "m", 1, None),
+         ("Accessory", "Cable cleats / ties / supports allowance", "m", 1, None),
+         ("Accessory", "Cable glands / lugs / termination allowance", "no.", "=IF(H#=0,0,2/H#)", "route"),
+         ("Installation/Labour", "Cable pulling / dressing labour", "m", 1, None),
+         ("Testing & Commissioning", "IR / continuity / phase test", "m", 1, None)],
+        "Enter the average route length: each run has two terminations."))], styles=library_styles)
