@@ -191,7 +191,7 @@ workbook("ApprovedPricingBasis.xlsx", [("Pricing Basis", sheet(basis, [12, 12, 1
                                                                merges, "U23", '<pageSetup paperSize="9" orientation="landscape" fitToHeight="0"/>'))],
          """<definedNames><definedName name="_xlnm.Print_Area" localSheetId="0">'Pricing Basis'!$A$1:$L$23</definedName></definedNames>""")
 
-# Analysis library: a block is a header "ID | name | system | BOQ UNIT: u", a description row, a column-header row,
+# Analysis library: a block is a header "ID | section | item name | BOQ UNIT: u", a description row, a column-header row,
 # component rows (B type, C component, D unit, E quantity, F rate, G cost, H driver input) and a DIRECT ANALYSIS TOTAL
 # row. A driver is a number in H whose format carries its name (and unit); 0 means "enter the project value".
 DRIVERS = {"fittings": (6,), "spacing": (7,), "route": (8,)}
@@ -220,7 +220,7 @@ def analysis_sheet(title, header, description, components, note):
 
 
 workbook("../IndustrialQs/Templates/IndustrialQs.AnalysisLibrary.xlsx", [
-    ("Mechanical Item Analysis", analysis_sheet("MECHANICAL ITEM ANALYSIS", "M-PLB-001 | PPR PN16 Cold Water Pipe | Plumbing | BOQ UNIT: m",
+    ("Mechanical Item Analysis", analysis_sheet("MECHANICAL ITEM ANALYSIS", "M-PLB-001 | Plumbing | PPR PN16 Cold Water Pipe | BOQ UNIT: m",
         "Supply and install PPR PN16 cold water pipe, including fittings, supports, pressure test and flushing.",
         [("Material", "PPR PN16 Cold Water Pipe", "m", 1, None),
          ("Accessory", "Fittings / joints / transition allowance", "m", "=H#", "fittings"),
@@ -228,7 +228,7 @@ workbook("../IndustrialQs/Templates/IndustrialQs.AnalysisLibrary.xlsx", [
          ("Installation/Labour", "Installation labour", "m", 1, None),
          ("Testing & Commissioning", "Pressure test / flushing", "m", 1, None)],
         "Enter the fittings factor and support spacing from the project specification.")),
-    ("Electrical Item Analysis", analysis_sheet("ELECTRICAL ITEM ANALYSIS", "E-LVC-001 | LV Cu XLPE/PVC Cable | Power | BOQ UNIT: m",
+    ("Electrical Item Analysis", analysis_sheet("ELECTRICAL ITEM ANALYSIS", "E-LVC-001 | Power | LV Cu XLPE/PVC Cable | BOQ UNIT: m",
         "Supply and install LV copper XLPE/PVC insulated cable on tray or in conduit, including glands, lugs, terminations and testing.",
         [("Material", "LV Cu XLPE/PVC Cable", "m", 1, None),
          ("Accessory", "Cable cleats / ties / supports allowance", "m", 1, None),
