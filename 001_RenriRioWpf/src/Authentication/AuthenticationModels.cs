@@ -64,12 +64,14 @@ public sealed class AuthenticationUiException : Exception
     /// PublicCode is also the exception message, so the message never carries more than the code
     /// shown to users.
     /// </summary>
-    public AuthenticationUiException(string publicCode, bool serverStateChanged = false) : base(publicCode)
+    public AuthenticationUiException(string publicCode, bool serverStateChanged = false, bool retryable = false) : base(publicCode)
     {
         PublicCode = publicCode;
         ServerStateChanged = serverStateChanged;
+        Retryable = retryable;
     }
 
     public string PublicCode { get; }
     public bool ServerStateChanged { get; }
+    public bool Retryable { get; }
 }

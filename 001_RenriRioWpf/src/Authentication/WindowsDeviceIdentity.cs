@@ -1,3 +1,4 @@
+using System.IO;
 using System.Buffers.Binary;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
@@ -93,6 +94,39 @@ public sealed class WindowsDeviceIdentity : IDeviceIdentity, IDisposable
             Dispose();
             if (failure is not null)
                 throw new DeviceIdentityException("secure_storage_unavailable", failure);
+        }
+    }
+
+    /// <summary>
+    /// Opens the key named by the metadata, or creates one when no metadata exists and creation is
+    /// allowed. Metadata written under the unbound legacy entropy is rewritten under the
+    /// environment binding.
+    /// </summary>
+    internal static WindowsDeviceIdentity OpenOrCreate(string metadataPath, string? environmentBinding, bool allowLegacyMigration, bool create)
+    {
+        lock (ProcessGate)
+        {
+            if (!File.Exists(metadataPath))
+                return create
+                    ? Create(metadataPath, preferHardware: true, allowSoftwareFallback: true, environmentBinding)
+                    : throw new DeviceIdentityException("device_identity_unavailable");
+            try { return OpenExisting(metadataPath, environmentBinding); }
+            catch (DeviceIdentityException error) when (allowLegacyMigration && environmentBinding is not null && error.PublicCode == "device_identity_metadata_invalid")
+            {
+                var identity = OpenExisting(metadataPath, null);
+                try
+                {
+                    var metadata = ReadMetadata(metadataPath, null);
+                    DeleteMetadata(metadataPath);
+                    WriteMetadata(metadataPath, metadata, environmentBinding, directoryAlreadyPrivate: true);
+                    return identity;
+                }
+                catch (Exception ex) when (ex is CryptographicException or InvalidDataException or IOException or UnauthorizedAccessException)
+                {
+                    identity.Dispose();
+                    throw new DeviceIdentityException("device_identity_metadata_invalid", ex);
+                }
+            }
         }
     }
 

@@ -104,7 +104,10 @@ public enum CommercialAccessActionKind
     RefreshPaymentStatus,
     DeliverEarnedOutput,
     EnableRenewal,
-    ConfirmEnableRenewal
+    ConfirmEnableRenewal,
+    StartTrial,
+    OpenProConfirmation,
+    CreateAccount
 }
 
 /// <summary>

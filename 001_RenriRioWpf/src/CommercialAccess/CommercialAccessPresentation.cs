@@ -2,13 +2,6 @@ using RenriRio.Core.Domain;
 
 namespace RenriRio.Wpf.CommercialAccess;
 
-public enum CommercialHighlightTone
-{
-    Standard,
-    Positive,
-    Warning,
-}
-
 /// <summary>
 /// Tone defaults to Standard when a highlight carries no positive or warning emphasis.
 /// </summary>
