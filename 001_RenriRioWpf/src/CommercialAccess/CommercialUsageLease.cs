@@ -1,3 +1,4 @@
+using System.IO;
 using RenriRio.Core.Domain;
 
 namespace RenriRio.Wpf.CommercialAccess;

@@ -65,13 +65,17 @@ public sealed class HttpCommercialAccessApiClient : ICommercialAccessApiClient
         return snapshot with { ServerObservedAt = DateTimeOffset.UtcNow };
     }
 
-    public async Task<CommercialHostedOrder> CreateHostedOrderAsync(CommercialOrderKind kind, string locale,
+    public Task<CommercialHostedOrder> CreateHostedOrderAsync(CommercialOrderKind kind, string locale,
         string idempotencyKey, CancellationToken cancellationToken)
+        => CreateHostedOrderAsync(kind, locale, idempotencyKey, false, cancellationToken);
+
+    public async Task<CommercialHostedOrder> CreateHostedOrderAsync(CommercialOrderKind kind, string locale,
+        string idempotencyKey, bool autoRenew, CancellationToken cancellationToken)
     {
         if (_internalAcceptanceOnly)
             throw new CommercialAccessException("payment_unavailable");
         var order = Read<CommercialHostedOrder>(await SendAsync(HttpMethod.Post, "api/commercial/orders",
-            new { kind, locale, idempotencyKey }, cancellationToken).ConfigureAwait(false));
+            new { kind, locale, idempotencyKey, autoRenew }, cancellationToken).ConfigureAwait(false));
         // The hosted page must be https and, for a customer binding, on the approved checkout origin.
         if (order.Kind != kind || order.HostedUri is not { IsAbsoluteUri: true } hosted ||
             hosted.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(hosted.UserInfo) ||
@@ -93,6 +97,21 @@ public sealed class HttpCommercialAccessApiClient : ICommercialAccessApiClient
         string idempotencyKey, CancellationToken cancellationToken)
         => Read<CommercialUsageAuthorization>(await SendAsync(HttpMethod.Post, "api/commercial/usage/begin",
             new { meter, sourceRevision, idempotencyKey }, cancellationToken).ConfigureAwait(false));
+
+    public async Task<CommercialUsageAuthorization> BeginQuickDropUsageAsync(string sourceRevision, string idempotencyKey,
+        CancellationToken cancellationToken)
+        => Read<CommercialUsageAuthorization>(await SendAsync(HttpMethod.Post, "api/commercial/usage/begin",
+            new { meter = "quick_drop", sourceRevision, idempotencyKey }, cancellationToken).ConfigureAwait(false));
+
+    public async Task<CommercialUsageAuthorization> BeginProjectUsageAsync(string sourceRevision, Guid projectId,
+        bool quickDrop, string idempotencyKey, CancellationToken cancellationToken)
+        => Read<CommercialUsageAuthorization>(await SendAsync(HttpMethod.Post, "api/commercial/usage/begin",
+            new { meter = "processing", sourceRevision, projectId, quickDrop, idempotencyKey }, cancellationToken).ConfigureAwait(false));
+
+    public async Task<CommercialUsageAuthorization> BeginEarnedOutputAsync(string sourceRevision, Guid projectId,
+        string processingToken, string idempotencyKey, CancellationToken cancellationToken)
+        => Read<CommercialUsageAuthorization>(await SendAsync(HttpMethod.Post, "api/commercial/usage/earned-output",
+            new { sourceRevision, projectId, processingToken, idempotencyKey }, cancellationToken).ConfigureAwait(false));
 
     public async Task ArmUsageAsync(string operationToken, CancellationToken cancellationToken)
         => (await SendAsync(HttpMethod.Post, "api/commercial/usage/arm", new { operationToken },
