@@ -17,6 +17,7 @@ using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Import;
 using RenriRio.Infrastructure.Persistence;
 using RenriRio.Infrastructure.Scanning;
+using RenriRio.Infrastructure.Services;
 using RenriRio.Infrastructure.Workbooks;
 using RenriRio.Wpf.Authentication;
 using RenriRio.Wpf.CommercialAccess;
@@ -236,7 +237,8 @@ public partial class App : Application
                         new CommercialAccessCommand(
                             CommercialAccessScreen.ChooseAccess,
                             pendingCheckoutAction.Value,
-                            CommercialAccess.CreatePresentationContext()));
+                            CommercialAccess.CreatePresentationContext()),
+                        CancellationToken.None);
                     commercialScreen = continuation.NextScreen ?? CommercialAccessScreen.ChooseAccess;
                     if (!continuation.Succeeded)
                         commercialEntryError = continuation.PublicErrorCode;
@@ -293,8 +295,8 @@ public partial class App : Application
                 // initialize. They are awaited just before the view model needs them.
                 var referenceCatalogLoad = Task.Run(() =>
                     (EmbeddedReferenceCatalog.LoadTaxonomy(),
-                     EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Electrical),
-                     EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Plumbing)));
+                     EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Mechanical),
+                     EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Electrical)));
                 var registrySnapshot = await registry.LoadAsync();
 
                 var repository = new SqliteProjectRepository(storage);
@@ -324,15 +326,15 @@ public partial class App : Application
                 var fullTenderPackageExporter = new FullTenderPackageExporter(
                     reportExporter, exporter, workbookProbe, customBreakdownService);
 
-                var (taxonomy, electricalCatalog, plumbingCatalog) = await referenceCatalogLoad;
+                var (taxonomy, mechanicalCatalog, electricalCatalog) = await referenceCatalogLoad;
                 var viewModel = new MainViewModel(
                     interaction,
                     repository,
                     workbookProbe,
                     new FileSystemPackageFileEnumerator(),
                     taxonomy,
+                    mechanicalCatalog,
                     electricalCatalog,
-                    plumbingCatalog,
                     reportExporter,
                     exporter,
                     new BuildingBoqExporter(workbookProbe),

@@ -211,7 +211,7 @@ public sealed class AuthenticationSessionCoordinator : IDisposable,
     /// StartupRestoreErrorCode, so the app can show public entry. Any other error still throws.
     /// </summary>
     public async Task<AuthenticationSession?> RestoreForStartupAsync(
-        string appVersion, CancellationToken cancellationToken)
+        string appVersion, CancellationToken cancellationToken = default)
     {
         StartupRestoreErrorCode = null;
         try
@@ -429,7 +429,7 @@ public sealed class AuthenticationSessionCoordinator : IDisposable,
         finally { _gate.Release(); }
     }
 
-    public async Task LogoutAsync(CancellationToken cancellationToken)
+    public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
         ThrowIfDisposed();
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -471,7 +471,7 @@ public sealed class AuthenticationSessionCoordinator : IDisposable,
 
     // Remove this exact active desktop on the server; only then is the sealed
     // refresh credential cleared.
-    public async Task DeactivateCurrentDeviceAsync(CancellationToken cancellationToken)
+    public async Task DeactivateCurrentDeviceAsync(CancellationToken cancellationToken = default)
     {
         ThrowIfDisposed();
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
