@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using RenriRio.Core.Domain;
 using RenriRio.Infrastructure.Email;
