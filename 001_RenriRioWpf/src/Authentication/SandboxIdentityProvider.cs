@@ -61,12 +61,10 @@ public sealed class SandboxIdentityProvider : ISandboxIdentityProvider
         }
         catch (HttpRequestException) { throw new AuthenticationUiException("network_error"); }
         if (result.IsError)
-            throw new AuthenticationUiException(result.Error switch
-            {
-                "Timeout" => "login_timed_out",
-                "browser_unavailable" => "browser_unavailable",
-                _ => "identity_not_verified"
-            });
+            throw new AuthenticationUiException(
+                result.Error == nameof(BrowserResultType.Timeout) ? "login_timed_out"
+                : result.ErrorDescription == "browser_unavailable" ? "browser_unavailable"
+                : "identity_not_verified");
         var user = result.User ?? new ClaimsPrincipal();
         var subject = user.FindFirst("sub")?.Value;
         var providerEmail = user.FindFirst("email")?.Value;
