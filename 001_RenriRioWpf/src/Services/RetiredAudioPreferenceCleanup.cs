@@ -4,8 +4,8 @@ using System.Text.Json.Nodes;
 namespace RenriRio.Wpf.Services;
 
 /// <summary>
-/// Earlier versions kept an audio (sound) setting in the user preferences file; the setting is
-/// retired, so its entries are dropped from the file before it is read.
+/// Removes the retired audio/sound settings from a stored preferences file, keeping every other
+/// value. A missing, unreadable or malformed file is left as it is.
 /// </summary>
 internal static class RetiredAudioPreferenceCleanup
 {
@@ -14,15 +14,18 @@ internal static class RetiredAudioPreferenceCleanup
         try
         {
             if (!File.Exists(path) || JsonNode.Parse(File.ReadAllText(path)) is not JsonObject preferences) return;
-            var retired = preferences
-                .Where(p => p.Key.Contains("Audio", StringComparison.OrdinalIgnoreCase) || p.Key.Contains("Sound", StringComparison.OrdinalIgnoreCase))
-                .Select(p => p.Key).ToList();
-            if (retired.Count == 0) return;
-            foreach (var key in retired) preferences.Remove(key);
-            string temporary = path + ".tmp";
+            var retired = preferences.Select(property => property.Key)
+                .Where(name => name.Contains("audio", StringComparison.OrdinalIgnoreCase) ||
+                    name.Contains("sound", StringComparison.OrdinalIgnoreCase))
+                .ToArray();
+            if (retired.Length == 0) return;
+            foreach (var name in retired) preferences.Remove(name);
+            var temporary = path + ".tmp";
             File.WriteAllText(temporary, preferences.ToJsonString());
             File.Move(temporary, path, true);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException) { }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+        }
     }
 }
