@@ -19,5 +19,6 @@ public enum ProjectWorkspaceAction
     OpenFolder,
     Locate,
     Refresh,
-    Remove
+    Remove,
+    Cancel
 }
