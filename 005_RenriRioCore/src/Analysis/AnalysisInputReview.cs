@@ -124,7 +124,7 @@ public static class AnalysisInputReview
         if (template.UnitRateScopeRevision > 0 && template.BuildUp is { Scope: not "SupplyAndInstall" } scopedBook)
         {
             foreach (var entry in scopedBook.Modes[scopedBook.Scope].Entries.Where(e =>
-                         UnitRateScopePolicy.Scope(e) == UnitRateScopePolicy.CostScopeKind.Installation &&
+                         UnitRateScopePolicy.Scope(e) == UnitRateCostScope.Installation &&
                          (e.Required || e.Amount.HasValue) &&
                          !scopedBook.Modes[scopedBook.Scope].Entries.Any(owner =>
                              UnitRateScopePolicy.Included(scopedBook, owner) &&

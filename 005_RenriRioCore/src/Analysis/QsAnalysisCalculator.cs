@@ -30,7 +30,7 @@ public static class QsAnalysisCalculator
         {
             // A Step 8 quantity formula overrides the saved sheet constant; a plain quantity constant remains overwriteable.
             if (!formulas.ContainsKey(component.QuantityCell) && component.QuantityFormula.Length > 0) formulas[component.QuantityCell] = component.QuantityFormula;
-            else if (component.QuantityKind == QuantityKind.Manual) cells.TryAdd(component.QuantityCell, component.FixedQuantity);
+            else if (component.QuantityKind == AnalysisQuantityKind.Fixed) cells.TryAdd(component.QuantityCell, component.FixedQuantity);
             // With no rate override, the rate falls back to the template constant, or zero when
             // absent.
             cells[component.RateCell] = inputs.Rates.GetValueOrDefault(component.Id, template.Constants.GetValueOrDefault(component.RateCell));

@@ -93,7 +93,7 @@ public static partial class CanonicalMepItemEngine
             SizeOrCapacity: size,
             PressureOrRating: pressureRating,
             TechnicalQualifiers: technicalQualifiers,
-            ExactDescriptionIdentity: descriptionKey);
+            NormalizedDescription: descriptionKey);
     }
 
     public static void ApplyIdentity(BoqItem item)

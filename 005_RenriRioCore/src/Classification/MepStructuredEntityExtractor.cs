@@ -56,7 +56,7 @@ public sealed partial class MepStructuredEntityExtractor
         // Discipline precedence: a recognised family's discipline, then electrical signals, then
         // mechanical signals, and only then the general classifier. Enum.Parse throws if the
         // family's discipline string is not a MepDiscipline name.
-        MepDiscipline discipline=primaryFamily != null ? Enum.Parse<MepDiscipline>(primaryFamily.Discipline) : isElectricalItem || isElectricalSystem ? MepDiscipline.Electrical:isMechanicalSystem || isMechanicalItem ? MepDiscipline.Mechanical:_disciplineClassifier.Classify(new DisciplineItemContext(string.Empty,string.Empty,string.Empty,string.Empty,string.Empty,description,string.Empty,unit,Array.Empty<string>())).Discipline;
+        MepDiscipline discipline=primaryFamily != null ? Enum.Parse<MepDiscipline>(primaryFamily.Discipline) : isElectricalItem || isElectricalSystem ? MepDiscipline.Electrical:isMechanicalSystem || isMechanicalItem ? MepDiscipline.Mechanical:_disciplineClassifier.Classify(new DisciplineItemContext(string.Empty,string.Empty,string.Empty,string.Empty,string.Empty,description,string.Empty,unit,Array.Empty<string>(),MepDiscipline.Unknown)).Discipline;
         var tokens=BuildSearchTokens(core,aliases,family,category,material,systemValue,service,size.Item2,rating,schedule,dimensions,cable.Item3,CostTechnicalNormalizer.NormalizeUnit(unit));
         var result=new MepCostIdentity{
             Discipline=discipline,System=systemValue,Category=category,Family=family,ItemType=family,Material=material,Service=service,

@@ -24,7 +24,7 @@ public sealed class CountryAwareMepRulePackEngine
         // string is passed. Legacy pairs "A1" with the legacy registry explicitly.
         registry ??= MepStandardRegistry.Default;
         Packs = QsProfileResolver.Countries.Select(c => new CountryEngineeringPack(
-            c.Code, c.DefaultStandardName, version,
+            c.Code, c.En, version,
             "Partial — project specification / authority confirmation required",
             registry.Standards.Values.Where(s => s.Country == c.Code || s.Country == "INT")
                 .Select(s => s.StandardId).ToArray(),

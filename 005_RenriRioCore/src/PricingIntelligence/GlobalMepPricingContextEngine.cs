@@ -107,7 +107,7 @@ public sealed class GlobalMepPricingContextEngine
         if (disciplineOverride is not null && Enum.TryParse(disciplineOverride.Value, out MepDiscipline confirmedDiscipline))
             discipline = confirmedDiscipline;
         var family = CanonicalItemFamily.Resolve(item, families, discipline, itemOverrides);
-        var definition = family.Definition; var resolution = family.Resolution;
+        var definition = family.Family; var resolution = family.Resolution;
         var terms = technical.Parse(normalized, item);
         var semantic = new MepItemSemanticContext(discipline, definition.Division, definition.Id, definition.Subfamily, item.Description, normalized, item.Section, item.Group, item.GeneralDescription, item.Unit, terms,
             resolution.CanApprove ? EvidenceConfidence.Confirmed : EvidenceConfidence.High, own with { Rule = "Existing discipline firewall + family catalog" });
@@ -296,7 +296,7 @@ public sealed class GlobalMepPricingContextEngine
             editions, tcDecision, testing = testingConcepts.Select(c => new { c.Id, c.State }), Schema = "1",
             composition,
             profile.Dynamic.SpecificationDrivers, profile.Dynamic.ContractDrivers, profile.Dynamic.ApprovedDrivers, Version,
-            semantic.Discipline, semantic.Package, semantic.Family, country.Country, country.Version, Scope = values["Scope"], pricingType, stage,
+            semantic.Discipline, semantic.Package, semantic.Family, country.Country, CountryVersion = country.Version, Scope = values["Scope"], pricingType, stage,
             responsibilities = responsibilities.OrderBy(p => p.Key).Select(p => new { p.Key, p.Value.State, p.Value.Party, p.Value.Evidence.Priority, p.Value.Evidence.Verification }),
             standards = active.Select(s => new { s.Definition.StandardId, s.Edition, s.ManualOverride, s.Evidence.Priority }),
             rules = matchedEngineeringRules.Select(r => new { r.Id, r.Version, r.Component, r.State }),

@@ -34,7 +34,7 @@ public sealed class SelectedItemProcurementEngine{private readonly DynamicFamily
  /// <returns>Procurement scopes grouped by compatibility key.</returns>
  public IReadOnlyList<ProcurementScope> Build(IEnumerable<BoqItem> selected,CancellationToken cancellationToken=default,QsProjectProfile? profile=null,IReadOnlyDictionary<Guid,string>? rfqFamilyOverrides=null,IReadOnlyDictionary<Guid,RfqItemOverride>? rfqItemOverrides=null,IReadOnlySet<string>? hiddenPartitionIds=null){
   var procurementLines=new List<ProcurementLine>();var sourceGroups=new Dictionary<string,(string commercial,string semantic)>(StringComparer.Ordinal);
-  var contextEngine=new GlobalMepPricingContextEngine(profile,catalog:catalog);
+  var contextEngine=new GlobalMepPricingContextEngine(profile,families:catalog);
   // When hidden partitions are given, a row is skipped only if it has sources and none of them is
   // export eligible; rows with no sources are always kept.
   foreach(var row in selected){cancellationToken.ThrowIfCancellationRequested();if(hiddenPartitionIds is not null && row.SourceOccurrences.Count>0 && row.SourceOccurrences.All(source=>!SourcePartitionRegistry.ExportEligible(source,hiddenPartitionIds)))continue;

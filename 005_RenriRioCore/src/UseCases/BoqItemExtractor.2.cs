@@ -19,11 +19,10 @@ throw new InvalidDataException("Complete capture requires all requested source c
 Dictionary<string,HeaderMap> headers;
 using(PipelineTiming.Measure("Table header discovery"))
 headers=workbook.Sheets.ToDictionary(s=>s.Name,s=>DetectHeader(s.Rows.Take(250)));
-// Rows the tender marks as anything other than Active keep only cells up to the register's maximum
-// column. Each kept cell's formatted text gets a disposition marker and a "tender_gate" section
-// tag. Active rows pass through unchanged. ExtractMapped reads this rewritten workbook, so those
-// marks reach the mapping step.
-var sections=BuildSectionMap(workbook,candidate,headers,cancellationToken);StructuralCapture capture=CaptureStructure(workbook,candidate,sections,headers,cancellationToken);var tenderDecisions=TenderRowDecisions(workbook,headers);if(tenderDecisions.Count>0)capture=capture with{Workbook=capture.Workbook with{Sheets=capture.Workbook.Sheets.Select(s=>s with{Rows=new(s.Rows.Select(r=>{if(!tenderDecisions.TryGetValue((s.Name,r.RowIndex),out var d)||d.Disposition==TenderRowDisposition.Active)return r;var values=r.Values.ToDictionary();var flags=r.Flags.ToDictionary();foreach(var c in r.Cells.Keys)if(c>RegisterBuilder.MaxSupportedCoordinate.Column){values.Remove(c);flags.Remove(c);}var cells=r.Cells.Where(x=>x.Key<=RegisterBuilder.MaxSupportedCoordinate.Column).ToDictionary(x=>x.Key,x=>x.Value with{FormattedValue=$"{x.Value.FormattedValue} [{WorkbookReader.ArabicToRoman(d.Disposition==TenderRowDisposition.Alternative?"سيتم الاستغناء عن البند":"مراجعة العميل قبل التسعير")}]",Tags=[..x.Value.Tags,new("section","tender_gate."+d.Disposition,1,"row registry")]});return r with{Values=new(values),Flags=new(flags),Cells=new(cells)};}))}).ToArray()}};var extraction=ExtractMapped(capture.Workbook,candidate,importBatchId,cancellationToken,requestedImportDiscipline,corrections,allowedWorkStages,sourceOverrides,deferMepInterpretation,headers);var sectionsBySheet=sections.ToLookup(range=>range.Sheet,StringComparer.Ordinal).ToDictionary(group=>group.Key,group=>group.ToArray(),StringComparer.Ordinal);
+// Rows the tender marks as anything other than Active get a disposition marker on their
+// description cell; their other cells, quantities included, stay as read. Active rows pass through
+// unchanged. ExtractMapped reads this rewritten workbook, so the marker reaches the mapping step.
+var sections=BuildSectionMap(workbook,candidate,headers,cancellationToken);StructuralCapture capture=CaptureStructure(workbook,candidate,sections,headers,cancellationToken);var tenderDecisions=TenderRowDecisions(workbook,headers);if(tenderDecisions.Count>0)capture=capture with{Workbook=capture.Workbook with{Sheets=capture.Workbook.Sheets.Select(s=>s with{Rows=s.Rows.Select(r=>{if(!tenderDecisions.TryGetValue((s.Name,r.RowIndex),out var d)||d.Disposition==TenderRowDisposition.Active||headers[s.Name] is not {DescriptionColumn:>0} gateMap||!r.Cells.TryGetValue(gateMap.DescriptionColumn,out var gateCell))return r;var cells=r.Cells.ToDictionary();cells[gateMap.DescriptionColumn]=gateCell with{Value=$"{gateCell.Value} [{(d.Disposition==TenderRowDisposition.Alternative?"سيتم الاستغناء عن البند":"مراجعة العميل قبل التسعير")}]"};return r with{Cells=cells};}).ToArray()}).ToArray()}};var extraction=ExtractMapped(capture.Workbook,candidate,importBatchId,cancellationToken,requestedImportDiscipline,corrections,allowedWorkStages,sourceOverrides,deferMepInterpretation,headers);var sectionsBySheet=sections.ToLookup(range=>range.Sheet,StringComparer.Ordinal).ToDictionary(group=>group.Key,group=>group.ToArray(),StringComparer.Ordinal);
 var items=extraction.Items.ToList();
 var retainedForReview=(extraction.NeedsReviewItems??[]).ToList();
 // Rows already covered by a mapped item are skipped by the recovery loop below, so one source row
@@ -63,7 +62,7 @@ var mappedRows=items.SelectMany(i=>i.SourceOccurrences).Select(s=>(s.SourceSheet
 extraction=extraction with{Items=items,NeedsReviewItems=[.. retainedForReview.Where(r=>!mappedRows.Contains((r.SourceSheet,r.SourceRow)))]};
 // Hidden state is read from the original workbook, because the capture rewrote the rows.
 var originallyHidden=workbook.Sheets.SelectMany(sheet=>sheet.Rows.Where(row=>row.IsHidden).Select(row=>(sheet.Name,row.RowIndex))).ToHashSet();
-foreach(var item in extraction.Items)item.SourceOccurrences=item.SourceOccurrences.Select(s=>s with{IsHiddenRow=originallyHidden.Contains((s.SourceSheet,s.SourceRow))}).ToList();
+foreach(var item in extraction.Items)item.SourceOccurrences=item.SourceOccurrences.Select(s=>s with{SourceOriginallyHidden=originallyHidden.Contains((s.SourceSheet,s.SourceRow))}).ToList();
 PreserveNumberedSourceHierarchy(workbook,headers,extraction.Items);
 var excludedAddresses=capture.Blocks.Where(captureBlock=>ItemDisciplineFirewall.IsConfirmedNonMepSubject(captureBlock.Description)).Select(captureBlock=>(captureBlock.Sheet,captureBlock.RowIndex)).ToHashSet();
 // A discipline override puts its rows back in scope even when the description would exclude them
@@ -71,7 +70,7 @@ var excludedAddresses=capture.Blocks.Where(captureBlock=>ItemDisciplineFirewall.
 foreach(var overridden in extraction.Items.Where(EngineeringOverrideService.HasDisciplineOverride))foreach(var source in overridden.SourceOccurrences)
 excludedAddresses.Remove((source.SourceSheet,source.SourceRow));
 // An item survives if any one of its occurrences is hidden or not excluded.
-extraction=extraction with{Items=[.. extraction.Items.Where(item=>item.SourceOccurrences.Any(source=>source.IsHiddenRow||!excludedAddresses.Contains((source.SourceSheet,source.SourceRow))))],NeedsReviewItems=[.. (extraction.NeedsReviewItems??[]).Where(r=>!excludedAddresses.Contains((r.SourceSheet,r.SourceRow)))]};
+extraction=extraction with{Items=[.. extraction.Items.Where(item=>item.SourceOccurrences.Any(source=>source.SourceOriginallyHidden||!excludedAddresses.Contains((source.SourceSheet,source.SourceRow))))],NeedsReviewItems=[.. (extraction.NeedsReviewItems??[]).Where(r=>!excludedAddresses.Contains((r.SourceSheet,r.SourceRow)))]};
 // When several items share an address, the first one is used for the audit.
 var retainedByAddress=extraction.Items.SelectMany(item=>item.SourceOccurrences.Select(source=>(Item:item,Source:source))).GroupBy(x=>(x.Source.SourceSheet,x.Source.SourceRow)).ToDictionary(g=>g.Key,g=>g.First());
 var retained=(extraction.NeedsReviewItems??[]).DistinctBy(r=>(r.SourceSheet,r.SourceRow)).ToList();
@@ -121,7 +120,7 @@ return extraction with{NeedsReviewItems=retained,CompleteCapture=complete,Source
 // The first range whose inclusive first and last rows contain the row wins, so overlapping ranges
 // resolve in map order.
 bool TryGetSection((string Sheet,int Row) location,[NotNullWhen(true)] out BoqSectionRange? found){
-found=sectionsBySheet.TryGetValue(location.Sheet,out var ranges)?ranges.FirstOrDefault(range=>range.First.RowIndex<=location.Row&&range.Last.RowIndex>=location.Row):null;
+found=sectionsBySheet.TryGetValue(location.Sheet,out var ranges)?ranges.FirstOrDefault(range=>range.StartRow<=location.Row&&range.EndRow>=location.Row):null;
 return found!=null;}
 }
 }

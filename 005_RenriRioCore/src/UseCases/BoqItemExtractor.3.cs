@@ -209,7 +209,7 @@ public sealed partial class BoqItemExtractor
             }
             // Drops blocks that start on or above the header row; with no map the bound is 0,
             // which keeps all rows of positive index.
-            blocks.RemoveAll(b => b.SheetId == sheetId && b.FirstRow <= (map?.RowIndex ?? 0));
+            blocks.RemoveAll(b => b.SheetId == sheetId && b.RowIndex <= (map?.RowIndex ?? 0));
             // Initially captured ambiguous prose that already has a following payable row is SOURCE BINDING,
             // not unresolved meaning. Children stay beside their parent instead of swamping the queue.
             if (map is not null) {
@@ -223,14 +223,46 @@ public sealed partial class BoqItemExtractor
                 for(var ordinal=0;ordinal<ordered.Count;ordinal++){var row=ordered[ordinal]; if(sourceRowsByNumber.TryGetValue(row.RowIndex,out var old)&&old.Status==SourceCaptureStatus.AMBIGUOUS_CANDIDATE&&!claimed.Contains(row.RowIndex)&&row.RowIndex>map.RowIndex&&!HasPayableShape(row)&&!HasMappedValue(row,map.ItemNumberColumn)){var text=CellsText(row).Trim(); if(text.Length==0)continue; var following=Enumerable.Range(ordinal+1,Math.Min(4,ordered.Count-ordinal-1)).Select(visible=>ordered[visible]).ToArray(); if(!following.Any(HasPayableShape))continue; if(text.Length<100&&!following.Any(v=>HasMappedValue(v,map.ItemNumberColumn))&&(!text.Any(char.IsLetter)||!text.Where(char.IsLetter).All(c=>!char.IsLower(c)))&&!following.Any(v=>LooksLikeGuidance(TextNormalizer.Normalize(CellsText(v))))&&!(sheet.MergedRanges ?? []).Any(m=>m.StartRow>row.RowIndex&&m.StartRow<=row.RowIndex+3&&m.StartColumn<=map.DescriptionColumn&&m.EndColumn>=map.DescriptionColumn))continue; var role=tracker.Observe(row,text); var status=role is StructuralBoqRole.MajorBranch or StructuralBoqRole.Child ? SourceCaptureStatus.GENERAL_DESCRIPTION : role==StructuralBoqRole.Subsection?SourceCaptureStatus.SECTION_HEADER:SourceCaptureStatus.ANNOTATION; var parent=old with{Status=status,Reason="Unpriced structural parent with following payable child rows; source context retained."}; sourceRows[startsBySource[old.SourceRowId]]=parent; parentRows.Add(row.RowIndex);}}
                 // Parents are removed from the block list because their context now lives on the
                 // source row status, not as an unresolved item.
-                blocks.RemoveAll(b=>b.SheetId==sheetId&&parentRows.Contains(b.FirstRow));
+                blocks.RemoveAll(b=>b.SheetId==sheetId&&parentRows.Contains(b.RowIndex));
             }
             // When nothing was claimed or rebuilt the ordered rows pass through unchanged;
             // otherwise rows are filtered and rebuilt rows replace originals. The null-forgiving
             // map assumes retained or claimed entries only exist when a map was present, which the
             // guards above ensure.
-            captured.Add(sheet with { Rows = claimed.Count == 0 && retained.Count == 0 ? ordered : SelectRows(ordered, r => RetainRow(r, map!, sections, sheet.Name), retained) });
+            captured.Add(sheet with { Rows = claimed.Count == 0 && retained.Count == 0 ? ordered : SelectRows(ordered, r => !claimed.Contains(r.RowIndex) || RetainRow(r, map!, sections, sheet.Name), retained) });
+
+            // Source row ids are unique across the workbook because they hash the sheet id.
+            string RowId(int rowIndex) => BoqCompleteCaptureAudit.Id(sheetId, rowIndex.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            // The row's text in column order, without the mapped item number and payable columns
+            // (unit, quantity, rate, amount); with no map every cell counts.
+            string CellsText(WorkbookRow candidateRow) => string.Join(" ", candidateRow.Cells.Values
+                .Where(c => map is null || !new[] { map.ItemNumberColumn, map.UnitColumn, map.QuantityColumn, map.RateColumn, map.AmountColumn }.Contains(c.ColumnIndex))
+                .OrderBy(c => c.ColumnIndex).Select(c => c.Value.Trim()).Where(v => v.Length > 0));
+            // Payable evidence: a non-zero quantity, or a unit together with a quantity, rate or
+            // amount cell.
+            bool HasPayableShape(WorkbookRow candidateRow) => map is not null &&
+                ((TryParseQuantity(candidateRow.ValueAt(map.QuantityColumn), out var payableQuantity) && payableQuantity != 0) ||
+                 (HasMappedValue(candidateRow, map.UnitColumn) && (HasMappedValue(candidateRow, map.QuantityColumn) || HasMappedValue(candidateRow, map.RateColumn) || HasMappedValue(candidateRow, map.AmountColumn))));
         }
         return new(workbook with { Sheets = captured }, fileGroup, sourceRows, blocks);
     }
+
+    /// <summary>A mapped column counts as filled when its cell holds a value or a formula.</summary>
+    private static bool HasMappedValue(WorkbookRow row, int column) => column > 0 && row.Cells.TryGetValue(column, out var cell)
+        && (!string.IsNullOrWhiteSpace(cell.Value) || !string.IsNullOrWhiteSpace(cell.Formula));
+
+    /// <summary>
+    /// Normalized text that reads as guidance rather than a heading: inclusion clauses, notes,
+    /// references to drawings or specifications, and obligations on the contractor.
+    /// </summary>
+    private static bool LooksLikeGuidance(string normalized) => Regex.IsMatch(normalized,
+        @"^\s*(?:including|complete with|inclusive of|notes?|refer|as per|as shown|as specified|in accordance)\b|\b(?:shall|should|must|contractor)\b|^\s*(?:شامل|ملاحظ|حسب|طبقا|وفقا|بما في ذلك)|يجب|المقاول",
+        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
+
+    /// <summary>
+    /// A row absorbed into another block is still kept when it is at or above the header row or
+    /// opens an authoritative section, so the section map stays anchored on it.
+    /// </summary>
+    private static bool RetainRow(WorkbookRow row, HeaderMap map, IReadOnlyList<BoqSectionRange> sections, string sheet) =>
+        row.RowIndex <= map.RowIndex || sections.Any(s => s.Sheet == sheet && s.IsAuthoritative && s.StartRow == row.RowIndex);
 }

@@ -50,7 +50,7 @@ public sealed partial class BoqItemExtractor
                 // empty.
                 bool EmptyOrLiteralZero(int column) => column <= 0 || !row.Cells.TryGetValue(column, out var cell) || (string.IsNullOrWhiteSpace(cell.Formula) &&
                     (string.IsNullOrWhiteSpace(cell.Value) || (TryParseQuantity(cell.Value, out var possibleQuantity) && possibleQuantity == 0)));
-                var detected = DisciplineContextResolver.FromHeading(new(MepDiscipline.Unknown, false, ""), heading, requireSectionKeyword: false);
+                var detected = DisciplineContextResolver.FromHeading(new(MepDiscipline.Unknown, false, ""), heading);
                 // A row that locks no discipline still splits the sheet when it is a numbered or
                 // neutral section boundary; any other row stays inside the current section.
                 if (!detected.IsLocked &&

@@ -158,6 +158,14 @@ public sealed partial class BoqItemExtractor
     }
 
     /// <summary>
+    /// Ranks a normalized quantity caption: a final, approved, revised, actual, net or total
+    /// quantity (2) before a contract, tender, original or estimated one (1); any other caption 0.
+    /// </summary>
+    static int QuantityCaptionRank(string caption) =>
+        MatchesPattern(caption, @"\b(?:final|approved|revised|actual|net|total)\b|نهائي|معتمد|معدل|فعلي|صافي|اجمالي") ? 2
+        : MatchesPattern(caption, @"\b(?:contract|tender|original|estimated)\b|عقد|مناقص|اصلي|تقديري") ? 1 : 0;
+
+    /// <summary>
     /// Captions from every header row of the band are joined per column before matching, so a
     /// caption split over two rows still matches.
     /// </summary>
@@ -234,7 +242,7 @@ public sealed partial class BoqItemExtractor
         foreach (var original in columns)
             if (columns.Where(value => value != original).All(rate =>
                 rows.Count(rowd => rowd.Cells.TryGetValue(original, out var q) && rowd.Cells.TryGetValue(rate, out var r) &&
-                    Math.Abs(((decimal)q.NumericValue * (decimal)r.NumericValue) - (decimal)rowd.Cells.GetValueOrDefault(map.AmountColumn)!.NumericValue) <= .01m) >= 2))
+                    Math.Abs((ParseDecimal(q.Value) * ParseDecimal(r.Value)) - ParseDecimal(rowd.Cells.GetValueOrDefault(map.AmountColumn)!.Value)) <= .01m) >= 2))
                 selected.Add(original);
         if (selected.Count != 1) return false;
         map.QuantityColumn = selected[0];
@@ -258,7 +266,7 @@ public sealed partial class BoqItemExtractor
             foreach (var amount in results.Where(column => column != total))
                 foreach (var multiplier in multipliers)
                     if (rows.Where(r => r.RowIndex > map.RowIndex).Count(rowd => rowd.Cells.TryGetValue(multiplier, out var q) && rowd.Cells.TryGetValue(amount, out var a) &&
-                        Math.Abs(((decimal)q.NumericValue * (decimal)rowd.Cells.GetValueOrDefault(map.RateColumn)!.NumericValue) - (decimal)a.NumericValue) <= .01m) >= 2)
+                        Math.Abs((ParseDecimal(q.Value) * ParseDecimal(rowd.Cells.GetValueOrDefault(map.RateColumn)!.Value)) - ParseDecimal(a.Value)) <= .01m) >= 2)
                         selected.Add((total, amount));
         // Exactly one distinct pairing must be found across at least two data rows; none or
         // several leaves the map unchanged.
@@ -273,6 +281,6 @@ public sealed partial class BoqItemExtractor
     /// </summary>
     static bool IsRepeatedMappedHeader(WorkbookSheetData sheet, WorkbookRow row, HeaderMap map) =>
         map.DescriptionColumn > 0 && map.UnitColumn > 0 &&
-        DescriptionHeaders.Contains(sheet.Value(row, map.DescriptionColumn), StringComparer.OrdinalIgnoreCase) &&
-        UnitHeaders.Contains(sheet.Value(row, map.UnitColumn), StringComparer.OrdinalIgnoreCase);
+        DescriptionHeaders.Contains(row.ValueAt(map.DescriptionColumn), StringComparer.OrdinalIgnoreCase) &&
+        UnitHeaders.Contains(row.ValueAt(map.UnitColumn), StringComparer.OrdinalIgnoreCase);
 }

@@ -49,7 +49,7 @@ public static class BreakdownHierarchy
         }));
     public static BreakdownHierarchyAssignment Resolve(BoqItem item)
     {
-        BreakdownScopeClassifier.Assign(item, authoritative: true);
+        BreakdownScopeClassifier.Assign(item, preserveExisting: false);
         var evidence = EvidenceKey(item);
         var manual = EngineeringOverrideService.Value(item, EngineeringOverrideField.Hierarchy);
         // A stored assignment is reused only when there is no manual override and both the

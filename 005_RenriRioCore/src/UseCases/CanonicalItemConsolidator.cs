@@ -14,6 +14,9 @@ namespace RenriRio.Core.UseCases;
 /// </summary>
 public static partial class CanonicalItemConsolidator
 {
+    /// <summary>A manually added occurrence (it carries ManualAdditionId) belongs to no source file and survives re-import.</summary>
+    private static bool IsPreservedOccurrence(SourceOccurrence source) => source.ManualAdditionId is not null;
+
     /// <summary>Combines independently imported occurrences without crossing discipline.</summary>
     public static List<BoqItem> ReconcileSourceRows(
         MepDiscipline destination,
@@ -210,8 +213,8 @@ public static partial class CanonicalItemConsolidator
         }
         // One deterministic scope vocabulary is assigned before grouping so
         // package membership is part of the pricing identity.
-        BreakdownScopeClassifier.Assign(previous, overwriteExisting: true);
-        BreakdownScopeClassifier.Assign(incoming, overwriteExisting: true);
+        BreakdownScopeClassifier.Assign(previous, preserveExisting: false);
+        BreakdownScopeClassifier.Assign(incoming, preserveExisting: false);
         var existingByScope = previous.GroupBy(ScopeBucketKey)
             .ToDictionary(group => group.Key, group => group.ToArray());
         var separateOwners = existingByScope.Where(entry => entry.Value.Length > 1)

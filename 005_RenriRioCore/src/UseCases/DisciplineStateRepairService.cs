@@ -244,7 +244,7 @@ public static class DisciplineStateRepairService
                 item.SourceFile, item.SourceRelativePath, item.SourceSheet, item.SourceRow, item.Quantity,
                 item.ItemNumber, item.ImportBatchId, OriginalUnitRate: item.OriginalUnitRate,
                 OriginalAmount: item.OriginalAmount, OriginalDescription: item.Description, OriginalUnit: item.Unit,
-                OriginalSection: item.Section)];
+                SourceSection: item.Section)];
         foreach (var source in sources)
         {
             var row = new UnclassifiedSourceItem(

@@ -69,7 +69,7 @@ public static class EngineeringAssemblyService
             ScopeAddOnService.Decide(item, scope.Id, new ScopeEngineerDecision(
                 ScopeAddOnStatus.Included, true, null, null, null,
                 component.AdditionalScopeReason, component.PriceEvidence.Locator, true,
-                connectorOrAccessory: false, engineer: component.Engineer, reviewedUtc: DateTimeOffset.UtcNow), false);
+                ConfirmedAdditionalScope: false, Engineer: component.Engineer, AtUtc: DateTimeOffset.UtcNow), false);
             // The component is forced onto the decided scope and marked IncludedInBoq, whatever
             // participation the caller supplied.
             EngineeringPriceAnalysisService.AddComponent(item, component with

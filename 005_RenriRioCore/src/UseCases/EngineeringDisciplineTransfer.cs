@@ -20,7 +20,7 @@ public static class EngineeringDisciplineTransfer
                 // The effective system (override first, else the raw value) is upper-cased and
                 // separators collapsed, so "small_power" and "Small / Power" both compare as
                 // "SMALL POWER".
-                string normalized = string.Join(" ", (EngineeringOverrideService.Value(item, EngineeringOverrideField.System) ?? item.System).ToUpperInvariant().Replace('_', ' ').Replace('/', ' ').Replace('&', ' ').Split(null, StringSplitOptions.RemoveEmptyEntries));
+                string normalized = string.Join(" ", (EngineeringOverrideService.Value(item, EngineeringOverrideField.System) ?? item.System).ToUpperInvariant().Replace('_', ' ').Replace('/', ' ').Replace('&', ' ').Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
                 EngineeringOverrideService.Set(item, EngineeringOverrideField.Discipline, to.ToString(), "Engineer transferred the selected BOQ item to the opposite Breakdown", engineer);
                 // These names mark a system that already belongs under Electrical; a row moving to
                 // Electrical with one of them keeps its system.
@@ -61,7 +61,7 @@ public static class EngineeringDisciplineTransfer
             throw new InvalidOperationException("Selection is stale, duplicated, or includes a non-BOQ header. Nothing was moved.");
         // Shared-priced rows are refused outright so a group never ends up split across
         // breakdowns.
-        if (selected.Any(i => !string.IsNullOrWhiteSpace(i.SharedPricingGroup))) throw new InvalidOperationException("Uncombine shared pricing before transferring its items; the shared rate is preserved.");
+        if (selected.Any(i => i.CombinedPricingGroupId is not null)) throw new InvalidOperationException("Uncombine shared pricing before transferring its items; the shared rate is preserved.");
     }
 
     /// <summary>

@@ -18,6 +18,40 @@ public sealed class EngineeringRuleEngine
     /// Each read copies the values into a new array.
     /// </summary>
     public IReadOnlyCollection<IEngineeringEstimationRule> Rules => _registry.Values.ToArray();
+
+    /// <summary>
+    /// Rules that apply to the item and support its pricing basis are ranked: eligible evidence
+    /// first, then higher priority, stronger and better evidence. An eligible preferred rule wins.
+    /// Only an eligible rule is calculated; without one the best candidate's evidence is returned
+    /// so its missing inputs can be shown, and Calculation is null.
+    /// </summary>
+    public EngineeringRuleEvaluation Evaluate(EngineeringRuleContext context, string? preferredRuleId = null)
+    {
+        var ranked = _registry.Values
+            .Where(rule => rule.SupportedPricingBasis.Contains(context.PricingBasis.Basis) && rule.CanApply(context))
+            .Select(rule => (Rule: rule, Evidence: rule.EvaluateEvidence(context)))
+            .OrderByDescending(c => c.Evidence.Eligible).ThenByDescending(c => c.Rule.Priority)
+            .ThenByDescending(c => c.Evidence.EvidenceStrength).ThenByDescending(c => c.Evidence.Quality)
+            .ThenBy(c => c.Rule.RuleId, StringComparer.Ordinal).ToArray();
+        var candidates = ranked.Select(c => new EngineeringRuleCandidate(c.Rule.RuleId, c.Rule.Name, c.Evidence, c.Rule.Priority)).ToArray();
+        var eligible = ranked.Where(c => c.Evidence.Eligible).ToArray();
+        var selected = eligible.FirstOrDefault(c => c.Rule.RuleId == preferredRuleId);
+        if (selected.Rule is null) selected = eligible.FirstOrDefault();
+        var issues = new List<string>();
+        if (ranked.Length == 0) issues.Add("No engineering rule applies to this item and pricing basis.");
+        else if (selected.Rule is null) issues.Add("No applicable engineering rule has complete, traceable evidence.");
+        if (preferredRuleId is not null && selected.Rule?.RuleId != preferredRuleId)
+            issues.Add($"Preferred rule {preferredRuleId} cannot be applied with the current evidence.");
+        var shown = selected.Rule is not null ? selected : ranked.FirstOrDefault();
+        EngineeringRuleCalculation? calculation = null;
+        if (selected.Rule is not null)
+        {
+            calculation = selected.Rule.Calculate(context);
+            calculation = calculation with { Explanation = selected.Rule.Explain(context, calculation) };
+        }
+        return new EngineeringRuleEvaluation(shown.Rule?.RuleId ?? "", shown.Rule?.Name ?? "",
+            shown.Rule?.Driver ?? context.PricingBasis.Driver, calculation!, shown.Evidence!, candidates, issues);
+    }
 }
 
 public abstract class EngineeringEstimationRule : IEngineeringEstimationRule

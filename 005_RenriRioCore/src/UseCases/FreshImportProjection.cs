@@ -35,7 +35,7 @@ public sealed class FreshImportProjection
  {
   // Skipping an empty trade avoids a reconcile call and key work for nothing.
   if(incoming.Count==0)return;
-  foreach(var owner in CanonicalItemConsolidator.ReconcileSourceRows(discipline,Array.Empty<BoqItem>(),incoming,sourceContextSafeEnabled:false,sessionId:session))
+  foreach(var owner in CanonicalItemConsolidator.ReconcileSourceRows(discipline,Array.Empty<BoqItem>(),incoming,activeSessionId:session))
   {
    // Single() throws unless each reconciled owner carries exactly one source occurrence.
    string key=CanonicalItemConsolidator.SourceKey(owner.SourceOccurrences.Single());

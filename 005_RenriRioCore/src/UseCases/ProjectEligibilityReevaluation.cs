@@ -136,7 +136,7 @@ public static class ProjectEligibilityReevaluation
             // row, not a per-discipline list.
             List<BoqItem> previous = SnapshotSources(state);
             return [.. new[] { MepDiscipline.Mechanical, MepDiscipline.Electrical }
-                .SelectMany(discipline => CanonicalItemConsolidator.ReconcileSourceRows(discipline, previous.Where(i => i.Discipline == discipline).ToArray(), Copy(incoming.Where(i => i.Discipline == discipline).ToList()), replacedSources, replaceAll, previousItems: previous))];
+                .SelectMany(discipline => CanonicalItemConsolidator.ReconcileSourceRows(discipline, previous.Where(i => i.Discipline == discipline).ToArray(), Copy(incoming.Where(i => i.Discipline == discipline).ToList()), replacedSources, replaceAll, previousSourceOwners: previous))];
         }
         List<BoqItem> before = SnapshotSources(state);
         List<BoqItem> result = [];
@@ -190,7 +190,7 @@ public static class ProjectEligibilityReevaluation
         }
         preserved.RemoveAll(exhaustedManualRows.Contains);
         List<UnclassifiedSourceItem> review = [];
-        AutomationScopeRouter.RouteToReview(preserved, review, selection);
+        AutomationScopeRouter.RouteToReview(preserved, review, selection, Guid.Empty);
         // Reconciling with replaceAll rebuilds each discipline from the preserved rows instead of
         // merging into the old lists.
         List<BoqItem> mechanical = CanonicalItemConsolidator.ReconcileForDiscipline(MepDiscipline.Mechanical, Copy(state.MechanicalItems), preserved.Where(item => item.Discipline == MepDiscipline.Mechanical).ToList(), replaceAll: true);

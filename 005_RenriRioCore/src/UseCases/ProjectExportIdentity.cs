@@ -46,6 +46,13 @@ public sealed partial class ProjectDataMismatchException : IOException
     private readonly string _quantity;
     private readonly string _breakdown;
 
+    public ProjectDataMismatchException(string quantityProject, string breakdownProject)
+        : base($"The selected Quantity Survey (QS) file belongs to project «{quantityProject}», while the current Breakdown file belongs to project «{breakdownProject}».\nPlease review the linked files and choose the correct quantity survey before completing the export.\nNone of the original project files was changed.")
+    {
+        _quantity = quantityProject;
+        _breakdown = breakdownProject;
+    }
+
     public string Title(bool arabic) => arabic ? "تنبيه — اختلاف بيانات المشروع" : "Project Data Mismatch";
 
     /// <summary>

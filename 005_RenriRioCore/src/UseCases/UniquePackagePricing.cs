@@ -566,6 +566,16 @@ public static partial class UniquePackagePricing
         };
     }
 
+    /// <summary>
+    /// Rows that merging would falsify stay single: rows with no source occurrence, manual additions
+    /// (they share row 0 of their target sheet), unresolved quantities, and quantities edited away
+    /// from the sum of the counted occurrences, which a merged row would recompute.
+    /// </summary>
+    private static bool RequiresIsolation(BoqItem item) =>
+        item.SourceOccurrences.Count == 0
+        || item.SourceOccurrences.Any(s => s.ManualAdditionId is not null || s.QuantityUnresolved)
+        || item.Quantity != item.SourceOccurrences.Where(s => s.MepQuantityCounted).Sum(s => s.Quantity);
+
     private static string EngineeringIdentity(BoqItem item, bool includeUnit = true)
     {
         var unit = UnitKey(item.Unit);

@@ -64,7 +64,7 @@ public sealed class DynamicAnalysisTemplatesEngine
         if (!ReferenceEquals(contextProfile, profile))
         {
             contextProfile = profile;
-            contextEngine = new GlobalMepPricingContextEngine(profile, evidenceRoot: "", families: catalog);
+            contextEngine = new GlobalMepPricingContextEngine(profile, families: catalog);
         }
         var context = contextEngine!.Resolve(item, token);
         var discipline = context.Semantic.Discipline;

@@ -278,7 +278,7 @@ public sealed class DynamicFamilyCatalog
     /// Returns a family only when the explanation can be approved; uncertain rows give null so they
     /// stay for review.
     /// </summary>
-    public DynamicFamilyDefinition? Recognize(string description, string context, MepDiscipline discipline, string unit = "")
+    public DynamicFamilyDefinition? Recognize(string description, string context = "", MepDiscipline discipline = MepDiscipline.Unknown, string unit = "")
     {
         var explained = Explain(SubjectLanguage.Normalize(description), SubjectLanguage.Normalize(context), discipline,
             DynamicLanguageNormalizer.Unit(unit));

@@ -6,13 +6,13 @@ public sealed record DynamicProjectSettings
     /// Each instance gets its own scope value.
     /// </summary>
     public DynamicScope DefaultScope { get; init; } = new(
-        AlternatesEnabled: true,
-        AllowanceEnabled: true,
-        ExcludeProvided: false,
-        ExcludeCurrent: false,
-        BasisOfDesign: "new",
-        IncludeSections: false,
-        IncludeAccessories: false);
+        Supply: true,
+        Installation: true,
+        Testing: false,
+        Commissioning: false,
+        Operation: "new",
+        CivilIncluded: false,
+        ArchitecturalIncluded: false);
     /// <summary>
     /// Record equality compares these collections by reference, so two settings holding equal
     /// entries in separate dictionaries or lists are not equal; init-only still allows mutating the

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using RenriRio.Core.PricingIntelligence;
 
 namespace RenriRio.Core.Analysis.Dynamic;
 
@@ -101,8 +102,8 @@ public sealed class DynamicTemplateCompiler
                     RequiresScopeDecision = d.ScopeReviewRequired,
                     RequiresPerBoqQuantityOverride = RequiresQuantityBasisReview(d, item.Identity.Unit),
                     CommercialScope = d.Supply && !d.InstallationMaterial ? UnitRateCostScope.SupplyOnly : UnitRateCostScope.InstalledWork });
-            formulas.Add(new(E: "E" + r, F: formula));
-            formulas.Add(new(E: "G" + r, F: "E" + r + "*F" + r));
+            formulas.Add(new(Cell: "E" + r, Expression: formula));
+            formulas.Add(new(Cell: "G" + r, Expression: "E" + r + "*F" + r));
             // Rates start at zero and are filled in later per component row.
             constants["F" + r] = 0m;
         }
