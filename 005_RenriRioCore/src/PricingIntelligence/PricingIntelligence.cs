@@ -5,7 +5,7 @@ public enum PricingRuleCategory { Classification, Scope, Responsibility, Stage, 
 /// Values step by ten so a new level can be inserted between two existing ones without renumbering;
 /// higher numbers outrank lower ones if compared numerically.
 /// </summary>
-public enum EvidencePriority { General = 0, CountryDefault = 10, ProjectDefault = 20, GeneralNotes = 30, Specification = 40, Instruction = 50, Contract = 60, ScopeMatrix = 70, Section = 80, ItemRemarks = 90, Item = 100, EngineerOverride = 110, CountryPack, ProjectProfile, ProjectSpecification }
+public enum EvidencePriority { General = 0, CountryDefault = 10, ProjectDefault = 20, GeneralNotes = 30, Specification = 40, Instruction = 50, Contract = 60, ScopeMatrix = 70, Section = 80, ItemRemarks = 90, Item = 100, EngineerOverride = 110, CountryPack = 15, ProjectProfile = 25, ProjectSpecification = 35 }
 /// <summary>
 /// Numeric values rise with certainty, so ordering comparisons depend on this sequence staying
 /// ascending.
