@@ -5,10 +5,47 @@ using Xunit;
 namespace RenriRio.Tests;
 
 /// <summary>
-/// ManualAddService additions built on ManualSourceIndex keys (moved out of ManualSourceIndexTests).
+/// ManualSourceIndex searches and ManualAddService additions of another version: the add API
+/// (ManualAddService, ManualSourceTargets, ManualAdditionRecord) and the all-token search this file
+/// expects are not the program's (moved out of ManualSourceIndexTests).
 /// </summary>
-public sealed class ManualAddServiceTests
+public sealed class ManualSourceOtherVersionTests
 {
+    /// <summary>
+    /// The clone in ReviewItems has the same file, sheet and row as the priced conduit, so it
+    /// shares its key. Only one entry should survive, linked to the priced item.
+    /// </summary>
+    [Fact]
+    public void Detects_stages_ordered_possible_matches_without_exact_duplicates()
+    {
+        // Row parses the first argument as the source row, so these keys differ only by row
+        // number.
+        var conduit = Row("5", "PVC", "conduit");
+        var valve = Row("10", "Gate", "valve");
+        var project = new ProjectState
+        {
+            MechanicalItems = [conduit, valve],
+            QuantitySurvey = new QuantitySurveyWorkspace { ReviewItems = [conduit.Clone(), Row("20", "Butterfly", "valve")] }
+        };
+        var index = new ManualSourceIndex(project);
+
+        // This query should hit the Exact or Normalized stage, which stops Search before any token
+        // matching.
+        var exact = index.Search("pvc conduit");
+        // This text matches no description, so any result can only come from the technical keyword
+        // stage.
+        var possible = index.Search("mild steel conduit");
+
+        Assert.Single(exact);
+        Assert.Equal(ManualMatchKind.Exact, exact[0].Kind);
+        // The surviving entry is the priced one, because priced items are indexed before review
+        // rows.
+        Assert.Equal(conduit.Id, exact[0].Entry.LinkedItemId);
+        Assert.NotEmpty(possible);
+        Assert.Equal(ManualMatchKind.TechnicalSuggestion, possible[0].Kind);
+        Assert.Contains(possible, m => m.Entry.LinkedItemId == conduit.Id);
+    }
+
     /// <summary>
     /// Checks that one resolved target holds both a BoQ and a review side, and that the result
     /// limit is clamped.
