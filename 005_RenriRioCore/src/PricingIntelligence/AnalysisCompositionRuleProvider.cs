@@ -103,15 +103,13 @@ public static class AnalysisCompositionRuleProvider
     }
 
     /// <summary>The responsibility field a component belongs to.</summary>
-    private static string Field(string id, DynamicPrimitiveDefinition definition) => id switch
-    {
-        "testing" => "Testing",
-        "commissioning" => "Commissioning",
-        "civil-interface" => "Civil",
-        "architectural-interface" => "Architectural",
-        _ when definition.Supply => "Supply",
-        _ => "Installation"
-    };
+    private static string Field(string id, DynamicPrimitiveDefinition definition) =>
+        id.Contains("commissioning", StringComparison.Ordinal) ? "Commissioning"
+        : id.Contains("testing", StringComparison.Ordinal) ? "Testing"
+        : id.Contains("civil", StringComparison.Ordinal) ? "Civil"
+        : id.Contains("architectural", StringComparison.Ordinal) ? "Architectural"
+        : definition.Supply ? "Supply"
+        : "Installation";
 
     private static DynamicResponsibility Responsible(string field, IReadOnlyDictionary<string, ResponsibilityDecision> responsibilities)
     {

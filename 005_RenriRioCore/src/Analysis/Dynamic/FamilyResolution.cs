@@ -13,9 +13,10 @@ public sealed record FamilyResolution(
     string Explanation)
 {
     /// <summary>
-    /// Only these two states allow approval; any other state, including one added later, blocks it.
+    /// Only an automatically resolved family (the catalog reports it as Confident) or an engineer's
+    /// confirmation allows approval; any other state, including one added later, blocks it.
     /// </summary>
-    public bool CanApprove => State is FamilyResolutionState.AutoResolved or FamilyResolutionState.EngineerConfirmed;
+    public bool CanApprove => State is FamilyResolutionState.Confident or FamilyResolutionState.AutoResolved or FamilyResolutionState.EngineerConfirmed;
 
     public static string SourceFingerprint(BoqItem item)
     {
