@@ -113,6 +113,18 @@ internal static partial class CustomBreakdownWorkbookAdapter {
         var generatedMerges = new List<XElement>();
         var position = @dynamic.FirstRow;
         var canonicalPainted = false;
+        // A heading row (discipline, division, section, family or general description) cloned from
+        // its prototype row, with the code in the item-code column when there is one.
+        void EmitFamilyTitle(int prototype, string code, string title)
+        {
+            var titleRowElement = ClonePresentationRow(originalRows, prototype, position, layout.Block.FirstColumn, layout.Block.LastColumn, false, helperSheet, @dynamic);
+            generated.Add(titleRowElement);
+            CloneSingleRowMerges(worksheet, prototype, position, generatedMerges);
+            var data = new XElement(Main + "sheetData", titleRowElement);
+            if (code.Length > 0 && layout.ItemCode is not null) SetText(data, position, layout.ItemCode.Column, code);
+            SetText(data, position, layout.Description!.Column, title);
+            position++;
+        }
         // The canonical path runs only when the project supplies at least one presentation family.
         // It then replaces the grouping below completely.
         if (project?.BreakdownPresentation?.Families is { Count: > 0 } canonical) {
