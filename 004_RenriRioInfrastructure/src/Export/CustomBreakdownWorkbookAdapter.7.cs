@@ -39,7 +39,7 @@ internal static partial class CustomBreakdownWorkbookAdapter {
             .Select(row => new XElement(row)).ToArray();
         // The default plan gives every layout on the sheet an entry. That lets the resetPlans
         // lookups inside the emit loops index without a missing-key failure.
-        resetPlans ??= sheetLayouts.ToDictionary(candidate => candidate, _ => new ManualPricingResetPlan(0));
+        resetPlans ??= sheetLayouts.ToDictionary(candidate => candidate, _ => new ManualPricingResetPlan(new(), new(), new(), new()));
         var titleRow = layout.Description?.Row ?? layout.Block.FirstRow;
         // Employee workbooks carry the tender hierarchy in four columns and
         // prove their native rows with long descriptions. Older representative
