@@ -67,7 +67,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
                 XDocument workbook = Load(archive, "xl/workbook.xml");
                 XDocument relationships = Load(archive, "xl/_rels/workbook.xml.rels");
                 PrepareCompanyWorkbookTopology(archive, workbook, relationships,
-                    definition.Mapping.CompanyLayouts.Where(layout => layout.IsUsable).ToArray(), effectiveLayouts, withCaches: false);
+                    definition.Mapping.CompanyLayouts.Where(layout => layout.IsUsable).ToArray(), effectiveLayouts, finalize: false);
                 Dictionary<string,string> parts = relationships.Root!.Elements(Package + "Relationship")
                     .ToDictionary(e => (string)e.Attribute("Id")!, e => NormalizeWorksheetTarget((string)e.Attribute("Target")!));
                 Dictionary<string,string> sheets = workbook.Descendants(Main + "sheet").ToDictionary(
@@ -138,10 +138,10 @@ internal static partial class CustomBreakdownWorkbookAdapter
                 // rewritten. The second pass, after every sheet is written, adds the caches that
                 // the rate calculation below reads.
                 PrepareCompanyWorkbookTopology(archive, workbook, relationships,
-                    definition.Mapping.CompanyLayouts.Where(layout => layout.IsUsable).ToArray(), effectiveLayouts, withCaches: true);
+                    definition.Mapping.CompanyLayouts.Where(layout => layout.IsUsable).ToArray(), effectiveLayouts, finalize: true);
                 // Fill missing import-factor rows before rate caches.
                 ApplyMissingCompanyFactors(archive, workbook, relationships, placements, rates);
-                CalculateCompanyRateCaches(archive, workbook, relationships, rates, token, prepareRuntimeInputs: true);
+                CalculateCompanyRateCaches(archive, workbook, relationships, rates, token, persist: true);
                 ApplyEngineerIdentity(archive, workbook, project.OutputIdentity);
                 ForceRecalculation(archive, workbook, relationships);
                 Replace(archive, "xl/workbook.xml", workbook);
