@@ -206,7 +206,7 @@ public sealed class Template2WorkbookExporter
     /// </summary>
     private System.Xml.Linq.XElement Sheet(string name) => this.sheets.TryGetValue(name, out System.Xml.Linq.XElement? sheet)
         ? sheet
-        : this.sheets[name] = this.book.Xml(this.book.Sheets.Single(s => s.Name == name).Part).Root!;
+        : this.sheets[name] = this.book.Xml(this.book.Sheets.Single(s => s.Name == name).XmlPath).Root!;
     /// <summary>
     /// This returns the row element with number n, creating it if needed. A row-number index is
     /// kept as an annotation on sheetData, so repeated lookups do not rescan every row.
