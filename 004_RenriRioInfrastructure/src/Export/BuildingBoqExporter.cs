@@ -23,7 +23,7 @@ public sealed class BuildingBoqExporter(OpenXmlWorkbookProbeService workbookRead
         _ = workbookReader;
         // The linker runs on a worker thread with the same token; cancellation can stop it before
         // the log is written.
-        var result = await Task.Run(() => SourcePreservingBoqLinker.Export(state, outputRoot, cancellationToken: cancellationToken), cancellationToken);
+        var result = await Task.Run(() => SourcePreservingBoqLinker.Export(state, outputRoot, token: cancellationToken), cancellationToken);
         // The log writes one row per exported file, each carrying the same total linked-row count;
         // embedded quotes are doubled so paths with commas or quotes stay one CSV field.
         await File.WriteAllLinesAsync(Path.Combine(outputRoot, "Export Log.csv"),

@@ -212,7 +212,7 @@ public sealed class FullTenderPackageExporter(
                     if (!usedPaths.Add(relative))
                         throw new InvalidDataException("Source BOQ paths collide after normalization: " + relative + ". Originals retained; review source identities.");
                     sourceRelativePaths.Add(source, relative);
-                    await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), cancellationToken: cancellationToken);
+                    await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), token: cancellationToken);
                 }
                 var customSelection = state.CustomBreakdownTemplate ?? new CustomBreakdownTemplateSelection();
                 var useCustom = customSelection.Authority == BreakdownPricingAuthority.Custom;
@@ -287,7 +287,7 @@ public sealed class FullTenderPackageExporter(
                     { PricingBasisWorkbook = pricingBasisPath, ArtifactVersion = 5 };
                     warnings.AddRange(custom.Warnings);
                 }
-                else breakdown = await Task.Run(() => _reports.ExportBreakdown(state, breakdownPath, cancellationToken: cancellationToken), cancellationToken);
+                else breakdown = await Task.Run(() => _reports.ExportBreakdown(state, breakdownPath, token: cancellationToken), cancellationToken);
                 BreakdownWorkbookArtifacts.Validate(breakdownPath, pricingBasisPath);
                 transaction.Journal.Breakdown = breakdown;
                 transaction.Record(breakdownPath);
@@ -383,7 +383,7 @@ public sealed class FullTenderPackageExporter(
                     cancellationToken.ThrowIfCancellationRequested();
                     var relative = SourcePreservingBoqLinker.ResolveBoqRelativePath(source, sourceCandidates[source].File.RelativePath, sourceRoot, preferMepSource: true);
                     if (!usedPaths.Add(relative)) throw new InvalidDataException("Conflicting original workbook paths: " + relative);
-                    await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), cancellationToken: cancellationToken);
+                    await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), token: cancellationToken);
                     evidenceCount++;
                 }
                 if (evidenceCount > 0)

@@ -354,7 +354,7 @@ internal sealed partial class PackageExportTransaction
         var map = BoqMapPath(journalKey); BridgePaths.Write(map, result);
         Record(destination, source, originalHash, boqMapHash: Hash(map));
     }
-    internal async Task CopyAsync(string source, string destination, IProgress<long>? progress, CancellationToken token)
+    internal async Task CopyAsync(string source, string destination, IProgress<long>? progress = null, CancellationToken token = default)
     {
         var reported = 0L;
         void ReportProgress(long copied)
