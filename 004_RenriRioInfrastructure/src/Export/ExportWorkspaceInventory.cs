@@ -66,7 +66,7 @@ public static class ExportWorkspaceInventory
                 occurrences.All(p => p.source.SourceRow > 0 && !string.IsNullOrWhiteSpace(p.source.SourceSheet));
             string disciplines = string.Join(" / ", occurrences.Select(p => p.item.Discipline.ToString()).Distinct());
             bool exists = File.Exists(path);
-            files.Add(new ExportWorkspaceFile(ExportDocumentCategory.WorkbookSource, Path.GetFileName(path),
+            files.Add(new ExportWorkspaceFile(ExportDocumentCategory.WorkbookSource.PackageFolder(), Path.GetFileName(path),
                 path, relative, "Workbook", disciplines, "", snapshot.PricingCurrency, exists, false,
                 containsLocation, checkedAt,
                 "Original workbook; output rate-cell validation is performed by the source-preserving exporter."));
@@ -75,9 +75,9 @@ public static class ExportWorkspaceInventory
             if (exists)
             {
                 // The priced copy is generated during export; it is not a second source link.
-                files.Add(new ExportWorkspaceFile(ExportDocumentCategory.PricedWorkbook,
+                files.Add(new ExportWorkspaceFile(ExportDocumentCategory.PricedWorkbook.PackageFolder(),
                     Path.GetFileName(path), path, relative, "Priced workbook", disciplines, "",
-                    snapshot.PricingCurrency, exists: true, generated: true, containsLocation, checkedAt,
+                    snapshot.PricingCurrency, Exists: true, Generated: true, containsLocation, checkedAt,
                     "Planned source-preserving priced copy; generated during export, not an additional source file."));
             }
             // Only the first source publishes progress here, once its workbook and priced-copy
@@ -87,10 +87,10 @@ public static class ExportWorkspaceInventory
 
         if (items.Length > 0)
         {
-            files.Add(new ExportWorkspaceFile(ExportDocumentCategory.GeneratedBreakdown,
+            files.Add(new ExportWorkspaceFile(ExportDocumentCategory.GeneratedBreakdown.PackageFolder(),
                 SafeName(snapshot.ProjectName) + " - MEP Price Breakdown.xlsx", "", "02 - Price Breakdown",
                 "Generated workbook", string.Join(" / ", items.Select(i => i.Discipline).Distinct()), "", snapshot.PricingCurrency,
-                exists: true, generated: true, containsLocation: true, checkedAt,
+                Exists: true, Generated: true, MappingPresent: true, checkedAt,
                 "One workbook with the current Mechanical and Electrical breakdown sheets."));
         }
 
@@ -117,7 +117,7 @@ public static class ExportWorkspaceInventory
         foreach (var request in RfqExportOrganization.Plan(snapshot).DistinctBy(p => p.RelativePath, StringComparer.OrdinalIgnoreCase))
         {
             var record = request.Record;
-            files.Add(new ExportWorkspaceFile(ExportDocumentCategory.ProcurementEvidence, Path.GetFileName(request.Source),
+            files.Add(new ExportWorkspaceFile(ExportDocumentCategory.ProcurementEvidence.PackageFolder(), Path.GetFileName(request.Source),
                 request.Source, Path.Combine("RFQ", request.RelativePath),
                 "Rfq", "", record.Recipient, "", File.Exists(request.Source),
                 false, true, checkedAt, "Archived exact email attachment · " + record.Status + " · " + record.SynchronizationStatus));
@@ -125,10 +125,10 @@ public static class ExportWorkspaceInventory
 
         // A null quantity survey gives no package rows.
         foreach (var package in snapshot.QuantitySurvey?.Packages ?? [])
-            files.Add(new ExportWorkspaceFile(ExportDocumentCategory.QuantitySurveyWorkbook,
+            files.Add(new ExportWorkspaceFile(ExportDocumentCategory.QuantitySurveyWorkbook.PackageFolder(),
                 package.Name + " - Quantity Survey.xlsx", "", "05 - Quantity Surveys", "Quantity Survey",
                 string.Join(" / ", package.Rows.Select(row => row.Discipline).Distinct()), "", snapshot.PricingCurrency,
-                exists: true, generated: true, containsLocation: true, checkedAt,
+                Exists: true, Generated: true, MappingPresent: true, checkedAt,
                 "Existing independent QS package; current selection and QS-local edits are preserved."));
 
         foreach (var exclusion in resolution.ExcludedDocuments)
@@ -155,7 +155,7 @@ public static class ExportWorkspaceInventory
                 q.OriginalFilePath.Equals(document.SourcePath, StringComparison.OrdinalIgnoreCase));
             var matchedRate = snapshot.QuotationRateApplications.FirstOrDefault(q =>
                 q.QuotationFile.Equals(document.SourcePath, StringComparison.OrdinalIgnoreCase));
-            files.Add(new ExportWorkspaceFile(category, Path.GetFileName(document.SourcePath),
+            files.Add(new ExportWorkspaceFile(category.PackageFolder(), Path.GetFileName(document.SourcePath),
                 document.SourcePath, document.RelativePath, document.Category.ToString(), document.Discipline.ToString(),
                 matchedRate?.SupplierName ?? matchedQuotation?.SupplierName ?? "",
                 matchedQuotation?.Currency ?? snapshot.PricingCurrency, File.Exists(document.SourcePath), false,
