@@ -76,7 +76,7 @@ public static class LinkedExportGenerators
             var result = reports.ExportQsBreakdown(plan, path, package.Discipline, package.WorkStage, true, token, null, false, package.BasisFileName.Length == 0 ? null : LinkedExportStore.Child(output, package.BasisFileName), package.LinkedBoqDirectory.Length == 0 ? null : LinkedExportStore.Child(output, package.LinkedBoqDirectory));
             // Only the breakdown workbook gets a cell map; other files found in the folder are
             // listed without cells.
-            return new(output, System.IO.Directory.EnumerateFiles(output, "*", System.IO.SearchOption.AllDirectories).ToDictionary(p => System.IO.Path.GetRelativePath(output, p), _ => "")) { Cells = new() { [Path.GetRelativePath(output, result.WorkbookPath)] = LinkedExportMapping.Breakdown(snapshot, result.RateTargets) } };
+            return new(output, System.IO.Directory.EnumerateFiles(output, "*", System.IO.SearchOption.AllDirectories).ToDictionary(p => System.IO.Path.GetRelativePath(output, p), _ => "")) { Cells = new Dictionary<string, List<LinkedExportCell>> { [Path.GetRelativePath(output, result.WorkbookPath)] = LinkedExportMapping.Breakdown(snapshot, result.RateTargets) } };
         }
         if (package.Kind == "PricedBoqs")
         {

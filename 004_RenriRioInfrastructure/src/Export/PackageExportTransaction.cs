@@ -44,6 +44,12 @@ internal sealed partial class PackageExportTransaction
         ? Directory.EnumerateDirectories(root, signature + "-*").Select(folder => Path.Combine(folder, "checkpoint.json")).Where(File.Exists)
             .OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault(path => IsIncomplete(path, signature))
         : null;
+    /// <summary>A checkpoint that belongs to this signature and stopped before its export was finished.</summary>
+    private static bool IsIncomplete(string checkpoint, string signature)
+    {
+        try { return BridgePaths.Read<PackageExportJournal>(checkpoint) is { } journal && journal.SourceSignature == signature && IsIncompleteStatus(journal.Status); }
+        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { return false; }
+    }
     internal static bool IsIncompleteStatus(string value) =>
         value is "Preparing" or "NeedsRepair" or "Cancelled" or "Committing";
     private static readonly JsonSerializerOptions SignatureOptions = new()
