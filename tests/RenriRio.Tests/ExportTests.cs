@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RenriRio.Tests;
 
-public sealed class ExportTests : IDisposable
+public sealed partial class ExportTests : IDisposable
 {
     static readonly XNamespace S = QsWorkbookPackage.S, R = QsWorkbookPackage.R;
     static readonly XNamespace P = "http://schemas.openxmlformats.org/package/2006/relationships";

@@ -1,0 +1,54 @@
+using RenriRio.Core.Domain;
+using RenriRio.Infrastructure.Export;
+using RenriRio.Infrastructure.Export.IndustrialQs;
+using Xunit;
+
+namespace RenriRio.Tests;
+
+public sealed partial class ExportTests
+{
+    static RfqItemRecord RfqItem(string number, string description, string unit, decimal quantity)
+    {
+        var id = Guid.NewGuid();
+        return new RfqItemRecord
+        {
+            ItemNumber = number, OriginalDescription = description, ExportDescription = description, Unit = unit, Quantity = quantity,
+            Discipline = MepDiscipline.Mechanical, BoqItemIds = [id],
+            QuantityBreakdown = [new RfqQuantityBreakdownLine { BoqItemId = id, BoqItemNumber = number, Unit = unit, Quantity = quantity, SourceSheet = "BOQ", SourceRow = 10 }],
+        };
+    }
+
+    [Fact]
+    public void Rfq_for_two_items_is_written_from_the_master_template_and_read_back()
+    {
+        var rfq = new RfqRecord
+        {
+            Reference = "RFQ-M-001", Project = "Tower A", Company = "Contractor Ltd", Package = "Plumbing",
+            Discipline = MepDiscipline.Mechanical, Currency = "EGP",
+            Items = [RfqItem("1.1", "PPR pipe 25 mm", "m", 120m), RfqItem("1.2", "Gate valve 2 in", "No", 4m)],
+        };
+        string path = Path.Combine(folder, "RFQ.xlsx");
+
+        new QuotationTemplateExporter().ExportRfq(rfq, null, path);
+
+        using var book = QsWorkbookPackage.Open(path);
+        string part = book.Sheets.Single(s => s.Name == "RFQ").XmlPath;
+        string Text(int row, string column) => book.Text(QsWorkbookPackage.Cell(book.Row(part, row), column));
+        Assert.Equal("Tower A", Text(3, "A"));
+        Assert.Equal("EGP", Text(9, "F"));
+        Assert.Equal(["PPR pipe 25 mm", "Gate valve 2 in"], new[] { Text(15, "B"), Text(16, "B") });
+        Assert.Equal(["m", "No"], new[] { Text(15, "C"), Text(16, "C") });
+        Assert.Equal(["120", "4"], new[] { Text(15, "D"), Text(16, "D") });
+    }
+
+    [Fact]
+    public void Rfq_with_an_unresolved_item_is_refused_before_any_file_is_written()
+    {
+        var item = RfqItem("1.1", "PPR pipe 25 mm", "m", 120m);
+        item.BoqItemIds.Clear();
+        var rfq = new RfqRecord { Reference = "RFQ-M-002", Project = "Tower A", Discipline = MepDiscipline.Mechanical, Items = [item] };
+
+        Assert.Throws<InvalidOperationException>(() => new QuotationTemplateExporter().ExportRfq(rfq, null, Path.Combine(folder, "RFQ.xlsx")));
+        Assert.Empty(Directory.GetFiles(folder));
+    }
+}
