@@ -111,7 +111,7 @@ public static class QuantitySurveySourceExcerpts
                         // excerpt shows the figure the survey used.
                         c.SetCellValue((double)occurrence.Quantity);
                     }
-                    workbook.SetSheetHidden(si, SheetVisibility.Visible);
+                    workbook.SetSheetHidden(si, SheetState.Visible);
                 }
                 if (workbook.NumberOfSheets == 0) { reports.Add(new(source, "", 0, ["Mapped source sheets were not found."])); continue; }
                 // Only names containing "Print_" are kept. Other defined names could refer to
