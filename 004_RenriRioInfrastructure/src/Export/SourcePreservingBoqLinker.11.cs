@@ -29,4 +29,18 @@ internal static partial class SourcePreservingBoqLinker
         return new AdditionRate($"'{target.SheetName.Replace("'", "''", StringComparison.Ordinal)}'!$D${target.Row}", item.FinalUnitRate,
             target.SheetName, "D" + target.Row, "");
     }
+
+    /// <summary>
+    /// The sheet, row and column a cell's address names. A sheet-qualified address ("BOQ!C12") gives its
+    /// sheet; a plain one gives an empty sheet name. Null when the address is not a single cell.
+    /// </summary>
+    private static (string Sheet, int Row, int Column)? Reference(XElement cell)
+    {
+        string address = (string?)cell.Attribute("r") ?? "";
+        int bang = address.LastIndexOf('!');
+        string sheet = bang < 0 ? "" : address[..bang].Trim('\'').Replace("''", "'", StringComparison.Ordinal);
+        var match = System.Text.RegularExpressions.Regex.Match(address[(bang + 1)..], @"^\$?([A-Za-z]{1,3})\$?([0-9]{1,7})$");
+        if (!match.Success) return null;
+        return (sheet, int.Parse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), ColumnNumber(match.Groups[1].Value));
+    }
 }
