@@ -23,10 +23,14 @@ public sealed class EmbeddedDataTests
     [Fact]
     public void SubjectCatalogClassifiesBoqLines()
     {
-        var cable = DisciplineScopeEngine.Analyze("Supply and install 4x16 mm2 XLPE cable for booster pump");
-        Assert.Equal((MepDiscipline.Electrical, "cable", "pump", true), (cable.PrimaryDiscipline, cable.Family, cable.RelatedEquipment, cable.IsDecisive));
+        var classifier = new MepDisciplineClassifier();
+        DisciplineClassificationResult Classify(string description) => classifier.Classify(new DisciplineItemContext(
+            "boq.xlsx", "boq.xlsx", "BOQ", "", "", description, "1.1", "m", [], MepDiscipline.Unknown));
+        var cable = Classify("Supply and install 4x16 mm2 XLPE cable for booster pump");
+        Assert.Equal((MepDiscipline.Electrical, "cable", "pump", DisciplineClassificationDecision.PrimaryAccepted),
+            (cable.Discipline, cable.Family, cable.RelatedEquipment, cable.Decision));
         // The glued Arabic words are split by the family vocabulary before the subject is looked up.
-        var arabic = DisciplineScopeEngine.Analyze("توريد وتركيب كابلجهدمنخفض");
-        Assert.Equal((MepDiscipline.Electrical, "cable"), (arabic.PrimaryDiscipline, arabic.Family));
+        var arabic = Classify("توريد وتركيب كابلجهدمنخفض");
+        Assert.Equal((MepDiscipline.Electrical, "cable"), (arabic.Discipline, arabic.Family));
     }
 }
