@@ -155,7 +155,7 @@ public sealed partial class QuotationCenterControl : UserControl {
     readonly List<Controls.QuotationWorkflowButton> _workflow; readonly List<Action> _localizers = [];
     readonly TextBlock _scopeSummary, _vendorSummary, _status, _familySummary, _packageStatus, _emailAccountStatus, _attachmentSummary, _attachmentState, _emailActionStatus;
     readonly List<Border> _procurementPanels = [];
-    readonly IEmailProvider _microsoftEmail = new MicrosoftGraphEmailProvider();
+    readonly IEmailProvider _microsoftEmail;
     readonly TextBlock _vendorHint;
     int _recommendationRequest, _recommendationEpoch;
     IReadOnlyList<ProcurementScope> _scopes = [];
@@ -166,7 +166,7 @@ public sealed partial class QuotationCenterControl : UserControl {
     bool _microsoftConnected; ScopeRemoval? _lastRemoval;
     CancellationTokenSource? _recommendationCancellation;
     bool _loadingProcurement; Guid _workspaceProject; Guid? _registryLoadedProject;
-    readonly ProcurementRegistryStore _registry = new();
+    readonly ProcurementRegistryStore _registry;
     string? _procurementRefreshKey;
     long _procurementRefreshGeneration;
     int _recommendationLimit, _previewGeneration; string _preparedSelectionKey = "";

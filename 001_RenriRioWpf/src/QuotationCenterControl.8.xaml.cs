@@ -13,7 +13,7 @@ using RenriRio.Wpf.ViewModels;
 
 namespace RenriRio.Wpf;
 
-public sealed partial class QuotationCenterControl : UserControl, IComponentConnector
+public sealed partial class QuotationCenterControl : UserControl
 {
     private async void OnCreateScopeAndRfq(object sender, RoutedEventArgs e)
     {
