@@ -26,7 +26,7 @@ public sealed partial class QuotationCenterControl : UserControl
             m.Items.Add(review);
         }
         var delete = new MenuItem { Header = Lq("Delete draft", "حذف المسودة") };
-        delete.Click += async (_, _) => await DeleteDraftAsync();
+        delete.Click += async (_, _) => await DeleteSelectedDraftAsync();
         m.Items.Add(delete);
         var restore = new MenuItem { Header = Lq("Restore deleted drafts", "استعادة المسودات") };
         restore.Click += async (_, _) => await RestoreDraftsAsync();

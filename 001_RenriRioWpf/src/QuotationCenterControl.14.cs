@@ -26,7 +26,7 @@ public sealed partial class QuotationCenterControl : System.Windows.Controls.Use
         var toolbar = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(7, 0, 7, 7) };
         var actions = new System.Windows.Controls.WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         _market.Style = QStyle("QuotationSelect"); _market.Width = 142; _market.Margin = new System.Windows.Thickness(8, 0, 4, 0);
-        _market.ItemsSource = RenriRio.Core.Procurement.ProcurementMarkets.All; _market.DisplayMemberPath = nameof(RenriRio.Core.Procurement.ProcurementMarket.Name); _market.SelectedValuePath = nameof(RenriRio.Core.Procurement.ProcurementMarket.Iso);
+        _market.ItemsSource = RenriRio.Core.Procurement.ProcurementMarkets.All; _market.DisplayMemberPath = nameof(RenriRio.Core.Procurement.MarketPack.Name); _market.SelectedValuePath = nameof(RenriRio.Core.Procurement.MarketPack.Iso);
         // A market change clears the selected vendors and vendor families because those selections
         // belong to the previous market. It is skipped while the workspace is loading, and also
         // when RequestRfqMailCenter returns false.
@@ -134,7 +134,7 @@ public sealed partial class QuotationCenterControl : System.Windows.Controls.Use
         CenterTabs.SelectionChanged += (_, e) => { if (ReferenceEquals(e.Source, CenterTabs)) for (var j = 0; j < _workflow.Count; j++) _workflow[j].Active = CenterTabs.SelectedItem == QuotationsTab ? j == 4 : CenterTabs.SelectedItem == ComparisonTab ? j == 5 : j == 0; };
         _workspaceProject = _viewModel.State.ProjectId;
         // Add user-meaningful quote terms to comparison.
-        foreach (var pair in new[] { ("VAT", nameof(RenriRio.Core.Procurement.SupplierQuote.VatRate)), ("Discount", nameof(RenriRio.Core.Procurement.SupplierQuote.Discount)), ("Payment terms", nameof(RenriRio.Core.Procurement.SupplierQuote.PaymentTerms)), ("Validity", nameof(RenriRio.Core.Procurement.SupplierQuote.Validity)) })
+        foreach (var pair in new[] { ("VAT", nameof(ComparisonLineView.VatRate)), ("Discount", nameof(ComparisonLineView.Discount)), ("Payment terms", nameof(ComparisonLineView.PaymentTerms)), ("Validity", nameof(ComparisonLineView.Validity)) })
             ComparisonGrid.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = pair.Item1, Binding = new System.Windows.Data.Binding(pair.Item2), Width = 110, IsReadOnly = true });
         // Restyling runs on Loaded because the template-generated visual children do not exist
         // until then.

@@ -154,7 +154,7 @@ public sealed partial class QuotationCenterControl : UserControl
         if (_editingDraft?.GeneratedContentConflict ?? false)
         {
             var review = new MenuItem { Header = Lq("Review and replace generated items", "مراجعة واستبدال البنود المولّدة") };
-            review.Click += ReviewGeneratedItems_Click;
+            review.Click += async (_, _) => await ResolveGeneratedContentAsync();
             menu.Items.Add(review);
         }
         void Add(string en, string ar, Action action)
@@ -164,8 +164,8 @@ public sealed partial class QuotationCenterControl : UserControl
             menu.Items.Add(item);
         }
         Add("Insert selected template", "إدراج القالب المختار", InsertEmailTemplate);
-        Add("Save as template", "حفظ كقالب", SaveEmailTemplate);
-        Add("Delete selected template", "حذف القالب المختار", DeleteEmailTemplate);
+        Add("Save as template", "حفظ كقالب", async () => await SaveEmailTemplateAsync());
+        Add("Delete selected template", "حذف القالب المختار", async () => await DeleteEmailTemplateAsync());
         Add("Restore deleted templates", "استعادة القوالب المحذوفة", RestoreDeletedTemplates);
         menu.IsOpen = true;
     }

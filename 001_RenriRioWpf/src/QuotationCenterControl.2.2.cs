@@ -171,9 +171,9 @@ public sealed partial class QuotationCenterControl : UserControl
             // The first attempt carries no resend permission; only after the user confirms an
             // uncertain or duplicate result is the same draft resubmitted with
             // allowDuplicateResend, so an unchanged message is never sent twice silently.
-            try { result = await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), mode, allowWarning: true); }
-            catch (RfqSubmissionUncertainException) { if (!_interaction.Confirm(Lq("The previous send has no confirmed result. Check Sent Items first. Send another copy?", "لم نتأكد من نتيجة الإرسال السابق. راجع العناصر المرسلة أولًا. هل تريد إرسال نسخة أخرى؟"), Lq("Confirm resend", "تأكيد إعادة الإرسال"))) return; result = await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), mode, allowWarning: true, allowDuplicateResend: true); }
-            catch (RfqDuplicateSubmissionException) { if (!_interaction.Confirm(Lq("The provider already accepted this unchanged message. Send it again as an explicit resend?", "سبق أن قبل مزود البريد هذه الرسالة دون تغيير. هل تريد إعادة إرسالها صراحة؟"), Lq("Duplicate send protection", "الحماية من تكرار الإرسال"))) return; result = await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), mode, allowWarning: true, allowDuplicateResend: true); }
+            try { result = await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), mode, engineerConfirmed: true); }
+            catch (RfqSubmissionUncertainException) { if (!_interaction.Confirm(Lq("The previous send has no confirmed result. Check Sent Items first. Send another copy?", "لم نتأكد من نتيجة الإرسال السابق. راجع العناصر المرسلة أولًا. هل تريد إرسال نسخة أخرى؟"), Lq("Confirm resend", "تأكيد إعادة الإرسال"))) return; result = await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), mode, engineerConfirmed: true, allowResend: true); }
+            catch (RfqDuplicateSubmissionException) { if (!_interaction.Confirm(Lq("The provider already accepted this unchanged message. Send it again as an explicit resend?", "سبق أن قبل مزود البريد هذه الرسالة دون تغيير. هل تريد إعادة إرسالها صراحة؟"), Lq("Duplicate send protection", "الحماية من تكرار الإرسال"))) return; result = await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), mode, engineerConfirmed: true, allowResend: true); }
             _mailSendOutcome = result.Succeeded ? Lq("Provider accepted · ", "قبل مزود البريد الرسالة · ") + result.ActualRecipient : result.DeliveryUncertain ? Lq("Delivery unconfirmed. Check Sent Items.", "الإرسال غير مؤكد. راجع العناصر المرسلة.") : Lq("Sending failed · ", "فشل الإرسال · ") + MailError(result.FailureReason);
             // A failure that asks to reconnect is kept in _mailConnectionFailure so the status
             // refresh below shows the account as needing reconnection even if the token still
@@ -216,7 +216,7 @@ public sealed partial class QuotationCenterControl : UserControl
                 _status.Text = Lq($"Sending supplier email {accepted + failed + 1} of {drafts.Length}…", $"جارٍ إرسال رسالة المورد {accepted + failed + 1} من {drafts.Length}…");
                 // Cancellation is rethrown so it ends the whole run; any other failure is counted,
                 // recorded on that draft and the loop moves on to the next supplier.
-                try { draft.Reviewed = true; if ((await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), RfqSendMode.AutomaticDirect, allowWarning: true)).Succeeded) accepted++; else failed++; }
+                try { draft.Reviewed = true; if ((await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), RfqSendMode.AutomaticDirect, engineerConfirmed: true)).Succeeded) accepted++; else failed++; }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { failed++; draft.LastFailureReason = ex.Message; }
                 // Saved after each message, not once at the end, so an interruption part-way

@@ -138,7 +138,7 @@ public sealed partial class QuotationCenterControl : WpfControl
         r.Vendor.LogoSourceUrl = dialog.FileName;
         // Choosing the file is itself treated as verification; the audit entry records the path
         // for later tracing.
-        r.Vendor.LogoVerificationStatus = VendorVerificationStatus.Verified;
+        r.Vendor.LogoVerificationStatus = VendorVerificationStatus.VERIFIED;
         r.Vendor.AuditTrail.Add(new() { Action = "OFFICIAL_LOGO_LINKED", Details = dialog.FileName });
         await SaveManagedVendorAsync(r.Vendor);
     }

@@ -52,7 +52,7 @@ public sealed partial class QuotationCenterControl
         hint.Foreground = ItemBrush("#52627B");
         selector.Children.Add(hint);
         Put(p, selector, 1, 0);
-        CommercialGrid(_comparisonMatrix);
+        CommercialGrid(_comparisonMatrix, true);
         // Cell selection with sorting turned off keeps each supplier column tied to its offer
         // cells.
         _comparisonMatrix.SelectionUnit = DataGridSelectionUnit.Cell;

@@ -130,13 +130,13 @@ public sealed partial class QuotationCenterControl : UserControl
         var vendor = state.Vendors.FirstOrDefault(v => v.Id == id);
         // An unknown or null vendor id falls back to a placeholder initials key.
         if (vendor is null) return "initials:—";
-        if (vendor.LogoVerificationStatus == VendorVerificationStatus.Verified && vendor.LogoPath.Length > 0)
+        if (vendor.LogoVerificationStatus == VendorVerificationStatus.VERIFIED && vendor.LogoPath.Length > 0)
             return vendor.LogoPath;
         // Only the first capability that names a manufacturer is used as the fallback.
         var manufacturerId = state.Procurement.Intelligence.Capabilities
             .FirstOrDefault(c => c.VendorId == vendor.Id && c.ManufacturerId.HasValue)?.ManufacturerId;
         var manufacturer = state.Procurement.Intelligence.Manufacturers.FirstOrDefault(m => m.Id == manufacturerId);
-        if (manufacturer is { LogoVerificationStatus: VendorVerificationStatus.Verified })
+        if (manufacturer is { LogoVerificationStatus: VendorVerificationStatus.VERIFIED })
             return manufacturer.LogoPath;
         // Initials are the first letters of at most two words, split on spaces and hyphens.
         // "Gulf-Air Systems" gives "GA".

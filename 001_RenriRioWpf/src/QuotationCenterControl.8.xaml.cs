@@ -29,10 +29,9 @@ public sealed partial class QuotationCenterControl : UserControl
         var rfq = _scopeBuilder.Build(
             state: _viewModel.State,
             discipline: discipline,
-            packageName: packageName,
+            package: packageName,
             currency: currency,
-            dueDateUtc: due,
-            actor: _viewModel.CurrentEngineerIdentity);
+            dueDate: due);
         // The RFQ is stored even when validation finds issues; those issues are only reported
         // after saving.
         _viewModel.State.Rfqs.Add(rfq);
