@@ -20,7 +20,7 @@ public sealed partial class QuotationCenterControl : WpfControl
     private async Task ShowSupplierDirectoryAsync()
     {
         var state = _viewModel.State;
-        var index = await Task.Run(() => SupplierDirectoryBuilder.Build());
+        var index = await Task.Run(() => new SupplierDirectoryIndex(state.Vendors, state.Procurement.Intelligence, null));
         // The directory is built off the UI thread, so the session may be replaced meanwhile;
         // building a window over a stale State would filter against the old market and procurement
         // data.
@@ -39,7 +39,7 @@ public sealed partial class QuotationCenterControl : WpfControl
         // keeps its default item.
         if (ProcurementMarkets.All.Any(m => m.Iso == state.Procurement.Market)) countries.SelectedItem = state.Procurement.Market;
         var disciplines = FilterBox(new[] { Lq("All disciplines", "كل التخصصات"), Lq("Mechanical", "ميكانيكا"), Lq("Electrical", "كهرباء") }, Lq("Discipline", "التخصص"), 160);
-        var family = FilterBox(new[] { Lq("All families", "كل العائلات") }.Concat(new SelectedItemProcurementEngine(null).AvailableRfqFamilies.Select(f => f.Family).Order<string>()), Lq("Family", "العائلة"), 175);
+        var family = FilterBox(new[] { Lq("All families", "كل العائلات") }.Concat(new SelectedItemProcurementEngine(null).AvailableRfqFamilies.Select(f => f.Name).Order<string>()), Lq("Family", "العائلة"), 175);
         var status = FilterBox(new[] { Lq("All contact states", "كل حالات التحقق"), Lq("RFQ-ready only", "الجاهزون فقط") }, Lq("Verification", "التحقق"), 170);
         var search = new TextBox { Width = 260, Margin = new Thickness(0, 0, 8, 8), Padding = new Thickness(10,7,10,7), ToolTip = Lq("Supplier / brand / city", "المورد / الماركة / المدينة") };
         filters.Children.Add(search);
@@ -79,6 +79,56 @@ public sealed partial class QuotationCenterControl : WpfControl
         // gone.
         window.Closed += (_, _) => debounce.Stop();
         Render(); window.Show();
+        // Each filter starts at index 0, which Render reads as "no filter" for that field.
+        ComboBox FilterBox(IEnumerable<string> choices, string tip, double width)
+        {
+            var combo = new ComboBox { ItemsSource = choices, SelectedIndex = 0, Width = width, Margin = new Thickness(0, 0, 8, 8), ToolTip = tip, Style = TryFindResource("PremiumModernComboBox") as Style };
+            filters.Children.Add(combo);
+            return combo;
+        }
+        void Column(string name, string path, double width) => grid.Columns.Add(new DataGridTextColumn { Header = name, Binding = new System.Windows.Data.Binding(path), Width = new DataGridLength(width) });
+        Button Action(string en, string ar, Action action)
+        {
+            var button = new Button { Style = QStyle("QuotationSecondary"), Content = Lq(en, ar) };
+            button.Click += (_, _) => action();
+            return button;
+        }
+        // Only RFQ-ready entries are added, and only to an editable draft.
+        void AddSuppliers(bool copy, bool blind)
+        {
+            if (grid.SelectedItem is not SupplierDirectoryEntry entry || !entry.Ready) return;
+            if (_editingDraft == null) { count.Text = Lq("Create/select an email draft first. Your current content is unchanged.", "أنشئ أو اختر مسودة بريد أولًا. لم يتم تغيير المحتوى."); return; }
+            var field = copy ? _cc : blind ? _bcc : _recipient;
+            field.Text = RfqMailDraftPolicy.AppendRecipient(field.Text, entry.Email);
+            count.Text = Lq("Email appended · review recipients before sending.", "تمت إضافة البريد · راجع المستلمين قبل الإرسال.");
+        }
+        void CopySelectedWhatsApp()
+        {
+            // Only ASCII digits are kept, so "+971 50-123" opens as "97150123".
+            if (grid.SelectedItem is SupplierDirectoryEntry entry && entry.WhatsApp.Length > 0)
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://wa.me/" + string.Concat(entry.WhatsApp.Where(char.IsAsciiDigit))) { UseShellExecute = true });
+        }
+        void PreviewSelection()
+        {
+            var entry = grid.SelectedItem as SupplierDirectoryEntry;
+            to.IsEnabled = cc.IsEnabled = bcc.IsEnabled = entry?.Ready ?? false;
+            whatsapp.IsEnabled = entry?.WhatsApp.Length > 0;
+            evidence.Text = entry == null ? "" : (entry.Ready
+                ? Lq("RFQ-ready", "جاهز لطلب السعر")
+                : Lq("Research candidate — missing official email, WhatsApp or product/market evidence.", "مرشح للبحث — ينقصه بريد رسمي أو واتساب أو دليل المنتجات/السوق.")) + "\n" + entry.Evidence;
+        }
+        // Index 0 of each filter means "all"; discipline index 1 is "M" and 2 is "E".
+        void Render()
+        {
+            var country = countries.SelectedIndex <= 0 ? "" : countries.SelectedItem?.ToString() ?? "";
+            var productFamily = family.SelectedIndex <= 0 ? "" : family.SelectedItem?.ToString() ?? "";
+            var discipline = disciplines.SelectedIndex == 1 ? "M" : disciplines.SelectedIndex == 2 ? "E" : "";
+            var results = index.Search(country, productFamily, discipline, search.Text, status.SelectedIndex == 1, int.MaxValue);
+            grid.ItemsSource = results;
+            var ready = index.Entries.Count(entry => entry.Ready);
+            count.Text = Lq($"{results.Count:N0} shown · {index.Entries.Count:N0} local records · {ready:N0} RFQ-ready",
+                $"عرض {results.Count:N0} · {index.Entries.Count:N0} سجل محلي · {ready:N0} جاهز");
+        }
     }
     private void ShowVendorManagement()
     {
@@ -98,6 +148,13 @@ public sealed partial class QuotationCenterControl : WpfControl
         Action("Delete master vendor record", "حذف سجل المورد الأساسي", async () => await DeleteMasterVendorAsync());
         Action("Restore deleted vendor records", "استعادة سجلات الموردين", () => RestoreVendorRecord());
         menu.IsOpen = true;
+        // Click handlers are async void, so failures are shown as a message instead of ending the process.
+        void Action(string en, string ar, Func<Task> work)
+        {
+            var item = new MenuItem { Header = Lq(en, ar) };
+            item.Click += async (_, _) => { try { await work(); } catch (Exception exception) { _interaction.Info(exception.Message, "Vendor management"); } };
+            menu.Items.Add(item);
+        }
     }
     private void CopyRecommendedWhatsApp()
     {
@@ -175,5 +232,36 @@ public sealed partial class QuotationCenterControl : WpfControl
         r.Vendor.Contacts.Add(new VendorContact { VendorId = r.Vendor.Id, VendorName = r.Vendor.SupplierName, Manufacturer = r.Manufacturer?.Name ?? "", FirstSeenDate = DateTimeOffset.UtcNow, ManualOverride = true, Name = values["Name"], Email = values["Email"], SecondaryEmail = values["Secondary"], Department = values["Department"], Telephone = values["Phone"], Mobile = values["Mobile"], WhatsApp = values["WhatsApp"], WhatsAppEvidence = values["WhatsApp"].Length > 0 ? evidence with { SourceReference = values["WhatsAppSource"] } : new VerificationEvidence(), Country = _viewModel.State.Procurement.Market, FamilyIds = [values["Family"]], Evidence = evidence });
         r.Vendor.AuditTrail.Add(new() { Action = "CONTACT_VERIFIED", Details = values["Email"] + "; " + values["Source"] });
         await SaveManagedVendorAsync(r.Vendor);
+    }
+    private Task EditManagedVendorAsync() { EditManagedVendors(false); return Task.CompletedTask; }
+    private Task SetVendorEnabledAsync(bool enabled) => SetContactsDisabledAsync(!enabled);
+    private Task RestoreVendorRecord() => RestoreDeletedVendorsAsync();
+    private async Task DeleteVendorContactAsync()
+    {
+        if (_recommended.SelectedItem is not VendorRecommendation recommendation || recommendation.Contact == null) return;
+        if (!ConfirmRemoval("Deactivate this contact? Saved RFQ history is retained.", "إلغاء جهة الاتصال؟ سجل الطلبات محفوظ.", "Delete contact")) return;
+        // A soft delete: the contact stays in the vendor record, and the audit entry logs its email.
+        recommendation.Contact.IsActive = false;
+        recommendation.Contact.RemovedByUser = true;
+        recommendation.Vendor.AuditTrail.Add(new QuotationAuditEntry { Action = "CONTACT_DELETED", Details = recommendation.Contact.Email });
+        await SaveManagedVendorAsync(recommendation.Vendor);
+    }
+    private async Task RestoreContactsAsync()
+    {
+        if (_recommended.SelectedItem is not VendorRecommendation recommendation) return;
+        // Every contact of the vendor is reactivated, including contacts not removed through this menu.
+        foreach (var contact in recommendation.Vendor.Contacts) { contact.IsActive = true; contact.RemovedByUser = false; }
+        recommendation.Vendor.AuditTrail.Add(new QuotationAuditEntry { Action = "CONTACTS_RESTORED", Details = recommendation.Vendor.SupplierName });
+        await SaveManagedVendorAsync(recommendation.Vendor);
+    }
+    private async Task DeleteMasterVendorAsync()
+    {
+        if (_recommended.SelectedItem is not VendorRecommendation && VendorsGrid.SelectedItem is not VendorRecord) return;
+        // A selected recommendation takes precedence over the grid row.
+        var vendor = (_recommended.SelectedItem as VendorRecommendation)?.Vendor ?? (VendorRecord)VendorsGrid.SelectedItem;
+        if (!ConfirmRemoval("Deactivate " + vendor.SupplierName + " in the Vendor Database? Historical RFQs and quotations remain accessible.",
+            "إلغاء المورد " + vendor.SupplierName + " من قاعدة الموردين؟ الطلبات والعروض السابقة محفوظة.", "Delete master vendor")) return;
+        ProcurementActions.SetVendorDeleted(_viewModel.State, vendor, true, true, "Engineer removed master record");
+        await SaveManagedVendorAsync(vendor);
     }
 }

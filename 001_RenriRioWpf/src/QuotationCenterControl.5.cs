@@ -123,6 +123,20 @@ public sealed partial class QuotationCenterControl : UserControl
         _body.SelectionChanged += (_, _) => OnSel();
         var host = new Border { Background = ItemBrush("#F5F8FC"), BorderBrush = ItemBrush("#DCE4F0"), BorderThickness = new Thickness(0, 0, 0, 1), Child = tools, CornerRadius = new CornerRadius(7, 7, 0, 0) };
         return host;
+        Button Make(string id, string symbol, string en, string ar, Action action)
+        {
+            // Not focusable, so a click leaves keyboard focus and the selection in the editor.
+            var button = new Button { Content = symbol, Style = QStyle("QcMailTool"), Tag = "QcPhaseOne", Focusable = false };
+            ItemId(button, id);
+            _localizers.Add(() => button.ToolTip = Lq(en, ar)); button.ToolTip = Lq(en, ar);
+            button.Click += (_, _) => action();
+            tools.Children.Add(button);
+            return button;
+        }
+        static void SetEnabled(Button button, bool enabled) { button.IsEnabled = enabled; button.Opacity = enabled ? 1 : 0.45; }
+        // Tool glyphs use the symbol font so arrows and list marks render alike in both languages.
+        void RebuildFontFamilies() { foreach (var button in tools.Children.OfType<Button>()) button.FontFamily = new FontFamily("Segoe UI Symbol"); }
+        void OnSel() => SyncMailToolbar(styles, oldButtons, underline);
     }
     /// <summary>Creates or edits a hyperlink; invalid addresses are rejected.</summary>
     void EditComposerLink()

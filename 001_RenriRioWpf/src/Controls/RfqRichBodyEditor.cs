@@ -180,6 +180,11 @@ public sealed class RfqRichBodyEditor : RichTextBox
         else{if(Selection.IsEmpty)Selection.Text=label.Length>0?label:address;start=Selection.Start.GetInsertionPosition(LogicalDirection.Forward);end=Selection.End.GetInsertionPosition(LogicalDirection.Backward);if(start is null||end is null)return false;link=new(start,end){NavigateUri=uri};}}finally{EndChange();}Focus();return true;
     }
     public void InsertValue(string value){Selection.Text=value;CaretPosition=Selection.End;Focus();}
+    /// <summary>Toggles bold ("Strong"), italic ("Em") or underline ("U") on the selection.</summary>
+    public void ToggleInline(string tag){(tag switch{"Strong"=>EditingCommands.ToggleBold,"Em"=>EditingCommands.ToggleItalic,_=>EditingCommands.ToggleUnderline}).Execute(null,this);Focus();}
+    public void ToggleBulletList(){EditingCommands.ToggleBullets.Execute(null,this);Focus();}
+    public void ToggleNumberedList(){EditingCommands.ToggleNumbering.Execute(null,this);Focus();}
+    public void SetAlignment(TextAlignment alignment){Selection.ApplyPropertyValue(Paragraph.TextAlignmentProperty,alignment);Focus();}
 
     static string BlockHtml(Block block){
         if(block is Paragraph p){var tag=p.Tag as string is "h1"or"h2"?p.Tag as string:"p";return $"<{tag} align=\"{PhysicalAlignment(p.TextAlignment,p.FlowDirection).ToString().ToLowerInvariant()}\" dir=\""+(p.FlowDirection==System.Windows.FlowDirection.RightToLeft?"rtl":"ltr")+"\" style=\"margin:0 0 8px 0\">"+string.Concat(p.Inlines.Select(InlineHtml))+$"</{tag}>";}
