@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using RenriRio.Core.Domain;
 
 namespace RenriRio.Core.Analysis.Dynamic;
@@ -24,4 +25,18 @@ public sealed record DynamicGeneratedAnalysis(
 
     /// <summary>Component costs add up to the direct cost, so a workbook totals component areas with SUM.</summary>
     public string ComponentCalculationMethod => "SUM";
+
+    /// <summary>
+    /// The analysis as an XML record for a workbook's item map: identity, template, direct total,
+    /// readiness, each component's quantity, rate and cost, and the components without a rate.
+    /// </summary>
+    public XElement ToXml() => new("analysis",
+        new XAttribute("id", Instance.Id), new XAttribute("key", Key),
+        new XAttribute("template", Template.TemplateId), new XAttribute("templateVersion", Template.Version),
+        new XAttribute("currency", Instance.Currency), new XAttribute("directTotal", Calculation.DirectTotal),
+        new XAttribute("tenderReady", TenderReady),
+        Calculation.Components.Select(static c => new XElement("component",
+            new XAttribute("id", c.Component.Id), new XAttribute("unit", c.Component.Unit), new XAttribute("quantity", c.Quantity),
+            new XAttribute("unitRate", c.UnitRate), new XAttribute("cost", c.Cost), new XAttribute("included", c.Included))),
+        MissingRates.Select(static id => new XElement("missingRate", new XAttribute("component", id))));
 }
