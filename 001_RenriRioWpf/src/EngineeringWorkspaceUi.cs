@@ -275,8 +275,8 @@ internal static class EngineeringWorkspaceUi
     {
         ScopeQuantityBasis.PerUnit => L(ar, "Per unit", "لكل وحدة"),
         ScopeQuantityBasis.PerSet => L(ar, "Per set", "لكل طقم"),
-        ScopeQuantityBasis.PerMeter => L(ar, "Per m", "لكل متر"),
-        ScopeQuantityBasis.PerSquareMeter => L(ar, "Per m²", "لكل متر مربع"),
+        ScopeQuantityBasis.PerMetre => L(ar, "Per m", "لكل متر"),
+        ScopeQuantityBasis.PerSquareMetre => L(ar, "Per m²", "لكل متر مربع"),
         ScopeQuantityBasis.PerPanel => L(ar, "Per panel", "لكل لوحة"),
         ScopeQuantityBasis.PerPoint => L(ar, "Per point", "لكل نقطة"),
         ScopeQuantityBasis.PerSystem => L(ar, "Per system", "لكل نظام"),

@@ -33,38 +33,38 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     public bool ImportAllStagesSelected
     {
-        get => ImportWorkStageScope == WorkStageScope.All;
+        get => ImportWorkStageScope == WorkStageScope.AllStages;
         set
         {
             // Only a true value is acted on; a radio button being unchecked writes false and must
             // not alter the scope.
             if (value)
             {
-                ImportWorkStageScope = WorkStageScope.All;
+                ImportWorkStageScope = WorkStageScope.AllStages;
             }
         }
     }
 
     public bool ImportFirstFixSelected
     {
-        get => ImportWorkStageScope == WorkStageScope.FirstFixOnly;
+        get => ImportWorkStageScope == WorkStageScope.FirstFix;
         set
         {
             if (value)
             {
-                ImportWorkStageScope = WorkStageScope.FirstFixOnly;
+                ImportWorkStageScope = WorkStageScope.FirstFix;
             }
         }
     }
 
     public bool ImportSecondFixSelected
     {
-        get => ImportWorkStageScope == WorkStageScope.SecondFixOnly;
+        get => ImportWorkStageScope == WorkStageScope.SecondFix;
         set
         {
             if (value)
             {
-                ImportWorkStageScope = WorkStageScope.SecondFixOnly;
+                ImportWorkStageScope = WorkStageScope.SecondFix;
             }
         }
     }
@@ -254,7 +254,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// Review, Ignored and NotBoq candidates all count as needing attention, plus every
     /// unclassified item held in state.
     /// </summary>
-    public int ReviewCount => Candidates.Count(candidate => candidate.Classification.Decision is CandidateDecision.Review or CandidateDecision.Ignored or CandidateDecision.NotBoq) + State.UnclassifiedItems.Count;
+    public int ReviewCount => Candidates.Count(candidate => candidate.Classification.Decision is CandidateDecision.NeedsReview or CandidateDecision.Ignored or CandidateDecision.NotBoq) + State.UnclassifiedItems.Count;
     public int KnowledgeReadyCount => MechanicalItems.Concat(ElectricalItems).Count(item => item.KnowledgeStatus == KnowledgeLinkStatus.Matched);
     public int KnowledgeReviewCount => MechanicalItems.Concat(ElectricalItems).Count(item => item.KnowledgeStatus is KnowledgeLinkStatus.AmbiguousMatch or KnowledgeLinkStatus.NeedsReview);
     public decimal MechanicalTotal => _mechanicalTotal;

@@ -191,7 +191,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// </summary>
     private static WorkStageScope LegacyScope(IReadOnlyCollection<WorkStage> stages) =>
         stages.Count == 1 && stages.Contains(WorkStage.FirstFix) ? WorkStageScope.FirstFix :
-        stages.Count == 1 && stages.Contains(WorkStage.SecondFix) ? WorkStageScope.SecondFix : WorkStageScope.All;
+        stages.Count == 1 && stages.Contains(WorkStage.SecondFix) ? WorkStageScope.SecondFix : WorkStageScope.AllStages;
 
     private string StageLabel(WorkStage stage) => stage switch
     {

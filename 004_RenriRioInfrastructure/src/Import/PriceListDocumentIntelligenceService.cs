@@ -68,7 +68,7 @@ public sealed class PriceListDocumentIntelligenceService : IPriceListDocumentInt
         {
             var requirements=CommercialPriceIntelligenceEngine.ExtractRequirements(sourceFile,hash,pagesInOrder);
             var requirementPreview=new CostImportPreview(sourceFile,CommercialPriceIntelligenceEngine.SourceTypeFor(documentProfile.DocumentType,sourceType),"Technical Requirements",Array.Empty<string>(),Array.Empty<CostImportPreviewRow>(),Array.Empty<CostColumnMapping>(),new[]{"Technical requirements are stored separately from prices."},documentProfile,requirements);
-            return new PriceListDocumentAnalysis(requirementPreview,new PriceListDocumentSummary(isImage?PriceListDocumentType.Image:PriceListDocumentType.Digital,string.Join("; ",pagesInOrder.Select(p=>p.Provider).Distinct()),pagesInOrder.Length,0,0,0,0,hash,timer.Elapsed,0));
+            return new PriceListDocumentAnalysis(requirementPreview,new PriceListDocumentSummary(isImage?PriceListDocumentType.Image:PriceListDocumentType.DigitalPdf,string.Join("; ",pagesInOrder.Select(p=>p.Provider).Distinct()),pagesInOrder.Length,0,0,0,0,hash,timer.Elapsed,0));
         }
         var extraction=PriceListLayoutTableExtractor.Extract(sourceFile,pagesInOrder,hash,documentProfile,_localIntelligence);
         // The table reader only fills pages for which the layout extractor produced no row, keyed
@@ -106,7 +106,7 @@ public sealed class PriceListDocumentIntelligenceService : IPriceListDocumentInt
         // Even a committable document type cannot be committed with zero accepted rows.
         documentProfile=documentProfile with{CanCommit=documentProfile.CanCommit && extraction.Preview.Rows.Count>0};
         // Image input is always reported as Image, whatever OCR mix was used for its frames.
-        var type=isImage?PriceListDocumentType.Image:scannedPages.Length==0?PriceListDocumentType.Digital:digitalPages.Count==0?PriceListDocumentType.Scanned:PriceListDocumentType.Mixed;
+        var type=isImage?PriceListDocumentType.Image:scannedPages.Length==0?PriceListDocumentType.DigitalPdf:digitalPages.Count==0?PriceListDocumentType.ScannedPdf:PriceListDocumentType.HybridPdf;
         string providers=string.Join(" → ",pagesInOrder.Select(page=>page.Provider).Distinct(StringComparer.Ordinal));
         int assistedRows=extraction.Preview.Rows.Count(row=>row.Values.GetValueOrDefault("__ExtractionMethod",string.Empty).Contains("LOCAL AI",StringComparison.OrdinalIgnoreCase));
         var messages=extraction.Preview.Warnings.Concat(failures).Concat(new[]{$"Document Intelligence: {type}; provider(s): {providers}; pages: {pagesInOrder.Length}; accepted rows: {extraction.Preview.Rows.Count}; needs review: {extraction.NeedsReview}; rejected non-price rows: {extraction.RejectedRows}.",_localIntelligence?.IsAvailable==true ? $"Local Intelligence: {_localIntelligence.Runtime}; model: {_localIntelligence.ModelVersion}; AI-assisted rows: {assistedRows}." : (_semantic?.IsAvailable==true?"Local semantic model is installed; it is invoked only for unresolved document structure.":"Local semantic model is not installed; uncertain records remain available for source review."),"Original source files remain unchanged. Uncertain values require engineer review."}).ToArray();
@@ -136,7 +136,7 @@ public sealed class PriceListDocumentIntelligenceService : IPriceListDocumentInt
         // Local inference only fills in an Unknown type and never overrides the rule-based
         // classification.
         var type=deterministic.DocumentType==CommercialDocumentType.Unknown && local.DocumentType!=CommercialDocumentType.Unknown?local.DocumentType:deterministic.DocumentType;
-        var vat=deterministic.VatStatus==CostVatStatus.Unknown?local.VatStatus:deterministic.VatStatus;
+        var vat=deterministic.VatStatus==CostVatStatus.NotStated?local.VatStatus:deterministic.VatStatus;
         // The rule-based VAT percentage takes precedence, and the local rate is used only when it
         // is null.
         decimal? rate=deterministic.VatPercentage ?? local.VatRate;

@@ -345,7 +345,7 @@ var description = ValueFor(assigned, cards, rate, "Description");
             normalizedRaw += " mm";
         }
 
-        var normalized = CommercialPriceIntelligenceEngine.AnalyzeItem(normalizedRaw, string.Empty, string.Empty, string.Empty, CostVatStatus.Unknown);
+        var normalized = CommercialPriceIntelligenceEngine.AnalyzeItem(normalizedRaw, string.Empty, string.Empty, string.Empty, CostVatStatus.NotStated);
         // Inch sizes go through the technical normalizer rather than the analyzer, and only the
         // main size is set.
         if (Regex.IsMatch(normalizedRaw, "(?i)(?:inch|in\\b|بوص|\")"))
@@ -387,7 +387,7 @@ var description = ValueFor(assigned, cards, rate, "Description");
             };
         // Review issues about family, role or VAT are dropped once those values are resolved; all
         // others are kept.
-        var issues = deterministic.ReviewIssues.Where(issue => !(family.Length > 0 && issue.Contains("family", StringComparison.OrdinalIgnoreCase)) && !(role != CostItemRole.Unknown && issue.Contains("role", StringComparison.OrdinalIgnoreCase)) && !(local.VatStatus != CostVatStatus.Unknown && issue.Contains("VAT", StringComparison.OrdinalIgnoreCase))).ToArray();
+        var issues = deterministic.ReviewIssues.Where(issue => !(family.Length > 0 && issue.Contains("family", StringComparison.OrdinalIgnoreCase)) && !(role != CostItemRole.Unknown && issue.Contains("role", StringComparison.OrdinalIgnoreCase)) && !(local.VatStatus != CostVatStatus.NotStated && issue.Contains("VAT", StringComparison.OrdinalIgnoreCase))).ToArray();
         return deterministic with
         {
             ProductFamily = family,
@@ -397,7 +397,7 @@ var description = ValueFor(assigned, cards, rate, "Description");
             CompatibilityFamily = related.Length > 0 ? related : family,
             RelationshipType = relationship,
             CanonicalEnglishDescription = deterministic.CanonicalEnglishDescription.Length > 0 ? deterministic.CanonicalEnglishDescription : string.Join(' ', new[] { family, role == CostItemRole.Unknown ? string.Empty : role.ToString() }.Where(value => value.Length > 0)),
-            VatStatus = deterministic.VatStatus == CostVatStatus.Unknown ? local.VatStatus : deterministic.VatStatus,
+            VatStatus = deterministic.VatStatus == CostVatStatus.NotStated ? local.VatStatus : deterministic.VatStatus,
             VatPercentage = deterministic.VatPercentage ?? local.VatRate,
             Confidence = Math.Max(deterministic.Confidence, local.Confidence),
             ReviewIssues = issues

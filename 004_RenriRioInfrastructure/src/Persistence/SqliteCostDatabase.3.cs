@@ -33,7 +33,7 @@ public sealed partial class SqliteCostDatabase : ICostDatabase
             return await SearchWithoutTextAsync(connection, query, cancellationToken);
 
         var queryIdentity = _entityExtractor.Parse(query.Text, query.Unit, query.Brand, _learnedAliases);
-        var queryCommercial = CommercialPriceIntelligenceEngine.AnalyzeItem(query.Text, string.Empty, string.Empty, string.Empty, CostVatStatus.Unknown);
+        var queryCommercial = CommercialPriceIntelligenceEngine.AnalyzeItem(query.Text, string.Empty, string.Empty, string.Empty, CostVatStatus.NotStated);
         var candidates = new Dictionary<string, IndexedEvidence>(StringComparer.Ordinal);
         // The full-text pass runs only when the parsed identity yields a non-empty FTS expression;
         // a query of pure punctuation or stop words goes straight to the attribute pass.

@@ -22,7 +22,7 @@ public enum UnitRateCostScope { Unspecified, Supply, Installation, Combined, Ins
 public enum ElectricalTopology { Radial, Star, Ring, DaisyChain, Loop, SharedBackbone }
 public enum ElectricalLengthBasis { Unverified, Measured, CircuitDerived, EngineerEstimate, Reference, AutoCad2D, Inferred, Map }
 public enum ElectricalMeasurement { Unresolved, DeviceOnly, SeparatelyMeasured, RouteNetwork, ManualPerUnit, Connectivity, Included, LinearWire, None }
-public enum ComponentCostBucket { Material, Accessories, Equipment, InstallationLabour, CivilWorks, Excavation, Backfilling, TestingCommissioning, Transportation, Commercial, EditorialReserve, GeneralRequirements, LabTesting, Labor, Labour, MaterialSupply, Materials, Overhead, PlantEquipment, Profit, Taxes, TestAndCommissioning }
+public enum ComponentCostBucket { Material, Accessories, Equipment, InstallationLabour, CivilWorks, Excavation, Backfilling, TestingCommissioning, Transportation, Commercial, EditorialReserve, GeneralRequirements, Overhead, Profit, Taxes }
 /// <summary>
 /// Fixed is the default kind.
 /// </summary>

@@ -208,7 +208,7 @@ public static class ElectricalLengthAnalysis
             foreach (var point in result.Quantities.Where(q => q.GroupId == binding.GroupId))
             {
                 var r = network.Resources.Single(r => r.Id == point.ResourceId);
-                Add(point, "supply", r.Kind == ElectricalResourceKind.Accessory ? ComponentCostBucket.Accessories : ComponentCostBucket.Materials, r.Kind == ElectricalResourceKind.Accessory ? "each" : "m", point.PurchasedFormula, r.Supply, UnitRateCostScope.Supply);
+                Add(point, "supply", r.Kind == ElectricalResourceKind.Accessory ? ComponentCostBucket.Accessories : ComponentCostBucket.Material, r.Kind == ElectricalResourceKind.Accessory ? "each" : "m", point.PurchasedFormula, r.Supply, UnitRateCostScope.Supply);
                 foreach (var role in new[] { "labor", "equipment" })
                 {
                     // Read before Add increments index, so the hour cell carries the same number
@@ -217,7 +217,7 @@ public static class ElectricalLengthAnalysis
                     drivers.Add(new(hours, new(r.Material + " " + role + " hours per installed " + (r.Kind == ElectricalResourceKind.Accessory ? "item" : "metre"), r.Material + " ساعات " + (role == "labor" ? "مصنعية" : "معدات") + " لكل وحدة منفذة"), "h/unit", 0m, 0m));
                     // Labour and equipment hours scale the installed quantity, not the purchased
                     // one, so waste does not inflate hours.
-                    Add(point, role, role == "labor" ? ComponentCostBucket.Labor : ComponentCostBucket.Equipment, "h", "(" + point.InstalledFormula + ")*" + hours, r.Installation, UnitRateCostScope.Installation);
+                    Add(point, role, role == "labor" ? ComponentCostBucket.InstallationLabour : ComponentCostBucket.Equipment, "h", "(" + point.InstalledFormula + ")*" + hours, r.Installation, UnitRateCostScope.Installation);
                 }
             }
         }

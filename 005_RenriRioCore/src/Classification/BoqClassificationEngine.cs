@@ -130,7 +130,7 @@ public sealed class BoqClassificationEngine
             return Result(MepDiscipline.Other, CandidateDecision.Excluded, mechanical, electrical, Math.Max(fileOther, 20), bestBoqScore, [], evidence, DisciplineTheme.Neutral);
         }
 
-        if (decidedDiscipline is MepDiscipline.Other or MepDiscipline.Civil or MepDiscipline.Architecture or MepDiscipline.Structural)
+        if (decidedDiscipline is MepDiscipline.Other or MepDiscipline.Civil or MepDiscipline.Architectural or MepDiscipline.Structural)
         {
             // Non-MEP content is excluded only when the whole workbook was inspected and no sheet
             // name or sample carries strong mechanical or electrical terms; otherwise it goes to

@@ -34,7 +34,7 @@ public sealed record CostCommercialIdentity
     /// With no VAT status given, it stays NotSpecified, and VatPercentage stays null unless
     /// assigned.
     /// </summary>
-    public CostVatStatus VatStatus { get; init; } = CostVatStatus.NotSpecified;
+    public CostVatStatus VatStatus { get; init; } = CostVatStatus.NotStated;
     public decimal? VatPercentage { get; init; }
     /// <summary>
     /// Confidence defaults to zero when not set.

@@ -46,4 +46,4 @@ public enum CostDataStatus { Imported = 1, NeedsReview, Verified, Rejected, Arch
 /// <summary>
 /// NotStated is the default.
 /// </summary>
-public enum CostVatStatus { NotStated, Included, Excluded, OtherRate, NotSpecified, Unknown }
+public enum CostVatStatus { NotStated, Included, Excluded, OtherRate }

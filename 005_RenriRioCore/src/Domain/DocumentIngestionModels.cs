@@ -28,7 +28,7 @@ public enum DocumentIngestionPurpose
 /// <summary>
 /// Starts at 1, so zero is not a valid document type.
 /// </summary>
-public enum PriceListDocumentType { DigitalPdf = 1, ScannedPdf, HybridPdf, Image, Digital, Mixed, Scanned }
+public enum PriceListDocumentType { DigitalPdf = 1, ScannedPdf, HybridPdf, Image }
 
 /// <summary>
 /// Unknown is the default region kind.

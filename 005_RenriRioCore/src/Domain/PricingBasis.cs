@@ -11,4 +11,4 @@ public enum PricingBasis
     NotIdentified
 }
 
-public enum ScopeQuantityBasis { PerUnit, PerSet, PerMetre, PerSquareMetre, PerPanel, PerPoint, PerSystem, ProjectSpecific, PerMeter, PerSquareMeter }
+public enum ScopeQuantityBasis { PerUnit, PerSet, PerMetre, PerSquareMetre, PerPanel, PerPoint, PerSystem, ProjectSpecific }

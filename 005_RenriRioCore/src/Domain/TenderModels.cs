@@ -5,4 +5,4 @@ namespace RenriRio.Core.Domain;
 /// </summary>
 public enum TenderMode { UnitPrice = 1, LumpSum, Mixed, Uncertain, BoqUnitRate, BreakdownOnly, LumpSumWithBill, Method1_Source, Method2_3_Custom, Method4_Lump, MixedRequiresReview, Unknown }
 public enum TenderPricingState { Priced, Unpriced, NeedsReview, OutsideBaseScope, FullyPriced, ItemNotConfirmed, MissingRate }
-public enum WorkStageScope { AllStages, FirstFix, SecondFix, All, FirstFixOnly, SecondFixOnly }
+public enum WorkStageScope { AllStages, FirstFix, SecondFix }

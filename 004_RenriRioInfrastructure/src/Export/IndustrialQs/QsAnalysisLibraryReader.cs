@@ -98,5 +98,5 @@ public static class QsAnalysisLibraryReader
     /// <summary>
     /// Unknown component labels throw, so new labels in the workbook need a mapping here.
     /// </summary>
-    static ComponentCostBucket Bucket(string type)=>type.Trim() switch{"Material"=>ComponentCostBucket.Materials,"Accessory" or "Control"=>ComponentCostBucket.Accessories,"Equipment"=>ComponentCostBucket.Equipment,"Installation/Labour"=>ComponentCostBucket.Labour,"Civil Works"=>ComponentCostBucket.CivilWorks,"Excavation"=>ComponentCostBucket.Excavation,"Backfilling"=>ComponentCostBucket.Backfilling,"Testing & Commissioning"=>ComponentCostBucket.LabTesting,_=>throw new InvalidDataException("Unmapped source component type: "+type)};
+    static ComponentCostBucket Bucket(string type)=>type.Trim() switch{"Material"=>ComponentCostBucket.Material,"Accessory" or "Control"=>ComponentCostBucket.Accessories,"Equipment"=>ComponentCostBucket.Equipment,"Installation/Labour"=>ComponentCostBucket.InstallationLabour,"Civil Works"=>ComponentCostBucket.CivilWorks,"Excavation"=>ComponentCostBucket.Excavation,"Backfilling"=>ComponentCostBucket.Backfilling,"Testing & Commissioning"=>ComponentCostBucket.TestingCommissioning,_=>throw new InvalidDataException("Unmapped source component type: "+type)};
 }

@@ -734,10 +734,10 @@ public sealed class Template2WorkbookExporter
         // prices are incomplete, the cached value is null.
         void Pricing(string col, decimal value, string formula) => Value(sheet, col + r, cacheReady ? value : null, $"IF({status}{r}={readyCode},{formula},\"\")");
         string FactorOf(string key) => this.Factor(key, rates[System.Array.IndexOf(keys, key)], r, factorColumns[System.Array.IndexOf(keys, key)]);
-        string WorkingMaterial = Bucket(ComponentCostBucket.MaterialSupply, i.EffectiveMaterialSupplyRate), WorkingAccessories = Bucket(ComponentCostBucket.Accessories, i.EffectiveAccessories),
-            WorkingInstallation = Bucket(ComponentCostBucket.InstallationLabour, i.EffectiveInstallationLabour), WorkingPlant = Bucket(ComponentCostBucket.PlantEquipment, i.EffectivePlantAndEquipment),
+        string WorkingMaterial = Bucket(ComponentCostBucket.Material, i.EffectiveMaterialSupplyRate), WorkingAccessories = Bucket(ComponentCostBucket.Accessories, i.EffectiveAccessories),
+            WorkingInstallation = Bucket(ComponentCostBucket.InstallationLabour, i.EffectiveInstallationLabour), WorkingPlant = Bucket(ComponentCostBucket.Equipment, i.EffectivePlantAndEquipment),
             WorkingCivil = Bucket(ComponentCostBucket.CivilWorks, i.CivilWorks), WorkingExcavation = Bucket(ComponentCostBucket.Excavation, i.Excavation),
-            WorkingBackfill = Bucket(ComponentCostBucket.Backfilling, i.Backfilling), WorkingTesting = Bucket(ComponentCostBucket.TestAndCommissioning, i.QsAppliedCosts?.TestingCost ?? 0);
+            WorkingBackfill = Bucket(ComponentCostBucket.Backfilling, i.Backfilling), WorkingTesting = Bucket(ComponentCostBucket.TestingCommissioning, i.QsAppliedCosts?.TestingCost ?? 0);
         Pricing(material, i.EffectiveMaterialSupplyRate, i.NumericInputExcelFormula("MaterialSupplyRate", i.EffectiveMaterialSupplyRate) ?? WorkingMaterial);
         Pricing(accessories, i.EffectiveAccessories, i.NumericInputExcelFormula("Accessories", i.EffectiveAccessories) ?? WorkingAccessories);
         Pricing(vat, i.VatCost, $"({material}{r}+{accessories}{r})*{FactorOf("vat")}");
