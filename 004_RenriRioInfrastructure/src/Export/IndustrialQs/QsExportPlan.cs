@@ -37,7 +37,7 @@ public sealed record QsExportPlan(
         {
         OperationExecution.Report("Preparing export snapshot",
             "Preserving source identities and quantities",
-            0, steps: "steps");
+            0, unit: "steps");
         // A detached group never tries the packaged capture; when the packaged capture succeeds,
         // the validation and unique package pricing below are skipped for it.
         var packaged = detachedGroup
@@ -102,7 +102,7 @@ public sealed record QsExportPlan(
         {
             listener?.Report(value);
             OperationExecution.Report("Preparing engineering analyses", value,
-                0, steps: "steps");
+                0, unit: "steps");
         }
     }
     public static QsExportPlan Create(
@@ -130,7 +130,7 @@ public sealed record QsExportPlan(
         {
         OperationExecution.Report("Preparing final unit rates",
             "Resolving existing project pricing evidence",
-            0, steps: "steps");
+            0, unit: "steps");
         var pricingContext = new RenriRio.Core.PricingIntelligence.GlobalMepPricingContextEngine(
             project.QsProfile, project.PricingCurrency);
         var dynamicItems = project.MechanicalItems.Concat(project.ElectricalItems)
