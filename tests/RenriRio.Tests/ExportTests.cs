@@ -98,4 +98,22 @@ public sealed partial class ExportTests : IDisposable
         Assert.Throws<IOException>(() => written.Save(basisPath));
         Assert.Single(Directory.GetFiles(folder));
     }
+
+    [Fact]
+    public void Linked_export_refuses_a_replaced_destination_and_paths_that_leave_it()
+    {
+        string destination = Directory.CreateDirectory(Path.Combine(folder, "Package")).FullName;
+        var package = new LinkedExportPackage { Version = 2, Destination = destination, DirectoryIdentity = ExportDirectoryIdentity.Read(destination) };
+        LinkedExportStore.VerifyDestination(package);
+        Assert.Equal(Path.Combine(destination, "02 - Price Breakdown", "Breakdown.xlsx"), LinkedExportStore.Child(destination, Path.Combine("02 - Price Breakdown", "Breakdown.xlsx")));
+        Assert.Throws<IOException>(() => LinkedExportStore.Child(destination, Path.Combine("..", "Elsewhere", "Breakdown.xlsx")));
+        Assert.Throws<IOException>(() => LinkedExportStore.Child(destination, Path.Combine(folder, "Breakdown.xlsx")));
+
+        // A folder deleted and made again under the same name is not the registered destination.
+        Directory.Delete(destination);
+        Thread.Sleep(20);
+        Directory.CreateDirectory(destination);
+        var replaced = Assert.Throws<IOException>(() => LinkedExportStore.VerifyDestination(package));
+        Assert.Contains("replaced", replaced.Message);
+    }
 }
