@@ -5,6 +5,7 @@ using RenriRio.Core.Analysis.Dynamic;
 using RenriRio.Core.Domain;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Persistence;
+using RenriRio.Infrastructure.Analysis.Dynamic;
 
 namespace RenriRio.Infrastructure.Export;
 
@@ -238,7 +239,7 @@ public sealed class CustomBreakdownTemplateService
         OperationExecution.Report("Writing company workbook", "Applying mapped items and source rates", 55, 3, 6, "steps");
         var result = await Task.Run(() => CustomBreakdownWorkbookAdapter.Export(SourcePath(template), template, project, outputPath, cancellationToken, batch), cancellationToken);
         OperationExecution.Report("Writing Pricing Basis", "Preserving pricing profile and links", 92, 5, 6, "steps");
-        var pricingBasis = PricingBasisWorkbookIntegrator.Apply(result.WorkbookPath, project, cancellationToken: cancellationToken);
+        var pricingBasis = PricingBasisWorkbookIntegrator.Apply(result.WorkbookPath, project, token: cancellationToken);
         return result with { Warnings = [.. result.Warnings, $"{pricingBasis.SheetName}: {pricingBasis.CountryCode}/{pricingBasis.Language} country pack attached."] };
     }
 
@@ -262,7 +263,7 @@ public sealed class CustomBreakdownTemplateService
         var path = Path.Combine(scope, Safe(project.ProjectName) + " - Template Preview" + extension);
         var batch = await dynamicAnalysis.BuildAsync(sample, cancellationToken: cancellationToken);
         var result = await Task.Run(() => CustomBreakdownWorkbookAdapter.Export(SourcePath(template), template, sample, path, cancellationToken, batch), cancellationToken);
-        var pricingBasis = PricingBasisWorkbookIntegrator.Apply(result.WorkbookPath, sample, cancellationToken: cancellationToken);
+        var pricingBasis = PricingBasisWorkbookIntegrator.Apply(result.WorkbookPath, sample, token: cancellationToken);
         return new CustomTemplatePreviewResult(result.WorkbookPath, template, result.Validation, [.. result.Warnings, $"{pricingBasis.SheetName}: {pricingBasis.CountryCode}/{pricingBasis.Language} country pack attached."]);
     }
 

@@ -206,7 +206,7 @@ public sealed class FullTenderPackageExporter(
                 foreach (var source in sourceBoqs)
                 {
                     var sourceRelative = sourceCandidates.GetValueOrDefault(source)?.File.RelativePath ?? string.Empty;
-                    var relative = SourcePreservingBoqLinker.ResolveBoqRelativePath(source, sourceRelative, sourceRoot, preferMepSource: true);
+                    var relative = SourcePreservingBoqLinker.ResolveBoqRelativePath(source, sourceRelative, sourceRoot, preserveContainers: true);
                     // Two different sources that normalize to the same package path would
                     // overwrite each other, so the export stops instead of picking one.
                     if (!usedPaths.Add(relative))
@@ -334,7 +334,7 @@ public sealed class FullTenderPackageExporter(
                             }
                         return SourcePreservingBoqLinker.ExportExternalLinkedCopies(state, sourceBoqs, folders.PricedBoq,
                             sourceRoot, breakdownPath, breakdown.RateTargets, cancellationToken, transaction,
-                            itemTarget: (item, source) => destinations.GetValueOrDefault((item.Id, Path.GetFullPath(source.SourceFile).ToUpperInvariant(), source.SourceSheet.ToUpperInvariant(), source.SourceRow)),
+                            resolveTarget: (item, source) => destinations.GetValueOrDefault((item.Id, Path.GetFullPath(source.SourceFile).ToUpperInvariant(), source.SourceSheet.ToUpperInvariant(), source.SourceRow)),
                             sourceRelativePaths: sourceRelativePaths);
                     }, cancellationToken)
                     : await Task.Run(() => SourcePreservingBoqLinker.ExportExternalLinkedCopies(
@@ -381,7 +381,7 @@ public sealed class FullTenderPackageExporter(
                 foreach (var source in explicitSources.Where(source => !represented.Contains(source)))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    var relative = SourcePreservingBoqLinker.ResolveBoqRelativePath(source, sourceCandidates[source].File.RelativePath, sourceRoot, preferMepSource: true);
+                    var relative = SourcePreservingBoqLinker.ResolveBoqRelativePath(source, sourceCandidates[source].File.RelativePath, sourceRoot, preserveContainers: true);
                     if (!usedPaths.Add(relative)) throw new InvalidDataException("Conflicting original workbook paths: " + relative);
                     await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), token: cancellationToken);
                     evidenceCount++;

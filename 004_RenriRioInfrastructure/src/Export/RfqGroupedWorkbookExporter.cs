@@ -36,7 +36,7 @@ public sealed class RfqGroupedWorkbookExporter
             // A contact without an id gets a fresh Guid so the exported vendor always has one
             // primary contact.
             var vendor = new VendorRecord { Id = recipient.VendorId, SupplierName = recipient.VendorName, Country = recipient.Country, Contacts = new() { new VendorContact { Id = recipient.ContactId ?? Guid.NewGuid(), Name = recipient.ContactName, Email = recipient.Email, Telephone = recipient.Telephone, Mobile = recipient.Mobile, Department = recipient.Department, IsPrimary = true } } };
-            new QuotationTemplateExporter().ExportRfq(record, vendor, temporary, brandFree: true, state.OutputIdentity);
+            new QuotationTemplateExporter().ExportRfq(record, vendor, temporary, supplierOnly: true, state.OutputIdentity);
             ValidateSupplierWorkbook(temporary, 1);
             // The move overwrites an existing file of the same name; the finally block then finds
             // no temporary file and deletes nothing.

@@ -11,6 +11,9 @@ internal static partial class SourcePreservingBoqLinker
     /// <summary>The last row a source reference may name before or after an insertion shifts it.</summary>
     private const int MaximumSourceRow = MaximumBoqRow;
 
+    /// <summary>Excel's last worksheet column (XFD).</summary>
+    private const int MaximumColumnNumber = 16_384;
+
     /// <summary>The row being written and its number, handed by reference to the cell writers.</summary>
     private struct Ctx
     {

@@ -46,7 +46,7 @@ internal static partial class SourcePreservingBoqLinker
             throw new InvalidDataException($"Required BOQ link source is unavailable: {pair.Source.SourceFile} · {pair.Source.SourceSheet}!{pair.Source.SourceRow}. Restore or relink that original workbook before exporting.");
         // In repair mode only occurrences whose source key matches the repaired source remain, so
         // just that one file is processed.
-        if (repair.HasValue) pairs = pairs.Where(p => PackageExportTransaction.Key(p.Source.SourceFile) == PackageExportTransaction.Key(repair.Value.Source)).ToArray();
+        if (repair.HasValue) pairs = pairs.Where(p => string.Equals(Path.GetFullPath(p.Source.SourceFile), Path.GetFullPath(repair.Value.Source), StringComparison.OrdinalIgnoreCase)).ToArray();
         var rowsByFile = pairs.ToLookup(p => p.Source.SourceFile, StringComparer.OrdinalIgnoreCase);
         // Listed originals with no occurrences are still included, so they are copied unchanged.
         // The case-insensitive sort fixes the processing order, which also fixes how destination
@@ -72,7 +72,7 @@ internal static partial class SourcePreservingBoqLinker
             var candidatePath = candidate?.File.RelativePath ?? string.Empty;
             var rowPath = sourceRows.Length == 0 ? candidatePath : sourceRows[0].Source.SourceRelativePath;
             var relative = sourceRelativePaths is null
-                ? ResolveBoqRelativePath(sourcePath, rowPath, projectRoot, allowOriginalFolderFallback: false)
+                ? ResolveBoqRelativePath(sourcePath, rowPath, projectRoot, preserveContainers: false)
                 : sourceRelativePaths[sourcePath];
             var destination = SafeDestination(outputRoot, relative);
             // Destination precedence is the explicit repair destination first, then the single
@@ -107,7 +107,8 @@ internal static partial class SourcePreservingBoqLinker
             void RecordBoqRows()
             {
                 SourceIntegrity.ValidateCopy(sourcePath, destination, journalKey);
-                transaction?.RecordBoq(journalKey, sourcePath, destination, sourceHashBeforePatch, PackageExportTransaction.Hash(destination), validation.Count - validationStart, managed.Count - managedStart);
+                transaction?.RecordBoq(journalKey, sourcePath, destination, new ExternalBoqExportResult([destination], validation.Skip(validationStart).ToArray(),
+                    managed.Count - managedStart, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [sourcePath] = destination }, managed.Skip(managedStart).ToArray()), sourceHashBeforePatch);
             }
             // A file with no occurrences is recorded as a plain copy.
             if (sourceRows.Length == 0) { RecordBoqRows(); continue; }
@@ -344,7 +345,7 @@ internal static partial class SourcePreservingBoqLinker
         ThrowOnMissingRequiredLinks(validation, outputRoot);
         var result = new ExternalBoqExportResult(outputs, validation, totalLinkedRows, oldToNew, managed)
         { RegenerateCopy = repair is null ? (source, destination) => ExportExternalLinkedCopies(state, [source], outputRoot, projectRoot, breakdownPath, rateTargets, cancellationToken, null, null, resolveTarget, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [source] = destination }) : null,
-          RecordRepairedCopy = transaction is null ? null : (source, destination) => { SourceIntegrity.ValidateCopy(source, destination); transaction.RepairBoq(source, destination); } };
+          RecordRepairedCopy = transaction is null ? null : (source, destination) => { SourceIntegrity.ValidateCopy(source, destination); transaction.Record(destination, source, PackageExportTransaction.Hash(source)); } };
         // Binary copies get a verified hash, taken from the journal when a transaction staged
         // them.
         foreach (var (binary, destination) in oldToNew.Where(pair => Path.GetExtension(pair.Value).Equals(".xls", StringComparison.OrdinalIgnoreCase)

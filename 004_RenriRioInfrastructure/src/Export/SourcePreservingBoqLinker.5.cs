@@ -216,7 +216,7 @@ internal static partial class SourcePreservingBoqLinker
                 bool rowIsAbsolute = match.Groups["a"].Value == "$";
                 bool columnIsAbsolute = copyRelative ? match.Groups["ac"].Value == "$" : match.Groups["b"].Value == "$";
                 int StartColumn() => copyRelative ? (columnIsAbsolute ? OpenXmlWorkbookProbeService.ColumnIndex(match.Groups["cc"].Value) : Math.Max(1, OpenXmlWorkbookProbeService.ColumnIndex(match.Groups["cc"].Value) + columnDelta)) : 1;
-                int EndColumn() => copyRelative ? (columnIsAbsolute ? OpenXmlWorkbookProbeService.ColumnIndex(match.Groups["dc"].Value) : Math.Max(1, OpenXmlWorkbookProbeService.ColumnIndex(match.Groups["dc"].Value) + columnDelta)) : OpenXmlWorkbookProbeService.MaximumColumnNumber;
+                int EndColumn() => copyRelative ? (columnIsAbsolute ? OpenXmlWorkbookProbeService.ColumnIndex(match.Groups["dc"].Value) : Math.Max(1, OpenXmlWorkbookProbeService.ColumnIndex(match.Groups["dc"].Value) + columnDelta)) : MaximumColumnNumber;
                 static int Transform(int original, int at, int count, int lower, int upper)
                 {
                     // Return codes: 0 means the row is outside 1..upper, -1 means the shifted row
@@ -244,7 +244,7 @@ internal static partial class SourcePreservingBoqLinker
                 if (startRow < 0 || endRow < 0 || startColumn < 0 || endColumn < 0)
                 {
                     return sheet + (copyRelative
-                        ? (columnIsAbsolute ? "$" : "") + OpenXmlWorkbookProbeService.ColumnName(startColumn < 0 || startColumn > OpenXmlWorkbookProbeService.MaximumColumnNumber ? 1 : startColumn) + (rowIsAbsolute ? "$" : "") + "1" + operation + (columnIsAbsolute ? "$" : "") + OpenXmlWorkbookProbeService.ColumnName(endColumn < 0 || endColumn > OpenXmlWorkbookProbeService.MaximumColumnNumber ? 1 : endColumn) + (rowIsAbsolute ? "$" : "") + "1"
+                        ? (columnIsAbsolute ? "$" : "") + OpenXmlWorkbookProbeService.ColumnName(startColumn < 0 || startColumn > MaximumColumnNumber ? 1 : startColumn) + (rowIsAbsolute ? "$" : "") + "1" + operation + (columnIsAbsolute ? "$" : "") + OpenXmlWorkbookProbeService.ColumnName(endColumn < 0 || endColumn > MaximumColumnNumber ? 1 : endColumn) + (rowIsAbsolute ? "$" : "") + "1"
                         : (rowIsAbsolute ? "$" : "") + "1" + operation + (rowIsAbsolute ? "$" : "") + "1");
                 }
                 // A range where only one end stayed in bounds counts as partially deleted and is
@@ -264,7 +264,7 @@ internal static partial class SourcePreservingBoqLinker
                     && string.Equals(match.Groups["r"].Value, "1", StringComparison.Ordinal)
                     && string.Equals(match.Groups["s"].Value, MaximumBoqRow.ToString(), StringComparison.Ordinal)
                     && string.Equals(match.Groups["cc"].Value, "A", StringComparison.Ordinal)
-                    && string.Equals(match.Groups["dc"].Value, OpenXmlWorkbookProbeService.ColumnName(OpenXmlWorkbookProbeService.MaximumColumnNumber), StringComparison.Ordinal);
+                    && string.Equals(match.Groups["dc"].Value, OpenXmlWorkbookProbeService.ColumnName(MaximumColumnNumber), StringComparison.Ordinal);
                 if (partiallyDeleted || partiallyDeletedColumns || (partiallySpecifiedRange && count < 0))
                 {
                     return sheet + "#REF!";

@@ -99,7 +99,7 @@ public sealed class WorkbookReportExporter
     {
         using var handoffSelectivity = ItemDisciplineFirewall.BeginImportEvaluation();
         var source = QsExportPlan.SnapshotAsync(state, token, detachedGroup).GetAwaiter().GetResult();
-        return ExportQsBreakdown(QsExportPlan.CreateFromSnapshot(source, discipline, workStage, token: token, dynamicRateSource: cis), path, discipline, workStage, includeLinkedBoqCopies, token);
+        return ExportQsBreakdown(QsExportPlan.CreateFromSnapshot(source, discipline, workStage, token: token, rateSource: cis), path, discipline, workStage, includeLinkedBoqCopies, token);
     }
 
     public BreakdownExportResult ExportQsBreakdown(QsExportPlan plan, string path,

@@ -5,6 +5,7 @@ using RenriRio.Core.Domain;
 using RenriRio.Core.Diagnostics;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Persistence;
+using RenriRio.Infrastructure.Analysis.Dynamic;
 namespace RenriRio.Infrastructure.Export.IndustrialQs;
 public sealed record QsExportPlan(
     ProjectState Project,
@@ -43,12 +44,12 @@ public sealed record QsExportPlan(
         var packaged = detachedGroup
             ? null
             : ProjectSaveSnapshot.TryCapturePackagePricing(
-                project, includeDisciplineLayouts: false,
-                includeTopology: false, token: token);
+                project, includeQuantitySurvey: false,
+                filterPackages: true, validateSource: true, token: token);
         var p = packaged ?? (detachedGroup
             ? ProjectSaveSnapshot.CapturePricingGroup(project, token)
             : ProjectSaveSnapshot.Capture(
-            project, includeDisciplineLayouts: false, false, token: token));
+            project, includeQuantitySurvey: false, false, token: token));
         // Validation and unique package pricing run only on a freshly captured snapshot, and must
         // precede eligibility and classification.
         if (packaged is null)
@@ -113,7 +114,7 @@ public sealed record QsExportPlan(
         IProgress<string>? progress = null,
         IDynamicAnalysisRateSource? rateSource = null)
     {
-        var source = ProjectSaveSnapshot.Capture(project, includeDisciplineLayouts: false, token: token);
+        var source = ProjectSaveSnapshot.Capture(project, includeQuantitySurvey: false, token: token);
         return CreateFromSnapshot(source, discipline, stage, token, progress, rateSource);
     }
     /// <summary>Builds and solves a project that has already been snapshotted.</summary>
@@ -158,7 +159,7 @@ public sealed record QsExportPlan(
         CancellationToken token = default,
         IProgress<string>? progress = null)
     => BuildOwned(
-        ProjectSaveSnapshot.Capture(project, includeDisciplineLayouts: false, token: token),
+        ProjectSaveSnapshot.Capture(project, includeQuantitySurvey: false, token: token),
         rates, discipline, stage, token, progress);
     private static QsExportPlan BuildOwned(
         ProjectState source,
@@ -176,7 +177,7 @@ public sealed record QsExportPlan(
         // calculation.
         var generatedPricing = new Dictionary<Guid, QsExportPricing>();
         var dynamicBatch = DynamicProjectAnalysisService.Build(
-            source, live, discipline, stage, Library.Value, progress: new ExportPlanProgress(progress), token: token);
+            source, live, discipline, stage, Library.Value, progress: new ExportPlanProgress(progress), cancellationToken: token);
         // ToDictionary throws if the batch yields two analyses with the same key.
         Dictionary<string, QsExportAnalysis> analyses = dynamicBatch.Analyses.ToDictionary(
             a => a.Key,
@@ -217,7 +218,7 @@ public sealed record QsExportPlan(
             i.Analysis is not null && i.Analysis.Calculation.DirectTotal > 0m
             && !HasCommercialInput(i.Item)))
         {
-            var clone = ProjectSaveSnapshot.Capture(source, includeDisciplineLayouts: false);
+            var clone = ProjectSaveSnapshot.Capture(source, includeQuantitySurvey: false);
             clone.QsProfile = clone.QsProfile with { Language = dynamicBatch.Language };
             var byId = clone.MechanicalItems.Concat(clone.ElectricalItems)
                 .ToDictionary(i => i.Id);

@@ -381,7 +381,7 @@ public sealed partial class QsSelectiveWorkbookExporter
                 plan.Project,
                 discipline,
                 plan.Items.Select(x => x.Item),
-                includeEstimatedScopeAddOns: false), plan.Project)
+                assignDisplayFields: false), plan.Project)
             .Where(f => f.Items.Count > 0).ToArray();
 
         int Band(int prototype,string a,string ar)
