@@ -2,6 +2,7 @@ using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
 using RenriRio.Infrastructure.Data;
+using RenriRio.Infrastructure.Export.IndustrialQs;
 using Xunit;
 
 namespace RenriRio.Tests;
@@ -18,6 +19,12 @@ public sealed class EmbeddedDataTests
         Assert.Contains(EmbeddedReferenceCatalog.LoadTaxonomy(), rule => rule.Discipline == MepDiscipline.Electrical && rule.Enabled);
         Assert.Empty(EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Mechanical));
         Assert.Empty(EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Electrical));
+        foreach (var (name, sheets) in new[] { ("ApprovedPricingBasis.xlsx", "Pricing Basis"), ("QS_Template_EN.xlsx", "Quantity Survey|Sources"),
+                     ("QS_Template_AR.xlsx", "حصر الكميات|المصادر"), ("IndustrialQs.AnalysisLibrary.xlsx", "Mechanical Item Analysis|Electrical Item Analysis") })
+        {
+            using var book = QsWorkbookPackage.Resource(name);
+            Assert.Equal(sheets, string.Join('|', book.Sheets.Select(sheet => sheet.Name)));
+        }
     }
 
     [Fact]
