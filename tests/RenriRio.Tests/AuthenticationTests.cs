@@ -1,4 +1,5 @@
 using RenriRio.Wpf.Authentication;
+using RenriRio.Wpf.CommercialAccess;
 using Xunit;
 
 namespace RenriRio.Tests;
@@ -52,8 +53,64 @@ public sealed class AuthenticationTests : IDisposable
         Assert.Equal("invalid_email", error.PublicCode);
     }
 
+    [Fact]
+    public async Task Unavailable_commercial_service_leaves_review_only_access()
+    {
+        using var access = new CommercialAccessRuntime(
+            CustomerProductionComposition.Current.CreateCommercialAccessClient(null),
+            usageCompletionsPath: Path.Combine(_root, "usage-completions.v1.bin"),
+            dataRootPath: _root,
+            ownerUserId: "user-1",
+            hasActiveCalculationOperation: () => true,
+            serverAccessExpiresAt: () => DateTimeOffset.UtcNow.AddMinutes(10));
+
+        await access.InitializeForStartupAsync();
+
+        Assert.False(access.CurrentSnapshot.Allows(CommercialFeature.NewProcessing));
+        Assert.True(access.Allows(CommercialFeature.ReviewExistingProjects));
+        Assert.Equal(CommercialAccessKind.Unavailable, access.CurrentSnapshot.Access);
+        Assert.False(access.JustVerifiedForStartup);
+        var refused = await Assert.ThrowsAsync<CommercialAccessException>(
+            () => access.BeginProcessingAsync("revision-1", CancellationToken.None));
+        Assert.Equal("pro_required", refused.PublicCode);
+    }
+
+    [Fact]
+    public async Task Server_snapshots_outside_the_access_rules_or_past_their_lease_grant_nothing()
+    {
+        var all = new CommercialCapabilities(true, true, true, true, true, true, true, true);
+        var now = DateTimeOffset.UtcNow;
+        var inflatedPreview = new CommercialAccessSnapshot(CommercialAccessKind.FreePreview, "active", all, 2, 2);
+        var lapsedPro = new CommercialAccessSnapshot(CommercialAccessKind.Pro, "active", all,
+            ProcessingRemainingPercent: 50, CurrentPeriodEnd: now.AddDays(20),
+            Authority: new CommercialAuthority(now, now.AddSeconds(-1), now.AddHours(1), now.AddDays(20), null));
+        foreach (var snapshot in new[] { inflatedPreview, lapsedPro })
+        {
+            using var access = new CommercialAccessRuntime(new FixedStateClient(snapshot));
+
+            await access.InitializeForStartupAsync();
+
+            Assert.False(access.Allows(CommercialFeature.NewProcessing));
+            Assert.False(access.Allows(CommercialFeature.FullPackageExport));
+        }
+    }
+
     public void Dispose()
     {
         if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
+    }
+
+    private sealed class FixedStateClient(CommercialAccessSnapshot snapshot) : ICommercialAccessApiClient
+    {
+        public bool IsConfigured => true;
+        public Task<CommercialCatalog> GetCatalogAsync(CancellationToken cancellationToken) => Task.FromResult(CommercialCatalog.Unavailable);
+        public Task<CommercialAccessSnapshot> GetStateAsync(CancellationToken cancellationToken) => Task.FromResult(snapshot);
+        public Task<CommercialHostedOrder> CreateHostedOrderAsync(CommercialOrderKind kind, string locale, string idempotencyKey, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<CommercialOrderStatus> GetOrderStatusAsync(string orderId, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task CancelSubscriptionAsync(string idempotencyKey, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<CommercialUsageAuthorization> BeginUsageAsync(string meter, string sourceRevision, string idempotencyKey, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task ArmUsageAsync(string operationToken, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<CommercialUsageCompletion> CompleteUsageAsync(string operationToken, string outcome, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public void Dispose() { }
     }
 }
