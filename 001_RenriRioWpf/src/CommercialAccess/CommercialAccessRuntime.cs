@@ -186,7 +186,9 @@ public sealed class CommercialAccessRuntime : ICommercialAccessRuntime
                 var outcome = entry.Stage == CommercialUsageCompletionStage.Ready ? entry.Outcome
                     : entry.Proof == CommercialUsageCommitProofKind.ExportPackage && !Directory.Exists(entry.Destination)
                         ? "failed" : "success";
-                await FinalizeUsageAsync(entry.OperationToken, outcome, cancellationToken).ConfigureAwait(false);
+                // An unreachable service leaves the entry for the next start.
+                try { await FinalizeUsageAsync(entry.OperationToken, outcome, cancellationToken).ConfigureAwait(false); }
+                catch (CommercialAccessException) { }
             }
         }
         if (_checkoutJournal is not null)
