@@ -70,7 +70,7 @@ public sealed partial class SqliteCostDatabase : ICostDatabase
                 // Reading-results rows that passed validation become Accepted. Their issues and
                 // confidence are taken from the reading validation, replacing the commercial
                 // check's, and confidence defaults to 0.9 when no Rate field confidence exists.
-                if (readingValidation is not null) { item2.Status = CostDataStatus.Accepted; item2.Commercial = item2.Commercial with { ReviewIssues = readingValidation.Issues, Confidence = readingValidation.Fields.GetValueOrDefault("Rate")?.Confidence ?? 0.9m }; }
+                if (readingValidation is not null) { item2.Status = CostDataStatus.Accepted; item2.Commercial = item2.Commercial with { ReviewIssues = readingValidation.Issues, Confidence = (readingValidation.Fields.TryGetValue("Rate", out var rateConfidence) ? rateConfidence : 0.9m) }; }
                 // Rows skipped by this option are not counted in imported, duplicates or
                 // needsReview.
                 if (item2.Status == CostDataStatus.NeedsReview && Meta(request, "SkipUncertain") == "true") { warnings.Add("Uncertain records were skipped by the selected intake option. Original sources are retained."); continue; }
