@@ -13,7 +13,7 @@ using RenriRio.Wpf.ViewModels;
 
 namespace RenriRio.Wpf;
 
-public sealed partial class QuotationCenterControl : UserControl, IComponentConnector
+public sealed partial class QuotationCenterControl : UserControl
 {
     private async void OnCreateScopeAndRfq(object sender, RoutedEventArgs e)
     {
@@ -29,10 +29,9 @@ public sealed partial class QuotationCenterControl : UserControl, IComponentConn
         var rfq = _scopeBuilder.Build(
             state: _viewModel.State,
             discipline: discipline,
-            packageName: packageName,
+            package: packageName,
             currency: currency,
-            dueDateUtc: due,
-            actor: _viewModel.CurrentEngineerIdentity);
+            dueDate: due);
         // The RFQ is stored even when validation finds issues; those issues are only reported
         // after saving.
         _viewModel.State.Rfqs.Add(rfq);
