@@ -78,11 +78,9 @@ public sealed partial class QuotationCenterControl : UserControl
     /// Earlier non-rejected quotations from the same supplier for the same RFQ become Superseded.
     /// Only the newest import stays live.
     /// </summary>
-    private async Task ImportSupplierQuotationAsync()
+    private async Task ImportSupplierQuotationAsync(string fileName)
     {
-        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "Supplier quotation workbook|*.xlsx" };
-        if (dialog.ShowDialog() != true) return;
-        var quotation = await Task.Run(() => _importer.Import(dialog.FileName, _viewModel.State.Rfqs, _viewModel.State.SupplierQuotations));
+        var quotation = await Task.Run(() => _importer.Import(fileName, _viewModel.State.Rfqs, _viewModel.State.SupplierQuotations));
         // The vendor is matched by supplier name, ignoring case. A vendor id already set by the
         // importer is kept.
         var vendor = _viewModel.State.Vendors.FirstOrDefault(item => item.SupplierName.Equals(quotation.SupplierName, StringComparison.OrdinalIgnoreCase));

@@ -109,6 +109,18 @@ public sealed partial class QuotationCenterControl
         _emailSelect.SelectedIndex = 0;
     }
 
+    /// <summary>Brings back the drafts deleted from the current batch, the reverse of DeleteSelectedDraftAsync.</summary>
+    private async Task RestoreDraftsAsync()
+    {
+        var batch = _activeBatch ?? _prepared?.Batch;
+        if (batch is null) return;
+        foreach (var draft in batch.Emails.Where(e => e.IsDeleted)) { draft.IsDeleted = false; batch.Audit.Add(new QuotationAuditEntry { Action = "DRAFT_RESTORED", Details = draft.Recipient.VendorName }); }
+        if (_activeBatch != null)
+            await _viewModel.SaveStateAsync();
+        _emailSelect.ItemsSource = batch.Emails.Where(e => !e.IsDeleted).ToArray();
+        _emailSelect.SelectedIndex = 0;
+    }
+
     /// <summary>
     /// Applies one set of request-only values to every selected row; only the override records
     /// change, never the BOQ lines. Assumes at least one row, because the form is prefilled from

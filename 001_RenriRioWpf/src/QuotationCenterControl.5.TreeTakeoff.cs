@@ -15,6 +15,26 @@ namespace RenriRio.Wpf;
 
 public sealed partial class QuotationCenterControl : UserControl
 {
+    private async void CreateRevision_Click(object sender, RoutedEventArgs e)
+    {
+        if (RfqsGrid.SelectedItem is not RfqRecord original)
+        { ShowSelectRfq(); return; }
+        await ExecuteAsync(() =>
+        {
+            if (_viewModel.State.ProjectLifecycle == ProjectLifecycleState.SolutionLocked) return Task.FromException(new InvalidOperationException(_localization.Language == AppLanguage.Arabic ? "المشروع مؤمن بحالة محمية. أعد تحميل مالك الرأي المعتمد للحل من مركز مزامنة الحل." : "This project is secured in protected state. Reload the approved solution owner from Solution Sync Center."));
+            if (_viewModel.State.TreeTakeoffWorkspace is null || !string.Equals(_viewModel.State.TreeTakeoffWorkspace.State, "ACCEPTED", StringComparison.OrdinalIgnoreCase)) return Task.FromException(new InvalidOperationException(_localization.Language == AppLanguage.Arabic ? "سلطة الكميات المعتمدة مفقودة أو ليست بحالة مقبولة. أعد فتح مشروع صالح أو أعد تحميل المحصلة المعتمدة من الهندسة." : "Accepted quantity authority is missing or not in an accepted state. Reopen a valid project or reload the engineering-approved solution."));
+            // The revision is built against all existing RFQ records so that its revision number
+            // follows the ones already used. The original record is left in the list, not
+            // replaced.
+            var revision = RfqScopeBuilder.CreateRevision(original, _viewModel.State.RfqRecords, 0m, DateTime.Today.AddDays(21), string.Empty);
+            // Only the in-memory list is changed here. No save is awaited in this handler.
+            _viewModel.State.RfqRecords.Add(revision);
+            RefreshAll();
+            _interaction.Info($"RFQ revision {revision.RevisionNumber} created. The previous revision has been preserved.", "MEP RalviNo");
+            return Task.CompletedTask;
+        });
+    }
+
     private async void CreateRfq_Click(object sender, RoutedEventArgs e) => await ExecuteAsync(() =>
     {
         // Every RFQ action first checks access to the mail center feature. A false result ends the

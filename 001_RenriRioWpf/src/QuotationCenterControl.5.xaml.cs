@@ -98,20 +98,7 @@ public sealed partial class QuotationCenterControl : UserControl
     {
         if (RfqsGrid.SelectedItem is not RfqRecord original)
         { ShowSelectRfq(); return; }
-        await ExecuteAsync(() =>
-        {
-            if (_viewModel.State.ProjectLifecycle == ProjectLifecycleState.SolutionLocked) return Task.FromException(new InvalidOperationException(_localization.Language == AppLanguage.Arabic ? "المشروع مؤمن بحالة محمية. أعد تحميل مالك الرأي المعتمد للحل من مركز مزامنة الحل." : "This project is secured in protected state. Reload the approved solution owner from Solution Sync Center."));
-            if (_viewModel.State.TreeTakeoffWorkspace is null || !string.Equals(_viewModel.State.TreeTakeoffWorkspace.State, "ACCEPTED", StringComparison.OrdinalIgnoreCase)) return Task.FromException(new InvalidOperationException(_localization.Language == AppLanguage.Arabic ? "سلطة الكميات المعتمدة مفقودة أو ليست بحالة مقبولة. أعد فتح مشروع صالح أو أعد تحميل المحصلة المعتمدة من الهندسة." : "Accepted quantity authority is missing or not in an accepted state. Reopen a valid project or reload the engineering-approved solution."));
-            // The revision is built against all existing RFQ records so that its revision number
-            // follows the ones already used. The original record is left in the list, not
-            // replaced.
-            var revision = RfqScopeBuilder.CreateRevision(original, _viewModel.State.RfqRecords, 0m, DateTime.Today.AddDays(21), string.Empty);
-            // Only the in-memory list is changed here. No save is awaited in this handler.
-            _viewModel.State.RfqRecords.Add(revision);
-            RefreshAll();
-            _interaction.Info($"RFQ revision {revision.RevisionNumber} created. The previous revision has been preserved.", "MEP RalviNo");
-            return Task.CompletedTask;
-        });
+        await ExecuteAsync(() => ProvisionRfqRevisionAsync(original));
     }
 
     private async void ClearRfqSelection_Click(object sender, RoutedEventArgs e)
@@ -236,9 +223,7 @@ public sealed partial class QuotationCenterControl : UserControl
         if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
         await ExecuteAsync(async () =>
         {
-            await _viewModel.ImportQuotationAsync(dialog.FileName);
-            RefreshAll();
-            _interaction.Info("Supplier quotation imported into its separate RFQ/vendor record. Original file was preserved.", "MEP RalviNo");
+            await ImportSupplierQuotationAsync(dialog.FileName);
         });
     }
 
@@ -259,9 +244,7 @@ public sealed partial class QuotationCenterControl : UserControl
         if (!confirm) return;
         await ExecuteAsync(async () =>
         {
-            await _viewModel.ApplySupplierRateAsync(row.QuotationId, row.QuotationItemId, _viewModel.CurrentEngineerIdentity, "Supplier quotation rate explicitly confirmed and applied by engineer.");
-            RefreshAll();
-            _interaction.Info("Supplier rate applied and protected fields verified unchanged.", "MEP RalviNo");
+            await ApplyComparisonSelectionAsync(row);
         });
     }
 

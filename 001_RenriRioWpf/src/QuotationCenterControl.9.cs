@@ -8,7 +8,6 @@ using RenriRio.Core.Procurement;
 using RenriRio.Core;
 using AppClipboard = System.Windows.Clipboard;
 using AppOrientation = System.Windows.Controls.Orientation;
-using static RenriRio.Core.Procurement.QuotationComparisonPolicy;
 using RenriRio.Wpf.Controls;
 
 namespace RenriRio.Wpf;

@@ -189,6 +189,7 @@ public sealed class EngineeringIcon : Control
             [EngineeringIconKind.Refresh] = G("M 17.8,8.2 A 7,7 0 1 0 19.3,12.2 M 17.8,4.9 L 17.8,8.2 L 14.5,8.2"),
             [EngineeringIconKind.Add] = G("M 12,5 L 12,19 M 5,12 L 19,12"),
             [EngineeringIconKind.FullScreen] = G("M 4.5,9 L 4.5,4.5 L 9,4.5 M 15,4.5 L 19.5,4.5 L 19.5,9 M 19.5,15 L 19.5,19.5 L 15,19.5 M 9,19.5 L 4.5,19.5 L 4.5,15"),
+            [EngineeringIconKind.ExitFullScreen] = G("M 9,4.5 L 9,9 L 4.5,9 M 19.5,9 L 15,9 L 15,4.5 M 15,19.5 L 15,15 L 19.5,15 M 4.5,15 L 9,15 L 9,19.5"),
             [EngineeringIconKind.Save] = G("M 4.3,3.7 L 17.8,3.7 L 20.3,6.2 L 20.3,20.3 L 4.3,20.3 Z M 7.7,3.7 L 7.7,9.2 L 15.8,9.2 L 15.8,3.7 M 7.8,20.3 L 7.8,13.4 L 16.2,13.4 L 16.2,20.3"),
             [EngineeringIconKind.More] = G("M 6.8,12 L 6.8,12 M 12,12 L 12,12 M 17.2,12 L 17.2,12"),
             [EngineeringIconKind.PrivacyShield] = G("M 12,2.6 L 20.2,6 L 20.2,11.6 C 20.2,16.8 16.9,20.2 12,21.8 C 7.1,20.2 3.8,16.8 3.8,11.6 L 3.8,6 Z M 9.3,12.1 L 11.2,14 L 15,10.2"),

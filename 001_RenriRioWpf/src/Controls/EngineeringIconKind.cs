@@ -73,5 +73,6 @@ public enum EngineeringIconKind
     NotificationBell,
     PrivacyShield,
     PrivacyLock,
-    FileCheck
+    FileCheck,
+    ExitFullScreen
 }
