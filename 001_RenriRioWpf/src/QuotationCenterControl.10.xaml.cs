@@ -32,7 +32,7 @@ public sealed partial class QuotationCenterControl : UserControl
         restore.Click += async (_, _) => await RestoreDraftsAsync();
         m.Items.Add(restore);
         var eml = new MenuItem { Header = Lq("Create offline .eml draft", "إنشاء مسودة .eml بدون إرسال") };
-        eml.Click += async (_, _) => await PrepareEmailFileAsync();
+        eml.Click += async (_, _) => await CreateHandoffDraftAsync();
         m.Items.Add(eml);
         var send = new MenuItem { Header = Lq("Send all reviewed suppliers", "إرسال لكل الموردين الذين تمت مراجعتهم") };
         send.Click += async (_, _) => await SendAllReadySuppliersAsync(false);

@@ -93,11 +93,11 @@ public sealed partial class QuotationCenterControl : UserControl
         // Selections and scopes are captured on the UI thread before Task.Run, so the background
         // work does not read control state.
         VendorRecommendation[] selections = RfqClone(_recommended.SelectedItems.OfType<VendorRecommendation>().ToArray());
-        ProcurementScope[] selectedScopes = _scopes.Select(s => ScopeForSelection(s, ids)).Where(s => s.Lines.Count > 0).ToArray();
-        PreparedRfqBatch prepared = await Task.Run(() => PrepareRfqBatch(snapshot, selections, selectedScopes, previous, token), token);
+        ProcurementScope[] selectedScopes = _scopes.Select(s => RestrictScopeToItems(s, ids)).Where(s => s.Lines.Count > 0).ToArray();
+        PreparedRfqBatch prepared = await Task.Run(() => PrepareSelectedRequest(state, snapshot, ids, previous, selectedScopes, selections, token), token);
         // A newer call or a cancellation has superseded this one, so the result is dropped without
         // touching state.
-        if (!IsRfqPreparationCurrent(contextId, revision, token))
+        if (!RequestContextStillCurrent(token, state, context, contextId, revision, key))
           return;
         FlushMailOnLeave();
         prepared.Batch.ContextId = contextId;
@@ -137,7 +137,7 @@ public sealed partial class QuotationCenterControl : UserControl
       {
         // A failure from a superseded run is ignored so that it cannot overwrite the status of a
         // newer preparation.
-        if (!IsRfqPreparationCurrent(contextId, revision, token))
+        if (!RequestContextStillCurrent(token, state, context, contextId, revision, key))
           return;
         context.Status = RfqPreparationStatus.Failed;
         context.Failure = ex.Message;
@@ -192,9 +192,9 @@ public sealed partial class QuotationCenterControl : UserControl
       Directory.CreateDirectory(outputFolder);
       string workbook = Path.Combine(outputFolder, rfq.Reference + ".xlsx");
       var recipient = draft.Recipient;
-      await Task.Run(() => ExportRfqWorkbook(rfq, workbook, recipient));
-      RfqAttachment[] selectedAttachments = _activeBatch.Attachments.Where<RfqAttachment>((RfqAttachment a) => IsDraftAttachment(draft, a)).ToArray<RfqAttachment>();
-      await Task.Run(() => ValidateAttachments(selectedAttachments));
+      await Task.Run(() => ExportRecipientWorkbook(rfq, recipient, workbook));
+      RfqAttachment[] selectedAttachments = _activeBatch.Attachments.Where<RfqAttachment>((RfqAttachment a) => AttachmentAppliesTo(a, draft.Id, draft.RfqId)).ToArray<RfqAttachment>();
+      await Task.Run(() => VerifyAttachmentsUnchanged(selectedAttachments));
       // The workbook is always the first attachment, followed by the draft's batch attachments.
       string[] attachments = selectedAttachments.Select<RfqAttachment, string>((RfqAttachment a) => a.Path).Prepend<string>(workbook).ToArray<string>();
       string[] competingRecipients = RenriRio.Core.Procurement.RfqMailDraftPolicy.CompetingRecipients(draft, _activeBatch, _viewModel.State.Vendors.Concat<RenriRio.Core.Domain.VendorRecord>((IEnumerable<RenriRio.Core.Domain.VendorRecord>) _sessionVendors));

@@ -32,7 +32,7 @@ public sealed partial class QuotationCenterControl
         var rows = _scopes.Where(s => !(RfqFamilyService.ShouldExcludeAutomatically(s.DynamicFamilyId)
             && (context is null || context.FamilyOverrides.All(o => o.ScopeId != s.DynamicFamilyId))))
             .SelectMany(s => s.Lines).Where(l => l.IncludeInAnalysis)
-            .Select(l => new QuotationScopeRow { Line = l, Included = l.Quantity > 0 })
+            .Select(l => CreateScopeRow(l, context))
             .ToArray();
         _scopeGrid.ItemsSource = rows;
         if (queueRecommendations) QueueRecommendations();

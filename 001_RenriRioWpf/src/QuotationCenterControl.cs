@@ -36,7 +36,7 @@ using RenriRio.Core.Domain; using RenriRio.Core.Procurement; using RenriRio.Infr
         if(_rfqPreparationTask is{IsCompleted:false}&&_rfqPreparationCancellation?.IsCancellationRequested==false&&_rfqPreparationKey==key)return _rfqPreparationTask;
         _rfqPreparationCancellation?.Cancel();_rfqPreparationCancellation?.Dispose();
         _rfqPreparationCancellation=new CancellationTokenSource();_rfqPreparationKey=key;
-        return _rfqPreparationTask=GenerateCurrentRfqAsync(key,_rfqPreparationCancellation.Token);
+        return _rfqPreparationTask=SyncRfqPushAsync(_rfqPreparationCancellation.Token,key);
     }
     private async Task EnsureCurrentRfqAsync()
     {
