@@ -389,10 +389,10 @@ public sealed partial class QuotationCenterControl : UserControl
         var scope = MailApplicationAccount() + "|" + _mailAccount?.AccountId + "|" + _mailAccount?.EmailAddress;
         if (scope == _recipientHistoryScope) return;
         _recipientHistoryScope = scope;
-        var loaded = await RecipientHistoryStore().LoadAsync(_viewModel.CancellationToken);
-        // The loaded history is kept only if the store's scope still matches, so suggestions from
-        // another account are discarded.
-        _recentRecipients = scope == RecipientHistoryStore().Scope ? loaded : [];
+        var loaded = _mailAccount is null ? Array.Empty<RfqRecipientHistoryEntry>() : await RecipientHistoryStore().LoadAsync(_mailAccount);
+        // The loaded history is kept only if the scope still matches after loading, so suggestions
+        // from another account are discarded.
+        _recentRecipients = scope == _recipientHistoryScope ? loaded : [];
     }
     IReadOnlyList<RfqRecipientSuggestion> RecipientMatches(TextBox box)
     {

@@ -38,7 +38,7 @@ public sealed partial class QuotationCenterControl : UserControl
             Margin = new Thickness(2),
             Width = 120
         };
-        btnEdit.Click += async (_, _) => await EditSelectedRfqItemsAsync(rows);
+        btnEdit.Click += async (_, _) => await EditRfqItemFieldsAsync(rows);
         actionPanel.Children.Add(btnEdit);
 
         var btnCreateGroup = new Button
@@ -165,7 +165,7 @@ public sealed partial class QuotationCenterControl : UserControl
         ProjectState state,
         CancellationToken token)
     {
-        var service = new CountryAwareManufacturerVendorEngine();
+        var service = new CountryAwareManufacturerVendorEngine(state.Vendors, state.Procurement.Intelligence);
 
         var visibleScopes = scopes
             .Where(s => s.Lines.Any(l => included.Contains(l.BoqItemId)))

@@ -324,7 +324,7 @@ public sealed partial class QuotationCenterControl
         if (disciplines.Length != 1) { _status.Text = En("Select items from one discipline for a family override", "اختر بنود تخصص واحد لتصحيح العائلة"); return; }
         var menu = NewQuotationMenu();
         var edit = new MenuItem { Header = En("Edit RFQ fields…", "تعديل بيانات طلب السعر…") };
-        edit.Click += async (_, _) => await EditSelectedRfqItemsAsync(rows);
+        edit.Click += async (_, _) => await EditRfqItemFieldsAsync(rows);
         menu.Items.Add(edit);
         var split = new MenuItem { Header = En("Create / split into new group…", "إنشاء / فصل في مجموعة جديدة…") };
         split.Click += async (_, _) => await SetManualGroupAsync(rows, true);

@@ -152,12 +152,21 @@ public sealed partial class QuotationCenterControl : System.Windows.Controls.Use
         }
         string ExpandText(string s, bool html)
         {
-            // "$" is doubled because the tag is used as a replacement string, where a single "$"
-            // would be read as a substitution marker.
-            var tag = (Connectivity.IContactAuthority.UnavailableTag + "[" + draft.Id).Replace("$", "$$", StringComparison.Ordinal);
-            return RfqTemplateRenderer.Expand(s, _viewModel.State, draft.RfqId, _viewModel.State.Procurement.EmailLanguage,
-                t => html ? "<span data-rfq-token=\"" + WebUtility.HtmlEncode(t) + "\">[" + WebUtility.HtmlEncode(t) + "]</span>" : "[" + t + "]",
-                () => html ? $"<span class=\"rfq-unavailable\" data-contact-unavailable=\"{draft.Id}\">{tag}</span>" : tag);
+            // The active batch takes priority; the prepared batch is used only before sending
+            // starts. The RFQ list follows the same choice, so reference and package come from one source.
+            var batch = _activeBatch ?? _prepared?.Batch;
+            var rfq = (_activeBatch != null ? _viewModel.State.Rfqs : _prepared?.Rfqs)?.FirstOrDefault(r => draft.RfqIds.Count > 0 ? draft.RfqIds.Contains(r.Id) : draft.RfqId == r.Id);
+            var engineer = _viewModel.CurrentEngineerIdentity;
+            var values = new Dictionary<string, string>
+            {
+                ["SupplierName"] = draft.Recipient.VendorName, ["ContactName"] = draft.Recipient.ContactName, ["ProjectName"] = _viewModel.State.ProjectName,
+                ["RFQReference"] = batch?.Reference ?? rfq?.Reference ?? "", ["Package"] = rfq?.Package ?? "", ["SubmissionDeadline"] = batch?.SubmissionDeadline ?? "",
+                ["EngineerName"] = engineer.FullName, ["JobTitle"] = engineer.JobTitle, ["CompanyName"] = engineer.CompanyName, ["Phone"] = engineer.CompanyPhone, ["Email"] = engineer.Email
+            };
+            // Values going into HTML are encoded first.
+            if (html) values = values.ToDictionary(pair => pair.Key, pair => WebUtility.HtmlEncode(pair.Value));
+            var expanded = SelectedItemsRFQEmailComposer.ExpandTemplate(s, values, _viewModel.State.Procurement.EmailLanguage);
+            return expanded.Replace("[Project]", html ? WebUtility.HtmlEncode(_viewModel.State.ProjectName) : _viewModel.State.ProjectName, StringComparison.Ordinal);
         }
         // An empty HTML body stays empty; otherwise the expanded HTML is cleaned, with the plain
         // body as a fallback.
