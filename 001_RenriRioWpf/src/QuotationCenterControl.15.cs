@@ -338,7 +338,7 @@ public sealed partial class QuotationCenterControl
         var move = new MenuItem { Header = En("Move to compatible group", "نقل إلى مجموعة متوافقة") };
         // Moving keys the items by the target family's id. Targets are unique by name, so only the
         // first scope with each name is offered.
-        foreach (var target in _scopes.Where(s => s.Discipline == disciplines[0]).DistinctBy(s => s.Name)) { var item = new MenuItem { Header = target.Name }; item.Click += async (_, _) => { foreach (var row in rows) { var o = ItemOverride(row.Line.BoqItemId); o.CustomGroupKey = target.FamilyId.ToString("N"); o.GroupName = target.Name; o.UpdatedAtUtc = DateTimeOffset.UtcNow; } await SaveRfqOverridesAndRefreshAsync(); }; move.Items.Add(item); }
+        foreach (var target in _scopes.Where(s => s.Discipline == disciplines[0]).DistinctBy(s => s.Name)) { var item = new MenuItem { Header = target.Name }; item.Click += async (_, _) => { foreach (var row in rows) { var o = ItemOverride(row.Line.BoqItemId); o.CustomGroupKey = target.FamilyId; o.GroupName = target.Name; o.UpdatedAtUtc = DateTimeOffset.UtcNow; } await SaveRfqOverridesAndRefreshAsync(); }; move.Items.Add(item); }
         menu.Items.Add(move);
         menu.Items.Add(new Separator());
         var automatic = new MenuItem { Header = En("Use automatic RFQ classification", "استخدام التصنيف التلقائي") };

@@ -173,13 +173,18 @@ public sealed partial class QuotationCenterControl : UserControl
     private void ShowSelectedItemsMenu(Button target)
     {
         var menu = new ActionContextMenu { PlacementTarget = target, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, FlowDirection = Ar ? FlowDirection.RightToLeft : FlowDirection.LeftToRight };
-        void addItem(string en, string ar, Action action) => menu.Items.Add(MenuItem(en, ar, action));
+        void addItem(string en, string ar, Action action)
+        {
+            var item = new System.Windows.Controls.MenuItem { Header = Lq(en, ar) };
+            item.Click += (_, _) => action();
+            menu.Items.Add(item);
+        }
         addItem("RFQ family / item actions", "عائلة طلب السعر / إجراءات البنود", ShowRfqFamilyMenu);
-        addItem("Clear visible checkboxes", "إلغاء تحديد البنود الظاهرة", () => SetVisibleScopeChecks(false));
+        addItem("Clear visible checkboxes", "إلغاء تحديد البنود الظاهرة", () => SetVisibleScopeInclusion(false));
         addItem("Reset filters", "مسح التصفية", ResetSelectedItemsFilters);
         menu.Items.Add(new Separator());
-        addItem("View RFQ folder", "فتح مجلد طلبات الأسعار", OpenRfqFolder);
-        addItem("Import supplier quotation", "استيراد عرض مورد", () => QuotationImportButton_Click(this, new RoutedEventArgs()));
+        addItem("View RFQ folder", "فتح مجلد طلبات الأسعار", () => OpenRfqExportFolder_Click(this, new RoutedEventArgs()));
+        addItem("Import supplier quotation", "استيراد عرض مورد", () => ImportQuotation_Click(this, new RoutedEventArgs()));
         addItem("RFQ history", "سجل طلبات الأسعار", ShowSentRfqs);
         addItem("Vendor Database", "قاعدة الموردين", () => CenterTabs.SelectedItem = ExistingTab("VendorsTab"));
         addItem("History & Audit", "السجل والمراجعة", () => CenterTabs.SelectedItem = ExistingTab("HistoryTab"));
