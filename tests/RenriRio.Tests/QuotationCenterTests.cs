@@ -1,0 +1,55 @@
+using RenriRio.Core.Domain;
+using RenriRio.Core.Procurement;
+using RenriRio.Core.UseCases;
+using RenriRio.Infrastructure.Export;
+using Xunit;
+
+namespace RenriRio.Tests;
+
+/// <summary>The Core and Infrastructure calls the Quotation Center handlers reach (RFQ scope, vendor list, recipients).</summary>
+public sealed class QuotationCenterTests
+{
+    // Job 29: OnCreateScopeAndRfq builds the RFQ from the items marked for RFQ.
+    [Fact]
+    public void RfqScopeTakesTheItemsMarkedForRfqAndRefusesAnEmptySelection()
+    {
+        var state = new ProjectState { ProjectName = "Tower A" };
+        var builder = new RfqScopeBuilder();
+        Assert.Throws<InvalidOperationException>(() => builder.Build(state, MepDiscipline.Mechanical, "HVAC", "usd"));
+
+        state.MechanicalItems.Add(new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Fan coil unit 600 CFM", Unit = "No", Quantity = 4, SelectedForRfq = true });
+        state.MechanicalItems.Add(new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Duct insulation", Unit = "m2", Quantity = 30 });
+        var rfq = builder.Build(state, MepDiscipline.Mechanical, " HVAC ", "usd");
+
+        Assert.Equal("HVAC", rfq.Package);
+        Assert.Equal("USD", rfq.Currency);
+        Assert.Equal(MepDiscipline.Mechanical, rfq.Discipline);
+        Assert.NotEmpty(rfq.Items);
+    }
+
+    // Job 33: the vendor-list export takes only the records matching the chosen filters.
+    [Fact]
+    public void VendorListFilterMatchesDisciplineAndActiveState()
+    {
+        var vendors = new[]
+        {
+            new VendorRecord { SupplierName = "Cool Air", Discipline = MepDiscipline.Mechanical, PackageScope = "HVAC chillers", IsActive = true },
+            new VendorRecord { SupplierName = "Old Air", Discipline = MepDiscipline.Mechanical, PackageScope = "HVAC", IsActive = false },
+            new VendorRecord { SupplierName = "Bright Cables", Discipline = MepDiscipline.Electrical, PackageScope = "Cables", IsActive = true },
+        };
+        var selected = QuotationTemplateExporter.ApplyFilter(vendors, new VendorExportFilter { Discipline = MepDiscipline.Mechanical, Package = "hvac", IsActive = true });
+        Assert.Equal(["Cool Air"], selected.Select(v => v.SupplierName));
+        Assert.Equal(3, QuotationTemplateExporter.ApplyFilter(vendors, new VendorExportFilter()).Count);
+    }
+
+    // Job 31: the supplier directory adds an address to To/CC/BCC once and refuses an unusable one.
+    [Fact]
+    public void RecipientIsAppendedOnceAndInvalidAddressesAreRefused()
+    {
+        var to = RfqMailDraftPolicy.AppendRecipient("", "sales@coolair.com");
+        to = RfqMailDraftPolicy.AppendRecipient(to, "projects@brightcables.com");
+        Assert.Equal("sales@coolair.com; projects@brightcables.com", to);
+        Assert.Equal(to, RfqMailDraftPolicy.AppendRecipient(to, "SALES@coolair.com"));
+        Assert.Throws<InvalidOperationException>(() => RfqMailDraftPolicy.AppendRecipient(to, "not an address"));
+    }
+}
