@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RenriRio.Tests;
 
-public sealed class ExportTests : IDisposable
+public sealed partial class ExportTests : IDisposable
 {
     static readonly XNamespace S = QsWorkbookPackage.S, R = QsWorkbookPackage.R;
     static readonly XNamespace P = "http://schemas.openxmlformats.org/package/2006/relationships";
@@ -97,5 +97,23 @@ public sealed class ExportTests : IDisposable
         // A save that may not overwrite leaves the existing file as it was.
         Assert.Throws<IOException>(() => written.Save(basisPath));
         Assert.Single(Directory.GetFiles(folder));
+    }
+
+    [Fact]
+    public void Linked_export_refuses_a_replaced_destination_and_paths_that_leave_it()
+    {
+        string destination = Directory.CreateDirectory(Path.Combine(folder, "Package")).FullName;
+        var package = new LinkedExportPackage { Version = 2, Destination = destination, DirectoryIdentity = ExportDirectoryIdentity.Read(destination) };
+        LinkedExportStore.VerifyDestination(package);
+        Assert.Equal(Path.Combine(destination, "02 - Price Breakdown", "Breakdown.xlsx"), LinkedExportStore.Child(destination, Path.Combine("02 - Price Breakdown", "Breakdown.xlsx")));
+        Assert.Throws<IOException>(() => LinkedExportStore.Child(destination, Path.Combine("..", "Elsewhere", "Breakdown.xlsx")));
+        Assert.Throws<IOException>(() => LinkedExportStore.Child(destination, Path.Combine(folder, "Breakdown.xlsx")));
+
+        // A folder deleted and made again under the same name is not the registered destination.
+        Directory.Delete(destination);
+        Thread.Sleep(20);
+        Directory.CreateDirectory(destination);
+        var replaced = Assert.Throws<IOException>(() => LinkedExportStore.VerifyDestination(package));
+        Assert.Contains("replaced", replaced.Message);
     }
 }

@@ -206,13 +206,13 @@ public sealed class FullTenderPackageExporter(
                 foreach (var source in sourceBoqs)
                 {
                     var sourceRelative = sourceCandidates.GetValueOrDefault(source)?.File.RelativePath ?? string.Empty;
-                    var relative = SourcePreservingBoqLinker.ResolveBoqRelativePath(source, sourceRelative, sourceRoot, preferMepSource: true);
+                    var relative = SourcePreservingBoqLinker.ResolveBoqRelativePath(source, sourceRelative, sourceRoot, preserveContainers: true);
                     // Two different sources that normalize to the same package path would
                     // overwrite each other, so the export stops instead of picking one.
                     if (!usedPaths.Add(relative))
                         throw new InvalidDataException("Source BOQ paths collide after normalization: " + relative + ". Originals retained; review source identities.");
                     sourceRelativePaths.Add(source, relative);
-                    await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), cancellationToken: cancellationToken);
+                    await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), token: cancellationToken);
                 }
                 var customSelection = state.CustomBreakdownTemplate ?? new CustomBreakdownTemplateSelection();
                 var useCustom = customSelection.Authority == BreakdownPricingAuthority.Custom;
@@ -287,7 +287,7 @@ public sealed class FullTenderPackageExporter(
                     { PricingBasisWorkbook = pricingBasisPath, ArtifactVersion = 5 };
                     warnings.AddRange(custom.Warnings);
                 }
-                else breakdown = await Task.Run(() => _reports.ExportBreakdown(state, breakdownPath, cancellationToken: cancellationToken), cancellationToken);
+                else breakdown = await Task.Run(() => _reports.ExportBreakdown(state, breakdownPath, token: cancellationToken), cancellationToken);
                 BreakdownWorkbookArtifacts.Validate(breakdownPath, pricingBasisPath);
                 transaction.Journal.Breakdown = breakdown;
                 transaction.Record(breakdownPath);
@@ -334,7 +334,7 @@ public sealed class FullTenderPackageExporter(
                             }
                         return SourcePreservingBoqLinker.ExportExternalLinkedCopies(state, sourceBoqs, folders.PricedBoq,
                             sourceRoot, breakdownPath, breakdown.RateTargets, cancellationToken, transaction,
-                            itemTarget: (item, source) => destinations.GetValueOrDefault((item.Id, Path.GetFullPath(source.SourceFile).ToUpperInvariant(), source.SourceSheet.ToUpperInvariant(), source.SourceRow)),
+                            resolveTarget: (item, source) => destinations.GetValueOrDefault((item.Id, Path.GetFullPath(source.SourceFile).ToUpperInvariant(), source.SourceSheet.ToUpperInvariant(), source.SourceRow)),
                             sourceRelativePaths: sourceRelativePaths);
                     }, cancellationToken)
                     : await Task.Run(() => SourcePreservingBoqLinker.ExportExternalLinkedCopies(
@@ -381,9 +381,9 @@ public sealed class FullTenderPackageExporter(
                 foreach (var source in explicitSources.Where(source => !represented.Contains(source)))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    var relative = SourcePreservingBoqLinker.ResolveBoqRelativePath(source, sourceCandidates[source].File.RelativePath, sourceRoot, preferMepSource: true);
+                    var relative = SourcePreservingBoqLinker.ResolveBoqRelativePath(source, sourceCandidates[source].File.RelativePath, sourceRoot, preserveContainers: true);
                     if (!usedPaths.Add(relative)) throw new InvalidDataException("Conflicting original workbook paths: " + relative);
-                    await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), cancellationToken: cancellationToken);
+                    await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), token: cancellationToken);
                     evidenceCount++;
                 }
                 if (evidenceCount > 0)

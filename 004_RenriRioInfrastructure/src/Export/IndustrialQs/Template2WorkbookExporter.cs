@@ -206,7 +206,7 @@ public sealed class Template2WorkbookExporter
     /// </summary>
     private System.Xml.Linq.XElement Sheet(string name) => this.sheets.TryGetValue(name, out System.Xml.Linq.XElement? sheet)
         ? sheet
-        : this.sheets[name] = this.book.Xml(this.book.Sheets.Single(s => s.Name == name).Part).Root!;
+        : this.sheets[name] = this.book.Xml(this.book.Sheets.Single(s => s.Name == name).XmlPath).Root!;
     /// <summary>
     /// This returns the row element with number n, creating it if needed. A row-number index is
     /// kept as an annotation on sheetData, so repeated lookups do not rescan every row.
@@ -734,10 +734,10 @@ public sealed class Template2WorkbookExporter
         // prices are incomplete, the cached value is null.
         void Pricing(string col, decimal value, string formula) => Value(sheet, col + r, cacheReady ? value : null, $"IF({status}{r}={readyCode},{formula},\"\")");
         string FactorOf(string key) => this.Factor(key, rates[System.Array.IndexOf(keys, key)], r, factorColumns[System.Array.IndexOf(keys, key)]);
-        string WorkingMaterial = Bucket(ComponentCostBucket.MaterialSupply, i.EffectiveMaterialSupplyRate), WorkingAccessories = Bucket(ComponentCostBucket.Accessories, i.EffectiveAccessories),
-            WorkingInstallation = Bucket(ComponentCostBucket.InstallationLabour, i.EffectiveInstallationLabour), WorkingPlant = Bucket(ComponentCostBucket.PlantEquipment, i.EffectivePlantAndEquipment),
+        string WorkingMaterial = Bucket(ComponentCostBucket.Material, i.EffectiveMaterialSupplyRate), WorkingAccessories = Bucket(ComponentCostBucket.Accessories, i.EffectiveAccessories),
+            WorkingInstallation = Bucket(ComponentCostBucket.InstallationLabour, i.EffectiveInstallationLabour), WorkingPlant = Bucket(ComponentCostBucket.Equipment, i.EffectivePlantAndEquipment),
             WorkingCivil = Bucket(ComponentCostBucket.CivilWorks, i.CivilWorks), WorkingExcavation = Bucket(ComponentCostBucket.Excavation, i.Excavation),
-            WorkingBackfill = Bucket(ComponentCostBucket.Backfilling, i.Backfilling), WorkingTesting = Bucket(ComponentCostBucket.TestAndCommissioning, i.QsAppliedCosts?.TestingCost ?? 0);
+            WorkingBackfill = Bucket(ComponentCostBucket.Backfilling, i.Backfilling), WorkingTesting = Bucket(ComponentCostBucket.TestingCommissioning, i.QsAppliedCosts?.TestingCost ?? 0);
         Pricing(material, i.EffectiveMaterialSupplyRate, i.NumericInputExcelFormula("MaterialSupplyRate", i.EffectiveMaterialSupplyRate) ?? WorkingMaterial);
         Pricing(accessories, i.EffectiveAccessories, i.NumericInputExcelFormula("Accessories", i.EffectiveAccessories) ?? WorkingAccessories);
         Pricing(vat, i.VatCost, $"({material}{r}+{accessories}{r})*{FactorOf("vat")}");
