@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -200,7 +201,7 @@ internal sealed class QsWorksheetView : CollectionView, IEditableCollectionView,
         item.QsViewportTitle = record.Title;
         item.QsViewportDescription = record.Description;
         item.TenderSequence = record.Number;
-        var old = cache.TryGetValue(position, out var value) ? value : tokens[position];
+        object old = cache.TryGetValue(position, out var value) ? value : tokens[position];
         cache[position] = item;
         placeholders.Remove(position);
         // Trimming around this position can drop the current window, so the next scroll request

@@ -1,3 +1,4 @@
+using System.IO;
 using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
 using RenriRio.Infrastructure.Workbooks;
