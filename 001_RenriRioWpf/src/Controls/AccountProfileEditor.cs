@@ -493,7 +493,7 @@ public sealed class AccountProfileEditor : UserControl
         loaded = true;
         try
         {
-            await service.RefreshProfileAsync();
+            await service.RefreshProfileAsync(CancellationToken.None);
             // The refresh is awaited while the fields are already editable. Repopulating only when
             // nothing changed keeps text the user typed in the meantime.
             if (!IsDirty)
@@ -523,7 +523,7 @@ public sealed class AccountProfileEditor : UserControl
         try
         {
             var edit = ReadEdit().Validate();
-            await service.SaveProfileAsync(edit);
+            await service.SaveProfileAsync(edit, CancellationToken.None);
             // Repopulating rebuilds the baseline from the refreshed CurrentUser. After that,
             // IsDirty is false and a close request does not ask to discard changes.
             Populate();

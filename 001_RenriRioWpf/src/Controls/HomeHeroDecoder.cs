@@ -153,8 +153,8 @@ internal sealed class HomeHeroDecoder : IDisposable
         }
     }
 
-    internal int NaturalVideoWidth => (int)(_wpf?.NaturalVideoWidth ?? _native?.PlaybackSession.NaturalVideoWidth ?? 0);
-    internal int NaturalVideoHeight => (int)(_wpf?.NaturalVideoHeight ?? _native?.PlaybackSession.NaturalVideoHeight ?? 0);
+    internal int NaturalVideoWidth => (int)(_wpf?.NaturalVideoWidth ?? (int?)_native?.PlaybackSession.NaturalVideoWidth ?? 0);
+    internal int NaturalVideoHeight => (int)(_wpf?.NaturalVideoHeight ?? (int?)_native?.PlaybackSession.NaturalVideoHeight ?? 0);
     internal TimeSpan Position
     {
         get => _wpf?.Position ?? (_disposed ? TimeSpan.Zero : _native!.PlaybackSession.Position);
