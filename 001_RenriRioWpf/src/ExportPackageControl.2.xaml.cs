@@ -135,7 +135,7 @@ public partial class ExportPackageControl : UserControl
                 _templateStatusError ? _templateStatusMessage : null,
                 _templateAnalyzing && !_templateStatusError,
                 Arabic,
-                _templateStatusError ? RenriRio.Wpf.Services.OperationalTone.Error : RenriRio.Wpf.Services.OperationalTone.Neutral));
+                _templateStatusError ? RenriRio.Wpf.Services.OperationalTone.Error : RenriRio.Wpf.Services.OperationalTone.Information));
     }
 
     private void ResetInlineTemplate()

@@ -271,7 +271,7 @@ public partial class ExportPackageControl : UserControl
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
             {
-                SetTemplateStage(ex.Message, problem: true);
+                SetTemplateStage(ex.Message, error: true);
             }
             finally
             {
@@ -342,7 +342,7 @@ public partial class ExportPackageControl : UserControl
             {
                 // The full exception text, including the stack trace, is shown as the stage
                 // message. The refresh path shows only ex.Message.
-                SetTemplateStage(ex.ToString(), problem: true);
+                SetTemplateStage(ex.ToString(), error: true);
             }
             finally
             {

@@ -396,9 +396,9 @@ public partial class ExportPackageControl
         }
     }
 
-    private void T(TextBlock block, string key)
+    private void Set(TextBlock block, string key)
     {
-        block.Text = this.T(key);
+        block.Text = T(key);
     }
 
     /// <summary>

@@ -74,5 +74,9 @@ public enum EngineeringIconKind
     PrivacyShield,
     PrivacyLock,
     FileCheck,
-    ExitFullScreen
+    ExitFullScreen,
+    Expand,
+    Collapse,
+    Confirm,
+    Download
 }
