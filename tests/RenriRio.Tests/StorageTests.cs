@@ -122,6 +122,26 @@ public sealed class StorageTests : IDisposable
     }
 
     [Fact]
+    public async Task BoqLineIsLinkedToTheCatalogueAndAnEngineerCorrectionWins()
+    {
+        var knowledge = new SqliteKnowledgeRepository(Storage().KnowledgeDatabasePath);
+        await knowledge.InitializeAsync();
+        var matcher = new KnowledgeMatcher(knowledge);
+        BoqItem Line(string description) => new() { Discipline = MepDiscipline.Mechanical, Description = description, Unit = "m" };
+
+        var linked = matcher.Match(Line("Supply and install UPVC drainage pipe dia 110 mm"));
+        Assert.Equal("MEP-PLB-DRAIN-UPVC-PIPE", linked.Item?.Id);
+        Assert.False(linked.RequiresReview);
+        Assert.Null(matcher.Match(Line("Landscape irrigation timer programming")).Item);
+
+        var custom = Line("Site-specific soil stack, as detail 7");
+        await knowledge.SaveCorrectionAsync(new KnowledgeCorrection(KnowledgeMatcher.Signature(custom), custom.Discipline,
+            "MEP-PLB-DRAIN-UPVC-PIPE", custom.Description, DateTimeOffset.UtcNow));
+        var corrected = matcher.Match(Line("Site-specific  soil stack, as detail 7."));
+        Assert.Equal(("MEP-PLB-DRAIN-UPVC-PIPE", KnowledgeMatchConfidence.ManualSelected), (corrected.Item?.Id, corrected.Confidence));
+    }
+
+    [Fact]
     public async Task WorkbookCellsAreReadFromTheXlsxPackage()
     {
         var path = Path.Combine(root, "boq.xlsx");
