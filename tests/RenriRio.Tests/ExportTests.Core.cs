@@ -51,4 +51,28 @@ public sealed partial class ExportTests
         Assert.Throws<InvalidOperationException>(() => new QuotationTemplateExporter().ExportRfq(rfq, null, Path.Combine(folder, "RFQ.xlsx")));
         Assert.Empty(Directory.GetFiles(folder));
     }
+
+    [Fact]
+    public void Pricing_basis_is_written_beside_the_breakdown_with_the_project_packages_and_linked_to_it()
+    {
+        string breakdown = Workbook(Path.Combine(folder, "Breakdown.xlsx"), ["Summary", "Mechanical works breakdown"], _ => [Row(1, Shared("A1", 0))], "Breakdown");
+        var project = new ProjectState { ProjectName = "Tower A", PricingCurrency = "egp" };
+        project.MechanicalItems.Add(new BoqItem { Description = "PPR pipe 25 mm", Unit = "m", Quantity = 120m, Discipline = MepDiscipline.Mechanical, OverheadsRate = 0.1m, TargetProfitMarginRate = 0.15m });
+
+        var result = PricingBasisWorkbookIntegrator.Apply(breakdown, project);
+
+        string basis = PricingBasisWorkbookIntegrator.OutputPath(breakdown);
+        Assert.Equal(PricingBasisWorkbookIntegrator.SheetName, result.SheetName);
+        Assert.Equal([PricingBasisWorkbookIntegrator.SheetName], QsWorkbookPackage.ReadSheetNames(basis));
+        PricingBasisExternalReferences.VerifyOwner(basis, "Breakdown.xlsx");
+        using var book = QsWorkbookPackage.Open(basis);
+        string part = book.Sheets.Single().XmlPath;
+        string Text(string address) => book.Text(QsWorkbookPackage.Cell(book.Row(part, QsWorkbookPackage.AddressRow(address)), QsWorkbookPackage.Column(address)));
+        Assert.Equal("EGP", Text("O4"));
+        Assert.Equal("Mechanical", Text("N11"));
+        Assert.Equal("0.1", Text("R11"));
+        Assert.Equal("0.15", Text("S11"));
+        // Packages without items leave their input row empty.
+        Assert.Equal("", Text("N12"));
+    }
 }
