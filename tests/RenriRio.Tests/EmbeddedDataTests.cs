@@ -1,6 +1,9 @@
+using RenriRio.Core.Analysis.Dynamic;
 using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
+using RenriRio.Core.PricingIntelligence;
 using RenriRio.Core.Procurement;
+using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Data;
 using RenriRio.Infrastructure.Export.IndustrialQs;
 using Xunit;
@@ -16,6 +19,15 @@ public sealed class EmbeddedDataTests
         Assert.Equal("SAR", ProcurementMarkets.All.Single(m => m.Iso == "SA").Currency);
         Assert.NotEmpty(EngineeringRecognitionText.Prepare("كابل"));
         Assert.Equal(MepDiscipline.Mechanical, DisciplineScopeEngine.Analyze("pipe").PrimaryDiscipline);
+        Assert.Contains(DynamicFamilyCatalog.Default.Definitions, family => family.Id == "E-DB" && family.Primitives.Contains("supplied-breakers"));
+        Assert.Equal("Hydrostatic pressure test", DynamicTemplateCompiler.ComponentName("mech-pressure-test").En);
+        Assert.Equal("pipe", MechanicalCostCatalog.Profile("M-PIPE")!.Id);
+        Assert.True(ElectricalCostCatalog.Profile("E-LV-CABLE")!.LengthApplicable);
+        Assert.Contains(ScopeAddOnRuleCatalog.Rules, rule => rule.Key == "support");
+        Assert.True(TestingConceptProvider.HasNamedConcept("hydrostatic pressure test"));
+        Assert.Contains("NFPA-20", MepStandardRegistry.ForVersion(MepStandardRegistry.LegacyVersion).Standards.Keys);
+        Assert.Contains("IEC-60502-1", MepStandardRegistry.Default.Standards.Keys);
+        Assert.NotEmpty(SelectedItemsRFQEmailComposer.Requirements("M-PUMP"));
         Assert.Contains(EmbeddedReferenceCatalog.LoadTaxonomy(), rule => rule.Discipline == MepDiscipline.Electrical && rule.Enabled);
         Assert.Empty(EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Mechanical));
         Assert.Empty(EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Electrical));
@@ -28,7 +40,7 @@ public sealed class EmbeddedDataTests
     }
 
     [Fact]
-    public void SubjectCatalogClassifiesBoqLines()
+    public void CatalogsClassifyBoqLines()
     {
         var classifier = new MepDisciplineClassifier();
         DisciplineClassificationResult Classify(string description) => classifier.Classify(new DisciplineItemContext(
@@ -39,5 +51,11 @@ public sealed class EmbeddedDataTests
         // The glued Arabic words are split by the family vocabulary before the subject is looked up.
         var arabic = Classify("توريد وتركيب كابلجهدمنخفض");
         Assert.Equal((MepDiscipline.Electrical, "cable"), (arabic.Discipline, arabic.Family));
+        // The family catalog names the priced object, in English or through the Arabic terminology pack.
+        foreach (var line in new[] { "supply and install ppr pipe 25 mm including fittings", "توريد وتركيب مواسير بي بي ار قطر 25 مم" })
+        {
+            var family = DynamicFamilyCatalog.Default.Explain(line, "", MepDiscipline.Mechanical, "m");
+            Assert.Equal((FamilyResolutionState.Confident, "M-PIPE"), (family.State, family.SuggestedFamily));
+        }
     }
 }
