@@ -32,7 +32,7 @@ public sealed partial class QuotationCenterControl
         var rows = _scopes.Where(s => !(RfqFamilyService.ShouldExcludeAutomatically(s.DynamicFamilyId)
             && (context is null || context.FamilyOverrides.All(o => o.ScopeId != s.DynamicFamilyId))))
             .SelectMany(s => s.Lines).Where(l => l.IncludeInAnalysis)
-            .Select(l => new QuotationScopeRow { Line = l, Included = l.Quantity > 0 })
+            .Select(l => CreateScopeRow(l, context))
             .ToArray();
         _scopeGrid.ItemsSource = rows;
         if (queueRecommendations) QueueRecommendations();
@@ -324,7 +324,7 @@ public sealed partial class QuotationCenterControl
         if (disciplines.Length != 1) { _status.Text = En("Select items from one discipline for a family override", "اختر بنود تخصص واحد لتصحيح العائلة"); return; }
         var menu = NewQuotationMenu();
         var edit = new MenuItem { Header = En("Edit RFQ fields…", "تعديل بيانات طلب السعر…") };
-        edit.Click += async (_, _) => await EditSelectedRfqItemsAsync(rows);
+        edit.Click += async (_, _) => await EditRfqItemFieldsAsync(rows);
         menu.Items.Add(edit);
         var split = new MenuItem { Header = En("Create / split into new group…", "إنشاء / فصل في مجموعة جديدة…") };
         split.Click += async (_, _) => await SetManualGroupAsync(rows, true);
@@ -338,7 +338,7 @@ public sealed partial class QuotationCenterControl
         var move = new MenuItem { Header = En("Move to compatible group", "نقل إلى مجموعة متوافقة") };
         // Moving keys the items by the target family's id. Targets are unique by name, so only the
         // first scope with each name is offered.
-        foreach (var target in _scopes.Where(s => s.Discipline == disciplines[0]).DistinctBy(s => s.Name)) { var item = new MenuItem { Header = target.Name }; item.Click += async (_, _) => { foreach (var row in rows) { var o = ItemOverride(row.Line.BoqItemId); o.CustomGroupKey = target.FamilyId.ToString("N"); o.GroupName = target.Name; o.UpdatedAtUtc = DateTimeOffset.UtcNow; } await SaveRfqOverridesAndRefreshAsync(); }; move.Items.Add(item); }
+        foreach (var target in _scopes.Where(s => s.Discipline == disciplines[0]).DistinctBy(s => s.Name)) { var item = new MenuItem { Header = target.Name }; item.Click += async (_, _) => { foreach (var row in rows) { var o = ItemOverride(row.Line.BoqItemId); o.CustomGroupKey = target.FamilyId; o.GroupName = target.Name; o.UpdatedAtUtc = DateTimeOffset.UtcNow; } await SaveRfqOverridesAndRefreshAsync(); }; move.Items.Add(item); }
         menu.Items.Add(move);
         menu.Items.Add(new Separator());
         var automatic = new MenuItem { Header = En("Use automatic RFQ classification", "استخدام التصنيف التلقائي") };
