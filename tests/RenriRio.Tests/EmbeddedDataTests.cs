@@ -5,7 +5,9 @@ using RenriRio.Core.PricingIntelligence;
 using RenriRio.Core.Procurement;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Data;
+using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Export.IndustrialQs;
+using RenriRio.Infrastructure.Persistence;
 using Xunit;
 
 namespace RenriRio.Tests;
@@ -37,6 +39,25 @@ public sealed class EmbeddedDataTests
             using var book = QsWorkbookPackage.Resource(name);
             Assert.Equal(sheets, string.Join('|', book.Sheets.Select(sheet => sheet.Name)));
         }
+        Assert.Equal(["M-PLB-001", "E-LVC-001"], QsAnalysisLibraryReader.Read().Select(template => template.TemplateId));
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ItemAnalysisNavigation).TypeHandle);
+        Assert.Empty(BuiltInVendorDirectory.Create().Vendors);
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var vendors = Path.Combine(folder, "Vendors.xlsx");
+            var exporter = new QuotationTemplateExporter();
+            exporter.ExportVendorList(new ProjectState { ProjectName = "Clinic" },
+                [new VendorRecord { SupplierName = "Supplier A", PackageScope = "Plumbing" }], vendors);
+            var item = new RfqItemRecord { BoqItemIds = [Guid.NewGuid()], ExportDescription = "PPR PN16 pipe 25 mm", Unit = "m", Quantity = 12,
+                Discipline = MepDiscipline.Mechanical, QuantityBreakdown = [new() { Location = "Level 1", BoqItemNumber = "1.1", Unit = "m", Quantity = 12 }] };
+            exporter.ExportRfq(new RfqRecord { Reference = "RFQ-001", Project = "Clinic", Discipline = MepDiscipline.Mechanical, Items = [item] },
+                null, Path.Combine(folder, "RFQ.xlsx"));
+            var basis = PricingBasisWorkbookIntegrator.Apply(vendors, new ProjectState { ProjectName = "Clinic" });
+            Assert.Equal(("INT", "USD"), (basis.CountryCode, basis.DefaultCurrency));
+            Assert.True(File.Exists(Path.Combine(folder, "Pricing Basis.xlsx")));
+        }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]
