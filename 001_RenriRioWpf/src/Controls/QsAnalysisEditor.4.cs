@@ -57,9 +57,9 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
             choice.SelectedIndex = 0;
             stack.Children.Add(choice);
             var quoteScope = new ComboBox { MinHeight=34,Margin=new Thickness(0,6,0,6) };
-            foreach (var value in new[] { (UnitRateCostScope.QuotedSupplyRate,L("Supply quotation","عرض توريد")),
-                (UnitRateCostScope.QuotedInstallationRate,L("Installation quotation","عرض تركيب")),
-                (UnitRateCostScope.QuotedSupplyAndInstallationRate,L("Combined supply and installation quotation","عرض توريد وتركيب شامل")) })
+            foreach (var value in new[] { (UnitRateCostScope.Supply,L("Supply quotation","عرض توريد")),
+                (UnitRateCostScope.Installation,L("Installation quotation","عرض تركيب")),
+                (UnitRateCostScope.Combined,L("Combined supply and installation quotation","عرض توريد وتركيب شامل")) })
                 quoteScope.Items.Add(new ComboBoxItem{Content=value.Item2,Tag=value.Item1});
             stack.Children.Add(Text(L("Select the actual quoted scope","حدد نطاق عرض السعر الفعلي"),12,false));
             stack.Children.Add(quoteScope);

@@ -94,9 +94,9 @@ public static class ExportWorkspaceInventory
                 "One workbook with the current Mechanical and Electrical breakdown sheets."));
         }
 
-        // Conflict and Unknown are reported as issues only; neither clears the integrity flag.
+        // Mismatch and Unknown are reported as issues only; neither clears the integrity flag.
         if (Core.UseCases.ProjectExportIdentity.Check(snapshot) is
-            Core.UseCases.ProjectIdentityAgreement.Conflict)
+            Core.UseCases.ProjectIdentityAgreement.Mismatch)
         {
             issues.Add(new Core.UseCases.ProjectDataMismatchException(
                 snapshot.QuantitySurvey.ProjectName, snapshot.ProjectName).Message);

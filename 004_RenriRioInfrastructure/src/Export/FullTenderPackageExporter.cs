@@ -166,7 +166,7 @@ public sealed class FullTenderPackageExporter(
             return completed;
         }
         var warnings = new List<string>();
-        if (ProjectExportIdentity.Check(state) == ProjectIdentityAgreement.LegacyMissing)
+        if (ProjectExportIdentity.Check(state) == ProjectIdentityAgreement.Unknown)
             warnings.Add("Legacy QS source project identity is unavailable. Review its source associations; no identity was inferred from names or paths.");
         var engine = new GlobalMepPricingContextEngine(state.QsProfile, state.PricingCurrency,
             projectId: state.ProjectId);

@@ -18,7 +18,7 @@ public enum ElectricalResourceKind { MulticoreCable, SingleCoreConductor, Contai
 /// Unspecified is the default, so a rate with no scope set reads as unknown rather than supply or
 /// installation.
 /// </summary>
-public enum UnitRateCostScope { Unspecified, Supply, Installation, Combined, InstalledWork, QuotedInstallationRate, QuotedSupplyAndInstallationRate, QuotedSupplyRate, SupplyOnly }
+public enum UnitRateCostScope { Unspecified, Supply, Installation, Combined }
 public enum ElectricalTopology { Radial, Star, Ring, DaisyChain, Loop, SharedBackbone }
 public enum ElectricalLengthBasis { Unverified, Measured, CircuitDerived, EngineerEstimate, Reference, AutoCad2D, Inferred, Map }
 public enum ElectricalMeasurement { Unresolved, DeviceOnly, SeparatelyMeasured, RouteNetwork, ManualPerUnit, Connectivity, Included, LinearWire, None }
@@ -26,7 +26,7 @@ public enum ComponentCostBucket { Material, Accessories, Equipment, Installation
 /// <summary>
 /// Fixed is the default kind.
 /// </summary>
-public enum AnalysisQuantityKind { Fixed, Calculated, RecommendedFactor, Constant, DerivedFormula, DrivenByEngineeringValue, Formula, NetPlan }
+public enum AnalysisQuantityKind { Fixed, Calculated, RecommendedFactor, NetPlan }
 /// <summary>
 /// ConfirmedZero is a separate state from QuantityMissing or RateMissing.
 /// </summary>

@@ -3,4 +3,4 @@ namespace RenriRio.Core.UseCases;
 /// <summary>
 /// NotApplicable is the default value, kept apart from Unknown.
 /// </summary>
-public enum ProjectIdentityAgreement { NotApplicable, Unknown, Match, Mismatch, LegacyMissing, Conflict }
+public enum ProjectIdentityAgreement { NotApplicable, Unknown, Match, Mismatch }

@@ -84,7 +84,7 @@ public static class QsAnalysisLibraryReader
                     string quantity=formulas.FirstOrDefault(f=>f.Cell==quantityCell)?.Expression??"";
                     // Component ids use the row offset from the header, so they shift if rows are
                     // inserted above.
-                    string type=Text(r,"C"); components.Add(new(id+"-"+(r-start).ToString(CultureInfo.InvariantCulture),new(type,""),label,Bucket(label),Text(r,"D"),quantityCell,"F"+r.ToString(CultureInfo.InvariantCulture),"G"+r.ToString(CultureInfo.InvariantCulture),quantity.Length==0?AnalysisQuantityKind.Constant:AnalysisQuantityKind.Formula,constants.GetValueOrDefault(quantityCell),quantity,false,type.Contains("wastage",StringComparison.OrdinalIgnoreCase)));
+                    string type=Text(r,"C"); components.Add(new(id+"-"+(r-start).ToString(CultureInfo.InvariantCulture),new(type,""),label,Bucket(label),Text(r,"D"),quantityCell,"F"+r.ToString(CultureInfo.InvariantCulture),"G"+r.ToString(CultureInfo.InvariantCulture),quantity.Length==0?AnalysisQuantityKind.Fixed:AnalysisQuantityKind.Calculated,constants.GetValueOrDefault(quantityCell),quantity,false,type.Contains("wastage",StringComparison.OrdinalIgnoreCase)));
                 }
                 // Version is the first 16 hex characters of the source hash, shared by every
                 // template in the workbook.

@@ -95,13 +95,13 @@ public sealed class DynamicTemplateCompiler
             var unit = d.Unit == "$boq" ? item.Identity.Unit : d.Unit;
             // A formula that parses as a plain number after substitution is a constant; a formula
             // that is only one factor driver is engineering-driven; everything else is derived.
-            var kind = decimal.TryParse(formula, NumberStyles.Number, CultureInfo.InvariantCulture, out var constant) ? AnalysisQuantityKind.Constant
-                : d.Drivers.Count == 1 && d.Drivers[0].Unit == "factor" && d.Formula == "{" + d.Drivers[0].Id + "}" ? AnalysisQuantityKind.DrivenByEngineeringValue : AnalysisQuantityKind.DerivedFormula;
+            var kind = decimal.TryParse(formula, NumberStyles.Number, CultureInfo.InvariantCulture, out var constant) ? AnalysisQuantityKind.Fixed
+                : d.Drivers.Count == 1 && d.Drivers[0].Unit == "factor" && d.Formula == "{" + d.Drivers[0].Id + "}" ? AnalysisQuantityKind.RecommendedFactor : AnalysisQuantityKind.Calculated;
             components.Add(new AnalysisComponent(d.Id, d.Id is "mech-main" or "elec-main" ? item.Family.Name : d.Label, d.Type, Enum.Parse<ComponentCostBucket>(d.Bucket), unit,
                 "E" + r, "F" + r, "G" + r, kind, constant, formula) with { Electrical = d.Electrical, Mechanical = d.Mechanical,
                     RequiresScopeDecision = d.ScopeReviewRequired,
                     RequiresPerBoqQuantityOverride = RequiresQuantityBasisReview(d, item.Identity.Unit),
-                    CommercialScope = d.Supply && !d.InstallationMaterial ? UnitRateCostScope.SupplyOnly : UnitRateCostScope.InstalledWork });
+                    CommercialScope = d.Supply && !d.InstallationMaterial ? UnitRateCostScope.Supply : UnitRateCostScope.Installation });
             formulas.Add(new(Cell: "E" + r, Expression: formula));
             formulas.Add(new(Cell: "G" + r, Expression: "E" + r + "*F" + r));
             // Rates start at zero and are filled in later per component row.
