@@ -55,7 +55,7 @@ public sealed class ComplexComponentRow : INotifyPropertyChanged {readonly BoqIt
  /// Base-price rows show their rate as the per-unit amount. Component rows show a value only when
  /// the component is Included or Provisional; otherwise "—".
  /// </summary>
- public string Amount{get{if(BaseProperty!=null)return Rate.ToString("N2");if(Component is not {Participation:EngineeringCostParticipation.Included or EngineeringCostParticipation.Provisional} c)return "—";
+ public string Amount{get{if(BaseProperty!=null)return Rate.ToString("N2");if(Component is not {Participation:EngineeringCostParticipation.IncludedInBoq or EngineeringCostParticipation.Provisional} c)return "—";
   // Per-unit components scale the row quantity by the item quantity, analysis components take the
   // analysis final value, and whole-item components use the row quantity as entered.
   decimal? quantity=c.UsesBoqQuantity?_item.Quantity*Quantity:c.UsesAnalysisQuantity?_item.EngineeringAnalysis?.FinalAppliedValue:Quantity;

@@ -197,8 +197,8 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         foreach (var component in _item.EngineeringAnalysis?.Components
             ?? Array.Empty<EngineeringCostComponent>())
         {
-            bool included = component.Participation == EngineeringCostParticipation.Add
-                || component.Participation == EngineeringCostParticipation.Replace && component.ReplacesBaseRate;
+            bool included = component.Participation == EngineeringCostParticipation.Additional
+                || component.Participation == EngineeringCostParticipation.IncludedInBoq && component.ReplacesBaseRate;
             if (_showDrafts ? !included : included) _rows.Add(new ComplexComponentRow(_item, component, _arabic));
         }
         for (int i = 0; i < _rows.Count; i++) _rows[i].Number = (i + 1).ToString("D2");

@@ -22,7 +22,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl
         var analysis = _item.EngineeringAnalysis;
         return analysis is null || !analysis.Components.Any(component =>
             component.ScopeId == scope.Id &&
-            component.Participation == EngineeringCostParticipation.Included);
+            component.Participation == EngineeringCostParticipation.IncludedInBoq);
     }
 
     private async Task SaveComponentAsync()
@@ -79,7 +79,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl
                 {
                     Name = _name.Text.Trim(), Kind = (EngineeringCostKind)_kind.SelectedItem!,
                     Participation = _existing?.Participation == EngineeringCostParticipation.Excluded
-                        ? EngineeringCostParticipation.Excluded : EngineeringCostParticipation.Included,
+                        ? EngineeringCostParticipation.Excluded : EngineeringCostParticipation.IncludedInBoq,
                     UsesBoqQuantity = _basis.SelectedIndex == 0,
                     UsesAnalysisQuantity = _basis.SelectedIndex == 2,
                     FixedQuantity = _basis.SelectedIndex == 2

@@ -16,20 +16,13 @@ public enum EngineeringCostKind
     Tools,
     Testing,
     Commissioning,
-    Accessory,
-    BaseSupply,
     EngineerFieldLabour,
-    Equipment,
     HseQaQcBimSurvey,
-    InspectionTestingCommissioning,
     Installation,
     MaterialWaste,
     Other,
     PpmProgram,
-    ServiceLabour,
-    TestCommission,
-    TestingCommissioning,
-    Testing_and_commissioning
+    ServiceLabour
 }
 
 /// <summary>
@@ -48,11 +41,8 @@ public enum EngineeringCostParticipation
     CoveredElsewhere,
     Excluded,
     ByOthers,
-    Add,
-    Included,
     IndirectIncluded,
-    Provisional,
-    Replace
+    Provisional
 }
 
 /// <summary>

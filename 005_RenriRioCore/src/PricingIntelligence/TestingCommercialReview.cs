@@ -13,7 +13,7 @@ public static class TestingCommercialReview
 {public const string Version="TC-1";
  public static TestingCommercialAssessment Assess(RenriRio.Core.Domain.BoqItem item,string country,string scope,Applicability testing,Guid?expectedProjectId=null){
   var cfg=item.CommercialTcConfiguration;
-  var costs=(item.EngineeringAnalysis?.Components??Array.Empty<EngineeringCostComponent>()).Where(c=>(c.Kind==EngineeringCostKind.Testing||c.Kind==EngineeringCostKind.Testing_and_commissioning)&&(c.Participation==EngineeringCostParticipation.Additional||(c.Participation==EngineeringCostParticipation.IncludedInBoq&&c.ReplacesBaseRate))&&(item.QsAppliedCosts?.SupersededComponents?.Contains(c.Id)!=true)).ToArray();
+  var costs=(item.EngineeringAnalysis?.Components??Array.Empty<EngineeringCostComponent>()).Where(c=>(c.Kind==EngineeringCostKind.Testing||c.Kind==EngineeringCostKind.Commissioning)&&(c.Participation==EngineeringCostParticipation.Additional||(c.Participation==EngineeringCostParticipation.IncludedInBoq&&c.ReplacesBaseRate))&&(item.QsAppliedCosts?.SupersededComponents?.Contains(c.Id)!=true)).ToArray();
   // Each explicit component is spread per unit of the item: quantity 4 at 25 on an item of
   // quantity 2 adds 50. Zero or negative item quantity yields 0 instead of dividing.
   decimal explicitValue=item.Quantity<=0?0:costs.Sum(c=>(RenriRio.Core.UseCases.EngineeringPriceAnalysisService.ComponentQuantity(item,c)??0)*c.UnitRate/item.Quantity);

@@ -117,14 +117,14 @@ public static class BreakdownCostFactorApplicator
             }
 
             // A component overlaps when it is Additional, or IncludedInBoq and replacing the base
-            // rate. Testing covers both TestingCommissioning and PpmProgram kinds.
+            // rate. Testing covers the Testing, Commissioning and PpmProgram kinds.
             var hasAcceptedComponent = (item.EngineeringAnalysis?.Components ?? Array.Empty<EngineeringCostComponent>()).Any(component =>
                     (component.Participation == EngineeringCostParticipation.Additional
                         || (component.Participation == EngineeringCostParticipation.IncludedInBoq
                             && component.ReplacesBaseRate))
                     && (factor == BreakdownCostFactor.SmallTools
                         ? component.Kind == EngineeringCostKind.Tools
-                        : component.Kind is EngineeringCostKind.TestingCommissioning or EngineeringCostKind.PpmProgram));
+                        : component.Kind is EngineeringCostKind.Testing or EngineeringCostKind.Commissioning or EngineeringCostKind.PpmProgram));
             if (hasAcceptedComponent)
             {
                 throw new InvalidOperationException(

@@ -144,7 +144,7 @@ public static class ScopeAddOnService
         var installationOnly = item.Engineering?.CommercialScope is CommercialScope.InstallationOnly or CommercialScope.LabourOnly;
         if (supplyOnly && component.Kind is EngineeringCostKind.Labour or EngineeringCostKind.Installation or EngineeringCostKind.Testing)
             throw new InvalidOperationException("A supply-only item cannot include installation labour.");
-        if (installationOnly && component.Kind == EngineeringCostKind.BaseSupply)
+        if (installationOnly && component.Kind == EngineeringCostKind.Material)
             throw new InvalidOperationException("An installation-only item cannot include supplied equipment/material.");
         // Multiple alternates are still allowed, but two enabled alternates of
         // the same component,kind must never be added together accidentally.
@@ -163,7 +163,7 @@ public static class ScopeAddOnService
         if (supplyOnly && component.Kind is EngineeringCostKind.Labour or EngineeringCostKind.Installation or EngineeringCostKind.Testing)
             throw new InvalidOperationException("This is supply-only scope. Resolve the commercial scope before adding installation or testing labour.");
         var installationOnly = item.Engineering?.CommercialScope is CommercialScope.InstallationOnly or CommercialScope.LabourOnly;
-        if (installationOnly && component.Kind == EngineeringCostKind.BaseSupply)
+        if (installationOnly && component.Kind == EngineeringCostKind.Material)
             throw new InvalidOperationException("This is installation/labour-only scope. Resolve the commercial scope before adding supplied equipment or material.");
         if (item.Engineering?.CommercialStatus is CommercialStatus.ByOthers or CommercialStatus.Excluded)
             throw new InvalidOperationException("The BOQ scope is excluded or by others.");

@@ -19,7 +19,7 @@ public static void Set(BoqItem item,string property,decimal rate)
  // additional component, or as an included one that replaces the base rate, so the same cost is
  // not counted twice. Setting it to zero is always allowed.
  if(property==nameof(BoqItem.TestingRate)&&rate>0&&item.EngineeringAnalysis is {} engineering
-  &&engineering.Components.Any(component=>component.Kind is EngineeringCostKind.InspectionTestingCommissioning or EngineeringCostKind.HseQaQcBimSurvey&&(component.Participation==EngineeringCostParticipation.Additional||component.Participation==EngineeringCostParticipation.IncludedInBoq&&component.ReplacesBaseRate)))
+  &&engineering.Components.Any(component=>component.Kind is EngineeringCostKind.Testing or EngineeringCostKind.Commissioning or EngineeringCostKind.HseQaQcBimSurvey&&(component.Participation==EngineeringCostParticipation.Additional||component.Participation==EngineeringCostParticipation.IncludedInBoq&&component.ReplacesBaseRate)))
   throw new InvalidOperationException("Testing is already priced as a component. Resolve the overlap before enabling its cost factor.");
  switch(property)
  {
