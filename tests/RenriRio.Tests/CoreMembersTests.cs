@@ -151,4 +151,18 @@ public sealed class CoreMembersTests
         Assert.Contains(marker, valve.Description);
         Assert.Equal(4, valve.Quantity);
     }
+
+    [Fact]
+    public void A_testing_rate_is_refused_when_a_testing_or_commissioning_component_is_already_priced()
+    {
+        var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Chilled water pump", Unit = "nr", Quantity = 1 };
+        TenderItemFactorService.Set(item, nameof(BoqItem.TestingRate), 0.02m);
+
+        item.EngineeringAnalysis = new EngineeringPriceAnalysis
+        {
+            Components = [new EngineeringCostComponent { Name = "Commissioning", Kind = EngineeringCostKind.Commissioning, Participation = EngineeringCostParticipation.Additional }]
+        };
+        Assert.Throws<InvalidOperationException>(() => TenderItemFactorService.Set(item, nameof(BoqItem.TestingRate), 0.02m));
+        TenderItemFactorService.Set(item, nameof(BoqItem.TestingRate), 0m);
+    }
 }
