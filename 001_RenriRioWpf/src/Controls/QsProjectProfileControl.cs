@@ -41,9 +41,9 @@ internal sealed class QsProjectProfileControl:UserControl
         var region=Input(basis.Region); var jurisdiction=Input(basis.Jurisdiction); var authority=Input(basis.Authority);
         var civil=Check(L("Associated civil work included","الأعمال المدنية المصاحبة مشمولة"),profile.Dynamic.DefaultScope.CivilIncluded); var architectural=Check(L("Associated architectural work included","الأعمال المعمارية المصاحبة مشمولة"),profile.Dynamic.DefaultScope.ArchitecturalIncluded);
         var stages=new WrapPanel(); List<(WorkStage Stage,CheckBox Box)> stageChoices=new();
-        // WorkStage.None is excluded from the choices, so it can never be saved as a selected
+        // WorkStage.Unclassified is excluded from the choices, so it can never be saved as a selected
         // stage.
-        foreach(var stage in Enum.GetValues<WorkStage>().Where(s=>s!=WorkStage.None)){var check=Check(arabic?WorkStageDisplayNames.Arabic(stage):WorkStageDisplayNames.English(stage),profile.WorkStages.Contains(stage));stageChoices.Add((stage,check));stages.Children.Add(check);}
+        foreach(var stage in Enum.GetValues<WorkStage>().Where(s=>s!=WorkStage.Unclassified)){var check=Check(arabic?WorkStageDisplayNames.Arabic(stage):WorkStageDisplayNames.English(stage),profile.WorkStages.Contains(stage));stageChoices.Add((stage,check));stages.Children.Add(check);}
         var association=new WrapPanel(); association.Children.Add(civil); association.Children.Add(architectural);
         stack.Children.Add(Section(L("EXECUTION BASIS","أساس التنفيذ"),L("Work stages and associated-work responsibility","مراحل العمل ومسؤولية الأعمال المصاحبة"),Field(L("Region / Emirate","المنطقة / الإمارة"),region),Field(L("Jurisdiction","الاختصاص المحلي"),jurisdiction),Field(L("Authority","الجهة المختصة"),authority),Wide(L("Default work stages","مراحل العمل الافتراضية"),stages),Wide("",association)));
         var codesSummary=new TextBlock{TextWrapping=TextWrapping.Wrap,Foreground=Brush("#315677"),FontSize=11.5};

@@ -38,7 +38,7 @@ public sealed record ImportedFileRow(
 public sealed record BreakdownFilterOption(string DisplayName, string? Query);
 
 /// <summary>
-/// A null Value means no work-stage filter; it differs from WorkStage.Unknown.
+/// A null Value means no work-stage filter; it differs from WorkStage.Unclassified.
 /// </summary>
 public sealed record WorkStageFilterOption(string DisplayName, WorkStage? Value);
 

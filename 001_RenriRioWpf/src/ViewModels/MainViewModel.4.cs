@@ -107,9 +107,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         new("Second Fix", WorkStage.SecondFix),
         new("Final Fix", WorkStage.FinalFix),
         new("Equipment", WorkStage.Equipment),
-        new("Testing & Commissioning", WorkStage.Testing),
+        new("Testing & Commissioning", WorkStage.TestingCommissioning),
         new("Mixed", WorkStage.Mixed),
-        new("Unclassified", WorkStage.Unknown)
+        new("Unclassified", WorkStage.Unclassified)
     ];
 
     public BreakdownPercentageEditor MechanicalPricing

@@ -199,7 +199,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         WorkStage.SecondFix => L("Second Fix", "المرحلة الثانية"),
         WorkStage.FinalFix => L("Final Fix", "المرحلة النهائية"),
         WorkStage.Equipment => L("Equipment", "المعدات"),
-        WorkStage.Commissioning => L("Testing & Commissioning", "الاختبار والتشغيل"),
+        WorkStage.TestingCommissioning => L("Testing & Commissioning", "الاختبار والتشغيل"),
         WorkStage.Mixed => L("Mixed", "مختلط"),
         _ => L("Unclassified", "غير مصنف")
     };

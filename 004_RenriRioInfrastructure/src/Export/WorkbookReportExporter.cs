@@ -579,7 +579,7 @@ public sealed class WorkbookReportExporter
     {
         // Two distinct stages are enough to decide, and an empty list also yields Unknown.
         var stages = items.Select(item => item.WorkStage).Distinct().Take(2).ToArray();
-        return stages.Length == 1 ? stages[0] : WorkStage.Unknown;
+        return stages.Length == 1 ? stages[0] : WorkStage.Unclassified;
     }
 
     private static XlsxSheet ExportValidationSheet(IReadOnlyList<OriginalBoqValidationRow> rows)

@@ -246,7 +246,7 @@ public sealed class BoqImportContextEnricher(IBoqSemanticAnalyzer analyzer)
                     ImportSemanticEvidence.ExceptionalSignature(item));
                 // Work stage is filled only when none is set, so an existing stage is never
                 // overwritten.
-                if (result.RowKind == "PricedItem" && item.WorkStage == WorkStage.None &&
+                if (result.RowKind == "PricedItem" && item.WorkStage == WorkStage.Unclassified &&
                     Enum.TryParse<WorkStage>(result.WorkStage, out var stage))
                     item.WorkStage = stage;
                 changed?.Invoke(current, item);

@@ -75,7 +75,7 @@ public sealed class QsAnalysisMatcher
    ["phase"]=Regex.Match(text,@"(?:[123]\s*(?:phase|ph)\b|ثلاثي\s*الأوجه)",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant).Value.ToUpperInvariant().Replace(" ",""),
    ["installation"]=Regex.Match(text,@"\b(?:buried|underground|surface mounted|concealed|embedded)\b",RegexOptions.IgnoreCase|RegexOptions.CultureInvariant).Value.ToUpperInvariant(),
    ["scope"]=profile.CommercialScope==CommercialScope.Unknown?"":profile.CommercialScope.ToString(),
-   ["stage"]=item.WorkStage==WorkStage.Unknown?"":item.WorkStage.ToString(),["description"]=NormalizeAlias(text)};
+   ["stage"]=item.WorkStage==WorkStage.Unclassified?"":item.WorkStage.ToString(),["description"]=NormalizeAlias(text)};
  }
  public static string NormalizeAlias(string value)=>TextNormalizer.Normalize(value.Normalize(NormalizationForm.FormKC));
  public static string Hash(string value)=>Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value)));

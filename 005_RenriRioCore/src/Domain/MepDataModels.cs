@@ -4,4 +4,4 @@ namespace RenriRio.Core.Domain;
 /// Unknown is the default discipline.
 /// </summary>
 public enum MepDiscipline { Unknown, Mechanical, Electrical, Mixed, Other, Civil, Structural, Architectural, Both, ExcludedAsbestos, Hvac, MechanicalHvac, MechanicalPlumbing, NonMep, Nonconforming, None, NotIdentified, OutOfScope, Plumbing, Power, PowerOverEthernet, ReviewRequired, Shared, Unclassified, Unresolved, Unspecified, Utilities, MixedServices, Electromechanical, MechanicalElectrical, MechanicalOrElectrical }
-public enum WorkStage { Unclassified, FirstFix, SecondFix, FinalFix, Equipment, TestingCommissioning, Mixed, Commissioning, None, OriginalScope, Testing, Unknown }
+public enum WorkStage { Unclassified, FirstFix, SecondFix, FinalFix, Equipment, TestingCommissioning, Mixed, OriginalScope }

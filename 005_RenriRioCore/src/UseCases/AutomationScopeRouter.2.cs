@@ -20,7 +20,7 @@ public static class AutomationScopeRouter
         // or unselected stage are routed to review.
         if (!AutomationWorkStageCatalog.All.All(configuration.SelectedWorkStages.Contains))
         {
-            if (item.WorkStage is WorkStage.Unknown or WorkStage.Mixed)
+            if (item.WorkStage is WorkStage.Unclassified or WorkStage.Mixed)
             {
                 return new(AutomationScopeDisposition.NeedsReview, ResolveSystem(item), "WORK_STAGE_REVIEW: the item stage is uncertain under the selected work stages.");
             }
@@ -256,7 +256,7 @@ public static class AutomationScopeRouter
                importSessionId,
                source.OriginalUnitRate,
                source.OriginalAmount,
-               source.SourceWorkStage == WorkStage.Unknown ? item.WorkStage : source.SourceWorkStage))
+               source.SourceWorkStage == WorkStage.Unclassified ? item.WorkStage : source.SourceWorkStage))
             .ToArray();
     }
 

@@ -409,7 +409,7 @@ public static partial class CanonicalItemConsolidator
                     ? source.OriginalUnit : item.Unit,
                 SourceSection = source.SourceSection.Length > 0 ? source.SourceSection : item.Section,
                 SourceDiscipline = source.SourceDiscipline == MepDiscipline.Unknown ? item.Discipline : source.SourceDiscipline,
-                SourceWorkStage = source.SourceWorkStage == WorkStage.Unknown ? item.WorkStage : source.SourceWorkStage
+                SourceWorkStage = source.SourceWorkStage == WorkStage.Unclassified ? item.WorkStage : source.SourceWorkStage
             };
         }
     }

@@ -79,7 +79,7 @@ public sealed record ImportSemanticEvidence(string ContentHash, BoqContextResult
                     item.ImportSemantics = matches[0];
                     // Work stage is filled only when still Unknown and the row is a priced item,
                     // so a stage set by the parser is never overwritten.
-                    if (item.WorkStage == RenriRio.Core.Domain.WorkStage.Unknown
+                    if (item.WorkStage == RenriRio.Core.Domain.WorkStage.Unclassified
                         && matches[0].Result.RowKind == "PricedItem"
                         && Enum.TryParse<RenriRio.Core.Domain.WorkStage>(matches[0].Result.WorkStage, out var stage))
                         item.WorkStage = stage;
@@ -109,7 +109,7 @@ public sealed record ImportSemanticEvidence(string ContentHash, BoqContextResult
                     .ToArray();
                 if (candidates.Length != 1) continue;
                 item.ImportSemantics = candidates[0];
-                if (item.WorkStage == WorkStage.Unknown
+                if (item.WorkStage == WorkStage.Unclassified
                     && candidates[0].Result.RowKind == "PricedItem"
                     && Enum.TryParse<WorkStage>(candidates[0].Result.WorkStage, out var stage)) item.WorkStage = stage;
             }
