@@ -59,7 +59,7 @@ internal static class ComplexAssemblyOutlines
         new(MepDiscipline.Electrical, "Cable & containment", "كابلات وحوامل",
         [M("Cable / containment", "m"), A("Supports"), A("Fixings"), A("Glands / lugs"), L(),
          new("Installation equipment", EngineeringCostKind.Plant, "h"), new("Testing", EngineeringCostKind.Testing, "Set")]),
-        new(MepDiscipline.None, "Lump sum assembly", "تحليل بند مقطوعية",
+        new(MepDiscipline.Unknown, "Lump sum assembly", "تحليل بند مقطوعية",
         [M("Materials", "Set"), A("Accessories"), L("Labour crew"), new("Equipment", EngineeringCostKind.Plant, "h"),
          new("Testing / commissioning", EngineeringCostKind.Testing, "Set")]),
     ];

@@ -227,7 +227,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         draft.Click += (_, _) => { _showDrafts = !_showDrafts; RefreshRows(); };
         menu.Items.Add(draft);
         foreach (var outline in ComplexAssemblyOutlines.All.Where(value =>
-            value.Discipline == _discipline || value.Discipline == MepDiscipline.Unspecified))
+            value.Discipline == _discipline || value.Discipline == MepDiscipline.Unknown))
         {
             MenuItem item = new();
             item.Header = L("Draft outline: ", "مسودة مكونات: ") + L(outline.En, outline.Ar);

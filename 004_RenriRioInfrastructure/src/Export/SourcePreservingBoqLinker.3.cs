@@ -115,7 +115,7 @@ internal static partial class SourcePreservingBoqLinker
             var extension = Path.GetExtension(sourcePath);
             // Both-discipline items are manual additions that need an OOXML package to write into.
             // A binary or unsupported source fails before any patching.
-            if (sourceRows.Any(p => p.Item.Discipline == MepDiscipline.Both) && !Supported.Contains(extension, StringComparer.OrdinalIgnoreCase))
+            if (sourceRows.Any(p => p.Item.Discipline == MepDiscipline.Mixed) && !Supported.Contains(extension, StringComparer.OrdinalIgnoreCase))
                 throw new InvalidDataException("Manual BOQ additions require an OOXML export destination (.xlsx/.xlsm). The original binary workbook has not been changed.");
             if (extension.Equals(".xls", StringComparison.OrdinalIgnoreCase) || extension.Equals(".xlsb", StringComparison.OrdinalIgnoreCase))
             {
@@ -234,7 +234,7 @@ internal static partial class SourcePreservingBoqLinker
                 {
                     // Both-discipline items are left out here and written by the manual overlay
                     // after the sheets. Rows are handled in ascending order.
-                    foreach (var sourceRowGroup in sheetGroup.Where(p => p.Item.Discipline != MepDiscipline.Both).GroupBy(p => p.Source.SourceRow).OrderBy(g => g.Key))
+                    foreach (var sourceRowGroup in sheetGroup.Where(p => p.Item.Discipline != MepDiscipline.Mixed).GroupBy(p => p.Source.SourceRow).OrderBy(g => g.Key))
                     {
                         OperationExecution.Checkpoint(cancellationToken);
                         // Progress is reported on the first row and then every 128 rows to limit

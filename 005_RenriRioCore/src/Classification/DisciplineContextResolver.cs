@@ -39,8 +39,7 @@ public static class DisciplineContextResolver
         if (sheet.Discipline is not Core.Domain.MepDiscipline.Unknown) return sheet with { Evidence = "sheet: " + sheet.Evidence };
         // A workbook-level MEP hint is not authoritative at row level; a mixed BOQ must
         // only start from Unknown until another explicit hierarchy source resolves it.
-        if (workbookDiscipline is Core.Domain.MepDiscipline.MixedServices or Core.Domain.MepDiscipline.Electromechanical
-            or Core.Domain.MepDiscipline.MechanicalElectrical or Core.Domain.MepDiscipline.MechanicalOrElectrical)
+        if (workbookDiscipline is Core.Domain.MepDiscipline.Mixed)
             return new DisciplineContext(workbookDiscipline, false, "workbook classification hint; row resolution required");
         // A single-discipline workbook hint is still returned as non-authoritative. Row headings
         // can override it.
@@ -120,8 +119,7 @@ public static class DisciplineContextResolver
     };
 
     private static Core.Domain.MepDiscipline NormalizeMep(Core.Domain.MepDiscipline value)
-        => value is Core.Domain.MepDiscipline.MixedServices or Core.Domain.MepDiscipline.Electromechanical
-            or Core.Domain.MepDiscipline.MechanicalElectrical or Core.Domain.MepDiscipline.MechanicalOrElectrical
+        => value is Core.Domain.MepDiscipline.Mixed
             ? Core.Domain.MepDiscipline.Other : value;
 
     private readonly record struct StructuralHeading(string Label, int? CsiMajor, bool NamedCsi, bool BareCsi, bool AlphaOrdinal);

@@ -98,7 +98,7 @@ public sealed record BoqCompleteCaptureAudit(
             var reviewedItem = reviewed[(c.Sheet, c.AnchorRow)];
             // Review outcomes that are not a mechanical or electrical discipline are marked as
             // excluded. Those candidates then persist as EXCLUDED instead of AMBIGUOUS_CANDIDATE.
-            var excluded = reviewedItem.DetectedDiscipline is MepDiscipline.NonMep or MepDiscipline.OutOfScope or MepDiscipline.ReviewRequired or MepDiscipline.Unclassified;
+            var excluded = reviewedItem.DetectedDiscipline is MepDiscipline.Other or MepDiscipline.OutOfScope or MepDiscipline.ReviewRequired or MepDiscipline.Unknown;
             return c with { FinalDiscipline = reviewedItem.DetectedDiscipline, ClassificationConfidence = reviewedItem.Confidence, ClassificationReason = reviewedItem.Reason, ExplicitNonMepExclusion = excluded, BoqItemId = null, BreakdownRateId = null };
         }).ToArray();
         // ToDictionary throws if two candidates share a sheet and anchor row, so anchors must be

@@ -3,5 +3,5 @@ namespace RenriRio.Core.Domain;
 /// <summary>
 /// Unknown is the default discipline.
 /// </summary>
-public enum MepDiscipline { Unknown, Mechanical, Electrical, Mixed, Other, Civil, Structural, Architectural, Both, ExcludedAsbestos, Hvac, MechanicalHvac, MechanicalPlumbing, NonMep, Nonconforming, None, NotIdentified, OutOfScope, Plumbing, Power, PowerOverEthernet, ReviewRequired, Shared, Unclassified, Unresolved, Unspecified, Utilities, MixedServices, Electromechanical, MechanicalElectrical, MechanicalOrElectrical }
+public enum MepDiscipline { Unknown, Mechanical, Electrical, Mixed, Other, Civil, Structural, Architectural, ExcludedAsbestos, Hvac, MechanicalHvac, MechanicalPlumbing, Nonconforming, NotIdentified, OutOfScope, Plumbing, Power, PowerOverEthernet, ReviewRequired, Shared, Unresolved, Utilities }
 public enum WorkStage { Unclassified, FirstFix, SecondFix, FinalFix, Equipment, TestingCommissioning, Mixed, OriginalScope }
