@@ -197,8 +197,8 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         foreach (var component in _item.EngineeringAnalysis?.Components
             ?? Array.Empty<EngineeringCostComponent>())
         {
-            bool included = component.Participation == EngineeringCostParticipation.Add
-                || component.Participation == EngineeringCostParticipation.Replace && component.ReplacesBaseRate;
+            bool included = component.Participation == EngineeringCostParticipation.Additional
+                || component.Participation == EngineeringCostParticipation.IncludedInBoq && component.ReplacesBaseRate;
             if (_showDrafts ? !included : included) _rows.Add(new ComplexComponentRow(_item, component, _arabic));
         }
         for (int i = 0; i < _rows.Count; i++) _rows[i].Number = (i + 1).ToString("D2");
@@ -227,7 +227,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         draft.Click += (_, _) => { _showDrafts = !_showDrafts; RefreshRows(); };
         menu.Items.Add(draft);
         foreach (var outline in ComplexAssemblyOutlines.All.Where(value =>
-            value.Discipline == _discipline || value.Discipline == MepDiscipline.Unspecified))
+            value.Discipline == _discipline || value.Discipline == MepDiscipline.Unknown))
         {
             MenuItem item = new();
             item.Header = L("Draft outline: ", "مسودة مكونات: ") + L(outline.En, outline.Ar);
