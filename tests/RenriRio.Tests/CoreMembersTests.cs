@@ -165,4 +165,26 @@ public sealed class CoreMembersTests
         Assert.Throws<InvalidOperationException>(() => TenderItemFactorService.Set(item, nameof(BoqItem.TestingRate), 0.02m));
         TenderItemFactorService.Set(item, nameof(BoqItem.TestingRate), 0m);
     }
+
+    [Fact]
+    public void A_scope_paragraph_under_a_heading_becomes_the_general_description_not_the_section()
+    {
+        var sheet = new WorkbookSheetData("BOQ", true,
+        [
+            Row(1, "Item", "Description", "Unit", "Qty", "Rate", "Amount"),
+            Row(2, "", "PLUMBING WORKS"),
+            Row(3, "", "All drainage pipes shall be supplied complete with fittings, supports, sleeves and testing as shown on the drawings."),
+            Row(4, "1", "Supply and install UPVC drainage pipe 110 mm", "m", "20", "10", "200")
+        ], "");
+        var candidate = new ScannedBoqCandidate(Guid.NewGuid(), Guid.NewGuid(),
+            new PackageFileCandidate("C:/tender/Plumbing.xlsx", "Plumbing.xlsx", "Plumbing.xlsx", ".xlsx", 1, DateTimeOffset.UtcNow),
+            new BoqClassificationResult(MepDiscipline.Mechanical, CandidateDecision.Accepted, 10, 0, 0, 10, ["BOQ"], []), DateTimeOffset.UtcNow);
+
+        var result = new BoqItemExtractor([]).Extract(new WorkbookData("C:/tender/Plumbing.xlsx", [sheet]), candidate, Guid.NewGuid());
+
+        var pipe = Assert.Single(result.Items, i => i.SourceRow == 4);
+        Assert.Contains("PLUMBING WORKS", pipe.Section);
+        Assert.DoesNotContain("shall be supplied", pipe.Section);
+        Assert.Contains("shall be supplied", pipe.GeneralDescription);
+    }
 }
