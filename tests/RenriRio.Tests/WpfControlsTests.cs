@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using RenriRio.Core.Domain;
+using RenriRio.Core.UseCases;
 using RenriRio.Wpf.Services;
 using Xunit;
 
@@ -42,5 +43,22 @@ public sealed class WpfControlsTests : IDisposable
         // A hand-edited value outside the choices reads back as the default.
         File.WriteAllText(PreferencesFile, """{"Language":0,"UndoSendSeconds":45}""");
         Assert.Equal(20, store.LoadUndoSendSeconds());
+    }
+
+    [Fact]
+    public void Quantity_sources_group_by_location_and_leave_duplicates_out()
+    {
+        var first = new SourceOccurrence(@"C:\boq\Tower A.xlsx", "Tower A.xlsx", "HVAC", 12, 10m, "1.1") { Location = "Level 1" };
+        var sameLevel = first with { SourceRow = 14, Quantity = 5m };
+        var untitled = new SourceOccurrence(@"C:\boq\Tower A.xlsx", "Tower A.xlsx", "HVAC", 20, 4m, "1.2") { Building = "Tower A", Floor = "Roof" };
+        var duplicate = first with { SourceRow = 30, Quantity = 7m, MepQuantityCounted = false };
+        var item = new QuantitySurveyRow(Guid.NewGuid(), "p", "Package", "1.1", "Duct", "m2", 20m, [first, sameLevel, untitled, duplicate]);
+
+        var trace = QuantitySurveyLocations.Create(item);
+
+        Assert.Equal([("Level 1", 15m, 2), ("Tower A / Roof", 4m, 1)], trace.Entries.Select(e => (e.Location, e.Quantity, e.Occurrences)));
+        Assert.Equal(19m, trace.SourceQuantity);
+        Assert.Equal(1m, trace.Difference);
+        Assert.Equal("Level 1; Tower A / Roof", QuantitySurveyLocations.Summary(item));
     }
 }
