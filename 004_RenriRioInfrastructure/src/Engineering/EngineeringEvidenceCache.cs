@@ -1,5 +1,6 @@
 using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
+using RenriRio.Core.UseCases;
 
 namespace RenriRio.Infrastructure.Engineering;
 

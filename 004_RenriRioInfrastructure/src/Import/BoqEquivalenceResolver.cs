@@ -7,7 +7,7 @@ namespace RenriRio.Infrastructure.Import;
 public sealed class BoqEquivalenceResolver
 {
     private IBoqSemanticAnalyzer? analyzer; private readonly Dictionary<string,BoqEquivalenceResult> cache;
-    public BoqEquivalenceResolver(IBoqSemanticAnalyzer? analyzer){this.analyzer=analyzer; cache=new();}
+    public BoqEquivalenceResolver(IBoqSemanticAnalyzer? analyzer=null){this.analyzer=analyzer; cache=new();}
     public int Requests{get;private set;} public int Sent{get;private set;} public int ValidatedResponses{get;private set;}
     public async Task ResolveAsync(IReadOnlyList<BoqItem> incoming, IEnumerable<BoqItem> previous, CancellationToken token)
     {
@@ -25,21 +25,21 @@ public sealed class BoqEquivalenceResolver
             if(matches.Count==0)continue;
             // Only the first match is compared. The cache key joins both canonical keys with a NUL
             // character.
-            Requests++; var rows=new List<(BoqItem,BoqItem,BoqEquivalenceInput,string)>{(item,matches[0],new(4,item.CanonicalKey,item.SafeEstimatorCode,item.AdjustmentKind?.ToString(),item.Description,identity.Unit,item.MaterialMap,item.Attributes,item.WorkStage,item.System,item.Zone,item.Level,item.Floor,matches[0].CanonicalKey,matches[0].SafeEstimatorCode,matches[0].AdjustmentKind?.ToString(),matches[0].Description,EngineeringItemUnderstanding.Describe(matches[0]).Unit,matches[0].MaterialMap,matches[0].Attributes,matches[0].WorkStage,matches[0].System,matches[0].Zone,matches[0].Level,matches[0].Floor),$"{item.CanonicalKey}\0{matches[0].CanonicalKey}")};
+            Requests++; var rows=new List<(BoqItem,BoqItem,BoqEquivalenceInput,string)>{(item,matches[0],new(item.Id.ToString("N"),item.Description,identity.Unit,item.GeneralDescription,matches[0].Description,matches[0].GeneralDescription),$"{item.CanonicalKey}\0{matches[0].CanonicalKey}")};
             foreach(var batch in Batches(rows.Where(x=>!cache.ContainsKey(x.Item4))))
             {
                 Sent++;
-                var results=await analyzer.AnalyzeAsync(batch.Select(x=>x.Item3).ToArray(),token).ConfigureAwait(false);
+                var results=await analyzer.CompareAsync(batch.Select(x=>x.Item3).ToArray(),token).ConfigureAwait(false);
                 foreach(var result in results)
                 {
-                    var row=batch[result.Index]; var verdict=result.EquivalenceVerdict?.Trim().ToLowerInvariant();
-                    // A negative answer is cached unless its normalized verdict is "not_required".
+                    var index=Array.FindIndex(batch,x=>x.Item3.SourceId==result.SourceId); if(index<0)continue;
+                    var row=batch[index]; var verdict=result.Decision?.Trim().ToLowerInvariant();
+                    // A negative answer is cached unless its verdict is "not_required".
                     // Such pairs are asked again on a later run.
-                    if(!result.IsOperationallyEquivalent){if(BoqSemanticState.NormalizeAdjustment(verdict)!="not_required")cache[row.Item4]=result;continue;}
-                    // Positive answers need confidence of at least 0.98, a verdict other than
-                    // "needs_review", and at least one source. Otherwise nothing is cached.
-                    if(result.Confidence<.98||verdict is null or "needs_review"||result.Sources.Count==0)continue;
-                    cache[row.Item4]=result;
+                    if(verdict!="equivalent"){if(verdict!="not_required")cache[row.Item4]=result;continue;}
+                    // Positive answers need confidence of at least 0.98. Otherwise nothing is cached.
+                    if(result.Confidence<.98)continue;
+                    cache[row.Item4]=result; ValidatedResponses++;
                 }
             }
         }

@@ -163,7 +163,7 @@ public static class CommercialSourceIntake
                 await using var existing = File.OpenRead(target);
                 var old = await SHA256.HashDataAsync(existing, token);
                 await using var copy = File.OpenRead(temporary);
-                if (!old.SequenceEqual(await SHA256.HashDataAsync(copy, token))) throw new InvalidDataException("An extracted source copy has changed. Select the original source for review; the cached file was not overwritten.");
+                if (!Enumerable.SequenceEqual(old, await SHA256.HashDataAsync(copy, token))) throw new InvalidDataException("An extracted source copy has changed. Select the original source for review; the cached file was not overwritten.");
             }
             else File.Move(temporary, target);
         }

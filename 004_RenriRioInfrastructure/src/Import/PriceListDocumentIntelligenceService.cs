@@ -59,7 +59,7 @@ public sealed class PriceListDocumentIntelligenceService : IPriceListDocumentInt
         var pagesInOrder=nativePages.Select(page=>digitalPages.TryGetValue(page.PageNumber,out var embedded)?embedded:ocrPages.TryGetValue(page.PageNumber,out var ocr)?ocr:page).ToArray();
         if(pagesInOrder.All(page=>page.Words.Count==0))throw new InvalidDataException("No readable text was found. Local document processing is unavailable for this source; review the Local Document Engine settings.");
         string extractedText=string.Join(Environment.NewLine,pagesInOrder.Select(page=>page.RawText));
-        var profile=CommercialPriceIntelligenceEngine.ClassifyDocument(sourceFile,sourceType,extractedText);
+        var profile=CommercialPriceIntelligenceEngine.ClassifyDocument(sourceFile,sourceType,extractedText,-1);
         LocalDocumentIntelligenceResult? local=_localIntelligence?.IsAvailable==true?_localIntelligence.AnalyzeDocument(DocumentContext(sourceFile,pagesInOrder,extractedText)):null;
         var documentProfile=MergeProfile(profile,local);
         // Requirement documents return before price extraction and are never written to the cache,
@@ -128,7 +128,7 @@ public sealed class PriceListDocumentIntelligenceService : IPriceListDocumentInt
     {
         // Pages are treated as stacked vertically. The box uses the first page's width and the
         // summed heights. Mean confidence is 0 when there are no words at all.
-        var first=pages.FirstOrDefault();return new(sourceFile,0,"DOCUMENT",string.Empty,text,string.Empty,string.Empty,Array.Empty<string>(),new DocumentBoundingBox(0,0,first?.Width??0,pages.Sum(page=>page.Height)),first?.Width??0,pages.Sum(page=>page.Height),pages.Any(page=>page.Provider.Contains("OCR",StringComparison.OrdinalIgnoreCase)),pages.SelectMany(page=>page.Words).Select(word=>word.Confidence).DefaultIfEmpty(0).Average());
+        var first=pages.FirstOrDefault();return new(sourceFile,0,"DOCUMENT",string.Empty,text,string.Empty,string.Empty,Array.Empty<string>(),new DocumentBoundingBox(0,0,first?.Width??0,pages.Sum(page=>page.Height)),first?.Width??0,pages.Sum(page=>page.Height),pages.Any(page=>page.Provider.Contains("OCR",StringComparison.OrdinalIgnoreCase)),pages.SelectMany(page=>page.Words).Select(word=>word.Confidence).DefaultIfEmpty(0).Average(),0m);
     }
     private static CommercialDocumentProfile MergeProfile(CommercialDocumentProfile deterministic,LocalDocumentIntelligenceResult? local)
     {

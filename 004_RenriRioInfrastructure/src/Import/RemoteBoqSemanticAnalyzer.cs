@@ -11,6 +11,10 @@ namespace RenriRio.Infrastructure.Import;
 
 public sealed partial class RemoteBoqSemanticAnalyzer : IBoqSemanticAnalyzer
 {
+    private readonly HttpClient _http;
+    private readonly Uri _endpoint;
+    private readonly Func<HttpClient, HttpRequestMessage, CancellationToken, Task>? _authorizeRequest;
+    private readonly string? _temporaryTestToken;
     public async Task<IReadOnlyList<BoqContextResult>> AnalyzeContextAsync(IReadOnlyList<BoqContextInput> items, CancellationToken token)
     {
         ValidateBatch(items.Select(x => x.SourceId), items.Count);
@@ -108,7 +112,7 @@ public sealed partial class RemoteBoqSemanticAnalyzer : IBoqSemanticAnalyzer
         // This check runs only after the whole body has been copied, so the 512 KiB limit rejects
         // the result but does not bound how much is buffered.
         if (buffer.Length > 512 * 1024) throw new InvalidDataException("Semantic classification response exceeds safe limit.");
-        buffer.Position = 0; return SemanticResponse.Parse(buffer.ToArray(), ids);
+        buffer.Position = 0; return BoqSemanticValidation.Parse(Encoding.UTF8.GetString(buffer.ToArray()), items);
     }
 
     private void ValidateSemanticModel(HttpResponseMessage response)
