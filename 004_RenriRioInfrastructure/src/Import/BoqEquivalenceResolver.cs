@@ -29,7 +29,9 @@ public sealed class BoqEquivalenceResolver
             foreach(var batch in Batches(rows.Where(x=>!cache.ContainsKey(x.Item4))))
             {
                 Sent++;
-                var results=await analyzer.CompareAsync(batch.Select(x=>x.Item3).ToArray(),token).ConfigureAwait(false);
+                // An analyzer that does not serve equivalence leaves the pairs unresolved.
+                IReadOnlyList<BoqEquivalenceResult> results;
+                try{results=await analyzer.CompareAsync(batch.Select(x=>x.Item3).ToArray(),token).ConfigureAwait(false);}catch(NotSupportedException){return;}
                 foreach(var result in results)
                 {
                     var index=Array.FindIndex(batch,x=>x.Item3.SourceId==result.SourceId); if(index<0)continue;
