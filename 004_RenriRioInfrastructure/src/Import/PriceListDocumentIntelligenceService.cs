@@ -59,6 +59,7 @@ public sealed class PriceListDocumentIntelligenceService : IPriceListDocumentInt
         var pagesInOrder=nativePages.Select(page=>digitalPages.TryGetValue(page.PageNumber,out var embedded)?embedded:ocrPages.TryGetValue(page.PageNumber,out var ocr)?ocr:page).ToArray();
         if(pagesInOrder.All(page=>page.Words.Count==0))throw new InvalidDataException("No readable text was found. Local document processing is unavailable for this source; review the Local Document Engine settings.");
         string extractedText=string.Join(Environment.NewLine,pagesInOrder.Select(page=>page.RawText));
+        // Rows are not read yet (-1): CanCommit is gated on the extracted rows further down.
         var profile=CommercialPriceIntelligenceEngine.ClassifyDocument(sourceFile,sourceType,extractedText,-1);
         LocalDocumentIntelligenceResult? local=_localIntelligence?.IsAvailable==true?_localIntelligence.AnalyzeDocument(DocumentContext(sourceFile,pagesInOrder,extractedText)):null;
         var documentProfile=MergeProfile(profile,local);
