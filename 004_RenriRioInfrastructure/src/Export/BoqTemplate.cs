@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace RenriRio.Infrastructure.Export;
@@ -10,17 +9,4 @@ internal static class BoqTemplate
 
     /// <summary>The first sheet named like a bill of quantities, or null when none is.</summary>
     public static string? FindSheetName(IEnumerable<string> sheetNames) => sheetNames.FirstOrDefault(name => BoqName.IsMatch(name));
-}
-
-/// <summary>Cell addresses as the package catalogue reads them.</summary>
-internal static class MasterPackageCatalog
-{
-    /// <summary>Row and column of an A1 address ("$C$12" or "C12"); null for anything else.</summary>
-    public static (int Row, int Column)? ParseCellAddress(string address)
-    {
-        var match = Regex.Match(address.Trim(), @"^\$?([A-Za-z]{1,3})\$?([0-9]{1,7})$", RegexOptions.CultureInvariant);
-        if (!match.Success) return null;
-        int column = match.Groups[1].Value.ToUpperInvariant().Aggregate(0, (n, ch) => n * 26 + ch - 'A' + 1);
-        return (int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture), column);
-    }
 }
