@@ -65,6 +65,10 @@ public sealed partial class ExportTests
         Assert.Equal(PricingBasisWorkbookIntegrator.SheetName, result.SheetName);
         Assert.Equal([PricingBasisWorkbookIntegrator.SheetName], QsWorkbookPackage.ReadSheetNames(basis));
         PricingBasisExternalReferences.VerifyOwner(basis, "Breakdown.xlsx");
+        BreakdownWorkbookArtifacts.Validate(breakdown, basis);
+        // The same basis does not belong to another breakdown.
+        File.Copy(breakdown, Path.Combine(folder, "Other.xlsx"));
+        Assert.Throws<IOException>(() => BreakdownWorkbookArtifacts.Validate(Path.Combine(folder, "Other.xlsx"), basis));
         using var book = QsWorkbookPackage.Open(basis);
         string part = book.Sheets.Single().XmlPath;
         string Text(string address) => book.Text(QsWorkbookPackage.Cell(book.Row(part, QsWorkbookPackage.AddressRow(address)), QsWorkbookPackage.Column(address)));
