@@ -619,70 +619,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         await RunBusyAsync(qs ? "Importing Quantity Survey BOQs" : "Importing Breakdown BOQs", async token =>
         {
             token.ThrowIfCancellationRequested();
-            _modelGate.Reset();
-            var owner = State;
-            // Keep the workspace query path available during the heavy pass.
-            StartImportPresentationSession();
-            OnQueryCatalogAvailable(BuildLocalQueryCatalog(paths, owner.LastExportFolder));
-            var result = await Task.Run(() =>
-            {
-                StopPerformanceMonitoring();
-                StartPerformanceMonitoring();
-                return _performanceMonitor.Measure(qs ? PerformanceWorkflow.QuantitySurvey : PerformanceWorkflow.Breakdown, () =>
-                {
-                var workingState = owner.Clone();
-                workingState.ProjectId = owner.ProjectId;
-                workingState.ProjectName = owner.ProjectName;
-                workingState.ProjectCode = owner.ProjectCode;
-                workingState.ClientName = owner.ClientName;
-                workingState.Notes = owner.Notes;
-                workingState.SelectedLanguage = owner.SelectedLanguage;
-                workingState.Scope = owner.Scope;
-                workingState.ExportQsMode = qs;
-                var discipline = MapDiscipline(_mechanicalImportLane ?? DisciplineLane);
-                return _importCoordinator.Import(workingState, qs, paths,
-                    discipline, _importCoordinator.NextBatchId(owner),
-                    auditFile: item => item with
-                    { Sheet = DisplaySheetName(discipline ?? MepDiscipline.Mechanical, item.Sheet) });
-                });
-            }, token);
-            _blockRead.ApplyImports(state => result);
-
-            var preparedCollections = pricing
-                ? await PrepareImportedCollectionsAsync(owner, token)
-                : null;
-            var preparedProject = State;
-            await CommitImportAsync(owner, preparedProject, preparedCollections,
-                lease: null, token);
-            // Mark the handoff before publishing UI events.  A post-commit
-            // navigation failure must not mislabel a completed, persisted import
-            // as destroyed project data.
-            _importHandoffCommitted = true;
-
-            if (preparedCollections is not null)
-                ReloadCollections(preparedCollections);
+            // The dropped sources go through the program's one import path: scan, the commercial
+            // processing lease, extraction, the verified commit and the UI projection.
+            completed = await ImportSourcePathsAsync(paths, qs, quickDrop, mode, pricing, token);
+            if (!completed) return;
             if (pricing)
             {
                 OnPropertyChanged(nameof(ImportedFiles));
-                RecalculateChangedSheetPricing(result.PricingChangedSheets
-                    .Select(name => DisplaySheetName(MepDiscipline.Mechanical, name))
-                    .Concat(result.PricingChangedSheets
-                        .Select(name => DisplaySheetName(MepDiscipline.Electrical, name))));
                 RaiseSummary();
             }
-
-            if (qs)
-            {
-                OnQueryCatalogAvailable(BuildLocalQueryCatalog(paths, owner.LastExportFolder));
-                QuantitySurveyChanged?.Invoke(this, EventArgs.Empty);
-                StartImportPresentationSession(true);
-            }
-            RecalculateExportEligibility();
-
-            foreach (var warning in result.Warnings)
-                Append(result.Warnings, warning);
-            completed = true;
-            Status = qs ? L("QS BOQ Ready for Report", "مقايسة الكميات جاهزة للتقرير") : L("Priced BOQ Ready", "المقايسة المسعرة جاهزة");
+            RefreshExportEligibility();
         }, false, null, true);
         // Attach deferred work only after the serialized import commit above.
         // A persistence failure must leave the previous verified edits untouched.

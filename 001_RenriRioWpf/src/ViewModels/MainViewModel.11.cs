@@ -16,6 +16,7 @@ using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Threading;
 using RenriRio.Core.Analysis;
+using RenriRio.Core.PricingIntelligence;
 using RenriRio.Infrastructure.Analysis;
 using RenriRio.Core;
 using RenriRio.Core.Diagnostics;
@@ -72,7 +73,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         // Syncs without recalculation or reapplying the project adjustment, so the captured
         // snapshot reflects current edits without repricing them.
-        SyncState(recalc:false,reapplyProjectAdjustment:false);
+        SyncState(notifySummary:false);
         return ExportWorkspaceInventory.Capture(State,includeExports:true);
     }
 
@@ -363,7 +364,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         => RunBreakdownEditAsync(L("Combining matching BOQ items",
             "دمج بنود المقايسة المتطابقة"),()=>
         {
-            SyncState(recalc:false);
+            SyncState(notifySummary:false);
             var requested=selected.Select(i=>i.Id).ToHashSet();
             // Selected items are re-resolved against current state by id. Any id no longer present
             // in this discipline rejects the whole selection.
@@ -391,7 +392,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 // recorded and no status is shown.
                 if(PricingCombinationService.Uncombine(State,id))
                 {
-                    RefreshPricingProjection(rebuildKeys:true,recalculate:false);
+                    RefreshPricingProjection();
                     RecordBreakdownEdit(new(discipline,BreakdownEditKind.Combined,
                         Array.Empty<IndexedBreakdownItem>(),
                         PricingCombinationChange:new([group],false)));
@@ -409,7 +410,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 PricingCombinationService.CombineDirected(State,
                     items.Select(i=>i.Id).ToArray(),items[0].Id,
                     null,System.Environment.UserName)];
-            RefreshPricingProjection(rebuildKeys:true,recalculate:false);
+            RefreshPricingProjection();
             RecordBreakdownEdit(new(discipline,BreakdownEditKind.Combined,
                 Array.Empty<IndexedBreakdownItem>(),
                 PricingCombinationChange:new(groups,true)));
@@ -443,7 +444,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private async Task TogglePricingCombinationCoreAsync(MepDiscipline discipline,
         IReadOnlyList<BoqItem> selection, Guid? targetId=null, decimal? replacement=null)
     {
-        SyncState(recalc:false);
+        SyncState(notifySummary:false);
         HashSet<Guid> requested=selection.Select(i=>i.Id).ToHashSet();
         BoqItem[] items=(discipline==MepDiscipline.Mechanical?State.MechanicalItems:
             State.ElectricalItems).Where(i=>requested.Contains(i.Id)).ToArray();
@@ -465,13 +466,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     "The combined group is no longer available",
                     "مجموعة الدمج لم تعد متاحة");
             if(PricingCombinationService.Uncombine(State,existingGroup)){
-                RefreshPricingProjection(rebuildKeys:true,recalculate:false);
+                RefreshPricingProjection();
                 try{await SaveStateAsync();}
                 catch{
                     // If the save fails, the removed group is reapplied so memory matches the
                     // stored state. The edit is then not recorded for undo.
                     PricingCombinationService.Reapply(State,group,System.Environment.UserName);
-                    RefreshPricingProjection(rebuildKeys:true,recalculate:false);
+                    RefreshPricingProjection();
                     throw;
                 }
                 RecordBreakdownEdit(new(discipline,BreakdownEditKind.Combined,
@@ -488,14 +489,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             PricingCombinationService.CombineDirected(State,
                 items.Select(i=>i.Id).ToArray(),targetId ?? items[0].Id,
                 replacement,Environment.UserName)];
-        RefreshPricingProjection(rebuildKeys:true,recalculate:false);
+        RefreshPricingProjection();
         try{await SaveStateAsync();}
         catch{
             // A failed save undoes the new groups in reverse creation order before rethrowing.
             // Nothing is added to the undo history.
             foreach(PricingCombination group in groups.Reverse())
                 PricingCombinationService.Uncombine(State,group.Id);
-            RefreshPricingProjection(rebuildKeys:true,recalculate:false);
+            RefreshPricingProjection();
             throw;
         }
         RecordBreakdownEdit(new(discipline,BreakdownEditKind.Combined,

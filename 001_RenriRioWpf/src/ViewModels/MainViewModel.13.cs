@@ -376,7 +376,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         { cancellationToken.ThrowIfCancellationRequested(); return Task.CompletedTask; }
     }
 
-    private sealed partial class ExplicitBoqFiles(string[] paths) : IPackageFileEnumerator
+    private sealed class ExplicitBoqFiles(string[] paths) : IPackageFileEnumerator
     {
         /// <summary>
         /// Files come from an explicit list, so the scan always reports a single folder. The file

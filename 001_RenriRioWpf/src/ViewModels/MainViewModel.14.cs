@@ -25,15 +25,6 @@ namespace RenriRio.Wpf.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
-    private sealed class ExplicitBoqFiles : IPackageFileEnumerator
-    {
-        public async IAsyncEnumerator<PackageFileCandidate> GetAsyncEnumerator(
-            CancellationToken cancellationToken = default)
-        {
-            yield break;
-        }
-    }
-
     private sealed class PreparedImportedCollections
     {
         private readonly ProjectState owner;

@@ -50,7 +50,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             // The state is synced before it is captured, so the inventory and the original used
             // for the commit reflect the latest tender summary.
-            SyncState(refreshTenderSummary: true);
+            SyncState(notifySummary: true);
             var original = State;
             var inventory = ExportWorkspaceInventory.Capture(original, includeUserReviewDecisions: true);
             var extractor = new BoqItemExtractor(_taxonomy);

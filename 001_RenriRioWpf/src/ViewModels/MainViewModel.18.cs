@@ -13,17 +13,15 @@ namespace RenriRio.Wpf.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
-    public event PropertyChangedEventHandler? PropertyChanged;
-
     private BreakdownExportResult ExportStagedQsBreakdown(QsExportPlan plan, string staging, CancellationToken token) =>
         _reports.ExportQsBreakdown(plan, Path.Combine(staging, "MEP Breakdown.xlsx"), null, null, false, token, null, true, null, null);
 
     private async Task<bool> ImportSourcePathsAsync(string[] paths, bool qs, bool quickDrop, ImportWorkflowMode mode, bool pricing, CancellationToken token)
     {
-        SyncState(financialMutation: true, topologyMutation: false);
+        SyncState(true, false);
         var preImportState = State;
         using var firewall = ItemDisciplineFirewall.BeginImportEvaluation();
-        using var progress = CreateScanProgress(token, preserveBufferedMilliseconds: 100);
+        using var progress = CreateScanProgress(token);
         ProjectState staged;
         using (PipelineTiming.Measure("Import snapshot capture"))
             staged = ExportWorkspaceInventory.Capture(preImportState, true);

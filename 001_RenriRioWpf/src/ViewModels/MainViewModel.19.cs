@@ -45,8 +45,8 @@ public sealed partial class MainViewModel
         before.ElectricalItems = shadow.ElectricalItems;
         before.PricingCombinations = shadow.PricingCombinations;
         before.BreakdownTree = null;
-        try { RefreshPricingProjection(preserveScroll:true, selectFirst:true); await SaveStateAsync(); }
-        catch { before.MechanicalItems = beforeMechanical; before.ElectricalItems = beforeElectrical; before.PricingCombinations = beforePricing; before.BreakdownTree = beforeTree; RefreshPricingProjection(preserveScroll: true, selectFirst: true); throw; }
+        try { RefreshPricingProjection(clearSelection: false); await SaveStateAsync(); }
+        catch { before.MechanicalItems = beforeMechanical; before.ElectricalItems = beforeElectrical; before.PricingCombinations = beforePricing; before.BreakdownTree = beforeTree; RefreshPricingProjection(clearSelection: false); throw; }
         RecordBreakdownEdit(new(discipline, BreakdownEditKind.Combined, [], null, null, null, null, null, null, new PricingCombinationChange(combinations, true), null, null, null, null));
         int count=combinations.Sum(g=>g.Members.Count);
         Status = BreakdownEditFeedback = L($"Combined {count:N0} items into {combinations.Count:N0} groups. Other items retained. Undo is available.", $"تم دمج {count:N0} بند في {combinations.Count:N0} مجموعة مع الاحتفاظ بباقي البنود. التراجع متاح.");

@@ -40,7 +40,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var source = discipline == MepDiscipline.Mechanical ? MechanicalItems : ElectricalItems;
         DisciplineIntegrityGuard.ValidateCollection(source, discipline);
         var oldVat = editor.Model.VatRate;
-        var targets = source.Where(i => i.Discipline == discipline && i.ItemType == PricingItemType.Normal && !string.Equals(i.Section, "PC Sum", StringComparison.OrdinalIgnoreCase)).ToArray();
+        var targets = source.Where(i => i.Discipline == discipline && !string.Equals(i.Section, "PC Sum", StringComparison.OrdinalIgnoreCase)).ToArray();
         // Captures the editor's current percentages before they are overwritten, since they are
         // the old rates passed to the applicator and the values restored on failure.
         var currentPercentages = fields.ToDictionary(field => field.Key, field => (decimal)(typeof(BreakdownPercentageEditor).GetProperty(field.Key)!.GetValue(editor) ?? 0m));
@@ -118,6 +118,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             item.NotifyEngineeringChanged();
         State.Logs.Add(new OperationLog(DateTimeOffset.UtcNow, "COST_FACTORS", "APPLIED", $"{discipline}|{scope}|{system}|{Environment.UserName}"));
         await SaveStateAsync();
+
+        // A submitted expression that differs from the remembered one counts as a change even when
+        // the percentage is the same.
+        bool NumericInputsDiffer(string key) => numericInputs != null &&
+            (numericInputs.TryGetValue(key, out var next) ? !previousInputs.TryGetValue(key, out var prior) || prior != next : previousInputs.ContainsKey(key));
     }
     /// <summary>
     /// Applies a verified library rate to one item owned by this project, either as the final unit

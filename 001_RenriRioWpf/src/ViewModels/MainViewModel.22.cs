@@ -17,7 +17,7 @@ namespace RenriRio.Wpf.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
-    private async Task UndoBreakdownEditAsync()
+    private async Task UndoBreakdownEditCoreAsync()
     {
         if (_undoBreakdownEdits.Count == 0) return;
         var transaction = _undoBreakdownEdits[^1];

@@ -63,7 +63,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private BreakdownPercentageEditor _electricalPricing = new(MepDiscipline.Electrical, new DisciplinePricingDefaults());
     private ProjectState _state = new();
     public ObservableCollection<CustomBreakdownTemplateDefinition> CustomBreakdownTemplates { get; } = [];
-    private IReadOnlyList<string> _exportWorkspaceWarnings = [];
     public ImportBoqsSession ImportSession { get; } = new();
     private readonly Stopwatch _operationProgressClock = Stopwatch.StartNew();
     private string _lastOperationProgressStage = string.Empty;

@@ -152,7 +152,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             // The outgoing project is synced and saved before the store points at the new project;
             // reversing the order would write the old state into the new project.
-            SyncState(persistSettings: true, notifySummary: true);
+            SyncState(notifySummary: true);
             await _store.SaveAsync(State);
             _store.UseProject(project.ProjectId);
             var loadedState = await _store.LoadAsync();

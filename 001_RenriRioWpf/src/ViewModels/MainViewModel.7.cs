@@ -241,5 +241,5 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         => RunBreakdownEditAsync(L("Undoing Breakdown action...", "جارٍ التراجع عن إجراء تحليل الأسعار..."), UndoBreakdownEditCoreAsync);
 
     private Task RedoBreakdownEditAsync()
-        => RunBreakdownEditAsync(L("Redoing Breakdown action...", "جارٍ إعادة إجراء تحليل الأسعار..."), RedoBreakdownEditCoreAsync);
+        => RunBreakdownEditAsync(L("Redoing Breakdown action...", "جارٍ إعادة إجراء تحليل الأسعار..."), RedoBreakdownChangeAsync);
 }

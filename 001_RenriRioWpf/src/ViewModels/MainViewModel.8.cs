@@ -54,7 +54,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             if (pricingCombination.Groups.All(g => g.BulkPositions is not null))
             {
                 PricingCombinationService.ApplyBulk(State, pricingCombination.Groups, resultingState);
-                RefreshPricingProjection(combinatorRequired: true, recalculateTotals: true);
+                RefreshPricingProjection();
                 return;
             }
             // Uncombining walks the groups in reverse so later combinations are taken apart before
@@ -65,7 +65,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             else
                 foreach (var combination in pricingCombination.Groups.Reverse())
                     PricingCombinationService.Uncombine(State, combination.Id);
-            RefreshPricingProjection(combinatorRequired: true, recalculateTotals: false);
+            RefreshPricingProjection();
             return;
         }
         if (transaction.TenderChanges is { } tenderChanges)
@@ -405,7 +405,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             // Completion is reported here only for operations that are not imports, and for
             // exports only once the export workspace has completed.
             if (!importOperation && (!IsExportOperationActive || ExportWorkspaceOperationCompleted))
-                ReportOperationProgress(Status, ProgressDetail, 100, completed: true);
+                ReportOperationProgress(Status, ProgressDetail, 100, force: true);
         }
         catch (OperationCanceledException)
         {

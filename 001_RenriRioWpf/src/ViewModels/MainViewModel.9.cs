@@ -168,9 +168,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// </summary>
     private HashSet<WorkStage> SelectedImportStages()
     {
-        // Ensures a configuration exists and is normalised before its selected stages are read.
+        // Ensures a configuration exists before its selected stages are read.
         State.AutomationConfiguration ??= TenderAutomationConfiguration.CreateDefault();
-        State.AutomationConfiguration.Normalize();
         var selected = State.AutomationConfiguration.SelectedWorkStages.ToHashSet();
         return AutomationWorkStageCatalog.All.All(selected.Contains) ? [] : selected;
     }
@@ -376,7 +375,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 source.Quantity,
                 source.ItemNumber,
                 source.ImportBatchId,
-                Canonical: CanonicalMepItemEngine.SourceIdentity(source.SourceFile, source.SourceSheet, source.SourceRow),
+                SourceIdentity: CanonicalMepItemEngine.SourceIdentity(source.SourceFile, source.SourceSheet, source.SourceRow),
                 ContentFingerprint: CanonicalMepItemEngine.ContentFingerprint(
                     source.Description,
                     source.Unit,

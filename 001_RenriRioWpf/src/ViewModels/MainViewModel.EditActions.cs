@@ -20,7 +20,7 @@ public sealed partial class MainViewModel
                 BoqItem item => item.CopyForAnalysisWithoutSource(),
                 _ => null!
             }).Where(v => null != v));
-        SyncState(financialMutation: false, topologyMutation: true);
+        SyncState(false, true);
         // Apply changes State directly and returns the transaction that Restore needs to reverse
         // it.
         var transaction = await Task.Run(() => ManualItemManagement.Apply(State, index, batch, token));

@@ -53,10 +53,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (IsBusy || string.IsNullOrWhiteSpace(State.RootFolder) || paths.Length == 0) return false;
         if (!RequestCommercialFeature(CommercialFeature.NewProcessing)) return false;
         var completed = false; activeBoqDropInProgress = true;
-        // Counts the drop as complete when nothing was attempted, at least one package was added,
-        // or every attempted package was a duplicate. A drop where every attempt failed returns
-        // false.
-        try { await RunBusyAsync("Importing dropped BOQs", async ct => { var r = await AddingPackagesFromActiveAsync(paths, ct); completed = r.Attempted == 0 || r.Added > 0 || r.Duplicates == r.Attempted; }, reportsProgress:false, beginTransaction:true); }
+        // The drop goes through the program's one import path into the active project; it counts
+        // as complete once that import finished.
+        try { await RunBusyAsync("Importing dropped BOQs", async ct => { completed = await ImportSourcePathsAsync(paths, false, quickDrop, ImportWorkflowMode.Breakdown, true, ct); }, importOperation:true); }
         finally { activeBoqDropInProgress = false; }
         return completed;
     }
@@ -72,10 +71,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private Guid _engineeringDependencyProject;
     private bool _engineeringWatching;
     private readonly CustomBreakdownTemplateService _customTemplates;
-    private bool _earnedOutputInProgress;
-    private bool _exportOperationActive;
     private string? _exportDockRequestedFolder;
-    private Guid? _exportWarningsProject;
     private Guid? _quantityPresentationProject;
     private TaskCompletionSource? _importCompletion;
     bool _changingImportSession; long _importGeneration; private bool _isCancellationRequested;
@@ -177,7 +173,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     internal void DeleteEmptyBreakdownFamilies(MepDiscipline discipline, IReadOnlySet<string> selected) {
         RequireProductiveAccess();
         if (IsBusy || selected.Count == 0) return;
-        SyncState(modelEditsOnly: true);
+        SyncState(notifySummary: false);
         var preview = BreakdownManualOrdering.RemoveEmptyFamilies(State, discipline, selected);
         if (!_ui.Confirm(L($"Delete {selected.Count} empty family folder(s)?", $"حذف {selected.Count} مجلد عائلة فارغ؟"),
             L("Delete selected", "حذف المحدد"))) return;

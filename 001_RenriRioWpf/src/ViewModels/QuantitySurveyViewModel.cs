@@ -145,7 +145,7 @@ public sealed class QuantitySurveyViewModel : INotifyPropertyChanged
     public string ProjectName { get => _projectName; set { _projectName = value; Changed(); } }
     public string SaveLocation { get => _saveLocation; set { _saveLocation = value; Changed(); Changed(nameof(CanGenerate)); } }
     public string Status { get => _status; set { if (_status == value) return; _status = value; Changed(); Changed(nameof(StatusPresentation)); } }
-    public OperationalStatusPresentation StatusPresentation => OperationalStatusPresentation.Create(Status, busy: IsBusy, arabic: Arabic);
+    public OperationalStatusPresentation StatusPresentation => OperationalStatusPresentation.Create(Status, string.Empty, busy: IsBusy, arabic: Arabic);
     public string Search { get => _search; set { if (_search == value) return; _search = value; Changed(); Changed(nameof(HasActiveFilters)); RebuildRows(); } }
     public string UnitFilter { get => _unit; set { _unit = value ?? ""; Changed(); Changed(nameof(HasActiveFilters)); RebuildRows(); } }
     /// <summary>
