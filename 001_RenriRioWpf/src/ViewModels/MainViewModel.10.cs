@@ -747,7 +747,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     ReloadCollections();
                     _engineeringDependencyProject = Guid.Empty;
                     _costVersionKey = string.Empty;
-                    RecalculateExportEligibility();
+                    RefreshExportEligibility();
                     PriceReview.ItemsChanged();
                     throw new InvalidOperationException(
                         L("The reviewed source could not be saved. Manual items and source-partition metadata were not added.",
@@ -757,7 +757,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 ReloadCollections();
                 _engineeringDependencyProject = Guid.Empty;
                 _costVersionKey = string.Empty;
-                RecalculateExportEligibility();
+                RefreshExportEligibility();
                 PriceReview.ItemsChanged();
                 await _partitions.DisposeAsync();
                 _partitions = await _partitionRegistries.CloseAndClaimAsync(

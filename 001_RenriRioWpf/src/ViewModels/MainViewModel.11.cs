@@ -154,7 +154,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // State while it is being swapped.
         ProjectState project=State;
         return Task.Run(()=>Core.PricingIntelligence.PricingContextImpactService.Preview(
-            project,proposed,cancellationToken:token),token);
+            project,proposed,token:token),token);
     }
 
     internal Core.PricingIntelligence.PricingChangeImpact? LastPricingImpact { get; private set; }
@@ -395,7 +395,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     RefreshPricingProjection();
                     RecordBreakdownEdit(new(discipline,BreakdownEditKind.Combined,
                         Array.Empty<IndexedBreakdownItem>(),
-                        PricingCombinationChange:new([group],false)));
+                        PricingCombination:new([group],false)));
                     Status=L("Combined pricing group restored to original rates.",
                         "تم فك مجموعة التسعير واستعادة الأسعار الأصلية.");
                     BreakdownEditFeedback=L(
@@ -413,7 +413,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             RefreshPricingProjection();
             RecordBreakdownEdit(new(discipline,BreakdownEditKind.Combined,
                 Array.Empty<IndexedBreakdownItem>(),
-                PricingCombinationChange:new(groups,true)));
+                PricingCombination:new(groups,true)));
             int affected=groups.Sum(group=>group.Members.Count);
             Status=groups.Count==1
                 ?L($"Combined {affected:N0} BOQ items · quantity {groups[0].Quantity(State):N2} {groups[0].Unit}",
@@ -477,7 +477,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 }
                 RecordBreakdownEdit(new(discipline,BreakdownEditKind.Combined,
                     Array.Empty<IndexedBreakdownItem>(),
-                    PricingCombinationChange:new([group],false)));
+                    PricingCombination:new([group],false)));
                 Status = L("Combined pricing group restored to original rates.",
                     "تم فك مجموعة التسعير واستعادة الأسعار الأصلية.");
                 BreakdownEditFeedback = L("Uncombined safely · Undo is available.",
@@ -501,7 +501,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
         RecordBreakdownEdit(new(discipline,BreakdownEditKind.Combined,
             Array.Empty<IndexedBreakdownItem>(),
-            PricingCombinationChange:new(groups,true)));
+            PricingCombination:new(groups,true)));
         int affected=groups.Sum(group=>group.Members.Count);
         Status=groups.Count==1
             ?L($"Combined {affected:N0} BOQ items · quantity {groups[0].Quantity(State):N2} {groups[0].Unit}",

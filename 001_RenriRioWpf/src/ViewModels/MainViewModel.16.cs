@@ -19,22 +19,12 @@ namespace RenriRio.Wpf.ViewModels;
 
 public sealed partial class MainViewModel : INotifyPropertyChanged
 {
-    private async Task AllFullTenderPackageAsync()
+    /// <summary>
+    /// The full MEP tender package into the chosen folder, run inside RunExportAsync, which shows
+    /// the progress and takes the cancellation.
+    /// </summary>
+    private async Task AllFullTenderPackageAsync(string destination, CancellationToken token)
     {
-        var project = State;
-        // An empty bill of quantities is rejected before any dialog, with a suggestion to add
-        // items.
-        if (project.BoqItems.Count == 0) { Status = "Nothing to export"; ShowAddItemsSuggestion(L("Full MEP Tender Package", "الحزمة الكاملة لعطاء MEP")); return; }
-        var options = new FolderPickerOptions { Title = L("Export Full MEP Tender Package", "تصدير الحزمة الكاملة لعطاء MEP"), DefaultFolder = project.LastExportFolder, InitialDirectory = string.IsNullOrWhiteSpace(project.LastImportFilePath) ? AppDomain.CurrentDomain.BaseDirectory : Path.GetDirectoryName(project.LastImportFilePath), UseDefaultIfInvalid = true, MultiSelect = false };
-        // Cancelling the picker returns before any progress UI starts, so there is nothing to end.
-        var destination = FileDialogService.SelectFolder(options); if (destination is null) return;
-        Status = L("Exporting full MEP tender package...", "جارٍ تصدير الحزمة الكاملة لعطاء MEP...");
-        BeginOperationProgress(L("Preparing tender package", "جارٍ تحضير حزمة العطاء"), L("Preparing item analyses", "جارٍ تحضير تحليلات البنود"), indeterminate: false);
-        ReportOperationProgress(L("Preparing item analyses", "جارٍ تحضير تحليلات البنود"), L("Finishing the current project’s scope and pricing inputs", "جارٍ إكمال نطاق العمل ومدخلات التسعير للمشروع الحالي"), 0, indeterminate: false);
-        // The watchdog cancels the whole operation once the budget computed for this project is
-        // spent.
-        using var exportCancellation = new CancellationTokenSource(ExportWatchdogBudgetFor(State));
-        var token = exportCancellation.Token;
         try
         {
             var scopeState = State;
@@ -43,9 +33,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             {
                 scopeTask = EnsureScopeReadyAsync();
                 if (!scopeTask.IsCompleted)
-                    ReportOperationProgress(L("Preparing item analyses", "جارٍ تحضير تحليلات البنود"), L("Finishing the current project’s scope and pricing inputs", "جارٍ إكمال نطاق العمل ومدخلات التسعير للمشروع الحالي"), 0, indeterminate: false);
+                    ReportOperationProgress(L("Preparing item analyses", "جارٍ تحضير تحليلات البنود"), L("Finishing the current project’s scope and pricing inputs", "جارٍ إكمال نطاق العمل ومدخلات التسعير للمشروع الحالي"), 0);
                 await scopeTask.WaitAsync(token);
-                // Awaiting with the watchdog token stops the wait if the budget runs out, but it
+                // Awaiting with the export token stops the wait when the export is cancelled, but it
                 // does not stop the scope work itself. After each wait, the project must still be
                 // the same object or the export is abandoned.
                 if (!ReferenceEquals(State, scopeState))
@@ -141,14 +131,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             catch (OperationCanceledException) { if (!authorizationCompleted && packageLease is not null) await packageLease.AbortAsync(true, CancellationToken.None); throw; }
             catch (Exception) { if (!authorizationCompleted && packageLease is not null) await packageLease.AbortAsync(false, CancellationToken.None); throw; }
         }
-        finally { EndOperationProgress(allowCancel: true); IndeterminateLabel = string.Empty; }
+        finally { }
     }
 
     private async Task GenerateRfqAsync(RfqRecord rfq, string path)
     {
-        operationScope = OperationScope.User;
         Status = "Generating RFQ...";
-        await PerformanceLogService.Trace(() => _quotationTemplates.ExportRfq(rfq, null, path, false));
+        await Task.Run(() => _quotationTemplates.ExportRfq(rfq, null, path, false));
         Status = "RFQ exported";
     }
 }

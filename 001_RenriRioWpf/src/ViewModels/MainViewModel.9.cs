@@ -383,15 +383,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     source.OriginalUnitRate,
                     source.OriginalAmount,
                     item.Section),
-                InheritSelectionSourceItemId: string.Empty,
-                Description: source.Description,
-                Unit: source.Unit,
+                OriginalDescription: source.Description,
+                OriginalUnit: source.Unit,
                 OriginalUnitRate: source.OriginalUnitRate,
                 OriginalAmount: source.OriginalAmount,
-                Section: item.Section,
-                Discipline: selected,
-                WorkStage: source.WorkStage,
-                DisciplineDetector: "Existing detector",
+                SourceSection: item.Section,
+                SourceDiscipline: selected,
+                SourceWorkStage: source.WorkStage,
                 QuantityUnresolved: source.QuantityUnresolved)
         ];
         // Identity must be applied before consolidation, because ReconcileForDiscipline merges

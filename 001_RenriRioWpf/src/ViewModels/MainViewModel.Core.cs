@@ -64,6 +64,31 @@ public sealed partial class MainViewModel
         nameof(MechanicalFilterOptions), nameof(ElectricalFilterOptions)
     ];
 
+    /// <summary>How the breakdown is priced: the authority of the project's breakdown template selection.</summary>
+    public BreakdownPricingAuthority BreakdownAuthority
+    {
+        get => State.CustomBreakdownTemplate.Authority;
+        set
+        {
+            if (State.CustomBreakdownTemplate.Authority == value) return;
+            State.CustomBreakdownTemplate.Authority = value;
+            OnPropertyChanged();
+        }
+    }
+
+    /// <summary>The company template the project's selection points at, when it is in the library.</summary>
+    public CustomBreakdownTemplateDefinition? SelectedCustomBreakdownTemplate =>
+        State.CustomBreakdownTemplate.TemplateId is Guid id ? CustomBreakdownTemplates.FirstOrDefault(template => template.Id == id) : null;
+
+    /// <summary>Reloads the company template library from the template service.</summary>
+    public async Task RefreshCustomBreakdownTemplatesAsync(CancellationToken cancellationToken = default)
+    {
+        var templates = await _customTemplates.ListAsync(cancellationToken);
+        CustomBreakdownTemplates.Clear();
+        foreach (var template in templates) CustomBreakdownTemplates.Add(template);
+        OnPropertyChanged(nameof(SelectedCustomBreakdownTemplate));
+    }
+
     /// <summary>The single distinct value, the fallback when there are several, and empty when there are none.</summary>
     private static string ContextSummary(IEnumerable<string> values, string mixed)
     {
