@@ -9,17 +9,10 @@ namespace RenriRio.Wpf.ViewModels;
 
 public sealed partial class MainViewModel
 {
-    private async Task ApplyManualBatchAsync(ManualItemBatch batch, CancellationToken token)
+    private async Task ApplyManualBatchAsync(ManualItemBatch batch, CancellationToken token, ManualSourceIndex? index = null)
     {
-        // The index holds source-free copies of the current rows. Rows without an Item of either
-        // BOQ type are dropped, so Apply sees a detached view of the grid.
-        var index = new ManualSourceIndex((_pricingMode ? (IEnumerable<object>)PricingItems : BreakdownItems)
-            .Select(v => null == v ? null! : v.GetType().GetProperty("Item")?.GetValue(v) switch
-            {
-                BoqPricingItem pricing => pricing.CopyDependencyOnlyWithoutSource(),
-                BoqItem item => item.CopyForAnalysisWithoutSource(),
-                _ => null!
-            }).Where(v => null != v));
+        // Without the caller's index, one is built from a detached snapshot of the current rows.
+        index ??= await BuildManualSourceIndexAsync(token);
         SyncState(false, true);
         // Apply changes State directly and returns the transaction that Restore needs to reverse
         // it.
@@ -41,7 +34,7 @@ public sealed partial class MainViewModel
         RecordBreakdownEdit(new BreakdownEditTransaction(
             batch.Discipline,
             BreakdownEditKind.Added,
-            Array.Empty<IndexedBreakdownItem>(), manual: transaction));
+            Array.Empty<IndexedBreakdownItem>(), ManualManagement: transaction));
         Status = L($"{transaction.AffectedIds.Length} BOQ items applied. Original workbooks are unchanged. Undo is available.", $"تم تطبيق {transaction.AffectedIds.Length} بند. ملفات المقايسة الأصلية دون تغيير. التراجع متاح.");
     }
 
