@@ -127,12 +127,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 return;
             }
             await RunBusyAsync(L("Exporting authorized result", "جارٍ تصدير النتيجة المعتمدة"),
-                async token =>
-                {
-                    try { await ExportFromWorkspaceAsync(0, destination); }
-                    catch (OperationCanceledException) { throw; }
-                    finally { await delivery.Lease.WaitCompletionAsync(token); }
-                }, false, delivery.Lease, false);
+                // The saved result is written from the delivery's own snapshot; the export settles
+                // the lease (complete once published, abort before that).
+                token => GenerateQsExportAsync(destination, delivery, token), false, delivery.Lease, false);
         }
         catch (Exception ex) when (ex is CommercialAccess.CommercialAccessException or IOException
             or System.Security.Cryptography.CryptographicException)

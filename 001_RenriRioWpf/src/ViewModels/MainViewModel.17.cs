@@ -110,7 +110,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             if (snapshot.MechanicalItems.Count + snapshot.ElectricalItems.Count > 0)
             {
                 var plan = await Task.Run(() => QsExportPlan.Create(snapshot, null, null, token, null, null), token);
-                await Task.Run(() => WhiteWorkbookExporter.Export(plan, Path.Combine(staging, "MEP_RalviNo_BOQ.xlsx"), snapshot), token); workbookExported = true;
+                await Task.Run(() => _reports.ExportQsBreakdown(plan, Path.Combine(staging, "MEP_RalviNo_BOQ.xlsx"), null, null, false, token, null, true, null, null), token); workbookExported = true;
             }
             if (snapshot.QuantitySurvey is { Packages.Count: > 0 } survey)
             {
