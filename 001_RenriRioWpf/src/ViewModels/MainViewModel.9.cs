@@ -168,8 +168,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// </summary>
     private HashSet<WorkStage> SelectedImportStages()
     {
-        // Ensures a configuration exists before its selected stages are read.
+        // Ensures a configuration exists and is normalised before its selected stages are read.
         State.AutomationConfiguration ??= TenderAutomationConfiguration.CreateDefault();
+        State.AutomationConfiguration.Normalize();
         var selected = State.AutomationConfiguration.SelectedWorkStages.ToHashSet();
         return AutomationWorkStageCatalog.All.All(selected.Contains) ? [] : selected;
     }

@@ -211,7 +211,7 @@ public sealed partial class MainViewModel
         // Determine the workbook set before touching State, but publish the replacement
         // only after every imported item/identity in the complete run is ready. This
         // prevents rows from appending onto a partially replaced package.
-        using CancellationProgressReporter progress = CreateScanProgress(token);
+        using BufferedScanProgress progress = CreateScanProgress(token);
         ScanPackageUseCase scan = new ScanPackageUseCase(
             _files, _workbooks, new NonCommittingScanRepository(),
             new BoqClassificationEngine(), new ProjectNameDetector());
@@ -233,7 +233,7 @@ public sealed partial class MainViewModel
         if (!discipline.HasValue)
             staged.Logs.Add(new OperationLog(DateTimeOffset.UtcNow, "TENDER_PREPARATION", "AUTO_SCOPE_DISCOVERY", "No pre-import scope/work-stage/system gate; source scope is discovered per imported item."));
         PackageImportService importService = new(_workbooks, _taxonomy, semanticContext: _semanticContext);
-        PackageImportResult imported = await Task.Run(() => importService.ImportAsync(PackageExtractionRequest.ForStaging(scan.Queue, staged.MechanicalItems, staged.ElectricalItems, allowedWorkStages, excludedPaths: result.ExcludedPaths, tenderMode: tenderMode, replaceExisting: false, preserveExistingSource: !replaceAll, preserveSourcesOutsideQueue: replaceAll, discipline: discipline), progress, token), token);
+        PackageImportResult imported = await Task.Run(() => importService.ExtractAsync(staged, result, root, packageMode, tenderMode, discipline, replaceAll, token, allowedWorkStages, progress), token);
         PreparedImportedCollections prepared = await PrepareImportedCollectionsAsync(staged, token);
         progress.Dispose();
         // A run counts as qualifying only when it read at least one workbook and at least one
@@ -257,13 +257,13 @@ public sealed partial class MainViewModel
             // legitimately find no new workbook; report it instead of failing.
             ReportOperationProgress("No new BOQs to import",
                 "Every accepted workbook in this folder is already linked to extracted breakdown items.",
-                percent: 100, persistUntilReviewed: true);
+                percent: 100, force: true);
             return;
         }
         // Enrichment is queued for every item in both disciplines, not only the newly imported
         // ones.
         QueueKnowledgeEnrichment(State.MechanicalItems.Concat(State.ElectricalItems));
-        ReportOperationProgress(imported.Partial ? "Partial import — unread sources are listed in the import log" : imported.Workbooks == 0 ? "No new BOQs to import" : "Automation complete", $"Imported {imported.Workbooks:N0} workbooks · {imported.SourceItems:N0} source items → {imported.CanonicalItems:N0} unique Breakdown items · {imported.Consolidated:N0} linked duplicate occurrences.", percent: 100, persistUntilReviewed: true);
+        ReportOperationProgress(imported.Partial ? "Partial import — unread sources are listed in the import log" : imported.Workbooks == 0 ? "No new BOQs to import" : "Automation complete", $"Imported {imported.Workbooks:N0} workbooks · {imported.SourceItems:N0} source items → {imported.CanonicalItems:N0} unique Breakdown items · {imported.Consolidated:N0} linked duplicate occurrences.", percent: 100, force: true);
         }
         catch (OperationCanceledException)
         {

@@ -27,6 +27,17 @@ public sealed class TenderAutomationConfiguration
     public static TenderAutomationConfiguration CreateDefault() => new();
 
     /// <summary>
+    /// Drops repeated work stages and systems, and systems the catalog does not know, keeping the
+    /// order the estimator chose.
+    /// </summary>
+    public void Normalize()
+    {
+        SelectedWorkStages = SelectedWorkStages.Distinct().ToList();
+        IncludedSystems = IncludedSystems.Where(MepAutomationSystemCatalog.IsSupported)
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+    }
+
+    /// <summary>
     /// The list properties are copied into new lists so that editing the clone leaves this instance
     /// unchanged.
     /// </summary>
