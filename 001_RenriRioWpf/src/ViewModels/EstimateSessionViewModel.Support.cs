@@ -59,4 +59,4 @@ public sealed record ManualBreakdownItemRequest(
     decimal MaterialRate,
     decimal LabourRate,
     decimal PlantEquipmentRate,
-    WorkStageEnum WorkStage = WorkStageEnum.Unknown);
+    WorkStageEnum WorkStage = WorkStageEnum.Unclassified);
