@@ -126,7 +126,7 @@ public partial class BreakdownPercentageBar : UserControl
             var result = RenriRio.Core.Analysis.NumericInputExpression.Evaluate(value?.ToString() ?? string.Empty, culture);
             // Target profit margin is capped below 100, presumably because a margin of 100% would
             // divide by zero; every other factor allows 0 through 100 inclusive.
-            decimal maximum = property == nameof(RenriRio.Core.Domain.UserFactors.TargetProfitMarginPercent) ? 99.9999m : 100m;
+            decimal maximum = property == nameof(BreakdownPercentageEditor.TargetProfitMarginPercent) ? 99.9999m : 100m;
             if (result.Value < 0 || result.Value > maximum)
                 throw new ArgumentException("Factor percentage is outside its valid range.");
             // The expression is stored before returning, so Convert can show it again once the new
