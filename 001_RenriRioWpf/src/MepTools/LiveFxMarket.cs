@@ -82,9 +82,9 @@ public sealed class LiveFxMarket : Border
             content.ColumnDefinitions.Add(new()); content.ColumnDefinitions.Add(new() { Width = new(58) }); content.RowDefinitions.Add(new() { Height = GridLength.Auto }); content.RowDefinitions.Add(new() { Height = GridLength.Auto }); content.RowDefinitions.Add(new() { Height = GridLength.Auto }); content.RowDefinitions.Add(new() { Height = GridLength.Auto });
             var codeRow = new DockPanel { Margin = new(0,0,0,3) }; codeRow.Children.Add(new FxFlag(c) { Width = 32, Height = 23, Margin = new(0,0,9,0) });
             var code = Text(c + " / " + (state.Quote ?? "—"), 13); code.FlowDirection = FlowDirection.LeftToRight; code.FontWeight = FontWeights.SemiBold; codeRow.Children.Add(code); Grid.SetColumnSpan(codeRow, 2); content.Children.Add(codeRow);
-            // Long formatted rates drop to 19 pt. Rates below 0.000001 switch to six significant
-            // digits so they do not render as zeros.
-            var number = Text(rate is { } value ? RenriRio.Infrastructure.Tools.UnifiedFXRateService.FormatRate(value) : "—", 26); number.FontFamily = new FontFamily("Bahnschrift"); number.FontWeight = FontWeights.SemiBold; number.FlowDirection = FlowDirection.LeftToRight; number.TextWrapping = TextWrapping.NoWrap; if (number.Text.Length > 8) number.FontSize = 19; if (rate is > 0m and < .000001m) number.Text = rate.Value.ToString("G6", System.Globalization.CultureInfo.InvariantCulture);
+            // Long formatted rates drop to 19 pt. Rates of 1 or more show two to four decimals,
+            // smaller rates five.
+            var number = Text(rate is { } value ? RenriRio.Infrastructure.Tools.ToolCurrencyContext.Display(value) : "—", 26); number.FontFamily = new FontFamily("Bahnschrift"); number.FontWeight = FontWeights.SemiBold; number.FlowDirection = FlowDirection.LeftToRight; number.TextWrapping = TextWrapping.NoWrap; if (number.Text.Length > 8) number.FontSize = 19; if (rate is > 0m and < .000001m) number.Text = rate.Value.ToString("G6", System.Globalization.CultureInfo.InvariantCulture);
             number.Margin = new(0,0,6,0);
             Grid.SetRow(number, 1); content.Children.Add(number);
             // Tiny non-zero moves use three significant digits in place of the fixed pattern,
