@@ -27,7 +27,7 @@ public static class TestingCommercialReview
   string basis=cfg?.CalculationBasis??"Total direct cost";
   // Fingerprint covers every input that affects the result; changing any of them, or Version,
   // invalidates an earlier approval.
-  string hash=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new{Version,item.Id,country,scope,Responsibility=testing,item.TestingRate,Actual=actual,Factor=factor,item.Quantity,Components=costs.Select(c=>new{c.Id,c.UnitRate,c.FixedQuantity,c.QuantityFactor,c.QuantityBasis,c.PriceEvidence}),Source=cfg?.Source,Purpose=cfg?.Purpose,Basis=cfg?.CalculationBasis,ApplicableScope=cfg?.ApplicableScope,Country=cfg?.Country,cfg?.ProjectId,cfg?.SeparateRisk,cfg?.DistinctScopeReason}))));
+  string hash=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new{Version,item.Id,country,scope,Responsibility=testing,item.TestingRate,Actual=actual,Factor=factor,item.Quantity,Components=costs.Select(c=>new{c.Id,c.UnitRate,c.FixedQuantity,c.QuantityFactor,c.QuantityBasis,c.PriceEvidence}),Source=cfg?.Source,Purpose=cfg?.Purpose,Basis=cfg?.CalculationBasis,ApplicableScope=cfg?.ApplicableScope,ConfigCountry=cfg?.Country,cfg?.ProjectId,cfg?.SeparateRisk,cfg?.DistinctScopeReason}))));
   // Approval counts only when complete, made under this Version, matching the current fingerprint
   // and, if a project is expected, on that project.
   var approval=cfg?.Approval;bool approved=approval is not null&&!string.IsNullOrEmpty(approval.Engineer)&&!string.IsNullOrEmpty(approval.Reason)&&approval.AtUtc!=default&&approval.Version==Version&&approval.Fingerprint==hash&&(expectedProjectId is null||cfg?.ProjectId==expectedProjectId);
