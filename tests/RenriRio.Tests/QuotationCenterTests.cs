@@ -52,4 +52,27 @@ public sealed class QuotationCenterTests
         Assert.Equal(to, RfqMailDraftPolicy.AppendRecipient(to, "SALES@coolair.com"));
         Assert.Throws<InvalidOperationException>(() => RfqMailDraftPolicy.AppendRecipient(to, "not an address"));
     }
+
+    // Job 34: applying the compared supplier rate writes the normalized rate to the linked BOQ
+    // item only with engineer confirmation and in the project currency.
+    [Fact]
+    public void SupplierRateIsAppliedOnlyWhenConfirmedAndInProjectCurrency()
+    {
+        var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Fan coil unit", Unit = "No", Quantity = 4 };
+        var rfqItem = new RfqItemRecord { BoqItemIds = [item.Id], ExportDescription = "Fan coil unit", Unit = "No", Quantity = 4 };
+        var rfq = new RfqRecord { Discipline = MepDiscipline.Mechanical, Items = [rfqItem] };
+        var quotation = new SupplierQuotationRecord { RfqId = rfq.Id, SupplierName = "Cool Air", Currency = "egp", QuotationReference = "Q-1",
+            Lines = [new SupplierQuotationLine { RfqItemId = rfqItem.Id, Quantity = 4, OriginalUnitRate = 1000, Adjustments = [new SupplierQuotationAdjustment { Amount = -50, Reason = "Commercial normalization" }] }] };
+        var state = new ProjectState { PricingCurrency = "EGP", MechanicalItems = [item], Rfqs = [rfq], SupplierQuotations = [quotation] };
+        var service = new QuotationRateApplicationService();
+
+        Assert.Throws<InvalidOperationException>(() => service.Apply(state, quotation.Id, rfqItem.Id, false));
+        var applied = service.Apply(state, quotation.Id, rfqItem.Id, true, "Engineer");
+        Assert.Single(applied);
+        Assert.Equal(950m, item.MaterialSupplyRate);
+        Assert.Equal("Cool Air", item.PriceSourceVendor);
+
+        quotation.Currency = "USD";
+        Assert.Throws<InvalidOperationException>(() => service.Apply(state, quotation.Id, rfqItem.Id, true));
+    }
 }
