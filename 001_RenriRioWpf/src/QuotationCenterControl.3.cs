@@ -253,7 +253,8 @@ public sealed partial class QuotationCenterControl : System.Windows.Controls.Use
         if (context is not null && (_displayedContext != context.Id || _displayedHandoffRevision != context.HandoffRevision))
             LoadWorkingContext(_viewModel.State);
         context = _viewModel.State.Procurement.CurrentRfq;
-        // With no current RFQ, lines from every project are included.
-        return _scopes.SelectMany(s => s.Lines).Where(l => context is null || l.ProjectId == context.ProjectId).Select(l => l.BoqItemId).ToHashSet();
+        // The scope lines come from the open project's items, so they belong to the current RFQ
+        // only while that RFQ is the open project's; with no current RFQ, every line is included.
+        return _scopes.SelectMany(s => s.Lines).Where(l => context is null || _viewModel.State.ProjectId == context.ProjectId).Select(l => l.BoqItemId).ToHashSet();
     }
 }

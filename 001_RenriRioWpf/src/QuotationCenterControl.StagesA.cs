@@ -251,11 +251,6 @@ public sealed partial class QuotationCenterControl : UserControl
             if (settled) return; settled = true;
             tick.Stop(); IsVisibleChanged -= Visible; Unloaded -= Detached; _localization.LanguageChanged -= refresh;
             notice.Closed -= Closed; undo.Click -= Undo; tick.Tick -= Tick; registration.Dispose();
-            // The batch status changes only while it is still Armed and still belongs to the
-            // current project and active batch. A batch replaced during the countdown therefore
-            // keeps its status.
-            if (IsLoaded && ReferenceEquals(project, _viewModel.State) && ReferenceEquals(batch, _activeBatch) && batch.Status == RfqDispatchStatus.Armed)
-                batch.Status = sendRequested ? RfqDispatchStatus.Dispatching : RfqDispatchStatus.Undone;
             notice.Close();
             // A cancelled task, rather than a false result, is how the caller learns that nothing
             // should be sent.

@@ -66,6 +66,8 @@ public sealed class VendorRecord
     /// </summary>
     [JsonIgnore]
     public string ContactPerson => PrimaryContact?.Name ?? string.Empty;
+    /// <summary>The form two addresses are compared in: trimmed and lower case.</summary>
+    public static string NormalisedEmail(string? email) => (email ?? string.Empty).Trim().ToLowerInvariant();
 
     [JsonIgnore]
     public string Telephone => PrimaryContact?.Telephone ?? string.Empty;
