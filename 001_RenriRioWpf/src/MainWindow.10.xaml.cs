@@ -302,7 +302,7 @@ public partial class MainWindow
         CheckUpdatesMenuItem.Visibility = System.Windows.Application.Current is App app && app.CustomerUpdates is not null
             ? Visibility.Visible : Visibility.Collapsed;
 
-        Closing += CustomerUpdateClosing;
+        Closing += MainWindow_Closing;
     }
 
     private async Task<CostDatabaseControl> EnsureCostDatabaseControlAsync()

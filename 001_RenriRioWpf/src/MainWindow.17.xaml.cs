@@ -43,7 +43,7 @@ public partial class MainWindow : Window
 
     private sealed record BreakdownCellEditSnapshot(Guid ItemId, string PropertyName, decimal PreviousValue, decimal PreviousFinalAmount);
 
-    private sealed record ImportedRow(BoqItem Item, string ItemNumber, string Description, string Unit, decimal Quantity, decimal FinalRate, decimal Amount, string Section, int Sources, int SourceRow = 0, decimal OriginalRate = 0, decimal OriginalAmount = 0);
+    private sealed partial record ImportedRow(BoqItem Item, string ItemNumber, string Description, string Unit, decimal Quantity, decimal FinalRate, decimal Amount, string Section, int Sources, int SourceRow = 0, decimal OriginalRate = 0, decimal OriginalAmount = 0);
 
     /// <summary>
     /// Falls back from Inter Display to Inter, then to Segoe UI when neither is installed.

@@ -178,32 +178,6 @@ public partial class MainWindow : Window
         };
     }
 
-    private async void SettingsLoaded(object sender, RoutedEventArgs e)
-    {
-        RefreshNotificationBadge();
-        // settingsReady stays false until the restore finishes, so the tab and page changes made
-        // while restoring are not queued back as a new bookmark.
-        if (!preferences.RememberWorkspace) { settingsReady = true; return; }
-        try
-        {
-            var opened = await Task.Run(applicationSettings.Load);
-            var bookmark = opened.WorkspaceBookmark;
-            // A bookmark is applied only to the same project and only when its page name still
-            // parses. Otherwise the default view stays.
-            if (bookmark is not null && bookmark.ProjectId == _viewModel.State.ProjectId
-                && Enum.TryParse<WorkspacePage>(bookmark.CurrentPage, out var page))
-            {
-                _restoringSettings = true;
-                MechanicalWorkspaceTabs.SelectedIndex = bookmark.MechanicalSectionIndex;
-                ElectricalWorkspaceTabs.SelectedIndex = bookmark.ElectricalSectionIndex;
-                SelectPage(page);
-            }
-        }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
-        finally { _restoringSettings = false; settingsReady = true; }
-    }
-
     private void QueueWorkspaceBookmark()
     {
         if (!settingsReady || !preferences.RememberWorkspace) return;
