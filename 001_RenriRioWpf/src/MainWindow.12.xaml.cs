@@ -9,6 +9,8 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Controls;
+using System.Windows.Media;
 using CostItem = RenriRio.Core.Domain.CostItem;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;

@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using RenriRio.Core.Domain;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.Authentication;
+using RenriRio.Wpf.ViewModels;
 
 namespace RenriRio.Wpf;
 
@@ -128,7 +129,7 @@ public partial class MainWindow
                 _nativeHomePreview.NativeSurfaceCreationCount +=
                     _homeNativeBackground.MediaSurfaceCount;
                 _nativeShellSource = source;
-                _nativeShellHook = NativeShellHook;
+                _nativeShellHook = HandleNativeWindowMessage;
                 source.AddHook(_nativeShellHook);
             }
 

@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using RenriRio.Core.Domain;
 using RenriRio.Wpf.Controls;
+using RenriRio.Wpf.ViewModels;
 
 namespace RenriRio.Wpf;
 

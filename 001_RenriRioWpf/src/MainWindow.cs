@@ -256,7 +256,7 @@ public partial class MainWindow : Window
         Add("Export", "تصدير", () =>
         {
             var button = new Button { Tag = discipline.ToString() };
-            ExportBreakdown_Click(button, new RoutedEventArgs());
+            ExportDisciplineBreakdown_Click(button, new RoutedEventArgs());
         });
         Add("Select / clear RFQ flag", "تحديد / إلغاء طلب الأسعار", () => ComplexCheckedAction(grid, client => client.SetQuoteSelectionCommand.Execute(null)));
         Add("Delete selected BOQ rows", "حذف بنود المقايسة المحددة", () => ComplexCheckedAction(grid, client => client.RemoveItemCommand.Execute(null)));
