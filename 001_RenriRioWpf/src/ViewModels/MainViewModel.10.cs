@@ -127,12 +127,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 return;
             }
             await RunBusyAsync(L("Exporting authorized result", "جارٍ تصدير النتيجة المعتمدة"),
-                async token =>
-                {
-                    try { await ExportFromWorkspaceAsync(0, destination); }
-                    catch (OperationCanceledException) { throw; }
-                    finally { await delivery.Lease.WaitCompletionAsync(token); }
-                }, false, delivery.Lease, false);
+                // The saved result is written from the delivery's own snapshot; the export settles
+                // the lease (complete once published, abort before that).
+                token => GenerateQsExportAsync(destination, delivery, token), false, delivery.Lease, false);
         }
         catch (Exception ex) when (ex is CommercialAccess.CommercialAccessException or IOException
             or System.Security.Cryptography.CryptographicException)
@@ -658,117 +655,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             async () =>
             {
                 token.ThrowIfCancellationRequested();
-                if (batch.Items.Count == 0) return;
-                var itemIds = new HashSet<Guid>();
-                // Every selected item must use a supported pricing authority.
-                // Checking them before staging prevents partial manual batches.
-                foreach (var item in batch.Items.Concat(batch.ResidualItems))
-                {
-                    if (!itemIds.Add(item.Item.Id))
-                        throw new InvalidOperationException(
-                            L("A manual BOQ item cannot be added twice.",
-                                "لا يمكن إضافة بند مقايسة يدوي أكثر من مرة."));
-                    await RejectApprovedSourcePriceItemAsync(item.Item);
-                }
-                var existingIds = new HashSet<Guid>(
-                    State.MechanicalItems.Concat(State.ElectricalItems)
-                        .Select(item => item.Id));
-                var conflictingIds = itemIds.Where(existingIds.Contains).ToList();
-                if (conflictingIds.Count > 0)
-                {
-                    var result = await _mediator.Send(
-                        new ApproveResidualSourcePriceProposalCommand(
-                            State.ProjectId, conflictingIds));
-                    if (result.Status != ResidualSourcePriceResolutionStatus.Approved)
-                        throw new InvalidOperationException(
-                            L("The price approval no longer matches the selected source items. No BOQ item was added.",
-                                "لم تعد الموافقة السعرية متطابقة مع بنود المصدر المحددة. لم تتم إضافة أي بند من المقايسة."));
-                }
-                SyncState(true, true);
-                var mechanicalBefore = State.MechanicalItems.Count;
-                var electricalBefore = State.ElectricalItems.Count;
-                foreach (var item in batch.Items)
-                {
-                    var destination = item.SourceFileName.StartsWith(
-                        SourcePriceApprovalStore.MechanicalSourceFileName,
-                        StringComparison.OrdinalIgnoreCase)
-                        ? MepDiscipline.Mechanical : MepDiscipline.Electrical;
-                    item.Item.Audit = string.Join(" ",
-                        new[] { item.Item.Audit, "LocalManualAuthorized", "SourcePartitionReducedToEntryDiscriminators" }
-                            .Where(value => !string.IsNullOrWhiteSpace(value)));
-                    AddBreakdownItems(destination, [item.Item], "Manual");
-                }
-                foreach (var item in batch.ResidualItems)
-                {
-                    item.Item.Audit = string.Join(" ",
-                        new[] { item.Item.Audit, "LocalManualAuthorized", "SourcePartitionReducedToEntryDiscriminators",
-                            "ResidualSourcePriceApproved" }
-                            .Where(value => !string.IsNullOrWhiteSpace(value)));
-                    AddBreakdownItems(item.Discipline, [item.Item], "Manual");
-                }
-                State.ExportQsMode = false;
-                // Commit the reviewed source visibility change in the same save
-                // as the manual items: either the persisted batch and metadata appear
-                // together, or the previous project remains unchanged.
-                using var registry = new FileStream(index.RegistryPath,
-                    FileMode.CreateNew, FileAccess.Write, FileShare.None);
-                var bytes = System.Text.Encoding.UTF8.GetBytes(batch.MetadataJson);
-                await registry.WriteAsync(bytes, token);
-                await registry.FlushAsync(token);
-                registry.Close();
-                try
-                {
-                    await SaveStateAsync();
-                    var metadataHash = System.Security.Cryptography.SHA256.HashData(bytes);
-                    var allowed = batch.ResidualItems.Select(item => item.SourceRowKey)
-                        .OrderBy(value => value, StringComparer.Ordinal).ToArray();
-                    if (State.ManualSourceRegistries.Any(registry
-                        => registry.File.SequenceEqual(metadataHash)
-                            && registry.AllowedRows.SequenceEqual(allowed)))
-                        PublishManualSourceRevision(batch.File.Select(file => file.RelativePath ?? file.Path),
-                            batch.CustomPartitionKeys);
-                }
-                catch (Exception ex)
-                {
-                    // Remove the rows added by this batch before reporting the failure.
-                    State.MechanicalItems.RemoveRange(mechanicalBefore,
-                        State.MechanicalItems.Count - mechanicalBefore);
-                    State.ElectricalItems.RemoveRange(electricalBefore,
-                        State.ElectricalItems.Count - electricalBefore);
-                    State.ManualSourceRegistries.RemoveAll(record
-                        => record.File.SequenceEqual(System.Security.Cryptography.SHA256.HashData(bytes))
-                            && record.AllowedRows.SequenceEqual(batch.ResidualItems.Select(item => item.SourceRowKey)
-                                .OrderBy(value => value, StringComparer.Ordinal)));
-                    State.ImportAudits.RemoveAll(report => report.FileRecords.Any(record
-                        => record.AccountingRole == SourceAccountingRole.ReviewedMepPartition.ToString()
-                            && record.RelativePath == ManualSourceIndex.PartitionFile));
-                    foreach (var file in batch.File) try { File.Delete(file.Path); } catch
-                    { }
-                    ReloadCollections();
-                    _engineeringDependencyProject = Guid.Empty;
-                    _costVersionKey = string.Empty;
-                    RecalculateExportEligibility();
-                    PriceReview.ItemsChanged();
-                    throw new InvalidOperationException(
-                        L("The reviewed source could not be saved. Manual items and source-partition metadata were not added.",
-                            "تعذر حفظ المصدر المعتمد. لم تتم إضافة البنود اليدوية أو بيانات تقسيم المصدر."), ex);
-                }
-                TrimOperationLogs();
-                ReloadCollections();
-                _engineeringDependencyProject = Guid.Empty;
-                _costVersionKey = string.Empty;
-                RecalculateExportEligibility();
-                PriceReview.ItemsChanged();
-                await _partitions.DisposeAsync();
-                _partitions = await _partitionRegistries.CloseAndClaimAsync(
-                    State.ManualSourceRegistries);
-                RefreshSourcePartitionPresentation();
-                // Revalidate against an independent current snapshot, not the
-                // registry-close validator itself.
-                index.EnsureCurrent(CaptureSourcePartitionSnapshot());
-                Status = L("Reviewed BOQ items added as a separate batch",
-                    "تمت إضافة البنود المعتمدة من المقايسة كدُفعة منفصلة");
-                ProgressDetail = $"{batch.Items.Count + batch.ResidualItems.Count} rows added · local registry saved";
+                if (batch.NewItems.Count == 0 && batch.Destinations.Count == 0) return;
+                // The reviewed items go through the one manual-item path: applied against the
+                // dialog's index, saved, and recorded for undo; a failed save restores the project.
+                await ApplyManualBatchAsync(batch, token, index);
                 applied = true;
             });
         return applied;
