@@ -226,12 +226,12 @@ public partial class MainWindow : Window
         // so two saves never overlap; the user keeps working and no update is cancelled here.
         if (_viewModel.IsBusy || (_quotationCenterControl?.IsSubmittingMail ?? false) || _updateSavePending)
         {
-            Updates.Presentation.UpdateMessageWindow.Show(this,
+            RenriRio.Updates.Presentation.UpdateMessageWindow.Show(this,
                 UpdateArabic ? "التحديث جاهز" : "Update ready",
                 UpdateArabic
                     ? "أنهِ العملية الحالية قبل تثبيت التحديث. يمكنك متابعة العمل ثم إغلاق التطبيق عندما تكون جاهزًا."
                     : "Finish the current operation before installing the update. You can keep working and close the application when ready.",
-                UpdateArabic, Updates.Presentation.UpdateMessageTone.Information);
+                UpdateArabic, RenriRio.Updates.Presentation.UpdateMessageTone.Information);
             return;
         }
 
@@ -281,12 +281,12 @@ public partial class MainWindow : Window
         catch (Exception)
         {
             (Application.Current as App)?.CustomerUpdates?.CancelScheduled();
-            Updates.Presentation.UpdateMessageWindow.Show(this,
+            RenriRio.Updates.Presentation.UpdateMessageWindow.Show(this,
                 UpdateArabic ? "تم تأجيل التحديث" : "Update postponed",
                 UpdateArabic
                     ? "تعذر حفظ العمل. يظل التطبيق مفتوحًا؛ احفظ مشروعك قبل محاولة التحديث مجددًا."
                     : "Your work could not be saved. The app remains open; save your project before trying the update again.",
-                UpdateArabic, Updates.Presentation.UpdateMessageTone.Warning);
+                UpdateArabic, RenriRio.Updates.Presentation.UpdateMessageTone.Warning);
         }
         finally
         {
@@ -323,9 +323,9 @@ public partial class MainWindow : Window
             (MepDiscipline.Electrical, ElectricalLocationContext, ElectricalBuildingContext, ElectricalDisciplineContext)
         })
         {
-            WireContextSelector(location, discipline, "Location");
-            WireContextSelector(building, discipline, "Building");
-            WireContextSelector(stage, discipline, "Discipline");
+            ConfigureDisciplineContextSelector(location, discipline, "Location");
+            ConfigureDisciplineContextSelector(building, discipline, "Building");
+            ConfigureDisciplineContextSelector(stage, discipline, "Discipline");
         }
     }
 
