@@ -280,7 +280,7 @@ public partial class MainWindow
                 var registry = await _projectRegistry.LoadAsync();
                 startupScanEnabled = registry.Settings.ScanAtStartup && registry.Roots.Count > 0;
             }
-            if (startupScanEnabled == true) await RescanConnectedRootsAsync(background: false);
+            if (startupScanEnabled == true) await RescanConnectedRootsAsync(offerNewProjects: true);
         };
         ResetSourceWorkspaces();
         // Home is shown first without recording history or animation, so Back has nothing to

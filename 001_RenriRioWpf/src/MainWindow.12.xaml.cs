@@ -610,7 +610,7 @@ public partial class MainWindow : Window
         }
         // Navigation happens before the control is ensured so the page is shown while the cost
         // database loads; the navigation stack is kept so Back returns to the breakdown.
-        NavigateTo(AppPage.CostDatabase, showBackButton: true, preserveNavigationStack: true);
+        NavigateTo(AppPage.CostDatabase, recordHistory: true);
         var costControl = await EnsureCostDatabaseControlAsync();
         await costControl.SearchForBoqAsync(item);
         e.Handled = true;

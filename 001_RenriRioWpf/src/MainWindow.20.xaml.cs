@@ -86,7 +86,7 @@ public partial class MainWindow : Window
             }
             else if (notice.Kind == "export")
             {
-                NavigateTo(AppPage.Export, remember: true, takeFocus: true);
+                NavigateTo(AppPage.Export, recordHistory: true);
             }
             else if (notice.Kind == "reply" && Infrastructure.Email.OutlookMessageLink.Trusted(notice.MessageUrl))
             {
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
             {
                 // The RFQ opens only if the Pricing navigation succeeded and no busy operation is
                 // running. Otherwise the click is quietly dropped.
-                if (!_viewModel.IsBusy && NavigateTo(AppPage.Pricing, remember: true, takeFocus: true))
+                if (!_viewModel.IsBusy && NavigateTo(AppPage.Pricing, recordHistory: true))
                     await EnsureQuotationCenterControl().OpenNotificationRfqAsync(notice.RfqId);
             }
             else ModernDialogWindow.ShowMessage(this, notice.Body, notice.Title,
@@ -314,14 +314,14 @@ public partial class MainWindow : Window
         if ((Keyboard.Modifiers & ModifierKeys.Control) != ModifierKeys.Control) return;
         // Ctrl+1 to Ctrl+8 map to the pages in menu order. CostDatabase has no digit. An unmapped
         // key returns without setting Handled.
-        if (e.Key is Key.D1 or Key.NumPad1) NavigateTo(AppPage.Home, remember: true, takeFocus: true);
-        else if (e.Key is Key.D2 or Key.NumPad2) NavigateTo(AppPage.Import, remember: true, takeFocus: true);
-        else if (e.Key is Key.D3 or Key.NumPad3) NavigateTo(AppPage.Mechanical, remember: true, takeFocus: true);
-        else if (e.Key is Key.D4 or Key.NumPad4) NavigateTo(AppPage.Electrical, remember: true, takeFocus: true);
-        else if (e.Key is Key.D5 or Key.NumPad5) NavigateTo(AppPage.QuantitySurvey, remember: true, takeFocus: true);
-        else if (e.Key is Key.D6 or Key.NumPad6) NavigateTo(AppPage.Pricing, remember: true, takeFocus: true);
-        else if (e.Key is Key.D7 or Key.NumPad7) NavigateTo(AppPage.VariationOrders, remember: true, takeFocus: true);
-        else if (e.Key is Key.D8 or Key.NumPad8) NavigateTo(AppPage.Export, remember: true, takeFocus: true);
+        if (e.Key is Key.D1 or Key.NumPad1) NavigateTo(AppPage.Home, recordHistory: true);
+        else if (e.Key is Key.D2 or Key.NumPad2) NavigateTo(AppPage.Import, recordHistory: true);
+        else if (e.Key is Key.D3 or Key.NumPad3) NavigateTo(AppPage.Mechanical, recordHistory: true);
+        else if (e.Key is Key.D4 or Key.NumPad4) NavigateTo(AppPage.Electrical, recordHistory: true);
+        else if (e.Key is Key.D5 or Key.NumPad5) NavigateTo(AppPage.QuantitySurvey, recordHistory: true);
+        else if (e.Key is Key.D6 or Key.NumPad6) NavigateTo(AppPage.Pricing, recordHistory: true);
+        else if (e.Key is Key.D7 or Key.NumPad7) NavigateTo(AppPage.VariationOrders, recordHistory: true);
+        else if (e.Key is Key.D8 or Key.NumPad8) NavigateTo(AppPage.Export, recordHistory: true);
         else return;
         e.Handled = true;
     }
