@@ -243,7 +243,7 @@ public partial class MainWindow : Window
         Add("Item cost analysis", "تحليل تكلفة البند", () =>
         {
             var button = new Button { Tag = discipline.ToString() };
-            OpenItemCostAnalysis_Click(button, new RoutedEventArgs());
+            ToggleCostBuildUp_Click(button, new RoutedEventArgs());
         });
         Add("Save project", "حفظ المشروع", () => MenuSaveProject_Click(new MenuItem(), new RoutedEventArgs()));
         Add("Undo", "تراجع", () => MenuUndo_Click(new MenuItem(), new RoutedEventArgs()));
