@@ -266,7 +266,7 @@ public partial class MainWindow
         if (_tenderReady)
         {
             var grid = item.Discipline == MepDiscipline.Mechanical ? MechanicalBreakdownGrid : ElectricalBreakdownGrid;
-            SelectTenderItem(grid, item, keepOpen: true);
+            SelectTenderItem(grid, item, expanded: true);
             if (scopeId is not null && item.ScopeAddOns?.Items.FirstOrDefault(scope => scope.Id == scopeId) is { } scopeItem)
             {
                 if (_complexWorkspaces.TryGetValue(grid, out var workspace))
