@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             // drawer item set just above.
             DrawerOverride_Click(new Button { DataContext = item }, new RoutedEventArgs());
         };
-        workstation.DisciplineRequested += target => NavigateTo(target == MepDiscipline.Mechanical ? AppPage.TechnicalMechanical : AppPage.TechnicalElectrical, clearSelectedProject: true, updateHistory: true);
+        workstation.DisciplineRequested += target => NavigateTo(target == MepDiscipline.Mechanical ? AppPage.Mechanical : AppPage.Electrical);
         ((TabItem)tabs.Items[0]).Content = workstation;
         tabs.Style = TenderWorkspaceUi.Style("ComplexHeadlessTabs");
         tabs.SelectedIndex = 0;
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             // reads the discipline from its sender.
             var button = new Button { Tag = discipline.ToString() };
             AddBreakdownItem_Click(button, new RoutedEventArgs());
-        }, emphasize: true);
+        }, primary: true);
         Grid.SetColumn(add, 2);
         toolbar.Children.Add(add);
         var workStageCombo = mechanical ? MechanicalWorkStageCombo : ElectricalWorkStageCombo;
@@ -270,8 +270,8 @@ public partial class MainWindow : Window
         Add("Clear filters", "إلغاء التصفية", () =>
         {
             // Clearing filters resets the search text and sets the category back to "All".
-            _viewModel.BreakdownSearchText = string.Empty;
-            _viewModel.BreakdownCategoryFilter = "All";
+            _viewModel.ClearBreakdownFilters(discipline);
+            _viewModel.SetTenderPricingFilter(discipline, "All");
         });
         var columns = new MenuItem { Header = UCaption("BOQ columns", "أعمدة المقايسة") };
         foreach (var column in _complexWorkspaces[grid].WorksheetColumns)
