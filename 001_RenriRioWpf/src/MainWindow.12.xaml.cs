@@ -635,8 +635,7 @@ public partial class MainWindow : Window
             {
                 NavigateTo(
                     AppPage.CostDatabase,
-                    showBackButton: true,
-                    preserveNavigationStack: true);
+                    recordHistory: true);
                 var costControl = await EnsureCostDatabaseControlAsync();
                 await costControl.SearchForBoqAsync(item);
             })

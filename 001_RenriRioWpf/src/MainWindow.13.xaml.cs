@@ -532,7 +532,7 @@ public partial class MainWindow
             grid.CurrentCell = new DataGridCellInfo(item, cell.Column);
             if (TryGetEditableProperty(cell.Column, out _))
             {
-                BeginBreakdownEdit(grid, editorInitiallyFocused: true);
+                BeginBreakdownEdit(grid, selectAll: true);
                 e.Handled = true;
                 return;
             }
@@ -555,7 +555,7 @@ public partial class MainWindow
             return;
         }
         grid.CurrentCell = new DataGridCellInfo(item, cell.Column);
-        BeginBreakdownEdit(grid);
+        BeginBreakdownEdit(grid, selectAll: true);
         e.Handled = true;
     }
 
@@ -576,7 +576,7 @@ public partial class MainWindow
         // Complex rates and amounts select the scalar editor simply because the
         // user starts typing, then the next (deferred) preparation focuses it.
         // They must never open the staged analysis worksheet implicitly.
-        BeginBreakdownEdit(grid, editorInitiallyFocused: false, editorInitialText: e.Text);
+        BeginBreakdownEdit(grid, selectAll: false, initialText: e.Text);
         e.Handled = true;
     }
 }

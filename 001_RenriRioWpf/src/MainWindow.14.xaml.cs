@@ -461,9 +461,9 @@ public partial class MainWindow : Window
             }
 
             MoveQsRows(grid, qsView,
-                direction: end ? -1 : 1,
-                targetColumn: columns[end ? columns.Count - 1 : 0],
-                targetIndex: entireGrid ? (end ? qsView.Count - 1 : 0)
+                delta: end ? -1 : 1,
+                requestedColumn: columns[end ? columns.Count - 1 : 0],
+                absolute: entireGrid ? (end ? qsView.Count - 1 : 0)
                              : grid.CurrentCell.Item is RenriRio.Core.Domain.BoqItem current
                                  ? qsView.IndexOf(current)
                                  : 0);
@@ -490,8 +490,8 @@ public partial class MainWindow : Window
             if (key is Key.Up or Key.Down)
             {
                 MoveQsRows(grid, qsView,
-                    direction: key == Key.Up ? 1 : -1,
-                    targetIndex: key == Key.Up ? 0 : qsView.Count - 1);
+                    delta: key == Key.Up ? 1 : -1,
+                    absolute: key == Key.Up ? 0 : qsView.Count - 1);
                 return;
             }
 
