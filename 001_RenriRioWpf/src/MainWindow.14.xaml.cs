@@ -68,7 +68,7 @@ public partial class MainWindow : Window
                     grid,
                     engineeringItem,
                     grid.CurrentCell.Column.SortMemberPath ?? string.Empty,
-                    FindRealizedBreakdownCell(grid, engineeringItem, grid.CurrentCell.Column) ?? grid);
+                    (UIElement?)FindRealizedBreakdownCell(grid, engineeringItem, grid.CurrentCell.Column) ?? grid);
                 e.Handled = true;
                 return;
             }
@@ -549,9 +549,9 @@ public partial class MainWindow : Window
     {
         // Items the QS view has not loaded are passed to the QS-specific selection path instead.
         if (grid.ItemsSource is RenriRio.Wpf.Controls.QsWorksheetView qsView &&
-            qsView.IndexOf(item) < 0)
+            qsView.IndexOf(item) < 0 && item is RenriRio.Core.Domain.BoqItem qsItem)
         {
-            SelectQsItem(grid, qsView, item, column);
+            SelectQsItem(grid, qsView, qsItem, column);
             return;
         }
 
