@@ -380,7 +380,7 @@ public partial class MainWindow : Window
     /// Adds a read-only rounded "pill" column; stage columns use the blue scheme and a stage
     /// converter, others show the raw value in green.
     /// </summary>
-    private void AddEngineeringPillColumn(DataGrid grid, string header, string property, double width, bool stage)
+    private void AddEngineeringPillColumn(DataGrid grid, string header, string property, double width, bool stage = false)
     {
         var border = new FrameworkElementFactory(typeof(Border));
         border.SetValue(Border.BackgroundProperty, EngineeringWorkspaceUi.Brush(stage ? "#E8F3FF" : "#E5F3F1"));
