@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             RefreshHomeHeroPreview();
             CloseMotionNavigation();
             if (_isBreakdownFullScreen) ExitBreakdownFullScreen();
-            if (_currentPage != AppPage.Home) NavigateTo(AppPage.Home, false, focusContent: false);
+            if (_currentPage != AppPage.Home) NavigateTo(AppPage.Home, false);
             // A minimized window returns to maximized only if that was its remembered state; every
             // other state becomes Normal.
             if (WindowState == WindowState.Minimized) WindowState = quickDropWindowState == WindowState.Maximized ? WindowState.Maximized : WindowState.Normal;
@@ -164,7 +164,7 @@ public partial class MainWindow : Window
             {
                 await RestoreQuickDropWindowAsync(RenriRio.LocalBridge.ActivationReason.ExportReady);
                 if (!TryUseCommercialFeature(CommercialFeature.FullPackageExport)) return new(false, "Full MEP Package export is not available for the current commercial access state.");
-                NavigateTo(AppPage.Export, true, focusContent: true);
+                NavigateTo(AppPage.Export, true);
                 return new(true, "Choose the destination in MEP RalviNo to begin the server-authorized export.");
             }
             if (message.Command is "import-qs" or "import-breakdown")
@@ -184,7 +184,7 @@ public partial class MainWindow : Window
                 bool quantitySurvey = message.Command == "import-qs";
                 // Started without awaiting so the reply returns at once; progress is shown in the
                 // shell.
-                _ = _viewModel.RunInstantDropAsync(paths, quantitySurvey ? ImportWorkflowMode.QuantitySurvey : ImportWorkflowMode.Breakdown, message.Arabic, updateShell: true);
+                _ = _viewModel.RunInstantDropAsync(paths, quantitySurvey ? ImportWorkflowMode.QuantitySurvey : ImportWorkflowMode.Breakdown, message.Arabic, quickDrop: true);
                 return new(true, quantitySurvey
                     ? "QS ingestion started in the current project. No workbook is generated until Generate Quantity Survey."
                     : "Breakdown ingestion started in the authenticated main app.");
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
                 // Unlike import-qs, an empty list is not rejected here.
                 if (paths.Length > 256) return new(false, "Too many dropped paths.");
                 if (paths.Any(path => !Directory.Exists(path) && (!File.Exists(path) || !new[] { ".xlsx", ".xlsm", ".xls", ".xlsb", ".zip", ".rar", ".7z" }.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase)))) return new(false, "Only existing BOQ workbooks or folders can be imported into the active project.");
-                var imported = await _viewModel.ImportActiveBoqDropAsync(paths, updateShell: true);
+                var imported = await _viewModel.ImportActiveBoqDropAsync(paths, quickDrop: true);
                 return imported ? new(true, "BOQs imported into the active project; existing Undo Import remains available.") : new(false, "Active project BOQ import did not commit. Open the project to review its status.");
             }
             if (message.Command == "cancel-active-boqs") { _viewModel.CancelActiveBoqDrop(); return new(true); }
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
                 await Task.Run(() => SqliteProjectRepository.WriteSnapshotAsync(state, targetPath));
             }
             await ActivateProjectAsync(registered);
-            NavigateTo(job.Status == "ExportComplete" ? AppPage.ProjectSummary : AppPage.Mapping, true, focusContent: true);
+            NavigateTo(job.Status == "ExportComplete" ? AppPage.Export : AppPage.Import, true);
             return new(true);
         }
         catch (Exception ex) { return new(false, ex.Message); }
