@@ -185,7 +185,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         List<ProjectAnalysisInstance> previousAnalyses = projectState.QsAnalyses.ToList();
         List<AnalysisAuditRecord> previousAudit = projectState.QsAnalysisAudit.ToList();
         List<ProjectAnalysisDraft> previousDrafts = projectState.QsAnalysisDrafts.ToList();
-        ProjectAnalysisInstance? existing = previousAnalyses.SingleOrDefault(instance => instance.Covers(item.Id));
+        ProjectAnalysisInstance? existing = previousAnalyses.SingleOrDefault(instance => instance.SourceBoqIds.Contains(item.Id));
         // The analysis is shared only when the existing instance covers more than one source item
         // and no local exception was asked for; otherwise only the selected item is priced.
         bool shared = !localException && existing?.SourceBoqIds is { Count: > 1 };
@@ -249,15 +249,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             }
             Guid[] changedSourceIds = affected.Select(boq => boq.Id).ToArray();
             // Drafts for every changed item are dropped once their analysis is applied.
-            projectState.QsAnalysisDrafts.RemoveAll(saved => changedSourceIds.Contains(saved.BoqItemId));
+            projectState.QsAnalysisDrafts.RemoveAll(saved => changedSourceIds.Contains(saved.ItemId));
             CommitTenderChanges(
-                affected.Select(boq => new TenderItemChange(before[boq.Id], TenderItemEditState.Capture(boq))).ToArray(),
+                affected.Select(boq => new TenderItemChange(boq, before[boq.Id], TenderItemEditState.Capture(boq))).ToArray(),
                 reset ? "Reset project analysis" : "Apply project analysis",
-                audit: null,
-                analysisChange: new QsAnalysisEditChange(
+                qsAnalysis: new QsAnalysisEditChange(
                     item.Id,
-                    previousAnalyses.Where(saved => changedSourceIds.Contains(saved.ScopeBoqId)).ToArray(),
-                    projectState.QsAnalyses.Where(saved => changedSourceIds.Contains(saved.ScopeBoqId)).ToArray(),
+                    previousAnalyses.Where(saved => saved.SourceBoqIds.Any(changedSourceIds.Contains)).ToArray(),
+                    projectState.QsAnalyses.Where(saved => saved.SourceBoqIds.Any(changedSourceIds.Contains)).ToArray(),
                     changedSourceIds));
         }
         catch
