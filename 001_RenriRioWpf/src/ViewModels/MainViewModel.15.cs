@@ -259,11 +259,11 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             if (hadVerifiedCommit)
             {
                 if (processingLease is not null)
-                    await processingLease.CompleteAsync();
+                    await processingLease.CompleteAsync(CancellationToken.None);
             }
             else if (processingLease is not null)
             {
-                await processingLease.AbortAsync();
+                await processingLease.AbortAsync(false, CancellationToken.None);
             }
             QueueKnowledgeEnrichment(consolidated);
             Status = "Breakdown rebuilt";
@@ -273,17 +273,17 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
         catch (OperationCanceledException)
         {
-            // On cancellation before a verified commit, the snapshot is kept for recovery. Other
-            // failures abort without keeping it. Both handlers rethrow, so the caller still sees
-            // the original exception.
+            // Before a verified commit, cancellation aborts the lease as cancelled and other
+            // failures as failed. Both handlers rethrow, so the caller still sees the original
+            // exception.
             if (!committed && processingLease is not null)
-                await processingLease.AbortAsync(retainSnapshotForRecovery: true);
+                await processingLease.AbortAsync(true, CancellationToken.None);
             throw;
         }
         catch (Exception)
         {
             if (!committed && processingLease is not null)
-                await processingLease.AbortAsync();
+                await processingLease.AbortAsync(false, CancellationToken.None);
             throw;
         }
     }

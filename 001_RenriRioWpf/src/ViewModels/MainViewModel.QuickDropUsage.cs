@@ -82,7 +82,7 @@ public sealed partial class MainViewModel
             // The usage lease is taken before import, so no import work runs unless commercial
             // access grants it. It stays null until granted, which the finally block relies on.
             commercialLease = await _commercialAccess.BeginProjectProcessingAsync(projectHash, staged.ProjectId,
-                requireActiveUsage: true, token);
+                quickDrop: true, token);
             var imported = await Task.Run(() => PackageWorkflow.ImportFromListAsync(
                 request.Sources, cancellationToken: token, progress: progress), token);
             // A result with zero workbooks or zero items counts as a failure even though the scan
@@ -229,7 +229,7 @@ public sealed partial class MainViewModel
                     if (projectSaved)
                         await commercialLease.CompleteAsync(CancellationToken.None);
                     else
-                        await commercialLease.AbortAsync(cancellationRequested: token.IsCancellationRequested, CancellationToken.None);
+                        await commercialLease.AbortAsync(cancelled: token.IsCancellationRequested, CancellationToken.None);
                 }
             }
             catch (CommercialAccessException)
