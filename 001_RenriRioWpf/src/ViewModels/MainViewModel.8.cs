@@ -333,7 +333,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (State.Vendors.Count == 0) { _ui.Info("Add actual records to the Vendor Database before exporting a vendor list.", "MEP RalviNo"); return; }
         var path = _ui.SaveXlsx("Export Vendors List", SafeName(State.ProjectName) + " - Vendors List.xlsx", State.LastExportFolder);
         if (path is null) return;
-        await RunExportAsync("Exporting vendors", token => Task.Run(() => _reports.ExportVendors(State, path), token));
+        await RunExportAsync("Exporting vendors", token => Task.Run(() => _quotationTemplates.ExportVendorList(State, State.Vendors, path), token));
     }
 
     private async Task BuildLumpSumReviewAsync(string root, CancellationToken token)
