@@ -65,15 +65,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     {
         var requested = selection.ToArray();
         return RunBreakdownEditAsync(
-            L("Moving selected BOQ items…", "جارٍ نقل بنود المقايسة المحددة…"), async () =>
-            {
-                var result = await Task.Run(() => DisciplineTransferService
-                    .Transfer(State, from, requested));
-                result.SelectionAfter.NormalizePriceAuthority(State.PriceBook.ActiveProfile);
-                RefreshDisciplineTransfer(result.SelectionAfter, undo: false);
-                _importSourceStops.ForgetProject(State.ProjectId);
-                await SaveStateAsync();
-            });
+            L("Moving selected BOQ items…", "جارٍ نقل بنود المقايسة المحددة…"),
+            // The one transfer path: Core's BreakdownDisciplineTransfer, saved, with its undo step.
+            () => TransferBreakdownDisciplineAsync(requested, from));
     }
 
     private void RefreshDisciplineTransfer(DisciplineTransferSelection? selections, bool undo)
