@@ -152,7 +152,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 replaceSemanticEvidence: true,
                 importSessionId: batch);
             await (_semanticContext?.Hierarchy
-                ?? new BreakdownHierarchyPlanner()).PrepareAsync(consolidated, token);
+                ?? new BreakdownHierarchyPlanner(null)).PrepareAsync(consolidated, token);
             // The staged state pairs the new canonical list with the other discipline's captured
             // items, so the tree and the destination-row set cover both disciplines.
             var stagedTreeState = new ProjectState

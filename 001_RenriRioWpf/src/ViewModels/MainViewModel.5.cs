@@ -220,7 +220,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         {
             using var suppressHistoricalFirewallCorrections = ItemDisciplineFirewall.BeginImportEvaluation();
             UniquePackagePricing.Apply(loadingState);
-            await new BreakdownHierarchyPlanner().PrepareAsync(loadingState.MechanicalItems.Concat(loadingState.ElectricalItems).ToArray(), CancellationToken.None);
+            await new BreakdownHierarchyPlanner(null).PrepareAsync(loadingState.MechanicalItems.Concat(loadingState.ElectricalItems).ToArray(), CancellationToken.None);
             CanonicalBreakdownOrganization.Prepare(loadingState);
         });
         if (!ReferenceEquals(State, loadingState)) return;
