@@ -22,7 +22,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
         var itemsAll = batch.Items.Where(i => i.Source.IsBaseTenderScope && i.Resolved.IsPriced).ToArray();
         // Single throws if a priced item's discipline has no layout or has more than one, so each
         // item maps to exactly one layout.
-        var placements = itemsAll.Select(i => new Placement(i, definition.Layouts.Single(l => l.Discipline == i.Source.Discipline))).ToArray();
+        var placements = itemsAll.Select(i => new Placement(i, definition.Mapping.CompanyLayouts.Single(l => l.Discipline == i.Source.Discipline))).ToArray();
         if (placements.Any(p => !p.Layout.Horizontal))
             throw new InvalidDataException("This workbook mixes row and vertical layouts. Export each discipline using a consistent company layout.");
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(output))!);
