@@ -199,7 +199,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         WorkStage.SecondFix => L("Second Fix", "المرحلة الثانية"),
         WorkStage.FinalFix => L("Final Fix", "المرحلة النهائية"),
         WorkStage.Equipment => L("Equipment", "المعدات"),
-        WorkStage.Commissioning => L("Testing & Commissioning", "الاختبار والتشغيل"),
+        WorkStage.TestingCommissioning => L("Testing & Commissioning", "الاختبار والتشغيل"),
         WorkStage.Mixed => L("Mixed", "مختلط"),
         _ => L("Unclassified", "غير مصنف")
     };
@@ -376,7 +376,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 source.Quantity,
                 source.ItemNumber,
                 source.ImportBatchId,
-                Canonical: CanonicalMepItemEngine.SourceIdentity(source.SourceFile, source.SourceSheet, source.SourceRow),
+                SourceIdentity: CanonicalMepItemEngine.SourceIdentity(source.SourceFile, source.SourceSheet, source.SourceRow),
                 ContentFingerprint: CanonicalMepItemEngine.ContentFingerprint(
                     source.Description,
                     source.Unit,
@@ -384,15 +384,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     source.OriginalUnitRate,
                     source.OriginalAmount,
                     item.Section),
-                InheritSelectionSourceItemId: string.Empty,
-                Description: source.Description,
-                Unit: source.Unit,
+                OriginalDescription: source.Description,
+                OriginalUnit: source.Unit,
                 OriginalUnitRate: source.OriginalUnitRate,
                 OriginalAmount: source.OriginalAmount,
-                Section: item.Section,
-                Discipline: selected,
-                WorkStage: source.WorkStage,
-                DisciplineDetector: "Existing detector",
+                SourceSection: item.Section,
+                SourceDiscipline: selected,
+                SourceWorkStage: source.WorkStage,
                 QuantityUnresolved: source.QuantityUnresolved)
         ];
         // Identity must be applied before consolidation, because ReconcileForDiscipline merges
