@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using RenriRio.Core.Domain;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Export.IndustrialQs;
@@ -78,5 +79,31 @@ public sealed partial class ExportTests
         Assert.Equal("0.15", Text("S11"));
         // Packages without items leave their input row empty.
         Assert.Equal("", Text("N12"));
+    }
+
+    [Fact]
+    public async Task Company_template_analysis_fingerprints_the_workbook_and_flags_protected_sheets()
+    {
+        string path = Workbook(Path.Combine(folder, "Company.xlsx"), ["Breakdown"], _ =>
+            [Row(1, Shared("A1", 0), Shared("B1", 1), Shared("C1", 2), Shared("D1", 3))], "Description", "Unit", "Quantity", "Final unit rate");
+        using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Update))
+        {
+            var entry = zip.GetEntry("xl/worksheets/sheet1.xml")!;
+            XDocument sheet;
+            using (var read = entry.Open()) sheet = XDocument.Load(read);
+            sheet.Root!.Element(S + "sheetData")!.AddAfterSelf(new XElement(S + "sheetProtection", new XAttribute("sheet", 1)));
+            entry.Delete();
+            using var write = zip.CreateEntry("xl/worksheets/sheet1.xml").Open();
+            sheet.Save(write);
+        }
+        var analyzer = new CustomBreakdownTemplateAnalyzer(new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService());
+
+        var check = await analyzer.AnalyzeAsync(path, "Company");
+
+        Assert.Equal(await CustomBreakdownTemplateAnalyzer.HashAsync(path), check.Template.SourceSha256);
+        Assert.Equal("Company.xlsx", check.Template.OriginalFileName);
+        Assert.Equal(CustomBreakdownTemplateAnalyzer.AdapterVersion, check.Template.Mapping.AdapterVersion);
+        Assert.Contains(check.Warnings, w => w.Contains("protected worksheet", StringComparison.OrdinalIgnoreCase));
+        await Assert.ThrowsAsync<InvalidDataException>(() => analyzer.AnalyzeAsync(Path.ChangeExtension(path, ".xls"), "Company"));
     }
 }
