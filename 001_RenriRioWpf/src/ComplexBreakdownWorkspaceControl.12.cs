@@ -472,12 +472,6 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             Contexts = [.. group.Contexts.Select(child => RebindFamily(child, items))]
         };
 
-    internal sealed partial record CopiedInput(
-        BoqItem Item,
-        DataGridTextColumn Column,
-        string Property,
-        ManualNumericInput Input);
-
     /// <summary>
     /// Counts distinct non-empty source file paths across the members, ignoring case. An item with
     /// no recorded occurrences falls back to its own SourceFile. Two items with occurrences

@@ -12,11 +12,11 @@ namespace RenriRio.Wpf;
 
 public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 {
-    internal sealed partial record CopiedInput(
+    internal sealed record CopiedInput(
         BoqItem Item,
         DataGridTextColumn Column,
         string Literal,
-        ManualNumericInput Formula);
+        ManualNumericInput? Formula);
 
     internal sealed record CopiedSelection(
         ComplexBreakdownWorkspaceControl Owner,

@@ -14,12 +14,6 @@ namespace RenriRio.Wpf;
 
 public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 {
-    public static readonly DependencyProperty WorksheetLocationCaptionProperty =
-        DependencyProperty.Register(nameof(WorksheetLocationCaption), typeof(string), typeof(ComplexBreakdownWorkspaceControl), new PropertyMetadata("Location"));
-
-    public static readonly DependencyProperty WorksheetAnalysisCaptionProperty =
-        DependencyProperty.Register(nameof(WorksheetAnalysisCaption), typeof(string), typeof(ComplexBreakdownWorkspaceControl), new PropertyMetadata("Analysis"));
-
     private async void WorksheetRfq_Click(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement { DataContext: BoqItem item })

@@ -16,16 +16,6 @@ namespace RenriRio.Wpf;
 
 public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 {
-    private readonly MainViewModel _vm;
-    private readonly DataGrid _boq;
-    private IReadOnlyList<RenriRio.Core.UseCases.TenderFamilyGroup> _families = [];
-    private bool _arabic;
-    private OrderTarget orderTarget;
-    private OrderAdorner orderAdorner;
-    private double orderScrollDirection;
-    private readonly Dictionary<Guid, string> orderFamilies = [];
-    private CancellationTokenSource qsIndexCancellation;
-    private bool qsRebuildQueued, qsPresentationOnlyRebuild;
     private void OpenItemAttention(BoqItem item)
     {
         // Modal, read-only view of the pricing attention text, scrollable for long reasons.
