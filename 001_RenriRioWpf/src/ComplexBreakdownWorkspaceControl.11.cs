@@ -37,11 +37,11 @@ public sealed partial class ComplexBreakdownWorkspaceControl : System.Windows.Co
             // Addresses are 1-based, spreadsheet style. Column index 0 and row index 0 give column
             // name 1 and row 1. Cells outside the shown rows or columns show a dash.
             _cellAddress.Text = rowIndex >= 0 && columnIndex >= 0 ? $"{RenriRio.Core.Analysis.QsFormula.ColumnName(columnIndex + 1)}{rowIndex + 1}" : "—";
-            var editable = _formulaItem?.QsViewportKind == QsIndexKind.Item && _formulaColumn is not null && !_formulaColumn.IsReadOnly && RenriRio.Core.Analysis.BreakdownSpreadsheet.InputProperties.Contains(Property(_formulaColumn));
+            var editable = _formulaItem?.QsViewportKind == QsViewportKind.Boq && _formulaColumn is not null && !_formulaColumn.IsReadOnly && RenriRio.Core.Analysis.BreakdownSpreadsheet.InputProperties.Contains(Property(_formulaColumn));
             _formulaText.IsReadOnly = !editable;
             _formulaText.ToolTip = editable ? L("Enter formula; Enter applies, Esc cancels. Calculated outputs remain protected.", "أدخل المعادلة؛ Enter للتطبيق وEsc للإلغاء. النتائج المحسوبة محمية.") : L("Protected / non-numeric cell", "خلية محمية أو غير رقمية");
             _formulaText.Text = string.Empty;
-            if (_formulaItem?.QsViewportKind == QsIndexKind.Item && _formulaColumn is { } column)
+            if (_formulaItem?.QsViewportKind == QsViewportKind.Boq && _formulaColumn is { } column)
             {
                 var property = Property(column);
                 // A quantity whose source cannot be resolved shows as blank instead of a
@@ -124,7 +124,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : System.Windows.Co
             }
             finally { qsIndexGate.Release(); }
         }
-        else items = _boq.Items.OfType<RenriRio.Core.Domain.BoqItem>().Where(i => i.QsViewportKind == QsIndexKind.Item).ToArray();
+        else items = _boq.Items.OfType<RenriRio.Core.Domain.BoqItem>().Where(i => i.QsViewportKind == QsViewportKind.Boq).ToArray();
         // The awaits above let the grid refresh or move the current cell, so the view, row and
         // column captured before them must still be current, or the computed offsets would target
         // other cells.
@@ -148,7 +148,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : System.Windows.Co
     {
         // When nothing is selected, the current cell is used. Any folder header in the selection
         // rejects the whole range rather than being skipped.
-        var selected = _boq.SelectedCells.ToArray(); if(selected.Length==0&&_boq.CurrentCell.IsValid)selected=[_boq.CurrentCell]; var cells=selected.Where(c=>c.Item is RenriRio.Core.Domain.BoqItem i&&i.QsViewportKind==QsIndexKind.Item).ToArray(); if(cells.Length==0 || cells.Length!=selected.Length)throw new System.ArgumentException("Select a rectangular range of item cells, excluding folder headers.");
+        var selected = _boq.SelectedCells.ToArray(); if(selected.Length==0&&_boq.CurrentCell.IsValid)selected=[_boq.CurrentCell]; var cells=selected.Where(c=>c.Item is RenriRio.Core.Domain.BoqItem i&&i.QsViewportKind==QsViewportKind.Boq).ToArray(); if(cells.Length==0 || cells.Length!=selected.Length)throw new System.ArgumentException("Select a rectangular range of item cells, excluding folder headers.");
         // The selection is a full rectangle only when distinct rows × distinct columns equals the
         // cell count. Three cells spread over 2 rows and 2 columns gives 4 ≠ 3 and is rejected.
         // Rows follow worksheet order, not the order in which they were selected.
@@ -215,7 +215,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : System.Windows.Co
         try
         {
             var values = _boq.SelectedCells
-                .Where(c => c.Item is RenriRio.Core.Domain.BoqItem i && i.QsViewportKind==QsIndexKind.Item && c.Column is DataGridTextColumn col && RenriRio.Core.Analysis.BreakdownSpreadsheet.InputProperties.Contains(Property(col)))
+                .Where(c => c.Item is RenriRio.Core.Domain.BoqItem i && i.QsViewportKind==QsViewportKind.Boq && c.Column is DataGridTextColumn col && RenriRio.Core.Analysis.BreakdownSpreadsheet.InputProperties.Contains(Property(col)))
                 .Select(c => Property((DataGridTextColumn)c.Column)=="Quantity"&&HasFolderSourceFilter((RenriRio.Core.Domain.BoqItem)c.Item)?EffectiveFolderQuantity((RenriRio.Core.Domain.BoqItem)c.Item):RenriRio.Core.Analysis.BreakdownSpreadsheet.Read((RenriRio.Core.Domain.BoqItem)c.Item, Property((DataGridTextColumn)c.Column))).Take(10_001).ToArray();
             _cellSummary.Text = values.Length <= 10_000 && values.Length > 0 ? L($"Sum {values.Sum():N2} · Avg {values.Average():N2} · Count {values.Length}", $"المجموع {values.Sum():N2} · المتوسط {values.Average():N2} · العدد {values.Length}") : string.Empty;
         }

@@ -14,36 +14,6 @@ namespace RenriRio.Wpf;
 
 public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 {
-    private sealed partial class fq
-    {
-        internal void fco()
-        {
-            if (tree.SelectedItem is TreeViewItem item && item.Tag is SourceOccurrence occurrence)
-            {
-                new SourceOccurrenceWindow(occurrence, fcm._arabic)
-                {
-                    Owner = Window.GetWindow(tree)
-                }.Show();
-            }
-        }
-
-        internal void fcp(object sender, System.Windows.RoutedEventArgs e)
-        {
-            fco();
-        }
-
-        internal void fcq(object sender, System.Windows.Input.MouseButtonEventArgs e)
-        {
-            // Only source occurrence nodes take the double click, so other nodes keep their
-            // default expand and collapse behaviour.
-            if (tree.SelectedItem is TreeViewItem item && item.Tag is SourceOccurrence)
-            {
-                fco();
-                e.Handled = true;
-            }
-        }
-    }
-
     private sealed class fr
     {
         public bool done;
@@ -388,7 +358,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 // A short delay of 110 ms debounces fast typing, so a search runs only after a
                 // pause.
                 await Task.Delay(110, current.Token);
-                IReadOnlyList<RenriRio.Core.UseCases.ManualSourceMatch> matchesResult = await Task.Run(() => index.FindMatches(text, symbol, 100), current.Token);
+                IReadOnlyList<RenriRio.Core.UseCases.ManualSourceMatch> matchesResult = await Task.Run(() => index.Search(text, symbol, 100, current.Token), current.Token);
                 // Results are applied only if no newer search has started and the session is still
                 // open; otherwise they would overwrite fresher matches.
                 if (done || search != current)
@@ -402,7 +372,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 matchLabel.Text = fcr.L($"{matchesResult.Count} matching sources • select to link existing quantities", $"{matchesResult.Count} مصدر مطابق • حدد لربط الكميات الموجودة");
                 foreach (RenriRio.Core.UseCases.ManualSourceMatch match in matchesResult)
                 {
-                    ManualSourceIndexEntry entry = match.Entry;
+                    ManualSourceEntry entry = match.Entry;
                     CheckBox checkBox = new CheckBox
                     {
                         Content = (entry.Description + " — " + entry.Source.Quantity + " " + entry.Unit + " · " + entry.Location),
@@ -413,11 +383,11 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                     {
                         // Source ids are held in a set, so ticking the same source twice adds it
                         // only once.
-                        selected.Add(entry.Source.Id);
+                        selected.Add(entry.Key);
                     };
                     checkBox.Unchecked += delegate
                     {
-                        selected.Remove(entry.Source.Id);
+                        selected.Remove(entry.Key);
                     };
                     matches.Children.Add(checkBox);
                 }

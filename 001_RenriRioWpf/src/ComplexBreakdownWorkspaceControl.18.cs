@@ -1,11 +1,6 @@
 using System.Collections.Concurrent; using System.Collections.ObjectModel; using System.ComponentModel; using System.Reflection; using System.Windows; using System.Windows.Automation; using System.Windows.Controls; using System.Windows.Controls.Primitives; using System.Windows.Documents; using System.Windows.Threading; using Microsoft.Win32; using RenriRio.Core.Domain; using RenriRio.Core.UseCases;
 namespace RenriRio.Wpf;
 public sealed partial class ComplexBreakdownWorkspaceControl : UserControl {
- private sealed partial class ii {
- /// <summary>
- /// Reselecting the item's current stage does nothing, so no override is recorded.
- /// </summary>
- internal async void OnWorkStageChanged(object? sender, SelectionChangedEventArgs e){if(stages.SelectedValue is not WorkStage value||value==item.WorkStage)return;await fmv.Run(()=>fmv._vm.ApplyEngineeringOverrideAsync(item,EngineeringOverrideField.WorkStage,value.ToString(),"Engineer work stage correction",false));}}
  private sealed class DisciplineActions {
  public System.Windows.Controls.Button move;public RenriRio.Wpf.ComplexBreakdownWorkspaceControl owner;public System.Windows.Controls.Button export;public bool processing;
  internal void ApplyLabels(){move.Content=owner._discipline==MepDiscipline.Mechanical?owner.L("Move to Elec. Breakdown","نقل للكهرباء"):owner.L("Move to Mech. Breakdown","نقل للميكانيكا");export.Content=owner.L("Export Breakdown","تصدير تحليل الأسعار");

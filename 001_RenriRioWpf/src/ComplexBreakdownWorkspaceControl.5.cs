@@ -113,76 +113,42 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             ShowInTaskbar = false, WindowStartupLocation = WindowStartupLocation.CenterOwner, Background = Brushes.White }.ShowDialog();
     }
     /// <summary>
-    /// Shows the source picker and returns a draft, or null when nothing should be staged. When the
-    /// picker returns no items, the checks run in this order: no project, then expired licence,
-    /// then a prompt to select items.
+    /// Stages a draft row in the grid where the user clicks: hovering shows where it goes, the
+    /// staged row takes a description, unit and quantity and lists matching sources to link.
+    /// Returns the draft, or null when cancelled (Escape, Cancel row, the view changed or the
+    /// workspace closed).
     /// </summary>
     public async Task<ManualInsertDraft?> StageManualInsertAsync(RenriRio.Core.UseCases.ManualSourceIndex index)
     {
-        // ALL tender packages are exposed to the picker — unfiltered. The old
-        // "hide ParkingHVAC/OtherMEP unless an item there resolves to a Dalvitec
-        // category" filter only tested SourceSystem and ItemNumber, so it
-        // hid whole packages (e.g. the bundled "BOQ3" Water Fire A+ package)
-        // whose sheets were destroyed by pre-extraction XLSX compaction — the
-        // discipline never appeared in the family picker at all. The picker
-        // preserves each source's own columns, so there is no destructive
-        // scope decision here to guard and nothing to hide. Destructive
-        // action safety lives in the required family selection and the
-        // mandatory "Compare all options" preview before anything is staged.
-        var isArabic = _vm.CurrentState.IsArabic;
-        var localize = (string english, string arabic) => isArabic ? arabic : english;
-        var buildTitle = localize("Build total scope", "بناء الإجمالي الكلي");
-        var buildMessage = localize("No source schedule is currently loaded. Open or import a BOQ source package first, then add one or more extra line items from those sources.", "لا يوجد جدول مصدر محمّل حاليًا. افتح حزمة مصدر BOQ أو استوردها أولًا، ثم أضف بند أو أكثر من تلك المصادر.");
-        var clarifyTitle = localize("Clarify selection", "توضيح الاختيار");
-        var addMessage = localize("Select one or more extra items from source documents first.", "حدّد بندًا واحدًا أو أكثر من المستندات المصدرية أولًا.");
-        var preserveTitle = localize("Preserve discipline", "الحفاظ على الاختصاص");
-        var preserveMessage = localize("These rows have no explicit HVAC, Fire Fighting or Extra Works family. Their original package totals are preserved; transparent attribution families are available for reconciliation.", "هذه الصفوف لا تحتوي عائلة HVAC أو Fire Fighting أو Extra Works صريحة. يتم الحفاظ على إجمالي الحزمة الأصلي، وتتوفر عائلات إسناد شفافة للمطابقة.");
-        var (items, targetFamily, license) = ManualInsertModal.ShowFromSources(
-            _vm,
-            index,
-            Window.GetWindow(this),
-            _arabic);
-        if (items.Count == 0)
+        if (qsView is null) return null;
+        var session = new fr
         {
-            if (_vm.CurrentState.CurrentProject is null)
-            {
-                MessageBox.Show(Window.GetWindow(this), buildMessage, buildTitle,
-                    MessageBoxButton.OK, MessageBoxImage.Information);
-                return null;
-            }
-
-            if (license.State == LicenseRuntimeState.Expired)
-            {
-                MessageBox.Show(Window.GetWindow(this), license.Message, localize("Activation expired", "انتهت صلاحية التفعيل"),
-                    MessageBoxButton.OK, MessageBoxImage.Warning);
-                return null;
-            }
-
-            MessageBox.Show(Window.GetWindow(this), addMessage, clarifyTitle,
-                MessageBoxButton.OK, MessageBoxImage.Information);
-            return null;
-        }
-
-        // Even with items picked, the count must pass the licence limit, or nothing is staged.
-        if (!_vm.CanAddManualItem(items.Count))
+            completion = new(TaskCreationOptions.RunContinuationsAsynchronously), fcr = this, index = index,
+            description = new TextBox(), unit = new TextBox(), quantity = new TextBox(),
+            matchLabel = new TextBlock { Margin = new Thickness(0, 6, 0, 2) }, matches = new StackPanel(),
+            selected = new HashSet<string>(StringComparer.Ordinal), previousDescription = "",
+            indicator = new OrderAdorner(_boq, _arabic), originalView = qsView, originalCursor = _boq.Cursor
+        };
+        var layer = AdornerLayer.GetAdornerLayer(_boq);
+        layer?.Add(session.indicator);
+        var window = Window.GetWindow(this);
+        _boq.Cursor = Cursors.Cross;
+        _boq.PreviewKeyDown += session.fct; _boq.MouseMove += session.fcu; _boq.PreviewMouseLeftButtonDown += session.fcv;
+        _boq.LoadingRow += session.fdc; _boq.UnloadingRow += session.fdd; Unloaded += session.fda;
+        session.description.TextChanged += session.fcy; session.unit.TextChanged += session.fcy;
+        if (window is not null) window.Closed += session.fcz;
+        try { return await session.completion.Task; }
+        finally
         {
-            MessageBox.Show(Window.GetWindow(this), license.Message, localize("Activation expired", "انتهت صلاحية التفعيل"),
-                MessageBoxButton.OK, MessageBoxImage.Warning);
-            return null;
+            session.done = true;
+            session.search?.Cancel();
+            _boq.PreviewKeyDown -= session.fct; _boq.MouseMove -= session.fcu; _boq.PreviewMouseLeftButtonDown -= session.fcv;
+            _boq.LoadingRow -= session.fdc; _boq.UnloadingRow -= session.fdd; Unloaded -= session.fda;
+            if (window is not null) window.Closed -= session.fcz;
+            layer?.Remove(session.indicator);
+            _boq.Cursor = session.originalCursor;
+            if (session.stagedView is not null) { _boq.ItemsSource = session.originalView; session.stagedView.Dispose(); }
         }
-
-        // When the target is one of the two manual-add families and any picked row carries a
-        // different family, the user is told that the package totals are kept. The draft is still
-        // returned.
-        if (targetFamily.Name is "Dalvitec HVAC - Manual Add"
-                or "Dalvitec Fire Fighting - Manual Add"
-            && items.Any(item => !string.Equals(item.Family, targetFamily.Name, StringComparison.OrdinalIgnoreCase)))
-        {
-            MessageBox.Show(Window.GetWindow(this), preserveMessage, preserveTitle,
-                MessageBoxButton.OK, MessageBoxImage.Information);
-        }
-
-        return new ManualInsertDraft(targetFamily, items);
     }
 
 
@@ -303,7 +269,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         e.Handled = true;
         if (sender is not Button grip) return;
         var payload = grip.Tag as OrderSource;
-        if (payload is null && grip.DataContext is BoqItem item && item.QsViewportKind == QsQuantityViewportKind.Row
+        if (payload is null && grip.DataContext is BoqItem item && item.QsViewportKind == QsViewportKind.Boq
             && orderFamilies.TryGetValue(item.Id, out var itemFamily))
             payload = new OrderSource(this, itemFamily, item.Id);
         if (payload is null) return;
@@ -330,7 +296,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             if (Math.Abs(delta.X) < SystemParameters.MinimumHorizontalDragDistance
                 && Math.Abs(delta.Y) < SystemParameters.MinimumVerticalDragDistance) return;
             grip.ReleaseMouseCapture(); grip.PreviewMouseMove -= move; if (release is not null) grip.PreviewMouseLeftButtonUp -= release;
-            var data = new DataObject(OrderKind, payload);
+            var data = new DataObject(OrderFormat, payload);
             DragDrop.DoDragDrop(grip, data, DragDropEffects.Move);
         };
         // Releasing before the threshold only tears down the capture and the two handlers, leaving

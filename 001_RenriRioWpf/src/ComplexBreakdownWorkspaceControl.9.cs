@@ -175,6 +175,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             _ribbonControls["Combine"] = combine;
             _ribbonControls["Rfq"] = rfq;
             _ribbonControls["Selected"] = _selectionCount;
+            AddDisciplineActions(toolbar);
         }
         // This runs before `checkboxSelection` is created. `paintingSelection` and `SelectAll` use
         // `?.`/state that must tolerate that, so keep these two calls in this order.
@@ -186,7 +187,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
     {
         checkboxSelection = new CheckboxRangeSelection(
             _boq,
-            checkbox => checkbox.DataContext is BoqItem item && item.QsViewportKind == QsViewportRowKind.BoqItem &&
+            checkbox => checkbox.DataContext is BoqItem item && item.QsViewportKind == QsViewportKind.Boq &&
                    checkbox.GetBindingExpression(ToggleButton.IsCheckedProperty)?.ParentBinding.Path?.Path == nameof(BoqItem.SelectedForRfq),
             async (source, indexes, selected) =>
             {
