@@ -129,19 +129,19 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             var fit = LocalButton("Fit columns", "ضبط الأعمدة", FitWorksheetColumns);
             fit.MinHeight = 27;
             fit.FontSize = 10.5;
-            var deleteSelected = LocalButton("Delete selected", "حذف المحدد", DeleteSelectedWorksheetItems);
+            var deleteSelected = LocalButton("Delete selected", "حذف المحدد", OnDeleteWorksheetSelection);
             deleteSelected.MinHeight = 27;
             deleteSelected.FontSize = 10.5;
             _deleteSelectedButton = deleteSelected;
             TenderWorkspaceUi.EmphasizeAction(deleteSelected);
-            var combine = LocalButton("Combine", "دمج", CombineSelectedWorksheetItems);
+            var combine = LocalButton("Combine", "دمج", OnCombineWorksheetSelection);
             combine.MinHeight = 27;
             combine.FontSize = 10.5;
             combine.SetBinding(ToolTipProperty, LocalizationService.UiBinding(
                 "Combine selected compatible BOQ items into one shared pricing rate; click again to uncombine a complete group."));
             _combineSelectedButton = combine;
             TenderWorkspaceUi.EmphasizeAction(combine, primary: false);
-            var undo = LocalButton("Undo", "تراجع", UndoBreakdown);
+            var undo = LocalButton("Undo", "تراجع", UndoBreakdownEdit);
             undo.MinHeight = 27;
             undo.FontSize = 10.5;
             undo.SetBinding(ToolTipProperty, LocalizationService.UiBinding(
