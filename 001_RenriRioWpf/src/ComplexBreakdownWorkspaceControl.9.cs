@@ -129,19 +129,19 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             var fit = LocalButton("Fit columns", "ضبط الأعمدة", FitWorksheetColumns);
             fit.MinHeight = 27;
             fit.FontSize = 10.5;
-            var deleteSelected = LocalButton("Delete selected", "حذف المحدد", DeleteSelectedWorksheetItems);
+            var deleteSelected = LocalButton("Delete selected", "حذف المحدد", OnDeleteWorksheetSelection);
             deleteSelected.MinHeight = 27;
             deleteSelected.FontSize = 10.5;
             _deleteSelectedButton = deleteSelected;
             TenderWorkspaceUi.EmphasizeAction(deleteSelected);
-            var combine = LocalButton("Combine", "دمج", CombineSelectedWorksheetItems);
+            var combine = LocalButton("Combine", "دمج", OnCombineWorksheetSelection);
             combine.MinHeight = 27;
             combine.FontSize = 10.5;
             combine.SetBinding(ToolTipProperty, LocalizationService.UiBinding(
                 "Combine selected compatible BOQ items into one shared pricing rate; click again to uncombine a complete group."));
             _combineSelectedButton = combine;
             TenderWorkspaceUi.EmphasizeAction(combine, primary: false);
-            var undo = LocalButton("Undo", "تراجع", UndoBreakdown);
+            var undo = LocalButton("Undo", "تراجع", UndoBreakdownEdit);
             undo.MinHeight = 27;
             undo.FontSize = 10.5;
             undo.SetBinding(ToolTipProperty, LocalizationService.UiBinding(
@@ -175,6 +175,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             _ribbonControls["Combine"] = combine;
             _ribbonControls["Rfq"] = rfq;
             _ribbonControls["Selected"] = _selectionCount;
+            AddDisciplineActions(toolbar);
         }
         // This runs before `checkboxSelection` is created. `paintingSelection` and `SelectAll` use
         // `?.`/state that must tolerate that, so keep these two calls in this order.
@@ -186,7 +187,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
     {
         checkboxSelection = new CheckboxRangeSelection(
             _boq,
-            checkbox => checkbox.DataContext is BoqItem item && item.QsViewportKind == QsViewportRowKind.BoqItem &&
+            checkbox => checkbox.DataContext is BoqItem item && item.QsViewportKind == QsViewportKind.Boq &&
                    checkbox.GetBindingExpression(ToggleButton.IsCheckedProperty)?.ParentBinding.Path?.Path == nameof(BoqItem.SelectedForRfq),
             async (source, indexes, selected) =>
             {
