@@ -41,6 +41,7 @@ public sealed class EmbeddedDataTests
         }
         Assert.Equal(["M-PLB-001", "E-LVC-001"], QsAnalysisLibraryReader.Read().Select(template => template.TemplateId));
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ItemAnalysisNavigation).TypeHandle);
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(RenriRio.Infrastructure.Import.CompanyTemplateBooster).TypeHandle);
         Assert.Empty(BuiltInVendorDirectory.Create().Vendors);
         var folder = Directory.CreateTempSubdirectory().FullName;
         try
