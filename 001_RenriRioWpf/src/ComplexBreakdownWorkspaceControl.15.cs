@@ -211,7 +211,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 // gives -1 and Ctrl+D copies an empty text.
                 int num3 = (target.After ? num2 : (num2 - 1));
                 previousDescription = ((num3 >= 0) ? tenderFamilyGroup.Items[num3].TenderDescription : "");
-                placement = new ManualItemPlacement(tenderFamilyGroup.Key, tenderFamilyGroup.Title, tenderFamilyGroup.Description, tenderFamilyGroup.System, target.Anchor, target.After, "", isPartialAnchor: true);
+                placement = new ManualItemPlacement(tenderFamilyGroup.Key, tenderFamilyGroup.Title, tenderFamilyGroup.Description, tenderFamilyGroup.System, target.Anchor, target.After, "");
                 BoqItem boqItem2 = (stagedItem = new BoqItem
                 {
                     IsManual = true,
