@@ -9,6 +9,8 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Controls;
+using System.Windows.Media;
 using CostItem = RenriRio.Core.Domain.CostItem;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
@@ -608,7 +610,7 @@ public partial class MainWindow : Window
         }
         // Navigation happens before the control is ensured so the page is shown while the cost
         // database loads; the navigation stack is kept so Back returns to the breakdown.
-        NavigateTo(AppPage.CostDatabase, showBackButton: true, preserveNavigationStack: true);
+        NavigateTo(AppPage.CostDatabase, recordHistory: true);
         var costControl = await EnsureCostDatabaseControlAsync();
         await costControl.SearchForBoqAsync(item);
         e.Handled = true;
@@ -633,8 +635,7 @@ public partial class MainWindow : Window
             {
                 NavigateTo(
                     AppPage.CostDatabase,
-                    showBackButton: true,
-                    preserveNavigationStack: true);
+                    recordHistory: true);
                 var costControl = await EnsureCostDatabaseControlAsync();
                 await costControl.SearchForBoqAsync(item);
             })

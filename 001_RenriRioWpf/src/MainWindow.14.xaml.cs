@@ -68,7 +68,7 @@ public partial class MainWindow : Window
                     grid,
                     engineeringItem,
                     grid.CurrentCell.Column.SortMemberPath ?? string.Empty,
-                    FindRealizedBreakdownCell(grid, engineeringItem, grid.CurrentCell.Column) ?? grid);
+                    (UIElement?)FindRealizedBreakdownCell(grid, engineeringItem, grid.CurrentCell.Column) ?? grid);
                 e.Handled = true;
                 return;
             }
@@ -461,9 +461,9 @@ public partial class MainWindow : Window
             }
 
             MoveQsRows(grid, qsView,
-                direction: end ? -1 : 1,
-                targetColumn: columns[end ? columns.Count - 1 : 0],
-                targetIndex: entireGrid ? (end ? qsView.Count - 1 : 0)
+                delta: end ? -1 : 1,
+                requestedColumn: columns[end ? columns.Count - 1 : 0],
+                absolute: entireGrid ? (end ? qsView.Count - 1 : 0)
                              : grid.CurrentCell.Item is RenriRio.Core.Domain.BoqItem current
                                  ? qsView.IndexOf(current)
                                  : 0);
@@ -490,8 +490,8 @@ public partial class MainWindow : Window
             if (key is Key.Up or Key.Down)
             {
                 MoveQsRows(grid, qsView,
-                    direction: key == Key.Up ? 1 : -1,
-                    targetIndex: key == Key.Up ? 0 : qsView.Count - 1);
+                    delta: key == Key.Up ? 1 : -1,
+                    absolute: key == Key.Up ? 0 : qsView.Count - 1);
                 return;
             }
 
@@ -549,9 +549,9 @@ public partial class MainWindow : Window
     {
         // Items the QS view has not loaded are passed to the QS-specific selection path instead.
         if (grid.ItemsSource is RenriRio.Wpf.Controls.QsWorksheetView qsView &&
-            qsView.IndexOf(item) < 0)
+            qsView.IndexOf(item) < 0 && item is RenriRio.Core.Domain.BoqItem qsItem)
         {
-            SelectQsItem(grid, qsView, item, column);
+            SelectQsItem(grid, qsView, qsItem, column);
             return;
         }
 

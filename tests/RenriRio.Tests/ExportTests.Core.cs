@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using RenriRio.Core.Domain;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Export.IndustrialQs;
@@ -65,6 +66,10 @@ public sealed partial class ExportTests
         Assert.Equal(PricingBasisWorkbookIntegrator.SheetName, result.SheetName);
         Assert.Equal([PricingBasisWorkbookIntegrator.SheetName], QsWorkbookPackage.ReadSheetNames(basis));
         PricingBasisExternalReferences.VerifyOwner(basis, "Breakdown.xlsx");
+        BreakdownWorkbookArtifacts.Validate(breakdown, basis);
+        // The same basis does not belong to another breakdown.
+        File.Copy(breakdown, Path.Combine(folder, "Other.xlsx"));
+        Assert.Throws<IOException>(() => BreakdownWorkbookArtifacts.Validate(Path.Combine(folder, "Other.xlsx"), basis));
         using var book = QsWorkbookPackage.Open(basis);
         string part = book.Sheets.Single().XmlPath;
         string Text(string address) => book.Text(QsWorkbookPackage.Cell(book.Row(part, QsWorkbookPackage.AddressRow(address)), QsWorkbookPackage.Column(address)));
@@ -74,5 +79,31 @@ public sealed partial class ExportTests
         Assert.Equal("0.15", Text("S11"));
         // Packages without items leave their input row empty.
         Assert.Equal("", Text("N12"));
+    }
+
+    [Fact]
+    public async Task Company_template_analysis_fingerprints_the_workbook_and_flags_protected_sheets()
+    {
+        string path = Workbook(Path.Combine(folder, "Company.xlsx"), ["Breakdown"], _ =>
+            [Row(1, Shared("A1", 0), Shared("B1", 1), Shared("C1", 2), Shared("D1", 3))], "Description", "Unit", "Quantity", "Final unit rate");
+        using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Update))
+        {
+            var entry = zip.GetEntry("xl/worksheets/sheet1.xml")!;
+            XDocument sheet;
+            using (var read = entry.Open()) sheet = XDocument.Load(read);
+            sheet.Root!.Element(S + "sheetData")!.AddAfterSelf(new XElement(S + "sheetProtection", new XAttribute("sheet", 1)));
+            entry.Delete();
+            using var write = zip.CreateEntry("xl/worksheets/sheet1.xml").Open();
+            sheet.Save(write);
+        }
+        var analyzer = new CustomBreakdownTemplateAnalyzer(new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService());
+
+        var check = await analyzer.AnalyzeAsync(path, "Company");
+
+        Assert.Equal(await CustomBreakdownTemplateAnalyzer.HashAsync(path), check.Template.SourceSha256);
+        Assert.Equal("Company.xlsx", check.Template.OriginalFileName);
+        Assert.Equal(CustomBreakdownTemplateAnalyzer.AdapterVersion, check.Template.Mapping.AdapterVersion);
+        Assert.Contains(check.Warnings, w => w.Contains("protected worksheet", StringComparison.OrdinalIgnoreCase));
+        await Assert.ThrowsAsync<InvalidDataException>(() => analyzer.AnalyzeAsync(Path.ChangeExtension(path, ".xls"), "Company"));
     }
 }
