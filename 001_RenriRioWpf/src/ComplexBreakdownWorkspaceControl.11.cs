@@ -161,6 +161,32 @@ public sealed partial class ComplexBreakdownWorkspaceControl : System.Windows.Co
         var (rows,cols)=SelectedSpreadsheetRectangle(false);
         return string.Join("\r\n",rows.Select(row=>string.Join("\t",cols.Select(col=>BreakdownCellTsv(row,col)))));
     }
+    /// <summary>The text a cell shows, as copied to the clipboard.</summary>
+    private string BreakdownCellTsv(RenriRio.Core.Domain.BoqItem item, DataGridTextColumn column)
+    {
+        // A row whose source quantity is unresolved exports blank quantity and amount cells
+        // instead of a number that could be pasted back as if it were real.
+        if (item.HasUnresolvedSourceQuantity && Property(column) is "Quantity" or "FinalAmount")
+            return "";
+        if (HasFolderSourceFilter(item) && Property(column) is "Quantity" or "FinalAmount")
+            return (string)new FolderDisplayConverter(this, column, Property(column) == "FinalAmount").Convert(new object[] { item }, typeof(string), null, CultureInfo.CurrentCulture);
+        var text = new TextBlock { DataContext = item };
+        BindingBase binding = column is TenderNumericColumn numeric && numeric.DisplayPath != null
+            ? new Binding(numeric.DisplayPath) { StringFormat = numeric.DisplayFormat }
+            : column.ClipboardContentBinding ?? column.Binding;
+        // The column binding is rebuilt with Source set to this row's item. The temporary
+        // TextBlock is not in the visual tree, so the binding cannot rely on an inherited
+        // DataContext. The converter, format and null/fallback values are carried over so the
+        // copied text matches what the cell shows.
+        if (binding is Binding s)
+            binding = new Binding { Path = s.Path, Source = item, Mode = BindingMode.OneWay, Converter = s.Converter, ConverterParameter = s.ConverterParameter, ConverterCulture = s.ConverterCulture, StringFormat = s.StringFormat, TargetNullValue = s.TargetNullValue, FallbackValue = s.FallbackValue };
+        BindingOperations.SetBinding(text, TextBlock.TextProperty, binding);
+        // This forces evaluation now, because a detached element may not have pulled its value
+        // by the time Text is read.
+        text.GetBindingExpression(TextBlock.TextProperty)?.UpdateTarget();
+        try { return text.Text; }
+        finally { BindingOperations.ClearBinding(text, TextBlock.TextProperty); }
+    }
     private void CopySpreadsheetCells() => WriteSpreadsheetClipboard(true);
     internal void CopyCurrentWorksheetCells() => SpreadsheetAction(CopySpreadsheetCells);
     private void CutSpreadsheetCells()

@@ -52,35 +52,11 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl {
     private sealed class ClipboardRowWriter {
         public ComplexBreakdownWorkspaceControl owner;
         public DataGridTextColumn[] cols;
-        internal string CellText(BoqItem item, DataGridTextColumn column) {
-            // A row whose source quantity is unresolved exports blank quantity and amount cells
-            // instead of a number that could be pasted back as if it were real.
-            if (item.HasUnresolvedSourceQuantity && Property(column) is "Quantity" or "FinalAmount")
-                return "";
-            if (owner.HasFolderSourceFilter(item) && Property(column) is "Quantity" or "FinalAmount")
-                return (string)new FolderDisplayConverter(owner, column, Property(column) == "FinalAmount").Convert(new object[] { item }, typeof(string), null, CultureInfo.CurrentCulture);
-            var text = new TextBlock { DataContext = item };
-            BindingBase binding = column is TenderNumericColumn numeric && numeric.DisplayPath != null
-                ? new Binding(numeric.DisplayPath) { StringFormat = numeric.DisplayFormat }
-                : column.ClipboardContentBinding ?? column.Binding;
-            // The column binding is rebuilt with Source set to this row's item. The temporary
-            // TextBlock is not in the visual tree, so the binding cannot rely on an inherited
-            // DataContext. The converter, format and null/fallback values are carried over so the
-            // copied text matches what the cell shows.
-            if (binding is Binding s)
-                binding = new Binding { Path = s.Path, Source = item, Mode = BindingMode.OneWay, Converter = s.Converter, ConverterParameter = s.ConverterParameter, ConverterCulture = s.ConverterCulture, StringFormat = s.StringFormat, TargetNullValue = s.TargetNullValue, FallbackValue = s.FallbackValue };
-            BindingOperations.SetBinding(text, TextBlock.TextProperty, binding);
-            // This forces evaluation now, because a detached element may not have pulled its value
-            // by the time Text is read.
-            text.GetBindingExpression(TextBlock.TextProperty)?.UpdateTarget();
-            try { return text.Text; }
-            finally { BindingOperations.ClearBinding(text, TextBlock.TextProperty); }
-        }
         /// <summary>
         /// Cells are joined with tabs in the order of cols, so pasting into a spreadsheet keeps the
         /// columns aligned.
         /// </summary>
-        internal string RowText(BoqItem item) => string.Join("\t", cols.Select(col => CellText(item, col)));
+        internal string RowText(BoqItem item) => string.Join("\t", cols.Select(col => owner.BreakdownCellTsv(item, col)));
     }
 
     private sealed class PricingCombinationDialog {
