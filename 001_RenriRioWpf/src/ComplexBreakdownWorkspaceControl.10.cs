@@ -51,7 +51,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         // Single throws unless exactly one choice matches. The overview choice carries a null
         // Value, so a null selection always finds it, and a non-null selection was reset just
         // above to an id that is still listed.
-        sourceSelector.SelectedItem = choices.Single(choice => choice.Value == selectedSourcePartition);
+        sourceSelector.SelectedItem = choices.Single(choice => choice.Id == selectedSourcePartition);
         refreshingSources = false;
         if (hiddenSourceButton is not null) hiddenSourceButton.Content = _arabic ? $"الأقسام المخفية ({_vm.HiddenSourcePartitionCount})" : $"Hidden Sections ({_vm.HiddenSourcePartitionCount})";
         var partition = ordered.FirstOrDefault(candidate => candidate.Id == selectedSourcePartition);
@@ -59,7 +59,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         {
             // The header is a DockPanel. Hide, details and tree dock right in the order they are
             // added, and the title is added last so it fills the remaining width.
-            var hide = TenderWorkspaceUi.Button(LocalizationService.Ui("Hide"), () => _vm.SetSourcePartitionHidden(partition, true), null, false);
+            var hide = TenderWorkspaceUi.Button(LocalizationService.Ui("Hide"), async () => await _vm.SetSourcePartitionHiddenAsync(partition.Id, true), null, false);
             hide.MinWidth = 62; hide.FontWeight = FontWeights.SemiBold;
             hide.ToolTip = LocalizationService.Ui("Hide this entire source section from active Breakdown and exports. Data and prices remain stored.");
             AutomationProperties.SetAutomationId(hide, "SourcePartition.Toggle." + partition.Id); DockPanel.SetDock(hide, Dock.Right);
