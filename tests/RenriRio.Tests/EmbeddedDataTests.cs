@@ -57,6 +57,9 @@ public sealed class EmbeddedDataTests
             var basis = PricingBasisWorkbookIntegrator.Apply(vendors, new ProjectState { ProjectName = "Clinic" });
             Assert.Equal(("INT", "USD"), (basis.CountryCode, basis.DefaultCurrency));
             Assert.True(File.Exists(Path.Combine(folder, "Pricing Basis.xlsx")));
+            foreach (var language in new[] { "en", "ar" })
+                new Template2WorkbookExporter(new QsExportPlan(new ProjectState { ProjectName = "Clinic", QsProfile = new() { Language = language } }, [], []))
+                    .Export(Path.Combine(folder, "Breakdown." + language + ".xlsx"));
         }
         finally { Directory.Delete(folder, true); }
     }

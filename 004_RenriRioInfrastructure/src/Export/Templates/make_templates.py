@@ -236,3 +236,69 @@ workbook("../IndustrialQs/Templates/IndustrialQs.AnalysisLibrary.xlsx", [
          ("Installation/Labour", "Cable pulling / dressing labour", "m", 1, None),
          ("Testing & Commissioning", "IR / continuity / phase test", "m", 1, None)],
         "Enter the average route length: each run has two terminations."))], styles=library_styles)
+
+# MEP Breakdown (Template2WorkbookExporter): Cost Summary (B6 project, B7 currency, F7 pricing date, F10/F11/F13 totals,
+# A15/A16 status), Cost Factors (rates B7:B17 in the exporter's key order), a cost sheet per discipline (header rows 1-7,
+# row 8 item-row prototype, row 59 total-row prototype) and an item analysis sheet per discipline (rows 1-33 are one card:
+# A3 project, B5 item number, D5 title, A6 unit, header row 8, 20 component lines 9-28, K10-K18 totals, helper cells in M).
+breakdown_styles = STYLES.replace('<cellXfs count="6">', '<cellXfs count="7">').replace(
+    '</cellXfs>', '<xf numFmtId="10" fontId="0" fillId="0" borderId="1" xfId="0" applyNumberFormat="1" applyBorder="1"/></cellXfs>')
+
+
+def column(n):
+    name = ""
+    while n:
+        n, r = divmod(n - 1, 26)
+        name = chr(65 + r) + name
+    return name
+
+
+for suffix, rtl, w in [("EN", False, dict(
+        sheets=["Cost Summary", "Cost Factors", "Mechanical Cost", "Mechanical Item Analysis", "Electrical Cost", "Electrical Item Analysis"],
+        summary=["COST SUMMARY", "Project", "Currency", "Pricing Date", "Mechanical Works", "Electrical Works", "Total"],
+        factors=["COST FACTORS", "Factor", "Rate", "VAT", "Transportation", "Wastage", "Tools", "Testing", "HSE / QA / QC / BIM", "Overheads",
+                 "Storage and Handling", "Plant and Equipment", "Risk and Contingency", "Target Profit Margin"],
+        cost=["MECHANICAL COST", "ELECTRICAL COST", "Section", "Description", "Unit", "Unit Rate", "Item Analysis", "Supplier", "Quantity", "Total Amount", "Status"],
+        analysis=["MECHANICAL ITEM ANALYSIS", "ELECTRICAL ITEM ANALYSIS", "Project", "Item", "Title", "Unit",
+                  ["No.", "Analysis Component", "Unit", "Qty / Factor", "Unit Rate", "Component Cost", "Status"],
+                  ["Direct Analysis Total", "Dry Cost", "Final Unit Rate", "Quantity", "Total Amount"]])),
+                       ("AR", True, dict(
+        sheets=["ملخص التكلفة", "معاملات التكلفة", "تكلفة الأعمال الميكانيكية", "تحليل البنود الميكانيكية", "تكلفة الأعمال الكهربائية", "تحليل البنود الكهربائية"],
+        summary=["ملخص التكلفة", "المشروع", "العملة", "تاريخ التسعير", "الأعمال الميكانيكية", "الأعمال الكهربائية", "الإجمالي"],
+        factors=["معاملات التكلفة", "المعامل", "النسبة", "ضريبة القيمة المضافة", "النقل", "الهالك", "العدد والأدوات", "الاختبار", "السلامة / الجودة / BIM", "المصاريف العامة",
+                 "التخزين والمناولة", "المعدات", "المخاطر والطوارئ", "هامش الربح المستهدف"],
+        cost=["تكلفة الأعمال الميكانيكية", "تكلفة الأعمال الكهربائية", "القسم", "التوصيف", "الوحدة", "سعر الوحدة", "تحليل البند", "المورد", "الكمية", "المبلغ الإجمالي", "الحالة"],
+        analysis=["تحليل البنود الميكانيكية", "تحليل البنود الكهربائية", "المشروع", "البند", "العنوان", "الوحدة",
+                  ["م", "مكون التحليل", "الوحدة", "الكمية / المعامل", "سعر الوحدة", "تكلفة المكون", "الحالة"],
+                  ["إجمالي التحليل المباشر", "التكلفة الجافة", "سعر الوحدة النهائي", "الكمية", "المبلغ الإجمالي"]]))]:
+    s = w["summary"]
+    summary = {1: {"A": (s[0], 1)}, 6: {"A": (s[1], 2), "B": (None, 0)}, 7: {"A": (s[2], 2), "B": (None, 0), "E": (s[3], 2), "F": (None, 5)},
+               10: {"A": (s[4], 2), "F": (None, 3)}, 11: {"A": (s[5], 2), "F": (None, 3)}, 13: {"A": (s[6], 2), "F": (None, 3)},
+               15: {"A": (None, 0)}, 16: {"A": (None, 0)}}
+    f = w["factors"]
+    factors = {1: {"A": (f[0], 1)}, 6: cells("AB", 4, {"A": f[1], "B": f[2]})}
+    for r, label in enumerate(f[3:], 7):
+        factors[r] = {"A": (label, 3), "B": (None, 6)}
+    sheets = [(w["sheets"][0], sheet(summary, [30, 40, 4, 4, 18, 18], ["A1:F1"], "F16", rtl=rtl)),
+              (w["sheets"][1], sheet(factors, [30, 12], ["A1:B1"], "B17", rtl=rtl))]
+    c, a = w["cost"], w["analysis"]
+    for mech in (True, False):
+        last = 36 if mech else 37  # AJ / AK: the status column
+        labels = {"A": c[2], "B": c[3], "C": c[4], "D": c[5], "E": c[6], ("G" if mech else "H"): c[7],
+                  ("AE" if mech else "AF"): c[8], ("AF" if mech else "AG"): c[9], ("AJ" if mech else "AK"): c[10]}
+        names = [column(i) for i in range(1, last + 1)]
+        costs = {1: {"A": (c[0 if mech else 1], 1)}, 7: {n: (labels.get(n), 4) for n in names},
+                 8: {n: (None, 3) for n in names}, 59: {n: (None, 2) for n in names}}
+        sheets.append((w["sheets"][2 if mech else 4], sheet(costs, [24, 44, 8, 14, 16] + [14] * (last - 5), ["A1:E1"], f"{column(last)}59",
+                                                             '<pageSetup paperSize="9" orientation="landscape" fitToHeight="0"/>', rtl=rtl)))
+        card = {1: {"A": (a[0 if mech else 1], 1)}, 3: {"A": (a[2], 0)}, 5: {"A": (a[3], 2), "B": (None, 0), "C": (a[4], 2), "D": (None, 0)},
+                6: {"A": (a[5], 2)}, 8: cells("ABCDEFG", 4, dict(zip("ABCDEFG", a[6])))}
+        for r in range(9, 29):
+            card[r] = cells("ABCDEFG", 3)
+        for r, label in zip(range(10, 20, 2), a[7]):
+            card[r].update({"J": (label, 2), "K": (None, 3)})
+        card[33] = {"A": (None, 0)}
+        sheets.append((w["sheets"][3 if mech else 5], sheet(card, [6, 44, 8, 12, 12, 14, 18, 4, 4, 22, 14, 4, 8], ["A1:G1"], "M33", rtl=rtl)))
+    workbook(f"MEP_Breakdown_{suffix}.xlsx", sheets, "<definedNames>" + "".join(
+        f"""<definedName name="_xlnm.Print_Area" localSheetId="{i}">'{n}'!$A$1:${e}</definedName>"""
+        for i, (n, e) in enumerate(zip(w["sheets"], ["F$16", "B$17", "AG$59", "K$33", "AH$59", "K$33"]))) + "</definedNames>", breakdown_styles)
