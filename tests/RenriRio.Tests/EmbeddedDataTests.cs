@@ -40,6 +40,12 @@ public sealed class EmbeddedDataTests
             Assert.Equal(sheets, string.Join('|', book.Sheets.Select(sheet => sheet.Name)));
         }
         Assert.Equal(["M-PLB-001", "E-LVC-001"], QsAnalysisLibraryReader.Read().Select(template => template.TemplateId));
+        using (var analysis = QsWorkbookPackage.Resource("DynamicAnalysisReference.xlsx"))
+        {
+            var style = new DynamicAnalysisStyleReference(QsWorkbookPackage.Resource("DynamicAnalysisReference.xlsx"), analysis);
+            style.CopySheetLayout("Electrical Item Analysis");
+            Assert.Equal((8, 2), (style.Row("Mechanical Item Analysis", "component", 20).Elements().Count(), style.Row("Electrical Item Analysis", "total", 21).Elements().Count()));
+        }
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ItemAnalysisNavigation).TypeHandle);
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(RenriRio.Infrastructure.Import.CompanyTemplateBooster).TypeHandle);
         Assert.Empty(BuiltInVendorDirectory.Create().Vendors);

@@ -302,3 +302,18 @@ for suffix, rtl, w in [("EN", False, dict(
     workbook(f"MEP_Breakdown_{suffix}.xlsx", sheets, "<definedNames>" + "".join(
         f"""<definedName name="_xlnm.Print_Area" localSheetId="{i}">'{n}'!$A$1:${e}</definedName>"""
         for i, (n, e) in enumerate(zip(w["sheets"], ["F$16", "B$17", "AG$59", "K$33", "AH$59", "K$33"]))) + "</definedNames>", breakdown_styles)
+
+# Dynamic analysis style reference (DynamicAnalysisStyleReference, QsWorkbookLayout): per analysis sheet, heading rows 1-5,
+# then one sample block: family row 6, scope row 7, column-header row 8, component row 9 (H holds the driver input) and
+# a TOTAL row 10. Column B (component type) is hidden and the sheet prints fitted to one page wide, as the readers expect.
+analysis_reference = []
+for title in ["Mechanical Item Analysis", "Electrical Item Analysis"]:
+    rows = {1: {"A": (title.upper(), 1)}, 3: {"A": (None, 2)}, 6: cells("ABCDEFGH", 2), 7: cells("ABCDEFGH", 0),
+            8: cells("ABCDEFGH", 4, dict(zip("ABCDEFGH", ["No.", "Component Type", "Analysis Component", "UOM", "Qty / Factor", "Unit Rate",
+                                                          "Component Cost", "Driver Inputs / Add-ons"]))),
+            9: cells("ABCDEFGH", 3), 10: {"A": ("DIRECT ANALYSIS TOTAL", 2), "G": (None, 3)}}
+    xml = sheet(rows, [6, 0, 44, 8, 12, 12, 14, 30], ["A1:H1", "A6:H6", "A7:H7", "A10:F10"], "H10",
+                '<pageSetup paperSize="9" orientation="portrait" fitToWidth="1" fitToHeight="0"/>', '<sheetPr><pageSetUpPr fitToPage="1"/></sheetPr>')
+    analysis_reference.append((title, xml.replace('<col min="2" max="2" width="0" customWidth="1"/>', '<col min="2" max="2" width="0" customWidth="1" hidden="1"/>')))
+workbook("DynamicAnalysisReference.xlsx", analysis_reference, "<definedNames>" + "".join(
+    f"""<definedName name="_xlnm.Print_Area" localSheetId="{i}">'{n}'!$A$1:$H$10</definedName>""" for i, (n, _) in enumerate(analysis_reference)) + "</definedNames>")
