@@ -34,7 +34,8 @@ public sealed class EmbeddedDataTests
         Assert.Empty(EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Mechanical));
         Assert.Empty(EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Electrical));
         foreach (var (name, sheets) in new[] { ("ApprovedPricingBasis.xlsx", "Pricing Basis"), ("QS_Template_EN.xlsx", "Quantity Survey|Sources"),
-                     ("QS_Template_AR.xlsx", "حصر الكميات|المصادر"), ("IndustrialQs.AnalysisLibrary.xlsx", "Mechanical Item Analysis|Electrical Item Analysis") })
+                     ("QS_Template_AR.xlsx", "حصر الكميات|المصادر"), ("IndustrialQs.AnalysisLibrary.xlsx", "Mechanical Item Analysis|Electrical Item Analysis"),
+                     ("IndustrialQs.en.xlsx", string.Join('|', QsTemplatePreparation.SheetNames)), ("IndustrialQs.ar.xlsx", string.Join('|', QsTemplatePreparation.SheetNames)) })
         {
             using var book = QsWorkbookPackage.Resource(name);
             Assert.Equal(sheets, string.Join('|', book.Sheets.Select(sheet => sheet.Name)));
@@ -44,6 +45,8 @@ public sealed class EmbeddedDataTests
         {
             var style = new DynamicAnalysisStyleReference(QsWorkbookPackage.Resource("DynamicAnalysisReference.xlsx"), analysis);
             style.CopySheetLayout("Electrical Item Analysis");
+            var blocks = new QsTemplateBlocks();
+            Assert.Equal((2, 34), (blocks.Copy("Cost Factors %", 8, 9).Elements().Count(), blocks.Copy("Mechanical works breakdown", 11, 12).Elements().Count()));
             Assert.Equal((8, 2), (style.Row("Mechanical Item Analysis", "component", 20).Elements().Count(), style.Row("Electrical Item Analysis", "total", 21).Elements().Count()));
         }
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(ItemAnalysisNavigation).TypeHandle);

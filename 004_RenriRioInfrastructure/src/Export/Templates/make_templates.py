@@ -317,3 +317,43 @@ for title in ["Mechanical Item Analysis", "Electrical Item Analysis"]:
     analysis_reference.append((title, xml.replace('<col min="2" max="2" width="0" customWidth="1"/>', '<col min="2" max="2" width="0" customWidth="1" hidden="1"/>')))
 workbook("DynamicAnalysisReference.xlsx", analysis_reference, "<definedNames>" + "".join(
     f"""<definedName name="_xlnm.Print_Area" localSheetId="{i}">'{n}'!$A$1:$H$10</definedName>""" for i, (n, _) in enumerate(analysis_reference)) + "</definedNames>")
+
+# Industrial QS (QsSelectiveWorkbookExporter, QsWorkbookLayout, QsTemplateBlocks): six sheets in the order
+# QsTemplatePreparation checks. IndustrialQs.en/.ar hold the heading rows 1-5 (Cost Factors %: rows 1-8, the first
+# seven factors, rates left empty); the exporter translates the English text for Arabic, so both carry English labels.
+# IndustrialQs.Blocks adds the prototype rows the exporter copies: breakdown bands 7, 9, 10 (description merged B:E)
+# and item row 11, and Cost Factors % row 8.
+industrial_names = ["Summary", "Mechanical works breakdown", "Electrical works breakdown", "Cost Factors %", "Mechanical Item Analysis", "Electrical Item Analysis"]
+industrial_last = ["B5", "AH5", "AI5", "B8", "H5", "H5"]
+factor_labels = ["VAT", "Transportation", "Material Wastage", "General Tools & Small Plant", "T&C Contingency", "HSE, QA/QC & BIM", "Overheads"]
+
+
+def industrial(path, rtl, blocks):
+    sheets = [("Summary", sheet({1: {"A": ("MEP Cost Summary", 1)}, 3: {"A": ("Package Cost Overview", 2), "B": ("Estimated Amount EGP", 2)}},
+                                [40, 22], ["A1:B1"], "B5", rtl=rtl))]
+    for mech in (True, False):
+        last = 34 if mech else 35  # AH / AI
+        names = [column(i) for i in range(1, last + 1)]
+        rows = {1: {"A": ("MECHANICAL COST BREAKDOWN" if mech else "ELECTRICAL COST BREAKDOWN", 1)}, 3: {"A": ("PROJECT :", 2)}, 4: {"A": ("Company :", 2)},
+                5: {n: (None, 4) for n in names}}
+        rows[5].update({"A": ("No.", 4), "B": ("Description", 4), "C": ("Unit", 4)})
+        merges = ["A1:" + names[-1]]
+        if blocks:
+            rows.update({7: {n: (None, 2) for n in names}, 9: {n: (None, 2) for n in names}, 10: {n: (None, 3) for n in names}, 11: {n: (None, 3) for n in names}})
+            merges.append("B10:E10")
+        sheets.append((industrial_names[1 if mech else 2], sheet(rows, [8, 44, 8, 14] + [12] * (last - 4), merges, f"{names[-1]}{11 if blocks else 5}",
+                                                                  '<pageSetup paperSize="9" orientation="landscape" fitToHeight="0"/>', rtl=rtl)))
+    factors = {1: {"A": ("Cost Factors %", 1)}}
+    for r, label in enumerate(factor_labels, 2):
+        factors[r] = {"A": (label, 3), "B": (None, 6)}
+    sheets.append(("Cost Factors %", sheet(factors, [34, 12], ["A1:B1"], "B8", rtl=rtl)))
+    for title in industrial_names[4:]:
+        sheets.append((title, sheet({1: {"A": (title.upper(), 1)}}, [6, 0, 44, 8, 12, 12, 14, 30], ["A1:H1"], "H5", rtl=rtl)))
+    workbook(path, sheets, "<definedNames>" + "".join(
+        f"""<definedName name="_xlnm.Print_Area" localSheetId="{i}">'{n}'!$A$1:${e[:-1]}${e[-1]}</definedName>"""
+        for i, (n, e) in enumerate(zip(industrial_names, industrial_last))) + "</definedNames>", breakdown_styles)
+
+
+industrial("../IndustrialQs/Templates/IndustrialQs.en.xlsx", False, False)
+industrial("../IndustrialQs/Templates/IndustrialQs.ar.xlsx", True, False)
+industrial("../IndustrialQs/Templates/IndustrialQs.Blocks.xlsx", False, True)
