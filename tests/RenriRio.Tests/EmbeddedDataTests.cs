@@ -35,7 +35,8 @@ public sealed class EmbeddedDataTests
         Assert.Empty(EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Electrical));
         foreach (var (name, sheets) in new[] { ("ApprovedPricingBasis.xlsx", "Pricing Basis"), ("QS_Template_EN.xlsx", "Quantity Survey|Sources"),
                      ("QS_Template_AR.xlsx", "حصر الكميات|المصادر"), ("IndustrialQs.AnalysisLibrary.xlsx", "Mechanical Item Analysis|Electrical Item Analysis"),
-                     ("IndustrialQs.en.xlsx", string.Join('|', QsTemplatePreparation.SheetNames)), ("IndustrialQs.ar.xlsx", string.Join('|', QsTemplatePreparation.SheetNames)) })
+                     ("IndustrialQs.en.xlsx", string.Join('|', QsTemplatePreparation.SheetNames)), ("IndustrialQs.ar.xlsx", string.Join('|', QsTemplatePreparation.SheetNames)),
+                     ("UniversalCostSummaryReference.xlsx", "Full MEP|Mechanical|Electrical") })
         {
             using var book = QsWorkbookPackage.Resource(name);
             Assert.Equal(sheets, string.Join('|', book.Sheets.Select(sheet => sheet.Name)));

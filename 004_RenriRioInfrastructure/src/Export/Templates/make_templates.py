@@ -3,6 +3,8 @@
 # QuantitySurveyTemplateExporter "QS_Template_EN.xlsx" / "QS_Template_AR.xlsx" (summary sheet, source-trace sheet);
 # for PricingBasisWorkbookIntegrator "ApprovedPricingBasis.xlsx" (one sheet: printed basis A1:L23, inputs N3:U14);
 # for QsAnalysisLibraryReader "../IndustrialQs/Templates/IndustrialQs.AnalysisLibrary.xlsx" (one analysis block per Item Analysis sheet).
+# for Template2WorkbookExporter "MEP_Breakdown_EN.xlsx" / "MEP_Breakdown_AR.xlsx"; for QsSelectiveWorkbookExporter and QsWorkbookLayout
+# "../IndustrialQs/Templates/IndustrialQs.en/.ar/.Blocks.xlsx", "DynamicAnalysisReference.xlsx" and "UniversalCostSummaryReference.xlsx".
 # Run from this folder: python3 make_templates.py
 import zipfile
 from xml.sax.saxutils import escape
@@ -357,3 +359,18 @@ def industrial(path, rtl, blocks):
 industrial("../IndustrialQs/Templates/IndustrialQs.en.xlsx", False, False)
 industrial("../IndustrialQs/Templates/IndustrialQs.ar.xlsx", True, False)
 industrial("../IndustrialQs/Templates/IndustrialQs.Blocks.xlsx", False, True)
+
+# Cost summary reference (QsSelectiveWorkbookExporter's Summary): one sheet per export variant ("Full MEP", "Mechanical",
+# "Electrical") with header rows 1-9 kept with their text (C5 project, G5 currency, C6 company, C7 pricing date, G9 amount
+# heading), and the prototype rows it copies: 10 discipline heading, 11 group line, 16 discipline total, 17 and 25
+# spacers, 26 grand total. Columns A and H are margins.
+summary_reference = []
+for variant in ["Full MEP", "Mechanical", "Electrical"]:
+    rows = {1: {"A": ("COST SUMMARY", 1)}, 2: {"A": (None, 0)}, 3: {"A": (None, 0)}, 4: {"A": (None, 0)},
+            5: {"B": ("Project", 2), "C": (None, 0), "F": ("Currency", 2), "G": (None, 0)}, 6: {"B": ("Company", 2), "C": (None, 0)},
+            7: {"B": ("Pricing Date", 2), "C": (None, 0)}, 8: {"A": (None, 0)},
+            9: cells("BCDEFG", 4, {"B": "No.", "C": "Description", "G": "AMOUNT"}),
+            10: cells("BCDEFG", 2), 11: cells("BCDEFG", 3), 16: cells("BCDEFG", 2), 17: {"A": (None, 0)}, 25: {"A": (None, 0)}, 26: cells("BCDEFG", 2)}
+    summary_reference.append((variant, sheet(rows, [2, 8, 40, 12, 12, 12, 20, 2], ["A1:H1", "C5:E5", "C6:G6", "C7:G7", "C9:F9", "C10:F10", "C11:F11", "C16:F16", "C26:F26"],
+                                             "H26", '<pageSetup paperSize="9" orientation="portrait" fitToHeight="0"/>')))
+workbook("UniversalCostSummaryReference.xlsx", summary_reference)
