@@ -68,8 +68,12 @@ public sealed class EmbeddedDataTests
             Assert.Equal(("INT", "USD"), (basis.CountryCode, basis.DefaultCurrency));
             Assert.True(File.Exists(Path.Combine(folder, "Pricing Basis.xlsx")));
             foreach (var language in new[] { "en", "ar" })
-                new Template2WorkbookExporter(new QsExportPlan(new ProjectState { ProjectName = "Clinic", QsProfile = new() { Language = language } }, [], []))
-                    .Export(Path.Combine(folder, "Breakdown." + language + ".xlsx"));
+            {
+                var pipe = new BoqItem { ItemNumber = "1.1", Description = "PPR PN16 pipe 25 mm", Unit = "m", Quantity = 12, Discipline = MepDiscipline.Mechanical };
+                var project = new ProjectState { ProjectName = "Clinic", QsProfile = new() { Language = language }, MechanicalItems = [pipe] };
+                Assert.Single(new Template2WorkbookExporter(new QsExportPlan(project, [new QsExportItem(pipe, null!, null!)], []))
+                    .Export(Path.Combine(folder, "Breakdown." + language + ".xlsx")));
+            }
         }
         finally { Directory.Delete(folder, true); }
     }
