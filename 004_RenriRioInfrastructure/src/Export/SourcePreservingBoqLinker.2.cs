@@ -37,7 +37,7 @@ internal static partial class SourcePreservingBoqLinker
         var occurrenceGroups = state.MechanicalItems.Concat(state.ElectricalItems)
             .Where(item => discipline is null || item.Discipline == discipline)
             .Where(item => workStage is null || item.WorkStage == workStage)
-            .SelectMany(item => item.Occurrences.Select(occurrence => (Item: item, Occurrence: occurrence)))
+            .SelectMany(item => item.SourceOccurrences.Select(occurrence => (Item: item, Occurrence: occurrence)))
             .GroupBy(row => row.Occurrence.SourceFile, StringComparer.OrdinalIgnoreCase)
             .OrderBy(group => group.Key, StringComparer.OrdinalIgnoreCase)
             .ToArray();
@@ -60,7 +60,7 @@ internal static partial class SourcePreservingBoqLinker
                 // Approved manual additions have no other destination. They stop the export
                 // instead of being recorded as unavailable, so an addition can never drop out of
                 // the output unseen.
-                if (bySource.Any(row => row.Occurrence.WorkbookRole == WorkbookRole.AdditionSource))
+                if (bySource.Any(row => row.Occurrence.ManualAdditionId is not null))
                     throw new InvalidDataException(
                         "An approved manual BOQ destination is unavailable or unsupported. " +
                         "No addition will be silently omitted.");
@@ -78,13 +78,13 @@ internal static partial class SourcePreservingBoqLinker
             File.Copy(source, destination);
             var probe = prober.ReadAsync(source,
                 bySource.Select(r => r.Occurrence.SourceSheet).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(),
-                cellsPerSheet: 1_048_576, rowsPerSheet: 16_384).GetAwaiter().GetResult();
+                maximumRows: 1_048_576, maximumColumns: 16_384).GetAwaiter().GetResult();
             if (!probe.Succeeded)
             {
                 // This repeats the rule for additions when the file exists but cannot be
                 // inspected. The copy has already been made, but the exception still stops the
                 // whole export.
-                if (bySource.Any(row => row.Occurrence.WorkbookRole == WorkbookRole.AdditionSource))
+                if (bySource.Any(row => row.Occurrence.ManualAdditionId is not null))
                     throw new InvalidDataException(
                         "An approved manual BOQ destination is unavailable or unsupported. " +
                         "No addition will be silently omitted.");
@@ -135,12 +135,12 @@ internal static partial class SourcePreservingBoqLinker
                 var sheet = new PricingSheet(worksheet, sheetData);
                 var rateColumn = DetectRateColumn(sheetData);
                 foreach (var rowGroup in sheetGroup.Where(row =>
-                    row.Occurrence.Discipline == row.Item.Discipline &&
-                    row.Occurrence.WorkbookRole is WorkbookRole.TenderBase or WorkbookRole.BreakdownRateSource)
+                    row.Occurrence.SourceDiscipline == row.Item.Discipline &&
+                    row.Occurrence.ManualAdditionId is null)
                     .GroupBy(row => row.Occurrence.SourceRow).OrderBy(group => group.Key))
                 {
                     OperationExecution.Checkpoint(token);
-                    var mappedRows = rowGroup.Where(row => row.Occurrence.Discipline == row.Item.Discipline).ToArray();
+                    var mappedRows = rowGroup.Where(row => row.Occurrence.SourceDiscipline == row.Item.Discipline).ToArray();
                     if (mappedRows.Length != rowGroup.Count())
                     {
                         foreach (var row in rowGroup.Except(mappedRows))

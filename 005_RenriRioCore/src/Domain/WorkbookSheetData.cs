@@ -12,4 +12,15 @@ public sealed record WorkbookSheetData(
     string PackageEntry,
     // Merged cell ranges of this worksheet; null or empty for carriers that
     // carry no merges.
-    IReadOnlyList<WorkbookMergedRange>? MergedRanges = null);
+    IReadOnlyList<WorkbookMergedRange>? MergedRanges = null)
+{
+    /// <summary>The 1-based column of the first quantity header in the first 250 rows; 0 when none is found.</summary>
+    public int DetectedQuantityColumn => DetectColumn(Classification.MepVocabulary.QuantityHeaders);
+
+    /// <summary>The 1-based column of the first amount header in the first 250 rows; 0 when none is found.</summary>
+    public int DetectedAmountColumn => DetectColumn(Classification.MepVocabulary.AmountHeaders);
+
+    private int DetectColumn(string[] headers) => Rows.Take(250)
+        .SelectMany(row => row.Cells.Values.OrderBy(cell => cell.ColumnIndex))
+        .FirstOrDefault(cell => headers.Any(term => Classification.TextNormalizer.ContainsPhrase(Classification.TextNormalizer.Normalize(cell.Value), term)))?.ColumnIndex ?? 0;
+}
