@@ -359,6 +359,66 @@ public sealed partial class QsSelectiveWorkbookExporter
     /// Otherwise null is returned so the caller writes the item's own value.
     /// </summary>
     string? Factor(string key,decimal value)=>factors[key]==value ? "QF_"+key : null;
+    /// <summary>
+    /// Writes the cost columns of one breakdown row: the Template2 cost chain with the PO Number
+    /// column at H (mechanical) or I (electrical), so every cost column sits one to the right.
+    /// Rates equal to the workbook factor refer to its QF_ name; buckets of a complete analysis
+    /// link to its cells. Unpriced rows keep the formulas with no cached value.
+    /// </summary>
+    void WritePricing(string sheetName,XElement row,QsExportItem export,bool mep)
+    {
+        var i=export.Item;int r=QsWorkbookPackage.RowNumber(row);bool priced=QsExportPlan.HasCommercialInput(i);
+        var location=analysisLocations[i.Id];var applied=i.QsAppliedCosts;bool own=applied?.ExcludeInstallationFactors==true;
+        static string Num(decimal v)=>v.ToString(CultureInfo.InvariantCulture);
+        void Cost(string col,decimal value,string formula)=>QsWorkbookPackage.SetNumber(QsWorkbookPackage.Cell(row,col),priced?value:null,formula);
+        string Working(ComponentCostBucket bucket,decimal value)=>location.Complete&&location.Buckets.TryGetValue(bucket,out var at)?at:Num(value);
+        string material=mep?"I":"J",accessories=mep?"J":"K",vat=mep?"K":"L",direct=mep?"L":"M",transport=mep?"M":"N",tools="O",
+            civil=mep?"P":"Q",excavation=mep?"Q":"R",backfill=mep?"R":"S",labour=mep?"S":"T",testingRate=mep?"U":"V",site=mep?"V":"W",
+            dry=mep?"W":"X",riskOverhead=mep?"X":"Y",quantity=mep?"AF":"AG",total=mep?"AG":"AH";
+        // Per-row factor columns in the order Vat, Freight, Waste, Tools, Testing, Site, Overhead;
+        // the electrical sheet has no waste column, its factor stays in the formula.
+        string?[] columns=mep?["Y","Z","AA","AB","AC","AD","AE"]:["Z","AA",null,"AB","AD","AE","AF"];
+        string[] keys=["Vat","Freight","Waste","Tools","Testing","Site","Overhead"];
+        decimal[] rates=[i.VatRate,i.TransportationRate,applied?.OwnsWastage==true?0:i.WastageRate,own?0:i.ToolsRate,
+            applied?.TestingCost.HasValue==true&&!i.HasSeparateCommercialTcRisk||own?0:i.TestingRate,own?0:i.HseQaQcBimRate,i.OverheadsRate];
+        for(int f=0;f<keys.Length;f++) if(columns[f] is {} column) Number(row,column,rates[f],Factor(keys[f],rates[f]));
+        string F(string key){int f=Array.IndexOf(keys,key);return columns[f] is {} c?c+r:Factor(key,rates[f])??Num(rates[f]);}
+        string G(string key,decimal value)=>Factor(key,value)??Num(value);
+        decimal plantRate=own||applied?.OwnsPlantEquipment==true?0:i.PlantEquipmentRate;
+        Cost(material,i.EffectiveMaterialSupplyRate,i.NumericInputExcelFormula("MaterialSupplyRate",i.EffectiveMaterialSupplyRate)??Working(ComponentCostBucket.Material,i.EffectiveMaterialSupplyRate));
+        Cost(accessories,i.EffectiveAccessories,i.NumericInputExcelFormula("Accessories",i.EffectiveAccessories)??Working(ComponentCostBucket.Accessories,i.EffectiveAccessories));
+        Cost(vat,i.VatCost,$"({material}{r}+{accessories}{r})*{F("Vat")}");
+        Cost(direct,i.TotalMaterialCost,$"{material}{r}+{accessories}{r}+{vat}{r}");
+        Cost(transport,i.TransportationCost+i.Pricing.StorageHandlingCost,applied?.TransportationCost is {} approvedTransport
+            ?$"{Working(ComponentCostBucket.Transportation,approvedTransport)}+{direct}{r}*{G("Storage",i.StorageHandlingRate)}"
+            :$"{direct}{r}*({F("Freight")}+{G("Storage",i.StorageHandlingRate)})");
+        if(mep) Cost("N",i.Pricing.MaterialWastageCost,$"{direct}{r}*{F("Waste")}");
+        string working=Working(ComponentCostBucket.Equipment,i.EffectivePlantAndEquipment);
+        Cost(tools,mep?i.Pricing.ToolsAndEquipmentCost+i.Pricing.PlantEquipmentFactorCost+i.EffectivePlantAndEquipment:i.Pricing.ToolsAndEquipmentCost,
+            $"{direct}{r}*{F("Tools")}"+(mep?$"+{direct}{r}*{G("Plant",plantRate)}+{working}":""));
+        if(!mep)
+        {
+            Number(row,"AC",plantRate,Factor("Plant",plantRate));
+            Cost("P",i.EffectivePlantAndEquipment+i.Pricing.PlantEquipmentFactorCost,$"{working}+{direct}{r}*AC{r}");
+        }
+        Cost(civil,i.CivilWorks,Working(ComponentCostBucket.CivilWorks,i.CivilWorks));
+        Cost(excavation,i.Excavation,Working(ComponentCostBucket.Excavation,i.Excavation));
+        Cost(backfill,i.Backfilling,Working(ComponentCostBucket.Backfilling,i.Backfilling));
+        Cost(labour,i.EffectiveInstallationLabour,Working(ComponentCostBucket.InstallationLabour,i.EffectiveInstallationLabour));
+        string testing=Working(ComponentCostBucket.TestingCommissioning,applied?.TestingCost??0);
+        string beforeTest=mep?$"T{r}":$"{direct}{r}+SUM(N{r}:T{r})+{direct}{r}*{F("Waste")}";
+        if(mep) Cost("T",i.TotalDirectCost,$"{direct}{r}+SUM(M{r}:S{r})");
+        else Cost("U",applied?.TestingCost??0,testing);
+        Cost(testingRate,i.Pricing.CommercialTestingContingencyCost,$"({beforeTest})*{F("Testing")}");
+        Cost(site,i.HseQaQcBimCost,$"({beforeTest})*{F("Site")}");
+        Cost(dry,i.DryCost,$"({beforeTest})+{testingRate}{r}+{site}{r}+"+(mep?testing:$"U{r}"));
+        string risk=G("Risk",i.RiskContingencyRate);
+        Cost(riskOverhead,i.Pricing.RiskContingencyCost+i.CorporateOverheadCost,$"{dry}{r}*{risk}+({dry}{r}+{dry}{r}*{risk})*{F("Overhead")}");
+        Cost("D",i.FinalUnitRate,i.HasEnteredRate
+            ?i.NumericInputExcelFormula("EditableFinalUnitRate",i.FinalUnitRate)??Num(i.FinalUnitRate)
+            :$"ROUNDUP(({dry}{r}+{riskOverhead}{r})/(1-{G("Margin",i.TargetProfitMarginRate)}),0)");
+        Cost(total,i.FinalAmount,$"D{r}*{quantity}{r}");
+    }
     void WriteBreakdown(MepDiscipline discipline)
     {
         // The electrical sheet has one extra column, so most of its column letters are shifted one
