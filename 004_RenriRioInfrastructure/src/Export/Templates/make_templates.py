@@ -310,7 +310,7 @@ for suffix, rtl, w in [("EN", False, dict(
 # a TOTAL row 10. Column B (component type) is hidden and the sheet prints fitted to one page wide, as the readers expect.
 analysis_reference = []
 for title in ["Mechanical Item Analysis", "Electrical Item Analysis"]:
-    rows = {1: {"A": (title.upper(), 1)}, 3: {"A": (None, 2)}, 6: cells("ABCDEFGH", 2), 7: cells("ABCDEFGH", 0),
+    rows = {1: {"A": (title.upper(), 1)}, 2: {"A": (None, 0)}, 3: cells("ACEG", 2), 4: cells("ACEG", 2), 5: {"A": (None, 0)}, 6: cells("ABCDEFGH", 2), 7: cells("ABCDEFGH", 0),
             8: cells("ABCDEFGH", 4, dict(zip("ABCDEFGH", ["No.", "Component Type", "Analysis Component", "UOM", "Qty / Factor", "Unit Rate",
                                                           "Component Cost", "Driver Inputs / Add-ons"]))),
             9: cells("ABCDEFGH", 3), 10: {"A": ("DIRECT ANALYSIS TOTAL", 2), "G": (None, 3)}}
