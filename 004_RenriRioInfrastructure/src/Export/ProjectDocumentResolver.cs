@@ -32,10 +32,10 @@ public sealed class ProjectDocumentResolver
         Action<ResolvedProjectDocument>? onResolved = null)
     {
         // Project selection is the discovery root. We do not assume every document is in Downloads.
-        string? projectPath = state.SelectedProject?.ProjectFolderPath ?? state.SelectedProject?.MainFolderPath ?? state.SelectedStudy?.FolderPath;
+        string? projectPath = FirstExistingDirectory(state.OriginalProjectRoot, state.RootFolder);
         bool scoped = !string.IsNullOrWhiteSpace(scopedRoot) && Directory.Exists(scopedRoot);
-        // The root is chosen in order: a scoped root that exists, then the selected project or
-        // study folder, then a "Demo data" folder beside the executable, then the current
+        // The root is chosen in order: a scoped root that exists, then the original project root or
+        // the project's root folder, then a "Demo data" folder beside the executable, then the current
         // directory. The later fallbacks mean a run with no project still scans somewhere.
         string root = scoped ? Path.GetFullPath(scopedRoot!) : projectPath is not null && Directory.Exists(projectPath)
             ? Path.GetFullPath(projectPath)
@@ -60,79 +60,36 @@ public sealed class ProjectDocumentResolver
             resolved[normalized] = new ResolvedProjectDocument(normalized, relative, category, discipline, 1m, evidence, true);
         }
 
-        // 1. Designated project exports.
-        state.ExportDocumentDesignations ??= [];
-        // In a scoped run, a designation counts only when its file lies below the scoped root or
-        // it names the selected study. Designations whose category does not parse are skipped
-        // without an issue.
-        foreach (ExportDocumentDesignation designation in state.ExportDocumentDesignations.Where(item =>
-                     ParseCategory(item.Category).HasValue &&
-                     (!scoped || IsBelow(item.FilePath, root) || (!string.IsNullOrWhiteSpace(item.StudyId) && item.StudyId == state.SelectedStudy?.Id.ToString()))))
-        {
-            // A missing designated file is reported as an issue instead of being accepted.
-            if (!File.Exists(designation.FilePath)) issues.Add(new ExcludedExportDocument(designation.FilePath, "Designated source document is missing"));
-            else Accept(designation.FilePath, ParseCategory(designation.Category)!.Value,
-                Enum.TryParse<MepDiscipline>(designation.Discipline, true, out MepDiscipline designatedDiscipline) ? designatedDiscipline : MepDiscipline.Unknown,
-                "Explicit P.49 export designation");
-        }
-
-        // 2. Existing source documents already linked to imported project/vendor content.
-        HashSet<Guid> selectedBoqIds = state.Projects.SelectMany(project => project.MainBoqItems)
-            .Concat(state.Projects.SelectMany(project => project.StudyBoqSnapshots.SelectMany(study => study.BoqItems)))
+        // 1. Existing source documents already linked to imported project/vendor content.
+        HashSet<Guid> selectedBoqIds = state.MechanicalItems.Concat(state.ElectricalItems)
             .Where(item => item.SelectedForRfq)
             .Select(item => item.Id).ToHashSet();
         // Vendor names are trimmed and compared case-insensitively. Blank names never enter the
         // set, so an empty supplier field cannot match a vendor.
-        HashSet<string> activeVendors = state.ImportBatches.Where(batch => !batch.Undone).Select(batch => batch.SupplierId)
-            .Concat(state.Projects.SelectMany(project => project.MainBoqItems).Select(item => item.Supplier))
-            .Concat(state.Projects.SelectMany(project => project.StudyBoqSnapshots.SelectMany(study => study.BoqItems.Select(item => item.Supplier))))
+        HashSet<string> activeVendors = state.MechanicalItems.Concat(state.ElectricalItems).Select(item => item.Supplier)
             .Concat(state.QuotationRateApplications.Select(item => item.SupplierName)).Where(value => !string.IsNullOrWhiteSpace(value))
             .Select(value => value.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // A quotation is accepted only when its original file exists and it has a selected line or
         // an applied rate.
-        foreach (SupplierQuotationRecord quotation in state.Quotations.Where(quotation => File.Exists(quotation.OriginalFilePath) &&
+        foreach (SupplierQuotationRecord quotation in state.SupplierQuotations.Where(quotation => File.Exists(quotation.OriginalFilePath) &&
                  (quotation.Lines.Any(line => line.IsSelected) || state.QuotationRateApplications.Any(application => application.QuotationId == quotation.Id))))
             Accept(quotation.OriginalFilePath, ExportDocumentCategory.Quotation, MepDiscipline.Unknown, "Linked quotation with selected MEP rate evidence");
-        // This is built from documents already accepted at this point, so only the designation and
-        // quotation phases above contribute ids to it.
+        // This is built from documents already accepted at this point, so only the quotation phase
+        // above contributes ids to it.
         HashSet<Guid> availableBoqIds = [.. resolved.Values.SelectMany(entry => entry.RelatedIds.Values.SelectMany(ids => ids))];
-        HashSet<string> exportSelectionIds = state.RestorableSupplierComparisonSelections ?? [];
-        foreach (BoqItem item in state.Projects.SelectMany(project => project.MainBoqItems)
-                     .Concat(state.Projects.SelectMany(project => project.StudyBoqSnapshots.SelectMany(study => study.BoqItems))))
-            if (item.SelectedForRfq && !string.IsNullOrWhiteSpace(item.Supplier)
-                && (exportSelectionIds.Count == 0 || exportSelectionIds.Contains(item.Supplier.Trim())))
+        foreach (BoqItem item in state.MechanicalItems.Concat(state.ElectricalItems))
+            if (item.SelectedForRfq && !string.IsNullOrWhiteSpace(item.Supplier))
                 activeVendors.Add(item.Supplier.Trim());
-        // An RFQ makes its supplier active when any of its items covers at least one selected BOQ
+        // An RFQ makes its suppliers active when any of its items covers at least one selected BOQ
         // item.
         foreach (RfqRecord rfq in state.Rfqs.Where(rfq => rfq.Items.SelectMany(item => item.BoqItemIds).Any(selectedBoqIds.Contains)))
-            _ = activeVendors.Add(rfq.SupplierId.Trim());
+            foreach (VendorRecord vendor in state.Vendors.Where(vendor => rfq.VendorIds.Contains(vendor.Id)))
+                _ = activeVendors.Add(vendor.SupplierName.Trim());
+        // A vendor's prices are the quotation rates applied under its name.
         foreach (VendorRecord vendor in state.Vendors.Where(vendor => activeVendors.Contains(vendor.SupplierName)))
-            availableBoqIds.UnionWith(vendor.Prices.Where(price => selectedBoqIds.Contains(price.BoqItemId)).Select(price => price.BoqItemId));
-        // Only the newest price-list export by timestamp is used. A manifest support document
-        // counts as that price list only when its recorded SHA-256 equals the export's source
-        // hash. With no manifest, nothing is accepted here.
-        if ((state.PriceListExports ?? []) is { Count: > 0 } exports && exports.MaxBy(item => item.ExportTimestamp) is { } active
-            && active.LoadedPriceListSourceHash is { } sourceHash && !string.IsNullOrWhiteSpace(sourceHash))
-            foreach (string file in (manifest?.Entries ?? []).Where(entry => entry.Category == ExportDocumentCategory.SupportDocument && entry.Sha256 == sourceHash).Select(entry => Path.Combine(root, entry.RelativePath)).Where(File.Exists))
-                Accept(file, ExportDocumentCategory.PriceList, MepDiscipline.Mechanical, "Active loaded unit-price list hash relationship");
-
-        // 3. Current manifest source documents that are present on disk.
-        foreach (PackageManifestEntry manifestEntry in manifest?.Entries ?? [])
-        {
-            // Manifest paths are taken relative to the current root, so a scoped root changes
-            // where they are looked for.
-            string file = Path.Combine(root, manifestEntry.RelativePath);
-            if (!File.Exists(file)) issues.Add(new ExcludedExportDocument(file, "Included source document could not be found"));
-            else Accept(file, manifestEntry.Category, MepDiscipline.Unknown, "Current manifest project source document");
-        }
-
-        RenriRio.Core.Domain.BoqItem[] activeItems = state.Projects.SelectMany(project => project.MainBoqItems)
-            .Concat(state.Projects.SelectMany(project => project.StudyBoqSnapshots.SelectMany(study => study.BoqItems))).ToArray();
-        // Every registered classification is mirrored into the available documents. Anything not
-        // marked Mechanical, including Unknown and Mixed, is recorded as an electrical BOQ type.
-        foreach (var entry in state.ProjectDocumentClassifications)
-            if (state.AvailableDocuments.All(document => !string.Equals(document.FilePath, entry.CanonicalPath, StringComparison.OrdinalIgnoreCase)))
-                state.AvailableDocuments.Add(new SourceDocumentRecord(entry.CanonicalPath, !string.Equals(entry.Discipline, MepDiscipline.Mechanical.ToString(), StringComparison.OrdinalIgnoreCase) ? EstimateDocumentType.ElectricalBoq : EstimateDocumentType.MechanicalBoq));
+            availableBoqIds.UnionWith(state.QuotationRateApplications.Where(price => string.Equals(price.SupplierName, vendor.SupplierName, StringComparison.OrdinalIgnoreCase)
+                && selectedBoqIds.Contains(price.BoqItemId)).Select(price => price.BoqItemId));
+        RenriRio.Core.Domain.BoqItem[] activeItems = state.MechanicalItems.Concat(state.ElectricalItems).ToArray();
         // Price-source and quotation references of the active items relate commercial documents to the project.
         string[] activeReferences = activeItems.SelectMany(item => new[] { item.PriceSourceReference, item.PriceSourceVendor })
             .Concat(state.QuotationRateApplications.SelectMany(item => new[] { item.QuotationReference, item.SupplierName }))
@@ -141,7 +98,7 @@ public sealed class ProjectDocumentResolver
         // The whole folder is scanned only while the registry is empty. After that, only
         // registered paths that still exist are re-verified, so new files under the root are not
         // discovered until the registry is cleared.
-        bool scanWholeFolder = state.ProjectDocumentClassifications.Count == 0;
+        bool scanWholeFolder = state.DocumentClassifications.Count == 0;
         // Files are sorted by file name before the 10,000 cap, so the cap keeps the names that
         // sort first, not the shallowest folders. The enumeration is lazy, and its folder and
         // limit issues are recorded while this array is built.
@@ -149,7 +106,7 @@ public sealed class ProjectDocumentResolver
             ? EnumerateFilesSafe(root, cancellationToken, issues).Where(file => Supported.Contains(Path.GetExtension(file))
                 && !IsGeneratedOrTemporary(file) && !file.EndsWith(ExportPackageLayout.ManifestFileName, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(file => Path.GetFileName(file), StringComparer.OrdinalIgnoreCase).Take(10000).ToArray()
-            : state.ProjectDocumentClassifications.Select(entry => entry.CanonicalPath).Where(File.Exists)
+            : state.DocumentClassifications.Select(entry => entry.CanonicalPath).Where(File.Exists)
                 .Where(file => Supported.Contains(Path.GetExtension(file))).ToArray();
         // Documents accepted in the earlier phases are added to the registry only in
         // re-verification mode. That keeps an explicitly selected file from being dropped on the
@@ -157,21 +114,24 @@ public sealed class ProjectDocumentResolver
         if (!scanWholeFolder)
         {
             // Explicitly selected documents below the root are registered so re-verification keeps them.
-            var existing = state.ProjectDocumentClassifications.Select(entry => entry.CanonicalPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var existing = state.DocumentClassifications.Select(entry => entry.CanonicalPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (ResolvedProjectDocument document in resolved.Values.Where(document =>
-                         document.Selected && ProjectDocumentResolver.IsBelow(document.FilePath, root) && !existing.Contains(document.FilePath)))
-                state.ProjectDocumentClassifications.Add(new ProjectDocumentClassification(
-                    document.FilePath, document.RelativePath, Path.GetExtension(document.FilePath),
-                    new FileInfo(document.FilePath).Length, FileHash(document.FilePath),
-                    DateTimeOffset.UtcNow, document.Category.ToString(), "ExplicitSelectedExport",
-                    document.Confidence, MepDiscipline.Unknown.ToString(), document.Evidence,
-                    true, null,
-                    BoqItemIds: document.RelatedIds.TryGetValue("boq", out var boq) ? boq : [],
-                    SupplierQuotationId: document.RelatedIds.TryGetValue("quotation", out var quotation) ? quotation.FirstOrDefault() : null,
-                    RfqId: document.RelatedIds.TryGetValue("rfq", out var rfq) ? rfq.FirstOrDefault() : null));
+                         document.ExplicitAssociation && ProjectDocumentResolver.IsBelow(document.SourcePath, root) && !existing.Contains(document.SourcePath)))
+                state.DocumentClassifications.Add(new ProjectDocumentClassification
+                {
+                    CanonicalPath = document.SourcePath, LastVerifiedProjectRelativePath = document.RelativePath, Extension = Path.GetExtension(document.SourcePath),
+                    FileSize = new FileInfo(document.SourcePath).Length, ContentHash = FileHash(document.SourcePath),
+                    ClassifiedAtUtc = DateTimeOffset.UtcNow, Category = document.Category.ToString(), Status = "ExplicitSelectedExport",
+                    Confidence = document.Confidence, Discipline = MepDiscipline.Unknown, Evidence = document.Evidence,
+                    Selected = true,
+                    BoqItemIds = document.RelatedIds.TryGetValue("boq", out var boq) ? boq : [],
+                    SupplierQuotationId = document.RelatedIds.TryGetValue("quotation", out var quotation) ? quotation.FirstOrDefault() : null,
+                    RfqId = document.RelatedIds.TryGetValue("rfq", out var rfq) ? rfq.FirstOrDefault() : null,
+                });
         }
         int total = filePaths.Length;
         int completed = 0;
+        int ocrDocuments = 0;
         var classifications = new Dictionary<string, ProjectDocumentClassification?>(filePaths.Length, StringComparer.OrdinalIgnoreCase);
         // CAD stems are full paths without an extension. A PDF matches only a .dwg or .dxf in the
         // same folder with the same base name.
@@ -228,12 +188,16 @@ public sealed class ProjectDocumentResolver
                     ? null : classification.Category;
                 MepDiscipline discipline = classification.Discipline;
                 if (category is null) { issues.Add(new ExcludedExportDocument(path, classification.Evidence)); continue; }
-                entry = new ProjectDocumentClassification(
-                    Path.GetFullPath(path), text, Path.GetExtension(path).ToLowerInvariant(), file.Length,
-                    hash, DateTimeOffset.UtcNow, category.Value.ToString(), "Classified", classification.Confidence,
-                    discipline.ToString(), classification.Evidence, true, null, classification.UsedOcr
-                        ? $"OCR — {PdfCategoryClassifier.ProviderName} (bundled) — cache {PdfCategoryClassifier.ModelCacheVersion}"
-                        : (!Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? "direct text/XML extraction" : "native PDF text"));
+                entry = new ProjectDocumentClassification
+                {
+                    CanonicalPath = Path.GetFullPath(path), LastVerifiedProjectRelativePath = text, Extension = Path.GetExtension(path).ToLowerInvariant(), FileSize = file.Length,
+                    LastWriteTimeUtc = file.LastWriteTimeUtc,
+                    ContentHash = hash, ClassifiedAtUtc = DateTimeOffset.UtcNow, Category = category.Value.ToString(), Status = "Classified", Confidence = classification.Confidence,
+                    Discipline = discipline, Evidence = classification.Evidence, Selected = true, ExtractionMethod = classification.UsedOcr
+                        ? $"OCR — {new WindowsPriceListOcrProvider(OcrCacheRoot).Name} — cache {Path.GetFileName(OcrCacheRoot)}"
+                        : (!Path.GetExtension(path).Equals(".pdf", StringComparison.OrdinalIgnoreCase) ? "direct text/XML extraction" : "native PDF text"),
+                };
+                if (classification.UsedOcr) ocrDocuments++;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -245,7 +209,7 @@ public sealed class ProjectDocumentResolver
             classifications[path] = entry;
             ResolvedProjectDocument? resolvedEntry = entry is null ? null : new ResolvedProjectDocument(
                 entry.CanonicalPath, entry.LastVerifiedProjectRelativePath ?? entry.CanonicalPath, Enum.Parse<ExportDocumentCategory>(entry.Category),
-                Enum.TryParse<MepDiscipline>(entry.Discipline, true, out MepDiscipline d) ? d : MepDiscipline.Unknown,
+                entry.Discipline,
                 entry.Confidence, entry.Evidence, true);
             if (resolvedEntry is not null && onResolved is not null) onResolved(resolvedEntry);
             int done = ++completed;
@@ -258,13 +222,13 @@ public sealed class ProjectDocumentResolver
         // Keep the most confident, most recently verified classification per canonical path.
         List<ProjectDocumentClassification> merged = [.. classifications.Values.Where(entry => entry is not null).Select(entry => entry!)
             .GroupBy(entry => entry.CanonicalPath, StringComparer.OrdinalIgnoreCase)
-            .Select(group => group.OrderByDescending(entry => entry.Confidence).ThenByDescending(entry => entry.VerifiedAt).First())];
+            .Select(group => group.OrderByDescending(entry => entry.Confidence).ThenByDescending(entry => entry.ClassifiedAtUtc).First())];
         // Entries whose stored category or discipline no longer parse are skipped here without an
         // issue.
         foreach (ProjectDocumentClassification entry in merged)
         {
-            if (Enum.TryParse<ExportDocumentCategory>(entry.Category, out var category) && Enum.TryParse<MepDiscipline>(entry.Discipline, true, out var discipline))
-                Accept(entry.CanonicalPath, category, discipline, entry.Evidence);
+            if (Enum.TryParse<ExportDocumentCategory>(entry.Category, out var category) && Enum.IsDefined(entry.Discipline))
+                Accept(entry.CanonicalPath, category, entry.Discipline, entry.Evidence);
         }
 
         // The registry updates below run as a single block under this lock, and the verification
@@ -291,22 +255,22 @@ public sealed class ProjectDocumentResolver
 
         // One entry per physical document, keeping the most useful category
         // (Drawing > Specification > Quotation/Price list > Background drawing > other).
-        Dictionary<string, ResolvedProjectDocument> finalDocuments = resolved.Values.GroupBy(entry => entry.FilePath, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.OrderByDescending(entry => entry.Category is ExportDocumentCategory.Drawing ? 5 :
+        Dictionary<string, ResolvedProjectDocument> finalDocuments = resolved.Values.GroupBy(entry => entry.SourcePath, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.OrderByDescending(entry => entry.Category is ExportDocumentCategory.Drawing ? 5 :
             entry.Category is ExportDocumentCategory.Specification ? 4 : entry.Category is ExportDocumentCategory.Quotation or ExportDocumentCategory.PriceList ? 3 :
             entry.Category is ExportDocumentCategory.BackgroundDrawing ? 2 : 1).ThenByDescending(entry => entry.RelativePath).First(), StringComparer.OrdinalIgnoreCase);
         // Paths are normalized again so registry entries stored in a different form still match a
         // surviving document.
-        var survivingIds = finalDocuments.Values.Select(entry => Path.GetFullPath(entry.FilePath)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var survivingIds = finalDocuments.Values.Select(entry => Path.GetFullPath(entry.SourcePath)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // A registry entry is removed only when its path no longer survives and it also equals the
         // file path or relative path of a surviving document. Unrelated stale entries are kept.
-        state.ProjectDocumentClassifications.RemoveAll(entry => !survivingIds.Contains(Path.GetFullPath(entry.CanonicalPath)) && finalDocuments.Values.Any(resolved => string.Equals(resolved.RelativePath, entry.CanonicalPath, StringComparison.OrdinalIgnoreCase) || string.Equals(resolved.FilePath, entry.CanonicalPath, StringComparison.OrdinalIgnoreCase)));
+        state.DocumentClassifications.RemoveAll(entry => !survivingIds.Contains(Path.GetFullPath(entry.CanonicalPath)) && finalDocuments.Values.Any(resolved => string.Equals(resolved.RelativePath, entry.CanonicalPath, StringComparison.OrdinalIgnoreCase) || string.Equals(resolved.SourcePath, entry.CanonicalPath, StringComparison.OrdinalIgnoreCase)));
         foreach (ResolvedProjectDocument entry in finalDocuments.Values)
         {
-            string path = Path.GetFullPath(entry.FilePath);
+            string path = Path.GetFullPath(entry.SourcePath);
             // When the registry has no entry, a placeholder marked unselected is used. Selection
             // then depends on a selected vendor or a selected quotation response.
-            ProjectDocumentClassification existing = state.ProjectDocumentClassifications
-                .LastOrDefault(item => string.Equals(item.CanonicalPath, path, StringComparison.OrdinalIgnoreCase)) ?? new ProjectDocumentClassification(path, entry.RelativePath, Path.GetExtension(path), new FileInfo(path).Length, FileHash(path), DateTimeOffset.UtcNow, entry.Category.ToString(), "RegistryRestored", Math.Max(entry.Confidence, .95m), entry.Discipline.ToString(), entry.Evidence, false, null);
+            ProjectDocumentClassification existing = state.DocumentClassifications
+                .LastOrDefault(item => string.Equals(item.CanonicalPath, path, StringComparison.OrdinalIgnoreCase)) ?? new ProjectDocumentClassification { CanonicalPath = path, LastVerifiedProjectRelativePath = entry.RelativePath, Extension = Path.GetExtension(path), FileSize = new FileInfo(path).Length, ContentHash = FileHash(path), ClassifiedAtUtc = DateTimeOffset.UtcNow, Category = entry.Category.ToString(), Status = "RegistryRestored", Confidence = Math.Max(entry.Confidence, .95m), Discipline = entry.Discipline, Evidence = entry.Evidence, Selected = false };
             bool hasSelectedBoqRelationship = entry.RelatedIds.TryGetValue("boq", out List<Guid>? relatedBoq) && relatedBoq.Any(selectedBoqIds.Contains);
             bool selectedVendor = entry.RelatedIds.TryGetValue("vendor", out List<Guid>? relatedVendor) && relatedVendor.Any(id => state.Vendors.Any(vendor => vendor.Id == id && activeVendors.Contains(vendor.SupplierName)));
             // Supplier wording in the folder path is needed as well as a linked quotation before a
@@ -315,7 +279,7 @@ public sealed class ProjectDocumentResolver
             bool selectedQuotationResponse = entry.Category == ExportDocumentCategory.Quotation
                 && (entry.RelatedIds.TryGetValue("quotation", out List<Guid>? quoteIds) && quoteIds.Any(availableBoqIds.Contains)
                     || state.QuotationRateApplications.Any(application => string.Equals(application.QuotationFile, path, StringComparison.OrdinalIgnoreCase)
-                        && (availableBoqIds.Contains(application.BoqItemId) || state.SupplierQuotationLines.Any(line => line.Id == application.LineId && availableBoqIds.Contains(line.BoqItemId)))));
+                        && (availableBoqIds.Contains(application.BoqItemId) || state.Rfqs.SelectMany(rfq => rfq.Items).Any(line => line.Id == application.RfqItemId && line.BoqItemIds.Any(availableBoqIds.Contains)))));
             // Confidence is raised to at least 0.95 for every surviving document. A document stays
             // selected only if it was selected already, belongs to an active vendor, or is a
             // linked quotation under a supplier-labelled path.
@@ -325,31 +289,25 @@ public sealed class ProjectDocumentResolver
                 LastVerifiedProjectRelativePath = entry.RelativePath,
                 Category = entry.Category.ToString(),
                 Confidence = Math.Max(entry.Confidence, .95m),
-                Discipline = entry.Discipline == MepDiscipline.Unknown ? ResolveIdentityDiscipline(entry, Enum.Parse<MepDiscipline>(existing.Discipline, true)).ToString() : entry.Discipline.ToString(),
+                Discipline = entry.Discipline == MepDiscipline.Unknown ? ResolveIdentityDiscipline(entry, existing.Discipline) : entry.Discipline,
                 Evidence = "Evidence phase: " + entry.Evidence,
                 StudyId = entry.RelatedIds.TryGetValue("study", out List<Guid>? studyIds) && studyIds.Count > 0 ? studyIds[0].ToString() : null,
                 BoqItemIds = hasSelectedBoqRelationship ? entry.RelatedIds["boq"] : [],
                 SupplierQuotationId = selectedQuotationResponse ? entry.RelatedIds["quotation"].FirstOrDefault() : null,
                 RfqId = entry.RelatedIds.TryGetValue("rfq", out List<Guid>? rfqIds) ? rfqIds.FirstOrDefault() : null,
-                RfqRevision = existing.RfqRevision,
-                Selected = entry.Selected && (existing.Selected || selectedVendor || (selectedQuotationResponse && supplierLabel)),
+                Selected = entry.ExplicitAssociation && (existing.Selected || selectedVendor || (selectedQuotationResponse && supplierLabel)),
             };
             // The last matching entry is replaced, which matches the LastOrDefault lookup above.
             // Earlier duplicates for the same path are left in place.
-            int index = state.ProjectDocumentClassifications.FindLastIndex(item => string.Equals(item.CanonicalPath, path, StringComparison.OrdinalIgnoreCase));
-            if (index < 0) state.ProjectDocumentClassifications.Add(updated); else state.ProjectDocumentClassifications[index] = updated;
+            int index = state.DocumentClassifications.FindLastIndex(item => string.Equals(item.CanonicalPath, path, StringComparison.OrdinalIgnoreCase));
+            if (index < 0) state.DocumentClassifications.Add(updated); else state.DocumentClassifications[index] = updated;
         }
-        state.ProjectDocumentVerifiedAt = DateTimeOffset.UtcNow;
         }
-        state.FilteredOutExportDocuments = issues.ToList();
         // The returned list uses its own rule, not the registry ranking: a Drawing wins, then the
         // longest relative path. It can therefore report a different category than the registry
         // for the same file.
-        List<ResolvedProjectDocument> outputDocuments = [.. resolved.Values.GroupBy(document => document.FilePath, StringComparer.OrdinalIgnoreCase).Select(group => group.OrderByDescending(document => document.Category == ExportDocumentCategory.Drawing).ThenByDescending(document => document.RelativePath.Length).First())];
-        // This picks the parent folder name that appears most often among files named
-        // "Downloads-project-…". It is empty when there are none.
-        string downloadRelease = outputDocuments.Where(document => Path.GetFileName(document.RelativePath).StartsWith("Downloads-project-", StringComparison.OrdinalIgnoreCase)).Select(document => Path.GetFileName(Path.GetDirectoryName(document.RelativePath) ?? "") ?? "").Where(name => name.Length > 0).GroupBy(name => name, StringComparer.OrdinalIgnoreCase).OrderByDescending(group => group.Count()).Select(group => group.Key).FirstOrDefault() ?? "";
-        return new ProjectDocumentResolution(root, [.. outputDocuments], issues, downloadRelease, "");
+        List<ResolvedProjectDocument> outputDocuments = [.. resolved.Values.GroupBy(document => document.SourcePath, StringComparer.OrdinalIgnoreCase).Select(group => group.OrderByDescending(document => document.Category == ExportDocumentCategory.Drawing).ThenByDescending(document => document.RelativePath.Length).First())];
+        return new ProjectDocumentResolution([.. outputDocuments], completed, 0, ocrDocuments) { ExcludedDocuments = issues };
     }
 
     private sealed record Classification(ExportDocumentCategory? Category, MepDiscipline Discipline, decimal Confidence, string Evidence, bool UsedOcr);
@@ -419,7 +377,7 @@ public sealed class ProjectDocumentResolver
                 if (native.Length >= 80 || !allowOcr) return native[..Math.Min(native.Length, 30_000)];
                 try
                 {
-                    WindowsPriceListOcrProvider ocr = new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Eng. Tarek Nabil", "MEP RalviNo", "DocumentClassificationCache"));
+                    WindowsPriceListOcrProvider ocr = new(OcrCacheRoot);
                     if (!ocr.IsConfigured) return native;
                     // OCR is limited to the first 2 pages at 250 dpi. The file hash is passed with
                     // the request for the provider's cache.
@@ -453,6 +411,7 @@ public sealed class ProjectDocumentResolver
         catch { /* Opaque formats remain excluded. */ }
         return string.Empty;
     }
+    private static readonly string OcrCacheRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Eng. Tarek Nabil", "MEP RalviNo", "DocumentClassificationCache");
     private static readonly HashSet<string> Supported = new(StringComparer.OrdinalIgnoreCase) { ".xlsx", ".xlsm", ".xls", ".csv", ".pdf", ".dwg", ".dxf", ".dwf", ".doc", ".docx", ".jpg", ".jpeg", ".png", ".tif", ".tiff" };
     private static readonly string[] CivilExclusions = ["architectural", "architecture", "civil", "structural", "landscape", "contract", "invoice", "correspondence", "backup", "archive"];
     private static readonly string[] MepTerms = ["mep", "mech", "elec", "mechanical", "hvac", "ventilation", "duct", "chilled water", "plumbing", "drainage", "sanitary", "fire fighting", "firefighting", "electrical", "lighting", "power", "low current", "elv", "cctv", "fire alarm", "bms", "earthing", "grounding", "lightning", "ميكانيكا", "كهرباء", "تكييف", "تهوية", "سباكة", "صرف", "حريق", "إنذار"];

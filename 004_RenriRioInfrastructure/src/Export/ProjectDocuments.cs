@@ -11,7 +11,11 @@ public sealed record ResolvedProjectDocument(
     RenriRio.Core.Domain.MepDiscipline Discipline,
     decimal Confidence,
     string Evidence,
-    bool ExplicitAssociation);
+    bool ExplicitAssociation)
+{
+    /// <summary>Ids of the project records ("boq", "rfq", "quotation", "vendor", "study") the document belongs to.</summary>
+    public IReadOnlyDictionary<string, List<Guid>> RelatedIds { get; init; } = new Dictionary<string, List<Guid>>();
+}
 
 public sealed record ExcludedExportDocument(string SourcePath, string Reason);
 

@@ -374,9 +374,27 @@ public sealed class ProjectState
 /// Classification of one source document together with the size, write time and content hash it was
 /// taken from.
 /// </summary>
-public sealed class ProjectDocumentClassification
+public sealed record ProjectDocumentClassification
 {
     public string CanonicalPath { get; set; } = string.Empty;
+
+    public string? LastVerifiedProjectRelativePath { get; set; }
+
+    public string Extension { get; set; } = string.Empty;
+
+    public string Status { get; set; } = string.Empty;
+
+    public string ExtractionMethod { get; set; } = string.Empty;
+
+    public bool Selected { get; set; }
+
+    public string? StudyId { get; set; }
+
+    public List<Guid> BoqItemIds { get; set; } = [];
+
+    public Guid? SupplierQuotationId { get; set; }
+
+    public Guid? RfqId { get; set; }
 
     public long FileSize { get; set; }
 
