@@ -6,8 +6,13 @@ namespace RenriRio.Infrastructure.Export;
 /// <summary>The workspace contents that a project save or package export would receive.</summary>
 public static class ExportWorkspaceInventory
 {
-    /// <summary>Capture the live workspace data for a save or an export.</summary>
-    public static ProjectState Capture(ProjectState state, bool includeQuantitySurvey = true)
+    /// <summary>
+    /// Capture the live workspace data for a save or an export. The capture is a deep copy, so the
+    /// package plan (includeExports) and the engineer's review decisions (includeUserReviewDecisions)
+    /// are always part of it; only the quantity survey can be left out.
+    /// </summary>
+    public static ProjectState Capture(ProjectState state, bool includeQuantitySurvey = true,
+        bool includeExports = true, bool includeUserReviewDecisions = true)
         => ProjectSaveSnapshot.Capture(state, includeQuantitySurvey);
 
     public static Task<ProjectState> CaptureInventoryAsync(
