@@ -27,11 +27,8 @@ public sealed partial class QuotationCenterControl
     {
         if (_scopeTab is null || _loadingProcurement) return;
         var context = _viewModel.State.Procurement.CurrentRfq;
-        // A family that is excluded automatically stays hidden unless the current RFQ has an
-        // override for its scope. With no RFQ context, every such family is hidden.
-        var rows = _scopes.Where(s => !(RfqFamilyService.ShouldExcludeAutomatically(s.DynamicFamilyId)
-            && (context is null || context.FamilyOverrides.All(o => o.ScopeId != s.DynamicFamilyId))))
-            .SelectMany(s => s.Lines).Where(l => l.IncludeInAnalysis)
+        var rows = _scopes
+            .SelectMany(s => s.Lines)
             .Select(l => CreateScopeRow(l, context))
             .ToArray();
         _scopeGrid.ItemsSource = rows;
@@ -129,23 +126,12 @@ public sealed partial class QuotationCenterControl
         // newer one.
         var epoch = ++_recommendationEpoch;
         var included = IncludedScopeIds();
-        // This uses the same visibility rule as the scope grid. A null RFQ compares as not-false,
-        // so automatic exclusions apply when no RFQ exists.
-        var visibleScopes = _scopes.Where(scope => !(RfqFamilyService.ShouldExcludeAutomatically(scope.DynamicFamilyId)
-                && state.Procurement.CurrentRfq?.FamilyOverrides.All(item => item.ScopeId != scope.DynamicFamilyId) != false)).ToArray();
-        var scopes = visibleScopes.Where(scope => scope.VendorRecommendationEligible).ToArray();
+        var visibleScopes = _scopes.ToArray();
         try
         {
-            var intelligence = new VendorIntelligenceData
-            {
-                CountryComplianceProfiles = state.Procurement.Intelligence.CountryComplianceProfiles,
-                Manufacturers = state.Procurement.Intelligence.Manufacturers,
-                Capabilities = state.Procurement.Intelligence.Capabilities.Concat(_sessionCapabilities).ToList(),
-                Channels = state.Procurement.Intelligence.Channels,
-                ProjectApprovals = state.Procurement.Intelligence.ProjectApprovals
-            };
-            var service = new CountryAwareManufacturerVendorEngine(state.Vendors.Concat(_sessionVendors).ToArray(), intelligence);
-            var rows = await Task.Run(() => service.Recommend(scopes, included, market, visibleScopes, project: project), token);
+            // LoadRecommendations asks the engine for every scope and adds the engineer-selected
+            // (and session) suppliers, up to the current "show more" limit.
+            var rows = await Task.Run(() => LoadRecommendations(project, market, visibleScopes, included, state, token), token);
             // The worker may finish after the project, the market or a newer request has replaced
             // this one, so stale rows are dropped rather than shown over newer results.
             if (token.IsCancellationRequested || !ReferenceEquals(state, _viewModel.State) || market != state.Procurement.Market || epoch != _recommendationEpoch) return;
@@ -156,7 +142,7 @@ public sealed partial class QuotationCenterControl
             // Automatically suggest all directory suppliers with official evidence,
             // not only those that already have a monitored sales email. Suitability
             // remains visible and the user can deliberately remove any supplier.
-            foreach (var row in rows.Where(row => row.Familiar))
+            foreach (var row in rows.Where(row => row.FamilyEvidence.IsOfficialSource))
                 _recommended.SelectedItems.Add(row);
             _vendorSummary.Text = En($"Suppliers: {rows.Length:N0}", $"الموردون: {rows.Length:N0}");
             _vendorHint.Text = market.Length == 0 ? En("Choose a procurement country to see its directory.", "اختر دولة الشراء لعرض دليلها.")
@@ -342,14 +328,15 @@ public sealed partial class QuotationCenterControl
         menu.Items.Add(move);
         menu.Items.Add(new Separator());
         var automatic = new MenuItem { Header = En("Use automatic RFQ classification", "استخدام التصنيف التلقائي") };
-        // Removing the override record returns the item to automatic classification.
-        automatic.Click += async (_, _) => { foreach (var row in rows) _viewModel.State.Procurement.RfqItemOverrides.RemoveAll(o => o.BoqItemId == row.Line.BoqItemId); await SaveRfqOverridesAndRefreshAsync(); };
+        // Removing the override records returns the item to automatic classification.
+        automatic.Click += async (_, _) => { foreach (var row in rows) { _viewModel.State.Procurement.RfqItemOverrides.RemoveAll(o => o.BoqItemId == row.Line.BoqItemId); _viewModel.State.Procurement.RfqFamilyOverrides.RemoveAll(o => o.BoqItemId == row.Line.BoqItemId); } await SaveRfqOverridesAndRefreshAsync(); };
         menu.Items.Add(automatic);
         menu.Items.Add(new Separator());
         foreach (var family in new SelectedItemProcurementEngine().AvailableRfqFamilies.Where(f => f.Item3 == disciplines[0]))
         {
             var item = new MenuItem { Header = family.Item2 };
-            item.Click += async (_, _) => { foreach (var row in rows) { var o = ItemOverride(row.Line.BoqItemId); o.ReplacementScopeId = family.Item1; o.ScopeFamilyOverridden = true; o.UpdatedAtUtc = DateTimeOffset.UtcNow; } await SaveRfqOverridesAndRefreshAsync(); };
+            // The family correction is kept as the item's RfqFamilyOverride, which the scope build reads.
+            item.Click += async (_, _) => { foreach (var row in rows) { var o = _viewModel.State.Procurement.RfqFamilyOverrides.FirstOrDefault(f => f.BoqItemId == row.Line.BoqItemId); if (o is null) _viewModel.State.Procurement.RfqFamilyOverrides.Add(o = new RfqFamilyOverride { BoqItemId = row.Line.BoqItemId }); o.FamilyId = family.Item1; o.UpdatedAtUtc = DateTimeOffset.UtcNow; } await SaveRfqOverridesAndRefreshAsync(); };
             menu.Items.Add(item);
         }
         menu.IsOpen = true;

@@ -1,6 +1,7 @@
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
 using RenriRio.Core.UseCases;
+using RenriRio.Infrastructure.Email;
 using RenriRio.Infrastructure.Export;
 using Xunit;
 
@@ -74,5 +75,21 @@ public sealed class QuotationCenterTests
 
         quotation.Currency = "USD";
         Assert.Throws<InvalidOperationException>(() => service.Apply(state, quotation.Id, rfqItem.Id, true));
+    }
+
+    // Job 32: a supplier reply is tied to the sent RFQ mail it references, only from one of its
+    // recipients and not before it was sent.
+    [Fact]
+    public void SupplierReplyMatchesTheReferencedRfqMailFromItsRecipient()
+    {
+        var sentAt = DateTimeOffset.UtcNow.AddHours(-1);
+        var rfqMail = new TrackedRfqMail(Guid.NewGuid(), Guid.NewGuid(), "RFQ-001", "c1", "sales@cool.example; ops@cool.example", sentAt, "<rfq-1@mail>");
+        var other = new TrackedRfqMail(Guid.NewGuid(), Guid.NewGuid(), "RFQ-002", "c2", "sales@cool.example", sentAt, "<rfq-2@mail>");
+        MailEnvelope Reply(string sender, DateTimeOffset received) =>
+            new("id", "<reply@mail>", "", sender, "", "", received, new() { ["In-Reply-To"] = "<rfq-1@mail>" });
+
+        Assert.Same(rfqMail, SupplierReplyMatcher.Match(Reply("OPS@cool.example", sentAt.AddMinutes(5)), [rfqMail, other]));
+        Assert.Null(SupplierReplyMatcher.Match(Reply("someone@else.example", sentAt.AddMinutes(5)), [rfqMail, other]));
+        Assert.Null(SupplierReplyMatcher.Match(Reply("ops@cool.example", sentAt.AddMinutes(-5)), [rfqMail, other]));
     }
 }
