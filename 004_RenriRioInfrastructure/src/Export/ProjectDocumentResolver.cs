@@ -307,7 +307,7 @@ public sealed class ProjectDocumentResolver
         // longest relative path. It can therefore report a different category than the registry
         // for the same file.
         List<ResolvedProjectDocument> outputDocuments = [.. resolved.Values.GroupBy(document => document.SourcePath, StringComparer.OrdinalIgnoreCase).Select(group => group.OrderByDescending(document => document.Category == ExportDocumentCategory.Drawing).ThenByDescending(document => document.RelativePath.Length).First())];
-        return new ProjectDocumentResolution([.. outputDocuments], completed, 0, ocrDocuments) { ExcludedDocuments = issues };
+        return new ProjectDocumentResolution([.. outputDocuments], total, 0, ocrDocuments) { ExcludedDocuments = issues };
     }
 
     private sealed record Classification(ExportDocumentCategory? Category, MepDiscipline Discipline, decimal Confidence, string Evidence, bool UsedOcr);
