@@ -132,4 +132,23 @@ public sealed class ExportDocumentsTests : IDisposable
         Assert.Throws<InvalidDataException>(() => QuantitySurveyFourSheetExporter.Export(state, [package, crossed], Path.Combine(root, "two.xlsx"), false));
         Assert.False(System.IO.File.Exists(Path.Combine(root, "two.xlsx")));
     }
+
+    [Fact]
+    public void QuickDrop_single_workbook_output_never_overwrites_an_earlier_workbook()
+    {
+        var state = Project();
+        QuantitySurveyPackage package = new("p1", "Pumps", [Row("p1", "M-1", MepDiscipline.Mechanical, 12)]);
+        string destination = Path.Combine(root, "Pumps QS.xlsx");
+
+        string first = QuickDropOutput.ExportQuantitySurvey(state, [package], destination, true, false, CancellationToken.None);
+        string second = QuickDropOutput.ExportQuantitySurvey(state, [package], destination, true, false, CancellationToken.None);
+
+        Assert.Equal(destination, first);
+        Assert.Equal(Path.Combine(root, "Pumps QS (1).xlsx"), second);
+        Assert.Equal(4, QsWorkbookPackage.ReadSheetNames(second).Count);
+        Assert.Throws<InvalidDataException>(() => QuickDropOutput.ExportQuantitySurvey(state, [], destination, true, false, CancellationToken.None));
+        QuantitySurveyPackage fans = new("p2", "Fans", [Row("p2", "M-2", MepDiscipline.Mechanical, 1)]);
+        Assert.Throws<InvalidDataException>(() => QuickDropOutput.ExportQuantitySurvey(state, [package, fans], destination, true, false, CancellationToken.None));
+        Assert.Empty(Directory.GetFiles(root, ".mepx-qs-*"));
+    }
 }
