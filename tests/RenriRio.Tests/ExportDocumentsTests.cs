@@ -88,15 +88,21 @@ public sealed class ExportDocumentsTests : IDisposable
     }
 
     [Fact]
-    public async Task QuickDrop_scope_resolves_each_selected_folder_once()
+    public async Task QuickDrop_scope_resolves_each_selected_folder_once_and_every_folder_in_full()
     {
-        string drawing = File("Mechanical Drawings/HVAC layout.dwg");
+        string a = File("A/Mechanical Drawings/HVAC layout.dwg");
+        string b = File("B/Electrical Drawings/lighting layout.dwg");
 
-        var context = await QuickDropSourceScope.PrepareAsync(Project(), [root, Path.Combine(root, "Mechanical Drawings")], [], "checkpoint", CancellationToken.None);
+        var nested = await QuickDropSourceScope.PrepareAsync(Project(), [root, Path.Combine(root, "A")], [], "checkpoint", CancellationToken.None);
+        // A second folder is scanned on its own even though the first one filled the registry.
+        var separate = await QuickDropSourceScope.PrepareAsync(Project(), [Path.Combine(root, "A"), Path.Combine(root, "B")], [], "checkpoint", CancellationToken.None);
 
-        var document = Assert.Single(context.Resolution!.Documents);
-        Assert.Equal(drawing, document.SourcePath);
-        Assert.Equal(ExportDocumentCategory.Drawing, document.Category);
+        Assert.Equal([a, b], nested.Resolution!.Documents.Select(document => document.SourcePath).Order());
+        Assert.Equal([a, b], separate.Resolution!.Documents.Select(document => document.SourcePath).Order());
+        // With several folders selected, each document's path starts with its folder's name.
+        var second = separate.Resolution.Documents.Single(document => document.SourcePath == b);
+        Assert.Equal(ExportDocumentCategory.Drawing, second.Category);
+        Assert.Equal(Path.Combine("B", "Electrical Drawings", "lighting layout.dwg"), second.RelativePath);
     }
 
     [Fact]
