@@ -78,6 +78,20 @@ namespace RenriRio.Wpf
         }
 
         private LinkedExportPackage? Selected => _packages.SelectedItem as LinkedExportPackage;
+
+        /// <summary>
+        /// While an operation runs only Cancel stays live; otherwise the package actions need a
+        /// package, Confirm Sync a reviewed plan and Restore a recorded transaction.
+        /// </summary>
+        private void SetBusy(bool busy)
+        {
+            var package = Selected;
+            _packages.IsEnabled = !busy;
+            _refresh.IsEnabled = _relink.IsEnabled = _history.IsEnabled = !busy && package is not null;
+            _restore.IsEnabled = !busy && package?.LastTransaction is not null;
+            _update.IsEnabled = !busy && _plan is { HasConflicts: false, Updates: > 0 };
+            ActivityChanged?.Invoke(busy);
+        }
         private async Task LoadAsync()
         {
             try

@@ -6,6 +6,9 @@ public partial class MainWindow
 {
     private sealed partial record ImportedRow
     {
+        /// <summary>The imported item's specification line, shown under its description.</summary>
+        public string Specification => Item.Specification;
+
         /// <summary>
         /// Unpacks the row in this fixed order, so positional patterns and tuple deconstruction
         /// must match it; reordering or inserting outputs breaks callers. The original rate and

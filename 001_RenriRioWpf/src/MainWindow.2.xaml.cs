@@ -28,6 +28,7 @@ public partial class MainWindow
         // The names used below, Selected, Hidden, Profile, Collapse and Expand, must exist in this
         // dictionary. A missing key throws.
         var controls = workstation.TakeRibbonControls();
+        var captions = new List<(TextBlock Text, string English, string Arabic)>();
         var groups = new WrapPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(3), UseLayoutRounding = true };
         var ribbon = new Border
         {
@@ -184,6 +185,55 @@ public partial class MainWindow
         // run now, so the new ribbon starts out in the current language.
         _complexToolbarLocalization.Add(ApplyComplexToolbarLocalization);
         foreach (var action in _complexToolbarLocalization) action();
+
+        // One ribbon group: its commands in a row over a caption, closed by a thin divider. The
+        // caption is remembered so a language change can relabel it.
+        void AddRibbonGroup(string id, string english, string arabic, params FrameworkElement[] commands)
+        {
+            var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            foreach (var command in commands)
+            {
+                if (command.Parent is Panel owner) owner.Children.Remove(command);
+                else if (command.Parent is Decorator decorator) decorator.Child = null;
+                row.Children.Add(command);
+            }
+            var caption = EngineeringWorkspaceUi.Text(UCaption(english, arabic), 10, false, "#647586");
+            caption.HorizontalAlignment = System.Windows.HorizontalAlignment.Center; caption.Margin = new Thickness(0, 3, 0, 0);
+            captions.Add((caption, english, arabic));
+            var group = new StackPanel { Margin = new Thickness(4, 0, 4, 0) };
+            group.Children.Add(row); group.Children.Add(caption);
+            AutomationProperties.SetAutomationId(group, $"Ribbon.Group.{id}");
+            groups.Children.Add(new Border { Child = group, BorderBrush = EngineeringWorkspaceUi.Brush("#E3E8EE"), BorderThickness = new Thickness(0, 0, 1, 0), Padding = new Thickness(2, 0, 2, 0) });
+        }
+
+        // A command the worksheet handed over, dressed as a ribbon button.
+        FrameworkElement RibbonControl(string name, EngineeringIconKind icon, double width, string? color = null)
+        {
+            var control = controls[name];
+            if (control is System.Windows.Controls.Button button) ConfigureRibbonButton(button, name, icon, width, color);
+            return control;
+        }
+
+        // The zoom buttons step to the next fixed zoom value; choosing one applies it to the worksheet.
+        void Zoom(double step)
+        {
+            var steps = (int[])zoomValue.ItemsSource;
+            zoomValue.SelectedItem = step > 0 ? steps.FirstOrDefault(percent => percent > value, steps[^1]) : steps.LastOrDefault(percent => percent < value, steps[0]);
+        }
+
+        void SelectZoomValue()
+        {
+            if (zoomValue.SelectedItem is not int percent || percent == value) return;
+            value = percent;
+            workstation.SetWorksheetDisplayZoom(percent / 100.0);
+        }
+
+        void ApplyComplexToolbarLocalization()
+        {
+            foreach (var (text, english, arabic) in captions) text.Text = UCaption(english, arabic);
+            more.Content = UCaption("More", "المزيد");
+            utilityTitle.Text = UCaption("Cost breakdown per BOQ unit", "تحليل التكلفة لكل وحدة مقايسة");
+        }
     }
 
     private void InitializeEngineeringWorkspace()

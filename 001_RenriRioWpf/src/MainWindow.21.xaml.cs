@@ -307,12 +307,12 @@ internal sealed class TenderDescriptionColumn : DataGridTextColumn
         var title = EngineeringWorkspaceUi.Text("", 12, true, "#082B58");
         title.TextWrapping = TextWrapping.NoWrap;
         title.TextTrimming = TextTrimming.CharacterEllipsis;
-        title.SetBinding(TextBlock.TextProperty, new Binding(nameof(TenderReportItem.TenderDisplayTitle)));
+        title.SetBinding(TextBlock.TextProperty, new Binding(nameof(BoqItem.TenderDisplayTitle)));
         var description = EngineeringWorkspaceUi.Text("", 10.5, false, "#71849A");
         description.TextWrapping = TextWrapping.NoWrap;
         description.TextTrimming = TextTrimming.CharacterEllipsis;
-        description.SetBinding(TextBlock.TextProperty, new Binding(nameof(TenderReportItem.TenderDescription)));
-        panel.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(TenderReportItem.Description)));
+        description.SetBinding(TextBlock.TextProperty, new Binding(nameof(BoqItem.TenderDescription)));
+        panel.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(BoqItem.Description)));
         panel.Children.Add(title);
         panel.Children.Add(description);
         return panel;

@@ -78,6 +78,26 @@ public partial class MainWindow
         bool arranging = false, widthsReady = false;
         bool pending = false;
         _refreshHeaderBands[grid] = () => { if (widthsReady) Arrange(host.ActualWidth); };
+        // Lays one band over the visible columns it names: it starts where the first of them
+        // starts (scrolled by the grid's horizontal offset), spans their widths, and is cut at
+        // the frozen edge so it never paints over the frozen columns.
+        void Band(Border band, IEnumerable<DataGridColumn> columns, DataGrid owner, double frozen, string? caption = null)
+        {
+            var members = columns.Where(column => column.Visibility == Visibility.Visible).ToHashSet();
+            double left = 0, width = 0;
+            foreach (var column in owner.Columns.Where(column => column.Visibility == Visibility.Visible).OrderBy(column => column.DisplayIndex))
+            {
+                if (members.Contains(column)) width += column.ActualWidth;
+                else if (width == 0) left += column.ActualWidth;
+            }
+            var scroll = EnumerateVisualDescendants<ScrollViewer>(owner).FirstOrDefault()?.HorizontalOffset ?? 0;
+            var x = left - scroll;
+            if (x < frozen) { width -= frozen - x; x = frozen; }
+            if (caption is not null && band.Child is StackPanel { Children.Count: > 1 } panel && panel.Children[1] is TextBlock text) text.Text = caption;
+            Canvas.SetLeft(band, x);
+            band.Width = Math.Max(0, width);
+            band.Visibility = width > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
         void Arrange(double viewportWidth)
         {
             // Repeated triggers collapse into one queued pass at Render priority. The pass sets

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
@@ -146,7 +147,7 @@ public partial class MainWindow
                 if (qsNavigationVersions.GetValueOrDefault(grid) != version
                     || !ReferenceEquals(grid.ItemsSource, view))
                     return;
-                if (candidate is { QsViewportKind: BoqItemKind.Subitem })
+                if (candidate is { QsViewportKind: QsViewportKind.Boq })
                 {
                     SelectBreakdownCell(grid, candidate, column);
                     return;

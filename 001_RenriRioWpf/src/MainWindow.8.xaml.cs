@@ -36,93 +36,18 @@ public partial class MainWindow
         (mechanical ? MechanicalScopeHost : ElectricalScopeHost).Content = analysis;
         analysis.OpenItemRequested += item =>
         {
-            _viewModel.SelectedItem = item;
             grid.SelectedItem = item;
             grid.CurrentCell = new DataGridCellInfo(item, GetColumnByMember(grid, nameof(BoqItem.TenderDescription)));
             OpenSourceDrawer(item);
         };
-        rate.SourcesRequested += (item, notAccepted) =>
+        rate.SourcesRequested += (item, _) =>
         {
-            _viewModel.SelectedItem = item;
             grid.SelectedItem = item;
-            grid.CurrentCell = new DataGridCellInfo(item, GetColumnByMember(grid, nameof(BoqItem.TenderDescription)));
             OpenSourceDrawer(item);
-            SourceDrawerHeader.Text = EngineeringWorkspaceUi.L(IsArabic, "Ranked internal history", "السجل الداخلي المرتب");
-            SourceDrawerDetail.Text = item.Description + " · " + (notAccepted
-                ? EngineeringWorkspaceUi.L(IsArabic, NotAcceptedRateEvidenceNotice, RateIntelligencePolicy.NotAcceptedEvidenceNoticeAr)
-                : _viewModel.WorkspaceActionStatus);
-            _viewModel.WorkspaceActionStatus = notAccepted
-                ? NotAcceptedRateEvidenceNotice
-                : Current("Showing internal rates ranked by discipline, work stage, unit, geography, market date and verification.", "يتم عرض الأسعار الداخلية مصنفة حسب التخصص والمرحلة والوحدة والموقع والتاريخ والتحقق.");
         };
-        rate.FactorsRequested += () =>
-        {
-            TabControl.SelectedItem = SettingsTab;
-            SettingsTab.BringIntoView();
-            _viewModel.WorkspaceActionStatus = Current("Markup factors are organized under Settings → Markups and factors.", "عوامل الربح والأسعار مرتبة في الإعدادات ← عوامل التسعير.");
-        };
-        rate.EngineeringFieldsRequested += item =>
-        {
-            _viewModel.SelectedItem = item;
-            if (item.IsStructuredRateCapable)
-            {
-                _viewModel.SelectedTenderSortMode = TenderSortMode.System;
-                TenderWorkspaceTabs.SelectedIndex = item.Discipline == MepDiscipline.Mechanical ? 1 : 2;
-            }
-            else
-            {
-                EngineeringFieldsDialog(item)?.ShowDialog();
-            }
-        };
-        var rateWasFull = false;
-        DataGridCellInfo savedCell = default;
-        IReadOnlyList<DataGridCellInfo> savedSelection = Array.Empty<DataGridCellInfo>();
-        double savedVertical = 0, savedHorizontal = 0;
-        void RestoreNavigation()
-        {
-            // Deferred to Input priority so the grid has regenerated rows and columns for the new
-            // items source before selection and scroll offsets are reapplied.
-            Dispatcher.BeginInvoke(DispatcherPriority.Input, () =>
-            {
-                // The analysis panel can ask for a specific row; when it handles the restore, the
-                // saved cell, selection and scroll are left alone.
-                if (analysis.TryRestoreRequestedRow(grid))
-                {
-                    return;
-                }
-                // Fallback when the analysis panel did not claim the row: reselect the view
-                // model's item, but only if it is still among the grid's items after the sort or
-                // source change.
-                if (IsElementValid(grid) && grid.Items.Contains(_viewModel.SelectedItem))
-                {
-                    if (!ReferenceEquals(grid.SelectedItem, _viewModel.SelectedItem)) grid.SelectedItem = _viewModel.SelectedItem;
-                    // With no valid saved cell, park the current cell on the first column so
-                    // keyboard focus lands on the selected row rather than nowhere.
-                    if (!savedCell.IsValid && (savedCell.Column is null || grid.Columns.Contains(savedCell.Column))) grid.CurrentCell = new DataGridCellInfo(_viewModel.SelectedItem!, grid.Columns[0]);
-                }
-                // A saved cell wins over the fallback, but only when both its column and its item
-                // still exist in the grid; a stale cell from the other sort order is dropped.
-                if (savedCell.IsValid && (savedCell.Column is null || grid.Columns.Contains(savedCell.Column)) && grid.Items.Contains(savedCell.Item)) grid.CurrentCell = savedCell;
-                // Multi-row selection is replayed only in full-row mode, only for 5 to 50 cells,
-                // only when every column still exists and every cell names a distinct item.
-                // Anything else keeps the single selected row.
-                if (grid.SelectionUnit == DataGridSelectionUnit.FullRow && savedSelection.Count > 4 && savedSelection.Count <= 50
-                    && savedSelection.All(cell => cell.Column is null || grid.Columns.Contains(cell.Column)) && savedSelection.Select(cell => cell.Item).Distinct().Count() == savedSelection.Count)
-                {
-                    grid.UnselectAllCells(); foreach (var cell in savedSelection) grid.SelectedCells.Add(cell);
-                }
-                // Every scroll viewer inside the grid gets the same saved offsets; the save side
-                // keeps the offsets of the last viewer it visits.
-                foreach (var scroller in grid.FindVisualChildren<ScrollViewer>()) { scroller.ScrollToVerticalOffset(savedVertical); scroller.ScrollToHorizontalOffset(savedHorizontal); }
-            });
-        }
-        rate.PresentationChanged += () =>
-        {
-            // Remembered so the tab handler can skip overwriting the status text while the drawer
-            // was last expanded.
-            rateWasFull = rate.IsExpanded;
-            RestoreNavigation();
-        };
+        // Markup factors live in the worksheet's factor popup; the engineering fields in their dialog.
+        rate.FactorsRequested += () => { if (_complexWorkspaces.TryGetValue(grid, out var workspace)) workspace.OpenFactors(); };
+        rate.EngineeringFieldsRequested += item => EngineeringFieldsDialog(item)?.ShowDialog();
 
         // The drawer goes into row 4, the row added here. This assumes the tab content already
         // declares rows 0 to 3.
@@ -141,7 +66,7 @@ public partial class MainWindow
             // Only react when the current cell's item is the selected item. Rate columns are
             // excluded because editing them already drives the drawer, and a refresh mid-edit
             // would fight the editor.
-            if (cell.Item is BoqItem current && ReferenceEquals(_viewModel.SelectedItem, current) && !column.Is(nameof(BoqItem.InternalUnitRate), nameof(BoqItem.ApprovedUnitRate), nameof(BoqItem.FinalUnitRate), nameof(BoqItem.EditableFinalUnitRate)))
+            if (cell.Item is BoqItem current && ReferenceEquals(grid.SelectedItem, current) && column is not (nameof(BoqItem.FinalUnitRate) or nameof(BoqItem.EditableFinalUnitRate)))
             {
                 rate.RefreshViewModel();
             }
@@ -152,38 +77,6 @@ public partial class MainWindow
         ConfigureTenderContext(page, mechanical);
         tabs.Style = TenderWorkspaceUi.Style("TenderTabs");
         foreach (TabItem tab in tabs.Items) tab.Style = TenderWorkspaceUi.Style("TenderTab");
-        tabs.SelectionChanged += (_, e) =>
-        {
-            // SelectionChanged bubbles up from nested selectors such as the grid and combo boxes;
-            // only the tab control's own change re-sorts.
-            if (!ReferenceEquals(e.OriginalSource, tabs)) return;
-            // With no tender, or a tender lacking this discipline's scope, the tab switch changes
-            // nothing in the grid.
-            if (_viewModel.SelectedTender is null || (mechanical ? !_viewModel.SelectedTender.HasMechanicalScope : !_viewModel.SelectedTender.HasElectricalScope)) return;
-            // Any open rate editor is abandoned before the items source is swapped, so a pending
-            // edit is not applied to a row from the new order.
-            rate.AbortEditor(false);
-            savedCell = grid.CurrentCell;
-            savedSelection = grid.SelectionUnit == DataGridSelectionUnit.FullRow ? grid.SelectedCells.ToArray() : Array.Empty<DataGridCellInfo>();
-            foreach (var scroller in grid.FindVisualChildren<ScrollViewer>()) { savedVertical = scroller.VerticalOffset; savedHorizontal = scroller.HorizontalOffset; }
-            // The grid is disabled around the sort-mode change so it does not process input while
-            // the view model rebuilds its breakdown items.
-            grid.IsEnabled = false;
-            // Tab index 1 means mechanical order; every other tab index falls back to electrical
-            // order.
-            _viewModel.SelectedTenderSortMode = tabs.SelectedIndex == 1 ? TenderSortMode.Mechanical : TenderSortMode.Electrical;
-            grid.IsEnabled = true;
-            // Falls back to the first breakdown item; it stays null when the list is empty, and
-            // then no current cell is set below.
-            _viewModel.SelectedItem ??= _viewModel.BreakdownItems.FirstOrDefault();
-            grid.ItemsSource = _viewModel.BreakdownItems; UpdateDisciplineColumns(grid);
-            if (_viewModel.SelectedItem is not null) grid.CurrentCell = new DataGridCellInfo(_viewModel.SelectedItem, grid.Columns[0]);
-            RestoreNavigation();
-            // When the drawer was expanded, the status message it produced is kept instead of the
-            // generic tender-change text.
-            if (!rateWasFull) _viewModel.WorkspaceActionStatus = _viewModel.TenderChangeStatusText;
-        };
-
         surface.Style = TenderWorkspaceUi.Style("TenderSurface");
         surface.Margin = new Thickness(8, 7, 8, 2);
         surface.Padding = new Thickness(0);
@@ -254,7 +147,7 @@ public partial class MainWindow
 
 
         grid.ContextMenu = new ActionContextMenu();
-        AddTenderMenu("Rate Build-Up", item => RateDoctorDialog(item)?.ShowDialog());
+        AddTenderMenu("Rate Build-Up", item => SelectTenderItem(grid, item, true));
         AddTenderMenu("Sources / original BOQ", OpenSourceDrawer);
         AddTenderMenu("Edit engineering fields", item => EngineeringFieldsDialog(item)?.ShowDialog());
         var rfq = new MenuItem { Header = "RFQ selection mode", IsCheckable = true };
@@ -263,7 +156,21 @@ public partial class MainWindow
         rfq.Click += (_, _) => Application.Current.MainWindow?.Focus();
         ((ContextMenu)grid.ContextMenu).Items.Add(new Separator());
         ((ContextMenu)grid.ContextMenu).Items.Add(rfq);
+
+        // A grid menu command acting on the row under the current cell (or the selected row).
+        void AddTenderMenu(string header, Action<BoqItem> open)
+        {
+            var entry = new MenuItem { Header = header };
+            entry.Click += (_, _) => { if ((grid.CurrentCell.Item ?? grid.SelectedItem) is BoqItem item) open(item); };
+            ((ContextMenu)grid.ContextMenu).Items.Add(entry);
+        }
     }
+
+    private static DataGridColumn TenderColumn(DataGrid grid, string member) =>
+        GetColumnByMember(grid, member) ?? throw new InvalidOperationException($"The breakdown grid has no {member} column.");
+
+    /// <summary>The tender columns are fitted by the header-band pass, which folds repeated requests into one.</summary>
+    private void ScheduleTenderColumnFit(DataGrid grid) => _refreshHeaderBands.GetValueOrDefault(grid)?.Invoke();
 
     private void ConfigureTenderContext(Grid page, bool mechanical)
     {

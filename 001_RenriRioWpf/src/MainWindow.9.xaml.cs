@@ -346,7 +346,7 @@ public partial class MainWindow : Window
         await RefreshCommercialAccessAsync();
         var context = _commercialAccess.CreatePresentationContext() with { HasEarnedOutput = _viewModel.HasEarnedOutput };
         var commercialScreen = _commercialAccess.AccountScreenFor(requestedScreen);
-        var window = new CommercialAccessWindow(_localization, _commercialAccess, context, commercialScreen) { Owner = this };
+        var window = new CommercialAccess.CommercialAccessWindow(_localization, _commercialAccess, context, commercialScreen) { Owner = this };
         window.ShowDialog();
         // The earned output is delivered only after the modal dialog closes and only when the user
         // asked for it there.

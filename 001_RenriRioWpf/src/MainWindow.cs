@@ -258,15 +258,13 @@ public partial class MainWindow : Window
             var button = new Button { Tag = discipline.ToString() };
             ExportDisciplineBreakdown_Click(button, new RoutedEventArgs());
         });
-        Add("Select / clear RFQ flag", "تحديد / إلغاء طلب الأسعار", () => ComplexCheckedAction(grid, client => client.SetQuoteSelectionCommand.Execute(null)));
-        Add("Delete selected BOQ rows", "حذف بنود المقايسة المحددة", () => ComplexCheckedAction(grid, client => client.RemoveItemCommand.Execute(null)));
         Add("Sources / original description", "المصادر / التوصيف الأصلي", () =>
         {
-            _complexWorkspaces[grid].OpenFactorsCommand.Execute(null);
+            if (grid.CurrentCell.Item is not BoqItem item) return;
+            OpenSourceDrawer(item);
             EngineeringPricingInsight.Visibility = Visibility.Visible;
             ModernizeTenderSecondarySurfaces();
         });
-        Add("Verified rates", "الأسعار المعتمدة", () => OpenLineRates());
         Add("Clear filters", "إلغاء التصفية", () =>
         {
             // Clearing filters resets the search text and sets the category back to "All".

@@ -2,6 +2,7 @@ using RenriRio.Core.Domain;
 using RenriRio.Core.UseCases;
 using RenriRio.Wpf.ViewModels;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;

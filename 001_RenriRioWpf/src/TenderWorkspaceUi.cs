@@ -15,6 +15,14 @@ internal static class TenderWorkspaceUi
 {
     public static Style Style(string key) => (Style)Application.Current.FindResource(key);
 
+    /// <summary>A menu entry that runs the action when clicked.</summary>
+    public static MenuItem Item(string header, Action action)
+    {
+        var item = new MenuItem { Header = header };
+        item.Click += (_, _) => action();
+        return item;
+    }
+
     public static void EmphasizeAction(Button button, bool destructive = false)
     {
         button.FontWeight = FontWeights.SemiBold;

@@ -496,7 +496,7 @@ public partial class VariationOrdersControl : UserControl
               "Only the selected Variation Order record will be removed. Original BOQ items and source files will remain unchanged.";
         var title = arabic ? "حذف أمر التغيير المحدد" : "Delete selected Variation Order";
         if (!ModernDialogWindow.ShowConfirmation(Window.GetWindow(this), message, title,
-                _localization.Language, dangerAction: true))
+                _localization.Language, destructive: true))
         {
             return;
         }

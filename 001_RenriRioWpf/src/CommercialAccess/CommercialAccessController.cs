@@ -52,7 +52,10 @@ public enum CommercialFeature
     QuickDropBox,
     RfqMailCenter,
     CompanyTemplate,
-    MepTools
+    MepTools,
+    /// <summary>History views the shell names when access is locked; no grant covers them, so Allows refuses both.</summary>
+    HistoricalSidecar,
+    RichHistoricalPortrait
 }
 
 public enum CommercialPurchaseKind

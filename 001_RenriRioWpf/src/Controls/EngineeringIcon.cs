@@ -184,6 +184,8 @@ public sealed class EngineeringIcon : Control
             [EngineeringIconKind.RestoreWorkspace] = G("M 8,3.9 L 8,7 L 5,7 L 5,20 L 18,20 L 18,17 M 8,3.9 A 12,12 0 0 1 20.1,8.2 M 8,3.9 L 10.9,6"),
             [EngineeringIconKind.ChevronDown] = G("M 6,9.3 L 12,15.7 L 18,9.3"),
             [EngineeringIconKind.ChevronUp] = G("M 6,14.7 L 12,8.3 L 18,14.7"),
+            [EngineeringIconKind.ChevronLeft] = G("M 14.7,6 L 8.3,12 L 14.7,18"),
+            [EngineeringIconKind.ChevronRight] = G("M 9.3,6 L 15.7,12 L 9.3,18"),
             [EngineeringIconKind.Edit] = G("M 4.2,17.9 L 4.9,14.3 L 14.7,4.5 L 19.5,9.3 L 9.7,19.1 Z M 13,6.2 L 17.8,11"),
             [EngineeringIconKind.Delete] = G("M 5.5,7.1 L 18.5,7.1 M 9.1,7.1 L 9.1,4.3 L 14.9,4.3 L 14.9,7.1 M 6.4,7.8 L 7.6,20.5 L 16.4,20.5 L 17.6,7.8"),
             [EngineeringIconKind.Refresh] = G("M 17.8,8.2 A 7,7 0 1 0 19.3,12.2 M 17.8,4.9 L 17.8,8.2 L 14.5,8.2"),

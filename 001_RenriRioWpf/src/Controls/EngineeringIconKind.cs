@@ -78,5 +78,7 @@ public enum EngineeringIconKind
     Expand,
     Collapse,
     Confirm,
-    Download
+    Download,
+    ChevronLeft,
+    ChevronRight
 }

@@ -33,4 +33,11 @@ public sealed partial class MepToolsControl
         _fxTimer.Start();
         RefreshAll();
     }
+
+    /// <summary>Stars or unstars a tool card; the page is rebuilt so the star and the Favorites filter follow.</summary>
+    private void ToggleFavorite(string toolId)
+    {
+        if (!_favorites.Remove(toolId)) _favorites.Add(toolId);
+        RefreshAll();
+    }
 }
