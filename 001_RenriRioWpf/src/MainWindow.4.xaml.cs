@@ -319,7 +319,7 @@ public partial class MainWindow
         HomeHeroEyebrowBadge.HorizontalAlignment = IsArabic
             ? System.Windows.HorizontalAlignment.Right
             : System.Windows.HorizontalAlignment.Left;
-        ((Grid)((Border)ShellHeader.Child).Child).FlowDirection = contentFlowDirection;
+        HeaderLayout.FlowDirection = contentFlowDirection;
         HeaderPageTitle.TextAlignment = TextAlignment.Left;
         HeaderPageSubtitle.TextAlignment = TextAlignment.Left;
         // Copy must stay between 16 px below the header row and 12 px above the footer row, with
@@ -475,7 +475,7 @@ public partial class MainWindow
         HomeSet(WorkspaceTabs, Grid.RowSpanProperty, 2);
         // Only Border children of the header grid are collapsed. The header's other controls stay
         // visible.
-        foreach (var child in ((Grid)((Border)ShellHeader.Child).Child).Children.OfType<Border>())
+        foreach (var child in HeaderLayout.Children.OfType<Border>())
         {
             HomeSet(child, UIElement.VisibilityProperty, Visibility.Collapsed);
         }
