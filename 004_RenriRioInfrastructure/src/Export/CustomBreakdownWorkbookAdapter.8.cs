@@ -461,8 +461,8 @@ internal static partial class CustomBreakdownWorkbookAdapter
         string SheetPart(XElement sheet) => NormalizeWorksheetTarget((string?)relationshipNodes
             .Single(node => (string?)node.Attribute("Id") == (string?)sheet.Attribute(Office + "id")).Attribute("Target"));
         // Every added sheet copies the first original layout's worksheet, not one chosen per
-        // target. Without finalize, only auto layouts get a sheet.
-        foreach (CompanyItemLayout target in effectiveLayouts.Where(layout => finalize || layout.Auto))
+        // target. Only auto layouts get a sheet, in the first pass; the finalize pass adds none again.
+        foreach (CompanyItemLayout target in effectiveLayouts.Where(layout => !finalize && layout.Auto))
         {
             CompanyItemLayout source = originalLayouts.First();
             XElement sourceSheet = sheets.Elements(Main + "sheet")

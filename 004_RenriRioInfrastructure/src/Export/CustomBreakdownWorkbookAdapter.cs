@@ -67,6 +67,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
             clone.SheetName = discipline + " works breakdown";
             clone.Name = "Generated matching " + discipline + " Breakdown";
             clone.IsDefault = true;
+            clone.Auto = true;
             // The clone must not claim the seed's families, or family routing would match it
             // instead of the real layout.
             clone.ApplicableFamilies.Clear();

@@ -19,15 +19,26 @@ public sealed class CompanyItemLayout
   public List<CompanyCell> CommercialInputs{get;set;}=new();
   public string PatternFingerprint{get;set;}=""; public CompanyCell? Header{get;set;} public CompanyCell? Section{get;set;} public CompanyCell? Description{get;set;} public CompanyCell? Unit{get;set;} public CompanyCell? Quantity{get;set;} public CompanyCell? ItemCode{get;set;} public CompanyCell? Size{get;set;} public CompanyCell? DirectCost{get;set;} public CompanyCell? FinalRate{get;set;}
   public bool Horizontal{get;set;} public int HeaderRow{get;set;} public List<string> Evidence{get;set;}=new();
+  /// <summary>True for a layout generated for a discipline the company workbook left out (it gets its own copied sheet).</summary>
+  public bool Auto{get;set;}
   /// <summary>
-  /// A layout is usable only for Plumbing or Hvac, with Description and FinalRate set and every set
+  /// The roles the layout gives a column, as words ("Final Rate", "Material", "Quantity"...), so a
+  /// cell's pricing or configuration role can be told from the column it sits in.
+  /// </summary>
+  public string FormulaColumnName(int column)=>string.Join(" ",new (string Name,CompanyCell? Cell)[]{("Description",Description),("Unit",Unit),("Quantity",Quantity),("Item Code",ItemCode),("Size",Size),("Section",Section),("Direct Cost",DirectCost),("Final Rate",FinalRate)}
+    .Where(p=>p.Cell?.Column==column).Select(p=>p.Name)
+    .Concat(CostColumns.Where(p=>p.Value==column).Concat(CostInputs.Where(p=>p.Value.Column==column).Select(p=>KeyValuePair.Create(p.Key,p.Value.Column))).Select(p=>System.Text.RegularExpressions.Regex.Replace(p.Key,"(?<=[a-z])(?=[A-Z])"," ")))
+    .Concat(Components.SelectMany(c=>new[]{(c.DescriptionColumn,"Description"),(c.UnitColumn,"Unit"),(c.QuantityColumn,"Quantity"),(c.RateColumn,"Rate"),(c.AmountColumn,"Amount")}).Where(p=>p.Item1==column).Select(p=>p.Item2))
+    .Distinct());
+  /// <summary>
+  /// A layout is usable only for Mechanical or Electrical, with Description and FinalRate set and every set
   /// cell inside Block. Block must lie within the sheet's 1,048,576 rows and 16,384 columns.
   /// ColumnItems needs Block to start after column 1. Horizontal needs a header row above Block.
   /// Otherwise DirectCost, at least one component and a Block taller than two rows are required,
   /// and each component must fit wholly in Block. Unconfirmed layouts need a confidence of at least
   /// 0.8.
   /// </summary>
-  public bool IsUsable=>((Discipline==MepDiscipline.Plumbing||Discipline==MepDiscipline.Hvac)&&Description is not null&&FinalRate is not null&&Block.FirstRow>0&&Block.LastRow<=1_048_576&&Block.FirstColumn>0&&Block.LastColumn<=16_384&&new[]{Description,FinalRate}.All(p=>Block.Contains(p.Row,p.Column)))
+  public bool IsUsable=>((Discipline==MepDiscipline.Mechanical||Discipline==MepDiscipline.Electrical)&&Description is not null&&FinalRate is not null&&Block.FirstRow>0&&Block.LastRow<=1_048_576&&Block.FirstColumn>0&&Block.LastColumn<=16_384&&new[]{Description,FinalRate}.All(p=>Block.Contains(p.Row,p.Column)))
     && (DirectCost is null || Block.Contains(DirectCost.Row,DirectCost.Column))
     && (Section is null || Block.Contains(Section.Row,Section.Column))
     && (Unit is null || Block.Contains(Unit.Row,Unit.Column))
