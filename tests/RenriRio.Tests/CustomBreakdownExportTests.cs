@@ -1,0 +1,104 @@
+using System.IO.Compression;
+using System.Xml.Linq;
+using RenriRio.Core.Domain;
+using RenriRio.Infrastructure.Export;
+using RenriRio.Infrastructure.Workbooks;
+using Xunit;
+
+namespace RenriRio.Tests;
+
+public sealed class CustomBreakdownExportTests : IDisposable
+{
+    static readonly XNamespace S = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+    static readonly XNamespace R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+    static readonly XNamespace P = "http://schemas.openxmlformats.org/package/2006/relationships";
+    static readonly XNamespace C = "http://schemas.openxmlformats.org/package/2006/content-types";
+    readonly string folder = Directory.CreateTempSubdirectory("renririo-custom-breakdown-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    static XElement Text(string address, string text) => new(S + "c", new XAttribute("r", address), new XAttribute("t", "inlineStr"), new XElement(S + "is", new XElement(S + "t", text)));
+    static XElement Number(string address, decimal value) => new(S + "c", new XAttribute("r", address), new XElement(S + "v", value));
+    static XElement Formula(string address, string formula, decimal cached) => new(S + "c", new XAttribute("r", address), new XElement(S + "f", formula), new XElement(S + "v", cached));
+    static XElement Row(int number, params XElement[] cells) => new(S + "row", new XAttribute("r", number), cells);
+
+    /// <summary>A company workbook with one sheet of rows given, as a spreadsheet program saves it.</summary>
+    static string Workbook(string path, string sheet, params XElement[] rows)
+    {
+        void Add(ZipArchive zip, string name, XElement root) { using var stream = zip.CreateEntry(name).Open(); new XDocument(root).Save(stream); }
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        Add(zip, "[Content_Types].xml", new XElement(C + "Types",
+            new XElement(C + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
+            new XElement(C + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")),
+            new XElement(C + "Override", new XAttribute("PartName", "/xl/workbook.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml")),
+            new XElement(C + "Override", new XAttribute("PartName", "/xl/worksheets/sheet1.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml")),
+            new XElement(C + "Override", new XAttribute("PartName", "/xl/styles.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml"))));
+        Add(zip, "_rels/.rels", new XElement(P + "Relationships", new XElement(P + "Relationship", new XAttribute("Id", "rId1"),
+            new XAttribute("Type", R.NamespaceName + "/officeDocument"), new XAttribute("Target", "xl/workbook.xml"))));
+        Add(zip, "xl/workbook.xml", new XElement(S + "workbook", new XAttribute(XNamespace.Xmlns + "r", R.NamespaceName),
+            new XElement(S + "sheets", new XElement(S + "sheet", new XAttribute("name", sheet), new XAttribute("sheetId", 1), new XAttribute(R + "id", "rId1"))),
+            new XElement(S + "calcPr")));
+        Add(zip, "xl/_rels/workbook.xml.rels", new XElement(P + "Relationships",
+            new XElement(P + "Relationship", new XAttribute("Id", "rId1"), new XAttribute("Type", R.NamespaceName + "/worksheet"), new XAttribute("Target", "worksheets/sheet1.xml")),
+            new XElement(P + "Relationship", new XAttribute("Id", "rId2"), new XAttribute("Type", R.NamespaceName + "/styles"), new XAttribute("Target", "styles.xml"))));
+        Add(zip, "xl/styles.xml", new XElement(S + "styleSheet", new XElement(S + "cellXfs", new XElement(S + "xf"))));
+        Add(zip, "xl/worksheets/sheet1.xml", new XElement(S + "worksheet", new XElement(S + "sheetData", rows)));
+        return path;
+    }
+
+    [Fact]
+    public async Task A_breakdown_is_placed_in_a_company_template_and_exported_through_the_service()
+    {
+        // The company's own breakdown: a title, a Description/Unit/Qty/Unit Rate table and two old rows.
+        string source = Workbook(Path.Combine(folder, "Company Breakdown.xlsx"), "Mechanical Works",
+            Row(1, Text("A1", "Mechanical works breakdown")),
+            Row(2, Text("A2", "Item"), Text("B2", "Description"), Text("C2", "Unit"), Text("D2", "Qty"), Text("E2", "Unit Rate"), Text("F2", "Amount")),
+            Row(3, Text("A3", "1"), Text("B3", "Old pipe"), Text("C3", "m"), Number("D3", 10), Number("E3", 5), Formula("F3", "D3*E3", 50)),
+            Row(4, Text("A4", "2"), Text("B4", "Old valve"), Text("C4", "nr"), Number("D4", 2), Number("E4", 7), Formula("F4", "D4*E4", 14)));
+        string root = Path.Combine(folder, "app");
+        var service = new CustomBreakdownTemplateService(root, new CustomBreakdownTemplateAnalyzer(new OpenXmlWorkbookProbeService()));
+        var pipe = new BoqItem { ItemNumber = "1.1", Description = "PPR PN16 pipe 25 mm", Unit = "m", Quantity = 12, Discipline = MepDiscipline.Mechanical };
+        var project = new ProjectState { ProjectName = "Clinic", MechanicalItems = [pipe] };
+
+        // The app installs the workbook as a template (ReplaceAsync after a first import), plans the placement, then exports.
+        var imported = await service.ImportAsync(source);
+        Assert.True(imported.Template.Mapping.IsReady, string.Join(" ", imported.Warnings));
+        await service.PreparePlacementAsync(imported.Template.Id, project);
+        Assert.Equal("Ready", project.CustomBreakdownTemplate!.PlacementPlan!.Status);
+        Assert.Single(await service.ListAsync());
+        string output = Path.Combine(folder, "out", "Clinic - Breakdown.xlsx");
+        var result = await service.ExportAsync(imported.Template.Id, project, output);
+
+        Assert.True(result.Validation.Passed);
+        Assert.Equal(output, result.WorkbookPath);
+        var workbook = await new OpenXmlWorkbookProbeService().ReadAsync(output);
+        // The discipline the company left out gets one generated sheet; no sheet stands twice.
+        Assert.Equal(workbook.Sheets.Count, workbook.Sheets.Select(s => s.Name).Distinct().Count());
+        Assert.Contains(workbook.Sheets, s => s.Name == "Electrical works breakdown");
+        var sheet = workbook.Sheets.Single(s => s.Name == "Mechanical Works");
+        var texts = sheet.Rows.SelectMany(row => row.Cells.Values).Select(cell => cell.Value).ToArray();
+        Assert.Contains(texts, text => text.Contains("PPR PN16 pipe 25 mm", StringComparison.Ordinal));
+        Assert.DoesNotContain("Old valve", texts);
+        Assert.True(File.Exists(service.SourcePath(imported.Template)));
+
+        await service.DeleteAsync(imported.Template.Id);
+        Assert.Empty(await service.ListAsync());
+    }
+
+    [Fact]
+    public async Task A_stored_template_changed_after_analysis_is_refused_and_nothing_is_published()
+    {
+        string source = Workbook(Path.Combine(folder, "Company.xlsx"), "Mechanical Works",
+            Row(1, Text("A1", "Mechanical works")),
+            Row(2, Text("B2", "Description"), Text("C2", "Unit"), Text("D2", "Qty"), Text("E2", "Unit Rate")),
+            Row(3, Text("B3", "Old pipe"), Text("C3", "m"), Number("D3", 10), Number("E3", 5)));
+        var service = new CustomBreakdownTemplateService(Path.Combine(folder, "app"), new CustomBreakdownTemplateAnalyzer(new OpenXmlWorkbookProbeService()));
+        var project = new ProjectState { ProjectName = "Clinic", MechanicalItems = [new BoqItem { Description = "PPR pipe 25 mm", Unit = "m", Quantity = 4, Discipline = MepDiscipline.Mechanical }] };
+        var template = (await service.ImportAsync(source)).Template;
+        await File.AppendAllTextAsync(service.SourcePath(template), " ");
+        string output = Path.Combine(folder, "out", "Breakdown.xlsx");
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => service.ExportAsync(template.Id, project, output));
+        Assert.False(Directory.Exists(Path.GetDirectoryName(output)) && Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(output)!).Any());
+    }
+}
