@@ -25,11 +25,13 @@ public sealed class CompanyItemLayout
   /// The roles the layout gives a column, as words ("Final Rate", "Material", "Quantity"...), so a
   /// cell's pricing or configuration role can be told from the column it sits in.
   /// </summary>
-  public string FormulaColumnName(int column)=>string.Join(" ",new (string Name,CompanyCell? Cell)[]{("Description",Description),("Unit",Unit),("Quantity",Quantity),("Item Code",ItemCode),("Size",Size),("Section",Section),("Direct Cost",DirectCost),("Final Rate",FinalRate)}
-    .Where(p=>p.Cell?.Column==column).Select(p=>p.Name)
-    .Concat(CostColumns.Where(p=>p.Value==column).Concat(CostInputs.Where(p=>p.Value.Column==column).Select(p=>KeyValuePair.Create(p.Key,p.Value.Column))).Select(p=>System.Text.RegularExpressions.Regex.Replace(p.Key,"(?<=[a-z])(?=[A-Z])"," ")))
-    .Concat(Components.SelectMany(c=>new[]{(c.DescriptionColumn,"Description"),(c.UnitColumn,"Unit"),(c.QuantityColumn,"Quantity"),(c.RateColumn,"Rate"),(c.AmountColumn,"Amount")}).Where(p=>p.Item1==column).Select(p=>p.Item2))
-    .Distinct());
+  public string FormulaColumnName(int column)
+  { var named=new (string Name,CompanyCell? Cell)[]{("Description",Description),("Unit",Unit),("Quantity",Quantity),("Item Code",ItemCode),("Size",Size),("Section",Section),("Direct Cost",DirectCost),("Final Rate",FinalRate)}
+      .Where(p=>p.Cell?.Column==column).Select(p=>p.Name)
+      .Concat(CostColumns.Where(p=>p.Value==column).Select(p=>p.Key)).Concat(CostInputs.Where(p=>p.Value.Column==column).Select(p=>p.Key))
+      .Concat(Components.SelectMany(c=>new[]{(c.DescriptionColumn,"Description"),(c.UnitColumn,"Unit"),(c.QuantityColumn,"Quantity"),(c.RateColumn,"Rate"),(c.AmountColumn,"Amount")}).Where(p=>p.Item1==column).Select(p=>p.Item2));
+    // Bucket keys such as "InstallationLabour" are split into words.
+    return System.Text.RegularExpressions.Regex.Replace(string.Join(" ",named.Distinct()),"(?<=[a-z])(?=[A-Z])"," "); }
   /// <summary>
   /// A layout is usable only for Mechanical or Electrical, with Description and FinalRate set and every set
   /// cell inside Block. Block must lie within the sheet's 1,048,576 rows and 16,384 columns.
