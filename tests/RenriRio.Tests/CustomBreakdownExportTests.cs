@@ -60,9 +60,15 @@ public sealed class CustomBreakdownExportTests : IDisposable
         var pipe = new BoqItem { ItemNumber = "1.1", Description = "PPR PN16 pipe 25 mm", Unit = "m", Quantity = 12, Discipline = MepDiscipline.Mechanical };
         var project = new ProjectState { ProjectName = "Clinic", MechanicalItems = [pipe] };
 
-        // The app installs the workbook as a template (ReplaceAsync after a first import), plans the placement, then exports.
+        // The app installs the workbook as a template, re-installs it (ReplaceAsync), plans the placement, then exports.
         var imported = await service.ImportAsync(source);
         Assert.True(imported.Template.Mapping.IsReady, string.Join(" ", imported.Warnings));
+        string firstCopy = service.SourcePath(imported.Template);
+        var replaced = await service.ReplaceAsync(imported.Template.Id, source);
+        Assert.True(replaced.Ready);
+        Assert.Equal(2, replaced.Template.Revision);
+        // The new revision is stored under a new name and the old copy is removed.
+        Assert.False(File.Exists(firstCopy));
         await service.PreparePlacementAsync(imported.Template.Id, project);
         Assert.Equal("Ready", project.CustomBreakdownTemplate!.PlacementPlan!.Status);
         Assert.Single(await service.ListAsync());
@@ -79,7 +85,7 @@ public sealed class CustomBreakdownExportTests : IDisposable
         var texts = sheet.Rows.SelectMany(row => row.Cells.Values).Select(cell => cell.Value).ToArray();
         Assert.Contains(texts, text => text.Contains("PPR PN16 pipe 25 mm", StringComparison.Ordinal));
         Assert.DoesNotContain("Old valve", texts);
-        Assert.True(File.Exists(service.SourcePath(imported.Template)));
+        Assert.True(File.Exists(service.SourcePath(replaced.Template)));
 
         await service.DeleteAsync(imported.Template.Id);
         Assert.Empty(await service.ListAsync());
