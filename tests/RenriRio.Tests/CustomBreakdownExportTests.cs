@@ -57,7 +57,10 @@ public sealed class CustomBreakdownExportTests : IDisposable
             Row(4, Text("A4", "2"), Text("B4", "Old valve"), Text("C4", "nr"), Number("D4", 2), Number("E4", 7), Formula("F4", "D4*E4", 14)));
         string root = Path.Combine(folder, "app");
         var service = new CustomBreakdownTemplateService(root, new CustomBreakdownTemplateAnalyzer(new OpenXmlWorkbookProbeService()));
-        var pipe = new BoqItem { ItemNumber = "1.1", Description = "PPR PN16 pipe 25 mm", Unit = "m", Quantity = 12, Discipline = MepDiscipline.Mechanical };
+        // Material 100 with 10 % overheads and a 20 % margin, nothing else: ROUNDUP(100 × 1.1 / 0.8) = 138.
+        var pipe = new BoqItem { ItemNumber = "1.1", Description = "PPR PN16 pipe 25 mm", Unit = "m", Quantity = 12, Discipline = MepDiscipline.Mechanical,
+            MaterialSupplyRate = 100, VatRate = 0, TransportationRate = 0, StorageHandlingRate = 0, WastageRate = 0, ToolsRate = 0, PlantEquipmentRate = 0,
+            TestingRate = 0, HseQaQcBimRate = 0, RiskContingencyRate = 0, OverheadsRate = 0.1m, TargetProfitMarginRate = 0.2m };
         var project = new ProjectState { ProjectName = "Clinic", MechanicalItems = [pipe] };
 
         // The app installs the workbook as a template, re-installs it (ReplaceAsync), plans the placement, then exports.
@@ -85,6 +88,11 @@ public sealed class CustomBreakdownExportTests : IDisposable
         var texts = sheet.Rows.SelectMany(row => row.Cells.Values).Select(cell => cell.Value).ToArray();
         Assert.Contains(texts, text => text.Contains("PPR PN16 pipe 25 mm", StringComparison.Ordinal));
         Assert.DoesNotContain("Old valve", texts);
+        // The final rate links to the cost factors and carries its calculated value for readers that do not recalculate.
+        var rate = sheet.Rows.Single(row => row.RowIndex == 3).Cells[5];
+        Assert.Contains("MEPX Default Cost Factors", rate.Formula);
+        Assert.Equal(138m, result.RateTargets[pipe.Id].CachedRate);
+        Assert.Equal("138", rate.Value);
         Assert.True(File.Exists(service.SourcePath(replaced.Template)));
 
         await service.DeleteAsync(imported.Template.Id);
