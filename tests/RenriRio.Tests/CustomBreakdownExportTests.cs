@@ -115,4 +115,32 @@ public sealed class CustomBreakdownExportTests : IDisposable
         await Assert.ThrowsAsync<InvalidDataException>(() => service.ExportAsync(template.Id, project, output));
         Assert.False(Directory.Exists(Path.GetDirectoryName(output)) && Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(output)!).Any());
     }
+
+    [Fact]
+    public async Task An_input_the_item_rows_overwrite_is_kept_on_a_hidden_sheet_the_rows_point_at()
+    {
+        // Every amount uses the labour factor on row 4, a row of the old table the new items replace.
+        string source = Workbook(Path.Combine(folder, "Company.xlsx"), "Mechanical Works",
+            Row(1, Text("A1", "Mechanical works")),
+            Row(2, Text("B2", "Description"), Text("C2", "Unit"), Text("D2", "Qty"), Text("E2", "Unit Rate"), Text("F2", "Amount")),
+            Row(3, Text("B3", "Old pipe"), Text("C3", "m"), Number("D3", 10), Number("E3", 5), Formula("F3", "D3*E3*$D$4", 55)),
+            Row(4, Text("B4", "Labour factor"), Text("C4", "ratio"), Number("D4", 1.1m)));
+        var service = new CustomBreakdownTemplateService(Path.Combine(folder, "app"), new CustomBreakdownTemplateAnalyzer(new OpenXmlWorkbookProbeService()));
+        var project = new ProjectState { ProjectName = "Clinic", MechanicalItems = [new BoqItem { Description = "PPR pipe 25 mm", Unit = "m", Quantity = 4, Discipline = MepDiscipline.Mechanical }] };
+        var template = (await service.ImportAsync(source)).Template;
+        string output = Path.Combine(folder, "out", "Breakdown.xlsx");
+
+        await service.ExportAsync(template.Id, project, output);
+
+        var workbook = await new OpenXmlWorkbookProbeService().ReadAsync(output);
+        var amount = workbook.Sheets.Single(s => s.Name == "Mechanical Works").Rows.Single(row => row.RowIndex == 3).Cells[6];
+        Assert.Equal("D3*E3*'MEPX Template Inputs 1'!$D$4", amount.Formula);
+        using var zip = ZipFile.OpenRead(output);
+        XDocument Part(string name) { using var stream = zip.GetEntry(name)!.Open(); return XDocument.Load(stream); }
+        var hidden = Part("xl/workbook.xml").Descendants(S + "sheet").Single(s => (string?)s.Attribute("name") == "MEPX Template Inputs 1");
+        Assert.Equal("veryHidden", (string?)hidden.Attribute("state"));
+        string target = (string)Part("xl/_rels/workbook.xml.rels").Descendants(P + "Relationship").Single(r => (string?)r.Attribute("Id") == (string?)hidden.Attribute(R + "id")).Attribute("Target")!;
+        var factor = Part("xl/" + target).Descendants(S + "c").Single(c => (string?)c.Attribute("r") == "D4");
+        Assert.Equal(1.1m, decimal.Parse(factor.Element(S + "v")!.Value, System.Globalization.CultureInfo.InvariantCulture));
+    }
 }

@@ -104,10 +104,12 @@ internal static partial class CustomBreakdownWorkbookAdapter
             row.Elements(Main+"c").Where(c=>required.Contains((string?)c.Attribute("r")??string.Empty)).Select(c=>new XElement(c)));
         void Enqueue(string address)
         {
-            // This skips the prototype row, skips rows the items will rewrite, skips addresses
-            // outside the Excel grid and skips repeats. Because required.Add is the only duplicate
-            // check, each helper cell is queued at most once, which also ends cycles.
-            if(!Address(address,out var parsed)||parsed.Row==prototype||(parsed.Row>=first&&parsed.Row<=last)||!required.Add(address))return;
+            // This skips the prototype row, skips addresses outside the Excel grid and skips
+            // repeats; cells in rows the items will rewrite are exactly the ones to keep. Because
+            // required.Add is the only duplicate check, each helper cell is queued at most once,
+            // which also ends cycles. Cells are keyed by their plain address, as their r attribute is.
+            address=address.Replace("$",string.Empty,StringComparison.Ordinal);
+            if(!Address(address,out var parsed)||parsed.Row==prototype||!required.Add(address))return;
             queue.Enqueue(address);
         }
     }
