@@ -1,0 +1,122 @@
+using System.Xml.Linq;
+using RenriRio.Core.Domain;
+using RenriRio.Infrastructure.Export;
+using RenriRio.Infrastructure.Export.IndustrialQs;
+using Xunit;
+
+namespace RenriRio.Tests;
+
+public sealed class TenderPackageExportTests : IDisposable
+{
+    static readonly XNamespace S = QsWorkbookPackage.S, R = QsWorkbookPackage.R;
+    static readonly XNamespace P = "http://schemas.openxmlformats.org/package/2006/relationships";
+    static readonly XNamespace C = "http://schemas.openxmlformats.org/package/2006/content-types";
+    readonly string folder = Directory.CreateTempSubdirectory("renririo-package-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    /// <summary>An xlsx with the given sheets (rows as cells), shared strings, two cell styles and a calc chain.</summary>
+    static string Workbook(string path, (string Name, XElement[] Rows)[] sheets, params string[] shared)
+    {
+        var book = QsWorkbookPackage.Create();
+        var types = new XElement(C + "Types",
+            new XElement(C + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
+            new XElement(C + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")));
+        var relationships = new XElement(P + "Relationships",
+            new XElement(P + "Relationship", new XAttribute("Id", "rIdStrings"), new XAttribute("Type", R.NamespaceName + "/sharedStrings"), new XAttribute("Target", "sharedStrings.xml")),
+            new XElement(P + "Relationship", new XAttribute("Id", "rIdChain"), new XAttribute("Type", R.NamespaceName + "/calcChain"), new XAttribute("Target", "calcChain.xml")));
+        var list = new XElement(S + "sheets");
+        for (int index = 0; index < sheets.Length; index++)
+        {
+            string id = "rId" + (index + 1), part = $"worksheets/sheet{index + 1}.xml";
+            list.Add(new XElement(S + "sheet", new XAttribute("name", sheets[index].Name), new XAttribute("sheetId", index + 1), new XAttribute(R + "id", id)));
+            relationships.Add(new XElement(P + "Relationship", new XAttribute("Id", id), new XAttribute("Type", R.NamespaceName + "/worksheet"), new XAttribute("Target", part)));
+            types.Add(new XElement(C + "Override", new XAttribute("PartName", "/xl/" + part), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml")));
+            book.AddXml("xl/" + part, new XDocument(new XElement(S + "worksheet", new XElement(S + "sheetData", sheets[index].Rows))));
+        }
+        types.Add(new XElement(C + "Override", new XAttribute("PartName", "/xl/calcChain.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.calcChain+xml")));
+        book.AddXml("[Content_Types].xml", new XDocument(types));
+        book.AddXml("_rels/.rels", new XDocument(new XElement(P + "Relationships", new XElement(P + "Relationship", new XAttribute("Id", "rId1"), new XAttribute("Type", R.NamespaceName + "/officeDocument"), new XAttribute("Target", "xl/workbook.xml")))));
+        book.AddXml("xl/workbook.xml", new XDocument(new XElement(S + "workbook", new XAttribute(XNamespace.Xmlns + "r", R.NamespaceName), list, new XElement(S + "calcPr"))));
+        book.AddXml("xl/_rels/workbook.xml.rels", new XDocument(relationships));
+        book.AddXml("xl/styles.xml", new XDocument(new XElement(S + "styleSheet",
+            new XElement(S + "fonts", new XElement(S + "font")), new XElement(S + "fills", new XElement(S + "fill")), new XElement(S + "borders", new XElement(S + "border")),
+            new XElement(S + "cellStyleXfs", new XElement(S + "xf")), new XElement(S + "cellXfs", new XElement(S + "xf"), new XElement(S + "xf", new XAttribute("fontId", 0))))));
+        book.AddXml("xl/sharedStrings.xml", new XDocument(new XElement(S + "sst", shared.Select(text => new XElement(S + "si", new XElement(S + "t", text))))));
+        book.AddXml("xl/calcChain.xml", new XDocument(new XElement(S + "calcChain")));
+        book.Save(path);
+        return path;
+    }
+
+    static XElement Row(int number, params XElement[] cells) => new(S + "row", new XAttribute("r", number), cells);
+    static XElement Text(string address, string text) => new(S + "c", new XAttribute("r", address), new XAttribute("t", "inlineStr"), new XElement(S + "is", new XElement(S + "t", text)));
+    static XElement Shared(string address, int index, int style = 0) => new(S + "c", new XAttribute("r", address), new XAttribute("s", style), new XAttribute("t", "s"), new XElement(S + "v", index));
+    static XElement Number(string address, decimal value) => new(S + "c", new XAttribute("r", address), new XElement(S + "v", value));
+    static XElement Formula(string address, string formula) => new(S + "c", new XAttribute("r", address), new XElement(S + "f", formula), new XElement(S + "v", 0));
+
+    static XElement? Cell(QsWorkbookPackage book, string sheet, string address)
+        => book.Xml(book.Sheets.Single(s => s.Name == sheet).XmlPath).Descendants(S + "c").SingleOrDefault(c => (string?)c.Attribute("r") == address);
+
+    static BoqItem Item(MepDiscipline discipline, string file, int row) => new()
+    {
+        Discipline = discipline,
+        Description = "Line " + row,
+        SourceOccurrences = [new SourceOccurrence(file, Path.GetFileName(file), "BOQ", row, 4, row.ToString(), SourceRateColumn: 5, SourceAmountColumn: 6, SourceQuantityColumn: 4)],
+    };
+
+    [Fact]
+    public void Company_template_gets_the_source_boq_tab_linked_and_loses_the_old_project_tab()
+    {
+        string template = Workbook(Path.Combine(folder, "Company Breakdown.xlsx"),
+        [
+            ("Summary", [Row(1, Text("A1", "Project"), Text("B1", "Old tower")), Row(3, Text("A3", "Work"), Text("B3", "Building"), Text("C3", "Amount")),
+                Row(4, Text("A4", "Mechanical works"), Text("B4", "Old Villa BOQ"), Formula("C4", "'Old Villa BOQ'!F3")),
+                Row(5, Text("A5", "Total Mechanical"), Formula("C5", "SUM(C4:C4)"))]),
+            ("Breakdown", [Row(5, Text("A5", "Split unit"), Number("F5", 1250m))]),
+            ("Old Villa BOQ", [Row(1, Text("A1", "Item"), Text("B1", "Description"), Text("C1", "Unit"), Text("D1", "Qty"), Text("E1", "Rate"), Text("F1", "Amount")),
+                Row(3, Text("A3", "1"), Text("B3", "Old pump"), Number("D3", 2), Number("E3", 90), Formula("F3", "D3*E3"))]),
+            ("Cover", [Row(1, Text("A1", "Tender"))]),
+        ]);
+        string source = Workbook(Path.Combine(folder, "Villa 7 BOQ.xlsx"),
+        [
+            ("BOQ", [Row(1, Shared("A1", 0), Shared("B1", 1), Shared("C1", 2), Shared("D1", 3), Shared("E1", 4), Shared("F1", 5)),
+                Row(2, Number("A2", 1), Shared("B2", 6, 1), Number("D2", 4), Number("E2", 0), Formula("F2", "D2*E2")),
+                Row(3, Number("A3", 2), Shared("B3", 7), Number("D3", 10), Number("E3", 0), Formula("F3", "D3*E3")),
+                Row(4, Number("A4", 3), Shared("B4", 8), Number("D4", 2), Number("E4", 0), Formula("F4", "D4*E4"))]),
+        ], "Item", "Description", "Unit", "Qty", "Rate", "Amount", "Split AC unit", "Copper pipe", "Cable tray");
+        var linked = Item(MepDiscipline.Mechanical, source, 2);
+        var wrongDiscipline = Item(MepDiscipline.Electrical, source, 4);
+        var project = new ProjectState
+        {
+            ProjectName = "Palm Villas", RootFolder = folder,
+            // Two items claiming row 3 leave it unlinked.
+            MechanicalItems = [linked, Item(MepDiscipline.Mechanical, source, 3), Item(MepDiscipline.Mechanical, source, 3)],
+            ElectricalItems = [wrongDiscipline],
+        };
+        var targets = new Dictionary<Guid, CustomTemplateRateTarget>
+        {
+            [linked.Id] = new("Breakdown", "F5", MepDiscipline.Mechanical, 1250m),
+            [wrongDiscipline.Id] = new("Breakdown", "F5", MepDiscipline.Mechanical, 1250m),
+        };
+
+        var result = CompanyBoqTabEmbedder.Append(template, project, [source], targets, CancellationToken.None);
+
+        Assert.Equal((1, 1, 1), (result.SourceWorkbooks, result.CopiedBoqTabs, result.OldProjectTabsRemoved));
+        Assert.Equal((3, 1, 1, 1, 0), (result.ExpectedRateLinks, result.WrittenRateLinks, result.MissingLinks, result.WrongDisciplineLinks, result.BrokenTargets));
+        Assert.Equal(["Villa 7 BOQ"], result.ExportedSheetNames);
+        using var book = QsWorkbookPackage.Open(template);
+        Assert.Equal(["Summary", "Breakdown", "Cover", "Villa 7 BOQ"], book.Sheets.Select(s => s.Name));
+        Assert.Equal("'Breakdown'!$F$5", Cell(book, "Villa 7 BOQ", "E2")!.Element(S + "f")!.Value);
+        Assert.Equal("1250", Cell(book, "Villa 7 BOQ", "E2")!.Element(S + "v")!.Value);
+        Assert.Null(Cell(book, "Villa 7 BOQ", "E3")!.Element(S + "f"));
+        Assert.Null(Cell(book, "Villa 7 BOQ", "E4")!.Element(S + "f"));
+        // Shared strings become inline text; the source's second cell style is appended after the template's two.
+        Assert.Equal("Split AC unit", book.Text(Cell(book, "Villa 7 BOQ", "B2")!));
+        Assert.Equal("3", (string?)Cell(book, "Villa 7 BOQ", "B2")!.Attribute("s"));
+        Assert.Equal("Palm Villas", book.Text(Cell(book, "Summary", "B1")!));
+        Assert.Equal("Villa 7 BOQ", book.Text(Cell(book, "Summary", "B4")!));
+        Assert.Equal("SUM('Villa 7 BOQ'!$F$2:$F$2)", Cell(book, "Summary", "C4")!.Element(S + "f")!.Value);
+        Assert.Equal("SUM(C4:C4)", Cell(book, "Summary", "C5")!.Element(S + "f")!.Value);
+        Assert.False(book.HasPart("xl/calcChain.xml"));
+    }
+}
