@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using RenriRio.Wpf.CommercialAccess;
@@ -17,11 +18,11 @@ public partial class ExportPackageControl : Addon
         if (_vm == null || _exporting || !ExportAction.IsEnabled) return;
         var mode = BreakdownMode.IsChecked == true ? 1
             : PricedMode.IsChecked == true ? 2 : 0;
-        // Mode 0 needs only variation comparison access; breakdown and priced exports need
-        // official commercial export access.
+        // Mode 0 is the full MEP package and needs full package export access; breakdown and
+        // priced exports need basic export access.
         var commercialFeature = mode == 0
-            ? CommercialFeature.VariationComparison
-            : CommercialFeature.OfficialCommercialExport;
+            ? CommercialFeature.FullPackageExport
+            : CommercialFeature.BasicExport;
         if (!_vm.RequestCommercialFeature(commercialFeature)) return;
         _exporting = true;
         UpdateActions();

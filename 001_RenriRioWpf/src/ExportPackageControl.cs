@@ -126,8 +126,9 @@ public partial class ExportPackageControl
         if(entry.Generated)
         {
             if(_vm is null)return;
-            var snapshot=_vm.CaptureExportWorkspace();
-            var content=await Task.Run(()=>SpecKitDocumentCatalog.RenderSnapshot(snapshot,entry.ContentId!));
+            // A planned file is not written yet: its inventory entry tells what the export will produce.
+            var planned=_inventory?.Files.FirstOrDefault(file=>PackageStagingService.Origin(file)==entry.OriginKey);
+            var content=planned is null?entry.Name:string.Join(Environment.NewLine,new[]{planned.FileName,planned.Kind,planned.Discipline,planned.Evidence}.Where(text=>!string.IsNullOrWhiteSpace(text)));
             PackageDialog.ShowText(Window.GetWindow(this),entry.Name,T("PlannedPreview")+Environment.NewLine+Environment.NewLine+content,Arabic);return;
         }
         var extension=Path.GetExtension(entry.SourcePath).ToLowerInvariant();

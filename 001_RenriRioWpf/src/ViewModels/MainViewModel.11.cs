@@ -74,7 +74,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // Syncs without recalculation or reapplying the project adjustment, so the captured
         // snapshot reflects current edits without repricing them.
         SyncState(notifySummary:false);
-        return ExportWorkspaceInventory.Capture(State,includeExports:true);
+        return ExportWorkspaceInventory.Capture(State,true);
     }
 
     /// <summary>

@@ -124,48 +124,16 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         }
     }
 
-    internal async Task ConfirmTenderScopePriceAsync(
+    /// <summary>The breakdown editor's scope pricing: the recommended scope confirmed and priced on its evidence.</summary>
+    internal Task ConfirmTenderScopePriceAsync(
         BoqItem item, ScopeAddOn original, EngineeringCostKind kind,
         decimal quantity, string unit, decimal rate,
         EngineeringEvidenceReference? evidence, string reason)
     {
         if (rate < 0) throw new ArgumentException("Rate must be non-negative.");
-        if (!AllowsCommercialFeature(CommercialFeature.NewProcessing))
-        {
-            CommercialAudit("BLOCKED_NEW_PROCESSING_SCOPE_PRICE");
-            RequireProductiveAccess();
-        }
-        var add = new ScopeAddOn(kind, quantity, unit, rate, evidence);
-        var scopes = item.ScopeAddOns;
-        var i = scopes.IndexOf(original);
-        // Pricing is refused unless the item still reports on an explicit basis, the original
-        // add-on is still in the list, and evidence is given. The version bump sits inside the
-        // condition so it only happens after those checks pass. A wrap to zero also counts as
-        // failure.
-        if (item.ReportingBasis != BoqReportingBasis.Explicit
-            || i < 0
-            || evidence is null
-            || ++item.BreakdownVisualVersion == 0
-            || !RenriRio.Core.Services.WorkingFamilyService.TryApplyScopeAdd(
-                item, kind, quantity, unit, rate, evidence))
-        {
-            // This undoes the version bump when the apply step fails after the increment. The
-            // version is left as it was when an earlier check failed before the increment.
-            if (item.BreakdownVisualVersion > 0) item.BreakdownVisualVersion--;
-            throw new InvalidOperationException(
-                "Source-backed scope item can no longer be priced safely. Review the Result item instead.");
-        }
-        // The pricing service may accept the add-on and still change it. The last add-on is
-        // compared field by field with what was asked for, so any change is raised as an error
-        // instead of passing in silence.
-        if (item.ScopeAddOns[^1].Kind != kind
-            || item.ScopeAddOns[^1].Quantity != quantity
-            || item.ScopeAddOns[^1].RatePerUnit != rate
-            || item.ScopeAddOns[^1].Unit != unit) throw new InvalidOperationException(
-                "Pricing service adjusted or rejected this source-backed scope add-on.");
-        await AppendCommercialAuditAsync("TENDER_SCOPE_ADD_PRICED",
-            $"{item.Discipline}:{add.Kind}:{add.Quantity}:{add.RatePerUnit}:{reason}")
-            .ConfigureAwait(true);
+        if (evidence is null) throw new InvalidOperationException(
+            "Source-backed scope item can no longer be priced safely. Review the Result item instead.");
+        return ConfirmRecommendedScopeAsync(item, original, quantity, unit, reason, evidence, kind, rate);
     }
 
     internal string TenderPricingFilter(MepDiscipline discipline)

@@ -130,7 +130,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             await SaveStateAsync();
         }
     }
-    private async Task<CustomTemplateCheckResult> ReplaceCustomBreakdownTemplateWithResultAsync(Guid id, string path, CancellationToken cancellationToken)
+    internal async Task<CustomTemplateCheckResult> ReplaceCustomBreakdownTemplateAsync(Guid id, string path, CancellationToken cancellationToken = default)
     {
         RequireProductiveAccess(); RequireCommercialFeature(RenriRio.Wpf.CommercialAccess.CommercialFeature.CompanyTemplate);
         CustomTemplateCheckResult installResult = await _customTemplates.ReplaceAsync(id, path, cancellationToken);

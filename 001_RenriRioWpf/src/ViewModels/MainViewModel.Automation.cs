@@ -391,8 +391,8 @@ public sealed partial class MainViewModel
         string scope = source.First(item => item.SelectedForRfq).System;
         if (string.IsNullOrWhiteSpace(scope)) scope = discipline.ToString();
         WorkStage? stage = discipline == MepDiscipline.Mechanical ? MechanicalWorkStageFilter : ElectricalWorkStageFilter;
-        RfqRequest request = new RfqScopeBuilder().Build(State, discipline, scope, ProjectCurrency,
-            new DateTimeOffset(DateTime.Today.AddDays(10)), workStageFilter: stage);
+        RfqRecord request = new RfqScopeBuilder().Build(State, discipline, scope, ProjectCurrency,
+            new DateTimeOffset(DateTime.Today.AddDays(10)), workStage: stage);
         RenriRio.Core.UseCases.SourcePartitionRegistry.EnsureRfqExportEligible(State, request);
         IReadOnlyList<string> issues = RfqScopeBuilder.Validate(request);
         // A request with validation issues is stored as a draft and no file is written.
@@ -411,9 +411,12 @@ public sealed partial class MainViewModel
         if (path is null) return;
         await RunBusyAsync($"Generating {discipline} RFQ", async token =>
         {
-            request = await _procurement.GenerateRfqAsync(State, request, path, GetPreference("RFQ.MaxResidentialPerFile"), CancellationToken.None);
-            Status = $"{discipline} RFQ ready · {State.Rfqs.Last().Summary}";
-            ProgressDetail = State.Rfqs.Last().Summary;
+            // The workbook is written through the program's RFQ export; the request is kept with the project.
+            await GenerateRfqAsync(request, path);
+            State.Rfqs.Add(request);
+            await SaveStateAsync();
+            Status = $"{discipline} RFQ ready · {request.Reference}";
+            ProgressDetail = path;
             // Opening the file runs in the background and any failure is ignored. The RFQ has
             // already been generated and reported as ready.
             _ = Task.Run(() =>

@@ -37,14 +37,4 @@ public sealed partial class MainViewModel
             Array.Empty<IndexedBreakdownItem>(), ManualManagement: transaction));
         Status = L($"{transaction.AffectedIds.Length} BOQ items applied. Original workbooks are unchanged. Undo is available.", $"تم تطبيق {transaction.AffectedIds.Length} بند. ملفات المقايسة الأصلية دون تغيير. التراجع متاح.");
     }
-
-    private void DuplicateManualExtract(IReadOnlyList<BoqItem> selected, MepDiscipline discipline) =>
-        _ = RunBusyAsync(
-            discipline == MepDiscipline.Mechanical
-                ? L("Duplicating selected mechanical extract", "جاري تكرار البند الميكانيكي")
-                : L("Duplicating selected electrical extract", "جاري تكرار البند الكهربائي"),
-            async token => await ApplyManualBatchAsync(ManualItemManagement.CopyItemsAfter(
-                selected.Select(item => item.Id), discipline,
-                selected.Min(item => item.QuantityRowIndex),
-                L($"{(discipline==MepDiscipline.Mechanical?"Mechanical":"Electrical")} copy after selected",$"نسخة {(discipline==MepDiscipline.Mechanical?"ميكانيكية":"كهربائية")}"), "manual"), token), false);
 }
