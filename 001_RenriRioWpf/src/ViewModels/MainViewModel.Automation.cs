@@ -308,9 +308,10 @@ public sealed partial class MainViewModel
         if (!RequestCommercialFeature(CommercialFeature.BasicExport)) return;
         string? destination = ChooseBreakdownDestination();
         if (destination is null) return;
-        // A children-sum breakdown uses the custom export where company templates
-        // are allowed; otherwise the QS workbook is exported.
-        if (BreakdownAuthority == BreakdownPricingAuthority.ChildrenSum && AllowsCommercialFeature(CommercialFeature.CompanyTemplate))
+        // A breakdown priced on a company template (the choice the export dock and the template
+        // library record) uses the custom export where company templates are allowed; otherwise
+        // the QS workbook is exported.
+        if (BreakdownAuthority == BreakdownPricingAuthority.CompanyTemplate && AllowsCommercialFeature(CommercialFeature.CompanyTemplate))
             await ExportCustomBreakdownAsync(destination);
         else
             await ExportQsWorkbookAsync(destination, null, null);
