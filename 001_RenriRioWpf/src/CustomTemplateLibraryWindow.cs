@@ -157,7 +157,7 @@ public sealed class CustomTemplateLibraryWindow : Window
     /// line and warning dialog; any other exception still propagates, and finally re-enables the
     /// window either way.
     /// </summary>
-    private async Task RunAsync(Func<Task> action) { IsEnabled=false; try{ status.Text=Ui("Checking Template…"); await action();} catch(Exception ex) when(ex is System.IO.IOException or InvalidDataException or InvalidOperationException or ArgumentException or KeyNotFoundException){status.Text=ex.Message; ModernDialogWindow.ShowMessage(this,ex.Message,Ui("Template setup needed"),MepDialogTone.Warning,AppLanguage.English);} finally{IsEnabled=true;} }
+    private async Task RunAsync(Func<Task> action) { IsEnabled=false; try{ status.Text=Ui("Checking Template…"); await action();} catch(Exception ex) when(ex is System.IO.IOException or System.IO.InvalidDataException or InvalidOperationException or ArgumentException or KeyNotFoundException){status.Text=ex.Message; ModernDialogWindow.ShowMessage(this,ex.Message,Ui("Template setup needed"),MepDialogTone.Warning,AppLanguage.English);} finally{IsEnabled=true;} }
     private string Ui(string text) => LocalizationService.Ui(text);
     /// <summary>
     /// Returns null when the user cancels, and every caller treats null as a no-op.
