@@ -181,7 +181,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 job.OutputPath = (await Task.Run(() => _reports.ExportBreakdown(State, request.Destination, null, null, true, ct), ct)).WorkbookPath;
             else
             {
+                // A refused package lease returns without completing; the job then stays Processing.
+                ExportWorkspaceOperationCompleted = false;
                 await AllFullTenderPackageAsync(request.Destination, ct);
+                if (!ExportWorkspaceOperationCompleted) return;
                 job.OutputPath = ExportWorkspaceCompletedFolder ?? request.Destination;
             }
             ct.ThrowIfCancellationRequested();
