@@ -64,13 +64,13 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             hide.ToolTip = LocalizationService.Ui("Hide this entire source section from active Breakdown and exports. Data and prices remain stored.");
             AutomationProperties.SetAutomationId(hide, "SourcePartition.Toggle." + partition.Id); DockPanel.SetDock(hide, Dock.Right);
             sourceHeader.Children.Add(hide);
-            var details = TenderWorkspaceUi.Button(LocalizationService.Ui("Source Details"), () => ShowSourceHistoryDialog(), null, false);
+            var details = TenderWorkspaceUi.Button(LocalizationService.Ui("Source Details"), () => ShowSourcePartitionDetails(partition), null, false);
             DockPanel.SetDock(details, Dock.Right);
             sourceHeader.Children.Add(details);
-            var tree = TenderWorkspaceUi.Button(LocalizationService.Ui("View Source Tree"), () => _vm.ViewSourcePartitionHierarchy(partition), null, false);
+            var tree = TenderWorkspaceUi.Button(LocalizationService.Ui("View Source Tree"), () => ShowSourcePartitionDetails(partition), null, false);
             DockPanel.SetDock(tree, Dock.Right);
             sourceHeader.Children.Add(tree);
-            var title = TenderWorkspaceUi.Button(SourcePartitionPresentation.Title(_vm.State, partition), () => _vm.ViewSourcePartitionHierarchy(partition), null, false);
+            var title = TenderWorkspaceUi.Button(SourcePartitionPresentation.Title(_vm.State, partition), () => ShowSourcePartitionDetails(partition), null, false);
             title.Content = new TextBlock { Text = SourcePartitionPresentation.Title(_vm.State, partition), TextTrimming = TextTrimming.CharacterEllipsis, FontWeight = FontWeights.SemiBold };
             title.HorizontalContentAlignment = HorizontalAlignment.Left; title.ToolTip = partition.RelativePath + " · " + partition.Worksheet + (_arabic ? " · الصفوف " : " · rows ") + partition.FirstRow + "–" + partition.LastRow;
             sourceHeader.Children.Add(title);
@@ -115,7 +115,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             SourcePartitionPresentation.InSourceOrder(_vm.State, _vm.State.SourcePartitions),
             selectedSourcePartition, SourcePartitionRegistry.HiddenIds(_vm.State));
     private BoqItem[] SpreadsheetRows() => (_discipline == MepDiscipline.Mechanical ? _vm.MechanicalItems : _vm.ElectricalItems)
-        .Where(i => i.QsViewportKind == BoqViewportRowKind.Data).ToArray();
+        .Where(i => i.QsViewportKind == QsViewportKind.Boq).ToArray();
     private DataGridTextColumn[] SpreadsheetColumns() => _worksheetColumns.Select(e => e.Column).OfType<DataGridTextColumn>().OrderBy(c => c.DisplayIndex).ToArray();
     /// <summary>
     /// With no plain Binding, SortMemberPath names the property. The captured sort paths are mapped

@@ -173,7 +173,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         if (itemOnly && _item is not null)
         {
             // Only change state after the previous form has committed.
-            _vm.UpdateBreakdownSelection(_discipline, new Selection<BoqItem>(_item));
+            _vm.UpdateBreakdownSelection(_discipline, [_item]);
             (_discipline == MepDiscipline.Mechanical
                 ? _vm.MechanicalPricing
                 : _vm.ElectricalPricing
@@ -302,7 +302,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
     {
         var cellStyle = new Style(typeof(TextBlock));
         if (property == nameof(BoqItem.MaterialSupplyRate))
-            cellStyle.Setters.Add(new Setter(ToolTipProperty, new Binding(nameof(TenderBreakdownRow.SupplyScopeNote))));
+            cellStyle.Setters.Add(new Setter(ToolTipProperty, new Binding(nameof(BoqItem.SupplyScopeNote))));
         cellStyle.Setters.Add(new Setter(MarginProperty, new Thickness(5, 0, 5, 0)));
         cellStyle.Setters.Add(new Setter(VerticalAlignmentProperty, VerticalAlignment.Center));
         cellStyle.Setters.Add(new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right));

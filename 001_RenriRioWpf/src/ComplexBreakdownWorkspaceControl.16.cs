@@ -157,13 +157,13 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 
     private void ShowSourcePartitionDetails(SourcePartition partition)
     {
-        if (Window.GetWindow(this) is MainWindow main)
+        // The details window (source trace and tree) toggles the partition's hidden state, as the
+        // main window's hidden-sections menu does.
+        new SourcePartitionDetailsWindow(_vm.State, partition, async () =>
         {
-            // Reuses the main window's click handler by passing a throwaway Button whose Tag
-            // carries the partition id; nothing happens when the control is hosted in another
-            // window.
-            main.SourcePartitionDetails_Click(new Button { Tag = partition.Id }, new RoutedEventArgs());
-        }
+            await _vm.SetSourcePartitionHiddenAsync(partition.Id, !partition.IsHidden);
+            return partition.IsHidden;
+        }) { Owner = Window.GetWindow(this) }.ShowDialog();
     }
 
     private static void PlaceInColumn(Grid content, UIElement element, int column)

@@ -68,4 +68,8 @@ public sealed class ComplexComponentRow : INotifyPropertyChanged {readonly BoqIt
  public void Restore(){if(Component is{} saved){_name=saved.Name;_unit=saved.Unit;_quantity=saved.UsesAnalysisQuantity?(_item.EngineeringAnalysis?.FinalAppliedValue??0):saved.FixedQuantity;_rate=saved.UnitRate;}
  else if(BaseProperty!=null)_rate=(decimal)typeof(BoqItem).GetProperty(BaseProperty)!.GetValue(_item)!;Changed("");}
  public void NotifyAmount()=>Changed(nameof(Amount));private void Changed(string property)=>PropertyChanged?.Invoke(this,new(property));}
-sealed record ComplexAssemblyOutline(MepDiscipline Discipline,string En,string Ar,IReadOnlyList<(string Name,EngineeringCostKind Kind,string Unit)>Components);
+sealed record ComplexAssemblyOutline(MepDiscipline Discipline,string En,string Ar,IReadOnlyList<(string Name,EngineeringCostKind Kind,string Unit)>Components)
+{
+ /// <summary>The outline's lines as draft components (not in the cost until confirmed).</summary>
+ public IEnumerable<EngineeringCostComponent> Draft=>Components.Select(c=>new EngineeringCostComponent{Name=c.Name,Kind=c.Kind,Unit=c.Unit,Participation=EngineeringCostParticipation.Draft,Engineer=Environment.UserName});
+}

@@ -86,16 +86,10 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
   // When every selected item shares one non-null combined pricing group, the action releases that
   // group instead of combining. An empty selection yields null here.
   var selectedGroup=selectedItems.Length>0&&selectedItems.All(item=>item.CombinedPricingGroupId==selectedItems[0].CombinedPricingGroupId)?selectedItems[0].CombinedPricingGroupId:null;
-  if(selectedGroup is not null){await Run(()=>_vm.ReleaseCombinedSuggestionAsync());return;}
+  if(selectedGroup is not null){await Run(()=>_vm.TogglePricingCombinationAsync(_discipline,selectedItems));return;}
   // The destination/pricing dialog is meaningful only for cross-package or
   // genuinely differing pricing.  A valid same-package, same-part selection
   // must not be rejected here; it falls through to the unified rule below.
-  if(selectedItems.Length>=2&&(selectedItems.Any(i=>i.CrossPackageCombineSuggestion is not null)
-   ||selectedItems.Select(PricingCombinationCompatibility.Description).Distinct().Take(2).Count()>1))
-  {
-   await Run(()=>_vm.ReviewCrossPackageCombineAsync());
-   return;
-  }
   try{PricingCombinationCompatibility.Validate(selectedItems,true);}
   catch(PricingCombinationException exception){_vm.ReportBreakdownValidation(L(exception.Message,exception.Arabic));return;}
   // Families are built from the unfiltered discipline list so that every selected item, hidden
@@ -124,7 +118,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
   if(!destinationDecisionRequired&&unfilteredScope&&selectedItems.Select(i=>familyByItem[i.Id].Title).Distinct().Count()==1)
   {
    // Complete, unfiltered selection: combine directly to the selected part.
-   await Run(()=>_vm.CombineSelectedBreakdownItemsDirectlyAsync(selectedItems.OrderBy(i=>i.ItemNumber,StringComparer.Ordinal).First().Id));
+   await Run(()=>_vm.TogglePricingCombinationAsync(_discipline,selectedItems,selectedItems.OrderBy(i=>i.ItemNumber,StringComparer.Ordinal).First().Id));
    return;
   }
   // Snapshot each item's pricing fingerprint and quantity so a change made while the dialog is
@@ -180,17 +174,13 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
   // The dialog is hidden rather than closed while the builder runs. It reopens from scratch only
   // if the builder reports a change and every originally selected id is still present in the
   // logical tier projection.
-  builder.Click+=async(_,_)=>
+  builder.Click+=(_,_)=>
   {
    if(target.SelectedItem is not ComboBoxItem{Tag:BoqItem child})return;
-   window.Hide();
-   var changed=await _vm.OpenUnitRateBuilderAsync(child);
-   var projection=BreakdownPackagePresentation.BuildTierPresentation(CanonicalBreakdownOrganization.Bind(
-    UnifiedBreakdownState.Build(_vm.State,_discipline),_discipline,
-    _discipline==MepDiscipline.Mechanical?_vm.State.MechanicalItems:_vm.State.ElectricalItems,false),_discipline,BreakdownTier.Logical);
-   var reopenedItems=projection.FlatItems.Where(i=>selectedItems.Any(original=>original.Id==i.Id)).ToArray();
-   window.Close();if(changed&&reopenedItems.Length==selectedItems.Length)
-    await ConfirmDirectedCombineAsync();
+   // The dialog closes and the target's Unit Rate Builder opens; Combine is chosen again afterwards.
+   window.Close();
+   Configure(child,_arabic);
+   OpenQsAnalysis();
   };
   panel.Children.Add(confirm);confirm.Click+=(_,_)=>{window.DialogResult=true;window.Close();};
   var cancel=new Button{Content=L("Cancel","إلغاء"),IsCancel=true,MinHeight=32,Margin=new Thickness(0,8,0,0)};
@@ -206,8 +196,8 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
   {_vm.ReportBreakdownValidation(L("Selection or pricing changed; review Combine again.","تغير التحديد أو السعر؛ راجع الدمج مجددًا."));return;}
   // A replacement is passed only when the checkbox is ticked and a rate parsed. Otherwise null
   // lets the target item's own rate own the result.
-  await Run(()=>_vm.DirectedCombineSelectedBreakdownItemsAsync((BoqItem)((ComboBoxItem)target.SelectedItem).Tag,
-   custom.IsChecked==true&&replacement.HasValue?new CombinePricingDecision(CombinePricingMode.SelectedApprovedReplacement,replacement):null));}
+  await Run(()=>_vm.TogglePricingCombinationAsync(_discipline,current,((BoqItem)((ComboBoxItem)target.SelectedItem).Tag).Id,
+   custom.IsChecked==true&&replacement.HasValue?replacement:null));}
  internal void TrackPaste(Task operation)=>pendingPaste=operation;
  private async Task<bool> CommitWorksheetEditsAsync()
  {

@@ -155,12 +155,12 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         Entry("Duplicate as draft", "نسخ كمسودة", row =>
         {
             if (row.Component is not { } c || _item is not { } target) return;
-            Run(() => _vm.DuplicateEngineeringComponentAsync(target, c));
+            Run(() => DuplicateComponentAsync(c));
         });
         Entry("Remove component", "إزالة المكون", row =>
         {
             if (row.Component is not { } c || _item is not { } target) return;
-            Run(() => _vm.RemoveEngineeringComponentAsync(target, c.Id));
+            Run(() => RemoveComponentAsync(c));
         });
     }
 
@@ -214,7 +214,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         if (from == to) return;
         ids.RemoveAt(from);
         ids.Insert(to, component.Id);
-        Run(() => _vm.MoveEngineeringComponentAsync(item, ids));
+        Run(() => _vm.ApplyEngineeringAnalysisAsync(item, target => EngineeringPriceAnalysisService.ReorderComponents(target, ids, Environment.UserName), "Reorder components"));
     }
 
     private void ComponentMenu()

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using RenriRio.Core.Domain;
+using RenriRio.Core.UseCases;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.ViewModels;
 
@@ -46,29 +47,10 @@ namespace RenriRio.Wpf
             // A non-numeric value throws inside the Run callback, so it shows as a form error and
             // SaveAssumption is never called.
             panel.Children.Add(TenderWorkspaceUi.Button(L("Save assumption","حفظ الافتراض"),()=>Run(()=>SaveAssumption(item,key.Text,
-                EngineeringWorkspaceUi.TryDecimal(value.Text,out var quantity)?quantity:throw new ArgumentException(L("Enter a numeric assumption value.","أدخل قيمة رقمية للافتراض.")),
+                MainWindow.TryParseValidatedBreakdownDecimal(value.Text,System.Globalization.CultureInfo.CurrentCulture,out var quantity)?quantity:throw new ArgumentException(L("Enter a numeric assumption value.","أدخل قيمة رقمية للافتراض.")),
                 unit.Text,reason.Text)),primary:true));
             ShowForm(panel);
         }
-
-        private void OpenItemFields(BoqItem item)
-        {
-            // Source BOQ values stay factual. These fields create the editable
-            // working description and project classification used by the analysis.
-            var panel=FormHeading(L("Working item fields","حقول البند القابلة للتعديل"));
-            panel.Children.Add(EngineeringWorkspaceUi.Text(L("Original BOQ evidence is retained in Sources.","تظل بيانات المقايسة الأصلية محفوظة في المصادر."),11,false,"#647C97"));
-            var description=FormInput(panel,L("Working description","التوصيف المعدل"),item.TenderDescription);
-            description.TextWrapping=TextWrapping.Wrap;description.MinHeight=62;
-            var notes=FormInput(panel,L("Engineer notes","ملاحظات المهندس"),item.TenderNotes);
-            var system=FormInput(panel,L("System","النظام"),item.System);
-            var classification=TenderWorkspaceUi.Button(L("Classification / scope / engineering decisions","التصنيف / النطاق / القرارات الهندسية"),
-                ()=>Run(()=>ScopeAssumptions(item)),primary:false);
-            panel.Children.Add(classification);
-            panel.Children.Add(TenderWorkspaceUi.Button(L("Apply fields","تطبيق الحقول"),()=>Run(()=>_vm.EngineerUpdateBoqItemAsync(item,
-                text:description.Text,tenderNotes:notes.Text,boqSystem:system.Text,message:L("Working description and fields updated; source BOQ retained","تم تحديث التسعير والحقول التشغيلية وبقيت بيانات المصدر ثابتة"))),primary:true));
-            ShowForm(panel);
-        }
-
 
         /// <summary>
         /// Manual entries are recorded as engineer-confirmed evidence, with the same text as both
@@ -90,7 +72,7 @@ namespace RenriRio.Wpf
             _scopeItem=item;_renderedScope=item.ScopeAddOns;_scopeAnalysis=item.EngineeringAnalysis;_scopeArabic=_arabic;
             _scope.Children.Clear();
             var review=TenderWorkspaceUi.Button(L("Engineering review / T&C","المراجعة الهندسية / الاختبار"),
-                ()=>OpenAnalysis(true,true),primary:false);
+                ()=>OpenAnalysis(),primary:false);
             review.MinHeight=27;review.FontSize=11;_scope.Children.Add(review);
             var scopes=item.ScopeAddOns?.Items??Array.Empty<ScopeAddOn>();
             // Every status in this list counts as "not included" and gets a review button.
@@ -194,21 +176,31 @@ namespace RenriRio.Wpf
                 if(_renderedScope!=target.ScopeAddOns)throw new InvalidOperationException(L("The BOQ row analysis changed while this component form was open. Nothing was applied; review the components again first.","تغيّر تحليل بند المقايسة أثناء فتح نموذج المكون. لم يُطبّق أي شيء؛ راجع المكونات أولاً."));
                 // The quantity and multiplier must be strictly positive. The rate may be zero but
                 // never negative.
-                if(!EngineeringWorkspaceUi.TryDecimal(quantity.Text,out decimal qty)||qty<=0)throw new ArgumentException(L("Enter a valid quantity greater than zero.","أدخل كمية صحيحة أكبر من صفر."));
-                if(!EngineeringWorkspaceUi.TryDecimal(factor.Text,out decimal multiplier)||multiplier<=0)throw new ArgumentException(L("Enter a valid quantity multiplier greater than zero.","أدخل معامل كمية صحيحًا أكبر من صفر."));
+                if(!MainWindow.TryParseValidatedBreakdownDecimal(quantity.Text,System.Globalization.CultureInfo.CurrentCulture,out decimal qty)||qty<=0)throw new ArgumentException(L("Enter a valid quantity greater than zero.","أدخل كمية صحيحة أكبر من صفر."));
+                if(!MainWindow.TryParseValidatedBreakdownDecimal(factor.Text,System.Globalization.CultureInfo.CurrentCulture,out decimal multiplier)||multiplier<=0)throw new ArgumentException(L("Enter a valid quantity multiplier greater than zero.","أدخل معامل كمية صحيحًا أكبر من صفر."));
                 if(basis.SelectedIndex==1&&string.IsNullOrWhiteSpace(physicalUnit.Text))throw new ArgumentException(L("A component applied to an entire BOQ item needs its physical unit.","يلزم إدخال الوحدة الفعلية عند تطبيق المكون على بند المقايسة كله."));
-                if(!EngineeringWorkspaceUi.TryDecimal(rate.Text,out decimal cost)||cost<0)throw new ArgumentException(L("Enter a valid non-negative unit rate.","أدخل سعرًا صحيحًا غير سالب."));
+                if(!MainWindow.TryParseValidatedBreakdownDecimal(rate.Text,System.Globalization.CultureInfo.CurrentCulture,out decimal cost)||cost<0)throw new ArgumentException(L("Enter a valid non-negative unit rate.","أدخل سعرًا صحيحًا غير سالب."));
                 // The duplicate-cost confirmation is checked last, so field errors are reported
                 // first.
                 if(!accepted.IsChecked.GetValueOrDefault())throw new InvalidOperationException(L("Confirm that this scope and cost are not already included elsewhere before pricing.","اعتمد أن هذا النطاق والتكلفة غير مشمولين سابقًا قبل التسعير."));
                 // The existing Id is reused only when replacing the category's base input, so the
                 // replacement takes that component's place. Otherwise every confirm creates a new
                 // Guid, even when editing.
-                var component=new EngineeringCostComponent(replacesBase.IsChecked==true?existing?.Id??Guid.NewGuid():Guid.NewGuid(),name.Text,
-                    replacesBase.IsChecked==true?existing?.Kind??EngineeringCostKind.Other:(EngineeringCostKind)kind.SelectedItem,
-                    basis.SelectedIndex==1?null:qty,physicalUnit.Text,cost,reference.Text,existing?.PriceReference??"",basis.SelectedIndex==1,basis.SelectedIndex==2,
-                    multiplier,reason.Text,replacesBase.IsChecked==true,scope?.Id,null,null);
-                await _vm.ConfirmScopeComponentAsync(target,component,scope?.Id);
+                var component=new EngineeringCostComponent{Id=replacesBase.IsChecked==true?existing?.Id??Guid.NewGuid():Guid.NewGuid(),Name=name.Text.Trim(),
+                    Kind=replacesBase.IsChecked==true?existing?.Kind??EngineeringCostKind.Other:(EngineeringCostKind)kind.SelectedItem,
+                    Participation=EngineeringCostParticipation.IncludedInBoq,UsesBoqQuantity=basis.SelectedIndex==0,UsesAnalysisQuantity=basis.SelectedIndex==2,
+                    FixedQuantity=qty,Unit=physicalUnit.Text.Trim(),UnitRate=cost,QuantityFactor=multiplier,PriceEvidence=ManualEvidence(reference.Text),
+                    AdditionalScopeReason=reason.Text.Trim(),QuantityBasis=reason.Text.Trim(),ReplacesBaseRate=replacesBase.IsChecked==true,ScopeId=scope?.Id??"",
+                    Engineer=Environment.UserName,ApprovedAtUtc=DateTimeOffset.UtcNow};
+                // A scope add-on is confirmed with its quantity already multiplied by the factor; a
+                // plain component is added beside the base rate, or replaces it through the assembly service.
+                if(scope!=null)
+                    await _vm.ConfirmTenderScopePriceAsync(target,scope,component.Kind,qty*multiplier,component.Unit,cost,component.PriceEvidence,component.AdditionalScopeReason);
+                else
+                    await _vm.ApplyEngineeringAnalysisAsync(target,item=>{
+                        if(component.ReplacesBaseRate)EngineeringAssemblyService.ConfirmIncludedComponent(item,component);
+                        else EngineeringPriceAnalysisService.AddComponent(item,component);
+                    },"Confirm component scope and cost");
             }),primary:true));
             // The status buttons appear only for a detected add-on. Each sends the current reason
             // text with the new status.
@@ -218,7 +210,7 @@ namespace RenriRio.Wpf
                 var statuses=new[]{("Ignore","تجاهل",ScopeAddOnStatus.Ignored),("Included elsewhere","مشمول بموضع آخر",ScopeAddOnStatus.IncludedElsewhere),("Needs review","يحتاج مراجعة",ScopeAddOnStatus.Review)};
                 foreach(var (english,arabic,state) in statuses)
                     actionsPanel.Children.Add(TenderWorkspaceUi.Button(L(english,arabic),() =>
-                        Run(() => _vm.UpdateScopeStatusAsync(target,scope.Id,state,reason.Text)),primary:false));
+                        Run(() => _vm.ConfirmScopeDecisionAsync(target,scope.Id,new ScopeEngineerDecision(state,false,null,null,null,reason.Text,reason.Text,true,false,Environment.UserName,DateTimeOffset.UtcNow))),primary:false));
             }
             panel.Children.Add(actionsPanel);ShowForm(panel);
         }

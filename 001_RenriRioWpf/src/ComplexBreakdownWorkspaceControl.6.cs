@@ -133,11 +133,11 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 		{
 			// Items are captured into a detached project so the background worker never touches
 			// the live state while the user keeps editing.
-			snapshot = ExportWorkspaceInventory.Capture(new ProjectState
+			snapshot = RenriRio.Infrastructure.Export.ExportWorkspaceInventory.Capture(new ProjectState
 			{
 				MechanicalItems = [.. source.Where(i => i.Discipline == MepDiscipline.Mechanical)],
 				ElectricalItems = [.. source.Where(i => i.Discipline == MepDiscipline.Electrical)],
-				QsProfile = project.QsProfile, PricingCurrency = project.PricingCurrency }, applyCompiler: false);
+				QsProfile = project.QsProfile, PricingCurrency = project.PricingCurrency }, includeQuantitySurvey: false);
 		}
 		var profileKey = FamilyProfileKey(snapshot);
 		var detached = snapshot.MechanicalItems.Concat(snapshot.ElectricalItems).ToDictionary(i => i.Id);
@@ -188,7 +188,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 		};
 		uniteRateWindow = dialog;
 		editor.CloseRequested += CloseQsAnalysis;
-		editor.EngineeringReviewRequested += async () => { CloseQsAnalysis(); await OpenEngineeringReview(); };
+		editor.EngineeringReviewRequested += () => { CloseQsAnalysis(); OpenAnalysis(); };
 		// Only the window still current clears state and disposes its editor, so closing an old
 		// window cannot tear down a newer one.
 		dialog.Closed += (_, _) => { if (ReferenceEquals(uniteRateWindow, dialog)) { uniteRateWindow = null; qsEditor = null; editor.Dispose(); } };

@@ -180,13 +180,13 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                     var rows = new Dictionary<string, QsPackageState>();
                     foreach (var section in sections)
                         rows["H" + QsAnalysisMatcher.Hash(section.Key)] = new QsPackageState(
-                            section.Title, index[section.Key].ToArray(), false, parents.ContainsKey(section.Key));
+                            section.Title, index[section.Key].ToArray(), SourceFileCount(index[section.Key]), false, parents.ContainsKey(section.Key));
                     // Parent rows are grouped case-insensitively and keyed on the upper-cased
                     // path, so parents differing only in case share one "P" row. Their items are
                     // de-duplicated by id because several sections can contribute the same item.
                     foreach (var group in sections.Where(p => parents.ContainsKey(p.Key)).GroupBy(p => parents[p.Key], StringComparer.OrdinalIgnoreCase))
                         rows["P" + QsAnalysisMatcher.Hash(group.Key.ToUpperInvariant())] = new QsPackageState(
-                            group.Key.Split('/').Last(), group.SelectMany(p => index[p.Key]).DistinctBy(i => i.Id).ToArray(), true, false);
+                            group.Key.Split('/').Last(), group.SelectMany(p => index[p.Key]).DistinctBy(i => i.Id).ToArray(), SourceFileCount(group.SelectMany(p => index[p.Key])), true, false);
                     return (parents, rows);
                 }, cancel.Token);
                 await store.BuildAsync(families, cancel.Token, partition,

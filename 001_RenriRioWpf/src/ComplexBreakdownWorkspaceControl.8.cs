@@ -21,7 +21,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         // Only left-to-right editors are dropped from the shared editor list before the rail is
         // rebuilt, so editors registered elsewhere with another flow direction stay registered
         // across rebuilds.
-        _editors.RemoveAll(editor => editor.Editor.FlowDirection == FlowDirection.LeftToRight);
+        _editors.RemoveAll(editor => editor.Box.FlowDirection == FlowDirection.LeftToRight);
         _railEditors.Clear();
         _rail.Children.Clear();
         _railActions.Children.Clear();
@@ -82,7 +82,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         totalIndirect.Children.Add(totalIndirectText);
         Grid.SetColumn(totalIndirect, 3);
         loadings.Children.Add(totalIndirect);
-        var all = TenderWorkspaceUi.Button(L("All factors", "كل العوامل"), () => Dispatch(DialogView(_discipline == MepDiscipline.Mechanical ? VisibleView.Mechanical : VisibleView.Electrical)));
+        var all = TenderWorkspaceUi.Button(L("All factors", "كل العوامل"), () => OpenFactors(true));
         all.FontSize = 11;
         Grid.SetColumn(all, 4);
         loadings.Children.Add(all);
@@ -126,11 +126,11 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         final.FontSize = 22; final.Height = 39; final.FontWeight = FontWeights.SemiBold; final.Foreground = EngineeringWorkspaceUi.Brush("#054CFA"); final.Tag = "ManualRate"; final.IsReadOnly = !item.HasEnteredRate; _railEditors.Add(final);
         finalRatePanel.Children.Add(final); Grid.SetColumn(finalRatePanel, 4); editor.Children.Add(finalRatePanel);
         var rateMode = new StackPanel { Margin = new Thickness(0, 2, 0, 0) };
-        var calculated = TenderWorkspaceUi.Button(L("Calculated", "محسوب"), () => _vm.RequestConfirmed(item.ManualRateEntryEnabled ? L("Switch back to Calculated rate?", "الرجوع إلى السعر المحسوب؟") : L("Unlock final unit rate? The placed calculation will be preserved and RFQs will be cleared.", "فتح السعر النهائي؟ سيتم حفظ الحساب الحالي وحذف طلبات الأسعار."), () => _vm.SetWorksheetRateModeAsync(_discipline, item.Id, manual: true))); var manual = TenderWorkspaceUi.Button(L("Manual", "يدوي"), () => _vm.RequestConfirmed(item.ManualRateEntryEnabled ? null : L("Switch back to Calculated rate?", "الرجوع إلى السعر المحسوب؟"), () => _vm.SetWorksheetRateModeAsync(_discipline, item.Id, manual: false))); calculated.FontSize = manual.FontSize = 10.5; calculated.MinHeight = manual.MinHeight = 27; rateMode.Children.Add(calculated); rateMode.Children.Add(manual); Grid.SetColumn(rateMode, 5); editor.Children.Add(rateMode);
+        var calculated = TenderWorkspaceUi.Button(L("Calculated", "محسوب"), () => _vm.RequestConfirmed(item.HasEnteredRate ? L("Switch back to Calculated rate?", "الرجوع إلى السعر المحسوب؟") : L("Unlock final unit rate? The placed calculation will be preserved and RFQs will be cleared.", "فتح السعر النهائي؟ سيتم حفظ الحساب الحالي وحذف طلبات الأسعار."), () => _vm.SetWorksheetRateModeAsync(_discipline, item.Id, manual: true))); var manual = TenderWorkspaceUi.Button(L("Manual", "يدوي"), () => _vm.RequestConfirmed(item.HasEnteredRate ? null : L("Switch back to Calculated rate?", "الرجوع إلى السعر المحسوب؟"), () => _vm.SetWorksheetRateModeAsync(_discipline, item.Id, manual: false))); calculated.FontSize = manual.FontSize = 10.5; calculated.MinHeight = manual.MinHeight = 27; rateMode.Children.Add(calculated); rateMode.Children.Add(manual); Grid.SetColumn(rateMode, 5); editor.Children.Add(rateMode);
         // The final rate and its reason box are editable only in manual mode and while neither a
         // general nor a breakdown edit is running. The reason box always mirrors the final rate's
         // read-only state, so a manual rate cannot be typed without its reason field open.
-        _refreshRateMode = () => { calculated.IsEnabled = !_vm.IsBusy && !_vm.IsBreakdownEditBusy; manual.IsEnabled = calculated.IsEnabled; calculated.Background = EngineeringWorkspaceUi.Brush(item.ManualRateEntryEnabled ? "#F8FAFC" : "#0B55F5"); calculated.Foreground = EngineeringWorkspaceUi.Brush(item.ManualRateEntryEnabled ? "#0B3F84" : "#FFFFFF"); manual.Background = EngineeringWorkspaceUi.Brush(item.ManualRateEntryEnabled ? "#F7C948" : "#F1F7FF"); manual.Foreground = EngineeringWorkspaceUi.Brush(item.ManualRateEntryEnabled ? "#0B3F84" : "#0B55F5"); final.IsReadOnly = !item.ManualRateEntryEnabled || _vm.IsBusy || _vm.IsBreakdownEditBusy; reasonBox.IsReadOnly = final.IsReadOnly; reasonBox.Background = EngineeringWorkspaceUi.Brush(final.IsReadOnly ? "#F3F7FF" : "#EEF8F0"); };
+        _refreshRateMode = () => { calculated.IsEnabled = !_vm.IsBusy && !_vm.IsBreakdownEditBusy; manual.IsEnabled = calculated.IsEnabled; calculated.Background = EngineeringWorkspaceUi.Brush(item.HasEnteredRate ? "#F8FAFC" : "#0B55F5"); calculated.Foreground = EngineeringWorkspaceUi.Brush(item.HasEnteredRate ? "#0B3F84" : "#FFFFFF"); manual.Background = EngineeringWorkspaceUi.Brush(item.HasEnteredRate ? "#F7C948" : "#F1F7FF"); manual.Foreground = EngineeringWorkspaceUi.Brush(item.HasEnteredRate ? "#0B3F84" : "#0B55F5"); final.IsReadOnly = !item.HasEnteredRate || _vm.IsBusy || _vm.IsBreakdownEditBusy; reasonBox.IsReadOnly = final.IsReadOnly; reasonBox.Background = EngineeringWorkspaceUi.Brush(final.IsReadOnly ? "#F3F7FF" : "#EEF8F0"); };
         // Runs the refresher once now so colours and read-only states are correct before the first
         // busy or mode change triggers it again.
         RefreshRateMode();
@@ -142,10 +142,10 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         _railActions.Children.Add(_message);
         var footer = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
         // Saving asks for confirmation first; the save task is started without being awaited.
-        var save = TenderWorkspaceUi.Button(L("Save item", "حفظ البند"), () => _vm.RequestConfirmed(L("Save the current engineering workspace changes?", "حفظ تعديلات مساحة العمل الهندسية؟"), () => _ = _vm.SaveComplexItemAsync()), primary: true); DockPanel.SetDock(save, Dock.Right); footer.Children.Add(save);
+        var save = TenderWorkspaceUi.Button(L("Save item", "حفظ البند"), () => _vm.RequestConfirmed(L("Save the current engineering workspace changes?", "حفظ تعديلات مساحة العمل الهندسية؟"), () => _ = _vm.SaveStateAsync()), primary: true); DockPanel.SetDock(save, Dock.Right); footer.Children.Add(save);
         // Closing clears the selected complex item in shared state rather than removing this
         // control directly.
-        var close = TenderWorkspaceUi.Button(L("Close", "إغلاق"), () => _vm.State.SelectedComplexItem = null); DockPanel.SetDock(close, Dock.Right); footer.Children.Add(close);
+        var close = TenderWorkspaceUi.Button(L("Close", "إغلاق"), () => _analysisPopup?.Close(commitEdit: true)); DockPanel.SetDock(close, Dock.Right); footer.Children.Add(close);
         var finalAmount = Bound("FinalAmount", 18, true, "N2");
         finalAmount.Margin = new Thickness(12, 0, 14, 0);
         DockPanel.SetDock(finalAmount, Dock.Right);

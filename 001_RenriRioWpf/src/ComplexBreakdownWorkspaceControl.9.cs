@@ -33,7 +33,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             ToolTip = L("Select / clear all filtered rows", "تحديد / إلغاء جميع البنود المطابقة")
         };
-        selectAll.Click += (_, _) => { checkboxSelection.SelectAll(selectAll.IsChecked == true); SyncWorksheetSelection(); };
+        selectAll.Click += (_, _) => WorksheetSelectAll_Click(selectAll);
         var selectionColumn = new DataGridTemplateColumn
         {
             Header = selectAll,
@@ -64,7 +64,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         location.SetValue(StyleProperty, TenderWorkspaceUi.Style("TenderButton"));
         location.SetValue(PaddingProperty, new Thickness(4, 2, 4, 2));
         location.SetValue(FontSizeProperty, 10.0);
-        location.AddHandler(Button.ClickEvent, new RoutedEventHandler((_, _) => NavigateSelectedItem()));
+        location.AddHandler(Button.ClickEvent, new RoutedEventHandler(WorksheetLocation_Click));
         actions.AppendChild(location);
         var attention = new FrameworkElementFactory(typeof(Button));
         attention.SetValue(ContentProperty, "!");
@@ -77,21 +77,21 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             Converter = new BooleanToVisibilityConverter()
         });
         attention.SetBinding(ToolTipProperty, new Binding(nameof(BoqItem.PricingAttentionReason)));
-        attention.AddHandler(Button.ClickEvent, new RoutedEventHandler((_, _) => AnalyzeSelectedItem()));
+        attention.AddHandler(Button.ClickEvent, new RoutedEventHandler(WorksheetAttention_Click));
         actions.AppendChild(attention);
         var analyze = new FrameworkElementFactory(typeof(Button));
         analyze.SetBinding(ContentProperty, new Binding(nameof(WorksheetAnalysisCaption)) { Source = this });
         analyze.SetValue(StyleProperty, TenderWorkspaceUi.Style("TenderButton"));
         analyze.SetValue(PaddingProperty, new Thickness(5, 2, 5, 2));
         analyze.SetValue(FontSizeProperty, 10.0);
-        analyze.AddHandler(Button.ClickEvent, new RoutedEventHandler((_, _) => AnalyzeSelectedItem()));
+        analyze.AddHandler(Button.ClickEvent, new RoutedEventHandler(WorksheetAnalysis_Click));
         actions.AppendChild(analyze);
         var delete = new FrameworkElementFactory(typeof(Button));
         delete.SetValue(ContentProperty, "×");
         delete.SetBinding(ToolTipProperty, LocalizationService.UiBinding("Delete this item"));
         delete.SetValue(StyleProperty, TenderWorkspaceUi.Style("TenderButton"));
         delete.SetValue(PaddingProperty, new Thickness(5, 2, 5, 2));
-        delete.AddHandler(Button.ClickEvent, new RoutedEventHandler((_, _) => DeleteSelectedItem()));
+        delete.AddHandler(Button.ClickEvent, new RoutedEventHandler(WorksheetDeleteRow_Click));
         actions.AppendChild(delete);
         var actionColumn = new DataGridTemplateColumn
         {
@@ -140,7 +140,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             combine.SetBinding(ToolTipProperty, LocalizationService.UiBinding(
                 "Combine selected compatible BOQ items into one shared pricing rate; click again to uncombine a complete group."));
             _combineSelectedButton = combine;
-            TenderWorkspaceUi.EmphasizeAction(combine, primary: false);
+            TenderWorkspaceUi.EmphasizeAction(combine);
             var undo = LocalButton("Undo", "تراجع", UndoBreakdownEdit);
             undo.MinHeight = 27;
             undo.FontSize = 10.5;
@@ -155,12 +155,12 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             {
                 if (rfq != null)
                 {
-                    OpenRfqDecisionMenu(rfq);
+                    OpenWorksheetRfqMenu(rfq);
                 }
             });
             rfq.MinHeight = 27;
             rfq.FontSize = 10.5;
-            TenderWorkspaceUi.EmphasizeAction(rfq, primary: false);
+            TenderWorkspaceUi.EmphasizeAction(rfq);
             // Each element is inserted at index 0, so the final toolbar order is the reverse of
             // this array: `_selectionCount`, rfq, combine, deleteSelected, undo, fit.
             foreach (var element in new FrameworkElement[] { fit, undo, deleteSelected, combine, rfq, _selectionCount })
@@ -314,7 +314,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         {
             if (Window.GetWindow(this) is MainWindow main)
             {
-                main.OpenHiddenSourcePartitions_Click(this, new RoutedEventArgs());
+                main.OpenHiddenSourcePartitions(this);
             }
         });
         hiddenSourceButton = hide;

@@ -11,6 +11,11 @@ namespace RenriRio.Wpf;
 //   workspace builds the staged-row version (the fr session in .15), which ManualItemWorkspaceDialog fits.
 // - fq: the source tree's open/double-click closure; OpenItemLocation (.5) holds the same behaviour.
 // - ii: a work-stage selector closure with no fields and no creator.
+// - From .UnifiedEdit: the component form of another version whose controls are fields (_system,
+//   _description, _quantity, _basis, _reason, _group, _sourceTree, ...) that exist nowhere; nothing
+//   calls its handlers. The built form is OpenComponentForm in .4 (local controls).
+// - From .4: OpenItemFields, called by nothing; it calls ScopeAssumptions and
+//   MainViewModel.EngineerUpdateBoqItemAsync, which exist nowhere.
 public sealed partial class ComplexBreakdownWorkspaceControl
 {
     /// <summary>
@@ -122,4 +127,141 @@ public sealed partial class ComplexBreakdownWorkspaceControl
  /// Reselecting the item's current stage does nothing, so no override is recorded.
  /// </summary>
  internal async void OnWorkStageChanged(object? sender, SelectionChangedEventArgs e){if(stages.SelectedValue is not WorkStage value||value==item.WorkStage)return;await fmv.Run(()=>fmv._vm.ApplyEngineeringOverrideAsync(item,EngineeringOverrideField.WorkStage,value.ToString(),"Engineer work stage correction",false));}}
+
+    private bool IsPendingScope(ScopeAddOn scope)
+    {
+        var state = scope.Status;
+        // Only name-only or review-pending scopes can be pending; such a scope stops being pending
+        // once an included component carries its Id.
+        var pending = state is ScopeAddOnStatus.NameOnly or ScopeAddOnStatus.RequiresEngineerReview;
+        if (!pending)
+            return false;
+        var analysis = _item.EngineeringAnalysis;
+        return analysis is null || !analysis.Components.Any(component =>
+            component.ScopeId == scope.Id &&
+            component.Participation == EngineeringCostParticipation.IncludedInBoq);
+    }
+
+    private async Task SaveComponentAsync()
+    {
+        // The system override is applied only when the text differs, so saving does not record an
+        // unchanged correction.
+        if (_system.Text != _item.System)
+            await _vm.ApplyEngineeringOverrideAsync(_item, EngineeringOverrideField.System,
+                _system.Text, "Engineer corrected system in the workstation", false);
+        _vm.ApplyTenderValues([
+            new TenderValueEdit(_item, nameof(BoqItem.TenderDescription), _description.Text),
+            new TenderValueEdit(_item, nameof(BoqItem.TenderNotes), _notes.Text)
+        ], "Working description and notes");
+        // State is saved after both edits so one save covers the override and the tender values.
+        await _vm.SaveStateAsync();
+        RefreshFamilies();
+        CloseComponentForm();
+    }
+
+    private void TypeEdit_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Basis index 2 takes its quantity from the analysis's final applied value, so the field
+        // is read-only and mirrors that value, blank when there is none.
+        _quantity.IsEnabled = _basis.SelectedIndex != 2;
+        if (_basis.SelectedIndex == 2)
+            _quantity.Text = _item.EngineeringAnalysis?.FinalAppliedValue?.ToString("0.############################") ?? "";
+    }
+    private async void ApplyComponent_Click(object sender, RoutedEventArgs e)
+    {
+        await Run(async () =>
+        {
+            // Confirmation needs the accepted box ticked plus a price reference and reason;
+            // otherwise nothing is parsed or sent.
+            if (_accepted.IsChecked != true || string.IsNullOrWhiteSpace(_reference.Text)
+                || string.IsNullOrWhiteSpace(_reason.Text))
+                throw new ArgumentException(L(
+                    "Confirm the scope and provide its price reference and reason.",
+                    "اعتمد النطاق وسجل مرجع السعر والسبب."));
+            var quantity = Parse(_quantity.Text);
+            var rate = Parse(_rate.Text);
+            var factor = Parse(_factor.Text);
+            // A scope add-on is confirmed with quantity already multiplied by the factor, e.g. 12
+            // × 1.5 sends 18, while a plain component stores quantity and factor separately.
+            if (_scope is not null)
+                await _vm.ConfirmTenderScopePriceAsync(_item, _scope,
+                    (EngineeringCostKind)_kind.SelectedItem!, quantity * factor,
+                    _unit.Text, rate, ManualEvidence(_reference.Text), _reason.Text);
+            else
+            {
+                // A new component starts from a default record; an edited one keeps its Id and any
+                // fields not set here. Participation stays Excluded only if it already was, so
+                // editing never re-includes an excluded component.
+                var component = (_existing ?? new EngineeringCostComponent()) with
+                {
+                    Name = _name.Text.Trim(), Kind = (EngineeringCostKind)_kind.SelectedItem!,
+                    Participation = _existing?.Participation == EngineeringCostParticipation.Excluded
+                        ? EngineeringCostParticipation.Excluded : EngineeringCostParticipation.IncludedInBoq,
+                    UsesBoqQuantity = _basis.SelectedIndex == 0,
+                    UsesAnalysisQuantity = _basis.SelectedIndex == 2,
+                    FixedQuantity = _basis.SelectedIndex == 2
+                        ? _existing?.FixedQuantity ?? Decimal.Zero : quantity,
+                    QuantityFactor = factor, Unit = _unit.Text.Trim(), UnitRate = rate,
+                    ReplacesBaseRate = _replaces.IsChecked == true, PriceEvidence = ManualEvidence(_reference.Text),
+                    AdditionalScopeReason = _reason.Text.Trim(), QuantityBasis = _reason.Text.Trim(),
+                    Engineer = Environment.UserName, ApprovedAtUtc = DateTimeOffset.UtcNow
+                };
+                await _vm.ApplyEngineeringAnalysisAsync(_item, item =>
+                {
+                    // A component that replaces the base rate goes through the assembly service
+                    // rather than being added beside the base rate.
+                    if (component.ReplacesBaseRate)
+                        EngineeringAssemblyService.ConfirmIncludedComponent(item, component);
+                    else EngineeringPriceAnalysisService.AddComponent(item, component);
+                }, "Confirm component scope and cost");
+            }
+            _showDrafts = false;
+            CloseComponentForm();
+            RefreshRows();
+        });
+    }
+    private async void ConfirmNameOnly_Click(object sender, RoutedEventArgs e)
+        => await RefusalAsync(ScopeAddOnStatus.NameOnly);
+    private async void ConfirmIncluded_Click(object sender, RoutedEventArgs e)
+        => await RefusalAsync(ScopeAddOnStatus.IncludedByBoq);
+    private async System.Threading.Tasks.Task RefusalAsync(ScopeAddOnStatus state)
+    {
+        await Run(async () =>
+        {
+            // A refusal must record why, or which item already covers the scope.
+            if (string.IsNullOrWhiteSpace(_reason.Text))
+                throw new ArgumentException("Record the reason or covering item reference.");
+            await _vm.ConfirmScopeDecisionAsync(_item, _scope!.Id,
+                new ScopeEngineerDecision(state, false, null, null, null, _reason.Text, _reason.Text,
+                    true, false, Environment.UserName, DateTimeOffset.UtcNow));
+            CloseComponentForm();
+        });
+    }
+
+    private void Open_Click(object sender, RoutedEventArgs e)
+    {
+        if (_group?.Tag is ScopeAddOn scope) OpenAddOn(scope);
+        else OpenEngineeringReview();
+    }
+
+    private void SourceTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        => _openSource.IsEnabled = _sourceTree.SelectedItem is TreeViewItem { Tag: SourceOccurrence };
+
+        private void OpenItemFields(BoqItem item)
+        {
+            // Source BOQ values stay factual. These fields create the editable
+            // working description and project classification used by the analysis.
+            var panel=FormHeading(L("Working item fields","حقول البند القابلة للتعديل"));
+            panel.Children.Add(EngineeringWorkspaceUi.Text(L("Original BOQ evidence is retained in Sources.","تظل بيانات المقايسة الأصلية محفوظة في المصادر."),11,false,"#647C97"));
+            var description=FormInput(panel,L("Working description","التوصيف المعدل"),item.TenderDescription);
+            description.TextWrapping=TextWrapping.Wrap;description.MinHeight=62;
+            var notes=FormInput(panel,L("Engineer notes","ملاحظات المهندس"),item.TenderNotes);
+            var system=FormInput(panel,L("System","النظام"),item.System);
+            var classification=TenderWorkspaceUi.Button(L("Classification / scope / engineering decisions","التصنيف / النطاق / القرارات الهندسية"),
+                ()=>Run(()=>ScopeAssumptions(item)),primary:false);
+            panel.Children.Add(classification);
+            panel.Children.Add(TenderWorkspaceUi.Button(L("Apply fields","تطبيق الحقول"),()=>Run(()=>_vm.EngineerUpdateBoqItemAsync(item,
+                text:description.Text,tenderNotes:notes.Text,boqSystem:system.Text,message:L("Working description and fields updated; source BOQ retained","تم تحديث التسعير والحقول التشغيلية وبقيت بيانات المصدر ثابتة"))),primary:true));
+            ShowForm(panel);
+        }
 }
