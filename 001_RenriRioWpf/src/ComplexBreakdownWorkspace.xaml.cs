@@ -130,7 +130,7 @@ namespace RenriRio.Wpf
             edit.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(3, 6, 3, 6)));
             column.EditingElementStyle = edit;
             var style = new Style(typeof(DataGridCell), column.CellStyle);
-            var viewportTrigger = new DataTrigger { Binding = new Binding(nameof(BoqItem.QsViewportKind)), Value = BoqItem.QsViewport.Formwork };
+            var viewportTrigger = new DataTrigger { Binding = new Binding(nameof(BoqItem.QsViewportKind)), Value = QsViewportKind.Boq };
             viewportTrigger.Setters.Add(new Setter(Control.BackgroundProperty, System.Windows.Media.Brushes.White));
             viewportTrigger.Setters.Add(new Setter(Control.BorderBrushProperty, EngineeringWorkspaceUi.Brush("#D6EAF2")));
             viewportTrigger.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(0, 0, 1, 0)));
@@ -148,7 +148,7 @@ namespace RenriRio.Wpf
             _numericCellStyles[column] = style;
         }
         var rowStyle = new Style(typeof(DataGridRow), _boq.RowStyle);
-        var rowTrigger = new DataTrigger { Binding = new Binding(nameof(BoqItem.QsViewportKind)), Value = BoqItem.QsViewport.Formwork };
+        var rowTrigger = new DataTrigger { Binding = new Binding(nameof(BoqItem.QsViewportKind)), Value = QsViewportKind.Boq };
         rowTrigger.Setters.Add(new Setter(Control.BorderBrushProperty, EngineeringWorkspaceUi.Brush("#D6EAF2")));
         rowStyle.Triggers.Add(rowTrigger);
         _boq.RowStyle = rowStyle;
@@ -237,7 +237,7 @@ namespace RenriRio.Wpf
         column = null!;
         // A cell is referenceable only on formwork rows, in a text column still in this grid,
         // whose property is a writable input.
-        if (cell?.DataContext is not BoqItem probe || probe.QsViewportKind != BoqItem.QsViewport.Formwork || cell.Column is not DataGridTextColumn editable || !_boq.Columns.Contains(editable)) return false;
+        if (cell?.DataContext is not BoqItem probe || probe.QsViewportKind != QsViewportKind.Boq || cell.Column is not DataGridTextColumn editable || !_boq.Columns.Contains(editable)) return false;
         if (!BreakdownSpreadsheet.InputProperties.Contains(Property(editable)) || editable.IsReadOnly) return false;
         item = probe;
         column = editable;

@@ -180,48 +180,34 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         _formulaText.BorderThickness = new(1); _formulaText.BorderBrush = EngineeringWorkspaceUi.Brush("#D9E2EC"); _formulaText.Background = Brushes.White; _formulaText.Margin = new(0, 4, 5, 4);
         AutomationProperties.SetName(_formulaText, "Breakdown formula input"); AutomationProperties.SetAutomationId(_formulaText, "Breakdown.FormulaInput");
         Place(_formulaText, 4);
-        _formulaText.TextChanged += (_, _) => { };
+        _formulaText.TextChanged += FormulaText_TextChanged;
         // Enter and Escape are handled here so the text box does not pass them on to the grid.
         _formulaText.PreviewKeyDown += (_, e) => {
             if (e.Key == Key.Enter) { e.Handled = true; CommitFormula(); return; }
             if (e.Key == Key.Escape) { e.Handled = true; CancelFormulaEdit(); }
         };
         var functions = FormulaButton("SUM⌄", "Insert function", "إدراج دالة", () => { });
-        functions.Click += (_, _) => { functions.ContextMenu.PlacementTarget = functions; functions.ContextMenu.IsOpen = true; };
+        functions.Click += (_, _) => ShowFormulaFunctionsMenu(functions);
         Place(functions, 5);
         var align = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal }; Place(align, 6);
-        align.Children.Add(FormulaButton("≡", "Align selected column left", "محاذاة العمود لليسار", () => AlignSelectedSpreadsheetColumn(false)));
-        align.Children.Add(FormulaButton("≣", "Align selected column right", "محاذاة العمود لليمين", () => AlignSelectedSpreadsheetColumn(true)));
-        align.Children.Add(FormulaButton("%", "Percentage display (column only)", "عرض النسبة المئوية للعمود", () => FormatSelectedSpreadsheetColumn("P2")));
-        align.Children.Add(FormulaButton("0.00", "Number display (column only)", "عرض أرقام العمود", () => FormatSelectedSpreadsheetColumn("N2")));
+        align.Children.Add(FormulaButton("≡", "Align selected column left", "محاذاة العمود لليسار", () => FormatSpreadsheetColumn(null, TextAlignment.Left)));
+        align.Children.Add(FormulaButton("≣", "Align selected column right", "محاذاة العمود لليمين", () => FormatSpreadsheetColumn(null, TextAlignment.Right)));
+        align.Children.Add(FormulaButton("%", "Percentage display (column only)", "عرض النسبة المئوية للعمود", () => FormatSpreadsheetColumn("P2", null)));
+        align.Children.Add(FormulaButton("0.00", "Number display (column only)", "عرض أرقام العمود", () => FormatSpreadsheetColumn("N2", null)));
         var more = FormulaButton("⋯", "Spreadsheet commands", "أوامر ورقة العمل", () => { }); Place(more, 7);
-        more.Click += (_, _) => { more.ContextMenu.PlacementTarget = more; more.ContextMenu.IsOpen = true; };
-        grid.SizeChanged += (_, _) => LayoutFormulaAutocomplete();
+        more.Click += (_, _) => ShowSpreadsheetMoreMenu(more, (_, _) => SpreadsheetAction(() => TrackPaste(PasteSpreadsheetTextAsync(Clipboard.GetText()))));
         foreach (TenderNumericColumn column in SpreadsheetColumns().OfType<TenderNumericColumn>().Where(c => !c.IsReadOnly))
         {
             var property = Property(column); column.WorksheetEvaluate = (item, text) => EvaluateWorksheetInput(item, property, text); column.WorksheetExpression = item => BoundExpression(item, property);
-            // The editor is focused through BeginInvoke after Loaded, so focus is taken once the
-            // element is in the visual tree. Alt+Enter opens autocomplete instead of committing.
-            column.WorksheetEditorReady = (editor, item) => { SpreadsheetAction(() => BreakdownSpreadsheet.PrepareForEditing(item, property)); editor.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) { e.Handled = true; UpdateFormulaAutocomplete(); } }; editor.Loaded += (_, _) => Dispatcher.BeginInvoke(editor.Focus); };
+            // Each cell editor is attached to the formula bar, which mirrors its draft and picks references.
+            column.WorksheetEditorReady = (editor, item) => AttachFormulaEditor(editor, item, column);
         }
         ConfigureNumericSpreadsheetInteraction();
-        // SyncFormula is deferred so it reads the grid's new current cell after the change has
-        // finished.
-        _boq.CurrentCellChanged += (_, _) => { Dispatcher.BeginInvoke(SyncFormula); if (IsEditing) UpdateFormulaAutocomplete(); else FormulaAutocomplete.IsOpen = false; };
-        _boq.SelectedCellsChanged += (_, e) => Dispatcher.BeginInvoke(() => { if (!IsEditing) SyncSelectionFromGrid(); });
-        _boq.PreviewKeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) { e.Handled = true; if (IsEditing) UpdateFormulaAutocomplete(); else FormulaAutocomplete.IsOpen = false; return; }
-            if (e.Key == Key.Escape && FormulaAutocomplete.IsOpen) { FormulaAutocomplete.IsOpen = false; e.Handled = true; return; }
-            // Tab is taken from the grid and moves between editable cells. Shift+Tab moves
-            // backward.
-            if (e.Key == Key.Tab) { e.Handled = true; MoveEditableCell(!Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)); return; }
-            if (e.Key == Key.F2) { e.Handled = true; BeginFormulaSelectionFromGrid(); return; }
-            // When the current column is numeric, a cell edit is started before the delete. The
-            // viewport is projected again afterwards so the grid shows the new rows.
-            if (e.Key == Key.Delete) { e.Handled = true; SpreadsheetAction(() => { if (_boq.CurrentColumn is TenderNumericColumn) _vm.BeginSpreadsheetCellEdit(Item); _vm.DeleteCurrentItem(); _boq.ItemsSource = new QsLineViewportProvider(_discipline, _vm, this).Project(); SyncFormula(); }); }
-        };
-        _vm.ScopeStateChanged += (_, _) => Dispatcher.BeginInvoke(SyncFormula);
+        // The formula bar follows the current cell unless a draft is pending.
+        _boq.CurrentCellChanged += SyncFormulaIfClean;
+        _boq.SelectedCellsChanged += Spreadsheet_SelectedCellsChanged;
+        _boq.PreviewKeyDown += Spreadsheet_KeyDown;
+        _vm.ScopeStateChanged += SyncFormulaWhenNotEditing;
         _localizeControls.Add(() => functions.ToolTip = L("Excel functions: SUM, IF, LOOKUP, CONVERTUNIT, and more", "دوال Excel: SUM وIF والبحث وتحويل الوحدات وغيرها"));
         SyncFormula(true);
         return bar;

@@ -142,7 +142,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 		var profileKey = FamilyProfileKey(snapshot);
 		var detached = snapshot.MechanicalItems.Concat(snapshot.ElectricalItems).ToDictionary(i => i.Id);
 		var evidence = detached.ToDictionary(p => p.Key, p => BreakdownFamilyOrganization.Evidence(p.Value));
-		var inputs = families.Select(f => Rebind(f, detached)).ToArray();
+		var inputs = families.Select(f => RebindFamily(f, detached)).ToArray();
 		var organized = await Task.Run(() =>
 		{
 			token.ThrowIfCancellationRequested();
@@ -162,7 +162,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 		// the live items rather than the detached copies.
 		return current.Count != evidence.Count || current.Any(p =>
 			!evidence.TryGetValue(p.Key, out var known) || known != BreakdownFamilyOrganization.Evidence(p.Value)) ? null
-			: [.. organized.Select(f => Rebind(f, current))];
+			: [.. organized.Select(f => RebindFamily(f, current))];
 	}
 	public void OpenQsAnalysis()
 	{

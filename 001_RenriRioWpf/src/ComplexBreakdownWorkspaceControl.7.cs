@@ -179,14 +179,14 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                         .DistinctBy(p => p.Key).ToArray();
                     var rows = new Dictionary<string, QsPackageState>();
                     foreach (var section in sections)
-                        rows["H" + QsAnalysisMatcher.Hash(section.Key)] = new QsPackageState(
-                            section.Title, index[section.Key].ToArray(), SourceFileCount(index[section.Key]), false, parents.ContainsKey(section.Key));
+                        rows["H" + QsAnalysisMatcher.Hash(section.Key)] = CreatePackageState(
+                            section.Title, index[section.Key].ToArray(), false, parents.ContainsKey(section.Key));
                     // Parent rows are grouped case-insensitively and keyed on the upper-cased
                     // path, so parents differing only in case share one "P" row. Their items are
                     // de-duplicated by id because several sections can contribute the same item.
                     foreach (var group in sections.Where(p => parents.ContainsKey(p.Key)).GroupBy(p => parents[p.Key], StringComparer.OrdinalIgnoreCase))
-                        rows["P" + QsAnalysisMatcher.Hash(group.Key.ToUpperInvariant())] = new QsPackageState(
-                            group.Key.Split('/').Last(), group.SelectMany(p => index[p.Key]).DistinctBy(i => i.Id).ToArray(), SourceFileCount(group.SelectMany(p => index[p.Key])), true, false);
+                        rows["P" + QsAnalysisMatcher.Hash(group.Key.ToUpperInvariant())] = CreatePackageState(
+                            group.Key.Split('/').Last(), group.SelectMany(p => index[p.Key]).DistinctBy(i => i.Id).ToArray(), true, false);
                     return (parents, rows);
                 }, cancel.Token);
                 await store.BuildAsync(families, cancel.Token, partition,

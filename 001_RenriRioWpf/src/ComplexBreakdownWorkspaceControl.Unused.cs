@@ -16,6 +16,13 @@ namespace RenriRio.Wpf;
 //   calls its handlers. The built form is OpenComponentForm in .4 (local controls).
 // - From .4: OpenItemFields, called by nothing; it calls ScopeAssumptions and
 //   MainViewModel.EngineerUpdateBoqItemAsync, which exist nowhere.
+// - From .xaml.cs: AddReferenceEvidenceReview (called by nothing; its Wrapped helper exists
+//   nowhere) and BuildAssumptions (called by nothing; J, ApplyInputAsync, WithoutCurrency, WhyAsync,
+//   EditInputsAsync, AddInputAsync and BoqItem.EngineeringInputs/EngineeringInputSource exist nowhere).
+// - From .10 BuildFormulaBar: the formula-autocomplete version of its grid wiring (FormulaAutocomplete,
+//   IsEditing, MoveEditableCell, BeginFormulaSelectionFromGrid, BreakdownSpreadsheet.PrepareForEditing,
+//   QsLineViewportProvider and MainViewModel.BeginSpreadsheetCellEdit/DeleteCurrentItem exist nowhere);
+//   the bar is wired to the .16 handlers (SyncFormulaIfClean, Spreadsheet_KeyDown, ...) and AttachFormulaEditor.
 public sealed partial class ComplexBreakdownWorkspaceControl
 {
     /// <summary>
@@ -264,4 +271,48 @@ public sealed partial class ComplexBreakdownWorkspaceControl
                 text:description.Text,tenderNotes:notes.Text,boqSystem:system.Text,message:L("Working description and fields updated; source BOQ retained","تم تحديث التسعير والحقول التشغيلية وبقيت بيانات المصدر ثابتة"))),primary:true));
             ShowForm(panel);
         }
+
+    private void AddReferenceEvidenceReview(Panel body, ResolvedItemPricingContext context)
+    {
+        // The section is skipped entirely when there is no reference assessment.
+        var assessment = context.ReferenceAssessment; if(assessment is null) return;
+        var panel = new StackPanel();
+        panel.Children.Add(Wrapped($"{assessment.Country} · {assessment.Region} · {assessment.Jurisdiction} · {assessment.Authority} · {assessment.Contract}","#173B61"));
+        // This notice states that reference metadata does not certify code compliance.
+        panel.Children.Add(Wrapped(L("Metadata is not a reviewed technical clause. Quantity and rate evidence are checked separately; no automatic code certification.","بيانات المرجع ليست بندًا فنيًا متحققًا منه. أدلة الكميات والأسعار مستقلة؛ لا توجد شهادة مطابقة تلقائية."),"#456483"));
+        foreach(var link in assessment.Links){panel.Children.Add(EngineeringWorkspaceUi.Text($"{link.StandardId} · {link.Edition} · {link.Component}",12,true,"#082B58"));panel.Children.Add(Wrapped($"{link.Kind} · {link.Decision} · {(link.Mandatory? "Mandatory verified basis":"No mandatory clause certified")} · {link.Basis}","#456483"));panel.Children.Add(Wrapped(link.Source+" · "+link.DocumentId+" · "+link.Review,"#456483"));}
+        foreach(var item in assessment.Review)panel.Children.Add(Wrapped(item,"#946000"));
+        body.Children.Add(new Expander{Header=L("Reference evidence / country and authority context","أدلة المراجع / الدولة والجهة المختصة"),Content=panel,Style=TenderWorkspaceUi.Style("ComplexExpander")});
+    }
+
+    /// <summary>
+    /// Only the first three engineering inputs get inline editors; the rest are reached through
+    /// Edit fields. Currency text is removed before the value is applied.
+    /// </summary>
+    void BuildAssumptions(BoqItem item){var meta=new WrapPanel{Margin=new Thickness(0,4,0,3)};foreach(var p in (item.EngineeringAnalysis?.Inputs??Array.Empty<EngineeringInput>()).Take(3)){var input=p;var box=new StackPanel{Width=117,Margin=new Thickness(0,0,6,0)};box.Children.Add(EngineeringWorkspaceUi.Text(input.Key+" · "+input.Unit,9.5,false,"#657D99"));box.Children.Add(Editor(input.Key,()=>J(item.EngineeringInputs,input.Key,input.Value),async value=>await ApplyInputAsync(item,input.Key,WithoutCurrency(value),item.EngineeringInputSource),true));meta.Children.Add(box);}
+var why=TenderWorkspaceUi.Button(L("Why / assumptions","السبب / الافتراضات"),()=>WhyAsync(item));why.FontSize=10.5;meta.Children.Add(why);
+var edit=TenderWorkspaceUi.Button(L("Edit fields","تحرير الحقول"),()=>EditInputsAsync(item));edit.FontSize=10.5;meta.Children.Add(edit);
+var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.ToolTip=L("Add an engineering assumption","إضافة افتراض هندسي");meta.Children.Add(add);_metadata.Children.Add(meta);
+}
+
+    private void BuildFormulaBarAutocompleteVersion(Grid grid, TenderNumericColumn column, string property)
+    {
+        grid.SizeChanged += (_, _) => LayoutFormulaAutocomplete();
+            column.WorksheetEditorReady = (editor, item) => { SpreadsheetAction(() => BreakdownSpreadsheet.PrepareForEditing(item, property)); editor.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) { e.Handled = true; UpdateFormulaAutocomplete(); } }; editor.Loaded += (_, _) => Dispatcher.BeginInvoke(editor.Focus); };
+        _boq.CurrentCellChanged += (_, _) => { Dispatcher.BeginInvoke(SyncFormula); if (IsEditing) UpdateFormulaAutocomplete(); else FormulaAutocomplete.IsOpen = false; };
+        _boq.SelectedCellsChanged += (_, e) => Dispatcher.BeginInvoke(() => { if (!IsEditing) SyncSelectionFromGrid(); });
+        _boq.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) { e.Handled = true; if (IsEditing) UpdateFormulaAutocomplete(); else FormulaAutocomplete.IsOpen = false; return; }
+            if (e.Key == Key.Escape && FormulaAutocomplete.IsOpen) { FormulaAutocomplete.IsOpen = false; e.Handled = true; return; }
+            // Tab is taken from the grid and moves between editable cells. Shift+Tab moves
+            // backward.
+            if (e.Key == Key.Tab) { e.Handled = true; MoveEditableCell(!Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)); return; }
+            if (e.Key == Key.F2) { e.Handled = true; BeginFormulaSelectionFromGrid(); return; }
+            // When the current column is numeric, a cell edit is started before the delete. The
+            // viewport is projected again afterwards so the grid shows the new rows.
+            if (e.Key == Key.Delete) { e.Handled = true; SpreadsheetAction(() => { if (_boq.CurrentColumn is TenderNumericColumn) _vm.BeginSpreadsheetCellEdit(Item); _vm.DeleteCurrentItem(); _boq.ItemsSource = new QsLineViewportProvider(_discipline, _vm, this).Project(); SyncFormula(); }); }
+        };
+        _vm.ScopeStateChanged += (_, _) => Dispatcher.BeginInvoke(SyncFormula);
+    }
 }

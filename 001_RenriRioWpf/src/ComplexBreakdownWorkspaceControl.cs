@@ -115,7 +115,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         if (row.QsViewportKind == 1)
         {
             var panel = new DockPanel { Margin = new Thickness(8, 3, 8, 3) };
-            panel.Children.Add(OrderGrip(family.Key));
+            panel.Children.Add(OrderGrip(family.Key, null));
             var selected = family.Items.Count(i => i.SelectedForRfq);
             var box = new CheckBox
             {

@@ -18,18 +18,6 @@ namespace RenriRio.Wpf;
 
 public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 {
-    private void AddReferenceEvidenceReview(Panel body, ResolvedItemPricingContext context)
-    {
-        // The section is skipped entirely when there is no reference assessment.
-        var assessment = context.ReferenceAssessment; if(assessment is null) return;
-        var panel = new StackPanel();
-        panel.Children.Add(Wrapped($"{assessment.Country} · {assessment.Region} · {assessment.Jurisdiction} · {assessment.Authority} · {assessment.Contract}","#173B61"));
-        // This notice states that reference metadata does not certify code compliance.
-        panel.Children.Add(Wrapped(L("Metadata is not a reviewed technical clause. Quantity and rate evidence are checked separately; no automatic code certification.","بيانات المرجع ليست بندًا فنيًا متحققًا منه. أدلة الكميات والأسعار مستقلة؛ لا توجد شهادة مطابقة تلقائية."),"#456483"));
-        foreach(var link in assessment.Links){panel.Children.Add(EngineeringWorkspaceUi.Text($"{link.StandardId} · {link.Edition} · {link.Component}",12,true,"#082B58"));panel.Children.Add(Wrapped($"{link.Kind} · {link.Decision} · {(link.Mandatory? "Mandatory verified basis":"No mandatory clause certified")} · {link.Basis}","#456483"));panel.Children.Add(Wrapped(link.Source+" · "+link.DocumentId+" · "+link.Review,"#456483"));}
-        foreach(var item in assessment.Review)panel.Children.Add(Wrapped(item,"#946000"));
-        body.Children.Add(new Expander{Header=L("Reference evidence / country and authority context","أدلة المراجع / الدولة والجهة المختصة"),Content=panel,Style=TenderWorkspaceUi.Style("ComplexExpander")});
-    }
 
 
     void ConfigureFamilyGrid() {
@@ -176,13 +164,4 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
     /// </summary>
     internal static IEnumerable<T> Descendants<T>(DependencyObject root) where T:DependencyObject{for(var index=0;index<VisualTreeHelper.GetChildrenCount(root);index++){var child=VisualTreeHelper.GetChild(root,index);if(child is T typed)yield return typed;foreach(var nested in Descendants<T>(child))yield return nested;}}
 
-    /// <summary>
-    /// Only the first three engineering inputs get inline editors; the rest are reached through
-    /// Edit fields. Currency text is removed before the value is applied.
-    /// </summary>
-    void BuildAssumptions(BoqItem item){var meta=new WrapPanel{Margin=new Thickness(0,4,0,3)};foreach(var p in (item.EngineeringAnalysis?.Inputs??Array.Empty<EngineeringInput>()).Take(3)){var input=p;var box=new StackPanel{Width=117,Margin=new Thickness(0,0,6,0)};box.Children.Add(EngineeringWorkspaceUi.Text(input.Key+" · "+input.Unit,9.5,false,"#657D99"));box.Children.Add(Editor(input.Key,()=>J(item.EngineeringInputs,input.Key,input.Value),async value=>await ApplyInputAsync(item,input.Key,WithoutCurrency(value),item.EngineeringInputSource),true));meta.Children.Add(box);}
-var why=TenderWorkspaceUi.Button(L("Why / assumptions","السبب / الافتراضات"),()=>WhyAsync(item));why.FontSize=10.5;meta.Children.Add(why);
-var edit=TenderWorkspaceUi.Button(L("Edit fields","تحرير الحقول"),()=>EditInputsAsync(item));edit.FontSize=10.5;meta.Children.Add(edit);
-var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.ToolTip=L("Add an engineering assumption","إضافة افتراض هندسي");meta.Children.Add(add);_metadata.Children.Add(meta);
-}
 }

@@ -37,4 +37,11 @@ public sealed partial class MainViewModel
             new TenderRateOverride(rate, Environment.UserName, DateTimeOffset.UtcNow, reason.Trim()))], "Manual final unit rate");
         return SaveStateAsync();
     }
+
+    /// <summary>Includes or excludes a source package's items from the active breakdown and exports; saved with the project.</summary>
+    internal Task SetPackageItemsIncludedAsync(IEnumerable<BoqItem> items, bool included)
+    {
+        foreach (var item in items) item.ScopePackageIncludedInExport = included;
+        return SaveStateAsync();
+    }
 }
