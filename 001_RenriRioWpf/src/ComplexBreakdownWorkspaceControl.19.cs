@@ -25,9 +25,9 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 {
  private readonly MainViewModel _vm; private readonly MepDiscipline _discipline;
  private readonly DataGrid _boq;
- private readonly Grid _layout,_detail;private readonly Border _boqSurface,_detailSurface,_railSurface;
- private readonly StackPanel _metadata,_rail,_scope,_railActions;private readonly Border _editSurface;
- private readonly TextBlock _message,_componentHeading;private readonly DataGrid _components;
+ private readonly Grid _layout=new(),_detail=new();private readonly Border _boqSurface,_detailSurface,_railSurface;
+ private readonly StackPanel _metadata=new(),_rail=new(),_scope=new(),_railActions=new();private readonly Border _editSurface=new();
+ private readonly TextBlock _message=new(),_componentHeading=new();private readonly DataGrid _components=new();
  private readonly ObservableCollection <ComplexComponentRow>_rows=new ();private readonly List<(TextBox Box,Func<string> Original)>_editors=[];private readonly List<Action>_localizeControls=[];
  private readonly Dictionary<Guid,UIElement>_draftEditors=[];private readonly HashSet<Guid>selectedFolderMembers=[];
  private readonly HashSet<string>selectedEmptyFamilies=new(StringComparer.Ordinal);
@@ -61,20 +61,20 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
  private CheckboxRangeSelection checkboxSelection =null!;
  private SourceFolderVisibilityPopup?sourceFolderPopup;
  private string?sourceFolderPopupKey;
- private readonly ComboBox sourceSelector;private readonly DockPanel sourceHeader;private readonly TextBlock sourceSummary;private Button?hiddenSourceButton;
+ private readonly ComboBox sourceSelector=new();private readonly DockPanel sourceHeader=new();private readonly TextBlock sourceSummary=new();private Button?hiddenSourceButton;
  private bool refreshingSources,sourceViewInitialized;
  private string?selectedSourcePartition;private readonly Dictionary<DataGridTextColumn,(BindingBase? Binding,bool ReadOnly)>sourceColumnBindings=new();
- private readonly TextBox _formulaText;private readonly TextBlock _cellAddress,_cellSummary;
+ private readonly TextBox _formulaText=new();private readonly TextBlock _cellAddress=new(),_cellSummary=new();
  private bool _formulaDirty,_formulaSync;private BoqItem? _formulaItem;private DataGridTextColumn? _formulaColumn;
  private Button?_formulaConfirm,_formulaCancel;
  private readonly Dictionary<DataGridTextColumn,string>_worksheetFormats=[];
- private readonly Canvas _bands;private Border?_bandClip;private TextBlock?_worksheetCount;
+ private readonly Canvas _bands=new();private Border?_bandClip;private TextBlock?_worksheetCount;
  private readonly List<(DataGridColumn Column,int Group)>_worksheetColumns=[];private readonly Dictionary<DataGridColumn,double>_worksheetFitWidths=[];
  private readonly List<(Border Element,int Group)>_costBands=[];private bool _bandsQueued;private ScrollViewer?_worksheetScroll;
  private ModernWorkspacePopup? _analysisPopup;
  private bool _openingAnalysis;
  private ScrollViewer? _analysisScroller;
- private readonly StackPanel _directSummary,_indirectSummary;
+ private readonly StackPanel _directSummary=new(),_indirectSummary=new();
  /// <summary>
  /// Only items of this control's discipline are flagged. An item is tracked as a folder member only
  /// when it is selected and the RFQ flag actually ended up set.

@@ -188,7 +188,7 @@ namespace RenriRio.Wpf
                 // Guid, even when editing.
                 var component=new EngineeringCostComponent{Id=replacesBase.IsChecked==true?existing?.Id??Guid.NewGuid():Guid.NewGuid(),Name=name.Text.Trim(),
                     Kind=replacesBase.IsChecked==true?existing?.Kind??EngineeringCostKind.Other:(EngineeringCostKind)kind.SelectedItem,
-                    Participation=EngineeringCostParticipation.IncludedInBoq,UsesBoqQuantity=basis.SelectedIndex==0,UsesAnalysisQuantity=basis.SelectedIndex==2,
+                    Participation=replacesBase.IsChecked==true?EngineeringCostParticipation.IncludedInBoq:EngineeringCostParticipation.Additional,UsesBoqQuantity=basis.SelectedIndex==0,UsesAnalysisQuantity=basis.SelectedIndex==2,
                     FixedQuantity=qty,Unit=physicalUnit.Text.Trim(),UnitRate=cost,QuantityFactor=multiplier,PriceEvidence=ManualEvidence(reference.Text),
                     AdditionalScopeReason=reason.Text.Trim(),QuantityBasis=reason.Text.Trim(),ReplacesBaseRate=replacesBase.IsChecked==true,ScopeId=scope?.Id??"",
                     Engineer=Environment.UserName,ApprovedAtUtc=DateTimeOffset.UtcNow};

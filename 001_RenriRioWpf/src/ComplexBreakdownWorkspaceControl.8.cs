@@ -122,7 +122,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         // built, so text typed after opening the panel is sent with the rate.
         var final = Editor(L("Final unit rate", "سعر الوحدة النهائي"), () => BoqMetricText(item, nameof(BoqItem.FinalUnitRate)), value => _vm.DirectFinalRateFromWorksheetAsync(item, value!, reasonBox.Text), true);
         // This starting read-only state comes from HasEnteredRate, but the refresher called below
-        // replaces it with one based on ManualRateEntryEnabled and the busy flags.
+        // replaces it with one based on the entered rate and the busy flags.
         final.FontSize = 22; final.Height = 39; final.FontWeight = FontWeights.SemiBold; final.Foreground = EngineeringWorkspaceUi.Brush("#054CFA"); final.Tag = "ManualRate"; final.IsReadOnly = !item.HasEnteredRate; _railEditors.Add(final);
         finalRatePanel.Children.Add(final); Grid.SetColumn(finalRatePanel, 4); editor.Children.Add(finalRatePanel);
         var rateMode = new StackPanel { Margin = new Thickness(0, 2, 0, 0) };
