@@ -1,60 +1,27 @@
 using RenriRio.Core.Domain;
-using RenriRio.Infrastructure.Data;
-using RenriRio.Infrastructure.Export;
-using RenriRio.Infrastructure.Persistence;
-using RenriRio.Infrastructure.Scanning;
-using RenriRio.Infrastructure.Workbooks;
-using RenriRio.Wpf.CommercialAccess;
-using RenriRio.Wpf.Services;
-using RenriRio.Wpf.ViewModels;
+using RenriRio.Core.UseCases;
 using Xunit;
 
 namespace RenriRio.Tests;
 
-public sealed class BreakdownTests : IDisposable
+public sealed partial class BreakdownTests
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "renririo-breakdown-" + Guid.NewGuid().ToString("N"));
-
-    public BreakdownTests() => Directory.CreateDirectory(_root);
-
-    public void Dispose() => Directory.Delete(_root, true);
-
     [Fact]
-    public async Task Manual_final_rate_from_the_rate_rail_needs_a_number_and_a_reason()
+    public void Component_menu_moves_components_and_duplicates_as_a_draft_that_leaves_the_rate()
     {
-        var viewModel = await CreateViewModelAsync();
-        var item = new BoqItem { Description = "Pipe 50 mm", Unit = "m", Quantity = 12m };
+        // The workspace's component menu: Duplicate as draft adds a Draft copy, Move up/down
+        // reorders through ReorderComponents, which keeps every component exactly once.
+        var item = new BoqItem { Description = "Pipe 50 mm", Unit = "m", Quantity = 10m, MaterialSupplyRate = 100m };
+        var before = item.FinalUnitRate;
+        var fittings = new EngineeringCostComponent { Name = "Fittings", Kind = EngineeringCostKind.Accessories, Unit = "Set", UnitRate = 40m, Participation = EngineeringCostParticipation.Draft, Engineer = "qs" };
+        EngineeringPriceAnalysisService.AddComponent(item, fittings);
+        EngineeringPriceAnalysisService.AddComponent(item, fittings with { Id = Guid.NewGuid(), ScopeId = "", Participation = EngineeringCostParticipation.Draft, ReplacesBaseRate = false });
 
-        await Assert.ThrowsAsync<ArgumentException>(() => viewModel.DirectFinalRateFromWorksheetAsync(item, "abc", "Supplier quote"));
-        await Assert.ThrowsAsync<ArgumentException>(() => viewModel.DirectFinalRateFromWorksheetAsync(item, "-5", "Supplier quote"));
-        await Assert.ThrowsAsync<ArgumentException>(() => viewModel.DirectFinalRateFromWorksheetAsync(item, "85.50", " "));
-        Assert.Null(item.EnteredRate);
-    }
-
-    private async Task<MainViewModel> CreateViewModelAsync()
-    {
-        // Built as App.OnStartup builds it, over a temporary storage root.
-        var storage = new AppStorageOptions(_root, Path.Combine(_root, "Data", "mep-ralvino.db"),
-            Path.Combine(_root, "Seed"), Path.Combine(_root, "Templates"));
-        var repository = new SqliteProjectRepository(storage);
-        repository.UseProject(null);
-        await repository.InitializeAsync();
-        var workbookProbe = new OpenXmlWorkbookProbeService();
-        var interaction = new WpfUserInteraction(new LocalizationService(new UserPreferencesStore(Path.Combine(_root, "user-preferences.json"))));
-        var reportExporter = new WorkbookReportExporter();
-        var quotationExporter = new QuotationTemplateExporter();
-        return new MainViewModel(
-            interaction,
-            repository,
-            workbookProbe,
-            new FileSystemPackageFileEnumerator(),
-            EmbeddedReferenceCatalog.LoadTaxonomy(),
-            EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Mechanical),
-            EmbeddedReferenceCatalog.LoadPrices(MepDiscipline.Electrical),
-            reportExporter,
-            quotationExporter,
-            new BuildingBoqExporter(workbookProbe),
-            new FullTenderPackageExporter(reportExporter, quotationExporter, workbookProbe, null),
-            commercialAccess: new CommercialAccessRuntime(new UnavailableCommercialAccessApiClient()));
+        Assert.True(before > 0);
+        Assert.Equal(before, item.FinalUnitRate);
+        var reversed = item.EngineeringAnalysis!.Components.Select(component => component.Id).Reverse().ToArray();
+        EngineeringPriceAnalysisService.ReorderComponents(item, reversed, "qs");
+        Assert.Equal(reversed, item.EngineeringAnalysis!.Components.Select(component => component.Id));
+        Assert.Throws<ArgumentException>(() => EngineeringPriceAnalysisService.ReorderComponents(item, [reversed[0]], "qs"));
     }
 }
