@@ -87,9 +87,8 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
   // group instead of combining. An empty selection yields null here.
   var selectedGroup=selectedItems.Length>0&&selectedItems.All(item=>item.CombinedPricingGroupId==selectedItems[0].CombinedPricingGroupId)?selectedItems[0].CombinedPricingGroupId:null;
   if(selectedGroup is not null){await Run(()=>_vm.TogglePricingCombinationAsync(_discipline,selectedItems));return;}
-  // The destination/pricing dialog is meaningful only for cross-package or
-  // genuinely differing pricing.  A valid same-package, same-part selection
-  // must not be rejected here; it falls through to the unified rule below.
+  // A valid same-package, same-part selection must not be rejected here; it falls through to
+  // the unified rule below.
   try{PricingCombinationCompatibility.Validate(selectedItems,true);}
   catch(PricingCombinationException exception){_vm.ReportBreakdownValidation(L(exception.Message,exception.Arabic));return;}
   // Families are built from the unfiltered discipline list so that every selected item, hidden

@@ -23,6 +23,9 @@ namespace RenriRio.Wpf;
 //   IsEditing, MoveEditableCell, BeginFormulaSelectionFromGrid, BreakdownSpreadsheet.PrepareForEditing,
 //   QsLineViewportProvider and MainViewModel.BeginSpreadsheetCellEdit/DeleteCurrentItem exist nowhere);
 //   the bar is wired to the .16 handlers (SyncFormulaIfClean, Spreadsheet_KeyDown, ...) and AttachFormulaEditor.
+// - From .19 ConfirmDirectedCombineAsync: the cross-package review branch (BoqItem.CrossPackageCombineSuggestion
+//   and MainViewModel.ReviewCrossPackageCombineAsync exist nowhere); differing pricing goes to the
+//   destination dialog there, which combines through TogglePricingCombinationAsync.
 public sealed partial class ComplexBreakdownWorkspaceControl
 {
     /// <summary>
@@ -314,5 +317,15 @@ var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.T
             if (e.Key == Key.Delete) { e.Handled = true; SpreadsheetAction(() => { if (_boq.CurrentColumn is TenderNumericColumn) _vm.BeginSpreadsheetCellEdit(Item); _vm.DeleteCurrentItem(); _boq.ItemsSource = new QsLineViewportProvider(_discipline, _vm, this).Project(); SyncFormula(); }); }
         };
         _vm.ScopeStateChanged += (_, _) => Dispatcher.BeginInvoke(SyncFormula);
+    }
+
+    private async Task ConfirmDirectedCombineCrossPackageVersionAsync(BoqItem[] selectedItems)
+    {
+  if(selectedItems.Length>=2&&(selectedItems.Any(i=>i.CrossPackageCombineSuggestion is not null)
+   ||selectedItems.Select(PricingCombinationCompatibility.Description).Distinct().Take(2).Count()>1))
+  {
+   await Run(()=>_vm.ReviewCrossPackageCombineAsync());
+   return;
+  }
     }
 }
