@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using RenriRio.Core.Analysis;
 using RenriRio.Core.Domain;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Wpf.CommercialAccess;
@@ -170,7 +171,7 @@ public sealed class CompanyTemplateAdvancedWindow : Window
         fields.ItemsSource = new[] { "Description", "Unit", "Quantity", "ItemCode", "Size", "DirectCost", "FinalRate", "Block", "Component area", "Component description", "Component unit", "Component quantity", "Component rate", "Component amount", "Horizontal cost column" };
         fields.SelectedIndex = 0; Field<string>(fields);
         LocalizationService.LocalizeChoicePresentation(fields);
-        buckets.ItemsSource = new[] { "All", nameof(DirectCostBucket.Material), nameof(DirectCostBucket.Accessories), nameof(DirectCostBucket.InstallationLabour), nameof(DirectCostBucket.Equipment), nameof(DirectCostBucket.TestingCommissioning) };
+        buckets.ItemsSource = new[] { "All", nameof(ComponentCostBucket.Material), nameof(ComponentCostBucket.Accessories), nameof(ComponentCostBucket.InstallationLabour), nameof(ComponentCostBucket.Equipment), nameof(ComponentCostBucket.TestingCommissioning) };
         buckets.SelectedIndex = 0; Field<string>(buckets);
         LocalizationService.LocalizeChoicePresentation(buckets);
         Add("Assign selection", Assign);

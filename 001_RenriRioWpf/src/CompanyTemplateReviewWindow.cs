@@ -1,5 +1,6 @@
 namespace RenriRio.Wpf;
 
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -210,7 +211,7 @@ public sealed class CompanyTemplateReviewWindow : Window
         try { await action(); }
         catch (Exception ex)
         {
-            Surface.MessageBox.Show(LocalizationService.Ui("Company Analysis Structure") + " - " + ex.Message, "MEP RalviNo", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(LocalizationService.Ui("Company Analysis Structure") + " - " + ex.Message, "MEP RalviNo", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 }

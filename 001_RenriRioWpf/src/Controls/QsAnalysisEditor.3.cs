@@ -36,61 +36,7 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
     var installRef = Field(panel, L("Installation contract / other BOQ reference", "مرجع عقد التركيب أو البند الآخر"), resource.Installation.Reference);
     var error = Text("", 12); panel.Children.Add(error);
     PanelActions(panel, L("Save resource and return", "حفظ المورد والعودة"), () =>
-    {
-      var parsedAllocations = new List<ElectricalAllocation>();
-      string? entryError = null;
-      decimal parallelCount = 0, measuredSlack = 0, pullingAllowance = 0, wasteFraction = 0, accessoryCount = 0;
-      // Blank allocation text saves an empty list, not an error. Empty comma parts are dropped, so
-      // "G1=1,,G2=0" still gives two entries.
-      if (!string.IsNullOrWhiteSpace(allocations.Text))
-      {
-        foreach (var part in allocations.Text.Split(',', StringSplitOptions.RemoveEmptyEntries))
-        {
-          // The split is limited to two parts, so the group ID is everything before the first '='.
-          // A part with no '=' stops parsing with Fgr002. Shares are parsed here but their total
-          // is not checked, so "G1=0.6,G2=0.6" is accepted.
-          var pair = part.Split('=', 2, StringSplitOptions.TrimEntries);
-          if (pair.Length != 2 || !NumberOk(pair[1])
-            || !decimal.TryParse(pair[1], NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var share))
-          { entryError = ElectricalAllocation.Fgr002; break; }
-          parsedAllocations.Add(new ElectricalAllocation(pair[0], share));
-        }
-      }
-      // Allocation errors are checked first, and an allocation error is never replaced by this
-      // quantity message. The invariant culture means "1,5" is read as 15 through AllowThousands,
-      // not as one and a half.
-      if (entryError is null && (!decimal.TryParse(runs.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parallelCount)
-        || !decimal.TryParse(slack.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out measuredSlack)
-        || !decimal.TryParse(pulling.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out pullingAllowance)
-        || !decimal.TryParse(waste.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out wasteFraction)
-        || !decimal.TryParse(count.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out accessoryCount)
-        || !NumberOk(runs.Text) || !NumberOk(slack.Text) || !NumberOk(pulling.Text) || !NumberOk(waste.Text)
-        || !NumberOk(count.Text) || !NumberOk(cores.Text)
-        || !(measuredSlack >= 0 && measuredSlack <= 1000 && pullingAllowance >= 0 && pullingAllowance <= 1000 && wasteFraction >= 0 && wasteFraction <= .25m
-          && accessoryCount >= 0 && accessoryCount <= 100 && parallelCount >= 0)))
-        entryError = L("Enter non-negative quantities, conservative allowances/wastage and a structured allocation.", "ذ ذر€ذ¬ذ ذ°ذ+ذ? ذ ذر€ذ?ذ ذ¬ذ ذ ذ ذ ذر€ذ?ذ ذ?ذ<ذ ذ°ذ ذ أ· ذ أ³ذ ذ ذ أ· ذ ذر€ذ ذر€ذ ذر€ذ ذ ذ ذ ۰ذ ذ ذ ذ¢ ذ ذ  نذ ¬ذذ ذ ذ أ·ذ ذر€ذ أ¢ ذ ذ ذ¢ذ ذر€ذ ذر€ذ ذ ذ ذ ذ أ·ذ ذ ذ ذ ذ°ذ½ذ ذ ذ½ذ ذ¹ذذ£ذ ذ¢ذ ذ°ذ½ذ ذ¢ذ ذر؛ذذ ذ ذ ذ ذ أ· ذ ذر€ذ ذ°ذ?ذ¬ذ أ· ذ ذ ذ أ· ذ«ذ ذ ذ°ذ ذ ذر€ذ ذ ذ ذ ر«ذ«ذ ذ«ذ ذ ذ ذ أ·/ذ ذ ذ ذر€ذ 0.25.");
-      if (entryError is null)
-      {
-        // Removal uses the old ID and the record added below uses the edited ID. For a new
-        // resource the ID stays editable, and any existing resource with the same ID is replaced
-        // rather than duplicated.
-        edit.Resources.RemoveAll(r => r.Id == resource.Id);
-        edit.Resources.Add(resource with {
-          Id = id.Text.Trim(),
-          Material = material.Text.Trim(), Kind = (ElectricalResourceKind)kind.SelectedIndex,
-          CircuitId = circuit.Text.Trim(), Role = role.Text.Trim(), CoreCount = cores.Text.Trim(),
-          ParallelCount = parallelCount, RouteIds = routes.Text.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries),
-          SlackM = measuredSlack, PullingAllowanceM = pullingAllowance, WasteFraction = wasteFraction,
-          AllowancesAlreadyMeasured = measured.IsChecked == true, ActualCount = accessoryCount,
-          AllowanceReference = evidence.Text.Trim(), Allocations = parsedAllocations,
-          Supply = new ElectricalResponsibilityEntry((ElectricalResponsibility)supply.SelectedIndex, supplyRef.Text.Trim()),
-          Installation = new ElectricalResponsibilityEntry((ElectricalResponsibility)install.SelectedIndex, installRef.Text.Trim())
-        });
-        CloseOverlay();
-        Render();
-      }
-      else error.Text = entryError;
-    });
+      SaveElectricalResource(edit, resource, exists, id, material, kind, circuit, role, cores, runs, routes, slack, pulling, waste, count, measured, evidence, allocations, supply, supplyRef, install, installRef, error));
   }
 
   private void AddMechanicalMethod(Panel panel)
@@ -127,7 +73,7 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
         item.PricingContextOverrides.RemoveAll(o => o.Field == "MechanicalEnvironment");
         item.PricingContextOverrides.Add(new RenriRio.Core.PricingIntelligence.EngineerContextOverride(
           "MechanicalEnvironment", environment.Id, Environment.UserName, DateTimeOffset.UtcNow, reference.Text.Trim())
-          { SourceFingerprint = MechanicalCostCatalog.SourceFingerprint(item) });
+          { SourceFingerprint = FamilyResolution.SourceFingerprint(item) });
         CloseOverlay(); Render();
       });
     }, false));
@@ -150,7 +96,7 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
           // failed reload be rolled back and let the old inputs be carried into the new template.
           var old = Mode; var oldBuild = buildUp!; var oldOverrides = item.PricingContextOverrides.ToList();
           item.PricingContextOverrides.RemoveAll(o=>o.Field=="MechanicalJoining");
-          item.PricingContextOverrides.Add(new RenriRio.Core.PricingIntelligence.EngineerContextOverride("MechanicalJoining", joining, Environment.UserName, DateTimeOffset.UtcNow, reference.Text.Trim()){ SourceFingerprint = MechanicalCostCatalog.SourceFingerprint(item) });
+          item.PricingContextOverrides.Add(new RenriRio.Core.PricingIntelligence.EngineerContextOverride("MechanicalJoining", joining, Environment.UserName, DateTimeOffset.UtcNow, reference.Text.Trim()){ SourceFingerprint = FamilyResolution.SourceFingerprint(item) });
           var scope = buildUp!.Scope;
           // The current scope's mode is removed before reloading. After the load, its presence
           // shows that the new joining method produced a valid mode.

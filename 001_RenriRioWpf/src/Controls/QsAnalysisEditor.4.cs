@@ -19,19 +19,17 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
 {
     private void AddSupplierQuotations(Panel panel)
     {
-        // These are RFQ items whose selected quotation id, plain or structured, equals this item's
-        // id.
+        // These are RFQ items that request this BOQ item.
         var rfqIds = vm.State.Rfqs.SelectMany(x => x.Items)
-            .Where(x => x.SelectedQuotationId == item.Id || x.SelectedStructuredQuotationId == item.Id)
+            .Where(x => x.BoqItemIds.Contains(item.Id))
             .Select(x => x.Id).ToHashSet();
         // RFQ items that already had a quotation rate applied to this BOQ item are added, so their
         // quotation lines stay listed.
         rfqIds.UnionWith(vm.State.QuotationRateApplications.Where(x =>
             x.BoqItemId.Equals(item.Id)).Select(x => x.RfqItemId));
-        // A line qualifies when it links to this item directly or through one of those RFQ items.
-        // One quotation can therefore contribute several options.
-        var options = vm.State.SupplierQuotations.SelectMany(q => q.Lines.Where(l =>
-            l.LinkedBoqItemId.Equals(item.Id) || (l.RfqItemId is { } rfq && rfqIds.Contains(rfq)))
+        // A line qualifies when it answers one of those RFQ items. One quotation can therefore
+        // contribute several options.
+        var options = vm.State.SupplierQuotations.SelectMany(q => q.Lines.Where(l => rfqIds.Contains(l.RfqItemId))
             .Select(l => (quote: q, line: l))).ToArray();
         if (options.Length == 0)
         {
@@ -50,40 +48,8 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
             stack.Children.Add(Text(option.quote.Validity+" · "+option.quote.DeliveryBasis+" · "+option.line.Remarks+" · "+
                 option.line.TechnicalDeviation+" · "+option.line.CommercialDeviation,12,false));
             AddSourceLink(stack,option.quote.OriginalFilePath);
-            var choice = new ComboBox { MinHeight = 34, Margin=new Thickness(0,10,0,8) };
-            // Only mode entries whose asset class takes a quotation input are offered as targets.
-            foreach (var entry in Mode.Entries.Where(e=>AssetClasses.TryGet(e.AssetClassId)?.InputType==EconomicInputType.Quotation))
-                choice.Items.Add(new ComboBoxItem{Content = entry.Label.Display(arabic ? "ar":"en"),Tag=entry.Id});
-            choice.SelectedIndex = 0;
-            stack.Children.Add(choice);
-            var quoteScope = new ComboBox { MinHeight=34,Margin=new Thickness(0,6,0,6) };
-            foreach (var value in new[] { (UnitRateCostScope.Supply,L("Supply quotation","عرض توريد")),
-                (UnitRateCostScope.Installation,L("Installation quotation","عرض تركيب")),
-                (UnitRateCostScope.Combined,L("Combined supply and installation quotation","عرض توريد وتركيب شامل")) })
-                quoteScope.Items.Add(new ComboBoxItem{Content=value.Item2,Tag=value.Item1});
-            stack.Children.Add(Text(L("Select the actual quoted scope","حدد نطاق عرض السعر الفعلي"),12,false));
-            stack.Children.Add(quoteScope);
-            var verified = new CheckBox { Content = Text(L("I verified the quotation validity, inclusions and VAT-exclusive basis.","راجعت صلاحية العرض والمشمولات وأساس السعر بدون الضريبة."),12,false), Margin=new Thickness(0,6,0,6) };
-            stack.Children.Add(verified);
-            stack.Children.Add(Button(L("Use quotation rate","استخدام سعر العرض"),()=>
-            {
-                // Nothing is applied unless the verification box is ticked and both a target entry
-                // and a quoted scope are chosen. The scope box has no default, so the user must
-                // pick one.
-                if (!verified.IsChecked==true || choice.SelectedItem is not ComboBoxItem { Tag: Guid id } ||
-                    quoteScope.SelectedItem is not ComboBoxItem { Tag: UnitRateCostScope costScope }) return;
-                // The mode before the change is kept so the diagnostic can compare the before and
-                // after states.
-                var old = Mode;
-                var selected = option.line.EffectiveNormalizedRate;
-                // The modes dictionary is copied and reassigned through a record "with"
-                // expression, so the previous build-up object is never mutated in place.
-                buildUp = buildUp with { Modes = new Dictionary<string,UnitRateMode>(buildUp.Modes)
-                    { [Scope] = ApplyAsset(Mode,id,selected,vm.State.PricingCurrency,true,option.quote.SourceReference+"; "+option.line.SourceAnchor,
-                        "engineer-verified-supplier-quotation",foreignReference:option.line.SourceCurrency>0?option.line.SourceCurrency+" "+option.line.SourceCurrency:null,
-                        transformationBasis:"Normalized by supplier unit, quantity, time, VAT treatment, scope and delivery basis.",costScope:costScope) } };
-                CloseOverlay(); UpdateActionState(); Render();if(vm.Developer.IsDeveloperModeEnabled)Diagnostic(L("Supply-and-install rate transformed","تحويل السعر من توريد وتركيب"),old,buildUp.Modes[Scope]);
-            }));
+            // Verifying the quotation, choosing the component and the quoted scope happen in OpenQuote.
+            stack.Children.Add(Button(L("Use quotation rate","استخدام سعر العرض"),()=>OpenQuote(option.quote,option.line)));
             panel.Children.Add(Card(stack,"#FFFFFF"));
         }
     }

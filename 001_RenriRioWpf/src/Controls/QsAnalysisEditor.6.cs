@@ -8,6 +8,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using RenriRio.Core.Analysis;
+using RenriRio.Core.Classification;
 using RenriRio.Core.Domain;
 using RenriRio.Wpf.ViewModels;
 
@@ -77,11 +78,11 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
         // is applied to the duplicate-assignment check below.
         foreach (UnitRateCostEntry entry in Mode.Entries.Where(e => UnitRateScopePolicy.Eligible(buildUp.Scope, e)))
         {
-            string use = arabic ? entry.DisplayNameAr : entry.PathAr;
-            string matching = string.Equals(UnitPolicy.NormalizeForMatch(entry.LineKey), UnitPolicy.NormalizeForMatch(line.Unit), StringComparison.OrdinalIgnoreCase)
+            string use = entry.Basis.Display(arabic ? "ar" : "en");
+            string matching = string.Equals(CostTechnicalNormalizer.NormalizeUnit(entry.DetailUnit), CostTechnicalNormalizer.NormalizeUnit(line.Unit), StringComparison.OrdinalIgnoreCase)
                 ? L("Quantity will be converted.", "سيتم حساب الكمية الإجمالية.")
                 : L("Quantity and unit required.", "أدخل الكمية والوحدة.");
-            choice.Items.Add(new ComboBoxItem { Content = $"{use} · {(arabic ? entry.Label.Arabic : entry.Label.English)} · {matching}", Tag = entry.Id });
+            choice.Items.Add(new ComboBoxItem { Content = $"{use} · {entry.Label.Display(arabic ? "ar" : "en")} · {matching}", Tag = entry.Id });
         }
         // With no eligible component the list stays empty and the method ends with an error
         // message after the panel is built.
@@ -89,11 +90,9 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
         p.Children.Add(choice);
         ComboBox quoteScope = Combo();
         foreach (UnitRateCostScope candidate in Enum.GetValues<UnitRateCostScope>())
-            quoteScope.Items.Add(new ComboBoxItem { Content = BuildUpEditor.ScopeName(candidate, arabic), Tag = candidate });
-        CostPriceQuoteScope fingerprint = Classifier.FingerprintScope(line, _workspace.State.KnowledgeBase.SourcePolicies);
-        // Preselects the first scope the fingerprint suggests, falling back to the first enum
-        // value when none match.
-        quoteScope.SelectedItem = quoteScope.Items.OfType<ComboBoxItem>().FirstOrDefault(i => fingerprint.ScopeOptions.Contains((UnitRateCostScope)i.Tag)) ?? quoteScope.Items[0];
+            quoteScope.Items.Add(new ComboBoxItem { Content = ScopeLabel(candidate), Tag = candidate });
+        // Preselects the first scope; the estimator confirms the scope the quotation actually covers.
+        quoteScope.SelectedItem = quoteScope.Items[0];
         p.Children.Add(Text(L("Quotation covers", "يغطي عرض السعر"), 12));
         p.Children.Add(quoteScope);
         PanelActions(p, L("Use rate", "استخدام السعر"), () =>
@@ -192,4 +191,12 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
             return;
         }
     }
+
+    private string ScopeLabel(UnitRateCostScope scope) => scope switch
+    {
+        UnitRateCostScope.Supply => L("Supply", "توريد"),
+        UnitRateCostScope.Installation => L("Installation", "تركيب"),
+        UnitRateCostScope.Combined => L("Combined supply and installation", "توريد وتركيب شامل"),
+        _ => L("Unspecified", "غير محدد")
+    };
 }

@@ -265,7 +265,7 @@ internal sealed partial class QsAnalysisEditor
         var error = Text("", 12); panel.Children.Add(error);
         var rowActions = new WrapPanel();
         rowActions.Children.Add(Button(L("Add resource", "إضافة مورد"), () =>
-            edit.Resources.Add(new ElectricalRouteResource(ElectricalResourceKind.ConductorOrTrunking, "", "C1", 1, 0)), false));
+            OpenElectricalRouteResource(edit, new ElectricalRouteResource { Kind = ElectricalResourceKind.ConductorOrTrunking, CircuitId = "C1" }, false), false));
         rowActions.Children.Add(Button(L("Edit selected", "تعديل المحدد"), () =>
         {
             // The resource grid takes priority; otherwise the first selected row in the point
@@ -273,8 +273,9 @@ internal sealed partial class QsAnalysisEditor
             var selected = resources.SelectedItem ?? grids.Select(g => g.SelectedItem).OfType<object>().FirstOrDefault();
             // Writing a `with { }` copy back at the same index raises a replace notification, so
             // the grid re-reads and revalidates that row.
-            if (selected is ElectricalCircuitRow r) edit.Circuits[edit.Circuits.IndexOf(r)] = r with { };
-            else if (selected is ElectricalSegmentRow s) edit.Routes[edit.Routes.IndexOf(s)] = s with { };
+            if (selected is ElectricalCircuitRow r) edit.Circuits[edit.Circuits.IndexOf(r)] = r;
+            else if (selected is ElectricalSegmentRow s) edit.Routes[edit.Routes.IndexOf(s)] = s;
+            else if (selected is ElectricalRouteResource res) OpenElectricalRouteResource(edit, res, true);
             else error.Text = L("Select a row to validate and revise it.", "حدد صفًا للتحقق منه وتعديله.");
         }, false));
         rowActions.Children.Add(Button(L("Remove selected", "حذف المحدد"), () =>
@@ -290,57 +291,17 @@ internal sealed partial class QsAnalysisEditor
         var result = Text("", 12); panel.Children.Add(result);
         panel.Children.Add(Button(L("Check quantities and allocations", "فحص الكميات والتوزيع"), () =>
         {
-            // The reference must be non-blank; it may be numeric or a text reference.
-            if (!double.TryParse(reference.Text, out _) && reference.Text.Trim().Length == 0)
-            { error.Text = L("Enter the wire-length / route-length reference quantity.", "أدخل كمية الطول للسلك أو طول المسار."); result.Text = ""; return; }
-            List<ElectricalPointGroup> groups;
-            List<ElectricalCircuit> circuits;
-            List<ElectricalRouteSegment> segmentsToUse;
-            List<ElectricalRouteResource> resourcesToUse;
+            // The network arithmetic and its review list come from the route take-off evaluation;
+            // a structural fault is reported as the row error.
             try
             {
-                // Point counts are held as text, so a non-integer count raises
-                // InvalidDataException and is reported as a row error instead of crashing.
-                var toInt = (string t, string label) => int.TryParse(t.Trim(), out var v) ? v :
-                    throw new InvalidDataException(label);
-                groups = edit.Groups.Select(g => new ElectricalPointGroup(g.Id.Trim(), g.Name.Trim(), g.Unit.Trim(), g.Quantity,
-                    toInt(g.Points, "bad points"), g.Building.Trim(), g.Floor.Trim(), g.Zone.Trim())).ToList();
-                circuits = edit.Circuits.Select(c => new ElectricalCircuit(c.Id.Trim(), c.Origin.Trim(), c.Topology, ElectricalIds(c.Nodes), c.Reference.Trim())).ToList();
-                segmentsToUse = edit.Routes.Select(r => new ElectricalRouteSegment(r.Id.Trim(), r.From.Trim(), r.To.Trim(), r.Horizontal, r.Vertical, r.Basis, r.Reference.Trim())).ToList();
-                resourcesToUse = edit.Resources.Select(r => r with { Id = r.Id.Trim(), Material = r.Material.Trim(), CircuitId = r.CircuitId.Trim() }).ToList();
+                var network = ElectricalNetwork(edit);
+                var evaluated = ElectricalLengthAnalysis.Evaluate(network);
+                error.Text = string.Join(Environment.NewLine, evaluated.Reviews);
+                result.Text = string.Join(Environment.NewLine, evaluated.Quantities.Select(q => ElectricalQuantityText(network, q)).Prepend(evaluated.Status));
             }
-            catch (Exception ex) when (ex is FormatException or OverflowException or InvalidDataException)
-            { error.Text = L("Check row values and whole-number allocations.", "راجع قيم الصفوف والتوزيعات بالأعداد الصحيحة."); result.Text = ""; return; }
-            // A blank network id gets a new "LEN-" id made from the first 8 hex characters of a
-            // GUID, in upper case.
-            var parsed = new ElectricalLengthNetwork(edit.Network.Id.Trim() is { Length: > 0 } id ? id : "LEN-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant(),
-                groups.ToArray(), circuits.ToArray(), segmentsToUse.ToArray(), resourcesToUse, edit.Network.Alignments);
-            var binding = new ElectricalLengthBinding(parsed, ElectricalSelected<ElectricalMeasurement>(measurement), selectedGroup.Text.Trim(), reference.Text.Trim());
-            var validation = ElectricalLengthValidator.Validate(binding);
-            if (!validation.Valid) { error.Text = string.Join(Environment.NewLine, validation.Issues.Select(i => i.Message.Display(arabic ? "ar" : "en"))); result.Text = ""; return; }
-            // The first measurement option is linear wire, which sums conductor length plus slack
-            // and termination for the bound circuit. Any other option takes the plain route
-            // length.
-            var quantityFormula = measurement.SelectedIndex == 0
-                ? parsed.Circuits.Where(c => c.Id == binding.CircuitId)
-                    .Sum(c => ElectricalRouteModel.ConductorLengths(c, parsed.Routes).Single().LengthM + c.SlackM + c.TerminationM)
-                : ElectricalRouteModel.RouteLength(parsed.Routes);
-            // A numeric reference must agree with the computed quantity to within 0.005 m; a text
-            // reference skips this comparison.
-            if (decimal.TryParse(reference.Text.Trim(), out var referenceQuantity) && Math.Abs(referenceQuantity - quantityFormula) > 0.005m)
-            { error.Text = string.Format(L("Quantity breakdown is {0}, but the BOQ reference is {1}.", "تفصيل الكمية {0}، بينما مرجع المقايسة {1}."), quantityFormula.ToString("N3"), referenceQuantity.ToString("N3")); result.Text = ""; return; }
-            foreach (var row in parsed.Resources.Where(r => r.Kind == ElectricalResourceKind.ConductorOrTrunking))
-            {
-                // For linear wire, each conductor row must equal its ceiling of install length
-                // plus slack, termination and procurement-only allocated length. For example, 42.3
-                // m of conductor with 1.5 m slack, 0.4 m termination and 2.1 m waste gives
-                // ceiling(46.3), which is 47.
-                var quantity = Math.Ceiling(ElectricalRouteModel.ConductorLengths(parsed.Circuits.Single(c => c.Id == row.CircuitId), parsed.Routes).Single().LengthM + parsed.Circuits.Single(c => c.Id == row.CircuitId).SlackM + parsed.Circuits.Single(c => c.Id == row.CircuitId).TerminationM
-                    + ElectricalRouteModel.AllocateLength(new(NetworkId: parsed.Id, binding.GroupId, row.GroupId, row.CircuitId, ElectricalAllocationPurpose.ProcurementOnly, row.ProcurementWastePercent), ElectricalRouteModel.ConductorLengths(parsed.Circuits.Single(c => c.Id == row.CircuitId), parsed.Routes)).ProcurementLengthM);
-                if (binding.Measurement == ElectricalMeasurement.LinearWire && quantity != Math.Ceiling(row.QuantityM))
-                { error.Text = string.Format(L("Install + procurement wire for “{0}” equals {1:N3}, not {2:N3}.", "كمية تركيب وتوريد السلك «{0}» تساوي {1:N3}، لا {2:N3}."), row.Material, quantity, row.QuantityM); result.Text = ""; return; }
-            }
-            result.Text = L("Quantities and allocations are valid.", "الكميات والتوزيعات صحيحة.");
+            catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or KeyNotFoundException or DivideByZeroException)
+            { error.Text = ex.Message; result.Text = ""; }
         }, false));
         panel.Children.Add(Text(L("Supply and installation allocations are independent. Procurement waste does not increase installation length. Update all affected saved items when changing a shared network.",
             "توزيع التوريد مستقل عن التركيب. لا يضاف هالك الشراء إلى طول التنفيذ. حدّث البنود المحفوظة المتأثرة عند تغيير شبكة مشتركة."), 12));
@@ -349,110 +310,24 @@ internal sealed partial class QsAnalysisEditor
         // action to reopen this panel.
         PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () =>
         {
-            const string marker = "electrical-length:v1 ";
-            // Removes earlier serialized bindings from the notes so only one marker line,
-            // rewritten below, remains.
-            var existing = (Mode.SourceTemplate.ComputeNotes ?? "").Replace(marker, "");
-            var notes = string.Join(Environment.NewLine, existing.Split(Environment.NewLine)
-                .Where(l => !l.StartsWith("[electrical-length]") && !l.StartsWith(marker)));
-            var binding = new ElectricalLengthBinding(
-                new ElectricalLengthNetwork(edit.Network.Id.Trim() is { Length: > 0 } id ? id : "LEN-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant(),
-                    edit.Groups.Select(g => new ElectricalPointGroup(g.Id.Trim(), g.Name.Trim(), g.Unit.Trim(), g.Quantity,
-                        int.TryParse(g.Points.Trim(), out var p) ? p : -1,
-                        g.Building.Trim(), g.Floor.Trim(), g.Zone.Trim())).ToArray(),
-                    edit.Circuits.Select(c => new ElectricalCircuit(c.Id.Trim(), c.Origin.Trim(), c.Topology, ElectricalIds(c.Nodes), c.Reference.Trim())).ToArray(),
-                    edit.Routes.Select(r => new ElectricalRouteSegment(r.Id.Trim(), r.From.Trim(), r.To.Trim(), r.Horizontal, r.Vertical, r.Basis, r.Reference.Trim())).ToArray(),
-                    edit.Resources.Select(r => r with { Id = r.Id.Trim(), Material = r.Material.Trim(), CircuitId = r.CircuitId.Trim() }).ToList(), edit.Network.Alignments),
-                ElectricalSelected<ElectricalMeasurement>(measurement), selectedGroup.Text.Trim(), reference.Text.Trim());
-            var validation = ElectricalLengthValidator.Validate(binding);
-            if (!validation.Valid)
-            {
-                error.Text = string.Join(Environment.NewLine, validation.Issues.Select(i => i.Message.Display(arabic ? "ar" : "en")));
-                result.Text = "";
-                PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
-                return;
-            }
-            var quantityFormula = measurement.SelectedIndex == 0
-                ? binding.Network.Circuits.Where(c => c.Id == binding.CircuitId)
-                    .Sum(c => ElectricalRouteModel.ConductorLengths(c, binding.Network.Routes).Single().LengthM + c.SlackM + c.TerminationM)
-                : ElectricalRouteModel.RouteLength(binding.Network.Routes);
-            if (decimal.TryParse(reference.Text.Trim(), out var referenceQuantity) && Math.Abs(referenceQuantity - quantityFormula) > 0.005m)
-            {
-                error.Text = string.Format(L("Quantity breakdown is {0}, but the BOQ reference is {1}.", "تفصيل الكمية {0}، بينما مرجع المقايسة {1}."), quantityFormula.ToString("N3"), referenceQuantity.ToString("N3"));
-                result.Text = "";
-                PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
-                return;
-            }
-            for (var i = 0; i < binding.Network.Groups.Length; i++)
-            {
-                var m = binding.Network.Groups[i];
-                if (!int.TryParse(edit.Groups[i].Points.Trim(), out _))
-                {
-                    error.Text = L("Enter a whole-number physical point count for each group.", "أدخل عدد نقاط فعلي صحيح لكل مجموعة.");
-                    result.Text = "";
-                    PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
-                    return;
-                }
-                // The allocated group must carry exactly this item's unit, ignoring case, and its
-                // quantity, because it is the denominator of the per-unit rate.
-                if (m.Id == binding.GroupId &&
-                    (!string.Equals(m.BoqUnit, item.Unit.Trim(), StringComparison.OrdinalIgnoreCase) ||
-                    m.BoqQuantity != item.Quantity))
-                {
-                    error.Text = L(
-                        "The selected group denominator must exactly match this BOQ item. Edit the item quantity and unit first, then save the network.",
-                        "يجب أن يطابق مقام المجموعة المحددة هذا البند تمامًا. عدّل كمية البند ووحدته أولًا ثم احفظ الشبكة.");
-                    result.Text = "";
-                    PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
-                    return;
-                }
-            }
-            // Circuits that start from more than one distinct origin are rejected, so each network
-            // has a single source.
-            if (binding.Network.Circuits.Select(c => c.Origin).Distinct().Count() > 1)
-            {
-                error.Text = L(
-                    "Keep the project graph single-origin. Split unrelated sources into separate BOQ items/networks.",
-                    "حافظ على مخطط مشروع بمنبع واحد. افصل المنابع غير المرتبطة إلى بنود/شبكات منفصلة.");
-                result.Text = "";
-                PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
-                return;
-            }
-            // Conductor and trunking rows are listed first, then termination and splice rows with
-            // a suffix on their material name.
-            var labels = binding.Network.Resources.Where(r => r.Kind == ElectricalResourceKind.ConductorOrTrunking)
-                .Select(r => new AnalysisMaterialResource(r.Id, r.Material,
-                    r.LabelEn, r.LabelAr,
-                    r.Unit, r.Evidence, r.PriceBasisDate, Environment.UserName, DateTimeOffset.UtcNow, r.PriceReference))
-                .Concat(binding.Network.Resources.Where(r => r.Kind == ElectricalResourceKind.TerminationOrSplice)
-                    .Select(r => new AnalysisMaterialResource(r.Id, r.Material + " (terminations / splices / transitions)",
-                        r.LabelEn, r.LabelAr,
-                        r.Unit, r.Evidence, r.PriceBasisDate, Environment.UserName, DateTimeOffset.UtcNow, r.PriceReference)))
-                .ToList();
-            SetTemplate(Mode.SourceTemplate with
-            {
-                Name = edit.Network.Id, NameAr = edit.Network.Id, Inputs = ["Referenced wire / route length quantity", "Reference quantity (m)"], InputsAr = ["طول السلك أو المسار المرجعي", "الكمية المرجعية (م)"],
-                Drivers = [new AnalysisDriver("B2", L("Electrical length", "الطول الكهربائي"), L("Referenced wire or route length quantity", "طول السلك أو المسار المرجعي"), "m", decimal.TryParse(reference.Text, out var defaultQty) ? defaultQty : 0, 0, bool.TryParse(item.TakeoffLocked, out var locked) && locked, Locked: locked)],
-                CellLabels = new Dictionary<string, string> { ["B2"] = "Electrical length" }, CellLabelsAr = new Dictionary<string, string> { ["B2"] = "الطول الكهربائي" },
-                Components = labels,
-                ComputeNotes = notes + Environment.NewLine + marker + System.Text.Json.JsonSerializer.Serialize(binding),
-                ElectricalLength = binding,
-            });
-            PersistHistoryState(L("Electrical length network was changed.", "تم تغيير شبكة الأطوال الكهربائية."));
-            // B2 is set to the computed length, not the reference text. Include and exclude
-            // choices made against the previous network carry over by procurement resource id; an
-            // excluded id is stored under a "-" prefix.
-            var inputs = new Dictionary<string, decimal> { ["B2"] = quantityFormula };
-            if (Mode.SourceTemplate.ElectricalLength is not null && Mode.SourceInputs is not null)
-                foreach (var old in Mode.SourceTemplate.ElectricalLength.Network.Resources)
-                    if (QsAnalysisIdentity.ElectricalProcurementResourceId(edit.Network.Id, old.Id) is { } resourceId)
-                    {
-                        if (Mode.SourceInputs.IncludedResourceIds.Contains(resourceId)) inputs[resourceId] = 1;
-                        if (Mode.SourceInputs.ExcludedResourceIds.Contains(resourceId)) inputs["-" + resourceId] = 1;
-                    }
-            var mode = UnitRateBuildUpService.UseQuantityInputs(Mode, inputs, binding.GroupId, vm.State.PricingCurrency);
-            buildUp = buildUp with { Modes = new Dictionary<string, UnitRateMode>(buildUp.Modes) { [buildUp.Scope] = mode } };
-            AutoSaveProjectState(); CloseOverlay(); Render();
+            // A rejected measurement keeps the edit, so the panel can be corrected and saved again.
+            edit.Measurement = ElectricalSelected<ElectricalMeasurement>(measurement);
+            edit.Reference = reference.Text.Trim();
+            edit.Group = selectedGroup.Text.Trim();
+            try { ApplyElectricalLengths(edit, () => ElectricalNetwork(edit)); }
+            catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or KeyNotFoundException or DivideByZeroException)
+            { error.Text = ex.Message; result.Text = ""; }
         });
     }
+
+    /// <summary>The network the edited rows describe, under the edit's network id and reference.</summary>
+    private static ElectricalLengthNetwork ElectricalNetwork(ElectricalLengthEdit edit) => edit.Network with
+    {
+        Reference = edit.Reference,
+        Engineer = Environment.UserName,
+        Groups = [.. edit.Groups.Select(g => new ElectricalPointGroup(g.Id.Trim(), g.Name.Trim(), g.Unit.Trim(), g.Quantity, g.Points, g.Building.Trim(), g.Floor.Trim(), g.Zone.Trim()))],
+        Circuits = [.. edit.Circuits.Select(c => new ElectricalCircuit(c.Id.Trim(), c.Origin.Trim(), c.Topology, ElectricalIds(c.Nodes), c.Reference.Trim()))],
+        Routes = [.. edit.Routes.Select(r => new ElectricalRouteSegment(r.Id.Trim(), r.From.Trim(), r.To.Trim(), r.Horizontal, r.Vertical, r.Basis, r.Reference.Trim()))],
+        Resources = [.. edit.Resources]
+    };
 }

@@ -33,7 +33,8 @@ internal sealed partial class QsAnalysisEditor
     private readonly Grid root = new();
     private readonly StackPanel body = new() { Margin = new Thickness(16) };
     private readonly Border overlay = new() { Background = new SolidColorBrush(Color.FromArgb(230, 255, 255, 255)), Visibility = Visibility.Collapsed };
-    private readonly TextBlock message = Text("", 12), finalRate = Text("—", 18, true), overheadAmount = Text("—", 14), profitAmount = Text("—", 14), rateNotes = Text("", 12);
+    private readonly TextBlock message = Text("", 12), finalRate = Text("—", 18, true), rateNotes = Text("", 12);
+    private TextBlock? overheadAmount, profitAmount;
     private readonly CheckBox applyRate = new() { IsChecked = true, Margin = new Thickness(0, 8, 12, 0), VerticalAlignment = VerticalAlignment.Center };
     private Button applyButton = null!;
 
@@ -198,7 +199,7 @@ internal sealed partial class QsAnalysisEditor
         {
             if (string.IsNullOrWhiteSpace(name.Text) || !Parse(amount.Text, out var value)) { error.Text = L("Enter a name and a valid amount.", "أدخل اسمًا ومبلغًا صحيحًا."); return; }
             CloseOverlay();
-            SetEntry(new UnitRateCostEntry("custom:" + Guid.NewGuid().ToString("N"), new BilingualText(name.Text.Trim(), name.Text.Trim()), new BilingualText("", ""), ComponentCostBucket.Other) { Direct = true, Amount = value });
+            SetEntry(new UnitRateCostEntry("custom:" + Guid.NewGuid().ToString("N"), new BilingualText(name.Text.Trim(), name.Text.Trim()), new BilingualText("", ""), ComponentCostBucket.Accessories) { Direct = true, Amount = value });
             Render();
         });
     }

@@ -56,7 +56,7 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
             amount.IsEnabled = included && !entry.Id.StartsWith("el-route:");
             // Clearing the box restores the stored amount instead of saving zero. Invalid or
             // negative text leaves the entry unchanged and is tracked in invalidInputs.
-            amount.TextChanged += (_, _) => { if (amount.Text.Trim().Length == 0) { amount.Text = entry.Amount.ToString("G29", ic); return; } if (!Dec(amount, out var v) || v < 0) { invalidInputs.Add(entry.Id); SetMessage(L("Use a valid non-negative amount per BOQ unit.", "استخدم مبلغاً أكبر من أو يساوي صفر لكل وحدة مقايسة."), true); amount.BorderBrush = System.Windows.Media.Brushes.IndianRed; return; } invalidInputs.Remove(entry.Id); amount.BorderBrush = Brush("#B8CCE4"); SetMessage("", false); SetEntry(entry with { Amount = v }); };
+            amount.TextChanged += (_, _) => { if (amount.Text.Trim().Length == 0) { amount.Text = entry.Amount?.ToString("G29", ic) ?? ""; return; } if (!Dec(amount, out var v) || v < 0) { invalidInputs.Add(entry.Id); SetMessage(L("Use a valid non-negative amount per BOQ unit.", "استخدم مبلغاً أكبر من أو يساوي صفر لكل وحدة مقايسة."), true); amount.BorderBrush = System.Windows.Media.Brushes.IndianRed; return; } invalidInputs.Remove(entry.Id); amount.BorderBrush = Brush("#B8CCE4"); SetMessage("", false); SetEntry(entry with { Amount = v }); };
             panel.Children.Add(new Border { Child = row, BorderBrush = Brush("#E8EEF6"), BorderThickness = new(0, 0, 0, 1) });
         }
         var add = Button(L("+ Add Cost Component", "+ إضافة مكون تكلفة"), OpenAddComponent, false); add.HorizontalAlignment = HorizontalAlignment.Left; add.MinHeight = 28; add.FontSize = 11; add.Padding = new(8, 5, 8, 5); add.Margin = new(8, 7, 8, 7); panel.Children.Add(add);
@@ -86,12 +86,9 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
             }
             SetMessage("", false);
             if (((choice.SelectedItem as ComboBoxItem)?.Tag is not decimal value)) return;
-            // Only the factor this row controls is changed. The other factor's enabled flag and
-            // rate are copied through unchanged.
-            var a = buildUp with { ProfitEnabled = profit ? value > 0 : buildUp.ProfitEnabled, ProfitRate = profit ? value : buildUp.ProfitRate, OverheadEnabled = profit ? buildUp.OverheadEnabled : value > 0, OverheadRate = profit ? buildUp.OverheadRate : value };
-            // Whenever a factor is disabled, the active mode stores 0 for it rather than its last
-            // rate. For example, with overhead disabled at 10%, Overhead is saved as 0.
-            buildUp = a with { Modes = new Dictionary<string, UnitRateMode>(a.Modes) { [a.Scope] = Mode with { Profit = a.ProfitEnabled ? a.ProfitRate : 0, Overhead = a.OverheadEnabled ? a.OverheadRate : 0 } } };
+            // Only the factor this row controls is changed, on the item that the cost application
+            // and the rate notes read.
+            if (profit) item.TargetProfitMarginRate = value; else item.OverheadsRate = value;
             Recalculate();
         };
         var settings = Button("", () => OpenParameters(), false); settings.Content = Icon("\uE713"); settings.Padding = new(4); settings.Margin = new Thickness(0); settings.MinHeight = 32; settings.ToolTip = L("Calculation settings", "إعدادات الحساب");
@@ -148,7 +145,7 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
                 var scopedProject = new ProjectState { ProjectId = project.ProjectId, ProjectName = project.ProjectName, PricingCurrency = project.PricingCurrency, QsProfile = project.QsProfile, QsAnalyses = changingScope ? [] : [.. project.QsAnalyses.Where(a => a.SourceBoqIds.Contains(item.Id))], QsAnalysisMatches = [.. project.QsAnalysisMatches.Where(m => m.BoqId == item.Id)] };
                 if (item.Discipline == MepDiscipline.Mechanical) scopedProject.MechanicalItems = [item]; else scopedProject.ElectricalItems = [item];
                 var snapshot = await QsExportPlan.SnapshotAsync(scopedProject, lifetime.Token);
-                var plan = await Task.Run(() => QsExportPlan.Create(snapshot, cancellation: lifetime.Token), lifetime.Token);
+                var plan = await Task.Run(() => QsExportPlan.Create(snapshot, token: lifetime.Token), lifetime.Token);
                 lifetime.Token.ThrowIfCancellationRequested();
                 // The project state or pricing profile may have changed during the awaits above.
                 // This check runs again afterwards so a stale plan is never applied.
@@ -196,8 +193,7 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
         if (entries.All(e => e.Id != entry.Id)) entries.Add(entry);
         // The with copy means the previous buildUp object is not modified. Modes is then replaced
         // with a new dictionary, so the old dictionary is left untouched too.
-        var a = buildUp with { };
-        a.Modes = new Dictionary<string, UnitRateMode>(buildUp.Modes) { [buildUp.Scope] = Mode with { Entries = entries } };
-        buildUp = a; Recalculate();
+        buildUp = buildUp with { Modes = new Dictionary<string, UnitRateMode>(buildUp.Modes) { [buildUp.Scope] = Mode with { Entries = entries } } };
+        Recalculate();
     }
 }

@@ -24,7 +24,7 @@ internal sealed class QsProjectProfileControl:UserControl
         var stack=new StackPanel{Margin=new(16,8,16,18)}; Content=new ScrollViewer{Content=stack,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,HorizontalScrollBarVisibility=ScrollBarVisibility.Disabled};
         stack.Children.Add(Notice(L("PROJECT PRICING CONTEXT","سياق تسعير المشروع"),L("This surface feeds the approved Phase A engine. Country and currency remain independent.","تغذي هذه الواجهة محرك المرحلة A المعتمد. تظل الدولة والعملة مستقلتين.")));
         // The prepended option lets the country be left unspecified.
-        var countries=QsProfileResolver.Countries.Select(c=>new Option(c.Code,arabic?c.Arabic:c.Name)).Prepend(new Option("",L("Not specified","غير محدد"))).Cast<object>().ToArray();
+        var countries=QsProfileResolver.Countries.Select(c=>new Option(c.Code,arabic?c.Ar:c.En)).Prepend(new Option("",L("Not specified","غير محدد"))).Cast<object>().ToArray();
         var country=Combo(countries,profile.Country,nameof(Option.Name),nameof(Option.Code)); var currencies=vm.CurrencyOptions.Select(c=>new Option(c.Code,arabic?(string)new LocalizedCurrencyNameConverter{Language=AppLanguage.Arabic}.Convert(c,typeof(string),null,CultureInfo.InvariantCulture)!:c.DisplayName)).Cast<object>().ToArray();
         var currency=Combo(currencies,vm.ProjectCurrency,nameof(Option.Name),nameof(Option.Code)); var date=Input(profile.PricingDate.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture));
         var units=Combo(new object[]{"Metric","Imperial"},profile.UnitSystem); LocalizationService.LocalizeChoicePresentation(units);

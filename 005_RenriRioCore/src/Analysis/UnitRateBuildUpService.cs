@@ -162,4 +162,37 @@ public static class UnitRateBuildUpService
             }).ToList()
         };
     }
+    /// <summary>
+    /// Turns the selected mode into the template and inputs that price the item: detailed entries
+    /// keep their components, a direct entry becomes one "unit-cost-" component of quantity 1 per
+    /// BOQ unit at its amount, and entries the mode excludes or a quotation covers are left out.
+    /// </summary>
+    public static (AnalysisTemplateVersion Template, ProjectAnalysisOverride Inputs) Compile(UnitRateBuildUp book, string unit)
+    {
+        UnitRateScopePolicy.Validate(book);
+        var mode = book.Modes[book.Scope];
+        var included = mode.Entries.Where(e => UnitRateScopePolicy.Included(book, e)).ToArray();
+        var kept = included.Where(e => !e.Direct).SelectMany(e => e.ComponentIds).ToHashSet(StringComparer.Ordinal);
+        var components = mode.SourceTemplate.Components.Where(c => kept.Contains(c.Id)).ToList();
+        var inputs = mode.SourceInputs;
+        var rates = inputs.Rates.Where(p => kept.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value);
+        var evidence = new Dictionary<string, AnalysisRateEvidence>(inputs.RateEvidence);
+        var zeroReasons = new Dictionary<string, string>(inputs.ZeroCostReasons);
+        foreach (var entry in included.Where(e => e.Direct && e.Amount != null))
+        {
+            var id = "unit-cost-" + entry.Id;
+            components.Add(new AnalysisComponent(id, entry.Label, "unit-rate-build-up", entry.Bucket, unit, id + ":quantity", id + ":rate", id + ":cost", AnalysisQuantityKind.Fixed, 1m, "") { CommercialScope = entry.CommercialScope });
+            rates[id] = entry.Amount!.Value;
+            evidence[id] = entry.Evidence;
+            if (entry.ZeroReason.Length > 0) zeroReasons[id] = entry.ZeroReason;
+        }
+        var template = mode.SourceTemplate with { Components = components, BuildUp = book, UnitRateScopeRevision = Math.Max(1, mode.SourceTemplate.UnitRateScopeRevision) };
+        return (template, inputs with
+        {
+            Rates = rates,
+            Quantities = inputs.Quantities.Where(p => kept.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value),
+            RateEvidence = evidence,
+            ZeroCostReasons = zeroReasons
+        });
+    }
 }

@@ -1,0 +1,283 @@
+// Kept out of the build: bodies of another version of the rate build-up editor, which call members
+// that exist nowhere in this program (route models, length validator, quantity-input rebuild, history
+// and auto-save calls, asset classes, developer diagnostics, responsibility entries). Their jobs are
+// done by the current pieces: the route-resource save by SaveElectricalResource (.5), the length
+// check by ElectricalLengthAnalysis.Evaluate and the measurement by ApplyElectricalLengths (.5), the
+// supplier-quotation choice by OpenQuote (.6).
+using System.Globalization;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using RenriRio.Core.Analysis;
+using RenriRio.Core.Domain;
+
+namespace RenriRio.Wpf.Controls;
+
+internal sealed partial class QsAnalysisEditor
+{
+    // QsAnalysisEditor.3.cs OpenElectricalRouteResource: the save action of the route-resource panel.
+    private void SaveRouteResourceOtherVersion(ElectricalLengthEdit edit, ElectricalRouteResource resource, TextBox id, TextBox material, ComboBox kind, TextBox circuit, TextBox role, TextBox cores, TextBox runs, TextBox routes, TextBox slack, TextBox pulling, TextBox waste, TextBox count, CheckBox measured, TextBox evidence, TextBox allocations, ComboBox supply, TextBox supplyRef, ComboBox install, TextBox installRef, TextBlock error)
+    {
+    PanelActions(panel, L("Save resource and return", "حفظ المورد والعودة"), () =>
+    {
+      var parsedAllocations = new List<ElectricalAllocation>();
+      string? entryError = null;
+      decimal parallelCount = 0, measuredSlack = 0, pullingAllowance = 0, wasteFraction = 0, accessoryCount = 0;
+      // Blank allocation text saves an empty list, not an error. Empty comma parts are dropped, so
+      // "G1=1,,G2=0" still gives two entries.
+      if (!string.IsNullOrWhiteSpace(allocations.Text))
+      {
+        foreach (var part in allocations.Text.Split(',', StringSplitOptions.RemoveEmptyEntries))
+        {
+          // The split is limited to two parts, so the group ID is everything before the first '='.
+          // A part with no '=' stops parsing with Fgr002. Shares are parsed here but their total
+          // is not checked, so "G1=0.6,G2=0.6" is accepted.
+          var pair = part.Split('=', 2, StringSplitOptions.TrimEntries);
+          if (pair.Length != 2 || !NumberOk(pair[1])
+            || !decimal.TryParse(pair[1], NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var share))
+          { entryError = ElectricalAllocation.Fgr002; break; }
+          parsedAllocations.Add(new ElectricalAllocation(pair[0], share));
+        }
+      }
+      // Allocation errors are checked first, and an allocation error is never replaced by this
+      // quantity message. The invariant culture means "1,5" is read as 15 through AllowThousands,
+      // not as one and a half.
+      if (entryError is null && (!decimal.TryParse(runs.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parallelCount)
+        || !decimal.TryParse(slack.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out measuredSlack)
+        || !decimal.TryParse(pulling.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out pullingAllowance)
+        || !decimal.TryParse(waste.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out wasteFraction)
+        || !decimal.TryParse(count.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out accessoryCount)
+        || !NumberOk(runs.Text) || !NumberOk(slack.Text) || !NumberOk(pulling.Text) || !NumberOk(waste.Text)
+        || !NumberOk(count.Text) || !NumberOk(cores.Text)
+        || !(measuredSlack >= 0 && measuredSlack <= 1000 && pullingAllowance >= 0 && pullingAllowance <= 1000 && wasteFraction >= 0 && wasteFraction <= .25m
+          && accessoryCount >= 0 && accessoryCount <= 100 && parallelCount >= 0)))
+        entryError = L("Enter non-negative quantities, conservative allowances/wastage and a structured allocation.", "ذ ذر€ذ¬ذ ذ°ذ+ذ? ذ ذر€ذ?ذ ذ¬ذ ذ ذ ذ ذر€ذ?ذ ذ?ذ<ذ ذ°ذ ذ أ· ذ أ³ذ ذ ذ أ· ذ ذر€ذ ذر€ذ ذر€ذ ذ ذ ذ ۰ذ ذ ذ ذ¢ ذ ذ  نذ ¬ذذ ذ ذ أ·ذ ذر€ذ أ¢ ذ ذ ذ¢ذ ذر€ذ ذر€ذ ذ ذ ذ ذ أ·ذ ذ ذ ذ ذ°ذ½ذ ذ ذ½ذ ذ¹ذذ£ذ ذ¢ذ ذ°ذ½ذ ذ¢ذ ذر؛ذذ ذ ذ ذ ذ أ· ذ ذر€ذ ذ°ذ?ذ¬ذ أ· ذ ذ ذ أ· ذ«ذ ذ ذ°ذ ذ ذر€ذ ذ ذ ذ ر«ذ«ذ ذ«ذ ذ ذ ذ أ·/ذ ذ ذ ذر€ذ 0.25.");
+      if (entryError is null)
+      {
+        // Removal uses the old ID and the record added below uses the edited ID. For a new
+        // resource the ID stays editable, and any existing resource with the same ID is replaced
+        // rather than duplicated.
+        edit.Resources.RemoveAll(r => r.Id == resource.Id);
+        edit.Resources.Add(resource with {
+          Id = id.Text.Trim(),
+          Material = material.Text.Trim(), Kind = (ElectricalResourceKind)kind.SelectedIndex,
+          CircuitId = circuit.Text.Trim(), Role = role.Text.Trim(), CoreCount = cores.Text.Trim(),
+          ParallelCount = parallelCount, RouteIds = routes.Text.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries),
+          SlackM = measuredSlack, PullingAllowanceM = pullingAllowance, WasteFraction = wasteFraction,
+          AllowancesAlreadyMeasured = measured.IsChecked == true, ActualCount = accessoryCount,
+          AllowanceReference = evidence.Text.Trim(), Allocations = parsedAllocations,
+          Supply = new ElectricalResponsibilityEntry((ElectricalResponsibility)supply.SelectedIndex, supplyRef.Text.Trim()),
+          Installation = new ElectricalResponsibilityEntry((ElectricalResponsibility)install.SelectedIndex, installRef.Text.Trim())
+        });
+        CloseOverlay();
+        Render();
+      }
+      else error.Text = entryError;
+    });
+    }
+
+    // QsAnalysisEditor.4.cs AddSupplierQuotations: the per-option target, scope and verification controls.
+    private void SupplierQuotationOptionOtherVersion(StackPanel stack, (SupplierQuotationRecord quote, SupplierQuotationLine line) option)
+    {
+            var choice = new ComboBox { MinHeight = 34, Margin=new Thickness(0,10,0,8) };
+            // Only mode entries whose asset class takes a quotation input are offered as targets.
+            foreach (var entry in Mode.Entries.Where(e=>AssetClasses.TryGet(e.AssetClassId)?.InputType==EconomicInputType.Quotation))
+                choice.Items.Add(new ComboBoxItem{Content = entry.Label.Display(arabic ? "ar":"en"),Tag=entry.Id});
+            choice.SelectedIndex = 0;
+            stack.Children.Add(choice);
+            var quoteScope = new ComboBox { MinHeight=34,Margin=new Thickness(0,6,0,6) };
+            foreach (var value in new[] { (UnitRateCostScope.Supply,L("Supply quotation","عرض توريد")),
+                (UnitRateCostScope.Installation,L("Installation quotation","عرض تركيب")),
+                (UnitRateCostScope.Combined,L("Combined supply and installation quotation","عرض توريد وتركيب شامل")) })
+                quoteScope.Items.Add(new ComboBoxItem{Content=value.Item2,Tag=value.Item1});
+            stack.Children.Add(Text(L("Select the actual quoted scope","حدد نطاق عرض السعر الفعلي"),12,false));
+            stack.Children.Add(quoteScope);
+            var verified = new CheckBox { Content = Text(L("I verified the quotation validity, inclusions and VAT-exclusive basis.","راجعت صلاحية العرض والمشمولات وأساس السعر بدون الضريبة."),12,false), Margin=new Thickness(0,6,0,6) };
+            stack.Children.Add(verified);
+            stack.Children.Add(Button(L("Use quotation rate","استخدام سعر العرض"),()=>
+            {
+                // Nothing is applied unless the verification box is ticked and both a target entry
+                // and a quoted scope are chosen. The scope box has no default, so the user must
+                // pick one.
+                if (!verified.IsChecked==true || choice.SelectedItem is not ComboBoxItem { Tag: Guid id } ||
+                    quoteScope.SelectedItem is not ComboBoxItem { Tag: UnitRateCostScope costScope }) return;
+                // The mode before the change is kept so the diagnostic can compare the before and
+                // after states.
+                var old = Mode;
+                var selected = option.line.EffectiveNormalizedRate;
+                // The modes dictionary is copied and reassigned through a record "with"
+                // expression, so the previous build-up object is never mutated in place.
+                buildUp = buildUp with { Modes = new Dictionary<string,UnitRateMode>(buildUp.Modes)
+                    { [Scope] = ApplyAsset(Mode,id,selected,vm.State.PricingCurrency,true,option.quote.SourceReference+"; "+option.line.SourceAnchor,
+                        "engineer-verified-supplier-quotation",foreignReference:option.line.SourceCurrency>0?option.line.SourceCurrency+" "+option.line.SourceCurrency:null,
+                        transformationBasis:"Normalized by supplier unit, quantity, time, VAT treatment, scope and delivery basis.",costScope:costScope) } };
+                CloseOverlay(); UpdateActionState(); Render();if(vm.Developer.IsDeveloperModeEnabled)Diagnostic(L("Supply-and-install rate transformed","تحويل السعر من توريد وتركيب"),old,buildUp.Modes[Scope]);
+            }));
+    }
+
+    // QsAnalysisEditor.Electrical.cs OpenElectricalLengths: the check and save actions.
+    private void ElectricalLengthActionsOtherVersion(StackPanel panel, ElectricalLengthEdit edit, ComboBox measurement, TextBox reference, TextBox selectedGroup, TextBlock error, TextBlock result)
+    {
+        panel.Children.Add(Button(L("Check quantities and allocations", "فحص الكميات والتوزيع"), () =>
+        {
+            // The reference must be non-blank; it may be numeric or a text reference.
+            if (!double.TryParse(reference.Text, out _) && reference.Text.Trim().Length == 0)
+            { error.Text = L("Enter the wire-length / route-length reference quantity.", "أدخل كمية الطول للسلك أو طول المسار."); result.Text = ""; return; }
+            List<ElectricalPointGroup> groups;
+            List<ElectricalCircuit> circuits;
+            List<ElectricalRouteSegment> segmentsToUse;
+            List<ElectricalRouteResource> resourcesToUse;
+            try
+            {
+                // Point counts are held as text, so a non-integer count raises
+                // InvalidDataException and is reported as a row error instead of crashing.
+                var toInt = (string t, string label) => int.TryParse(t.Trim(), out var v) ? v :
+                    throw new InvalidDataException(label);
+                groups = edit.Groups.Select(g => new ElectricalPointGroup(g.Id.Trim(), g.Name.Trim(), g.Unit.Trim(), g.Quantity,
+                    toInt(g.Points, "bad points"), g.Building.Trim(), g.Floor.Trim(), g.Zone.Trim())).ToList();
+                circuits = edit.Circuits.Select(c => new ElectricalCircuit(c.Id.Trim(), c.Origin.Trim(), c.Topology, ElectricalIds(c.Nodes), c.Reference.Trim())).ToList();
+                segmentsToUse = edit.Routes.Select(r => new ElectricalRouteSegment(r.Id.Trim(), r.From.Trim(), r.To.Trim(), r.Horizontal, r.Vertical, r.Basis, r.Reference.Trim())).ToList();
+                resourcesToUse = edit.Resources.Select(r => r with { Id = r.Id.Trim(), Material = r.Material.Trim(), CircuitId = r.CircuitId.Trim() }).ToList();
+            }
+            catch (Exception ex) when (ex is FormatException or OverflowException or InvalidDataException)
+            { error.Text = L("Check row values and whole-number allocations.", "راجع قيم الصفوف والتوزيعات بالأعداد الصحيحة."); result.Text = ""; return; }
+            // A blank network id gets a new "LEN-" id made from the first 8 hex characters of a
+            // GUID, in upper case.
+            var parsed = new ElectricalLengthNetwork(edit.Network.Id.Trim() is { Length: > 0 } id ? id : "LEN-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant(),
+                groups.ToArray(), circuits.ToArray(), segmentsToUse.ToArray(), resourcesToUse, edit.Network.Alignments);
+            var binding = new ElectricalLengthBinding(parsed, ElectricalSelected<ElectricalMeasurement>(measurement), selectedGroup.Text.Trim(), reference.Text.Trim());
+            var validation = ElectricalLengthValidator.Validate(binding);
+            if (!validation.Valid) { error.Text = string.Join(Environment.NewLine, validation.Issues.Select(i => i.Message.Display(arabic ? "ar" : "en"))); result.Text = ""; return; }
+            // The first measurement option is linear wire, which sums conductor length plus slack
+            // and termination for the bound circuit. Any other option takes the plain route
+            // length.
+            var quantityFormula = measurement.SelectedIndex == 0
+                ? parsed.Circuits.Where(c => c.Id == binding.CircuitId)
+                    .Sum(c => ElectricalRouteModel.ConductorLengths(c, parsed.Routes).Single().LengthM + c.SlackM + c.TerminationM)
+                : ElectricalRouteModel.RouteLength(parsed.Routes);
+            // A numeric reference must agree with the computed quantity to within 0.005 m; a text
+            // reference skips this comparison.
+            if (decimal.TryParse(reference.Text.Trim(), out var referenceQuantity) && Math.Abs(referenceQuantity - quantityFormula) > 0.005m)
+            { error.Text = string.Format(L("Quantity breakdown is {0}, but the BOQ reference is {1}.", "تفصيل الكمية {0}، بينما مرجع المقايسة {1}."), quantityFormula.ToString("N3"), referenceQuantity.ToString("N3")); result.Text = ""; return; }
+            foreach (var row in parsed.Resources.Where(r => r.Kind == ElectricalResourceKind.ConductorOrTrunking))
+            {
+                // For linear wire, each conductor row must equal its ceiling of install length
+                // plus slack, termination and procurement-only allocated length. For example, 42.3
+                // m of conductor with 1.5 m slack, 0.4 m termination and 2.1 m waste gives
+                // ceiling(46.3), which is 47.
+                var quantity = Math.Ceiling(ElectricalRouteModel.ConductorLengths(parsed.Circuits.Single(c => c.Id == row.CircuitId), parsed.Routes).Single().LengthM + parsed.Circuits.Single(c => c.Id == row.CircuitId).SlackM + parsed.Circuits.Single(c => c.Id == row.CircuitId).TerminationM
+                    + ElectricalRouteModel.AllocateLength(new(NetworkId: parsed.Id, binding.GroupId, row.GroupId, row.CircuitId, ElectricalAllocationPurpose.ProcurementOnly, row.ProcurementWastePercent), ElectricalRouteModel.ConductorLengths(parsed.Circuits.Single(c => c.Id == row.CircuitId), parsed.Routes)).ProcurementLengthM);
+                if (binding.Measurement == ElectricalMeasurement.LinearWire && quantity != Math.Ceiling(row.QuantityM))
+                { error.Text = string.Format(L("Install + procurement wire for “{0}” equals {1:N3}, not {2:N3}.", "كمية تركيب وتوريد السلك «{0}» تساوي {1:N3}، لا {2:N3}."), row.Material, quantity, row.QuantityM); result.Text = ""; return; }
+            }
+            result.Text = L("Quantities and allocations are valid.", "الكميات والتوزيعات صحيحة.");
+        }, false));
+        PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () =>
+        {
+            const string marker = "electrical-length:v1 ";
+            // Removes earlier serialized bindings from the notes so only one marker line,
+            // rewritten below, remains.
+            var existing = (Mode.SourceTemplate.ComputeNotes ?? "").Replace(marker, "");
+            var notes = string.Join(Environment.NewLine, existing.Split(Environment.NewLine)
+                .Where(l => !l.StartsWith("[electrical-length]") && !l.StartsWith(marker)));
+            var binding = new ElectricalLengthBinding(
+                new ElectricalLengthNetwork(edit.Network.Id.Trim() is { Length: > 0 } id ? id : "LEN-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant(),
+                    edit.Groups.Select(g => new ElectricalPointGroup(g.Id.Trim(), g.Name.Trim(), g.Unit.Trim(), g.Quantity,
+                        int.TryParse(g.Points.Trim(), out var p) ? p : -1,
+                        g.Building.Trim(), g.Floor.Trim(), g.Zone.Trim())).ToArray(),
+                    edit.Circuits.Select(c => new ElectricalCircuit(c.Id.Trim(), c.Origin.Trim(), c.Topology, ElectricalIds(c.Nodes), c.Reference.Trim())).ToArray(),
+                    edit.Routes.Select(r => new ElectricalRouteSegment(r.Id.Trim(), r.From.Trim(), r.To.Trim(), r.Horizontal, r.Vertical, r.Basis, r.Reference.Trim())).ToArray(),
+                    edit.Resources.Select(r => r with { Id = r.Id.Trim(), Material = r.Material.Trim(), CircuitId = r.CircuitId.Trim() }).ToList(), edit.Network.Alignments),
+                ElectricalSelected<ElectricalMeasurement>(measurement), selectedGroup.Text.Trim(), reference.Text.Trim());
+            var validation = ElectricalLengthValidator.Validate(binding);
+            if (!validation.Valid)
+            {
+                error.Text = string.Join(Environment.NewLine, validation.Issues.Select(i => i.Message.Display(arabic ? "ar" : "en")));
+                result.Text = "";
+                PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
+                return;
+            }
+            var quantityFormula = measurement.SelectedIndex == 0
+                ? binding.Network.Circuits.Where(c => c.Id == binding.CircuitId)
+                    .Sum(c => ElectricalRouteModel.ConductorLengths(c, binding.Network.Routes).Single().LengthM + c.SlackM + c.TerminationM)
+                : ElectricalRouteModel.RouteLength(binding.Network.Routes);
+            if (decimal.TryParse(reference.Text.Trim(), out var referenceQuantity) && Math.Abs(referenceQuantity - quantityFormula) > 0.005m)
+            {
+                error.Text = string.Format(L("Quantity breakdown is {0}, but the BOQ reference is {1}.", "تفصيل الكمية {0}، بينما مرجع المقايسة {1}."), quantityFormula.ToString("N3"), referenceQuantity.ToString("N3"));
+                result.Text = "";
+                PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
+                return;
+            }
+            for (var i = 0; i < binding.Network.Groups.Length; i++)
+            {
+                var m = binding.Network.Groups[i];
+                if (!int.TryParse(edit.Groups[i].Points.Trim(), out _))
+                {
+                    error.Text = L("Enter a whole-number physical point count for each group.", "أدخل عدد نقاط فعلي صحيح لكل مجموعة.");
+                    result.Text = "";
+                    PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
+                    return;
+                }
+                // The allocated group must carry exactly this item's unit, ignoring case, and its
+                // quantity, because it is the denominator of the per-unit rate.
+                if (m.Id == binding.GroupId &&
+                    (!string.Equals(m.BoqUnit, item.Unit.Trim(), StringComparison.OrdinalIgnoreCase) ||
+                    m.BoqQuantity != item.Quantity))
+                {
+                    error.Text = L(
+                        "The selected group denominator must exactly match this BOQ item. Edit the item quantity and unit first, then save the network.",
+                        "يجب أن يطابق مقام المجموعة المحددة هذا البند تمامًا. عدّل كمية البند ووحدته أولًا ثم احفظ الشبكة.");
+                    result.Text = "";
+                    PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
+                    return;
+                }
+            }
+            // Circuits that start from more than one distinct origin are rejected, so each network
+            // has a single source.
+            if (binding.Network.Circuits.Select(c => c.Origin).Distinct().Count() > 1)
+            {
+                error.Text = L(
+                    "Keep the project graph single-origin. Split unrelated sources into separate BOQ items/networks.",
+                    "حافظ على مخطط مشروع بمنبع واحد. افصل المنابع غير المرتبطة إلى بنود/شبكات منفصلة.");
+                result.Text = "";
+                PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () => OpenElectricalLengths(edit));
+                return;
+            }
+            // Conductor and trunking rows are listed first, then termination and splice rows with
+            // a suffix on their material name.
+            var labels = binding.Network.Resources.Where(r => r.Kind == ElectricalResourceKind.ConductorOrTrunking)
+                .Select(r => new AnalysisMaterialResource(r.Id, r.Material,
+                    r.LabelEn, r.LabelAr,
+                    r.Unit, r.Evidence, r.PriceBasisDate, Environment.UserName, DateTimeOffset.UtcNow, r.PriceReference))
+                .Concat(binding.Network.Resources.Where(r => r.Kind == ElectricalResourceKind.TerminationOrSplice)
+                    .Select(r => new AnalysisMaterialResource(r.Id, r.Material + " (terminations / splices / transitions)",
+                        r.LabelEn, r.LabelAr,
+                        r.Unit, r.Evidence, r.PriceBasisDate, Environment.UserName, DateTimeOffset.UtcNow, r.PriceReference)))
+                .ToList();
+            SetTemplate(Mode.SourceTemplate with
+            {
+                Name = edit.Network.Id, NameAr = edit.Network.Id, Inputs = ["Referenced wire / route length quantity", "Reference quantity (m)"], InputsAr = ["طول السلك أو المسار المرجعي", "الكمية المرجعية (م)"],
+                Drivers = [new AnalysisDriver("B2", L("Electrical length", "الطول الكهربائي"), L("Referenced wire or route length quantity", "طول السلك أو المسار المرجعي"), "m", decimal.TryParse(reference.Text, out var defaultQty) ? defaultQty : 0, 0, bool.TryParse(item.TakeoffLocked, out var locked) && locked, Locked: locked)],
+                CellLabels = new Dictionary<string, string> { ["B2"] = "Electrical length" }, CellLabelsAr = new Dictionary<string, string> { ["B2"] = "الطول الكهربائي" },
+                Components = labels,
+                ComputeNotes = notes + Environment.NewLine + marker + System.Text.Json.JsonSerializer.Serialize(binding),
+                ElectricalLength = binding,
+            });
+            PersistHistoryState(L("Electrical length network was changed.", "تم تغيير شبكة الأطوال الكهربائية."));
+            // B2 is set to the computed length, not the reference text. Include and exclude
+            // choices made against the previous network carry over by procurement resource id; an
+            // excluded id is stored under a "-" prefix.
+            var inputs = new Dictionary<string, decimal> { ["B2"] = quantityFormula };
+            if (Mode.SourceTemplate.ElectricalLength is not null && Mode.SourceInputs is not null)
+                foreach (var old in Mode.SourceTemplate.ElectricalLength.Network.Resources)
+                    if (QsAnalysisIdentity.ElectricalProcurementResourceId(edit.Network.Id, old.Id) is { } resourceId)
+                    {
+                        if (Mode.SourceInputs.IncludedResourceIds.Contains(resourceId)) inputs[resourceId] = 1;
+                        if (Mode.SourceInputs.ExcludedResourceIds.Contains(resourceId)) inputs["-" + resourceId] = 1;
+                    }
+            var mode = UnitRateBuildUpService.UseQuantityInputs(Mode, inputs, binding.GroupId, vm.State.PricingCurrency);
+            buildUp = buildUp with { Modes = new Dictionary<string, UnitRateMode>(buildUp.Modes) { [buildUp.Scope] = mode } };
+            AutoSaveProjectState(); CloseOverlay(); Render();
+        });
+    }
+}
