@@ -99,6 +99,7 @@ public partial class ExportPackageControl : UserControl
     private async void MyTemplates_Click(object sender, RoutedEventArgs e)
     {
         if (_vm?.RequestCommercialFeature(CommercialFeature.CompanyTemplate) != true) return;
+        new CustomTemplateLibraryWindow(_vm, Window.GetWindow(this)).ShowDialog();
         await RefreshTemplateUiAsync();
     }
 

@@ -12,10 +12,10 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
 {
     void ApplyElectricalLengths(ElectricalLengthEdit edit, Func<ElectricalLengthNetwork> network)
     {
-        if (edit.Measurement==ElectricalMeasurement.None || edit.Reference.Length==0) throw new InvalidDataException(L("Select and document the measurement basis.","حدد ووثق أساس القياس."));
-        // Only the connectivity basis builds the network; other bases bind with no measured
+        if (edit.Measurement==ElectricalMeasurement.Unresolved || edit.Reference.Length==0) throw new InvalidDataException(L("Select and document the measurement basis.","حدد ووثق أساس القياس."));
+        // Only the route-network basis builds the network; other bases bind with no measured
         // network.
-        var measured = edit.Measurement==ElectricalMeasurement.Connectivity ? network() : null;
+        var measured = edit.Measurement==ElectricalMeasurement.RouteNetwork ? network() : null;
         var binding = new ElectricalLengthBinding(edit.Measurement, edit.Reference, edit.Group, measured);
         var analysis = ElectricalLengthAnalysis.Attach(Mode, binding, vm.State.PricingCurrency);
         if (measured is not null)

@@ -138,7 +138,7 @@ internal sealed partial class QsAnalysisEditor
     /// <summary>
     /// Converts a saved binding into editable row collections. With no binding it starts a new
     /// network with a single group "G1" taken from the current BOQ item's description, quantity and
-    /// unit, and defaults to linear-wire measurement.
+    /// unit, and defaults to route-network measurement.
     /// </summary>
     private ElectricalLengthEdit ElectricalEdit(ElectricalLengthBinding? binding)
     {
@@ -146,7 +146,7 @@ internal sealed partial class QsAnalysisEditor
         var edit = new ElectricalLengthEdit
         {
             Network = network,
-            Measurement = binding?.Measurement ?? ElectricalMeasurement.LinearWire,
+            Measurement = binding?.Measurement ?? ElectricalMeasurement.RouteNetwork,
             Reference = binding?.Reference ?? "",
             Group = binding?.GroupId ?? "G1",
         };
@@ -223,8 +223,7 @@ internal sealed partial class QsAnalysisEditor
         var panel = OpenPanel(L("Average Length Analysis", "تحليل متوسط الأطوال"));
         panel.Children.Add(Text(L("Enter actual routes once. Cable runs may share them; containment is registered once. Explicit return segments are required for rings and loops. Core count never multiplies multicore cable length.",
             "أدخل المسارات الفعلية مرة واحدة. يمكن أن تشترك الكابلات فيها مع تسجيل الحوامل مرة واحدة. تتطلب الحلقات مسار عودة صريحًا. لا يضاعف عدد القلوب طول الكابل متعدد القلوب."), 12));
-        var measurement = ElectricalChoice(panel, L("Wiring measurement", "قياس التمديدات"), edit.Measurement,
-            m => m == ElectricalMeasurement.LinearWire ? L("Linear wire / cable", "سلك / كابل طولي") : L("Raceway / route", "حامل / مسار"));
+        var measurement = ElectricalChoice(panel, L("Wiring measurement", "قياس التمديدات"), edit.Measurement);
         var reference = Field(panel, L("Drawing / revision / contract measurement reference", "مرجع الرسم وإصداره وقياس العقد"), edit.Reference);
         var selectedGroup = Field(panel, L("Point group allocated to this BOQ item", "مجموعة النقاط المخصصة لهذا البند"), edit.Group);
         var reuse = new ComboBox { MinHeight = 34 };
