@@ -171,21 +171,62 @@ internal sealed partial class QsAnalysisEditor
     /// <summary>Reads a numeric box through the typed-expression rules; false for text that is no number.</summary>
     private static bool Dec(TextBox box, out decimal value) => Parse(box.Text, out value);
 
-    /// <summary>The optional quantity × rate behind one cost entry; saving sets the entry's amount to their product.</summary>
+    /// <summary>
+    /// The detail panel of one cost entry: its direct quantity × rate with unit, pricing basis and
+    /// zero reason, the return to the template amount (or removal of an added component), its
+    /// supply/installation responsibility, and the mechanical or electrical resource inputs.
+    /// </summary>
     private void OpenBuildUp(UnitRateCostEntry entry)
     {
         var panel = OpenPanel(entry.Label.Display(arabic ? "ar" : "en"));
         var quantity = Field(panel, L("Quantity per BOQ unit", "الكمية لكل وحدة مقايسة"), entry.DetailQuantity?.ToString("G29", ic) ?? "");
         var rate = Field(panel, L("Unit rate", "سعر الوحدة"), entry.DetailRate?.ToString("G29", ic) ?? "");
+        var unit = Field(panel, L("Unit", "الوحدة"), entry.DetailUnit);
+        var proof = Field(panel, L("Pricing basis / evidence", "أساس التسعير / الدليل"), entry.Evidence.Source);
+        var zero = Field(panel, L("Reason for a zero total", "مبرر التكلفة الصفرية"), entry.ZeroReason);
+        var sum = Text("—", 13, true);
+        panel.Children.Add(sum);
+        quantity.TextChanged += (_, _) => UpdateDirectTotal(sum, quantity, rate);
+        rate.TextChanged += (_, _) => UpdateDirectTotal(sum, quantity, rate);
+        UpdateDirectTotal(sum, quantity, rate);
         var error = Text("", 12);
         panel.Children.Add(error);
-        PanelActions(panel, L("Save", "حفظ"), () =>
+        PanelActions(panel, L("Save", "حفظ"), () => ApplyDirectCost(entry, quantity, rate, unit, proof, zero, error));
+        if (entry.Id.StartsWith("custom:")) panel.Children.Add(Button(L("Remove component", "حذف المكون"), () => RemoveEntry(entry.Id), false));
+        else if (entry.Direct) panel.Children.Add(Button(L("Use template amount", "استخدام قيمة القالب"), () => UseTemplateAmount(entry, entry.Id), false));
+
+        panel.Children.Add(Text(L("Supply / installation responsibility", "مسؤولية التوريد / التركيب"), 12, true));
+        var responsibility = Combo();
+        foreach (var scope in Enum.GetValues<UnitRateCostScope>())
+            responsibility.Items.Add(new ComboBoxItem { Content = ScopeLabel(scope), Tag = scope, IsSelected = scope == UnitRateScopePolicy.Scope(entry) });
+        panel.Children.Add(responsibility);
+        var scopeReason = Field(panel, L("Scope basis", "أساس النطاق"), entry.ScopeReason);
+        panel.Children.Add(Button(L("Save responsibility", "حفظ المسؤولية"), () => ApplyCommercialScope(entry, responsibility, scopeReason), false));
+
+        if (entry.Mechanical)
         {
-            if (!Parse(quantity.Text, out var q) || !Parse(rate.Text, out var r)) { error.Text = L("Enter a valid quantity and rate.", "أدخل كمية وسعرًا صحيحين."); return; }
-            CloseOverlay();
-            SetEntry(entry with { DetailQuantity = q, DetailRate = r, Amount = q * r });
-            Render();
-        });
+            var decision = Combo();
+            foreach (var value in Enum.GetValues<MechanicalCostResponsibility>())
+                decision.Items.Add(new ComboBoxItem { Content = ResponsibilityLabel(value), Tag = value, IsSelected = value == entry.MechanicalDecision?.Responsibility });
+            panel.Children.Add(decision);
+            var basis = Field(panel, L("Contract / other BOQ reference", "مرجع العقد أو بند المقايسة الآخر"), entry.MechanicalDecision?.Reference ?? "");
+            panel.Children.Add(Button(L("Save mechanical responsibility", "حفظ المسؤولية الميكانيكية"), () => ApplyMechanicalDecision(entry, decision, basis), false));
+            if (Mode.SourceTemplate.Components.SingleOrDefault(c => entry.ComponentIds.Contains(c.Id)) is { } component)
+            {
+                var dependencies = new AnalysisQuantityDependencies(Mode.SourceTemplate);
+                var inputs = new List<(AnalysisDriver Driver, TextBox Box)>();
+                foreach (var driver in dependencies.DriversFor(component, Mode.SourceInputs))
+                    inputs.Add((driver, Field(panel, driver.Label.Display(arabic ? "ar" : "en") + " [" + driver.Unit + "]",
+                        Mode.SourceInputs.Drivers.TryGetValue(driver.Cell, out var value) ? value.ToString("G29", ic) : "")));
+                var resourceRate = Field(panel, L("Resource rate excluding VAT", "سعر المورد بدون الضريبة") + " / " + component.Unit,
+                    Mode.SourceInputs.Rates.TryGetValue(component.Id, out var existing) ? existing.ToString("G29", ic) : "");
+                var resourceProof = Field(panel, L("Quantity / productivity and price evidence", "دليل الكمية والإنتاجية والسعر"), Mode.SourceInputs.RateEvidence.GetValueOrDefault(component.Id)?.Source ?? "");
+                var resourceError = Text("", 12);
+                panel.Children.Add(resourceError);
+                panel.Children.Add(Button(L("Use resource calculation", "استخدام حساب المورد"), () => ApplyResourceInputs(entry, component, dependencies, inputs, resourceRate, resourceProof, resourceError), false));
+            }
+        }
+        AddElectricalResource(panel, entry);
     }
 
     private void OpenAddComponent()
