@@ -270,8 +270,8 @@ internal sealed partial class QsAnalysisEditor
             // The resource grid takes priority; otherwise the first selected row in the point
             // group, circuit or route tables is used.
             var selected = resources.SelectedItem ?? grids.Select(g => g.SelectedItem).OfType<object>().FirstOrDefault();
-            // Writing a `with { }` copy back at the same index raises a replace notification, so
-            // the grid re-reads and revalidates that row.
+            // Writing the row back at the same index raises a replace notification, so the grid
+            // re-reads and revalidates it; a resource opens in its own panel.
             if (selected is ElectricalCircuitRow r) edit.Circuits[edit.Circuits.IndexOf(r)] = r;
             else if (selected is ElectricalSegmentRow s) edit.Routes[edit.Routes.IndexOf(s)] = s;
             else if (selected is ElectricalRouteResource res) OpenElectricalRouteResource(edit, res, true);
@@ -304,9 +304,9 @@ internal sealed partial class QsAnalysisEditor
         }, false));
         panel.Children.Add(Text(L("Supply and installation allocations are independent. Procurement waste does not increase installation length. Update all affected saved items when changing a shared network.",
             "توزيع التوريد مستقل عن التركيب. لا يضاف هالك الشراء إلى طول التنفيذ. حدّث البنود المحفوظة المتأثرة عند تغيير شبكة مشتركة."), 12));
-        // Saving repeats the checks from the check button and then adds a point-count check, a BOQ
-        // denominator check and a single-origin check. A failure keeps the edit and rebinds the
-        // action to reopen this panel.
+        // Saving binds the network to this item through ApplyElectricalLengths, which evaluates
+        // it and checks the group's BOQ denominator against the item. A failure keeps the edit and
+        // shows the reason.
         PanelActions(panel, L("Use this measurement", "استخدام هذا القياس"), () =>
         {
             // A rejected measurement keeps the edit, so the panel can be corrected and saved again.
