@@ -3,7 +3,8 @@
 // and auto-save calls, asset classes, developer diagnostics, responsibility entries). Their jobs are
 // done by the current pieces: the route-resource save by SaveElectricalResource (.5), the length
 // check by ElectricalLengthAnalysis.Evaluate and the measurement by ApplyElectricalLengths (.5), the
-// supplier-quotation choice by OpenQuote (.6).
+// supplier-quotation choice by OpenQuote (.6). It also holds the inline repeats of the mechanical
+// environment and joining panels, built once as ShowEnvironmentPanel and ShowJoiningPanel (.4).
 using System.Globalization;
 using System.IO;
 using System.Windows;
@@ -279,5 +280,115 @@ internal sealed partial class QsAnalysisEditor
             buildUp = buildUp with { Modes = new Dictionary<string, UnitRateMode>(buildUp.Modes) { [buildUp.Scope] = mode } };
             AutoSaveProjectState(); CloseOverlay(); Render();
         });
+    }
+
+    // QsAnalysisEditor.3.cs AddMechanicalMethod: inline repeats of ShowEnvironmentPanel and
+    // ShowJoiningPanel (.4), which the buttons now open.
+    private void MechanicalPanelsRepeat(Panel panel)
+    {
+    panel.Children.Add(Button(L("Project environment and constraints", "بيئة المشروع وقيود التنفيذ"), () =>
+    {
+      var p = OpenPanel(L("Project environment", "بيئة المشروع"));
+      var choice = new ComboBox { MinHeight = 34 };
+      foreach (var e in MechanicalCostCatalog.Pack.Environments)
+        choice.Items.Add(new ComboBoxItem { Content = e.Name.Display(arabic ? "ar" : "en"), Tag = e });
+      p.Children.Add(choice);
+      var guidance = Text("", 12);
+      p.Children.Add(guidance);
+      // This is attached before the preselection below, so that preselecting an existing
+      // environment also fills in the guidance text.
+      choice.SelectionChanged += (_, _) => { if (choice.SelectedItem is ComboBoxItem c && c.Tag is MechanicalProjectEnvironment e) guidance.Text = e.RequiredInputs + "\n" + string.Join(" · ", e.Examples); };
+      // The last override for this field is taken, so if there are several entries the newest
+      // added wins.
+      var selectedId = item.PricingContextOverrides.LastOrDefault(o => o.Field == "MechanicalEnvironment")?.Value;
+      choice.SelectedItem = choice.Items.Cast<ComboBoxItem>().FirstOrDefault(c => c.Tag is MechanicalProjectEnvironment e && e.Id == selectedId);
+      var reference = Field(p, L("Actual constraints and project reference", "القيود الفعلية ومرجع المشروع"), "");
+      p.Children.Add(Text(L("This context creates no prices or productivity multipliers. Confirm each affected activity separately.", "لا ينشئ السياق أسعارًا أو معاملات إنتاجية. أكد كل نشاط متأثر على حدة."), 12));
+      PanelActions(p, L("Save context", "حفظ السياق"), () =>
+      {
+        // Without a selection and a reference, the save does nothing and shows no message.
+        if (choice.SelectedItem is not ComboBoxItem selected || selected.Tag is not
+          MechanicalProjectEnvironment environment || string.IsNullOrWhiteSpace(reference.Text)) return;
+        // At most one environment override is kept. Saving removes every earlier one.
+        item.PricingContextOverrides.RemoveAll(o => o.Field == "MechanicalEnvironment");
+        item.PricingContextOverrides.Add(new RenriRio.Core.PricingIntelligence.EngineerContextOverride(
+          "MechanicalEnvironment", environment.Id, Environment.UserName, DateTimeOffset.UtcNow, reference.Text.Trim())
+          { SourceFingerprint = FamilyResolution.SourceFingerprint(item) });
+        CloseOverlay(); Render();
+      });
+    }, false));
+      panel.Children.Add(Button(L("Select joining method", "تحديد طريقة الربط"), () =>
+      {
+        var p = OpenPanel(L("Mechanical joining procedure", "إجراء الربط الميكانيكي"));
+        var choice = new ComboBox { MinHeight = 34 };
+        foreach (var joining in MechanicalCostCatalog.Pack.Methods.Keys)
+          choice.Items.Add(new ComboBoxItem { Content = JoiningLabel(joining), Tag = joining });
+        p.Children.Add(choice);
+        var reference = Field(p, L("Approved specification / procedure reference", "مرجع المواصفة أو الإجراء المعتمد"), "");
+        var error = Text("", 12);
+        p.Children.Add(error);
+        PanelActions(p, L("Use method", "استخدام الطريقة"), async () =>
+        {
+          if (choice.SelectedItem is not ComboBoxItem c || c.Tag is not string joining || string.IsNullOrWhiteSpace(reference.Text)) { error.Text = L("Select a method and its actual project reference.", "حدد طريقة الربط ومرجعها الفعلي بالمشروع."); return; }
+          // These are snapshots of the mode, the build-up and a copy of the overrides. They let a
+          // failed reload be rolled back and let the old inputs be carried into the new template.
+          var old = Mode; var oldBuild = buildUp!; var oldOverrides = item.PricingContextOverrides.ToList();
+          item.PricingContextOverrides.RemoveAll(o=>o.Field=="MechanicalJoining");
+          item.PricingContextOverrides.Add(new RenriRio.Core.PricingIntelligence.EngineerContextOverride("MechanicalJoining", joining, Environment.UserName, DateTimeOffset.UtcNow, reference.Text.Trim()){ SourceFingerprint = FamilyResolution.SourceFingerprint(item) });
+          var scope = buildUp!.Scope;
+          // The current scope's mode is removed before reloading. After the load, its presence
+          // shows that the new joining method produced a valid mode.
+          var modes = new Dictionary<string, UnitRateMode>(buildUp.Modes); modes.Remove(scope);
+          buildUp = buildUp with { Modes = modes };
+          CloseOverlay();
+          await LoadAsync(true);
+          // When no mode is produced, the earlier build-up and overrides are both restored. The
+          // new joining override therefore does not stay behind without a rate.
+          if (!buildUp!.Modes.ContainsKey(scope))
+          {
+            // The newly selected method has no valid closed template/evidence chain.
+            buildUp = oldBuild;
+            item.PricingContextOverrides.Clear();
+            item.PricingContextOverrides.AddRange(oldOverrides);
+            Render();
+            return;
+          }
+          var current = Mode;
+          var ids = current.SourceTemplate.Components.Select(c => c.Id).ToHashSet();
+          // Preserve evidence for the same coefficient cell when its meaning is
+          // still the same.
+          var drivers = new Dictionary<string, decimal>(); var driverConfirmed = new List<string>();
+          foreach (var driver in current.SourceTemplate.Drivers)
+          {
+            // A driver is matched on label and unit, not on cell. The same cell address in the new
+            // template can mean something else, and a renamed cell keeps its value when the
+            // meaning is unchanged.
+            var prior = old.SourceTemplate.Drivers.FirstOrDefault(d => d.Label == driver.Label && d.Unit == driver.Unit);
+            if (prior != null && old.SourceInputs.Drivers.TryGetValue(prior.Cell, out var priorValue))
+            {
+              drivers[driver.Cell] = priorValue;
+              // Confirmation carries over only together with a value carried over for the same
+              // driver.
+              if (old.SourceInputs.ConfirmedDrivers.Contains(prior.Cell)) driverConfirmed.Add(driver.Cell);
+            }
+          }
+          // Rates and quantities are kept only for component IDs that still exist. Manual numeric
+          // inputs are always cleared, because they cannot be checked against the new template.
+          var migrated = old.SourceInputs with { Drivers = drivers, ConfirmedDrivers = driverConfirmed,
+            Rates = old.SourceInputs.Rates.Where(p => ids.Contains(p.Key)).ToDictionary(p=>p.Key,p=>p.Value),
+            Quantities = old.SourceInputs.Quantities.Where(p => ids.Contains(p.Key)).ToDictionary(p=>p.Key,p=>p.Value),
+            NumericInputs = new Dictionary<string, ManualNumericInput>() };
+          // Keep previous user cost entries when a same-ID entry survives; otherwise
+          // keep the newly created entry.
+          var rebuilt = UnitRateBuildUpService.Create(current.SourceTemplate, migrated, vm.State.PricingCurrency);
+          // Entries are matched by ID only, so an old entry fully replaces the rebuilt one,
+          // including any values the rebuilt one derived.
+          rebuilt = rebuilt with { Entries = rebuilt.Entries.Select(e => old.Entries.FirstOrDefault(o => o.Id == e.Id) ?? e).ToList() };
+          // A new dictionary is built so the updated scope is added without changing the one
+          // already referenced by the earlier build-up.
+          buildUp = buildUp with { Modes = new Dictionary<string, UnitRateMode>(buildUp.Modes) { [scope] = rebuilt } };
+          Render();
+        });
+      }, false));
     }
 }
