@@ -36,61 +36,7 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
     var installRef = Field(panel, L("Installation contract / other BOQ reference", "مرجع عقد التركيب أو البند الآخر"), resource.Installation.Reference);
     var error = Text("", 12); panel.Children.Add(error);
     PanelActions(panel, L("Save resource and return", "حفظ المورد والعودة"), () =>
-    {
-      var parsedAllocations = new List<ElectricalAllocation>();
-      string? entryError = null;
-      decimal parallelCount = 0, measuredSlack = 0, pullingAllowance = 0, wasteFraction = 0, accessoryCount = 0;
-      // Blank allocation text saves an empty list, not an error. Empty comma parts are dropped, so
-      // "G1=1,,G2=0" still gives two entries.
-      if (!string.IsNullOrWhiteSpace(allocations.Text))
-      {
-        foreach (var part in allocations.Text.Split(',', StringSplitOptions.RemoveEmptyEntries))
-        {
-          // The split is limited to two parts, so the group ID is everything before the first '='.
-          // A part with no '=' stops parsing with Fgr002. Shares are parsed here but their total
-          // is not checked, so "G1=0.6,G2=0.6" is accepted.
-          var pair = part.Split('=', 2, StringSplitOptions.TrimEntries);
-          if (pair.Length != 2 || !NumberOk(pair[1])
-            || !decimal.TryParse(pair[1], NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var share))
-          { entryError = ElectricalAllocation.Fgr002; break; }
-          parsedAllocations.Add(new ElectricalAllocation(pair[0], share));
-        }
-      }
-      // Allocation errors are checked first, and an allocation error is never replaced by this
-      // quantity message. The invariant culture means "1,5" is read as 15 through AllowThousands,
-      // not as one and a half.
-      if (entryError is null && (!decimal.TryParse(runs.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parallelCount)
-        || !decimal.TryParse(slack.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out measuredSlack)
-        || !decimal.TryParse(pulling.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out pullingAllowance)
-        || !decimal.TryParse(waste.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out wasteFraction)
-        || !decimal.TryParse(count.Text, NumberStyles.Float|NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out accessoryCount)
-        || !NumberOk(runs.Text) || !NumberOk(slack.Text) || !NumberOk(pulling.Text) || !NumberOk(waste.Text)
-        || !NumberOk(count.Text) || !NumberOk(cores.Text)
-        || !(measuredSlack >= 0 && measuredSlack <= 1000 && pullingAllowance >= 0 && pullingAllowance <= 1000 && wasteFraction >= 0 && wasteFraction <= .25m
-          && accessoryCount >= 0 && accessoryCount <= 100 && parallelCount >= 0)))
-        entryError = L("Enter non-negative quantities, conservative allowances/wastage and a structured allocation.", "ذ ذر€ذ¬ذ ذ°ذ+ذ? ذ ذر€ذ?ذ ذ¬ذ ذ ذ ذ ذر€ذ?ذ ذ?ذ<ذ ذ°ذ ذ أ· ذ أ³ذ ذ ذ أ· ذ ذر€ذ ذر€ذ ذر€ذ ذ ذ ذ ۰ذ ذ ذ ذ¢ ذ ذ  نذ ¬ذذ ذ ذ أ·ذ ذر€ذ أ¢ ذ ذ ذ¢ذ ذر€ذ ذر€ذ ذ ذ ذ ذ أ·ذ ذ ذ ذ ذ°ذ½ذ ذ ذ½ذ ذ¹ذذ£ذ ذ¢ذ ذ°ذ½ذ ذ¢ذ ذر؛ذذ ذ ذ ذ ذ أ· ذ ذر€ذ ذ°ذ?ذ¬ذ أ· ذ ذ ذ أ· ذ«ذ ذ ذ°ذ ذ ذر€ذ ذ ذ ذ ر«ذ«ذ ذ«ذ ذ ذ ذ أ·/ذ ذ ذ ذر€ذ 0.25.");
-      if (entryError is null)
-      {
-        // Removal uses the old ID and the record added below uses the edited ID. For a new
-        // resource the ID stays editable, and any existing resource with the same ID is replaced
-        // rather than duplicated.
-        edit.Resources.RemoveAll(r => r.Id == resource.Id);
-        edit.Resources.Add(resource with {
-          Id = id.Text.Trim(),
-          Material = material.Text.Trim(), Kind = (ElectricalResourceKind)kind.SelectedIndex,
-          CircuitId = circuit.Text.Trim(), Role = role.Text.Trim(), CoreCount = cores.Text.Trim(),
-          ParallelCount = parallelCount, RouteIds = routes.Text.Split(',',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries),
-          SlackM = measuredSlack, PullingAllowanceM = pullingAllowance, WasteFraction = wasteFraction,
-          AllowancesAlreadyMeasured = measured.IsChecked == true, ActualCount = accessoryCount,
-          AllowanceReference = evidence.Text.Trim(), Allocations = parsedAllocations,
-          Supply = new ElectricalResponsibilityEntry((ElectricalResponsibility)supply.SelectedIndex, supplyRef.Text.Trim()),
-          Installation = new ElectricalResponsibilityEntry((ElectricalResponsibility)install.SelectedIndex, installRef.Text.Trim())
-        });
-        CloseOverlay();
-        Render();
-      }
-      else error.Text = entryError;
-    });
+      SaveElectricalResource(edit, resource, exists, id, material, kind, circuit, role, cores, runs, routes, slack, pulling, waste, count, measured, evidence, allocations, supply, supplyRef, install, installRef, error));
   }
 
   private void AddMechanicalMethod(Panel panel)
@@ -100,112 +46,10 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
     if (template?.MechanicalProfileId.Length is not > 0) return;
     var profile = MechanicalCostCatalog.Profile(template.TemplateId);
     panel.Children.Add(Text(L("Mechanical method and scope require project confirmation", "تحتاج طريقة التنفيذ والنطاق الميكانيكي إلى تأكيد المشروع"), 12));
-    panel.Children.Add(Button(L("Project environment and constraints", "بيئة المشروع وقيود التنفيذ"), () =>
-    {
-      var p = OpenPanel(L("Project environment", "بيئة المشروع"));
-      var choice = new ComboBox { MinHeight = 34 };
-      foreach (var e in MechanicalCostCatalog.Pack.Environments)
-        choice.Items.Add(new ComboBoxItem { Content = e.Name.Display(arabic ? "ar" : "en"), Tag = e });
-      p.Children.Add(choice);
-      var guidance = Text("", 12);
-      p.Children.Add(guidance);
-      // This is attached before the preselection below, so that preselecting an existing
-      // environment also fills in the guidance text.
-      choice.SelectionChanged += (_, _) => { if (choice.SelectedItem is ComboBoxItem c && c.Tag is MechanicalProjectEnvironment e) guidance.Text = e.RequiredInputs + "\n" + string.Join(" · ", e.Examples); };
-      // The last override for this field is taken, so if there are several entries the newest
-      // added wins.
-      var selectedId = item.PricingContextOverrides.LastOrDefault(o => o.Field == "MechanicalEnvironment")?.Value;
-      choice.SelectedItem = choice.Items.Cast<ComboBoxItem>().FirstOrDefault(c => c.Tag is MechanicalProjectEnvironment e && e.Id == selectedId);
-      var reference = Field(p, L("Actual constraints and project reference", "القيود الفعلية ومرجع المشروع"), "");
-      p.Children.Add(Text(L("This context creates no prices or productivity multipliers. Confirm each affected activity separately.", "لا ينشئ السياق أسعارًا أو معاملات إنتاجية. أكد كل نشاط متأثر على حدة."), 12));
-      PanelActions(p, L("Save context", "حفظ السياق"), () =>
-      {
-        // Without a selection and a reference, the save does nothing and shows no message.
-        if (choice.SelectedItem is not ComboBoxItem selected || selected.Tag is not
-          MechanicalProjectEnvironment environment || string.IsNullOrWhiteSpace(reference.Text)) return;
-        // At most one environment override is kept. Saving removes every earlier one.
-        item.PricingContextOverrides.RemoveAll(o => o.Field == "MechanicalEnvironment");
-        item.PricingContextOverrides.Add(new RenriRio.Core.PricingIntelligence.EngineerContextOverride(
-          "MechanicalEnvironment", environment.Id, Environment.UserName, DateTimeOffset.UtcNow, reference.Text.Trim())
-          { SourceFingerprint = MechanicalCostCatalog.SourceFingerprint(item) });
-        CloseOverlay(); Render();
-      });
-    }, false));
+    panel.Children.Add(Button(L("Project environment and constraints", "بيئة المشروع وقيود التنفيذ"), ShowEnvironmentPanel, false));
     // Only these profiles offer a joining method.
     if (profile?.Id is "pipe" or "fitting" or "sterile-utility" or "tie-in")
-      panel.Children.Add(Button(L("Select joining method", "تحديد طريقة الربط"), () =>
-      {
-        var p = OpenPanel(L("Mechanical joining procedure", "إجراء الربط الميكانيكي"));
-        var choice = new ComboBox { MinHeight = 34 };
-        foreach (var joining in MechanicalCostCatalog.Pack.Methods.Keys)
-          choice.Items.Add(new ComboBoxItem { Content = JoiningLabel(joining), Tag = joining });
-        p.Children.Add(choice);
-        var reference = Field(p, L("Approved specification / procedure reference", "مرجع المواصفة أو الإجراء المعتمد"), "");
-        var error = Text("", 12);
-        p.Children.Add(error);
-        PanelActions(p, L("Use method", "استخدام الطريقة"), async () =>
-        {
-          if (choice.SelectedItem is not ComboBoxItem c || c.Tag is not string joining || string.IsNullOrWhiteSpace(reference.Text)) { error.Text = L("Select a method and its actual project reference.", "حدد طريقة الربط ومرجعها الفعلي بالمشروع."); return; }
-          // These are snapshots of the mode, the build-up and a copy of the overrides. They let a
-          // failed reload be rolled back and let the old inputs be carried into the new template.
-          var old = Mode; var oldBuild = buildUp!; var oldOverrides = item.PricingContextOverrides.ToList();
-          item.PricingContextOverrides.RemoveAll(o=>o.Field=="MechanicalJoining");
-          item.PricingContextOverrides.Add(new RenriRio.Core.PricingIntelligence.EngineerContextOverride("MechanicalJoining", joining, Environment.UserName, DateTimeOffset.UtcNow, reference.Text.Trim()){ SourceFingerprint = MechanicalCostCatalog.SourceFingerprint(item) });
-          var scope = buildUp!.Scope;
-          // The current scope's mode is removed before reloading. After the load, its presence
-          // shows that the new joining method produced a valid mode.
-          var modes = new Dictionary<string, UnitRateMode>(buildUp.Modes); modes.Remove(scope);
-          buildUp = buildUp with { Modes = modes };
-          CloseOverlay();
-          await LoadAsync(true);
-          // When no mode is produced, the earlier build-up and overrides are both restored. The
-          // new joining override therefore does not stay behind without a rate.
-          if (!buildUp!.Modes.ContainsKey(scope))
-          {
-            // The newly selected method has no valid closed template/evidence chain.
-            buildUp = oldBuild;
-            item.PricingContextOverrides.Clear();
-            item.PricingContextOverrides.AddRange(oldOverrides);
-            Render();
-            return;
-          }
-          var current = Mode;
-          var ids = current.SourceTemplate.Components.Select(c => c.Id).ToHashSet();
-          // Preserve evidence for the same coefficient cell when its meaning is
-          // still the same.
-          var drivers = new Dictionary<string, decimal>(); var driverConfirmed = new List<string>();
-          foreach (var driver in current.SourceTemplate.Drivers)
-          {
-            // A driver is matched on label and unit, not on cell. The same cell address in the new
-            // template can mean something else, and a renamed cell keeps its value when the
-            // meaning is unchanged.
-            var prior = old.SourceTemplate.Drivers.FirstOrDefault(d => d.Label == driver.Label && d.Unit == driver.Unit);
-            if (prior != null && old.SourceInputs.Drivers.TryGetValue(prior.Cell, out var priorValue))
-            {
-              drivers[driver.Cell] = priorValue;
-              // Confirmation carries over only together with a value carried over for the same
-              // driver.
-              if (old.SourceInputs.ConfirmedDrivers.Contains(prior.Cell)) driverConfirmed.Add(driver.Cell);
-            }
-          }
-          // Rates and quantities are kept only for component IDs that still exist. Manual numeric
-          // inputs are always cleared, because they cannot be checked against the new template.
-          var migrated = old.SourceInputs with { Drivers = drivers, ConfirmedDrivers = driverConfirmed,
-            Rates = old.SourceInputs.Rates.Where(p => ids.Contains(p.Key)).ToDictionary(p=>p.Key,p=>p.Value),
-            Quantities = old.SourceInputs.Quantities.Where(p => ids.Contains(p.Key)).ToDictionary(p=>p.Key,p=>p.Value),
-            NumericInputs = new Dictionary<string, ManualNumericInput>() };
-          // Keep previous user cost entries when a same-ID entry survives; otherwise
-          // keep the newly created entry.
-          var rebuilt = UnitRateBuildUpService.Create(current.SourceTemplate, migrated, vm.State.PricingCurrency);
-          // Entries are matched by ID only, so an old entry fully replaces the rebuilt one,
-          // including any values the rebuilt one derived.
-          rebuilt = rebuilt with { Entries = rebuilt.Entries.Select(e => old.Entries.FirstOrDefault(o => o.Id == e.Id) ?? e).ToList() };
-          // A new dictionary is built so the updated scope is added without changing the one
-          // already referenced by the earlier build-up.
-          buildUp = buildUp with { Modes = new Dictionary<string, UnitRateMode>(buildUp.Modes) { [scope] = rebuilt } };
-          Render();
-        });
-      }, false));
+      panel.Children.Add(Button(L("Select joining method", "تحديد طريقة الربط"), ShowJoiningPanel, false));
   }
 
   /// <summary>
