@@ -20,7 +20,7 @@ public sealed partial class BreakdownTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    [Fact]
+    [WindowsFact]
     public async Task Manual_final_rate_from_the_rate_rail_needs_a_number_and_a_reason()
     {
         var viewModel = await CreateViewModelAsync();

@@ -20,7 +20,7 @@ public sealed class MainViewModelTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    [Fact]
+    [WindowsFact]
     public async Task Unavailable_commercial_access_refuses_a_dropped_import_and_adds_no_item()
     {
         // Built as App.OnStartup builds it, over a temporary storage root and the access runtime

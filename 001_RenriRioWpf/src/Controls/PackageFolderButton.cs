@@ -27,6 +27,7 @@ public sealed class PackageFolderButton : Button
     public bool Warning { get; set; }
     public bool Validated { get; set; }
     public bool Arabic { get; set; }
+    public string PackageKey { get; set; } = "";
 
     public PackageFolderButton()
     {
