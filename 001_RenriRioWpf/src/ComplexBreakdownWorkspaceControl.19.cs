@@ -25,9 +25,9 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 {
  private readonly MainViewModel _vm; private readonly MepDiscipline _discipline;
  private readonly DataGrid _boq;
- private readonly Grid _layout,_detail;private readonly Border _boqSurface,_detailSurface,_railSurface;
- private readonly StackPanel _metadata,_rail,_scope,_railActions;private readonly Border _editSurface;
- private readonly TextBlock _message,_componentHeading;private readonly DataGrid _components;
+ private readonly Grid _layout=new(),_detail=new();private readonly Border _boqSurface,_detailSurface,_railSurface;
+ private readonly StackPanel _metadata=new(),_rail=new(),_scope=new(),_railActions=new();private readonly Border _editSurface=new();
+ private readonly TextBlock _message=new(),_componentHeading=new();private readonly DataGrid _components=new();
  private readonly ObservableCollection <ComplexComponentRow>_rows=new ();private readonly List<(TextBox Box,Func<string> Original)>_editors=[];private readonly List<Action>_localizeControls=[];
  private readonly Dictionary<Guid,UIElement>_draftEditors=[];private readonly HashSet<Guid>selectedFolderMembers=[];
  private readonly HashSet<string>selectedEmptyFamilies=new(StringComparer.Ordinal);
@@ -61,20 +61,20 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
  private CheckboxRangeSelection checkboxSelection =null!;
  private SourceFolderVisibilityPopup?sourceFolderPopup;
  private string?sourceFolderPopupKey;
- private readonly ComboBox sourceSelector;private readonly DockPanel sourceHeader;private readonly TextBlock sourceSummary;private Button?hiddenSourceButton;
+ private readonly ComboBox sourceSelector=new();private readonly DockPanel sourceHeader=new();private readonly TextBlock sourceSummary=new();private Button?hiddenSourceButton;
  private bool refreshingSources,sourceViewInitialized;
  private string?selectedSourcePartition;private readonly Dictionary<DataGridTextColumn,(BindingBase? Binding,bool ReadOnly)>sourceColumnBindings=new();
- private readonly TextBox _formulaText;private readonly TextBlock _cellAddress,_cellSummary;
+ private readonly TextBox _formulaText=new();private readonly TextBlock _cellAddress=new(),_cellSummary=new();
  private bool _formulaDirty,_formulaSync;private BoqItem? _formulaItem;private DataGridTextColumn? _formulaColumn;
  private Button?_formulaConfirm,_formulaCancel;
  private readonly Dictionary<DataGridTextColumn,string>_worksheetFormats=[];
- private readonly Canvas _bands;private Border?_bandClip;private TextBlock?_worksheetCount;
+ private readonly Canvas _bands=new();private Border?_bandClip;private TextBlock?_worksheetCount;
  private readonly List<(DataGridColumn Column,int Group)>_worksheetColumns=[];private readonly Dictionary<DataGridColumn,double>_worksheetFitWidths=[];
  private readonly List<(Border Element,int Group)>_costBands=[];private bool _bandsQueued;private ScrollViewer?_worksheetScroll;
  private ModernWorkspacePopup? _analysisPopup;
  private bool _openingAnalysis;
  private ScrollViewer? _analysisScroller;
- private readonly StackPanel _directSummary,_indirectSummary;
+ private readonly StackPanel _directSummary=new(),_indirectSummary=new();
  /// <summary>
  /// Only items of this control's discipline are flagged. An item is tracked as a folder member only
  /// when it is selected and the RFQ flag actually ended up set.
@@ -86,16 +86,9 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
   // When every selected item shares one non-null combined pricing group, the action releases that
   // group instead of combining. An empty selection yields null here.
   var selectedGroup=selectedItems.Length>0&&selectedItems.All(item=>item.CombinedPricingGroupId==selectedItems[0].CombinedPricingGroupId)?selectedItems[0].CombinedPricingGroupId:null;
-  if(selectedGroup is not null){await Run(()=>_vm.ReleaseCombinedSuggestionAsync());return;}
-  // The destination/pricing dialog is meaningful only for cross-package or
-  // genuinely differing pricing.  A valid same-package, same-part selection
-  // must not be rejected here; it falls through to the unified rule below.
-  if(selectedItems.Length>=2&&(selectedItems.Any(i=>i.CrossPackageCombineSuggestion is not null)
-   ||selectedItems.Select(PricingCombinationCompatibility.Description).Distinct().Take(2).Count()>1))
-  {
-   await Run(()=>_vm.ReviewCrossPackageCombineAsync());
-   return;
-  }
+  if(selectedGroup is not null){await Run(()=>_vm.TogglePricingCombinationAsync(_discipline,selectedItems));return;}
+  // A valid same-package, same-part selection must not be rejected here; it falls through to
+  // the unified rule below.
   try{PricingCombinationCompatibility.Validate(selectedItems,true);}
   catch(PricingCombinationException exception){_vm.ReportBreakdownValidation(L(exception.Message,exception.Arabic));return;}
   // Families are built from the unfiltered discipline list so that every selected item, hidden
@@ -124,7 +117,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
   if(!destinationDecisionRequired&&unfilteredScope&&selectedItems.Select(i=>familyByItem[i.Id].Title).Distinct().Count()==1)
   {
    // Complete, unfiltered selection: combine directly to the selected part.
-   await Run(()=>_vm.CombineSelectedBreakdownItemsDirectlyAsync(selectedItems.OrderBy(i=>i.ItemNumber,StringComparer.Ordinal).First().Id));
+   await Run(()=>_vm.TogglePricingCombinationAsync(_discipline,selectedItems,selectedItems.OrderBy(i=>i.ItemNumber,StringComparer.Ordinal).First().Id));
    return;
   }
   // Snapshot each item's pricing fingerprint and quantity so a change made while the dialog is
@@ -180,17 +173,13 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
   // The dialog is hidden rather than closed while the builder runs. It reopens from scratch only
   // if the builder reports a change and every originally selected id is still present in the
   // logical tier projection.
-  builder.Click+=async(_,_)=>
+  builder.Click+=(_,_)=>
   {
    if(target.SelectedItem is not ComboBoxItem{Tag:BoqItem child})return;
-   window.Hide();
-   var changed=await _vm.OpenUnitRateBuilderAsync(child);
-   var projection=BreakdownPackagePresentation.BuildTierPresentation(CanonicalBreakdownOrganization.Bind(
-    UnifiedBreakdownState.Build(_vm.State,_discipline),_discipline,
-    _discipline==MepDiscipline.Mechanical?_vm.State.MechanicalItems:_vm.State.ElectricalItems,false),_discipline,BreakdownTier.Logical);
-   var reopenedItems=projection.FlatItems.Where(i=>selectedItems.Any(original=>original.Id==i.Id)).ToArray();
-   window.Close();if(changed&&reopenedItems.Length==selectedItems.Length)
-    await ConfirmDirectedCombineAsync();
+   // The dialog closes and the target's Unit Rate Builder opens; Combine is chosen again afterwards.
+   window.Close();
+   Configure(child,_arabic);
+   OpenQsAnalysis();
   };
   panel.Children.Add(confirm);confirm.Click+=(_,_)=>{window.DialogResult=true;window.Close();};
   var cancel=new Button{Content=L("Cancel","إلغاء"),IsCancel=true,MinHeight=32,Margin=new Thickness(0,8,0,0)};
@@ -206,8 +195,8 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
   {_vm.ReportBreakdownValidation(L("Selection or pricing changed; review Combine again.","تغير التحديد أو السعر؛ راجع الدمج مجددًا."));return;}
   // A replacement is passed only when the checkbox is ticked and a rate parsed. Otherwise null
   // lets the target item's own rate own the result.
-  await Run(()=>_vm.DirectedCombineSelectedBreakdownItemsAsync((BoqItem)((ComboBoxItem)target.SelectedItem).Tag,
-   custom.IsChecked==true&&replacement.HasValue?new CombinePricingDecision(CombinePricingMode.SelectedApprovedReplacement,replacement):null));}
+  await Run(()=>_vm.TogglePricingCombinationAsync(_discipline,current,((BoqItem)((ComboBoxItem)target.SelectedItem).Tag).Id,
+   custom.IsChecked==true&&replacement.HasValue?replacement:null));}
  internal void TrackPaste(Task operation)=>pendingPaste=operation;
  private async Task<bool> CommitWorksheetEditsAsync()
  {

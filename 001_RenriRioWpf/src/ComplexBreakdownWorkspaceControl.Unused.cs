@@ -11,6 +11,21 @@ namespace RenriRio.Wpf;
 //   workspace builds the staged-row version (the fr session in .15), which ManualItemWorkspaceDialog fits.
 // - fq: the source tree's open/double-click closure; OpenItemLocation (.5) holds the same behaviour.
 // - ii: a work-stage selector closure with no fields and no creator.
+// - From .UnifiedEdit: the component form of another version whose controls are fields (_system,
+//   _description, _quantity, _basis, _reason, _group, _sourceTree, ...) that exist nowhere; nothing
+//   calls its handlers. The built form is OpenComponentForm in .4 (local controls).
+// - From .4: OpenItemFields, called by nothing; it calls ScopeAssumptions and
+//   MainViewModel.EngineerUpdateBoqItemAsync, which exist nowhere.
+// - From .xaml.cs: AddReferenceEvidenceReview (called by nothing; its Wrapped helper exists
+//   nowhere) and BuildAssumptions (called by nothing; J, ApplyInputAsync, WithoutCurrency, WhyAsync,
+//   EditInputsAsync, AddInputAsync and BoqItem.EngineeringInputs/EngineeringInputSource exist nowhere).
+// - From .10 BuildFormulaBar: the formula-autocomplete version of its grid wiring (FormulaAutocomplete,
+//   IsEditing, MoveEditableCell, BeginFormulaSelectionFromGrid, BreakdownSpreadsheet.PrepareForEditing,
+//   QsLineViewportProvider and MainViewModel.BeginSpreadsheetCellEdit/DeleteCurrentItem exist nowhere);
+//   the bar is wired to the .16 handlers (SyncFormulaIfClean, Spreadsheet_KeyDown, ...) and AttachFormulaEditor.
+// - From .19 ConfirmDirectedCombineAsync: the cross-package review branch (BoqItem.CrossPackageCombineSuggestion
+//   and MainViewModel.ReviewCrossPackageCombineAsync exist nowhere); differing pricing goes to the
+//   destination dialog there, which combines through TogglePricingCombinationAsync.
 public sealed partial class ComplexBreakdownWorkspaceControl
 {
     /// <summary>
@@ -122,4 +137,195 @@ public sealed partial class ComplexBreakdownWorkspaceControl
  /// Reselecting the item's current stage does nothing, so no override is recorded.
  /// </summary>
  internal async void OnWorkStageChanged(object? sender, SelectionChangedEventArgs e){if(stages.SelectedValue is not WorkStage value||value==item.WorkStage)return;await fmv.Run(()=>fmv._vm.ApplyEngineeringOverrideAsync(item,EngineeringOverrideField.WorkStage,value.ToString(),"Engineer work stage correction",false));}}
+
+    private bool IsPendingScope(ScopeAddOn scope)
+    {
+        var state = scope.Status;
+        // Only name-only or review-pending scopes can be pending; such a scope stops being pending
+        // once an included component carries its Id.
+        var pending = state is ScopeAddOnStatus.NameOnly or ScopeAddOnStatus.RequiresEngineerReview;
+        if (!pending)
+            return false;
+        var analysis = _item.EngineeringAnalysis;
+        return analysis is null || !analysis.Components.Any(component =>
+            component.ScopeId == scope.Id &&
+            component.Participation == EngineeringCostParticipation.IncludedInBoq);
+    }
+
+    private async Task SaveComponentAsync()
+    {
+        // The system override is applied only when the text differs, so saving does not record an
+        // unchanged correction.
+        if (_system.Text != _item.System)
+            await _vm.ApplyEngineeringOverrideAsync(_item, EngineeringOverrideField.System,
+                _system.Text, "Engineer corrected system in the workstation", false);
+        _vm.ApplyTenderValues([
+            new TenderValueEdit(_item, nameof(BoqItem.TenderDescription), _description.Text),
+            new TenderValueEdit(_item, nameof(BoqItem.TenderNotes), _notes.Text)
+        ], "Working description and notes");
+        // State is saved after both edits so one save covers the override and the tender values.
+        await _vm.SaveStateAsync();
+        RefreshFamilies();
+        CloseComponentForm();
+    }
+
+    private void TypeEdit_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Basis index 2 takes its quantity from the analysis's final applied value, so the field
+        // is read-only and mirrors that value, blank when there is none.
+        _quantity.IsEnabled = _basis.SelectedIndex != 2;
+        if (_basis.SelectedIndex == 2)
+            _quantity.Text = _item.EngineeringAnalysis?.FinalAppliedValue?.ToString("0.############################") ?? "";
+    }
+    private async void ApplyComponent_Click(object sender, RoutedEventArgs e)
+    {
+        await Run(async () =>
+        {
+            // Confirmation needs the accepted box ticked plus a price reference and reason;
+            // otherwise nothing is parsed or sent.
+            if (_accepted.IsChecked != true || string.IsNullOrWhiteSpace(_reference.Text)
+                || string.IsNullOrWhiteSpace(_reason.Text))
+                throw new ArgumentException(L(
+                    "Confirm the scope and provide its price reference and reason.",
+                    "اعتمد النطاق وسجل مرجع السعر والسبب."));
+            var quantity = Parse(_quantity.Text);
+            var rate = Parse(_rate.Text);
+            var factor = Parse(_factor.Text);
+            // A scope add-on is confirmed with quantity already multiplied by the factor, e.g. 12
+            // × 1.5 sends 18, while a plain component stores quantity and factor separately.
+            if (_scope is not null)
+                await _vm.ConfirmTenderScopePriceAsync(_item, _scope,
+                    (EngineeringCostKind)_kind.SelectedItem!, quantity * factor,
+                    _unit.Text, rate, ManualEvidence(_reference.Text), _reason.Text);
+            else
+            {
+                // A new component starts from a default record; an edited one keeps its Id and any
+                // fields not set here. Participation stays Excluded only if it already was, so
+                // editing never re-includes an excluded component.
+                var component = (_existing ?? new EngineeringCostComponent()) with
+                {
+                    Name = _name.Text.Trim(), Kind = (EngineeringCostKind)_kind.SelectedItem!,
+                    Participation = _existing?.Participation == EngineeringCostParticipation.Excluded
+                        ? EngineeringCostParticipation.Excluded : EngineeringCostParticipation.IncludedInBoq,
+                    UsesBoqQuantity = _basis.SelectedIndex == 0,
+                    UsesAnalysisQuantity = _basis.SelectedIndex == 2,
+                    FixedQuantity = _basis.SelectedIndex == 2
+                        ? _existing?.FixedQuantity ?? Decimal.Zero : quantity,
+                    QuantityFactor = factor, Unit = _unit.Text.Trim(), UnitRate = rate,
+                    ReplacesBaseRate = _replaces.IsChecked == true, PriceEvidence = ManualEvidence(_reference.Text),
+                    AdditionalScopeReason = _reason.Text.Trim(), QuantityBasis = _reason.Text.Trim(),
+                    Engineer = Environment.UserName, ApprovedAtUtc = DateTimeOffset.UtcNow
+                };
+                await _vm.ApplyEngineeringAnalysisAsync(_item, item =>
+                {
+                    // A component that replaces the base rate goes through the assembly service
+                    // rather than being added beside the base rate.
+                    if (component.ReplacesBaseRate)
+                        EngineeringAssemblyService.ConfirmIncludedComponent(item, component);
+                    else EngineeringPriceAnalysisService.AddComponent(item, component);
+                }, "Confirm component scope and cost");
+            }
+            _showDrafts = false;
+            CloseComponentForm();
+            RefreshRows();
+        });
+    }
+    private async void ConfirmNameOnly_Click(object sender, RoutedEventArgs e)
+        => await RefusalAsync(ScopeAddOnStatus.NameOnly);
+    private async void ConfirmIncluded_Click(object sender, RoutedEventArgs e)
+        => await RefusalAsync(ScopeAddOnStatus.IncludedByBoq);
+    private async System.Threading.Tasks.Task RefusalAsync(ScopeAddOnStatus state)
+    {
+        await Run(async () =>
+        {
+            // A refusal must record why, or which item already covers the scope.
+            if (string.IsNullOrWhiteSpace(_reason.Text))
+                throw new ArgumentException("Record the reason or covering item reference.");
+            await _vm.ConfirmScopeDecisionAsync(_item, _scope!.Id,
+                new ScopeEngineerDecision(state, false, null, null, null, _reason.Text, _reason.Text,
+                    true, false, Environment.UserName, DateTimeOffset.UtcNow));
+            CloseComponentForm();
+        });
+    }
+
+    private void Open_Click(object sender, RoutedEventArgs e)
+    {
+        if (_group?.Tag is ScopeAddOn scope) OpenAddOn(scope);
+        else OpenEngineeringReview();
+    }
+
+    private void SourceTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        => _openSource.IsEnabled = _sourceTree.SelectedItem is TreeViewItem { Tag: SourceOccurrence };
+
+        private void OpenItemFields(BoqItem item)
+        {
+            // Source BOQ values stay factual. These fields create the editable
+            // working description and project classification used by the analysis.
+            var panel=FormHeading(L("Working item fields","حقول البند القابلة للتعديل"));
+            panel.Children.Add(EngineeringWorkspaceUi.Text(L("Original BOQ evidence is retained in Sources.","تظل بيانات المقايسة الأصلية محفوظة في المصادر."),11,false,"#647C97"));
+            var description=FormInput(panel,L("Working description","التوصيف المعدل"),item.TenderDescription);
+            description.TextWrapping=TextWrapping.Wrap;description.MinHeight=62;
+            var notes=FormInput(panel,L("Engineer notes","ملاحظات المهندس"),item.TenderNotes);
+            var system=FormInput(panel,L("System","النظام"),item.System);
+            var classification=TenderWorkspaceUi.Button(L("Classification / scope / engineering decisions","التصنيف / النطاق / القرارات الهندسية"),
+                ()=>Run(()=>ScopeAssumptions(item)),primary:false);
+            panel.Children.Add(classification);
+            panel.Children.Add(TenderWorkspaceUi.Button(L("Apply fields","تطبيق الحقول"),()=>Run(()=>_vm.EngineerUpdateBoqItemAsync(item,
+                text:description.Text,tenderNotes:notes.Text,boqSystem:system.Text,message:L("Working description and fields updated; source BOQ retained","تم تحديث التسعير والحقول التشغيلية وبقيت بيانات المصدر ثابتة"))),primary:true));
+            ShowForm(panel);
+        }
+
+    private void AddReferenceEvidenceReview(Panel body, ResolvedItemPricingContext context)
+    {
+        // The section is skipped entirely when there is no reference assessment.
+        var assessment = context.ReferenceAssessment; if(assessment is null) return;
+        var panel = new StackPanel();
+        panel.Children.Add(Wrapped($"{assessment.Country} · {assessment.Region} · {assessment.Jurisdiction} · {assessment.Authority} · {assessment.Contract}","#173B61"));
+        // This notice states that reference metadata does not certify code compliance.
+        panel.Children.Add(Wrapped(L("Metadata is not a reviewed technical clause. Quantity and rate evidence are checked separately; no automatic code certification.","بيانات المرجع ليست بندًا فنيًا متحققًا منه. أدلة الكميات والأسعار مستقلة؛ لا توجد شهادة مطابقة تلقائية."),"#456483"));
+        foreach(var link in assessment.Links){panel.Children.Add(EngineeringWorkspaceUi.Text($"{link.StandardId} · {link.Edition} · {link.Component}",12,true,"#082B58"));panel.Children.Add(Wrapped($"{link.Kind} · {link.Decision} · {(link.Mandatory? "Mandatory verified basis":"No mandatory clause certified")} · {link.Basis}","#456483"));panel.Children.Add(Wrapped(link.Source+" · "+link.DocumentId+" · "+link.Review,"#456483"));}
+        foreach(var item in assessment.Review)panel.Children.Add(Wrapped(item,"#946000"));
+        body.Children.Add(new Expander{Header=L("Reference evidence / country and authority context","أدلة المراجع / الدولة والجهة المختصة"),Content=panel,Style=TenderWorkspaceUi.Style("ComplexExpander")});
+    }
+
+    /// <summary>
+    /// Only the first three engineering inputs get inline editors; the rest are reached through
+    /// Edit fields. Currency text is removed before the value is applied.
+    /// </summary>
+    void BuildAssumptions(BoqItem item){var meta=new WrapPanel{Margin=new Thickness(0,4,0,3)};foreach(var p in (item.EngineeringAnalysis?.Inputs??Array.Empty<EngineeringInput>()).Take(3)){var input=p;var box=new StackPanel{Width=117,Margin=new Thickness(0,0,6,0)};box.Children.Add(EngineeringWorkspaceUi.Text(input.Key+" · "+input.Unit,9.5,false,"#657D99"));box.Children.Add(Editor(input.Key,()=>J(item.EngineeringInputs,input.Key,input.Value),async value=>await ApplyInputAsync(item,input.Key,WithoutCurrency(value),item.EngineeringInputSource),true));meta.Children.Add(box);}
+var why=TenderWorkspaceUi.Button(L("Why / assumptions","السبب / الافتراضات"),()=>WhyAsync(item));why.FontSize=10.5;meta.Children.Add(why);
+var edit=TenderWorkspaceUi.Button(L("Edit fields","تحرير الحقول"),()=>EditInputsAsync(item));edit.FontSize=10.5;meta.Children.Add(edit);
+var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.ToolTip=L("Add an engineering assumption","إضافة افتراض هندسي");meta.Children.Add(add);_metadata.Children.Add(meta);
+}
+
+    private void BuildFormulaBarAutocompleteVersion(Grid grid, TenderNumericColumn column, string property)
+    {
+        grid.SizeChanged += (_, _) => LayoutFormulaAutocomplete();
+            column.WorksheetEditorReady = (editor, item) => { SpreadsheetAction(() => BreakdownSpreadsheet.PrepareForEditing(item, property)); editor.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) { e.Handled = true; UpdateFormulaAutocomplete(); } }; editor.Loaded += (_, _) => Dispatcher.BeginInvoke(editor.Focus); };
+        _boq.CurrentCellChanged += (_, _) => { Dispatcher.BeginInvoke(SyncFormula); if (IsEditing) UpdateFormulaAutocomplete(); else FormulaAutocomplete.IsOpen = false; };
+        _boq.SelectedCellsChanged += (_, e) => Dispatcher.BeginInvoke(() => { if (!IsEditing) SyncSelectionFromGrid(); });
+        _boq.PreviewKeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) { e.Handled = true; if (IsEditing) UpdateFormulaAutocomplete(); else FormulaAutocomplete.IsOpen = false; return; }
+            if (e.Key == Key.Escape && FormulaAutocomplete.IsOpen) { FormulaAutocomplete.IsOpen = false; e.Handled = true; return; }
+            // Tab is taken from the grid and moves between editable cells. Shift+Tab moves
+            // backward.
+            if (e.Key == Key.Tab) { e.Handled = true; MoveEditableCell(!Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)); return; }
+            if (e.Key == Key.F2) { e.Handled = true; BeginFormulaSelectionFromGrid(); return; }
+            // When the current column is numeric, a cell edit is started before the delete. The
+            // viewport is projected again afterwards so the grid shows the new rows.
+            if (e.Key == Key.Delete) { e.Handled = true; SpreadsheetAction(() => { if (_boq.CurrentColumn is TenderNumericColumn) _vm.BeginSpreadsheetCellEdit(Item); _vm.DeleteCurrentItem(); _boq.ItemsSource = new QsLineViewportProvider(_discipline, _vm, this).Project(); SyncFormula(); }); }
+        };
+        _vm.ScopeStateChanged += (_, _) => Dispatcher.BeginInvoke(SyncFormula);
+    }
+
+    private async Task ConfirmDirectedCombineCrossPackageVersionAsync(BoqItem[] selectedItems)
+    {
+  if(selectedItems.Length>=2&&(selectedItems.Any(i=>i.CrossPackageCombineSuggestion is not null)
+   ||selectedItems.Select(PricingCombinationCompatibility.Description).Distinct().Take(2).Count()>1))
+  {
+   await Run(()=>_vm.ReviewCrossPackageCombineAsync());
+   return;
+  }
+    }
 }

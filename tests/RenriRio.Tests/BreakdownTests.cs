@@ -1,0 +1,27 @@
+using RenriRio.Core.Domain;
+using RenriRio.Core.UseCases;
+using Xunit;
+
+namespace RenriRio.Tests;
+
+public sealed partial class BreakdownTests
+{
+    [Fact]
+    public void Component_menu_moves_components_and_duplicates_as_a_draft_that_leaves_the_rate()
+    {
+        // The workspace's component menu: Duplicate as draft adds a Draft copy, Move up/down
+        // reorders through ReorderComponents, which keeps every component exactly once.
+        var item = new BoqItem { Description = "Pipe 50 mm", Unit = "m", Quantity = 10m, MaterialSupplyRate = 100m };
+        var before = item.FinalUnitRate;
+        var fittings = new EngineeringCostComponent { Name = "Fittings", Kind = EngineeringCostKind.Accessories, Unit = "Set", UnitRate = 40m, Participation = EngineeringCostParticipation.Draft, Engineer = "qs" };
+        EngineeringPriceAnalysisService.AddComponent(item, fittings);
+        EngineeringPriceAnalysisService.AddComponent(item, fittings with { Id = Guid.NewGuid(), ScopeId = "", Participation = EngineeringCostParticipation.Draft, ReplacesBaseRate = false });
+
+        Assert.True(before > 0);
+        Assert.Equal(before, item.FinalUnitRate);
+        var reversed = item.EngineeringAnalysis!.Components.Select(component => component.Id).Reverse().ToArray();
+        EngineeringPriceAnalysisService.ReorderComponents(item, reversed, "qs");
+        Assert.Equal(reversed, item.EngineeringAnalysis!.Components.Select(component => component.Id));
+        Assert.Throws<ArgumentException>(() => EngineeringPriceAnalysisService.ReorderComponents(item, [reversed[0]], "qs"));
+    }
+}
