@@ -56,7 +56,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
  private readonly HashSet<TextBox>_railEditors=new(ReferenceEqualityComparer.Instance);
  private Action?_refreshRateMode;
  private readonly Dictionary<string,FrameworkElement>_ribbonControls=new(StringComparer.Ordinal);
- private TextBlock? _selectionCount;private Button?_deleteSelectedButton,_combineSelectedButton,_undoBreakdownButton;
+ private TextBlock _selectionCount = new();private Button?_deleteSelectedButton,_combineSelectedButton,_undoBreakdownButton;
  private IReadOnlyList<BoqItem>? qsLogicalSelection;
  private CheckboxRangeSelection checkboxSelection =null!;
  private SourceFolderVisibilityPopup?sourceFolderPopup;

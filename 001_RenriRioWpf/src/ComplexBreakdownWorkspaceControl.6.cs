@@ -78,6 +78,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 		// Re-running the over handler recomputes orderTarget at the drop point, so the drop uses
 		// the same rules and feedback as the last hover.
 		OrderOver(sender, e);
+		orderSource = e.Data.GetData(OrderFormat) as OrderSource;
 		if (orderSource is { } source && orderTarget is { } target && CanOrder())
 		{
 			try { ExecuteOrder(source, target); }
