@@ -2,10 +2,19 @@ using System.Xml.Linq;
 using RenriRio.Core.Domain;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Export.IndustrialQs;
+using RenriRio.Infrastructure.Packaging;
+using RenriRio.Infrastructure.Persistence;
+using RenriRio.Infrastructure.Workbooks;
+using RenriRio.LocalBridge;
 using Xunit;
 
 namespace RenriRio.Tests;
 
+/// <summary>The exporter keeps checkpoints and job folders under the user's data folder; these tests point it at a temp folder, so they run alone.</summary>
+[CollectionDefinition(nameof(TenderPackageExportTests), DisableParallelization = true)]
+public sealed class TenderPackageExportCollection;
+
+[Collection(nameof(TenderPackageExportTests))]
 public sealed class TenderPackageExportTests : IDisposable
 {
     static readonly XNamespace S = QsWorkbookPackage.S, R = QsWorkbookPackage.R;
@@ -13,7 +22,15 @@ public sealed class TenderPackageExportTests : IDisposable
     static readonly XNamespace C = "http://schemas.openxmlformats.org/package/2006/content-types";
     readonly string folder = Directory.CreateTempSubdirectory("renririo-package-").FullName;
 
-    public void Dispose() => Directory.Delete(folder, true);
+    readonly string? dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public TenderPackageExportTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(folder, "data"));
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        Directory.Delete(folder, true);
+    }
 
     /// <summary>An xlsx with the given sheets (rows as cells), shared strings, two cell styles and a calc chain.</summary>
     static string Workbook(string path, (string Name, XElement[] Rows)[] sheets, params string[] shared)
@@ -118,5 +135,89 @@ public sealed class TenderPackageExportTests : IDisposable
         Assert.Equal("SUM('Villa 7 BOQ'!$F$2:$F$2)", Cell(book, "Summary", "C4")!.Element(S + "f")!.Value);
         Assert.Equal("SUM(C4:C4)", Cell(book, "Summary", "C5")!.Element(S + "f")!.Value);
         Assert.False(book.HasPart("xl/calcChain.xml"));
+    }
+
+    /// <summary>A small mechanical BOQ as a client issues it: a header row and three priced-to-be lines.</summary>
+    string Boq(string directory)
+    {
+        Directory.CreateDirectory(directory);
+        return Workbook(Path.Combine(directory, "Mechanical BOQ.xlsx"),
+        [
+            ("Mechanical BOQ", [Row(3, Text("A3", "Item"), Text("B3", "Description"), Text("C3", "Unit"), Text("D3", "Qty"), Text("E3", "Rate"), Text("F3", "Amount")),
+                Row(4, Text("A4", "1"), Text("B4", "Supply and install ducted split air conditioning unit 24000 BTU"), Text("C4", "nr"), Number("D4", 4), Number("E4", 0), Formula("F4", "D4*E4")),
+                Row(5, Text("A5", "2"), Text("B5", "Supply and install insulated copper refrigerant pipe 1/2 inch"), Text("C5", "m"), Number("D5", 60), Number("E5", 0), Formula("F5", "D5*E5")),
+                Row(6, Text("A6", "3"), Text("B6", "Supply and install PPR water supply pipe 25 mm PN20"), Text("C6", "m"), Number("D6", 120), Number("E6", 0), Formula("F6", "D6*E6"))]),
+        ]);
+    }
+
+    /// <summary>The dropped folder taken through the package job's quick and deep review, as QuickDrop runs it.</summary>
+    async Task<JobRecord> ReviewedJob(PackageJobService service)
+    {
+        string source = Path.Combine(folder, "Palm Villas");
+        Boq(source);
+        var job = new JobRecord { Action = "export", Command = "scan", Source = source, OutputParent = Directory.CreateDirectory(Path.Combine(folder, "out")).FullName };
+        await service.ExecuteAsync(job, CancellationToken.None);
+        Assert.Equal(("QuickReview", 1), (job.Status, job.TotalRows));
+        job.Command = "deep-review";
+        await service.ExecuteAsync(job, CancellationToken.None);
+        return job;
+    }
+
+    // The default breakdown layout measures text through gdi32 (QsWorkbookLayout), which Linux lacks;
+    // the built-in option2 layout writes the same package without it.
+    static CustomBreakdownTemplateSelection Option2() => new() { Authority = BreakdownPricingAuthority.WorkingPriceLibraryOnly, BuiltInLayout = "option2" };
+
+    [Fact]
+    public async Task Package_job_reviews_a_dropped_folder_and_exports_its_tender_package()
+    {
+        var service = new PackageJobService();
+        var job = await ReviewedJob(service);
+        Assert.Equal(("Preview", 1, true), (job.Status, job.Mechanical, job.DeepReviewCompleted));
+        var state = await SqliteProjectRepository.ReadSnapshotAsync(job.ProjectPath, CancellationToken.None);
+        Assert.Equal(3, state.MechanicalItems.Count);
+        state.CustomBreakdownTemplate = Option2();
+        await SqliteProjectRepository.WriteSnapshotAsync(state, job.ProjectPath, CancellationToken.None);
+
+        job.Command = "export";
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.ExecuteAsync(job, CancellationToken.None));
+        job.ReviewConfirmed = true;
+        await service.ExecuteAsync(job, CancellationToken.None);
+
+        Assert.Equal("ExportComplete", job.Status);
+        Assert.True(File.Exists(Path.Combine(job.OutputPath, "06 - Priced BOQs", "Mechanical BOQ.xlsx")));
+        Assert.StartsWith("1 source files · 3 linked BOQ rows", job.Detail);
+    }
+
+    [Fact]
+    public async Task Full_tender_package_is_exported_as_the_app_exports_it()
+    {
+        var job = await ReviewedJob(new PackageJobService());
+        var state = await SqliteProjectRepository.ReadSnapshotAsync(job.ProjectPath, CancellationToken.None);
+        state.CustomBreakdownTemplate = Option2();
+        // A metered export carries its commit marker; the evidence travels inside the package.
+        string evidence = Path.Combine(folder, "evidence");
+        state.PendingCommercialExportCommitMarker = "local-commit-1";
+        state.PendingCommercialEvidenceRoot = evidence;
+        var exporter = new FullTenderPackageExporter(new WorkbookReportExporter(), new QuotationTemplateExporter(), new OpenXmlWorkbookProbeService(), null);
+        var prepared = await QsExportPlan.PrepareTenderAsync(state, CancellationToken.None);
+
+        var result = await exporter.ExportPreparedAsync(prepared, job.OutputParent, new Progress<TenderPackageProgress>(), CancellationToken.None);
+
+        Assert.Equal("Palm Villas – MEP Full Package", Path.GetFileName(result.PackageFolder));
+        Assert.Equal(["01 - Original BOQs", "02 - Price Breakdown", "03 - Drawings & Specs", "04 - Vendors & Quotations", "05 - Quantity Surveys", "06 - Priced BOQs"],
+            Directory.GetDirectories(result.PackageFolder).Select(Path.GetFileName).Order());
+        Assert.Equal(File.ReadAllBytes(Path.Combine(job.Source, "Mechanical BOQ.xlsx")), File.ReadAllBytes(Path.Combine(result.PackageFolder, "01 - Original BOQs", "Mechanical BOQ.xlsx")));
+        Assert.Equal(3, result.LinkedBoqRows);
+        // Each priced BOQ rate cell points at the breakdown cell that holds its item's final rate.
+        var breakdownCells = result.OutputCells[Path.GetRelativePath(result.PackageFolder, result.BreakdownWorkbook)];
+        using var priced = QsWorkbookPackage.Open(Path.Combine(result.PackageFolder, "06 - Priced BOQs", "Mechanical BOQ.xlsx"));
+        foreach (var row in new[] { 4, 5, 6 })
+        {
+            var target = breakdownCells.Single(cell => cell.SourceRow == row);
+            string column = new(target.OutputCell.TakeWhile(char.IsLetter).ToArray()), number = target.OutputCell[column.Length..];
+            Assert.Equal($"'[1]{target.OutputSheet}'!${column}${number}", Cell(priced, "Mechanical BOQ", "E" + row)!.Element(S + "f")!.Value);
+        }
+        Assert.Contains("local-commit-1", File.ReadAllText(Path.Combine(result.PackageFolder, ExportCommitEvidence.FileName)));
+        Assert.Single(Directory.GetFiles(evidence));
     }
 }

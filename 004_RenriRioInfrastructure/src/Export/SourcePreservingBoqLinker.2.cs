@@ -107,7 +107,7 @@ internal static partial class SourcePreservingBoqLinker
                 .Elements(PackageRelationships + "Relationship")
                 .Where(relationship => relationship.Attribute("Id") is not null)
                 .ToDictionary(relationship => (string)relationship.Attribute("Id")!,
-                    relationship => (string)relationship.Attribute("Target")!, StringComparer.Ordinal);
+                    relationship => NormalizeWorksheetTarget((string)relationship.Attribute("Target")!), StringComparer.Ordinal);
             // Sheet names are matched case-insensitively, in the same way as the probe lookup
             // above.
             var sheetsByName = workbook.Descendants(Main + "sheet")

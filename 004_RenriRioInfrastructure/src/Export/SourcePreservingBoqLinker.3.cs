@@ -197,7 +197,7 @@ internal static partial class SourcePreservingBoqLinker
             // only to parts inside the package.
             var sourceRelationships = workbookRelationships.Root!.Elements(PackageRelationships + "Relationship")
                 .Where(node => (string?)node.Attribute("TargetMode") != "External")
-                .ToDictionary(node => (string)node.Attribute("Id")!, node => (string)node.Attribute("Target")!, StringComparer.Ordinal);
+                .ToDictionary(node => (string)node.Attribute("Id")!, node => NormalizeWorksheetTarget((string)node.Attribute("Target")!), StringComparer.Ordinal);
             var sourceSheetTargets = workbookXml.Descendants(Main + "sheet")
                 .ToDictionary(node => (string)node.Attribute("name")!, StringComparer.OrdinalIgnoreCase);
             // Targets are grouped per rate workbook so each external link part can be created with
@@ -305,7 +305,7 @@ internal static partial class SourcePreservingBoqLinker
                     {
                         // Cache invalidations and added headers are recorded once per sheet, on
                         // its first link.
-                        var sheetInvalidations = InvalidateMonetaryCaches(sheetXml, sheetGroup.Key, sheetManaged.SelectMany(link => link.InvalidatedCaches).Where(value => value.Length > 0));
+                        var sheetInvalidations = InvalidateMonetaryCaches(sheetXml, sheetGroup.Key, sheetManaged.SelectMany(link => link.InvalidatedCaches ?? []).Where(value => value.Length > 0));
                         managed[sheetManagedStart] = sheetManaged[0] with { InvalidatedCaches = sheetInvalidations, Amount = sheetManaged[0].Amount with { AddedHeaders = AddedPricingHeaders(sheetXml, sheet) } };
                         // Finalized subtotal values are copied back into each link whose amount
                         // cell they cover in this worksheet part.
