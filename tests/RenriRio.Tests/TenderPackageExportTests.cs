@@ -220,4 +220,51 @@ public sealed class TenderPackageExportTests : IDisposable
         Assert.Contains("local-commit-1", File.ReadAllText(Path.Combine(result.PackageFolder, ExportCommitEvidence.FileName)));
         Assert.Single(Directory.GetFiles(evidence));
     }
+
+    [Fact]
+    public async Task Linked_priced_boqs_are_regenerated_and_unverified_generators_refused()
+    {
+        var job = await ReviewedJob(new PackageJobService());
+        var state = await SqliteProjectRepository.ReadSnapshotAsync(job.ProjectPath, CancellationToken.None);
+        var exporter = new FullTenderPackageExporter(new WorkbookReportExporter(), new QuotationTemplateExporter(), new OpenXmlWorkbookProbeService(), null);
+        var package = new LinkedExportPackage { ProjectId = state.ProjectId, Kind = "PricedBoqs", SettingsJson = System.Text.Json.JsonSerializer.Serialize(state.CustomBreakdownTemplate) };
+        string directory = Directory.CreateDirectory(Path.Combine(folder, "linked")).FullName;
+
+        var output = await LinkedExportGenerators.GenerateAsync(state, package, directory, exporter, new WorkbookReportExporter(), CancellationToken.None);
+
+        Assert.Equal(["Mechanical BOQ.xlsx"], output.Sources.Keys);
+        using (var priced = QsWorkbookPackage.Open(Path.Combine(output.Folder, "Mechanical BOQ.xlsx")))
+        {
+            Assert.Contains("Mechanical Breakdown", priced.Sheets.Select(sheet => sheet.Name));
+            Assert.All(new[] { "E4", "E5", "E6" }, address => Assert.StartsWith("'Mechanical Breakdown'!$", Cell(priced, "Mechanical BOQ", address)!.Element(S + "f")!.Value));
+        }
+        // A standalone breakdown refuses company-cell pricing, a company breakdown needs its template, and unknown kinds have no generator.
+        var companyCell = new CustomBreakdownTemplateSelection { Authority = BreakdownPricingAuthority.CompanyWorkbookCell };
+        foreach (var (kind, settings, reason) in new[] { ("Breakdown", companyCell, "standalone"), ("CompanyBreakdown", new CustomBreakdownTemplateSelection(), "unavailable"), ("Drawings", new CustomBreakdownTemplateSelection(), "No verified") })
+        {
+            var refused = new LinkedExportPackage { Kind = kind, PrimaryFile = "Breakdown.xlsx", SettingsJson = System.Text.Json.JsonSerializer.Serialize(settings) };
+            var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => LinkedExportGenerators.GenerateAsync(state, refused, directory, exporter, new WorkbookReportExporter(), CancellationToken.None));
+            Assert.Contains(reason, failure.Message);
+        }
+    }
+
+    [Fact]
+    public void Linked_breakdown_cells_map_every_source_row_and_drop_unknown_items()
+    {
+        var piped = Item(MepDiscipline.Mechanical, "/boq/a.xlsx", 7);
+        piped.SourceOccurrences.Add(piped.SourceOccurrences[0] with { SourceRow = 9 });
+        var manual = new BoqItem { Discipline = MepDiscipline.Electrical, Description = "Manual line" };
+        var state = new ProjectState { MechanicalItems = [piped], ElectricalItems = [manual] };
+        var targets = new Dictionary<Guid, BreakdownRateTarget>
+        {
+            [piped.Id] = new("Mechanical Cost", 12, "D12", MepDiscipline.Mechanical, 10m),
+            [manual.Id] = new("Electrical Cost", 5, "D5", MepDiscipline.Electrical, 3m),
+            [Guid.NewGuid()] = new("Mechanical Cost", 20, "D20", MepDiscipline.Mechanical, 1m),
+        };
+
+        var cells = LinkedExportMapping.Breakdown(state, targets);
+
+        Assert.Equal([(piped.Id, 7, "D12"), (piped.Id, 9, "D12"), (manual.Id, 0, "D5")], cells.Select(cell => (cell.ItemId, cell.SourceRow, cell.OutputCell)));
+        Assert.Equal("", cells[2].SourcePath);
+    }
 }
