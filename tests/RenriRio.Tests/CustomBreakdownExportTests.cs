@@ -57,12 +57,21 @@ public sealed class CustomBreakdownExportTests : IDisposable
             Row(4, Text("A4", "2"), Text("B4", "Old valve"), Text("C4", "nr"), Number("D4", 2), Number("E4", 7), Formula("F4", "D4*E4", 14)));
         string root = Path.Combine(folder, "app");
         var service = new CustomBreakdownTemplateService(root, new CustomBreakdownTemplateAnalyzer(new OpenXmlWorkbookProbeService()));
-        var pipe = new BoqItem { ItemNumber = "1.1", Description = "PPR PN16 pipe 25 mm", Unit = "m", Quantity = 12, Discipline = MepDiscipline.Mechanical };
+        // Material 100 with 10 % overheads and a 20 % margin, nothing else: ROUNDUP(100 × 1.1 / 0.8) = 138.
+        var pipe = new BoqItem { ItemNumber = "1.1", Description = "PPR PN16 pipe 25 mm", Unit = "m", Quantity = 12, Discipline = MepDiscipline.Mechanical,
+            MaterialSupplyRate = 100, VatRate = 0, TransportationRate = 0, StorageHandlingRate = 0, WastageRate = 0, ToolsRate = 0, PlantEquipmentRate = 0,
+            TestingRate = 0, HseQaQcBimRate = 0, RiskContingencyRate = 0, OverheadsRate = 0.1m, TargetProfitMarginRate = 0.2m };
         var project = new ProjectState { ProjectName = "Clinic", MechanicalItems = [pipe] };
 
-        // The app installs the workbook as a template (ReplaceAsync after a first import), plans the placement, then exports.
+        // The app installs the workbook as a template, re-installs it (ReplaceAsync), plans the placement, then exports.
         var imported = await service.ImportAsync(source);
         Assert.True(imported.Template.Mapping.IsReady, string.Join(" ", imported.Warnings));
+        string firstCopy = service.SourcePath(imported.Template);
+        var replaced = await service.ReplaceAsync(imported.Template.Id, source);
+        Assert.True(replaced.Ready);
+        Assert.Equal(2, replaced.Template.Revision);
+        // The new revision is stored under a new name and the old copy is removed.
+        Assert.False(File.Exists(firstCopy));
         await service.PreparePlacementAsync(imported.Template.Id, project);
         Assert.Equal("Ready", project.CustomBreakdownTemplate!.PlacementPlan!.Status);
         Assert.Single(await service.ListAsync());
@@ -79,7 +88,12 @@ public sealed class CustomBreakdownExportTests : IDisposable
         var texts = sheet.Rows.SelectMany(row => row.Cells.Values).Select(cell => cell.Value).ToArray();
         Assert.Contains(texts, text => text.Contains("PPR PN16 pipe 25 mm", StringComparison.Ordinal));
         Assert.DoesNotContain("Old valve", texts);
-        Assert.True(File.Exists(service.SourcePath(imported.Template)));
+        // The final rate links to the cost factors and carries its calculated value for readers that do not recalculate.
+        var rate = sheet.Rows.Single(row => row.RowIndex == 3).Cells[5];
+        Assert.Contains("MEPX Default Cost Factors", rate.Formula);
+        Assert.Equal(138m, result.RateTargets[pipe.Id].CachedRate);
+        Assert.Equal("138", rate.Value);
+        Assert.True(File.Exists(service.SourcePath(replaced.Template)));
 
         await service.DeleteAsync(imported.Template.Id);
         Assert.Empty(await service.ListAsync());
@@ -100,5 +114,33 @@ public sealed class CustomBreakdownExportTests : IDisposable
 
         await Assert.ThrowsAsync<InvalidDataException>(() => service.ExportAsync(template.Id, project, output));
         Assert.False(Directory.Exists(Path.GetDirectoryName(output)) && Directory.EnumerateFileSystemEntries(Path.GetDirectoryName(output)!).Any());
+    }
+
+    [Fact]
+    public async Task An_input_the_item_rows_overwrite_is_kept_on_a_hidden_sheet_the_rows_point_at()
+    {
+        // Every amount uses the labour factor on row 4, a row of the old table the new items replace.
+        string source = Workbook(Path.Combine(folder, "Company.xlsx"), "Mechanical Works",
+            Row(1, Text("A1", "Mechanical works")),
+            Row(2, Text("B2", "Description"), Text("C2", "Unit"), Text("D2", "Qty"), Text("E2", "Unit Rate"), Text("F2", "Amount")),
+            Row(3, Text("B3", "Old pipe"), Text("C3", "m"), Number("D3", 10), Number("E3", 5), Formula("F3", "D3*E3*$D$4", 55)),
+            Row(4, Text("B4", "Labour factor"), Text("C4", "ratio"), Number("D4", 1.1m)));
+        var service = new CustomBreakdownTemplateService(Path.Combine(folder, "app"), new CustomBreakdownTemplateAnalyzer(new OpenXmlWorkbookProbeService()));
+        var project = new ProjectState { ProjectName = "Clinic", MechanicalItems = [new BoqItem { Description = "PPR pipe 25 mm", Unit = "m", Quantity = 4, Discipline = MepDiscipline.Mechanical }] };
+        var template = (await service.ImportAsync(source)).Template;
+        string output = Path.Combine(folder, "out", "Breakdown.xlsx");
+
+        await service.ExportAsync(template.Id, project, output);
+
+        var workbook = await new OpenXmlWorkbookProbeService().ReadAsync(output);
+        var amount = workbook.Sheets.Single(s => s.Name == "Mechanical Works").Rows.Single(row => row.RowIndex == 3).Cells[6];
+        Assert.Equal("D3*E3*'MEPX Template Inputs 1'!$D$4", amount.Formula);
+        using var zip = ZipFile.OpenRead(output);
+        XDocument Part(string name) { using var stream = zip.GetEntry(name)!.Open(); return XDocument.Load(stream); }
+        var hidden = Part("xl/workbook.xml").Descendants(S + "sheet").Single(s => (string?)s.Attribute("name") == "MEPX Template Inputs 1");
+        Assert.Equal("veryHidden", (string?)hidden.Attribute("state"));
+        string target = (string)Part("xl/_rels/workbook.xml.rels").Descendants(P + "Relationship").Single(r => (string?)r.Attribute("Id") == (string?)hidden.Attribute(R + "id")).Attribute("Target")!;
+        var factor = Part("xl/" + target).Descendants(S + "c").Single(c => (string?)c.Attribute("r") == "D4");
+        Assert.Equal(1.1m, decimal.Parse(factor.Element(S + "v")!.Value, System.Globalization.CultureInfo.InvariantCulture));
     }
 }
