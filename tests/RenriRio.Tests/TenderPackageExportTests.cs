@@ -222,6 +222,39 @@ public sealed class TenderPackageExportTests : IDisposable
     }
 
     [Fact]
+    public async Task Company_template_package_carries_the_source_boq_tabs_linked_to_the_company_rates()
+    {
+        var job = await ReviewedJob(new PackageJobService());
+        var state = await SqliteProjectRepository.ReadSnapshotAsync(job.ProjectPath, CancellationToken.None);
+        string template = Workbook(Path.Combine(folder, "Company.xlsx"),
+        [
+            ("Mechanical Works", [Row(1, Text("A1", "Mechanical works")),
+                Row(2, Text("B2", "Description"), Text("C2", "Unit"), Text("D2", "Qty"), Text("E2", "Unit Rate"), Text("F2", "Amount")),
+                Row(3, Text("B3", "Old pipe"), Text("C3", "m"), Number("D3", 10), Number("E3", 5), Formula("F3", "D3*E3"))]),
+        ]);
+        var probe = new OpenXmlWorkbookProbeService();
+        var templates = new CustomBreakdownTemplateService(Path.Combine(folder, "app"), new CustomBreakdownTemplateAnalyzer(probe));
+        var imported = await templates.ImportAsync(template);
+        await templates.PreparePlacementAsync(imported.Template.Id, state);
+        state.CustomBreakdownTemplate!.Authority = BreakdownPricingAuthority.Custom;
+        var exporter = new FullTenderPackageExporter(new WorkbookReportExporter(), new QuotationTemplateExporter(), probe, templates);
+
+        var result = await exporter.ExportAsync(state, job.OutputParent);
+
+        Assert.Contains(result.Warnings, warning => warning.Contains("copied-tabs=1; expected-links=3; written-links=3; missing=0; broken-targets=0", StringComparison.Ordinal));
+        // The source BOQ now stands as a tab of the company breakdown, each rate pointing at its item's company rate cell.
+        var rates = result.OutputCells[Path.GetRelativePath(result.PackageFolder, result.BreakdownWorkbook)];
+        using var book = QsWorkbookPackage.Open(result.BreakdownWorkbook);
+        Assert.Equal(["Mechanical Works", "BOQ Mechanical BOQ"], book.Sheets.Select(sheet => sheet.Name).Where(name => name is "Mechanical Works" or "BOQ Mechanical BOQ"));
+        foreach (var row in new[] { 4, 5, 6 })
+        {
+            var target = rates.Single(cell => cell.SourceRow == row);
+            string column = new(target.OutputCell.TakeWhile(char.IsLetter).ToArray());
+            Assert.Equal($"'{target.OutputSheet}'!${column}${target.OutputCell[column.Length..]}", Cell(book, "BOQ Mechanical BOQ", "E" + row)!.Element(S + "f")!.Value);
+        }
+    }
+
+    [Fact]
     public async Task Linked_priced_boqs_are_regenerated_and_unverified_generators_refused()
     {
         var job = await ReviewedJob(new PackageJobService());
