@@ -129,7 +129,13 @@ internal static partial class CompanyBoqTabEmbedder
                 RemapStyles(worksheet, styles);
                 // Drawings, comments, tables and linked hyperlinks live in source parts that are not
                 // copied, so their references go; a copied tab is never selected with the template's.
-                foreach (var reference in worksheet.Descendants().Where(element => element.Attribute(Office + "id") is not null).ToArray()) reference.Remove();
+                foreach (var reference in worksheet.Descendants().Where(element => element.Attribute(Office + "id") is not null).ToArray())
+                {
+                    var parent = reference.Parent;
+                    reference.Remove();
+                    // A hyperlinks or tableParts list left empty is not allowed by the schema.
+                    if (parent is not null && parent != worksheet.Root && !parent.HasElements) parent.Remove();
+                }
                 foreach (var view in worksheet.Descendants(Main + "sheetView")) view.Attribute("tabSelected")?.Remove();
                 foreach (var formula in worksheet.Descendants(Main + "f")) formula.Value = RenameSheetReferences(formula.Value, renames);
                 var amounts = new Dictionary<MepDiscipline, List<(int Row, SourceOccurrence Source)>>();
