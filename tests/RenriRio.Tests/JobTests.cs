@@ -1,0 +1,102 @@
+using RenriRio.Core.Domain;
+using RenriRio.Core.UseCases;
+using Xunit;
+
+namespace RenriRio.Tests;
+
+/// <summary>One test a user job, through the Core/Infrastructure call the main view model makes for it.</summary>
+public sealed class JobTests
+{
+    static SourceOccurrence Occurrence(string file, int row, decimal quantity, Guid batch) => new(file, Path.GetFileName(file), "BOQ", row, quantity, row.ToString(), batch);
+
+    // Job 10: Undo last import (ChangeImportSessionAsync) rolls back only the newest batch, recounts
+    // rows it shared with an older batch and keeps manual rows.
+    [Fact]
+    public void Undo_last_import_removes_its_rows_recounts_shared_rows_and_keeps_manual_ones()
+    {
+        var now = DateTimeOffset.UtcNow;
+        ImportBatch first = new(Guid.NewGuid(), now.AddMinutes(-10), now.AddMinutes(-9), "/p", PackageMode.FullTender, default, ["/p/a.xlsx"]);
+        ImportBatch second = new(Guid.NewGuid(), now.AddMinutes(-2), now.AddMinutes(-1), "/p", PackageMode.FullTender, default, ["/p/b.xlsx"]);
+        var shared = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 5, ImportBatchId = first.Id,
+            SourceOccurrences = [Occurrence("/p/a.xlsx", 4, 3, first.Id), Occurrence("/p/b.xlsx", 7, 2, second.Id)] };
+        var added = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Valve 50 mm", Unit = "No", Quantity = 2, ImportBatchId = second.Id,
+            SourceOccurrences = [Occurrence("/p/b.xlsx", 8, 2, second.Id)] };
+        var manual = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Manual allowance", Unit = "LS", Quantity = 1, IsManual = true };
+        var state = new ProjectState { ImportBatches = [first, second], MechanicalItems = [shared, added, manual] };
+
+        Assert.Throws<InvalidOperationException>(() => ImportSessionRollback.Undo(state, first.Id));
+        ImportSessionRollback.Undo(state, ImportSessionRollback.Latest(state)!.Id);
+
+        Assert.Equal([shared.Id, manual.Id], state.MechanicalItems.Select(i => i.Id));
+        Assert.Equal(3m, shared.Quantity);
+        Assert.Equal(first.Id, ImportSessionRollback.Latest(state)!.Id);
+    }
+
+    // Job 15: Apply cost factors to the selected rows (ApplyCostFactorsAsync passes SelectedRows and the
+    // selected ids) changes only those rows.
+    [Fact]
+    public void Cost_factor_applied_to_selected_rows_changes_only_those_rows()
+    {
+        var picked = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, MaterialSupplyRate = 100 };
+        var other = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 80 mm", Unit = "m", Quantity = 10, MaterialSupplyRate = 100 };
+        var previous = BreakdownCostFactorApplicator.Get(other, BreakdownCostFactor.CorporateOverhead);
+
+        var changed = BreakdownCostFactorApplicator.Apply([picked, other], MepDiscipline.Mechanical, BreakdownCostFactor.CorporateOverhead,
+            previous, 0.12m, CostFactorApplyScope.SelectedRows, new HashSet<Guid> { picked.Id });
+
+        Assert.Equal(1, changed);
+        Assert.Equal(0.12m, BreakdownCostFactorApplicator.Get(picked, BreakdownCostFactor.CorporateOverhead));
+        Assert.Equal(previous, BreakdownCostFactorApplicator.Get(other, BreakdownCostFactor.CorporateOverhead));
+    }
+
+    // Job 16: the supply-rate hunt (HuntRatesAsync) prices an unpriced item from the price references
+    // (the shipped catalogue is empty, so one reference row stands in its place) and leaves a priced one.
+    [Fact]
+    public void Supply_rate_hunt_prices_an_unpriced_item_from_the_references()
+    {
+        PriceReference reference = new(MepDiscipline.Mechanical, "Fan coil unit 600 CFM ceiling concealed", "HVAC", "fan coil unit", 1250m, "No", "Cool Air", "PO-7", DateTimeOffset.UtcNow, "PO", "", "");
+        var open = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Fan coil unit 600 CFM ceiling concealed", Section = "HVAC", FamilyKey = "fan coil unit", Unit = "No", Quantity = 3 };
+        var priced = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Fan coil unit 600 CFM ceiling concealed", Section = "HVAC", Unit = "No", Quantity = 3, MaterialSupplyRate = 1 };
+
+        var matched = new SupplyRateMatcher([reference]).Apply([open, priced], false, new ProjectState().QsProfile);
+
+        Assert.Equal(1, matched);
+        Assert.Equal((1250m, "PO-7"), (open.MaterialSupplyRate, open.PoNumber));
+        Assert.Equal(1m, priced.MaterialSupplyRate);
+    }
+
+    // Job 17: Combine two rows on the first one's rate (CombineHierarchy's directed combine), then
+    // Uncombine restores both rows as they were.
+    [Fact]
+    public void Combining_rows_sums_them_into_the_target_and_uncombining_restores_them()
+    {
+        var a = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, MaterialSupplyRate = 100 };
+        var b = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 4, MaterialSupplyRate = 80 };
+        var state = new ProjectState { MechanicalItems = [a, b] };
+
+        var group = PricingCombinationService.CombineDirected(state, [a.Id, b.Id], a.Id, null, "qs");
+        var combined = Assert.Single(state.MechanicalItems);
+        Assert.Equal(14m, combined.Quantity);
+        Assert.Equal(a.FinalUnitRate, combined.FinalUnitRate);
+
+        Assert.True(PricingCombinationService.Uncombine(state, group.Id));
+        Assert.Equal([(10m, 100m), (4m, 80m)], state.MechanicalItems.Select(i => (i.Quantity, i.MaterialSupplyRate)));
+    }
+
+    // Job 38: editing the export package (SavePackageEditAsync validates the edited copy): a folder and
+    // a file are added, a rename keeping the extension is taken, one changing it or a clash refused.
+    [Fact]
+    public void Package_edit_adds_and_renames_entries_and_refuses_a_changed_extension_or_a_clash()
+    {
+        var plan = new ExportPackageWorkspace();
+        var folder = ExportPackageEditing.Add(plan, 2, null, "Drawings", true);
+        var file = ExportPackageEditing.Add(plan, 2, folder.Id, "plan.pdf", false, "/tmp/plan.pdf");
+        ExportPackageEditing.Rename(plan, file.Id, "Ground floor.pdf");
+        ExportPackageEditing.Validate(plan);
+
+        Assert.Equal(Path.Combine("Drawings", "Ground floor.pdf"), ExportPackageEditing.RelativePath(plan, file));
+        Assert.Throws<InvalidOperationException>(() => ExportPackageEditing.Rename(plan, file.Id, "Ground floor.xlsx"));
+        Assert.Throws<InvalidOperationException>(() => ExportPackageEditing.Add(plan, 2, folder.Id, "GROUND FLOOR.pdf", false));
+        Assert.Throws<InvalidOperationException>(() => ExportPackageEditing.Move(plan, [folder.Id], 2, folder.Id));
+    }
+}
