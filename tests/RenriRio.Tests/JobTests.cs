@@ -99,4 +99,70 @@ public sealed class JobTests
         Assert.Throws<InvalidOperationException>(() => ExportPackageEditing.Add(plan, 2, folder.Id, "GROUND FLOOR.pdf", false));
         Assert.Throws<InvalidOperationException>(() => ExportPackageEditing.Move(plan, [folder.Id], 2, folder.Id));
     }
+
+    // Job 6: Configure tender automation reads the pricing method from the imported rows
+    // (ConfigureAutomationAsync: TenderPricingMethodDetector.Detect over both disciplines).
+    [Fact]
+    public void Automation_setup_detects_a_mixed_tender_from_unit_rate_and_lump_sum_rows()
+    {
+        var unitRate = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, OriginalUnitRate = 12.5m, OriginalAmount = 125m };
+        var lumpSum = new BoqItem { Discipline = MepDiscipline.Electrical, Description = "Testing and commissioning", Unit = "L.S.", Quantity = 1 };
+
+        var detection = new RenriRio.Core.Classification.TenderPricingMethodDetector().Detect([unitRate, lumpSum]);
+
+        Assert.Equal((TenderMode.Mixed, 1, 1, 0), (detection.Method, detection.UnitRateItems, detection.LumpSumItems, detection.UncertainItems));
+    }
+
+    // Job 12: a paste into the breakdown grid (ApplySpreadsheetValues → BreakdownSpreadsheet.Prepare)
+    // evaluates cell formulas over the grid, takes margin as a percentage and refuses a circular one.
+    [Fact]
+    public void Spreadsheet_paste_evaluates_cell_formulas_and_refuses_a_circular_reference()
+    {
+        var a = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10 };
+        var b = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 80 mm", Unit = "m", Quantity = 4 };
+        var map = new Dictionary<string, BreakdownCellBinding> { ["A1"] = new(a.Id, nameof(BoqItem.Quantity)), ["A2"] = new(b.Id, nameof(BoqItem.Quantity)), ["B2"] = new(b.Id, nameof(BoqItem.MaterialSupplyRate)) };
+        RenriRio.Core.Analysis.BreakdownCellEdit Edit(BoqItem item, string property, string text) => new(item, property, text, map);
+
+        var results = RenriRio.Core.Analysis.BreakdownSpreadsheet.Prepare([a, b], [Edit(b, nameof(BoqItem.MaterialSupplyRate), "=SUM(A1:A2)*2"), Edit(a, nameof(BoqItem.TargetProfitMarginRate), "15")]);
+
+        Assert.Equal(28m, results.Single(r => r.Item == b && r.Property == nameof(BoqItem.MaterialSupplyRate)).Value);
+        Assert.Equal(0.15m, results.Single(r => r.Item == a).Value);
+        Assert.Throws<ArgumentException>(() => RenriRio.Core.Analysis.BreakdownSpreadsheet.Prepare([a, b], [Edit(b, nameof(BoqItem.MaterialSupplyRate), "=B2+1")]));
+    }
+
+    // Job 14: moving rows to the other discipline (TransferBreakdownDisciplineAsync) moves them and
+    // its undo step puts them back.
+    [Fact]
+    public void Discipline_transfer_moves_the_row_to_the_other_discipline_and_undo_returns_it()
+    {
+        var tray = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe sleeve 80 mm", Unit = "m", Quantity = 6 };
+        var pipe = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10 };
+        var state = new ProjectState { MechanicalItems = [tray, pipe] };
+
+        var transaction = BreakdownDisciplineTransfer.Apply(state, [tray], MepDiscipline.Mechanical, "qs");
+        Assert.Equal([pipe.Id], state.MechanicalItems.Select(i => i.Id));
+        Assert.Equal(MepDiscipline.Electrical, Assert.Single(state.ElectricalItems).Discipline);
+
+        BreakdownDisciplineTransfer.Restore(state, transaction, true);
+        Assert.Equal([tray.Id, pipe.Id], state.MechanicalItems.Select(i => i.Id));
+        Assert.Equal(MepDiscipline.Mechanical, tray.Discipline);
+        Assert.Empty(state.ElectricalItems);
+    }
+
+    // Job 22: hiding a source partition (SetSourcePartitionHiddenAsync) leaves only the other
+    // workbook's share of a row in the export.
+    [Fact]
+    public void Hidden_source_partition_drops_its_share_of_a_row_from_the_export()
+    {
+        var batch = Guid.NewGuid();
+        var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10,
+            SourceOccurrences = [Occurrence("/p/Tower A.xlsx", 4, 4, batch), Occurrence("/p/Tower B.xlsx", 9, 6, batch)] };
+        var state = new ProjectState { MechanicalItems = [item] };
+        SourcePartitionRegistry.Reconcile(state);
+
+        SourcePartitionRegistry.SetHidden(state, state.SourcePartitions.Single(p => p.SourceFile.EndsWith("Tower B.xlsx")).Id, true);
+
+        Assert.Equal(4m, SourcePartitionRegistry.ExportQuantity(item, SourcePartitionRegistry.HiddenIds(state)));
+        Assert.Throws<KeyNotFoundException>(() => SourcePartitionRegistry.SetHidden(state, "missing", true));
+    }
 }
