@@ -238,18 +238,5 @@ namespace RenriRio.Wpf
             _plan = null;
             _status.Text = T("Restored");
         });
-
-        /// <summary>
-        /// While an operation runs only Cancel stays enabled; the package actions need a chosen
-        /// package, and Confirm Sync a reviewed plan with updates and no conflicts.
-        /// </summary>
-        private void SetBusy(bool busy)
-        {
-            var chosen = Selected is not null;
-            _packages.IsEnabled = !busy;
-            _refresh.IsEnabled = _relink.IsEnabled = _history.IsEnabled = _restore.IsEnabled = !busy && chosen;
-            _update.IsEnabled = !busy && chosen && _plan is { HasConflicts: false, Updates: > 0 };
-            ActivityChanged?.Invoke(busy);
-        }
     }
 }

@@ -130,7 +130,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             await SaveStateAsync();
         }
     }
-    internal async Task<CustomTemplateCheckResult> ReplaceCustomBreakdownTemplateAsync(Guid id, string path, CancellationToken cancellationToken = default)
+    private async Task<CustomTemplateCheckResult> ReplaceCustomBreakdownTemplateWithResultAsync(Guid id, string path, CancellationToken cancellationToken)
     {
         RequireProductiveAccess(); RequireCommercialFeature(RenriRio.Wpf.CommercialAccess.CommercialFeature.CompanyTemplate);
         CustomTemplateCheckResult installResult = await _customTemplates.ReplaceAsync(id, path, cancellationToken);

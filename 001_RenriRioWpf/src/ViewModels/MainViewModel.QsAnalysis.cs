@@ -26,6 +26,7 @@ public sealed partial class MainViewModel
         RequireProductiveAccess(); RequireCommercialFeature(CommercialFeature.CompanyTemplate);
         var result = await _customTemplates.ReanalyzeAsync(id, cancellationToken, useTemplateBooster);
         await RefreshCustomBreakdownTemplatesAsync(cancellationToken);
+        await ReplaceCustomBreakdownTemplateAsync(id);
         return result;
     }
 
@@ -48,6 +49,7 @@ public sealed partial class MainViewModel
         RequireProductiveAccess(); RequireCommercialFeature(CommercialFeature.CompanyTemplate);
         await _customTemplates.ConfirmSampleAsync(id, sheetName, range, discipline, cancellationToken);
         await RefreshCustomBreakdownTemplatesAsync(cancellationToken);
+        await ReplaceCustomBreakdownTemplateAsync(id);
     }
 
     public async Task SaveCustomBreakdownTemplateMappingAsync(Guid id, CustomBreakdownTemplateMapping mapping, CancellationToken cancellationToken = default)
@@ -55,6 +57,7 @@ public sealed partial class MainViewModel
         RequireProductiveAccess(); RequireCommercialFeature(CommercialFeature.CompanyTemplate);
         await _customTemplates.UpdateMappingAsync(id, mapping, cancellationToken);
         await RefreshCustomBreakdownTemplatesAsync(cancellationToken);
+        await ReplaceCustomBreakdownTemplateAsync(id);
     }
 
     /// <summary>Writes a preview of the template filled with a sample of this project's items into a temporary folder.</summary>
@@ -68,13 +71,13 @@ public sealed partial class MainViewModel
         => _workbooks.ReadAsync(path, cancellationToken: cancellationToken);
 
     /// <summary>
-    /// Makes a ready company template the project's breakdown: the selection points at it, the
-    /// breakdown is priced by it and each item's placement is prepared before the project is saved.
+    /// Makes a company template the project's breakdown: the selection points at it, the
+    /// breakdown is priced by it and each item's placement is prepared before the project is saved
+    /// (while its sample is not confirmed yet, every item waits for review).
     /// </summary>
     public async Task SelectCustomBreakdownTemplateAsync(CustomBreakdownTemplateDefinition template, CancellationToken cancellationToken = default)
     {
         RequireProductiveAccess(); RequireCommercialFeature(CommercialFeature.CompanyTemplate);
-        if (!template.Mapping.IsReady) throw new InvalidDataException("Confirm a valid sample first.");
         State.CustomBreakdownTemplate.PlacementPlan = null;
         await _customTemplates.PreparePlacementAsync(template.Id, State, cancellationToken);
         BreakdownAuthority = BreakdownPricingAuthority.CompanyTemplate;
