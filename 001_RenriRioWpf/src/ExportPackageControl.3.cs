@@ -261,7 +261,7 @@ public partial class ExportPackageControl : UserControl
                 CompanyTemplate.SelectedItem = selected;
                 // The company template authority maps to index 2, the built-in layout "option2"
                 // maps to 1, and anything else maps to 0.
-                BreakdownFormat.SelectedIndex = _vm.BreakdownAuthority == BreakdownPricingAuthority.CompanyTemplate ? 2 :
+                BreakdownFormat.SelectedIndex = _vm.BreakdownAuthority == BreakdownPricingAuthority.TemplateAuthoritativePricing ? 2 :
                     _vm.State.CustomBreakdownTemplate.BuiltInLayout == "option2" ? 1 : 0;
                 CustomTemplatePanel.Visibility = BreakdownFormat.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
                 if (CompanyTemplate.SelectedItem is CustomBreakdownTemplateDefinition selectedTemplate)

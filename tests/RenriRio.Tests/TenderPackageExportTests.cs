@@ -236,7 +236,7 @@ public sealed class TenderPackageExportTests : IDisposable
         var templates = new CustomBreakdownTemplateService(Path.Combine(folder, "app"), new CustomBreakdownTemplateAnalyzer(probe));
         var imported = await templates.ImportAsync(template);
         await templates.PreparePlacementAsync(imported.Template.Id, state);
-        state.CustomBreakdownTemplate!.Authority = BreakdownPricingAuthority.Custom;
+        state.CustomBreakdownTemplate!.Authority = BreakdownPricingAuthority.TemplateAuthoritativePricing;
         var exporter = new FullTenderPackageExporter(new WorkbookReportExporter(), new QuotationTemplateExporter(), probe, templates);
 
         var result = await exporter.ExportAsync(state, job.OutputParent);
@@ -272,7 +272,7 @@ public sealed class TenderPackageExportTests : IDisposable
             Assert.All(new[] { "E4", "E5", "E6" }, address => Assert.StartsWith("'Mechanical Breakdown'!$", Cell(priced, "Mechanical BOQ", address)!.Element(S + "f")!.Value));
         }
         // A standalone breakdown refuses company-cell pricing, a company breakdown needs its template, and unknown kinds have no generator.
-        var companyCell = new CustomBreakdownTemplateSelection { Authority = BreakdownPricingAuthority.CompanyWorkbookCell };
+        var companyCell = new CustomBreakdownTemplateSelection { Authority = BreakdownPricingAuthority.TemplateAuthoritativePricing };
         foreach (var (kind, settings, reason) in new[] { ("Breakdown", companyCell, "standalone"), ("CompanyBreakdown", new CustomBreakdownTemplateSelection(), "unavailable"), ("Drawings", new CustomBreakdownTemplateSelection(), "No verified") })
         {
             var refused = new LinkedExportPackage { Kind = kind, PrimaryFile = "Breakdown.xlsx", SettingsJson = System.Text.Json.JsonSerializer.Serialize(settings) };

@@ -255,7 +255,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private string? ChooseBreakdownDestination()
     {
         var extension = AllowsCommercialFeature(CommercialAccess.CommercialFeature.CompanyTemplate)
-            && BreakdownAuthority == BreakdownPricingAuthority.CompanyTemplate
+            && BreakdownAuthority == BreakdownPricingAuthority.TemplateAuthoritativePricing
             && SelectedCustomBreakdownTemplate?.Mapping.WorkbookFormat is ".xlsm" or ".xltm"
                 ? ".xlsm" : ".xlsx";
         var defaultName = SafeName(State.ProjectName) + " - MEP Breakdown" + extension;

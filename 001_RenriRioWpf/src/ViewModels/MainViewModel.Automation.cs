@@ -311,7 +311,7 @@ public sealed partial class MainViewModel
         // A breakdown priced on a company template (the choice the export dock and the template
         // library record) uses the custom export where company templates are allowed; otherwise
         // the QS workbook is exported.
-        if (BreakdownAuthority == BreakdownPricingAuthority.CompanyTemplate && AllowsCommercialFeature(CommercialFeature.CompanyTemplate))
+        if (BreakdownAuthority == BreakdownPricingAuthority.TemplateAuthoritativePricing && AllowsCommercialFeature(CommercialFeature.CompanyTemplate))
             await ExportCustomBreakdownAsync(destination);
         else
             await ExportQsWorkbookAsync(destination, null, null);

@@ -23,7 +23,7 @@ public sealed partial class MainViewModel
     {
         RequireCommercialFeature(CommercialFeature.CompanyTemplate);
         State.CustomBreakdownTemplate.TemplateId = template.Id;
-        BreakdownAuthority = BreakdownPricingAuthority.CompanyTemplate;
+        BreakdownAuthority = BreakdownPricingAuthority.TemplateAuthoritativePricing;
         OnPropertyChanged(nameof(SelectedCustomBreakdownTemplate));
         await ReplaceCustomBreakdownTemplateAsync(template.Id);
     }

@@ -38,7 +38,7 @@ public sealed class FullTenderPackageExporter(
         PackageExportContext? context = null)
         => ExportWithRecoveryAsync(state, destinationRoot, progress, cancellationToken, context, false);
     public Task<FullTenderPackageResult> ExportPreparedAsync(PreparedTenderPackageSnapshot snapshot, string destinationRoot, IProgress<TenderPackageProgress> progress, CancellationToken cancellationToken)
-        => ExportWithRecoveryAsync(snapshot.Project, destinationRoot, progress, cancellationToken, null, snapshot.Project.CustomBreakdownTemplate?.Authority != BreakdownPricingAuthority.Custom);
+        => ExportWithRecoveryAsync(snapshot.Project, destinationRoot, progress, cancellationToken, null, snapshot.Project.CustomBreakdownTemplate?.Authority != BreakdownPricingAuthority.TemplateAuthoritativePricing);
 
     private async Task<FullTenderPackageResult> ExportWithRecoveryAsync(
         ProjectState preparedState, string destination, IProgress<TenderPackageProgress>? progress, CancellationToken token,
@@ -215,7 +215,7 @@ public sealed class FullTenderPackageExporter(
                     await transaction.CopyAsync(source, SafeDestination(folders.Boq, relative), token: cancellationToken);
                 }
                 var customSelection = state.CustomBreakdownTemplate ?? new CustomBreakdownTemplateSelection();
-                var useCustom = customSelection.Authority == BreakdownPricingAuthority.Custom;
+                var useCustom = customSelection.Authority == BreakdownPricingAuthority.TemplateAuthoritativePricing;
                 CustomBreakdownTemplateDefinition? customTemplate = null;
                 if (useCustom)
                 {

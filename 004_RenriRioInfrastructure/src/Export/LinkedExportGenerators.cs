@@ -66,7 +66,7 @@ public static class LinkedExportGenerators
         {
             // Workbook-cell pricing authority belongs to the template handler, so the standard
             // breakdown path refuses it.
-            if (snapshot.CustomBreakdownTemplate.Authority == BreakdownPricingAuthority.CompanyWorkbookCell)
+            if (snapshot.CustomBreakdownTemplate.Authority == BreakdownPricingAuthority.TemplateAuthoritativePricing)
                 throw new InvalidOperationException("Company-template standalone synchronization requires its validated template handler. Use a linked Full Package for company templates.");
             var output = Directory.CreateDirectory(Path.Combine(directory, "outputs")).FullName;
             var path = Path.Combine(output, package.PrimaryFile);
