@@ -165,4 +165,64 @@ public sealed class JobTests
         Assert.Equal(4m, SourcePartitionRegistry.ExportQuantity(item, SourcePartitionRegistry.HiddenIds(state)));
         Assert.Throws<KeyNotFoundException>(() => SourcePartitionRegistry.SetHidden(state, "missing", true));
     }
+
+    // Job 11: confirming an unclassified row as Mechanical (ResolveDisciplineReviewAsync builds the
+    // item from the source row, applies its identity and reconciles it into the list) adds it once.
+    [Fact]
+    public void Discipline_review_adds_the_confirmed_row_to_its_breakdown_once()
+    {
+        var batch = Guid.NewGuid();
+        BoqItem Confirmed(string file, int row, decimal quantity)
+        {
+            var item = new BoqItem { ImportBatchId = batch, Discipline = MepDiscipline.Mechanical, SourceFile = file, SourceRelativePath = Path.GetFileName(file), SourceSheet = "BOQ", SourceRow = row,
+                Description = "Pipe sleeve 80 mm", NormalizedDescription = RenriRio.Core.Classification.TextNormalizer.Normalize("Pipe sleeve 80 mm"), Unit = "m", Quantity = quantity,
+                Section = "Engineer Reviewed", ClassificationConfidence = 1.0, FinalResolvedDiscipline = MepDiscipline.Mechanical };
+            item.SourceOccurrences = [new(file, Path.GetFileName(file), "BOQ", row, quantity, row.ToString(), batch,
+                SourceIdentity: RenriRio.Core.Classification.CanonicalMepItemEngine.SourceIdentity(file, "BOQ", row),
+                ContentFingerprint: RenriRio.Core.Classification.CanonicalMepItemEngine.ContentFingerprint("Pipe sleeve 80 mm", "m", quantity, 0, 0, item.Section),
+                OriginalDescription: "Pipe sleeve 80 mm", OriginalUnit: "m", SourceSection: item.Section, SourceDiscipline: MepDiscipline.Mechanical)];
+            RenriRio.Core.Classification.CanonicalMepItemEngine.ApplyIdentity(item);
+            DisciplineIntegrityGuard.ValidateDestination(item, MepDiscipline.Mechanical);
+            return item;
+        }
+        var pipe = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, IsManual = true };
+
+        var list = CanonicalItemConsolidator.ReconcileForDiscipline(MepDiscipline.Mechanical, [pipe], [Confirmed("/p/a.xlsx", 12, 6)]);
+        list = CanonicalItemConsolidator.ReconcileForDiscipline(MepDiscipline.Mechanical, list, [Confirmed("/p/a.xlsx", 12, 6)]);
+
+        Assert.Equal(2, list.Count);
+        Assert.Equal(6m, list.Single(i => i.Description == "Pipe sleeve 80 mm").Quantity);
+    }
+
+    // Job 19: a pump line raises a controller scope for review; it can be accepted only once
+    // resolved, and pricing it adds to the item's rate (ScopeAddOnEngine.Evaluate, ScopeAddOnService.Decide/Price).
+    [Fact]
+    public void Scope_add_on_is_raised_for_review_accepted_once_resolved_and_priced_onto_the_item()
+    {
+        var pump = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "End suction chilled water pump 20 l/s", Section = "Pumps", Unit = "No", Quantity = 2, MaterialSupplyRate = 4000 };
+        var before = pump.FinalUnitRate;
+        ScopeAddOnService.ApplyState(pump, ScopeAddOnEngine.Evaluate(pump, new ScopeCoverageIndex([pump])));
+        var controller = pump.ScopeAddOns!.Items.Single(s => s.ScopeKey == "controller");
+        ScopeEngineerDecision Decision(ScopeAddOnStatus status) => new(status, true, "Pump controller", 1, "No", "Not in the pump supply", "", false, true, "qs", default);
+
+        Assert.Equal(ScopeAddOnStatus.Review, controller.Status);
+        Assert.Throws<InvalidOperationException>(() => ScopeAddOnService.Decide(pump, controller.Id, Decision(ScopeAddOnStatus.Review)));
+        ScopeAddOnService.Decide(pump, controller.Id, Decision(ScopeAddOnStatus.Recommended));
+        ScopeAddOnService.Price(pump, controller.Id, EngineeringCostKind.Accessories, 1, "No", 600,
+            new EngineeringEvidenceReference("/p/quote.pdf", "", "page 2", "Supplier quote", EngineeringEvidenceLevel.Benchmark, .8), "qs", "Controller by MEP contractor");
+
+        Assert.True(pump.FinalUnitRate > before);
+    }
+
+    // Job 26: a cost-library rate is applied only from evidence of the item's own discipline
+    // (ApplyLibraryRate → DisciplineIntegrityGuard.ValidatePriceLink).
+    [Fact]
+    public void Library_rate_link_is_refused_from_another_or_an_unclassified_discipline()
+    {
+        var pipe = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10 };
+
+        DisciplineIntegrityGuard.ValidatePriceLink(pipe, MepDiscipline.Mechanical, "Steel pipe 50 mm");
+        Assert.Throws<DisciplineIntegrityException>(() => DisciplineIntegrityGuard.ValidatePriceLink(pipe, MepDiscipline.Electrical, "Steel pipe 50 mm"));
+        Assert.Throws<DisciplineIntegrityException>(() => DisciplineIntegrityGuard.ValidatePriceLink(pipe, MepDiscipline.Unknown, "Steel pipe 50 mm"));
+    }
 }
