@@ -225,4 +225,47 @@ public sealed class JobTests
         Assert.Throws<DisciplineIntegrityException>(() => DisciplineIntegrityGuard.ValidatePriceLink(pipe, MepDiscipline.Electrical, "Steel pipe 50 mm"));
         Assert.Throws<DisciplineIntegrityException>(() => DisciplineIntegrityGuard.ValidatePriceLink(pipe, MepDiscipline.Unknown, "Steel pipe 50 mm"));
     }
+
+    // Job 29: sending checked rows to the Quotation Center (SendToQuotationCenterAsync) adds each
+    // real row once, counts repeats once and refuses an id the discipline does not hold.
+    [Fact]
+    public void Quotation_center_handoff_adds_each_checked_row_once_and_rejects_unknown_ids()
+    {
+        var fcu = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Fan coil unit 600 CFM", Unit = "No", Quantity = 4 };
+        var state = new ProjectState { MechanicalItems = [fcu] };
+        var service = new RenriRio.Core.Procurement.QuotationCenterHandoffService();
+
+        var result = service.Transfer(state, MepDiscipline.Mechanical, [fcu.Id, fcu.Id, Guid.NewGuid()]);
+        Assert.Equal((2, 1, 1), (result.CheckedCount, result.TransferredCount, result.RejectedCount));
+        Assert.Equal(1, service.Transfer(state, MepDiscipline.Mechanical, [fcu.Id]).QuotationCenterCountAfterMerge);
+        Assert.Throws<InvalidOperationException>(() => service.Transfer(state, MepDiscipline.Unknown, [fcu.Id]));
+    }
+
+    // Job 27: curating cost evidence (CostDatabaseControl Verify/Reject/Correct → ICostDatabase):
+    // verifying a row that needs review is refused until it is corrected, and a correction verifies it.
+    [Fact]
+    public async Task Cost_evidence_needing_review_is_verified_only_through_a_correction()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            var storage = new RenriRio.Infrastructure.AppStorageOptions(root, Path.Combine(root, "Data", "mep-ralvino.db"), Path.Combine(root, "Seed"), Path.Combine(root, "Templates"));
+            var knowledge = new RenriRio.Infrastructure.Data.Knowledge.SqliteKnowledgeRepository(storage.KnowledgeDatabasePath);
+            await knowledge.InitializeAsync();
+            var database = new RenriRio.Infrastructure.Persistence.SqliteCostDatabase(storage.DatabasePath, new RenriRio.Core.Classification.KnowledgeMatcher(knowledge));
+            await database.InitializeAsync();
+            var preview = new CostImportPreview(Path.Combine(root, "prices.xlsx"), CostSourceType.MaterialPriceList, "Prices", ["Item", "Unit", "Price"],
+                [new CostImportPreviewRow(2, new Dictionary<string, string> { ["Item"] = "PPR pipe PN20 25 mm", ["Unit"] = "", ["Price"] = "85.50" })], [], []);
+            await database.ImportAsync(new CostImportRequest(preview, [new("Description", "Item"), new("Unit", "Unit"), new("Rate", "Price")],
+                "Prices 2026", "", "Nile Pipes", "", "", "EGP", DateTimeOffset.UtcNow, "Cairo", "", new Dictionary<string, string> { ["CommercialDocumentType"] = "PriceList" }, EngineerApproved: true));
+            var evidence = Assert.Single((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records);
+
+            await Assert.ThrowsAsync<ArgumentException>(() => database.SetStatusAsync(evidence.EvidenceId, CostDataStatus.Verified));
+            Assert.True(await database.CorrectEvidenceAsync(new CostEvidenceCorrection(evidence.EvidenceId, "", "PPR", "25 mm", "", "PN20", "", "", "", "", "m", "EGP", null, "qs", "Unit read from the price list", Rate: 86m)));
+
+            var corrected = Assert.Single((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records);
+            Assert.Equal((CostDataStatus.Verified, 86m), (corrected.Status, corrected.Rate));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
