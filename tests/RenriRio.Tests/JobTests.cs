@@ -268,4 +268,23 @@ public sealed class JobTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    // Job 40: the MEP tools page runs a tool on its fields and choices (FloatingToolWindow:
+    // Definition.Calculate); the unit-rate and labour tools with their defaults.
+    [Fact]
+    public void Unit_rate_and_labour_tools_compute_their_outputs_from_the_defaults()
+    {
+        double[] Run(string id, int mode)
+        {
+            var tool = RenriRio.Wpf.MepTools.ToolCatalog.All.Single(t => t.Id == id);
+            var choices = (tool.Choices ?? []).ToDictionary(c => c.Key, c => c.Key == "mode" ? mode : 0);
+            return tool.Calculate(tool.Fields.ToDictionary(f => f.Key, f => f.Default), choices).Outputs.Select(o => Math.Round(o.Value, 3)).ToArray();
+        }
+
+        // 150 direct, +5 material waste, +10 % overhead = 170.5, then 15 % markup or 15 % margin.
+        Assert.Equal([150, 155, 15.5, 196.075, 15, 13.043], Run("rate", 0));
+        Assert.Equal(200.588, Run("rate", 1)[3]);
+        // 100 units at 5 units per crew-hour with 4 workers, 8 h days and 25 per worker-hour.
+        Assert.Equal([20, 80, 2.5, 20, 2000, 5], Run("labor", 0));
+    }
 }
