@@ -287,4 +287,38 @@ public sealed class JobTests
         // 100 units at 5 units per crew-hour with 4 workers, 8 h days and 25 per worker-hour.
         Assert.Equal([20, 80, 2.5, 20, 2000, 5], Run("labor", 0));
     }
+
+    // Job 37: Export building BOQs (ExportBuildingBoqsToAsync → BuildingBoqExporter.ExportAsync) writes a
+    // priced copy of each source workbook and leaves the source as it was.
+    [Fact]
+    public async Task Building_boq_export_writes_a_priced_copy_and_leaves_the_source_untouched()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            var source = Path.Combine(root, "Tower A Mechanical.xlsx");
+            using (var book = new NPOI.XSSF.UserModel.XSSFWorkbook())
+            {
+                var sheet = book.CreateSheet("BOQ");
+                string[] header = ["No", "Description", "Unit", "Qty", "Rate", "Amount"];
+                var row = sheet.CreateRow(0); for (var c = 0; c < header.Length; c++) row.CreateCell(c).SetCellValue(header[c]);
+                var line = sheet.CreateRow(1); line.CreateCell(0).SetCellValue("1"); line.CreateCell(1).SetCellValue("Pipe 50 mm"); line.CreateCell(2).SetCellValue("m"); line.CreateCell(3).SetCellValue(10);
+                using var stream = File.Create(source); book.Write(stream);
+            }
+            var before = File.ReadAllBytes(source);
+            var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, MaterialSupplyRate = 100,
+                SourceOccurrences = [new(source, Path.GetFileName(source), "BOQ", 2, 10, "1", SourceQuantityColumn: 4, SourceRateColumn: 5, SourceAmountColumn: 6, SourceDiscipline: MepDiscipline.Mechanical)] };
+            var state = new ProjectState { MechanicalItems = [item] };
+
+            var files = await new RenriRio.Infrastructure.Export.BuildingBoqExporter(new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService()).ExportAsync(state, root);
+
+            var copy = Assert.Single(files);
+            Assert.Equal(before, File.ReadAllBytes(source));
+            using var written = new NPOI.XSSF.UserModel.XSSFWorkbook(copy);
+            var rate = written.GetSheet("BOQ").GetRow(1).GetCell(4);
+            Assert.Equal(NPOI.SS.UserModel.CellType.Formula, rate.CellType);
+            Assert.Equal((double)item.FinalUnitRate, rate.NumericCellValue, 3);
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
