@@ -321,4 +321,72 @@ public sealed class JobTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    static string Boq(string path, params string[] descriptions)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var book = new NPOI.XSSF.UserModel.XSSFWorkbook();
+        var sheet = book.CreateSheet("BOQ");
+        var header = sheet.CreateRow(0);
+        string[] titles = ["Item", "Description", "Unit", "Qty", "Rate", "Amount"];
+        for (var c = 0; c < titles.Length; c++) header.CreateCell(c).SetCellValue(titles[c]);
+        for (var r = 0; r < descriptions.Length; r++)
+        {
+            var row = sheet.CreateRow(r + 1);
+            row.CreateCell(0).SetCellValue((r + 1).ToString()); row.CreateCell(1).SetCellValue(descriptions[r]); row.CreateCell(2).SetCellValue("m"); row.CreateCell(3).SetCellValue(10);
+        }
+        using var stream = File.Create(path);
+        book.Write(stream);
+        return path;
+    }
+
+    // Job 4: connecting a projects folder (ConnectProjectsFolderAsync → ConnectRootAsync, ScanRootAsync,
+    // UpdateFromDiscoveryAsync, then RegisterAsync for the offered folders) registers each project once.
+    [Fact]
+    public async Task Connecting_a_projects_folder_discovers_and_registers_each_project_once()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            Boq(Path.Combine(root, "Projects", "Palm Villas", "BOQ", "Mechanical BOQ.xlsx"), "Pipe 50 mm");
+            Boq(Path.Combine(root, "Projects", "Tower A", "BOQ", "Electrical BOQ.xlsx"), "Cable 4x16 mm2");
+            var projects = Path.Combine(root, "Projects");
+            var registry = new RenriRio.Infrastructure.Persistence.ProjectRegistryService(new RenriRio.Infrastructure.AppStorageOptions(Path.Combine(root, "App"), Path.Combine(root, "App", "db"), "", ""));
+            var discovery = new RenriRio.Infrastructure.Scanning.ProjectDiscoveryService();
+
+            await registry.ConnectRootAsync(projects);
+            await registry.ConnectRootAsync(projects + Path.DirectorySeparatorChar);
+            var result = await discovery.ScanRootAsync(projects, (await registry.LoadAsync()).Settings);
+            await registry.UpdateFromDiscoveryAsync(result);
+            await registry.RegisterAsync(result.Candidates);
+            await registry.RegisterAsync(result.Candidates);
+
+            var saved = await registry.LoadAsync();
+            Assert.Single(saved.Roots);
+            Assert.Equal(["Palm Villas", "Tower A"], saved.Projects.Select(p => p.DisplayName).Order());
+            await Assert.ThrowsAsync<DirectoryNotFoundException>(() => registry.ConnectRootAsync(Path.Combine(root, "missing")));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    // Job 9: BOQ files dropped from two folders (ImportSourcePathsAsync → DropSourceDiscovery.ScanAsync)
+    // are scanned once under their common folder; a dropped file that is not a workbook is refused.
+    [Fact]
+    public async Task Dropped_boq_files_are_scanned_under_their_common_folder()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            var mechanical = Boq(Path.Combine(root, "Tower A", "Mechanical BOQ.xlsx"), "Pipe 50 mm");
+            var electrical = Boq(Path.Combine(root, "Tower B", "Electrical BOQ.xlsx"), "Cable 4x16 mm2");
+
+            var scan = await RenriRio.Infrastructure.Packaging.DropSourceDiscovery.ScanAsync([mechanical, electrical, Path.Combine(root, "Tower A")], CancellationToken.None);
+
+            Assert.Equal(root, scan.RootFolder);
+            Assert.Equal([Path.Combine("Tower A", "Mechanical BOQ.xlsx"), Path.Combine("Tower B", "Electrical BOQ.xlsx")], scan.Candidates.Select(c => c.File.RelativePath).Order());
+            File.WriteAllText(Path.Combine(root, "notes.txt"), "not a BOQ");
+            await Assert.ThrowsAsync<InvalidDataException>(() => RenriRio.Infrastructure.Packaging.DropSourceDiscovery.ScanAsync([Path.Combine(root, "notes.txt")], CancellationToken.None));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
