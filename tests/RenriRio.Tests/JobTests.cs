@@ -421,4 +421,29 @@ public sealed class JobTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    // Job 24: Quantity Survey edits (QuantitySurveyViewModel → QuantitySurveyEditSession): a manual row is
+    // added, a source row hidden, and undo/redo step through both.
+    [Fact]
+    public void Quantity_survey_edits_add_and_hide_rows_and_undo_and_redo_them()
+    {
+        var batch = Guid.NewGuid();
+        var valve = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Gate valve DN50", Unit = "No", Quantity = 2, SourceFile = "/p/mech.xlsx", SourceRelativePath = "mech.xlsx", SourceSheet = "BOQ", SourceRow = 5,
+            SourceOccurrences = [new SourceOccurrence("/p/mech.xlsx", "mech.xlsx", "BOQ", 5, 2, "1.1", batch, OriginalDescription: "Gate valve DN50", OriginalUnit: "No")] };
+        var source = QuantitySurveyProjection.Create([valve]);
+        var package = Assert.Single(source);
+        var sourceRow = Assert.Single(package.Rows);
+        var edits = new QuantitySurveyEditSession();
+        string[] Rows() => edits.Apply(source).SelectMany(p => p.Rows).Select(r => r.Description).ToArray();
+
+        edits.AddItem(package, MepDiscipline.Mechanical, "1.2", " Strainer DN50 ", "No", 1, ["Valves", " "]);
+        Assert.Equal(1, edits.RemoveKeys([new QsItemKey(sourceRow.PackageId, sourceRow.Id)], source));
+        Assert.Equal(["Strainer DN50"], Rows());
+
+        Assert.True(edits.Undo());
+        Assert.Equal(["Gate valve DN50", "Strainer DN50"], Rows());
+        Assert.True(edits.Redo());
+        Assert.Equal(["Strainer DN50"], Rows());
+        Assert.Throws<ArgumentOutOfRangeException>(() => edits.AddItem(package, MepDiscipline.Mechanical, "1.3", "Drain", "No", -1, []));
+    }
 }
