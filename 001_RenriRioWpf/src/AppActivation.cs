@@ -14,6 +14,7 @@ internal static class AppActivation
     private static readonly object Gate = new();
     private static Mutex? _session;
     private static CancellationTokenSource? _startupListener;
+    private static Task? _startupListening;
     private static bool _restoreRequested;
 
     /// <summary>The reason of the last restore the shell performed.</summary>
@@ -39,7 +40,7 @@ internal static class AppActivation
         }
         MainSessionDiscovery.Register();
         var token = _startupListener.Token;
-        _ = Task.Run(() => LocalPipe.ListenAsync(MainSessionDiscovery.MainPipe, message =>
+        _startupListening = Task.Run(() => LocalPipe.ListenAsync(MainSessionDiscovery.MainPipe, message =>
         {
             if (message.Command is "restore" or "show-quickdrop")
                 lock (Gate) _restoreRequested |= message.Command == "restore";
@@ -56,13 +57,17 @@ internal static class AppActivation
     public static bool Attach(Window window, bool quickDrop)
     {
         ArgumentNullException.ThrowIfNull(window);
+        Task? listening;
         lock (Gate)
         {
             _startupListener?.Cancel();
             _startupListener?.Dispose();
             _startupListener = null;
-            return quickDrop && !_restoreRequested;
+            (listening, _startupListening) = (_startupListening, null);
         }
+        // The pipe takes one server instance: the shell can listen only once this listener ended.
+        if (listening is not null) Task.WaitAny(listening);
+        lock (Gate) return quickDrop && !_restoreRequested;
     }
 
     public static void Restored(ActivationReason reason)

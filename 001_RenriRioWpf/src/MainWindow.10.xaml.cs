@@ -239,8 +239,10 @@ public partial class MainWindow
         _viewModel.CurrencyChanged += (_, _) => Dispatcher.Invoke(RefreshBreakdownCurrencyHeaders);
         // The selector is set while _languageInitializing is still true, so its change handler can
         // tell this start-up assignment from a user choice.
+        ShellLanguageSelector.LanguageSelected += (_, language) => { if (!_languageInitializing) _localization.SetLanguage(language); };
         ShellLanguageSelector.SelectedLanguage = localization.Language;
         _languageInitializing = false;
+        ExportWorkspace.ConfigureLocalization(localization);
         // Language, currency and workspace events may arrive off the UI thread, so each handler
         // marshals onto the dispatcher before touching controls.
         _localization.LanguageChanged += (_, _) => Dispatcher.Invoke(ApplyShellLocalization);

@@ -139,6 +139,7 @@ public partial class MainWindow : Window
                 MechanicalWorkspaceTabs.SelectedIndex = bookmark.MechanicalTab;
             if (bookmark.ElectricalTab >= 0 && bookmark.ElectricalTab < ElectricalWorkspaceTabs.Items.Count)
                 ElectricalWorkspaceTabs.SelectedIndex = bookmark.ElectricalTab;
+            NavigateTo(savedPage, false, false);
         }
         // Failing to create desktop notifications is not fatal. The state is recorded and loading
         // continues.

@@ -227,6 +227,7 @@ public partial class MainWindow
             QuickDropLaunchPolicy.AuthorizationPipe(mainBridgePipe),
             message => Dispatcher.InvokeAsync(() => AuthorizeQuickDrop(message)).Task,
             quickDropLifetime.Token));
+        AppActivation.Attach(this, false);
         _ = LocalPipe.ListenAsync(mainBridgePipe, message =>
             Dispatcher.InvokeAsync(() => HandleQuickDropMessageAsync(message)).Task.Unwrap(),
             quickDropLifetime.Token,
