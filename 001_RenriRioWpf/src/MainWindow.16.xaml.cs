@@ -952,14 +952,14 @@ public partial class MainWindow : Window
         SidebarQuickDropLogo = new RalviNoBrandLogo();
         // Rail buttons and the sliding-menu buttons below both use SidebarNav_Click, so the
         // handler has to map either button of a pair to the same tab.
-        HomeRailNav = NavigationButton();
-        ImportRailNav = NavigationButton();
-        MechanicalRailNav = NavigationButton();
-        ElectricalRailNav = NavigationButton();
-        QuantitySurveyRailNav = NavigationButton();
-        PricingRailNav = NavigationButton();
-        VariationOrdersRailNav = NavigationButton();
-        ExportRailNav = NavigationButton();
+        HomeRailNav = NavigationButton(AppPage.Home);
+        ImportRailNav = NavigationButton(AppPage.Import);
+        MechanicalRailNav = NavigationButton(AppPage.Mechanical);
+        ElectricalRailNav = NavigationButton(AppPage.Electrical);
+        QuantitySurveyRailNav = NavigationButton(AppPage.QuantitySurvey);
+        PricingRailNav = NavigationButton(AppPage.Pricing);
+        VariationOrdersRailNav = NavigationButton(AppPage.VariationOrders);
+        ExportRailNav = NavigationButton(AppPage.Export);
 
         SidebarRail = new Grid();
         SidebarRail.MouseEnter += SidebarRail_MouseEnter;
@@ -997,14 +997,14 @@ public partial class MainWindow : Window
         NavigationBrand = new Grid();
         NavigationBrand.Children.Add(PinNavigationButton);
 
-        HomeNav = NavigationButton();
-        ImportNav = NavigationButton();
-        MechanicalNav = NavigationButton();
-        ElectricalNav = NavigationButton();
-        QuantitySurveyNav = NavigationButton();
-        PricingNav = NavigationButton();
-        VariationOrdersNav = NavigationButton();
-        ExportNav = NavigationButton();
+        HomeNav = NavigationButton(AppPage.Home);
+        ImportNav = NavigationButton(AppPage.Import);
+        MechanicalNav = NavigationButton(AppPage.Mechanical);
+        ElectricalNav = NavigationButton(AppPage.Electrical);
+        QuantitySurveyNav = NavigationButton(AppPage.QuantitySurvey);
+        PricingNav = NavigationButton(AppPage.Pricing);
+        VariationOrdersNav = NavigationButton(AppPage.VariationOrders);
+        ExportNav = NavigationButton(AppPage.Export);
         NavigationItemsPanel = Stack(
             Orientation.Vertical,
             HomeNav,
@@ -1091,9 +1091,9 @@ public partial class MainWindow : Window
     /// Every navigation button is a RadioButton, so the buttons in one panel act as a group where
     /// only one is checked at a time.
     /// </summary>
-    private RadioButton NavigationButton()
+    private RadioButton NavigationButton(AppPage page)
     {
-        var button = new RadioButton();
+        var button = new RadioButton { Tag = page.ToString() };
         button.Click += SidebarNav_Click;
         return button;
     }
