@@ -690,8 +690,6 @@ public partial class MainWindow : Window
             0);
 
         MechanicalFilterOptionsControl = new ItemsControl();
-        // Filter options and the source tabs are both placed in row 2. The source tabs are added
-        // later, so they draw on top there.
         Place(MechanicalBreakdownPage, MechanicalFilterOptionsControl, 2, 0);
 
         MechanicalAddItemText = new TextBlock();
@@ -785,15 +783,15 @@ public partial class MainWindow : Window
         MechanicalWorkspaceTabs.SelectionChanged += DisciplineWorkspaceTabs_SelectionChanged;
         MechanicalWorkspaceTabs.Items.Add(new TabItem { Content = mechanicalBreakdownLayout });
         MechanicalWorkspaceTabs.Items.Add(MechanicalScopeTab);
+        MechanicalFactorsHost = new ContentControl();
+        MechanicalSourceTabs = new TabControl();
+        // The imported BOQs tab (its source tabs are filled on first view) and the cost factors tab.
+        MechanicalWorkspaceTabs.Items.Add(new TabItem { Tag = "MechanicalSources", Content = MechanicalSourceTabs });
+        MechanicalWorkspaceTabs.Items.Add(new TabItem { Content = MechanicalFactorsHost });
         // The workspace tabs start at row 3 and span two rows, covering the Auto toolbar row and
         // the star row. The star row gives them all remaining height.
         Grid.SetRowSpan(MechanicalWorkspaceTabs, 2);
         Place(MechanicalBreakdownPage, MechanicalWorkspaceTabs, 3, 0);
-
-        MechanicalFactorsHost = new ContentControl();
-        MechanicalSourceTabs = new TabControl();
-        MechanicalSourceTabs.Items.Add(new TabItem { Content = MechanicalFactorsHost });
-        Place(MechanicalBreakdownPage, MechanicalSourceTabs, 2, 0);
 
         return MechanicalBreakdownPage;
     }
@@ -825,7 +823,6 @@ public partial class MainWindow : Window
             0);
 
         ElectricalFilterOptionsControl = new ItemsControl();
-        // Shares row 2 with the source tabs, which are added later and draw on top.
         Place(ElectricalBreakdownPage, ElectricalFilterOptionsControl, 2, 0);
 
         ElectricalAddItemText = new TextBlock();
@@ -911,14 +908,14 @@ public partial class MainWindow : Window
         ElectricalWorkspaceTabs.SelectionChanged += DisciplineWorkspaceTabs_SelectionChanged;
         ElectricalWorkspaceTabs.Items.Add(new TabItem { Content = electricalBreakdownLayout });
         ElectricalWorkspaceTabs.Items.Add(ElectricalScopeTab);
+        ElectricalFactorsHost = new ContentControl();
+        ElectricalSourceTabs = new TabControl();
+        // The imported BOQs tab (its source tabs are filled on first view) and the cost factors tab.
+        ElectricalWorkspaceTabs.Items.Add(new TabItem { Tag = "ElectricalSources", Content = ElectricalSourceTabs });
+        ElectricalWorkspaceTabs.Items.Add(new TabItem { Content = ElectricalFactorsHost });
         // Spans the Auto toolbar row and the star row, 3 and 4, as on the mechanical page.
         Grid.SetRowSpan(ElectricalWorkspaceTabs, 2);
         Place(ElectricalBreakdownPage, ElectricalWorkspaceTabs, 3, 0);
-
-        ElectricalFactorsHost = new ContentControl();
-        ElectricalSourceTabs = new TabControl();
-        ElectricalSourceTabs.Items.Add(new TabItem { Content = ElectricalFactorsHost });
-        Place(ElectricalBreakdownPage, ElectricalSourceTabs, 2, 0);
 
         return ElectricalBreakdownPage;
     }
