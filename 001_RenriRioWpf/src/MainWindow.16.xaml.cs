@@ -696,19 +696,19 @@ public partial class MainWindow : Window
         MechanicalSearchBox = new TextBox();
         MechanicalSearchShortcut = new Border();
         MechanicalWorkStageCombo = new ComboBox();
-        MechanicalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click);
+        MechanicalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click, "Mechanical");
         MechanicalRfqToolbarButton = new Button();
-        MechanicalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click);
+        MechanicalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click, "Mechanical");
         MechanicalFullScreenButtonText = new TextBlock();
         // The toolbar button and the More menu item share one toggle handler, so full screen
         // behaves the same from either.
-        MechanicalFullScreenButton = ClickButton(MechanicalFullScreenButtonText, ToggleBreakdownFullScreen_Click);
-        MechanicalFullScreenMenuItem = ClickMenuItem(ToggleBreakdownFullScreen_Click);
+        MechanicalFullScreenButton = ClickButton(MechanicalFullScreenButtonText, ToggleBreakdownFullScreen_Click, "Mechanical");
+        MechanicalFullScreenMenuItem = ClickMenuItem(ToggleBreakdownFullScreen_Click, "Mechanical");
         var mechanicalMoreMenu = new ContextMenu();
         mechanicalMoreMenu.Items.Add(MechanicalFullScreenMenuItem);
-        mechanicalMoreMenu.Items.Add(ClickMenuItem(ToggleCostBuildUp_Click));
-        mechanicalMoreMenu.Items.Add(ClickMenuItem(ClearBreakdownFilters_Click));
-        mechanicalMoreMenu.Items.Add(ClickMenuItem(ExportDisciplineBreakdown_Click));
+        mechanicalMoreMenu.Items.Add(ClickMenuItem(ToggleCostBuildUp_Click, "Mechanical"));
+        mechanicalMoreMenu.Items.Add(ClickMenuItem(ClearBreakdownFilters_Click, "Mechanical"));
+        mechanicalMoreMenu.Items.Add(ClickMenuItem(ExportDisciplineBreakdown_Click, "Mechanical"));
         MechanicalMoreButton = ClickButton(null, OpenBreakdownMoreMenu_Click);
         // The More menu is attached as the button's ContextMenu; a left click only opens it if
         // OpenBreakdownMoreMenu_Click does so.
@@ -723,10 +723,10 @@ public partial class MainWindow : Window
         MechanicalDefaultToolbar = new Grid();
         AddInColumns(
             MechanicalDefaultToolbar,
-            ClickButton(MechanicalAddItemText, AddBreakdownItem_Click),
+            ClickButton(MechanicalAddItemText, AddBreakdownItem_Click, "Mechanical"),
             mechanicalSearch,
             MechanicalWorkStageCombo,
-            ClickButton(null, OpenBreakdownFilters_Click),
+            ClickButton(null, OpenBreakdownFilters_Click, "Mechanical"),
             MechanicalViewToolbarButton,
             MechanicalRfqToolbarButton,
             MechanicalExportToolbarButton,
@@ -743,8 +743,8 @@ public partial class MainWindow : Window
             Child = Stack(
                 Orientation.Horizontal,
                 MechanicalSelectionCountText,
-                ClickButton(null, DeleteSelectedBreakdown_Click),
-                ClickButton(null, ClearBreakdownSelection_Click))
+                ClickButton(null, DeleteSelectedBreakdown_Click, "Mechanical"),
+                ClickButton(null, ClearBreakdownSelection_Click, "Mechanical"))
         };
 
         MechanicalGroupedHeader = new Border { Child = ClickButton(null, OpenHiddenSourcePartitions_Click) };
@@ -757,7 +757,7 @@ public partial class MainWindow : Window
         MechanicalFooterSelectionCountText = new TextBlock();
         MechanicalFooterSelectionActions = Stack(
             Orientation.Horizontal,
-            ClickButton(null, DeleteSelectedBreakdown_Click));
+            ClickButton(null, DeleteSelectedBreakdown_Click, "Mechanical"));
 
         var mechanicalBreakdownLayout = new Grid();
         mechanicalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -829,17 +829,17 @@ public partial class MainWindow : Window
         ElectricalSearchBox = new TextBox();
         ElectricalSearchShortcut = new Border();
         ElectricalWorkStageCombo = new ComboBox();
-        ElectricalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click);
+        ElectricalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click, "Electrical");
         ElectricalRfqToolbarButton = new Button();
-        ElectricalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click);
+        ElectricalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click, "Electrical");
         ElectricalFullScreenButtonText = new TextBlock();
-        ElectricalFullScreenButton = ClickButton(ElectricalFullScreenButtonText, ToggleBreakdownFullScreen_Click);
-        ElectricalFullScreenMenuItem = ClickMenuItem(ToggleBreakdownFullScreen_Click);
+        ElectricalFullScreenButton = ClickButton(ElectricalFullScreenButtonText, ToggleBreakdownFullScreen_Click, "Electrical");
+        ElectricalFullScreenMenuItem = ClickMenuItem(ToggleBreakdownFullScreen_Click, "Electrical");
         var electricalMoreMenu = new ContextMenu();
         electricalMoreMenu.Items.Add(ElectricalFullScreenMenuItem);
-        electricalMoreMenu.Items.Add(ClickMenuItem(ToggleCostBuildUp_Click));
-        electricalMoreMenu.Items.Add(ClickMenuItem(ClearBreakdownFilters_Click));
-        electricalMoreMenu.Items.Add(ClickMenuItem(ExportDisciplineBreakdown_Click));
+        electricalMoreMenu.Items.Add(ClickMenuItem(ToggleCostBuildUp_Click, "Electrical"));
+        electricalMoreMenu.Items.Add(ClickMenuItem(ClearBreakdownFilters_Click, "Electrical"));
+        electricalMoreMenu.Items.Add(ClickMenuItem(ExportDisciplineBreakdown_Click, "Electrical"));
         ElectricalMoreButton = ClickButton(null, OpenBreakdownMoreMenu_Click);
         ElectricalMoreButton.ContextMenu = electricalMoreMenu;
 
@@ -850,10 +850,10 @@ public partial class MainWindow : Window
         ElectricalDefaultToolbar = new Grid();
         AddInColumns(
             ElectricalDefaultToolbar,
-            ClickButton(ElectricalAddItemText, AddBreakdownItem_Click),
+            ClickButton(ElectricalAddItemText, AddBreakdownItem_Click, "Electrical"),
             electricalSearch,
             ElectricalWorkStageCombo,
-            ClickButton(null, OpenBreakdownFilters_Click),
+            ClickButton(null, OpenBreakdownFilters_Click, "Electrical"),
             ElectricalViewToolbarButton,
             ElectricalRfqToolbarButton,
             ElectricalExportToolbarButton,
@@ -870,8 +870,8 @@ public partial class MainWindow : Window
             Child = Stack(
                 Orientation.Horizontal,
                 ElectricalSelectionCountText,
-                ClickButton(null, DeleteSelectedBreakdown_Click),
-                ClickButton(null, ClearBreakdownSelection_Click))
+                ClickButton(null, DeleteSelectedBreakdown_Click, "Electrical"),
+                ClickButton(null, ClearBreakdownSelection_Click, "Electrical"))
         };
 
         ElectricalGroupedHeader = new Border { Child = ClickButton(null, OpenHiddenSourcePartitions_Click) };
@@ -884,7 +884,7 @@ public partial class MainWindow : Window
         ElectricalFooterSelectionCountText = new TextBlock();
         ElectricalFooterSelectionActions = Stack(
             Orientation.Horizontal,
-            ClickButton(null, DeleteSelectedBreakdown_Click));
+            ClickButton(null, DeleteSelectedBreakdown_Click, "Electrical"));
 
         var electricalBreakdownLayout = new Grid();
         electricalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -1099,16 +1099,16 @@ public partial class MainWindow : Window
     /// Content may be null for buttons whose look is set elsewhere. The handler is attached once
     /// per call.
     /// </summary>
-    private static Button ClickButton(object? content, RoutedEventHandler handler)
+    private static Button ClickButton(object? content, RoutedEventHandler handler, string? tag = null)
     {
-        var button = new Button { Content = content };
+        var button = new Button { Content = content, Tag = tag };
         button.Click += handler;
         return button;
     }
 
-    private static MenuItem ClickMenuItem(RoutedEventHandler handler)
+    private static MenuItem ClickMenuItem(RoutedEventHandler handler, string? tag = null)
     {
-        var item = new MenuItem();
+        var item = new MenuItem { Tag = tag };
         item.Click += handler;
         return item;
     }
