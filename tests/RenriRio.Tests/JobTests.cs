@@ -1,0 +1,271 @@
+using RenriRio.Core.Domain;
+using RenriRio.Core.UseCases;
+using Xunit;
+
+namespace RenriRio.Tests;
+
+/// <summary>One test a user job, through the Core/Infrastructure call the main view model makes for it.</summary>
+public sealed class JobTests
+{
+    static SourceOccurrence Occurrence(string file, int row, decimal quantity, Guid batch) => new(file, Path.GetFileName(file), "BOQ", row, quantity, row.ToString(), batch);
+
+    // Job 10: Undo last import (ChangeImportSessionAsync) rolls back only the newest batch, recounts
+    // rows it shared with an older batch and keeps manual rows.
+    [Fact]
+    public void Undo_last_import_removes_its_rows_recounts_shared_rows_and_keeps_manual_ones()
+    {
+        var now = DateTimeOffset.UtcNow;
+        ImportBatch first = new(Guid.NewGuid(), now.AddMinutes(-10), now.AddMinutes(-9), "/p", PackageMode.FullTender, default, ["/p/a.xlsx"]);
+        ImportBatch second = new(Guid.NewGuid(), now.AddMinutes(-2), now.AddMinutes(-1), "/p", PackageMode.FullTender, default, ["/p/b.xlsx"]);
+        var shared = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 5, ImportBatchId = first.Id,
+            SourceOccurrences = [Occurrence("/p/a.xlsx", 4, 3, first.Id), Occurrence("/p/b.xlsx", 7, 2, second.Id)] };
+        var added = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Valve 50 mm", Unit = "No", Quantity = 2, ImportBatchId = second.Id,
+            SourceOccurrences = [Occurrence("/p/b.xlsx", 8, 2, second.Id)] };
+        var manual = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Manual allowance", Unit = "LS", Quantity = 1, IsManual = true };
+        var state = new ProjectState { ImportBatches = [first, second], MechanicalItems = [shared, added, manual] };
+
+        Assert.Throws<InvalidOperationException>(() => ImportSessionRollback.Undo(state, first.Id));
+        ImportSessionRollback.Undo(state, ImportSessionRollback.Latest(state)!.Id);
+
+        Assert.Equal([shared.Id, manual.Id], state.MechanicalItems.Select(i => i.Id));
+        Assert.Equal(3m, shared.Quantity);
+        Assert.Equal(first.Id, ImportSessionRollback.Latest(state)!.Id);
+    }
+
+    // Job 15: Apply cost factors to the selected rows (ApplyCostFactorsAsync passes SelectedRows and the
+    // selected ids) changes only those rows.
+    [Fact]
+    public void Cost_factor_applied_to_selected_rows_changes_only_those_rows()
+    {
+        var picked = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, MaterialSupplyRate = 100 };
+        var other = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 80 mm", Unit = "m", Quantity = 10, MaterialSupplyRate = 100 };
+        var previous = BreakdownCostFactorApplicator.Get(other, BreakdownCostFactor.CorporateOverhead);
+
+        var changed = BreakdownCostFactorApplicator.Apply([picked, other], MepDiscipline.Mechanical, BreakdownCostFactor.CorporateOverhead,
+            previous, 0.12m, CostFactorApplyScope.SelectedRows, new HashSet<Guid> { picked.Id });
+
+        Assert.Equal(1, changed);
+        Assert.Equal(0.12m, BreakdownCostFactorApplicator.Get(picked, BreakdownCostFactor.CorporateOverhead));
+        Assert.Equal(previous, BreakdownCostFactorApplicator.Get(other, BreakdownCostFactor.CorporateOverhead));
+    }
+
+    // Job 16: the supply-rate hunt (HuntRatesAsync) prices an unpriced item from the price references
+    // (the shipped catalogue is empty, so one reference row stands in its place) and leaves a priced one.
+    [Fact]
+    public void Supply_rate_hunt_prices_an_unpriced_item_from_the_references()
+    {
+        PriceReference reference = new(MepDiscipline.Mechanical, "Fan coil unit 600 CFM ceiling concealed", "HVAC", "fan coil unit", 1250m, "No", "Cool Air", "PO-7", DateTimeOffset.UtcNow, "PO", "", "");
+        var open = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Fan coil unit 600 CFM ceiling concealed", Section = "HVAC", FamilyKey = "fan coil unit", Unit = "No", Quantity = 3 };
+        var priced = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Fan coil unit 600 CFM ceiling concealed", Section = "HVAC", Unit = "No", Quantity = 3, MaterialSupplyRate = 1 };
+
+        var matched = new SupplyRateMatcher([reference]).Apply([open, priced], false, new ProjectState().QsProfile);
+
+        Assert.Equal(1, matched);
+        Assert.Equal((1250m, "PO-7"), (open.MaterialSupplyRate, open.PoNumber));
+        Assert.Equal(1m, priced.MaterialSupplyRate);
+    }
+
+    // Job 17: Combine two rows on the first one's rate (CombineHierarchy's directed combine), then
+    // Uncombine restores both rows as they were.
+    [Fact]
+    public void Combining_rows_sums_them_into_the_target_and_uncombining_restores_them()
+    {
+        var a = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, MaterialSupplyRate = 100 };
+        var b = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 4, MaterialSupplyRate = 80 };
+        var state = new ProjectState { MechanicalItems = [a, b] };
+
+        var group = PricingCombinationService.CombineDirected(state, [a.Id, b.Id], a.Id, null, "qs");
+        var combined = Assert.Single(state.MechanicalItems);
+        Assert.Equal(14m, combined.Quantity);
+        Assert.Equal(a.FinalUnitRate, combined.FinalUnitRate);
+
+        Assert.True(PricingCombinationService.Uncombine(state, group.Id));
+        Assert.Equal([(10m, 100m), (4m, 80m)], state.MechanicalItems.Select(i => (i.Quantity, i.MaterialSupplyRate)));
+    }
+
+    // Job 38: editing the export package (SavePackageEditAsync validates the edited copy): a folder and
+    // a file are added, a rename keeping the extension is taken, one changing it or a clash refused.
+    [Fact]
+    public void Package_edit_adds_and_renames_entries_and_refuses_a_changed_extension_or_a_clash()
+    {
+        var plan = new ExportPackageWorkspace();
+        var folder = ExportPackageEditing.Add(plan, 2, null, "Drawings", true);
+        var file = ExportPackageEditing.Add(plan, 2, folder.Id, "plan.pdf", false, "/tmp/plan.pdf");
+        ExportPackageEditing.Rename(plan, file.Id, "Ground floor.pdf");
+        ExportPackageEditing.Validate(plan);
+
+        Assert.Equal(Path.Combine("Drawings", "Ground floor.pdf"), ExportPackageEditing.RelativePath(plan, file));
+        Assert.Throws<InvalidOperationException>(() => ExportPackageEditing.Rename(plan, file.Id, "Ground floor.xlsx"));
+        Assert.Throws<InvalidOperationException>(() => ExportPackageEditing.Add(plan, 2, folder.Id, "GROUND FLOOR.pdf", false));
+        Assert.Throws<InvalidOperationException>(() => ExportPackageEditing.Move(plan, [folder.Id], 2, folder.Id));
+    }
+
+    // Job 6: Configure tender automation reads the pricing method from the imported rows
+    // (ConfigureAutomationAsync: TenderPricingMethodDetector.Detect over both disciplines).
+    [Fact]
+    public void Automation_setup_detects_a_mixed_tender_from_unit_rate_and_lump_sum_rows()
+    {
+        var unitRate = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, OriginalUnitRate = 12.5m, OriginalAmount = 125m };
+        var lumpSum = new BoqItem { Discipline = MepDiscipline.Electrical, Description = "Testing and commissioning", Unit = "L.S.", Quantity = 1 };
+
+        var detection = new RenriRio.Core.Classification.TenderPricingMethodDetector().Detect([unitRate, lumpSum]);
+
+        Assert.Equal((TenderMode.Mixed, 1, 1, 0), (detection.Method, detection.UnitRateItems, detection.LumpSumItems, detection.UncertainItems));
+    }
+
+    // Job 12: a paste into the breakdown grid (ApplySpreadsheetValues → BreakdownSpreadsheet.Prepare)
+    // evaluates cell formulas over the grid, takes margin as a percentage and refuses a circular one.
+    [Fact]
+    public void Spreadsheet_paste_evaluates_cell_formulas_and_refuses_a_circular_reference()
+    {
+        var a = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10 };
+        var b = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 80 mm", Unit = "m", Quantity = 4 };
+        var map = new Dictionary<string, BreakdownCellBinding> { ["A1"] = new(a.Id, nameof(BoqItem.Quantity)), ["A2"] = new(b.Id, nameof(BoqItem.Quantity)), ["B2"] = new(b.Id, nameof(BoqItem.MaterialSupplyRate)) };
+        RenriRio.Core.Analysis.BreakdownCellEdit Edit(BoqItem item, string property, string text) => new(item, property, text, map);
+
+        var results = RenriRio.Core.Analysis.BreakdownSpreadsheet.Prepare([a, b], [Edit(b, nameof(BoqItem.MaterialSupplyRate), "=SUM(A1:A2)*2"), Edit(a, nameof(BoqItem.TargetProfitMarginRate), "15")]);
+
+        Assert.Equal(28m, results.Single(r => r.Item == b && r.Property == nameof(BoqItem.MaterialSupplyRate)).Value);
+        Assert.Equal(0.15m, results.Single(r => r.Item == a).Value);
+        Assert.Throws<ArgumentException>(() => RenriRio.Core.Analysis.BreakdownSpreadsheet.Prepare([a, b], [Edit(b, nameof(BoqItem.MaterialSupplyRate), "=B2+1")]));
+    }
+
+    // Job 14: moving rows to the other discipline (TransferBreakdownDisciplineAsync) moves them and
+    // its undo step puts them back.
+    [Fact]
+    public void Discipline_transfer_moves_the_row_to_the_other_discipline_and_undo_returns_it()
+    {
+        var tray = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe sleeve 80 mm", Unit = "m", Quantity = 6 };
+        var pipe = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10 };
+        var state = new ProjectState { MechanicalItems = [tray, pipe] };
+
+        var transaction = BreakdownDisciplineTransfer.Apply(state, [tray], MepDiscipline.Mechanical, "qs");
+        Assert.Equal([pipe.Id], state.MechanicalItems.Select(i => i.Id));
+        Assert.Equal(MepDiscipline.Electrical, Assert.Single(state.ElectricalItems).Discipline);
+
+        BreakdownDisciplineTransfer.Restore(state, transaction, true);
+        Assert.Equal([tray.Id, pipe.Id], state.MechanicalItems.Select(i => i.Id));
+        Assert.Equal(MepDiscipline.Mechanical, tray.Discipline);
+        Assert.Empty(state.ElectricalItems);
+    }
+
+    // Job 22: hiding a source partition (SetSourcePartitionHiddenAsync) leaves only the other
+    // workbook's share of a row in the export.
+    [Fact]
+    public void Hidden_source_partition_drops_its_share_of_a_row_from_the_export()
+    {
+        var batch = Guid.NewGuid();
+        var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10,
+            SourceOccurrences = [Occurrence("/p/Tower A.xlsx", 4, 4, batch), Occurrence("/p/Tower B.xlsx", 9, 6, batch)] };
+        var state = new ProjectState { MechanicalItems = [item] };
+        SourcePartitionRegistry.Reconcile(state);
+
+        SourcePartitionRegistry.SetHidden(state, state.SourcePartitions.Single(p => p.SourceFile.EndsWith("Tower B.xlsx")).Id, true);
+
+        Assert.Equal(4m, SourcePartitionRegistry.ExportQuantity(item, SourcePartitionRegistry.HiddenIds(state)));
+        Assert.Throws<KeyNotFoundException>(() => SourcePartitionRegistry.SetHidden(state, "missing", true));
+    }
+
+    // Job 11: confirming an unclassified row as Mechanical (ResolveDisciplineReviewAsync builds the
+    // item from the source row, applies its identity and reconciles it into the list) adds it once.
+    [Fact]
+    public void Discipline_review_adds_the_confirmed_row_to_its_breakdown_once()
+    {
+        var batch = Guid.NewGuid();
+        BoqItem Confirmed(string file, int row, decimal quantity)
+        {
+            var item = new BoqItem { ImportBatchId = batch, Discipline = MepDiscipline.Mechanical, SourceFile = file, SourceRelativePath = Path.GetFileName(file), SourceSheet = "BOQ", SourceRow = row,
+                Description = "Pipe sleeve 80 mm", NormalizedDescription = RenriRio.Core.Classification.TextNormalizer.Normalize("Pipe sleeve 80 mm"), Unit = "m", Quantity = quantity,
+                Section = "Engineer Reviewed", ClassificationConfidence = 1.0, FinalResolvedDiscipline = MepDiscipline.Mechanical };
+            item.SourceOccurrences = [new(file, Path.GetFileName(file), "BOQ", row, quantity, row.ToString(), batch,
+                SourceIdentity: RenriRio.Core.Classification.CanonicalMepItemEngine.SourceIdentity(file, "BOQ", row),
+                ContentFingerprint: RenriRio.Core.Classification.CanonicalMepItemEngine.ContentFingerprint("Pipe sleeve 80 mm", "m", quantity, 0, 0, item.Section),
+                OriginalDescription: "Pipe sleeve 80 mm", OriginalUnit: "m", SourceSection: item.Section, SourceDiscipline: MepDiscipline.Mechanical)];
+            RenriRio.Core.Classification.CanonicalMepItemEngine.ApplyIdentity(item);
+            DisciplineIntegrityGuard.ValidateDestination(item, MepDiscipline.Mechanical);
+            return item;
+        }
+        var pipe = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, IsManual = true };
+
+        var list = CanonicalItemConsolidator.ReconcileForDiscipline(MepDiscipline.Mechanical, [pipe], [Confirmed("/p/a.xlsx", 12, 6)]);
+        list = CanonicalItemConsolidator.ReconcileForDiscipline(MepDiscipline.Mechanical, list, [Confirmed("/p/a.xlsx", 12, 6)]);
+
+        Assert.Equal(2, list.Count);
+        Assert.Equal(6m, list.Single(i => i.Description == "Pipe sleeve 80 mm").Quantity);
+    }
+
+    // Job 19: a pump line raises a controller scope for review; it can be accepted only once
+    // resolved, and pricing it adds to the item's rate (ScopeAddOnEngine.Evaluate, ScopeAddOnService.Decide/Price).
+    [Fact]
+    public void Scope_add_on_is_raised_for_review_accepted_once_resolved_and_priced_onto_the_item()
+    {
+        var pump = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "End suction chilled water pump 20 l/s", Section = "Pumps", Unit = "No", Quantity = 2, MaterialSupplyRate = 4000 };
+        var before = pump.FinalUnitRate;
+        ScopeAddOnService.ApplyState(pump, ScopeAddOnEngine.Evaluate(pump, new ScopeCoverageIndex([pump])));
+        var controller = pump.ScopeAddOns!.Items.Single(s => s.ScopeKey == "controller");
+        ScopeEngineerDecision Decision(ScopeAddOnStatus status) => new(status, true, "Pump controller", 1, "No", "Not in the pump supply", "", false, true, "qs", default);
+
+        Assert.Equal(ScopeAddOnStatus.Review, controller.Status);
+        Assert.Throws<InvalidOperationException>(() => ScopeAddOnService.Decide(pump, controller.Id, Decision(ScopeAddOnStatus.Review)));
+        ScopeAddOnService.Decide(pump, controller.Id, Decision(ScopeAddOnStatus.Recommended));
+        ScopeAddOnService.Price(pump, controller.Id, EngineeringCostKind.Accessories, 1, "No", 600,
+            new EngineeringEvidenceReference("/p/quote.pdf", "", "page 2", "Supplier quote", EngineeringEvidenceLevel.Benchmark, .8), "qs", "Controller by MEP contractor");
+
+        Assert.True(pump.FinalUnitRate > before);
+    }
+
+    // Job 26: a cost-library rate is applied only from evidence of the item's own discipline
+    // (ApplyLibraryRate → DisciplineIntegrityGuard.ValidatePriceLink).
+    [Fact]
+    public void Library_rate_link_is_refused_from_another_or_an_unclassified_discipline()
+    {
+        var pipe = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10 };
+
+        DisciplineIntegrityGuard.ValidatePriceLink(pipe, MepDiscipline.Mechanical, "Steel pipe 50 mm");
+        Assert.Throws<DisciplineIntegrityException>(() => DisciplineIntegrityGuard.ValidatePriceLink(pipe, MepDiscipline.Electrical, "Steel pipe 50 mm"));
+        Assert.Throws<DisciplineIntegrityException>(() => DisciplineIntegrityGuard.ValidatePriceLink(pipe, MepDiscipline.Unknown, "Steel pipe 50 mm"));
+    }
+
+    // Job 29: sending checked rows to the Quotation Center (SendToQuotationCenterAsync) adds each
+    // real row once, counts repeats once and refuses an id the discipline does not hold.
+    [Fact]
+    public void Quotation_center_handoff_adds_each_checked_row_once_and_rejects_unknown_ids()
+    {
+        var fcu = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Fan coil unit 600 CFM", Unit = "No", Quantity = 4 };
+        var state = new ProjectState { MechanicalItems = [fcu] };
+        var service = new RenriRio.Core.Procurement.QuotationCenterHandoffService();
+
+        var result = service.Transfer(state, MepDiscipline.Mechanical, [fcu.Id, fcu.Id, Guid.NewGuid()]);
+        Assert.Equal((2, 1, 1), (result.CheckedCount, result.TransferredCount, result.RejectedCount));
+        Assert.Equal(1, service.Transfer(state, MepDiscipline.Mechanical, [fcu.Id]).QuotationCenterCountAfterMerge);
+        Assert.Throws<InvalidOperationException>(() => service.Transfer(state, MepDiscipline.Unknown, [fcu.Id]));
+    }
+
+    // Job 27: curating cost evidence (CostDatabaseControl Verify/Reject/Correct → ICostDatabase):
+    // verifying a row that needs review is refused until it is corrected, and a correction verifies it.
+    [Fact]
+    public async Task Cost_evidence_needing_review_is_verified_only_through_a_correction()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            var storage = new RenriRio.Infrastructure.AppStorageOptions(root, Path.Combine(root, "Data", "mep-ralvino.db"), Path.Combine(root, "Seed"), Path.Combine(root, "Templates"));
+            var knowledge = new RenriRio.Infrastructure.Data.Knowledge.SqliteKnowledgeRepository(storage.KnowledgeDatabasePath);
+            await knowledge.InitializeAsync();
+            var database = new RenriRio.Infrastructure.Persistence.SqliteCostDatabase(storage.DatabasePath, new RenriRio.Core.Classification.KnowledgeMatcher(knowledge));
+            await database.InitializeAsync();
+            var preview = new CostImportPreview(Path.Combine(root, "prices.xlsx"), CostSourceType.MaterialPriceList, "Prices", ["Item", "Unit", "Price"],
+                [new CostImportPreviewRow(2, new Dictionary<string, string> { ["Item"] = "PPR pipe PN20 25 mm", ["Unit"] = "", ["Price"] = "85.50" })], [], []);
+            await database.ImportAsync(new CostImportRequest(preview, [new("Description", "Item"), new("Unit", "Unit"), new("Rate", "Price")],
+                "Prices 2026", "", "Nile Pipes", "", "", "EGP", DateTimeOffset.UtcNow, "Cairo", "", new Dictionary<string, string> { ["CommercialDocumentType"] = "PriceList" }, EngineerApproved: true));
+            var evidence = Assert.Single((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records);
+
+            await Assert.ThrowsAsync<ArgumentException>(() => database.SetStatusAsync(evidence.EvidenceId, CostDataStatus.Verified));
+            Assert.True(await database.CorrectEvidenceAsync(new CostEvidenceCorrection(evidence.EvidenceId, "", "PPR", "25 mm", "", "PN20", "", "", "", "", "m", "EGP", null, "qs", "Unit read from the price list", Rate: 86m)));
+
+            var corrected = Assert.Single((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records);
+            Assert.Equal((CostDataStatus.Verified, 86m), (corrected.Status, corrected.Rate));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+}
