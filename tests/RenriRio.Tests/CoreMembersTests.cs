@@ -9,6 +9,11 @@ namespace RenriRio.Tests;
 /// manual additions surviving re-import, isolation in unique pricing, rule evaluation and the
 /// structural capture of the BOQ extractor.
 /// </summary>
+// The extractor's regular expressions carry a 100 ms timeout, so these run alone, not beside the other tests.
+[CollectionDefinition(nameof(CoreMembersTests), DisableParallelization = true)]
+public sealed class CoreMembersCollection;
+
+[Collection(nameof(CoreMembersTests))]
 public sealed class CoreMembersTests
 {
     private static SourceOccurrence Occurrence(string file, int row, decimal quantity, Guid? manual = null) =>
