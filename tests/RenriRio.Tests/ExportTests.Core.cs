@@ -106,4 +106,29 @@ public sealed partial class ExportTests
         Assert.Contains(check.Warnings, w => w.Contains("protected worksheet", StringComparison.OrdinalIgnoreCase));
         await Assert.ThrowsAsync<InvalidDataException>(() => analyzer.AnalyzeAsync(Path.ChangeExtension(path, ".xls"), "Company"));
     }
+    [Fact]
+    public void Breakdown_of_priced_items_is_written_by_the_report_exporter_and_read_back()
+    {
+        // The built-in option2 layout: the default one measures text through gdi32, which Linux lacks.
+        var state = new ProjectState
+        {
+            ProjectName = "Tower A", RootFolder = folder,
+            CustomBreakdownTemplate = new CustomBreakdownTemplateSelection { Authority = BreakdownPricingAuthority.WorkingPriceLibraryOnly, BuiltInLayout = "option2" },
+            MechanicalItems =
+            [
+                new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "PPR pipe 25 mm", Unit = "m", Quantity = 120m, MaterialSupplyRate = 40m, InstallationLabour = 10m },
+                new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Gate valve 2 in", Unit = "No", Quantity = 4m, MaterialSupplyRate = 300m },
+            ],
+        };
+        string path = Path.Combine(folder, "Breakdown.xlsx");
+
+        new WorkbookReportExporter().ExportBreakdown(state, path, MepDiscipline.Mechanical, includeLinkedBoqCopies: false);
+
+        using var book = QsWorkbookPackage.Open(path);
+        string part = book.Sheets.Single(sheet => sheet.Name == Template2WorkbookExporter.CostSheetName(false, true)).XmlPath;
+        var rows = book.Xml(part).Descendants(QsWorkbookPackage.S + "row")
+            .Select(row => (Unit: book.Text(QsWorkbookPackage.Cell(row, "C")), Quantity: (string?)QsWorkbookPackage.Cell(row, "AE")?.Element(QsWorkbookPackage.S + "v")))
+            .Where(row => row.Unit is "m" or "No").ToList();
+        Assert.Equal([("m", "120"), ("No", "4")], rows);
+    }
 }
