@@ -690,27 +690,25 @@ public partial class MainWindow : Window
             0);
 
         MechanicalFilterOptionsControl = new ItemsControl();
-        // Filter options and the source tabs are both placed in row 2. The source tabs are added
-        // later, so they draw on top there.
         Place(MechanicalBreakdownPage, MechanicalFilterOptionsControl, 2, 0);
 
         MechanicalAddItemText = new TextBlock();
         MechanicalSearchBox = new TextBox();
         MechanicalSearchShortcut = new Border();
         MechanicalWorkStageCombo = new ComboBox();
-        MechanicalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click);
+        MechanicalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click, "Mechanical");
         MechanicalRfqToolbarButton = new Button();
-        MechanicalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click);
+        MechanicalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click, "Mechanical");
         MechanicalFullScreenButtonText = new TextBlock();
         // The toolbar button and the More menu item share one toggle handler, so full screen
         // behaves the same from either.
-        MechanicalFullScreenButton = ClickButton(MechanicalFullScreenButtonText, ToggleBreakdownFullScreen_Click);
-        MechanicalFullScreenMenuItem = ClickMenuItem(ToggleBreakdownFullScreen_Click);
+        MechanicalFullScreenButton = ClickButton(MechanicalFullScreenButtonText, ToggleBreakdownFullScreen_Click, "Mechanical");
+        MechanicalFullScreenMenuItem = ClickMenuItem(ToggleBreakdownFullScreen_Click, "Mechanical");
         var mechanicalMoreMenu = new ContextMenu();
         mechanicalMoreMenu.Items.Add(MechanicalFullScreenMenuItem);
-        mechanicalMoreMenu.Items.Add(ClickMenuItem(ToggleCostBuildUp_Click));
-        mechanicalMoreMenu.Items.Add(ClickMenuItem(ClearBreakdownFilters_Click));
-        mechanicalMoreMenu.Items.Add(ClickMenuItem(ExportDisciplineBreakdown_Click));
+        mechanicalMoreMenu.Items.Add(ClickMenuItem(ToggleCostBuildUp_Click, "Mechanical"));
+        mechanicalMoreMenu.Items.Add(ClickMenuItem(ClearBreakdownFilters_Click, "Mechanical"));
+        mechanicalMoreMenu.Items.Add(ClickMenuItem(ExportDisciplineBreakdown_Click, "Mechanical"));
         MechanicalMoreButton = ClickButton(null, OpenBreakdownMoreMenu_Click);
         // The More menu is attached as the button's ContextMenu; a left click only opens it if
         // OpenBreakdownMoreMenu_Click does so.
@@ -725,10 +723,10 @@ public partial class MainWindow : Window
         MechanicalDefaultToolbar = new Grid();
         AddInColumns(
             MechanicalDefaultToolbar,
-            ClickButton(MechanicalAddItemText, AddBreakdownItem_Click),
+            ClickButton(MechanicalAddItemText, AddBreakdownItem_Click, "Mechanical"),
             mechanicalSearch,
             MechanicalWorkStageCombo,
-            ClickButton(null, OpenBreakdownFilters_Click),
+            ClickButton(null, OpenBreakdownFilters_Click, "Mechanical"),
             MechanicalViewToolbarButton,
             MechanicalRfqToolbarButton,
             MechanicalExportToolbarButton,
@@ -745,8 +743,8 @@ public partial class MainWindow : Window
             Child = Stack(
                 Orientation.Horizontal,
                 MechanicalSelectionCountText,
-                ClickButton(null, DeleteSelectedBreakdown_Click),
-                ClickButton(null, ClearBreakdownSelection_Click))
+                ClickButton(null, DeleteSelectedBreakdown_Click, "Mechanical"),
+                ClickButton(null, ClearBreakdownSelection_Click, "Mechanical"))
         };
 
         MechanicalGroupedHeader = new Border { Child = ClickButton(null, OpenHiddenSourcePartitions_Click) };
@@ -759,7 +757,7 @@ public partial class MainWindow : Window
         MechanicalFooterSelectionCountText = new TextBlock();
         MechanicalFooterSelectionActions = Stack(
             Orientation.Horizontal,
-            ClickButton(null, DeleteSelectedBreakdown_Click));
+            ClickButton(null, DeleteSelectedBreakdown_Click, "Mechanical"));
 
         var mechanicalBreakdownLayout = new Grid();
         mechanicalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -785,15 +783,15 @@ public partial class MainWindow : Window
         MechanicalWorkspaceTabs.SelectionChanged += DisciplineWorkspaceTabs_SelectionChanged;
         MechanicalWorkspaceTabs.Items.Add(new TabItem { Content = mechanicalBreakdownLayout });
         MechanicalWorkspaceTabs.Items.Add(MechanicalScopeTab);
+        MechanicalFactorsHost = new ContentControl();
+        MechanicalSourceTabs = new TabControl();
+        // The imported BOQs tab (its source tabs are filled on first view) and the cost factors tab.
+        MechanicalWorkspaceTabs.Items.Add(new TabItem { Tag = "MechanicalSources", Content = MechanicalSourceTabs });
+        MechanicalWorkspaceTabs.Items.Add(new TabItem { Content = MechanicalFactorsHost });
         // The workspace tabs start at row 3 and span two rows, covering the Auto toolbar row and
         // the star row. The star row gives them all remaining height.
         Grid.SetRowSpan(MechanicalWorkspaceTabs, 2);
         Place(MechanicalBreakdownPage, MechanicalWorkspaceTabs, 3, 0);
-
-        MechanicalFactorsHost = new ContentControl();
-        MechanicalSourceTabs = new TabControl();
-        MechanicalSourceTabs.Items.Add(new TabItem { Content = MechanicalFactorsHost });
-        Place(MechanicalBreakdownPage, MechanicalSourceTabs, 2, 0);
 
         return MechanicalBreakdownPage;
     }
@@ -825,24 +823,23 @@ public partial class MainWindow : Window
             0);
 
         ElectricalFilterOptionsControl = new ItemsControl();
-        // Shares row 2 with the source tabs, which are added later and draw on top.
         Place(ElectricalBreakdownPage, ElectricalFilterOptionsControl, 2, 0);
 
         ElectricalAddItemText = new TextBlock();
         ElectricalSearchBox = new TextBox();
         ElectricalSearchShortcut = new Border();
         ElectricalWorkStageCombo = new ComboBox();
-        ElectricalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click);
+        ElectricalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click, "Electrical");
         ElectricalRfqToolbarButton = new Button();
-        ElectricalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click);
+        ElectricalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click, "Electrical");
         ElectricalFullScreenButtonText = new TextBlock();
-        ElectricalFullScreenButton = ClickButton(ElectricalFullScreenButtonText, ToggleBreakdownFullScreen_Click);
-        ElectricalFullScreenMenuItem = ClickMenuItem(ToggleBreakdownFullScreen_Click);
+        ElectricalFullScreenButton = ClickButton(ElectricalFullScreenButtonText, ToggleBreakdownFullScreen_Click, "Electrical");
+        ElectricalFullScreenMenuItem = ClickMenuItem(ToggleBreakdownFullScreen_Click, "Electrical");
         var electricalMoreMenu = new ContextMenu();
         electricalMoreMenu.Items.Add(ElectricalFullScreenMenuItem);
-        electricalMoreMenu.Items.Add(ClickMenuItem(ToggleCostBuildUp_Click));
-        electricalMoreMenu.Items.Add(ClickMenuItem(ClearBreakdownFilters_Click));
-        electricalMoreMenu.Items.Add(ClickMenuItem(ExportDisciplineBreakdown_Click));
+        electricalMoreMenu.Items.Add(ClickMenuItem(ToggleCostBuildUp_Click, "Electrical"));
+        electricalMoreMenu.Items.Add(ClickMenuItem(ClearBreakdownFilters_Click, "Electrical"));
+        electricalMoreMenu.Items.Add(ClickMenuItem(ExportDisciplineBreakdown_Click, "Electrical"));
         ElectricalMoreButton = ClickButton(null, OpenBreakdownMoreMenu_Click);
         ElectricalMoreButton.ContextMenu = electricalMoreMenu;
 
@@ -853,10 +850,10 @@ public partial class MainWindow : Window
         ElectricalDefaultToolbar = new Grid();
         AddInColumns(
             ElectricalDefaultToolbar,
-            ClickButton(ElectricalAddItemText, AddBreakdownItem_Click),
+            ClickButton(ElectricalAddItemText, AddBreakdownItem_Click, "Electrical"),
             electricalSearch,
             ElectricalWorkStageCombo,
-            ClickButton(null, OpenBreakdownFilters_Click),
+            ClickButton(null, OpenBreakdownFilters_Click, "Electrical"),
             ElectricalViewToolbarButton,
             ElectricalRfqToolbarButton,
             ElectricalExportToolbarButton,
@@ -873,8 +870,8 @@ public partial class MainWindow : Window
             Child = Stack(
                 Orientation.Horizontal,
                 ElectricalSelectionCountText,
-                ClickButton(null, DeleteSelectedBreakdown_Click),
-                ClickButton(null, ClearBreakdownSelection_Click))
+                ClickButton(null, DeleteSelectedBreakdown_Click, "Electrical"),
+                ClickButton(null, ClearBreakdownSelection_Click, "Electrical"))
         };
 
         ElectricalGroupedHeader = new Border { Child = ClickButton(null, OpenHiddenSourcePartitions_Click) };
@@ -887,7 +884,7 @@ public partial class MainWindow : Window
         ElectricalFooterSelectionCountText = new TextBlock();
         ElectricalFooterSelectionActions = Stack(
             Orientation.Horizontal,
-            ClickButton(null, DeleteSelectedBreakdown_Click));
+            ClickButton(null, DeleteSelectedBreakdown_Click, "Electrical"));
 
         var electricalBreakdownLayout = new Grid();
         electricalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -911,14 +908,14 @@ public partial class MainWindow : Window
         ElectricalWorkspaceTabs.SelectionChanged += DisciplineWorkspaceTabs_SelectionChanged;
         ElectricalWorkspaceTabs.Items.Add(new TabItem { Content = electricalBreakdownLayout });
         ElectricalWorkspaceTabs.Items.Add(ElectricalScopeTab);
+        ElectricalFactorsHost = new ContentControl();
+        ElectricalSourceTabs = new TabControl();
+        // The imported BOQs tab (its source tabs are filled on first view) and the cost factors tab.
+        ElectricalWorkspaceTabs.Items.Add(new TabItem { Tag = "ElectricalSources", Content = ElectricalSourceTabs });
+        ElectricalWorkspaceTabs.Items.Add(new TabItem { Content = ElectricalFactorsHost });
         // Spans the Auto toolbar row and the star row, 3 and 4, as on the mechanical page.
         Grid.SetRowSpan(ElectricalWorkspaceTabs, 2);
         Place(ElectricalBreakdownPage, ElectricalWorkspaceTabs, 3, 0);
-
-        ElectricalFactorsHost = new ContentControl();
-        ElectricalSourceTabs = new TabControl();
-        ElectricalSourceTabs.Items.Add(new TabItem { Content = ElectricalFactorsHost });
-        Place(ElectricalBreakdownPage, ElectricalSourceTabs, 2, 0);
 
         return ElectricalBreakdownPage;
     }
@@ -952,14 +949,14 @@ public partial class MainWindow : Window
         SidebarQuickDropLogo = new RalviNoBrandLogo();
         // Rail buttons and the sliding-menu buttons below both use SidebarNav_Click, so the
         // handler has to map either button of a pair to the same tab.
-        HomeRailNav = NavigationButton();
-        ImportRailNav = NavigationButton();
-        MechanicalRailNav = NavigationButton();
-        ElectricalRailNav = NavigationButton();
-        QuantitySurveyRailNav = NavigationButton();
-        PricingRailNav = NavigationButton();
-        VariationOrdersRailNav = NavigationButton();
-        ExportRailNav = NavigationButton();
+        HomeRailNav = NavigationButton(AppPage.Home);
+        ImportRailNav = NavigationButton(AppPage.Import);
+        MechanicalRailNav = NavigationButton(AppPage.Mechanical);
+        ElectricalRailNav = NavigationButton(AppPage.Electrical);
+        QuantitySurveyRailNav = NavigationButton(AppPage.QuantitySurvey);
+        PricingRailNav = NavigationButton(AppPage.Pricing);
+        VariationOrdersRailNav = NavigationButton(AppPage.VariationOrders);
+        ExportRailNav = NavigationButton(AppPage.Export);
 
         SidebarRail = new Grid();
         SidebarRail.MouseEnter += SidebarRail_MouseEnter;
@@ -997,14 +994,14 @@ public partial class MainWindow : Window
         NavigationBrand = new Grid();
         NavigationBrand.Children.Add(PinNavigationButton);
 
-        HomeNav = NavigationButton();
-        ImportNav = NavigationButton();
-        MechanicalNav = NavigationButton();
-        ElectricalNav = NavigationButton();
-        QuantitySurveyNav = NavigationButton();
-        PricingNav = NavigationButton();
-        VariationOrdersNav = NavigationButton();
-        ExportNav = NavigationButton();
+        HomeNav = NavigationButton(AppPage.Home);
+        ImportNav = NavigationButton(AppPage.Import);
+        MechanicalNav = NavigationButton(AppPage.Mechanical);
+        ElectricalNav = NavigationButton(AppPage.Electrical);
+        QuantitySurveyNav = NavigationButton(AppPage.QuantitySurvey);
+        PricingNav = NavigationButton(AppPage.Pricing);
+        VariationOrdersNav = NavigationButton(AppPage.VariationOrders);
+        ExportNav = NavigationButton(AppPage.Export);
         NavigationItemsPanel = Stack(
             Orientation.Vertical,
             HomeNav,
@@ -1091,9 +1088,9 @@ public partial class MainWindow : Window
     /// Every navigation button is a RadioButton, so the buttons in one panel act as a group where
     /// only one is checked at a time.
     /// </summary>
-    private RadioButton NavigationButton()
+    private RadioButton NavigationButton(AppPage page)
     {
-        var button = new RadioButton();
+        var button = new RadioButton { Tag = page.ToString() };
         button.Click += SidebarNav_Click;
         return button;
     }
@@ -1102,16 +1099,16 @@ public partial class MainWindow : Window
     /// Content may be null for buttons whose look is set elsewhere. The handler is attached once
     /// per call.
     /// </summary>
-    private static Button ClickButton(object? content, RoutedEventHandler handler)
+    private static Button ClickButton(object? content, RoutedEventHandler handler, string? tag = null)
     {
-        var button = new Button { Content = content };
+        var button = new Button { Content = content, Tag = tag };
         button.Click += handler;
         return button;
     }
 
-    private static MenuItem ClickMenuItem(RoutedEventHandler handler)
+    private static MenuItem ClickMenuItem(RoutedEventHandler handler, string? tag = null)
     {
-        var item = new MenuItem();
+        var item = new MenuItem { Tag = tag };
         item.Click += handler;
         return item;
     }
