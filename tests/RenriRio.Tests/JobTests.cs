@@ -446,4 +446,34 @@ public sealed class JobTests
         Assert.Equal(["Strainer DN50"], Rows());
         Assert.Throws<ArgumentOutOfRangeException>(() => edits.AddItem(package, MepDiscipline.Mechanical, "1.3", "Drain", "No", -1, []));
     }
+
+    // Job 28: installing a local engine pack (CostDatabaseControl LocalEngines → LocalModelManager.InstallPackAsync)
+    // copies a verified pack into the engine's Models folder and refuses a tampered pack or a program file.
+    [Fact]
+    public async Task Local_engine_pack_is_installed_only_when_it_matches_its_manifest()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            string Pack(string name, string file, string content, string? hash = null)
+            {
+                var folder = Path.Combine(root, name);
+                Directory.CreateDirectory(Path.Combine(folder, Path.GetDirectoryName(file)!));
+                File.WriteAllText(Path.Combine(folder, file), content);
+                hash ??= Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(content)));
+                File.WriteAllText(Path.Combine(folder, "manifest.json"), System.Text.Json.JsonSerializer.Serialize(new { files = new[] { new { path = file, sha256 = hash } } }));
+                return folder;
+            }
+            var manager = new RenriRio.Infrastructure.Import.LocalModelManager(Path.Combine(root, "App"));
+            const string model = "official_models/PP-OCRv5_mobile_det/inference.yml";
+
+            await manager.InstallPackAsync(Pack("good", model, "det: v5"), null, CancellationToken.None);
+            Assert.Equal("det: v5", File.ReadAllText(Path.Combine(manager.Root, "Models", model)));
+
+            await Assert.ThrowsAsync<InvalidDataException>(() => manager.InstallPackAsync(Pack("tampered", model, "det: v6", new string('0', 64)), null, CancellationToken.None));
+            await Assert.ThrowsAsync<InvalidDataException>(() => manager.InstallPackAsync(Pack("program", "official_models/run.exe", "MZ"), null, CancellationToken.None));
+            Assert.Equal("det: v5", File.ReadAllText(Path.Combine(manager.Root, "Models", model)));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
