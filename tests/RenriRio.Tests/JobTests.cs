@@ -476,4 +476,22 @@ public sealed class JobTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    // Job 3: sign out and deactivate this device (App.SignOutAndRestartAsync, DeactivateDeviceAndRestartAsync)
+    // refuse when no account is signed in. (Saving the profile reads the WPF App type, so it cannot run here.)
+    [Fact]
+    public async Task Account_actions_refuse_without_a_signed_in_session()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            using var sessions = new RenriRio.Wpf.Authentication.AuthenticationSessionCoordinator(
+                RenriRio.Wpf.Authentication.CustomerProductionComposition.Current.CreateAuthenticationClient(),
+                new RenriRio.Wpf.Authentication.DpapiRefreshCredentialStore(Path.Combine(root, "refresh-session.v1.bin"), RenriRio.Wpf.Authentication.CustomerProductionDesktopConfiguration.EnvironmentId));
+
+            foreach (var action in new Func<Task>[] { () => sessions.LogoutAsync(), () => sessions.DeactivateCurrentDeviceAsync() })
+                Assert.Equal("session_invalid", (await Assert.ThrowsAsync<RenriRio.Wpf.Authentication.AuthenticationUiException>(action)).PublicCode);
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
