@@ -494,4 +494,24 @@ public sealed class JobTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    // Job 14 (reorder): dropping a row before another in the breakdown (OrderDrop → MoveBreakdownPresentation →
+    // BreakdownManualOrdering.Move) saves the order the grid then shows; dropping a row on itself changes nothing.
+    [Fact]
+    public void Reordering_a_row_before_another_is_kept_in_the_shown_breakdown()
+    {
+        var state = new ProjectState { MechanicalItems = new[] { "Pipe 50 mm", "Pipe 80 mm", "Pipe 100 mm" }.Select(d => new BoqItem { Discipline = MepDiscipline.Mechanical, Description = d, Unit = "m", Quantity = 10 }).ToList() };
+        IReadOnlyList<TenderFamilyGroup> Shown() => BreakdownManualOrdering.Apply(BreakdownPackagePresentation.PricingFamilies(CanonicalBreakdownOrganization.Bind(state, MepDiscipline.Mechanical, state.MechanicalItems), state), state);
+        var family = Shown().First(f => f.Items.Count > 1);
+        var (first, last) = (family.Items[0], family.Items[^1]);
+
+        var change = BreakdownManualOrdering.Move(state, Shown(), MepDiscipline.Mechanical, family.Key, last.Id, family.Key, first.Id, false);
+        state.BreakdownPresentation = change.After;
+
+        var moved = Shown().Single(f => f.Key == family.Key).Items;
+        Assert.Equal(last.Id, moved[0].Id);
+        Assert.Equal(first.Id, moved[1].Id);
+        var unchanged = BreakdownManualOrdering.Move(state, Shown(), MepDiscipline.Mechanical, family.Key, first.Id, family.Key, first.Id, true);
+        Assert.Same(unchanged.Before, unchanged.After);
+    }
 }
