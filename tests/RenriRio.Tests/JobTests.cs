@@ -514,4 +514,24 @@ public sealed class JobTests
         var unchanged = BreakdownManualOrdering.Move(state, Shown(), MepDiscipline.Mechanical, family.Key, first.Id, family.Key, first.Id, true);
         Assert.Same(unchanged.Before, unchanged.After);
     }
+
+    // Job 13: inserting a row from the source index (ManualItemWorkspaceDialog → ApplyManualBatchAsync →
+    // ManualItemManagement.Apply) adds the reviewed source row to the breakdown once; undo removes it.
+    [Fact]
+    public void Inserting_a_source_row_adds_it_to_the_breakdown_once_and_undo_removes_it()
+    {
+        var state = new ProjectState { UnclassifiedItems = [new UnclassifiedSourceItem { SourceFile = "/p/mech.xlsx", SourceRelativePath = "mech.xlsx", SourceSheet = "BOQ",
+            SourceRow = 30, Description = "Pipe sleeve 80 mm", Unit = "m", Quantity = 6 }] };
+        var index = new ManualSourceIndex(state);
+        var key = Assert.Single(index.Entries).Key;
+        ManualItemBatch Batch() => new(MepDiscipline.Mechanical, new("", "Sleeves", "", "Plumbing"), [], [], [key, key], "qs");
+
+        var transaction = ManualItemManagement.Apply(state, index, Batch());
+        var added = Assert.Single(state.MechanicalItems);
+        Assert.Equal(("Pipe sleeve 80 mm", 6m), (added.Description, added.Quantity));
+
+        ManualItemManagement.Restore(state, transaction, true);
+        Assert.Empty(state.MechanicalItems);
+        Assert.Throws<ArgumentException>(() => ManualItemManagement.Apply(state, index, Batch() with { Engineer = " " }));
+    }
 }
