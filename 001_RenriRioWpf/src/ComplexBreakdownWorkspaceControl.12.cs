@@ -177,7 +177,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             (_discipline == MepDiscipline.Mechanical
                 ? _vm.MechanicalPricing
                 : _vm.ElectricalPricing
-            ).ApplyScope = CostFactorApplyScope.SelectedItem;
+            ).ApplyScope = CostFactorApplyScope.Selected;
         }
         var factors = new CostFactorsWorkspaceControl(_vm, _discipline, _arabic);
         var popup = new ModernWorkspacePopup(

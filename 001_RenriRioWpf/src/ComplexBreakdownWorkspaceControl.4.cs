@@ -57,7 +57,7 @@ namespace RenriRio.Wpf
         /// locator and description.
         /// </summary>
         private static EngineeringEvidenceReference ManualEvidence(string reference)=>new EngineeringEvidenceReference(
-            "Engineer input",string.Empty,reference.Trim(),reference.Trim(),EngineeringEvidenceLevel.EngineerConfirmed,1,true);
+            "Engineer input",string.Empty,reference.Trim(),reference.Trim(),EngineeringEvidenceLevel.EngineerInput,1,true);
 
         private void BuildScopes()
         {

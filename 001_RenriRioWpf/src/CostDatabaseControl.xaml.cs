@@ -239,7 +239,7 @@ public partial class CostDatabaseControl : WpfUserControl
                     // row counts that row as review and continues. Any other exception stops the
                     // loop after the message.
                     if (sourceData?.ExtractionConfidence is not >= 0.90m || sourceData.ExtractionStatus == DocumentExtractionConfidence.NeedsReview.ToString()) { review++; continue; }
-                    if (await _database.SetStatusAsync(row.EvidenceId, CostDataStatus.VerifiedByEngineer)) approved++;
+                    if (await _database.SetStatusAsync(row.EvidenceId, CostDataStatus.Verified)) approved++;
                 }
                 catch (ArgumentException) { review++; }
                 catch (Exception exception) { Show(exception.Message, Localized("Review required", "مراجعة مطلوبة"), MepDialogTone.Warning); break; }
@@ -827,7 +827,7 @@ public partial class CostDatabaseControl : WpfUserControl
             return;
         }
         DetailDescription.Text = item.OriginalDescription;
-        SelectedBadge.Text = item.Status == CostDataStatus.VerifiedByEngineer ? Localized("Verified", "معتمد") : item.Status == CostDataStatus.NeedsReview ? Localized("Review", "للمراجعة") : Localized("Imported", "مستورد");
+        SelectedBadge.Text = item.Status == CostDataStatus.Verified ? Localized("Verified", "معتمد") : item.Status == CostDataStatus.NeedsReview ? Localized("Review", "للمراجعة") : Localized("Imported", "مستورد");
         DetailTechnical.Text = $"{Localized("Size", "المقاس")}: {Fallback(item.Size)}   ·   {Localized("Unit", "الوحدة")}: {Fallback(item.Unit)}";
         DetailRate.Text = $"{item.Rate:N2} {item.Currency} / {item.Unit}";
         DetailCommercial.Text = string.Join("\n", new[]
@@ -871,7 +871,7 @@ public partial class CostDatabaseControl : WpfUserControl
     {
         // This repeats the button's enabled rule, because only evidence verified by an engineer
         // may be applied.
-        if (EvidenceGrid.SelectedItem is not CostEvidence evidence || evidence.Status != CostDataStatus.VerifiedByEngineer) return;
+        if (EvidenceGrid.SelectedItem is not CostEvidence evidence || evidence.Status != CostDataStatus.Verified) return;
         // Currencies are compared ignoring case. A mismatch stops the action here, before the
         // target picker opens, because no conversion is performed.
         if (!evidence.Currency.Equals(_viewModel.State.PricingCurrency, StringComparison.OrdinalIgnoreCase))
@@ -949,7 +949,7 @@ public partial class CostDatabaseControl : WpfUserControl
         catch (Exception exception) { Show(exception.Message, Localized("Review required", "مراجعة مطلوبة"), MepDialogTone.Warning); }
     }
 
-    private async void Verify_Click(object sender, RoutedEventArgs e) => await SetStatusAsync(CostDataStatus.VerifiedByEngineer);
+    private async void Verify_Click(object sender, RoutedEventArgs e) => await SetStatusAsync(CostDataStatus.Verified);
 
     private async void Reject_Click(object sender, RoutedEventArgs e) => await SetStatusAsync(CostDataStatus.Rejected);
 
@@ -1163,7 +1163,7 @@ public partial class CostDatabaseControl : WpfUserControl
         ArchiveButton.IsEnabled = hasEvidence;
         // Applying a rate needs a single selected record verified by an engineer. Deletion works
         // on any multi-selection.
-        ApplyRateButton.IsEnabled = EvidenceGrid.SelectedItem is CostEvidence { Status: CostDataStatus.VerifiedByEngineer };
+        ApplyRateButton.IsEnabled = EvidenceGrid.SelectedItem is CostEvidence { Status: CostDataStatus.Verified };
         DeleteSelectedCostButton.IsEnabled = EvidenceGrid.SelectedItems.Count > 0;
         DeletePriceListButton.IsEnabled = PriceListSelector.SelectedItem is CostPriceListSummary;
     }

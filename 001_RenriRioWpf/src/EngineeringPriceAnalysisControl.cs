@@ -265,11 +265,11 @@ public sealed class EngineeringPriceAnalysisControl : UserControl
         // assumption; otherwise the whole recalculation stops here before anything is evaluated.
         if (assumption.Length == 0)
             throw new InvalidOperationException(L("Record the project basis for each manually entered input.", "سجّل أساس المشروع للمدخلات اليدوية."));
-        // Manual inputs are recorded as user-override evidence at 0.75, and the locator joins user
+        // Manual inputs are recorded as engineer-input evidence at 0.75, and the locator joins user
         // name, UTC round-trip time and key so each entry can be told apart.
         return new EngineeringInput(editor.Key, value, editor.Unit, new EngineeringEvidenceReference(
             "Engineer input", "", $"{Environment.UserName}; {DateTimeOffset.UtcNow:O}; {editor.Key}",
-            assumption, EngineeringEvidenceLevel.UserOverride, 0.75, true), assumption);
+            assumption, EngineeringEvidenceLevel.EngineerInput, 0.75, true), assumption);
     }
 
     private void BuildComponentForm(StackPanel panel)
@@ -306,7 +306,7 @@ public sealed class EngineeringPriceAnalysisControl : UserControl
                 Unit = unit.Text.Trim(), UnitRate = Number(rate.Text), AdditionalScopeReason = reason.Text.Trim(),
                 ReplacesBaseRate = replace.IsChecked == true, PriceEvidence = new EngineeringEvidenceReference(
                     source.Text.Trim(), "", "Engineer approved rate", reason.Text.Trim(),
-                    EngineeringEvidenceLevel.UserOverride, 0.75, true),
+                    EngineeringEvidenceLevel.EngineerInput, 0.75, true),
                 Engineer = Environment.UserName, ApprovedAtUtc = DateTimeOffset.UtcNow };
             await _viewModel.ApplyEngineeringAnalysisAsync(_item, item => EngineeringPriceAnalysisService.AddComponent(item, component),
                 "Add priced component");

@@ -184,7 +184,7 @@ public partial class MainWindow : Window
                 bool quantitySurvey = message.Command == "import-qs";
                 // Started without awaiting so the reply returns at once; progress is shown in the
                 // shell.
-                _ = _viewModel.RunInstantDropAsync(paths, quantitySurvey ? ImportWorkflowMode.QuantitySurvey : ImportWorkflowMode.Breakdown, message.Arabic, quickDrop: true);
+                _ = _viewModel.RunInstantDropAsync(paths, quantitySurvey ? ImportWorkflowMode.QuantitySurveyOnly : ImportWorkflowMode.BreakdownOnly, message.Arabic, quickDrop: true);
                 return new(true, quantitySurvey
                     ? "QS ingestion started in the current project. No workbook is generated until Generate Quantity Survey."
                     : "Breakdown ingestion started in the authenticated main app.");

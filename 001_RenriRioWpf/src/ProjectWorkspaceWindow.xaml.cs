@@ -203,8 +203,8 @@ public sealed class ProjectWorkspaceRow : System.ComponentModel.INotifyPropertyC
         {
             var value = Availability switch
             {
-                ProjectAvailability.SourceUnavailable => "Source folder unavailable",
-                ProjectAvailability.SourceInaccessible => "Source folder inaccessible",
+                ProjectAvailability.Missing => "Source folder unavailable",
+                ProjectAvailability.Inaccessible => "Source folder inaccessible",
                 _ => "Available"
             };
             // Any availability not listed above, including unknown values, is shown as

@@ -53,7 +53,7 @@ public sealed partial class QuotationCenterControl
                     .DistinctBy(c => c.Id).OrderByDescending(c => c.SentAtUtc ?? c.LastAttemptAtUtc))
                 {
                     var when = record.SentAtUtc ?? record.LastAttemptAtUtc;
-                    var state = record.SentAtUtc is not null ? Lq("Accepted for sending", "تم قبول الإرسال") : record.Status == RfqSupplierCommunicationStatus.SendResultUnknown ? Lq("Delivery unconfirmed", "الإرسال غير مؤكد") : Lq("Send failed", "تعذّر الإرسال");
+                    var state = record.SentAtUtc is not null ? Lq("Accepted for sending", "تم قبول الإرسال") : record.Status == RfqSupplierCommunicationStatus.DeliveryUnconfirmed ? Lq("Delivery unconfirmed", "الإرسال غير مؤكد") : Lq("Send failed", "تعذّر الإرسال");
                     var item = new ListBoxItem { Tag = record, Content = new TextBlock { Text = $"{record.Subject}\n{record.ActualRecipient}  ·  {when?.LocalDateTime.ToString("g")}  ·  {state}", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(4) } };
                     rows.Items.Add(item);
                     if (ReferenceEquals(selected, record)) rows.SelectedItem = item;

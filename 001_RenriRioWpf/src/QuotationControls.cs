@@ -72,7 +72,7 @@ public sealed class VendorContactEdit
             c.Evidence = VendorContactPolicy.EngineerEntry(Source);
             c.WhatsAppEvidence = VendorContactPolicy.EngineerEntry(Source);
             c.ManualOverride = true;
-            c.ContactClassification = VendorContactClassification.Unknown;
+            c.ContactClassification = VendorContactClassification.UNKNOWN_CONTACT;
         }
         c.Email = Email; c.Telephone = Office; c.Mobile = Mobile; c.WhatsApp = WhatsApp; c.Department = Department; c.Country = vendor.Country; c.VendorName = Company;
         // Only a new contact is appended. An edited original is changed in place, so its

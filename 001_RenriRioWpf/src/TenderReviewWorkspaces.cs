@@ -106,11 +106,11 @@ public sealed class TenderAnalysisWorkspaceControl : UserControl
         {
             // Each item appears at most once, taking the first match in this order: not confirmed,
             // missing rate, pending add-ons.
-            if (item.TenderPricingStatus == TenderPricingState.ItemNotConfirmed)
+            if (item.TenderPricingStatus == TenderPricingState.NeedsReview)
                 rows.Add(new ReviewRow(item, item.ItemNumber, item.TenderDisplayTitle,
                     EngineeringWorkspaceUi.L(arabic, "Engineering decision / evidence", "قرار هندسي / دليل"),
                     EngineeringWorkspaceUi.L(arabic, "Not confirmed", "غير مؤكد"), item.SourceSheet));
-            else if (item.TenderPricingStatus == TenderPricingState.MissingRate)
+            else if (item.TenderPricingStatus == TenderPricingState.Unpriced)
                 rows.Add(new ReviewRow(item, item.ItemNumber, item.TenderDisplayTitle,
                     EngineeringWorkspaceUi.L(arabic, "Unit rate required", "سعر الوحدة مطلوب"), "—", item.SourceSheet));
             else if (item.PendingTenderAddOns > 0)
@@ -123,7 +123,7 @@ public sealed class TenderAnalysisWorkspaceControl : UserControl
         // The total counts only base-scope items, whatever their review state. The Arabic summary
         // leaves out the priced count and the discipline name.
         _summary.Text = EngineeringWorkspaceUi.L(arabic,
-            $"{items.Length:N0} items  ·  {items.Count(item => item.TenderPricingStatus == TenderPricingState.FullyPriced):N0} priced  ·  {rows.Count:N0} to review  ·  Confirmed {m_discipline} total: {items.Where(item => item.IsBaseTenderScope).Sum(item => item.FinalAmount):N2} {m_vm.ProjectCurrency}",
+            $"{items.Length:N0} items  ·  {items.Count(item => item.TenderPricingStatus == TenderPricingState.Priced):N0} priced  ·  {rows.Count:N0} to review  ·  Confirmed {m_discipline} total: {items.Where(item => item.IsBaseTenderScope).Sum(item => item.FinalAmount):N2} {m_vm.ProjectCurrency}",
             $"{items.Length:N0} بند  ·  {rows.Count:N0} للمراجعة  ·  الإجمالي المؤكد: {items.Where(item => item.IsBaseTenderScope).Sum(item => item.FinalAmount):N2} {m_vm.ProjectCurrency}");
         string[] headers = arabic ? ["#", "بند المقايسة", "المراجعة المطلوبة", "الأثر المعروف", "الدليل"] : ["#", "BOQ item", "Review required", "Known impact", "Evidence"];
         // Headers are set by position, so this list must match the order of the col calls in the

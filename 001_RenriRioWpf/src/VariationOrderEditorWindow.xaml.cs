@@ -307,7 +307,7 @@ public partial class VariationOrderEditorWindow
     {
         VariationStatus.Draft => "مسودة",
         VariationStatus.Submitted => "مقدم",
-        VariationStatus.UnderReview => "قيد المراجعة",
+        VariationStatus.PendingReview => "قيد المراجعة",
         VariationStatus.Approved => "معتمد",
         VariationStatus.Rejected => "مرفوض",
         VariationStatus.Certified => "مصدق",

@@ -9,7 +9,7 @@ public sealed class MicrosoftEmailProvider:IEmailProvider,IDisposable,IMicrosoft
  /// interleave with another.
  /// </summary>
  public MicrosoftEmailProvider(string applicationRoot,HttpClient? httpClient=null) { _store=new MicrosoftEmailConfigurationStore(applicationRoot); _gate=AccountGates.GetOrAdd(Path.GetFullPath(_store.TokenCachePath),_=>new SemaphoreSlim(1,1)); _httpClient=httpClient ?? new HttpClient{Timeout=TimeSpan.FromMinutes(3)}; }
- public EmailProviderKind Kind=>EmailProviderKind.MicrosoftGraph; public string ConfigurationPath=>_store.ConfigurationPath;
+ public EmailProviderKind Kind=>EmailProviderKind.Microsoft; public string ConfigurationPath=>_store.ConfigurationPath;
  public async Task<EmailAccountConnection> GetConnectionAsync(CancellationToken cancellationToken=default) {
   await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
   try { var configuration=_store.LoadConfiguration(); if(!configuration.IsConfigured) return new(Kind,EmailConnectionStatus.NotConfigured,"","","",false,null,configuration.BlockingReason);

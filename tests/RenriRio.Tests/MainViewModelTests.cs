@@ -54,7 +54,7 @@ public sealed class MainViewModelTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(workbook)!);
         File.WriteAllBytes(workbook, [0x50, 0x4B, 0x03, 0x04]);
 
-        await viewModel.RunInstantDropAsync([workbook], ImportWorkflowMode.Breakdown, arabic: false);
+        await viewModel.RunInstantDropAsync([workbook], ImportWorkflowMode.BreakdownOnly, arabic: false);
 
         Assert.Equal([CommercialFeature.NewProcessing], requested);
         Assert.Empty(viewModel.MechanicalItems);

@@ -36,7 +36,7 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
     /// its state is Provided, ConfirmedZero or NotApplicable. A zero only counts when it is a
     /// direct entry with an amount of exactly zero and an empty zero reason.
     /// </summary>
-    private void OpenApprovalReview(){Recalculate();var p=OpenPanel(L("Review before Apply","المراجعة قبل التطبيق"));if(preview==null){p.Children.Add(Text(message.Text,13));p.Children.Add(Button(L("Close","إغلاق"),CloseOverlay));return;}var blockers=preview.Components.Where(c=>c.State is not (AnalysisInputState.Provided or AnalysisInputState.ConfirmedZero or AnalysisInputState.NotApplicable)).ToArray();var zeros=Mode.Entries.Where(e=>e.Direct&&e.Amount==0&&e.ZeroReason.Length==0).ToArray();var error=Text("",12);error.Foreground=(System.Windows.Media.Brush)Brush("#946200");
+    private void OpenApprovalReview(){Recalculate();var p=OpenPanel(L("Review before Apply","المراجعة قبل التطبيق"));if(preview==null){p.Children.Add(Text(message.Text,13));p.Children.Add(Button(L("Close","إغلاق"),CloseOverlay));return;}var blockers=preview.Components.Where(c=>c.State is not (AnalysisInputState.Priced or AnalysisInputState.ConfirmedZero or AnalysisInputState.Excluded)).ToArray();var zeros=Mode.Entries.Where(e=>e.Direct&&e.Amount==0&&e.ZeroReason.Length==0).ToArray();var error=Text("",12);error.Foreground=(System.Windows.Media.Brush)Brush("#946200");
     if(blockers.Length>0){
         foreach(var b in blockers)
         {

@@ -68,7 +68,7 @@ internal sealed class QsExportReviewWindow : Window
         // Lists only items whose match is not fully matched, capped at 300 to keep the list short.
         // The counts above still reflect the whole plan.
         QsExportItem[] impactedReviews = [.. plan.Items.Where(x =>
-            x.Match.State != AnalysisMatchState.Matched).Take(300)];
+            x.Match.State != AnalysisMatchState.AutomaticAccepted).Take(300)];
         ListBox list = new()
         {
             ItemsSource = impactedReviews,

@@ -393,14 +393,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     public event EventHandler? QuantitySurveyReady;
     public event EventHandler? QuantitySurveyChanged;
     public Task RunInstantDropAsync(string[] paths, bool qs, bool arabic)
-        => RunInstantDropAsync(paths, qs ? ImportWorkflowMode.QuantitySurvey : ImportWorkflowMode.Breakdown, arabic);
+        => RunInstantDropAsync(paths, qs ? ImportWorkflowMode.QuantitySurveyOnly : ImportWorkflowMode.BreakdownOnly, arabic);
     public async Task RunInstantDropAsync(string[] paths, ImportWorkflowMode mode,
         bool arabic, bool quickDrop = false)
     {
         if (IsBusy || paths.Length == 0) return;
         if (!RequestCommercialFeature(CommercialAccess.CommercialFeature.NewProcessing)) return;
-        var qs = mode != ImportWorkflowMode.Breakdown;
-        var pricing = mode != ImportWorkflowMode.QuantitySurvey;
+        var qs = mode != ImportWorkflowMode.BreakdownOnly;
+        var pricing = mode != ImportWorkflowMode.QuantitySurveyOnly;
         var generation = _importGeneration;
         // A partially failed batch may already have changed state. Close it
         // without creating a duplicate quick-drop success notification.

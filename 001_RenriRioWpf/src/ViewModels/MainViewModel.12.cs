@@ -170,7 +170,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             // then the result is written to the request's destination.
             var single = RenriRio.LocalBridge.QuickDropRequest.IsSingleWorkbook(request.Sources);
             if (!await ImportSourcePathsAsync(request.Sources, request.QuantitySurvey, true,
-                    request.QuantitySurvey ? ImportWorkflowMode.QuantitySurvey : ImportWorkflowMode.Breakdown,
+                    request.QuantitySurvey ? ImportWorkflowMode.QuantitySurveyOnly : ImportWorkflowMode.BreakdownOnly,
                     !request.QuantitySurvey, ct))
                 return;
             job.Stage = "Exporting";

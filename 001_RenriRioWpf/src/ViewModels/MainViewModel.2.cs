@@ -21,7 +21,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             (nameof(BreakdownPercentageEditor.SmallToolsPercent),BreakdownCostFactor.SmallTools),
             (nameof(BreakdownPercentageEditor.PlantEquipmentPercent),BreakdownCostFactor.PlantEquipment),
             (nameof(BreakdownPercentageEditor.TestingCommissioningPercent),BreakdownCostFactor.TestingCommissioning),
-            (nameof(BreakdownPercentageEditor.SiteIndirectsPercent),BreakdownCostFactor.SiteIndirects),
+            (nameof(BreakdownPercentageEditor.SiteIndirectsPercent),BreakdownCostFactor.SiteIndirectsPreliminaries),
             (nameof(BreakdownPercentageEditor.RiskContingencyPercent),BreakdownCostFactor.RiskContingency),
             (nameof(BreakdownPercentageEditor.CorporateOverheadPercent),BreakdownCostFactor.CorporateOverhead),
             (nameof(BreakdownPercentageEditor.TargetProfitMarginPercent),BreakdownCostFactor.TargetProfitMargin)
@@ -34,8 +34,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             throw new ArgumentException(L("Enter valid percentages for every cost factor.", "أدخل نسبًا صحيحة لجميع عوامل التكلفة."));
         var selected = (discipline == MepDiscipline.Mechanical ? _mechanicalSelectedIds : _electricalSelectedIds).ToHashSet();
         string? system = systemOverride ?? (discipline == MepDiscipline.Mechanical ? MechanicalSystemFilter : ElectricalSystemFilter);
-        if (scope == CostFactorApplyScope.SelectedRows && selected.Count == 0) throw new InvalidOperationException(L("Select Breakdown rows first.", "حدد بنود تحليل الأسعار أولًا."));
-        if (scope == CostFactorApplyScope.Page && string.IsNullOrWhiteSpace(system)) throw new InvalidOperationException(L("Choose a system first.", "اختر النظام أولًا."));
+        if (scope == CostFactorApplyScope.Selected && selected.Count == 0) throw new InvalidOperationException(L("Select Breakdown rows first.", "حدد بنود تحليل الأسعار أولًا."));
+        if (scope == CostFactorApplyScope.BySystem && string.IsNullOrWhiteSpace(system)) throw new InvalidOperationException(L("Choose a system first.", "اختر النظام أولًا."));
         var editor = discipline == MepDiscipline.Mechanical ? MechanicalPricing : ElectricalPricing;
         var source = discipline == MepDiscipline.Mechanical ? MechanicalItems : ElectricalItems;
         DisciplineIntegrityGuard.ValidateCollection(source, discipline);
@@ -50,7 +50,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // All applies are validated first, so a rejection leaves every item untouched; a factor is
         // skipped only when its percentage and expression input are unchanged and the scope is not
         // SelectedRows.
-        foreach (var field in fields) if (scope == CostFactorApplyScope.SelectedRows || currentPercentages[field.Key] != percentages[field.Key] || NumericInputsDiffer(field.Key)) BreakdownCostFactorApplicator.ValidateApply(source, discipline, field.Factor, Math.Round(currentPercentages[field.Key] / 100m, 6, MidpointRounding.AwayFromZero), Math.Round(percentages[field.Key] / 100m, 6, MidpointRounding.AwayFromZero), scope, selected, system);
+        foreach (var field in fields) if (scope == CostFactorApplyScope.Selected || currentPercentages[field.Key] != percentages[field.Key] || NumericInputsDiffer(field.Key)) BreakdownCostFactorApplicator.ValidateApply(source, discipline, field.Factor, Math.Round(currentPercentages[field.Key] / 100m, 6, MidpointRounding.AwayFromZero), Math.Round(percentages[field.Key] / 100m, 6, MidpointRounding.AwayFromZero), scope, selected, system);
         // Marks the editor as being updated in a batch while percentages and inputs are written
         // one at a time, and is cleared in every outcome.
         _factorBatchActive = true;
@@ -79,7 +79,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // Percentages become fractions rounded to six places, for example 7.5 becomes 0.075 and
         // 12.3456789 becomes 0.123457.
         foreach (var (key, factor) in fields)
-            if (scope == CostFactorApplyScope.SelectedRows || currentPercentages[key] != percentages[key] || NumericInputsDiffer(key))
+            if (scope == CostFactorApplyScope.Selected || currentPercentages[key] != percentages[key] || NumericInputsDiffer(key))
                 BreakdownCostFactorApplicator.Apply(
                     source,
                     discipline,

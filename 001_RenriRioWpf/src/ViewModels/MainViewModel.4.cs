@@ -255,7 +255,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     /// unclassified item held in state.
     /// </summary>
     public int ReviewCount => Candidates.Count(candidate => candidate.Classification.Decision is CandidateDecision.NeedsReview or CandidateDecision.Ignored or CandidateDecision.NotBoq) + State.UnclassifiedItems.Count;
-    public int KnowledgeReadyCount => MechanicalItems.Concat(ElectricalItems).Count(item => item.KnowledgeStatus == KnowledgeLinkStatus.Matched);
+    public int KnowledgeReadyCount => MechanicalItems.Concat(ElectricalItems).Count(item => item.KnowledgeStatus == KnowledgeLinkStatus.Linked);
     public int KnowledgeReviewCount => MechanicalItems.Concat(ElectricalItems).Count(item => item.KnowledgeStatus is KnowledgeLinkStatus.AmbiguousMatch or KnowledgeLinkStatus.NeedsReview);
     public decimal MechanicalTotal => _mechanicalTotal;
     public decimal ElectricalTotal => _electricalTotal;

@@ -79,7 +79,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                         // Items are deduplicated by id because one item may occur several times on
                         // the same sheet, and pricing is judged per item, not per occurrence.
                         var analysis = pricingDetector.Detect(group.Select(entry => entry.Item).DistinctBy(item => item.Id));
-                        var pricingLabel = analysis.Method == TenderMode.Unknown
+                        var pricingLabel = analysis.Method == TenderMode.Uncertain
                             ? "Needs Review"
                             : PricingLabel(analysis.Method);
                         var disciplineLabel = group.Key.Discipline == MepDiscipline.Mechanical
@@ -104,7 +104,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                     mechanicalItemCount,
                     electricalItemCount,
                     reviewCount,
-                    pricing.Method == TenderMode.Unknown ? "Pending" : PricingLabel(pricing.Method),
+                    pricing.Method == TenderMode.Uncertain ? "Pending" : PricingLabel(pricing.Method),
                     workStages.Length == 0 ? "Unclassified" : string.Join(" + ", workStages),
                     sourceItems == 0 ? "Pending analysis" : $"{sourceItems:N0} / {sourceItems:N0} accounted for",
                     string.Join(Environment.NewLine, disciplineBreakdown)) { SessionKey = candidate.File.FullPath };
@@ -176,7 +176,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         // Enrichment is queued after the gate is released; items still marked Enriching from an
         // interrupted run or without a knowledge id are retried.
         QueueKnowledgeEnrichment(State.MechanicalItems.Concat(State.ElectricalItems)
-            .Where(item => item.KnowledgeStatus is KnowledgeLinkStatus.Enriching or KnowledgeLinkStatus.NotMatched
+            .Where(item => item.KnowledgeStatus is KnowledgeLinkStatus.Enriching or KnowledgeLinkStatus.NoMatch
                 || string.IsNullOrWhiteSpace(item.KnowledgeItemId)));
         Status = "Project opened";
         ProgressDetail = project.DisplayName + " is now the active project workspace.";
@@ -299,7 +299,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         _knowledgeMatcher = matcher;
         _knowledgeRepository = repository;
         QueueKnowledgeEnrichment(State.MechanicalItems.Concat(State.ElectricalItems)
-            .Where(item => item.KnowledgeStatus is KnowledgeLinkStatus.Enriching or KnowledgeLinkStatus.NotMatched
+            .Where(item => item.KnowledgeStatus is KnowledgeLinkStatus.Enriching or KnowledgeLinkStatus.NoMatch
                 || string.IsNullOrWhiteSpace(item.KnowledgeItemId)));
     }
 

@@ -39,7 +39,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 // Manual evidence and relative paths have no document on disk to fingerprint, so
                 // only rooted, non-manual sources are checked; Distinct keeps a document shared by
                 // several inputs from being hashed more than once.
-                foreach (var source in inputs.Select(input => input.Evidence).Where(e => e.Level != EngineeringEvidenceLevel.Manual && Path.IsPathRooted(e.DocumentPath)).Distinct())
+                foreach (var source in inputs.Select(input => input.Evidence).Where(e => e.Level != EngineeringEvidenceLevel.EngineerInput && Path.IsPathRooted(e.DocumentPath)).Distinct())
                 {
                     if (await _engineeringEvidenceCache.FingerprintAsync(source.DocumentPath) != source.DocumentFingerprint)
                         throw new InvalidDataException("A linked document changed. Inspect the current revision and relink the affected input.");

@@ -207,7 +207,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     private static string PricingLabel(TenderMode mode) => mode switch
     {
         TenderMode.LumpSum => "Lump Sum",
-        TenderMode.BoqUnitRate => "BOQ / Unit Rate",
+        TenderMode.UnitPrice => "BOQ / Unit Rate",
         TenderMode.Mixed => "Mixed Pricing",
         _ => "Uncertain"
     };

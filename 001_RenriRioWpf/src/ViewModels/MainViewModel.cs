@@ -55,7 +55,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var completed = false; activeBoqDropInProgress = true;
         // The drop goes through the program's one import path into the active project; it counts
         // as complete once that import finished.
-        try { await RunBusyAsync("Importing dropped BOQs", async ct => { completed = await ImportSourcePathsAsync(paths, false, quickDrop, ImportWorkflowMode.Breakdown, true, ct); }, importOperation:true); }
+        try { await RunBusyAsync("Importing dropped BOQs", async ct => { completed = await ImportSourcePathsAsync(paths, false, quickDrop, ImportWorkflowMode.BreakdownOnly, true, ct); }, importOperation:true); }
         finally { activeBoqDropInProgress = false; }
         return completed;
     }

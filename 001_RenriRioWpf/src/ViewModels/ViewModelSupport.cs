@@ -101,7 +101,7 @@ public sealed class BreakdownPercentageEditor(MepDiscipline discipline, Discipli
     public decimal SmallToolsPercent { get => Percent(Model.ToolsRate); set => Set(Model.ToolsRate, rate => Model.ToolsRate = rate, value, BreakdownCostFactor.SmallTools); }
     public decimal PlantEquipmentPercent { get => Percent(Model.PlantEquipmentRate); set => Set(Model.PlantEquipmentRate, rate => Model.PlantEquipmentRate = rate, value, BreakdownCostFactor.PlantEquipment); }
     public decimal TestingCommissioningPercent { get => Percent(Model.TestingRate); set => Set(Model.TestingRate, rate => Model.TestingRate = rate, value, BreakdownCostFactor.TestingCommissioning); }
-    public decimal SiteIndirectsPercent { get => Percent(Model.HseQaQcBimRate); set => Set(Model.HseQaQcBimRate, rate => Model.HseQaQcBimRate = rate, value, BreakdownCostFactor.SiteIndirects); }
+    public decimal SiteIndirectsPercent { get => Percent(Model.HseQaQcBimRate); set => Set(Model.HseQaQcBimRate, rate => Model.HseQaQcBimRate = rate, value, BreakdownCostFactor.SiteIndirectsPreliminaries); }
     public decimal RiskContingencyPercent { get => Percent(Model.RiskContingencyRate); set => Set(Model.RiskContingencyRate, rate => Model.RiskContingencyRate = rate, value, BreakdownCostFactor.RiskContingency); }
     public decimal CorporateOverheadPercent { get => Percent(Model.OverheadsRate); set => Set(Model.OverheadsRate, rate => Model.OverheadsRate = rate, value, BreakdownCostFactor.CorporateOverhead); }
     public decimal TargetProfitMarginPercent { get => Percent(Model.TargetProfitMarginRate); set => Set(Model.TargetProfitMarginRate, rate => Model.TargetProfitMarginRate = rate, value, BreakdownCostFactor.TargetProfitMargin); }

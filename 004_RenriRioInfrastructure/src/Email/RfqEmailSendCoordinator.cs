@@ -439,7 +439,7 @@ public sealed class RfqEmailSendCoordinator(
             var rfqStatus = result.Succeeded
                 ? RfqSupplierCommunicationStatus.Sent
                 : result.DeliveryUncertain
-                    ? RfqSupplierCommunicationStatus.SendUncertain
+                    ? RfqSupplierCommunicationStatus.DeliveryUnconfirmed
                     : RfqSupplierCommunicationStatus.Failed;
             // A test send never changes the draft's supplier status or sent time.
             if (!isTest)

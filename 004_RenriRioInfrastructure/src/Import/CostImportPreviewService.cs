@@ -427,7 +427,7 @@ public sealed class CostImportPreviewService : ICostImportPreviewService
         // Technical specifications and unclassified documents return requirements only, with no
         // columns, rows or mappings, so they never become cost evidence even when tables were
         // found.
-        if (profile.DocumentType is CommercialDocumentType.TechnicalSpecification or CommercialDocumentType.Other)
+        if (profile.DocumentType is CommercialDocumentType.Specification or CommercialDocumentType.Other)
         {
             var hash = await SourceHashAsync(path, token);
             // Native text is treated as one page with no word positions.

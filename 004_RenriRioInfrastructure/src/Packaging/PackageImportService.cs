@@ -30,13 +30,13 @@ public sealed class PackageImportService {
 
     public async Task<PackageImportResult> ExtractAsync(ProjectState state, PackageScanResult result, string root, PackageMode packageMode, TenderMode tenderMode, MepDiscipline? discipline, bool replaceAll,
         CancellationToken token, IReadOnlySet<WorkStage>? allowedWorkStages = null, IProgress<ScanProgress>? progress = null, Action<Guid>? beginSession = null, Func<Guid, bool>? isCurrentSession = null,
-        ImportWorkflowMode workflowMode = ImportWorkflowMode.Pricing) {
+        ImportWorkflowMode workflowMode = ImportWorkflowMode.BreakdownOnly) {
         if (!Enum.IsDefined(workflowMode)) throw new ArgumentOutOfRangeException(nameof(workflowMode));
         SqliteProjectRepository.NormalizeLegacyState(state);
         state.ImportWorkflowVersion = 1;
         var jobId = Guid.NewGuid();
         bool pricing = workflowMode != ImportWorkflowMode.QuantitySurveyOnly;
-        bool quantity = workflowMode != ImportWorkflowMode.Pricing;
+        bool quantity = workflowMode != ImportWorkflowMode.BreakdownOnly;
         state.Logs.Add(new OperationLog(DateTimeOffset.UtcNow, "IMPORT_WORKFLOW", "STARTED", $"JOB={jobId:D}; MODE={workflowMode}"));
         using var workflowTiming = PipelineTiming.Measure("Workflow " + workflowMode);
         // The QS workspace is rebuilt as a detached copy. Mutating it therefore never touches the

@@ -90,8 +90,7 @@ public sealed partial class SqliteCostDatabase : ICostDatabase
 
     private static void BindSearch(SqliteCommand c, CostSearchQuery q, bool useFts)
     {
-        // The DoNotUse status is bound under the name $archived, so the SQL must use that name.
-        Add(c,"$rejected",(int)CostDataStatus.Rejected);Add(c,"$archived",(int)CostDataStatus.DoNotUse);
+        Add(c,"$rejected",(int)CostDataStatus.Rejected);Add(c,"$archived",(int)CostDataStatus.Archived);
         // Only the first Add is conditional on useFts; the remaining statements run every time. A
         // null SourceType is bound as 0, and the query SQL must treat 0 as "any type".
         if(useFts)Add(c,"$search",FtsQuery(q.Text));Add(c,"$sourceType",q.SourceType is null?0:(int)q.SourceType);Add(c,"$family",q.CanonicalFamilyId);Add(c,"$supplier",q.Supplier);Add(c,"$project",q.Project);Add(c,"$location",q.Location);Add(c,"$currency",CostTechnicalNormalizer.NormalizeCurrency(q.Currency));Add(c,"$unit",CostTechnicalNormalizer.NormalizeUnit(q.Unit));Add(c,"$material",q.Material);Add(c,"$size",CostTechnicalNormalizer.NormalizeSize(q.Size));Add(c,"$capacity",q.Capacity);Add(c,"$rating",q.Rating);Add(c,"$brand",q.Brand);Add(c,"$model",q.Model);Add(c,"$dateFrom",DbDate(q.DateFrom));Add(c,"$dateTo",DbDate(q.DateTo));

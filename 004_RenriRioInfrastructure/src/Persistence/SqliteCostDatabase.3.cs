@@ -90,10 +90,10 @@ public sealed partial class SqliteCostDatabase : ICostDatabase
         }).Where(item => item.MatchScore > 0).ToList();
         IReadOnlyList<CostEvidence> ordered = query.Sort switch
         {
-            CostSortOrder.PriceDate => ranked.OrderByDescending(item => item.PriceDate).ThenByDescending(item => item.MatchScore).ToList(),
-            CostSortOrder.PriceDateAscending => ranked.OrderBy(item => item.PriceDate ?? DateTimeOffset.MaxValue).ThenByDescending(item => item.MatchScore).ToList(),
-            CostSortOrder.UnitRateAscending => ranked.OrderBy(item => item.Rate).ThenByDescending(item => item.MatchScore).ToList(),
-            CostSortOrder.UnitRateDescending => ranked.OrderByDescending(item => item.Rate).ThenByDescending(item => item.MatchScore).ToList(),
+            CostSortOrder.Newest => ranked.OrderByDescending(item => item.PriceDate).ThenByDescending(item => item.MatchScore).ToList(),
+            CostSortOrder.Oldest => ranked.OrderBy(item => item.PriceDate ?? DateTimeOffset.MaxValue).ThenByDescending(item => item.MatchScore).ToList(),
+            CostSortOrder.LowestRate => ranked.OrderBy(item => item.Rate).ThenByDescending(item => item.MatchScore).ToList(),
+            CostSortOrder.HighestRate => ranked.OrderByDescending(item => item.Rate).ThenByDescending(item => item.MatchScore).ToList(),
             _ => ranked.OrderByDescending(item => item.MatchScore).ThenByDescending(item => item.SearchConfidence).ThenByDescending(item => item.PriceDate).ToList()
         };
         // A page below 1 is treated as page 1 and the size is held between 1 and 500, so with page

@@ -9,7 +9,7 @@ public sealed partial class SqliteCostDatabase : ICostDatabase
         // Price lists need explicit engineer approval. Other source types do not.
         if (request.Preview.SourceType == CostSourceType.MaterialPriceList && !request.EngineerApproved) throw new InvalidDataException("A Material Price List cannot be committed until the engineer explicitly approves the reviewed preview.");
         // A document type in the request metadata takes precedence over the detected profile.
-        var documentType = ParseDocumentType(Meta(request, "CommercialDocumentType"), request.Preview.DocumentProfile?.DocumentType ?? CommercialDocumentType.UnknownCommercialDocument);
+        var documentType = ParseDocumentType(Meta(request, "CommercialDocumentType"), request.Preview.DocumentProfile?.DocumentType ?? CommercialDocumentType.Unknown);
         if (request.Preview.SourceType == CostSourceType.MaterialPriceList && documentType is not (CommercialDocumentType.PriceList or CommercialDocumentType.PurchaseOrder or CommercialDocumentType.SupplierQuotation)) throw new InvalidDataException($"{documentType} cannot be committed as a Price List. Reclassify it explicitly in the review screen first.");
         // Requirement previews go to the technical path before the source-type check below.
         if (request.Preview.Requirements is { Count: > 0 }) return await ImportTechnicalRequirementsAsync(request, cancellationToken);

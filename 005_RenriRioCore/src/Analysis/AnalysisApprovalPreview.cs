@@ -24,5 +24,5 @@ public sealed record AnalysisApprovalPreview(
     public bool CanApply =>
         Readiness.TenderReady &&
         Components.Count > 0 &&
-        Components.All(c => c.State is AnalysisInputState.Ready or AnalysisInputState.ConfirmedZero or AnalysisInputState.Excluded);
+        Components.All(c => c.State is AnalysisInputState.Priced or AnalysisInputState.ConfirmedZero or AnalysisInputState.Excluded);
 }

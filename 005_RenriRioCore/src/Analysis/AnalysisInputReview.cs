@@ -95,7 +95,7 @@ public static class AnalysisInputReview
                 : !rateKnown ? AnalysisInputState.RateMissing
                 : !sourceKnown ? AnalysisInputState.EvidenceRequired
                 : row.Cost == 0 ? AnalysisInputState.ConfirmedZero
-                : AnalysisInputState.Ready;
+                : AnalysisInputState.Priced;
             string detail = state switch
             {
                 AnalysisInputState.QuantityMissing => row.Component.RequiresPerBoqQuantityOverride

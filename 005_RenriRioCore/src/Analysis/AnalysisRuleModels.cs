@@ -30,5 +30,5 @@ public enum AnalysisQuantityKind { Fixed, Calculated, RecommendedFactor, NetPlan
 /// <summary>
 /// ConfirmedZero is a separate state from QuantityMissing or RateMissing.
 /// </summary>
-public enum AnalysisInputState { QuantityMissing, RateMissing, EvidenceRequired, ConfirmedZero, Priced, Excluded, Included, NotApplicable, Provided, Ready, Unknown, ZeroNeedsReason }
+public enum AnalysisInputState { QuantityMissing, RateMissing, EvidenceRequired, ConfirmedZero, Priced, Excluded, Included, Unknown, ZeroNeedsReason }
 public enum AnalysisMatchState { Unmatched, Review, Approved, AutomaticAccepted, Blocked, Exact, Matched, ReviewRequired, Suggested, UnmatchedAccepted }

@@ -13,4 +13,4 @@ public enum CostRelationshipType
 /// Starts at 1, so zero is not a named confidence.
 /// </summary>
 public enum CostMatchConfidence { Low = 1, Possible, High, Exact, Likely, NoMeaningfulMatch, Rejected }
-public enum CostSortOrder { BestMatch, Newest, Oldest, LowestRate, HighestRate, OldestFirst, PriceDate, PriceDateAscending, UnitRateAscending, UnitRateDescending }
+public enum CostSortOrder { BestMatch, Newest, Oldest, LowestRate, HighestRate }

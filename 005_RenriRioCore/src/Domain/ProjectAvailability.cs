@@ -3,4 +3,4 @@ namespace RenriRio.Core.Domain;
 /// <summary>
 /// Available is the default availability.
 /// </summary>
-public enum ProjectAvailability { Available, Missing, Inaccessible, SourceInaccessible, SourceUnavailable }
+public enum ProjectAvailability { Available, Missing, Inaccessible }

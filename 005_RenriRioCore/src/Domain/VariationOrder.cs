@@ -127,7 +127,7 @@ public static class VariationOrderCalculator
         // unpriced submission still counts.
         var submitted = orders
             .Where(order => order.Status is VariationStatus.Submitted
-                or VariationStatus.UnderReview or VariationStatus.Approved
+                or VariationStatus.PendingReview or VariationStatus.Approved
                 or VariationStatus.Certified)
             .Sum(order => order.SubmittedAmount != 0 ? order.SubmittedAmount : order.CurrentValue);
         // Only approved or certified orders contribute their approved amount.

@@ -172,7 +172,7 @@ public sealed partial class GeneralMepDisciplineDetector : IGeneralMepDiscipline
                 weight,
                 content,
                 contribution.MatchedAlias,
-                contribution.Domain == MepTerminologyDomain.Container
+                contribution.Domain == MepTerminologyDomain.MepContainer
                     ? "MEP container evidence; no discipline decision."
                     : $"{contribution.CanonicalTerm} terminology in {signalSource}.",
                 sourceIndex,

@@ -6,7 +6,7 @@ namespace RenriRio.Core.Intelligence;
 /// <summary>
 /// MepContainer is the default value.
 /// </summary>
-public enum MepTerminologyDomain { MepContainer, Mechanical, Electrical, Container }
+public enum MepTerminologyDomain { MepContainer, Mechanical, Electrical }
 public enum MepTextSourceKind { Text, Path, FileName, SheetName, Section, Description }
 public enum MepTermLanguage { Neutral, English, Arabic }
 /// <summary>

@@ -11,6 +11,6 @@ public enum EvidencePriority { General = 0, CountryDefault = 10, ProjectDefault 
 /// ascending.
 /// </summary>
 public enum EvidenceConfidence { Unresolved = 0, Low = 1, Medium = 2, High = 3, Confirmed = 4, Explicit = 5 }
-public enum CountryCoverageStatus { VerifiedBaseline, Partial, ProjectSpecificationRequired, GeneralMepFallback, Fallback, InProgress, Official, ProjectRequired, Verified }
+public enum CountryCoverageStatus { VerifiedBaseline, Partial, ProjectSpecificationRequired, GeneralMepFallback, InProgress, Official }
 public enum EditionResolutionState { ProjectSpecifiedEdition, CountryPackDefaultEdition, LegacyPackEdition, NotSpecified, CountryDefault, Resolved, Superseded }
 public enum EngineeringCoverageStatus { Partial, VerifiedMapped }

@@ -10,7 +10,7 @@ public static class VendorContactPolicy
  /// </summary>
  public static bool CanAutoRoute(VendorRecord vendor, VendorContact contact, CountryComplianceProfile profile)
 
- { if (vendor.DoNotContact || contact.DoNotContact || contact.RemovedByUser || !contact.IsActive) return false; if (contact.ContactClassification==VendorContactClassification.PERSONAL_CONTACT) return false; if (contact.ContactClassification==VendorContactClassification.NAMED_CORPORATE_CONTACT && !profile.AllowNamedCorporateDefault) return false; if (contact.ContactClassification==VendorContactClassification.UNKNOWN_CLASSIFICATION && !profile.AllowUnknownVerifiedDefault) return false; if (profile.RequireOfficialBusinessSource && !contact.Evidence.IsOfficialSource && !contact.Evidence.IsVendorProvided) return false; return true; }
+ { if (vendor.DoNotContact || contact.DoNotContact || contact.RemovedByUser || !contact.IsActive) return false; if (contact.ContactClassification==VendorContactClassification.PERSONAL_CONTACT) return false; if (contact.ContactClassification==VendorContactClassification.NAMED_CORPORATE_CONTACT && !profile.AllowNamedCorporateDefault) return false; if (contact.ContactClassification==VendorContactClassification.UNKNOWN_CONTACT && !profile.AllowUnknownVerifiedDefault) return false; if (profile.RequireOfficialBusinessSource && !contact.Evidence.IsOfficialSource && !contact.Evidence.IsVendorProvided) return false; return true; }
 
  /// <summary>
  /// Unverified evidence scoring 0.60 or more reads LIKELY_VERIFIED; verified evidence turns

@@ -606,7 +606,7 @@ public sealed class Template2WorkbookExporter
                 Value(sheet, "A" + line, index + 1);
                 Value(sheet, "D" + line, status.QuantityKnown ? result.Quantity : null, formulas!.Quantity(result, a!.Instance.Overrides));
                 Value(sheet, "E" + line, status.RateKnown ? result.UnitRate : null, status.RateKnown ? a.Instance.Overrides.NumericInput("rate:" + c.Id, result.UnitRate)?.ExcelFormula : null);
-                bool complete = status.State == AnalysisInputState.Ready;
+                bool complete = status.State == AnalysisInputState.Priced;
                 // Column L holds 1 for complete and 2 for incomplete. Ready components are fixed
                 // at 1. Others recompute this from the label, unit and non-negative numeric
                 // quantity and rate.
@@ -681,7 +681,7 @@ public sealed class Template2WorkbookExporter
         // any cost component is non-zero.
         bool cachedReady = i.HasEnteredRate || i.QsAppliedCosts is not null || i.EffectiveMaterialSupplyRate != 0 || i.EffectiveAccessories != 0 || i.EffectiveInstallationLabour != 0 || i.EffectivePlantAndEquipment != 0 || i.CivilWorks != 0 || i.Excavation != 0 || i.Backfilling != 0;
         bool approvedAnalysis = i.QsAppliedCosts is not null && a is not null && AnalysisInputReview.Assess(a.Template, a.Instance.Overrides, a.Calculation, this.plan.Project.PricingCurrency)
-            .All(c => c.State is AnalysisInputState.Ready or AnalysisInputState.Included or AnalysisInputState.Excluded);
+            .All(c => c.State is AnalysisInputState.Priced or AnalysisInputState.Included or AnalysisInputState.Excluded);
         // An applied analysis that is not fully approved is exported as a working rate. Its status
         // codes are 5 and 7 instead of 1 and 3.
         bool workingRate = i.QsAppliedCosts is not null && !approvedAnalysis;
