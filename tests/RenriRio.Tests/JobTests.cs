@@ -42,7 +42,7 @@ public sealed class JobTests
         var previous = BreakdownCostFactorApplicator.Get(other, BreakdownCostFactor.CorporateOverhead);
 
         var changed = BreakdownCostFactorApplicator.Apply([picked, other], MepDiscipline.Mechanical, BreakdownCostFactor.CorporateOverhead,
-            previous, 0.12m, CostFactorApplyScope.SelectedRows, new HashSet<Guid> { picked.Id });
+            previous, 0.12m, CostFactorApplyScope.Selected, new HashSet<Guid> { picked.Id });
 
         Assert.Equal(1, changed);
         Assert.Equal(0.12m, BreakdownCostFactorApplicator.Get(picked, BreakdownCostFactor.CorporateOverhead));

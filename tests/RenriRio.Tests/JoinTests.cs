@@ -1,5 +1,7 @@
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
+using RenriRio.Infrastructure.Export.IndustrialQs;
+using RenriRio.Infrastructure.Persistence;
 using Xunit;
 
 namespace RenriRio.Tests;
@@ -25,5 +27,20 @@ public sealed class JoinTests
         var vendor = new VendorRecord();
         Assert.False(VendorContactPolicy.CanAutoRoute(vendor, contact, new CountryComplianceProfile { AllowUnknownVerifiedDefault = false }));
         Assert.True(VendorContactPolicy.CanAutoRoute(vendor, contact, new CountryComplianceProfile { AllowUnknownVerifiedDefault = true }));
+    }
+
+    [Fact]
+    public void A_new_project_from_the_option2_default_template_exports_through_the_option2_layout()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-join-").FullName;
+        try
+        {
+            var store = new ApplicationSettingsStore(root);
+            store.Save(new ApplicationPreferences(DefaultTemplate: "option2"));
+            Assert.True(Template2WorkbookExporter.Selected(store.NewProject()));
+            store.Save(new ApplicationPreferences(DefaultTemplate: "default"));
+            Assert.False(Template2WorkbookExporter.Selected(store.NewProject()));
+        }
+        finally { Directory.Delete(root, true); }
     }
 }

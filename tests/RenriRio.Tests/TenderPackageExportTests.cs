@@ -165,7 +165,7 @@ public sealed class TenderPackageExportTests : IDisposable
 
     // The default breakdown layout measures text through gdi32 (QsWorkbookLayout), which Linux lacks;
     // the built-in option2 layout writes the same package without it.
-    static CustomBreakdownTemplateSelection Option2() => new() { Authority = BreakdownPricingAuthority.WorkingPriceLibraryOnly, BuiltInLayout = "option2" };
+    static CustomBreakdownTemplateSelection Option2() => new() { Authority = BreakdownPricingAuthority.RalviNoStandard, BuiltInLayout = "option2" };
 
     [Fact]
     public async Task Package_job_reviews_a_dropped_folder_and_exports_its_tender_package()

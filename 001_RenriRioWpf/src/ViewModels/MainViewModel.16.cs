@@ -68,7 +68,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 // cannot place company content.
                 if (!AllowsCommercialFeature(CommercialFeature.CompanyTemplate) && projectForQs.CustomBreakdownTemplate is { } companyTemplate)
                 {
-                    companyTemplate.Authority = BreakdownPricingAuthority.SourcePreserving;
+                    companyTemplate.Authority = BreakdownPricingAuthority.RalviNoStandard;
                     companyTemplate.TemplateId = null;
                     companyTemplate.PlacementPlan = null;
                 }

@@ -26,7 +26,6 @@ public static class BreakdownCostFactorApplicator
         ManualNumericInput? numericInput = null)
     {
         ValidateRate(newRate, factor);
-        scope = Normalize(scope);
         // Materialised once so the guard, validation and loop all see the same items when the
         // source is lazily evaluated.
         var items = source.ToArray();
@@ -86,7 +85,6 @@ public static class BreakdownCostFactorApplicator
         string? system = null)
     {
         ValidateRate(newRate, factor);
-        scope = Normalize(scope);
         // The component overlap check applies only to tools and testing factors with a positive
         // rate; setting either to zero is always allowed.
         if (newRate <= 0 || factor is not BreakdownCostFactor.SmallTools and not BreakdownCostFactor.TestingCommissioning)
@@ -135,14 +133,6 @@ public static class BreakdownCostFactorApplicator
             }
         }
     }
-
-    // The editor's Page scope is the chosen system; its selected item or rows are a selection.
-    static CostFactorApplyScope Normalize(CostFactorApplyScope scope) => scope switch
-    {
-        CostFactorApplyScope.Page => CostFactorApplyScope.BySystem,
-        CostFactorApplyScope.SelectedItem or CostFactorApplyScope.SelectedRows => CostFactorApplyScope.Selected,
-        _ => scope,
-    };
 
     public static decimal Get(BoqItem item, BreakdownCostFactor factor) => factor switch
     {

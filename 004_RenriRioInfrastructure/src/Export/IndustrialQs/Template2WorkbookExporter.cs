@@ -166,13 +166,13 @@ public sealed class Template2WorkbookExporter
         cost.Element(S + "sheetPr")?.Element(S + "pageSetUpPr")?.SetAttributeValue("fitToPage", 0);
     }
     /// <summary>
-    /// This is true only for a custom breakdown template that uses the working-price-library-only
-    /// authority and the built-in layout "option2".
+    /// This is true only for the built-in breakdown (RalviNoStandard authority, not the company
+    /// template) with the built-in layout "option2".
     /// </summary>
     public static bool Selected(RenriRio.Core.Domain.ProjectState project)
     {
         RenriRio.Core.Domain.CustomBreakdownTemplateSelection? selection = project.CustomBreakdownTemplate;
-        return selection is not null && selection.Authority == RenriRio.Core.Domain.BreakdownPricingAuthority.WorkingPriceLibraryOnly && selection.BuiltInLayout == "option2";
+        return selection is not null && selection.Authority == RenriRio.Core.Domain.BreakdownPricingAuthority.RalviNoStandard && selection.BuiltInLayout == "option2";
     }
     /// <summary>
     /// targets is returned to the caller from Export. Each entry maps an item to its final rate
