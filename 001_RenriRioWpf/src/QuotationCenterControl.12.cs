@@ -91,7 +91,7 @@ public sealed partial class QuotationCenterControl : UserControl
         // over a newer one.
         if(request!=_resumeRequest||state!=_viewModel.State||context!=state.Procurement.CurrentRfq)return;
         await PrepareCurrentRfqAsync();
-        if(request==_resumeRequest&&context==state.Procurement.CurrentRfq&&context.Status==RfqPreparationStatus.Current)
+        if(request==_resumeRequest&&context==state.Procurement.CurrentRfq&&context.Status==RfqPreparationStatus.Ready)
             _status.Text=Lq("Saved batch resumed · ","تمت متابعة الطلب · ")+batch.Reference;
     }
 

@@ -14,5 +14,5 @@ public static class EngineeringCommercialSafety
     /// <summary>
     /// Items with no engineering data or no status still count toward the base tender.
     /// </summary>
-    public static bool ParticipatesInBaseTender(BoqItem item) => item.Engineering?.CommercialStatus is not (CommercialStatus.Excluded or CommercialStatus.EquivalentOrAlternate or CommercialStatus.OwnerSupplied or CommercialStatus.ForInformationOnly);
+    public static bool ParticipatesInBaseTender(BoqItem item) => item.Engineering?.CommercialStatus is not (CommercialStatus.Excluded or CommercialStatus.Alternative or CommercialStatus.ClientSupply or CommercialStatus.ForInformationOnly);
 }
