@@ -534,4 +534,21 @@ public sealed class JobTests
         Assert.Empty(state.MechanicalItems);
         Assert.Throws<ArgumentException>(() => ManualItemManagement.Apply(state, index, Batch() with { Engineer = " " }));
     }
+
+    // Job 18: an engineering override on a row (ApplyEngineeringOverrideAsync → EngineeringOverrideService.Set/Reset)
+    // shows the engineer's value, needs a reason, and a reset brings back the value from before the first override.
+    [Fact]
+    public void Engineering_override_shows_the_engineer_value_and_reset_restores_the_original()
+    {
+        var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10 };
+
+        EngineeringOverrideService.Set(item, EngineeringOverrideField.Description, "Steel pipe 50 mm sch 40", "Per specification", "qs");
+        EngineeringOverrideService.Set(item, EngineeringOverrideField.Description, "Steel pipe 50 mm sch 80", "Revised specification", "qs");
+        Assert.Equal("Steel pipe 50 mm sch 80", item.Description);
+        Assert.Throws<ArgumentException>(() => EngineeringOverrideService.Set(item, EngineeringOverrideField.Discipline, "Unknown", "Wrong trade", "qs"));
+
+        EngineeringOverrideService.Reset(item, EngineeringOverrideField.Description);
+        Assert.Equal("Pipe 50 mm", item.Description);
+        Assert.Empty(item.EngineeringOverrides);
+    }
 }
