@@ -113,7 +113,7 @@ public sealed partial class ExportTests
         var state = new ProjectState
         {
             ProjectName = "Tower A", RootFolder = folder,
-            CustomBreakdownTemplate = new CustomBreakdownTemplateSelection { Authority = BreakdownPricingAuthority.WorkingPriceLibraryOnly, BuiltInLayout = "option2" },
+            CustomBreakdownTemplate = new CustomBreakdownTemplateSelection { Authority = BreakdownPricingAuthority.RalviNoStandard, BuiltInLayout = "option2" },
             MechanicalItems =
             [
                 new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "PPR pipe 25 mm", Unit = "m", Quantity = 120m, MaterialSupplyRate = 40m, InstallationLabour = 10m },

@@ -282,7 +282,7 @@ public sealed class RfqEmailSendCoordinator(
         var rfqIds = (draft.RfqIds.Count > 0 ? draft.RfqIds : [draft.RfqId]).ToHashSet();
         var draftRfqs = state.Rfqs.Where(record =>
             record.BatchId == batch.Id && rfqIds.Contains(record.Id) &&
-            record.Status != RfqStatus.CancelledByUser).ToArray();
+            record.Status != RfqStatus.Cancelled).ToArray();
         // Every RFQ id on the draft must still exist in this batch and not be cancelled. A missing
         // or cancelled one fails the whole send.
         if (draftRfqs.Length == 0 || draftRfqs.Length != rfqIds.Count)
@@ -518,7 +518,7 @@ public sealed class RfqEmailSendCoordinator(
             if (result.Succeeded && mode == RfqSendMode.Supplier)
             {
                 foreach (var rfqRecord in draftRfqs)
-                    rfqRecord.Status = RfqStatus.SentToVendors;
+                    rfqRecord.Status = RfqStatus.Sent;
             }
             batch.Audit.Add(new QuotationAuditEntry
             {

@@ -122,7 +122,7 @@ internal static class ItemAnalysisNavigation
             .Where(v => v.Length > 0)));
         string? status = entry.FamilyState switch
         {
-            FamilyResolutionState.UnitConflict => arabic ? "الوحدة لا توافق عائلة البند المقترحة." : "The unit conflicts with the proposed family.",
+            FamilyResolutionState.ConflictingEvidence => arabic ? "الوحدة لا توافق عائلة البند المقترحة." : "The unit conflicts with the proposed family.",
             FamilyResolutionState.Ambiguous or FamilyResolutionState.MultiScope => arabic
                 ? "ينطبق أكثر من تصنيف على هذا البند."
                 : "More than one engineering family matches this item.",
