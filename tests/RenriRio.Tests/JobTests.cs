@@ -268,4 +268,250 @@ public sealed class JobTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    // Job 40: the MEP tools page runs a tool on its fields and choices (FloatingToolWindow:
+    // Definition.Calculate); the unit-rate and labour tools with their defaults.
+    [Fact]
+    public void Unit_rate_and_labour_tools_compute_their_outputs_from_the_defaults()
+    {
+        double[] Run(string id, int mode)
+        {
+            var tool = RenriRio.Wpf.MepTools.ToolCatalog.All.Single(t => t.Id == id);
+            var choices = (tool.Choices ?? []).ToDictionary(c => c.Key, c => c.Key == "mode" ? mode : 0);
+            return tool.Calculate(tool.Fields.ToDictionary(f => f.Key, f => f.Default), choices).Outputs.Select(o => Math.Round(o.Value, 3)).ToArray();
+        }
+
+        // 150 direct, +5 material waste, +10 % overhead = 170.5, then 15 % markup or 15 % margin.
+        Assert.Equal([150, 155, 15.5, 196.075, 15, 13.043], Run("rate", 0));
+        Assert.Equal(200.588, Run("rate", 1)[3]);
+        // 100 units at 5 units per crew-hour with 4 workers, 8 h days and 25 per worker-hour.
+        Assert.Equal([20, 80, 2.5, 20, 2000, 5], Run("labor", 0));
+    }
+
+    // Job 37: Export building BOQs (ExportBuildingBoqsToAsync → BuildingBoqExporter.ExportAsync) writes a
+    // priced copy of each source workbook and leaves the source as it was.
+    [Fact]
+    public async Task Building_boq_export_writes_a_priced_copy_and_leaves_the_source_untouched()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            var source = Path.Combine(root, "Tower A Mechanical.xlsx");
+            using (var book = new NPOI.XSSF.UserModel.XSSFWorkbook())
+            {
+                var sheet = book.CreateSheet("BOQ");
+                string[] header = ["No", "Description", "Unit", "Qty", "Rate", "Amount"];
+                var row = sheet.CreateRow(0); for (var c = 0; c < header.Length; c++) row.CreateCell(c).SetCellValue(header[c]);
+                var line = sheet.CreateRow(1); line.CreateCell(0).SetCellValue("1"); line.CreateCell(1).SetCellValue("Pipe 50 mm"); line.CreateCell(2).SetCellValue("m"); line.CreateCell(3).SetCellValue(10);
+                using var stream = File.Create(source); book.Write(stream);
+            }
+            var before = File.ReadAllBytes(source);
+            var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, MaterialSupplyRate = 100,
+                SourceOccurrences = [new(source, Path.GetFileName(source), "BOQ", 2, 10, "1", SourceQuantityColumn: 4, SourceRateColumn: 5, SourceAmountColumn: 6, SourceDiscipline: MepDiscipline.Mechanical)] };
+            var state = new ProjectState { MechanicalItems = [item] };
+
+            var files = await new RenriRio.Infrastructure.Export.BuildingBoqExporter(new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService()).ExportAsync(state, root);
+
+            var copy = Assert.Single(files);
+            Assert.Equal(before, File.ReadAllBytes(source));
+            using var written = new NPOI.XSSF.UserModel.XSSFWorkbook(copy);
+            var rate = written.GetSheet("BOQ").GetRow(1).GetCell(4);
+            Assert.Equal(NPOI.SS.UserModel.CellType.Formula, rate.CellType);
+            Assert.Equal((double)item.FinalUnitRate, rate.NumericCellValue, 3);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    static string Boq(string path, params string[] descriptions)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var book = new NPOI.XSSF.UserModel.XSSFWorkbook();
+        var sheet = book.CreateSheet("BOQ");
+        var header = sheet.CreateRow(0);
+        string[] titles = ["Item", "Description", "Unit", "Qty", "Rate", "Amount"];
+        for (var c = 0; c < titles.Length; c++) header.CreateCell(c).SetCellValue(titles[c]);
+        for (var r = 0; r < descriptions.Length; r++)
+        {
+            var row = sheet.CreateRow(r + 1);
+            row.CreateCell(0).SetCellValue((r + 1).ToString()); row.CreateCell(1).SetCellValue(descriptions[r]); row.CreateCell(2).SetCellValue("m"); row.CreateCell(3).SetCellValue(10);
+        }
+        using var stream = File.Create(path);
+        book.Write(stream);
+        return path;
+    }
+
+    // Job 4: connecting a projects folder (ConnectProjectsFolderAsync → ConnectRootAsync, ScanRootAsync,
+    // UpdateFromDiscoveryAsync, then RegisterAsync for the offered folders) registers each project once.
+    [Fact]
+    public async Task Connecting_a_projects_folder_discovers_and_registers_each_project_once()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            Boq(Path.Combine(root, "Projects", "Palm Villas", "BOQ", "Mechanical BOQ.xlsx"), "Pipe 50 mm");
+            Boq(Path.Combine(root, "Projects", "Tower A", "BOQ", "Electrical BOQ.xlsx"), "Cable 4x16 mm2");
+            var projects = Path.Combine(root, "Projects");
+            var registry = new RenriRio.Infrastructure.Persistence.ProjectRegistryService(new RenriRio.Infrastructure.AppStorageOptions(Path.Combine(root, "App"), Path.Combine(root, "App", "db"), "", ""));
+            var discovery = new RenriRio.Infrastructure.Scanning.ProjectDiscoveryService();
+
+            await registry.ConnectRootAsync(projects);
+            await registry.ConnectRootAsync(projects + Path.DirectorySeparatorChar);
+            var result = await discovery.ScanRootAsync(projects, (await registry.LoadAsync()).Settings);
+            await registry.UpdateFromDiscoveryAsync(result);
+            await registry.RegisterAsync(result.Candidates);
+            await registry.RegisterAsync(result.Candidates);
+
+            var saved = await registry.LoadAsync();
+            Assert.Single(saved.Roots);
+            Assert.Equal(["Palm Villas", "Tower A"], saved.Projects.Select(p => p.DisplayName).Order());
+            await Assert.ThrowsAsync<DirectoryNotFoundException>(() => registry.ConnectRootAsync(Path.Combine(root, "missing")));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    // Job 9: BOQ files dropped from two folders (ImportSourcePathsAsync → DropSourceDiscovery.ScanAsync)
+    // are scanned once under their common folder; a dropped file that is not a workbook is refused.
+    [Fact]
+    public async Task Dropped_boq_files_are_scanned_under_their_common_folder()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            var mechanical = Boq(Path.Combine(root, "Tower A", "Mechanical BOQ.xlsx"), "Pipe 50 mm");
+            var electrical = Boq(Path.Combine(root, "Tower B", "Electrical BOQ.xlsx"), "Cable 4x16 mm2");
+
+            var scan = await RenriRio.Infrastructure.Packaging.DropSourceDiscovery.ScanAsync([mechanical, electrical, Path.Combine(root, "Tower A")], CancellationToken.None);
+
+            Assert.Equal(root, scan.RootFolder);
+            Assert.Equal([Path.Combine("Tower A", "Mechanical BOQ.xlsx"), Path.Combine("Tower B", "Electrical BOQ.xlsx")], scan.Candidates.Select(c => c.File.RelativePath).Order());
+            File.WriteAllText(Path.Combine(root, "notes.txt"), "not a BOQ");
+            await Assert.ThrowsAsync<InvalidDataException>(() => RenriRio.Infrastructure.Packaging.DropSourceDiscovery.ScanAsync([Path.Combine(root, "notes.txt")], CancellationToken.None));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    sealed class NoScanStore : RenriRio.Core.Abstractions.IProjectRepository
+    {
+        public Task InitializeAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task SaveScanAsync(PackageScanResult result, CancellationToken cancellationToken = default) => Task.CompletedTask;
+    }
+
+    // Job 7: Scan a project folder and import its BOQs (ExecuteConfiguredImportAsync → ScanPackageUseCase,
+    // then PackageImportService.ExtractAsync into the staged project) puts each row in its discipline.
+    [Fact]
+    public async Task Project_folder_import_puts_mechanical_and_electrical_rows_in_their_breakdowns()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            Boq(Path.Combine(root, "Tender", "Mechanical BOQ.xlsx"), "Supply and install UPVC drainage pipe dia 110 mm", "Supply and install chilled water pipe 50 mm");
+            Boq(Path.Combine(root, "Tender", "Electrical BOQ.xlsx"), "Supply and install XLPE copper cable 4x16 mm2");
+            var workbooks = new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService();
+            var scan = await new ScanPackageUseCase(new RenriRio.Infrastructure.Scanning.FileSystemPackageFileEnumerator(), workbooks, new NoScanStore(),
+                new RenriRio.Core.Classification.BoqClassificationEngine(), new ProjectNameDetector())
+                .ExecuteAsync(new PackageScanRequest(root, PackageMode.FullTender, new PackageScanOptions(20000, 50000, 262144000L, 250, 128, 60000)));
+            var state = new ProjectState();
+
+            await new RenriRio.Infrastructure.Packaging.PackageImportService(workbooks, RenriRio.Infrastructure.Data.EmbeddedReferenceCatalog.LoadTaxonomy())
+                .ExtractAsync(state, scan, root, PackageMode.FullTender, TenderMode.UnitPrice, null, false, CancellationToken.None);
+
+            Assert.Equal(2, state.MechanicalItems.Count);
+            Assert.Contains("XLPE", Assert.Single(state.ElectricalItems).Description);
+            Assert.All(state.MechanicalItems, i => Assert.Equal(10m, i.Quantity));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    // Job 24: Quantity Survey edits (QuantitySurveyViewModel → QuantitySurveyEditSession): a manual row is
+    // added, a source row hidden, and undo/redo step through both.
+    [Fact]
+    public void Quantity_survey_edits_add_and_hide_rows_and_undo_and_redo_them()
+    {
+        var batch = Guid.NewGuid();
+        var valve = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Gate valve DN50", Unit = "No", Quantity = 2, SourceFile = "/p/mech.xlsx", SourceRelativePath = "mech.xlsx", SourceSheet = "BOQ", SourceRow = 5,
+            SourceOccurrences = [new SourceOccurrence("/p/mech.xlsx", "mech.xlsx", "BOQ", 5, 2, "1.1", batch, OriginalDescription: "Gate valve DN50", OriginalUnit: "No")] };
+        var source = QuantitySurveyProjection.Create([valve]);
+        var package = Assert.Single(source);
+        var sourceRow = Assert.Single(package.Rows);
+        var edits = new QuantitySurveyEditSession();
+        string[] Rows() => edits.Apply(source).SelectMany(p => p.Rows).Select(r => r.Description).ToArray();
+
+        edits.AddItem(package, MepDiscipline.Mechanical, "1.2", " Strainer DN50 ", "No", 1, ["Valves", " "]);
+        Assert.Equal(1, edits.RemoveKeys([new QsItemKey(sourceRow.PackageId, sourceRow.Id)], source));
+        Assert.Equal(["Strainer DN50"], Rows());
+
+        Assert.True(edits.Undo());
+        Assert.Equal(["Gate valve DN50", "Strainer DN50"], Rows());
+        Assert.True(edits.Redo());
+        Assert.Equal(["Strainer DN50"], Rows());
+        Assert.Throws<ArgumentOutOfRangeException>(() => edits.AddItem(package, MepDiscipline.Mechanical, "1.3", "Drain", "No", -1, []));
+    }
+
+    // Job 28: installing a local engine pack (CostDatabaseControl LocalEngines → LocalModelManager.InstallPackAsync)
+    // copies a verified pack into the engine's Models folder and refuses a tampered pack or a program file.
+    [Fact]
+    public async Task Local_engine_pack_is_installed_only_when_it_matches_its_manifest()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            string Pack(string name, string file, string content, string? hash = null)
+            {
+                var folder = Path.Combine(root, name);
+                Directory.CreateDirectory(Path.Combine(folder, Path.GetDirectoryName(file)!));
+                File.WriteAllText(Path.Combine(folder, file), content);
+                hash ??= Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(content)));
+                File.WriteAllText(Path.Combine(folder, "manifest.json"), System.Text.Json.JsonSerializer.Serialize(new { files = new[] { new { path = file, sha256 = hash } } }));
+                return folder;
+            }
+            var manager = new RenriRio.Infrastructure.Import.LocalModelManager(Path.Combine(root, "App"));
+            const string model = "official_models/PP-OCRv5_mobile_det/inference.yml";
+
+            await manager.InstallPackAsync(Pack("good", model, "det: v5"), null, CancellationToken.None);
+            Assert.Equal("det: v5", File.ReadAllText(Path.Combine(manager.Root, "Models", model)));
+
+            await Assert.ThrowsAsync<InvalidDataException>(() => manager.InstallPackAsync(Pack("tampered", model, "det: v6", new string('0', 64)), null, CancellationToken.None));
+            await Assert.ThrowsAsync<InvalidDataException>(() => manager.InstallPackAsync(Pack("program", "official_models/run.exe", "MZ"), null, CancellationToken.None));
+            Assert.Equal("det: v5", File.ReadAllText(Path.Combine(manager.Root, "Models", model)));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    // Job 3: sign out and deactivate this device (App.SignOutAndRestartAsync, DeactivateDeviceAndRestartAsync)
+    // refuse when no account is signed in. (Saving the profile reads the WPF App type, so it cannot run here.)
+    [Fact]
+    public async Task Account_actions_refuse_without_a_signed_in_session()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            using var sessions = new RenriRio.Wpf.Authentication.AuthenticationSessionCoordinator(
+                RenriRio.Wpf.Authentication.CustomerProductionComposition.Current.CreateAuthenticationClient(),
+                new RenriRio.Wpf.Authentication.DpapiRefreshCredentialStore(Path.Combine(root, "refresh-session.v1.bin"), RenriRio.Wpf.Authentication.CustomerProductionDesktopConfiguration.EnvironmentId));
+
+            foreach (var action in new Func<Task>[] { () => sessions.LogoutAsync(), () => sessions.DeactivateCurrentDeviceAsync() })
+                Assert.Equal("session_invalid", (await Assert.ThrowsAsync<RenriRio.Wpf.Authentication.AuthenticationUiException>(action)).PublicCode);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    // Job 14 (reorder): dropping a row before another in the breakdown (OrderDrop → MoveBreakdownPresentation →
+    // BreakdownManualOrdering.Move) saves the order the grid then shows; dropping a row on itself changes nothing.
+    [Fact]
+    public void Reordering_a_row_before_another_is_kept_in_the_shown_breakdown()
+    {
+        var state = new ProjectState { MechanicalItems = new[] { "Pipe 50 mm", "Pipe 80 mm", "Pipe 100 mm" }.Select(d => new BoqItem { Discipline = MepDiscipline.Mechanical, Description = d, Unit = "m", Quantity = 10 }).ToList() };
+        IReadOnlyList<TenderFamilyGroup> Shown() => BreakdownManualOrdering.Apply(BreakdownPackagePresentation.PricingFamilies(CanonicalBreakdownOrganization.Bind(state, MepDiscipline.Mechanical, state.MechanicalItems), state), state);
+        var family = Shown().First(f => f.Items.Count > 1);
+        var (first, last) = (family.Items[0], family.Items[^1]);
+
+        var change = BreakdownManualOrdering.Move(state, Shown(), MepDiscipline.Mechanical, family.Key, last.Id, family.Key, first.Id, false);
+        state.BreakdownPresentation = change.After;
+
+        var moved = Shown().Single(f => f.Key == family.Key).Items;
+        Assert.Equal(last.Id, moved[0].Id);
+        Assert.Equal(first.Id, moved[1].Id);
+        var unchanged = BreakdownManualOrdering.Move(state, Shown(), MepDiscipline.Mechanical, family.Key, first.Id, family.Key, first.Id, true);
+        Assert.Same(unchanged.Before, unchanged.After);
+    }
 }
