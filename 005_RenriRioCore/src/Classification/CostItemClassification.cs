@@ -1,6 +1,6 @@
 namespace RenriRio.Core.Classification;
 
-public enum MepRelevance { ConfirmedMep, ConfirmedNonMep, Ambiguous, ExcludedNonMep, PotentialNeedsReview }
+public enum MepRelevance { ConfirmedMep, ConfirmedNonMep, Ambiguous }
 /// <summary>
 /// Levels run from 1 upward, from Workbook to Item.
 /// </summary>

@@ -8,5 +8,5 @@ public sealed record FinalMepDisciplineDecision(MepDiscipline FinalDiscipline,st
     /// Mechanical and electrical count as confirmed, and NonMep, asbestos, nonconforming and
     /// unresolved count as excluded. Every other discipline needs review.
     /// </summary>
-    public MepRelevance Relevance=>IsResolved?MepRelevance.ConfirmedMep:(FinalDiscipline is MepDiscipline.Other or MepDiscipline.ExcludedAsbestos or MepDiscipline.Nonconforming or MepDiscipline.Unresolved)?MepRelevance.ExcludedNonMep:MepRelevance.PotentialNeedsReview;
+    public MepRelevance Relevance=>IsResolved?MepRelevance.ConfirmedMep:(FinalDiscipline is MepDiscipline.Other or MepDiscipline.ExcludedAsbestos or MepDiscipline.Nonconforming or MepDiscipline.Unresolved)?MepRelevance.ConfirmedNonMep:MepRelevance.Ambiguous;
 }
