@@ -43,4 +43,11 @@ public sealed class JoinTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public void Price_list_ocr_is_open_to_the_material_price_list_import_the_cost_database_runs_and_closed_to_other_purposes()
+    {
+        RenriRio.Infrastructure.Import.PriceListOcrAccessGuard.Demand(DocumentIngestionPurpose.MaterialPriceList);
+        Assert.Throws<UnauthorizedAccessException>(() => RenriRio.Infrastructure.Import.PriceListOcrAccessGuard.Demand(DocumentIngestionPurpose.MechanicalBoq));
+    }
 }

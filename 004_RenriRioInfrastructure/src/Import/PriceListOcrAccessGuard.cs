@@ -12,7 +12,7 @@ public static class PriceListOcrAccessGuard
     {
         // Only these four purposes may run extraction. Any other value, including one added later,
         // is refused.
-        var allowed = purpose is DocumentIngestionPurpose.PricingExtraction
+        var allowed = purpose is DocumentIngestionPurpose.MaterialPriceList
             or DocumentIngestionPurpose.GraphicClassificationExport
             or DocumentIngestionPurpose.GraphicClassificationVerification
             or DocumentIngestionPurpose.GraphicFindingCommentMirror;
