@@ -200,7 +200,7 @@ public sealed partial class QuotationCenterControl : UserControl
         if (_connectEmailAction is null) return;
         // An expired or failed account, or any recorded failure message, switches the label to
         // Reconnect, but only when not connected; the connected and connecting states come first.
-        var failed = _mailAccount?.Status is EmailConnectionStatus.Failed or EmailConnectionStatus.Expired || _mailConnectionFailure.Length > 0;
+        var failed = _mailAccount?.Status is EmailConnectionStatus.Failed or EmailConnectionStatus.NeedsReconnect || _mailConnectionFailure.Length > 0;
         _connectEmailLabel.Text = _mailConnecting
             ? Lq("Connecting…", "جارٍ الربط…")
             : _microsoftConnected

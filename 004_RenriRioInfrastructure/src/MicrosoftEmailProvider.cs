@@ -17,7 +17,7 @@ public sealed class MicrosoftEmailProvider:IEmailProvider,IDisposable,IMicrosoft
    if(account is null) return new(Kind,EmailConnectionStatus.Disconnected,saved?.HomeAccountId??"",saved?.EmailAddress??"",saved?.DisplayName??"",saved?.IsDefaultSender??false,saved?.ConnectedAtUtc);
    // The silent token request acts as a probe. If MSAL needs UI, the status is ReconnectRequired
    // rather than an error.
-   try { await application.AcquireTokenSilent(Scopes,account).ExecuteAsync(cancellationToken).ConfigureAwait(false); } catch(MsalUiRequiredException) { return new(Kind,EmailConnectionStatus.ReconnectRequired,account.HomeAccountId.Identifier,account.Username??saved?.EmailAddress??"",saved?.DisplayName??"",saved?.IsDefaultSender??false,saved?.ConnectedAtUtc,"The Microsoft account needs to be reconnected before sending."); }
+   try { await application.AcquireTokenSilent(Scopes,account).ExecuteAsync(cancellationToken).ConfigureAwait(false); } catch(MsalUiRequiredException) { return new(Kind,EmailConnectionStatus.NeedsReconnect,account.HomeAccountId.Identifier,account.Username??saved?.EmailAddress??"",saved?.DisplayName??"",saved?.IsDefaultSender??false,saved?.ConnectedAtUtc,"The Microsoft account needs to be reconnected before sending."); }
    // With no saved snapshot, the connected account is reported as the default sender and as
    // connected now.
    var email=account.Username??saved?.EmailAddress??""; return new(Kind,EmailConnectionStatus.Connected,account.HomeAccountId.Identifier,email,saved?.DisplayName??email,saved?.IsDefaultSender??true,saved?.ConnectedAtUtc??DateTimeOffset.UtcNow);

@@ -132,7 +132,7 @@ internal static class CommercialNativeTableReader
     values["__ExtractionMethod"]="Native PDF price-anchored table";
     values["__ExtractionProvider"]=page.Provider;
     values["__ExtractionConfidence"]="0.92";
-    values["__ExtractionStatus"]=DocumentExtractionConfidence.HighConfidenceNative.ToString();
+    values["__ExtractionStatus"]=DocumentExtractionConfidence.High.ToString();
     rows.Add(new CostImportPreviewRow(rows.Count+1,values,null));
    }
    if(rows.Count>0) return rows;

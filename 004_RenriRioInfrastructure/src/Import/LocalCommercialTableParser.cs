@@ -85,7 +85,7 @@ internal static class LocalCommercialTableParser {
             var box=new DocumentBoundingBox(left,top,line.Max(w=>w.Bounds.Left+w.Bounds.Width)-left,line.Max(w=>w.Bounds.Top+w.Bounds.Height)-top);
             fields["__RawSourceText"]=text;fields["__OriginalDescription"]=desc;fields["__OriginalRateText"]=rate;fields["__WorkbookHash"]=hash;fields["__SourcePage"]=page.PageNumber.ToString(CultureInfo.InvariantCulture);
             fields["__SourceBounds"]=box.ToString();fields["__RenderedPage"]=page.RenderedPagePath;fields["__SourceLocation"]=$"Page {page.PageNumber} · OCR bounds {box}";
-            fields["__ExtractionProvider"]=provider;fields["__ExtractionMethod"]="LOCAL MODEL + OCR corroboration";fields["__ExtractionConfidence"]="0.70";fields["__ExtractionStatus"]=DocumentExtractionConfidence.MediumNeedsReview.ToString();
+            fields["__ExtractionProvider"]=provider;fields["__ExtractionMethod"]="LOCAL MODEL + OCR corroboration";fields["__ExtractionConfidence"]="0.70";fields["__ExtractionStatus"]=DocumentExtractionConfidence.NeedsReview.ToString();
             // The row id holds only the page number and the line top to one decimal, so two rows
             // grounded on the same line share an id.
             fields["__RowId"]=$"P{page.PageNumber}-Y{top:0.0}";fields["__ParserVersion"]="commercial-2026.09-v1";fields["__SourceWidth"]=page.Width.ToString(CultureInfo.InvariantCulture);fields["__SourceHeight"]=page.Height.ToString(CultureInfo.InvariantCulture);
