@@ -43,10 +43,11 @@ public sealed partial class MainViewModel
         _electricalTotal = ElectricalItems.Where(item => item.ScopePackageIncludedInExport).Sum(item => item.FinalAmount);
     }
 
-    /// <summary>Recomputes the totals and tells the views that every summary figure may have moved.</summary>
+    /// <summary>Recomputes the totals, brings the Import page's session up to the project's workbooks and tells the views that every summary figure may have moved.</summary>
     private void RaiseSummary()
     {
         RecalculateBreakdownTotals();
+        RefreshImportSession();
         foreach (var name in SummaryProperties) OnPropertyChanged(name);
         RaiseCommandStates();
     }
