@@ -60,6 +60,16 @@ public sealed class QuantitySurveyControl : UserControl
 
         var worksheet = new DockPanel();
         var columns = new QsWorksheetHeader();
+        columns.SelectAllRequested += () => _rows.SelectAll();
+        columns.ColumnChosen += column => columns.MarkActiveColumn(column >= 0 ? column : null);
+        columns.FilterRequested += (column, anchor) =>
+        {
+            // The column's filter text, applied on Enter; an empty text clears it.
+            var text = new TextBox { Width = 200, Text = _model?.ColumnFilter(column) ?? "" };
+            var popup = new Popup { PlacementTarget = anchor, StaysOpen = false, Child = text, IsOpen = true };
+            text.KeyDown += (_, e) => { if (e.Key != Key.Enter) return; _model?.SetColumnFilter(column, text.Text); popup.IsOpen = false; };
+            text.Focus();
+        };
         DockPanel.SetDock(columns, Dock.Top);
         worksheet.Children.Add(columns);
         var footer = Text(nameof(QuantitySurveyViewModel.Footer), 12, FontWeights.Normal);
