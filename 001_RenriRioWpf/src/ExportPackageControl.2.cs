@@ -41,7 +41,7 @@ public partial class ExportPackageControl : System.Windows.Controls.UserControl
             _refreshTimer.Stop();
             await RefreshFromProjectAsync();
         };
-        // Set only after InitializeComponent and the folder buttons exist. Handlers that touch
+        // Set only after InitializeLayout and the folder buttons exist. Handlers that touch
         // named elements check this flag first.
         _initialized = true;
         InitializePackageTools();
