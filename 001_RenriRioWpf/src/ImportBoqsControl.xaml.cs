@@ -153,6 +153,8 @@ namespace RenriRio.Wpf
             ReviewRouteText.Text = arabic ? "إرسال البنود غير المؤكدة للمراجعة" : "Send uncertain items to Review";
             ScanButtonText.Text = arabic ? "فحص وتصنيف" : "Scan & Classify";
             EditSetupText.Text = arabic ? "تعديل الإعداد" : "Edit setup";
+            MechanicalBoqsButton.Content = arabic ? "مقايسات الميكانيكا" : "Mechanical BOQs"; ElectricalBoqsButton.Content = arabic ? "مقايسات الكهرباء" : "Electrical BOQs";
+            BringMechanicalButton.Content = arabic ? "جلب بنود الميكانيكا" : "Bring Mechanical items"; BringElectricalButton.Content = arabic ? "جلب بنود الكهرباء" : "Bring Electrical items";
             AllTabText.Text = arabic ? "كل الملفات" : "All Workbooks";
             MechanicalTabText.Text = arabic ? "ميكانيكا" : "Mechanical";
             ElectricalTabText.Text = arabic ? "كهرباء" : "Electrical";

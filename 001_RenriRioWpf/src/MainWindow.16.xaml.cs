@@ -610,7 +610,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Builds the import page. The BOQ import control and the workspace grid share one cell, and
-    /// the workspace is added second, so it draws over the control wherever both are visible.
+    /// the workspace is added second, so it would draw over the control: it starts collapsed, as
+    /// nothing sets its texts or fills its trace grid, whose background would hide the control.
     /// </summary>
     private UIElement BuildImportPage()
     {
@@ -625,14 +626,14 @@ public partial class MainWindow : Window
         AutomationSystemsLabel = new TextBlock();
         EditAutomationSetupText = new TextBlock();
         ChooseProjectFolderButtonText = new TextBlock();
-        ChooseProjectFolderButton = new Button { Content = ChooseProjectFolderButtonText };
+        ChooseProjectFolderButton = new Button { Content = ChooseProjectFolderButtonText, Command = _viewModel.ExecuteConfiguredImportCommand };
         ImportProjectFolderText = new TextBlock();
         // With AutoGenerateColumns off, the trace grid shows no columns unless they are added in
         // code.
         ImportTraceGrid = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true };
         ShowReviewQueueText = new TextBlock();
 
-        ImportWorkspace = new Grid();
+        ImportWorkspace = new Grid { Visibility = Visibility.Collapsed };
         // Rows 0 to 2 and row 4 size to their content. Row 3, the trace grid, takes the remaining
         // height.
         ImportWorkspace.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -650,7 +651,7 @@ public partial class MainWindow : Window
                 AutomationScopeLabel,
                 AutomationStagesLabel,
                 AutomationSystemsLabel,
-                EditAutomationSetupText),
+                new Button { Content = EditAutomationSetupText, Command = _viewModel.EditAutomationSetupCommand }),
             1,
             0);
         Place(ImportWorkspace, Stack(Orientation.Horizontal, ChooseProjectFolderButton, ImportProjectFolderText), 2, 0);
