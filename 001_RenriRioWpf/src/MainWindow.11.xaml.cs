@@ -83,6 +83,8 @@ public partial class MainWindow : Window
             grid.Columns.Add(new DataGridTextColumn { Header = "Linked rate", Binding = new Binding("FinalRate") { StringFormat = "N2" }, Width = 105 });
             grid.Columns.Add(new DataGridTextColumn { Header = "Linked amount", Binding = new Binding("Amount") { StringFormat = "N2" }, Width = 115 });
             grid.Columns.Add(new DataGridTextColumn { Header = "Source section", Binding = new Binding("Section"), Width = 170 });
+            AddKnowledgeColumn(grid, nameof(ImportedRow.Item));
+            AddCostColumn(grid, nameof(ImportedRow.Item));
             // Double-clicking opens the drawer for the underlying priced item. The imported row is
             // only a read-only view of it.
             grid.MouseDoubleClick += (_, _) =>
