@@ -931,7 +931,7 @@ public partial class MainWindow : Window
         FooterStatusText = new TextBlock();
         FooterProgressText = new TextBlock();
         FooterCancelButton = new Button();
-        SharedOperationCard = new OperationProgressCard();
+        SharedOperationCard = new OperationProgressCard(OperationDetails_Click, DismissOperationCard_Click);
 
         var footerLayout = new Grid();
         AddInColumns(footerLayout, FooterStatusDot, FooterStatusText, FooterProgressText, FooterCancelButton, SharedOperationCard);
@@ -947,7 +947,9 @@ public partial class MainWindow : Window
     {
         RailChrome = new Border();
         SidebarJoinMask = new Border();
-        SidebarQuickDropLogo = new RalviNoBrandLogo();
+        SidebarQuickDropLogo = new RalviNoBrandLogo { Focusable = true };
+        SidebarQuickDropLogo.MouseDown += QuickDropLogo_MouseDown;
+        SidebarQuickDropLogo.KeyDown += QuickDropLogo_KeyDown;
         // Rail buttons and the sliding-menu buttons below both use SidebarNav_Click, so the
         // handler has to map either button of a pair to the same tab.
         HomeRailNav = NavigationButton(AppPage.Home);
