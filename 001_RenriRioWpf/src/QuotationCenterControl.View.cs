@@ -10,7 +10,7 @@ namespace RenriRio.Wpf;
 /// The control's element tree, built in code in place of its markup: header, metrics and the
 /// RFQ, quotation, comparison, vendor and history tabs with the named elements the other pieces
 /// use. The procurement workspace later hides rows 0 and 1 and re-homes most of these elements
-/// into its stages.
+/// into its stages, so the RFQ and vendor actions sit in their tabs' bars, which stay reachable.
 /// </summary>
 public sealed partial class QuotationCenterControl
 {
@@ -25,11 +25,7 @@ public sealed partial class QuotationCenterControl
         var headerActions = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right };
         DockPanel.SetDock(headerActions, Dock.Right);
         header.Children.Add(headerActions);
-        CreateRfqButton = HeaderButton(CreateRfqButtonText = new TextBlock(), OnCreateScopeAndRfq, headerActions);
         ImportQuoteButton = HeaderButton(ImportQuoteButtonText = new TextBlock(), ImportQuotation_Click, headerActions);
-        ClearRfqSelectionButton = HeaderButton(ClearRfqSelectionButtonText = new TextBlock(), ClearRfqSelection_Click, headerActions);
-        OpenRfqExportFolderButton = HeaderButton(OpenRfqExportFolderButtonText = new TextBlock(), OpenRfqExportFolder_Click, headerActions);
-        OpenVendorExportFolderButton = HeaderButton(OpenVendorExportFolderButtonText = new TextBlock(), OpenVendorExportFolder_Click, headerActions);
         var titles = new StackPanel();
         titles.Children.Add(GreetingText = new TextBlock { FontSize = 11 });
         titles.Children.Add(TitleText = new TextBlock { FontSize = 24, FontWeight = FontWeights.SemiBold });
@@ -56,12 +52,15 @@ public sealed partial class QuotationCenterControl
         DisciplineSelector = Choices(("Mechanical", "Mechanical"), ("Electrical", "Electrical"));
         DisciplineSelector.SelectionChanged += RfqFilter_Changed;
         PackageBox = new TextBox { MinWidth = 160 };
-        CurrencySelector = new ComboBox { SelectedIndex = 0 };
-        foreach (var code in new[] { "EGP", "SAR", "AED", "KWD", "USD", "EUR" }) CurrencySelector.Items.Add(new ComboBoxItem { Content = code });
-        CurrencySelector.SelectedIndex = 0;
+        CurrencySelector = new ComboBox();
+        // The project's currencies, the project's own chosen.
+        foreach (var option in _viewModel.CurrencyOptions) CurrencySelector.Items.Add(new ComboBoxItem { Content = option.Code, IsSelected = option.Code == _viewModel.ProjectCurrency });
         DueDatePicker = new DatePicker();
         RevisionButton = Click(new Button(), CreateRevision_Click);
         foreach (var element in new FrameworkElement[] { DisciplineSelector, PackageBox, CurrencySelector, DueDatePicker, RevisionButton }) { element.Margin = new Thickness(0, 0, 8, 8); rfqBar.Children.Add(element); }
+        CreateRfqButton = HeaderButton(CreateRfqButtonText = new TextBlock(), OnCreateScopeAndRfq, rfqBar);
+        ClearRfqSelectionButton = HeaderButton(ClearRfqSelectionButtonText = new TextBlock(), ClearRfqSelection_Click, rfqBar);
+        OpenRfqExportFolderButton = HeaderButton(OpenRfqExportFolderButtonText = new TextBlock(), OpenRfqExportFolder_Click, rfqBar);
         RfqsGrid = Grid(RfqsGrid_SelectionChanged, "Reference", "Revision", "Discipline", "Package", "Items.Count", "Status", "DueDate");
         RfqReviewTitle = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 6) };
         var review = new WrapPanel();
@@ -110,7 +109,9 @@ public sealed partial class QuotationCenterControl
         foreach (var box in new[] { VendorPackageFilter, VendorCountryFilter, VendorBrandFilter }) box.TextChanged += VendorFilter_Changed;
         NewVendorButton = Click(new Button(), NewVendor_Click);
         ExportVendorListButton = Click(new Button(), ExportVendorList_Click);
-        foreach (var element in new FrameworkElement[] { VendorDisciplineFilter, VendorPackageFilter, VendorCountryFilter, VendorBrandFilter, VendorStatusFilter, NewVendorButton, ExportVendorListButton }) { element.Margin = new Thickness(0, 0, 8, 8); vendorFilters.Children.Add(element); }
+        foreach (var element in new FrameworkElement[] { VendorDisciplineFilter, VendorPackageFilter, VendorCountryFilter, VendorBrandFilter, VendorStatusFilter, NewVendorButton, ExportVendorListButton,
+            Buttonq("Vendors List", "قائمة الموردين", () => _viewModel.ExportVendorsCommand.Execute(null)) }) { element.Margin = new Thickness(0, 0, 8, 8); vendorFilters.Children.Add(element); }
+        OpenVendorExportFolderButton = HeaderButton(OpenVendorExportFolderButtonText = new TextBlock(), OpenVendorExportFolder_Click, vendorFilters);
         VendorsGrid = Grid(VendorsGrid_SelectionChanged, "VendorCode", "SupplierName", "Discipline", "PackageScope", "Brands", "ContactPerson", "Country", "IsActive");
         VendorsGrid.SelectionMode = DataGridSelectionMode.Extended;
         VendorEditorTitle = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 6) };
