@@ -14,8 +14,9 @@ namespace RenriRio.Wpf;
 
 /// <summary>
 /// The Quantity Survey page: the QS worksheet of the imported packages (mechanical, electrical
-/// and the source views), its search, undo and focus mode, and the export setup that generates the
-/// quantity survey workbooks. Everything it shows is bound to a QuantitySurveyViewModel.
+/// and the source views) with its item ticks, its search, manual rows, undo and focus mode, and the
+/// export setup that generates the quantity survey workbooks (all packages or the ticked items).
+/// Everything it shows is bound to a QuantitySurveyViewModel.
 /// </summary>
 public sealed class QuantitySurveyControl : UserControl
 {
@@ -35,6 +36,15 @@ public sealed class QuantitySurveyControl : UserControl
     {
         Background = new SolidColorBrush(Color.FromRgb(239, 246, 255));
         SetBinding(FlowDirectionProperty, new Binding(nameof(QuantitySurveyViewModel.Direction)));
+        // Column A of the header: the item tick, which item rows carry (headers have no source).
+        var tick = new FrameworkElementFactory(typeof(CheckBox));
+        var tickStyle = new Style(typeof(CheckBox), Application.Current?.TryFindResource("QsItemCheck") as Style);
+        var noSource = new DataTrigger { Binding = new Binding(nameof(QuantitySurveyDisplayRow.Source)), Value = null };
+        noSource.Setters.Add(new Setter(VisibilityProperty, Visibility.Hidden));
+        tickStyle.Triggers.Add(noSource);
+        tick.SetValue(StyleProperty, tickStyle);
+        tick.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(QuantitySurveyDisplayRow.ItemSelected)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        _rows.Columns.Add(new DataGridTemplateColumn { Width = new DataGridLength(38), CellTemplate = new DataTemplate { VisualTree = tick } });
         foreach (var (path, width) in new[] { ("Code", new DataGridLength(110)), ("Text", new DataGridLength(1, DataGridLengthUnitType.Star)), ("Unit", new DataGridLength(82)), ("Quantity", new DataGridLength(118)), ("Location", new DataGridLength(182)) })
             _rows.Columns.Add(new DataGridTextColumn { Binding = new Binding(path) { StringFormat = path == "Quantity" ? "N2" : null }, Width = width });
         _rows.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(QuantitySurveyViewModel.Rows)));
@@ -54,13 +64,14 @@ public sealed class QuantitySurveyControl : UserControl
         search.SetBinding(TextBox.TextProperty, new Binding(nameof(QuantitySurveyViewModel.Search)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
         search.SetBinding(ToolTipProperty, new Binding(nameof(QuantitySurveyViewModel.SearchLabel)));
         tools.Children.Add(search);
+        tools.Children.Add(Action(nameof(QuantitySurveyViewModel.AddLabel), () => AddManual()));
         tools.Children.Add(Action(nameof(QuantitySurveyViewModel.UndoLabel), () => _model?.Undo()));
         tools.Children.Add(Action(nameof(QuantitySurveyViewModel.RemoveLabel), () => RemoveSelected()));
         tools.Children.Add(Action(nameof(QuantitySurveyViewModel.FocusLabel), () => _model?.ToggleFocusMode()));
 
         var worksheet = new DockPanel();
         var columns = new QsWorksheetHeader();
-        columns.SelectAllRequested += () => _rows.SelectAll();
+        columns.SelectAllRequested += () => _model?.SelectItems(_model.Rows.Where(row => row.Source is not null).Select(row => row.Source!), _model.VisibleItemsChecked != true);
         columns.ColumnChosen += column => columns.MarkActiveColumn(column >= 0 ? column : null);
         columns.FilterRequested += (column, anchor) =>
         {
@@ -93,6 +104,9 @@ public sealed class QuantitySurveyControl : UserControl
         generate.SetBinding(IsEnabledProperty, new Binding(nameof(QuantitySurveyViewModel.CanGenerate)));
         if (Application.Current?.TryFindResource("PrimaryActionButton") is Style primary) generate.Style = primary;
         export.Children.Add(generate);
+        var exportSelected = Action(nameof(QuantitySurveyViewModel.ExportSelectedLabel), async () => await GenerateAsync(selectedItems: true));
+        exportSelected.SetBinding(IsEnabledProperty, new Binding(nameof(QuantitySurveyViewModel.CanExportSelected)));
+        export.Children.Add(exportSelected);
         export.Children.Add(Text(nameof(QuantitySurveyViewModel.Status), 12, FontWeights.Normal));
 
         var body = new Grid();
@@ -150,7 +164,29 @@ public sealed class QuantitySurveyControl : UserControl
 
     private int RemoveSelected() => _model?.Remove(_rows.SelectedItems.OfType<QuantitySurveyDisplayRow>().ToArray()) ?? 0;
 
-    private async Task GenerateAsync()
+    /// <summary>
+    /// The manual-row form under the pointer: code, description, unit and quantity, added to the
+    /// package and hierarchy ManualContext takes from the selected row.
+    /// </summary>
+    private void AddManual()
+    {
+        if (_model is not { } model) return;
+        var context = model.ManualContext(_rows.SelectedItems.OfType<QuantitySurveyDisplayRow>());
+        var fields = new[] { new TextBox(), new TextBox(), new TextBox(), new TextBox() };
+        var form = new StackPanel { Width = 260, Margin = new Thickness(10), DataContext = model };
+        foreach (var (label, field) in new[] { nameof(QuantitySurveyViewModel.CodeLabel), nameof(QuantitySurveyViewModel.ItemLabel), nameof(QuantitySurveyViewModel.UnitLabel), nameof(QuantitySurveyViewModel.QuantityLabel) }.Zip(fields))
+        { form.Children.Add(Text(label, 12, FontWeights.Normal)); form.Children.Add(field); }
+        var popup = new Popup { Placement = PlacementMode.MousePoint, StaysOpen = false, Child = new Border { Background = Brushes.White, BorderBrush = Brushes.LightSteelBlue, BorderThickness = new Thickness(1), Child = form } };
+        form.Children.Add(Action(nameof(QuantitySurveyViewModel.AddLabel), () =>
+        {
+            if (decimal.TryParse(fields[3].Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out var quantity)
+                && model.AddManual(new(context.PackageId, context.Discipline, fields[0].Text.Trim(), fields[1].Text.Trim(), fields[2].Text.Trim(), quantity, context.Hierarchy)))
+                popup.IsOpen = false;
+        }));
+        popup.IsOpen = true;
+    }
+
+    private async Task GenerateAsync(bool selectedItems = false)
     {
         if (_model is null) return;
         var model = _model;
@@ -159,7 +195,7 @@ public sealed class QuantitySurveyControl : UserControl
         if (string.IsNullOrWhiteSpace(destination)) return;
         string? output = null;
         var state = model.CaptureExport();
-        var packages = model.SelectedPackages();
+        var packages = selectedItems ? model.SelectedItemPackages() : model.SelectedPackages();
         await model.RunExportAsync(token => Task.Run(() => output = QuickDropOutput.ExportQuantitySurvey(state, packages, destination, false, model.Arabic, token), token));
         if (output is null) return;
         model.Status = model.L("Quantity survey generated: ", "تم إنشاء حصر الكميات: ") + output;
