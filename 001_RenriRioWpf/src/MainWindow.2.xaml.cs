@@ -238,12 +238,6 @@ public partial class MainWindow
 
     private void InitializeEngineeringWorkspace()
     {
-        _mechanicalScope = new ScopeWorkspaceControl(_viewModel, MepDiscipline.Mechanical, IsArabic);
-        _electricalScope = new ScopeWorkspaceControl(_viewModel, MepDiscipline.Electrical, IsArabic);
-        _mechanicalScope.OpenScopeRequested += OpenScopeDrawer;
-        _electricalScope.OpenScopeRequested += OpenScopeDrawer;
-        MechanicalScopeHost.Content = _mechanicalScope;
-        ElectricalScopeHost.Content = _electricalScope;
         MechanicalFactorBar = new(_viewModel, MepDiscipline.Mechanical, IsArabic);
         ElectricalFactorBar = new(_viewModel, MepDiscipline.Electrical, IsArabic);
         MechanicalFactorsHost.Content = MechanicalFactorBar;
@@ -287,14 +281,13 @@ public partial class MainWindow
 
     private void RefreshEngineeringWorkspaceHeaders()
     {
-        // This returns early until InitializeEngineeringWorkspace has finished, since the scope
-        // controls and factor bars it uses are created there.
+        // This returns early until InitializeEngineeringWorkspace has finished, since the factor
+        // bars it uses are created there.
         if (!_engineeringWorkspaceReady)
         {
             return;
         }
 
-        _mechanicalScope.SetLanguage(IsArabic); _electricalScope.SetLanguage(IsArabic);
         MechanicalFactorBar.SetLanguage(IsArabic); ElectricalFactorBar.SetLanguage(IsArabic);
         foreach (var workspace in new[] { (Tabs: MechanicalWorkspaceTabs, Discipline: MepDiscipline.Mechanical), (Tabs: ElectricalWorkspaceTabs, Discipline: MepDiscipline.Electrical) })
         {

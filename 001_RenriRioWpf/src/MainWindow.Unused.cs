@@ -358,4 +358,19 @@ public partial class MainWindow
             if (!rateWasFull) _viewModel.WorkspaceActionStatus = _viewModel.TenderChangeStatusText;
         };
     }
+
+    // From MainWindow.2.xaml.cs InitializeEngineeringWorkspace and RefreshEngineeringWorkspaceHeaders: the
+    // engineering version's content of each discipline's second tab, a scope add-on list (ScopeWorkspaceControl,
+    // which exists nowhere). ConfigureTenderWorkspace (.8) puts the tender version there, the pricing review
+    // (TenderAnalysisWorkspaceControl) that the tab's "Analysis" / "Pricing review" captions name.
+    private void InitializeEngineeringScopeTabs()
+    {
+        _mechanicalScope = new ScopeWorkspaceControl(_viewModel, MepDiscipline.Mechanical, IsArabic);
+        _electricalScope = new ScopeWorkspaceControl(_viewModel, MepDiscipline.Electrical, IsArabic);
+        _mechanicalScope.OpenScopeRequested += OpenScopeDrawer;
+        _electricalScope.OpenScopeRequested += OpenScopeDrawer;
+        MechanicalScopeHost.Content = _mechanicalScope;
+        ElectricalScopeHost.Content = _electricalScope;
+        _mechanicalScope.SetLanguage(IsArabic); _electricalScope.SetLanguage(IsArabic);
+    }
 }
