@@ -301,7 +301,11 @@ var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.T
     private void BuildFormulaBarAutocompleteVersion(Grid grid, TenderNumericColumn column, string property)
     {
         grid.SizeChanged += (_, _) => LayoutFormulaAutocomplete();
+            // The editor is focused through BeginInvoke after Loaded, so focus is taken once the
+            // element is in the visual tree. Alt+Enter opens autocomplete instead of committing.
             column.WorksheetEditorReady = (editor, item) => { SpreadsheetAction(() => BreakdownSpreadsheet.PrepareForEditing(item, property)); editor.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter && Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) { e.Handled = true; UpdateFormulaAutocomplete(); } }; editor.Loaded += (_, _) => Dispatcher.BeginInvoke(editor.Focus); };
+        // SyncFormula is deferred so it reads the grid's new current cell after the change has
+        // finished.
         _boq.CurrentCellChanged += (_, _) => { Dispatcher.BeginInvoke(SyncFormula); if (IsEditing) UpdateFormulaAutocomplete(); else FormulaAutocomplete.IsOpen = false; };
         _boq.SelectedCellsChanged += (_, e) => Dispatcher.BeginInvoke(() => { if (!IsEditing) SyncSelectionFromGrid(); });
         _boq.PreviewKeyDown += (_, e) =>
@@ -321,6 +325,9 @@ var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.T
 
     private async Task ConfirmDirectedCombineCrossPackageVersionAsync(BoqItem[] selectedItems)
     {
+  // The destination/pricing dialog is meaningful only for cross-package or
+  // genuinely differing pricing.  A valid same-package, same-part selection
+  // must not be rejected here; it falls through to the unified rule below.
   if(selectedItems.Length>=2&&(selectedItems.Any(i=>i.CrossPackageCombineSuggestion is not null)
    ||selectedItems.Select(PricingCombinationCompatibility.Description).Distinct().Take(2).Count()>1))
   {

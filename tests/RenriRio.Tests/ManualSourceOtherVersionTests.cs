@@ -4,10 +4,11 @@ using Xunit;
 
 namespace RenriRio.Tests;
 
+// Kept out: ManualSourceIndex searches and ManualAddService additions of another version: the add API
+// (ManualAddService, ManualSourceTargets, ManualAdditionRecord) and the all-token search this file
+// expects are not the program's (moved out of ManualSourceIndexTests).
 /// <summary>
-/// ManualSourceIndex searches and ManualAddService additions of another version: the add API
-/// (ManualAddService, ManualSourceTargets, ManualAdditionRecord) and the all-token search this file
-/// expects are not the program's (moved out of ManualSourceIndexTests).
+/// Tests for ManualSourceIndex lookups and for ManualAddService additions built on index keys.
 /// </summary>
 public sealed class ManualSourceOtherVersionTests
 {
