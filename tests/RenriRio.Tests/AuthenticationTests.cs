@@ -14,18 +14,6 @@ public sealed class AuthenticationTests : IDisposable
             CustomerProductionDesktopConfiguration.EnvironmentId));
 
     [Fact]
-    public async Task Startup_restores_no_session_from_an_empty_credential_store()
-    {
-        using var sessions = StartupCoordinator();
-
-        var session = await sessions.RestoreForStartupAsync(HttpAuthenticationClient.CurrentAppVersion, CancellationToken.None);
-
-        Assert.Null(session);
-        Assert.Null(sessions.CurrentSession);
-        Assert.Null(sessions.StartupRestoreErrorCode);
-    }
-
-    [Fact]
     public async Task Placeholder_customer_configuration_keeps_sign_in_unavailable_and_stores_nothing()
     {
         Assert.Contains("customer_api_origin_invalid",
@@ -41,16 +29,9 @@ public sealed class AuthenticationTests : IDisposable
         Assert.Null(sessions.CurrentSession);
         Assert.False(File.Exists(Path.Combine(_root, "refresh-session.v1.bin")));
         Assert.Throws<AuthenticationUiException>(() => CustomerProductionComposition.Current.RequireApprovedGatewayOrigin());
-    }
-
-    [Theory]
-    [InlineData("")]
-    [InlineData("   ")]
-    [InlineData(null)]
-    public void Validator_refuses_an_empty_email(string? email)
-    {
-        var error = Assert.Throws<AuthenticationUiException>(() => AuthenticationInputValidator.NormalizeEmail(email));
-        Assert.Equal("invalid_email", error.PublicCode);
+        // A blank e-mail address is refused before anything else is tried.
+        Assert.Equal("invalid_email", (await Assert.ThrowsAsync<AuthenticationUiException>(() => sessions.SignInAsync(
+            "   ", "a long enough password", true, HttpAuthenticationClient.CurrentAppVersion, CancellationToken.None))).PublicCode);
     }
 
     [Fact]

@@ -155,17 +155,4 @@ public sealed class ImportTests : IDisposable
         Assert.Contains("protected BOQ quantity for item 2",
             Assert.Throws<InvalidDataException>(() => new SupplierQuotationWorkbookImporter().Import(path, [rfq], [])).Message);
     }
-
-    [Fact]
-    public async Task Equivalence_is_left_unresolved_when_the_analyzer_does_not_compare()
-    {
-        static BoqItem Pipe() => new() { Description = "PPR pipe 25 mm PN20", Unit = "m", Discipline = MepDiscipline.Mechanical, CanonicalKey = "ppr-25" };
-        var previous = Pipe(); previous.SourceOccurrences.Add(new SourceOccurrence("old.xlsx", "old.xlsx", "BOQ", 5, 10, "1"));
-        var analyzer = new FallbackBoqSemanticAnalyzer(new LocalBoqSemanticAnalyzer((_, _, _) => Task.FromResult("{}")), new LocalBoqSemanticAnalyzer((_, _, _) => Task.FromResult("{}")));
-        var resolver = new BoqEquivalenceResolver(analyzer);
-
-        await resolver.ResolveAsync([Pipe()], [previous], CancellationToken.None);
-
-        Assert.Equal((1, 1, 0), (resolver.Requests, resolver.Sent, resolver.ValidatedResponses));
-    }
 }

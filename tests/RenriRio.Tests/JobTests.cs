@@ -398,26 +398,35 @@ public sealed class JobTests
 
     // Job 7: Scan a project folder and import its BOQs (ExecuteConfiguredImportAsync → ScanPackageUseCase,
     // then PackageImportService.ExtractAsync into the staged project) puts each row in its discipline.
+    // Job 8: re-extracting one discipline (ImportDisciplineAsync → ScanAndExtractAsync with that discipline)
+    // scans again and adds the row added to its workbook once, leaving the other discipline's row as it was.
     [Fact]
     public async Task Project_folder_import_puts_mechanical_and_electrical_rows_in_their_breakdowns()
     {
         var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
         try
         {
-            Boq(Path.Combine(root, "Tender", "Mechanical BOQ.xlsx"), "Supply and install UPVC drainage pipe dia 110 mm", "Supply and install chilled water pipe 50 mm");
+            var mechanical = new[] { "Supply and install UPVC drainage pipe dia 110 mm", "Supply and install chilled water pipe 50 mm" };
+            Boq(Path.Combine(root, "Tender", "Mechanical BOQ.xlsx"), mechanical);
             Boq(Path.Combine(root, "Tender", "Electrical BOQ.xlsx"), "Supply and install XLPE copper cable 4x16 mm2");
             var workbooks = new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService();
-            var scan = await new ScanPackageUseCase(new RenriRio.Infrastructure.Scanning.FileSystemPackageFileEnumerator(), workbooks, new NoScanStore(),
-                new RenriRio.Core.Classification.BoqClassificationEngine(), new ProjectNameDetector())
-                .ExecuteAsync(new PackageScanRequest(root, PackageMode.FullTender, new PackageScanOptions(20000, 50000, 262144000L, 250, 128, 60000)));
             var state = new ProjectState();
+            async Task Import(MepDiscipline? discipline) => await new RenriRio.Infrastructure.Packaging.PackageImportService(workbooks, RenriRio.Infrastructure.Data.EmbeddedReferenceCatalog.LoadTaxonomy())
+                .ExtractAsync(state, await new ScanPackageUseCase(new RenriRio.Infrastructure.Scanning.FileSystemPackageFileEnumerator(), workbooks, new NoScanStore(),
+                    new RenriRio.Core.Classification.BoqClassificationEngine(), new ProjectNameDetector())
+                    .ExecuteAsync(new PackageScanRequest(root, PackageMode.FullTender, new PackageScanOptions(20000, 50000, 262144000L, 250, 128, 60000))),
+                    root, PackageMode.FullTender, TenderMode.UnitPrice, discipline, false, CancellationToken.None);
 
-            await new RenriRio.Infrastructure.Packaging.PackageImportService(workbooks, RenriRio.Infrastructure.Data.EmbeddedReferenceCatalog.LoadTaxonomy())
-                .ExtractAsync(state, scan, root, PackageMode.FullTender, TenderMode.UnitPrice, null, false, CancellationToken.None);
+            await Import(null);
 
             Assert.Equal(2, state.MechanicalItems.Count);
-            Assert.Contains("XLPE", Assert.Single(state.ElectricalItems).Description);
+            var cable = Assert.Single(state.ElectricalItems);
+            Assert.Contains("XLPE", cable.Description);
             Assert.All(state.MechanicalItems, i => Assert.Equal(10m, i.Quantity));
+            Boq(Path.Combine(root, "Tender", "Mechanical BOQ.xlsx"), [.. mechanical, "Supply and install gate valve 50 mm"]);
+            await Import(MepDiscipline.Mechanical);
+            Assert.Equal(3, state.MechanicalItems.Count);
+            Assert.Same(cable, Assert.Single(state.ElectricalItems));
         }
         finally { Directory.Delete(root, true); }
     }

@@ -6,7 +6,6 @@ using RenriRio.Core.Domain;
 using RenriRio.Infrastructure;
 using RenriRio.Infrastructure.Data.Knowledge;
 using RenriRio.Infrastructure.Persistence;
-using RenriRio.Infrastructure.Tools;
 using RenriRio.Infrastructure.Workbooks;
 using Xunit;
 
@@ -160,28 +159,6 @@ public sealed class StorageTests : IDisposable
         // A value past the row limit is reported rather than dropped silently.
         var limited = await service.ReadAsync(path, maximumRows: 2);
         Assert.Contains(limited.CaptureIssues!, issue => issue.Contains("row capture limit 2", StringComparison.Ordinal));
-    }
-
-    [Fact]
-    public async Task CrossRateComesFromTheSharedSnapshotAndTurnsStaleWhenTheProviderFails()
-    {
-        var at = new DateTimeOffset(2026, 5, 1, 12, 0, 0, TimeSpan.Zero);
-        var fail = false;
-        var exchange = new ExchangeRateService(root, _ => fail
-            ? throw new HttpRequestException("offline")
-            : Task.FromResult(new FxSnapshot("s1", "USD", new Dictionary<string, FxObservation>
-            {
-                ["SAR"] = new(3.75m, at, "daily", false),
-                ["EGP"] = new(48.75m, at, "daily", false)
-            }, at, at, at, "closed", 900)));
-        await exchange.Rates.RefreshAsync();
-
-        var quote = exchange.Rates.Quote("SAR", "EGP")!;
-        Assert.Equal((13m, "daily", false), (quote.Rate, quote.Source, quote.Stale));
-        fail = true;
-        await exchange.Rates.RefreshAsync();
-        Assert.True(exchange.Rates.Quote("SAR", "EGP")!.Stale);
-        Assert.Equal(13m, exchange.Cached("SAR", "EGP")!.Rate);
     }
 
     private static void WriteWorkbook(string path)

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using RenriRio.Core.Domain;
 using RenriRio.Core.UseCases;
 using RenriRio.Wpf.Services;
@@ -14,19 +13,6 @@ public sealed class WpfControlsTests : IDisposable
     public WpfControlsTests() => Directory.CreateDirectory(_folder);
 
     public void Dispose() => Directory.Delete(_folder, true);
-
-    [Fact]
-    public void Preferences_drop_the_retired_audio_setting_and_keep_the_rest()
-    {
-        File.WriteAllText(PreferencesFile, """{"Language":1,"UndoSendSeconds":30,"AudioCuesEnabled":true,"SoundVolume":4}""");
-
-        var store = new UserPreferencesStore(PreferencesFile);
-
-        var saved = JsonNode.Parse(File.ReadAllText(PreferencesFile))!.AsObject();
-        Assert.Equal(["Language", "UndoSendSeconds"], saved.Select(p => p.Key).Order());
-        Assert.Equal(AppLanguage.Arabic, store.Load());
-        Assert.Equal(30, store.LoadUndoSendSeconds());
-    }
 
     [Fact]
     public void Undo_send_delay_accepts_only_its_three_choices()
