@@ -192,7 +192,7 @@ public class SandboxAuthenticationClient :
         var identity = await _identity.LoginAsync(email, true, token).ConfigureAwait(false);
         if (identity.Email != email)
             throw new AuthenticationUiException("identity_not_verified");
-        _profile = input;
+        _profile = input with { Email = email };
         return new(email, string.Empty);
     }
 

@@ -68,8 +68,8 @@ public sealed class CommercialAccessRuntime : ICommercialAccessRuntime
     }
 
     /// <summary>
-    /// A snapshot is trusted only while its server lease lasts and a session is present;
-    /// otherwise the review-only fallback applies.
+    /// A snapshot is trusted only while its server lease lasts and the session's access has not
+    /// expired; otherwise the review-only fallback applies.
     /// </summary>
     public CommercialAccessSnapshot CurrentSnapshot
     {
@@ -81,7 +81,8 @@ public sealed class CommercialAccessRuntime : ICommercialAccessRuntime
                 return snapshot;
             if (snapshot.Authority is { } authority && authority.LeaseExpiresAt <= DateTimeOffset.UtcNow)
                 return CommercialAccessSnapshot.UnavailableReviewOnly;
-            if (_serverAccessExpiresAt is not null && _serverAccessExpiresAt() is null)
+            if (_serverAccessExpiresAt is not null &&
+                (_serverAccessExpiresAt() is not { } accessExpiresAt || accessExpiresAt <= DateTimeOffset.UtcNow))
                 return CommercialAccessSnapshot.UnavailableReviewOnly;
             return snapshot;
         }

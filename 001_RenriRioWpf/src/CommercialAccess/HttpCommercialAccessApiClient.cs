@@ -75,7 +75,7 @@ public sealed class HttpCommercialAccessApiClient : ICommercialAccessApiClient
         if (_internalAcceptanceOnly)
             throw new CommercialAccessException("payment_unavailable");
         var order = Read<CommercialHostedOrder>(await SendAsync(HttpMethod.Post, "api/commercial/orders",
-            new { kind, locale, idempotencyKey, autoRenew }, cancellationToken).ConfigureAwait(false));
+            new { kind = JsonSerializer.SerializeToElement(kind, Json), locale, idempotencyKey, autoRenew }, cancellationToken).ConfigureAwait(false));
         // The hosted page must be https and, for a customer binding, on the approved checkout origin.
         if (order.Kind != kind || order.HostedUri is not { IsAbsoluteUri: true } hosted ||
             hosted.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(hosted.UserInfo) ||
