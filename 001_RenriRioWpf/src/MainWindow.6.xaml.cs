@@ -211,6 +211,30 @@ public partial class MainWindow
 
     private void InitializeQuickDropBridge()
     {
+        // The main pipe is listened on for every user from the first call, so a second launch's
+        // restore is always answered; HandleQuickDropMessageAsync keeps Quick Drop behind its licence.
+        if (!mainPipeListening)
+        {
+            mainPipeListening = true;
+            AppActivation.Attach(this, false);
+            _ = LocalPipe.ListenAsync(mainBridgePipe, message =>
+                Dispatcher.InvokeAsync(() => HandleQuickDropMessageAsync(message)).Task.Unwrap(),
+                quickDropLifetime.Token,
+                (message, reply) =>
+                {
+                    // The window only finishes the exit after an "exit" command was answered
+                    // successfully, and that step is posted to the dispatcher because the reply
+                    // callback runs off the UI thread.
+                    if (message.Command == "exit" && reply.Ok)
+                        Dispatcher.BeginInvoke(CompleteQuickDropExit, DispatcherPriority.Normal);
+                });
+            Closed += (_, _) =>
+            {
+                quickDropLifetime.Cancel();
+                _ = ReleaseWarmCompanionAsync();
+            };
+        }
+
         // Runs at most once, and only when Quick Drop is licensed. Later activations call it again
         // and rely on this guard.
         if (quickDropInitialized || !_commercialAccess.Allows(CommercialFeature.QuickDropBox))
@@ -227,24 +251,6 @@ public partial class MainWindow
             QuickDropLaunchPolicy.AuthorizationPipe(mainBridgePipe),
             message => Dispatcher.InvokeAsync(() => AuthorizeQuickDrop(message)).Task,
             quickDropLifetime.Token));
-        AppActivation.Attach(this, false);
-        _ = LocalPipe.ListenAsync(mainBridgePipe, message =>
-            Dispatcher.InvokeAsync(() => HandleQuickDropMessageAsync(message)).Task.Unwrap(),
-            quickDropLifetime.Token,
-            (message, reply) =>
-            {
-                // The window only finishes the exit after an "exit" command was answered
-                // successfully, and that step is posted to the dispatcher because the reply
-                // callback runs off the UI thread.
-                if (message.Command == "exit" && reply.Ok)
-                    Dispatcher.BeginInvoke(CompleteQuickDropExit, DispatcherPriority.Normal);
-            });
-        Closed += (_, _) =>
-        {
-            quickDropLifetime.Cancel();
-            _ = ReleaseWarmCompanionAsync();
-        };
-
         _ = Task.Run(MainSessionDiscovery.Register);
         Loaded += async (_, _) =>
         {
