@@ -60,6 +60,8 @@ public sealed class ProjectDocumentResolver
             resolved[normalized] = new ResolvedProjectDocument(normalized, relative, category, discipline, 1m, evidence, true);
         }
 
+        // Another version's designation, price-list, manifest and available-document phases are kept out
+        // (ProjectDocumentResolver.OtherVersion.cs); nothing here sets their data, so manifest is not read.
         // 1. Existing source documents already linked to imported project/vendor content.
         HashSet<Guid> selectedBoqIds = state.MechanicalItems.Concat(state.ElectricalItems)
             .Where(item => item.SelectedForRfq)
