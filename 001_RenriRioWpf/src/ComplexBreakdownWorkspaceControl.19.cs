@@ -170,9 +170,6 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
    Margin=new Thickness(0,0,0,10)};
   builder.SetResourceReference(StyleProperty,"ModalSecondaryButton");
   if(destinationDecisionRequired)panel.Children.Add(builder);
-  // The dialog is hidden rather than closed while the builder runs. It reopens from scratch only
-  // if the builder reports a change and every originally selected id is still present in the
-  // logical tier projection.
   builder.Click+=(_,_)=>
   {
    if(target.SelectedItem is not ComboBoxItem{Tag:BoqItem child})return;

@@ -26,6 +26,15 @@ namespace RenriRio.Wpf;
 // - From .19 ConfirmDirectedCombineAsync: the cross-package review branch (BoqItem.CrossPackageCombineSuggestion
 //   and MainViewModel.ReviewCrossPackageCombineAsync exist nowhere); differing pricing goes to the
 //   destination dialog there, which combines through TogglePricingCombinationAsync.
+// - From .19 ConfirmDirectedCombineAsync: the Unit Rate Builder button's handler of another version
+//   (MainViewModel.OpenUnitRateBuilderAsync and BreakdownPackagePresentation exist nowhere); the built
+//   handler closes the dialog and opens the target's analysis (Configure, OpenQsAnalysis).
+// - From .4 OpenComponentForm: the confirm of another version (EngineeringCostComponent's positional
+//   constructor and MainViewModel.ConfirmScopeComponentAsync exist nowhere); the built confirm sends
+//   ConfirmTenderScopePriceAsync or ApplyEngineeringAnalysisAsync.
+// - From .5: another version's field block (the fields stand in .19 with other nullability and
+//   qualification) and from .12 its CopiedInput (Property, Input); .13 declares CopiedInput as its
+//   callers build it (Literal, Formula).
 public sealed partial class ComplexBreakdownWorkspaceControl
 {
     /// <summary>
@@ -335,4 +344,53 @@ var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.T
    return;
   }
     }
+
+    // From .19 ConfirmDirectedCombineAsync: the Unit Rate Builder button's handler of another version.
+    private void ConfirmDirectedCombineUnitRateBuilderVersion(Button builder, Window window, ComboBox target, BoqItem[] selectedItems)
+    {
+  // The dialog is hidden rather than closed while the builder runs. It reopens from scratch only
+  // if the builder reports a change and every originally selected id is still present in the
+  // logical tier projection.
+  builder.Click+=async(_,_)=>
+  {
+   if(target.SelectedItem is not ComboBoxItem{Tag:BoqItem child})return;
+   window.Hide();
+   var changed=await _vm.OpenUnitRateBuilderAsync(child);
+   var projection=BreakdownPackagePresentation.BuildTierPresentation(CanonicalBreakdownOrganization.Bind(
+    UnifiedBreakdownState.Build(_vm.State,_discipline),_discipline,
+    _discipline==MepDiscipline.Mechanical?_vm.State.MechanicalItems:_vm.State.ElectricalItems,false),_discipline,BreakdownTier.Logical);
+   var reopenedItems=projection.FlatItems.Where(i=>selectedItems.Any(original=>original.Id==i.Id)).ToArray();
+   window.Close();if(changed&&reopenedItems.Length==selectedItems.Length)
+    await ConfirmDirectedCombineAsync();
+  };
+    }
+
+    // From .4 OpenComponentForm: the confirm of another version, after the field checks that still stand there.
+    private async Task OpenComponentFormConfirmVersion(EngineeringCostComponent? existing, ScopeAddOn? scope, BoqItem target)
+    {
+                var component=new EngineeringCostComponent(replacesBase.IsChecked==true?existing?.Id??Guid.NewGuid():Guid.NewGuid(),name.Text,
+                    replacesBase.IsChecked==true?existing?.Kind??EngineeringCostKind.Other:(EngineeringCostKind)kind.SelectedItem,
+                    basis.SelectedIndex==1?null:qty,physicalUnit.Text,cost,reference.Text,existing?.PriceReference??"",basis.SelectedIndex==1,basis.SelectedIndex==2,
+                    multiplier,reason.Text,replacesBase.IsChecked==true,scope?.Id,null,null);
+                await _vm.ConfirmScopeComponentAsync(target,component,scope?.Id);
+    }
+
+    // From .5: another version's field block.
+    private readonly MainViewModel _vm;
+    private readonly DataGrid _boq;
+    private IReadOnlyList<RenriRio.Core.UseCases.TenderFamilyGroup> _families = [];
+    private bool _arabic;
+    private OrderTarget orderTarget;
+    private OrderAdorner orderAdorner;
+    private double orderScrollDirection;
+    private readonly Dictionary<Guid, string> orderFamilies = [];
+    private CancellationTokenSource qsIndexCancellation;
+    private bool qsRebuildQueued, qsPresentationOnlyRebuild;
+
+    // From .12: CopiedInput of another version.
+    internal sealed partial record CopiedInput(
+        BoqItem Item,
+        DataGridTextColumn Column,
+        string Property,
+        ManualNumericInput Input);
 }

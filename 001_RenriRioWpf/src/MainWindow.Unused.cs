@@ -373,4 +373,106 @@ public partial class MainWindow
         ElectricalScopeHost.Content = _electricalScope;
         _mechanicalScope.SetLanguage(IsArabic); _electricalScope.SetLanguage(IsArabic);
     }
+
+    // From MainWindow.15.xaml.cs: another version's window key handler (arrow-key motion navigation through
+    // OpenMotionNavigationAsync, ResetMotionInactivityTimer and the T quote-currency toggle TryToggleQuoteCurrency,
+    // which exist nowhere). MainWindow.20.xaml.cs Window_PreviewKeyDown is the one the window wires.
+    private async void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.F11)
+        {
+            // F11 is handled before every other check, so it toggles full screen even while a text
+            // box or grid has focus.
+            if (_fullScreenBreakdownPage is AppPage fullScreenPage)
+                ExitBreakdownFullScreen();
+            else if (_currentPage is AppPage page && page is AppPage.Mechanical or AppPage.Electrical)
+                EnterBreakdownFullScreen(page);
+            e.Handled = true;
+            return;
+        }
+
+        if (e.Key is Key.Left or Key.Right or Key.Space or Key.Enter or Key.T)
+            ResetMotionInactivityTimer();
+
+        // Bare Left or Right opens the motion navigation only when it is in the state for that
+        // key, and only outside controls that use the arrow keys themselves.
+        if (e.Key is Key.Left or Key.Right &&
+            Keyboard.Modifiers == ModifierKeys.None &&
+            !UsesNativeArrowKeys(e.OriginalSource as DependencyObject ?? Keyboard.FocusedElement as DependencyObject) &&
+            (e.Key == Key.Left ? _navigationState == NavigationMotionState.Closed : _navigationState == NavigationMotionState.Open))
+        {
+            // The handler is async void because of this await; the key is marked handled only
+            // after the navigation opens.
+            await OpenMotionNavigationAsync(e.Key == Key.Left);
+            e.Handled = true;
+            return;
+        }
+
+        if (TryHandleGlobalArrowNavigation(e))
+            return;
+
+
+        if ((e.Key == Key.Space || e.Key == Key.Enter) &&
+            _navigationState == NavigationMotionState.Open &&
+            !(MotionNavigationPanel?.IsKeyboardFocusWithin ?? false) &&
+            !UsesNativeTextEditing(e.OriginalSource as DependencyObject ?? Keyboard.FocusedElement as DependencyObject))
+        {
+            CloseMotionNavigation();
+            e.Handled = true;
+            return;
+        }
+
+        if (e.Key == Key.T &&
+            Keyboard.Modifiers == ModifierKeys.None &&
+            !UsesNativeTextEditing(e.OriginalSource as DependencyObject ?? Keyboard.FocusedElement as DependencyObject))
+        {
+            TryToggleQuoteCurrency();
+            e.Handled = true;
+            return;
+        }
+
+        // Escape is left to open drop-downs, menus and grid edits first, so it cancels those
+        // instead of leaving the window.
+        if (e.Key != Key.Escape || UsesNativeEscapeHandling(e.OriginalSource as DependencyObject ?? Keyboard.FocusedElement as DependencyObject))
+            return;
+
+        // Escape first undoes full screen, the drawer, open navigation and a maximized window.
+        // Exit is offered only when none of these was active.
+        if (ReturnToSmallWindowFromEscape())
+        {
+            e.Handled = true;
+            return;
+        }
+
+        ConfirmExitFromEscape();
+        e.Handled = true;
+    }
+
+    // From MainWindow.xaml.cs: another version's workspace-bookmark restore (WorkspacePage, SelectPage and the
+    // bookmark's section indexes exist nowhere). MainWindow.20.xaml.cs SettingsLoaded is the one Loaded runs.
+    private async void SettingsLoaded(object sender, RoutedEventArgs e)
+    {
+        RefreshNotificationBadge();
+        // settingsReady stays false until the restore finishes, so the tab and page changes made
+        // while restoring are not queued back as a new bookmark.
+        if (!preferences.RememberWorkspace) { settingsReady = true; return; }
+        try
+        {
+            var opened = await Task.Run(applicationSettings.Load);
+            var bookmark = opened.WorkspaceBookmark;
+            // A bookmark is applied only to the same project and only when its page name still
+            // parses. Otherwise the default view stays.
+            if (bookmark is not null && bookmark.ProjectId == _viewModel.State.ProjectId
+                && Enum.TryParse<WorkspacePage>(bookmark.CurrentPage, out var page))
+            {
+                _restoringSettings = true;
+                MechanicalWorkspaceTabs.SelectedIndex = bookmark.MechanicalSectionIndex;
+                ElectricalWorkspaceTabs.SelectedIndex = bookmark.ElectricalSectionIndex;
+                SelectPage(page);
+            }
+        }
+        catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
+        finally { _restoringSettings = false; settingsReady = true; }
+    }
 }

@@ -142,4 +142,16 @@ public sealed partial class QuotationCenterControl
         RefreshTabs();
     }
 
+    // From QuotationCenterControl.3.cs ExpandedMailTemplate: the body of its ExpandText of another version
+    // (RfqTemplateRenderer.Expand and Connectivity.IContactAuthority exist nowhere). The built ExpandText fills the
+    // template through SelectedItemsRFQEmailComposer.ExpandTemplate.
+    private string ExpandTextRendererVersion(string s, bool html, RfqEmailDraft draft)
+    {
+            // "$" is doubled because the tag is used as a replacement string, where a single "$"
+            // would be read as a substitution marker.
+            var tag = (Connectivity.IContactAuthority.UnavailableTag + "[" + draft.Id).Replace("$", "$$", StringComparison.Ordinal);
+            return RfqTemplateRenderer.Expand(s, _viewModel.State, draft.RfqId, _viewModel.State.Procurement.EmailLanguage,
+                t => html ? "<span data-rfq-token=\"" + WebUtility.HtmlEncode(t) + "\">[" + WebUtility.HtmlEncode(t) + "]</span>" : "[" + t + "]",
+                () => html ? $"<span class=\"rfq-unavailable\" data-contact-unavailable=\"{draft.Id}\">{tag}</span>" : tag);
+    }
 }

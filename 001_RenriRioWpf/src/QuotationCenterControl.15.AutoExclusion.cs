@@ -26,5 +26,19 @@ public sealed partial class QuotationCenterControl
         // so automatic exclusions apply when no RFQ exists.
         var visibleScopes = _scopes.Where(scope => !(RfqFamilyService.ShouldExcludeAutomatically(scope.DynamicFamilyId)
                 && state.Procurement.CurrentRfq?.FamilyOverrides.All(item => item.ScopeId != scope.DynamicFamilyId) != false)).ToArray();
+        // From the same method: that version's recommendation call, one Recommend over all eligible scopes with the
+        // included and visible ones (no such overload exists; CountryAwareManufacturerVendorEngine.Recommend takes one
+        // scope). .15 asks LoadRecommendations (.11.xaml.cs), which runs the engine per scope.
+        var scopes = visibleScopes.Where(scope => scope.VendorRecommendationEligible).ToArray();
+            var intelligence = new VendorIntelligenceData
+            {
+                CountryComplianceProfiles = state.Procurement.Intelligence.CountryComplianceProfiles,
+                Manufacturers = state.Procurement.Intelligence.Manufacturers,
+                Capabilities = state.Procurement.Intelligence.Capabilities.Concat(_sessionCapabilities).ToList(),
+                Channels = state.Procurement.Intelligence.Channels,
+                ProjectApprovals = state.Procurement.Intelligence.ProjectApprovals
+            };
+            var service = new CountryAwareManufacturerVendorEngine(state.Vendors.Concat(_sessionVendors).ToArray(), intelligence);
+            var rows = await Task.Run(() => service.Recommend(scopes, included, market, visibleScopes, project: project), token);
     }
 }

@@ -68,4 +68,15 @@ public sealed partial class QuotationCenterControl : UserControl
         window.Show();
     }
 
+    // From QuotationCenterControl.StagesA.cs ArmCountdown (TrySettle): the e-mail-connector version's dispatch
+    // status on the batch (RfqBatch.Status and RfqDispatchStatus exist nowhere). The built countdown settles the
+    // send through its task alone.
+    private void TrySettleDispatchStatusVersion(ProjectState project, RfqBatch batch, bool sendRequested)
+    {
+            // The batch status changes only while it is still Armed and still belongs to the
+            // current project and active batch. A batch replaced during the countdown therefore
+            // keeps its status.
+            if (IsLoaded && ReferenceEquals(project, _viewModel.State) && ReferenceEquals(batch, _activeBatch) && batch.Status == RfqDispatchStatus.Armed)
+                batch.Status = sendRequested ? RfqDispatchStatus.Dispatching : RfqDispatchStatus.Undone;
+    }
 }

@@ -233,4 +233,251 @@ public sealed partial class MainViewModel
                 Status = "Matching BOQ package export complete";
             });
         }
-    }}
+    }
+
+    // From MainViewModel.10.cs: that version's discipline transfer (DisciplineTransferService, NormalizePriceAuthority and
+    // _importSourceStops exist nowhere). .10 moves the items through TransferBreakdownDisciplineAsync.
+    public Task TransferBreakdownItemsAsync(MepDiscipline from,
+        IReadOnlyList<BoqItem> selection)
+    {
+        var requested = selection.ToArray();
+        return RunBreakdownEditAsync(
+            L("Moving selected BOQ items…", "جارٍ نقل بنود المقايسة المحددة…"), async () =>
+            {
+                var result = await Task.Run(() => DisciplineTransferService
+                    .Transfer(State, from, requested));
+                result.SelectionAfter.NormalizePriceAuthority(State.PriceBook.ActiveProfile);
+                RefreshDisciplineTransfer(result.SelectionAfter, undo: false);
+                _importSourceStops.ForgetProject(State.ProjectId);
+                await SaveStateAsync();
+            });
+    }
+
+    // From MainViewModel.10.cs DeliverEarnedOutputAsync: that version's delivery run, through ExportFromWorkspaceAsync
+    // above. .10 writes the saved result through GenerateQsExportAsync, which settles the lease itself.
+    private async Task DeliverEarnedOutputExportVersionAsync(string destination, CommercialAccess.CommercialEarnedOutput delivery)
+    {
+            await RunBusyAsync(L("Exporting authorized result", "جارٍ تصدير النتيجة المعتمدة"),
+                async token =>
+                {
+                    try { await ExportFromWorkspaceAsync(0, destination); }
+                    catch (OperationCanceledException) { throw; }
+                    finally { await delivery.Lease.WaitCompletionAsync(token); }
+                }, false, delivery.Lease, false);
+    }
+
+    // From MainViewModel.10.cs: that version's instant drop (_modelGate, _importCoordinator, _performanceMonitor, _blockRead,
+    // BuildLocalQueryCatalog, RecalculateChangedSheetPricing and RecalculateExportEligibility exist nowhere). .10 sends the
+    // dropped sources through ImportSourcePathsAsync.
+    public async Task RunInstantDropAsync(string[] paths, ImportWorkflowMode mode,
+        bool arabic, bool quickDrop = false)
+    {
+        if (IsBusy || paths.Length == 0) return;
+        if (!RequestCommercialFeature(CommercialAccess.CommercialFeature.NewProcessing)) return;
+        var qs = mode != ImportWorkflowMode.Breakdown;
+        var pricing = mode != ImportWorkflowMode.QuantitySurvey;
+        var generation = _importGeneration;
+        // A partially failed batch may already have changed state. Close it
+        // without creating a duplicate quick-drop success notification.
+        var completed = false;
+        await RunBusyAsync(qs ? "Importing Quantity Survey BOQs" : "Importing Breakdown BOQs", async token =>
+        {
+            token.ThrowIfCancellationRequested();
+            _modelGate.Reset();
+            var owner = State;
+            // Keep the workspace query path available during the heavy pass.
+            StartImportPresentationSession();
+            OnQueryCatalogAvailable(BuildLocalQueryCatalog(paths, owner.LastExportFolder));
+            var result = await Task.Run(() =>
+            {
+                StopPerformanceMonitoring();
+                StartPerformanceMonitoring();
+                return _performanceMonitor.Measure(qs ? PerformanceWorkflow.QuantitySurvey : PerformanceWorkflow.Breakdown, () =>
+                {
+                var workingState = owner.Clone();
+                workingState.ProjectId = owner.ProjectId;
+                workingState.ProjectName = owner.ProjectName;
+                workingState.ProjectCode = owner.ProjectCode;
+                workingState.ClientName = owner.ClientName;
+                workingState.Notes = owner.Notes;
+                workingState.SelectedLanguage = owner.SelectedLanguage;
+                workingState.Scope = owner.Scope;
+                workingState.ExportQsMode = qs;
+                var discipline = MapDiscipline(_mechanicalImportLane ?? DisciplineLane);
+                return _importCoordinator.Import(workingState, qs, paths,
+                    discipline, _importCoordinator.NextBatchId(owner),
+                    auditFile: item => item with
+                    { Sheet = DisplaySheetName(discipline ?? MepDiscipline.Mechanical, item.Sheet) });
+                });
+            }, token);
+            _blockRead.ApplyImports(state => result);
+
+            var preparedCollections = pricing
+                ? await PrepareImportedCollectionsAsync(owner, token)
+                : null;
+            var preparedProject = State;
+            await CommitImportAsync(owner, preparedProject, preparedCollections,
+                lease: null, token);
+            // Mark the handoff before publishing UI events.  A post-commit
+            // navigation failure must not mislabel a completed, persisted import
+            // as destroyed project data.
+            _importHandoffCommitted = true;
+
+            if (preparedCollections is not null)
+                ReloadCollections(preparedCollections);
+            if (pricing)
+            {
+                OnPropertyChanged(nameof(ImportedFiles));
+                RecalculateChangedSheetPricing(result.PricingChangedSheets
+                    .Select(name => DisplaySheetName(MepDiscipline.Mechanical, name))
+                    .Concat(result.PricingChangedSheets
+                        .Select(name => DisplaySheetName(MepDiscipline.Electrical, name))));
+                RaiseSummary();
+            }
+
+            if (qs)
+            {
+                OnQueryCatalogAvailable(BuildLocalQueryCatalog(paths, owner.LastExportFolder));
+                QuantitySurveyChanged?.Invoke(this, EventArgs.Empty);
+                StartImportPresentationSession(true);
+            }
+            RecalculateExportEligibility();
+
+            foreach (var warning in result.Warnings)
+                Append(result.Warnings, warning);
+            completed = true;
+            Status = qs ? L("QS BOQ Ready for Report", "مقايسة الكميات جاهزة للتقرير") : L("Priced BOQ Ready", "المقايسة المسعرة جاهزة");
+        }, false, null, true);
+        // Attach deferred work only after the serialized import commit above.
+        // A persistence failure must leave the previous verified edits untouched.
+        if (qs && completed && generation == _importGeneration)
+            QuantitySurveyReady?.Invoke(this, EventArgs.Empty);
+
+    // From MainViewModel.10.cs: that version's manual batch (ManualItemBatch.Items/ResidualItems, the residual source-price
+    // approval, the manual source registry file and _partitionRegistries exist nowhere). .10 applies the batch through
+    // ApplyManualBatchAsync.
+    public async Task<bool> ApplyManualItemBatchAsync(
+        ManualSourceIndex index, ManualItemBatch batch, CancellationToken token = default)
+    {
+        var applied = false;
+        await RunBreakdownEditAsync(
+            L("Applying reviewed BOQ items…", "جارٍ تطبيق بنود المقايسة المعتمدة…"),
+            async () =>
+            {
+                token.ThrowIfCancellationRequested();
+                if (batch.Items.Count == 0) return;
+                var itemIds = new HashSet<Guid>();
+                // Every selected item must use a supported pricing authority.
+                // Checking them before staging prevents partial manual batches.
+                foreach (var item in batch.Items.Concat(batch.ResidualItems))
+                {
+                    if (!itemIds.Add(item.Item.Id))
+                        throw new InvalidOperationException(
+                            L("A manual BOQ item cannot be added twice.",
+                                "لا يمكن إضافة بند مقايسة يدوي أكثر من مرة."));
+                    await RejectApprovedSourcePriceItemAsync(item.Item);
+                }
+                var existingIds = new HashSet<Guid>(
+                    State.MechanicalItems.Concat(State.ElectricalItems)
+                        .Select(item => item.Id));
+                var conflictingIds = itemIds.Where(existingIds.Contains).ToList();
+                if (conflictingIds.Count > 0)
+                {
+                    var result = await _mediator.Send(
+                        new ApproveResidualSourcePriceProposalCommand(
+                            State.ProjectId, conflictingIds));
+                    if (result.Status != ResidualSourcePriceResolutionStatus.Approved)
+                        throw new InvalidOperationException(
+                            L("The price approval no longer matches the selected source items. No BOQ item was added.",
+                                "لم تعد الموافقة السعرية متطابقة مع بنود المصدر المحددة. لم تتم إضافة أي بند من المقايسة."));
+                }
+                SyncState(true, true);
+                var mechanicalBefore = State.MechanicalItems.Count;
+                var electricalBefore = State.ElectricalItems.Count;
+                foreach (var item in batch.Items)
+                {
+                    var destination = item.SourceFileName.StartsWith(
+                        SourcePriceApprovalStore.MechanicalSourceFileName,
+                        StringComparison.OrdinalIgnoreCase)
+                        ? MepDiscipline.Mechanical : MepDiscipline.Electrical;
+                    item.Item.Audit = string.Join(" ",
+                        new[] { item.Item.Audit, "LocalManualAuthorized", "SourcePartitionReducedToEntryDiscriminators" }
+                            .Where(value => !string.IsNullOrWhiteSpace(value)));
+                    AddBreakdownItems(destination, [item.Item], "Manual");
+                }
+                foreach (var item in batch.ResidualItems)
+                {
+                    item.Item.Audit = string.Join(" ",
+                        new[] { item.Item.Audit, "LocalManualAuthorized", "SourcePartitionReducedToEntryDiscriminators",
+                            "ResidualSourcePriceApproved" }
+                            .Where(value => !string.IsNullOrWhiteSpace(value)));
+                    AddBreakdownItems(item.Discipline, [item.Item], "Manual");
+                }
+                State.ExportQsMode = false;
+                // Commit the reviewed source visibility change in the same save
+                // as the manual items: either the persisted batch and metadata appear
+                // together, or the previous project remains unchanged.
+                using var registry = new FileStream(index.RegistryPath,
+                    FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                var bytes = System.Text.Encoding.UTF8.GetBytes(batch.MetadataJson);
+                await registry.WriteAsync(bytes, token);
+                await registry.FlushAsync(token);
+                registry.Close();
+                try
+                {
+                    await SaveStateAsync();
+                    var metadataHash = System.Security.Cryptography.SHA256.HashData(bytes);
+                    var allowed = batch.ResidualItems.Select(item => item.SourceRowKey)
+                        .OrderBy(value => value, StringComparer.Ordinal).ToArray();
+                    if (State.ManualSourceRegistries.Any(registry
+                        => registry.File.SequenceEqual(metadataHash)
+                            && registry.AllowedRows.SequenceEqual(allowed)))
+                        PublishManualSourceRevision(batch.File.Select(file => file.RelativePath ?? file.Path),
+                            batch.CustomPartitionKeys);
+                }
+                catch (Exception ex)
+                {
+                    // Remove the rows added by this batch before reporting the failure.
+                    State.MechanicalItems.RemoveRange(mechanicalBefore,
+                        State.MechanicalItems.Count - mechanicalBefore);
+                    State.ElectricalItems.RemoveRange(electricalBefore,
+                        State.ElectricalItems.Count - electricalBefore);
+                    State.ManualSourceRegistries.RemoveAll(record
+                        => record.File.SequenceEqual(System.Security.Cryptography.SHA256.HashData(bytes))
+                            && record.AllowedRows.SequenceEqual(batch.ResidualItems.Select(item => item.SourceRowKey)
+                                .OrderBy(value => value, StringComparer.Ordinal)));
+                    State.ImportAudits.RemoveAll(report => report.FileRecords.Any(record
+                        => record.AccountingRole == SourceAccountingRole.ReviewedMepPartition.ToString()
+                            && record.RelativePath == ManualSourceIndex.PartitionFile));
+                    foreach (var file in batch.File) try { File.Delete(file.Path); } catch
+                    { }
+                    ReloadCollections();
+                    _engineeringDependencyProject = Guid.Empty;
+                    _costVersionKey = string.Empty;
+                    RecalculateExportEligibility();
+                    PriceReview.ItemsChanged();
+                    throw new InvalidOperationException(
+                        L("The reviewed source could not be saved. Manual items and source-partition metadata were not added.",
+                            "تعذر حفظ المصدر المعتمد. لم تتم إضافة البنود اليدوية أو بيانات تقسيم المصدر."), ex);
+                }
+                TrimOperationLogs();
+                ReloadCollections();
+                _engineeringDependencyProject = Guid.Empty;
+                _costVersionKey = string.Empty;
+                RecalculateExportEligibility();
+                PriceReview.ItemsChanged();
+                await _partitions.DisposeAsync();
+                _partitions = await _partitionRegistries.CloseAndClaimAsync(
+                    State.ManualSourceRegistries);
+                RefreshSourcePartitionPresentation();
+                // Revalidate against an independent current snapshot, not the
+                // registry-close validator itself.
+                index.EnsureCurrent(CaptureSourcePartitionSnapshot());
+                Status = L("Reviewed BOQ items added as a separate batch",
+                    "تمت إضافة البنود المعتمدة من المقايسة كدُفعة منفصلة");
+                ProgressDetail = $"{batch.Items.Count + batch.ResidualItems.Count} rows added · local registry saved";
+                applied = true;
+            });
+        return applied;
+    }
+}

@@ -129,4 +129,127 @@ public sealed partial class MainViewModel
             _engineeringDependencies.Register(item);
             await SaveStateAsync();
         });
+
+    // From MainViewModel.12.cs: that version's QS analysis workbook export (a priced-baseline match index, preflight
+    // save snapshots and balance texts; _pricedBaselineGate, BaselineMatchIndex, QuantitySurveyPricingPartition and the
+    // preflight exist nowhere). .12 exports the priced breakdown through _reports.ExportBreakdown.
+    internal async Task ExportQsWorkbookAsync(string path, MepDiscipline? discipline = null, WorkStage? stage = null)
+    {
+        if (!RequestCommercialFeature(RenriRio.Wpf.CommercialAccess.CommercialFeature.BasicExport)) return;
+        await RunExportAsync("Preparing Excel export", async ct =>
+        {
+            // At most two passes: if inputs change while the workbook is built, the first pass is
+            // discarded and retried once, and a second change aborts the export.
+            for (var attempt = 0; attempt < 2; attempt++)
+            {
+                ct.ThrowIfCancellationRequested();
+                var revision = qsEditRevision;
+                Task<byte[]?> pricedVersion;
+                Task<string?> progressPricedVersion;
+                // The gate keeps the baseline cache fields consistent with the pending baseline
+                // load, which is cancelled and cleared before this export takes over.
+                lock (_pricedBaselineGate)
+                {
+                    _pricedBaselineCts?.Cancel();
+                    LinkedPricedBaseline = null;
+                    _pricedBaselinePath = null;
+                    // A cached copy is reused only while its file still exists; otherwise the
+                    // target workbook is copied into the bridge folder under a fresh name and read
+                    // from that copy, so the original file is not held open.
+                    pricedVersion = _pricedBaselineCacheBytes is not null
+                        && _pricedBaselineCachePath is not null
+                        && System.IO.File.Exists(_pricedBaselineCachePath)
+                        ? Task.FromResult<byte[]?>(_pricedBaselineCacheBytes)
+                        : Task.Run<byte[]?>(() =>
+                        {
+                            // A missing target means there is no priced baseline yet, and the
+                            // match index is then built from an empty byte array.
+                            if (!System.IO.File.Exists(path)) return null;
+                            var directory = System.IO.Path.Combine(RenriRio.LocalBridge.BridgePaths.Root, "PricedBaselines");
+                            System.IO.Directory.CreateDirectory(directory);
+                            var file = System.IO.Path.Combine(directory, Guid.NewGuid().ToString("N") + ".xlsx");
+                            System.IO.File.Copy(path, file, true);
+                            _pricedBaselineCachePath = file;
+                            _pricedBaselineCacheBytes = AtomicFileReplacer.ReadAllBytesWithShareRead(file);
+                            return _pricedBaselineCacheBytes;
+                        }, ct);
+                    // A progress-of-works baseline prefers the temporary baseline file when it
+                    // still exists and falls back to the target path; any other link kind yields
+                    // null.
+                    progressPricedVersion = Task.Run<string?>(() =>
+                        _temporaryBaseline?.LinkKind == Core.WorkbookBaseline.WorkbookLinkKind.ProgressOfWorks
+                            ? _temporaryBaselinePath is not null && System.IO.File.Exists(_temporaryBaselinePath)
+                                ? _temporaryBaselinePath
+                                : path
+                            : null, ct);
+                }
+
+                SyncState(export: true);
+                var document = BuildQsAnalysisWorkbook();
+                var preview = EstimationRefreshPreview.Build(document.Bytes, Core.Excel.ExcelEstimationService.ExportPricedQs(State));
+                var relevant = MechanicalItems.Concat(ElectricalItems)
+                    .Where(i => discipline is not { } d || i.Discipline == d)
+                    .Where(i => stage is not { } s || i.WorkStage == s).ToList();
+                // The priced baseline is awaited only here, so its copy runs in parallel with the
+                // state sync and the workbook build above.
+                var baselineIndex = BaselineMatchIndex.Build(await pricedVersion ?? [], WorkbookBaselineResolver.ResolveWpsKind(path), ct);
+                var fingerprints = relevant.Select(i => Core.Analysis.AnalysisItemEdit.Fingerprint(i)).ToList();
+                var draftsByItem = State.QsAnalysisDrafts.Where(d => State.QsAnalysisMatches.Any(m =>
+                        m.AnalysisId == d.AnalysisId && m.State == Core.Analysis.AnalysisMatchState.Matched))
+                    .GroupBy(d => d.ItemId)
+                    .ToDictionary(g => g.Key, g => g.First(), EqualityComparer<Guid>.Default);
+                // Each decision is resolved with the item's own fingerprint and at most one draft,
+                // taken from drafts whose analysis has a Matched match; the first draft per item
+                // wins.
+                var decisions = relevant.Select(item => baselineIndex.Resolve(item,
+                    fingerprints[ReferenceIndex(relevant, item.Id)], draftsByItem.GetValueOrDefault(item.Id),
+                    State.QsProfile.HeadOfficePercent, State.QsProfile.ContractorProfitPercent)).ToList();
+                var survey = relevant.Select(i => FindSurveyRow(document.Survey, i.Id)).ToList();
+                // Priced survey rows are chosen from per-item actions, the baseline identities
+                // that resolved to a baseline row, and the survey rows; a row with work done this
+                // period counts as a master progress measurement.
+                var pricedRows = QuantitySurveyPricingPartition.GetPricedIndices(actions: relevant.Select(i =>
+                        new BaselineDecisionPricingAction(baselineIndex.Resolve(i)!.TimelessIdentity,
+                            i.Quantity, i.Rate, baselineIndex.Resolve(i)?.Action ?? new WorkbookUpdateAction())),
+                    baseline: decisions.Where(d => d.Action is { Baseline: { } })
+                        .Select(d => d.Action!.Baseline!.TimelessIdentity),
+                    surveyRowCount: survey.Count,
+                    surveyRowIdentity: index => SurveyRowIdentity.FromCells(survey[index])!,
+                    isMasterProgressMeasurement: index => survey[index]!.WorkDoneThisPeriod > 0);
+                // Only priced rows whose decision points at a baseline row are reported, as sorted
+                // workbook row numbers.
+                var matchedBaselineRows = pricedRows.Where(index => decisions[index].Action is { Baseline: { } })
+                    .Select(index => survey[index]!.RowNumber).OrderBy(row => row).ToArray();
+                // Before the output file replaces the target, the revision, log count, state hash
+                // and save flags must all still match the preflight; on a mismatch the first pass
+                // retries and the second deletes the temporary file and throws.
+                var saveFlags = preflight.RequiresIrreversibleUpgrade(); if (revision != qsEditRevision || State.Logs.Count != preflightCount || StateHash(State) != preflight.StateHash || saveFlags != irreversibleWorkbookSaved) { if (attempt == 1) { File.Delete(preflight.Path); throw new InvalidOperationException("Workbook inputs changed while generating analysis."); } continue; }
+                preflight.MoveToFinalIfCurrent(new WorkbookSaveSnapshot(revision, State.Logs.Count, StateHash));
+                // The finished file is moved over the target only after the checks pass, so a
+                // stale build never reaches the user's path.
+                File.Move(preflight.Path, path, overwrite: true);
+                irreversibleWorkbookSaved = saveFlags;
+                await SaveStateAsync();
+                // A second save clears the dirty flag once the export reflects a pricing impact,
+                // an import report or matched baseline rows.
+                if (State.LastPricingImpact is not null || State.LastImportReport is not null || matchedBaselineRows.Length > 0) { State.IsDirty = false; await SaveStateAsync(); }
+                var matchedHeaders = matchedBaselineRows.Length == 0 ? ""
+                    : (_ui.Language == AppLanguage.Arabic
+                        ? $" السطور المطابقة من خط الأساس: {string.Join("، ", matchedBaselineRows)}.\n"
+                        : $" Matched baseline rows: {string.Join(", ", matchedBaselineRows)}.\n");
+                _ui.ShowInformation(_ui.Language == AppLanguage.Arabic
+                    ? $"تم إنشاء ملف التحليل والتسليمات الرسمية.\nالمسودة المستخدمة: {document.ChosenDraftId}\nالسطور المستخرجة من الأساس المسعّر: {baselineIndex.MatchesByAction.GetValueOrDefault(WorkbookUpdateAction.Extract)}\nالسطور المطابقة من خط الأساس: {matchedBaselineRows.Length}\nالسطور الجديدة التي تحتاج تسعيراً: {baselineIndex.MatchesByAction.GetValueOrDefault(WorkbookUpdateAction.AddNet)}\nالسطور غير المطابقة أو المتغيرة: {baselineIndex.MatchesByAction.GetValueOrDefault(WorkbookUpdateAction.AddBrought)}\nالسطور المسعّرة الموجودة فقط في خط الأساس: {document.Balance.UnpricedBaselineCount}\nالإنشاء {babUnits(document.Balance.CreationQuantityUnits)} div 0.20 = {bab(document.Balance.BalanceResult)}\nالاستخراج {babUnits(document.Balance.ExtractQuantityUnits)} div 0.20 = {bab(document.Balance.ExtractBalanceResult)}\nالصرف الصافي {babUnits(document.Balance.NetPayableQuantityUnits)} div 0.20 = {bab(document.Balance.NetPayableBalanceResult)}\nالصرف المرتبط بالمنشأة الخارجية {babUnits(document.Balance.LinkedNetPayableQuantityUnits)} div 0.20 = {bab(document.Balance.LinkedNetPayableBalanceResult)}\nالصرف بالحبر {babUnits(document.Balance.ToBePaidQuantityUnits)} div 0.20 = {bab(document.Balance.ToBePaidBalanceResult)}\nالصرف المؤجل بسبب الفروقات {babUnits(document.Balance.DeferredQuantityUnits)} div 0.20 = {bab(document.Balance.DeferredBalanceResult)}\nالمبلغ المستحق {babUnits(document.Balance.BalanceDueQuantityUnits)} div 0.20 = {bab(document.Balance.BalanceDueResult)}\nالمعاينة: {Math.Min(preview.Rows.Count, 8)} صفوف من {preview.Rows.Count}، {preview.RepricedCount} مسعرة، {preview.ReviewCount} للمراجعة.\nروابط الملف المصدر مقطوعة في ملف المقايسة.\n{WpsRefreshInstructions}"
+                    : $"Analysis workbook and official deliverables generated.\nChosen draft: {document.ChosenDraftId}\nExtracts Quantity Survey from priced baseline: {baselineIndex.MatchesByAction.GetValueOrDefault(WorkbookUpdateAction.Extract)}\nMatched baseline rows: {matchedBaselineRows.Length}\nNew rows needing pricing: {baselineIndex.MatchesByAction.GetValueOrDefault(WorkbookUpdateAction.AddNet)}\nReview-only rows: {baselineIndex.MatchesByAction.GetValueOrDefault(WorkbookUpdateAction.AddBrought)}\nPriced rows in baseline but not reconciled: {document.Balance.UnpricedBaselineCount}\nCreation {bab(document.Balance.BalancePer20Units)} div {Core.Excel.BasicQuantitySurveyBalanceFormula.BalancePer20Divisor} = {bab(document.Balance.BalanceResult)}\nExtract {bab(document.Balance.ExtractBalancePer20Units)} div {Core.Excel.BasicQuantitySurveyBalanceFormula.BalancePer20Divisor} = {bab(document.Balance.ExtractBalanceResult)}\nNet payable {bab(document.Balance.NetPayablePer20Units)} div {Core.Excel.BasicQuantitySurveyBalanceFormula.BalancePer20Divisor} = {bab(document.Balance.NetPayableBalanceResult)}\nLinked-network net payable {bab(document.Balance.LinkedNetPayablePer20Units)} div {Core.Excel.BasicQuantitySurveyBalanceFormula.BalancePer20Divisor} = {bab(document.Balance.LinkedNetPayableBalanceResult)}\nTo be paid {bab(document.Balance.ToBePaidPer20Units)} div {Core.Excel.BasicQuantitySurveyBalanceFormula.BalancePer20Divisor} = {bab(document.Balance.ToBePaidBalanceResult)}\nDeferred differences {bab(document.Balance.DeferredPer20Units)} div {Core.Excel.BasicQuantitySurveyBalanceFormula.BalancePer20Divisor} = {bab(document.Balance.DeferredBalanceResult)}\nBalance due {bab(document.Balance.BalanceDuePer20Units)} div {Core.Excel.BasicQuantitySurveyBalanceFormula.BalancePer20Divisor} = {bab(document.Balance.BalanceDueResult)}\nPreview: {Math.Min(preview.Rows.Count, 8)} of {preview.Rows.Count} rows, {preview.RepricedCount} rate controls updated, {preview.ReviewCount} requiring review.\nSource links severed in priced BOQ.\n{WpsRefreshInstructions}");
+                return;
+            }
+        });
+        static string babUnits(long units) => Core.Excel.BasicQuantitySurveyBalanceFormula.BalanceAmountText(units, "0.00");
+        // Balance texts are parsed with the invariant culture and redisplayed with the user's
+        // culture; null or unparsable text shows as a dash. For example "1234.5" becomes
+        // "1,234.50" under an English culture.
+        static string bab(string? value) => value is null || !decimal.TryParse(value, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? "—" : parsed.ToString("N2");
+        // The state hash is a SHA-256 of the indented JSON of the whole project, so any serialized
+        // field change counts as changed input.
+        static string StateHash(Core.Domain.ProjectState project) => Core.Analysis.AnalysisApproval.CanonicalSha256.Compute(Core.Analysis.AnalysisApproval.CanonicalSha256.Text(System.Text.Json.JsonSerializer.Serialize(project, new System.Text.Json.JsonSerializerOptions { WriteIndented = true })));
+    }
 }
