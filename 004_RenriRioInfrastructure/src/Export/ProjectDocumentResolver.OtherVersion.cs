@@ -1,19 +1,18 @@
-// Kept out of the build (see the csproj's "duplicate of ... kept out" list): four phases of
-// ResolveScopedAsync written for another version's ProjectState and package manifest, moved out of
-// ProjectDocumentResolver.cs. Nothing in this program sets their data: ProjectState has no
-// ExportDocumentDesignations, SelectedStudy, PriceListExports, AvailableDocuments (SourceDocumentRecord,
-// EstimateDocumentType) or ProjectDocumentClassifications, and a PackageManifestEntry carries no Category or
-// Sha256: PackageManifest.Capture lists every file of a dropped folder or archive, unclassified. The built
-// resolver accepts linked quotations and classifies the files under its root (DocumentClassifications).
-using RenriRio.Core.Domain;
-using RenriRio.Infrastructure.Packaging;
-
+// Kept out of the build (see the csproj's "duplicate of ... kept out" list). From ProjectDocumentResolver.cs
+// ResolveScopedAsync: the phases of another version that reads a ProjectState with designated export documents,
+// price-list exports, a project-document classification registry mirrored into AvailableDocuments, and a download
+// release on the resolution (ExportDocumentDesignations, PriceListExports, ProjectDocumentClassifications,
+// AvailableDocuments and that ProjectDocumentResolution constructor exist nowhere). The built ResolveScopedAsync
+// accepts the linked quotations, price evidence and scanned documents of the current ProjectState.
 namespace RenriRio.Infrastructure.Export;
 
-public sealed partial class ProjectDocumentResolver
+public sealed class ProjectDocumentResolver
 {
-    private void OtherVersionPhases(ProjectState state, PackageManifest? manifest, string root, bool scoped,
-        List<ExcludedExportDocument> issues, Action<string, ExportDocumentCategory, MepDiscipline, string> Accept)
+    internal async Task<ProjectDocumentResolution> ResolveScopedAsync(
+        string? scopedRoot, ProjectState state, IReadOnlyCollection<string> excludedPaths,
+        CancellationToken cancellationToken, PackageManifest? manifest, bool forceRescan = false,
+        IProgress<(int Completed, int Total, string CurrentFile)>? progress = null,
+        Action<ResolvedProjectDocument>? onResolved = null)
     {
         // 1. Designated project exports.
         state.ExportDocumentDesignations ??= [];
@@ -31,7 +30,7 @@ public sealed partial class ProjectDocumentResolver
                 "Explicit P.49 export designation");
         }
 
-        // From phase 2 (linked source documents):
+        // (from the second phase, after the vendor price links)
         // Only the newest price-list export by timestamp is used. A manifest support document
         // counts as that price list only when its recorded SHA-256 equals the export's source
         // hash. With no manifest, nothing is accepted here.
@@ -55,5 +54,11 @@ public sealed partial class ProjectDocumentResolver
         foreach (var entry in state.ProjectDocumentClassifications)
             if (state.AvailableDocuments.All(document => !string.Equals(document.FilePath, entry.CanonicalPath, StringComparison.OrdinalIgnoreCase)))
                 state.AvailableDocuments.Add(new SourceDocumentRecord(entry.CanonicalPath, !string.Equals(entry.Discipline, MepDiscipline.Mechanical.ToString(), StringComparison.OrdinalIgnoreCase) ? EstimateDocumentType.ElectricalBoq : EstimateDocumentType.MechanicalBoq));
+
+        // (from the end)
+        // This picks the parent folder name that appears most often among files named
+        // "Downloads-project-…". It is empty when there are none.
+        string downloadRelease = outputDocuments.Where(document => Path.GetFileName(document.RelativePath).StartsWith("Downloads-project-", StringComparison.OrdinalIgnoreCase)).Select(document => Path.GetFileName(Path.GetDirectoryName(document.RelativePath) ?? "") ?? "").Where(name => name.Length > 0).GroupBy(name => name, StringComparer.OrdinalIgnoreCase).OrderByDescending(group => group.Count()).Select(group => group.Key).FirstOrDefault() ?? "";
+        return new ProjectDocumentResolution(root, [.. outputDocuments], issues, downloadRelease, "");
     }
 }
