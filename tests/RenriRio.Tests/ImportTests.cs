@@ -54,14 +54,15 @@ public sealed class ImportTests : IDisposable
     {
         var path = Workbook("prices.xlsx", "Price List",
             ["Supplier price list 2026"],
-            ["Description", "Unit", "Rate"],
-            ["Copper cable 4x16 mm2", "m", 310.0],
-            ["Cable tray 300 mm", "m", 450.0]);
+            ["Item", "Description", "Unit", "Rate"],
+            ["1", "Copper cable 4x16 mm2", "m", 310.0],
+            ["2", "Cable tray 300 mm", "m", 450.0]);
 
         var preview = await new CostImportPreviewService(new OpenXmlWorkbookProbeService()).BuildPreviewAsync(path, CostSourceType.MaterialPriceList);
 
+        Assert.Equal("Description", preview.SuggestedMappings.Single(m => m.Field == "Description").SourceColumn);
         Assert.Equal(["Copper cable 4x16 mm2", "Cable tray 300 mm"], preview.Rows.Select(row => row.Values["Description"]));
-        Assert.Equal("C4", preview.Rows[1].Values["__RateCell"]);
+        Assert.Equal("D4", preview.Rows[1].Values["__RateCell"]);
         Assert.Equal("450", preview.Rows[1].Values["__OriginalRateText"]);
     }
 
@@ -69,7 +70,7 @@ public sealed class ImportTests : IDisposable
     public async Task Tender_workbook_reads_final_rates_and_skips_totals()
     {
         var path = Workbook("Tender Tower A.xlsx", "Mechanical",
-            ["No.", "Description", "Unit", "Qty", "Unit Rate", "Amount"],
+            ["Item", "Description", "Unit", "Qty", "Unit Rate", "Amount"],
             ["1", "PPR pipe 25 mm PN20", "m", 10.0, 12.5, 125.0],
             ["2", "Gate valve 50 mm", "No", 4.0, 900.0, 3600.0],
             ["", "Total mechanical works", "", "", 3725.0, ""]);

@@ -18,7 +18,7 @@ public sealed class CostImportPreviewService : ICostImportPreviewService
     private const int MaximumRows = 200_000;
     private static readonly IReadOnlyDictionary<string, string[]> Synonyms = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
     {
-        ["Description"] = ["description", "item description", "boq description", "material description", "item", "بيان البند", "وصف البند", "الوصف", "البيان"],
+        ["Description"] = ["description", "item description", "boq description", "material description", "بيان البند", "وصف البند", "الوصف", "البيان", "item"],
         ["Unit"] = ["unit", "uom", "unit of measure", "الوحدة", "وحدة القياس"],
         ["Rate"] = ["rate", "unit rate", "price", "unit price", "gross price", "u/p egp", "u/p", "sale price", "سعر الوحدة", "السعر"],
         ["NetRate"] = ["net rate", "net price", "discounted price", "السعر الصافي"],
@@ -359,8 +359,10 @@ public sealed class CostImportPreviewService : ICostImportPreviewService
         return new CostImportPreview(path, type, sheet, columns, rows, mappings, warnings);
     }
 
+    // Exact headers are tried in alias order, so an "Item" number column is the description only
+    // when no description header exists.
     private static string BestColumn(IEnumerable<string> aliases, IReadOnlyList<string> columns) =>
-        columns.FirstOrDefault(c => aliases.Any(a => KnowledgeMatcher.Normalize(c) == KnowledgeMatcher.Normalize(a))) ??
+        aliases.Select(a => columns.FirstOrDefault(c => KnowledgeMatcher.Normalize(c) == KnowledgeMatcher.Normalize(a))).FirstOrDefault(c => c is not null) ??
         columns.FirstOrDefault(c => aliases.Any(a => KnowledgeMatcher.Normalize(c).Contains(KnowledgeMatcher.Normalize(a), StringComparison.Ordinal))) ?? string.Empty;
 
     private static string[] ParseDelimited(string line, char separator)

@@ -12,7 +12,7 @@ public sealed class TenderWorkbookAnalyzer : ITenderWorkbookAnalyzer
 {
     private readonly IWorkbookDataService _workbooks;
     private const int MaximumRows = 200_000;
-    private static readonly string[] DescriptionAliases = { "description", "item description", "boq description", "item", "items", "البند", "البيان", "الوصف" };
+    private static readonly string[] DescriptionAliases = { "description", "item description", "boq description", "البيان", "الوصف", "item", "items", "البند" };
     private static readonly string[] UnitAliases = { "unit", "uom", "الوحده", "الوحدة" };
     private static readonly string[] QuantityAliases = { "qty", "quantity", "كمية", "الكميه", "كمية الحصر", "كمية تقديرية" };
     private static readonly string[] AmountAliases = { "amount", "total amount", "extended amount", "الاجمالي", "الإجمالي", "القيمه", "القيمة" };
@@ -175,8 +175,10 @@ public sealed class TenderWorkbookAnalyzer : ITenderWorkbookAnalyzer
         return headers.GroupBy(map => map.HeaderRow).Select(group => group.OrderByDescending(map => map.HeaderConfidence).First());
     }
 
+    // Aliases are tried in order, so an "Item" number column is the description only when no
+    // description header exists.
     private static int FindColumn(WorkbookRow row, IReadOnlyList<string> aliases) =>
-        row.Cells.Values.FirstOrDefault(cell => aliases.Any(alias => Header(cell.Value) == Header(alias)))?.ColumnIndex ?? 0;
+        aliases.Select(alias => row.Cells.Values.FirstOrDefault(cell => Header(cell.Value) == Header(alias))?.ColumnIndex ?? 0).FirstOrDefault(column => column > 0);
     private static IEnumerable<(int Column, int Weight, bool IsReference)> FindColumns(WorkbookRow row, IReadOnlyList<(string Term, int Weight, bool IsReference)> aliases)
     {
         foreach (WorkbookCell cell in row.Cells.Values)
