@@ -327,12 +327,13 @@ public sealed class JobTests
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var book = new NPOI.XSSF.UserModel.XSSFWorkbook();
         var sheet = book.CreateSheet("BOQ");
-        var header = sheet.CreateRow(0);
+        sheet.CreateRow(0).CreateCell(0).SetCellValue("Tower A - Bill of Quantities");
+        var header = sheet.CreateRow(1);
         string[] titles = ["Item", "Description", "Unit", "Qty", "Rate", "Amount"];
         for (var c = 0; c < titles.Length; c++) header.CreateCell(c).SetCellValue(titles[c]);
         for (var r = 0; r < descriptions.Length; r++)
         {
-            var row = sheet.CreateRow(r + 1);
+            var row = sheet.CreateRow(r + 2);
             row.CreateCell(0).SetCellValue((r + 1).ToString()); row.CreateCell(1).SetCellValue(descriptions[r]); row.CreateCell(2).SetCellValue("m"); row.CreateCell(3).SetCellValue(10);
         }
         using var stream = File.Create(path);

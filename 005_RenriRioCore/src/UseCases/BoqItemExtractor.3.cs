@@ -49,6 +49,10 @@ public sealed partial class BoqItemExtractor
                 // text that happens to equal a header word later in the sheet stays a candidate.
                 if (map is not null && row.RowIndex <= map.RowIndex && row.Cells.Values.Any(c => DescriptionHeaders.Concat(UnitHeaders).Concat(QuantityHeaders).Any(h => string.Equals(c.Value.Trim(), h, StringComparison.OrdinalIgnoreCase))))
                 { status = SourceCaptureStatus.NON_ITEM; reason = "Detected table column header."; }
+                // Blocks on or above the header row are dropped below, so a title line there is
+                // explained here rather than left a candidate no block owns.
+                else if (map is not null && row.RowIndex <= map.RowIndex)
+                { status = SourceCaptureStatus.NON_ITEM; reason = "Title line on or above the table header; no item is read there."; }
                 else if (map is not null && row.RowIndex > map.RowIndex && captions.TryGetValue(row.RowIndex, out var caption) && string.Equals(text, caption, StringComparison.Ordinal) && !HasMappedValue(row, map.UnitColumn) && !HasMappedValue(row, map.ItemNumberColumn))
                 { status = SourceCaptureStatus.SECTION_HEADER; reason = "Explicit source section boundary; no payable unit or item number."; }
                 else if (map is null || (!HasMappedValue(row, map.ItemNumberColumn) && !HasMappedValue(row, map.UnitColumn)))
