@@ -119,6 +119,12 @@ public sealed class StorageTests : IDisposable
         Assert.False(await database.UndoDeleteAsync(deleted.BatchId));
         Assert.Contains((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records, evidence => evidence.Rate == 85.50m);
         Assert.True(Assert.Single(await database.GetRecentDeletionBatchesAsync()).Undone);
+
+        // Deleted again, the list comes back by re-importing it; undo lasts the 10 minutes the screen states.
+        Assert.InRange((await database.DeletePriceListAsync(priceList.Id, "Wrong supplier")).UndoUntilUtc - DateTimeOffset.UtcNow, TimeSpan.FromMinutes(9), TimeSpan.FromMinutes(10));
+        Assert.Equal((2, 0), ((imported = await database.ImportAsync(request)).Imported, imported.Duplicates));
+        Assert.Contains((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records, evidence => evidence.Rate == 85.50m);
+        Assert.Equal(2, (await database.GetPriceListsAsync()).Single(list => list.Id != priceList.Id).ActiveRecords);
     }
 
     [Fact]

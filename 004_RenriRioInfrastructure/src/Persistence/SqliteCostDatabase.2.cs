@@ -21,17 +21,18 @@ public sealed partial class SqliteCostDatabase : ICostDatabase
         return connection;
     }
 
-    private async Task<bool> InsertItemAsync(SqliteConnection c, System.Data.Common.DbTransaction t, CostSourceItem i, string evidenceId, string duplicateKey, string originalJson, CancellationToken token)
+    private async Task<string?> InsertItemAsync(SqliteConnection c, System.Data.Common.DbTransaction t, CostSourceItem i, string evidenceId, string duplicateKey, string originalJson, CancellationToken token)
     {
         // Every command must be enlisted in the caller's transaction. That way the source item,
         // the evidence row and the index entry commit or roll back together.
         var cmd=c.CreateCommand();cmd.Transaction=(SqliteTransaction)t;
         cmd.CommandText="INSERT OR IGNORE INTO cost_source_items(id,source_type,parent_id,original_description,original_unit,original_rate,original_currency,original_date,original_json,duplicate_key,status)\r\nVALUES($id,$type,$parent,$description,$unit,$rate,$currency,$date,$json,$duplicate,$status);";
         Add(cmd,"$id",i.Id);Add(cmd,"$type",(int)i.SourceType);Add(cmd,"$parent",i.ParentId);Add(cmd,"$description",i.OriginalDescription);Add(cmd,"$unit",i.OriginalUnit);Add(cmd,"$rate",i.OriginalRate);Add(cmd,"$currency",i.OriginalCurrency);Add(cmd,"$date",DbDate(i.PriceDate));Add(cmd,"$json",originalJson);Add(cmd,"$duplicate",duplicateKey);Add(cmd,"$status",(int)i.Status);
-        // Zero rows affected means the INSERT OR IGNORE hit an existing key. In that case the item
-        // is reported as a duplicate, and the evidence row and the full-text index entry are
-        // skipped.
-        if(await cmd.ExecuteNonQueryAsync(token)==0)return false;
+        // Zero rows affected means the INSERT OR IGNORE hit an existing key. A soft-deleted
+        // (Archived) row under that key is reactivated into this import and its evidence id
+        // returned; otherwise the item is a duplicate (null), and the evidence row and the
+        // full-text index entry are skipped.
+        if(await cmd.ExecuteNonQueryAsync(token)==0){cmd.CommandText="UPDATE cost_source_items SET status=$status,parent_id=$parent WHERE duplicate_key=$duplicate AND status=$archived; UPDATE cost_evidence SET status=$status,parent_id=$parent WHERE status=$archived AND source_record_id=(SELECT id FROM cost_source_items WHERE duplicate_key=$duplicate) RETURNING evidence_id;";Add(cmd,"$archived",(int)CostDataStatus.Archived);return await cmd.ExecuteScalarAsync(token) as string;}
         var ev=c.CreateCommand();ev.Transaction=(SqliteTransaction)t;
         ev.CommandText="INSERT INTO cost_evidence(evidence_id,source_type,source_record_id,parent_id,canonical_family_id,knowledge_item_id,original_description,normalized_description,material,size,capacity,rating,voltage,power,brand,model,product_code,original_unit,unit,rate,original_currency,currency,price_date,project,supplier,location,specification,source_file,source_location,match_confidence,status)\r\nVALUES($evidence,$type,$source,$parent,$family,$knowledge,$description,$normalized,$material,$size,$capacity,$rating,$voltage,$power,$brand,$model,$code,$originalUnit,$unit,$rate,$originalCurrency,$currency,$date,$project,$supplier,$location,$specification,$file,$sourceLocation,$confidence,$status);";
         // The stored rate prefers NetRate and falls back to OriginalRate when NetRate is null.
@@ -41,7 +42,7 @@ public sealed partial class SqliteCostDatabase : ICostDatabase
         // spaces. Null attributes interpolate as empty strings, so the text can contain runs of
         // spaces.
         await IndexEvidenceAsync(c,(SqliteTransaction)t,evidenceId,$"{i.OriginalDescription} {i.Material} {i.Size} {i.Capacity} {i.Rating} {i.Voltage} {i.Power}",i.NormalizedUnit,i.Brand,token);
-        return true;
+        return evidenceId;
     }
 
     private async Task SaveMappingsAsync(SqliteConnection c, System.Data.Common.DbTransaction t, CostSourceType type, string signature, IReadOnlyList<CostColumnMapping> mappings, CancellationToken token)

@@ -74,14 +74,16 @@ public sealed partial class SqliteCostDatabase : ICostDatabase
                 // Rows skipped by this option are not counted in imported, duplicates or
                 // needsReview.
                 if (item2.Status == CostDataStatus.NeedsReview && Meta(request, "SkipUncertain") == "true") { warnings.Add("Uncertain records were skipped by the selected intake option. Original sources are retained."); continue; }
-                // False means the duplicate key already exists. The row is counted as a duplicate
-                // and none of its profile, metadata or reading details are written.
-                if (!await InsertItemAsync(connection, transaction, item2, evidenceId, duplicateKey, JsonSerializer.Serialize(row.Values, _json), cancellationToken)) { duplicates++; continue; }
-                await InsertCommercialProfileAsync(connection, transaction, evidenceId, item2.Commercial, request, row, cancellationToken);
+                // Null means the duplicate key already exists. The row is counted as a duplicate
+                // and none of its profile, metadata or reading details are written. A reactivated
+                // soft-deleted row keeps the ones it has and counts as imported.
+                var storedId = await InsertItemAsync(connection, transaction, item2, evidenceId, duplicateKey, JsonSerializer.Serialize(row.Values, _json), cancellationToken);
+                if (storedId is null) { duplicates++; continue; }
+                if (storedId == evidenceId) { await InsertCommercialProfileAsync(connection, transaction, evidenceId, item2.Commercial, request, row, cancellationToken);
                 await InsertEvidenceMetadataAsync(connection, transaction, evidenceId, row, cancellationToken);
-                await InsertReadingDetailsAsync(connection, transaction, evidenceId, row, cancellationToken);
+                await InsertReadingDetailsAsync(connection, transaction, evidenceId, row, cancellationToken); }
                 if (item2.Status == CostDataStatus.NeedsReview) needsReview++;
-                importedIds.Add(evidenceId); imported++;
+                importedIds.Add(storedId); imported++;
             }
             // When every row was skipped or was a duplicate, the parent record is deleted so no
             // empty parent remains. The table chosen here must match the one InsertParentAsync
