@@ -93,7 +93,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             }
             if (snapshot.QuantitySurvey is { Packages.Count: > 0 } survey)
             {
-                await Task.Run(() => QuickDropOutput.ExportQuantitySurvey(snapshot, survey.Packages, staging, false, _ui.Language == AppLanguage.English, token), token); workbookExported = true;
+                await Task.Run(() => QuickDropOutput.ExportQuantitySurvey(snapshot, survey.Packages, staging, false, _ui.Language == AppLanguage.Arabic, token), token); workbookExported = true;
             }
             // A run with no mechanical or electrical items and no survey packages is rejected, so
             // an empty folder is never published.
