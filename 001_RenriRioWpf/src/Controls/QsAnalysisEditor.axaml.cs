@@ -51,9 +51,10 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
         if(zeros.Length>0){var reason=Field(p,L("Reason for explicitly entered zero costs","مبرر التكاليف الصفرية المُدخلة"),"");PanelActions(p,L("Confirm zero basis","تأكيد أساس الصفر"),()=>{if(string.IsNullOrWhiteSpace(reason.Text)){error.Text=L("Enter the actual scope reason.","أدخل مبرر النطاق الفعلي.");return;}foreach(var z in zeros)SetEntry(z with{ZeroReason=reason.Text.Trim()});CloseOverlay();OpenApprovalReview();});}else p.Children.Add(Button(L("Return to costs","العودة للتكاليف"),CloseOverlay));p.Children.Add(error);return;
     }
     // This gate is reached only when no component blockers remain. A family that is missing or
-    // cannot be approved, any outstanding reference review, or a testing review stops approval
-    // here.
-    var resolved=new GlobalMepPricingContextEngine(vm.State.QsProfile,vm.State.PricingCurrency).Resolve(item);if(resolved.FamilyResolution?.CanApprove!=true||(resolved.ReferenceAssessment?.Review.Count??0)>0||(resolved.TestingAssessment?.RequiresReview??false)){p.Children.Add(Text(L("The item has an unresolved family, reference or testing requirement. Resolve the specific engineering decision before applying a tender rate.","يوجد متطلب لم يُحسم في العائلة أو المراجع أو الاختبارات. احسم القرار الهندسي قبل تطبيق سعر العطاء."),13));
+    // cannot be approved, any outstanding reference review, or a testing review still open after
+    // the T&C factor's approval stops approval here; an unapproved T&C factor is approved at the
+    // review step below.
+    var resolved=new GlobalMepPricingContextEngine(vm.State.QsProfile,vm.State.PricingCurrency).Resolve(item);if(resolved.FamilyResolution?.CanApprove!=true||(resolved.ReferenceAssessment?.Review.Count??0)>0||(resolved.TestingAssessment is{RequiresReview:true,Approved:true})){p.Children.Add(Text(L("The item has an unresolved family, reference or testing requirement. Resolve the specific engineering decision before applying a tender rate.","يوجد متطلب لم يُحسم في العائلة أو المراجع أو الاختبارات. احسم القرار الهندسي قبل تطبيق سعر العطاء."),13));
         p.Children.Add(Button(L("Open engineering review","فتح المراجعة الهندسية"),async()=>await ReviewEngineeringAsync(error)));
         p.Children.Add(error);p.Children.Add(Button(L("Close","إغلاق"),CloseOverlay));return;
     }
@@ -61,8 +62,9 @@ internal sealed partial class QsAnalysisEditor : UserControl, IDisposable
     var source=Field(p,L("Actual document / pricing basis","مرجع المستند / أساس التسعير الفعلي"),"");var reasonText=Field(p,L("Review decision and applicability","قرار المراجعة والانطباق"),"");p.Children.Add(error);
     // Approval needs at least one ticked aspect plus both an evidence source and a decision. One
     // review record is added for each ticked aspect, all sharing the same text and the current
-    // Windows user name.
-    PanelActions(p,L("Record review","تسجيل المراجعة"),()=>{if(!checks.Any(c=>c.Box.IsChecked==true)||string.IsNullOrWhiteSpace(source.Text)||string.IsNullOrWhiteSpace(reasonText.Text)){error.Text=L("Select reviewed aspects and enter their actual evidence and decision.","حدد الجوانب التي راجعتها وأدخل الدليل والقرار الفعليين.");return;}var readiness=preview.Readiness;foreach(var check in checks.Where(c=>c.Box.IsChecked==true))item.EngineeringCompletenessReviews.Add(EngineeringCompletenessEngine.Record(readiness,check.Id,source.Text,Environment.UserName,reasonText.Text));CloseOverlay();Recalculate();SetMessage(L("Review recorded. Apply Rate shows the exact price change.","تم تسجيل المراجعة. تطبيق السعر يعرض التغيير المحدد."),false);});
+    // Windows user name. A T&C factor needing review is approved first with the same evidence,
+    // so the reviews are recorded against the readiness that follows its approval.
+    PanelActions(p,L("Record review","تسجيل المراجعة"),()=>{if(!checks.Any(c=>c.Box.IsChecked==true)||string.IsNullOrWhiteSpace(source.Text)||string.IsNullOrWhiteSpace(reasonText.Text)){error.Text=L("Select reviewed aspects and enter their actual evidence and decision.","حدد الجوانب التي راجعتها وأدخل الدليل والقرار الفعليين.");return;}if(resolved.TestingAssessment?.RequiresReview==true){item.CommercialTcConfiguration=TestingCommercialReview.Approve(item,resolved,vm.State.ProjectId,source.Text,resolved.TestingAssessment.Purpose,reasonText.Text,Environment.UserName);Recalculate();}var readiness=preview.Readiness;foreach(var check in checks.Where(c=>c.Box.IsChecked==true))item.EngineeringCompletenessReviews.Add(EngineeringCompletenessEngine.Record(readiness,check.Id,source.Text,Environment.UserName,reasonText.Text));CloseOverlay();Recalculate();SetMessage(L("Review recorded. Apply Rate shows the exact price change.","تم تسجيل المراجعة. تطبيق السعر يعرض التغيير المحدد."),false);});
 }
     private async Task ReviewEngineeringAsync(TextBlock feedback)
     {

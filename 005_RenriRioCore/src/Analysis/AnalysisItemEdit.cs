@@ -11,7 +11,8 @@ namespace RenriRio.Core.Analysis;
 public sealed record AnalysisItemEdit(
     TenderFactorValues Factors,
     List<EngineerContextOverride> Context,
-    List<EngineeringCompletenessReview> Reviews)
+    List<EngineeringCompletenessReview> Reviews,
+    CommercialTcConfiguration? CommercialTc = null)
 {
     /// <summary>
     /// The lists are copied so later edits to the item do not alter this capture.
@@ -19,7 +20,8 @@ public sealed record AnalysisItemEdit(
     public static AnalysisItemEdit Capture(BoqItem item) => new(
         TenderFactorValues.Capture(item),
         item.PricingContextOverrides.ToList(),
-        item.EngineeringCompletenessReviews.ToList());
+        item.EngineeringCompletenessReviews.ToList(),
+        item.CommercialTcConfiguration);
 
     public void Apply(BoqItem item)
     {
@@ -28,6 +30,8 @@ public sealed record AnalysisItemEdit(
         // the item.
         item.PricingContextOverrides = Context.ToList();
         item.EngineeringCompletenessReviews = Reviews.ToList();
+        // A draft saved before the T&C approval was carried leaves the item's own configuration.
+        item.CommercialTcConfiguration = CommercialTc ?? item.CommercialTcConfiguration;
         item.NotifyEngineeringChanged();
     }
 
