@@ -183,10 +183,9 @@ namespace RenriRio.Wpf
                 // The duplicate-cost confirmation is checked last, so field errors are reported
                 // first.
                 if(!accepted.IsChecked.GetValueOrDefault())throw new InvalidOperationException(L("Confirm that this scope and cost are not already included elsewhere before pricing.","اعتمد أن هذا النطاق والتكلفة غير مشمولين سابقًا قبل التسعير."));
-                // The existing Id is reused only when replacing the category's base input, so the
-                // replacement takes that component's place. Otherwise every confirm creates a new
-                // Guid, even when editing.
-                var component=new EngineeringCostComponent{Id=replacesBase.IsChecked==true?existing?.Id??Guid.NewGuid():Guid.NewGuid(),Name=name.Text.Trim(),
+                // An edit keeps the existing component's Id, so the confirmed component takes that
+                // component's place; a new component gets a new Guid.
+                var component=new EngineeringCostComponent{Id=existing?.Id??Guid.NewGuid(),Name=name.Text.Trim(),
                     Kind=replacesBase.IsChecked==true?existing?.Kind??EngineeringCostKind.Other:(EngineeringCostKind)kind.SelectedItem,
                     Participation=replacesBase.IsChecked==true?EngineeringCostParticipation.IncludedInBoq:EngineeringCostParticipation.Additional,UsesBoqQuantity=basis.SelectedIndex==0,UsesAnalysisQuantity=basis.SelectedIndex==2,
                     FixedQuantity=qty,Unit=physicalUnit.Text.Trim(),UnitRate=cost,QuantityFactor=multiplier,PriceEvidence=ManualEvidence(reference.Text),

@@ -24,4 +24,20 @@ public sealed partial class BreakdownTests
         Assert.Equal(reversed, item.EngineeringAnalysis!.Components.Select(component => component.Id));
         Assert.Throws<ArgumentException>(() => EngineeringPriceAnalysisService.ReorderComponents(item, [reversed[0]], "qs"));
     }
+
+    [Fact]
+    public void Component_form_edit_keeps_the_id_and_updates_the_component_in_place()
+    {
+        // The workspace's component form (Confirm component → ApplyEngineeringAnalysisAsync → AddComponent):
+        // an edit confirms the component under its own Id; a new Id for the same scope is a duplicate.
+        var item = new BoqItem { Description = "Pipe 50 mm", Unit = "m", Quantity = 10m, MaterialSupplyRate = 100m };
+        var hangers = new EngineeringCostComponent { Name = "Pipe hangers", Kind = EngineeringCostKind.Accessories, Unit = "Set", UnitRate = 40m, FixedQuantity = 1m, UsesBoqQuantity = true, UsesAnalysisQuantity = false,
+            Participation = EngineeringCostParticipation.Additional, AdditionalScopeReason = "Supports", Engineer = "qs",
+            PriceEvidence = new EngineeringEvidenceReference("Engineer input", "", "Quote Q-1", "Quote Q-1", EngineeringEvidenceLevel.EngineerInput, 1, true) };
+        EngineeringPriceAnalysisService.AddComponent(item, hangers);
+
+        EngineeringPriceAnalysisService.AddComponent(item, hangers with { UnitRate = 50m });
+        Assert.Equal(50m, Assert.Single(item.EngineeringAnalysis!.Components).UnitRate);
+        Assert.Throws<InvalidOperationException>(() => EngineeringPriceAnalysisService.AddComponent(item, hangers with { Id = Guid.NewGuid(), UnitRate = 60m }));
+    }
 }
