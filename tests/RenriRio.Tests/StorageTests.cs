@@ -139,6 +139,9 @@ public sealed class StorageTests : IDisposable
         Assert.Equal("MEP-PLB-DRAIN-UPVC-PIPE", linked.Item?.Id);
         Assert.False(linked.RequiresReview);
         Assert.Null(matcher.Match(Line("Landscape irrigation timer programming")).Item);
+        // A line naming a family in either of its languages is linked to it.
+        foreach (var tray in new[] { "Galvanized cable tray 300 mm", "حامل كابلات مجلفن عرض 300 مم" })
+            Assert.Equal("MEP-EL-CABLE-TRAY", matcher.Match(new BoqItem { Discipline = MepDiscipline.Electrical, Description = tray, Unit = "m" }).Item?.Id);
 
         var custom = Line("Site-specific soil stack, as detail 7");
         await knowledge.SaveCorrectionAsync(new KnowledgeCorrection(KnowledgeMatcher.Signature(custom), custom.Discipline,

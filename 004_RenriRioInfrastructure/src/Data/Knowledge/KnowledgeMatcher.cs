@@ -50,16 +50,16 @@ public sealed class KnowledgeMatcher
         var query = " " + Normalize($"{item.Description} {item.Material} {item.SizeOrCapacity}") + " ";
         var words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToHashSet(StringComparer.Ordinal);
         var aliases = _repository.Aliases.ToLookup(alias => alias.KnowledgeItemId, StringComparer.OrdinalIgnoreCase);
+        decimal Share(string text) { var terms = Normalize(text).Split(' ', StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.Ordinal).ToArray(); return terms.Length == 0 ? 0m : (decimal)terms.Count(words.Contains) / terms.Length; }
         var candidates = _repository.Items
             .Where(knowledge => item.Discipline == MepDiscipline.Unknown || knowledge.Discipline == item.Discipline)
             .Select(knowledge =>
             {
-                // Share of the catalogue name's words found in the line, or the weight of an alias
-                // found whole in it, whichever is higher; a matching material adds a little.
-                var name = Normalize($"{knowledge.Name.English} {knowledge.Name.Arabic}").Split(' ', StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.Ordinal).ToArray();
-                var coverage = name.Length == 0 ? 0m : (decimal)name.Count(words.Contains) / name.Length;
-                var alias = aliases[knowledge.Id].Where(value => Normalize(value.Text) is { Length: > 1 } text && query.Contains(" " + text + " ", StringComparison.Ordinal))
-                    .Select(value => Math.Clamp(value.Weight, 0, 100) / 100m).DefaultIfEmpty(0m).Max();
+                // Share of the catalogue name's words found in the line, in English or in Arabic,
+                // or an alias's weight times the share of its terms found in it, whichever is
+                // higher; a matching material adds a little.
+                var coverage = Math.Max(Share(knowledge.Name.English), Share(knowledge.Name.Arabic));
+                var alias = aliases[knowledge.Id].Select(value => Share(value.Text) * Math.Clamp(value.Weight, 0, 100) / 100m).DefaultIfEmpty(0m).Max();
                 var score = Math.Max(coverage, alias);
                 if (score > 0 && knowledge.Material.Length > 0 && Normalize(knowledge.Material) == Normalize(item.Material)) score += 0.1m;
                 return (Item: knowledge, Score: Math.Min(1m, score), Reason: alias >= coverage ? "Catalogue alias found in the description" : $"{coverage:P0} of the catalogue name found in the description");
