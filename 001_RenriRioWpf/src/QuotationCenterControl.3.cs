@@ -254,7 +254,8 @@ public sealed partial class QuotationCenterControl : System.Windows.Controls.Use
             LoadWorkingContext(_viewModel.State);
         context = _viewModel.State.Procurement.CurrentRfq;
         // The scope lines come from the open project's items, so they belong to the current RFQ
-        // only while that RFQ is the open project's; with no current RFQ, every line is included.
-        return _scopes.SelectMany(s => s.Lines).Where(l => context is null || _viewModel.State.ProjectId == context.ProjectId).Select(l => l.BoqItemId).ToHashSet();
+        // only while that RFQ is the open project's, and then only the lines its rows include;
+        // with no current RFQ, every line is included.
+        return _scopes.SelectMany(s => s.Lines).Where(l => context is null || _viewModel.State.ProjectId == context.ProjectId && IsIncludedInContext(context, l)).Select(l => l.BoqItemId).ToHashSet();
     }
 }
