@@ -118,6 +118,12 @@ public sealed class StorageTests : IDisposable
         Assert.False(await database.UndoDeleteAsync(deleted.BatchId));
         Assert.Contains((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records, evidence => evidence.Rate == 85.50m);
         Assert.True(Assert.Single(await database.GetRecentDeletionBatchesAsync()).Undone);
+
+        // Deleted again, the list comes back by re-importing it; undo lasts the 10 minutes the screen states.
+        Assert.InRange((await database.DeletePriceListAsync(priceList.Id, "Wrong supplier")).UndoUntilUtc - DateTimeOffset.UtcNow, TimeSpan.FromMinutes(9), TimeSpan.FromMinutes(10));
+        Assert.Equal((2, 0), ((imported = await database.ImportAsync(request)).Imported, imported.Duplicates));
+        Assert.Contains((await database.SearchAsync(new CostSearchQuery("PPR pipe 25"))).Records, evidence => evidence.Rate == 85.50m);
+        Assert.Equal(2, (await database.GetPriceListsAsync()).Single(list => list.Id != priceList.Id).ActiveRecords);
     }
 
     [Fact]
@@ -132,6 +138,9 @@ public sealed class StorageTests : IDisposable
         Assert.Equal("MEP-PLB-DRAIN-UPVC-PIPE", linked.Item?.Id);
         Assert.False(linked.RequiresReview);
         Assert.Null(matcher.Match(Line("Landscape irrigation timer programming")).Item);
+        // A line naming a family in either of its languages is linked to it.
+        foreach (var tray in new[] { "Galvanized cable tray 300 mm", "حامل كابلات مجلفن عرض 300 مم" })
+            Assert.Equal("MEP-EL-CABLE-TRAY", matcher.Match(new BoqItem { Discipline = MepDiscipline.Electrical, Description = tray, Unit = "m" }).Item?.Id);
 
         var custom = Line("Site-specific soil stack, as detail 7");
         await knowledge.SaveCorrectionAsync(new KnowledgeCorrection(KnowledgeMatcher.Signature(custom), custom.Discipline,
