@@ -151,7 +151,7 @@ public sealed class EngineeringEvidencePanel : UserControl {
             // A measured length needs complete extraction and paths only. Any selected symbol
             // makes the whole selection invalid for metres.
             if(!drawing.Complete || selected.Length==0 || selected.Any(choice=>choice.Path is null)) throw new InvalidOperationException(L("Exact length requires complete extraction and selected paths with validated scale.","الطول المقاس يتطلب استخراجًا كاملًا ومسارات محددة بمقياس معتمد."));
-            var selections=selected.Select(choice=>new EngineeringGeometrySelection(choice.Path!.EntityId,choice.Path.Page,EngineeringGeometryRole.LineOfMeasure,required.Key,Environment.UserName,DateTimeOffset.UtcNow)).ToArray();
+            var selections=selected.Select(choice=>new EngineeringGeometrySelection(choice.Path!.EntityId,choice.Path.Page,EngineeringGeometryRole.ScaledRoute,required.Key,Environment.UserName,DateTimeOffset.UtcNow)).ToArray();
             var profile=new EngineeringGeometryProfiler().Build(drawing,selections);
             double? total=new EngineeringRouteEstimator().SumNetwork(profile.Features);
             // A missing total or any missing evidence stops the link. If no specific reason is

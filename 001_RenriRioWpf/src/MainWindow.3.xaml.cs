@@ -401,7 +401,7 @@ public partial class MainWindow
         HomeHeroDropTarget.IsEnabled = false;
         try
         {
-            await _viewModel.RunInstantDropAsync(paths, ImportWorkflowMode.NewWorkbook, IsArabic);
+            await _viewModel.RunInstantDropAsync(paths, ImportWorkflowMode.Complete, IsArabic);
         }
         finally
         {

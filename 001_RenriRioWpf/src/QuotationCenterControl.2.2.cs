@@ -164,7 +164,7 @@ public sealed partial class QuotationCenterControl : UserControl
             SaveEditorToDraft();
             draft.Reviewed = true;
             var batch = _activeBatch;
-            var mode = testToSelf ? RfqSendMode.TestEmail : RfqMailDraftPolicy.IsManual(draft) ? RfqSendMode.ManualDirect : RfqSendMode.AutomaticDirect;
+            var mode = testToSelf ? RfqSendMode.Test : RfqMailDraftPolicy.IsManual(draft) ? RfqSendMode.Manual : RfqSendMode.Supplier;
             var coordinator = new RfqEmailSendCoordinator(_microsoftEmail, new Infrastructure.Export.RfqGroupedWorkbookExporter(), RecipientHistoryStore(), token => WaitForUndoAsync(state, batch, token)) { SessionVendors = _sessionVendors };
             _status.Text = Lq("Sending · validating recipients and attachments…", "جارٍ الإرسال · التحقق من المستلمين والمرفقات…");
             EmailSendResult result;
@@ -216,7 +216,7 @@ public sealed partial class QuotationCenterControl : UserControl
                 _status.Text = Lq($"Sending supplier email {accepted + failed + 1} of {drafts.Length}…", $"جارٍ إرسال رسالة المورد {accepted + failed + 1} من {drafts.Length}…");
                 // Cancellation is rethrown so it ends the whole run; any other failure is counted,
                 // recorded on that draft and the loop moves on to the next supplier.
-                try { draft.Reviewed = true; if ((await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), RfqSendMode.AutomaticDirect, engineerConfirmed: true)).Succeeded) accepted++; else failed++; }
+                try { draft.Reviewed = true; if ((await coordinator.SendAsync(state, batch, draft, OutboundFolder(batch, draft, "Sent"), RfqSendMode.Supplier, engineerConfirmed: true)).Succeeded) accepted++; else failed++; }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex) { failed++; draft.LastFailureReason = ex.Message; }
                 // Saved after each message, not once at the end, so an interruption part-way

@@ -225,7 +225,7 @@ public sealed partial class QuotationCenterControl : WpfControl
         // family the estimate does not contain, even though the field defaults to the
         // recommendation's family.
         if (!_scopes.Any(s => s.FamilyId == values["Family"])) throw new InvalidOperationException("Choose an existing selected family.");
-        var evidence = new VerificationEvidence { Status = ContactVerification.PublicMultiplePublished, SourceType = "Engineer verification", SourceKind = VendorSourceKind.EngineeringEvidence, SourceTitle = "Engineer-confirmed source", SourceReference = values["Source"], LastVerifiedAtUtc = DateTimeOffset.UtcNow };
+        var evidence = new VerificationEvidence { Status = ContactVerification.UserConfirmed, SourceType = "Engineer verification", SourceKind = VendorSourceKind.EngineeringEvidence, SourceTitle = "Engineer-confirmed source", SourceReference = values["Source"], LastVerifiedAtUtc = DateTimeOffset.UtcNow };
         // WhatsApp evidence copies the main evidence but swaps in the WhatsApp source reference;
         // without a number it stays a default, empty evidence record, so no verification is
         // implied.

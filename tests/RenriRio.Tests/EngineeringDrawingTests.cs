@@ -37,6 +37,10 @@ public sealed class EngineeringDrawingTests
             var placed = Assert.Single(snapshot.Paths, p => p.EntityId == "1C/1").Segments[0];
             Assert.Equal((100, 201), (Math.Round(placed.End.X, 6), Math.Round(placed.End.Y, 6)));
             Assert.DoesNotContain(snapshot.Paths, p => p.Layer == "HIDDEN");
+            // Linking the drawn lengths (EngineeringEvidencePanel.LinkGeometryAsync) sums the engineer-selected scaled routes.
+            EngineeringGeometrySelection Route(string id) => new(id, 0, EngineeringGeometryRole.ScaledRoute, "duct", "qs", DateTimeOffset.UtcNow);
+            var profile = new RenriRio.Core.UseCases.EngineeringGeometryProfiler().Build(snapshot, [Route("1A"), Route("1C/1")]);
+            Assert.Equal(5.001, new RenriRio.Core.UseCases.EngineeringRouteEstimator().SumNetwork(profile.Features)!.Value, 6);
         }
         finally { File.Delete(path); }
     }

@@ -19,16 +19,18 @@ public sealed class JobTests
         ImportBatch second = new(Guid.NewGuid(), now.AddMinutes(-2), now.AddMinutes(-1), "/p", PackageMode.FullTender, default, ["/p/b.xlsx"]);
         var shared = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 5, ImportBatchId = first.Id,
             SourceOccurrences = [Occurrence("/p/a.xlsx", 4, 3, first.Id), Occurrence("/p/b.xlsx", 7, 2, second.Id)] };
-        var added = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Valve 50 mm", Unit = "No", Quantity = 2, ImportBatchId = second.Id,
+        var added = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Valve 50 mm", Unit = "No", Quantity = 2, ImportBatchId = second.Id, SourceFile = "/p/b.xlsx",
             SourceOccurrences = [Occurrence("/p/b.xlsx", 8, 2, second.Id)] };
         var manual = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Manual allowance", Unit = "LS", Quantity = 1, IsManual = true };
-        var state = new ProjectState { ImportBatches = [first, second], MechanicalItems = [shared, added, manual] };
+        EngineeringOverrideService.Set(manual, EngineeringOverrideField.Discipline, "Mechanical", "Explicit manual item/source approval", "qs");
+        // An import leaves a checkpoint, so the undo re-runs the project's setup (here the default, never confirmed).
+        var state = new ProjectState { ImportBatches = [first, second], MechanicalItems = [shared, added, manual], ImportContributionCheckpoints = [new() { BatchId = second.Id, Sources = ["/p/b.xlsx"] }] };
 
         Assert.Throws<InvalidOperationException>(() => ImportSessionRollback.Undo(state, first.Id));
         ImportSessionRollback.Undo(state, ImportSessionRollback.Latest(state)!.Id);
 
         Assert.Equal([shared.Id, manual.Id], state.MechanicalItems.Select(i => i.Id));
-        Assert.Equal(3m, shared.Quantity);
+        Assert.Equal(3m, state.MechanicalItems[0].Quantity);
         Assert.Equal(first.Id, ImportSessionRollback.Latest(state)!.Id);
     }
 
@@ -111,6 +113,8 @@ public sealed class JobTests
         var detection = new RenriRio.Core.Classification.TenderPricingMethodDetector().Detect([unitRate, lumpSum]);
 
         Assert.Equal((TenderMode.Mixed, 1, 1, 0), (detection.Method, detection.UnitRateItems, detection.LumpSumItems, detection.UncertainItems));
+        // ExecuteConfiguredImportAsync takes the detected method as the setup's choice, which the setup validator accepts.
+        Assert.True(new TenderAutomationConfiguration { UserPricingMethod = detection.Method }.IsValid);
     }
 
     // Job 12: a paste into the breakdown grid (ApplySpreadsheetValues → BreakdownSpreadsheet.Prepare)
@@ -167,7 +171,8 @@ public sealed class JobTests
     }
 
     // Job 11: confirming an unclassified row as Mechanical (ResolveDisciplineReviewAsync builds the
-    // item from the source row, applies its identity and reconciles it into the list) adds it once.
+    // item from the source row, records the engineer's discipline override, applies its identity and
+    // reconciles it into the list) adds it once.
     [Fact]
     public void Discipline_review_adds_the_confirmed_row_to_its_breakdown_once()
     {
@@ -175,12 +180,13 @@ public sealed class JobTests
         BoqItem Confirmed(string file, int row, decimal quantity)
         {
             var item = new BoqItem { ImportBatchId = batch, Discipline = MepDiscipline.Mechanical, SourceFile = file, SourceRelativePath = Path.GetFileName(file), SourceSheet = "BOQ", SourceRow = row,
-                Description = "Pipe sleeve 80 mm", NormalizedDescription = RenriRio.Core.Classification.TextNormalizer.Normalize("Pipe sleeve 80 mm"), Unit = "m", Quantity = quantity,
+                Description = "Sleeve as per detail A", NormalizedDescription = RenriRio.Core.Classification.TextNormalizer.Normalize("Sleeve as per detail A"), Unit = "m", Quantity = quantity,
                 Section = "Engineer Reviewed", ClassificationConfidence = 1.0, FinalResolvedDiscipline = MepDiscipline.Mechanical };
             item.SourceOccurrences = [new(file, Path.GetFileName(file), "BOQ", row, quantity, row.ToString(), batch,
                 SourceIdentity: RenriRio.Core.Classification.CanonicalMepItemEngine.SourceIdentity(file, "BOQ", row),
-                ContentFingerprint: RenriRio.Core.Classification.CanonicalMepItemEngine.ContentFingerprint("Pipe sleeve 80 mm", "m", quantity, 0, 0, item.Section),
-                OriginalDescription: "Pipe sleeve 80 mm", OriginalUnit: "m", SourceSection: item.Section, SourceDiscipline: MepDiscipline.Mechanical)];
+                ContentFingerprint: RenriRio.Core.Classification.CanonicalMepItemEngine.ContentFingerprint("Sleeve as per detail A", "m", quantity, 0, 0, item.Section),
+                OriginalDescription: "Sleeve as per detail A", OriginalUnit: "m", SourceSection: item.Section, SourceDiscipline: MepDiscipline.Mechanical)];
+            EngineeringOverrideService.Set(item, EngineeringOverrideField.Discipline, "Mechanical", "Engineer-confirmed discipline review", "qs");
             RenriRio.Core.Classification.CanonicalMepItemEngine.ApplyIdentity(item);
             DisciplineIntegrityGuard.ValidateDestination(item, MepDiscipline.Mechanical);
             return item;
@@ -191,11 +197,12 @@ public sealed class JobTests
         list = CanonicalItemConsolidator.ReconcileForDiscipline(MepDiscipline.Mechanical, list, [Confirmed("/p/a.xlsx", 12, 6)]);
 
         Assert.Equal(2, list.Count);
-        Assert.Equal(6m, list.Single(i => i.Description == "Pipe sleeve 80 mm").Quantity);
+        Assert.Equal(6m, list.Single(i => i.Description == "Sleeve as per detail A").Quantity);
     }
 
-    // Job 19: a pump line raises a controller scope for review; it can be accepted only once
-    // resolved, and pricing it adds to the item's rate (ScopeAddOnEngine.Evaluate, ScopeAddOnService.Decide/Price).
+    // Job 19: a pump line raises a controller scope for review; it can be accepted only once resolved, and
+    // pricing it adds to the item's rate (ScopeAddOnEngine.Evaluate; ConfirmRecommendedScopeAsync decides it
+    // as an accepted Recommended scope, then ScopeAddOnService.Price).
     [Fact]
     public void Scope_add_on_is_raised_for_review_accepted_once_resolved_and_priced_onto_the_item()
     {
@@ -369,8 +376,9 @@ public sealed class JobTests
         finally { Directory.Delete(root, true); }
     }
 
-    // Job 9: BOQ files dropped from two folders (ImportSourcePathsAsync → DropSourceDiscovery.ScanAsync)
-    // are scanned once under their common folder; a dropped file that is not a workbook is refused.
+    // Job 9: BOQ files dropped from two folders (ImportSourcePathsAsync → DropSourceDiscovery.ScanAsync, then
+    // PackageImportService.ExtractAsync) are scanned once under their common folder and imported; a dropped
+    // file that is not a workbook is refused.
     [Fact]
     public async Task Dropped_boq_files_are_scanned_under_their_common_folder()
     {
@@ -384,6 +392,11 @@ public sealed class JobTests
 
             Assert.Equal(root, scan.RootFolder);
             Assert.Equal([Path.Combine("Tower A", "Mechanical BOQ.xlsx"), Path.Combine("Tower B", "Electrical BOQ.xlsx")], scan.Candidates.Select(c => c.File.RelativePath).Order());
+            // The Home drop (RunInstantDropAsync with Complete) fills the breakdown and the QS page from the one run.
+            var state = new ProjectState();
+            await new RenriRio.Infrastructure.Packaging.PackageImportService(new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService(), RenriRio.Infrastructure.Data.EmbeddedReferenceCatalog.LoadTaxonomy())
+                .ExtractAsync(state, scan, scan.RootFolder, PackageMode.AutoScanBoq, state.AutomationConfiguration.UserPricingMethod, null, false, CancellationToken.None, workflowMode: ImportWorkflowMode.Complete);
+            Assert.Equal((1, 1, 2), (state.MechanicalItems.Count, state.ElectricalItems.Count, state.QuantitySurvey!.Packages.Sum(p => p.Rows.Count)));
             File.WriteAllText(Path.Combine(root, "notes.txt"), "not a BOQ");
             await Assert.ThrowsAsync<InvalidDataException>(() => RenriRio.Infrastructure.Packaging.DropSourceDiscovery.ScanAsync([Path.Combine(root, "notes.txt")], CancellationToken.None));
         }

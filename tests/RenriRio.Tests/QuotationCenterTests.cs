@@ -3,6 +3,7 @@ using RenriRio.Core.Procurement;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Email;
 using RenriRio.Infrastructure.Export;
+using RenriRio.Infrastructure.Persistence;
 using Xunit;
 
 namespace RenriRio.Tests;
@@ -43,12 +44,20 @@ public sealed class QuotationCenterTests
         Assert.Equal(3, QuotationTemplateExporter.ApplyFilter(vendors, new VendorExportFilter()).Count);
     }
 
-    // Job 31: the supplier directory adds an address to To/CC/BCC once and refuses an unusable one.
+    // Job 31: the supplier directory (official evidence pack → SupplierDirectoryIndex) offers each
+    // RFQ-ready supplier's address, which is added to To/CC/BCC once; an unusable one is refused.
     [Fact]
     public void RecipientIsAppendedOnceAndInvalidAddressesAreRefused()
     {
-        var to = RfqMailDraftPolicy.AppendRecipient("", "sales@coolair.com");
-        to = RfqMailDraftPolicy.AppendRecipient(to, "projects@brightcables.com");
+        SupplierEvidencePipeline.Entry Entry(string name, string site, string email) => new(name, "EG", "Cairo", $"https://{site}", $"https://{site}/eg", $"https://{site}/pipes",
+            ["M-PIPE"], email, $"https://{site}/contact", "+20 100 000 0000", $"https://{site}/contact", DateTimeOffset.UtcNow.AddDays(-10));
+        var pack = SupplierEvidencePipeline.Import(System.Text.Json.JsonSerializer.Serialize(new[] { Entry("Cool Air", "coolair.com", "sales@coolair.com"),
+            Entry("Bright Cables", "brightcables.com", "projects@brightcables.com") }), new HashSet<string> { "M-PIPE" }).Registry;
+        var directory = new SupplierDirectoryIndex(pack.Vendors, pack.Intelligence).Entries;
+        Assert.Equal(2, directory.Count(entry => entry.Ready));
+
+        var to = RfqMailDraftPolicy.AppendRecipient("", directory.Single(e => e.Name == "Cool Air").Email);
+        to = RfqMailDraftPolicy.AppendRecipient(to, directory.Single(e => e.Name == "Bright Cables").Email);
         Assert.Equal("sales@coolair.com; projects@brightcables.com", to);
         Assert.Equal(to, RfqMailDraftPolicy.AppendRecipient(to, "SALES@coolair.com"));
         Assert.Throws<InvalidOperationException>(() => RfqMailDraftPolicy.AppendRecipient(to, "not an address"));

@@ -87,7 +87,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             // The confirmation is recorded before pricing inside one analysis update, so the cost
             // line attaches to a scope that is already confirmed.
             ScopeAddOnService.Decide(target, original.Id, new ScopeEngineerDecision(
-                ScopeAddOnStatus.Confirmed, true, null, quantity, unit, reason, evidence.Locator,
+                ScopeAddOnStatus.Recommended, true, null, quantity, unit, reason, evidence.Locator,
                 true, true, Environment.UserName, DateTimeOffset.UtcNow), true);
             ScopeAddOnService.Price(target, original.Id, kind, quantity, unit, rate, evidence, Environment.UserName, reason, false);
         }, "Confirm recommended scope and price");

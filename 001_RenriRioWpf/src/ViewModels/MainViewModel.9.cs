@@ -394,7 +394,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 QuantityUnresolved: source.QuantityUnresolved)
         ];
         // Identity must be applied before consolidation, because ReconcileForDiscipline merges
-        // items by their canonical identity.
+        // items by their canonical identity. The engineer's choice is the discipline override the
+        // integrity guard accepts for a row the firewall left unresolved.
+        EngineeringOverrideService.Set(item, EngineeringOverrideField.Discipline, selected.ToString(), "Engineer-confirmed discipline review", Environment.UserName);
         CanonicalMepItemEngine.ApplyIdentity(item);
         DisciplineIntegrityGuard.ValidateDestination(item, selected);
         if (selected == MepDiscipline.Mechanical)

@@ -177,14 +177,14 @@ public sealed partial class MainViewModel
             // only for lump-sum or mixed results. A detected re-measured tender keeps the
             // configured method.
             if (!configuration.PricingMethodUserOverride &&
-                detected.Method is TenderMode.LumpSum or TenderMode.LumpSumWithBill or TenderMode.MixedRequiresReview)
+                detected.Method is TenderMode.LumpSum or TenderMode.Mixed)
             {
                 configuration.UserPricingMethod = detected.Method;
                 configuration.ApplyPricingDetection(detected.Method, detected.Confidence, detected.Evidence);
                 State.TenderMode = detected.Method;
             }
-            // Only a lump sum with a bill needs the additional review build.
-            if (State.TenderMode == TenderMode.LumpSumWithBill)
+            // Only a lump sum (detected or chosen in the setup) needs the additional review build.
+            if (State.TenderMode == TenderMode.LumpSum)
                 await BuildLumpSumReviewAsync(root, token);
         }, false, null, true);
     }

@@ -75,7 +75,7 @@ public sealed class PackageJobService
         Report(job,"Building temporary Breakdown","Applying the production BOQ extraction and MEP discipline firewall",45,true);
         // Extraction progress maps onto 45–70 percent: 45 plus files probed, capped at 25, so
         // probing 40 files still reports 70.
-        await new PackageImportService(reader,EmbeddedReferenceCatalog.LoadTaxonomy()).ExtractAsync(state,discovered,root,PackageMode.Batch,TenderMode.BreakdownOnly,null,true,token,progress:new DirectProgress<ScanProgress>(p=>Report(job,p.Phase,p.Message,45+Math.Min(25,p.FilesProbed),false)),workflowMode:job.Action=="quantity-survey"?ImportWorkflowMode.QuantitySurveyOnly:ImportWorkflowMode.Estimating);
+        await new PackageImportService(reader,EmbeddedReferenceCatalog.LoadTaxonomy()).ExtractAsync(state,discovered,root,PackageMode.Batch,TenderMode.BreakdownOnly,null,true,token,progress:new DirectProgress<ScanProgress>(p=>Report(job,p.Phase,p.Message,45+Math.Min(25,p.FilesProbed),false)),workflowMode:job.Action=="quantity-survey"?ImportWorkflowMode.QuantitySurveyOnly:ImportWorkflowMode.BreakdownOnly);
         // The progress range is disposed explicitly once extraction finishes, so the later export
         // steps report outside the 0–75 range; the using block then disposes it a second time on
         // exit.

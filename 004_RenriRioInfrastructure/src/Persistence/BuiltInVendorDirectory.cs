@@ -21,7 +21,7 @@ public static class BuiltInVendorDirectory
             SourceType = "Official manufacturer directory", SourceKind = VendorSourceKind.OfficialBusinessRegistry,
             SourceTitle = "Official product / market directory", IsOfficialSource = true, ConfidenceScore = 1,
             SourceUrl = url, SourceReference = reference, CapturedAtUtc = pack.VerifiedAtUtc,
-            LastVerifiedAtUtc = pack.VerifiedAtUtc, Status = ContactVerification.Deliverable
+            LastVerifiedAtUtc = pack.VerifiedAtUtc, Status = ContactVerification.VerifiedOfficial
         };
         var registry = new ProcurementRegistryStore.Registry();
         // Entries with an empty ManufacturerKey group under their own Key, so each becomes its own
@@ -75,7 +75,7 @@ public static class BuiltInVendorDirectory
                     {
                         Id = Id($"contact:{entry.Key}:{market.Market}:{c.Email}"), Email = c.Email,
                         Country = market.Market, VendorId = vendorId, VendorName = entry.Name, Manufacturer = first.Name,
-                        City = c.City, FirstSeenDate = pack.VerifiedAtUtc, ContactClassification = VendorContactClassification.Decisive,
+                        City = c.City, FirstSeenDate = pack.VerifiedAtUtc, ContactClassification = VendorContactClassification.BUSINESS_CONTACT,
                         Name = $"Published {c.Department}", Department = c.Department, Telephone = c.Telephone,
                         Region = c.City, FamilyIds = [.. entry.FamilyIds], Evidence = Evidence(c.SourceUrl, "Public business contact on the official website; mailbox delivery is not tested.") with { SourceKind = VendorSourceKind.ExplicitPublicWebBusinessEmail, SourceTitle = "Official business contacts", CapturedAtUtc = c.VerifiedAt ?? pack.VerifiedAtUtc, LastVerifiedAtUtc = c.VerifiedAt ?? pack.VerifiedAtUtc }
                     });

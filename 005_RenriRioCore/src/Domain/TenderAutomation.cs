@@ -15,7 +15,7 @@ public static class AutomationConfigurationValidator
         if (configuration is null) return new[] { new AutomationConfigurationIssue("CONFIGURATION_MISSING", AutomationIssueSeverity.Critical, "Automation configuration is missing.") };
         var issues = new List<AutomationConfigurationIssue>();
         // Only these three TenderMode values pass; any other defined mode still fails the check.
-        if (configuration.UserPricingMethod is not (TenderMode.Method1_Source or TenderMode.Method2_3_Custom or TenderMode.Method4_Lump)) issues.Add(new("PRICING_METHOD_REQUIRED", AutomationIssueSeverity.Critical, "Select a valid tender pricing method."));
+        if (configuration.UserPricingMethod is not (TenderMode.UnitPrice or TenderMode.Mixed or TenderMode.LumpSum)) issues.Add(new("PRICING_METHOD_REQUIRED", AutomationIssueSeverity.Critical, "Select a valid tender pricing method."));
         if (!Enum.IsDefined(configuration.ProjectScope)) issues.Add(new("PROJECT_SCOPE_REQUIRED", AutomationIssueSeverity.Critical, "Select a valid project scope."));
         // A null list fails the same as an empty one, since the property pattern needs a non-null
         // value.

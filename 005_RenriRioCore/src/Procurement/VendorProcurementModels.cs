@@ -16,10 +16,10 @@ public sealed record VerificationEvidence
     public DateTimeOffset? LastVerifiedAtUtc { get; set; }
     public ContactVerification Status { get; set; }
     public bool IsVerified
-        => Status is ContactVerification.VERIFIED_PUBLIC_EMAIL
-            or ContactVerification.VERIFIED_CONTACT_PAGE
-            or ContactVerification.VERIFIED_DATASHEET_CONTACT
-            or ContactVerification.VERIFIED_MANUAL_ENTRY;
+        => Status is ContactVerification.VerifiedOfficial
+            or ContactVerification.VerifiedProjectSource
+            or ContactVerification.VerifiedPreviousQuotation
+            or ContactVerification.UserConfirmed;
     /// <summary>
     /// Current means verified within the last 365 days; a verification date later than now is not
     /// current.

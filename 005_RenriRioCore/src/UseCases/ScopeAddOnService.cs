@@ -112,8 +112,7 @@ public static class ScopeAddOnService
         bool replaceIncludedBaseRate = false)
     {
         var scope = item.ScopeAddOns?.Items.Single(value => value.Id == id) ?? throw new InvalidOperationException("No scope record exists.");
-        // Pricing needs an accepted decision, and Decide only allows acceptance on statuses
-        // outside the five unresolved ones.
+        // Pricing needs an accepted Included or Recommended decision (ScopeAddOn.Accepted).
         if (!scope.Accepted) throw new InvalidOperationException("Accept the scope decision before pricing it.");
         if (quantity < 0 || string.IsNullOrWhiteSpace(unit)) throw new ArgumentException("A non-negative physical quantity and unit are required.");
         // Included scope is priced as part of the BOQ rate. Any other accepted status is priced on
