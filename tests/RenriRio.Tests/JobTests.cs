@@ -413,7 +413,8 @@ public sealed class JobTests
     // Job 7: Scan a project folder and import its BOQs (ExecuteConfiguredImportAsync → ScanPackageUseCase,
     // then PackageImportService.ExtractAsync into the staged project) puts each row in its discipline.
     // Job 8: re-extracting one discipline (ImportDisciplineAsync → ScanAndExtractAsync with that discipline)
-    // scans again and adds the row added to its workbook once, leaving the other discipline's row as it was.
+    // scans again and adds the row added to its workbook once, leaving the other discipline's row as it was
+    // though its workbook changed too; the next full import takes that change.
     [Fact]
     public async Task Project_folder_import_puts_mechanical_and_electrical_rows_in_their_breakdowns()
     {
@@ -438,9 +439,12 @@ public sealed class JobTests
             Assert.Contains("XLPE", cable.Description);
             Assert.All(state.MechanicalItems, i => Assert.Equal(10m, i.Quantity));
             Boq(Path.Combine(root, "Tender", "Mechanical BOQ.xlsx"), [.. mechanical, "Supply and install gate valve 50 mm"]);
+            Boq(Path.Combine(root, "Tender", "Electrical BOQ.xlsx"), "Supply and install XLPE copper cable 4x16 mm2", "Supply and install cable tray 300 mm");
             await Import(MepDiscipline.Mechanical);
             Assert.Equal(3, state.MechanicalItems.Count);
             Assert.Same(cable, Assert.Single(state.ElectricalItems));
+            await Import(null);
+            Assert.Equal(2, state.ElectricalItems.Count);
         }
         finally { Directory.Delete(root, true); }
     }

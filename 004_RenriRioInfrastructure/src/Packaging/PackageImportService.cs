@@ -32,6 +32,9 @@ public sealed class PackageImportService {
         CancellationToken token, IReadOnlySet<WorkStage>? allowedWorkStages = null, IProgress<ScanProgress>? progress = null, Action<Guid>? beginSession = null, Func<Guid, bool>? isCurrentSession = null,
         ImportWorkflowMode workflowMode = ImportWorkflowMode.BreakdownOnly) {
         if (!Enum.IsDefined(workflowMode)) throw new ArgumentOutOfRangeException(nameof(workflowMode));
+        // An import limited to one discipline leaves the other discipline's workbooks unread and
+        // unrecorded, so a later import still takes their changes.
+        if (discipline.HasValue) result = result with { Candidates = [.. result.Candidates.Where(c => c.Classification.Discipline != (discipline == MepDiscipline.Mechanical ? MepDiscipline.Electrical : MepDiscipline.Mechanical))] };
         SqliteProjectRepository.NormalizeLegacyState(state);
         state.ImportWorkflowVersion = 1;
         var jobId = Guid.NewGuid();
