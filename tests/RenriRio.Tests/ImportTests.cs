@@ -83,6 +83,14 @@ public sealed class ImportTests : IDisposable
         Assert.Equal("Mechanical", pipe["Discipline"]);
         Assert.Equal("High", pipe["__ExtractionStatus"]);
         Assert.Equal("Mechanical!E2", pipe["__SourceLocation"]);
+        // Saved to the cost database, the study is listed with its two rates.
+        var knowledge = new RenriRio.Infrastructure.Data.Knowledge.SqliteKnowledgeRepository(Path.Combine(root, "knowledge.db"));
+        await knowledge.InitializeAsync();
+        var database = new RenriRio.Infrastructure.Persistence.SqliteCostDatabase(Path.Combine(root, "cost.db"), new RenriRio.Core.Classification.KnowledgeMatcher(knowledge));
+        await database.InitializeAsync();
+        await database.ImportAsync(new CostImportRequest(analysis.Preview, analysis.Preview.SuggestedMappings, "Tower A", "Tower A", "", "", "", "EGP", null, "", "", new Dictionary<string, string>()));
+        var study = Assert.Single(await database.GetTenderStudiesAsync());
+        Assert.Equal(("Tower A", 2L), (study.ProjectName, study.ItemCount));
     }
 
     [Fact]

@@ -97,7 +97,8 @@ public sealed class StorageTests : IDisposable
             new CostImportPreviewRow(2, new Dictionary<string, string> { ["Item"] = "PPR pipe PN20 25 mm", ["Unit"] = "m", ["Price"] = "85.50" }),
             new CostImportPreviewRow(3, new Dictionary<string, string> { ["Item"] = "Gate valve brass 1 inch", ["Unit"] = "no", ["Price"] = "410" })
         };
-        var preview = new CostImportPreview(Path.Combine(root, "supplier-prices.xlsx"), CostSourceType.MaterialPriceList, "Prices",
+        // Imported under the Cost Database's "Price List" choice.
+        var preview = new CostImportPreview(Path.Combine(root, "supplier-prices.xlsx"), CostSourceType.PriceList, "Prices",
             ["Item", "Unit", "Price"], rows, [], []);
         var request = new CostImportRequest(preview,
             [new CostColumnMapping("Description", "Item"), new CostColumnMapping("Unit", "Unit"), new CostColumnMapping("Rate", "Price")],
@@ -132,7 +133,14 @@ public sealed class StorageTests : IDisposable
         var linked = matcher.Match(Line("Supply and install UPVC drainage pipe dia 110 mm"));
         Assert.Equal("MEP-PLB-DRAIN-UPVC-PIPE", linked.Item?.Id);
         Assert.False(linked.RequiresReview);
-        Assert.Null(matcher.Match(Line("Landscape irrigation timer programming")).Item);
+        var unmatched = matcher.Match(Line("Landscape irrigation timer programming"));
+        Assert.Null(unmatched.Item);
+        // Stored as the background linking stores them (Linked for a match, NoMatch without one), the
+        // links are counted by the knowledge diagnostics.
+        foreach (var (result, status) in new[] { (linked, KnowledgeLinkStatus.Linked), (unmatched, KnowledgeLinkStatus.NoMatch) })
+            await knowledge.UpsertLinkAsync(new KnowledgeLink(Guid.NewGuid(), Guid.NewGuid(), result.Item?.Id ?? "", result.Score, result.Confidence, status, result.Reason, [], DateTimeOffset.UtcNow));
+        var coverage = await knowledge.GetCoverageAsync();
+        Assert.Equal((1, 0, 1), (coverage.ReadyLinks, coverage.ReviewLinks, coverage.LimitedLinks));
 
         var custom = Line("Site-specific soil stack, as detail 7");
         await knowledge.SaveCorrectionAsync(new KnowledgeCorrection(KnowledgeMatcher.Signature(custom), custom.Discipline,

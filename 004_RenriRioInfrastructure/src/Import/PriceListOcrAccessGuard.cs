@@ -10,9 +10,11 @@ public static class PriceListOcrAccessGuard
 {
     public static void Demand(DocumentIngestionPurpose purpose)
     {
-        // Only these four purposes may run extraction. Any other value, including one added later,
-        // is refused.
+        // Only these purposes may run extraction: the price-list imports (the cost database's
+        // preview and folder batch) and the classification exports. Any other value, including one
+        // added later, is refused.
         var allowed = purpose is DocumentIngestionPurpose.MaterialPriceList
+            or DocumentIngestionPurpose.PriceImport or DocumentIngestionPurpose.CommercialPriceBatch
             or DocumentIngestionPurpose.GraphicClassificationExport
             or DocumentIngestionPurpose.GraphicClassificationVerification
             or DocumentIngestionPurpose.GraphicFindingCommentMirror;

@@ -141,7 +141,7 @@ public sealed class TenderWorkbookAnalyzer : ITenderWorkbookAnalyzer
         var notes = new List<string> { "Structured Excel parsing only. OCR provider calls: 0.", "Only the detected BOQ Final Unit Rate column is mapped; quantity, amount, and breakdown components are never substituted for it." };
         if (candidateRows.Count == 0) notes.Add("No trustworthy Description + Unit + Final Unit Rate structure was detected.");
         if (lowConfidenceCount > 0) notes.Add($"{lowConfidenceCount:N0} rate(s) require review because the Final Rate evidence or currency was not fully explicit.");
-        var preview = new CostImportPreview(sourceFile, CostSourceType.ExcelPriceList, $"Tender Study • {sheetsWithStructure} pricing sheet(s)", coreColumns.Concat(metadataColumns).ToArray(), candidateRows, mappings, notes);
+        var preview = new CostImportPreview(sourceFile, CostSourceType.TenderStudy, $"Tender Study • {sheetsWithStructure} pricing sheet(s)", coreColumns.Concat(metadataColumns).ToArray(), candidateRows, mappings, notes);
         return new TenderStudyAnalysis(preview, SuggestProjectName(sourceFile), studyDate, "Workbook Last Modified", hash, sheetsWithStructure, candidateRows.Count, lowConfidenceCount);
     }
 

@@ -30,12 +30,12 @@ public enum CostSourceType
     Pdf,
     PreviousTender,
     PreviousTenderDocument,
-    PriceList,
-    Project,
+    PriceList = MaterialPriceList,
+    Project = 27,
     ProjectActualCost,
     TechnicalTender,
-    TechnicalWorkbook,
-    TenderingStudy,
+    TechnicalWorkbook = TenderStudy,
+    TenderingStudy = 31,
     Untyped
 }
 

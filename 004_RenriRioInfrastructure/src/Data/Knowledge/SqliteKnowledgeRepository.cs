@@ -177,10 +177,11 @@ public sealed class SqliteKnowledgeRepository : IKnowledgeV2Repository
         var aliases = await CountAsync(connection, "SELECT COUNT(*) FROM knowledge_aliases", cancellationToken);
         var facts = await CountAsync(connection, "SELECT COUNT(*) FROM knowledge_facts", cancellationToken);
         var corrections = await CountAsync(connection, "SELECT COUNT(*) FROM corrections", cancellationToken);
-        // The status texts must match the enum names that UpsertLinkAsync writes with ToString.
-        var ready = await CountAsync(connection, "SELECT COUNT(*) FROM knowledge_links WHERE status='Ready'", cancellationToken);
-        var review = await CountAsync(connection, "SELECT COUNT(*) FROM knowledge_links WHERE status='Review'", cancellationToken);
-        var limited = await CountAsync(connection, "SELECT COUNT(*) FROM knowledge_links WHERE status='Limited'", cancellationToken);
+        // The status texts are the enum names the knowledge linking writes through UpsertLinkAsync
+        // (ToString): Linked counts as ready, NeedsReview as review and NoMatch as limited.
+        var ready = await CountAsync(connection, "SELECT COUNT(*) FROM knowledge_links WHERE status='Linked'", cancellationToken);
+        var review = await CountAsync(connection, "SELECT COUNT(*) FROM knowledge_links WHERE status='NeedsReview'", cancellationToken);
+        var limited = await CountAsync(connection, "SELECT COUNT(*) FROM knowledge_links WHERE status='NoMatch'", cancellationToken);
         return new KnowledgeCoverageSummary(items, aliases, facts, corrections, ready, review, limited);
     }
 
