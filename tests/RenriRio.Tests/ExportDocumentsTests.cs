@@ -83,7 +83,7 @@ public sealed class ExportDocumentsTests : IDisposable
         var inventory = await ExportWorkspaceInventory.ReadAsync(Project(), CancellationToken.None);
 
         var row = Assert.Single(inventory.Files, file => file.SourcePath == drawing);
-        Assert.Equal(ExportDocumentCategory.ProcurementEvidence.PackageFolder(), row.Category);
+        Assert.Equal(ExportDocumentCategory.Drawing.PackageFolder(), row.Category);
         Assert.Contains(inventory.Issues, issue => issue.Contains(civil) && issue.StartsWith("Not included by export rules: "));
     }
 

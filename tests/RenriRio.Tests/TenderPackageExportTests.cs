@@ -194,6 +194,13 @@ public sealed class TenderPackageExportTests : IDisposable
         var job = await ReviewedJob(new PackageJobService());
         var state = await SqliteProjectRepository.ReadSnapshotAsync(job.ProjectPath, CancellationToken.None);
         state.CustomBreakdownTemplate = Option2();
+        // Two drawings and a specification beside the BOQ; in the package plan the specification is
+        // renamed and one drawing removed.
+        foreach (var (directory, name) in new[] { ("Mechanical Drawings", "HVAC layout.dwg"), ("Mechanical Drawings", "Plumbing layout.dwg"), ("Specifications", "HVAC specification.pdf") })
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(job.Source, directory)).FullName, name), "x");
+        state.ExportPackage = PackageStagingService.Project(state.ExportPackage, (await ExportWorkspaceInventory.ReadAsync(state, CancellationToken.None)).Files);
+        RenriRio.Core.UseCases.ExportPackageEditing.Rename(state.ExportPackage, state.ExportPackage.Entries.Single(e => e.Name == "HVAC specification.pdf").Id, "M-01 specification.pdf");
+        RenriRio.Core.UseCases.ExportPackageEditing.Remove(state.ExportPackage, [state.ExportPackage.Entries.Single(e => e.Name == "HVAC layout.dwg").Id]);
         // A metered export carries its commit marker; the evidence travels inside the package.
         string evidence = Path.Combine(folder, "evidence");
         state.PendingCommercialExportCommitMarker = "local-commit-1";
@@ -207,6 +214,7 @@ public sealed class TenderPackageExportTests : IDisposable
         Assert.Equal(["01 - Original BOQs", "02 - Price Breakdown", "03 - Drawings & Specs", "04 - Vendors & Quotations", "05 - Quantity Surveys", "06 - Priced BOQs"],
             Directory.GetDirectories(result.PackageFolder).Select(Path.GetFileName).Order());
         Assert.Equal(File.ReadAllBytes(Path.Combine(job.Source, "Mechanical BOQ.xlsx")), File.ReadAllBytes(Path.Combine(result.PackageFolder, "01 - Original BOQs", "Mechanical BOQ.xlsx")));
+        Assert.Equal(["M-01 specification.pdf", "Plumbing layout.dwg"], Directory.GetFiles(Path.Combine(result.PackageFolder, "03 - Drawings & Specs"), "*", SearchOption.AllDirectories).Select(Path.GetFileName).Order());
         Assert.Equal(3, result.LinkedBoqRows);
         // Each priced BOQ rate cell points at the breakdown cell that holds its item's final rate.
         var breakdownCells = result.OutputCells[Path.GetRelativePath(result.PackageFolder, result.BreakdownWorkbook)];

@@ -149,11 +149,13 @@ public static class ExportWorkspaceInventory
             // recognised document rather than after it finishes.
             token.ThrowIfCancellationRequested();
             // Workbook and breakdown documents found by the resolver are reclassified as quotation
-            // sources; every other category becomes procurement evidence.
+            // sources; drawings and specifications keep their category (folder 03, where the
+            // package exporter stages them); every other category becomes procurement evidence.
             var category = document.Category switch
             {
                 ExportDocumentCategory.WorkbookSource or ExportDocumentCategory.GeneratedBreakdown
                     => ExportDocumentCategory.QuotationSource,
+                ExportDocumentCategory.Drawing or ExportDocumentCategory.Specification => document.Category,
                 _ => ExportDocumentCategory.ProcurementEvidence
             };
             var matchedQuotation = snapshot.SupplierQuotations.FirstOrDefault(q =>
