@@ -189,8 +189,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             }
             ct.ThrowIfCancellationRequested();
             // Completion is set only after the import and the export succeeded; any failure leaves
-            // the status Processing.
-            job.Percent = 100; job.Status = "Completed"; job.Stage = "Completed"; job.Detail = job.OutputPath;
+            // the status Processing. The box reads the statuses PackageJobService sets: a QS or one
+            // breakdown is BreakdownComplete, the full package ExportComplete.
+            job.Percent = 100; job.Status = request.QuantitySurvey || single ? "BreakdownComplete" : "ExportComplete"; job.Stage = "Completed"; job.Detail = job.OutputPath;
         }, true);
         // A job still Processing after the busy run ended was cancelled or failed; the status text
         // tells which, and the result is persisted off the UI thread.

@@ -99,13 +99,13 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         RequireCommercialFeature(CommercialFeature.CompanyTemplate);
         await _customTemplates.DeleteAsync(id, cancellationToken);
         // The project keeps pointing at the deleted template only when it was the active one; its
-        // identifier and placement are cleared and pricing authority falls back to the
-        // reconstructed public breakdown.
+        // identifier and placement are cleared and pricing authority falls back to the built-in
+        // breakdown (RalviNoStandard, the authority the dock and the option 2 exporter read).
         if (State.CustomBreakdownTemplate?.TemplateId == id)
         {
             State.CustomBreakdownTemplate.TemplateId = null;
             State.CustomBreakdownTemplate.PlacementPlan = null;
-            State.CustomBreakdownTemplate.Authority = BreakdownPricingAuthority.ReconstructedPublic;
+            State.CustomBreakdownTemplate.Authority = BreakdownPricingAuthority.RalviNoStandard;
         }
         // The list is refreshed before saving so the picker no longer offers the removed template.
         await RefreshCustomBreakdownTemplatesAsync(cancellationToken);

@@ -140,9 +140,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             CustomBreakdownTemplateSelection? active = State.CustomBreakdownTemplate;
             if (active?.TemplateId is Guid activeId && activeId == id)
             {
-                // A failed replacement of the active template sets pricing authority back to
-                // Assigned.
-                BreakdownAuthority = BreakdownPricingAuthority.Assigned;
+                // A failed replacement of the active template sets pricing authority back to the
+                // built-in breakdown.
+                BreakdownAuthority = BreakdownPricingAuthority.RalviNoStandard;
             }
         }
         // A ready replacement of the active template needs a fresh placement plan for the current
