@@ -4,7 +4,7 @@ namespace RenriRio.Core.Domain;
 /// Unknown is the default role.
 /// </summary>
 public enum CostItemRole
-{ Unknown, CoreItem, Accessory, Fitting, Component, Consumable, SparePart, Equipment, Assembly, Service, Labor, Installation, Testing, Bolt, Coating, FittingOrAccessory, Flange, Gasket, LabourOnly, Other, SpecialLiner, TransportOrLaborAccessory }
+{ Unknown, CoreItem, Accessory, Fitting, Component, Consumable, SparePart, Equipment, Assembly, Service, Labor, Installation, Testing, Bolt, Coating, FittingOrAccessory, Flange, Gasket, LabourOnly = Labor, Other = 19, SpecialLiner, TransportOrLaborAccessory }
 
 public enum CostRelationshipType
 { Unknown, Core, AccessoryOf, FittingFor, ComponentOf, PartOf, UsedWith, SpareFor, CompatibleWith, Standalone, Accessory, Bolt, Coating, Flange, Gasket, LaborOrTest, SpecialLiner }
