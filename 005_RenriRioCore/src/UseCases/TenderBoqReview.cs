@@ -1,4 +1,4 @@
 namespace RenriRio.Core.UseCases;
 
-public enum TenderRowDisposition { Active, Excluded, Review, Alternative, Eligible }
+public enum TenderRowDisposition { Active, Excluded, Review, Alternative, Eligible = Active }
 public enum FinishScopeApplicability { Uncertain, CoreAndShell, FullyFinished, Both, ProjectDependent }
