@@ -94,30 +94,42 @@ public sealed class QsAnalysisTests
     }
 
     // The editor's review step (OpenApprovalReview → Record review): with the default 5% T&C factor the
-    // reviews alone leave Apply closed; approving the factor with the same evidence opens it, and the
-    // edit carries that approval to the project item.
+    // reviews alone leave Apply closed; approving the factor with the same evidence (and reloading the
+    // analysis, as LoadAsync does) opens it. Apply Rate (SaveSharedAnalysisCoreAsync) then saves the
+    // build-up, whose cost row the engineer's save traces, and prices the item through QsCostApplication;
+    // the generated template itself has no cost rows, its untraced family components stay interfaces.
     [Fact]
     public void Review_step_approves_the_default_testing_factor_so_the_reviewed_rate_applies()
     {
         var pipe = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Supply only UPVC drainage pipe dia 110 mm", Unit = "m", Quantity = 10 };
         var state = new ProjectState { PricingCurrency = "EGP", MechanicalItems = [pipe, new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Butterfly valve 100 mm", Unit = "No", Quantity = 2 }] };
         var analysis = QsExportPlan.CreateWithRates(state, DynamicRateSnapshot.Empty).Analyses.Single(a => a.Instance.SourceBoqIds.Contains(pipe.Id));
+        var instance = analysis.Instance;
+        Assert.Empty(analysis.Template.Components);
         var mode = UnitRateBuildUpService.Create(analysis.Template, analysis.Instance.Overrides, "EGP");
         mode = mode with { Entries = [.. mode.Entries, Entry("custom:1", ComponentCostBucket.Material) with { Direct = true, Amount = 120, Evidence = new("Quote Q-7", "qs", DateTimeOffset.UtcNow, "EGP", "m", true) }] };
         var (template, inputs) = UnitRateBuildUpService.Compile(new UnitRateBuildUp("SupplyAndInstall", new() { ["SupplyAndInstall"] = mode }), "m");
-        AnalysisApprovalPreview Preview(BoqItem item) => AnalysisApproval.Preview(state, item, analysis.Instance, template, inputs);
+        AnalysisApprovalPreview Preview(BoqItem item) => AnalysisApproval.Preview(state, item, instance, template, inputs);
         BoqItem Reviewed(bool approveTesting)
         {
             var item = AnalysisItemEdit.DetachedCopy(pipe);
             var resolved = new GlobalMepPricingContextEngine(state.QsProfile, state.PricingCurrency).Resolve(item);
             if (approveTesting) item.CommercialTcConfiguration = TestingCommercialReview.Approve(item, resolved, state.ProjectId, "Spec 15", resolved.TestingAssessment.Purpose, "Checked", "qs");
+            if (approveTesting) instance = QsExportPlan.CreateWithRates(new ProjectState { ProjectId = state.ProjectId, PricingCurrency = "EGP", MechanicalItems = [item] }, DynamicRateSnapshot.Empty).Analyses.Single().Instance;
             var readiness = Preview(item).Readiness;
             foreach (var aspect in readiness.UnreviewedAspects) item.EngineeringCompletenessReviews.Add(EngineeringCompletenessEngine.Record(readiness, aspect, "Spec 15", "qs", "Checked"));
             return item;
         }
 
         Assert.False(Preview(Reviewed(false)).CanApply);
-        AnalysisItemEdit.Capture(Reviewed(true)).Apply(pipe);
-        Assert.True(Preview(pipe).CanApply);
+        var reviewed = Reviewed(true);
+        var confirmed = Preview(reviewed);
+        AnalysisItemEdit.Capture(reviewed).Apply(pipe);
+        AnalysisApproval.Validate(Preview(pipe), confirmed.Fingerprint);
+        var saved = DynamicAnalysisOverrides.Save(state, pipe, instance, template, inputs, "qs");
+        QsCostApplication.Apply(pipe, saved, template, QsAnalysisCalculator.Calculate(template, saved.Overrides));
+        Assert.True(pipe.FinalUnitRate > 120m);
+        Assert.Equal(confirmed.ProposedRate, pipe.FinalUnitRate);
+        Assert.Equal(120m, QsExportPlan.CreateWithRates(state, DynamicRateSnapshot.Empty).Analyses.Single(a => a.Instance.SourceBoqIds.Contains(pipe.Id)).Calculation.DirectTotal);
     }
 }
