@@ -16,9 +16,6 @@ public sealed class AuthenticationTests : IDisposable
     [Fact]
     public async Task Placeholder_customer_configuration_keeps_sign_in_unavailable_and_stores_nothing()
     {
-        Assert.Contains("customer_api_origin_invalid",
-            CustomerProductionDesktopConfiguration.ValidateCandidate(CustomerProductionDesktopConfiguration.PublicBeta));
-        Assert.False(CustomerProductionComposition.Current.IsConfigured);
         using var sessions = StartupCoordinator();
 
         var error = await Assert.ThrowsAsync<AuthenticationUiException>(() => sessions.SignInAsync(

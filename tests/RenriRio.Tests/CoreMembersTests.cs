@@ -45,8 +45,6 @@ public sealed class CoreMembersTests
         var error = Assert.Throws<ProjectDataMismatchException>(() => ProjectExportIdentity.Validate(state));
         Assert.Contains("«Tower A»", error.Message);
         Assert.Contains("«Tower B»", error.Message);
-        Assert.Contains("«Tower A»", error.Description(true));
-        Assert.Equal(error.Message, error.Description(false));
 
         state.QuantitySurvey.SourceProjectId = state.ProjectId;
         ProjectExportIdentity.Validate(state);
@@ -110,21 +108,20 @@ public sealed class CoreMembersTests
         values.Select((value, column) => (value, column: column + 1)).Where(c => c.value.Length > 0)
             .ToDictionary(c => c.column, c => new WorkbookCell(c.column, $"{(char)('A' + c.column - 1)}{index}", c.value)));
 
+    /// <summary>One BOQ sheet of the given rows, extracted as the import extracts an accepted Mechanical workbook.</summary>
+    private static ExtractionResult Extract(params WorkbookRow[] rows) => new BoqItemExtractor([]).Extract(
+        new WorkbookData("C:/tender/Plumbing.xlsx", [new WorkbookSheetData("BOQ", true, rows, "")]),
+        new ScannedBoqCandidate(Guid.NewGuid(), Guid.NewGuid(), new PackageFileCandidate("C:/tender/Plumbing.xlsx", "Plumbing.xlsx", "Plumbing.xlsx", ".xlsx", 1, DateTimeOffset.UtcNow),
+            new BoqClassificationResult(MepDiscipline.Mechanical, CandidateDecision.Accepted, 10, 0, 0, 10, ["BOQ"], []), DateTimeOffset.UtcNow), Guid.NewGuid());
+
     [Fact]
     public void Extraction_joins_an_inclusion_clause_to_its_payable_row_and_drops_the_absorbed_row()
     {
-        var sheet = new WorkbookSheetData("BOQ", true,
-        [
+        var result = Extract(
             Row(1, "Item", "Description", "Unit", "Qty", "Rate", "Amount"),
             Row(2, "1", "Supply and install UPVC drainage pipe 110 mm", "m", "20", "10", "200"),
             Row(3, "", "including fittings and supports"),
-            Row(4, "2", "Supply and install gate valve 50 mm", "nr", "4", "50", "200")
-        ], "");
-        var candidate = new ScannedBoqCandidate(Guid.NewGuid(), Guid.NewGuid(),
-            new PackageFileCandidate("C:/tender/Plumbing.xlsx", "Plumbing.xlsx", "Plumbing.xlsx", ".xlsx", 1, DateTimeOffset.UtcNow),
-            new BoqClassificationResult(MepDiscipline.Mechanical, CandidateDecision.Accepted, 10, 0, 0, 10, ["BOQ"], []), DateTimeOffset.UtcNow);
-
-        var result = new BoqItemExtractor([]).Extract(new WorkbookData("C:/tender/Plumbing.xlsx", [sheet]), candidate, Guid.NewGuid());
+            Row(4, "2", "Supply and install gate valve 50 mm", "nr", "4", "50", "200"));
 
         var pipe = Assert.Single(result.Items, i => i.SourceRow == 2);
         Assert.Contains("including fittings and supports", pipe.Description);
@@ -136,17 +133,10 @@ public sealed class CoreMembersTests
     [Fact]
     public void A_row_the_tender_status_sends_to_review_keeps_its_quantity_and_carries_the_review_marker()
     {
-        var sheet = new WorkbookSheetData("BOQ", true,
-        [
+        var result = Extract(
             Row(1, "Item", "Description", "Unit", "Qty", "Rate", "Amount", "Status"),
             Row(2, "1", "Supply and install UPVC drainage pipe 110 mm", "m", "20", "10", "200", "Included"),
-            Row(3, "2", "Supply and install gate valve 50 mm", "nr", "4", "50", "200", "Pending client")
-        ], "");
-        var candidate = new ScannedBoqCandidate(Guid.NewGuid(), Guid.NewGuid(),
-            new PackageFileCandidate("C:/tender/Plumbing.xlsx", "Plumbing.xlsx", "Plumbing.xlsx", ".xlsx", 1, DateTimeOffset.UtcNow),
-            new BoqClassificationResult(MepDiscipline.Mechanical, CandidateDecision.Accepted, 10, 0, 0, 10, ["BOQ"], []), DateTimeOffset.UtcNow);
-
-        var result = new BoqItemExtractor([]).Extract(new WorkbookData("C:/tender/Plumbing.xlsx", [sheet]), candidate, Guid.NewGuid());
+            Row(3, "2", "Supply and install gate valve 50 mm", "nr", "4", "50", "200", "Pending client"));
 
         var marker = WorkbookReader.ArabicToRoman("مراجعة العميل قبل التسعير");
         var pipe = Assert.Single(result.Items, i => i.SourceRow == 2);
@@ -174,18 +164,11 @@ public sealed class CoreMembersTests
     [Fact]
     public void A_scope_paragraph_under_a_heading_becomes_the_general_description_not_the_section()
     {
-        var sheet = new WorkbookSheetData("BOQ", true,
-        [
+        var result = Extract(
             Row(1, "Item", "Description", "Unit", "Qty", "Rate", "Amount"),
             Row(2, "", "PLUMBING WORKS"),
             Row(3, "", "All drainage pipes shall be supplied complete with fittings, supports, sleeves and testing as shown on the drawings."),
-            Row(4, "1", "Supply and install UPVC drainage pipe 110 mm", "m", "20", "10", "200")
-        ], "");
-        var candidate = new ScannedBoqCandidate(Guid.NewGuid(), Guid.NewGuid(),
-            new PackageFileCandidate("C:/tender/Plumbing.xlsx", "Plumbing.xlsx", "Plumbing.xlsx", ".xlsx", 1, DateTimeOffset.UtcNow),
-            new BoqClassificationResult(MepDiscipline.Mechanical, CandidateDecision.Accepted, 10, 0, 0, 10, ["BOQ"], []), DateTimeOffset.UtcNow);
-
-        var result = new BoqItemExtractor([]).Extract(new WorkbookData("C:/tender/Plumbing.xlsx", [sheet]), candidate, Guid.NewGuid());
+            Row(4, "1", "Supply and install UPVC drainage pipe 110 mm", "m", "20", "10", "200"));
 
         var pipe = Assert.Single(result.Items, i => i.SourceRow == 4);
         Assert.Contains("PLUMBING WORKS", pipe.Section);

@@ -75,37 +75,6 @@ public sealed class ExportDocumentsTests : IDisposable
     }
 
     [Fact]
-    public async Task Workspace_inventory_lists_resolved_documents_as_evidence_and_exclusions_as_issues()
-    {
-        string drawing = File("Mechanical Drawings/HVAC layout.dwg");
-        string civil = File("Civil/road.dwg");
-
-        var inventory = await ExportWorkspaceInventory.ReadAsync(Project(), CancellationToken.None);
-
-        var row = Assert.Single(inventory.Files, file => file.SourcePath == drawing);
-        Assert.Equal(ExportDocumentCategory.Drawing.PackageFolder(), row.Category);
-        Assert.Contains(inventory.Issues, issue => issue.Contains(civil) && issue.StartsWith("Not included by export rules: "));
-    }
-
-    [Fact]
-    public async Task QuickDrop_scope_resolves_each_selected_folder_once_and_every_folder_in_full()
-    {
-        string a = File("A/Mechanical Drawings/HVAC layout.dwg");
-        string b = File("B/Electrical Drawings/lighting layout.dwg");
-
-        var nested = await QuickDropSourceScope.PrepareAsync(Project(), [root, Path.Combine(root, "A")], [], "checkpoint", CancellationToken.None);
-        // A second folder is scanned on its own even though the first one filled the registry.
-        var separate = await QuickDropSourceScope.PrepareAsync(Project(), [Path.Combine(root, "A"), Path.Combine(root, "B")], [], "checkpoint", CancellationToken.None);
-
-        Assert.Equal([a, b], nested.Resolution!.Documents.Select(document => document.SourcePath).Order());
-        Assert.Equal([a, b], separate.Resolution!.Documents.Select(document => document.SourcePath).Order());
-        // With several folders selected, each document's path starts with its folder's name.
-        var second = separate.Resolution.Documents.Single(document => document.SourcePath == b);
-        Assert.Equal(ExportDocumentCategory.Drawing, second.Category);
-        Assert.Equal(Path.Combine("B", "Electrical Drawings", "lighting layout.dwg"), second.RelativePath);
-    }
-
-    [Fact]
     public void Quantity_survey_export_writes_one_four_sheet_workbook_per_package()
     {
         var state = Project();

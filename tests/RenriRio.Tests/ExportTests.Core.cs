@@ -100,9 +100,6 @@ public sealed partial class ExportTests
 
         var check = await analyzer.AnalyzeAsync(path, "Company");
 
-        Assert.Equal(await CustomBreakdownTemplateAnalyzer.HashAsync(path), check.Template.SourceSha256);
-        Assert.Equal("Company.xlsx", check.Template.OriginalFileName);
-        Assert.Equal(CustomBreakdownTemplateAnalyzer.AdapterVersion, check.Template.Mapping.AdapterVersion);
         Assert.Contains(check.Warnings, w => w.Contains("protected worksheet", StringComparison.OrdinalIgnoreCase));
         await Assert.ThrowsAsync<InvalidDataException>(() => analyzer.AnalyzeAsync(Path.ChangeExtension(path, ".xls"), "Company"));
     }

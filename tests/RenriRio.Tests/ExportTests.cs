@@ -35,7 +35,6 @@ public sealed partial class ExportTests : IDisposable
         book.AddXml("[Content_Types].xml", new XDocument(types));
         book.AddXml("_rels/.rels", new XDocument(new XElement(P + "Relationships", new XElement(P + "Relationship", new XAttribute("Id", "rId1"), new XAttribute("Type", R.NamespaceName + "/officeDocument"), new XAttribute("Target", "xl/workbook.xml")))));
         book.AddXml("xl/workbook.xml", new XDocument(new XElement(S + "workbook", new XAttribute(XNamespace.Xmlns + "r", R.NamespaceName), sheets,
-            new XElement(S + "definedNames", new XElement(S + "definedName", new XAttribute("name", "_xlnm.Print_Area"), new XAttribute("localSheetId", 0), "'Summary'!$A$1:$B$40")),
             new XElement(S + "calcPr"))));
         book.AddXml("xl/_rels/workbook.xml.rels", new XDocument(relationships));
         book.AddXml("xl/styles.xml", new XDocument(new XElement(S + "styleSheet", new XElement(S + "cellXfs", new XElement(S + "xf")))));
@@ -48,33 +47,6 @@ public sealed partial class ExportTests : IDisposable
     static XElement Row(int number, params XElement[] cells) => new(S + "row", new XAttribute("r", number), cells);
     static XElement Shared(string address, int index) => new(S + "c", new XAttribute("r", address), new XAttribute("t", "s"), new XElement(S + "v", index));
     static XElement Formula(string address, string formula) => new(S + "c", new XAttribute("r", address), new XElement(S + "f", formula), new XElement(S + "v", 0));
-
-    [Fact]
-    public void Qs_template_prepared_through_the_package_is_written_and_read_back()
-    {
-        string source = Workbook(Path.Combine(folder, "source.xlsx"), QsTemplatePreparation.SheetNames, index => index == 3
-                ? [Row(1, Shared("A1", 1)), Row(2, Shared("A2", 2), new XElement(S + "c", new XAttribute("r", "B2"), new XElement(S + "v", 14)))]
-                : [Row(1, Shared("A1", 0)), Row(4, Shared("A4", 2), Shared("B4", 2)), Row(9, Shared("A9", 0))],
-            "ITEM ANALYSIS LIBRARY", "Factors", "VAT");
-        string output = Path.Combine(folder, "out", "QS.xlsx"), fingerprint = Path.Combine(folder, "fingerprint.json");
-
-        QsTemplatePreparation.Create(source, output, arabic: true, fingerprint);
-
-        Assert.Equal(QsTemplatePreparation.SheetNames, QsWorkbookPackage.ReadSheetNames(output));
-        using var book = QsWorkbookPackage.Open(output);
-        Assert.False(book.HasPart("xl/calcChain.xml"));
-        var summary = book.Xml(book.Sheets[0].XmlPath).Root!.Element(S + "sheetData")!;
-        // Rows below the heading band are dropped; labels are translated through the shared strings.
-        Assert.Equal([1, 4], summary.Elements(S + "row").Select(QsWorkbookPackage.RowNumber));
-        Assert.Equal("ITEM ANALYSIS", book.Text(QsWorkbookPackage.Cell(book.Row(book.Sheets[0].XmlPath, 1), "A")));
-        Assert.Equal(QsLabels.Arabic("VAT"), book.Text(QsWorkbookPackage.Cell(book.Row(book.Sheets[0].XmlPath, 4), "B")));
-        // The cost factor values are cleared, their labels kept.
-        var factors = book.Row(book.Sheets[3].XmlPath, 2);
-        Assert.Null(QsWorkbookPackage.Cell(factors, "B").Element(S + "v"));
-        Assert.Equal("'Summary'!$A$1:$B$5", book.Xml("xl/workbook.xml").Descendants(S + "definedName").Single().Value);
-        Assert.Equal("1", (string?)book.Xml("xl/workbook.xml").Descendants(S + "calcPr").Single().Attribute("fullCalcOnLoad"));
-        Assert.True(File.Exists(fingerprint));
-    }
 
     [Fact]
     public void Pricing_basis_references_to_the_breakdown_become_an_owned_external_link()

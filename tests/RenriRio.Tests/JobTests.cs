@@ -464,7 +464,8 @@ public sealed class JobTests
     }
 
     // Job 24: Quantity Survey edits (QuantitySurveyViewModel → QuantitySurveyEditSession): a manual row is
-    // added, a source row hidden, and undo/redo step through both.
+    // added, a source row hidden, and undo/redo step through both. The projection counts a source row once:
+    // a second item claiming it with another quantity is refused.
     [Fact]
     public void Quantity_survey_edits_add_and_hide_rows_and_undo_and_redo_them()
     {
@@ -486,6 +487,8 @@ public sealed class JobTests
         Assert.True(edits.Redo());
         Assert.Equal(["Strainer DN50"], Rows());
         Assert.Throws<ArgumentOutOfRangeException>(() => edits.AddItem(package, MepDiscipline.Mechanical, "1.3", "Drain", "No", -1, []));
+        var twice = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Gate valve DN50", Unit = "No", Quantity = 3, SourceOccurrences = [valve.SourceOccurrences[0] with { Quantity = 3 }] };
+        Assert.Contains("Conflicting QS source occurrence", Assert.Throws<InvalidDataException>(() => QuantitySurveyProjection.Create([valve, twice])).Message);
     }
 
     // Job 28: installing a local engine pack (CostDatabaseControl LocalEngines → LocalModelManager.InstallPackAsync)

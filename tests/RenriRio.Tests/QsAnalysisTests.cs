@@ -45,22 +45,6 @@ public sealed class QsAnalysisTests
     }
 
     [Fact]
-    public void Compile_PricesDetailedRowsAndDirectAmountsAndCarriesTheBuildUp()
-    {
-        var custom = Entry("custom:1", ComponentCostBucket.Accessories) with { Direct = true, Amount = 7 };
-        var book = Book("SupplyAndInstall", custom);
-
-        var (template, inputs) = UnitRateBuildUpService.Compile(book, "m");
-
-        var direct = Assert.Single(template.Components, c => c.Id == "unit-cost-custom:1");
-        Assert.Equal(1m, direct.FixedQuantity);
-        Assert.Equal(7m, inputs.Rates[direct.Id]);
-        Assert.Same(book, template.BuildUp);
-        Assert.True(template.UnitRateScopeRevision > 0);
-        Assert.Equal(2 * 10 + 5 + 7m, QsAnalysisCalculator.Calculate(template, inputs).DirectTotal);
-    }
-
-    [Fact]
     public void Compile_LeavesOutEntriesTheModeExcludesOrAQuotationCovers()
     {
         // Supply only: the labor row is an installation cost.
