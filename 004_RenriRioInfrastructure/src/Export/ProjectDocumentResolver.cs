@@ -97,10 +97,10 @@ public sealed class ProjectDocumentResolver
             .Concat(state.QuotationRateApplications.SelectMany(item => new[] { item.QuotationReference, item.SupplierName }))
             .Where(value => !string.IsNullOrWhiteSpace(value)).Select(value => value!)
             .Where(value => value.Length >= 3).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
-        // A scoped root is always scanned whole. Otherwise the whole folder is scanned only while
-        // the registry is empty. After that, only registered paths that still exist are
-        // re-verified, so new files under the root are not discovered until the registry is cleared.
-        bool scanWholeFolder = scoped || state.DocumentClassifications.Count == 0;
+        // The whole folder is scanned only while the registry is empty. After that, only
+        // registered paths that still exist are re-verified, so new files under the root are not
+        // discovered until the registry is cleared.
+        bool scanWholeFolder = state.DocumentClassifications.Count == 0;
         // Files are sorted by file name before the 10,000 cap, so the cap keeps the names that
         // sort first, not the shallowest folders. The enumeration is lazy, and its folder and
         // limit issues are recorded while this array is built.
