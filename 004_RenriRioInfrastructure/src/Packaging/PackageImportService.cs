@@ -463,11 +463,11 @@ public sealed class PackageImportService {
             replaceAll ? replacedSources.Concat(state.Candidates.Select(c => c.File.FullPath)).ToHashSet(StringComparer.OrdinalIgnoreCase) : replacedSources,
             result.Candidates.Select(c => c.File.FullPath).Concat(replaceAll ? state.Candidates.Select(c => c.File.FullPath) : Array.Empty<string>()).ToHashSet(StringComparer.OrdinalIgnoreCase));
         var existing = state.MechanicalItems.Concat(state.ElectricalItems).ToArray();
-        // An import limited to one discipline passes no replaced sources and no replace-all for
-        // the other discipline, so that discipline's items stay unchanged.
-        var stagedMechanical = fresh?.Mechanical ?? CanonicalItemConsolidator.ReconcileSourceRows(MepDiscipline.Mechanical, state.MechanicalItems, mechanical,
+        // An import limited to one discipline passes no rows, no replaced sources and no replace-all
+        // for the other discipline, so that discipline's items stay unchanged.
+        var stagedMechanical = fresh?.Mechanical ?? CanonicalItemConsolidator.ReconcileSourceRows(MepDiscipline.Mechanical, state.MechanicalItems, discipline == MepDiscipline.Electrical ? [] : mechanical,
             discipline == MepDiscipline.Electrical ? null : replacedSources, replaceAll && discipline != MepDiscipline.Electrical, batchId, existing);
-        var stagedElectrical = fresh?.Electrical ?? CanonicalItemConsolidator.ReconcileSourceRows(MepDiscipline.Electrical, state.ElectricalItems, electrical,
+        var stagedElectrical = fresh?.Electrical ?? CanonicalItemConsolidator.ReconcileSourceRows(MepDiscipline.Electrical, state.ElectricalItems, discipline == MepDiscipline.Mechanical ? [] : electrical,
             discipline == MepDiscipline.Mechanical ? null : replacedSources, replaceAll && discipline != MepDiscipline.Mechanical, batchId, existing);
         if (fresh is not null) {
             ledger = historyStore!.Freeze(stagedMechanical.Concat(stagedElectrical), token);
