@@ -248,13 +248,6 @@ public partial class MainWindow : Window
         Add("Save project", "حفظ المشروع", () => MenuSaveProject_Click(new MenuItem(), new RoutedEventArgs()));
         Add("Undo", "تراجع", () => MenuUndo_Click(new MenuItem(), new RoutedEventArgs()));
         Add("Redo", "إعادة", () => MenuRedo_Click(new MenuItem(), new RoutedEventArgs()));
-        // The ribbon's Combine takes one combinable set; this combines the matching items of any
-        // ticked selection and keeps the rest.
-        Add("Combine matching items", "دمج البنود المتطابقة", async () =>
-        {
-            try { await _viewModel.CombineSelectedAsync(_complexWorkspaces[grid].SelectedWorksheetItems, discipline); }
-            catch (InvalidOperationException exception) { _viewModel.ReportBreakdownValidation(exception.Message); }
-        });
         Add("Send to Quotation Center", "إرسال لمركز عروض الأسعار", () =>
         {
             var button = new Button { Tag = discipline.ToString() };

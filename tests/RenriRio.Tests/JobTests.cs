@@ -85,20 +85,6 @@ public sealed class JobTests
         Assert.Equal([(10m, 100m), (4m, 80m)], state.MechanicalItems.Select(i => (i.Quantity, i.MaterialSupplyRate)));
     }
 
-    // Job 17 (Actions menu "Combine matching items" → CombineSelectedAsync: PrepareHierarchy, ApplyBulk): only
-    // the matching rows of a selection are combined; a different row and one with a negative quantity are kept.
-    [Fact]
-    public void Combining_matching_items_groups_only_the_matching_rows()
-    {
-        BoqItem Row(string description, string unit, decimal quantity, int row) => new() { Discipline = MepDiscipline.Mechanical, Description = description, Unit = unit, Quantity = quantity, MaterialSupplyRate = 100,
-            SourceOccurrences = [new SourceOccurrence("/p/mech.xlsx", "mech.xlsx", "BOQ", row, quantity, "1." + row, Guid.NewGuid(), OriginalDescription: description, OriginalUnit: unit)] };
-        BoqItem[] items = [Row("Pipe 50 mm", "m", 10, 5), Row("Pipe 50 mm", "m", 4, 6), Row("Valve DN50", "No", 2, 7), Row("Pipe 50 mm", "m", -1, 8)];
-        var state = new ProjectState { MechanicalItems = [.. items] };
-
-        PricingCombinationService.ApplyBulk(state, PricingCombinationService.PrepareHierarchy(state, items, CancellationToken.None), true);
-        Assert.Equal([(14m, true), (2m, false), (-1m, false)], state.MechanicalItems.Select(i => (i.Quantity, i.CombinedPricingGroupId is not null)));
-    }
-
     // Job 38: editing the export package (SavePackageEditAsync validates the edited copy): a folder and
     // a file are added, a rename keeping the extension is taken, one changing it or a clash refused.
     [Fact]

@@ -9,10 +9,6 @@ namespace RenriRio.Wpf.ViewModels;
 
 public sealed partial class MainViewModel
 {
-    /// <summary>Combines the matching items of a selection into groups (automatic matching); the rest are retained.</summary>
-    internal Task CombineSelectedAsync(IReadOnlyList<BoqItem> selected, MepDiscipline discipline)
-        => RunBreakdownEditAsync(L("Combining matching BOQ items", "دمج بنود المقايسة المتطابقة"), () => CombineSelectedAsync(selected, discipline, CancellationToken.None));
-
     private async Task CombineSelectedAsync(IReadOnlyList<BoqItem> selected, MepDiscipline discipline, CancellationToken token)
     {
         SyncState(false, true);

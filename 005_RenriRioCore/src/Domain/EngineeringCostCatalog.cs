@@ -99,8 +99,7 @@ public enum EngineeringGeometryRole
     DrainPoint,
     ServiceZone,
     DimensionedRoute,
-    LineOfMeasure,
-    ScaledRoute
+    ScaledRoute = 8
 }
 
 /// <summary>

@@ -7,7 +7,7 @@ public enum BreakdownRowRole { Discipline, Package, System, Family, Variant, Gen
 /// <summary>
 /// RalviNoStandard is the default authority.
 /// </summary>
-public enum BreakdownPricingAuthority { RalviNoStandard, TemplateAuthoritativePricing, Assigned, ChildrenSum, EstimateRates, ReconstructedPublic, SourcePreserving }
+public enum BreakdownPricingAuthority { RalviNoStandard, TemplateAuthoritativePricing, ChildrenSum = 3, EstimateRates, SourcePreserving = 6 }
 public enum CalculationDriver
 {
     DirectBOQQuantity, DrawingMeasuredLength, EquipmentCount, PointCount, EquipmentCountTimesAverageRun,

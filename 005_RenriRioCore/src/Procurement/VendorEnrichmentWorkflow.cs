@@ -25,9 +25,7 @@ public enum VendorContactClassification
     BUSINESS_CONTACT,
     NAMED_CORPORATE_CONTACT,
     PERSONAL_CONTACT,
-    Decisive,
-    General,
-    UNKNOWN_CLASSIFICATION,
+    UNKNOWN_CLASSIFICATION = 6,
     Unknown,
 }
 

@@ -10,7 +10,7 @@ namespace RenriRio.Core.UseCases
 namespace RenriRio.Core.Procurement
 {
     public enum RfqPreparationStatus { Empty, Preparing, GeneratingAttachment, Ready, Failed, BuildingAttachment, Current, Idle, Stale, TooLarge }
-    public enum RfqSendMode { SupplierBatch, ManualDirect, TestToSelf, AutomaticDirect, Manual, Supplier, Test, TestEmail }
+    public enum RfqSendMode { SupplierBatch, ManualDirect, TestToSelf, Manual = 4, Supplier, Test }
     public enum RfqRecipientEntryMode { Supplier, Manual }
     public enum RfqClassificationSource { MANUAL_OVERRIDE, CANONICAL_RULES, EXISTING_VALID_MAPPING, CONTROLLED_FALLBACK }
     public enum RfqClassificationConfidence { LOW, MEDIUM, HIGH, INSUFFICIENT }
