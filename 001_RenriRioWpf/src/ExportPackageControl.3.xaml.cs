@@ -213,7 +213,6 @@ public partial class ExportPackageControl
         BackToFilesButton.HorizontalAlignment = HorizontalAlignment.Center;
         EmptyMessage.Children.Add(EmptyTitle);
         EmptyMessage.Children.Add(EmptyDetail);
-        EmptyMessage.Children.Add(BackToFilesButton);
         EmptyMessage.HorizontalAlignment = HorizontalAlignment.Center;
         EmptyMessage.VerticalAlignment = VerticalAlignment.Center;
         FileWorkspace.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -223,6 +222,9 @@ public partial class ExportPackageControl
         Grid.SetRow(PackageToolbarHost, 1); FileWorkspace.Children.Add(PackageToolbarHost);
         Grid.SetRow(FilesGrid, 2); FileWorkspace.Children.Add(FilesGrid);
         Grid.SetRow(EmptyMessage, 2); FileWorkspace.Children.Add(EmptyMessage);
+        // The back button's row under the grid, which the package feedback and selection summary join.
+        FileWorkspace.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var backRow = Vertical(BackToFilesButton); Grid.SetRow(backRow, 3); FileWorkspace.Children.Add(backRow);
         ReviewPanel.Child = FileWorkspace;
 
         DockTitle.FontSize = 16; DockTitle.FontWeight = FontWeights.SemiBold;

@@ -44,6 +44,8 @@ public sealed class QuantitySurveyControl : UserControl
         tickStyle.Triggers.Add(noSource);
         tick.SetValue(StyleProperty, tickStyle);
         tick.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(QuantitySurveyDisplayRow.ItemSelected)) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        // The gutter under the header's "1": each row's worksheet number.
+        _rows.Columns.Add(new DataGridTextColumn { Binding = new Binding(nameof(QuantitySurveyDisplayRow.RowNumber)), Width = new DataGridLength(38) });
         _rows.Columns.Add(new DataGridTemplateColumn { Width = new DataGridLength(38), CellTemplate = new DataTemplate { VisualTree = tick } });
         foreach (var (path, width) in new[] { ("Code", new DataGridLength(110)), ("Text", new DataGridLength(1, DataGridLengthUnitType.Star)), ("Unit", new DataGridLength(82)), ("Quantity", new DataGridLength(118)), ("Location", new DataGridLength(182)) })
             _rows.Columns.Add(new DataGridTextColumn { Binding = new Binding(path) { StringFormat = path == "Quantity" ? "N2" : null }, Width = width });
@@ -87,6 +89,8 @@ public sealed class QuantitySurveyControl : UserControl
         DockPanel.SetDock(footer, Dock.Bottom);
         worksheet.Children.Add(footer);
         worksheet.Children.Add(_rows);
+        // The header's width and its star column follow the worksheet's width.
+        worksheet.SizeChanged += (_, e) => _model?.SetViewportWidth(e.NewSize.Width);
 
         var export = new StackPanel { Width = 300, Margin = new Thickness(16, 0, 0, 0) };
         export.SetBinding(VisibilityProperty, new Binding(nameof(QuantitySurveyViewModel.PageChromeVisibility)));
@@ -128,6 +132,9 @@ public sealed class QuantitySurveyControl : UserControl
     {
         _model = model;
         DataContext = model;
+        // The five field columns take the header's widths, so a resize or auto-fit moves both.
+        foreach (var (column, width) in _rows.Columns.Skip(2).Zip(new[] { nameof(model.CodeWidth), nameof(model.DescriptionWidth), nameof(model.UnitWidth), nameof(model.QuantityWidth), nameof(model.LocationWidth) }))
+            BindingOperations.SetBinding(column, DataGridColumn.WidthProperty, new Binding(width) { Source = model, Converter = new ColumnWidth() });
         model.Refresh();
     }
 
@@ -230,6 +237,13 @@ public sealed class QuantitySurveyControl : UserControl
         var field = new TextBox { MinHeight = 32, Margin = new Thickness(0, 2, 0, 8), VerticalContentAlignment = VerticalAlignment.Center };
         field.SetBinding(TextBox.TextProperty, new Binding(path) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
         return field;
+    }
+
+    private sealed class ColumnWidth : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) =>
+            value is GridLength length ? new DataGridLength(length.Value, length.IsStar ? DataGridLengthUnitType.Star : DataGridLengthUnitType.Pixel) : DataGridLength.Auto;
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => Binding.DoNothing;
     }
 
     private static TextBlock Text(string path, double size, FontWeight weight)

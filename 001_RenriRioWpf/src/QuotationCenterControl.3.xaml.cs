@@ -206,12 +206,13 @@ public sealed partial class QuotationCenterControl : UserControl
         var token = _recommendationCancellation.Token;
         var state = _viewModel.State;
         var project = state.ProjectId;
-        // Switching projects drops all per-project mail and batch state before anything from the
-        // new project is loaded.
+        // Switching projects drops all per-project mail and batch state, and selects the new
+        // project's currency for its RFQs, before anything from the new project is loaded.
         if (_workspaceProject != project)
         {
             _mailIdle.Stop(); _editingDraft = null; _bodyDirty = false; _mailDirty = false; _activeBatch = null; _prepared = null; _lastRemoval = null;
             _workspaceProject = project;
+            CurrencySelector.SelectedItem = CurrencySelector.Items.OfType<ComboBoxItem>().FirstOrDefault(option => (string)option.Content == _viewModel.ProjectCurrency);
         }
         LoadWorkingContext(state);
         _loadingProcurement = true;

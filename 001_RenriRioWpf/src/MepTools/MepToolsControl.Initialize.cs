@@ -22,6 +22,7 @@ public sealed partial class MepToolsControl
         var folder = Path.Combine(AppStorageOptions.CreateDefault().RootFolder, "Tools");
         _exchange = new ExchangeRateService(folder);
         _market = new FxMarketService(_fxHttp, _exchange, folder);
+        _market.Changed += MarketStateChanged;
         Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _content };
         localization.LanguageChanged += (_, _) => Dispatcher.Invoke(() => LanguageChanged(this, EventArgs.Empty));
         Loaded += ControlLoaded;
