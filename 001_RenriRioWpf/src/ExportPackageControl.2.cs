@@ -403,6 +403,7 @@ public partial class ExportPackageControl : System.Windows.Controls.UserControl
         Option2FormatItem.Content = Arabic ? "القالب رقم 2" : "Template #2";
         CustomFormatItem.Content = T("CustomTemplate"); Set(CompanyTemplateLabel, "CompanyTemplate");
         ImportTemplateButton.Content = T("ImportNewTemplate"); ReplaceTemplateButton.Content = Arabic ? "استبدال القالب" : "Replace Template"; RemoveTemplateButton.Content = Arabic ? "إزالة القالب" : "Remove Template"; PreviewTemplateButton.Content = Arabic ? "تحديث المعاينة الداخلية" : "Refresh inline preview";
+        SetupTemplateButton.Content = T("SetupTemplate"); MyTemplatesButton.Content = T("MyTemplates"); PreviewUnitColumn.Header = LocalizationService.Ui("Unit"); PreviewQuantityColumn.Header = LocalizationService.Ui("Quantity");
         Set(OptionsLabel, "Options"); PreserveNames.Content = T("PreserveNames"); PreserveHierarchy.Content = T("PreserveHierarchy"); PreserveSources.Content = T("PreserveSources");
         foreach (var option in new[]{PreserveNames,PreserveHierarchy,PreserveSources}) option.ToolTip = T("ProtectionHint");
         LocalizePackageTools(); ValidationDetailsButton.Content = T("Details")

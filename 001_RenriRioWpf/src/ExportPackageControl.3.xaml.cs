@@ -132,6 +132,8 @@ public partial class ExportPackageControl
         BreakdownFormat.Items.Add(CustomFormatItem);
 
         // Only the unit and quantity columns are added here.
+        PreviewUnitColumn.Binding = new System.Windows.Data.Binding(nameof(TemplateInlinePreviewRow.Unit));
+        PreviewQuantityColumn.Binding = new System.Windows.Data.Binding(nameof(TemplateInlinePreviewRow.Quantity));
         TemplateInlinePreviewGrid.Columns.Add(PreviewUnitColumn);
         TemplateInlinePreviewGrid.Columns.Add(PreviewQuantityColumn);
 

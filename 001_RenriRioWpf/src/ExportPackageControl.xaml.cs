@@ -71,6 +71,7 @@ public partial class ExportPackageControl
             VerticalAlignment = VerticalAlignment.Top
         };
         companyGroup.Children.Add(_packageSearchFrame);
+        companyGroup.Children.Add(_packageFilter);
         companyGroup.Children.Add(refreshPackages);
 
         var tools = new Grid();
