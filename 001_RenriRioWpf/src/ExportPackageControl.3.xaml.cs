@@ -132,6 +132,8 @@ public partial class ExportPackageControl
         BreakdownFormat.Items.Add(CustomFormatItem);
 
         // Only the unit and quantity columns are added here.
+        PreviewUnitColumn.Binding = new System.Windows.Data.Binding(nameof(TemplateInlinePreviewRow.Unit));
+        PreviewQuantityColumn.Binding = new System.Windows.Data.Binding(nameof(TemplateInlinePreviewRow.Quantity));
         TemplateInlinePreviewGrid.Columns.Add(PreviewUnitColumn);
         TemplateInlinePreviewGrid.Columns.Add(PreviewQuantityColumn);
 
@@ -213,7 +215,6 @@ public partial class ExportPackageControl
         BackToFilesButton.HorizontalAlignment = HorizontalAlignment.Center;
         EmptyMessage.Children.Add(EmptyTitle);
         EmptyMessage.Children.Add(EmptyDetail);
-        EmptyMessage.Children.Add(BackToFilesButton);
         EmptyMessage.HorizontalAlignment = HorizontalAlignment.Center;
         EmptyMessage.VerticalAlignment = VerticalAlignment.Center;
         FileWorkspace.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -223,6 +224,9 @@ public partial class ExportPackageControl
         Grid.SetRow(PackageToolbarHost, 1); FileWorkspace.Children.Add(PackageToolbarHost);
         Grid.SetRow(FilesGrid, 2); FileWorkspace.Children.Add(FilesGrid);
         Grid.SetRow(EmptyMessage, 2); FileWorkspace.Children.Add(EmptyMessage);
+        // The back button's row under the grid, which the package feedback and selection summary join.
+        FileWorkspace.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var backRow = Vertical(BackToFilesButton); Grid.SetRow(backRow, 3); FileWorkspace.Children.Add(backRow);
         ReviewPanel.Child = FileWorkspace;
 
         DockTitle.FontSize = 16; DockTitle.FontWeight = FontWeights.SemiBold;
