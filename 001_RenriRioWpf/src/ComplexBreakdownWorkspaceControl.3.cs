@@ -107,6 +107,20 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         // under the formula bar inside a dock panel that takes that row.
         _layout.Children.Remove(_boqSurface);
         var worksheetHost = new DockPanel();
+        // The source-section bar (filled by RefreshSourceHeaders) heads the worksheet: choosing a
+        // section scopes the worksheet to it; its header holds Hide, Source Details and Source Tree.
+        var sourceBar = new DockPanel { Margin = new Thickness(4, 0, 4, 4) };
+        sourceSelector.Style = TenderWorkspaceUi.Style("TenderComboBox");
+        sourceSelector.MinWidth = 240;
+        sourceSelector.Margin = new Thickness(0, 0, 8, 0);
+        sourceSelector.SelectionChanged += (_, _) => { if (!refreshingSources && sourceSelector.SelectedItem is SourceChoice choice) SelectSourcePartition(choice.Id); };
+        DockPanel.SetDock(sourceSelector, Dock.Left);
+        DockPanel.SetDock(sourceSummary, Dock.Bottom);
+        sourceBar.Children.Add(sourceSelector);
+        sourceBar.Children.Add(sourceSummary);
+        sourceBar.Children.Add(sourceHeader);
+        DockPanel.SetDock(sourceBar, Dock.Top);
+        worksheetHost.Children.Add(sourceBar);
         var formulaBar = BuildFormulaBar();
         DockPanel.SetDock(formulaBar, Dock.Top);
         worksheetHost.Children.Add(formulaBar);

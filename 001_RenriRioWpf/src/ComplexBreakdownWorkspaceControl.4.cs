@@ -75,9 +75,11 @@ namespace RenriRio.Wpf
                 ()=>OpenAnalysis(),primary:false);
             review.MinHeight=27;review.FontSize=11;_scope.Children.Add(review);
             var scopes=item.ScopeAddOns?.Items??Array.Empty<ScopeAddOn>();
-            // Every status in this list counts as "not included" and gets a review button.
-            // Statuses in neither this list nor the saved list are not drawn.
-            var detected=scopes.Where(scope=>scope.Status is ScopeAddOnStatus.Detected or ScopeAddOnStatus.Review or ScopeAddOnStatus.PricingRequired or ScopeAddOnStatus.EvidenceRequired).ToArray();
+            // Every status in this list, and a Recommended add-on not yet accepted (priced), counts
+            // as "not included" and gets a review button. Statuses in neither this list nor the
+            // saved list are not drawn.
+            var detected=scopes.Where(scope=>scope.Status is ScopeAddOnStatus.Detected or ScopeAddOnStatus.Review or ScopeAddOnStatus.PricingRequired or ScopeAddOnStatus.EvidenceRequired
+                ||scope.Status==ScopeAddOnStatus.Recommended&&!scope.Accepted).ToArray();
             _scope.Children.Add(EngineeringWorkspaceUi.Text(L($"Scope add-ons · {detected.Length} not included",$"إضافات النطاق · {detected.Length} غير مشمولة"),11,true,"#986717"));
             var actions=new StackPanel();
             foreach(var scope in detected)

@@ -280,10 +280,10 @@ public partial class MainWindow
 
     private void OpenScopeDrawer(BoqItem item, string? scopeId)
     {
-        // When the tender surfaces are active, the item is selected in its discipline grid
-        // instead. A given scope id is then opened in that grid's workspace, or in its rate editor
-        // if there is no workspace.
-        if (_tenderReady)
+        // When the tender surfaces are active, a given scope id is opened in its discipline grid:
+        // in that grid's workspace, or in its rate editor if there is no workspace. Without one the
+        // drawer lists the item's add-ons (the worksheet hides the scope and action columns).
+        if (_tenderReady && scopeId is not null)
         {
             var grid = item.Discipline == MepDiscipline.Mechanical ? MechanicalBreakdownGrid : ElectricalBreakdownGrid;
             SelectTenderItem(grid, item, expanded: true);
@@ -315,6 +315,8 @@ public partial class MainWindow
         if (_tenderReady)
         {
             ModernizeTenderSecondarySurfaces();
+            // The drawer keeps its docked width over the worksheet rather than its text's width.
+            _scopeDrawerSurface!.Width = Math.Clamp(Math.Max(320, ProtectedWorkspaceColumn.ActualWidth) * .34, 420, 490);
             return;
         }
         var width = Math.Max(320, ProtectedWorkspaceColumn.ActualWidth);

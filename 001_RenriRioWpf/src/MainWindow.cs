@@ -240,11 +240,9 @@ public partial class MainWindow : Window
         var menu = new ActionContextMenu { FlowDirection = _localization.FlowDirection };
         void Add(string english, string arabic, Action action) =>
             menu.Items.Add(TenderWorkspaceUi.Item(UCaption(english, arabic), action));
-        Add("Item cost analysis", "تحليل تكلفة البند", () =>
-        {
-            var button = new Button { Tag = discipline.ToString() };
-            ToggleCostBuildUp_Click(button, new RoutedEventArgs());
-        });
+        // The worksheet's own analysis of the current item (components, loadings, scope add-ons).
+        Add("Item cost analysis", "تحليل تكلفة البند", () => _complexWorkspaces[grid].OpenAnalysis());
+        Add("Apply verified rates", "تطبيق الأسعار المعتمدة", () => (discipline == MepDiscipline.Mechanical ? _viewModel.SupplyRateMechanicalCommand : _viewModel.SupplyRateElectricalCommand).Execute(null));
         Add("Save project", "حفظ المشروع", () => MenuSaveProject_Click(new MenuItem(), new RoutedEventArgs()));
         Add("Undo", "تراجع", () => MenuUndo_Click(new MenuItem(), new RoutedEventArgs()));
         Add("Redo", "إعادة", () => MenuRedo_Click(new MenuItem(), new RoutedEventArgs()));
@@ -272,6 +270,7 @@ public partial class MainWindow : Window
             EngineeringPricingInsight.Visibility = Visibility.Visible;
             ModernizeTenderSecondarySurfaces();
         });
+        Add("Scope Add-ons", "إضافات النطاق", () => { if (grid.CurrentCell.Item is BoqItem item) OpenScopeDrawer(item, null); });
         Add("Clear filters", "إلغاء التصفية", () =>
         {
             // Clearing filters resets the search text and sets the category back to "All".
