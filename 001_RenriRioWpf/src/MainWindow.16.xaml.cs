@@ -1,11 +1,13 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.MepTools;
+using RenriRio.Wpf.ViewModels;
 
 namespace RenriRio.Wpf;
 
@@ -314,6 +316,11 @@ public partial class MainWindow : Window
         Place(WorkspaceShell, WorkspaceTabs, 1, 0);
 
         Place(WorkspaceShell, BuildShellFooter(), 2, 0);
+        // The operation card floats over the whole shell, centred 166 below its top (the layout
+        // ImportBoqsControl.ResetProgressCardLayout restores), above the page and the footer.
+        SharedOperationCard.Margin = new Thickness(0, 166, 0, 0);
+        Grid.SetRowSpan(SharedOperationCard, 3);
+        Place(WorkspaceShell, SharedOperationCard, 0, 0);
 
         Place(ApplicationLayout, BuildSidebarRail(), 0, 0);
 
@@ -328,7 +335,7 @@ public partial class MainWindow : Window
         NavigationActivationZone.MouseEnter += NavigationActivationZone_MouseEnter;
         Place(ApplicationLayout, NavigationActivationZone, 0, 0);
 
-        Place(ApplicationLayout, BuildContextDrawer(), 0, 2);
+        Place(ApplicationLayout, BuildContextDrawer(), 0, 1);
 
         Content = ApplicationLayout;
     }
@@ -694,9 +701,9 @@ public partial class MainWindow : Window
         Place(MechanicalBreakdownPage, MechanicalFilterOptionsControl, 2, 0);
 
         MechanicalAddItemText = new TextBlock();
-        MechanicalSearchBox = new TextBox();
+        MechanicalSearchBox = SearchBox(nameof(MainViewModel.MechanicalSearchText));
         MechanicalSearchShortcut = new Border();
-        MechanicalWorkStageCombo = new ComboBox();
+        MechanicalWorkStageCombo = WorkStageCombo(nameof(MainViewModel.MechanicalWorkStageFilter));
         MechanicalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click, "Mechanical");
         MechanicalRfqToolbarButton = new Button();
         MechanicalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click, "Mechanical");
@@ -760,8 +767,9 @@ public partial class MainWindow : Window
             Orientation.Horizontal,
             ClickButton(null, DeleteSelectedBreakdown_Click, "Mechanical"));
 
+        // Four rows, as ConfigureTenderWorkspace reads them: the toolbar (the selection bar takes its
+        // place while rows are selected), the filter band, the grid and the footer border.
         var mechanicalBreakdownLayout = new Grid();
-        mechanicalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         mechanicalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         mechanicalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         // The grid takes the star row, so it fills the height between the toolbar, bars and
@@ -769,13 +777,13 @@ public partial class MainWindow : Window
         mechanicalBreakdownLayout.RowDefinitions.Add(new RowDefinition());
         mechanicalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         Place(mechanicalBreakdownLayout, MechanicalCommandSurface, 0, 0);
-        Place(mechanicalBreakdownLayout, MechanicalSelectionBar, 1, 0);
-        Place(mechanicalBreakdownLayout, MechanicalGroupedHeader, 2, 0);
-        Place(mechanicalBreakdownLayout, MechanicalBreakdownGrid, 3, 0);
+        Place(mechanicalBreakdownLayout, MechanicalSelectionBar, 0, 0);
+        Place(mechanicalBreakdownLayout, MechanicalGroupedHeader, 1, 0);
+        Place(mechanicalBreakdownLayout, MechanicalBreakdownGrid, 2, 0);
         Place(
             mechanicalBreakdownLayout,
-            Stack(Orientation.Horizontal, MechanicalFooterSelectionCountText, MechanicalFooterSelectionActions),
-            4,
+            new Border { Child = Stack(Orientation.Horizontal, MechanicalFooterSelectionCountText, MechanicalFooterSelectionActions) },
+            3,
             0);
 
         MechanicalScopeHost = new ContentControl();
@@ -789,10 +797,9 @@ public partial class MainWindow : Window
         // The imported BOQs tab (its source tabs are filled on first view) and the cost factors tab.
         MechanicalWorkspaceTabs.Items.Add(new TabItem { Tag = "MechanicalSources", Content = MechanicalSourceTabs });
         MechanicalWorkspaceTabs.Items.Add(new TabItem { Content = MechanicalFactorsHost });
-        // The workspace tabs start at row 3 and span two rows, covering the Auto toolbar row and
-        // the star row. The star row gives them all remaining height.
-        Grid.SetRowSpan(MechanicalWorkspaceTabs, 2);
-        Place(MechanicalBreakdownPage, MechanicalWorkspaceTabs, 3, 0);
+        // The workspace tabs take the star row 4, which gives them all remaining height; the
+        // configurers hide whatever stands in rows 0 to 3.
+        Place(MechanicalBreakdownPage, MechanicalWorkspaceTabs, 4, 0);
 
         return MechanicalBreakdownPage;
     }
@@ -827,9 +834,9 @@ public partial class MainWindow : Window
         Place(ElectricalBreakdownPage, ElectricalFilterOptionsControl, 2, 0);
 
         ElectricalAddItemText = new TextBlock();
-        ElectricalSearchBox = new TextBox();
+        ElectricalSearchBox = SearchBox(nameof(MainViewModel.ElectricalSearchText));
         ElectricalSearchShortcut = new Border();
-        ElectricalWorkStageCombo = new ComboBox();
+        ElectricalWorkStageCombo = WorkStageCombo(nameof(MainViewModel.ElectricalWorkStageFilter));
         ElectricalViewToolbarButton = ClickButton(null, OpenEngineeringViewMenu_Click, "Electrical");
         ElectricalRfqToolbarButton = new Button();
         ElectricalExportToolbarButton = ClickButton(null, ExportDisciplineBreakdown_Click, "Electrical");
@@ -890,17 +897,16 @@ public partial class MainWindow : Window
         var electricalBreakdownLayout = new Grid();
         electricalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         electricalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        electricalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         electricalBreakdownLayout.RowDefinitions.Add(new RowDefinition());
         electricalBreakdownLayout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         Place(electricalBreakdownLayout, ElectricalCommandSurface, 0, 0);
-        Place(electricalBreakdownLayout, ElectricalSelectionBar, 1, 0);
-        Place(electricalBreakdownLayout, ElectricalGroupedHeader, 2, 0);
-        Place(electricalBreakdownLayout, ElectricalBreakdownGrid, 3, 0);
+        Place(electricalBreakdownLayout, ElectricalSelectionBar, 0, 0);
+        Place(electricalBreakdownLayout, ElectricalGroupedHeader, 1, 0);
+        Place(electricalBreakdownLayout, ElectricalBreakdownGrid, 2, 0);
         Place(
             electricalBreakdownLayout,
-            Stack(Orientation.Horizontal, ElectricalFooterSelectionCountText, ElectricalFooterSelectionActions),
-            4,
+            new Border { Child = Stack(Orientation.Horizontal, ElectricalFooterSelectionCountText, ElectricalFooterSelectionActions) },
+            3,
             0);
 
         ElectricalScopeHost = new ContentControl();
@@ -914,9 +920,8 @@ public partial class MainWindow : Window
         // The imported BOQs tab (its source tabs are filled on first view) and the cost factors tab.
         ElectricalWorkspaceTabs.Items.Add(new TabItem { Tag = "ElectricalSources", Content = ElectricalSourceTabs });
         ElectricalWorkspaceTabs.Items.Add(new TabItem { Content = ElectricalFactorsHost });
-        // Spans the Auto toolbar row and the star row, 3 and 4, as on the mechanical page.
-        Grid.SetRowSpan(ElectricalWorkspaceTabs, 2);
-        Place(ElectricalBreakdownPage, ElectricalWorkspaceTabs, 3, 0);
+        // The star row 4, as on the mechanical page.
+        Place(ElectricalBreakdownPage, ElectricalWorkspaceTabs, 4, 0);
 
         return ElectricalBreakdownPage;
     }
@@ -934,7 +939,7 @@ public partial class MainWindow : Window
         SharedOperationCard = new OperationProgressCard(OperationDetails_Click, DismissOperationCard_Click);
 
         var footerLayout = new Grid();
-        AddInColumns(footerLayout, FooterStatusDot, FooterStatusText, FooterProgressText, FooterCancelButton, SharedOperationCard);
+        AddInColumns(footerLayout, FooterStatusDot, FooterStatusText, FooterProgressText, FooterCancelButton);
         ShellFooter = new Border { Child = footerLayout };
         return ShellFooter;
     }
@@ -1079,10 +1084,12 @@ public partial class MainWindow : Window
             2,
             0);
 
+        // The drawer lies over the workspace column and stays closed until OpenSourceDrawer.
         ContextDrawer = new Border
         {
             RenderTransform = DrawerTranslate,
-            Child = drawerLayout
+            Child = drawerLayout,
+            Visibility = Visibility.Collapsed
         };
         return ContextDrawer;
     }
@@ -1107,6 +1114,31 @@ public partial class MainWindow : Window
         var button = new Button { Content = content, Tag = tag };
         button.Click += handler;
         return button;
+    }
+
+    /// <summary>
+    /// A breakdown search box: every keystroke sets the discipline's search text, which filters the
+    /// worksheet.
+    /// </summary>
+    private static TextBox SearchBox(string searchText)
+    {
+        var box = new TextBox();
+        box.SetBinding(TextBox.TextProperty, new Binding(searchText) { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        return box;
+    }
+
+    /// <summary>
+    /// A breakdown work-stage filter: the view model's stage options, shown in the current
+    /// language; the chosen option's stage (null for All Stages) is the discipline's filter.
+    /// </summary>
+    private ComboBox WorkStageCombo(string stageFilter)
+    {
+        var text = new FrameworkElementFactory(typeof(TextBlock));
+        text.SetBinding(TextBlock.TextProperty, new Binding(nameof(WorkStageFilterOption.DisplayName)) { Converter = new WorkStageUiConverter(_localization) });
+        var combo = new ComboBox { SelectedValuePath = nameof(WorkStageFilterOption.Value), ItemTemplate = new DataTemplate { VisualTree = text } };
+        combo.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(MainViewModel.WorkStageOptions)));
+        combo.SetBinding(ComboBox.SelectedValueProperty, new Binding(stageFilter));
+        return combo;
     }
 
     private static MenuItem ClickMenuItem(RoutedEventHandler handler, string? tag = null)

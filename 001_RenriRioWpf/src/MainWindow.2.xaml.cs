@@ -45,11 +45,6 @@ public partial class MainWindow
         };
         var frame = new Grid { Margin = new Thickness(0,2,0,8) };
         frame.Children.Add(shadow); frame.Children.Add(ribbon);
-        // Hovering over the ribbon widens the page's first column from 92 to 148. Keyboard focus
-        // does the same, so the column stays wide while tabbing even after the mouse leaves.
-        ribbon.MouseEnter += (_, _) => page.ColumnDefinitions[0].Width = new GridLength(148);
-        ribbon.MouseLeave += (_, _) => page.ColumnDefinitions[0].Width = new GridLength(92);
-        ribbon.IsKeyboardFocusWithinChanged += (_, _) => page.ColumnDefinitions[0].Width = new GridLength(ribbon.IsKeyboardFocusWithin ? 148 : 92);
         AutomationProperties.SetAutomationId(ribbon, mechanical ? "Mechanical.Ribbon" : "Electrical.Ribbon");
         page.RowDefinitions[0].Height = GridLength.Auto;
         page.Children.Add(frame);

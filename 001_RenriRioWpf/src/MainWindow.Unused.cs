@@ -475,4 +475,17 @@ public partial class MainWindow
         catch (UnauthorizedAccessException) { }
         finally { _restoringSettings = false; settingsReady = true; }
     }
+
+    // From MainWindow.2.xaml.cs (ConfigureEngineeringRibbon): another version's ribbon hover, which sized a first
+    // column of the breakdown page at 92 or 148 pixels. This program's pages have one column that holds the ribbon
+    // itself, the workspace tabs and their overlays, so no page column can take these widths (and without column
+    // definitions the hover, a ribbon click or Ctrl+F threw ArgumentOutOfRangeException).
+    private void WidenRibbonPageColumn(Grid page, Border ribbon)
+    {
+        // Hovering over the ribbon widens the page's first column from 92 to 148. Keyboard focus
+        // does the same, so the column stays wide while tabbing even after the mouse leaves.
+        ribbon.MouseEnter += (_, _) => page.ColumnDefinitions[0].Width = new GridLength(148);
+        ribbon.MouseLeave += (_, _) => page.ColumnDefinitions[0].Width = new GridLength(92);
+        ribbon.IsKeyboardFocusWithinChanged += (_, _) => page.ColumnDefinitions[0].Width = new GridLength(ribbon.IsKeyboardFocusWithin ? 148 : 92);
+    }
 }
