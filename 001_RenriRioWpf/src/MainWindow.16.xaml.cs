@@ -1,11 +1,13 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using RenriRio.Wpf.Controls;
 using RenriRio.Wpf.MepTools;
+using RenriRio.Wpf.ViewModels;
 
 namespace RenriRio.Wpf;
 
@@ -386,9 +388,10 @@ public partial class MainWindow : Window
         HeaderProjectEditor.PreviewKeyDown += ProjectNameEditor_KeyDown;
         HeaderProjectSaveButton = ClickButton(null, SaveProjectName_Click);
         HeaderProjectCancelButton = ClickButton(null, CancelProjectName_Click);
-        HeaderProjectEditRow = new Grid();
+        // The editor row and its error show only once the name is clicked (EditProjectName_Click).
+        HeaderProjectEditRow = new Grid { Visibility = Visibility.Collapsed };
         AddInColumns(HeaderProjectEditRow, HeaderProjectEditor, HeaderProjectSaveButton, HeaderProjectCancelButton);
-        HeaderProjectEditError = new TextBlock();
+        HeaderProjectEditError = new TextBlock { Visibility = Visibility.Collapsed };
         HeaderProjectPanel = Stack(
             Orientation.Vertical,
             HeaderProjectLabel,
@@ -400,7 +403,11 @@ public partial class MainWindow : Window
         // of the project panel.
         HeaderProjectPanel.ContextMenu = HomeProjectMenu;
 
-        ProjectCurrencyCombo = new ComboBox();
+        // The project's pricing currency, chosen by code from the view model's options.
+        ProjectCurrencyCombo = new ComboBox { SelectedValuePath = "Code", ItemTemplate = BuildHomeCurrencyTemplate() };
+        ProjectCurrencyCombo.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(MainViewModel.CurrencyOptions)));
+        ProjectCurrencyCombo.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedValueProperty,
+            new Binding(nameof(MainViewModel.ProjectCurrency)) { Mode = BindingMode.TwoWay });
         ShellLanguageSelector = new LanguageSegmentedControl();
 
         NavigateBackButton = ClickButton(null, NavigateBack_Click);
@@ -515,12 +522,13 @@ public partial class MainWindow : Window
         HomeHeroDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
 
         HomeHeroStartArrow = new TextBlock();
-        HomeStartEstimateButton = new Button { Content = HomeHeroStartArrow };
+        // Start opens the same file or folder choice as the drop target; Import opens the Import page.
+        HomeStartEstimateButton = ClickButton(HomeHeroStartArrow, HomeHeroDrop_Browse);
         HomeHeroImportButtonText = new TextBlock();
         HomeHeroActions = new WrapPanel();
         HomeHeroActions.Children.Add(HomeStartEstimateButton);
-        // This import button is not kept in a field and has no Click handler here.
-        HomeHeroActions.Children.Add(new Button { Content = HomeHeroImportButtonText });
+        // This import button is not kept in a field.
+        HomeHeroActions.Children.Add(ClickButton(HomeHeroImportButtonText, NavigateImport_Click));
 
         HomeHeroDropTitle = new TextBlock();
         HomeHeroDropDescription = new TextBlock();
@@ -929,8 +937,10 @@ public partial class MainWindow : Window
     {
         FooterStatusDot = new Ellipse();
         FooterStatusText = new TextBlock();
+        FooterStatusText.SetBinding(TextBlock.TextProperty, new Binding(nameof(MainViewModel.Status)));
         FooterProgressText = new TextBlock();
-        FooterCancelButton = new Button();
+        FooterProgressText.SetBinding(TextBlock.TextProperty, new Binding(nameof(MainViewModel.ProgressDetail)));
+        FooterCancelButton = new Button { Command = _viewModel.CancelCommand };
         SharedOperationCard = new OperationProgressCard(OperationDetails_Click, DismissOperationCard_Click);
 
         var footerLayout = new Grid();
@@ -1089,11 +1099,16 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Every navigation button is a RadioButton, so the buttons in one panel act as a group where
-    /// only one is checked at a time.
+    /// only one is checked at a time. Its content is the row SetNavText fills: a row panel whose
+    /// nested panel holds the label.
     /// </summary>
     private RadioButton NavigationButton(AppPage page)
     {
-        var button = new RadioButton { Tag = page.ToString() };
+        var button = new RadioButton
+        {
+            Tag = page.ToString(),
+            Content = Stack(Orientation.Horizontal, Stack(Orientation.Vertical, new TextBlock()))
+        };
         button.Click += SidebarNav_Click;
         return button;
     }

@@ -87,6 +87,13 @@ public partial class MainWindow : Window
         var arabicProfile = _localization.FlowDirection == FlowDirection.RightToLeft;
         MyProfileMenuItem.Header = arabicProfile ? "ملفي الشخصي" : "My Profile";
         MyProfileMenuItem.Tag = arabicProfile ? "البيانات الشخصية وبيانات الشركة" : "Personal & company information";
+        ProcessingBalanceMenuItem.Header = arabicProfile ? "رصيد المعالجة" : "Processing balance";
+        ManageSubscriptionMenuItem.Header = arabicProfile ? "إدارة الاشتراك" : "Manage subscription";
+        DeactivateDeviceMenuItem.Header = arabicProfile ? "إلغاء اعتماد الجهاز" : "Deactivate device";
+        SignOutMenuItem.Header = arabicProfile ? "تسجيل الخروج" : "Sign out";
+        CheckUpdatesMenuItem.Header = arabicProfile ? "التحقق من التحديثات" : "Check for updates";
+        // While a sign-out or deactivation runs the button is disabled and says so.
+        if (AccountMenuButton.IsEnabled) AccountButtonText.Text = _localization.T("AccountFallback");
         foreach (var item in new[] { MyProfileMenuItem, ProcessingBalanceMenuItem, ManageSubscriptionMenuItem, DeactivateDeviceMenuItem, SignOutMenuItem, CheckUpdatesMenuItem })
             System.Windows.Automation.AutomationProperties.SetName(item, item.Header as string ?? string.Empty);
         System.Windows.Automation.AutomationProperties.SetName(AccountMenuButton, _localization.T("AccountFallback"));

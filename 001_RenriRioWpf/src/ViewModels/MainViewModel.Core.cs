@@ -54,7 +54,7 @@ public sealed partial class MainViewModel
 
     private static readonly string[] SummaryProperties =
     [
-        nameof(ProjectName), nameof(RootFolder), nameof(ProjectFolderDisplay),
+        nameof(ProjectName), nameof(ProjectCurrency), nameof(RootFolder), nameof(ProjectFolderDisplay),
         nameof(MechanicalCount), nameof(ElectricalCount), nameof(MechanicalLinkedCount), nameof(ElectricalLinkedCount),
         nameof(MechanicalMissingRateCount), nameof(ElectricalMissingRateCount), nameof(MechanicalReviewedCount), nameof(ElectricalReviewedCount),
         nameof(PricedItemCount), nameof(MissingRateCount), nameof(RfqSelectedCount), nameof(MechanicalRfqSelectedCount), nameof(ElectricalRfqSelectedCount),
