@@ -104,6 +104,29 @@ public sealed partial class ExportTests
         await Assert.ThrowsAsync<InvalidDataException>(() => analyzer.AnalyzeAsync(Path.ChangeExtension(path, ".xls"), "Company"));
     }
     [Fact]
+    public void Shipped_default_layout_templates_pass_the_exporter_checks_that_need_no_gdi32()
+    {
+        // As the default export uses them: a description band fills its merged B:E region, PO Number is where RemovePo
+        // drops it, and no column Finalize sizes (analysis sheets take the reference's) is zero-width.
+        var blocks = new QsTemplateBlocks();
+        foreach (var name in new[] { "IndustrialQs.en.xlsx", "IndustrialQs.ar.xlsx" })
+        {
+            using var book = QsWorkbookPackage.Resource(name);
+            foreach (var (sheet, po) in new[] { ("Mechanical works breakdown", 8), ("Electrical works breakdown", 9) })
+            {
+                var xml = book.Xml(book.Sheets.Single(s => s.Name == sheet).XmlPath).Root!;
+                xml.Element(S + "sheetData")!.Add(blocks.Copy(sheet, 10, 6));
+                blocks.CopyMerges(sheet, 10, 10, 6, xml);
+                Assert.True(BreakdownDescriptionRegion.TryFill(book, xml, "B6:E6", "Split units"));
+                QsBreakdownColumns.RemovePo(book, sheet, po);
+            }
+            var reference = new DynamicAnalysisStyleReference(QsWorkbookPackage.Resource("DynamicAnalysisReference.xlsx"), book);
+            reference.CopySheetLayout("Mechanical Item Analysis"); reference.CopySheetLayout("Electrical Item Analysis");
+            Assert.All(book.Sheets.SelectMany(s => book.Xml(s.XmlPath).Descendants(S + "col")), col => Assert.True(((double?)col.Attribute("width") ?? 8.43) > 0));
+        }
+    }
+
+    [Fact]
     public void Breakdown_of_priced_items_is_written_by_the_report_exporter_and_read_back()
     {
         // The built-in option2 layout: the default one measures text through gdi32, which Linux lacks.

@@ -178,7 +178,14 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 job.OutputPath = await Task.Run(() => RenriRio.Infrastructure.Export.QuickDropOutput.ExportQuantitySurvey(State,
                     State.QuantitySurvey?.Packages ?? [], request.Destination, single, request.Arabic, ct), ct);
             else if (single)
-                job.OutputPath = (await Task.Run(() => _reports.ExportBreakdown(State, request.Destination, null, null, true, ct), ct)).WorkbookPath;
+            {
+                // The box offers the last output folder again, so the export reserves a free
+                // workbook/basis name pair (preserveExistingFiles) instead of meeting the Pricing
+                // Basis.xlsx an earlier drop left there.
+                var snapshot = await RenriRio.Infrastructure.Export.IndustrialQs.QsExportPlan.SnapshotAsync(State, ct);
+                var plan = await Task.Run(() => RenriRio.Infrastructure.Export.IndustrialQs.QsExportPlan.Create(snapshot, null, null, ct, null, null), ct);
+                job.OutputPath = (await Task.Run(() => _reports.ExportQsBreakdown(plan, request.Destination, null, null, true, ct, null, true, null, null), ct)).WorkbookPath;
+            }
             else
             {
                 // A refused package lease returns without completing; the job then stays Processing.

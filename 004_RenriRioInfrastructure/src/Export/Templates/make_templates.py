@@ -314,9 +314,9 @@ for title in ["Mechanical Item Analysis", "Electrical Item Analysis"]:
             8: cells("ABCDEFGH", 4, dict(zip("ABCDEFGH", ["No.", "Component Type", "Analysis Component", "UOM", "Qty / Factor", "Unit Rate",
                                                           "Component Cost", "Driver Inputs / Add-ons"]))),
             9: cells("ABCDEFGH", 3), 10: {"A": ("DIRECT ANALYSIS TOTAL", 2), "G": (None, 3)}}
-    xml = sheet(rows, [6, 0, 44, 8, 12, 12, 14, 30], ["A1:H1", "A6:H6", "A7:H7", "A10:F10"], "H10",
+    xml = sheet(rows, [6, 24, 44, 8, 12, 12, 14, 30], ["A1:H1", "A6:H6", "A7:H7", "A10:F10"], "H10",
                 '<pageSetup paperSize="9" orientation="portrait" fitToWidth="1" fitToHeight="0"/>', '<sheetPr><pageSetUpPr fitToPage="1"/></sheetPr>')
-    analysis_reference.append((title, xml.replace('<col min="2" max="2" width="0" customWidth="1"/>', '<col min="2" max="2" width="0" customWidth="1" hidden="1"/>')))
+    analysis_reference.append((title, xml.replace('<col min="2" max="2" width="24" customWidth="1"/>', '<col min="2" max="2" width="24" customWidth="1" hidden="1"/>')))
 workbook("DynamicAnalysisReference.xlsx", analysis_reference, "<definedNames>" + "".join(
     f"""<definedName name="_xlnm.Print_Area" localSheetId="{i}">'{n}'!$A$1:$H$10</definedName>""" for i, (n, _) in enumerate(analysis_reference)) + "</definedNames>")
 
@@ -338,8 +338,8 @@ def industrial(path, rtl, blocks):
         names = [column(i) for i in range(1, last + 1)]
         rows = {1: {"A": ("MECHANICAL COST BREAKDOWN" if mech else "ELECTRICAL COST BREAKDOWN", 1)}, 3: {"A": ("PROJECT :", 2)}, 4: {"A": ("Company :", 2)},
                 5: {n: (None, 4) for n in names}}
-        rows[5].update({"A": ("No.", 4), "B": ("Description", 4), "C": ("Unit", 4)})
-        merges = ["A1:" + names[-1]]
+        rows[5].update({"A": ("No.", 4), "B": ("Description", 4), "C": ("Unit", 4), ("H" if mech else "I"): ("PO Number", 4)})
+        merges = ["A1:" + names[-1] + "1"]
         if blocks:
             rows.update({7: {n: (None, 2) for n in names}, 9: {n: (None, 2) for n in names}, 10: {n: (None, 3) for n in names}, 11: {n: (None, 3) for n in names}})
             merges.append("B10:E10")
@@ -350,7 +350,7 @@ def industrial(path, rtl, blocks):
         factors[r] = {"A": (label, 3), "B": (None, 6)}
     sheets.append(("Cost Factors %", sheet(factors, [34, 12], ["A1:B1"], "B8", rtl=rtl)))
     for title in industrial_names[4:]:
-        sheets.append((title, sheet({1: {"A": (title.upper(), 1)}}, [6, 0, 44, 8, 12, 12, 14, 30], ["A1:H1"], "H5", rtl=rtl)))
+        sheets.append((title, sheet({1: {"A": (title.upper(), 1)}}, [6, 24, 44, 8, 12, 12, 14, 30], ["A1:H1"], "H5", rtl=rtl)))
     workbook(path, sheets, "<definedNames>" + "".join(
         f"""<definedName name="_xlnm.Print_Area" localSheetId="{i}">'{n}'!$A$1:${e[:-1]}${e[-1]}</definedName>"""
         for i, (n, e) in enumerate(zip(industrial_names, industrial_last))) + "</definedNames>", breakdown_styles)
