@@ -26,7 +26,7 @@ public sealed class JoinTests
             var builder = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
             var page = builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
             var font = builder.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
-            string[][] lines = [["Nile Pipes price list 2026"], ["Description", "Unit", "Unit Price"], ["Gate valve brass 50 mm", "No", "1200.00"], ["Copper cable 4x16 mm2", "m", "310.00"]];
+            string[][] lines = [["Nile Pipes price list 2026"], ["Description", "Unit", "Unit Price"], ["Gate valve brass 50 mm", "No", "1200.00"], ["Copper cable 4x16 mm2", "m", "310.00"], ["PPR elbow 25 mm", "No", "18.50"]];
             for (int row = 0; row < lines.Length; row++)
                 for (int column = 0; column < lines[row].Length; column++)
                     page.AddText(lines[row][column], 10, new UglyToad.PdfPig.Core.PdfPoint(50 + column * 220, 750 - row * 20), font);
@@ -37,9 +37,15 @@ public sealed class JoinTests
             var documents = new RenriRio.Infrastructure.Import.PriceListDocumentIntelligenceService([new RenriRio.Infrastructure.Import.PaddleOcrProvider(models, root)], root,
                 new RenriRio.Core.Classification.EmbeddedLocalDocumentIntelligence(), new RenriRio.Infrastructure.Import.QwenLocalDocumentProvider(models, root));
 
-            var preview = await new RenriRio.Infrastructure.Import.CostImportPreviewService(new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService(), documents).BuildPreviewAsync(pdf, CostSourceType.PriceList);
+            var previews = new RenriRio.Infrastructure.Import.CostImportPreviewService(new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService(), documents);
+            var preview = await previews.BuildPreviewAsync(pdf, CostSourceType.PriceList);
 
-            Assert.Equal(["1200.00", "310.00"], preview.Rows.Select(r => r.Values["Rate"]));
+            // "Unit" in "Unit Price" is no second Unit column: the short price keeps its row, each row its unit.
+            Assert.Equal(["1200.00 ea", "310.00 m", "18.50 ea"], preview.Rows.Select(r => r.Values["Rate"] + " " + r.Values["Unit"]));
+            // The folder route (CostSourceLoadingWindow) maps NetRate, which the review dialog's Confirm reads.
+            var batch = await new RenriRio.Infrastructure.Import.CommercialCostBatchReader(previews, root)
+                .ReadAsync((await RenriRio.Infrastructure.Import.CommercialSourceIntake.DiscoverAsync([pdf], root)).Files, new());
+            Assert.Contains(batch[0].Preview!.SuggestedMappings, m => m.Field == "NetRate");
             Assert.Throws<UnauthorizedAccessException>(() => RenriRio.Infrastructure.Import.PriceListOcrAccessGuard.Demand(DocumentIngestionPurpose.MechanicalBoq));
         }
         finally { Directory.Delete(root, true); }

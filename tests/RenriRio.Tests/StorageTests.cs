@@ -96,13 +96,13 @@ public sealed class StorageTests : IDisposable
             new CostImportPreviewRow(2, new Dictionary<string, string> { ["Item"] = "PPR pipe PN20 25 mm", ["Unit"] = "m", ["Price"] = "85.50" }),
             new CostImportPreviewRow(3, new Dictionary<string, string> { ["Item"] = "Gate valve brass 1 inch", ["Unit"] = "no", ["Price"] = "410" })
         };
-        // Imported under the Cost Database's "Price List" choice.
+        // Imported under the Cost Database's "Price List" choice, typed a Supplier Price List in the review dialog.
         var preview = new CostImportPreview(Path.Combine(root, "supplier-prices.xlsx"), CostSourceType.PriceList, "Prices",
             ["Item", "Unit", "Price"], rows, [], []);
         var request = new CostImportRequest(preview,
             [new CostColumnMapping("Description", "Item"), new CostColumnMapping("Unit", "Unit"), new CostColumnMapping("Rate", "Price")],
             "Supplier price list 2026", "", "Nile Pipes", "", "", "EGP", new DateTimeOffset(2026, 3, 1, 0, 0, 0, TimeSpan.Zero), "Cairo", "",
-            new Dictionary<string, string> { ["CommercialDocumentType"] = "PriceList" }, EngineerApproved: true);
+            new Dictionary<string, string> { ["CommercialDocumentType"] = "SupplierPriceList" }, EngineerApproved: true);
 
         var imported = await database.ImportAsync(request);
         Assert.Equal(2, imported.Imported);

@@ -1,7 +1,7 @@
 using RenriRio.Core.Classification; using RenriRio.Core.Domain; using System.Diagnostics; using System.IO.Compression; using System.Text; using System.Text.Json; using System.Text.RegularExpressions;
 namespace RenriRio.Infrastructure.Import;
 public sealed class CommercialCostBatchReader(CostImportPreviewService previews,string cacheRoot)
-{ CostImportPreviewService previewService=previews;string cacheDirectory=cacheRoot;const string Version="commercial-batch-9";
+{ CostImportPreviewService previewService=previews;string cacheDirectory=cacheRoot;const string Version="commercial-batch-10";
  public IDisposable BeginOcrSession()=>previewService.BeginOcrSession();
  public async Task<IReadOnlyList<CommercialFileReport>> ReadAsync(IReadOnlyList<CommercialDiscoveredFile> files,CommercialImportControl control,IProgress<CommercialFileReport>? progress=null,bool deepScan=false,CancellationToken token=default)
  { List<CommercialFileReport> reports=[];Dictionary<string,string> hashes=new(StringComparer.OrdinalIgnoreCase);using var ocrSession=previewService.BeginOcrSession();
@@ -151,8 +151,8 @@ public sealed class CommercialCostBatchReader(CostImportPreviewService previews,
  static CostImportPreview MakePreview(CommercialDiscoveredFile source,CommercialDocumentProfile profile,IReadOnlyList<CostImportPreviewRow> rows,IReadOnlyList<string> warnings)
  {var fields=rows.SelectMany(r=>r.Values.Keys).Where(k=>!k.StartsWith("__",StringComparison.Ordinal)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
   // CanCommit is true only when rows exist. The engineer still has to confirm before anything is
-  // imported.
-  return ApplyOrigin(new(source.SourceFile,CommercialPriceIntelligenceEngine.SourceTypeFor(profile.DocumentType,CostSourceType.Untyped),"PDF Document Intelligence",fields,rows.ToArray(),fields.Select(f=>new CostColumnMapping(f,f)).ToArray(),warnings.ToArray(),profile with{CanCommit=rows.Count>0},null),source);}
+  // imported. NetRate, which the review dialog reads, is mapped to nothing when no row has one.
+  return ApplyOrigin(new(source.SourceFile,CommercialPriceIntelligenceEngine.SourceTypeFor(profile.DocumentType,CostSourceType.Untyped),"PDF Document Intelligence",fields,rows.ToArray(),fields.Select(f=>new CostColumnMapping(f,f)).Append(new("NetRate","")).DistinctBy(m=>m.Field,StringComparer.OrdinalIgnoreCase).ToArray(),warnings.ToArray(),profile with{CanCommit=rows.Count>0},null),source);}
  static CommercialFileReport Finish(CommercialFileReport report,CostImportPreview preview,CommercialFileCategory category,string method,int pages,Dictionary<string,double> times)=>
   report with{Supplier=preview.DocumentProfile?.Supplier??report.Supplier,Brand=preview.DocumentProfile?.Brand??report.Brand,Year=preview.DocumentProfile?.Year??report.Year,Preview=preview,Category=category,Method=method,Pages=pages,CurrentPage=pages,
    Extracted=preview.Rows.Count,Review=preview.Rows.Count,Status=preview.Rows.Count>0?"Preview ready":"Needs Review",Reason=preview.Rows.Count>0?"Engineer review and explicit import confirmation required.":"No price rows detected. Open Source, adjust mapping or request Deep scan; no cost records were inserted.",Timings=new Dictionary<string,double>(times)};

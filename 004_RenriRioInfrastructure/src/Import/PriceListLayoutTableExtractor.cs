@@ -493,18 +493,22 @@ var description = ValueFor(assigned, cards, rate, "Description");
         // (for example "ITEM" + "CODE" or "Item" + "name"). Merge a small
         // set of adjacent pieces before matching aliases so
         // all header labels are preserved as columns.
+        var taken = new HashSet<int>();
         for (int start = 0; start < line.Words.Count; start++)
         {
-            // Tries phrases of one to four adjacent words starting at each word; one word can feed
-            // several matching anchors.
-            for (int width = 1; width <= Math.Min(4, line.Words.Count - start); width++)
+            // Tries phrases of four down to one adjacent words starting at each word. The words of
+            // a matched label set no wider apart than their height feed no shorter anchor, so
+            // "Unit" in "Unit Price" is no Unit column.
+            for (int width = Math.Min(4, line.Words.Count - start); width >= 1; width--)
             {
+                if (Enumerable.Range(start, width).All(taken.Contains)) continue;
                 var segment = line.Words.Skip(start).Take(width).ToArray();
                 var phrase = NormalizeHeader(string.Join(' ', segment.Select(word => word.Text)));
                 foreach (var alias in Aliases.Where(alias => phrase == NormalizeHeader(alias.Text)))
                 {
                     var x = segment.Average(word => word.Bounds.CenterX);
                     anchors.Add(new Anchor($"{alias.Field}:{x:0.###}", alias.Field, x, alias.Priority, string.Empty, 0));
+                    if (segment.Zip(segment.Skip(1)).All(pair => pair.Second.Bounds.Left - pair.First.Bounds.Right <= Math.Max(pair.First.Bounds.Height, pair.Second.Bounds.Height))) taken.UnionWith(Enumerable.Range(start, width));
                 }
             }
         }
