@@ -143,6 +143,11 @@ public sealed class StorageTests : IDisposable
         // A line naming a family in either of its languages is linked to it.
         foreach (var tray in new[] { "Galvanized cable tray 300 mm", "حامل كابلات مجلفن عرض 300 مم" })
             Assert.Equal("MEP-EL-CABLE-TRAY", matcher.Match(new BoqItem { Discipline = MepDiscipline.Electrical, Description = tray, Unit = "m" }).Item?.Id);
+        Assert.Equal("MEP-EL-PANEL", matcher.Match(new BoqItem { Discipline = MepDiscipline.Electrical, Description = "distribution board 24 way" }).Item?.Id);
+        // Words shared with part of a name ("chilled water" of "Chilled Water Pipe") link nothing.
+        var pump = matcher.Match(Line("chilled water pump"));
+        Assert.Equal((null, KnowledgeMatchConfidence.Low), (pump.Item, pump.Confidence));
+        Assert.StartsWith("Only part", pump.Reason);
         // Stored as the background linking stores them (Linked for a match, NoMatch without one), the
         // links are counted by the knowledge diagnostics.
         foreach (var (result, status) in new[] { (linked, KnowledgeLinkStatus.Linked), (unmatched, KnowledgeLinkStatus.NoMatch) })

@@ -50,7 +50,9 @@ public sealed class KnowledgeMatcher
         var query = " " + Normalize($"{item.Description} {item.Material} {item.SizeOrCapacity}") + " ";
         var words = query.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToHashSet(StringComparer.Ordinal);
         var aliases = _repository.Aliases.ToLookup(alias => alias.KnowledgeItemId, StringComparer.OrdinalIgnoreCase);
-        decimal Share(string text) { var terms = Normalize(text).Split(' ', StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.Ordinal).ToArray(); return terms.Length == 0 ? 0m : (decimal)terms.Count(words.Contains) / terms.Length; }
+        // A name or alias found whole scores 1; found in part (a shared "water" or "distribution")
+        // it scores half its share, so it ranks the entry among the candidates but stays below Likely.
+        decimal Share(string text) { var terms = Normalize(text).Split(' ', StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.Ordinal).ToArray(); var found = terms.Count(words.Contains); return terms.Length == 0 ? 0m : found == terms.Length ? 1m : Likely * found / terms.Length; }
         var candidates = _repository.Items
             .Where(knowledge => item.Discipline == MepDiscipline.Unknown || knowledge.Discipline == item.Discipline)
             .Select(knowledge =>
@@ -62,7 +64,7 @@ public sealed class KnowledgeMatcher
                 var alias = aliases[knowledge.Id].Select(value => Share(value.Text) * Math.Clamp(value.Weight, 0, 100) / 100m).DefaultIfEmpty(0m).Max();
                 var score = Math.Max(coverage, alias);
                 if (score > 0 && knowledge.Material.Length > 0 && Normalize(knowledge.Material) == Normalize(item.Material)) score += 0.1m;
-                return (Item: knowledge, Score: Math.Min(1m, score), Reason: alias >= coverage ? "Catalogue alias found in the description" : $"{coverage:P0} of the catalogue name found in the description");
+                return (Item: knowledge, Score: Math.Min(1m, score), Reason: score < Likely ? "Only part of a catalogue name or alias found in the description" : alias >= coverage ? "Catalogue alias found in the description" : $"{coverage:P0} of the catalogue name found in the description");
             })
             .Where(candidate => candidate.Score > 0)
             .OrderByDescending(candidate => candidate.Score).ThenBy(candidate => candidate.Item.Id, StringComparer.Ordinal)
