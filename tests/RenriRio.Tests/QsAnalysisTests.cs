@@ -112,6 +112,7 @@ public sealed class QsAnalysisTests
         AnalysisApproval.Validate(Preview(pipe), confirmed.Fingerprint);
         var saved = DynamicAnalysisOverrides.Save(state, pipe, instance, template, inputs, "qs");
         QsCostApplication.Apply(pipe, saved, template, QsAnalysisCalculator.Calculate(template, saved.Overrides));
+        Assert.Equal(120m, pipe.MaterialSupplyRate); // priced in the added component's own bucket
         Assert.True(pipe.FinalUnitRate > 120m);
         Assert.Equal(confirmed.ProposedRate, pipe.FinalUnitRate);
         Assert.Equal(120m, QsExportPlan.CreateWithRates(state, DynamicRateSnapshot.Empty).Analyses.Single(a => a.Instance.SourceBoqIds.Contains(pipe.Id)).Calculation.DirectTotal);

@@ -181,7 +181,8 @@ internal sealed partial class QsAnalysisEditor
         var panel = OpenPanel(entry.Label.Display(arabic ? "ar" : "en"));
         var quantity = Field(panel, L("Quantity per BOQ unit", "الكمية لكل وحدة مقايسة"), entry.DetailQuantity?.ToString("G29", ic) ?? "");
         var rate = Field(panel, L("Unit rate", "سعر الوحدة"), entry.DetailRate?.ToString("G29", ic) ?? "");
-        var unit = Field(panel, L("Unit", "الوحدة"), entry.DetailUnit);
+        // The evidence unit is checked against the priced component's unit, the BOQ unit.
+        var unit = Field(panel, L("BOQ unit", "الوحدة"), entry.DetailUnit.Length > 0 ? entry.DetailUnit : item.Unit);
         var proof = Field(panel, L("Pricing basis / evidence", "أساس التسعير / الدليل"), entry.Evidence.Source);
         var zero = Field(panel, L("Reason for a zero total", "مبرر التكلفة الصفرية"), entry.ZeroReason);
         var sum = Text("—", 13, true);
@@ -233,14 +234,21 @@ internal sealed partial class QsAnalysisEditor
     {
         var panel = OpenPanel(L("Add cost component", "إضافة مكون تكلفة"));
         var name = Field(panel, L("Component", "المكون"), "");
+        // The calculation prices a component by its bucket (VAT and material factors fall on
+        // materials and accessories, not on labour), so the estimator picks it.
+        panel.Children.Add(Text(L("Cost category", "فئة التكلفة"), 12));
+        var bucket = Combo();
+        foreach (var category in UnitRateBuildUpService.Categories)
+            bucket.Items.Add(new ComboBoxItem { Content = category.Label.Display(arabic ? "ar" : "en"), Tag = category.Bucket, IsSelected = category.Id == "accessories" });
+        panel.Children.Add(bucket);
         var amount = Field(panel, L("Cost per BOQ unit", "التكلفة لكل وحدة مقايسة"), "");
         var error = Text("", 12);
         panel.Children.Add(error);
         PanelActions(panel, L("Add", "إضافة"), () =>
         {
-            if (string.IsNullOrWhiteSpace(name.Text) || !Parse(amount.Text, out var value)) { error.Text = L("Enter a name and a valid amount.", "أدخل اسمًا ومبلغًا صحيحًا."); return; }
+            if (string.IsNullOrWhiteSpace(name.Text) || !Parse(amount.Text, out var value) || bucket.SelectedItem is not ComboBoxItem { Tag: ComponentCostBucket chosen }) { error.Text = L("Enter a name and a valid amount.", "أدخل اسمًا ومبلغًا صحيحًا."); return; }
             CloseOverlay();
-            SetEntry(new UnitRateCostEntry("custom:" + Guid.NewGuid().ToString("N"), new BilingualText(name.Text.Trim(), name.Text.Trim()), new BilingualText("", ""), ComponentCostBucket.Accessories) { Direct = true, Amount = value });
+            SetEntry(new UnitRateCostEntry("custom:" + Guid.NewGuid().ToString("N"), new BilingualText(name.Text.Trim(), name.Text.Trim()), new BilingualText("", ""), chosen) { Direct = true, Amount = value });
             Render();
         });
     }
