@@ -96,13 +96,13 @@ public sealed class StorageTests : IDisposable
             new CostImportPreviewRow(2, new Dictionary<string, string> { ["Item"] = "PPR pipe PN20 25 mm", ["Unit"] = "m", ["Price"] = "85.50" }),
             new CostImportPreviewRow(3, new Dictionary<string, string> { ["Item"] = "Gate valve brass 1 inch", ["Unit"] = "no", ["Price"] = "410" })
         };
-        // Imported under the Cost Database's "Price List" choice.
+        // Imported under the Cost Database's "Price List" choice, typed a Supplier Price List in the review dialog.
         var preview = new CostImportPreview(Path.Combine(root, "supplier-prices.xlsx"), CostSourceType.PriceList, "Prices",
             ["Item", "Unit", "Price"], rows, [], []);
         var request = new CostImportRequest(preview,
             [new CostColumnMapping("Description", "Item"), new CostColumnMapping("Unit", "Unit"), new CostColumnMapping("Rate", "Price")],
             "Supplier price list 2026", "", "Nile Pipes", "", "", "EGP", new DateTimeOffset(2026, 3, 1, 0, 0, 0, TimeSpan.Zero), "Cairo", "",
-            new Dictionary<string, string> { ["CommercialDocumentType"] = "PriceList" }, EngineerApproved: true);
+            new Dictionary<string, string> { ["CommercialDocumentType"] = "SupplierPriceList" }, EngineerApproved: true);
 
         var imported = await database.ImportAsync(request);
         Assert.Equal(2, imported.Imported);
@@ -143,6 +143,11 @@ public sealed class StorageTests : IDisposable
         // A line naming a family in either of its languages is linked to it.
         foreach (var tray in new[] { "Galvanized cable tray 300 mm", "حامل كابلات مجلفن عرض 300 مم" })
             Assert.Equal("MEP-EL-CABLE-TRAY", matcher.Match(new BoqItem { Discipline = MepDiscipline.Electrical, Description = tray, Unit = "m" }).Item?.Id);
+        Assert.Equal("MEP-EL-PANEL", matcher.Match(new BoqItem { Discipline = MepDiscipline.Electrical, Description = "distribution board 24 way" }).Item?.Id);
+        // Words shared with part of a name ("chilled water" of "Chilled Water Pipe") link nothing.
+        var pump = matcher.Match(Line("chilled water pump"));
+        Assert.Equal((null, KnowledgeMatchConfidence.Low), (pump.Item, pump.Confidence));
+        Assert.StartsWith("Only part", pump.Reason);
         // Stored as the background linking stores them (Linked for a match, NoMatch without one), the
         // links are counted by the knowledge diagnostics.
         foreach (var (result, status) in new[] { (linked, KnowledgeLinkStatus.Linked), (unmatched, KnowledgeLinkStatus.NoMatch) })
