@@ -119,7 +119,7 @@ public sealed class JobTests
     // Job 6: Configure tender automation reads the pricing method from the imported rows
     // (ConfigureAutomationAsync: TenderPricingMethodDetector.Detect over both disciplines).
     [Fact]
-    public void Automation_setup_detects_a_mixed_tender_from_unit_rate_and_lump_sum_rows()
+    public async Task Automation_setup_detects_a_mixed_tender_from_unit_rate_and_lump_sum_rows()
     {
         var unitRate = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, OriginalUnitRate = 12.5m, OriginalAmount = 125m };
         var lumpSum = new BoqItem { Discipline = MepDiscipline.Electrical, Description = "Testing and commissioning", Unit = "L.S.", Quantity = 1 };
@@ -129,6 +129,20 @@ public sealed class JobTests
         Assert.Equal((TenderMode.Mixed, 1, 1, 0), (detection.Method, detection.UnitRateItems, detection.LumpSumItems, detection.UncertainItems));
         // ExecuteConfiguredImportAsync takes the detected method as the setup's choice, which the setup validator accepts.
         Assert.True(new TenderAutomationConfiguration { UserPricingMethod = detection.Method }.IsValid);
+        // Its import records a lump sum but no override on a never-confirmed setup, and keeps one chosen in the setup window.
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            var scan = await RenriRio.Infrastructure.Packaging.DropSourceDiscovery.ScanAsync([Boq(Path.Combine(root, "MEP BOQ.xlsx"), "Supply and install gate valve 50 mm, lump sum")], CancellationToken.None);
+            foreach (var chosen in new[] { false, true })
+            {
+                var state = new ProjectState { AutomationConfiguration = { PricingMethodUserOverride = chosen } };
+                await new RenriRio.Infrastructure.Packaging.PackageImportService(new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService(), RenriRio.Infrastructure.Data.EmbeddedReferenceCatalog.LoadTaxonomy())
+                    .ExtractAsync(state, scan, root, PackageMode.FullTender, TenderMode.UnitPrice, null, false, CancellationToken.None);
+                Assert.Equal((TenderMode.LumpSum, chosen), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
+            }
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     // Job 12: a paste into the breakdown grid (ApplySpreadsheetValues → BreakdownSpreadsheet.Prepare)
