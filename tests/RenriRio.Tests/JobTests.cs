@@ -473,14 +473,17 @@ public sealed class JobTests
             Assert.Same(cable, Assert.Single(state.ElectricalItems));
             await Import(null);
             Assert.Equal(2, state.ElectricalItems.Count);
-            // A workbook holding both disciplines: re-extracting Mechanical leaves its electrical rows as they were.
+            // A workbook holding both disciplines: re-extracting Mechanical leaves its electrical rows as they were
+            // and its new electrical row for the Electrical run.
             Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm");
             await Import(null);
             var electrical = state.ElectricalItems.ToArray();
-            Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm", "Supply and install butterfly valve 100 mm");
+            Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm", "Supply and install butterfly valve 100 mm", "Supply and install PVC conduit 32 mm");
             await Import(MepDiscipline.Mechanical);
             Assert.Equal(electrical, state.ElectricalItems);
             Assert.Contains(state.MechanicalItems, i => i.Description.Contains("butterfly"));
+            await Import(MepDiscipline.Electrical);
+            Assert.Contains(state.ElectricalItems, i => i.Description.Contains("32 mm"));
         }
         finally { Directory.Delete(root, true); }
     }

@@ -133,11 +133,12 @@ public sealed class PackageImportService {
             .GroupBy(a => a.SourceFile, StringComparer.OrdinalIgnoreCase).Select(g => g.Last())
             .Where(a => reviewSources.Contains(a.SourceFile) && a.Candidates.Count > 0 && a.Candidates.All(c => !c.BoqItemId.HasValue && c.SourceDescriptionColumn == 0))
             .Select(a => a.SourceFile));
-        // A file counts as current only when its latest live batch used this classifier version.
-        // Raising ClassifierVersion therefore forces every file through extraction again.
+        // A file counts as current only when its latest live batch used this classifier version and
+        // read every discipline (a one-discipline batch leaves the other discipline's rows of the file
+        // for a later run). Raising ClassifierVersion therefore forces every file through extraction again.
         var currentSources = state.ImportBatches.Where(batch => !batch.Undone).OrderBy(batch => batch.CompletedAtUtc)
-            .SelectMany(batch => batch.ImportedFiles.Select(path => (Path: path, Version: batch.ClassifierVersion)))
-            .GroupBy(source => source.Path, StringComparer.OrdinalIgnoreCase).Where(group => group.Last().Version == ClassifierVersion)
+            .SelectMany(batch => batch.ImportedFiles.Select(path => (Path: path, Version: batch.ClassifierVersion, batch.RequestedDiscipline)))
+            .GroupBy(source => source.Path, StringComparer.OrdinalIgnoreCase).Where(group => group.Last().Version == ClassifierVersion && group.Last().RequestedDiscipline == MepDiscipline.Unknown)
             .Select(group => group.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // NeedsReview candidates are read only when they are spreadsheet files, while accepted
         // candidates pass whatever their extension.
@@ -485,12 +486,13 @@ public sealed class PackageImportService {
             $"DUPLICATE_DOCUMENTS={copies.DuplicateDocuments}; SUPPRESSED_QUANTITY_OCCURRENCES={copies.SuppressedOccurrences}; all source provenance retained"));
         DisciplineIntegrityGuard.ValidateCollection(stagedMechanical, MepDiscipline.Mechanical, null);
         DisciplineIntegrityGuard.ValidateCollection(stagedElectrical, MepDiscipline.Electrical, null);
-        var itemsBySource = stagedMechanical.Concat(stagedElectrical)
+        var itemsBySource = stagedMechanical.Concat(stagedElectrical).Concat(discipline == MepDiscipline.Mechanical ? electrical : discipline == MepDiscipline.Electrical ? mechanical : [])
             .SelectMany(item => item.SourceOccurrences.Select(s => s.SourceFile).Distinct(StringComparer.OrdinalIgnoreCase).Select(file => (File: file, Item: item)))
             .ToLookup(pair => pair.File, pair => pair.Item, StringComparer.OrdinalIgnoreCase);
         var reviewBySource = reviewItems.ToLookup(row => row.SourceFile, StringComparer.OrdinalIgnoreCase);
         // Each capture is re-linked to the final items and review rows of its own source, so the
-        // audit shows where every captured row ended up.
+        // audit shows where every captured row ended up; a row a one-discipline run left for the other
+        // discipline is linked to the item that discipline's run takes (itemsBySource above).
         for (int i = 0; i < captures.Count; i++) {
             token.ThrowIfCancellationRequested();
             var routedCapture = captures[i].ReconcileRouting(itemsBySource[captures[i].SourceFile], reviewBySource[captures[i].SourceFile],
