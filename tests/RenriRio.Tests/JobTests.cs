@@ -205,15 +205,15 @@ public sealed class JobTests
     public void Discipline_review_adds_the_confirmed_row_to_its_breakdown_once()
     {
         var batch = Guid.NewGuid();
-        BoqItem Confirmed(string file, int row, decimal quantity)
+        BoqItem Confirmed(string file, int row, decimal quantity, string text = "Sleeve as per detail A")
         {
             var item = new BoqItem { ImportBatchId = batch, Discipline = MepDiscipline.Mechanical, SourceFile = file, SourceRelativePath = Path.GetFileName(file), SourceSheet = "BOQ", SourceRow = row,
-                Description = "Sleeve as per detail A", NormalizedDescription = RenriRio.Core.Classification.TextNormalizer.Normalize("Sleeve as per detail A"), Unit = "m", Quantity = quantity,
+                Description = text, NormalizedDescription = RenriRio.Core.Classification.TextNormalizer.Normalize(text), Unit = "m", Quantity = quantity,
                 Section = "Engineer Reviewed", ClassificationConfidence = 1.0, FinalResolvedDiscipline = MepDiscipline.Mechanical };
             item.SourceOccurrences = [new(file, Path.GetFileName(file), "BOQ", row, quantity, row.ToString(), batch,
                 SourceIdentity: RenriRio.Core.Classification.CanonicalMepItemEngine.SourceIdentity(file, "BOQ", row),
-                ContentFingerprint: RenriRio.Core.Classification.CanonicalMepItemEngine.ContentFingerprint("Sleeve as per detail A", "m", quantity, 0, 0, item.Section),
-                OriginalDescription: "Sleeve as per detail A", OriginalUnit: "m", SourceSection: item.Section, SourceDiscipline: MepDiscipline.Mechanical)];
+                ContentFingerprint: RenriRio.Core.Classification.CanonicalMepItemEngine.ContentFingerprint(text, "m", quantity, 0, 0, item.Section),
+                OriginalDescription: text, OriginalUnit: "m", SourceSection: item.Section, SourceDiscipline: MepDiscipline.Mechanical)];
             EngineeringOverrideService.Set(item, EngineeringOverrideField.Discipline, "Mechanical", "Engineer-confirmed discipline review", "qs");
             RenriRio.Core.Classification.CanonicalMepItemEngine.ApplyIdentity(item);
             DisciplineIntegrityGuard.ValidateDestination(item, MepDiscipline.Mechanical);
@@ -226,6 +226,9 @@ public sealed class JobTests
 
         Assert.Equal(2, list.Count);
         Assert.Equal(6m, list.Single(i => i.Description == "Sleeve as per detail A").Quantity);
+        // The next Scan & Classify passes the row through the MEP engine, which keeps the engineer's discipline.
+        var rescan = new MepProductionImportBridge().Integrate([Confirmed("/p/a.xlsx", 14, 2, "Core drilling through concrete wall 150 mm dia")], "/p", batch);
+        Assert.Equal(MepDiscipline.Mechanical, Assert.Single(rescan.ValidatedItems).Discipline);
     }
 
     // Job 19: a pump line raises a controller scope for review; it can be accepted only once resolved, and

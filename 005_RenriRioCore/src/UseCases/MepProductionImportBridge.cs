@@ -167,9 +167,10 @@ public sealed class MepProductionImportBridge(IMepStagedMepProcessor? processor 
                     && authority.Analysis.Family.IsValid
                     && authority.Analysis.PricedObject.PrimaryObject.Length > 0;
                 // discipline is required on every route. The other conditions are alternatives, so
-                // any one of them suffices.
+                // any one of them suffices; a discipline the engineer confirmed for the row is one.
                 bool integrationReady = quantityResolved && discipline
-                    && (engineAccepted && coreReady || scopeConfirmed || contentValidated || exceptionalRowReady);
+                    && (engineAccepted && coreReady || scopeConfirmed || contentValidated || exceptionalRowReady
+                        || authority.Analysis.Source.EngineerApprovedDiscipline == canonicalItem.Identity.Discipline);
                 // Rejection covers the whole canonical item: every member occurrence goes to
                 // review with the same reason, and each one counts as a rejected row.
                 if (!integrationReady)
