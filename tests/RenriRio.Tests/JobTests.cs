@@ -119,7 +119,7 @@ public sealed class JobTests
     // Job 6: Configure tender automation reads the pricing method from the imported rows
     // (ConfigureAutomationAsync: TenderPricingMethodDetector.Detect over both disciplines).
     [Fact]
-    public async Task Automation_setup_detects_a_mixed_tender_from_unit_rate_and_lump_sum_rows()
+    public void Automation_setup_detects_a_mixed_tender_from_unit_rate_and_lump_sum_rows()
     {
         var unitRate = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10, OriginalUnitRate = 12.5m, OriginalAmount = 125m };
         var lumpSum = new BoqItem { Discipline = MepDiscipline.Electrical, Description = "Testing and commissioning", Unit = "L.S.", Quantity = 1 };
@@ -129,20 +129,6 @@ public sealed class JobTests
         Assert.Equal((TenderMode.Mixed, 1, 1, 0), (detection.Method, detection.UnitRateItems, detection.LumpSumItems, detection.UncertainItems));
         // ExecuteConfiguredImportAsync takes the detected method as the setup's choice, which the setup validator accepts.
         Assert.True(new TenderAutomationConfiguration { UserPricingMethod = detection.Method }.IsValid);
-        // Its import records a lump sum but no override on a never-confirmed setup, and keeps one chosen in the setup window.
-        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
-        try
-        {
-            var scan = await RenriRio.Infrastructure.Packaging.DropSourceDiscovery.ScanAsync([Boq(Path.Combine(root, "MEP BOQ.xlsx"), "Supply and install gate valve 50 mm, lump sum")], CancellationToken.None);
-            foreach (var chosen in new[] { false, true })
-            {
-                var state = new ProjectState { AutomationConfiguration = { PricingMethodUserOverride = chosen } };
-                await new RenriRio.Infrastructure.Packaging.PackageImportService(new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService(), RenriRio.Infrastructure.Data.EmbeddedReferenceCatalog.LoadTaxonomy())
-                    .ExtractAsync(state, scan, root, PackageMode.FullTender, TenderMode.UnitPrice, null, false, CancellationToken.None);
-                Assert.Equal((TenderMode.LumpSum, chosen), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
-            }
-        }
-        finally { Directory.Delete(root, true); }
     }
 
     // Job 12: a paste into the breakdown grid (ApplySpreadsheetValues → BreakdownSpreadsheet.Prepare)
@@ -481,12 +467,16 @@ public sealed class JobTests
             Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm");
             await Import(null);
             var electrical = state.ElectricalItems.ToArray();
-            Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm", "Supply and install butterfly valve 100 mm", "Supply and install PVC conduit 32 mm");
+            Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm", "Supply and install butterfly valve 100 mm", "Supply and install PVC conduit 32 mm, lump sum");
             await Import(MepDiscipline.Mechanical);
             Assert.Equal(electrical, state.ElectricalItems);
             Assert.Contains(state.MechanicalItems, i => i.Description.Contains("butterfly"));
+            // Job 7: the lump sum is detected without an override of the never-confirmed setup, one chosen in the setup holds.
+            Assert.False(state.AutomationConfiguration.PricingMethodUserOverride);
+            state.AutomationConfiguration.PricingMethodUserOverride = true;
             await Import(MepDiscipline.Electrical);
             Assert.Contains(state.ElectricalItems, i => i.Description.Contains("32 mm"));
+            Assert.Equal((TenderMode.LumpSum, true), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
         }
         finally { Directory.Delete(root, true); }
     }
