@@ -177,15 +177,15 @@ public sealed class JobTests
     public void Discipline_review_adds_the_confirmed_row_to_its_breakdown_once()
     {
         var batch = Guid.NewGuid();
-        BoqItem Confirmed(string file, int row, decimal quantity)
+        BoqItem Confirmed(string file, int row, decimal quantity, string text = "Sleeve as per detail A")
         {
             var item = new BoqItem { ImportBatchId = batch, Discipline = MepDiscipline.Mechanical, SourceFile = file, SourceRelativePath = Path.GetFileName(file), SourceSheet = "BOQ", SourceRow = row,
-                Description = "Sleeve as per detail A", NormalizedDescription = RenriRio.Core.Classification.TextNormalizer.Normalize("Sleeve as per detail A"), Unit = "m", Quantity = quantity,
+                Description = text, NormalizedDescription = RenriRio.Core.Classification.TextNormalizer.Normalize(text), Unit = "m", Quantity = quantity,
                 Section = "Engineer Reviewed", ClassificationConfidence = 1.0, FinalResolvedDiscipline = MepDiscipline.Mechanical };
             item.SourceOccurrences = [new(file, Path.GetFileName(file), "BOQ", row, quantity, row.ToString(), batch,
                 SourceIdentity: RenriRio.Core.Classification.CanonicalMepItemEngine.SourceIdentity(file, "BOQ", row),
-                ContentFingerprint: RenriRio.Core.Classification.CanonicalMepItemEngine.ContentFingerprint("Sleeve as per detail A", "m", quantity, 0, 0, item.Section),
-                OriginalDescription: "Sleeve as per detail A", OriginalUnit: "m", SourceSection: item.Section, SourceDiscipline: MepDiscipline.Mechanical)];
+                ContentFingerprint: RenriRio.Core.Classification.CanonicalMepItemEngine.ContentFingerprint(text, "m", quantity, 0, 0, item.Section),
+                OriginalDescription: text, OriginalUnit: "m", SourceSection: item.Section, SourceDiscipline: MepDiscipline.Mechanical)];
             EngineeringOverrideService.Set(item, EngineeringOverrideField.Discipline, "Mechanical", "Engineer-confirmed discipline review", "qs");
             RenriRio.Core.Classification.CanonicalMepItemEngine.ApplyIdentity(item);
             DisciplineIntegrityGuard.ValidateDestination(item, MepDiscipline.Mechanical);
@@ -198,6 +198,9 @@ public sealed class JobTests
 
         Assert.Equal(2, list.Count);
         Assert.Equal(6m, list.Single(i => i.Description == "Sleeve as per detail A").Quantity);
+        // The next Scan & Classify passes the row through the MEP engine, which keeps the engineer's discipline.
+        var rescan = new MepProductionImportBridge().Integrate([Confirmed("/p/a.xlsx", 14, 2, "Core drilling through concrete wall 150 mm dia")], "/p", batch);
+        Assert.Equal(MepDiscipline.Mechanical, Assert.Single(rescan.ValidatedItems).Discipline);
     }
 
     // Job 19: a pump line raises a controller scope for review; it can be accepted only once resolved, and
@@ -445,14 +448,21 @@ public sealed class JobTests
             Assert.Same(cable, Assert.Single(state.ElectricalItems));
             await Import(null);
             Assert.Equal(2, state.ElectricalItems.Count);
-            // A workbook holding both disciplines: re-extracting Mechanical leaves its electrical rows as they were.
+            // A workbook holding both disciplines: re-extracting Mechanical leaves its electrical rows as they were
+            // and its new electrical row for the Electrical run.
             Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm");
             await Import(null);
             var electrical = state.ElectricalItems.ToArray();
-            Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm", "Supply and install butterfly valve 100 mm");
+            Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm", "Supply and install butterfly valve 100 mm", "Supply and install PVC conduit 32 mm, lump sum");
             await Import(MepDiscipline.Mechanical);
             Assert.Equal(electrical, state.ElectricalItems);
             Assert.Contains(state.MechanicalItems, i => i.Description.Contains("butterfly"));
+            // Job 7: the lump sum is detected without an override of the never-confirmed setup, one chosen in the setup holds.
+            Assert.False(state.AutomationConfiguration.PricingMethodUserOverride);
+            state.AutomationConfiguration.PricingMethodUserOverride = true;
+            await Import(MepDiscipline.Electrical);
+            Assert.Contains(state.ElectricalItems, i => i.Description.Contains("32 mm"));
+            Assert.Equal((TenderMode.LumpSum, true), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
         }
         finally { Directory.Delete(root, true); }
     }
