@@ -38,9 +38,11 @@ public sealed class EngineeringDrawingTests
             // A format no provider reads fails with a reason.
             Assert.Equal("Unsupported", (await reader.ReadAsync(new EngineeringDrawingReadRequest(Path.ChangeExtension(path, ".skp")))).Provider);
             // Linking the drawn lengths (EngineeringEvidencePanel.LinkGeometryAsync) sums the engineer-selected scaled routes.
-            EngineeringGeometrySelection Route(string id) => new(id, 0, EngineeringGeometryRole.ScaledRoute, "duct", "qs", DateTimeOffset.UtcNow);
+            EngineeringGeometrySelection Route(string id, EngineeringGeometryRole role = EngineeringGeometryRole.ScaledRoute) => new(id, 0, role, "duct", "qs", DateTimeOffset.UtcNow);
             var profile = new RenriRio.Core.UseCases.EngineeringGeometryProfiler().Build(snapshot, [Route("1A"), Route("1C/1")]);
             Assert.Equal(5.001, new RenriRio.Core.UseCases.EngineeringRouteEstimator().SumNetwork(profile.Features)!.Value, 6);
+            // A drain point is no route: its drawn length is not taken as one.
+            Assert.Null(new RenriRio.Core.UseCases.EngineeringRouteEstimator().SumNetwork(new RenriRio.Core.UseCases.EngineeringGeometryProfiler().Build(snapshot, [Route("1A", EngineeringGeometryRole.DrainPoint)]).Features));
         }
         finally { File.Delete(path); }
     }

@@ -99,7 +99,7 @@ public enum EngineeringGeometryRole
     DrainPoint,
     ServiceZone,
     DimensionedRoute,
-    ScaledRoute = 8
+    ScaledRoute = 12
 }
 
 /// <summary>
