@@ -68,6 +68,7 @@ public partial class MainWindow
         selectedCommands.Children.Add(RibbonControl("Delete", EngineeringIconKind.Delete, 69, "#AF3D4B"));
         selectedCommands.Children.Add(RibbonControl("Undo", EngineeringIconKind.Undo, 48));
         selectedActions.Children.Add(selectedCommands);
+        selectedActions.Children.Add(selectedCount);
         AddRibbonGroup("Selection", "Selection Actions", "إجراءات التحديد", selectedActions);
 
         var fullText = mechanical ? MechanicalFullScreenButtonText : ElectricalFullScreenButtonText;

@@ -192,6 +192,7 @@ public partial class MainWindow : Window
         ContextDrawer.HorizontalAlignment = HorizontalAlignment.Stretch;
         ContextDrawer.Margin = new Thickness(22, 90, 22, 12);
         ContextDrawer.CornerRadius = new CornerRadius(14);
+        ContextDrawer.Background = System.Windows.Media.Brushes.White;
         ContextDrawer.BorderBrush = EngineeringWorkspaceUi.Brush("#B3D5FF");
         ContextDrawer.BorderThickness = new Thickness(1);
         ContextDrawer.Effect = new System.Windows.Media.Effects.DropShadowEffect
