@@ -429,6 +429,7 @@ public sealed class JobTests
             Boq(Path.Combine(root, "Tender", "Electrical BOQ.xlsx"), "Supply and install XLPE copper cable 4x16 mm2");
             var workbooks = new RenriRio.Infrastructure.Workbooks.OpenXmlWorkbookProbeService();
             var state = new ProjectState();
+            state.AutomationConfiguration.ChoosePricingMethod(TenderMode.UnitPrice); // the setup applied as it opened
             async Task Import(MepDiscipline? discipline) => await new RenriRio.Infrastructure.Packaging.PackageImportService(workbooks, RenriRio.Infrastructure.Data.EmbeddedReferenceCatalog.LoadTaxonomy())
                 .ExtractAsync(state, await new ScanPackageUseCase(new RenriRio.Infrastructure.Scanning.FileSystemPackageFileEnumerator(), workbooks, new NoScanStore(),
                     new RenriRio.Core.Classification.BoqClassificationEngine(), new ProjectNameDetector())
@@ -457,12 +458,16 @@ public sealed class JobTests
             await Import(MepDiscipline.Mechanical);
             Assert.Equal(electrical, state.ElectricalItems);
             Assert.Contains(state.MechanicalItems, i => i.Description.Contains("butterfly"));
-            // Job 7: the lump sum is detected without an override of the never-confirmed setup, one chosen in the setup holds.
-            Assert.False(state.AutomationConfiguration.PricingMethodUserOverride);
-            state.AutomationConfiguration.PricingMethodUserOverride = true;
             await Import(MepDiscipline.Electrical);
             Assert.Contains(state.ElectricalItems, i => i.Description.Contains("32 mm"));
-            Assert.Equal((TenderMode.LumpSum, true), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
+            // Job 7: the lump sum is detected without an override of the setup left as it opened; a method changed in the
+            // setup (Lump Sum, then Unit Price) before the first import holds.
+            Assert.Equal((TenderMode.LumpSum, false), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
+            state = new ProjectState();
+            state.AutomationConfiguration.ChoosePricingMethod(TenderMode.LumpSum);
+            state.AutomationConfiguration.ChoosePricingMethod(TenderMode.UnitPrice);
+            await Import(null);
+            Assert.Equal((TenderMode.LumpSum, TenderMode.UnitPrice, true), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.UserPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
         }
         finally { Directory.Delete(root, true); }
     }

@@ -55,6 +55,17 @@ public sealed class TenderAutomationConfiguration
         UpdatedBy = UpdatedBy
     };
 
+    /// <summary>
+    /// The setup's pricing pick: a method other than the current one becomes the engineer's choice,
+    /// marked as an override unless it is the detected method (nothing detected yet marks it too).
+    /// </summary>
+    public void ChoosePricingMethod(TenderMode method)
+    {
+        if (method == UserPricingMethod) return;
+        UserPricingMethod = method;
+        PricingMethodUserOverride = method != DetectedPricingMethod;
+    }
+
     public void ApplyPricingDetection(TenderMode method, double confidence, string evidence)
     {
         DetectedPricingMethod = method;
