@@ -417,7 +417,8 @@ public sealed class JobTests
     // then PackageImportService.ExtractAsync into the staged project) puts each row in its discipline.
     // Job 8: re-extracting one discipline (ImportDisciplineAsync → ScanAndExtractAsync with that discipline)
     // scans again and adds the row added to its workbook once, leaving the other discipline's row as it was
-    // though its workbook changed too; the next full import takes that change.
+    // though its workbook changed too; the next full import takes that change. Job 10: undoing the other
+    // discipline's run then restores the project as it was before that run.
     [Fact]
     public async Task Project_folder_import_puts_mechanical_and_electrical_rows_in_their_breakdowns()
     {
@@ -460,9 +461,15 @@ public sealed class JobTests
             // Job 7: the lump sum is detected without an override of the never-confirmed setup, one chosen in the setup holds.
             Assert.False(state.AutomationConfiguration.PricingMethodUserOverride);
             state.AutomationConfiguration.PricingMethodUserOverride = true;
+            string Rows() => string.Join("\n", state.MechanicalItems.Concat(state.ElectricalItems).Concat(state.DiscoveryLedger).Select(i => $"{i.Id} {i.Discipline} {i.Description} {i.Quantity}").Order());
+            var beforeElectrical = Rows();
             await Import(MepDiscipline.Electrical);
             Assert.Contains(state.ElectricalItems, i => i.Description.Contains("32 mm"));
             Assert.Equal((TenderMode.LumpSum, true), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
+            // Job 10: undoing the Electrical run takes its row out of the items and the ledger and leaves the
+            // project as the Mechanical run left it (the butterfly valve stays).
+            ImportSessionRollback.Undo(state, ImportSessionRollback.Latest(state)!.Id);
+            Assert.Equal(beforeElectrical, Rows());
         }
         finally { Directory.Delete(root, true); }
     }

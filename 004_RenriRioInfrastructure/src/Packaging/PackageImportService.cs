@@ -434,6 +434,9 @@ public sealed class PackageImportService {
         IReadOnlyList<BoqItem>? ledger = null;
         if (fresh is null) {
             var captured = ProjectEligibilityReevaluation.Capture(state, validatedItems, successfulSources, replaceAll && failed == 0);
+            // An import limited to one discipline keeps the other discipline's part of the ledger as it was,
+            // as it keeps that discipline's items, so undo restores the project exactly.
+            if (discipline.HasValue) captured = [.. captured.Where(item => item.Discipline == discipline), .. state.DiscoveryLedger.Where(item => item.Discipline != discipline)];
             ledger = historyStore != null ? historyStore.Freeze(captured, token) : captured;
         }
         var reviewStart = reviewItems.Count;
