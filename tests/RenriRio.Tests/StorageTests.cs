@@ -140,10 +140,16 @@ public sealed class StorageTests : IDisposable
         Assert.False(linked.RequiresReview);
         var unmatched = matcher.Match(Line("Landscape irrigation timer programming"));
         Assert.Null(unmatched.Item);
-        // A line naming a family in either of its languages is linked to it.
-        foreach (var tray in new[] { "Galvanized cable tray 300 mm", "حامل كابلات مجلفن عرض 300 مم" })
-            Assert.Equal("MEP-EL-CABLE-TRAY", matcher.Match(new BoqItem { Discipline = MepDiscipline.Electrical, Description = tray, Unit = "m" }).Item?.Id);
-        Assert.Equal("MEP-EL-PANEL", matcher.Match(new BoqItem { Discipline = MepDiscipline.Electrical, Description = "distribution board 24 way" }).Item?.Id);
+        // A line naming a family in either of its languages, or by its head word, is linked to it; a
+        // catch basin (a drainage pit) is no wash basin.
+        foreach (var (discipline, description, family) in new (MepDiscipline, string, string?)[]
+        {
+            (MepDiscipline.Electrical, "Galvanized cable tray 300 mm", "MEP-EL-CABLE-TRAY"), (MepDiscipline.Electrical, "حامل كابلات مجلفن عرض 300 مم", "MEP-EL-CABLE-TRAY"),
+            (MepDiscipline.Electrical, "distribution board 24 way", "MEP-EL-PANEL"), (MepDiscipline.Electrical, "Supply and install PVC conduit 25 mm", "MEP-EL-CONDUIT"),
+            (MepDiscipline.Electrical, "بريزة كهرباء 13 أمبير", "MEP-EL-SOCKET"), (MepDiscipline.Mechanical, "check valve 50 mm", "MEP-MECH-VALVE"),
+            (MepDiscipline.Mechanical, "مروحة شفط للحمامات", "MEP-HVAC-FAN"), (MepDiscipline.Mechanical, "catch basin 600x600 mm", null)
+        })
+            Assert.Equal(family, matcher.Match(new BoqItem { Discipline = discipline, Description = description, Unit = "m" }).Item?.Id);
         // Words shared with part of a name ("chilled water" of "Chilled Water Pipe") link nothing.
         var pump = matcher.Match(Line("chilled water pump"));
         Assert.Equal((null, KnowledgeMatchConfidence.Low), (pump.Item, pump.Confidence));
