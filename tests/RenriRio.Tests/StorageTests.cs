@@ -145,6 +145,7 @@ public sealed class StorageTests : IDisposable
         foreach (var (discipline, description, family) in new (MepDiscipline, string, string?)[]
         {
             (MepDiscipline.Electrical, "Galvanized cable tray 300 mm", "MEP-EL-CABLE-TRAY"), (MepDiscipline.Electrical, "حامل كابلات مجلفن عرض 300 مم", "MEP-EL-CABLE-TRAY"),
+            (MepDiscipline.Electrical, "لادر كابلات 300 مم", "MEP-EL-CABLE-TRAY"),
             (MepDiscipline.Electrical, "distribution board 24 way", "MEP-EL-PANEL"), (MepDiscipline.Electrical, "Supply and install PVC conduit 25 mm", "MEP-EL-CONDUIT"),
             (MepDiscipline.Electrical, "بريزة كهرباء 13 أمبير", "MEP-EL-SOCKET"), (MepDiscipline.Mechanical, "check valve 50 mm", "MEP-MECH-VALVE"),
             (MepDiscipline.Mechanical, "مروحة شفط للحمامات", "MEP-HVAC-FAN"), (MepDiscipline.Mechanical, "catch basin 600x600 mm", null)
