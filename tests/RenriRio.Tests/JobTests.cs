@@ -475,6 +475,10 @@ public sealed class JobTests
             state.AutomationConfiguration.ChoosePricingMethod(TenderMode.UnitPrice);
             await Import(null);
             Assert.Equal((TenderMode.LumpSum, TenderMode.UnitPrice, true), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.UserPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
+            // A later import that detects nothing leaves the choice marked, so no detection after it replaces it.
+            Boq(Path.Combine(root, "Tender", "MEP BOQ.xlsx"), "Supply and install fire fighting pipe 100 mm", "Supply and install PVC conduit 25 mm");
+            await Import(null);
+            Assert.Equal((TenderMode.Uncertain, true), (state.AutomationConfiguration.DetectedPricingMethod, state.AutomationConfiguration.PricingMethodUserOverride));
         }
         finally { Directory.Delete(root, true); }
     }

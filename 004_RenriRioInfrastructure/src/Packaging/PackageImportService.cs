@@ -421,11 +421,12 @@ public sealed class PackageImportService {
         state.AutomationConfiguration ??= TenderAutomationConfiguration.CreateDefault();
         if (pricing) {
             var detection = fresh?.Pricing.Result() ?? new TenderPricingMethodDetector().Detect(validatedItems);
-            // The import records the detection but makes no override of its own: only a method the
-            // engineer chose in the setup stays marked, so a never-confirmed default can still adopt it.
+            // The import records the detection but neither makes nor clears an override: a method the
+            // engineer chose in the setup stays marked whatever is detected, and a never-confirmed default
+            // can still adopt the detection.
             var chosen = state.AutomationConfiguration.PricingMethodUserOverride;
             state.AutomationConfiguration.ApplyPricingDetection(detection.Method, detection.Confidence, detection.Evidence);
-            state.AutomationConfiguration.PricingMethodUserOverride &= chosen;
+            state.AutomationConfiguration.PricingMethodUserOverride = chosen;
         }
         var tenderContext = state.ConfirmedTenderContext;
         var fingerprint = result.TenderSummary?.Fingerprint ?? tenderContext?.SourceFingerprint ?? "";
