@@ -63,7 +63,7 @@ public sealed class CompanyTemplateAdvancedWindow : Window
         void Add(string title, Action action)
         {
             var b = new Button { Content = LocalizationService.Ui(title), Style = (Style)Resources["CompanyButton"], Margin = new Thickness(0, 8, 0, 0) };
-            b.Click += (_, _) => { try { action(); } catch (Exception e) when (e is IOException or InvalidOperationException or ArgumentException) { status.Text = LocalizationService.Ui(e.Message); } }; panel.Children.Add(b);
+            b.Click += (_, _) => { try { action(); } catch (Exception e) when (e is IOException or InvalidDataException or InvalidOperationException or ArgumentException) { status.Text = LocalizationService.Ui(e.Message); } }; panel.Children.Add(b);
         }
         void Section(string text) => panel.Children.Add(new TextBlock { Text = LocalizationService.Ui(text), Foreground = Brushes.SlateGray, FontSize = 11, Margin = new Thickness(0, 8, 0, 5) });
         void Field<T>(ComboBox box) { box.Style = (Style)Resources["CompanySelector"]; panel.Children.Add(box); }
@@ -181,7 +181,7 @@ public sealed class CompanyTemplateAdvancedWindow : Window
             // The mapping must hold at least one layout and pass IsReady before it is saved. The
             // button stays disabled during the await so a second click cannot save twice.
             try { CommitOptions(); mapping.RequiresConfirmation = false; if (mapping.CompanyLayouts.Count == 0 || !mapping.IsReady) throw new InvalidDataException("Complete Description, Unit, Quantity, Direct Cost, Final Rate and component targets for each layout."); save.IsEnabled = false; await vm.SaveCustomBreakdownTemplateMappingAsync(id, mapping); DialogResult = true; }
-            catch (Exception e) when (e is IOException or InvalidOperationException or ArgumentException) { status.Text = LocalizationService.Ui(e.Message); }
+            catch (Exception e) when (e is IOException or InvalidDataException or InvalidOperationException or ArgumentException) { status.Text = LocalizationService.Ui(e.Message); }
             finally { save.IsEnabled = true; }
         };
         panel.Children.Add(save); panel.Children.Add(status);
