@@ -199,7 +199,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
  {
   // Permit a paste handler invoked from a DataGrid-cell editor to reach
   // its parent-row transaction before either edit commit blocks on the task.
-  await pendingPaste;
+  if(pendingPaste is not null)await pendingPaste;
   // Cell first, then row: the row commit needs the cell's value. Either commit returning false
   // (validation failure or cancellation) stops the caller.
   if(!_boq.CommitEdit(DataGridEditingUnit.Cell,true)||!_boq.CommitEdit(DataGridEditingUnit.Row,true))return false;
