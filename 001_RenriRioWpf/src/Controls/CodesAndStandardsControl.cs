@@ -70,7 +70,8 @@ internal sealed class CodesAndStandardsControl : UserControl
         grid.Columns.Add(new DataGridTextColumn { Header = L("STANDARD", "المعيار"), Binding = new Binding("Name"), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
         grid.Columns.Add(new DataGridTextColumn { Header = L("EDITION", "الإصدار"), Binding = new Binding("Edition"), Width = 82 });
         grid.Columns.Add(new DataGridTextColumn { Header = L("SOURCE", "المصدر"), Binding = new Binding("Source"), Width = 115 });
-        grid.Columns.Add(new DataGridCheckBoxColumn { Header = L("ON", "نشط"), Binding = new Binding("Active"), Width = 48 });
+        grid.Columns.Add(new DataGridCheckBoxColumn { Header = L("ON", "نشط"), Binding = new Binding("Active") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged, NotifyOnSourceUpdated = true }, Width = 48 });
+        grid.SourceUpdated += (_, e) => SetActive(e);
         grid.SelectionChanged += (_, _) => ShowDetails();
         Grid.SetColumn(grid, 1);
         root.Children.Add(grid);
@@ -151,8 +152,7 @@ internal sealed class CodesAndStandardsControl : UserControl
     {
         var filter = disciplines.SelectedIndex;
         // Rows are rebuilt from the selection list on every refresh, so the grid never holds state
-        // of its own; edits in the ON column change only the row record and are lost on the next
-        // refresh unless made through Toggle.
+        // of its own; edits in the ON column are copied back to the selection list as they are made.
         grid.ItemsSource = selected
             .Select(Row)
             .Where(r => filter == 0
@@ -226,6 +226,13 @@ internal sealed class CodesAndStandardsControl : UserControl
         // An applied edition marks the selection as an engineer override and lifts its priority to
         // at least 110; a priority already higher is kept, so 120 stays 120 and 40 becomes 110.
         Replace(current, current with { Edition = edition.Text.Trim(), IsEngineerOverride = true, Priority = Math.Max(current.Priority, 110) });
+    }
+
+    private void SetActive(DataTransferEventArgs e)
+    {
+        if ((e.TargetObject as FrameworkElement)?.DataContext is not StandardRow row) return;
+        var index = selected.FindIndex(s => s.StandardId.Equals(row.Id, StringComparison.OrdinalIgnoreCase));
+        if (index >= 0 && selected[index].IsActive != row.Active) selected[index] = selected[index] with { IsActive = row.Active };
     }
 
     private void Toggle()
