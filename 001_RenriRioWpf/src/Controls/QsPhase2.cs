@@ -158,9 +158,9 @@ internal sealed class QsWorksheetView : CollectionView, IEditableCollectionView,
                     // Trimming around the latest request keeps memory bounded to about three pages
                     // plus the row being edited.
                     Trim(requested);
-                    // The loop ends only when the requested row holds a real item or attachment
-                    // row. Rows of the empty kind keep it reading.
-                    if (cache.TryGetValue(requested, out var current) && current.QsViewportKind != EmptyKind) break;
+                    // The loop ends once the latest requested row falls inside the block just
+                    // read. A newer request outside it keeps it reading.
+                    if (requested >= start && requested < start + PageSize * 3) break;
                 } while (!disposed);
             }
             catch (OperationCanceledException) { }
