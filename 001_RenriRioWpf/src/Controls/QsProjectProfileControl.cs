@@ -68,7 +68,7 @@ internal sealed class QsProjectProfileControl:UserControl
             if(!DateOnly.TryParseExact(date.Text,"yyyy-MM-dd",CultureInfo.InvariantCulture,DateTimeStyles.None,out var pricingDate)){status.Text=L("Enter a valid pricing date.","أدخل تاريخ تسعير صحيحًا.");return;}
             // A blank rate stays null, meaning unspecified, so the country pack value applies. The
             // text is parsed with the invariant culture first, then with the user's culture.
-            decimal? parsedFx=null;if(!string.IsNullOrWhiteSpace(fx.Text)){if(!decimal.TryParse(fx.Text,NumberStyles.Number,CultureInfo.InvariantCulture,out var number)&&!decimal.TryParse(fx.Text,NumberStyles.Number,CultureInfo.CurrentCulture,out number)){status.Text=L("Enter a valid USD exchange rate or leave it blank.","أدخل سعر صرف دولار صحيحًا أو اتركه فارغًا.");return;}parsedFx=number;}
+            decimal? parsedFx=null;if(!string.IsNullOrWhiteSpace(fx.Text)){if(!decimal.TryParse(fx.Text,NumberStyles.Number&~NumberStyles.AllowThousands,CultureInfo.InvariantCulture,out var number)&&!decimal.TryParse(fx.Text,NumberStyles.Number,CultureInfo.CurrentCulture,out number)){status.Text=L("Enter a valid USD exchange rate or leave it blank.","أدخل سعر صرف دولار صحيحًا أو اتركه فارغًا.");return;}parsedFx=number;}
             // Both validation exits above return before this line, so the button is only disabled
             // once input is valid. The finally block always re-enables it.
             save.IsEnabled=false;
