@@ -206,9 +206,9 @@ public sealed class QsWorksheetHeader : UserControl
             // Excel-style resize grip on the right edge (drag to resize).
             var grip = new Thumb { Width = 6, HorizontalAlignment = HorizontalAlignment.Right, Cursor = System.Windows.Input.Cursors.SizeWE, Background = Brushes.Transparent };
             grip.SetResourceReference(StyleProperty, "QsColumnGrip");
-            // In Arabic the layout is mirrored, so a rightward drag shrinks the column and the
-            // change is negated.
-            grip.DragDelta += (_, e) => model.ResizeColumn(column, e.HorizontalChange * (model.Arabic ? -1 : 1));
+            // In Arabic the layout is mirrored; the thumb reports the change in the same mirrored
+            // coordinates, so it is applied as-is.
+            grip.DragDelta += (_, e) => model.ResizeColumn(column, e.HorizontalChange);
             // Double-click the grip = AutoFit this column to its widest visible
             // value (Microsoft Excel double-click column border semantics).
             grip.PreviewMouseLeftButtonDown += (_, e) =>
