@@ -24,7 +24,7 @@ public sealed class RfqRichBodyEditor : RichTextBox
     /// Trailing line breaks from the document end are trimmed; the setter rebuilds only when the
     /// text differs, so setting the same value keeps formatting and the caret.
     /// </summary>
-    public string Text { get => new TextRange(Document.ContentStart,Document.ContentEnd).Text.TrimEnd('\r','\n'); set { if(Text!=value) Document=PlainDocument(value);} }
+    public string Text { get => new TextRange(Document.ContentStart,Document.ContentEnd).Text.TrimEnd('\r','\n'); set { var doc=PlainDocument(value); if(Text!=new TextRange(doc.ContentStart,doc.ContentEnd).Text.TrimEnd('\r','\n')) Document=doc;} }
     public string Html => "<div dir=\""+(FlowDirection==System.Windows.FlowDirection.RightToLeft?"rtl":"ltr")+"\">"+string.Concat(Document.Blocks.Select(BlockHtml))+"</div>";
     protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e){base.OnPropertyChanged(e);
         if(e.Property==FlowDirectionProperty&&Document is{} d)d.FlowDirection=FlowDirection;
