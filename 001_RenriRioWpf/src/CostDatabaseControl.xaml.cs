@@ -1054,8 +1054,12 @@ public partial class CostDatabaseControl : WpfUserControl
             Show("Edit the project name in the Tender project box, then press rename.", "Rename tender study", MepDialogTone.Information);
             return;
         }
-        await _database.RenameTenderStudyAsync(_selectedTenderStudy.Id, name);
-        await RefreshAllAsync();
+        try
+        {
+            await _database.RenameTenderStudyAsync(_selectedTenderStudy.Id, name);
+            await RefreshAllAsync();
+        }
+        catch (Exception exception) { Show(exception.Message, "Rename tender study", MepDialogTone.Warning); }
     }
 
     private async void DeleteTender_Click(object sender, RoutedEventArgs e)
