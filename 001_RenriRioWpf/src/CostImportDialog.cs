@@ -51,6 +51,7 @@ public partial class CostImportDialog : Window
         PreviewGrid.CanUserDeleteRows=false;PreviewGrid.SelectedIndex=_reviewRows.Count>0?0:-1;
         // The highlight depends on the image's actual size, so it is redrawn on every resize.
         _sourceImage.SizeChanged += (_,_) => DrawSourceRegion();
+        _sourceOverlay.SizeChanged += (_,_) => DrawSourceRegion();
     }
     private void SkipSelectedRow()
     {
@@ -113,8 +114,10 @@ public partial class CostImportDialog : Window
         // 500×500 control gives scale = min(0.5, 0.357) = 0.357. The page is then drawn 357 wide,
         // leaving left = (500 − 357) / 2 ≈ 71.5 and top = 0.
         var scale=Math.Min(_sourceImage.ActualWidth/(double)pageWidth.Value,_sourceImage.ActualHeight/(double)pageHeight.Value);
-        var left=(_sourceImage.ActualWidth-(double)pageWidth.Value*scale)/2;
-        var top=(_sourceImage.ActualHeight-(double)pageHeight.Value*scale)/2;
+        // The overlay covers the whole viewer cell, so the image's own position within it is added.
+        var origin=_sourceImage.TranslatePoint(new System.Windows.Point(0,0),_sourceOverlay);
+        var left=origin.X+(_sourceImage.ActualWidth-(double)pageWidth.Value*scale)/2;
+        var top=origin.Y+(_sourceImage.ActualHeight-(double)pageHeight.Value*scale)/2;
         // Width and height are at least 1, so a zero-sized region still shows as a visible mark.
         var rectangle=new System.Windows.Shapes.Rectangle{Width=Math.Max(1,bounds[2]*scale),Height=Math.Max(1,bounds[3]*scale),Stroke=System.Windows.Media.Brushes.DodgerBlue,StrokeThickness=2,Fill=new SolidColorBrush(System.Windows.Media.Color.FromArgb(24,0,100,255))};
         Canvas.SetLeft(rectangle,left+bounds[0]*scale);Canvas.SetTop(rectangle,top+bounds[1]*scale);_sourceOverlay.Children.Add(rectangle);
