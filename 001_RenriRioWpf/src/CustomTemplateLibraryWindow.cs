@@ -70,7 +70,7 @@ public sealed class CustomTemplateLibraryWindow : Window
         // Only a template with a ready mapping can be chosen; otherwise the click does nothing.
         // SelectedTemplate is set before DialogResult, because assigning DialogResult closes the
         // window and callers read the selection afterwards.
-        var use = Button("Use Template",true); use.Click += async (_,_)=>{ if(Current() is not { Mapping.IsReady: true } t)return; await vm.SelectCustomBreakdownTemplateAsync(t); SelectedTemplate=t; DialogResult=true;}; panel.Children.Add(use);
+        var use = Button("Use Template",true); use.Click += async (_,_)=>{ if(Current() is not { Mapping.IsReady: true } t)return; var chosen=false; await RunAsync(async()=>{ await vm.SelectCustomBreakdownTemplateAsync(t); chosen=true; }); if(!chosen||!IsVisible)return; SelectedTemplate=t; DialogResult=true;}; panel.Children.Add(use);
         var advanced = Button("Advanced Setup",false);
         advanced.Click += async (_,_)=>{ if(Current() is not {} t)return; await RunAsync(async()=>{ var loaded=await vm.LoadCustomBreakdownTemplateSetupAsync(t.Id); new CompanyTemplateAdvancedWindow(vm, loaded.Template, loaded.Source, this).ShowDialog(); await ReloadAsync(t.Id); }); };
         panel.Children.Add(advanced);
