@@ -64,6 +64,7 @@ public partial class MainWindow
         // The scope and cost bands sit in their own clipped canvas. When they are positioned past
         // the frozen columns they are cut at the band height and do not paint outside it.
         var clipped = new Canvas { ClipToBounds = true, Height = 34 };
+        clipped.SetBinding(FrameworkElement.WidthProperty, new Binding(nameof(FrameworkElement.ActualWidth)) { Source = overlay });
         var scopeBand = GroupBand(EngineeringIconKind.Settings);
         var costBand = GroupBand(EngineeringIconKind.Pricing);
         clipped.Children.Add(scopeBand);
