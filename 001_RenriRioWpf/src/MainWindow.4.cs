@@ -528,9 +528,17 @@ public partial class MainWindow : Window
                 continue;
             }
 
-            var result = await _projectDiscovery!.ScanRootAsync(root.RootPath, registry.Settings);
-            allCandidates.AddRange(result.Candidates);
-            await _projectRegistry.UpdateFromDiscoveryAsync(result);
+            try
+            {
+                var result = await _projectDiscovery!.ScanRootAsync(root.RootPath, registry.Settings);
+                allCandidates.AddRange(result.Candidates);
+                await _projectRegistry.UpdateFromDiscoveryAsync(result);
+            }
+            catch (Exception ex)
+            {
+                ModernDialogWindow.ShowMessage(this, ex.Message,
+                    "MEP RalviNo — Project discovery", MepDialogTone.Error, _localization.Language);
+            }
         }
 
         var refreshed = await _projectRegistry.LoadAsync();
