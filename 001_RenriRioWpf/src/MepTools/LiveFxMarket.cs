@@ -63,7 +63,7 @@ public sealed class LiveFxMarket : Border
         // The timer belongs to this render. Stopping it on unload keeps a tile that was replaced
         // by a later Render from committing afterwards.
         selector.Unloaded += (_, _) => selectionTimer.Stop();
-        var status = Text(state.Refreshing ? T("● Refreshing","● جارٍ التحديث") : state.Status switch { "stale" => T("● Stale / cached","● قديم / محفوظ"), "daily" => T("● Daily reference","● مرجع يومي"), "delayed" => T("● Delayed ≥15 min","● متأخر ١٥ دقيقة على الأقل"), _ => T("● Unavailable","● غير متاح") }, 12, Muted);
+        var status = Text(state.Refreshing ? T("● Refreshing","● جارٍ التحديث") : state.Status switch { "updated" => T("● Updated","● محدّث"), "stale" => T("● Stale / cached","● قديم / محفوظ"), "daily" => T("● Daily reference","● مرجع يومي"), "delayed" => T("● Delayed ≥15 min","● متأخر ١٥ دقيقة على الأقل"), _ => T("● Unavailable","● غير متاح") }, 12, Muted);
         DockPanel.SetDock(status, Dock.Right); head.Children.Add(status);
         var title = new StackPanel { Orientation = Orientation.Horizontal }; title.Children.Add(new MarketBars { Width = 24, Height = 22, Margin = new(0,0,9,0) });
         var name = Text(T("FX MARKET","سوق الصرف"), 17, Ink); name.FontWeight = FontWeights.Bold; name.FlowDirection = _ar?FlowDirection.RightToLeft:FlowDirection.LeftToRight; name.Margin = new(0,0,10,0); title.Children.Add(name); head.Children.Add(title);
@@ -108,7 +108,7 @@ public sealed class LiveFxMarket : Border
             top.Children.Add(tile);
         }
         _body.Children.Add(top);
-        var status2 = state.Refreshing ? T("Refreshing","جارٍ التحديث") : state.Status switch { "stale" => T("Stale / cached","قديم / محفوظ"), "daily" => T("Daily reference","مرجع يومي"), "delayed" => T("Delayed ≥15 min","متأخر ١٥ دقيقة على الأقل"), _ => T("Unavailable · choose a currency", "غير متاح · اختر العملة") };
+        var status2 = state.Refreshing ? T("Refreshing","جارٍ التحديث") : state.Status switch { "updated" => T("Updated","محدّث"), "stale" => T("Stale / cached","قديم / محفوظ"), "daily" => T("Daily reference","مرجع يومي"), "delayed" => T("Delayed ≥15 min","متأخر ١٥ دقيقة على الأقل"), _ => T("Unavailable · choose a currency", "غير متاح · اختر العملة") };
         var footer = new DockPanel() { Margin = new(3,6,3,0), LastChildFill = true };
         DockPanel.SetDock(selector, Dock.Right); selector.Margin = new(10,0,0,0); footer.Children.Add(selector);
         var dot = Text("●", 11, state.Status == "updated" && !state.Refreshing ? Up : Muted); dot.Margin = new(0,0,6,0); footer.Children.Add(dot);
