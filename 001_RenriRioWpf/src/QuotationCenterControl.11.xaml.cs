@@ -171,9 +171,9 @@ public sealed partial class QuotationCenterControl : UserControl
             .Where(s => s.Lines.Any(l => included.Contains(l.BoqItemId)))
             .ToArray();
 
-        // Engine recommendations are asked for every scope, not only the visible ones; only the
-        // engineer-selected additions below are limited to visible scopes.
-        var recommended = scopes.SelectMany(scope =>
+        // Engine recommendations are asked for the visible scopes only, like the
+        // engineer-selected additions below.
+        var recommended = visibleScopes.SelectMany(scope =>
             service.Recommend(scope, market, project,
                 state.Procurement.IncludeInternational, token));
 
