@@ -70,7 +70,7 @@ public sealed partial class QuotationCenterControl : UserControl
             var item = new ComboBoxItem { Tag = tag }; _localizers.Add(() => item.Content = Lq(en, ar)); item.Content = Lq(en, ar); styles.Items.Add(item);
         }
         // The first item is selected before the handler below is attached. This keeps the handler
-        // from running while oldButtons is still null.
+        // from running before the toolbar buttons exist.
         styles.SelectedIndex = 0; ItemId(styles, "QcMailParagraphStyle");
         // Declared before the handler so the lambda can capture it. It is filled only after the
         // existing buttons are moved into this toolbar.
@@ -79,8 +79,9 @@ public sealed partial class QuotationCenterControl : UserControl
         {
             // Index 0 is "Normal". Any index above it is a heading style.
             var isHeading = styles.SelectedIndex > 0;
-            foreach (var button in oldButtons)
-                if (button.Tag is "Strong" or "Em" or "Bullets")
+            // Every toolbar button carries the QcPhaseOne tag, so the targets are found by id.
+            foreach (var button in tools.Children.OfType<Button>())
+                if (System.Windows.Automation.AutomationProperties.GetAutomationId(button) is "QcMailBold" or "QcMailItalic" or "QcMailBullets")
                     SetEnabled(button, !isHeading);
         };
         tools.Children.Add(styles);
@@ -194,7 +195,7 @@ public sealed partial class QuotationCenterControl : UserControl
         _recipientReview.Text = manual ? Lq("Manual direct email · sends only to the displayed addresses.", "إرسال مباشر يدوي · إلى العناوين الظاهرة فقط.") : needsReview ? Lq(approved ? "Engineer chose this recipient · source remains unverified." : "Contact source has not been verified.", "مصدر جهة الاتصال غير موثّق.") : "";
         // The reminder is always appended, even when no specific notice applies.
         _recipientReview.Text += " " + Lq("Review recipients before sending.", "راجع المستلمين قبل الإرسال.");
-        _recipientReviewActions.Visibility = Visibility.Collapsed;
+        _recipientReviewActions.Visibility = needsReview ? Visibility.Visible : Visibility.Collapsed;
     }
     void InstallVendorDataNotice()
     {
