@@ -126,7 +126,7 @@ public sealed partial class QuotationCenterControl : UserControl
         string[] headers = Ar
             ? new[] { "", "#", "العنصر / الوصف", "الوحدة", "الكمية", "الحزمة", "العائلة", "" }
             : new[] { "", "#", "Item / Description", "Unit", "Qty", "Package", "Family", "" };
-        for (int i = 1; i < headers.Length; i++) _scopeGrid.Columns[i].Header = headers[i];
+        for (int i = 1; i < headers.Length - 1; i++) _scopeGrid.Columns[i].Header = headers[i];
         AutomationProperties.SetName(_headerSelectVisible, Lq("Select all visible RFQ items", "تحديد كل البنود الظاهرة"));
         AutomationProperties.SetName(_scopeSearch, Lq("Search selected BOQ items", "بحث في البنود المختارة"));
     }
