@@ -364,7 +364,7 @@ public sealed class WindowsInstallerAuthenticity : IInstallerAuthenticity
         var data = new TrustData
         {
             Size = (uint)Marshal.SizeOf<TrustData>(), UiChoice = 2, Revocation = 1, UnionChoice = 1,
-            File = filePtr, StateAction = 1, ProviderFlags = 0x00000200 | 0x00002000, UiContext = 1
+            File = filePtr, StateAction = 1, ProviderFlags = 0x00002000, UiContext = 1
         };
         var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
         try
