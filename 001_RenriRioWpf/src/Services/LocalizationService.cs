@@ -451,7 +451,7 @@ public sealed class LocalizationService
         if (Language == AppLanguage.Arabic && Regex.IsMatch(value, @"^\d[\d,]* selected for RFQ$")) return value[..value.IndexOf(' ')] + " مختار لطلب الأسعار";
         if (Language == AppLanguage.English && Regex.IsMatch(value, @"^\d[\d,]* مختار لطلب الأسعار$")) return value[..value.IndexOf(' ')] + " selected for RFQ";
         if (Language == AppLanguage.Arabic && Regex.IsMatch(value, @"^\d[\d,]* items$")) return value[..value.LastIndexOf(' ')] + " بند";
-        if (Language == AppLanguage.English && value.EndsWith(" بند", StringComparison.Ordinal)) return value[..^4] + " items";
+        if (Language == AppLanguage.English && value.EndsWith(" بند", StringComparison.Ordinal) && !ArabicToEnglish.ContainsKey(value)) return value[..^4] + " items";
         if (Language == AppLanguage.Arabic && EnglishToArabic.TryGetValue(value, out var arabic)) return arabic;
         if (Language == AppLanguage.English && ArabicToEnglish.TryGetValue(value, out var english)) return english;
         return value;
