@@ -161,10 +161,10 @@ public static class RfqMailPresentation
             // With nothing added, or no closing in the new template, the new template is used as
             // is.
             if (added.Length == 0 || FindClosing(incoming) is not { } closing) return next;
-            // The new template's own signature is dropped in favour of the user's additions.
-            foreach (var node in TrailingElements(closing)) node.Remove();
+            // The new template's own signature is kept and the user's additions follow it.
+            var last = TrailingElements(closing).LastOrDefault() ?? closing;
             // Copies are inserted so the draft tree is left untouched.
-            closing.AddAfterSelf(added.Select(e => new XElement(e)));
+            last.AddAfterSelf(added.Select(e => new XElement(e)));
             return string.Concat(incoming.Nodes().Select(n => n.ToString(SaveOptions.DisableFormatting)));
         }
         catch (Exception ex) when (ex is System.Xml.XmlException or InvalidOperationException) { return next; }
