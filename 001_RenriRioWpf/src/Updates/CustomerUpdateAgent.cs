@@ -194,7 +194,7 @@ public sealed partial class CustomerUpdateAgent : IDisposable
             }
             Set(expected);
             // Each version is announced at most once per process.
-            if (_notifiedVersion != next.Release.Version)
+            if (_notifiedVersion != next.Release.Version && _session.InstallerAvailable(next))
             {
                 _notifiedVersion = next.Release.Version;
                 if (_window?.IsVisible != true && _session.InstallerAvailable(next) && !_installAtExit && AutomaticCheckEnabled()
