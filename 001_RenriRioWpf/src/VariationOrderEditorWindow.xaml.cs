@@ -161,13 +161,23 @@ public partial class VariationOrderEditorWindow
         {
             return;
         }
-        using var stream = File.OpenRead(dialog.FileName);
+        string fileHash;
+        try
+        {
+            using var stream = File.OpenRead(dialog.FileName);
+            fileHash = Convert.ToHexString(SHA256.HashData(stream));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ValidationText.Text = L("The selected document could not be read.", "تعذر قراءة المستند المحدد.");
+            return;
+        }
         Draft.SupportingDocuments.Add(new VariationDocument
         {
             FilePath = dialog.FileName,
             Category = Path.GetExtension(dialog.FileName).TrimStart('.').ToUpperInvariant(),
             Reference = Path.GetFileName(dialog.FileName),
-            FileSha256 = Convert.ToHexString(SHA256.HashData(stream))
+            FileSha256 = fileHash
         });
         DocumentsList.Items.Refresh();
         MarkDirty();
