@@ -258,9 +258,14 @@ public partial class VariationOrdersControl : UserControl
         {
             return;
         }
-        // The reference number is count plus one, so after a deletion a new order can receive a
-        // reference that already exists.
+        // The reference number starts at count plus one and moves past any reference that
+        // already exists.
         var number = _viewModel.State.VariationOrders.Count + 1;
+        while (_viewModel.State.VariationOrders.Any(item =>
+                   string.Equals(item.Reference, $"VO-{number:000}", StringComparison.OrdinalIgnoreCase)))
+        {
+            number++;
+        }
         var order = new VariationOrder
         {
             Reference = $"VO-{number:000}",
@@ -351,13 +356,25 @@ public partial class VariationOrdersControl : UserControl
         }
         // The file is hashed as it is at attach time; the stored path and hash do not follow later
         // changes to the file.
-        await using var stream = File.OpenRead(dialog.FileName);
+        byte[] hash;
+        try
+        {
+            await using var stream = File.OpenRead(dialog.FileName);
+            hash = SHA256.HashData(stream);
+        }
+        catch (IOException ex)
+        {
+            ModernDialogWindow.ShowMessage(Window.GetWindow(this), ex.Message,
+                _localization!.T("Variation Orders"), MepDialogTone.Warning,
+                _localization.Language);
+            return;
+        }
         order.SupportingDocuments.Add(new VariationDocument
         {
             FilePath = dialog.FileName,
             Category = Path.GetExtension(dialog.FileName).TrimStart('.').ToUpperInvariant(),
             Reference = Path.GetFileName(dialog.FileName),
-            FileSha256 = Convert.ToHexString(SHA256.HashData(stream))
+            FileSha256 = Convert.ToHexString(hash)
         });
         order.UpdatedAtUtc = DateTimeOffset.UtcNow;
         await _viewModel.SaveStateAsync();
