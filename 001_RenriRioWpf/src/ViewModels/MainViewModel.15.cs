@@ -183,12 +183,12 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                         "", "", "", batch));
                 }
             }
-            // Classified audit rows whose source row already lands in a staged destination are
+            // Classified audit rows whose source row does not land in any staged destination are
             // reset to an unknown output route with a review note, so the audit keeps the row
             // without claiming where it was routed.
             completeCaptures = completeCaptures.Select(audit => audit.WithSourceRows(audit.Rows.Select(row =>
                 row.Status == SourceCaptureStatus.Classified &&
-                destinationRows.Contains((row.SourceFile, row.SourceSheet, row.SourceRow))
+                !destinationRows.Contains((row.SourceFile, row.SourceSheet, row.SourceRow))
                     ? row with
                     {
                         OutputRoute = CaptureOutputRoute.Unknown,
