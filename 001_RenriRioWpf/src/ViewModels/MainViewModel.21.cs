@@ -35,10 +35,18 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         bool persistedProjectChange = transaction.Kind is not BreakdownEditKind.ValueChanged and not BreakdownEditKind.PresentationOrdered;
         if (persistedProjectChange)
         {
-            await SaveStateAsync();
+            try
+            {
+                await SaveStateAsync();
+            }
+            catch
+            {
+                ApplyBreakdownTransaction(transaction, false);
+                throw;
+            }
         }
         // The transaction moves to the redo stack only after the save, so a failed save leaves it
-        // on the undo stack even though it has already been applied in memory.
+        // on the undo stack with its reversal withdrawn from memory.
         _undoBreakdownEdits.RemoveAt(_undoBreakdownEdits.Count - 1);
         _redoBreakdownEdits.Add(transaction);
         Status = transaction.Kind switch
