@@ -47,12 +47,19 @@ public sealed partial class BoxWindow : Window
             // seventh Add would index past the end of the array and throw.
             var icon = icons[menu.Items.Count];
             var item = new MenuItem { Header = text };
+            var ranByMouse = false;
+            menu.Opened += (_, _) => ranByMouse = false;
             if (Application.Current?.TryFindResource("QuickMenuItem") is Style itemStyle)
                 item.Style = itemStyle;
             item.Click += (sender, e) =>
             {
                 if (sender is not MenuItem clicked)
                     return;
+                if (ranByMouse)
+                {
+                    ranByMouse = false;
+                    return;
+                }
                 QuickDropCommandTrace.Write("menu-selected", clicked.Items.Count, clicked.Header?.ToString() ?? "");
                 QuickDropCommandTrace.Write("menu-original-handler-running", clicked.Items.Count, clicked.Header?.ToString() ?? "");
                 _ = action();
@@ -86,7 +93,7 @@ public sealed partial class BoxWindow : Window
             layout.Children.Add(label);
             item.Icon = layout;
             item.InputBindings.Add(new MouseBinding(
-                new RelayCommand(_ => action()),
+                new RelayCommand(p => { ranByMouse = true; _ = action(); }),
                 new MouseGesture(MouseAction.LeftClick)));
             item.SizeChanged += (_, _) =>
             {
