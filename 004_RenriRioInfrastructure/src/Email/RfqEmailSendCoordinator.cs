@@ -95,7 +95,7 @@ public sealed class RfqEmailSendCoordinator(
             FileName = file.Name,
             Sha256 = FileHash(path),
             DraftId = draft.Id,
-            RfqId = draft.RfqIds.Count == 1 ? draft.RfqIds[0] : null,
+            RfqId = draft.RfqIds.Count > 0 ? draft.RfqIds[0] : draft.RfqId,
             IsGeneratedRfq = true,
             ContentFingerprint = ContentFingerprint(state, batch, draft),
             SourceFingerprint =
