@@ -227,7 +227,7 @@ public sealed class EngineeringEvidenceCache(
             await using var bounded = new BoundedEngineeringCacheStream(gzip, 128L * 1024 * 1024);
             return await System.Text.Json.JsonSerializer.DeserializeAsync<T>(bounded, cancellationToken: token);
         }
-        catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or UnauthorizedAccessException) { return default; }
+        catch (Exception ex) when (ex is IOException or System.IO.InvalidDataException or System.Text.Json.JsonException or UnauthorizedAccessException) { return default; }
     }
 
     private static async Task WriteCachedAsync<T>(string path, T value, CancellationToken token)
