@@ -540,7 +540,8 @@ internal static partial class CompanyBoqTabEmbedder
         return Regex.Replace(
             formula,
             @"(?:(?:'(?<quoted>(?:[^']|'')+)'|(?<plain>[A-Za-z_\u0600-\u06FF][A-Za-z0-9_. \u0600-\u06FF]*))!)?" +
-            @"(?<column>\$?[A-Z]{1,3})(?<absolute>\$?)(?<row>\d+)",
+            @"(?<column>\$?[A-Z]{1,3})(?<absolute>\$?)(?<row>\d+)" +
+            @"(?::(?<endColumn>\$?[A-Z]{1,3})(?<endAbsolute>\$?)(?<endRow>\d+))?",
             match =>
             {
                 // In quoted sheet names a doubled apostrophe stands for one apostrophe.
@@ -558,25 +559,50 @@ internal static partial class CompanyBoqTabEmbedder
                         sheetName,
                         StringComparison.OrdinalIgnoreCase))
                     return match.Value;
-                // The column letters are read in base 26. For example, AB gives 1*26+2 = 28.
-                var column = 0;
-                foreach (var character in match.Groups["column"].Value
-                             .TrimStart('$')
-                             .ToUpperInvariant())
-                    column = (column * 26) + (character - 'A' + 1);
-                if (column < firstColumn || column > lastColumn)
-                    return match.Value;
-                var row = int.Parse(match.Groups["row"].Value, CultureInfo.InvariantCulture);
-                if (row < beforeRow) return match.Value;
                 var dollarOffset = match.Groups["column"].Index - match.Index;
                 // The sheet prefix and the column's $ marker are kept exactly as written.
                 var prefix = match.Value[..dollarOffset];
-                var shiftedColumn = match.Groups["column"].Value;
-                var absolute = match.Groups["absolute"].Value;
-                return prefix + shiftedColumn + absolute +
-                    (row + delta).ToString(CultureInfo.InvariantCulture);
+                var shifted = prefix + ShiftFormulaCorner(
+                    match.Groups["column"].Value,
+                    match.Groups["absolute"].Value,
+                    match.Groups["row"].Value,
+                    beforeRow,
+                    delta,
+                    firstColumn,
+                    lastColumn);
+                // The end corner of a range shares the sheet qualifier of its first corner.
+                if (match.Groups["endRow"].Success)
+                    shifted += ":" + ShiftFormulaCorner(
+                        match.Groups["endColumn"].Value,
+                        match.Groups["endAbsolute"].Value,
+                        match.Groups["endRow"].Value,
+                        beforeRow,
+                        delta,
+                        firstColumn,
+                        lastColumn);
+                return shifted;
             },
             RegexOptions.CultureInvariant);
+    }
+
+    private static string ShiftFormulaCorner(
+        string columnText,
+        string absolute,
+        string rowText,
+        int beforeRow,
+        int delta,
+        int firstColumn,
+        int lastColumn)
+    {
+        // The column letters are read in base 26. For example, AB gives 1*26+2 = 28.
+        var column = 0;
+        foreach (var character in columnText.TrimStart('$').ToUpperInvariant())
+            column = (column * 26) + (character - 'A' + 1);
+        var row = int.Parse(rowText, CultureInfo.InvariantCulture);
+        if (column < firstColumn || column > lastColumn || row < beforeRow)
+            return columnText + absolute + rowText;
+        return columnText + absolute +
+            (row + delta).ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>
