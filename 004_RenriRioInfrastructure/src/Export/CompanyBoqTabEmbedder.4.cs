@@ -25,7 +25,8 @@ internal static partial class CompanyBoqTabEmbedder
             var calculation = workbook.Root.Element(Main + "calcPr");
             // The definedNames element has to come before calcPr in the workbook schema order, so
             // it is inserted ahead of calcPr when that element exists.
-            if (calculation == null) workbook.Root.Add(definedNames); else calculation.AddBeforeSelf(definedNames);
+            var previous = workbook.Root.Elements().LastOrDefault(node => node.Name == Main + "sheets" || node.Name == Main + "functionGroups" || node.Name == Main + "externalReferences");
+            if (calculation != null) calculation.AddBeforeSelf(definedNames); else if (previous != null) previous.AddAfterSelf(definedNames); else workbook.Root.Add(definedNames);
         }
         // A sheet-scoped print area is keyed by the zero-based position of the sheet in
         // workbook.xml, not by its sheetId.
@@ -155,9 +156,12 @@ internal static partial class CompanyBoqTabEmbedder
         var bounds = refs.Select(address => { TryAddress(address, out var r, out var c); return (Row: r, Column: c); }).ToArray();
         var reference = Address(bounds.Min(value => value.Row), bounds.Min(value => value.Column)) + ":" + Address(bounds.Max(value => value.Row), bounds.Max(value => value.Column));
         var dimension = worksheet.Root!.Element(Main + "dimension");
-        // dimension has to be the first child it adds, so it is placed at the start of the
-        // worksheet.
-        if (dimension == null) worksheet.Root.AddFirst(new XElement(Main + "dimension", new XAttribute("ref", reference))); else dimension.SetAttributeValue("ref", reference);
+        // dimension has to follow sheetPr, so it is placed right after sheetPr or at the start of
+        // the worksheet.
+        var properties = worksheet.Root.Element(Main + "sheetPr");
+        if (dimension != null) dimension.SetAttributeValue("ref", reference);
+        else if (properties != null) properties.AddAfterSelf(new XElement(Main + "dimension", new XAttribute("ref", reference)));
+        else worksheet.Root.AddFirst(new XElement(Main + "dimension", new XAttribute("ref", reference)));
     }
 
     private static int ParseRow(string address)
