@@ -71,6 +71,6 @@ internal static class CompanyFormulaEvaluator
 		if (named is not null) formula = Regex.Replace(formula, @"(?<![\p{L}\p{N}_$\.])(?<name>[\p{L}_][\p{L}\p{N}_\.]*)(?![\p{L}\p{N}_\.])",m=>{ var name=m.Groups["name"].Value; var rest=formula[(m.Index+m.Length)..]; return Regex.IsMatch(name,"^[A-Za-z]{1,3}\\d+$")||(Regex.IsMatch(name,"^[A-Za-z]{1,3}$")&&Regex.IsMatch(rest,@"^\$\d+"))||rest.TrimStart().StartsWith('(')?name:"("+named(name).ToString(CultureInfo.InvariantCulture)+")";});
 		// Percent literals become division before compiling, so "15%" evaluates as 15/100; only
 		// numeric literals are rewritten, never cell references.
-		return QsFormula.Compile(Regex.Replace(formula, "(\\d+(?:\\.\\d+)?)%", "($1/100)")).Evaluate(cell);
+		return QsFormula.Compile(Regex.Replace(formula, "(?<![A-Za-z0-9_$.])(\\d+(?:\\.\\d+)?)%", "($1/100)")).Evaluate(cell);
 	}
 }
