@@ -80,12 +80,15 @@ public sealed class CustomBreakdownTemplateService
             // Second check after re-acquiring the gate: without it, two concurrent imports of the
             // same workbook would both add an entry with different ids.
             if (cached is not null && await IsCurrentCacheAsync(cached, cancellationToken)) return CachedResult(cached);
-            check.Template.Id = Guid.NewGuid();
-            check.Template.Revision = 1;
+            check.Template.Id = cached?.Id ?? Guid.NewGuid();
+            check.Template.Revision = (cached?.Revision ?? 0) + 1;
             check.Template.StoredFileName = StoredName(check.Template);
             await CopyAtomicallyAsync(sourcePath, Path.Combine(root, check.Template.StoredFileName), cancellationToken);
-            templates.Add(check.Template);
+            if (cached is null) templates.Add(check.Template);
+            else templates[templates.IndexOf(cached)] = check.Template;
             await SaveUnsafeAsync(templates, cancellationToken);
+            if (cached is not null && !cached.StoredFileName.Equals(check.Template.StoredFileName, StringComparison.OrdinalIgnoreCase))
+                TryDelete(Path.Combine(root, cached.StoredFileName));
             return check with { Template = check.Template };
         }
         finally { gate.Release(); }
