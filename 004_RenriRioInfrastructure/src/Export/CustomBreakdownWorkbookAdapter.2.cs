@@ -335,9 +335,9 @@ internal static partial class CustomBreakdownWorkbookAdapter
         if (requiredBlocks > existingBlocks)
         {
             // For example, 5 items in 2 existing blocks of height 3 inserts (5 - 2) * 3 = 9 rows
-            // directly below LastItemRow.
+            // directly below the last whole block, so trailing rows move below the new blocks.
             int additionalRows = (requiredBlocks - existingBlocks) * blockHeight;
-            int insertionRow = region.LastItemRow + 1;
+            int insertionRow = region.FirstItemRow + existingBlocks * blockHeight;
             InsertRows(
                 worksheet,
                 sheetName,
