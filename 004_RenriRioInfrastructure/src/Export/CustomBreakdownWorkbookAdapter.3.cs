@@ -103,7 +103,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
     }
 
     private static string TranslateReferenceList(string value, int insertionRow, int count)
-        => string.Join(" ", value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(token => TranslateInsertedFormula(token, insertionRow, count)));
+        => string.Join(" ", value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(token => string.Join(":", token.Split(':').Select(part => TranslateInsertedFormula(part, insertionRow, count)))));
 
     private static int ParseRow(string token) => int.Parse(token.TrimStart('$'), CultureInfo.InvariantCulture);
     private static string FormatRow(string original, int row) => (original.StartsWith('$') ? "$" : string.Empty) + row.ToString(CultureInfo.InvariantCulture);
