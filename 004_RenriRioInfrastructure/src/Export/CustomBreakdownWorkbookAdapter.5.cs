@@ -171,10 +171,6 @@ internal static partial class CustomBreakdownWorkbookAdapter
                         // The direct cost value is evaluated for its side effects only; the rate
                         // value is what gets recorded as the target.
                         var rateValue = CalculateDependencyValue(rateAddress); _ = CalculateDependencyValue(Address(position, l.DirectCost.Column));
-                        // After evaluation, the header's own columns A to E outside the
-                        // quantity-to-unit span, and its quantity-through-cost columns, are
-                        // cleared in the detached template copy cl.
-                        foreach (var cell in cl.Elements(Main + "c").Where(c => { var n = ColumnIndex((string)c.Attribute("r")!); return (n <= 5 && (n < l.Quantity?.Column || n > l.Unit?.Column)) || (n >= l.Quantity?.Column && n <= l.CostColumns.Values.Max()); }).ToArray()) ClearCell(cell);
                         rateTargets.Add(item.Source.Id, new(l.SheetName, rateAddress, item.Source.Discipline, rateValue));
                         if (components.Any(c => c.Quantity <= 0 || c.UnitRate <= 0)) warnings.Add(item.Source.ItemNumber + ": analysis quantities/productivity or rates are incomplete. Review current engineering inputs before pricing use.");
                         if (analysis.MissingRates.Count > 0) warnings.Add(item.Source.ItemNumber + ": component rates need pricing. No old workbook prices are imported.");
