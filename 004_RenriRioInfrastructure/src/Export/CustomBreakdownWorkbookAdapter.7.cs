@@ -288,8 +288,8 @@ internal static partial class CustomBreakdownWorkbookAdapter {
             // Rows without an r attribute count as 0 and are left in place. All original region
             // rows are dropped because the generated rows replace them from FirstRow on.
             if (ordinal >= @dynamic.FirstRow && ordinal <= @dynamic.LastRow) row.Remove();
-            else if (ordinal > @dynamic.LastRow) {
-                ShiftRow(row, delta);
+            else {
+                if (ordinal > @dynamic.LastRow) ShiftRow(row, delta);
                 // Only references that point below the region are shifted. References into or
                 // above the region keep their row numbers.
                 foreach (var formula in row.Descendants(Main + "f"))
