@@ -151,7 +151,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
         HashSet<string> usedNames = sheets.Select(sheet => (string)sheet.Attribute("name")!).ToHashSet(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> renamed = new(StringComparer.OrdinalIgnoreCase);
         int nextHiddenName = 1;
-        foreach (string dependency in required.Keys)
+        foreach (string dependency in required.Keys.Where(sheet => !visibleSheets.Contains(sheet)).ToArray())
         {
             string hidden;
             // Numbering continues across dependencies, and usedNames rejects any candidate that
@@ -184,9 +184,9 @@ internal static partial class CustomBreakdownWorkbookAdapter
             zip.GetEntry(CompanyRelationshipPart(parts[dependency]))?.Delete();
         }
         if (renamed.Count == 0) return;
-        // Renamed sheets were already rewritten as clean copies, so only the remaining sheets get
-        // their formula sheet names updated.
-        foreach (KeyValuePair<string, string> pair in parts.Where(pair => !renamed.ContainsKey(pair.Key)))
+        // Renamed sheets were already rewritten as clean copies; every sheet, including those
+        // copies, gets its formula sheet names updated.
+        foreach (KeyValuePair<string, string> pair in parts)
         {
             XDocument worksheet = Load(zip, pair.Value);
             bool changed = false;
@@ -276,6 +276,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
         {
             // A sheet missing from the output counts as lost layout; absent elements on both sides
             // compare equal.
+            if (!names.Contains(pair.Key)) continue;
             if (!afterParts.TryGetValue(pair.Key, out string? currentPart)) return false;
             XDocument sourceSheet = Load(before, pair.Value), outputSheet = Load(after, currentPart);
             foreach (string element in new[] { "pageSetup", "pageMargins", "headerFooter", "cols", "sheetViews" })
