@@ -179,7 +179,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
         XElement directCell = EnsureCell(data, SourceRow(l.DirectCost.Row), l.DirectCost.Column);
         // There is one aggregate term per component area, joined by "+". The aggregate function
         // name comes from the analysis's component calculation method.
-        string directionFormula = string.Join("+", componentAssignments.Select(a => $"{ComponentMethodName(analysis.ComponentCalculationMethod)}({RangeAddress(a.Key.Range)})"));
+        string directionFormula = string.Join("+", componentAssignments.Select(a => $"{ComponentMethodName(analysis.ComponentCalculationMethod)}({Address(SourceRow(a.Key.Range.FirstRow), a.Key.AmountColumn)}:{Address(SourceRow(a.Key.Range.FirstRow) + Math.Max(a.Key.Range.Height, a.Value.Count) - 1, a.Key.AmountColumn)})"));
         ClearCell(directCell);
         directCell.Add(new XElement(Main + "f", directionFormula));
         // The lookup is built after all writes so that evaluation sees the generated formulas.
