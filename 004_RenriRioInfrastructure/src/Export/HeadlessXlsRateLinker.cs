@@ -151,6 +151,7 @@ internal static class HeadlessXlsRateLinker
     private static string[] Snapshot(NPOI.HSSF.UserModel.HSSFWorkbook book, IReadOnlyList<LegacyExcelRateLinker.Patch> patches)
     {
         var protectedCells = patches.SelectMany(p => new[] { (p.Source.SourceSheet, p.Source.SourceRow - 1, p.Column - 1), (p.Source.SourceSheet, p.Source.SourceRow - 1, p.AmountColumn - 1), (p.Source.SourceSheet, p.AddedHeaderRow - 1, p.AmountColumn - 1) }).ToHashSet();
+        var headerRows = patches.Where(p => p.AddedHeaderRow > 0).Select(p => (p.Source.SourceSheet, p.AddedHeaderRow - 1)).ToHashSet();
         var result = new List<string>();
         for (int i = 0; i < book.NumberOfNames; i++)
         { var name = book.GetNameAt(i); result.Add($"name|{name.NameName}|{name.SheetIndex}|{name.RefersToFormula}"); }
@@ -174,7 +175,10 @@ internal static class HeadlessXlsRateLinker
             for (int r = 0; r < sheet.NumMergedRegions; r++) result.Add(prefix + "merge|" + sheet.GetMergedRegion(r).FormatAsString());
             foreach (NPOI.SS.UserModel.IRow row in sheet)
             {
-                result.Add(prefix + "row|" + row.RowNum + "|" + row.Height + "|" + row.ZeroHeight + "|" + row.RowStyle?.Index);
+                // A header row holding only the added header cell may have been created by this
+                // run, so its row entry is skipped.
+                if (!headerRows.Contains((sheet.SheetName, row.RowNum)) || row.Cells.Any(c => !protectedCells.Contains((sheet.SheetName, row.RowNum, c.ColumnIndex))))
+                    result.Add(prefix + "row|" + row.RowNum + "|" + row.Height + "|" + row.ZeroHeight + "|" + row.RowStyle?.Index);
                 foreach (NPOI.SS.UserModel.ICell cell in row.Cells)
                 {
                     if (protectedCells.Contains((sheet.SheetName, row.RowNum, cell.ColumnIndex))) continue;
