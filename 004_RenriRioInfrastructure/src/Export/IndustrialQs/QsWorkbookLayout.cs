@@ -256,7 +256,7 @@ public static class QsWorkbookLayout
             }
             // Printable A4 height in points, divided by the scale so it compares directly with
             // unscaled row heights.
-            double pageHeight = (842 - 72 * ((double?)margins?.Attribute("top") ?? .75d) - 72 * ((double?)margins?.Attribute("bottom") ?? .75d)) / scale;
+            double pageHeight = (((string?)pageSetup?.Attribute("orientation") == "landscape" ? 595 : 842) - 72 * ((double?)margins?.Attribute("top") ?? .75d) - 72 * ((double?)margins?.Attribute("bottom") ?? .75d)) / scale;
             double header = heights.Where(p => p.Key <= 5).Sum(p => p.Value);
             // Breakdown sheets repeat rows 1 to 5 on every page, so each new page starts with that
             // height already used.
