@@ -46,17 +46,18 @@ internal static partial class LegacyExcelRateLinker
                                    // elements and the next row or cell is then the previous one
                                    // plus one.
                                    var rowIndex = (int)used.Row - 1;
+                                   var rowOffset = (int)used.Row - 1;
                                    var columnOffset = (int)used.Column - 1;
                                    foreach (var row in document.Descendants(ss + "Row"))
                                    {
                                            // An explicit Index jumps over skipped rows; a used
                                            // range starting at row 5 makes the first row without
                                            // Index row 5.
-                                           rowIndex = (int?)row.Attribute(ss + "Index") ?? rowIndex + 1;
+                                           rowIndex = (int?)row.Attribute(ss + "Index") + rowOffset ?? rowIndex + 1;
                                            var column = columnOffset;
                                            foreach (var cell in row.Elements(ss + "Cell"))
                                            {
-                                                   column = (int?)cell.Attribute(ss + "Index") ?? column + 1;
+                                                   column = (int?)cell.Attribute(ss + "Index") + columnOffset ?? column + 1;
                                                    if (sourceCells.Contains((sheetName, rowIndex, column)))
                                                    {
                                                                cell.Attribute(ss + "Formula")?.Remove();
