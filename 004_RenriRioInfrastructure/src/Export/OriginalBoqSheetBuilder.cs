@@ -360,9 +360,10 @@ internal static class OriginalBoqSheetBuilder
     {
         if (string.IsNullOrWhiteSpace(formula)) return null;
         formula = formula.Trim().TrimStart('=');
-        // Formulas that contain '[' or #REF! are dropped. ConvertCell then falls back to the
-        // cell's stored value, so the figure stays and the reference does not.
+        // Formulas that contain '[', a sheet reference ('!') or #REF! are dropped. ConvertCell
+        // then falls back to the cell's stored value, so the figure stays and the reference does not.
         if (formula.Contains('[', StringComparison.Ordinal) ||
+            formula.Contains('!', StringComparison.Ordinal) ||
             formula.Contains("#REF!", StringComparison.OrdinalIgnoreCase)) return null;
         return formula;
     }
