@@ -124,7 +124,8 @@ public static class PackageStagingService
             // keeps the original staging.
             await transaction.CopyAsync(entry.SourcePath, destination, token: token);
             foreach ((string key, _) in originals)
-                transaction.RemoveStaged(key);
+                if (!Path.GetFullPath(Path.Combine(root, key)).Equals(destination, StringComparison.OrdinalIgnoreCase))
+                    transaction.RemoveStaged(key);
         }
     }
     /// <summary>
