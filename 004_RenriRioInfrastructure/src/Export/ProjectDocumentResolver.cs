@@ -295,7 +295,7 @@ public sealed class ProjectDocumentResolver
                 Evidence = "Evidence phase: " + entry.Evidence,
                 StudyId = entry.RelatedIds.TryGetValue("study", out List<Guid>? studyIds) && studyIds.Count > 0 ? studyIds[0].ToString() : null,
                 BoqItemIds = hasSelectedBoqRelationship ? entry.RelatedIds["boq"] : [],
-                SupplierQuotationId = selectedQuotationResponse ? entry.RelatedIds["quotation"].FirstOrDefault() : null,
+                SupplierQuotationId = selectedQuotationResponse && entry.RelatedIds.TryGetValue("quotation", out List<Guid>? quotationIds) ? quotationIds.FirstOrDefault() : null,
                 RfqId = entry.RelatedIds.TryGetValue("rfq", out List<Guid>? rfqIds) ? rfqIds.FirstOrDefault() : null,
                 Selected = entry.ExplicitAssociation && (existing.Selected || selectedVendor || (selectedQuotationResponse && supplierLabel)),
             };
