@@ -325,7 +325,7 @@ internal static partial class SourcePreservingBoqLinker
                     endRow = MaximumBoqRow;
                 }
 
-                return sheet + match.Groups["a"].Value + startRow + match.Groups["b"].Value + endRow;
+                return sheet + match.Groups["a"].Value + startRow + ":" + match.Groups["b"].Value + endRow;
             });
         }
         return string.Concat(strings);
