@@ -39,7 +39,7 @@ internal static partial class SourcePreservingBoqLinker
         var relationships = workbookRelationships.Root!.Elements(PackageRelationships + "Relationship")
             .Where(r => (string?)r.Attribute("Type") == WorksheetRelationship)
             .ToDictionary(r => (string?)r.Attribute("Id")!, r => NormalizeWorksheetTarget((string?)r.Attribute("Target")));
-        var sheets = workbookXml.Descendants(Main + "sheet").Select((s, i) => new { Name = (string?)s.Attribute("name")!, Part = relationships[(string?)s.Attribute(OfficeRelationships + "id")!], Index = i }).ToArray();
+        var sheets = workbookXml.Descendants(Main + "sheet").Select((s, i) => new { Name = (string?)s.Attribute("name")!, Part = relationships.GetValueOrDefault((string?)s.Attribute(OfficeRelationships + "id") ?? "") ?? "", Index = i }).Where(s => s.Part.Length > 0).ToArray();
         var sheetDocs = sheets.ToDictionary(s => s.Name, s => Load(archive, s.Part), StringComparer.OrdinalIgnoreCase);
         // Load the table, chart, drawing and comment parts that may reference
         // a worksheet.
