@@ -46,7 +46,7 @@ internal static partial class SourcePreservingBoqLinker
                 // Builds the sheet's relationship part path, for example
                 // "xl/worksheets/sheet1.xml" becomes "xl/worksheets/_rels/sheet1.xml.rels".
                 var rel = Path.GetDirectoryName(sheet.Item2)!.Replace('\\','/') + "/_rels/" + Path.GetFileName(sheet.Item2) + ".rels";
-                if (original.GetEntry(rel) is not null && Load(original,rel).Root!.Elements(PackageRelationships+"Relationship").Where(r=>((string?)r.Attribute("TargetMode"))!="External").Any(r => NormalizeWorksheetTarget(((string?)r.Attribute("Target")) ?? "") == "xl/drawings/drawing" + sheet.Item3 + ".xml"))
+                if (original.GetEntry(rel) is not null && Load(original,rel).Root!.Elements(PackageRelationships+"Relationship").Where(r=>((string?)r.Attribute("TargetMode"))!="External").Any(r => NormalizeWorksheetTarget(((string?)r.Attribute("Target")) ?? "") == "xl/drawings/drawing" + (sheet.Item3 + 1) + ".xml"))
                 {
                     owner = sheet.Item1;
                     break;
