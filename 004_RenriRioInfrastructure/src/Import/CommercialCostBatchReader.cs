@@ -63,7 +63,7 @@ public sealed class CommercialCostBatchReader(CostImportPreviewService previews,
    // Native page layouts have their own cache file. A later deep scan or a rerun with different
    // settings reuses the extracted text without reading the PDF again.
    if(File.Exists(nativeCache)){pages=JsonSerializer.Deserialize<DocumentPageLayout[]>(await File.ReadAllTextAsync(nativeCache,token),Json)!;report=report with{CacheHits=report.CacheHits+1};}
-   else{pages=await new PdfNativeLayoutProvider().ProcessAsync(new DocumentOcrRequest(file.SourceFile,DocumentIngestionPurpose.CommercialPriceBatch,file.Hash,null,350),null,token);await File.WriteAllTextAsync(nativeCache,JsonSerializer.Serialize(pages,Json),token);}
+   else{pages=await new PdfNativeLayoutProvider().ProcessAsync(new DocumentOcrRequest(file.SourceFile,DocumentIngestionPurpose.CommercialPriceBatch,file.Hash,null,350),null,token);string nativeTemp=nativeCache+".writing";await File.WriteAllTextAsync(nativeTemp,JsonSerializer.Serialize(pages,Json),token);token.ThrowIfCancellationRequested();File.Move(nativeTemp,nativeCache,true);}
    times["Native PDF extraction"]=timer.Elapsed.TotalSeconds;
    string sampleText=string.Join('\n',pages.Take(3).Select(p=>p.RawText));timer.Restart();category=CommercialDocumentClassifier.Classify(file.FileName,sampleText,file.Extension);
    // The native text is searched for an Egyptian-pound marker only when the profile has no
