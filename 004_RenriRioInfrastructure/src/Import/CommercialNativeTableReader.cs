@@ -118,7 +118,7 @@ internal static class CommercialNativeTableReader
     // A page-wide note on 14% VAT overrides the row's VAT status; a note saying the price includes
     // VAT then takes precedence.
     if(Regex.IsMatch(page.RawText,@"(?is)Excluding.{0,30}14%|14%.{0,30}VAT")){values["VatStatus"]="Excluded";values["VatPercentage"]="14";}
-    if(page.RawText.Contains("شامل",StringComparison.Ordinal)&&page.RawText.Contains("الضريبة",StringComparison.Ordinal))values["VatStatus"]="Included";
+    if((page.RawText.Contains("شامل",StringComparison.Ordinal)&&page.RawText.Contains("الضريبة",StringComparison.Ordinal))||Regex.IsMatch(page.RawText,@"(?is)Inclu\w*.{0,30}14%.{0,30}VAT"))values["VatStatus"]="Included";
     values["__SourcePage"]=page.PageNumber.ToString(System.Globalization.CultureInfo.InvariantCulture);
     values["__SourceLocation"]=$"Page {page.PageNumber}, price row {i+1}";
     // The row id uses the price word's top edge, so it stays the same across re-reads of the same
