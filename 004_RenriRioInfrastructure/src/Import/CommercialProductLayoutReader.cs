@@ -203,7 +203,7 @@ public static class CommercialProductLayoutReader
    // dimension and use beneath a vertical Description rule.
    if(words.Any(w=>w.Text.Equals("Identification",StringComparison.OrdinalIgnoreCase))&&words.Any(w=>w.Text.Equals("Description",StringComparison.OrdinalIgnoreCase)))
    {
-    var rule=words.Where(w=>w.Text.Equals("Description",StringComparison.OrdinalIgnoreCase)&&w.Bounds.Top<marker.Bounds.Top).OrderBy(w=>w.Bounds.Top).FirstOrDefault();
+    var rule=words.Where(w=>w.Text.Equals("Description",StringComparison.OrdinalIgnoreCase)&&w.Bounds.Top<marker.Bounds.Top).OrderByDescending(w=>w.Bounds.Top).FirstOrDefault();
     if(rule!=null){
      string heading=Read(words.Where(w=>w.Bounds.Top>page.Height*.09&&w.Bounds.Bottom<page.Height*.20));
      string spec=Read(words.Where(w=>w.Bounds.Top>rule.Bounds.Bottom&&w.Bounds.Bottom<marker.Bounds.Top-15&&
