@@ -363,7 +363,7 @@ public sealed class CostImportPreviewService : ICostImportPreviewService
     // when no description header exists.
     private static string BestColumn(IEnumerable<string> aliases, IReadOnlyList<string> columns) =>
         aliases.Select(a => columns.FirstOrDefault(c => KnowledgeMatcher.Normalize(c) == KnowledgeMatcher.Normalize(a))).FirstOrDefault(c => c is not null) ??
-        columns.FirstOrDefault(c => aliases.Any(a => KnowledgeMatcher.Normalize(c).Contains(KnowledgeMatcher.Normalize(a), StringComparison.Ordinal))) ?? string.Empty;
+        columns.FirstOrDefault(c => aliases.Any(a => (" " + KnowledgeMatcher.Normalize(c) + " ").Contains(" " + KnowledgeMatcher.Normalize(a) + " ", StringComparison.Ordinal))) ?? string.Empty;
 
     private static string[] ParseDelimited(string line, char separator)
     {
@@ -403,7 +403,7 @@ public sealed class CostImportPreviewService : ICostImportPreviewService
             {
                 tableIndex++;
                 token.ThrowIfCancellationRequested();
-                var rows = table.Elements(ns + "tr").Select(row => row.Elements(ns + "tc").Select(cell => string.Join(" ", cell.Descendants(ns + "t").Select(t => t.Value))).ToArray()).ToArray();
+                var rows = table.Elements(ns + "tr").Select(row => row.Elements(ns + "tc").Select(cell => string.Join(" ", cell.Descendants(ns + "p").Select(p => string.Concat(p.Descendants(ns + "t").Select(t => t.Value))))).ToArray()).ToArray();
                 if (rows.Length < 2) continue;
                 var header = DetectHeader(rows);
                 if (HeaderScore(rows[header]) < 2) continue;
