@@ -47,10 +47,7 @@ public sealed class PdfNativeLayoutProvider : IDocumentOcrProvider
 
                 // Page text is rebuilt in reading order, top to bottom and then left to right,
                 // using the flipped coordinates.
-                var text = string.Join(' ', words
-                    .OrderBy(word => word.Bounds.Top)
-                    .ThenBy(word => word.Bounds.Left)
-                    .Select(word => word.Text));
+                var text = JoinInReadingOrder(words);
                 // A rule counts as a table line only if it spans more than 18% of the page width.
                 // On a 595-wide page that is over 107.1 units, and it must be under 3 units tall.
                 var minimumWidth = page.Width * 0.18;
@@ -95,5 +92,25 @@ public sealed class PdfNativeLayoutProvider : IDocumentOcrProvider
                 Array.Reverse(characters);
                 return new string(characters);
             });
+    }
+
+    private static string JoinInReadingOrder(IReadOnlyList<DocumentWord> words)
+    {
+        // Words whose vertical centre falls within the first word of a line belong to that line.
+        var lines = new List<List<DocumentWord>>();
+        double lineBottom = 0d;
+        foreach (var word in words.OrderBy(word => word.Bounds.Top + word.Bounds.Height / 2))
+        {
+            var center = word.Bounds.Top + word.Bounds.Height / 2;
+            if (lines.Count == 0 || center > lineBottom)
+            {
+                lines.Add(new List<DocumentWord>());
+                lineBottom = word.Bounds.Top + word.Bounds.Height;
+            }
+            lines[^1].Add(word);
+        }
+        return string.Join(' ', lines
+            .SelectMany(line => line.OrderBy(word => word.Bounds.Left))
+            .Select(word => word.Text));
     }
 }
