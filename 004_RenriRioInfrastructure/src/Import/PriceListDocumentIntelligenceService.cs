@@ -86,9 +86,9 @@ public sealed class PriceListDocumentIntelligenceService : IPriceListDocumentInt
             var assisted=new List<CostImportPreviewRow>();
             var layoutProvider=_ocrProviders.OfType<PaddleOcrProvider>().FirstOrDefault();
             // Assistance only runs on pages with a rendered image. It is tried when a page has no
-            // rows, or when more than half of its rows are not Unreadable. For example, with 5
-            // rows it is tried when 3 or more are readable.
-            foreach(var page in pagesInOrder.Where(p=>File.Exists(p.RenderedPagePath))){var pageRows=extraction.Preview.Rows.Where(row=>row.Values.GetValueOrDefault("__SourcePage","")==page.PageNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)).ToArray();if(pageRows.Length==0||pageRows.Count(row=>row.Values.GetValueOrDefault("__ExtractionStatus","")!=DocumentExtractionConfidence.Unreadable.ToString())>pageRows.Length/2){
+            // rows, or when more than half of its rows are not High. For example, with 5
+            // rows it is tried when 3 or more need review.
+            foreach(var page in pagesInOrder.Where(p=>File.Exists(p.RenderedPagePath))){var pageRows=extraction.Preview.Rows.Where(row=>row.Values.GetValueOrDefault("__SourcePage","")==page.PageNumber.ToString(System.Globalization.CultureInfo.InvariantCulture)).ToArray();if(pageRows.Length==0||pageRows.Count(row=>row.Values.GetValueOrDefault("__ExtractionStatus","")!=DocumentExtractionConfidence.High.ToString())>pageRows.Length/2){
                     IReadOnlyList<CostImportPreviewRow> candidates=Array.Empty<CostImportPreviewRow>();
                     // Paddle layout analysis is tried first. The semantic model only runs when
                     // layout produced nothing or threw an exception.
@@ -100,9 +100,9 @@ public sealed class PriceListDocumentIntelligenceService : IPriceListDocumentInt
                     if(candidates.Count>0&&candidates.Count>=pageRows.Length)assisted.AddRange(candidates);}
             }
             // Every row on a page with assisted output is replaced. NeedsReview is then recounted
-            // as the number of rows that are not Unreadable, in place of the earlier running
+            // as the number of rows that are not High, in place of the earlier running
             // total.
-            if(assisted.Count>0){var replaced=assisted.Select(row=>row.Values["__SourcePage"]).ToHashSet(StringComparer.Ordinal);var remaining=extraction.Preview.Rows.Where(row=>!replaced.Contains(row.Values.GetValueOrDefault("__SourcePage",""))).Concat(assisted).Select((row,index)=>row with{SourceRow=index+1}).ToArray();extraction=extraction with{Preview=extraction.Preview with{Rows=remaining},NeedsReview=remaining.Count(row=>row.Values.GetValueOrDefault("__ExtractionStatus","")!=DocumentExtractionConfidence.Unreadable.ToString())};}
+            if(assisted.Count>0){var replaced=assisted.Select(row=>row.Values["__SourcePage"]).ToHashSet(StringComparer.Ordinal);var remaining=extraction.Preview.Rows.Where(row=>!replaced.Contains(row.Values.GetValueOrDefault("__SourcePage",""))).Concat(assisted).Select((row,index)=>row with{SourceRow=index+1}).ToArray();extraction=extraction with{Preview=extraction.Preview with{Rows=remaining},NeedsReview=remaining.Count(row=>row.Values.GetValueOrDefault("__ExtractionStatus","")!=DocumentExtractionConfidence.High.ToString())};}
         }
         // Even a committable document type cannot be committed with zero accepted rows.
         documentProfile=documentProfile with{CanCommit=documentProfile.CanCommit && extraction.Preview.Rows.Count>0};
