@@ -450,7 +450,10 @@ var description = ValueFor(assigned, cards, rate, "Description");
             // A neighbour counts only when its centre lies within 2.5 times the taller line
             // height.
             if (Math.Abs(nearby.Bounds.CenterY - primaryLine.Bounds.CenterY) > Math.Max(primaryLine.Bounds.Height, nearby.Bounds.Height) * 2.5) continue;
-            anchors.AddRange(FindHeaderCandidates(nearby));
+            var nearbyAnchors = FindHeaderCandidates(nearby);
+            // A neighbour that is a complete header on its own stands alone and lends no columns.
+            if (IsHeader(nearbyAnchors)) continue;
+            anchors.AddRange(nearbyAnchors);
         }
         var selected = anchors
             .GroupBy(candidate => candidate.Field, StringComparer.OrdinalIgnoreCase)
