@@ -16,9 +16,11 @@ public static class PriceListNumericParser
             .Replace('،', ',').Replace('٫', '.').Replace('٬', ',').Trim();
         // Currency codes and Arabic currency abbreviations are stripped; any other letter left
         // means the value is refused.
-        if (Regex.Replace(text, @"(?i)\b(?:EGP|LE|USD|SAR|AED|EUR|GBP)\b|ج\s*[.\s]?م|ر\s*[.\s]?س",
-                string.Empty).Any(char.IsLetter))
+        var stripped = Regex.Replace(text, @"(?i)\b(?:EGP|LE|USD|SAR|AED|EUR|GBP)\b|ج\s*[.\s]?م|ر\s*[.\s]?س",
+                string.Empty).Trim();
+        if (stripped.Any(char.IsLetter))
             return new(null, text, false, true);
+        text = stripped;
         // Letters such as O/I/l/S/B/Z/G next to digits or separators, and separator-OCR
         // confusions such as "12*65" (comma read as *), are ambiguous: never
         // silently salvage them as an imported price.
