@@ -275,9 +275,12 @@ public sealed class SupplierQuotationWorkbookImporter
             ?? throw new InvalidDataException(
                 "RFQ worksheet relationship is missing.");
 
-        // The relationship target is relative to "xl/". A leading slash is trimmed so that
-        // "/worksheets/sheet1.xml" and "worksheets/sheet1.xml" give the same entry.
-        return "xl/" + target.TrimStart('/');
+        // The relationship target is relative to "xl/", unless it starts with a slash, in which
+        // case it is absolute from the package root. So "/xl/worksheets/sheet1.xml" and
+        // "worksheets/sheet1.xml" give the same entry.
+        return target.StartsWith('/')
+            ? target.TrimStart('/')
+            : "xl/" + target;
     }
 
     /// <summary>
