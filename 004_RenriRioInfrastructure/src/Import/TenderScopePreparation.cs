@@ -63,6 +63,7 @@ public sealed class TenderScopePreparation(IBoqSemanticAnalyzer analyzer)
             // Unconfirmed ones are always recomputed or taken from the cache.
             var retained = current.ScopeRecommendations
                 .Where(item => item.ConfirmedByUser && supported.Contains(item.ItemReferenceOrDescription))
+                .DistinctBy(item => item.ItemReferenceOrDescription, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(item => item.ItemReferenceOrDescription, StringComparer.OrdinalIgnoreCase);
 
             var pending = entries.Where(entry =>
