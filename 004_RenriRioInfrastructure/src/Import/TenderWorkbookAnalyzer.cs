@@ -156,10 +156,10 @@ public sealed class TenderWorkbookAnalyzer : ITenderWorkbookAnalyzer
             if (description == 0 || unit == 0 || rates.Length == 0) continue;
             int quantity = FindColumn(row, QuantityAliases);
             int amount = FindColumn(row, AmountAliases);
-            // The rate column chosen is the one nearest the unit column. Weight only breaks
-            // distance ties, so a generic "rate" right beside unit beats "final unit rate" further
-            // away.
-            var bestRate = rates.OrderBy(candidate => Math.Abs(candidate.Column - unit)).ThenByDescending(candidate => candidate.Weight).First();
+            // The rate column chosen is the one with the highest weight. Distance to the unit
+            // column only breaks weight ties, so "final unit rate" further away beats a generic
+            // "rate" right beside unit.
+            var bestRate = rates.OrderByDescending(candidate => candidate.Weight).ThenBy(candidate => Math.Abs(candidate.Column - unit)).First();
             bool nearby = Math.Abs(bestRate.Column - unit) <= 3 && Math.Abs(unit - description) <= 4;
             bool explicitRate = bestRate.Weight >= 4;
             // A header scores 35, plus 20 when close or 5 when not, plus 25 for an explicit rate
