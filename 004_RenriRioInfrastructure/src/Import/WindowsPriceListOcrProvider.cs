@@ -193,10 +193,15 @@ var maximum=Math.Max(1,OcrEngine.MaxImageDimension);
 var options=new Windows.Data.Pdf.PdfPageRenderOptions{DestinationWidth=(uint)Math.Min(maximum,Math.Round(page.Size.Width*scale)),DestinationHeight=(uint)Math.Min(maximum,Math.Round(page.Size.Height*scale))};
 var folder=await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(imagePath)!);
 var file=await folder.CreateFileAsync(Path.GetFileName(imagePath),CreationCollisionOption.ReplaceExisting);
-// Cancellation is checked only after the file is created. A file left behind would be treated as a
-// cached page on the next run.
-using var stream=await file.OpenAsync(FileAccessMode.ReadWrite);token.ThrowIfCancellationRequested();
-await page.RenderToStreamAsync(stream,options);await stream.FlushAsync();return file;
+// Cancellation is checked only after the file is created. A file left by a failed render is deleted
+// so it is not treated as a cached page on the next run.
+try{
+using(var stream=await file.OpenAsync(FileAccessMode.ReadWrite)){token.ThrowIfCancellationRequested();
+await page.RenderToStreamAsync(stream,options);await stream.FlushAsync();}
+return file;
+}catch{
+await file.DeleteAsync();throw;
+}
 }private sealed record OcrCandidate(string Language,IReadOnlyList<DocumentWord> Words,string Text,int Score,bool IsRegion);
 private sealed record PositionedWord(DocumentWord Word,int Quality);
 }
