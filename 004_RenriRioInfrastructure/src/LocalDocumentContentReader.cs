@@ -293,7 +293,8 @@ public sealed class LocalDocumentContentReader(string cacheRoot, IDocumentOcrPro
         static bool PurposeKnown(string text)=>ConstructionDocumentCatalog.Classify(new(string.Empty,string.Empty,string.Empty,string.Join('\n',text.Split('\n').Take(3)),[],[],text,string.Empty,string.Empty,false)).Confidence>=.85m;
     }
     /// <summary>
-    /// Streams the part and keeps up to count non-empty elements with the given name. It stops
+    /// Streams the part and keeps up to count non-empty elements with the given name; empty
+    /// shared-string items (si) are kept too, so cell indexes stay aligned. It stops
     /// early once about 1 MiB of element text has been kept. DTDs are prohibited and no external
     /// resolver is used.
     /// </summary>
@@ -302,11 +303,11 @@ public sealed class LocalDocumentContentReader(string cacheRoot, IDocumentOcrPro
         if(entry is null)return null; using var input=entry.Open();
         var settings=new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=32L*1024*1024};
         using var reader=XmlReader.Create(input,settings);var sample=new XElement("sample");int kept=0;
-        while(count>0&&reader.ReadToFollowing(element)){var node=(XElement)XNode.ReadFrom(reader);int len=node.Value.Length;if(len==0)continue;
+        while(count>0&&reader.ReadToFollowing(element)){var node=(XElement)XNode.ReadFrom(reader);int len=node.Value.Length;if(len==0){if(element=="si")sample.Add(node);continue;}
             sample.Add(node);count--;kept+=len;if(kept>1_048_576)break;
             // XNode.ReadFrom leaves the reader on the next node, so adjacent sibling elements are
             // taken here without another ReadToFollowing.
-            while(count>0 && reader.NodeType==XmlNodeType.Element && reader.LocalName==element){var more=(XElement)XNode.ReadFrom(reader);if(more.Value.Length==0)continue;sample.Add(more);count--;kept+=more.Value.Length;if(kept>1_048_576)return new XDocument(sample);}}
+            while(count>0 && reader.NodeType==XmlNodeType.Element && reader.LocalName==element){var more=(XElement)XNode.ReadFrom(reader);if(more.Value.Length==0){if(element=="si")sample.Add(more);continue;}sample.Add(more);count--;kept+=more.Value.Length;if(kept>1_048_576)return new XDocument(sample);}}
         return new XDocument(sample);
     }
     static XDocument? ReadXml(ZipArchiveEntry? entry)
