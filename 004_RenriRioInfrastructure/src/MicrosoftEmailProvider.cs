@@ -141,7 +141,7 @@ public sealed class MicrosoftEmailProvider:IEmailProvider,IDisposable,IMicrosoft
   var uri=cursor ?? $"https://graph.microsoft.com/v1.0/me/mailFolders/{folder}/messages/delta?$select=id,internetMessageId,conversationId,from,toRecipients,subject,bodyPreview,webLink,receivedDateTime,internetMessageHeaders&$top=50";
   // The date filter applies only to the first request. For example, since 2:05:09 pm UTC on 3
   // March 2024 becomes "receivedDateTime ge 2024-03-03T14:05:09Z" before escaping.
-  if(cursor==null && since.HasValue) uri += "&$filter=" + Uri.EscapeDataString($"receivedDateTime ge {since.Value.UtcDateTime:yyyy-MM-ddTHH:mm:ssZ}");
+  if(cursor==null && since.HasValue) uri += "&$filter=" + Uri.EscapeDataString("receivedDateTime ge " + since.Value.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ",System.Globalization.CultureInfo.InvariantCulture));
   // The cursor is stored data, so before the bearer token is attached it must be an HTTPS URL on
   // graph.microsoft.com, port 443, with no user info and a /v1.0/me/ path.
   if(!Uri.TryCreate(uri,UriKind.Absolute,out var endpoint) || endpoint.Scheme!=Uri.UriSchemeHttps || endpoint.Host!="graph.microsoft.com" || endpoint.Port!=443 || endpoint.UserInfo.Length>0 || !endpoint.AbsolutePath.StartsWith("/v1.0/me/",StringComparison.Ordinal)) throw new InvalidDataException("Invalid mailbox synchronization cursor.");
