@@ -129,9 +129,9 @@ public sealed class PackageJobService
     {
         Report(job,"Quick metadata review","Reading file names, sizes and dates only",0,true);
         var manifest=PackageManifest.Capture(job.Source,token);
-        // A changed manifest id, or an explicit rescan request, invalidates the earlier deep
-        // review, so ScanAsync cannot take its cached shortcut on stale content.
-        if(job.ManifestId!=manifest.Id||job.ForceRescan)job.DeepReviewCompleted=false;
+        // Quick review replaces the rows and counts, so it invalidates the earlier deep
+        // review and ScanAsync cannot take its cached shortcut on stale results.
+        job.DeepReviewCompleted=false;
         job.ManifestPath=Path.Combine(BridgePaths.JobFolder(job.Id),$"manifest-{manifest.Id}.json");job.ManifestId=manifest.Id;
         // Manifest files are keyed by id and never rewritten, so an existing file for the same id
         // is kept as it is.
