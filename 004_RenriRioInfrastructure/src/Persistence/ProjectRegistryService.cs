@@ -68,6 +68,8 @@ public sealed class ProjectRegistryService : IProjectRegistryService
                      project.Fingerprint.Equals(candidate.Fingerprint, StringComparison.OrdinalIgnoreCase)));
                 if (existing is not null)
                 {
+                    existing.RootPath = normalized;
+                    existing.ParentRootPath = NormalizePath(candidate.ParentRootPath);
                     ApplyMetadata(existing, candidate);
                     // Existing matches are returned as well, so the result lists every candidate's
                     // project, not only new ones.
@@ -222,7 +224,13 @@ public sealed class ProjectRegistryService : IProjectRegistryService
                 .ToList();
             return registry;
         }
-        catch (JsonException) { return new ProjectRegistryDocument(); }
+        catch (JsonException)
+        {
+            // The unreadable file is copied aside first, so the save after this empty document
+            // does not wipe the registered projects, roots and settings for good.
+            File.Copy(RegistryPath, RegistryPath + ".corrupt", true);
+            return new ProjectRegistryDocument();
+        }
     }
 
     private async Task SaveUnsafeAsync(ProjectRegistryDocument registry, CancellationToken token)
@@ -262,13 +270,17 @@ public sealed class ProjectRegistryService : IProjectRegistryService
     }
 
     /// <summary>
-    /// Trailing separators are trimmed, so "C:\Jobs\A\" and "C:\Jobs\A" compare equal; relative
+    /// Trailing separators are trimmed except on a root, so "C:\Jobs\A\" and "C:\Jobs\A" compare equal; relative
     /// paths resolve against the current directory.
     /// </summary>
-    internal static string NormalizePath(string path) =>
-        Path.GetFullPath(path.Trim()).TrimEnd(
+    internal static string NormalizePath(string path)
+    {
+        var full = Path.GetFullPath(path.Trim());
+        if (full.Length <= (Path.GetPathRoot(full)?.Length ?? 0)) return full;
+        return full.TrimEnd(
             Path.DirectorySeparatorChar,
             Path.AltDirectorySeparatorChar);
+    }
 
     private static string NormalizeExistingDirectory(string path)
     {
