@@ -23,7 +23,7 @@ public static class SupplierEvidencePipeline
         var keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // A JSON null yields no entries. Malformed JSON throws instead of being listed as
         // rejected.
-        foreach (var entry in JsonSerializer.Deserialize<Entry[]>(json) ?? [])
+        foreach (var entry in (JsonSerializer.Deserialize<Entry[]>(json) ?? []).Select(e => e with { Website = e.Website ?? "", Email = e.Email ?? "", WhatsApp = e.WhatsApp ?? "" }))
         {
             var country = ProcurementMarkets.Normalize(entry.Country);
             // A record passes only if its market is supported, it has a name, both sources are
