@@ -23,13 +23,13 @@ public sealed class FxMarketService:IDisposable{
  /// queueing. Location is looked up only in Auto mode, at most every six hours (or on reconnect),
  /// and never retried within five minutes of the last attempt.
  /// </summary>
- public async Task RefreshAsync(bool online=true,bool reconnect=false,CancellationToken token=default){await InitializeAsync(token);if(!await _gate.WaitAsync(0,token))return;try{if(!online){await exchange.Rates.LoadCachedAsync(token);exchange.Rates.MarkOffline();Publish("offline");return;}await exchange.Rates.RefreshAsync(token);if(_manual is null&&(reconnect||Now-_countryChecked>=TimeSpan.FromHours(6))&&Now-_countryAttempt>=TimeSpan.FromMinutes(5)){_countryAttempt=Now;Publish(State.Status,true);try{using var timeout=CancellationTokenSource.CreateLinkedTokenSource(token);timeout.CancelAfter(TimeSpan.FromSeconds(8));var j=await http.GetFromJsonAsync<JsonElement>("https://api.country.is/",timeout.Token);var c=j.GetProperty("country").GetString()?.ToUpperInvariant();_country=ValidCountry(c)?c:null;_countryChecked=Now;_locationStale=false;await SaveAsync(token);}catch(Exception e)when(IsFetchFailure(e,token)){_locationStale=true;}}
+ public async Task RefreshAsync(bool online=true,bool reconnect=false,CancellationToken token=default){await InitializeAsync(token);if(!await _gate.WaitAsync(0,token))return;try{if(!online){await exchange.Rates.LoadCachedAsync(token);exchange.Rates.MarkOffline();Publish("offline");return;}await exchange.Rates.RefreshAsync(token);if(_manual is null&&(reconnect||Now-_countryChecked>=TimeSpan.FromHours(6))&&Now-_countryAttempt>=TimeSpan.FromMinutes(5)){_countryAttempt=Now;Publish(State.HistoryStatus,true);try{using var timeout=CancellationTokenSource.CreateLinkedTokenSource(token);timeout.CancelAfter(TimeSpan.FromSeconds(8));var j=await http.GetFromJsonAsync<JsonElement>("https://api.country.is/",timeout.Token);var c=j.GetProperty("country").GetString()?.ToUpperInvariant();_country=ValidCountry(c)?c:null;_countryChecked=Now;_locationStale=false;await SaveAsync(token);}catch(Exception e)when(IsFetchFailure(e,token)){_locationStale=true;}}
    var quote=Quote;if(quote is null){Publish("unavailable");return;}
    _histories.TryGetValue(quote,out var h);var due=h is null||Now-h.RetrievedUtc>=TimeSpan.FromHours(6);
    var due2=!_rateAttempts.TryGetValue(quote,out var last)||Now-last>=TimeSpan.FromMinutes(5);
    // Inside the six-hour freshness window or the five-minute retry pause, no request is made; an
    // offline label is downgraded to cached because local history is still shown.
-   if(!due||!due2){Publish(State.Status=="offline"?"cached":State.Status);return;}
+   if(!due||!due2){Publish(State.HistoryStatus=="offline"?"cached":State.HistoryStatus);return;}
    _rateAttempts[quote]=Now;Publish("cached",true);
    // After storing the new history, only the ten most recently retrieved quotes are kept. A last
    // day more than four days old is reported as delayed, e.g. data ending on the 1st read on the
