@@ -272,7 +272,7 @@ public sealed class OpenXmlWorkbookProbeService : IWorkbookDataService, IWorkboo
                 token.ThrowIfCancellationRequested();
                 if (reader.NodeType != XmlNodeType.Element || reader.LocalName != "si" || reader.NamespaceURI != Main.NamespaceName) continue;
                 using var subtree = reader.ReadSubtree();
-                table.Add(string.Concat(XElement.Load(subtree).Descendants(Main + "t").Select(text => text.Value)));
+                table.Add(string.Concat(XElement.Load(subtree).Descendants(Main + "t").Where(text => text.Parent?.Name != Main + "rPh").Select(text => text.Value)));
             }
             return table;
         }
@@ -333,7 +333,7 @@ public sealed class OpenXmlWorkbookProbeService : IWorkbookDataService, IWorkboo
     private static string ReadCell(XElement cell, IReadOnlyList<string> shared)
     {
         var type = (string?)cell.Attribute("t");
-        if (type == "inlineStr") return string.Concat(cell.Descendants(Main + "t").Select(node => node.Value));
+        if (type == "inlineStr") return string.Concat(cell.Descendants(Main + "t").Where(node => node.Parent?.Name != Main + "rPh").Select(node => node.Value));
         var value = cell.Element(Main + "v")?.Value ?? "";
         // A shared string index that cannot be parsed or is out of range falls back to the raw
         // index text.
