@@ -140,7 +140,10 @@ public static class BreakdownSpreadsheet
                         if (b.Property == nameof(BoqItem.EditableFinalUnitRate) && !source.HasEnteredRate &&
                             !formulas.ContainsKey(b) && !literals.ContainsKey(b))
                             throw new ArgumentException("A formula source rate is now engine-calculated. Review the reference.");
-                        return Eval(b);
+                        // A margin read by a margin formula is given back as a percentage, since the
+                        // formula result is scaled to a fraction again below.
+                        var sourceValue = Eval(b);
+                        return b.Property == key.Property ? sourceValue / Scale(b.Property) : sourceValue;
                     }
                     var evaluated = QsFormula.Compile(formula.Expression.TrimStart('=').ToUpperInvariant().Replace(';', ','))
                         .Evaluate(Source) * formula.InputScale;
