@@ -56,6 +56,7 @@ public sealed class DynamicProjectAnalysisService
             .ToDictionary(g=>g.Key,g=>g.Last());
         string profileFingerprint=QsProjectAnalysisService.ProfileFingerprint(snapshot);
         var analyses=new Dictionary<string,DynamicGeneratedAnalysis>(StringComparer.Ordinal);
+        var reusedSourceIds=new HashSet<Guid>();
         var generated=new List<DynamicGeneratedItem>(items.Length);
         var readinessByAnalysis=new Dictionary<string,List<EngineeringReadinessAssessment>>(StringComparer.Ordinal);
         var audit=new List<string>(rateSnapshot.Audit);var compiledCache=new Dictionary<string,(DynamicCompiledTemplate Compiled,DynamicRateResult Rates)>(StringComparer.Ordinal);
@@ -114,6 +115,7 @@ public sealed class DynamicProjectAnalysisService
             IReadOnlyList<string> missing=rate.Missing;
             ProjectAnalysisOverride defaultsForItem=inputsForItem;
             ProjectAnalysisInstance? sourceAnalysis=null;
+            bool keepsSavedInputs=false;
             if(live.TryGetValue(item.Id,out ProjectAnalysisInstance? previousLive))
             {
                 // Precedence for a saved analysis is: frozen template snapshot with engineer
@@ -124,7 +126,7 @@ public sealed class DynamicProjectAnalysisService
                 if(previousLive.TemplateSnapshot is AnalysisTemplateVersion sourceTemplate && previousLive.SavedSourceContext==sourceHash &&
                    previousLive.Overrides.Engineer.Length>0 && previousLive.Currency==snapshot.PricingCurrency)
                 {
-                    selectedTemplate=sourceTemplate;sourceAnalysis=previousLive;inputsForItem=previousLive.Overrides;
+                    selectedTemplate=sourceTemplate;sourceAnalysis=previousLive;inputsForItem=previousLive.Overrides;keepsSavedInputs=true;
                     defaultsForItem=previousLive.ProjectDefaults;
                     applied=Array.Empty<DynamicRateApplication>();
                     missing=Array.Empty<string>();
@@ -186,7 +188,7 @@ public sealed class DynamicProjectAnalysisService
                         resolution=resolution with{PricingContext=PricingContextApplication.BindSourceTemplate(
                             resolution.PricingContext,previousTemplate,savedMatch.ApprovedBy)};
                         sourceAnalysis=previousLive;
-                        selectedTemplate=previousTemplate;inputsForItem=previousLive.Overrides;
+                        selectedTemplate=previousTemplate;inputsForItem=previousLive.Overrides;keepsSavedInputs=true;
                         defaultsForItem=previousLive.ProjectDefaults;
                         applied=Array.Empty<DynamicRateApplication>();
                         // Legacy components with no saved rate are reported as missing, never
@@ -215,9 +217,9 @@ public sealed class DynamicProjectAnalysisService
                 }
                 inputsForItem=inputsForItem with{Drivers=drivers};
             }
-            // Manual inputs go on top only when no frozen template snapshot is reused. An
-            // engineer-approved snapshot keeps its saved inputs.
-            if(sourceAnalysis?.TemplateSnapshot is null && resolution.PricingContext is not null)
+            // Manual inputs go on top only when no frozen template snapshot or legacy template is
+            // reused. An engineer-approved snapshot keeps its saved inputs.
+            if(!keepsSavedInputs && resolution.PricingContext is not null)
                 inputsForItem=PricingContextApplication.ApplyManualInputs(resolution.PricingContext,current,inputsForItem);
             PricingContextApplication.ValidateComponents(resolution.PricingContext,selectedTemplate);
             // The key covers the project, input fingerprint, template identity and version,
@@ -242,7 +244,7 @@ public sealed class DynamicProjectAnalysisService
                     ProjectDefaults=defaultsForItem,Overrides=inputsForItem};
                 // A reused analysis keeps its stored identity and fields but is rebound to this
                 // item alone, so source ids from earlier builds do not carry over.
-                if(sourceAnalysis is not null)
+                if(sourceAnalysis is not null && reusedSourceIds.Add(sourceAnalysis.Id))
                     instance=sourceAnalysis with{SourceBoqIds=[item.Id],Language=output,Overrides=inputsForItem};
                 AnalysisCalculation result=QsAnalysisCalculator.Calculate(selectedTemplate,inputsForItem,cancellationToken);
                 analysis=new(instance with{TemplateSnapshot=selectedTemplate,SavedSourceContext=sourceHash,
