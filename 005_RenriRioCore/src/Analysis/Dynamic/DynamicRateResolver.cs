@@ -9,7 +9,7 @@ public sealed class DynamicRateResolver
         // Evidence that resolves to the composed family or is not priced is dropped. Each bucket
         // lists the newest first, with ties broken by Id, so FirstOrDefault in Resolve takes the
         // latest compatible rate.
-        index=snapshot.Evidence.Where(e=>e.Verified&&e.ExcludesVat&&e.Rate>=0&&e.Country.Length>0&&e.Currency.Length>0).Select(e=>new Entry(e,engine.Resolve(new BoqItem{Description=e.Description,Discipline=e.Discipline,Unit=e.Unit,Quantity=1},new QsProjectProfile{Country=e.Country}))).Where(e=>e.Resolved.IsPriced&&e.Resolved.Family.Family!="Composed").GroupBy(e=>(e.Resolved.Family.Id,e.Evidence.Discipline,e.Evidence.Country,e.Evidence.Currency.ToUpperInvariant(),DynamicLanguageNormalizer.Unit(e.Evidence.Unit))).ToDictionary(g=>g.Key,g=>g.OrderByDescending(e=>e.Evidence.Date).ThenBy(e=>e.Evidence.Id,StringComparer.Ordinal).ToArray());
+        index=snapshot.Evidence.Where(e=>e.Verified&&e.ExcludesVat&&e.Rate>=0&&!string.IsNullOrEmpty(e.Country)&&!string.IsNullOrEmpty(e.Currency)).Select(e=>new Entry(e,engine.Resolve(new BoqItem{Description=e.Description,Discipline=e.Discipline,Unit=e.Unit,Quantity=1},new QsProjectProfile{Country=e.Country}))).Where(e=>e.Resolved.IsPriced&&e.Resolved.Family.Family!="Composed").GroupBy(e=>(e.Resolved.Family.Id,e.Evidence.Discipline,e.Evidence.Country,e.Evidence.Currency.ToUpperInvariant(),DynamicLanguageNormalizer.Unit(e.Evidence.Unit))).ToDictionary(g=>g.Key,g=>g.OrderByDescending(e=>e.Evidence.Date).ThenBy(e=>e.Evidence.Id,StringComparer.Ordinal).ToArray());
     }
     public DynamicRateResult Resolve(DynamicResolvedItem item,DynamicCompiledTemplate compiled,QsProjectProfile profile,string currency,ProjectAnalysisOverride defaults)
     {
