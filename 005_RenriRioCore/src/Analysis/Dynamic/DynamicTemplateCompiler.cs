@@ -68,7 +68,7 @@ public sealed class DynamicTemplateCompiler
         var interfaces = item.Primitives.Except(included, StringComparer.Ordinal).ToArray();
         // The cache key covers everything CompileCore reads from the item apart from the
         // electrical profile lookup, so equal keys share one compiled template across items.
-        var key = JsonSerializer.Serialize(new { item.Family.Id, item.Family.Version, item.Identity.Unit, included, interfaces, item.Identity.Parameters, suppressLegacyTesting = SuppressTesting(item) });
+        var key = JsonSerializer.Serialize(new { item.Family.Id, item.Family.Version, item.Family.Name, item.Family.Division, item.Family.Family, item.Identity.Unit, item.Identity.Discipline, item.Identity.Scope.Installation, included, interfaces, item.Identity.Parameters, suppressLegacyTesting = SuppressTesting(item) });
         return cache.GetOrAdd(key, _ => CompileCore(item, included, interfaces));
     }
     /// <summary>
