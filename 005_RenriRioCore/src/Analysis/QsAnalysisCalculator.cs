@@ -34,6 +34,7 @@ public static class QsAnalysisCalculator
             // With no rate override, the rate falls back to the template constant, or zero when
             // absent.
             cells[component.RateCell] = inputs.Rates.GetValueOrDefault(component.Id, template.Constants.GetValueOrDefault(component.RateCell));
+            if (inputs.Rates.ContainsKey(component.Id)) formulas.Remove(component.RateCell);
             if (cells[component.RateCell] < 0) throw new InvalidDataException("Component unit rates cannot be negative.");
             if (inputs.Quantities.TryGetValue(component.Id, out var quantity))
             {
