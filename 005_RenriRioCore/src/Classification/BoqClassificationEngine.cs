@@ -112,11 +112,11 @@ public sealed class BoqClassificationEngine
         if (boqSheets.Count == 0)
         {
             evidence.Add(new("NO_BOQ_SHEET", "No visible sheet reached the BOQ evidence threshold.", 0));
-            // When no sheet qualifies, a fully inspected workbook that is named for another
-            // purpose or dominated by other-trade terms goes to review rather than NotBoq. &&
+            // When no sheet qualifies, only a fully inspected workbook that is named for another
+            // purpose or dominated by other-trade terms is NotBoq; anything else goes to review. &&
             // binds tighter than ||, so the fileOther comparisons group together.
             var onlyNonMep = probe.IsCompleteInspection && (nonBoqPurposeName || fileOther > fileMechanical && fileOther > fileElectrical);
-            return Result(decidedDiscipline, onlyNonMep ? CandidateDecision.NeedsReview : CandidateDecision.NotBoq, mechanical, electrical, fileOther, bestBoqScore, [], evidence, visualTheme);
+            return Result(decidedDiscipline, onlyNonMep ? CandidateDecision.NotBoq : CandidateDecision.NeedsReview, mechanical, electrical, fileOther, bestBoqScore, [], evidence, visualTheme);
         }
 
         // A purpose-style name only excludes the file when every sheet was seen and no accepted
