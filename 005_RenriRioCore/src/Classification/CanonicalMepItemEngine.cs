@@ -367,6 +367,9 @@ public static partial class CanonicalMepItemEngine
         if (Has(text, "fire fighting", "sprinkler", "hydrant", "fire suppression"))
             return "FIRE_FIGHTING";
 
+        if (Has(text, "chilled water"))
+            return "HVAC";
+
         if (Has(text, "drain", "sewage", "soil", "waste", "plumbing", "water", "sanitary"))
             return "PLUMBING";
 
