@@ -267,8 +267,8 @@ public static partial class CommercialPriceIntelligenceEngine
         // An excluded qualifier only counts when Arabic VAT wording is present. It also suppresses
         // the Arabic "included" reading below.
         var hasExcludedQualifier = vatWithAmount && Has(text, "غير شامل", "لا تشمل", "بدون ضريبه");
-        var included = Has(text, "vat included", "including vat", "inclusive of vat", "شامل ضريبه", "شامله ضريبه", "الاسعار شامله الضريبه") || (vatWithAmount && Has(text, "شامل", "شامله") && !hasExcludedQualifier);
-        var excluded = Has(text, "vat excluded", "excluding vat", "exclusive of vat", "غير شامل ضريبه", "لا تشمل ضريبه", "الاسعار غير شامله الضريبه") || hasExcludedQualifier;
+        var included = Has(text, "vat included", "including vat", "inclusive of vat", "الاسعار شامله الضريبه") || (Has(text, "شامل ضريبه", "شامله ضريبه") && !Has(text, "غير شامل ضريبه", "غير شامله ضريبه")) || (vatWithAmount && Has(text, "شامل", "شامله") && !hasExcludedQualifier);
+        var excluded = Has(text, "vat excluded", "excluding vat", "exclusive of vat", "غير شامل ضريبه", "غير شامله ضريبه", "لا تشمل ضريبه", "الاسعار غير شامله الضريبه") || hasExcludedQualifier;
         // The rate is read from the raw value after compatibility normalisation and digit
         // conversion, not from the Normalize output.
         var normalizedValue = TextNormalizer.WesternizeDigits(value.Normalize(NormalizationForm.FormKC)).ToLowerInvariant();
@@ -414,7 +414,7 @@ public static partial class CommercialPriceIntelligenceEngine
     /// rate followed by VAT after up to 10 non-letter, non-digit characters. Both alternatives use
     /// the same group name, rate.
     /// </summary>
-    [GeneratedRegex(@"(?:(?:vat|ضريبه(?: القيمه المضافه)?)[^0-9]{0,30}(?<rate>\d+(?:\.\d+)?)\s*%|(?<rate>\d+(?:\.\d+)?)\s*%[^\p{L}\d]{0,10}(?:vat|ضريبه))", RegexOptions.IgnoreCase | RegexOptions.NonBacktracking, 200)]
+    [GeneratedRegex(@"(?:(?:vat|ضريب[هة](?: القيم[هة] المضاف[هة])?)[^0-9]{0,30}(?<rate>\d+(?:\.\d+)?)\s*%|(?<rate>\d+(?:\.\d+)?)\s*%[^\p{L}\d]{0,10}(?:vat|ضريب[هة]))", RegexOptions.IgnoreCase | RegexOptions.NonBacktracking, 200)]
     private static partial Regex VatRateRegex();
     [GeneratedRegex(@"(?<a>\d+(?:\.\d+)?)\s*(?<ua>mm|inch|"")?\s*[x×/]\s*(?<b>\d+(?:\.\d+)?)\s*(?<ub>mm|inch|"")?(?:\s*[x×/]\s*(?<c>\d+(?:\.\d+)?)\s*(?<uc>mm|inch|"")?)?", RegexOptions.IgnoreCase, 200)]
     private static partial Regex MultiSizeRegex();
