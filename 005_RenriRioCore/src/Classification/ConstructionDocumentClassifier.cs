@@ -16,7 +16,7 @@ public static class ConstructionDocumentClassifier
         // Acronyms written with dots become one word before punctuation is turned into spaces. For
         // example, "R.F.I." becomes "rfi " and "q. a. q. c." becomes "qaqc ". At least two
         // letter-and-dot pairs are needed, so a single "e." is left alone.
-        text = Regex.Replace(text, @"\b(?:[a-zA-Z]\s*\.\s*){2,}[a-zA-Z]?\.?", match => Regex.Replace(match.Value, @"[\s.]", "") + " ");
+        text = Regex.Replace(text, @"\b(?:[a-zA-Z]\s*\.\s*){2,}(?:(?<=\.)[a-zA-Z]\b)?\.?", match => Regex.Replace(match.Value, @"[\s.]", "") + " ");
         var sb = new System.Text.StringBuilder(text.Length);
         // FormKC folds compatibility forms such as full-width Latin letters and Arabic
         // presentation forms to their base letters, so the letter checks below see ordinary
