@@ -66,8 +66,8 @@ public static class CostTechnicalNormalizer
         text=Regex.Replace(text,"(?:بوصة|بوصه|inches)","in").Replace("\"", " in ",StringComparison.Ordinal).Trim();
         // Fractions are tested first; otherwise "1/2 in" would match the plain inch pattern as "2
         // in".
-        Match fraction=Regex.Match(text,@"(?<!\d)(\d+\s*/\s*\d+)\s*(?:inch|in)\b");
-        if(fraction.Success) return fraction.Groups[1].Value.Replace(" ","",StringComparison.Ordinal)+" in";
+        Match fraction=Regex.Match(text,@"(?<!\d)(?:(\d+)(?:\s+|\s*-\s*))?(\d+\s*/\s*\d+)\s*(?:inch|in)\b");
+        if(fraction.Success) return (fraction.Groups[1].Success?fraction.Groups[1].Value+" ":"")+fraction.Groups[2].Value.Replace(" ","",StringComparison.Ordinal)+" in";
         // Millimetres win over DN and inches when a text has several sizes, so "DN150 160mm" gives
         // "160 mm".
         Match mm=Regex.Match(text,@"(?<!\d)(\d+(?:\.\d+)?)\s*mm\b",RegexOptions.IgnoreCase);
