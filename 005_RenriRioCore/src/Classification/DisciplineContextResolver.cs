@@ -106,12 +106,13 @@ public static class DisciplineContextResolver
     }
 
     /// <summary>
-    /// Maps the CSI majors that decide a trade: 5–6 architectural, 14 conveying, 21–23 mechanical,
+    /// Maps the CSI majors that decide a trade: 5 structural, 6 architectural, 14 conveying, 21–23 mechanical,
     /// 26–28 electrical. Every other major gives Unknown.
     /// </summary>
     private static Core.Domain.MepDiscipline ResolveCsiMajor(int? major) => major switch
     {
-        5 or 6 => Core.Domain.MepDiscipline.Architectural,
+        5 => Core.Domain.MepDiscipline.Structural,
+        6 => Core.Domain.MepDiscipline.Architectural,
         14 => Core.Domain.MepDiscipline.Other,
         21 or 22 or 23 => Core.Domain.MepDiscipline.Mechanical,
         26 or 27 or 28 => Core.Domain.MepDiscipline.Electrical,
