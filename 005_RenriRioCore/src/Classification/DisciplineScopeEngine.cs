@@ -52,7 +52,7 @@ public static class DisciplineScopeEngine
         // A subject found only after that separator is discarded. For example, in "isolator for
         // fan coil unit" the fan coil unit must not become the primary subject.
         if (primary.Index > relatedStart)
-            primary = default;
+            primary = FindSubject(head[..relatedStart]);
         if (primary.Rule is null)
             return new(MepDiscipline.Unknown, "", head, [], "", false, false);
         // This is checked again against the chosen primary, which can differ from the first half's
