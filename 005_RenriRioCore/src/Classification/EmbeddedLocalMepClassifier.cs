@@ -39,10 +39,11 @@ public sealed class EmbeddedLocalMepClassifier
             return new LocalMepPrediction(MepDiscipline.Unknown, 0.5, 0.5, 0, ModelVersion);
         }
 
-        // Scores are capped at 12 before exponentiation, so a heavily matched item cannot overflow
+        // Scores are shifted down by the larger score before exponentiation, so a heavily matched item cannot overflow
         // to infinity and make the division yield NaN.
-        var zm = Math.Exp(Math.Min(12, mechanical));
-        var ze = Math.Exp(Math.Min(12, electrical));
+        var max = Math.Max(mechanical, electrical);
+        var zm = Math.Exp(mechanical - max);
+        var ze = Math.Exp(electrical - max);
         var sum = zm + ze;
         // Two-class softmax. For example, scores of 2 and 0 give probabilities of about 0.88 and
         // 0.12.
