@@ -68,8 +68,8 @@ public static class EngineeringSequencingEngine
         else if (Has(text, "mdb", "smdb", "db", "distribution board", "panel"))
         {
             // Board rank puts main boards before sub-main boards and both before other boards.
-            values.Add(Has(text, "mdb", "main distribution board") ? "0"
-                : Has(text, "smdb", "sub main distribution board") ? "1" : "2");
+            values.Add(Has(text, "smdb", "sub main distribution board") ? "1"
+                : Has(text, "mdb", "main distribution board") ? "0" : "2");
             values.Add(Natural(item.Description));
         }
         else if (Has(family, "pump"))
