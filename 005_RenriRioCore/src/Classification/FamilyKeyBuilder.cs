@@ -58,13 +58,13 @@ public static partial class FamilyKeyBuilder
     private static string ExtractSize(string value)
     {
         if(string.IsNullOrWhiteSpace(value))return string.Empty;
-        var source=TextNormalizer.WesternizeDigits(value.Normalize(NormalizationForm.FormKC)).ToLowerInvariant().Replace('″','"');
+        var source=TextNormalizer.WesternizeDigits(value.Normalize(NormalizationForm.FormKC)).ToLowerInvariant().Replace('″','"').Replace('\u2044','/');
         // A unit-suffixed size is preferred; DN is only tried when none is found.
         var match=SizeRegex().Match(source);if(!match.Success)match=DnRegex().Match(source);
         if(!match.Success)return string.Empty;
-        var number=match.Groups["value"].Value.Replace(" ",string.Empty,StringComparison.Ordinal);
-        // Fractions are kept as written, while decimals are trimmed, so "20.0mm" gives "20MM" and
-        // "1 / 2 inch" gives "1/2IN".
+        var number=Regex.Replace(Regex.Replace(match.Groups["value"].Value,@"\s*/\s*","/"),@"\s+","-");
+        // Fractions are kept as written, with a mixed number's whole part joined by a hyphen, while
+        // decimals are trimmed, so "20.0mm" gives "20MM", "1 / 2 inch" gives "1/2IN" and "1 1/2 inch" gives "1-1/2IN".
         var normalizedNumber=number.Contains('/',StringComparison.Ordinal)?number:decimal.Parse(number,System.Globalization.CultureInfo.InvariantCulture).ToString("0.###",System.Globalization.CultureInfo.InvariantCulture);
         // A DN value with no unit defaults to millimetres, so "DN50" gives "50MM".
         var unit=match.Groups["unit"].Success?match.Groups["unit"].Value:"MM";
@@ -83,7 +83,7 @@ public static partial class FamilyKeyBuilder
     /// <summary>
     /// Each regex has a 200 ms timeout to limit cost on long descriptions.
     /// </summary>
-    [GeneratedRegex(@"(?:(?:diameter|dia|ø)\s*)?(?<value>\d+(?:\.\d+)?(?:\s*/\s*\d+)?)\s*(?<unit>mm|cm|inches|inch|in|"")(?=\s|\b|$)",RegexOptions.IgnoreCase,200)]
+    [GeneratedRegex(@"(?:(?:diameter|dia|ø)\s*)?(?<value>\d+(?:\.\d+)?(?:\s*/\s*\d+|(?:\s+|-)\d+\s*/\s*\d+)?)\s*(?<unit>mm|cm|inches|inch|in|"")(?=\s|\b|$)",RegexOptions.IgnoreCase,200)]
     private static partial Regex SizeRegex();
     [GeneratedRegex(@"\bdn\s*(?<value>\d+(?:\.\d+)?)(?:\s*(?<unit>mm))?\b",RegexOptions.IgnoreCase,200)]
     private static partial Regex DnRegex();
