@@ -80,9 +80,11 @@ public sealed partial class MEPItemSemanticNormalizer
         var (canonicalDefinition, canonicalResolution) = CanonicalItemFamily.Resolve(item);
         var canonicalFamily = canonicalResolution.SuggestedFamily == canonicalDefinition.Id ? canonicalDefinition : null;
         // A confirmed canonical family overrides the earlier choice, but a specific extractor
-        // family still beats the canonical legacy type unless it is "GENERIC".
+        // family still beats the canonical legacy type unless it is empty or "GENERIC"; an empty
+        // legacy type keeps the earlier choice.
         if (canonicalFamily is not null)
-            family = technical.Family != "GENERIC" ? technical.Family : canonicalFamily.LegacyItemType;
+            family = technical.Family.Length > 0 && technical.Family != "GENERIC" ? technical.Family
+                : canonicalFamily.LegacyItemType.Length > 0 ? canonicalFamily.LegacyItemType : family;
         var material = technical.Material;
         // Checked after extraction so explicit steel wording overrides the extracted material;
         // carbon steel is checked first.
