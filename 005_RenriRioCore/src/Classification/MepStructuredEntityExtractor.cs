@@ -37,7 +37,7 @@ public sealed partial class MepStructuredEntityExtractor
         string schedule=Find(ScheduleRegex(),core).ToUpperInvariant().Replace("SCHEDULE","SCH",StringComparison.Ordinal).Replace(" ",string.Empty,StringComparison.Ordinal);
         decimal? cfm=Number(AirflowRegex(),core);
         var power=PowerRegex().Match(core);decimal? kw=Number(power);
-        decimal? kv=Number(VoltageRegex(),core);
+        var voltage=VoltageRegex().Match(core);decimal? volts=Number(voltage);if(volts.HasValue&&voltage.Groups["unit"].Value.Equals("kv",StringComparison.OrdinalIgnoreCase))volts*=1000;
         // Capacity is read from tr, l/s, lps or m3/h only when no CFM or power figure was found,
         // and only if one of those unit strings appears in the text. The containment test ignores
         // case and word edges, so any word containing "tr" still lets CapacityRegex run; the regex
@@ -62,7 +62,7 @@ public sealed partial class MepStructuredEntityExtractor
             Discipline=discipline,System=systemValue,Category=category,Family=family,ItemType=family,Material=material,Service=service,
             OriginalSize=size.Item1,NormalizedSize=size.Item2,SizeMm=size.Item3,SizeInch=size.Item4,NominalDn=size.Item5,
             Rating=rating.Length>0?rating:schedule,PressureClass=rating,Schedule=schedule,
-            CapacityValue=capacity,CapacityUnit=capacityUnit,AirflowCfm=cfm,PowerKw=kw.HasValue&&power.Groups["unit"].Value.Equals("HP",StringComparison.OrdinalIgnoreCase)?decimal.Round(kw.Value*0.745699872m,4):kw,VoltageValue=kv,
+            CapacityValue=capacity,CapacityUnit=capacityUnit,AirflowCfm=cfm,PowerKw=kw.HasValue&&power.Groups["unit"].Value.Equals("HP",StringComparison.OrdinalIgnoreCase)?decimal.Round(kw.Value*0.745699872m,4):kw.HasValue&&power.Groups["unit"].Value.Equals("MVA",StringComparison.OrdinalIgnoreCase)?kw.Value*1000:kw,VoltageValue=volts,
             Phases=Int(PhaseRegex(),core),Poles=Int(PolesRegex(),core),Cores=cable.Item1,CrossSectionMm2=cable.Item2,CableComposition=cable.Item3,
             Dimensions=dimensions,ConnectionType=InferConnection(core),InstallationType=InferInstallation(core),
             Conductor=material=="COPPER"?"COPPER":material=="ALUMINUM"?"ALUMINUM":string.Empty,
@@ -197,7 +197,7 @@ public sealed partial class MepStructuredEntityExtractor
     [GeneratedRegex(@"(?<value>\d+(?:\.\d+)?)\s*cfm\b",RegexOptions.IgnoreCase)] private static partial Regex AirflowRegex();
     [GeneratedRegex(@"(?<value>\d+(?:\.\d+)?)\s*(?<unit>kw|hp|kva|mva)\b",RegexOptions.IgnoreCase)] private static partial Regex PowerRegex();
     [GeneratedRegex(@"(?<value>\d+(?:\.\d+)?)\s*(?<unit>tr|lps|l/s|m3/h)\b",RegexOptions.IgnoreCase)] private static partial Regex CapacityRegex();
-    [GeneratedRegex(@"(?<value>\d+(?:\.\d+)?)\s*(?:kv|v|volt)\b",RegexOptions.IgnoreCase)] private static partial Regex VoltageRegex();
+    [GeneratedRegex(@"(?<value>\d+(?:\.\d+)?)\s*(?<unit>kv|v|volt)\b",RegexOptions.IgnoreCase)] private static partial Regex VoltageRegex();
     /// <summary>
     /// Only 1 or 3 phase is accepted. Other digits before "ph" leave Phases null.
     /// </summary>
