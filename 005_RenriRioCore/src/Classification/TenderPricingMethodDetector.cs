@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using RenriRio.Core.Domain;
 
 namespace RenriRio.Core.Classification;
@@ -112,7 +113,8 @@ public sealed class TenderPricingMethodDetector
         var hasLumpSumUnit = unit is "ls" or "l s" or "l/s" or "l.s" or "l.s.";
         // The context is normalized, so a phrase whose hyphen, dot or double space normalization
         // would change can never match here.
-        var hasLumpSumWording = LumpSumPhrases.Any(context.Contains);
+        var hasLumpSumWording = LumpSumPhrases.Any(phrase =>
+            Regex.IsMatch(context, $@"(?<![a-z0-9]){Regex.Escape(phrase)}"));
         // Lump-sum wording outranks every numeric check, so a row with quantity, rate and amount
         // is still lump sum if its unit or text says so.
         if (hasLumpSumUnit || hasLumpSumWording)
