@@ -17,7 +17,7 @@ public static class BreakdownScopeClassifier
         (BreakdownScopeCatalog.FirstFix, ["first fix", "1st fix"]),
         (BreakdownScopeCatalog.SecondFix, ["second fix", "2nd fix"]),
         (BreakdownScopeCatalog.FinalFix, ["final fix", "3rd fix"]),
-        (BreakdownScopeCatalog.Variation, ["variation order", "variation", "vo-"]),
+        (BreakdownScopeCatalog.Variation, ["variation order", "variation", "vo "]),
         (BreakdownScopeCatalog.Additional, ["additional works", "additional work", "addendum"]),
         (BreakdownScopeCatalog.Optional, ["optional scope", "optional item", "option "]),
         (BreakdownScopeCatalog.Alternative, ["alternative scope", "alternative item", "alternate "]),
