@@ -139,8 +139,10 @@ public sealed class MepCanonicalItemEngine : IMepCanonicalItemEngine
                 .ThenBy(value => value.Input.SourceFormat == MepSourceFormat.Xlsx ? 0 : 1)
                 .ThenBy(value => value.Index)
                 .First();
-            // Every PDF member of the group is suppressed against the chosen retained occurrence.
-            foreach (PreparedOccurrence duplicate in group.Where(value => value.Input.SourceFormat == MepSourceFormat.Pdf))
+            // Every PDF member of the group, or every XLSX member when a structured PDF is retained,
+            // is suppressed against the chosen retained occurrence.
+            MepSourceFormat suppressed = retained.Input.SourceFormat == MepSourceFormat.Pdf ? MepSourceFormat.Xlsx : MepSourceFormat.Pdf;
+            foreach (PreparedOccurrence duplicate in group.Where(value => value.Input.SourceFormat == suppressed))
             {
                 duplicate.Suppress(retained, MepDuplicateKind.EquivalentAlternateRepresentation);
                 duplicates.Add(new MepDuplicatePrevention(
