@@ -60,8 +60,8 @@ public sealed class MepHierarchicalFamilyEngine : IMepFamilyClassifier
         if (shared is not null && priced.PrimaryObject.Length > 0 && PrimaryKind(priced.PrimaryObject).Length == 0)
         {
             // If the recognised entry has no canonical family, the entry looked up by primary
-            // object is used instead. When that also fails, Family stays empty, and Validate
-            // reports the mismatch.
+            // object is used instead. When that also fails, Family stays empty, and the result
+            // is reported as invalid.
             var exactPrimary = shared.CanonicalFamily.Length > 0 ? shared : catalog.ByPrimaryObject(priced.PrimaryObject, sourceOnlyDiscipline);
             var architectural = catalog.Archetype(shared, source.RawDescription);
             var resolved = new MepFamilyHierarchy(
@@ -72,6 +72,7 @@ public sealed class MepHierarchicalFamilyEngine : IMepFamilyClassifier
                 priced.PrimaryObject);
             var problems = ProvenanceIssues(source, priced);
             problems.AddRange(Validate(priced.PrimaryObject, resolved).Issues);
+            if (resolved.Family.Length == 0) problems.Add("Shared catalog entry has no canonical family; review required.");
             // Confidence on this path is only High or Low. Any provenance or validation problem
             // makes it Low, and the result is marked invalid.
             return new MepFamilyClassificationResult(resolved, priced.TechnicalAttributes.Material,
