@@ -196,7 +196,7 @@ public sealed class GlobalMepPricingContextEngine
         }
         // Overrides for fields with no default, such as custom fields, "PricingType" or
         // "<field>Party", are added with an empty engine value.
-        foreach (var o in itemOverrides.Where(o => !values.ContainsKey(o.Field)))
+        foreach (var o in itemOverrides.Where(o => !values.ContainsKey(o.Field)).GroupBy(o => o.Field).Select(g => g.Last()))
         {
             values[o.Field] = o.Value; priorities[o.Field] = new(o.Engineer, o.Reason, "", null, null, "", "Manual Override", EvidencePriority.EngineerOverride, EvidenceConfidence.Confirmed, KnowledgeStatus.EngineerOverride, "1");
             decisions.Add(new(o.Field, "", o.Value, priorities[o.Field], true));
@@ -350,7 +350,7 @@ public sealed class GlobalMepPricingContextEngine
             // jurisdiction test.
             if (profile.PricingBasis.StandardsRegistryVersion == "2026.09.10.2" &&
                 ((definition.Region.Length > 0 && !definition.Region.Equals(profile.PricingBasis.Region, StringComparison.OrdinalIgnoreCase)) ||
-                 (definition.Jurisdiction.Length > 0 && !definition.Jurisdiction.Equals(profile.PricingBasis.Jurisdiction, StringComparison.OrdinalIgnoreCase) && !definition.Authority.Equals(profile.PricingBasis.Authority, StringComparison.OrdinalIgnoreCase))))
+                 (definition.Jurisdiction.Length > 0 && !definition.Jurisdiction.Equals(profile.PricingBasis.Jurisdiction, StringComparison.OrdinalIgnoreCase) && !(definition.Authority.Length > 0 && definition.Authority.Equals(profile.PricingBasis.Authority, StringComparison.OrdinalIgnoreCase)))))
             { review.Add(definition.CanonicalName + ": Authority context required; not applied outside " + definition.Region + " / " + definition.Jurisdiction); continue; }
             // Engineer overrides outrank any priority. A tie at the top with different editions is
             // not resolved and the standard is dropped with a review note.
