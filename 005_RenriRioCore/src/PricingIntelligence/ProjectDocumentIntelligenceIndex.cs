@@ -20,7 +20,10 @@ public sealed class ProjectDocumentIntelligenceIndex
   string key=GlobalMepPricingContextEngine.Hash((source,fingerprint,kind,target,Version));
   // The Lazy wrapper makes concurrent callers with the same key share one Parse run; GetOrAdd
   // alone may run its factory more than once.
-  var result=cache.GetOrAdd(key,_=>new Lazy<IndexedProjectDocument>(()=>Parse(source,fingerprint,text,kind,target),LazyThreadSafetyMode.ExecutionAndPublication)).Value;
+  var lazy=cache.GetOrAdd(key,_=>new Lazy<IndexedProjectDocument>(()=>Parse(source,fingerprint,text,kind,target),LazyThreadSafetyMode.ExecutionAndPublication));
+  IndexedProjectDocument result;
+  try{result=lazy.Value;}
+  catch{cache.TryRemove(KeyValuePair.Create(key,lazy));throw;}
   // Eviction removes one arbitrary key once the count passes 2048, so the cache stays near that
   // size but is not least-recently-used.
   if(cache.Count>2048)cache.TryRemove(cache.Keys.First(),out _);
