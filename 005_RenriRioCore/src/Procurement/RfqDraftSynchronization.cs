@@ -23,6 +23,7 @@ public static class RfqDraftSynchronization
         var records = prepared.Rfqs.ToList();
         var prior = state.Rfqs.Where(r => r.BatchId == previous.Id).ToArray();
         var used = new HashSet<Guid>();
+        var generatedReferences = new Dictionary<Guid, string>();
         // Drafts with no recorded workspace items fall back to the BOQ item ids of every prior RFQ
         // they point to, through either RfqId or RfqIds.
         Guid[] SourceItems(RfqEmailDraft d) => d.WorkspaceSourceItemIds.Count > 0 ? d.WorkspaceSourceItemIds.ToArray() : prior.Where(r => r.Id == d.RfqId || d.RfqIds.Contains(r.Id)).SelectMany(r => r.Items).SelectMany(i => i.BoqItemIds).Distinct().ToArray();
@@ -60,7 +61,8 @@ public static class RfqDraftSynchronization
                 // Keep the freshly generated reference so it can be swapped for the inherited one
                 // in the subject and body. For example, a prior revision 2 makes this record
                 // revision 3 under the prior reference.
-                var priorReference = record.Reference;
+                generatedReferences.TryAdd(record.Id, record.Reference);
+                var priorReference = generatedReferences[record.Id];
                 record.Reference = priorRecord.Reference; record.Revision = priorRecord.Revision + 1; record.ParentRfqId = priorRecord.Id;
                 draft.Subject = draft.Subject.Replace(priorReference, record.Reference, StringComparison.Ordinal);
                 // The subject baseline is reset after the swap, so the reference change alone is
