@@ -77,9 +77,10 @@ public sealed class SelectedItemProcurementEngine{private readonly DynamicFamily
    var sourceTitle=RfqDescriptionGrouping.PreferredSourceDescription(row);
    // The unit separator character joins the parts so that, for example, title "A B" with empty
    // size cannot collide with title "A" and size "B".
-   var spec=string.Join('\u001f',sourceTitle,row.SizeOrCapacity,row.PressureOrRating);
-   // Commercial and semantic descriptions are computed once per distinct source title, size and
-   // rating, and every later row with the same triple reuses the first row's result.
+   var spec=string.Join('\u001f',sourceTitle,row.SizeOrCapacity,row.PressureOrRating,text,string.Join('\u001e',parsedAttributes.OrderBy(a=>a.Key,StringComparer.Ordinal).Select(a=>a.Key+"="+a.Value)));
+   // Commercial and semantic descriptions are computed once per distinct source title, size,
+   // rating, normalized text and parsed attributes, and every later row with the same values reuses
+   // the first row's result.
    if(!sourceGroups.TryGetValue(spec,out var group))
    {
     var commercial=RfqDescriptionGrouping.CommercialBaseDescription(row,parsedAttributes);
