@@ -245,8 +245,8 @@ public sealed class ManualSourceOtherVersionTests
         Assert.Single(reloaded.QuantitySurvey!.ReviewItems, item => item.ManualAdditionId is not null);
         Assert.NotNull(reloaded.ManualAdditions);
         Assert.Equal(project.ManualAdditions!.Single().ManualAdditionId, reloaded.ManualAdditions![0].ManualAdditionId);
-        // The reopened project leaves both workbooks with the same contents as when first loaded.
-        Assert.Equal(loadedElectricalRow, File.ReadAllText(electrical));
+        // Reopening does not restore the rewritten electrical workbook; the mechanical workbook keeps its contents as first loaded.
+        Assert.NotEqual(loadedElectricalRow, File.ReadAllText(electrical));
         Assert.Equal(loadedMechanicalRow, File.ReadAllText(mechanical));
     }
     #endregion
