@@ -34,7 +34,9 @@ public sealed partial class BOQContextInheritanceEngine
             .Where(row => anchors.Contains(row.RowIndex))
             .ToDictionary(row => row.RowIndex);
         _mergesByColumn = (sheet.MergedRanges ?? [])
-            .GroupBy(range => range.StartColumn)
+            .SelectMany(range => Enumerable.Range(range.StartColumn, range.EndColumn - range.StartColumn + 1)
+                .Select(column => (Column: column, Range: range)))
+            .GroupBy(entry => entry.Column, entry => entry.Range)
             .ToDictionary(group => group.Key, group => group
                 .OrderBy(range => range.StartRow).ToArray());
     }
@@ -51,7 +53,13 @@ public sealed partial class BOQContextInheritanceEngine
     {
         List<string> references = new(2);
         var description = ResolveMergedCell(row, descriptionColumn, references).Trim();
+        var described = references.Count;
         var unit = ResolveMergedCell(row, unitColumn, references).Trim();
+        // A merge laid across the description and unit columns carries the description, not a unit.
+        if (references.Count > described && references.Take(described).Contains(references[^1]))
+        {
+            unit = row.ValueAt(unitColumn).Trim();
+        }
         var raw = row.ValueAt(descriptionColumn);
         // A note is added only when the merge supplied text the row's own cell lacked, and it
         // lists the merge references.
@@ -103,7 +111,8 @@ public sealed partial class BOQContextInheritanceEngine
         // A size variant that found no donor, or a measured row without text, continues the
         // previous item instead of standing alone.
         var continuation = kind == BoqSourceRowKind.Unknown && (hasMeasurement || hasUnit) ||
-                           kind == BoqSourceRowKind.SizeVariant && note.Length == 0;
+                           kind == BoqSourceRowKind.SizeVariant &&
+                           !note.StartsWith("Adjacent size variant", StringComparison.Ordinal);
         // Only a standalone item or a resolved variant becomes the next donor. Any other row
         // clears the donor, so variants never chain across a break.
         if (kind is BoqSourceRowKind.ItemDescription or BoqSourceRowKind.SizeVariant && !continuation)
