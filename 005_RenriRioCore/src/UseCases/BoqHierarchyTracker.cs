@@ -85,7 +85,7 @@ public sealed class BoqHierarchyTracker(
         location = "";
         var level = row.Cells.GetValueOrDefault(descriptionColumn)?.Indent ?? 0;
         var words = Regex.Matches(text, @"\S+").Count;
-        var letters = text.Where(char.IsLetter).ToArray();
+        var letters = text.Where(c => char.IsUpper(c) || char.IsLower(c)).ToArray();
         var upperCase = letters.Length > 0 && letters.All(c => !char.IsLower(c));
         // A merge that starts on this row and spans past the description column
         // marks a scope paragraph laid across the table.
