@@ -260,7 +260,7 @@ public sealed partial class BoqItemExtractor
         }).ToArray();
         var linkedCaptures = extractions.SelectMany(extraction => extraction.Value).ToArray();
         // One captured-row record per source row id; when an unclassified row and a linked capture
-        // share an id, the later linked capture replaces it in the dictionary.
+        // share an id, the later linked capture replaces it.
         var capturedSourceRows = CandidateScanGate.EnrichSourceLineage(
             scannerUnclassifiedItems
                 .Select(row => new CapturedSourceRow(
@@ -305,11 +305,10 @@ public sealed partial class BoqItemExtractor
                     PreviewContractVersion = capture.PreviewContractVersion,
                     InsertedBlankCount = capture.InsertedBlankCount
                 })))
-            .ToDictionary(
+            .GroupBy(
                 row => row.SourceRowId,
-                row => row,
                 StringComparer.Ordinal)
-            .Values
+            .Select(group => group.Last())
             .ToArray();
         var mappedRows = items
             .SelectMany(i => i.SourceOccurrences)
