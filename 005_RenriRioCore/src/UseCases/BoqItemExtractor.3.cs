@@ -123,8 +123,8 @@ public sealed partial class BoqItemExtractor
                     }
                 }
                 // Backward scan: a payable row with no description looks up to 8 contiguous
-                // earlier rows for text, stopping at a gap, a quantity, a non-candidate status, or
-                // a row with neither text nor unit.
+                // earlier rows for text, stopping at a gap, a claimed row, a quantity, a non-candidate
+                // status, or a row with neither text nor unit.
                 if (map is not null && row.RowIndex > map.RowIndex && HasPayableShape(row))
                 {
                     reason = "Payable column evidence, independent of item vocabulary and discipline.";
@@ -134,7 +134,7 @@ public sealed partial class BoqItemExtractor
                         for (var fragmentOrdinal = rowOrdinal - 1; fragmentOrdinal >= Math.Max(0, rowOrdinal - 8); fragmentOrdinal--)
                         {
                             var candidateFragment = ordered[fragmentOrdinal];
-                            if (candidateFragment.RowIndex != ordered[fragmentOrdinal + 1].RowIndex - 1 || HasMappedValue(candidateFragment, map.QuantityColumn) ||
+                            if (candidateFragment.RowIndex != ordered[fragmentOrdinal + 1].RowIndex - 1 || claimed.Contains(candidateFragment.RowIndex) || HasMappedValue(candidateFragment, map.QuantityColumn) ||
                                 !sourceRowsByNumber.TryGetValue(candidateFragment.RowIndex, out var fragmentSource) ||
                                 fragmentSource.Status != SourceCaptureStatus.AMBIGUOUS_CANDIDATE || (string.IsNullOrWhiteSpace(CellsText(candidateFragment)) && !HasMappedValue(candidateFragment, map.UnitColumn))) break;
                             fragments.Insert(0, candidateFragment);
@@ -152,6 +152,7 @@ public sealed partial class BoqItemExtractor
                                 unit = units.FirstOrDefault() ?? unit;
                                 ids.InsertRange(0, fragments.Select(fragment => RowId(fragment.RowIndex)));
                                 foreach (var fragment in fragments) claimed.Add(fragment.RowIndex);
+                                blocks.RemoveAll(b => b.SheetId == sheetId && fragments.Any(fragment => fragment.RowIndex == b.RowIndex));
                                 var mergedCells=row.Cells.ToDictionary(cell=>cell.Key,cell=>cell.Value);
                                 mergedCells[map.DescriptionColumn]=new(map.DescriptionColumn,row.Cells.GetValueOrDefault(map.DescriptionColumn)?.Reference??"",description,null);
                                 mergedCells[map.ItemNumberColumn]=new(map.ItemNumberColumn,row.Cells.GetValueOrDefault(map.ItemNumberColumn)?.Reference??"",item,null);
