@@ -248,7 +248,7 @@ public sealed partial class BoqItemExtractor
             var unit = NormalizeUnit(cell.Value);
             if (unit.Length > 0) return unit;
         }
-        var match = Regex.Match(description, @"\b(L\.?S\.?|No\.?|Set|m(?:²|2|³|3)?|kg|litre|liter|lot)\b", RegexOptions.IgnoreCase);
+        var match = Regex.Match(description, @"\b(L\.?S\.?|No\.?|Set|m(?:²|2|³|3)?|kg|litre|liter|lot)(?!\w)", RegexOptions.IgnoreCase);
         return match.Success ? NormalizeUnit(match.Value) : string.Empty;
     }
 
