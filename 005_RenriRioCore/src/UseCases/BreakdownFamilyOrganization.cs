@@ -17,7 +17,7 @@ public static class BreakdownFamilyOrganization
     static string Text(string value) => Regex.Replace(value ?? "", @"\s+", " ").Trim().ToUpperInvariant();
     static string Key(params object[] parts) => System.Text.Json.JsonSerializer.Serialize(parts);
     /// <summary>Persisted pricing inputs for immutable family evidence.</summary>
-    public static string Evidence(BoqItem i) => System.Text.Json.JsonSerializer.Serialize((i.Discipline, i.Description, i.GeneralDescription, i.WorkingFamilyTitle, i.WorkingFamilyScope, i.WorkingVariant, i.Family, i.MepFamily, i.MepSubfamily, i.MepProductType, i.ItemType, i.Specification, i.Material, i.TechnicalQualifiers, i.SizeOrCapacity, i.PressureOrRating, i.Unit, i.WorkStage, i.PricingContextOverrides, i.EngineeringOverrides, i.LogicalPackageId, i.LogicalPackageName, i.SourceFile, i.SourceRelativePath, i.SourceSheet, i.SourceSheetOrder, i.SourceRow));
+    public static string Evidence(BoqItem i) => System.Text.Json.JsonSerializer.Serialize((i.Discipline, i.Description, i.GeneralDescription, i.WorkingFamilyTitle, i.WorkingFamilyScope, i.WorkingVariant, i.Family, i.MepFamily, i.MepSubfamily, i.MepProductType, i.ItemType, i.Specification, i.Material, i.TechnicalQualifiers, i.SizeOrCapacity, i.PressureOrRating, i.Unit, i.WorkStage, i.PricingContextOverrides, i.EngineeringOverrides, i.LogicalPackageId, i.LogicalPackageName, i.SourceFile, i.SourceRelativePath, i.SourceSheet, i.SourceSheetOrder, i.SourceRow), new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
     /// <summary>
     /// Zero padding makes ordinal string order follow numeric sheet and row order, e.g. 9 as
     /// "0000000009" sorts before 10.
