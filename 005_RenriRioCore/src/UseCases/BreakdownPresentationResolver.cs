@@ -220,7 +220,7 @@ public static class BreakdownPresentationResolver
 
         var text = (item.WorkingDescription ?? item.Description)
             .Normalize(NormalizationForm.FormKC).Trim();
-        const string actionPattern = @"(?:supply|supplying|provide|providing|install|installing|fix|fixing|connect|connecting|test|testing|commission|commissioning)\w*";
+        const string actionPattern = @"(?:supply|supplying|provide|providing|install|installing|fix|fixing|connect|connecting|test|testing|commission|commissioning)(?:s|es|ed|ion|ation)?\b";
         const string arabicActionPattern = @"(?:توريد|تركيب|توصيل|اختبار)";
         // Strips one or more leading action verbs, joined by comma, slash, ampersand or "and",
         // plus a following "of", so "Supply, install and test of copper pipe" keeps only "copper
