@@ -39,7 +39,7 @@ public static class CanonicalBreakdownOrganization
     public const string Version="canonical-tree-scope-2";
     public static CanonicalBreakdownTree ForRendering(ProjectState state,CancellationToken token=default)
     {
-        if(state.BreakdownTree is { } memory)return memory;
+        if(state.BreakdownTree is not null)return Prepare(state,token);
         // Report views are value objects: reading item/context properties
         // must not inject a tree into the state. Display callers use this
         // compatibility-cache projection instead.
