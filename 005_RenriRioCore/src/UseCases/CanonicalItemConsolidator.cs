@@ -332,12 +332,12 @@ public static partial class CanonicalItemConsolidator
                 value.Location = string.Join(" / ", occs.Select(EngineeringLocationBreakdown.SourceLocation)
                     .Where(location => location.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase));
             value.Quantity = occs.Where(source => source.MepQuantityCounted).Sum(source => source.Quantity);
-            // A prior owner whose quantity differs from the sum of its own occurrences carries a
+            // A prior owner whose quantity differs from the sum of its own counted occurrences carries a
             // hand-edited quantity. That edit is kept and only counted quantities from newly added
             // sources are added on top, e.g. edited 12 with occurrences 4+4, plus a new counted
             // row of 3, gives 15. Dropping any prior source would leave the edit meaningless, so
             // that case throws instead of guessing.
-            if (sourceOwners.TryGetValue(group.Key, out var oldItem) && oldItem.SourceOccurrences.Count > 0 && oldItem.Quantity != oldItem.SourceOccurrences.Sum(source => source.Quantity))
+            if (sourceOwners.TryGetValue(group.Key, out var oldItem) && oldItem.SourceOccurrences.Count > 0 && oldItem.Quantity != oldItem.SourceOccurrences.Where(source => source.MepQuantityCounted).Sum(source => source.Quantity))
             {
                 var previousSources = oldItem.SourceOccurrences.Select(SourceKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
                 var incomingSources = occs.Select(SourceKey).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -515,6 +515,7 @@ public static partial class CanonicalItemConsolidator
         LogicalPackageId = source.LogicalPackageId,
         LogicalPackageName = source.LogicalPackageName,
         IsUniquePackagePricingItem = source.IsUniquePackagePricingItem,
+        CombinedPricingGroupId = source.CombinedPricingGroupId,
         SourceSheetOrder = source.SourceSheetOrder,
         ScopePackageConfidence = source.ScopePackageConfidence,
         ScopePackageEvidence = source.ScopePackageEvidence,
