@@ -31,8 +31,8 @@ public sealed class EngineeringRecommendationService
         var missing = evaluation.Issues.Concat(evidence?.Missing ?? Array.Empty<string>()).Distinct().ToArray();
         var assumptions = (calculation?.Assumptions ?? Array.Empty<string>())
             .Concat(inputs.Select(input => input.Assumption).Where(value => value.Length > 0)).Distinct().ToArray();
-        // Review is required for every level except High, so VeryHigh results are flagged for
-        // review as well as Low ones.
+        // Review is required at Low confidence; High and VeryHigh results are not flagged for
+        // review on confidence alone.
         return new EngineeringRecommendation
         {
             RecommendedQuantity = calculation?.Quantity, RecommendedUnit = calculation?.Unit ?? "",
@@ -41,7 +41,7 @@ public sealed class EngineeringRecommendationService
             Inputs = inputs, Formula = calculation?.Formula ?? "",
             EvidenceSources = inputs.Select(input => input.Evidence).Distinct().ToArray(),
             Assumptions = assumptions, ConfidenceLevel = confidence,
-            RequiresEngineerReview = confidence != EngineeringConfidenceLevel.High || calculation is null || missing.Length > 0,
+            RequiresEngineerReview = confidence == EngineeringConfidenceLevel.Low || calculation is null || missing.Length > 0,
             EngineeringComment = calculation is null
                 ? "No defensible analysis quantity is available. Confirm the required project inputs before applying a quantity."
                 : Concise(calculation.Explanation),
