@@ -78,7 +78,7 @@ public static class ManualItemManagement
         // Duplicate keys are dropped here, so pasting the same source twice links or adds it once.
         var selectedSources = batch.ExistingSourceKeys
             .Distinct(StringComparer.OrdinalIgnoreCase)
-            .Select(index.Get)
+            .Select(entries.Get)
             .ToArray();
         foreach (var source in selectedSources)
         {
