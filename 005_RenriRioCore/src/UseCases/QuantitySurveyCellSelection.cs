@@ -184,9 +184,9 @@ public sealed class QuantitySurveyCellSelection
                 if (!wholeRows && !selected.Contains(address)) continue;
                 var source = value(address);
                 string field = source.Number?.ToString(CultureInfo.InvariantCulture) ?? source.Text;
-                // Only text fields get the leading apostrophe; numbers are written with the
-                // invariant culture and never start with '=', so they are left unchanged.
-                if (source.Number is null && field.StartsWith('=')) field = "'" + field; // prevent spreadsheet formula interpretation
+                // Only text fields starting with '=', '+', '-' or '@' get the leading apostrophe;
+                // numbers are written with the invariant culture and left unchanged.
+                if (source.Number is null && field.IndexOfAny(['=', '+', '-', '@']) == 0) field = "'" + field; // prevent spreadsheet formula interpretation
                 // Quoting happens after the apostrophe is added. A field with tabs, line breaks or
                 // quotes is wrapped in quotes with inner quotes doubled, e.g. a"b becomes "a""b".
                 if (field.IndexOfAny(['\t','\r','\n','"']) >= 0)
