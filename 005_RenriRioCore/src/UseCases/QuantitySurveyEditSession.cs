@@ -181,6 +181,7 @@ public sealed class QuantitySurveyEditSession
         // step.
         if (replacements.Count == 0) return;
         Remember();
+        _overrides = _overrides.RemoveRange(replacements.Keys);
         for (var i = 0; i < _manual.Count; i++)
             if (replacements.TryGetValue(new(_manual[i].PackageId, _manual[i].Id), out var row)) _manual[i] = row;
     }
