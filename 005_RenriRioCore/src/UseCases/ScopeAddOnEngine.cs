@@ -186,7 +186,8 @@ public static class ScopeAddOnEngine
             value.StartsWith("مستثن", StringComparison.Ordinal)) return ScopeAddOnStatus.Excluded;
         if (value.Contains("others", StringComparison.Ordinal) || (value.Contains("supply", StringComparison.Ordinal) &&
             value != "supply only") || value.Contains("contractor scope", StringComparison.Ordinal) ||
-            value.StartsWith("بواسطه", StringComparison.Ordinal) || value.StartsWith("توريد ", StringComparison.Ordinal))
+            value.StartsWith("بواسطه", StringComparison.Ordinal) || value.StartsWith("توريد ", StringComparison.Ordinal) ||
+            value == "free issue")
             return ScopeAddOnStatus.ByOthers;
         if (value is "possible" or "if required" or "if applicable" or "may require" or "اذا لزم" or "قد يلزم")
             return ScopeAddOnStatus.Review;
