@@ -247,6 +247,6 @@ public static class ScopeAddOnService
         var items = state.Items.Where(scope => scope.Id != replacement.Id).Append(replacement).ToArray();
         item.ScopeAddOns = state with { Items = items, Summary = ScopeAddOnSummary.From(items),
             NeedsReview = items.Any(scope => scope.EvidenceIsStale) };
-        item.NotifyEngineeringChanged();
+        item.NotifyScopeChanged();
     }
 }
