@@ -129,8 +129,8 @@ public sealed partial class QuotationCenterControl
         var visibleScopes = _scopes.ToArray();
         try
         {
-            // LoadRecommendations asks the engine for every scope and adds the engineer-selected
-            // (and session) suppliers, up to the current "show more" limit.
+            // LoadRecommendations asks the engine for the scopes with included items and adds the
+            // engineer-selected (and session) suppliers, up to the current "show more" limit.
             var rows = await Task.Run(() => LoadRecommendations(project, market, visibleScopes, included, state, token), token);
             // The worker may finish after the project, the market or a newer request has replaced
             // this one, so stale rows are dropped rather than shown over newer results.
