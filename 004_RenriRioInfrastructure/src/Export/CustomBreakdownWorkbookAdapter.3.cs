@@ -133,9 +133,9 @@ internal static partial class CustomBreakdownWorkbookAdapter
                 name.Value.Contains(quoted, StringComparison.OrdinalIgnoreCase) ||
                 name.Value.Contains(unquoted, StringComparison.OrdinalIgnoreCase)))
             {
-                // Rows are taken as inserted just below the region's last item row, matching where
-                // the extra blocks are added.
-                name.Value = TranslateInsertedFormula(name.Value, region.LastItemRow + 1, insertedRows);
+                // Rows are taken as inserted just below the region's last whole block, matching
+                // where the extra blocks are added.
+                name.Value = TranslateInsertedFormula(name.Value, region.FirstItemRow + recordedBlocks * Math.Max(1, region.BlockHeight), insertedRows);
             }
         }
     }
