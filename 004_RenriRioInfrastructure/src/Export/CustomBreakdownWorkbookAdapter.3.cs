@@ -214,7 +214,9 @@ internal static partial class CustomBreakdownWorkbookAdapter
         var dimension = worksheet.Root?.Element(Main + "dimension");
         if (dimension == null)
         {
-            worksheet.Root?.AddFirst(new XElement(Main + "dimension", new XAttribute("ref", "A1:" + OpenXmlWorkbookProbeService.ColumnName(column) + row.ToString())));
+            // dimension has to follow sheetPr in the worksheet schema order.
+            var dimensionElement = new XElement(Main + "dimension", new XAttribute("ref", "A1:" + OpenXmlWorkbookProbeService.ColumnName(column) + row.ToString()));
+            if (worksheet.Root?.Element(Main + "sheetPr") is { } properties) properties.AddAfterSelf(dimensionElement); else worksheet.Root?.AddFirst(dimensionElement);
         }
         else
         {
