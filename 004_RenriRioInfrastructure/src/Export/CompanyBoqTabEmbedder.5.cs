@@ -290,7 +290,9 @@ internal static partial class CompanyBoqTabEmbedder
                 var calculationProperties = destination.Root.Element(Main + "calcPr");
                 if (calculationProperties is null)
                 {
-                    destination.Root.Add(definedNames);
+                    // definedNames follows sheets in the workbook schema order, ahead of later
+                    // elements such as pivotCaches or extLst.
+                    destination.Root.Elements().Last(node => node.Name == Main + "sheets" || node.Name == Main + "functionGroups" || node.Name == Main + "externalReferences").AddAfterSelf(definedNames);
                 }
                 else
                 {
