@@ -143,4 +143,8 @@ public sealed class CustomBreakdownExportTests : IDisposable
         var factor = Part("xl/" + target).Descendants(S + "c").Single(c => (string?)c.Attribute("r") == "D4");
         Assert.Equal(1.1m, decimal.Parse(factor.Element(S + "v")!.Value, System.Globalization.CultureInfo.InvariantCulture));
     }
+
+    [Fact]
+    public void A_percent_sign_after_a_cell_reference_divides_the_cell_by_100()
+        => Assert.Equal(30m, CompanyFormulaEvaluator.Evaluate("=D3%*200", _ => 15m));
 }
