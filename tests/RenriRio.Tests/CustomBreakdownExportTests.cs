@@ -147,4 +147,18 @@ public sealed class CustomBreakdownExportTests : IDisposable
     [Fact]
     public void A_percent_sign_after_a_cell_reference_divides_the_cell_by_100()
         => Assert.Equal(30m, CompanyFormulaEvaluator.Evaluate("=D3%*200", _ => 15m));
+
+    [Fact]
+    public async Task Importing_a_workbook_again_after_its_stored_copy_changed_keeps_one_entry()
+    {
+        string source = Workbook(Path.Combine(folder, "Company.xlsx"), "Mechanical Works",
+            Row(2, Text("B2", "Description"), Text("C2", "Unit"), Text("D2", "Qty"), Text("E2", "Unit Rate")),
+            Row(3, Text("B3", "Old pipe"), Text("C3", "m"), Number("D3", 10), Number("E3", 5)));
+        var service = new CustomBreakdownTemplateService(Path.Combine(folder, "app"), new CustomBreakdownTemplateAnalyzer(new OpenXmlWorkbookProbeService()));
+        await File.AppendAllTextAsync(service.SourcePath((await service.ImportAsync(source)).Template), " ");
+
+        await service.ImportAsync(source);
+
+        Assert.Single(await service.ListAsync());
+    }
 }
