@@ -161,4 +161,28 @@ public sealed class CustomBreakdownExportTests : IDisposable
 
         Assert.Single(await service.ListAsync());
     }
+
+    [Fact]
+    public async Task Items_beyond_the_template_blocks_go_below_the_last_whole_block_and_the_trailing_row_moves_down()
+    {
+        // Item blocks of two rows at rows 3-4, then a trailing note row 5 inside the mapped range.
+        string source = Workbook(Path.Combine(folder, "Company.xlsx"), "Mechanical Works",
+            Row(2, Text("B2", "Description"), Text("C2", "Unit"), Text("D2", "Qty"), Text("E2", "Unit Rate")),
+            Row(3, Text("B3", "Old pipe"), Text("C3", "m"), Number("D3", 10), Number("E3", 5)),
+            Row(4, Text("B4", "Fittings")),
+            Row(5, Text("B5", "Note")));
+        var region = new CustomBreakdownItemRegion { Discipline = MepDiscipline.Mechanical, SheetName = "Mechanical Works", Section = "Mechanical", HeaderRow = 2,
+            FirstItemRow = 3, LastItemRow = 5, PrototypeRow = 3, BlockHeight = 2, DescriptionColumn = 2, UnitColumn = 3, QuantityColumn = 4, FinalUnitRateColumn = 5 };
+        var definition = new CustomBreakdownTemplateDefinition { SourceSha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(source))), Mapping = new() { Regions = [region] } };
+        var project = new ProjectState { ProjectName = "Clinic", MechanicalItems = [
+            new BoqItem { ItemNumber = "1", Description = "PPR pipe 25 mm", Unit = "m", Quantity = 4, Discipline = MepDiscipline.Mechanical },
+            new BoqItem { ItemNumber = "2", Description = "PPR pipe 32 mm", Unit = "m", Quantity = 6, Discipline = MepDiscipline.Mechanical }] };
+        string output = Path.Combine(folder, "out", "Breakdown.xlsx");
+
+        CustomBreakdownWorkbookAdapter.Export(source, definition, project, output, CancellationToken.None);
+
+        var rows = (await new OpenXmlWorkbookProbeService().ReadAsync(output)).Sheets.Single(s => s.Name == "Mechanical Works").Rows;
+        Assert.Equal("PPR pipe 32 mm", rows.Single(row => row.RowIndex == 5).Cells[2].Value);
+        Assert.Equal("Note", rows.Single(row => row.RowIndex == 7).Cells[2].Value);
+    }
 }
