@@ -57,6 +57,23 @@ public sealed class ExportDocumentsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_quotation_whose_rate_was_applied_to_a_selected_item_is_resolved()
+    {
+        string quote = File("Suppliers/offer 17.xls");
+        var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Chiller", SelectedForRfq = true, Supplier = "Acme" };
+        var quotation = new SupplierQuotationRecord { OriginalFilePath = quote, Lines = [new SupplierQuotationLine { IsSelected = true }] };
+        var state = Project();
+        state.MechanicalItems.Add(item);
+        state.Vendors.Add(new VendorRecord { SupplierName = "Acme" });
+        state.SupplierQuotations.Add(quotation);
+        state.QuotationRateApplications.Add(new QuotationRateApplication { BoqItemId = item.Id, QuotationId = quotation.Id, SupplierName = "Acme", QuotationFile = quote });
+
+        var resolution = await new ProjectDocumentResolver(new OpenXmlWorkbookProbeService()).ResolveAsync(state, []);
+
+        Assert.Equal(ExportDocumentCategory.Quotation, Assert.Single(resolution.Documents).Category);
+    }
+
+    [Fact]
     public async Task Once_the_registry_holds_documents_only_registered_paths_are_verified_again()
     {
         string drawing = File("Mechanical Drawings/HVAC layout.dwg");
