@@ -102,6 +102,29 @@ public sealed class JobTests
         Assert.Throws<InvalidOperationException>(() => ExportPackageEditing.Move(plan, [folder.Id], 2, folder.Id));
     }
 
+    // Job 38: an edited entry whose source was staged twice keeps the copy already at its edited path.
+    [Fact]
+    public async Task Package_edit_keeps_the_staged_copy_at_the_edited_path()
+    {
+        var root = Directory.CreateTempSubdirectory("renririo-jobs-").FullName;
+        try
+        {
+            var source = Path.Combine(root, "plan.pdf"); File.WriteAllText(source, "plan");
+            var staging = Path.Combine(root, ".mepx-staging-1"); var drawings = Path.Combine(staging, RenriRio.Infrastructure.Export.ExportPackageLayout.Folders[2]);
+            var transaction = new RenriRio.Infrastructure.Export.PackageExportTransaction(Path.Combine(root, "journal.json"), "signature", staging, Path.Combine(root, "Package"), false);
+            await transaction.CopyAsync(source, Path.Combine(drawings, "plan.pdf"));
+            await transaction.CopyAsync(source, Path.Combine(drawings, "Old", "plan.pdf"));
+            var state = new ProjectState();
+            state.ExportPackage.Entries.Add(new PackageContentEntry { Name = "plan.pdf", Category = 2, SourcePath = source, Customized = true, OriginKey = "2|" + source.ToUpperInvariant() });
+
+            await RenriRio.Infrastructure.Export.PackageStagingService.ApplyAsync(state, transaction, CancellationToken.None);
+
+            Assert.True(File.Exists(Path.Combine(drawings, "plan.pdf")));
+            Assert.False(File.Exists(Path.Combine(drawings, "Old", "plan.pdf")));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
     // Job 6: Configure tender automation reads the pricing method from the imported rows
     // (ConfigureAutomationAsync: TenderPricingMethodDetector.Detect over both disciplines).
     [Fact]
