@@ -108,7 +108,7 @@ internal static class CommercialNativeTableReader
      .OrderBy(w=>w.Bounds.Top).ThenBy(w=>w.Bounds.Left).ToArray();
     // Bands without any letter are skipped, which drops subtotal or stray numeric lines.
     if(descWords.Length==0||!descWords.Any(w=>w.Text.Any(char.IsLetter))) continue;
-    values["Description"]=string.Join(' ',descWords.Select(w=>w.Text));
+    values["Description"]=PdfNativeLayoutProvider.JoinInReadingOrder(descWords);
     // Size found in its own column is kept; otherwise it is taken from the description.
     values.TryAdd("Size",CommercialPriceIntelligenceEngine.AnalyzeItem(values["Description"],"","","",default(CostVatStatus),null).MainSize);
     values["Currency"]=Regex.IsMatch(page.RawText,@"(?i)\bEGP\b|جنيه")?"EGP":"";

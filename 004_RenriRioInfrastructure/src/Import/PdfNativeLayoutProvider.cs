@@ -94,7 +94,7 @@ public sealed class PdfNativeLayoutProvider : IDocumentOcrProvider
             });
     }
 
-    private static string JoinInReadingOrder(IReadOnlyList<DocumentWord> words)
+    internal static string JoinInReadingOrder(IReadOnlyList<DocumentWord> words)
     {
         // Words whose vertical centre falls within the first word of a line belong to that line.
         var lines = new List<List<DocumentWord>>();
