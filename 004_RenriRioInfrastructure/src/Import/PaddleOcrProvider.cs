@@ -191,7 +191,7 @@ public sealed class PaddleOcrProvider(LocalModelManager models,string cacheRoot)
    stream.Seek(0);
    using var reader=new Windows.Storage.Streams.DataReader(stream);
    await reader.LoadAsync((uint)stream.Size).AsTask(token);
-   var bytes=new byte[(int)stream.Size];reader.ReadBytes(bytes);await File.WriteAllBytesAsync(output,bytes,token);
+   var bytes=new byte[(int)stream.Size];reader.ReadBytes(bytes);await File.WriteAllBytesAsync(output+".writing",bytes,token);File.Move(output+".writing",output,true);
   }
   result.Add((number,output));
  }
