@@ -44,10 +44,16 @@ public sealed class ImportTests : IDisposable
 
         Assert.Equal(2, preview.Rows.Count);
         Assert.Equal("Unit Price", preview.SuggestedMappings.Single(m => m.Field == "Rate").SourceColumn);
+        // "ip" inside "Description" is no protection-rating column.
+        Assert.Equal("", preview.SuggestedMappings.Single(m => m.Field == "IpRating").SourceColumn);
         Assert.Equal("PPR pipe 25 mm, PN20", preview.Rows[0].Values["Description"]);
         Assert.Equal("1200", preview.Rows[1].Values["Unit Price"]);
         Assert.Equal(3, preview.Rows[1].SourceRow);
     }
+
+    [Fact]
+    public void Price_followed_by_an_arabic_currency_abbreviation_keeps_its_decimals() =>
+        Assert.Equal(125.50m, PriceListNumericParser.Parse("125.50 ج.م").Value);
 
     [Fact]
     public async Task Xlsx_price_list_keeps_the_rate_cell_reference()
