@@ -399,6 +399,15 @@ public sealed class JobTests
             Assert.Single(saved.Roots);
             Assert.Equal(["Palm Villas", "Tower A"], saved.Projects.Select(p => p.DisplayName).Order());
             await Assert.ThrowsAsync<DirectoryNotFoundException>(() => registry.ConnectRootAsync(Path.Combine(root, "missing")));
+            // A project found again with its fingerprint at a new path is relocated, not left behind.
+            var moved = result.Candidates[0] with { RootPath = Path.Combine(root, "Moved", result.Candidates[0].DisplayName) };
+            await registry.RegisterAsync([moved]);
+            Assert.Contains((await registry.LoadAsync()).Projects, p => p.RootPath == moved.RootPath);
+            // A damaged registry file is kept aside before the next save replaces it.
+            var truncated = File.ReadAllText(registry.RegistryPath)[..100];
+            File.WriteAllText(registry.RegistryPath, truncated);
+            await registry.ConnectRootAsync(projects);
+            Assert.Equal(truncated, File.ReadAllText(registry.RegistryPath + ".corrupt"));
         }
         finally { Directory.Delete(root, true); }
     }
