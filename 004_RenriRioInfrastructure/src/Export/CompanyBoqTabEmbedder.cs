@@ -205,7 +205,7 @@ internal static partial class CompanyBoqTabEmbedder
             return Array.Empty<string>();
         }
         return Load(zip, "xl/sharedStrings.xml").Descendants(Main + "si")
-            .Select(node => string.Concat(node.Descendants(Main + "t").Select(text => text.Value)))
+            .Select(node => string.Concat(node.Descendants(Main + "t").Where(text => text.Parent?.Name != Main + "rPh").Select(text => text.Value)))
             .ToArray();
     }
 
@@ -248,7 +248,7 @@ internal static partial class CompanyBoqTabEmbedder
     {
         if ((string?)cell.Attribute("t") == "inlineStr")
         {
-            return string.Concat(cell.Descendants(Main + "t").Select(value => value.Value));
+            return string.Concat(cell.Descendants(Main + "t").Where(value => value.Parent?.Name != Main + "rPh").Select(value => value.Value));
         }
         var raw = cell.Element(Main + "v")?.Value ?? string.Empty;
         // A shared-string index that cannot be parsed or is out of range falls back to the raw
