@@ -44,7 +44,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
                 var names = workbook.Descendants(Main + "sheet").ToDictionary(e => (string)e.Attribute("name")!, e => parts[(string)e.Attribute(Office + "id")!]);
                 var sourceParts = names.ToDictionary(p => p.Key, p => Load(zip, p.Value));
                 var strings = zip.GetEntry("xl/sharedStrings.xml") is null ? Array.Empty<string>()
-                    : Load(zip, "xl/sharedStrings.xml").Descendants(Main + "si").Select(e => string.Concat(e.Descendants(Main + "t").Select(t => t.Value))).ToArray();
+                    : Load(zip, "xl/sharedStrings.xml").Descendants(Main + "si").Select(e => string.Concat(e.Descendants(Main + "t").Where(t => t.Parent?.Name != Main + "rPh").Select(t => t.Value))).ToArray();
                 // Cell addresses are stored without "$" so lookups by plain address such as "C12"
                 // match regardless of how the source wrote them.
                 var sourceCells = sourceParts.ToDictionary(p => p.Key, p => p.Value.Descendants(Main + "c").ToDictionary(c => ((string)c.Attribute("r")!).Replace("$", "", StringComparison.Ordinal)));
