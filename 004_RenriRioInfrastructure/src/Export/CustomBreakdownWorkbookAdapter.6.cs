@@ -91,7 +91,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
         if (!identity.IsComplete) return;
         var rels = Load(zip, "xl/_rels/workbook.xml.rels");
         var targets = rels.Root!.Elements(Package + "Relationship").Where(node=>(string?)node.Attribute("Type")==WorksheetRelationship).ToDictionary(node=>(string?)node.Attribute("Id")!, node=>NormalizeWorksheetTarget((string?)node.Attribute("Target")!), StringComparer.Ordinal);
-        var sharedStrings = zip.GetEntry("xl/sharedStrings.xml") is null ? [] : Load(zip, "xl/sharedStrings.xml").Descendants(Main+"si").Select(element=>string.Concat(element.Descendants(Main+"t").Select(text=>text.Value))).ToArray();
+        var sharedStrings = zip.GetEntry("xl/sharedStrings.xml") is null ? [] : Load(zip, "xl/sharedStrings.xml").Descendants(Main+"si").Select(element=>string.Concat(element.Descendants(Main+"t").Where(text=>text.Parent?.Name!=Main+"rPh").Select(text=>text.Value))).ToArray();
         foreach (var sheet in workbook.Descendants(Main+"sheet"))
         {
             var rid = (string?)sheet.Attribute(Office+"id"); if(rid is null || !targets.TryGetValue(rid, out var sheetPath)) continue;
@@ -132,7 +132,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
         // A shared-string index is used only if it is in range. Otherwise the inline text runs are
         // read instead, which gives an empty string when there are none.
         if((string?)cell.Attribute("t")=="s"&&int.TryParse(cell.Element(Main+"v")?.Value,out var i)&&i>=0&&i<shared.Count) return shared[i];
-        return string.Concat(cell.Descendants(Main+"t").Select(node=>node.Value));
+        return string.Concat(cell.Descendants(Main+"t").Where(node=>node.Parent?.Name!=Main+"rPh").Select(node=>node.Value));
     }
 
     /// <summary>
