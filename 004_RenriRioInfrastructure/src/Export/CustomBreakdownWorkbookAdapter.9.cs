@@ -17,7 +17,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
         string[] sharedStrings = zip.GetEntry("xl/sharedStrings.xml") == null
             ? Array.Empty<string>()
             : Load(zip, "xl/sharedStrings.xml").Descendants(Main + "si")
-                .Select(item => string.Concat(item.Descendants(Main + "t").Select(text => text.Value))).ToArray();
+                .Select(item => string.Concat(item.Descendants(Main + "t").Where(text => text.Parent?.Name != Main + "rPh").Select(text => text.Value))).ToArray();
         XDocument worksheet = Load(zip, worksheetPart);
         foreach (XElement cell in worksheet.Descendants(Main + "c").ToArray())
         {
