@@ -73,7 +73,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
                 Dictionary<string,string> sheets = workbook.Descendants(Main + "sheet").ToDictionary(
                     e => (string)e.Attribute("name")!, e => parts[(string)e.Attribute(Office + "id")!], StringComparer.OrdinalIgnoreCase);
                 string[] shared = archive.GetEntry("xl/sharedStrings.xml") is null ? Array.Empty<string>() :
-                    Load(archive, "xl/sharedStrings.xml").Descendants(Main + "si").Select(e => string.Concat(e.Descendants(Main + "t").Select(text => text.Value))).ToArray();
+                    Load(archive, "xl/sharedStrings.xml").Descendants(Main + "si").Select(e => string.Concat(e.Descendants(Main + "t").Where(text => text.Parent?.Name != Main + "rPh").Select(text => text.Value))).ToArray();
                 // Each distinct sheet is processed once. Several layouts on the same sheet are
                 // handled together through sameSheetLayouts.
                 foreach (CompanyItemLayout sheetLayout in effectiveLayouts.GroupBy(layout => layout.SheetName, StringComparer.OrdinalIgnoreCase).Select(group => group.First()))
