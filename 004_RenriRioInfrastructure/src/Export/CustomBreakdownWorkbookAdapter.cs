@@ -288,7 +288,7 @@ internal static partial class CustomBreakdownWorkbookAdapter
         // A shared-string index that is out of range or not a number falls through and returns the
         // raw stored value.
         if ((string?)c.Attribute("t") == "s" && int.TryParse(c.Element(Main + "v")?.Value, out int i) && i >= 0 && i < shared.Length) return shared[i];
-        if ((string?)c.Attribute("t") == "inlineStr") return string.Concat(c.Descendants(Main + "t").Select(t => t.Value));
+        if ((string?)c.Attribute("t") == "inlineStr") return string.Concat(c.Descendants(Main + "t").Where(t => t.Parent?.Name != Main + "rPh").Select(t => t.Value));
         return c.Element(Main + "v")?.Value ?? "";
     }
 }
