@@ -305,6 +305,7 @@ public sealed class SupplierQuotationWorkbookImporter
             .Select(item =>
                 string.Concat(
                     item.Descendants(S + "t")
+                        .Where(text => text.Parent?.Name != S + "rPh")
                         .Select(text => text.Value)))
             .ToArray()
             ?? Array.Empty<string>();
@@ -332,6 +333,7 @@ public sealed class SupplierQuotationWorkbookImporter
         if ((string?)cell.Attribute("t") == "inlineStr")
             return string.Concat(
                 cell.Descendants(S + "t")
+                    .Where(item => item.Parent?.Name != S + "rPh")
                     .Select(item => item.Value))
                 .Trim();
 
