@@ -112,7 +112,7 @@ public sealed class LocalDocumentContentReader(string cacheRoot, IDocumentOcrPro
                     headings.AddRange(names);if(names.Length > 0)text=string.Join("\n",names);
                     // Only the first 20,000 non-empty shared strings are loaded. Cells that point
                     // past them keep their raw index text.
-                    var strings=ReadBoundedXml(zip.GetEntry("xl/sharedStrings.xml"),"si",20_000)?.Descendants().Where(e=>e.Name.LocalName=="si").Select(e=>string.Concat(e.Descendants().Where(a=>a.Name.LocalName=="t").Select(b=>b.Value))).ToArray()??[];
+                    var strings=ReadBoundedXml(zip.GetEntry("xl/sharedStrings.xml"),"si",20_000)?.Descendants().Where(e=>e.Name.LocalName=="si").Select(e=>string.Concat(e.Descendants().Where(a=>a.Name.LocalName=="t"&&a.Parent?.Name.LocalName!="rPh").Select(b=>b.Value))).ToArray()??[];
                     foreach(var part in entries.Where(e=>Regex.IsMatch(e.FullName,@"^xl/worksheets/sheet\d+\.xml$")).OrderBy(e=>int.Parse(Regex.Match(e.FullName,@"\d+").Value)).Take(6))
                     {
                         var doc=ReadBoundedXml(part,"row",35); if(doc is null) continue;
@@ -121,7 +121,7 @@ public sealed class LocalDocumentContentReader(string cacheRoot, IDocumentOcrPro
                             // A cell typed "s" holds an index into the shared strings. Any other
                             // cell, or an index that is not a number or is out of range, keeps its
                             // raw value or inline text.
-                            string[] cells=[.. row.Elements().Where(e=>e.Name.LocalName=="c").Take(24).Select(c=>{string raw=c.Elements().FirstOrDefault(e=>e.Name.LocalName=="v")?.Value??string.Concat(c.Descendants().Where(e=>e.Name.LocalName=="t").Select(e=>e.Value));return c.Attribute("t")?.Value=="s" && int.TryParse(raw,out int i) && i is>=0 && i<strings.Length?strings[i]:raw;})];
+                            string[] cells=[.. row.Elements().Where(e=>e.Name.LocalName=="c").Take(24).Select(c=>{string raw=c.Elements().FirstOrDefault(e=>e.Name.LocalName=="v")?.Value??string.Concat(c.Descendants().Where(e=>e.Name.LocalName=="t"&&e.Parent?.Name.LocalName!="rPh").Select(e=>e.Value));return c.Attribute("t")?.Value=="s" && int.TryParse(raw,out int i) && i is>=0 && i<strings.Length?strings[i]:raw;})];
                             string line=string.Join(" | ",cells);text=Limit(text+"\n"+line);if(tables.Count<12)tables.Add(line);
                         }
                     }
