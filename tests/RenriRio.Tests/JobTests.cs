@@ -147,13 +147,15 @@ public sealed class JobTests
     {
         var a = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 50 mm", Unit = "m", Quantity = 10 };
         var b = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Pipe 80 mm", Unit = "m", Quantity = 4 };
-        var map = new Dictionary<string, BreakdownCellBinding> { ["A1"] = new(a.Id, nameof(BoqItem.Quantity)), ["A2"] = new(b.Id, nameof(BoqItem.Quantity)), ["B2"] = new(b.Id, nameof(BoqItem.MaterialSupplyRate)) };
+        var map = new Dictionary<string, BreakdownCellBinding> { ["A1"] = new(a.Id, nameof(BoqItem.Quantity)), ["A2"] = new(b.Id, nameof(BoqItem.Quantity)), ["B2"] = new(b.Id, nameof(BoqItem.MaterialSupplyRate)), ["C1"] = new(a.Id, nameof(BoqItem.TargetProfitMarginRate)) };
         RenriRio.Core.Analysis.BreakdownCellEdit Edit(BoqItem item, string property, string text) => new(item, property, text, map);
 
         var results = RenriRio.Core.Analysis.BreakdownSpreadsheet.Prepare([a, b], [Edit(b, nameof(BoqItem.MaterialSupplyRate), "=SUM(A1:A2)*2"), Edit(a, nameof(BoqItem.TargetProfitMarginRate), "15")]);
 
         Assert.Equal(28m, results.Single(r => r.Item == b && r.Property == nameof(BoqItem.MaterialSupplyRate)).Value);
         Assert.Equal(0.15m, results.Single(r => r.Item == a).Value);
+        // A margin copied from another margin keeps its percentage.
+        Assert.Equal(0.15m, RenriRio.Core.Analysis.BreakdownSpreadsheet.Prepare([a, b], [Edit(a, nameof(BoqItem.TargetProfitMarginRate), "15"), Edit(b, nameof(BoqItem.TargetProfitMarginRate), "=C1")]).Single(r => r.Item == b).Value);
         Assert.Throws<ArgumentException>(() => RenriRio.Core.Analysis.BreakdownSpreadsheet.Prepare([a, b], [Edit(b, nameof(BoqItem.MaterialSupplyRate), "=B2+1")]));
     }
 

@@ -64,6 +64,13 @@ public sealed class QsAnalysisTests
     }
 
     [Fact]
+    public void Calculate_PricesARateOverrideOverATemplateRateFormula()
+    {
+        var template = new AnalysisTemplateVersion { TemplateId = "pipe-test", TotalCell = "TOTAL", Components = [Component("pipe", ComponentCostBucket.Material, 2)], Formulas = [new("pipeR", "3")] };
+        Assert.Equal(20m, QsAnalysisCalculator.Calculate(template, new ProjectAnalysisOverride { Rates = new() { ["pipe"] = 10 } }).DirectTotal);
+    }
+
+    [Fact]
     public void Compile_RefusesABuildUpThatCountsACostTwice()
     {
         var first = Entry("materials", ComponentCostBucket.Material, "pipe") with { Direct = true, Amount = 20, QuotationLineKey = "q:1" };
