@@ -35,6 +35,10 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
+    public void Arabic_price_note_without_vat_reads_excluded_with_its_rate() =>
+        Assert.Equal((CostVatStatus.Excluded, 14m), RenriRio.Core.Classification.CommercialPriceIntelligenceEngine.DetectVat("الأسعار غير شاملة ضريبة القيمة المضافة 14%"));
+
+    [Fact]
     public async Task Csv_price_list_maps_description_unit_and_rate()
     {
         var path = Path.Combine(root, "prices.csv");
