@@ -35,6 +35,26 @@ public sealed class CoreTypesTests
     }
 
     /// <summary>
+    /// A voltage stated in kV is held in volts like one stated in V, so both compare on one scale.
+    /// </summary>
+    [Fact]
+    public void Voltages_in_kv_and_in_v_are_read_in_volts()
+    {
+        Assert.Equal("11000 V", CostTechnicalNormalizer.Parse("XLPE cable 11 kV").Voltage);
+        Assert.Equal("400 V", CostTechnicalNormalizer.Parse("XLPE cable 400 V").Voltage);
+    }
+
+    /// <summary>
+    /// A mixed-number inch size keeps its whole part, so it does not share a family key with the
+    /// bare fraction.
+    /// </summary>
+    [Fact]
+    public void Family_key_keeps_the_whole_part_of_a_mixed_inch_size()
+    {
+        Assert.Equal("1-1/2IN", FamilyKeyBuilder.Build("Steel pipe 1 1/2 inch", MepDiscipline.Mechanical).SizeOrCapacity);
+    }
+
+    /// <summary>
     /// Cable sizes of one recognised family share one RFQ scope under their size-free description,
     /// routed to the exact family first; an unrecognisable row is a controlled fallback with no
     /// supplier route.
