@@ -136,6 +136,9 @@ public sealed class JobTests
         var detection = new RenriRio.Core.Classification.TenderPricingMethodDetector().Detect([unitRate, lumpSum]);
 
         Assert.Equal((TenderMode.Mixed, 1, 1, 0), (detection.Method, detection.UnitRateItems, detection.LumpSumItems, detection.UncertainItems));
+        // A word ending in "ls" before "item" is not the lump-sum phrase "ls item".
+        var walls = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Plaster to walls item", Unit = "m2", Quantity = 10, OriginalUnitRate = 12.5m, OriginalAmount = 125m };
+        Assert.Equal(TenderMode.UnitPrice, new RenriRio.Core.Classification.TenderPricingMethodDetector().DetectItem(walls).Method);
         // ExecuteConfiguredImportAsync takes the detected method as the setup's choice, which the setup validator accepts.
         Assert.True(new TenderAutomationConfiguration { UserPricingMethod = detection.Method }.IsValid);
     }
