@@ -7,6 +7,15 @@ namespace RenriRio.Tests;
 public sealed partial class BreakdownTests
 {
     [Fact]
+    public void Family_organization_evidence_changes_when_the_item_description_changes()
+    {
+        var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Gate valve DN50", Unit = "No", Quantity = 2m };
+        var before = BreakdownFamilyOrganization.Evidence(item);
+        item.Description = "Gate valve DN80";
+        Assert.NotEqual(before, BreakdownFamilyOrganization.Evidence(item));
+    }
+
+    [Fact]
     public void Component_menu_moves_components_and_duplicates_as_a_draft_that_leaves_the_rate()
     {
         // The workspace's component menu: Duplicate as draft adds a Draft copy, Move up/down

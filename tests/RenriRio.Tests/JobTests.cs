@@ -250,6 +250,8 @@ public sealed class JobTests
             new EngineeringEvidenceReference("/p/quote.pdf", "", "page 2", "Supplier quote", EngineeringEvidenceLevel.Benchmark, .8), "qs", "Controller by MEP contractor");
 
         Assert.True(pump.FinalUnitRate > before);
+        var issued = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "End suction chilled water pump 20 l/s with controller free issue", Section = "Pumps", Unit = "No", Quantity = 2 };
+        Assert.Equal(ScopeAddOnStatus.ByOthers, ScopeAddOnEngine.Evaluate(issued, new ScopeCoverageIndex([issued])).Items.Single(s => s.ScopeKey == "controller").Status);
     }
 
     // Job 26: a cost-library rate is applied only from evidence of the item's own discipline
@@ -546,6 +548,12 @@ public sealed class JobTests
         Assert.Throws<ArgumentOutOfRangeException>(() => edits.AddItem(package, MepDiscipline.Mechanical, "1.3", "Drain", "No", -1, []));
         var twice = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = "Gate valve DN50", Unit = "No", Quantity = 3, SourceOccurrences = [valve.SourceOccurrences[0] with { Quantity = 3 }] };
         Assert.Contains("Conflicting QS source occurrence", Assert.Throws<InvalidDataException>(() => QuantitySurveyProjection.Create([valve, twice])).Message);
+        // A manual row edited in the grid and then through its own form shows the later edit.
+        var strainer = Assert.Single(edits.ManualRows);
+        var key = new QsItemKey(strainer.PackageId, strainer.Id);
+        edits.UpdateRows(new Dictionary<QsItemKey, QuantitySurveyRow> { [key] = strainer with { Quantity = 2 } }, source);
+        edits.UpdateManual(new Dictionary<QsItemKey, QuantitySurveyRow> { [key] = strainer with { Quantity = 3 } });
+        Assert.Equal(3, edits.Apply(source).SelectMany(p => p.Rows).Single(r => r.Id == strainer.Id).Quantity);
     }
 
     // Job 28: installing a local engine pack (CostDatabaseControl LocalEngines → LocalModelManager.InstallPackAsync)
