@@ -115,6 +115,15 @@ public sealed class CoreMembersTests
             new BoqClassificationResult(MepDiscipline.Mechanical, CandidateDecision.Accepted, 10, 0, 0, 10, ["BOQ"], []), DateTimeOffset.UtcNow), Guid.NewGuid());
 
     [Fact]
+    public void Context_recovery_reads_a_heading_merged_across_the_description_and_unit_columns_as_a_heading()
+    {
+        var heading = Row(2, "PLUMBING WORKS");
+        var context = new BOQContextInheritanceEngine(new WorkbookSheetData("BOQ", true, [heading], "",
+            [new WorkbookMergedRange("A2:D2", 2, 2, 1, 4)])).Recover(heading, 2, 3, 4);
+        Assert.Equal(("PLUMBING WORKS", "", BoqSourceRowKind.HeadingText), (context.Description, context.Unit, context.Kind));
+    }
+
+    [Fact]
     public void Extraction_joins_an_inclusion_clause_to_its_payable_row_and_drops_the_absorbed_row()
     {
         var result = Extract(
