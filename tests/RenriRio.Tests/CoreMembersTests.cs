@@ -140,6 +140,19 @@ public sealed class CoreMembersTests
     }
 
     [Fact]
+    public void Extraction_rebuilds_a_numbered_multiline_item_onto_its_payable_row()
+    {
+        var result = Extract(
+            Row(1, "Item", "Description", "Unit", "Qty", "Rate", "Amount"),
+            Row(2, "1", "Supply and install copper pipe"),
+            Row(3, "", "15 mm diameter type L"),
+            Row(4, "", "", "m", "20", "10", "200"));
+
+        var pipe = Assert.Single(result.Items);
+        Assert.Equal((4, "Supply and install copper pipe 15 mm diameter type L", 20m), (pipe.SourceRow, pipe.Description, pipe.Quantity));
+    }
+
+    [Fact]
     public void A_row_the_tender_status_sends_to_review_keeps_its_quantity_and_carries_the_review_marker()
     {
         var result = Extract(
