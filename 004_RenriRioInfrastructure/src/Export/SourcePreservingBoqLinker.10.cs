@@ -1,5 +1,0 @@
-namespace RenriRio.Infrastructure.Export;
-
-internal static partial class SourcePreservingBoqLinker
-{
-}
