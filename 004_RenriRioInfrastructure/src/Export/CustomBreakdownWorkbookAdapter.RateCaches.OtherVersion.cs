@@ -1,7 +1,7 @@
-// Kept out of the build (see the csproj's "duplicate of ... kept out" list). From CustomBreakdownWorkbookAdapter.10.cs:
+// Kept out of the build (see the csproj's "duplicate of ... kept out" list). From CustomBreakdownWorkbookAdapter.RateCaches.cs:
 // another version's CalculateCompanyRateCaches, with its own formula evaluator as local functions (FinalFormula, UserForm,
 // QsFormula.FunctionRange, SheetPrefix, RangeAddresses and ParseSum exist nowhere). The built one evaluates each
-// final-rate cell through CompanyRateContext (.13) and CompanyFormulaEvaluator.
+// final-rate cell through CompanyRateContext (.RateContext) and CompanyFormulaEvaluator.
 namespace RenriRio.Infrastructure.Export;
 
 internal static partial class CustomBreakdownWorkbookAdapter
