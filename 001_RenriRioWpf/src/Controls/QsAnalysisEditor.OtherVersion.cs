@@ -1,10 +1,10 @@
 // Kept out of the build: bodies of another version of the rate build-up editor, which call members
 // that exist nowhere in this program (route models, length validator, quantity-input rebuild, history
 // and auto-save calls, asset classes, developer diagnostics, responsibility entries). Their jobs are
-// done by the current pieces: the route-resource save by SaveElectricalResource (.5), the length
-// check by ElectricalLengthAnalysis.Evaluate and the measurement by ApplyElectricalLengths (.5), the
-// supplier-quotation choice by OpenQuote (.6). It also holds the inline repeats of the mechanical
-// environment and joining panels, built once as ShowEnvironmentPanel and ShowJoiningPanel (.4).
+// done by the current pieces: the route-resource save by SaveElectricalResource (.Apply), the length
+// check by ElectricalLengthAnalysis.Evaluate and the measurement by ApplyElectricalLengths (.Apply), the
+// supplier-quotation choice by OpenQuote (.SupplierQuote). It also holds the inline repeats of the mechanical
+// environment and joining panels, built once as ShowEnvironmentPanel and ShowJoiningPanel (.Panels).
 using System.Globalization;
 using System.IO;
 using System.Windows;
@@ -77,7 +77,7 @@ internal sealed partial class QsAnalysisEditor
     });
     }
 
-    // QsAnalysisEditor.4.cs AddSupplierQuotations: the per-option target, scope and verification controls.
+    // QsAnalysisEditor.Panels.cs AddSupplierQuotations: the per-option target, scope and verification controls.
     private void SupplierQuotationOptionOtherVersion(StackPanel stack, (SupplierQuotationRecord quote, SupplierQuotationLine line) option)
     {
             var choice = new ComboBox { MinHeight = 34, Margin=new Thickness(0,10,0,8) };
@@ -283,7 +283,7 @@ internal sealed partial class QsAnalysisEditor
     }
 
     // QsAnalysisEditor.3.cs AddMechanicalMethod: inline repeats of ShowEnvironmentPanel and
-    // ShowJoiningPanel (.4), which the buttons now open.
+    // ShowJoiningPanel (.Panels), which the buttons now open.
     private void MechanicalPanelsRepeat(Panel panel)
     {
     panel.Children.Add(Button(L("Project environment and constraints", "بيئة المشروع وقيود التنفيذ"), () =>
