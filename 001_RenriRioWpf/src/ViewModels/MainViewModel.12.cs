@@ -299,7 +299,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
     }
 
     public Task ConfirmScopeDecisionAsync(BoqItem item, string id, ScopeEngineerDecision decision) =>
-        // One decision goes through the same evidence-checked path as a set of decisions (.20).
+        // One decision goes through the same evidence-checked path as a set of decisions (.ScopeDecisions).
         ApplyScopeDecisionsAsync(item, new Dictionary<string, ScopeEngineerDecision> { [id] = decision });
 
     public async Task RefreshScopeAsync()

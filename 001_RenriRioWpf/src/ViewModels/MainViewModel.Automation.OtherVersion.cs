@@ -1,7 +1,7 @@
 // Kept out of the build (see the csproj's "duplicate of ... kept out" list). From MainViewModel.Automation.cs: the
 // body of another version's ExportFullTenderPackageToAsync (WorkbookExportService, QuotationPackageService,
 // CloneForReporting, BrandingDesigner and ProjectState.SupplyInputs/ProfitRates exist nowhere). The built one runs
-// AllFullTenderPackageAsync (.16) inside RunExportAsync.
+// AllFullTenderPackageAsync (.FullTenderPackage) inside RunExportAsync.
 using System.IO;
 using RenriRio.Core.Domain;
 

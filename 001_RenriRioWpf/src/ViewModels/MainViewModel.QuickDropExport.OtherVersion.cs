@@ -103,7 +103,7 @@ public sealed partial class MainViewModel
     }
 
     // Scope decisions of the same version (ScopeAddOnService.ApplyEngineerDecision(s), BoqItem.ScopeFingerprint and
-    // RunExclusiveWriteAsync exist nowhere); .12 sends them through ApplyScopeDecisionsAsync (.20).
+    // RunExclusiveWriteAsync exist nowhere); .12 sends them through ApplyScopeDecisionsAsync (.ScopeDecisions).
     public Task ConfirmScopeDecisionsAsync(BoqItem item, IReadOnlyDictionary<string, ScopeEngineerDecision> decisions) =>
         RunExclusiveWriteAsync(async () =>
         {

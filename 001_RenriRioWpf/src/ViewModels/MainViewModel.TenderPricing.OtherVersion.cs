@@ -28,7 +28,7 @@ namespace RenriRio.Wpf.ViewModels;
 
 // Another version's scope add-on pricing (a positional ScopeAddOn list, BoqItem.ReportingBasis and
 // BreakdownVisualVersion, WorkingFamilyService.TryApplyScopeAdd and the commercial audit journal, none of
-// which exist in this program). Kept out of the build; MainViewModel.13.cs prices the scope through
+// which exist in this program). Kept out of the build; MainViewModel.TenderPricing.cs prices the scope through
 // ConfirmRecommendedScopeAsync.
 public sealed partial class MainViewModel
 {

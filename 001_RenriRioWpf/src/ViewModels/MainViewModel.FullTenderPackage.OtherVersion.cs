@@ -1,4 +1,4 @@
-// Kept out of the build (see the csproj's "duplicate of ... kept out" list). From MainViewModel.16.cs: the front of
+// Kept out of the build (see the csproj's "duplicate of ... kept out" list). From MainViewModel.FullTenderPackage.cs: the front of
 // another version's AllFullTenderPackageAsync, which checked ProjectState.BoqItems, picked the folder through
 // FileDialogService.SelectFolder(FolderPickerOptions) and ran its own progress and ExportWatchdogBudgetFor watchdog
 // (none of these exist). The built AllFullTenderPackageAsync(destination, token) starts at the scope wait; the folder

@@ -1,5 +1,5 @@
-// Kept out of the build (see the csproj's "duplicate of ... kept out" list). From MainViewModel.14.cs: another
-// version of ExplicitBoqFiles, an enumerator that yields nothing. MainViewModel.13.cs declares the one the import
+// Kept out of the build (see the csproj's "duplicate of ... kept out" list). From MainViewModel.BufferedProgress.cs: another
+// version of ExplicitBoqFiles, an enumerator that yields nothing. MainViewModel.TenderPricing.cs declares the one the import
 // builds (ExplicitBoqFiles(paths), which lists the given files).
 using RenriRio.Core.UseCases;
 
