@@ -14,7 +14,7 @@ using RenriRio.Wpf.ViewModels;
 
 namespace RenriRio.Wpf;
 
-// Members the workspace pieces call that stood in no piece; the closures of .17 show several of them.
+// Members the workspace pieces call that stood in no piece; the closures of .Closures show several of them.
 public sealed partial class ComplexBreakdownWorkspaceControl
 {
     /// <summary>

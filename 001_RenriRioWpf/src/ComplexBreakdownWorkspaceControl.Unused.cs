@@ -5,35 +5,35 @@ using RenriRio.Core.UseCases;
 
 namespace RenriRio.Wpf;
 
-// Kept out of the build. Moved here from .5, .15 and .18:
+// Kept out of the build. Moved here from .ManualInsert, .ManualInsertSession and .ComponentRows:
 // - StageManualInsertAsync of another version (a ManualInsertModal picker with a licence runtime
 //   this program does not have, returning a draft shape ManualInsertDraft does not have); the
-//   workspace builds the staged-row version (the fr session in .15), which ManualItemWorkspaceDialog fits.
-// - fq: the source tree's open/double-click closure; OpenItemLocation (.5) holds the same behaviour.
+//   workspace builds the staged-row version (the fr session in .ManualInsertSession), which ManualItemWorkspaceDialog fits.
+// - fq: the source tree's open/double-click closure; OpenItemLocation (.ManualInsert) holds the same behaviour.
 // - ii: a work-stage selector closure with no fields and no creator.
 // - From .UnifiedEdit: the component form of another version whose controls are fields (_system,
 //   _description, _quantity, _basis, _reason, _group, _sourceTree, ...) that exist nowhere; nothing
-//   calls its handlers. The built form is OpenComponentForm in .4 (local controls).
-// - From .4: OpenItemFields, called by nothing; it calls ScopeAssumptions and
+//   calls its handlers. The built form is OpenComponentForm in .ComponentForm (local controls).
+// - From .ComponentForm: OpenItemFields, called by nothing; it calls ScopeAssumptions and
 //   MainViewModel.EngineerUpdateBoqItemAsync, which exist nowhere.
 // - From .xaml.cs: AddReferenceEvidenceReview (called by nothing; its Wrapped helper exists
 //   nowhere) and BuildAssumptions (called by nothing; J, ApplyInputAsync, WithoutCurrency, WhyAsync,
 //   EditInputsAsync, AddInputAsync and BoqItem.EngineeringInputs/EngineeringInputSource exist nowhere).
-// - From .10 BuildFormulaBar: the formula-autocomplete version of its grid wiring (FormulaAutocomplete,
+// - From .FormulaBar BuildFormulaBar: the formula-autocomplete version of its grid wiring (FormulaAutocomplete,
 //   IsEditing, MoveEditableCell, BeginFormulaSelectionFromGrid, BreakdownSpreadsheet.PrepareForEditing,
 //   QsLineViewportProvider and MainViewModel.BeginSpreadsheetCellEdit/DeleteCurrentItem exist nowhere);
-//   the bar is wired to the .16 handlers (SyncFormulaIfClean, Spreadsheet_KeyDown, ...) and AttachFormulaEditor.
-// - From .19 ConfirmDirectedCombineAsync: the cross-package review branch (BoqItem.CrossPackageCombineSuggestion
+//   the bar is wired to the .WorksheetHandlers handlers (SyncFormulaIfClean, Spreadsheet_KeyDown, ...) and AttachFormulaEditor.
+// - From .Combine ConfirmDirectedCombineAsync: the cross-package review branch (BoqItem.CrossPackageCombineSuggestion
 //   and MainViewModel.ReviewCrossPackageCombineAsync exist nowhere); differing pricing goes to the
 //   destination dialog there, which combines through TogglePricingCombinationAsync.
-// - From .19 ConfirmDirectedCombineAsync: the Unit Rate Builder button's handler of another version
+// - From .Combine ConfirmDirectedCombineAsync: the Unit Rate Builder button's handler of another version
 //   (MainViewModel.OpenUnitRateBuilderAsync and BreakdownPackagePresentation exist nowhere); the built
 //   handler closes the dialog and opens the target's analysis (Configure, OpenQsAnalysis).
-// - From .4 OpenComponentForm: the confirm of another version (EngineeringCostComponent's positional
+// - From .ComponentForm OpenComponentForm: the confirm of another version (EngineeringCostComponent's positional
 //   constructor and MainViewModel.ConfirmScopeComponentAsync exist nowhere); the built confirm sends
 //   ConfirmTenderScopePriceAsync or ApplyEngineeringAnalysisAsync.
-// - From .5: another version's field block (the fields stand in .19 with other nullability and
-//   qualification) and from .12 its CopiedInput (Property, Input); .13 declares CopiedInput as its
+// - From .ManualInsert: another version's field block (the fields stand in .Combine with other nullability and
+//   qualification) and from .Events its CopiedInput (Property, Input); .NestedTypes declares CopiedInput as its
 //   callers build it (Literal, Formula).
 public sealed partial class ComplexBreakdownWorkspaceControl
 {
@@ -345,7 +345,7 @@ var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.T
   }
     }
 
-    // From .19 ConfirmDirectedCombineAsync: the Unit Rate Builder button's handler of another version.
+    // From .Combine ConfirmDirectedCombineAsync: the Unit Rate Builder button's handler of another version.
     private void ConfirmDirectedCombineUnitRateBuilderVersion(Button builder, Window window, ComboBox target, BoqItem[] selectedItems)
     {
   // The dialog is hidden rather than closed while the builder runs. It reopens from scratch only
@@ -365,7 +365,7 @@ var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.T
   };
     }
 
-    // From .4 OpenComponentForm: the confirm of another version, after the field checks that still stand there.
+    // From .ComponentForm OpenComponentForm: the confirm of another version, after the field checks that still stand there.
     private async Task OpenComponentFormConfirmVersion(EngineeringCostComponent? existing, ScopeAddOn? scope, BoqItem target)
     {
                 var component=new EngineeringCostComponent(replacesBase.IsChecked==true?existing?.Id??Guid.NewGuid():Guid.NewGuid(),name.Text,
@@ -375,7 +375,7 @@ var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.T
                 await _vm.ConfirmScopeComponentAsync(target,component,scope?.Id);
     }
 
-    // From .5: another version's field block.
+    // From .ManualInsert: another version's field block.
     private readonly MainViewModel _vm;
     private readonly DataGrid _boq;
     private IReadOnlyList<RenriRio.Core.UseCases.TenderFamilyGroup> _families = [];
@@ -387,7 +387,7 @@ var add=TenderWorkspaceUi.Button("+",()=>AddInputAsync(item));add.Width=27;add.T
     private CancellationTokenSource qsIndexCancellation;
     private bool qsRebuildQueued, qsPresentationOnlyRebuild;
 
-    // From .12: CopiedInput of another version.
+    // From .Events: CopiedInput of another version.
     internal sealed partial record CopiedInput(
         BoqItem Item,
         DataGridTextColumn Column,
