@@ -1,5 +1,5 @@
 // Kept out of the build: the RFQ-family auto-exclusion clause of FilterScopeRows and
-// RefreshRecommendationsAsync (.15). It belongs to a version that exists nowhere:
+// RefreshRecommendationsAsync (.VendorSelection). It belongs to a version that exists nowhere:
 // RfqFamilyService.ShouldExcludeAutomatically, ProcurementScope.DynamicFamilyId,
 // RfqWorkspaceContext.FamilyOverrides (with ScopeId) and ProcurementLine.IncludeInAnalysis are in
 // no file, and which families or lines the rule leaves out can't be worked out from the callers.
@@ -28,7 +28,7 @@ public sealed partial class QuotationCenterControl
                 && state.Procurement.CurrentRfq?.FamilyOverrides.All(item => item.ScopeId != scope.DynamicFamilyId) != false)).ToArray();
         // From the same method: that version's recommendation call, one Recommend over all eligible scopes with the
         // included and visible ones (no such overload exists; CountryAwareManufacturerVendorEngine.Recommend takes one
-        // scope). .15 asks LoadRecommendations (.11.xaml.cs), which runs the engine per scope.
+        // scope). .VendorSelection asks LoadRecommendations (.Recommendations.cs), which runs the engine per scope.
         var scopes = visibleScopes.Where(scope => scope.VendorRecommendationEligible).ToArray();
             var intelligence = new VendorIntelligenceData
             {

@@ -142,7 +142,7 @@ public sealed partial class QuotationCenterControl
         RefreshTabs();
     }
 
-    // From QuotationCenterControl.3.cs ExpandedMailTemplate: the body of its ExpandText of another version
+    // From QuotationCenterControl.Attachments.cs ExpandedMailTemplate: the body of its ExpandText of another version
     // (RfqTemplateRenderer.Expand and Connectivity.IContactAuthority exist nowhere). The built ExpandText fills the
     // template through SelectedItemsRFQEmailComposer.ExpandTemplate.
     private string ExpandTextRendererVersion(string s, bool html, RfqEmailDraft draft)
