@@ -16,7 +16,7 @@ namespace RenriRio.Wpf;
 
 public partial class MainWindow
 {
-    // From MainWindow.7.xaml.cs: the tender version's paste (its own clipboard parser, busy message and replayed
+    // From MainWindow.TenderEditing.cs: the tender version's paste (its own clipboard parser, busy message and replayed
     // dependent recalculation). MainWindow.7 pastes through ComplexBreakdownWorkspaceControl.PasteSpreadsheetTextAsync.
     private async Task PasteTenderCellsAsync(DataGrid grid)
     {
@@ -234,7 +234,7 @@ public partial class MainWindow
         Add("Verified rates", "الأسعار المعتمدة", () => OpenLineRates());
     }
 
-    // From MainWindow.8.xaml.cs ConfigureTenderWorkspace: the tender version's rate-drawer handlers (ranked internal
+    // From MainWindow.TenderColumns.cs ConfigureTenderWorkspace: the tender version's rate-drawer handlers (ranked internal
     // history, Settings tab, structured-rate sort) and its tab handler that re-sorted the grid by tender
     // (mechanical/electrical order). This program's workspace tabs are Breakdown / Scope add-ons / Imported BOQs /
     // Cost factors, so the re-sort has nothing to act on; the built handlers open the source drawer, the factor popup
@@ -359,9 +359,9 @@ public partial class MainWindow
         };
     }
 
-    // From MainWindow.2.xaml.cs InitializeEngineeringWorkspace and RefreshEngineeringWorkspaceHeaders: the
+    // From MainWindow.EngineeringWorkspace.cs InitializeEngineeringWorkspace and RefreshEngineeringWorkspaceHeaders: the
     // engineering version's content of each discipline's second tab, a scope add-on list (ScopeWorkspaceControl,
-    // which exists nowhere). ConfigureTenderWorkspace (.8) puts the tender version there, the pricing review
+    // which exists nowhere). ConfigureTenderWorkspace (.TenderColumns) puts the tender version there, the pricing review
     // (TenderAnalysisWorkspaceControl) that the tab's "Analysis" / "Pricing review" captions name.
     private void InitializeEngineeringScopeTabs()
     {
@@ -374,9 +374,9 @@ public partial class MainWindow
         _mechanicalScope.SetLanguage(IsArabic); _electricalScope.SetLanguage(IsArabic);
     }
 
-    // From MainWindow.15.xaml.cs: another version's window key handler (arrow-key motion navigation through
+    // From MainWindow.BreakdownFullScreen.cs: another version's window key handler (arrow-key motion navigation through
     // OpenMotionNavigationAsync, ResetMotionInactivityTimer and the T quote-currency toggle TryToggleQuoteCurrency,
-    // which exist nowhere). MainWindow.20.xaml.cs Window_PreviewKeyDown is the one the window wires.
+    // which exist nowhere). MainWindow.WindowEvents.cs Window_PreviewKeyDown is the one the window wires.
     private async void Window_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.F11)
@@ -449,7 +449,7 @@ public partial class MainWindow
     }
 
     // From MainWindow.xaml.cs: another version's workspace-bookmark restore (WorkspacePage, SelectPage and the
-    // bookmark's section indexes exist nowhere). MainWindow.20.xaml.cs SettingsLoaded is the one Loaded runs.
+    // bookmark's section indexes exist nowhere). MainWindow.WindowEvents.cs SettingsLoaded is the one Loaded runs.
     private async void SettingsLoaded(object sender, RoutedEventArgs e)
     {
         RefreshNotificationBadge();
@@ -476,7 +476,7 @@ public partial class MainWindow
         finally { _restoringSettings = false; settingsReady = true; }
     }
 
-    // From MainWindow.2.xaml.cs (ConfigureEngineeringRibbon): another version's ribbon hover, which sized a first
+    // From MainWindow.EngineeringWorkspace.cs (ConfigureEngineeringRibbon): another version's ribbon hover, which sized a first
     // column of the breakdown page at 92 or 148 pixels. This program's pages have one column that holds the ribbon
     // itself, the workspace tabs and their overlays, so no page column can take these widths (and without column
     // definitions the hover, a ribbon click or Ctrl+F threw ArgumentOutOfRangeException).
