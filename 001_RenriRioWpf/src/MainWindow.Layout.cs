@@ -254,7 +254,7 @@ public partial class MainWindow : Window
     internal TranslateTransform DrawerTranslate;
     internal TextBlock DrawerRateCaption;
     internal ScrollViewer SourceDrawerScrollViewer;
-    internal PhaseBPricingContextControl PhaseBPricingContext;
+    internal PricingContextControl PricingContext;
     internal EngineeringPriceAnalysisControl EngineeringPricingInsight;
     internal ContentControl DrawerOccurrencesHost;
 
@@ -1065,7 +1065,7 @@ public partial class MainWindow : Window
         DrawerTranslate = new TranslateTransform();
         DrawerRateCaption = new TextBlock();
 
-        PhaseBPricingContext = new PhaseBPricingContextControl();
+        PricingContext = new PricingContextControl();
         EngineeringPricingInsight = new EngineeringPriceAnalysisControl();
         DrawerOccurrencesHost = new ContentControl();
         // The three context panels scroll together in the drawer's star row, between the fixed
@@ -1073,7 +1073,7 @@ public partial class MainWindow : Window
         SourceDrawerScrollViewer = new ScrollViewer
         {
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            Content = Stack(Orientation.Vertical, PhaseBPricingContext, EngineeringPricingInsight, DrawerOccurrencesHost)
+            Content = Stack(Orientation.Vertical, PricingContext, EngineeringPricingInsight, DrawerOccurrencesHost)
         };
 
         var drawerLayout = new Grid();
