@@ -62,7 +62,7 @@ internal sealed class CodesAndStandardsControl : UserControl
 
         grid = new DataGrid
         {
-            Style = Style("PhaseBDataGrid"),
+            Style = Style("FormDataGrid"),
             SelectionMode = DataGridSelectionMode.Single,
             Margin = new Thickness(0, 0, 12, 0),
             AutoGenerateColumns = false
@@ -80,7 +80,7 @@ internal sealed class CodesAndStandardsControl : UserControl
         details = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brush("#335777"), FontSize = 11.5, Margin = new Thickness(0, 0, 0, 12) };
         inspector.Children.Add(details);
         inspector.Children.Add(Label(L("Edition", "الإصدار")));
-        edition = new TextBox { Style = Style("PhaseBTextBox") };
+        edition = new TextBox { Style = Style("FormTextBox") };
         inspector.Children.Add(edition);
         var applyEdition = Button(L("Apply edition", "تطبيق الإصدار"));
         applyEdition.Click += (_, _) => ApplyEdition();
@@ -104,7 +104,7 @@ internal sealed class CodesAndStandardsControl : UserControl
         catalog = new ComboBox
         {
             Width = 260,
-            Style = Style("PhaseBComboBox"),
+            Style = Style("FormComboBox"),
             DisplayMemberPath = "CanonicalName",
             ItemsSource = MepStandardRegistry.Default.Standards.Values.OrderBy(s => s.CanonicalName).ToArray()
         };
@@ -295,7 +295,7 @@ internal sealed class CodesAndStandardsControl : UserControl
         Child = child
     };
 
-    private static TextBlock Label(string text) => new() { Text = text, Style = Style("PhaseBFieldLabel"), Margin = new Thickness(0, 6, 0, 5) };
+    private static TextBlock Label(string text) => new() { Text = text, Style = Style("FormFieldLabel"), Margin = new Thickness(0, 6, 0, 5) };
 
     private static Button Button(string text, bool danger = false, bool primary = false) => new()
     {

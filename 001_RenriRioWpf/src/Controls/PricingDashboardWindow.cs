@@ -44,7 +44,7 @@ internal sealed class PricingDetectionReviewControl : System.Windows.Controls.Us
             Margin = new System.Windows.Thickness(0, 0, 0, 10)
         });
 
-        grid = new System.Windows.Controls.DataGrid { Style = Style("PhaseBDataGrid"), AutoGenerateColumns = false };
+        grid = new System.Windows.Controls.DataGrid { Style = Style("FormDataGrid"), AutoGenerateColumns = false };
         grid.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = L("DISCIPLINE", "التخصص"), Binding = new System.Windows.Data.Binding(nameof(DetectionRow.Discipline)), Width = 105 });
         grid.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = L("STANDARD", "المعيار"), Binding = new System.Windows.Data.Binding(nameof(DetectionRow.Standard)), Width = new System.Windows.Controls.DataGridLength(1, System.Windows.Controls.DataGridLengthUnitType.Star) });
         grid.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = L("EDITION", "الإصدار"), Binding = new System.Windows.Data.Binding(nameof(DetectionRow.Edition)), Width = 90 });
@@ -56,7 +56,7 @@ internal sealed class PricingDetectionReviewControl : System.Windows.Controls.Us
         actions.ColumnDefinitions.Add(new());
         actions.ColumnDefinitions.Add(new() { Width = System.Windows.GridLength.Auto });
         var left = new System.Windows.Controls.WrapPanel();
-        edition = new System.Windows.Controls.TextBox { Style = Style("PhaseBTextBox"), Width = 125 };
+        edition = new System.Windows.Controls.TextBox { Style = Style("FormTextBox"), Width = 125 };
         left.Children.Add(edition);
         var edit = Button(L("Manual Override / Edit edition", "تعديل يدوي / تعديل الإصدار"));
         edit.Click += (_, _) => Edit();
@@ -258,7 +258,7 @@ internal sealed class PricingChangeImpactControl : System.Windows.Controls.UserC
         // A dash placeholder marks an empty list, so the card does not look as if it is still
         // loading.
         if (items.Length == 0) panel.Children.Add(new System.Windows.Controls.TextBlock { Text = "—", Foreground = Brush("#8A9AAC") });
-        return new System.Windows.Controls.Border { Style = Style("PhaseBSectionSurface"), Child = panel, Margin = new(4) };
+        return new System.Windows.Controls.Border { Style = Style("FormSectionSurface"), Child = panel, Margin = new(4) };
     }
     private static System.Windows.Controls.Button Button(string text, bool primary = false) => new()
     { Content = text, Style = Style(primary ? "PrimaryActionButton" : "SecondaryActionButton"), Height = 38, MinWidth = 130, Margin = new(8,0,0,0) };

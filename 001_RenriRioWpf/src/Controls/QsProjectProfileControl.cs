@@ -127,7 +127,7 @@ internal sealed class QsProjectProfileControl:UserControl
         popup.Closed+=()=>result.TrySetResult(false);return result.Task;}
     private static Border Section(string title,string subtitle,params FrameworkElement[] content)
     {var panel=new StackPanel();panel.Children.Add(new TextBlock{Text=title,Foreground=Brush("#086CFF"),FontSize=10,FontWeight=FontWeights.Bold});panel.Children.Add(new TextBlock{Text=subtitle,Foreground=Brush("#60758C"),FontSize=11,Margin=new(0,3,0,12),TextWrapping=TextWrapping.Wrap});
-        var wrap=new WrapPanel();foreach(var item in content)wrap.Children.Add(item);panel.Children.Add(wrap);return new Border{Style=Style("PhaseBSectionSurface"),Child=panel};
+        var wrap=new WrapPanel();foreach(var item in content)wrap.Children.Add(item);panel.Children.Add(wrap);return new Border{Style=Style("FormSectionSurface"),Child=panel};
     }
     /// <summary>
     /// Field and Wide differ only in width: 248 for a single input and 760 for a full-width row.
@@ -138,7 +138,7 @@ internal sealed class QsProjectProfileControl:UserControl
     {
         var panel=new StackPanel();
         // An empty label adds no label block, so label-less rows have no blank gap.
-        if(label.Length>0)panel.Children.Add(new TextBlock{Text=label,Style=Style("PhaseBFieldLabel")});
+        if(label.Length>0)panel.Children.Add(new TextBlock{Text=label,Style=Style("FormFieldLabel")});
         panel.Children.Add(control);
         return new Border{Width=width,Margin=new(0,0,12,11),Child=panel};
     }
@@ -152,9 +152,9 @@ internal sealed class QsProjectProfileControl:UserControl
     /// matched by item. Editable boxes also get Text set, so a stored value that is not in the list
     /// still shows and is read back through Text on save.
     /// </summary>
-    private static ComboBox Combo(IEnumerable<object?> values,object? selected,string display="",string value="",bool editable=false){var box=new ComboBox{ItemsSource=values,DisplayMemberPath=display,SelectedValuePath=value,IsEditable=editable,Style=Style("PhaseBComboBox")};if(value.Length>0)box.SelectedValue=selected;else{box.SelectedItem=selected;if(editable)box.Text=selected?.ToString()??"";}return box;}
-    private static TextBox Input(string value)=>new(){Text=value,Style=Style("PhaseBTextBox")};
-    private static CheckBox Check(string text,bool value)=>new(){Content=text,IsChecked=value,Style=Style("PhaseBCheckBox")};
+    private static ComboBox Combo(IEnumerable<object?> values,object? selected,string display="",string value="",bool editable=false){var box=new ComboBox{ItemsSource=values,DisplayMemberPath=display,SelectedValuePath=value,IsEditable=editable,Style=Style("FormComboBox")};if(value.Length>0)box.SelectedValue=selected;else{box.SelectedItem=selected;if(editable)box.Text=selected?.ToString()??"";}return box;}
+    private static TextBox Input(string value)=>new(){Text=value,Style=Style("FormTextBox")};
+    private static CheckBox Check(string text,bool value)=>new(){Content=text,IsChecked=value,Style=Style("FormCheckBox")};
     private static Button Button(string text,bool primary=false)=>new(){Content=text,Style=Style(primary?"PrimaryActionButton":"SecondaryActionButton"),Height=36,Padding=new(13,0,13,0),Margin=new(0,2,8,4)};
     private static Border Notice(string title,string detail)
     {var panel=new StackPanel();panel.Children.Add(new TextBlock{Text=title,Foreground=Brush("#08244A"),FontWeight=FontWeights.SemiBold,FontSize=13});panel.Children.Add(new TextBlock{Text=detail,Foreground=Brush("#60758C"),FontSize=11,Margin=new(0,3,0,0),TextWrapping=TextWrapping.Wrap});return new Border{Background=Brush("#EEF6FF"),BorderBrush=Brush("#CCE1F5"),BorderThickness=new(1),CornerRadius=new(12),Padding=new(14),Margin=new(0,0,0,12),Child=panel};}
