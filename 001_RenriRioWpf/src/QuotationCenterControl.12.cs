@@ -117,7 +117,7 @@ public sealed partial class QuotationCenterControl : UserControl
 
     private Button ItemButton(string id,string en,string ar,EngineeringIconKind icon,Action action,bool primary=false)
     {
-        var button=new Button{Style=QStyle(primary?"QcItemsPrimary":"QcItemsButton"),Tag="QcPhaseOne"};ItemId(button,id);
+        var button=new Button{Style=QStyle(primary?"QcItemsPrimary":"QcItemsButton"),Tag="QcKeepStyle"};ItemId(button,id);
         var row=new StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal};
         var glyph=ItemIcon(icon,16);glyph.Margin=new Thickness(0,0,7,0);
         // Only the Forward icon drops the forced left-to-right direction, so it follows the

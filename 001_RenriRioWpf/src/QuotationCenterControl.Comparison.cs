@@ -180,7 +180,7 @@ public sealed partial class QuotationCenterControl
             var line = supplier.First();
             var cellFactory = new FrameworkElementFactory(typeof(Button));
             cellFactory.SetValue(FrameworkElement.StyleProperty, QStyle("QcMatrixCell"));
-            cellFactory.SetValue(FrameworkElement.TagProperty, "QcPhaseOne");
+            cellFactory.SetValue(FrameworkElement.TagProperty, "QcKeepStyle");
             // The binding path uses the quotation id in "N" format, and the row dictionaries are
             // keyed with ToString("N") below. Both formats must stay the same, or every cell
             // resolves to no offer.

@@ -29,7 +29,7 @@ public sealed partial class QuotationCenterControl
         {
             // Focusable is false so a click leaves keyboard focus and the selection in the editor.
             // Buttons stay left-to-right even in Arabic layout.
-            var button = new Button { Content = symbol, Style = QStyle("QcMailTool"), Tag = "QcPhaseOne", Focusable = false, FlowDirection = FlowDirection.LeftToRight };
+            var button = new Button { Content = symbol, Style = QStyle("QcMailTool"), Tag = "QcKeepStyle", Focusable = false, FlowDirection = FlowDirection.LeftToRight };
             ItemId(button, id);
             // The tooltip is set once now and again whenever the localizers run.
             _localizers.Add(() => button.ToolTip = Lq(en, ar));

@@ -88,7 +88,7 @@ public sealed partial class QuotationCenterControl : UserControl
         foreach (var field in new[] { _toChips, _ccChips, _bccChips }) field.IsArabic = () => Ar;
         Put(compose, ComposerField("To *", "إلى *", _toChips), 0, 0);
         var copyRow = new DockPanel();
-        var addBcc = new Button { Content = "BCC", Style = QStyle("QcMailTool"), Tag = "QcPhaseOne", FontSize = 10, Margin = new Thickness(5, 0, 0, 0) };
+        var addBcc = new Button { Content = "BCC", Style = QStyle("QcMailTool"), Tag = "QcKeepStyle", FontSize = 10, Margin = new Thickness(5, 0, 0, 0) };
         DockPanel.SetDock(addBcc, Dock.Right);
         copyRow.Children.Add(addBcc);
         copyRow.Children.Add(_ccChips);

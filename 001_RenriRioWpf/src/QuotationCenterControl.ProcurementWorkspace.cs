@@ -149,14 +149,14 @@ public sealed partial class QuotationCenterControl : System.Windows.Controls.Use
 
     /// <summary>
     /// Recursive walk of the visual tree. Any button without one of the four quotation styles gets
-    /// QuotationSecondary. Buttons tagged "QcPhaseOne" and workflow buttons are left alone.
+    /// QuotationSecondary. Buttons tagged "QcKeepStyle" and workflow buttons are left alone.
     /// </summary>
     private void ModernizeLegacyControls(DependencyObject parent)
     {
         for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
         {
             var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
-            if (child is System.Windows.Controls.Button button && button.Tag as string != "QcPhaseOne" && button is not Controls.QuotationWorkflowButton && !ReferenceEquals(button.Style, QStyle("QuotationPrimary")) && !ReferenceEquals(button.Style, QStyle("QuotationButton")) && !ReferenceEquals(button.Style, QStyle("QuotationSecondary")) && !ReferenceEquals(button.Style, QStyle("QuotationTertiary")))
+            if (child is System.Windows.Controls.Button button && button.Tag as string != "QcKeepStyle" && button is not Controls.QuotationWorkflowButton && !ReferenceEquals(button.Style, QStyle("QuotationPrimary")) && !ReferenceEquals(button.Style, QStyle("QuotationButton")) && !ReferenceEquals(button.Style, QStyle("QuotationSecondary")) && !ReferenceEquals(button.Style, QStyle("QuotationTertiary")))
                 button.Style = QStyle("QuotationSecondary");
             ModernizeLegacyControls(child);
         }

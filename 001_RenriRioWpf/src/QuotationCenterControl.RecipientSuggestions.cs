@@ -192,7 +192,7 @@ public sealed partial class QuotationCenterControl
                     var remove = new Button
                     {
                         Content = "×",
-                        Tag = "QcPhaseOne",
+                        Tag = "QcKeepStyle",
                         Style = _owner.QStyle("QcRecipientChipButton"),
                         ToolTip = _owner.Lq("Remove from recent recipients", "حذف من المستلمين السابقين"),
                         VerticalAlignment = VerticalAlignment.Center

@@ -578,7 +578,7 @@ namespace RenriRio.Wpf
                 new FrameworkElementFactory(typeof(Button));
 
             actionsFactory.SetValue(System.Windows.FrameworkElement.StyleProperty, QStyle("QcItemsButton"));
-            actionsFactory.SetValue(System.Windows.FrameworkElement.TagProperty, "QcPhaseOne");
+            actionsFactory.SetValue(System.Windows.FrameworkElement.TagProperty, "QcKeepStyle");
 
             actionsFactory.SetValue(
                 System.Windows.FrameworkElement.WidthProperty,

@@ -79,7 +79,7 @@ public sealed partial class QuotationCenterControl : UserControl
         {
             // Index 0 is "Normal". Any index above it is a heading style.
             var isHeading = styles.SelectedIndex > 0;
-            // Every toolbar button carries the QcPhaseOne tag, so the targets are found by id.
+            // Every toolbar button carries the QcKeepStyle tag, so the targets are found by id.
             foreach (var button in tools.Children.OfType<Button>())
                 if (System.Windows.Automation.AutomationProperties.GetAutomationId(button) is "QcMailBold" or "QcMailItalic" or "QcMailBullets")
                     SetEnabled(button, !isHeading);
@@ -91,7 +91,7 @@ public sealed partial class QuotationCenterControl : UserControl
         oldButtons = ((Panel)original).Children.OfType<Button>().ToArray();
         // Each button must be detached from its old panel before it is added here, because a WPF
         // element can have only one logical parent.
-        foreach (var button in oldButtons) { Unparent(button); button.Style = QStyle("QcMailTool"); button.Tag = "QcPhaseOne"; button.Focusable = false; tools.Children.Add(button); }
+        foreach (var button in oldButtons) { Unparent(button); button.Style = QStyle("QcMailTool"); button.Tag = "QcKeepStyle"; button.Focusable = false; tools.Children.Add(button); }
         // Bold and italic are found by position, so this assumes the original panel holds at least
         // two buttons in that order.
         ItemId(oldButtons[0], "QcMailBold"); ItemId(oldButtons[1], "QcMailItalic");
@@ -127,7 +127,7 @@ public sealed partial class QuotationCenterControl : UserControl
         Button Make(string id, string symbol, string en, string ar, Action action)
         {
             // Not focusable, so a click leaves keyboard focus and the selection in the editor.
-            var button = new Button { Content = symbol, Style = QStyle("QcMailTool"), Tag = "QcPhaseOne", Focusable = false };
+            var button = new Button { Content = symbol, Style = QStyle("QcMailTool"), Tag = "QcKeepStyle", Focusable = false };
             ItemId(button, id);
             _localizers.Add(() => button.ToolTip = Lq(en, ar)); button.ToolTip = Lq(en, ar);
             button.Click += (_, _) => action();

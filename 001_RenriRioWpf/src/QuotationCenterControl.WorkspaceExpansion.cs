@@ -157,7 +157,7 @@ public sealed partial class QuotationCenterControl : UserControl
 
     private void InstallConnectEmailAction(Panel actions)
     {
-        _connectEmailAction = new Button { Style = QStyle("QcConnectEmail"), Tag = "QcPhaseOne", Margin = new Thickness(4, 2, 8, 2) };
+        _connectEmailAction = new Button { Style = QStyle("QcConnectEmail"), Tag = "QcKeepStyle", Margin = new Thickness(4, 2, 8, 2) };
         ItemId(_connectEmailAction, "QcConnectEmail");
         var content = new StackPanel { Orientation = Orientation.Horizontal };
         var envelope = new System.Windows.Shapes.Path
@@ -227,7 +227,7 @@ public sealed partial class QuotationCenterControl : UserControl
 
     private Button WorkspaceExpandButton(string id)
     {
-        var button = new Button { Style = QStyle("QcItemsButton"), Tag = "QcPhaseOne", MinHeight = 36, Padding = new Thickness(10, 7, 10, 7), Margin = new Thickness(4, 2, 0, 2) };
+        var button = new Button { Style = QStyle("QcItemsButton"), Tag = "QcKeepStyle", MinHeight = 36, Padding = new Thickness(10, 7, 10, 7), Margin = new Thickness(4, 2, 0, 2) };
         ItemId(button, id);
         var content = new StackPanel { Orientation = Orientation.Horizontal };
         var icon = ItemIcon(EngineeringIconKind.FullScreen, 16);

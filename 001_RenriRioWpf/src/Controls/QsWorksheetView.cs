@@ -355,7 +355,7 @@ public sealed class QuotationAttachmentRow : Border
         {
             Content = "···",
             Style = TryFindResource("QcMailTool") as Style,
-            Tag = "QcPhaseOne",
+            Tag = "QcKeepStyle",
             VerticalAlignment = VerticalAlignment.Center,
             Padding = new Thickness(3),
             ToolTip = "Attachment actions / إجراءات المرفق"

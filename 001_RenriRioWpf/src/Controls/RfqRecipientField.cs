@@ -64,7 +64,7 @@ public sealed class RfqRecipientField : Border
             chip.Children.Add(remove);
             foreach (Button button in chip.Children)
             {
-                button.Tag = "QcPhaseOne";
+                button.Tag = "QcKeepStyle";
                 if (TryFindResource("QcRecipientChipButton") is Style chipButtonStyle) button.Style = chipButtonStyle;
             }
             _chips.Children.Add(new Border { Child = chip, CornerRadius = new CornerRadius(5),
@@ -72,7 +72,7 @@ public sealed class RfqRecipientField : Border
         }
         // With no addresses the Add button carries a label; otherwise just the plus sign.
         var add = new Button { Content = addresses.Length == 0 ? (IsArabic?.Invoke() == true ? "＋  بريد إلكتروني" : "＋  Email") : "＋",
-            ToolTip = _source.ToolTip, Tag = "QcPhaseOne", Background = Brushes.Transparent, BorderThickness = new Thickness(0),
+            ToolTip = _source.ToolTip, Tag = "QcKeepStyle", Background = Brushes.Transparent, BorderThickness = new Thickness(0),
             Padding = new Thickness(6, 2, 6, 2), MinHeight = 26 };
         if (TryFindResource("QcRecipientChipButton") is Style addButtonStyle) add.Style = addButtonStyle;
         // When the current text passes validation, a "; " separator is appended after trimming
