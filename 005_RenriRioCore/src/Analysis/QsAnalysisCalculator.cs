@@ -28,7 +28,7 @@ public static class QsAnalysisCalculator
         }
         foreach (var component in template.Components)
         {
-            // A Step 8 quantity formula overrides the saved sheet constant; a plain quantity constant remains overwriteable.
+            // A component quantity formula overrides the saved sheet constant; a plain quantity constant remains overwriteable.
             if (!formulas.ContainsKey(component.QuantityCell) && component.QuantityFormula.Length > 0) formulas[component.QuantityCell] = component.QuantityFormula;
             else if (component.QuantityKind == AnalysisQuantityKind.Fixed) cells.TryAdd(component.QuantityCell, component.FixedQuantity);
             // With no rate override, the rate falls back to the template constant, or zero when
@@ -40,7 +40,7 @@ public static class QsAnalysisCalculator
             {
                 if (quantity < 0) throw new InvalidDataException("Component quantities cannot be negative.");
                 cells[component.QuantityCell] = quantity;
-                // An explicit Step 8 quantity overwrites the workbook's formula instead of being
+                // An explicit quantity input overwrites the workbook's formula instead of being
                 // contradicted by a stale cached value.
                 formulas.Remove(component.QuantityCell);
             }
