@@ -122,9 +122,9 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
     public async Task<ManualInsertDraft?> StageManualInsertAsync(RenriRio.Core.UseCases.ManualSourceIndex index)
     {
         if (qsView is null) return null;
-        var session = new fr
+        var session = new ManualInsertSession
         {
-            completion = new(TaskCreationOptions.RunContinuationsAsynchronously), fcr = this, index = index,
+            completion = new(TaskCreationOptions.RunContinuationsAsynchronously), owner = this, index = index,
             description = new TextBox(), unit = new TextBox(), quantity = new TextBox(),
             matchLabel = new TextBlock { Margin = new Thickness(0, 6, 0, 2) }, matches = new StackPanel(),
             selected = new HashSet<string>(StringComparer.Ordinal), previousDescription = "",
@@ -134,18 +134,18 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         layer?.Add(session.indicator);
         var window = Window.GetWindow(this);
         _boq.Cursor = Cursors.Cross;
-        _boq.PreviewKeyDown += session.fct; _boq.MouseMove += session.fcu; _boq.PreviewMouseLeftButtonDown += session.fcv;
-        _boq.LoadingRow += session.fdc; _boq.UnloadingRow += session.fdd; Unloaded += session.fda;
-        session.description.TextChanged += session.fcy; session.unit.TextChanged += session.fcy;
-        if (window is not null) window.Closed += session.fcz;
+        _boq.PreviewKeyDown += session.OnKeyDown; _boq.MouseMove += session.OnMouseMove; _boq.PreviewMouseLeftButtonDown += session.OnMouseDown;
+        _boq.LoadingRow += session.OnLoadingRow; _boq.UnloadingRow += session.OnUnloadingRow; Unloaded += session.OnUnloaded;
+        session.description.TextChanged += session.OnTextChanged; session.unit.TextChanged += session.OnTextChanged;
+        if (window is not null) window.Closed += session.OnWindowClosed;
         try { return await session.completion.Task; }
         finally
         {
             session.done = true;
             session.search?.Cancel();
-            _boq.PreviewKeyDown -= session.fct; _boq.MouseMove -= session.fcu; _boq.PreviewMouseLeftButtonDown -= session.fcv;
-            _boq.LoadingRow -= session.fdc; _boq.UnloadingRow -= session.fdd; Unloaded -= session.fda;
-            if (window is not null) window.Closed -= session.fcz;
+            _boq.PreviewKeyDown -= session.OnKeyDown; _boq.MouseMove -= session.OnMouseMove; _boq.PreviewMouseLeftButtonDown -= session.OnMouseDown;
+            _boq.LoadingRow -= session.OnLoadingRow; _boq.UnloadingRow -= session.OnUnloadingRow; Unloaded -= session.OnUnloaded;
+            if (window is not null) window.Closed -= session.OnWindowClosed;
             layer?.Remove(session.indicator);
             _boq.Cursor = session.originalCursor;
             if (session.stagedView is not null) { _boq.ItemsSource = session.originalView; session.stagedView.Dispose(); }

@@ -14,7 +14,7 @@ namespace RenriRio.Wpf;
 
 public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 {
-    private sealed class fr
+    private sealed class ManualInsertSession
     {
         public bool done;
 
@@ -38,7 +38,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
 
         public ComplexBreakdownWorkspaceControl.OrderAdorner indicator;
 
-        public ComplexBreakdownWorkspaceControl fcr;
+        public ComplexBreakdownWorkspaceControl owner;
 
         public QsWorksheetView originalView;
 
@@ -72,7 +72,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         /// Cancels the pending manual insert by completing with null, unless the session is already
         /// done.
         /// </summary>
-        internal void fcs()
+        internal void Cancel()
         {
             // Completion is set only once the draft is not yet finished; TrySetResult also makes
             // repeated cancels from several sources harmless.
@@ -83,11 +83,11 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         }
 
 
-        internal void fct(object sender, System.Windows.Input.KeyEventArgs e)
+        internal void OnKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             if (e.Key == System.Windows.Input.Key.Escape)
             {
-                fcs();
+                Cancel();
                 e.Handled = true;
                 return;
             }
@@ -122,7 +122,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         }
 
 
-        internal void fcu(object sender, System.Windows.Input.MouseEventArgs e)
+        internal void OnMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
             // Hover tracking is frozen while a row is staged or a click is being processed, so the
             // target cannot change under the pending insert.
@@ -141,8 +141,8 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 return;
             }
             FamilyKeyMatch family = new FamilyKeyMatch();
-            family.familyId = ((i.QsViewportKind == 0) ? fcr.orderFamilies.GetValueOrDefault(i.Id) : fcr.qsFamilies.GetValueOrDefault(i.QsViewportFamilyKey)?.Key);
-            TenderFamilyGroup tenderFamilyGroup = fcr._families.FirstOrDefault(family.Matches);
+            family.familyId = ((i.QsViewportKind == 0) ? owner.orderFamilies.GetValueOrDefault(i.Id) : owner.qsFamilies.GetValueOrDefault(i.QsViewportFamilyKey)?.Key);
+            TenderFamilyGroup tenderFamilyGroup = owner._families.FirstOrDefault(family.Matches);
             if (tenderFamilyGroup == null)
             {
                 indicator.Hide();
@@ -156,14 +156,14 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             // item otherwise. The anchor is null when the family has no items.
             target = ((i.QsViewportKind != 0) ? new ComplexBreakdownWorkspaceControl.OrderTarget(tenderFamilyGroup.Key, after ? tenderFamilyGroup.Items.LastOrDefault()?.Id : tenderFamilyGroup.Items.FirstOrDefault()?.Id, after) : new ComplexBreakdownWorkspaceControl.OrderTarget(tenderFamilyGroup.Key, i.Id, after));
             OrderAdorner orderAdorner = indicator;
-            double num = hoverRow.TranslatePoint(new Point(0.0, after ? hoverRow.ActualHeight : 0.0), fcr._boq).Y;
+            double num = hoverRow.TranslatePoint(new Point(0.0, after ? hoverRow.ActualHeight : 0.0), owner._boq).Y;
             DataGridRow dataGridRow = hoverRow;
             Point point = default(Point);
-            orderAdorner.Show(num, dataGridRow.TranslatePoint(point, fcr._boq).Y, hoverRow.ActualHeight, fcr.L("＋ Insert in ", "＋ إدراج داخل ") + tenderFamilyGroup.Title);
+            orderAdorner.Show(num, dataGridRow.TranslatePoint(point, owner._boq).Y, hoverRow.ActualHeight, owner.L("＋ Insert in ", "＋ إدراج داخل ") + tenderFamilyGroup.Title);
         }
 
 
-        internal async void fcv(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        internal async void OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             if (stagedView != null || picking || target == null)
             {
@@ -178,7 +178,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 ComplexBreakdownWorkspaceControl.OrderTarget target = this.target;
                 OrderTargetMatch match = new OrderTargetMatch();
                 match.chosen = target;
-                TenderFamilyGroup tenderFamilyGroup = fcr._families.Single(match.MatchesFamily);
+                TenderFamilyGroup tenderFamilyGroup = owner._families.Single(match.MatchesFamily);
                 if (target.Anchor.HasValue)
                 {
                     await originalView.EnsureItemAsync(target.Anchor.Value);
@@ -186,9 +186,9 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 // The anchor load awaited above can outlast the session or a swap of the grid's
                 // view; the staged row would then be inserted into a stale view, so the insert is
                 // cancelled.
-                if (done || fcr.qsView != originalView)
+                if (done || owner.qsView != originalView)
                 {
-                    fcs();
+                    Cancel();
                     return;
                 }
                 BoqItem boqItem = tenderFamilyGroup.Items.FirstOrDefault(match.MatchesAnchor);
@@ -197,7 +197,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 int num = ((boqItem != null) ? originalView.IndexOf(boqItem) : ((hoverRow != null) ? originalView.IndexOf(hoverRow.Item) : (-1)));
                 if (num < 0)
                 {
-                    fcs();
+                    Cancel();
                     return;
                 }
                 if (target.After)
@@ -215,38 +215,38 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 BoqItem boqItem2 = (stagedItem = new BoqItem
                 {
                     IsManual = true,
-                    Discipline = fcr._discipline,
+                    Discipline = owner._discipline,
                     Description = "",
                     Unit = "",
                     Quantity = 0m
                 });
                 stagedView = new ComplexBreakdownWorkspaceControl.StagedManualView(originalView, num, boqItem2);
                 indicator.Hide();
-                fcr._boq.Cursor = originalCursor;
-                fcr._boq.ItemsSource = stagedView;
-                fcr._boq.ScrollIntoView(boqItem2);
+                owner._boq.Cursor = originalCursor;
+                owner._boq.ItemsSource = stagedView;
+                owner._boq.ScrollIntoView(boqItem2);
                 // Yields until Loaded priority so the grid has generated a container for the
                 // staged row before it is looked up; without it ContainerFromItem can return null
                 // and the insert is cancelled.
-                await fcr.Dispatcher.InvokeAsync(delegate
+                await owner.Dispatcher.InvokeAsync(delegate
                 {
                 }, System.Windows.Threading.DispatcherPriority.Loaded);
-                fcr._boq.UpdateLayout();
+                owner._boq.UpdateLayout();
                 // If the staged row still has no container (for example it was virtualized away),
                 // the insert is abandoned rather than left without an editor.
-                if (!(fcr._boq.ItemContainerGenerator.ContainerFromItem(boqItem2) is DataGridRow dataGridRow))
+                if (!(owner._boq.ItemContainerGenerator.ContainerFromItem(boqItem2) is DataGridRow dataGridRow))
                 {
-                    fcs();
+                    Cancel();
                     return;
                 }
                 StackPanel stackPanel = new StackPanel
                 {
                     Margin = new Thickness(8.0),
-                    MaxWidth = Math.Max(500.0, fcr._boq.ActualWidth - 60.0),
-                    FlowDirection = (fcr._arabic ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight)
+                    MaxWidth = Math.Max(500.0, owner._boq.ActualWidth - 60.0),
+                    FlowDirection = (owner._arabic ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight)
                 };
                 StackPanel stackPanel2 = stackPanel;
-                stackPanel2.Children.Add(EngineeringWorkspaceUi.Text(fcr.L("NEW ROW • draft — Ctrl+D copies only the description above", "صف جديد • مسودة — Ctrl+D لنسخ الوصف السابق فقط"), 11.0, bold: true, "#082B58"));
+                stackPanel2.Children.Add(EngineeringWorkspaceUi.Text(owner.L("NEW ROW • draft — Ctrl+D copies only the description above", "صف جديد • مسودة — Ctrl+D لنسخ الوصف السابق فقط"), 11.0, bold: true, "#082B58"));
                 Grid grid = new Grid();
                 grid.ColumnDefinitions.Add(new ColumnDefinition
                 {
@@ -263,9 +263,9 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 description.TextWrapping = TextWrapping.Wrap;
                 description.AcceptsReturn = true;
                 description.MinHeight = 46.0;
-                description.ToolTip = fcr.L("Description", "الوصف");
-                unit.ToolTip = fcr.L("Unit", "الوحدة");
-                quantity.ToolTip = fcr.L("Quantity", "الكمية");
+                description.ToolTip = owner.L("Description", "الوصف");
+                unit.ToolTip = owner.L("Unit", "الوحدة");
+                quantity.ToolTip = owner.L("Quantity", "الكمية");
                 grid.Children.Add(description);
                 Grid.SetColumn(unit, 1);
                 Grid.SetColumn(quantity, 2);
@@ -283,7 +283,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 WrapPanel wrapPanel = new WrapPanel();
                 Button button = new Button
                 {
-                    Content = fcr.L("Review destinations / selected links", "مراجعة الوجهات / المصادر المحددة"),
+                    Content = owner.L("Review destinations / selected links", "مراجعة الوجهات / المصادر المحددة"),
                     Margin = new Thickness(0.0, 5.0, 8.0, 0.0),
                     Padding = new Thickness(12.0, 5.0, 12.0, 5.0)
                 };
@@ -295,14 +295,14 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 wrapPanel.Children.Add(button);
                 Button button2 = new Button
                 {
-                    Content = fcr.L("Cancel row", "إلغاء الصف"),
+                    Content = owner.L("Cancel row", "إلغاء الصف"),
                     Margin = new Thickness(0.0, 5.0, 0.0, 0.0),
                     Padding = new Thickness(12.0, 5.0, 12.0, 5.0)
                 };
                 button2.SetResourceReference(Button.StyleProperty, "TenderButton");
                 button2.Click += delegate
                 {
-                    fcs();
+                    Cancel();
                 };
                 wrapPanel.Children.Add(button2);
                 stackPanel2.Children.Add(wrapPanel);
@@ -315,9 +315,9 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 {
                     VisualTree = visualTree
                 };
-                // The row template is swapped to host the editor card; fdc reapplies it when the
+                // The row template is swapped to host the editor card; OnLoadingRow reapplies it when the
                 // grid regenerates the row's container.
-                fdb(dataGridRow);
+                HostEditor(dataGridRow);
                 description.Focus();
                 // Keyboard focus is set as well as logical focus so typing goes straight to the
                 // description.
@@ -327,25 +327,25 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             {
                 // Any failure while staging is reported to the view model and ends the session as
                 // cancelled, so the awaiting caller is never left hanging.
-                fcr._vm.ReportBreakdownInputIssue(ex.Message);
-                fcs();
+                owner._vm.ReportBreakdownInputIssue(ex.Message);
+                Cancel();
             }
         }
 
 
-        internal void fcw(object a, System.Windows.RoutedEventArgs b)
+        internal void OnConfirm(object a, System.Windows.RoutedEventArgs b)
         {
             completion.TrySetResult(new ManualInsertDraft(placement, description.Text, unit.Text, quantity.Text, selected.ToArray()));
         }
 
 
-        internal void fcx(object a, System.Windows.RoutedEventArgs b)
+        internal void OnCancel(object a, System.Windows.RoutedEventArgs b)
         {
-            fcs();
+            Cancel();
         }
 
 
-        internal async void fcy(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        internal async void OnTextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             search?.Cancel();
             // Every keystroke replaces the previous search; the older one is cancelled and its
@@ -369,7 +369,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 // Selections are reset because the checkboxes they belonged to are being rebuilt;
                 // a change to the text therefore discards links that were ticked.
                 selected.Clear();
-                matchLabel.Text = fcr.L($"{matchesResult.Count} matching sources • select to link existing quantities", $"{matchesResult.Count} مصدر مطابق • حدد لربط الكميات الموجودة");
+                matchLabel.Text = owner.L($"{matchesResult.Count} matching sources • select to link existing quantities", $"{matchesResult.Count} مصدر مطابق • حدد لربط الكميات الموجودة");
                 foreach (RenriRio.Core.UseCases.ManualSourceMatch match in matchesResult)
                 {
                     ManualSourceEntry entry = match.Entry;
@@ -401,17 +401,17 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             }
         }
 
-        internal void fcz(object sender, System.EventArgs e)
+        internal void OnWindowClosed(object sender, System.EventArgs e)
         {
-            fcs();
+            Cancel();
         }
 
-        internal void fda(object sender, System.Windows.RoutedEventArgs e)
+        internal void OnUnloaded(object sender, System.Windows.RoutedEventArgs e)
         {
-            fcs();
+            Cancel();
         }
 
-        internal void fdb(DataGridRow row)
+        internal void HostEditor(DataGridRow row)
         {
             if (stagedTemplate != null)
             {
@@ -432,12 +432,12 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             }
         }
 
-        internal void fdc(object sender, System.Windows.Controls.DataGridRowEventArgs e)
+        internal void OnLoadingRow(object sender, System.Windows.Controls.DataGridRowEventArgs e)
         {
             // Reference comparison; only the staged placeholder item gets the editor template.
             if (e.Row.Item == stagedItem)
             {
-                fdb(e.Row);
+                HostEditor(e.Row);
             }
         }
 
@@ -446,7 +446,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         /// detached and the default template restored, so a recycled row does not show the editor
         /// against another item.
         /// </summary>
-        internal void fdd(object sender, System.Windows.Controls.DataGridRowEventArgs e)
+        internal void OnUnloadingRow(object sender, System.Windows.Controls.DataGridRowEventArgs e)
         {
             if (stagedTemplate == null || e.Row.Template != stagedTemplate)
             {
