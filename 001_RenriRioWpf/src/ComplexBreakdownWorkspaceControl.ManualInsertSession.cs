@@ -132,18 +132,18 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             }
             hoverRow = ComplexBreakdownWorkspaceControl.ParentRow(e.OriginalSource as System.Windows.DependencyObject);
             target = null;
-            BoqItem i = hoverRow?.Item as BoqItem;
+            BoqItem item = hoverRow?.Item as BoqItem;
             // Only viewport kinds 0, 1 and 2 accept an insert; the unsigned cast also rejects
             // negative kinds.
-            if (i == null || (uint)i.QsViewportKind > 2u)
+            if (item == null || (uint)item.QsViewportKind > 2u)
             {
                 indicator.Hide();
                 return;
             }
             FamilyKeyMatch family = new FamilyKeyMatch();
-            family.familyId = ((i.QsViewportKind == 0) ? owner.orderFamilies.GetValueOrDefault(i.Id) : owner.qsFamilies.GetValueOrDefault(i.QsViewportFamilyKey)?.Key);
-            TenderFamilyGroup tenderFamilyGroup = owner._families.FirstOrDefault(family.Matches);
-            if (tenderFamilyGroup == null)
+            family.familyId = ((item.QsViewportKind == 0) ? owner.orderFamilies.GetValueOrDefault(item.Id) : owner.qsFamilies.GetValueOrDefault(item.QsViewportFamilyKey)?.Key);
+            TenderFamilyGroup group = owner._families.FirstOrDefault(family.Matches);
+            if (group == null)
             {
                 indicator.Hide();
                 return;
@@ -154,12 +154,9 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             // A row from the order view anchors to itself; a row from another viewport kind
             // anchors to the family's last item when dropping in the lower half, or to its first
             // item otherwise. The anchor is null when the family has no items.
-            target = ((i.QsViewportKind != 0) ? new ComplexBreakdownWorkspaceControl.OrderTarget(tenderFamilyGroup.Key, after ? tenderFamilyGroup.Items.LastOrDefault()?.Id : tenderFamilyGroup.Items.FirstOrDefault()?.Id, after) : new ComplexBreakdownWorkspaceControl.OrderTarget(tenderFamilyGroup.Key, i.Id, after));
-            OrderAdorner orderAdorner = indicator;
-            double num = hoverRow.TranslatePoint(new Point(0.0, after ? hoverRow.ActualHeight : 0.0), owner._boq).Y;
-            DataGridRow dataGridRow = hoverRow;
-            Point point = default(Point);
-            orderAdorner.Show(num, dataGridRow.TranslatePoint(point, owner._boq).Y, hoverRow.ActualHeight, owner.L("＋ Insert in ", "＋ إدراج داخل ") + tenderFamilyGroup.Title);
+            target = ((item.QsViewportKind != 0) ? new ComplexBreakdownWorkspaceControl.OrderTarget(group.Key, after ? group.Items.LastOrDefault()?.Id : group.Items.FirstOrDefault()?.Id, after) : new ComplexBreakdownWorkspaceControl.OrderTarget(group.Key, item.Id, after));
+            double line = hoverRow.TranslatePoint(new Point(0.0, after ? hoverRow.ActualHeight : 0.0), owner._boq).Y;
+            indicator.Show(line, hoverRow.TranslatePoint(default(Point), owner._boq).Y, hoverRow.ActualHeight, owner.L("＋ Insert in ", "＋ إدراج داخل ") + group.Title);
         }
 
 
@@ -178,7 +175,7 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 ComplexBreakdownWorkspaceControl.OrderTarget target = this.target;
                 OrderTargetMatch match = new OrderTargetMatch();
                 match.chosen = target;
-                TenderFamilyGroup tenderFamilyGroup = owner._families.Single(match.MatchesFamily);
+                TenderFamilyGroup group = owner._families.Single(match.MatchesFamily);
                 if (target.Anchor.HasValue)
                 {
                     await originalView.EnsureItemAsync(target.Anchor.Value);
@@ -191,28 +188,28 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                     Cancel();
                     return;
                 }
-                BoqItem boqItem = tenderFamilyGroup.Items.FirstOrDefault(match.MatchesAnchor);
+                BoqItem anchor = group.Items.FirstOrDefault(match.MatchesAnchor);
                 // With an anchor, the view position comes from that item; without one (an empty
                 // family), it falls back to the hovered row, and -1 if neither is known.
-                int num = ((boqItem != null) ? originalView.IndexOf(boqItem) : ((hoverRow != null) ? originalView.IndexOf(hoverRow.Item) : (-1)));
-                if (num < 0)
+                int viewIndex = ((anchor != null) ? originalView.IndexOf(anchor) : ((hoverRow != null) ? originalView.IndexOf(hoverRow.Item) : (-1)));
+                if (viewIndex < 0)
                 {
                     Cancel();
                     return;
                 }
                 if (target.After)
                 {
-                    num++;
+                    viewIndex++;
                 }
-                int num2 = ((boqItem != null) ? tenderFamilyGroup.Items.ToList().IndexOf(boqItem) : (-1));
+                int anchorIndex = ((anchor != null) ? group.Items.ToList().IndexOf(anchor) : (-1));
                 // Index of the row just above the new one within the family: the anchor itself
                 // when inserting after, the item before it when inserting before. For example,
                 // anchor at family index 3 gives 3 after and 2 before; before the first item it
                 // gives -1 and Ctrl+D copies an empty text.
-                int num3 = (target.After ? num2 : (num2 - 1));
-                previousDescription = ((num3 >= 0) ? tenderFamilyGroup.Items[num3].TenderDescription : "");
-                placement = new ManualItemPlacement(tenderFamilyGroup.Key, tenderFamilyGroup.Title, tenderFamilyGroup.Description, tenderFamilyGroup.System, target.Anchor, target.After, "");
-                BoqItem boqItem2 = (stagedItem = new BoqItem
+                int aboveIndex = (target.After ? anchorIndex : (anchorIndex - 1));
+                previousDescription = ((aboveIndex >= 0) ? group.Items[aboveIndex].TenderDescription : "");
+                placement = new ManualItemPlacement(group.Key, group.Title, group.Description, group.System, target.Anchor, target.After, "");
+                BoqItem staged = (stagedItem = new BoqItem
                 {
                     IsManual = true,
                     Discipline = owner._discipline,
@@ -220,11 +217,11 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                     Unit = "",
                     Quantity = 0m
                 });
-                stagedView = new ComplexBreakdownWorkspaceControl.StagedManualView(originalView, num, boqItem2);
+                stagedView = new ComplexBreakdownWorkspaceControl.StagedManualView(originalView, viewIndex, staged);
                 indicator.Hide();
                 owner._boq.Cursor = originalCursor;
                 owner._boq.ItemsSource = stagedView;
-                owner._boq.ScrollIntoView(boqItem2);
+                owner._boq.ScrollIntoView(staged);
                 // Yields until Loaded priority so the grid has generated a container for the
                 // staged row before it is looked up; without it ContainerFromItem can return null
                 // and the insert is cancelled.
@@ -234,19 +231,18 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 owner._boq.UpdateLayout();
                 // If the staged row still has no container (for example it was virtualized away),
                 // the insert is abandoned rather than left without an editor.
-                if (!(owner._boq.ItemContainerGenerator.ContainerFromItem(boqItem2) is DataGridRow dataGridRow))
+                if (!(owner._boq.ItemContainerGenerator.ContainerFromItem(staged) is DataGridRow row))
                 {
                     Cancel();
                     return;
                 }
-                StackPanel stackPanel = new StackPanel
+                StackPanel panel = new StackPanel
                 {
                     Margin = new Thickness(8.0),
                     MaxWidth = Math.Max(500.0, owner._boq.ActualWidth - 60.0),
                     FlowDirection = (owner._arabic ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight)
                 };
-                StackPanel stackPanel2 = stackPanel;
-                stackPanel2.Children.Add(EngineeringWorkspaceUi.Text(owner.L("NEW ROW • draft — Ctrl+D copies only the description above", "صف جديد • مسودة — Ctrl+D لنسخ الوصف السابق فقط"), 11.0, bold: true, "#082B58"));
+                panel.Children.Add(EngineeringWorkspaceUi.Text(owner.L("NEW ROW • draft — Ctrl+D copies only the description above", "صف جديد • مسودة — Ctrl+D لنسخ الوصف السابق فقط"), 11.0, bold: true, "#082B58"));
                 Grid grid = new Grid();
                 grid.ColumnDefinitions.Add(new ColumnDefinition
                 {
@@ -272,52 +268,52 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
                 unit.Margin = new Thickness(5.0, 0.0, 5.0, 0.0);
                 grid.Children.Add(unit);
                 grid.Children.Add(quantity);
-                stackPanel2.Children.Add(grid);
-                stackPanel2.Children.Add(matchLabel);
-                stackPanel2.Children.Add(new ScrollViewer
+                panel.Children.Add(grid);
+                panel.Children.Add(matchLabel);
+                panel.Children.Add(new ScrollViewer
                 {
                     Content = matches,
                     MaxHeight = 170.0,
                     VerticalScrollBarVisibility = ScrollBarVisibility.Auto
                 });
-                WrapPanel wrapPanel = new WrapPanel();
-                Button button = new Button
+                WrapPanel buttons = new WrapPanel();
+                Button confirm = new Button
                 {
                     Content = owner.L("Review destinations / selected links", "مراجعة الوجهات / المصادر المحددة"),
                     Margin = new Thickness(0.0, 5.0, 8.0, 0.0),
                     Padding = new Thickness(12.0, 5.0, 12.0, 5.0)
                 };
-                button.SetResourceReference(Button.StyleProperty, "TenderPrimaryButton");
-                button.Click += delegate
+                confirm.SetResourceReference(Button.StyleProperty, "TenderPrimaryButton");
+                confirm.Click += delegate
                 {
                     completion.TrySetResult(new ManualInsertDraft(placement, description.Text, unit.Text, quantity.Text, selected.ToArray()));
                 };
-                wrapPanel.Children.Add(button);
-                Button button2 = new Button
+                buttons.Children.Add(confirm);
+                Button cancelRow = new Button
                 {
                     Content = owner.L("Cancel row", "إلغاء الصف"),
                     Margin = new Thickness(0.0, 5.0, 0.0, 0.0),
                     Padding = new Thickness(12.0, 5.0, 12.0, 5.0)
                 };
-                button2.SetResourceReference(Button.StyleProperty, "TenderButton");
-                button2.Click += delegate
+                cancelRow.SetResourceReference(Button.StyleProperty, "TenderButton");
+                cancelRow.Click += delegate
                 {
                     Cancel();
                 };
-                wrapPanel.Children.Add(button2);
-                stackPanel2.Children.Add(wrapPanel);
+                buttons.Children.Add(cancelRow);
+                panel.Children.Add(buttons);
                 FrameworkElementFactory visualTree = new FrameworkElementFactory(typeof(ContentControl))
                 {
                     Name = "ManualDraftHost"
                 };
-                stagedContent = EngineeringWorkspaceUi.Card(stackPanel2, "#F5F9FF", 0.0);
+                stagedContent = EngineeringWorkspaceUi.Card(panel, "#F5F9FF", 0.0);
                 stagedTemplate = new ControlTemplate(typeof(DataGridRow))
                 {
                     VisualTree = visualTree
                 };
                 // The row template is swapped to host the editor card; OnLoadingRow reapplies it when the
                 // grid regenerates the row's container.
-                HostEditor(dataGridRow);
+                HostEditor(row);
                 description.Focus();
                 // Keyboard focus is set as well as logical focus so typing goes straight to the
                 // description.
@@ -333,13 +329,13 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
         }
 
 
-        internal void OnConfirm(object a, System.Windows.RoutedEventArgs b)
+        internal void OnConfirm(object sender, System.Windows.RoutedEventArgs e)
         {
             completion.TrySetResult(new ManualInsertDraft(placement, description.Text, unit.Text, quantity.Text, selected.ToArray()));
         }
 
 
-        internal void OnCancel(object a, System.Windows.RoutedEventArgs b)
+        internal void OnCancel(object sender, System.Windows.RoutedEventArgs e)
         {
             Cancel();
         }
@@ -452,9 +448,9 @@ public sealed partial class ComplexBreakdownWorkspaceControl : UserControl
             {
                 return;
             }
-            if (stagedTemplate.FindName("ManualDraftHost", e.Row) is ContentControl contentControl)
+            if (stagedTemplate.FindName("ManualDraftHost", e.Row) is ContentControl host)
             {
-                contentControl.Content = null;
+                host.Content = null;
             }
             e.Row.ClearValue(Control.TemplateProperty);
         }
