@@ -2,11 +2,10 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using RenriRio.Wpf.CommercialAccess;
-using Addon = System.Windows.Controls.UserControl;
 
 namespace RenriRio.Wpf;
 
-public partial class ExportPackageControl : Addon
+public partial class ExportPackageControl : UserControl
 {
     /// <summary>
     /// Export handler for the package; async void because it is a WPF event handler, so exceptions

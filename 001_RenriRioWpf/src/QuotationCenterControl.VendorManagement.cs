@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WpfControl = System.Windows.Controls.UserControl;
 using RenriRio.Wpf.ViewModels;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
@@ -15,7 +14,7 @@ using RenriRio.Core.Analysis.Dynamic;
 using RenriRio.Infrastructure.Persistence;
 using Microsoft.Win32;
 namespace RenriRio.Wpf;
-public sealed partial class QuotationCenterControl : WpfControl
+public sealed partial class QuotationCenterControl : UserControl
 {
     private async Task ShowSupplierDirectoryAsync()
     {
