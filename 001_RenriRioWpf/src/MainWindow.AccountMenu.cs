@@ -7,7 +7,6 @@ using RenriRio.Wpf.Authentication;
 using Windows.ApplicationModel.DataTransfer;
 using RenriRio.Wpf.Services;
 using RenriRio.Wpf.ViewModels;
-using MessageBox = RenriRio.Wpf.ModernDialogWindow;
 using Microsoft.Win32;
 using System.Linq;
 using System.Runtime.InteropServices;

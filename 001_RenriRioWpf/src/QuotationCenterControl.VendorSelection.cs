@@ -16,7 +16,6 @@ using RenriRio.Core.Analysis;
 using RenriRio.Core.Analysis.Dynamic;
 using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
-using MessageBox = RenriRio.Wpf.ModernDialogWindow;
 using RenriRio.LocalBridge;
 using Microsoft.Win32;
 
