@@ -7,7 +7,6 @@ using Windows.Graphics.Imaging;
 using Windows.Media.Core;
 using MediaPlaybackState = Windows.Media.Playback.MediaPlaybackState;
 using VideoFrame = Windows.Media.VideoFrame;
-using Native = Windows.Media.Playback.MediaPlayer;
 
 namespace RenriRio.Wpf.Controls;
 
@@ -15,7 +14,7 @@ internal sealed class HomeHeroDecoder : IDisposable
 {
     private readonly Dispatcher _dispatcher;
     private readonly MediaPlayer _wpf;
-    private readonly Native _native;
+    private readonly Windows.Media.Playback.MediaPlayer _native;
     /// <summary>
     /// Holds one 32x18 BGRA frame, 4 bytes per pixel.
     /// </summary>
@@ -28,7 +27,7 @@ internal sealed class HomeHeroDecoder : IDisposable
     private int _seekRevision;
 
     internal MediaPlayer? WpfPlayer => _wpf;
-    internal Native? Native => _native;
+    internal Windows.Media.Playback.MediaPlayer? Native => _native;
     internal int ProbeResourceCount => _probe is null ? 0 : 1;
     internal bool IsPlaying => !_disposed && (_native is not null ? _native.PlaybackSession.PlaybackState == MediaPlaybackState.Playing : _playing);
     internal string PlaybackState => _disposed ? "Disposed" : (_native?.PlaybackSession.PlaybackState.ToString() ?? (_playing ? "Playing" : "Paused"));
@@ -49,7 +48,7 @@ internal sealed class HomeHeroDecoder : IDisposable
         {
             try
             {
-                _native = new Native { IsMuted = true, Volume = 0, AutoPlay = false };
+                _native = new Windows.Media.Playback.MediaPlayer { IsMuted = true, Volume = 0, AutoPlay = false };
                 // Turned off so the system media transport controls do not drive the hero video.
                 _native.CommandManager.IsEnabled = false;
                 _native.MediaOpened += (_, _) => Dispatch(() =>
