@@ -5,7 +5,7 @@ using RenriRio.Core.Domain;
 using RenriRio.Core.Procurement;
 using RenriRio.Core.UseCases;
 using RenriRio.Infrastructure.Email;
-using S=System.Security.Cryptography.SHA256;
+using System.Security.Cryptography;
 namespace RenriRio.Infrastructure.Export;
 public sealed class RfqPackageExporter
 {
@@ -57,7 +57,7 @@ public sealed class RfqPackageExporter
             // An attachment applies when it is unbound or bound to this RFQ, and, if tied to a
             // draft, only when that draft covers this RFQ.
             foreach(var a in batch.Attachments.Where(a=>!a.IsDeleted&&((a.RfqId is null||a.RfqId==rfq.Id)&&(a.DraftId is null||batch.Emails.Any(e=>e.Id==a.DraftId&&(e.RfqId==rfq.Id||e.RfqIds.Contains(rfq.Id)))))))
-            {token.ThrowIfCancellationRequested();if(!File.Exists(a.Path))throw new FileNotFoundException("RFQ attachment is missing.",a.Path);using(var stream=File.OpenRead(a.Path))if(Convert.ToHexString(S.HashData(stream))!=a.Sha256)throw new IOException("RFQ attachment changed since selection: "+a.FileName);
+            {token.ThrowIfCancellationRequested();if(!File.Exists(a.Path))throw new FileNotFoundException("RFQ attachment is missing.",a.Path);using(var stream=File.OpenRead(a.Path))if(Convert.ToHexString(SHA256.HashData(stream))!=a.Sha256)throw new IOException("RFQ attachment changed since selection: "+a.FileName);
                 var copy=Path.Combine(dir,"Attachments",SafeFileName(a.FileName));
                 // A name clash with an identical existing copy is skipped; otherwise numbered
                 // subfolders ("Attachment 2", "Attachment 3", ...) keep both files.
