@@ -8,7 +8,7 @@ namespace RenriRio.Wpf;
 // Kept out of the build. Moved here from .ManualInsert, .ManualInsertSession and .ComponentRows:
 // - StageManualInsertAsync of another version (a ManualInsertModal picker with a licence runtime
 //   this program does not have, returning a draft shape ManualInsertDraft does not have); the
-//   workspace builds the staged-row version (the ManualInsertSession in .ManualInsertSession), which ManualItemWorkspaceDialog fits.
+//   workspace builds the staged-row version (ManualInsertSession), which ManualItemWorkspaceDialog fits.
 // - fq: the source tree's open/double-click closure; OpenItemLocation (.ManualInsert) holds the same behaviour.
 // - ii: a work-stage selector closure with no fields and no creator.
 // - From .UnifiedEdit: the component form of another version whose controls are fields (_system,
