@@ -17,7 +17,7 @@ namespace RenriRio.Wpf;
 public partial class MainWindow
 {
     // From MainWindow.TenderEditing.cs: the tender version's paste (its own clipboard parser, busy message and replayed
-    // dependent recalculation). MainWindow.7 pastes through ComplexBreakdownWorkspaceControl.PasteSpreadsheetTextAsync.
+    // dependent recalculation). MainWindow.TenderEditing pastes through ComplexBreakdownWorkspaceControl.PasteSpreadsheetTextAsync.
     private async Task PasteTenderCellsAsync(DataGrid grid)
     {
         // Any open cell edit is finished before reading, so it cannot land after the paste and

@@ -16,7 +16,7 @@ namespace RenriRio.Wpf.Controls;
 
 internal sealed partial class QsAnalysisEditor
 {
-    // QsAnalysisEditor.3.cs OpenElectricalRouteResource: the save action of the route-resource panel.
+    // QsAnalysisEditor.Methods.cs OpenElectricalRouteResource: the save action of the route-resource panel.
     private void SaveRouteResourceOtherVersion(ElectricalLengthEdit edit, ElectricalRouteResource resource, TextBox id, TextBox material, ComboBox kind, TextBox circuit, TextBox role, TextBox cores, TextBox runs, TextBox routes, TextBox slack, TextBox pulling, TextBox waste, TextBox count, CheckBox measured, TextBox evidence, TextBox allocations, ComboBox supply, TextBox supplyRef, ComboBox install, TextBox installRef, TextBlock error)
     {
     PanelActions(panel, L("Save resource and return", "حفظ المورد والعودة"), () =>
@@ -282,7 +282,7 @@ internal sealed partial class QsAnalysisEditor
         });
     }
 
-    // QsAnalysisEditor.3.cs AddMechanicalMethod: inline repeats of ShowEnvironmentPanel and
+    // QsAnalysisEditor.Methods.cs AddMechanicalMethod: inline repeats of ShowEnvironmentPanel and
     // ShowJoiningPanel (.Panels), which the buttons now open.
     private void MechanicalPanelsRepeat(Panel panel)
     {

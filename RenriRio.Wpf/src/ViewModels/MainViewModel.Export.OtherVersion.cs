@@ -14,7 +14,7 @@ namespace RenriRio.Wpf.ViewModels;
 
 // Another version's export-dock run (site BOQ / breakdown / matched pair through BoqExportService,
 // ExportPlanBuilder and the _qsExports/_breakdownExports services, none of which exist in this program).
-// Kept out of the build; MainViewModel.10.cs joins the dock to this program's export paths.
+// Kept out of the build; MainViewModel.Export.cs joins the dock to this program's export paths.
 public sealed partial class MainViewModel
 {
     public async Task ExportFromWorkspaceAsync(int mode, string destination)
@@ -235,8 +235,8 @@ public sealed partial class MainViewModel
         }
     }
 
-    // From MainViewModel.10.cs: that version's discipline transfer (DisciplineTransferService, NormalizePriceAuthority and
-    // _importSourceStops exist nowhere). .10 moves the items through TransferBreakdownDisciplineAsync.
+    // From MainViewModel.Export.cs: that version's discipline transfer (DisciplineTransferService, NormalizePriceAuthority and
+    // _importSourceStops exist nowhere). .Export moves the items through TransferBreakdownDisciplineAsync.
     public Task TransferBreakdownItemsAsync(MepDiscipline from,
         IReadOnlyList<BoqItem> selection)
     {
@@ -253,8 +253,8 @@ public sealed partial class MainViewModel
             });
     }
 
-    // From MainViewModel.10.cs DeliverEarnedOutputAsync: that version's delivery run, through ExportFromWorkspaceAsync
-    // above. .10 writes the saved result through GenerateQsExportAsync, which settles the lease itself.
+    // From MainViewModel.Export.cs DeliverEarnedOutputAsync: that version's delivery run, through ExportFromWorkspaceAsync
+    // above. .Export writes the saved result through GenerateQsExportAsync, which settles the lease itself.
     private async Task DeliverEarnedOutputExportVersionAsync(string destination, CommercialAccess.CommercialEarnedOutput delivery)
     {
             await RunBusyAsync(L("Exporting authorized result", "جارٍ تصدير النتيجة المعتمدة"),
@@ -266,8 +266,8 @@ public sealed partial class MainViewModel
                 }, false, delivery.Lease, false);
     }
 
-    // From MainViewModel.10.cs: that version's instant drop (_modelGate, _importCoordinator, _performanceMonitor, _blockRead,
-    // BuildLocalQueryCatalog, RecalculateChangedSheetPricing and RecalculateExportEligibility exist nowhere). .10 sends the
+    // From MainViewModel.Export.cs: that version's instant drop (_modelGate, _importCoordinator, _performanceMonitor, _blockRead,
+    // BuildLocalQueryCatalog, RecalculateChangedSheetPricing and RecalculateExportEligibility exist nowhere). .Export sends the
     // dropped sources through ImportSourcePathsAsync.
     public async Task RunInstantDropAsync(string[] paths, ImportWorkflowMode mode,
         bool arabic, bool quickDrop = false)
@@ -353,8 +353,8 @@ public sealed partial class MainViewModel
         if (qs && completed && generation == _importGeneration)
             QuantitySurveyReady?.Invoke(this, EventArgs.Empty);
 
-    // From MainViewModel.10.cs: that version's manual batch (ManualItemBatch.Items/ResidualItems, the residual source-price
-    // approval, the manual source registry file and _partitionRegistries exist nowhere). .10 applies the batch through
+    // From MainViewModel.Export.cs: that version's manual batch (ManualItemBatch.Items/ResidualItems, the residual source-price
+    // approval, the manual source registry file and _partitionRegistries exist nowhere). .Export applies the batch through
     // ApplyManualBatchAsync.
     public async Task<bool> ApplyManualItemBatchAsync(
         ManualSourceIndex index, ManualItemBatch batch, CancellationToken token = default)

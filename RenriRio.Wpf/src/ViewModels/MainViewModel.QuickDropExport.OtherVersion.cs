@@ -13,7 +13,7 @@ namespace RenriRio.Wpf.ViewModels;
 
 // Another version's Quick Drop export run (QuickDropExportPackage manifests, ArtifactService records,
 // CurrentBridgeProtocol stages, RunSerializedWorkbookWriteAsync and JobRecord.Files/Current, none of which
-// exist in this program). Kept out of the build; MainViewModel.12.cs runs the job through the program's
+// exist in this program). Kept out of the build; MainViewModel.QuickDropExport.cs runs the job through the program's
 // import and export paths.
 public sealed partial class MainViewModel
 {
@@ -103,7 +103,7 @@ public sealed partial class MainViewModel
     }
 
     // Scope decisions of the same version (ScopeAddOnService.ApplyEngineerDecision(s), BoqItem.ScopeFingerprint and
-    // RunExclusiveWriteAsync exist nowhere); .12 sends them through ApplyScopeDecisionsAsync (.ScopeDecisions).
+    // RunExclusiveWriteAsync exist nowhere); .QuickDropExport sends them through ApplyScopeDecisionsAsync (.ScopeDecisions).
     public Task ConfirmScopeDecisionsAsync(BoqItem item, IReadOnlyDictionary<string, ScopeEngineerDecision> decisions) =>
         RunExclusiveWriteAsync(async () =>
         {
@@ -130,9 +130,9 @@ public sealed partial class MainViewModel
             await SaveStateAsync();
         });
 
-    // From MainViewModel.12.cs: that version's QS analysis workbook export (a priced-baseline match index, preflight
+    // From MainViewModel.QuickDropExport.cs: that version's QS analysis workbook export (a priced-baseline match index, preflight
     // save snapshots and balance texts; _pricedBaselineGate, BaselineMatchIndex, QuantitySurveyPricingPartition and the
-    // preflight exist nowhere). .12 exports the priced breakdown through _reports.ExportBreakdown.
+    // preflight exist nowhere). .QuickDropExport exports the priced breakdown through _reports.ExportBreakdown.
     internal async Task ExportQsWorkbookAsync(string path, MepDiscipline? discipline = null, WorkStage? stage = null)
     {
         if (!RequestCommercialFeature(RenriRio.Wpf.CommercialAccess.CommercialFeature.BasicExport)) return;
