@@ -55,10 +55,10 @@ internal sealed partial class QsAnalysisEditor
         entryError = L("Enter non-negative quantities, conservative allowances/wastage and a structured allocation.", "ذ ذر€ذ¬ذ ذ°ذ+ذ? ذ ذر€ذ?ذ ذ¬ذ ذ ذ ذ ذر€ذ?ذ ذ?ذ<ذ ذ°ذ ذ أ· ذ أ³ذ ذ ذ أ· ذ ذر€ذ ذر€ذ ذر€ذ ذ ذ ذ ۰ذ ذ ذ ذ¢ ذ ذ  نذ ¬ذذ ذ ذ أ·ذ ذر€ذ أ¢ ذ ذ ذ¢ذ ذر€ذ ذر€ذ ذ ذ ذ ذ أ·ذ ذ ذ ذ ذ°ذ½ذ ذ ذ½ذ ذ¹ذذ£ذ ذ¢ذ ذ°ذ½ذ ذ¢ذ ذر؛ذذ ذ ذ ذ ذ أ· ذ ذر€ذ ذ°ذ?ذ¬ذ أ· ذ ذ ذ أ· ذ«ذ ذ ذ°ذ ذ ذر€ذ ذ ذ ذ ر«ذ«ذ ذ«ذ ذ ذ ذ أ·/ذ ذ ذ ذر€ذ 0.25.");
       if (entryError is null)
       {
-        // Removal uses the old ID and the record added below uses the edited ID. For a new
+        // Removal uses the old ID and the edited ID that the record added below takes. For a new
         // resource the ID stays editable, and any existing resource with the same ID is replaced
         // rather than duplicated.
-        edit.Resources.RemoveAll(r => r.Id == resource.Id);
+        edit.Resources.RemoveAll(r => r.Id == resource.Id || r.Id == id.Text.Trim());
         edit.Resources.Add(resource with {
           Id = id.Text.Trim(),
           Material = material.Text.Trim(), Kind = (ElectricalResourceKind)kind.SelectedIndex,
