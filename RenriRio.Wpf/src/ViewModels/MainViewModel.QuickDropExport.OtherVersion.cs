@@ -153,9 +153,12 @@ public sealed partial class MainViewModel
                     _pricedBaselineCts?.Cancel();
                     LinkedPricedBaseline = null;
                     _pricedBaselinePath = null;
-                    // A cached copy is reused only while its file still exists; otherwise the
-                    // target workbook is copied into the bridge folder under a fresh name and read
-                    // from that copy, so the original file is not held open.
+                    // Each export starts without a cached copy, since the target may differ or
+                    // have been overwritten since; the retry pass reuses the first pass's copy
+                    // while its file still exists. Otherwise the target workbook is copied into
+                    // the bridge folder under a fresh name and read from that copy, so the
+                    // original file is not held open.
+                    if (attempt == 0) _pricedBaselineCacheBytes = null;
                     pricedVersion = _pricedBaselineCacheBytes is not null
                         && _pricedBaselineCachePath is not null
                         && System.IO.File.Exists(_pricedBaselineCachePath)
