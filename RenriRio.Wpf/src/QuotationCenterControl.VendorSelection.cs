@@ -315,7 +315,7 @@ public sealed partial class QuotationCenterControl
         split.Click += async (_, _) => await SetManualGroupAsync(rows, true);
         menu.Items.Add(split);
         var rename = new MenuItem { Header = En("Rename current group…", "إعادة تسمية المجموعة الحالية…") };
-        rename.Click += async (_, _) => await SetManualGroupAsync(rows, true);
+        rename.Click += async (_, _) => await RenameManualGroupAsync(rows[0]);
         menu.Items.Add(rename);
         var merge = new MenuItem { Header = En("Merge selected compatible groups", "دمج المجموعات المتوافقة المحددة") };
         merge.Click += async (_, _) => await SetManualGroupAsync(rows, true);
