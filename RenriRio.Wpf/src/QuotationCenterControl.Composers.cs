@@ -89,7 +89,7 @@ public sealed partial class QuotationCenterControl
             foreach(var pair in _localization.BilingualTerms)
                 if(batch.Term(pair.Key)==null)batch.Terms.Add(new RfqBatchTerm{Key=pair.Key,English=pair.Value});
             batch.EnsureArabicTerms(_localization.BilingualTerms);
-            foreach(var draft in batch.Emails)
+            foreach(var draft in batch.Emails.Where(e=>!e.IsDeleted))
             {
                 // A draft with a non-blank stored body counts as hand-edited; its batch terms are
                 // locked and its stored body replaces the generated one.
