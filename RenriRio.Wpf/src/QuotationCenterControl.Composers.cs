@@ -30,7 +30,8 @@ public sealed partial class QuotationCenterControl
             // Closed can fire while the popup is being reopened; skip in that case so a refresh
             // does not count as a choice.
             if(popup.IsOpen)return;
-            if(list.SelectedItem is ProcurementRecipientSuggestion suggestion){
+            // Only a choice confirmed with Enter is applied, not a suggestion merely highlighted.
+            if(keyboardChoice!=null&&list.SelectedItem is ProcurementRecipientSuggestion suggestion){
                 keyboardChoice=suggestion.Value;
                 // The choice is applied at background priority, after the close and focus changes
                 // have settled, and only if the popup has not reopened by then.
