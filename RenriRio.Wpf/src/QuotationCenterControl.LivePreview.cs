@@ -11,7 +11,7 @@ public sealed partial class QuotationCenterControl
     /// Builds the mail editor toolbar. Tooltips are registered with _localizers so they update when
     /// the language changes.
     /// </summary>
-    private void BuildMailAuthoringToolbar()
+    private UIElement BuildMailAuthoringToolbar()
     {
         var styles = new ComboBox { Style = QStyle("QcCompactCombo"), Width = 104, Height = 30, ToolTip = "Heading, subheading, or paragraph style" };
         foreach (var style in new[] { "Subheading", "Heading", "Paragraph" })
@@ -99,5 +99,6 @@ public sealed partial class QuotationCenterControl
             oldButtons[1].ToolTip = Lq("Italic · Ctrl+I", "مائل · Ctrl+I");
         }
         OldButtonTooltips();
+        return tools;
     }
 }
