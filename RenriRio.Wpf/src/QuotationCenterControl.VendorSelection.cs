@@ -318,7 +318,7 @@ public sealed partial class QuotationCenterControl
         rename.Click += async (_, _) => await RenameManualGroupAsync(rows[0]);
         menu.Items.Add(rename);
         var merge = new MenuItem { Header = En("Merge selected compatible groups", "دمج المجموعات المتوافقة المحددة") };
-        merge.Click += async (_, _) => await SetManualGroupAsync(rows, true);
+        merge.Click += async (_, _) => await MergeCompatibleGroupsAsync(rows);
         menu.Items.Add(merge);
         var move = new MenuItem { Header = En("Move to compatible group", "نقل إلى مجموعة متوافقة") };
         // Moving keys the items by the target family's id. Targets are unique by name, so only the
