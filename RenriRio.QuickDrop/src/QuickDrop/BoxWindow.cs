@@ -530,11 +530,12 @@ public sealed partial class BoxWindow : Window
                     }, true);
                 }
                 // Cleanup is offered only when a checkpoint exists to identify which files were
-                // generated.
+                // generated. The view is then reset, as after a discarded preview.
+                var discarded = job.Id;
                 if (File.Exists(job.ExportCheckpoint))
                     Link(
                         L("Safe Cleanup Generated Files", "تنظيف الملفات المنشأة الآمنة"),
-                        () => RunWorkerAsync("discard"));
+                        async () => { await RunWorkerAsync("discard"); await ResetDropAsync(discarded); });
             }
             else
             {
