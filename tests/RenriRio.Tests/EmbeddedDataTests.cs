@@ -25,5 +25,9 @@ public sealed class EmbeddedDataTests
             var family = DynamicFamilyCatalog.Default.Explain(line, "", MepDiscipline.Mechanical, "m");
             Assert.Equal((FamilyResolutionState.Confident, "M-PIPE"), (family.State, family.SuggestedFamily));
         }
+        // A family known by its pattern alone still names a subject that is followed by a purpose clause.
+        var patterned = DynamicFamilyCatalog.FromJson("""[{ "Id": "M-PIPE", "Patterns": ["\\bpipe\\b"], "Aliases": ["pipe"] },""" +
+            """{ "Id": "M-GRILLE", "Name": { "En": "Air terminal", "Ar": "" }, "Patterns": ["\\bgrilles?\\b"] }]""");
+        Assert.Equal("M-GRILLE", patterned.Explain("supply air grille for office", "", MepDiscipline.Mechanical, "").SuggestedFamily);
     }
 }

@@ -453,6 +453,11 @@ public sealed class DynamicFamilyCatalog
     private FamilyResolution ExplainSubject(string primary, string context, MepDiscipline discipline, string unit)
     {
         var subject = PrimarySubject(primary);
+        // A purpose clause ("for", "serving", ...) states what the item serves; the subject ends before it.
+        var purposeRef = Purpose.Match(subject);
+        // A purpose phrase at index 0 does not cut the subject, because that would leave it empty.
+        if (purposeRef.Success && purposeRef.Index > 0)
+            subject = subject[..purposeRef.Index];
         var hits = FindSubjects(subject, discipline);
         // Without an alias hit, a pattern-only family may still name the subject.
         if (hits.Count == 0)
@@ -461,14 +466,6 @@ public sealed class DynamicFamilyCatalog
                 if (entry.Patterns.Select(p => p.Match(subject)).FirstOrDefault(m => m.Success) is { } pattern &&
                     !entry.Exclusions.Any(p => p.IsMatch(subject)))
                     hits.Add(new(entry.Definition, SubjectTokens(subject[..pattern.Index]).Length, Math.Max(1, SubjectTokens(pattern.Value).Length)));
-        // A purpose clause ("for", "serving", ...) states what the item serves; the subject ends before it.
-        var purposeRef = Purpose.Match(subject);
-        // A purpose phrase at index 0 does not cut the subject, because that would leave it empty.
-        if (purposeRef.Success && purposeRef.Index > 0)
-        {
-            subject = subject[..purposeRef.Index];
-            hits = FindSubjects(subject, discipline);
-        }
         // A pattern-only child family refines a subject already found for its parent.
         foreach (var entry in index.GetValueOrDefault(discipline, Array.Empty<Entry>())
             .Where(e => e.Definition.Aliases.Length == 0 && hits.Any(h => IsDescendant(e.Definition.Id, h.Definition.Id))))
