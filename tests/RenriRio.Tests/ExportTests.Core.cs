@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using RenriRio.Core.Analysis;
 using RenriRio.Core.Domain;
 using RenriRio.Infrastructure.Export;
 using RenriRio.Infrastructure.Export.IndustrialQs;
@@ -150,5 +151,33 @@ public sealed partial class ExportTests
             .Select(row => (Unit: book.Text(QsWorkbookPackage.Cell(row, "C")), Quantity: (string?)QsWorkbookPackage.Cell(row, "AE")?.Element(QsWorkbookPackage.S + "v")))
             .Where(row => row.Unit is "m" or "No").ToList();
         Assert.Equal([("m", "120"), ("No", "4")], rows);
+
+        // Two pipes priced by an applied analysis, one approved and one a working rate (no rate
+        // evidence), recalculated as the spreadsheet does on load: the approved card still feeds its
+        // rate.
+        QsExportItem Analysed(string description, bool evidence)
+        {
+            var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = description, Unit = "m", Quantity = 10m, MaterialSupplyRate = 20m };
+            var template = new AnalysisTemplateVersion { TemplateId = description, TotalCell = "TOTAL",
+                Components = [new("pipe", new("pipe"), "test", ComponentCostBucket.Material, "m", "pipeQ", "pipeR", "pipeC", AnalysisQuantityKind.Fixed, 2m, "")] };
+            var overrides = new ProjectAnalysisOverride { Rates = new() { ["pipe"] = 10m }, RateEvidence = evidence ? new() { ["pipe"] = new("Quote Q-1", "qs", DateTimeOffset.UtcNow, "EGP", "m", true) } : [] };
+            var instance = new ProjectAnalysisInstance { TemplateSnapshot = template, Discipline = MepDiscipline.Mechanical, SourceBoqIds = [item.Id], Overrides = overrides };
+            item.QsAppliedCosts = new(instance.Id, null, false);
+            return new QsExportItem(item, new AnalysisMatch(item.Id, AnalysisMatchState.AutomaticAccepted, description, "", "", "", []),
+                new QsExportAnalysis(instance, template, QsAnalysisCalculator.Calculate(template, overrides), description));
+        }
+        QsExportItem[] analysed = [Analysed("PPR pipe 25 mm", true), Analysed("PPR pipe 32 mm", false)];
+        var project = new ProjectState { ProjectName = "Tower A", RootFolder = folder, PricingCurrency = "EGP", MechanicalItems = [.. analysed.Select(i => i.Item)] };
+        string analysedPath = Path.Combine(folder, "Analysed.xlsx");
+        new Template2WorkbookExporter(new QsExportPlan(project, [.. analysed], [.. analysed.Select(i => i.Analysis)])).Export(analysedPath);
+        using var stream = File.OpenRead(analysedPath);
+        var workbook = new NPOI.XSSF.UserModel.XSSFWorkbook(stream);
+        var evaluator = workbook.GetCreationHelper().CreateFormulaEvaluator();
+        double Recalculated(string sheet, string address)
+        {
+            var at = new NPOI.SS.Util.CellReference(address);
+            return evaluator.Evaluate(workbook.GetSheet(sheet).GetRow(at.Row).GetCell(at.Col)).NumberValue;
+        }
+        Assert.Equal(36, Recalculated("Mechanical Cost", "D9"));
     }
 }

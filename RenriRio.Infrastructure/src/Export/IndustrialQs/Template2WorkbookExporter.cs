@@ -611,9 +611,9 @@ public sealed class Template2WorkbookExporter
                 // at 1. Others recompute this from the label, unit and non-negative numeric
                 // quantity and rate.
                 Value(sheet, "L" + line, status.QuantityKnown && status.RateKnown ? 1 : 2, complete ? "1" : $"IF(AND(B{line}<>\"\",C{line}<>\"\",ISNUMBER(D{line}),D{line}>=0,ISNUMBER(E{line}),E{line}>=0),1,2)");
-                // For a complete component the formula is the literal 0, while the cached value is
+                // For a complete component the formula is the plain product, and the cached value is
                 // the computed cost.
-                Value(sheet, "F" + line, status is { QuantityKnown: true, RateKnown: true } ? result.Cost : null, complete ? "0" : $"IF(L{line}=1,D{line}*E{line},\"\")");
+                Value(sheet, "F" + line, status is { QuantityKnown: true, RateKnown: true } ? result.Cost : null, complete ? $"D{line}*E{line}" : $"IF(L{line}=1,D{line}*E{line},\"\")");
                 Value(sheet, "G" + line, null, $"IF(L{line}=1,\"{(this.ar ? "مكتمل" : "Ready")}\",\"{(this.ar ? "مدخلات ناقصة" : "Incomplete inputs")}\")");
                 bucketCosts[c.Bucket].Add("F" + line); allCosts.Add("F" + line); states.Add("L" + line);
                 costStatusTotals.Add("F" + line); costItemTotals.Add("L" + line);
