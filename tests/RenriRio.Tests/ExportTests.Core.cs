@@ -154,7 +154,7 @@ public sealed partial class ExportTests
 
         // Two pipes priced by an applied analysis, one approved and one a working rate (no rate
         // evidence), recalculated as the spreadsheet does on load: the approved card still feeds its
-        // rate.
+        // rate, and the working-rate item stays in the discipline total.
         QsExportItem Analysed(string description, bool evidence)
         {
             var item = new BoqItem { Discipline = MepDiscipline.Mechanical, Description = description, Unit = "m", Quantity = 10m, MaterialSupplyRate = 20m };
@@ -179,5 +179,6 @@ public sealed partial class ExportTests
             return evaluator.Evaluate(workbook.GetSheet(sheet).GetRow(at.Row).GetCell(at.Col)).NumberValue;
         }
         Assert.Equal(36, Recalculated("Mechanical Cost", "D9"));
+        Assert.Equal(720, Recalculated("Cost Summary", "F10"));
     }
 }

@@ -469,10 +469,10 @@ public sealed class Template2WorkbookExporter
         string statusRange = mech ? "AJ" : "AK";
         // The status column uses these codes: 1 means base scope ready, 2 means base scope
         // incomplete, and 3 and 4 are the same for the other scope. The live total is blank if any
-        // base-scope row shows 2. Otherwise it sums the rows with status 1. Working-rate rows (5
-        // and 7) are left out.
+        // base-scope row shows 2. Otherwise it sums the rows with status 1 and the base-scope
+        // working-rate rows with status 5. Other-scope rows (3 and 7) are left out.
         Value(cost, baseRange + total, this.incompleteBase.Contains(discipline) ? null : this.plan.Items.Where(i => i.Item.Discipline == discipline && i.Item.IsBaseTenderScope).Sum(i => i.Item.FinalAmount),
-            itemRows.Count == 0 ? "0" : $"IF(COUNTIF({statusRange}8:{statusRange}{row - 1},2)>0,\"\",SUMIF({statusRange}8:{statusRange}{row - 1},1,{baseRange}8:{baseRange}{row - 1}))");
+            itemRows.Count == 0 ? "0" : $"IF(COUNTIF({statusRange}8:{statusRange}{row - 1},2)>0,\"\",SUMIF({statusRange}8:{statusRange}{row - 1},1,{baseRange}8:{baseRange}{row - 1})+SUMIF({statusRange}8:{statusRange}{row - 1},5,{baseRange}8:{baseRange}{row - 1}))");
         this.PrintArea(this.Cost(mech), $"$A$1:${(mech ? "AG" : "AH")}${total}",
             CostPageBreaks(cost, itemRows, total), "$1:$7");
         NotesPageBoundary(cost);
