@@ -45,6 +45,19 @@ public sealed class CoreTypesTests
     }
 
     /// <summary>
+    /// A rectangular duct size is read as dimensions, not as a cable; a cable size keeps its cores and section.
+    /// </summary>
+    [Fact]
+    public void Duct_size_is_no_cable_composition()
+    {
+        var extractor = new MepStructuredEntityExtractor();
+        var duct = extractor.Parse("Galvanized steel duct 600x400 mm");
+        Assert.Equal(("600X400MM", null, null, ""), (duct.Dimensions, duct.Cores, duct.CrossSectionMm2, duct.CableComposition));
+        Assert.Equal("4X16MM2", extractor.Parse("Copper cable 4x16 mm2").CableComposition);
+        Assert.Equal("4X16MM2", extractor.Parse("Copper cable 4Cx16").CableComposition);
+    }
+
+    /// <summary>
     /// A mixed-number inch size keeps its whole part, so it does not share a family key with the
     /// bare fraction.
     /// </summary>

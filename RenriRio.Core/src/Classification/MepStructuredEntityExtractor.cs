@@ -190,7 +190,7 @@ public sealed partial class MepStructuredEntityExtractor
     [GeneratedRegex(@"(?<![x\d])(?<value>\d+(?:\.\d+)?)\s*mm\b",RegexOptions.IgnoreCase)] private static partial Regex MmRegex();
     [GeneratedRegex(@"\bd\s*(?<value>\d+(?:\.\d+)?)\b",RegexOptions.IgnoreCase)] private static partial Regex DiameterRegex();
     [GeneratedRegex(@"(?<a>\d+(?:\.\d+)?)\s*x\s*(?<b>\d+(?:\.\d+)?)(?:\s*mm)?\b",RegexOptions.IgnoreCase)] private static partial Regex DimensionsRegex();
-    [GeneratedRegex(@"\b(?<cores>\d+)\s*(?:c|core|cores)?\s*x\s*(?<section>\d+(?:\.\d+)?)\s*(?:mm2|sq\s*mm)?\b",RegexOptions.IgnoreCase)] private static partial Regex CableRegex();
+    [GeneratedRegex(@"\b(?<cores>\d+)\s*(?<core>c|core|cores)?\s*x\s*(?<section>\d+(?:\.\d+)?)\s*(?(core)(?:mm2|sq\s*mm)?|(?:mm2|sq\s*mm))\b",RegexOptions.IgnoreCase)] private static partial Regex CableRegex();
     [GeneratedRegex(@"\+\s*(?<cores>\d+)\s*x\s*(?<section>\d+(?:\.\d+)?)",RegexOptions.IgnoreCase)] private static partial Regex CableExtraRegex();
     [GeneratedRegex(@"\bpn\s*\d+(?:\.\d+)?\b",RegexOptions.IgnoreCase)] private static partial Regex PnRegex();
     [GeneratedRegex(@"\b(?:sch|schedule)\s*\d+(?:\.\d+)?\b",RegexOptions.IgnoreCase)] private static partial Regex ScheduleRegex();
