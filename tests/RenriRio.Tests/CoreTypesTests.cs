@@ -58,6 +58,20 @@ public sealed class CoreTypesTests
     }
 
     /// <summary>
+    /// A block kept for review with no decided discipline stays an ambiguous review item after
+    /// routing is reconciled; it is not excluded as non-MEP.
+    /// </summary>
+    [Fact]
+    public void Undecided_review_block_stays_ambiguous_after_reconciliation()
+    {
+        var row = new CapturedSourceRow("r5", "b5", "s1", "BOQ", 5, SourceCaptureStatus.AMBIGUOUS_CANDIDATE, "Source block preserved for review", []);
+        var block = new CapturedBoqItem("c5", "w1", "s1", "b5", "BOQ", 5, ["r5"], "1", "Item as described", "", "No", 2, MepDiscipline.Unknown, 0, "Source block preserved for review");
+        var audit = new BoqCompleteCaptureAudit("/p/boq.xlsx", "w1", [row], [block], 1, 0).ReconcileRouting([],
+            [new UnclassifiedSourceItem() with { SourceFile = "/p/boq.xlsx", SourceSheet = "BOQ", SourceRow = 5, Reason = "Source block preserved for review" }]);
+        Assert.Equal((1, SourceCaptureStatus.AMBIGUOUS_CANDIDATE), (audit.AmbiguousItems, audit.Rows[0].Status));
+    }
+
+    /// <summary>
     /// A mixed-number inch size keeps its whole part, so it does not share a family key with the
     /// bare fraction.
     /// </summary>

@@ -96,9 +96,9 @@ public sealed record BoqCompleteCaptureAudit(
             // Candidates that are not excluded and have no destination were already checked
             // against the review set at line 70, so this indexer cannot miss here.
             var reviewedItem = reviewed[(c.Sheet, c.AnchorRow)];
-            // Review outcomes that are not a mechanical or electrical discipline are marked as
-            // excluded. Those candidates then persist as EXCLUDED instead of AMBIGUOUS_CANDIDATE.
-            var excluded = reviewedItem.DetectedDiscipline is MepDiscipline.Other or MepDiscipline.OutOfScope or MepDiscipline.ReviewRequired or MepDiscipline.Unknown;
+            // Review outcomes ruled non-MEP (Other, OutOfScope) are marked as excluded. Those
+            // candidates then persist as EXCLUDED instead of AMBIGUOUS_CANDIDATE; undecided ones stay ambiguous.
+            var excluded = reviewedItem.DetectedDiscipline is MepDiscipline.Other or MepDiscipline.OutOfScope;
             return c with { FinalDiscipline = reviewedItem.DetectedDiscipline, ClassificationConfidence = reviewedItem.Confidence, ClassificationReason = reviewedItem.Reason, ExplicitNonMepExclusion = excluded, BoqItemId = null, BreakdownRateId = null };
         }).ToArray();
         // ToDictionary throws if two candidates share a sheet and anchor row, so anchors must be
