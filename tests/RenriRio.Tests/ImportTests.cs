@@ -39,6 +39,11 @@ public sealed class ImportTests : IDisposable
         Assert.Equal((CostVatStatus.Excluded, 14m), RenriRio.Core.Classification.CommercialPriceIntelligenceEngine.DetectVat("الأسعار غير شاملة ضريبة القيمة المضافة 14%"));
 
     [Fact]
+    public void Steel_pipe_and_valve_are_core_items_and_a_tee_is_a_fitting() =>
+        Assert.Equal([CostItemRole.CoreItem, CostItemRole.CoreItem, CostItemRole.Fitting], new[] { "Galvanized steel pipe 2 inch", "Steel gate valve 50 mm", "PPR equal tee 25 mm" }
+            .Select(RenriRio.Core.Classification.CommercialPriceIntelligenceEngine.ClassifyRole));
+
+    [Fact]
     public async Task Csv_price_list_maps_description_unit_and_rate()
     {
         var path = Path.Combine(root, "prices.csv");

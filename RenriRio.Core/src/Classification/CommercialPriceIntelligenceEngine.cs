@@ -217,7 +217,8 @@ public static partial class CommercialPriceIntelligenceEngine
         // The tests run in priority order and the first hit wins. Services, spares, consumables
         // and assemblies are tested before fittings, and fittings before equipment and core items.
         // So "pump spare part" is a SparePart and "pipe elbow" is a Fitting. Matching is by
-        // substring, so short terms such as "tee" or "fan" also match inside longer words.
+        // substring, so short terms such as "fan" also match inside longer words; "tee" must be a
+        // whole word, so "steel" is no tee.
         var text = Normalize(description);
         if (Has(text, "testing service", "commissioning service", "خدمات الاختبار")) return CostItemRole.Testing;
         if (Has(text, "installation service", "اعمال التركيب")) return CostItemRole.Installation;
@@ -226,7 +227,7 @@ public static partial class CommercialPriceIntelligenceEngine
         if (Has(text, "consumable", "refrigerant", "sealant", "adhesive", "freon", "فريون", "لاصق")) return CostItemRole.Consumable;
         if (Has(text, "assembly", "complete set", "طقم كامل", "مجموعه كامله")) return CostItemRole.Assembly;
         if (Has(text, "junction box", "back box", "valve box", "terminal box", "علبه توصيل", "بوكس محبس", "صندوق محبس")) return CostItemRole.Component;
-        if (Has(text, "elbow", "tee", "reducer", "socket", "coupler", "coupling", "bend", "union", "nipple", "cross fitting", "كوع", "مشترك", "جلبه", "جلبة", "لاكور", "نقاص", "رديوسر", "وصله مواسير", "طبه", "طبة", "سداده", "سدادة", "تي لحام"))
+        if (HasToken(text, "tee") || HasToken(text, "tees") || Has(text, "elbow", "reducer", "socket", "coupler", "coupling", "bend", "union", "nipple", "cross fitting", "كوع", "مشترك", "جلبه", "جلبة", "لاكور", "نقاص", "رديوسر", "وصله مواسير", "طبه", "طبة", "سداده", "سدادة", "تي لحام"))
             return CostItemRole.Fitting;
         if (Has(text, "cable gland", "cable lug", "termination kit", "cable joint", "pipe clamp", "tray support", "fixing kit", "anti vibration", "flexible connector", "conduit accessory", "tray accessory", "جلاند", "ترامل", "قفيز", "حامل", "طقم تثبيت", "اكسسوار", "accessory"))
             return CostItemRole.Accessory;
