@@ -344,7 +344,7 @@ internal static partial class SourcePreservingBoqLinker
         // This check runs after every file, so all required-link failures are judged together.
         ThrowOnMissingRequiredLinks(validation, outputRoot);
         var result = new ExternalBoqExportResult(outputs, validation, totalLinkedRows, oldToNew, managed)
-        { RegenerateCopy = repair is null ? (source, destination) => ExportExternalLinkedCopies(state, [source], outputRoot, projectRoot, breakdownPath, rateTargets, cancellationToken, null, null, resolveTarget, new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { [source] = destination }) : null,
+        { RegenerateCopy = repair is null ? (source, destination) => ExportExternalLinkedCopies(state, [source], outputRoot, projectRoot, breakdownPath, rateTargets, cancellationToken, null, null, resolveTarget, repair: (source, destination)) : null,
           RecordRepairedCopy = transaction is null ? null : (source, destination) => { SourceIntegrity.ValidateCopy(source, destination); transaction.Record(destination, source, PackageExportTransaction.Hash(source)); } };
         // Binary copies get a verified hash, taken from the journal when a transaction staged
         // them.
