@@ -289,18 +289,22 @@ public sealed class TenderPackageExportTests : IDisposable
         }
     }
 
-    // Regenerating one priced copy in a project with two BOQs rewrites that copy alone.
+    // Regenerating or repairing one priced copy in a project with two BOQs rewrites that copy alone.
     [Fact]
-    public void One_priced_boq_copy_is_regenerated_alone()
+    public void One_priced_boq_copy_is_regenerated_and_repaired_alone()
     {
         string first = Boq(Path.Combine(folder, "A")), second = Boq(Path.Combine(folder, "B")), output = Path.Combine(folder, "priced");
         BoqItem Line(string file) { var item = Item(MepDiscipline.Mechanical, file, 6); item.Description = "Supply and install PPR water supply pipe 25 mm PN20"; item.SourceOccurrences[0] = item.SourceOccurrences[0] with { SourceSheet = "Mechanical BOQ" }; return item; }
         var state = new ProjectState { ProjectName = "Palm Villas", RootFolder = folder, MechanicalItems = [Line(first), Line(second)] };
         var targets = state.MechanicalItems.ToDictionary(item => item.Id, _ => new BreakdownRateTarget("Mechanical Cost", 9, "D9", MepDiscipline.Mechanical, 10m));
-        string breakdown = Workbook(Path.Combine(folder, "Breakdown.xlsx"), [("Mechanical Cost", [Row(9, Number("D9", 10m))])]), regenerated = Path.Combine(folder, "again", "A.xlsx");
+        string breakdown = Workbook(Path.Combine(folder, "Breakdown.xlsx"), [("Mechanical Cost", [Row(9, Number("D9", 10m))])]), regenerated = Path.Combine(folder, "again", "A.xlsx"), repaired = Path.Combine(folder, "repair", "B.xlsx");
         var exported = SourcePreservingBoqLinker.ExportExternalLinkedCopies(state, [first, second], output, folder, breakdown, targets);
 
         Assert.Equal([regenerated], exported.RegenerateCopy!(first, regenerated).Files);
+        var repair = SourcePreservingBoqLinker.ExportExternalLinkedCopies(state, [first, second], output, folder, breakdown, targets, repair: (second, repaired));
+        Assert.Equal([(second, repaired)], repair.SourceCopies.Select(pair => (pair.Key, pair.Value)));
+        using var copy = QsWorkbookPackage.Open(repaired);
+        Assert.StartsWith("'[1]Mechanical Cost'!", Cell(copy, "Mechanical BOQ", "E6")!.Element(S + "f")!.Value);
     }
 
     [Fact]

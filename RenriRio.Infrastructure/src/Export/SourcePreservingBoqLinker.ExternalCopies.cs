@@ -48,10 +48,11 @@ internal static partial class SourcePreservingBoqLinker
         // just that one file is processed.
         if (repair.HasValue) pairs = pairs.Where(p => string.Equals(Path.GetFullPath(p.Source.SourceFile), Path.GetFullPath(repair.Value.Source), StringComparison.OrdinalIgnoreCase)).ToArray();
         var rowsByFile = pairs.ToLookup(p => p.Source.SourceFile, StringComparer.OrdinalIgnoreCase);
-        // Listed originals with no occurrences are still included, so they are copied unchanged.
-        // The case-insensitive sort fixes the processing order, which also fixes how destination
-        // collisions are resolved.
+        // Listed originals with no occurrences are still included, so they are copied unchanged;
+        // in repair mode only the repaired original is kept. The case-insensitive sort fixes the
+        // processing order, which also fixes how destination collisions are resolved.
         var selectedFiles = originalBoqFiles.Where(File.Exists).Select(Path.GetFullPath)
+            .Where(path => !repair.HasValue || string.Equals(path, Path.GetFullPath(repair.Value.Source), StringComparison.OrdinalIgnoreCase))
             .Concat(pairs.Select(p => p.Source.SourceFile)).Distinct(StringComparer.OrdinalIgnoreCase)
             .OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToArray();
         var candidatesByFile = state.Candidates.ToLookup(c => c.File.FullPath, StringComparer.OrdinalIgnoreCase);
