@@ -116,11 +116,11 @@ public sealed class ManualSourceOtherVersionTests
         Assert.Equal(2, project.ManualAdditions!.Count);
         Assert.NotEqual(record.ManualAdditionId, project.ManualAdditions[^1].ManualAdditionId);
 
-        // A fresh index over the changed project must give the priced entry and the manual entry
-        // the same package name and value.
+        // A fresh index over the changed project must give the priced entry and the first manual
+        // entry the same package name and value.
         ManualSourceIndex rebuilt = new(project);
         ManualSourceEntry boq = rebuilt.Entries.Single(e => e.LinkedItemId is not null && e.Source.ManualAdditionId is null);
-        ManualSourceEntry manual = rebuilt.Entries.Single(e => e.ManualAdditionId is not null);
+        ManualSourceEntry manual = rebuilt.Entries.Single(e => e.ManualAdditionId == record.ManualAdditionId);
         Assert.Equal(family, boq.LogicalPackageName);
         Assert.Equal(boq.LogicalPackageName, manual.LogicalPackageName);
         Assert.Equal(keyedFormat, boq.PackageValue);
