@@ -48,10 +48,11 @@ public partial class MainWindow : Window
             IsRfqColumn(grid.CurrentCell.Column))
         {
             // The tick is flipped in memory first and then committed through the view model, so
-            // the box updates before the await completes.
+            // the box updates before the await completes. The key is marked handled before the
+            // await, while the event is still routing, so the grid does not toggle the tick again.
             rfqItem.SelectedForRfq = !rfqItem.SelectedForRfq;
-            await _viewModel.CommitRfqItemSelectionAsync(rfqItem);
             e.Handled = true;
+            await _viewModel.CommitRfqItemSelectionAsync(rfqItem);
             return;
         }
 
