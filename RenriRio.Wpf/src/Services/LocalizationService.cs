@@ -457,6 +457,19 @@ public sealed class LocalizationService
         return value;
     }
 
+    // The English text that ApplyTo replaced, per element and property. Several English texts
+    // share one Arabic text, so the way back restores the text that was there.
+    private static readonly ConditionalWeakTable<DependencyObject, Dictionary<DependencyProperty, string>> ReplacedEnglish = new();
+
+    private string TranslateVisible(DependencyObject owner, DependencyProperty property, string value)
+    {
+        if (Language == AppLanguage.English && ReplacedEnglish.TryGetValue(owner, out var replaced) && replaced.Remove(property, out var english)
+            && EnglishToArabic.GetValueOrDefault(english) == value) return english;
+        var translated = TranslateVisible(value);
+        if (Language == AppLanguage.Arabic && translated != value) ReplacedEnglish.GetOrCreateValue(owner)[property] = value;
+        return translated;
+    }
+
     public string TranslateMessage(string value)
     {
         if (string.IsNullOrWhiteSpace(value)) return value;
@@ -486,20 +499,20 @@ public sealed class LocalizationService
         void Visit(DependencyObject current)
         {
             if (!visited.Add(current)) return;
-            if (current is Window window) window.Title = TranslateVisible(window.Title);
+            if (current is Window window) window.Title = TranslateVisible(window, Window.TitleProperty, window.Title);
             if (current is TextBlock textBlock && !BindingOperations.IsDataBound(textBlock, TextBlock.TextProperty) && textBlock.ReadLocalValue(TextBlock.TextProperty) is string text)
-                textBlock.SetCurrentValue(TextBlock.TextProperty, TranslateVisible(text));
+                textBlock.SetCurrentValue(TextBlock.TextProperty, TranslateVisible(textBlock, TextBlock.TextProperty, text));
             if (current is ContentControl content && content.Content is string contentText && !BindingOperations.IsDataBound(content, ContentControl.ContentProperty))
-                content.SetCurrentValue(ContentControl.ContentProperty, TranslateVisible(contentText));
+                content.SetCurrentValue(ContentControl.ContentProperty, TranslateVisible(content, ContentControl.ContentProperty, contentText));
             if (current is HeaderedContentControl headered && headered.Header is string header && !BindingOperations.IsDataBound(headered, HeaderedContentControl.HeaderProperty))
-                headered.SetCurrentValue(HeaderedContentControl.HeaderProperty, TranslateVisible(header));
+                headered.SetCurrentValue(HeaderedContentControl.HeaderProperty, TranslateVisible(headered, HeaderedContentControl.HeaderProperty, header));
             if (current is FrameworkElement framework && framework.ToolTip is string tip && !BindingOperations.IsDataBound(framework, FrameworkElement.ToolTipProperty))
-                framework.SetCurrentValue(FrameworkElement.ToolTipProperty, TranslateVisible(tip));
+                framework.SetCurrentValue(FrameworkElement.ToolTipProperty, TranslateVisible(framework, FrameworkElement.ToolTipProperty, tip));
             if (current is DataGrid grid)
             {
                 foreach (var column in grid.Columns)
                 {
-                    if (column.Header is string columnHeader) column.Header = TranslateVisible(columnHeader);
+                    if (column.Header is string columnHeader) column.Header = TranslateVisible(column, DataGridColumn.HeaderProperty, columnHeader);
                 }
             }
             if (current is DatePicker picker)
