@@ -230,7 +230,7 @@ public partial class MainWindow
     {
         Add("Select / clear RFQ flag", "تحديد / إلغاء طلب الأسعار", () => ComplexCheckedAction(grid, client => client.SetQuoteSelectionCommand.Execute(null)));
         Add("Delete selected BOQ rows", "حذف بنود المقايسة المحددة", () => ComplexCheckedAction(grid, client => client.RemoveItemCommand.Execute(null)));
-        Add("Sources / original description", "المصادر / التوصيف الأصلي", () => _complexWorkspaces[grid].OpenFactorsCommand.Execute(null));
+        Add("Sources / original description", "المصادر / التوصيف الأصلي", () => { if (grid.CurrentCell.Item is BoqItem item) OpenSourceDrawer(item); });
         Add("Verified rates", "الأسعار المعتمدة", () => OpenLineRates());
     }
 
