@@ -1,3 +1,4 @@
+using RenriRio.Core.Domain;
 using RenriRio.Wpf.Authentication;
 using RenriRio.Wpf.CommercialAccess;
 using Xunit;
@@ -114,6 +115,9 @@ public sealed class AuthenticationTests : IDisposable
         Assert.Equal("amina@gulfmep.ae", pending.Email);
         Assert.Equal("amina@gulfmep.ae", session.User.Email);
         Assert.Contains("\"companyName\":\"Gulf MEP\"", Assert.Single(server.Exchanges, body => body.Contains("profile")));
+        // The registration form's country list names every country in the form's language.
+        Assert.Equal("فرنسا", Assert.Single(AuthenticationInputValidator.Countries(AppLanguage.Arabic), country => country.Code == "FR").DisplayName);
+        Assert.All(AuthenticationInputValidator.Countries(AppLanguage.Arabic), country => Assert.Matches(@"\p{IsArabic}", country.DisplayName));
     }
 
     public void Dispose()

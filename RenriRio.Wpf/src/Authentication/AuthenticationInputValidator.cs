@@ -73,7 +73,7 @@ public static class AuthenticationInputValidator
             .Select(static group => group.First())
             .Where(static region => region.TwoLetterISORegionName.Length == 2 && region.TwoLetterISORegionName.All(static c => c is >= 'A' and <= 'Z'))
             .Select(region => new CountryChoice(region.TwoLetterISORegionName,
-                language == AppLanguage.Arabic ? region.NativeName : region.EnglishName,
+                language == AppLanguage.Arabic ? new RegionInfo("ar-" + region.TwoLetterISORegionName).NativeName : region.EnglishName,
                 culture.TextInfo.IsRightToLeft))
             .OrderBy(static choice => choice.DisplayName, StringComparer.Create(culture, ignoreCase: true))
             .ToArray();
