@@ -181,4 +181,17 @@ public sealed partial class ExportTests
         Assert.Equal(36, Recalculated("Mechanical Cost", "D9"));
         Assert.Equal(720, Recalculated("Cost Summary", "F10"));
     }
+
+    [Fact]
+    public void Original_boq_copy_keeps_item_numbers_and_codes_as_text_and_numbers_as_numbers()
+    {
+        string source = Workbook(Path.Combine(folder, "Tender.xlsx"), ["BOQ"], _ =>
+            [Row(1, Shared("A1", 0), Shared("B1", 1)), Row(2, Shared("A2", 2), Shared("B2", 3), new XElement(S + "c", new XAttribute("r", "C2"), new XElement(S + "v", "12.5")))],
+            "Item", "Code", "1.10", "007");
+        var item = new BoqItem { Discipline = MepDiscipline.Mechanical, SourceOccurrences = [new SourceOccurrence(source, "Tender.xlsx", "BOQ", 2, 12.5m, "1.10")] };
+
+        var copy = Assert.Single(OriginalBoqSheetBuilder.Build(new ProjectState { MechanicalItems = [item] }, new Dictionary<MepDiscipline, IReadOnlyDictionary<Guid, int>>()).Sheets);
+
+        Assert.Equal(new object?[] { "1.10", "007", 12.5m }, copy.Sheet.Rows[1].Select(cell => cell.Value));
+    }
 }

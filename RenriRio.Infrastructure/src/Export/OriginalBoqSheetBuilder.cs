@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using RenriRio.Core.Classification;
@@ -347,10 +348,12 @@ internal static class OriginalBoqSheetBuilder
         var formula = NormalizeFormula(cell.Formula);
         if (formula is not null) return new XlsxCell(null, formula, 14);
         // Invariant parsing comes first, so that "1,234.5" reads the same on every machine. The
-        // current culture is only tried for text the invariant parse rejects.
-        if (decimal.TryParse(cell.Value, NumberStyles.Any, CultureInfo.InvariantCulture,
+        // current culture is only tried for text the invariant parse rejects. Text whose zeros a
+        // number would drop, such as item number "1.10" or code "007", stays text.
+        var keepsZeros = Regex.IsMatch(cell.Value.Trim(), @"^0\d|\.\d*0$");
+        if (!keepsZeros && decimal.TryParse(cell.Value, NumberStyles.Any, CultureInfo.InvariantCulture,
                 out var decimalValue)) return new XlsxCell(decimalValue, null, 3);
-        if (decimal.TryParse(cell.Value, NumberStyles.Any, CultureInfo.CurrentCulture,
+        if (!keepsZeros && decimal.TryParse(cell.Value, NumberStyles.Any, CultureInfo.CurrentCulture,
                 out var localDecimal)) return new XlsxCell(localDecimal, null, 3);
         // Text in the header row gets style 1. All other text gets style 7.
         return new XlsxCell(cell.Value, null, header ? 1 : 7);
