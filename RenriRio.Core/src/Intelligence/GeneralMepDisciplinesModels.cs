@@ -23,13 +23,13 @@ public sealed record DisciplineDetectionSignal(
 {
     /// <summary>
     /// Only Mechanical and Electrical map to a terminology domain. NonMep and Uncertain both map to
-    /// Container.
+    /// MepContainer.
     /// </summary>
     public MepTerminologyDomain TerminologyDomain => Supports switch
     {
         GeneralMepDiscipline.Mechanical => MepTerminologyDomain.Mechanical,
         GeneralMepDiscipline.Electrical => MepTerminologyDomain.Electrical,
-        _ => MepTerminologyDomain.Container
+        _ => MepTerminologyDomain.MepContainer
     };
 }
 
