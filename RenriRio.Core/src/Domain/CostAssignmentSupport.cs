@@ -31,7 +31,7 @@ public sealed record CostCommercialIdentity
     public string BreakingCapacity { get; init; } = string.Empty;
     public string IpRating { get; init; } = string.Empty;
     /// <summary>
-    /// With no VAT status given, it stays NotSpecified, and VatPercentage stays null unless
+    /// With no VAT status given, it stays NotStated, and VatPercentage stays null unless
     /// assigned.
     /// </summary>
     public CostVatStatus VatStatus { get; init; } = CostVatStatus.NotStated;
